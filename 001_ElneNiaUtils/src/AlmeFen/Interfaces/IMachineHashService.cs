@@ -1,0 +1,11 @@
+namespace ElneNia.Utils.AlmeFen.Interfaces
+{
+    /// <summary>
+    /// GetMachineHash must stay stable between calls, or the license check fails.
+    /// </summary>
+    public interface IMachineHashService
+    {
+        string GetMachineHash();
+        string GetMachineName();
+    }
+}

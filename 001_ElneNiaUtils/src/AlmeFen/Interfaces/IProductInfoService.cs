@@ -1,0 +1,16 @@
+using System;
+
+namespace ElneNia.Utils.AlmeFen.Interfaces
+{
+    /// <summary>
+    /// TwoPartVersion is compared with the license version, and BuildDate with the support end.
+    /// </summary>
+    public interface IProductInfoService
+    {
+        string ProductCode { get; set; }
+        string ProductName { get; set; }
+        string TwoPartVersion { get; set; }
+        string FourPartVersion { get; set; }
+        DateTime BuildDate { get; set; }
+    }
+}

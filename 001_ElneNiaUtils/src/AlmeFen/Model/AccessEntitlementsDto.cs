@@ -1,0 +1,14 @@
+using System;
+
+namespace ElneNia.Utils.AlmeFen.Model
+{
+    /// <summary>
+    /// Identifier is matched in access checks. Name is only shown to the user.
+    /// </summary>
+    public class AccessEntitlementsDto
+    {
+        public DateTime? TrialExpiration { get; set; }
+        public string Identifier { get; set; }
+        public string Name { get; set; }
+    }
+}

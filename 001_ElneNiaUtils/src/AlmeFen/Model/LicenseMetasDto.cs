@@ -1,0 +1,8 @@
+namespace ElneNia.Utils.AlmeFen.Model
+{
+    public class LicenseMetasDto
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+}

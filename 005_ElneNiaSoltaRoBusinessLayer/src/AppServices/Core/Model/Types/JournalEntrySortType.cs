@@ -1,0 +1,22 @@
+namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
+
+/// <summary>
+/// This enumeration represents sorting order options while querying for journal entries.
+/// </summary>
+public enum JournalEntrySortType
+{
+    /// <summary>
+    /// The natural, underlying OLAP server order is retrieved.
+    /// </summary>
+    None = 0,
+    
+    /// <summary>
+    /// Entries are by journal entry number order.
+    /// </summary>
+    ByEntryNumber = 1,
+    
+    /// <summary>
+    /// Entries are sorted by most recently updated entry.
+    /// </summary>
+    ByEntryLastUpdated = 2    
+}

@@ -1,0 +1,14 @@
+namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model
+{
+    /// <summary>
+    /// Review state of a submitted input form; None is the default value 0.
+    /// </summary>
+    public enum InputFormStatusEnum
+    {
+        None,
+        Submitted,
+        Rejected,
+        Approved,
+        SystemRefresh
+    }
+}

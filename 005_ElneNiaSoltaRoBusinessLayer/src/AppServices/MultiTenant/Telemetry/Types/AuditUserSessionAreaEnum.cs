@@ -1,0 +1,26 @@
+namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Types
+{
+    /// <summary>
+    /// Screen or area where an audited user action happened; None (0) is the default.
+    /// </summary>
+    public enum AuditUserSessionAreaEnum
+    {
+        None,
+
+        JobEditor,
+
+        Scheduling,
+
+        Configuration,
+
+        Security,
+
+        Integrations,
+
+        History,
+
+        Session,
+
+        AddressBook
+    }
+}

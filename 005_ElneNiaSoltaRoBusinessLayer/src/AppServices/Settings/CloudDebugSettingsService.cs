@@ -1,0 +1,14 @@
+namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Settings
+{
+    /// <summary>
+    /// QA mode is off unless set.
+    /// </summary>
+    public class CloudDebugSettingsService: IDebugSettingsService
+    {
+        public bool IsQAMode { get; set; }
+
+        public CloudDebugSettingsService()
+        {
+        }
+    }
+}

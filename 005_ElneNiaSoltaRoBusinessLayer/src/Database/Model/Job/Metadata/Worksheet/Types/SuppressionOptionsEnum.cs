@@ -1,0 +1,11 @@
+namespace ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
+
+/// <summary>
+/// Suppression can be off, automatic, or driven by a cell reference.
+/// </summary>
+public enum SuppressionOptionsEnum
+{
+    None,
+    Automatic,
+    CellReference,
+}

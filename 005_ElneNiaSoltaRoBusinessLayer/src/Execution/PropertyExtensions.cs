@@ -1,0 +1,23 @@
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Schedule;
+
+namespace ElneNia.SoltaRo.BusinessLayer.Execution;
+
+/// <summary>
+/// Looks up public properties by exact name through reflection.
+/// </summary>
+public static class PropertyExtensions
+{
+    public static bool HasProperty(this object obj, string propertyName)
+    {
+        return obj.GetType().GetProperty(propertyName) != null;
+    }
+
+    /// <summary>
+    /// Returns default when the property is missing; a value of another type makes the cast throw.
+    /// </summary>
+    public static T? GetPropertyValue<T>(this object obj, string propName)
+    {
+        return (T?)obj.GetType().GetProperty(propName)?.GetValue(obj, null);
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Utils;
+using ElneNia.Utils.Service;
+
+namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
+{
+        /// <summary>
+        /// Placeholder replaced by a picture of a worksheet image from a given report and sheet,
+        /// delivered through GetStream rather than as text.
+        /// </summary>
+        public class VariableCodeExcelImage : BaseVariableCode
+        {
+                /// <summary>
+                /// Stays null unless a matching worksheet produced an image, so callers must handle
+                /// a null stream.
+                /// </summary>
+                private Stream _variableStream;
+
+                public override string SerializedName => nameof(VariableCodeExcelImage);
+
+                public override string GetDisplayName()
+                        => "Image";
+
+                public override string GetComponentViewType()
+                        => "VariableExcelImageEditorView";
+
+                public string ReportId { get; set; }
+
+                public string SheetId { get; set; }
+
+                public string ImageName { get; set; }
+                public string Range { get; set; }
+
+                public string Scale { get; set; }
+
+                public override string GetDescription()
+                {
+                        if (!GetIsConfigured())
+                                return "Select Image";
+
+                        // ImageName wins over Range when both are set.
+                        if (!string.IsNullOrEmpty(ImageName))
+                                return "Image " + ImageName;
+
+                        if (!string.IsNullOrEmpty(Range))
+                                return "Image " + Range;
+
+                        return "Select Image";
+                }
+
+                public override bool GetIsConfigured()
+                {
+                        if (string.IsNullOrEmpty(ReportId))
+                                return false;
+                        if (string.IsNullOrEmpty(SheetId))
+                                return false;
+                        if (string.IsNullOrEmpty(Range) && string.IsNullOrEmpty(ImageName))
+                                return false;
+                        return true;
+                }
+
+                public override void ProcessForDistribution(RuntimeJobV5 runtimeJob, RuntimeReportV5 runtimeReport, RuntimeWorksheetV5 runtimeWorksheet, StreamFactory streamFactory)
+                {
+                        // Unknown ids give null names; a null report name matches every report
+                        // below.
+                        var reportName = runtimeJob.ReportIdMap.GetValueOrDefault(ReportId);
+                        var sheetName = runtimeJob.SheetIdMap.GetValueOrDefault(SheetId);
+
+                        // if reportName is null, then treat it as if the variable was in that report
+                        if (string.IsNullOrEmpty(reportName) || runtimeReport.Name == reportName)
+                        {
+                                // check if current worksheet has the correct image
+                                if (runtimeWorksheet.SourceSheetName == sheetName)
+                                {
+                                        var stream = streamFactory.CreateStream();
+
+                                        var isImage = runtimeWorksheet.State.WorksheetRef.GetPictureOrChartImage(
+                                                ImageName,
+                                                stream,
+                                                ParseIntOr100(Scale));
+
+                                        // When no picture is found the stream created above is not
+                                        // kept, and an earlier stream stays set.
+                                        if (isImage)
+                                        {
+                                                _variableStream = stream;
+                                        }
+                                }
+                        }
+                }
+
+                public override void ProcessForContribution(Plugin.Common.Application.Variables.IDataCollectionVariableInfo variableInfo)
+                {
+                        throw new NotSupportedException();
+                }
+
+                public override Stream GetStream() => _variableStream;
+
+                public override string GetValue()
+                {
+                        return string.Empty;
+                }
+
+                static int ParseIntOr100(string input)
+                        => int.TryParse(input, out var res) ? res : 100;
+        }
+}

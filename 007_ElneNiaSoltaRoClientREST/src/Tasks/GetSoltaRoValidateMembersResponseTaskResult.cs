@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Net.Http;
+using Microsoft.Extensions.Logging;
+using ElneNia.SoltaRo.Client.REST.Connections;
+using ElneNia.SoltaRo.Client.REST.Parsers;
+using ElneNia.SoltaRo.Framework.Data.Data;
+using ElneNia.SoltaRo.Framework.Data.Security;
+
+namespace ElneNia.SoltaRo.Client.REST.Tasks
+{
+    /// <summary>
+    /// Parses a list of SoltaRoValidateMemberResultDto. Both constructors set the same parser,
+    /// so a result built from an exception still exposes one.
+    /// </summary>
+    public class GetSoltaRoValidateMembersResponseTaskResult : RESTTaskResultBase, IResponseParseable<List<SoltaRoValidateMemberResultDto>>
+    {
+        public GetSoltaRoValidateMembersResponseTaskResult(ILogger logger, HttpResponseMessage response, System.Exception exception) : base(logger, response, exception)
+        {
+            ResponseParser = new SoltaRoValidateMembersResponseParser(logger);
+        }
+
+        public GetSoltaRoValidateMembersResponseTaskResult(ILogger logger, HttpResponseMessage response) : base(logger, response)
+        {
+            ResponseParser = new SoltaRoValidateMembersResponseParser(logger);
+        }
+
+        public IResponseParser<List<SoltaRoValidateMemberResultDto>> ResponseParser { get; }
+    }
+}

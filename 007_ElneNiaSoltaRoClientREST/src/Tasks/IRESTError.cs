@@ -1,0 +1,8 @@
+namespace ElneNia.SoltaRo.Client.REST.Tasks
+{
+    public interface IRESTError
+    {
+        int ErrorCode { get; set; }
+        string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using ElneNia.SoltaRo.Client.REST.Connections;
+using ElneNia.SoltaRo.Client.REST.Exceptions;
+
+namespace ElneNia.SoltaRo.Client.REST.Tasks
+{
+    /// <summary>
+    /// Sends a GET for the query path. Same null check, logging and rethrow as the other task
+    /// bases.
+    /// </summary>
+    public abstract class RESTGetTaskBase
+            : IRESTGetTask
+    {
+        private readonly ILogger _logger;
+        protected RESTGetTaskBase(ILogger logger, IConnection connection, string id, string query)
+        {
+            _logger = logger;
+            Connection = connection;
+            Id = id;
+            Query = query;
+        }
+
+        public IConnection Connection { get; }
+        public string Id { get; }
+        public string Query { get; }
+        /// <summary>
+        /// Throws NullConnectionException when the connection is null; otherwise returns whatever
+        /// response the connection gives, without checking its status.
+        /// </summary>
+        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken)
+        {
+            if (Connection == null)
+            {
+                var message = $"The connection specified for task '{Id}' and command '{Query}' cannot be null.";
+                _logger.LogError(message);
+                throw new NullConnectionException(message);
+            }
+
+            try
+            {
+                _logger.LogDebug($"Executing REST command '{Query}' for task '{Id}'.");
+                var response = await Connection
+                    .ExecuteGetCommandAsync(Query, cancelToken)
+                    .ConfigureAwait(false);
+                _logger.LogDebug($"Finished executing REST query '{Query}' for task '{Id}'.");
+                return response;
+            }
+            catch( Exception exception)
+            {
+                _logger.LogDebug(exception, $"Exception retrieving Http response: '{exception}");
+                throw;
+            }
+        }
+    }
+}

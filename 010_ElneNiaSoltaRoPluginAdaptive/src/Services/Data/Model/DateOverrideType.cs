@@ -1,0 +1,15 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
+{
+    /// <summary>
+    /// None is the first member and so the default; values not set explicitly leave the date as it
+    /// is.
+    /// </summary>
+    public enum DateOverrideType
+    {
+        [Display(Name = "Do Not Override")] None,
+        [Display(Name = "Absolute Date")] Absolute,
+        [Display(Name = "Relative Date")] Relative
+    }
+}

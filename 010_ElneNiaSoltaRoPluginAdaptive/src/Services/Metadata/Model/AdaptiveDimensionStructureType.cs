@@ -1,0 +1,11 @@
+namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model;
+
+/// <summary>
+/// Zero is None, so an unset structure is neither flat nor a hierarchy.
+/// </summary>
+public enum AdaptiveDimensionStructureType
+{
+    None = 0,
+    Flat,
+    Hierarchy,
+}

@@ -1,0 +1,12 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model.Enums;
+
+public enum NumberType
+{
+    None,
+    Currency,
+    Percentage,
+    Custom
+}

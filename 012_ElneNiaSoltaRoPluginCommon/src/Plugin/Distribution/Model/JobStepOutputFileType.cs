@@ -1,0 +1,16 @@
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model
+{
+    /// <summary>
+    /// Values are implicit ordinals, so append new members at the end.
+    /// </summary>
+    public enum JobStepOutputFileType
+    {
+        None,
+        Excel,
+        PDF,
+        HTML,
+        Word,
+        PowerPoint,
+        CSV,
+    }
+}

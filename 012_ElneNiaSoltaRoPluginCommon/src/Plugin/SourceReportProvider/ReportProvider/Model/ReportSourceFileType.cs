@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model
+{
+    public enum ReportSourceFileType
+    {
+        /// <summary>
+        /// Members rely on implicit ordinal values; inserting a member in the middle shifts the
+        /// numbers stored or compared by callers.
+        /// </summary>
+        [Display(Name = "Microsoft Excel")]
+        Excel,
+
+        [Display(Name = "Adobe PDF")]
+        PDF,
+
+        [Display(Name = "Microsoft Word")]
+        Word,
+
+        /// <summary>
+        /// Unknown has an empty display name, so any list built from display names shows a blank
+        /// entry for it; keep it that way or filter it.
+        /// </summary>
+        [Display(Name = "")]
+        Unknown,
+
+        [Display(Name = "Microsoft PowerPoint")]
+        PowerPoint
+    }
+}

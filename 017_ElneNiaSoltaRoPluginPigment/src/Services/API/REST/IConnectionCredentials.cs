@@ -1,0 +1,16 @@
+using System.Net;
+using System.Security;
+
+namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API.REST
+{
+    public interface IConnectionCredentials
+    {
+        string UserName { get; set; }
+        /// <summary>
+        /// Read-only here; change it only through SetPassword.
+        /// </summary>
+        SecureString Password { get; }
+        ICredentials NetworkCredentials { get; set; }
+        void SetPassword(string password);
+    }
+}

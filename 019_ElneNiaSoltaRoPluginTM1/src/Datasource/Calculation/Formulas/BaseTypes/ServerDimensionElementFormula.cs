@@ -1,0 +1,38 @@
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Exceptions;
+using System.Collections.Generic;
+
+namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
+{
+    /// <summary>
+    /// Elem functions with the parameter list of server, dimension, and element name
+    /// </summary>
+    internal abstract class ServerDimensionElementFormula : ServerDimensionFormula
+    {
+        public string Element { get; set; }
+
+        public override void ParseParameters(List<object> parameters)
+        {
+            // The base class runs before any count check, so it can read parameters[1] before the
+            // too-few check below runs.
+            base.ParseParameters(parameters);
+
+            // No count check is done first, so a call with only one argument throws here when
+            // parameters[1] is read.
+            var s = parameters[1]?.ToString();
+
+            //Check for DNC error
+            CheckForExcelErrorAndThrowException("Element or Alias", s);
+
+            if (IsNumber(parameters[1]))
+            {
+                AddWarning($"Using a numeric value for the element name parameter may produce inconsistent results: {parameters[1]}.");
+            }
+
+            Element = s;
+
+            if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element or Alias", Element)) return;
+        }
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace ElneNia.SoltaRo.WebApp.UI.ConfigWizard
+{
+    public partial class Welcome: WizardStepBase
+    {
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using Newtonsoft.Json.Linq;
+
+namespace ElneNia.TM1.REST.Server.RESTUtils
+{
+    /// <summary>
+    /// Reads the "value" field of a JSON object as a string.
+    /// </summary>
+    internal class SimpleObjectValueGetTask : RESTGetTaskBase, IResponseParseable<string>, IHasResponseParseException
+    {
+        public string ParsedResponseValue { get; private set; }
+        public bool ResponseParsingIsComplete { get; private set; }
+        public Exception ResponseParseException { get; private set; }
+
+        public void ParseResponse()
+        {
+            // Cleared first, so any path that does not parse leaves null.
+            ParsedResponseValue = null;
+            if (ValidateTask() && !ResponseParsingIsComplete)
+            {
+                try
+                {
+                    if (!string.IsNullOrWhiteSpace(ResponseContent))
+                    {
+                        JObject responseJson = JObject.Parse(ResponseContent);
+                        // Blank or missing "value" leaves null. Non-JSON content throws, and the
+                        // error is stored.
+                        if (!string.IsNullOrWhiteSpace((string)responseJson["value"])) { ParsedResponseValue = (string)responseJson["value"]; }
+                    }
+                }
+                catch (Exception parseEx) { ResponseParseException = parseEx; }
+                finally { ClearResponseCache(); }
+            }
+
+            ResponseParsingIsComplete = true;
+        }
+
+        public void ClearResponseParsedCache()
+        {
+            ResponseParsingIsComplete = false;
+            ParsedResponseValue = null;
+        }
+    }
+}
