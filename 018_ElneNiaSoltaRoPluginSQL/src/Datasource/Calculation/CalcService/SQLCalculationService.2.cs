@@ -1,6 +1,5 @@
 using Aspose.Cells;
 using Aspose.Cells.Pivot;
-using CalcEngine;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Exceptions.Sheet;

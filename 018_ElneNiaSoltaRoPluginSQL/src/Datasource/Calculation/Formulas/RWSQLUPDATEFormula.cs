@@ -1,4 +1,3 @@
-using CalcEngine;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
