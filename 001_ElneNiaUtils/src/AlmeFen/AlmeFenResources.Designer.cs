@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen {
+namespace AlmeFen.Client.Service {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>

@@ -1,11 +1,11 @@
 using DidiSoft.Pgp;
 
-using ElneNia.Utils.AlmeFen.Interfaces;
+using AlmeFen.Client.Interfaces;
 
 using ElneNia.Utils.Static;
 
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     /// <summary>
     /// Password-based encryption keyed by the machine hash, so data decrypts only where

@@ -1,11 +1,11 @@
 using System;
 using System.IO;
-using ElneNia.Utils.AlmeFen.Interfaces;
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Interfaces;
+using AlmeFen.Client.Model;
 using System.Linq;
 using Newtonsoft.Json;
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     public class LicenseStorageService : ILicenseStorageService
     {

@@ -1,12 +1,12 @@
 using ElneNia.Utils.AlmeFen.Exceptions;
-using ElneNia.Utils.AlmeFen.Interfaces;
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Interfaces;
+using AlmeFen.Client.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     /// <summary>
     /// Holds the current license and keeps it in sync with the stored file. All activation and
@@ -15,7 +15,7 @@ namespace ElneNia.Utils.AlmeFen
     public class LicensingService : ILicensingService
     {
         internal ILicenseStorageService StorageService { get; set; }
-        internal IClientSideActivationService ClientSideActivationService { get; set; }
+        internal IActivationService ClientSideActivationService { get; set; }
         internal IMachineHashService MachineHashService { get; set; }
         internal IProductInfoService ProductInfoService { get; set; }
         internal ILicenseCheckOptions LicenseCheckOptions { get; set; }
@@ -23,7 +23,7 @@ namespace ElneNia.Utils.AlmeFen
         public Exception RenewLicenseException { get; private set; }
         public event Action OnLicenseUpdated;
 
-        public LicensingService(ILicenseStorageService storageService, IClientSideActivationService clientSideActivationService, 
+        public LicensingService(ILicenseStorageService storageService, IActivationService clientSideActivationService, 
             IMachineHashService machineHashService, IProductInfoService productInfoService,
             ILicenseCheckOptions licenseCheckOptions)
         {

@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ElneNia.Utils.AlmeFen.Interfaces;
+using AlmeFen.Client.Interfaces;
 using System.IO;
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     /// <summary>
     /// Fingerprint is a hash of the machine name and a random id kept in a file. Deleting that file

@@ -1,9 +1,9 @@
-using ElneNia.Utils.AlmeFen.Interfaces;
+using AlmeFen.Client.Interfaces;
 using System;
 using System.IO;
 using System.Reflection;
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     public class ProductInfoService : IProductInfoService
     {

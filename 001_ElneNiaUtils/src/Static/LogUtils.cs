@@ -11,6 +11,7 @@ using NLog.Targets;
 using ElneNia.Utils.Static.Logging;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
 using LogLevel = NLog.LogLevel;
+using NullLogger = Microsoft.Extensions.Logging.Abstractions.NullLogger;
 
 namespace ElneNia.Utils.Static
 {
@@ -60,7 +61,7 @@ namespace ElneNia.Utils.Static
             NLog.LogManager.Configuration = config;
 
             ILoggerFactory loggerFactory = new LoggerFactory();
-            loggerFactory.AddNLog();
+            loggerFactory.AddProvider(new NLogLoggerProvider());
             // An empty category name is passed when creating the logger.
             ILogger logger = loggerFactory.CreateLogger("");
             return logger;

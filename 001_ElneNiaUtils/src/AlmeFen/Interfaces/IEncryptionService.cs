@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Interfaces
 {
     /// <summary>
     /// Used for the on-disk license. Decrypt must reverse Encrypt exactly.

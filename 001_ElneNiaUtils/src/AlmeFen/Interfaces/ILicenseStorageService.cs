@@ -1,7 +1,7 @@
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Model;
 using System;
 
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Interfaces
 {
     /// <summary>
     /// Implementations raise OnLicenseFileUpdated after every store and clear.

@@ -1,9 +1,9 @@
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Model;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Service
 {
     /// <summary>
     /// Call Initialize before reading License. Until then License is null, and the deactivate

@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Interfaces
 {
     /// <summary>
     /// GetMachineHash must stay stable between calls, or the license check fails.

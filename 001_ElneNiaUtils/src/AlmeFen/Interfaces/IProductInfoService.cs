@@ -1,6 +1,6 @@
 using System;
 
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Interfaces
 {
     /// <summary>
     /// TwoPartVersion is compared with the license version, and BuildDate with the support end.

@@ -1,6 +1,6 @@
 using System;
 
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Identifier is matched in access checks. Name is only shown to the user.

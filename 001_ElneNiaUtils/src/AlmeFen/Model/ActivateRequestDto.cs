@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Version is major.minor, which the license check compares against. ExpireMonths is never set

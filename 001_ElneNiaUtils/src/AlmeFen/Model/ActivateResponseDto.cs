@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// SupportEnd maps to Expiration, and Expires maps to DataValidUntil. LicenseTypeName is wire

@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Success and error fields reported back for a deactivation.

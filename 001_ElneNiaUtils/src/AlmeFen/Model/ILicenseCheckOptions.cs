@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Each flag turns off one check in Load. All of them default to true.

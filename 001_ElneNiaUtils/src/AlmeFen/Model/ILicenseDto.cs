@@ -1,9 +1,9 @@
-using ElneNia.Utils.AlmeFen.Interfaces;
+using AlmeFen.Client.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Status fields are valid only after Load has run.

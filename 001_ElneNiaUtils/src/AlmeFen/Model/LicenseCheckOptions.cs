@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Every check is on by default, and so is auto-renew.

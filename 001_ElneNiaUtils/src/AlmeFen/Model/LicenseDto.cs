@@ -1,10 +1,10 @@
-using ElneNia.Utils.AlmeFen.Interfaces;
+using AlmeFen.Client.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Persisted as JSON, so the status fields are saved too, but Load recomputes them on every
@@ -268,13 +268,5 @@ namespace ElneNia.Utils.AlmeFen.Model
             }
 
         }
-    }
-
-    public enum LicenseTypeEnum
-    {
-        Undefined,
-        Perpetual,
-        Subscription,
-        Trial
     }
 }

@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     public class LicenseMetasDto
     {

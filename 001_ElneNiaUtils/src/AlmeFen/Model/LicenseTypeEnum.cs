@@ -1,4 +1,4 @@
-namespace ElneNia.Utils.AlmeFen.Model
+namespace AlmeFen.Client.Model
 {
     /// <summary>
     /// Values are implicit 0 to 3, so None is the default; reordering members changes stored
@@ -21,6 +21,12 @@ namespace ElneNia.Utils.AlmeFen.Model
         /// <summary>
         /// License that is only valid for a limited time.
         /// </summary>
-        Trial
+        Trial,
+
+        /// <summary>
+        /// Names 005 reads for a subscription and for no licence.
+        /// </summary>
+        SubscriptionStandard = Subscription,
+        NotActivated = None
     }
 }

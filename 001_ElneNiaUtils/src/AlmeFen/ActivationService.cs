@@ -6,16 +6,16 @@ using DidiSoft.Pgp;
 using Newtonsoft.Json;
 
 using ElneNia.Utils.AlmeFen.Exceptions;
-using ElneNia.Utils.AlmeFen.Interfaces;
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Interfaces;
+using AlmeFen.Client.Model;
 
-namespace ElneNia.Utils.AlmeFen
+namespace AlmeFen.Client.Service
 {
     /// <summary>
     /// Sends PGP-encrypted, base64-encoded JSON to the licence server and accepts only replies that
     /// verify against the embedded public key.
     /// </summary>
-    public class ClientSideActivationService : IClientSideActivationService
+    public class ActivationService : IActivationService
     {
         private readonly HttpMessageHandler _httpMessageHandler;
         private readonly string _publicKey;
@@ -27,7 +27,7 @@ namespace ElneNia.Utils.AlmeFen
         /// A handler can be passed to route the HTTP calls elsewhere. Null URLs fall back to the
         /// defaults.
         /// </summary>
-        public ClientSideActivationService(HttpMessageHandler httpMessageHandler = null, string overrideLicenseActivateUrl = null, string overrideLicenseDeactivateUrl = null)
+        public ActivationService(HttpMessageHandler httpMessageHandler = null, string overrideLicenseActivateUrl = null, string overrideLicenseDeactivateUrl = null)
         {
             _httpMessageHandler = httpMessageHandler;
             // Read from the resource named PublicKey. It both encrypts requests and verifies

@@ -1,13 +1,13 @@
-using ElneNia.Utils.AlmeFen.Model;
+using AlmeFen.Client.Model;
 using System.Threading.Tasks;
 
-namespace ElneNia.Utils.AlmeFen.Interfaces
+namespace AlmeFen.Client.Interfaces
 {
     /// <summary>
     /// Covers online calls and the offline request and response strings. Both activation paths
     /// yield a LicenseDto.
     /// </summary>
-    public interface IClientSideActivationService
+    public interface IActivationService
     {
         Task<LicenseDto> Activate(ActivateRequestDto request);
         Task Deactivate(DeactivateRequestDto request);
