@@ -80,7 +80,7 @@ namespace ElneNia.Utils.Static
         
         #region Equality / Comparison
 
-        public static bool ObjectMatches<T>(T source, T target)
+        public static bool ObjectMatches<T>(this T source, T target)
         {
             var sourceString = JsonSerializer.Serialize<T>(source);
             var targetString = JsonSerializer.Serialize<T>(target);
@@ -181,7 +181,7 @@ namespace ElneNia.Utils.Static
             return text;
         }
 
-        public static string ReplaceInvalidChars(string filename)
+        public static string ReplaceInvalidChars(this string filename)
         {
             return string.Join("_", filename.Split(Path.GetInvalidFileNameChars()));
         }

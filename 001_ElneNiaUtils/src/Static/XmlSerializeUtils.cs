@@ -6,7 +6,7 @@ namespace ElneNia.Utils.Static
     {
         #region Methods
 
-        public static void WriteAttribute(XmlWriter writer, string propertyName, string value)
+        public static void WriteAttribute(this XmlWriter writer, string propertyName, string value)
         {
             if (value == null)
                 return;
@@ -14,7 +14,7 @@ namespace ElneNia.Utils.Static
             writer.WriteAttributeString(propertyName, value);
         }
 
-        public static void WriteAttribute(XmlWriter writer, string propertyName, int? value)
+        public static void WriteAttribute(this XmlWriter writer, string propertyName, int? value)
         {
             if (!value.HasValue)
                 return;
@@ -22,7 +22,7 @@ namespace ElneNia.Utils.Static
             writer.WriteAttributeString(propertyName, value.Value.ToString());
         }
 
-        public static void WriteAttribute(XmlWriter writer, string propertyName, bool? value)
+        public static void WriteAttribute(this XmlWriter writer, string propertyName, bool? value)
         {
             if (!value.HasValue)
                 return;

@@ -6,7 +6,7 @@ namespace ElneNia.Utils.Static
 {
     public static class XmlUtils
     {
-        public static string GetCleanXmlFromUnknownEncodingByteArray(byte[] byteArray)
+        public static string GetCleanXmlFromUnknownEncodingByteArray(this byte[] byteArray)
         {
             // Interpret bytes in different encodings
             var ansiString = Encoding.Default.GetString(byteArray);

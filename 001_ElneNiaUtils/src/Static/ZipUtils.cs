@@ -43,12 +43,12 @@ namespace ElneNia.Utils.Static
             return "\"" + (value ?? string.Empty).Replace("\"", string.Empty) + "\"";
         }
 
-        public static void ZipItem<T>(ZipArchive zip, string entryName, T item)
+        public static void ZipItem<T>(this ZipArchive zip, string entryName, T item)
         {
             ZipItem(zip, entryName, JsonSerializer.Serialize(item));
         }
 
-        public static void ZipItem(ZipArchive zip, string entryName, string textToZip)
+        public static void ZipItem(this ZipArchive zip, string entryName, string textToZip)
         {
             using (var stream = zip.CreateEntry(entryName).Open())
             {    
@@ -59,7 +59,7 @@ namespace ElneNia.Utils.Static
             }
         }
 
-        public static void ZipStream(ZipArchive zip, string entryName, Stream stream)
+        public static void ZipStream(this ZipArchive zip, string entryName, Stream stream)
         {
             stream.Seek(0, SeekOrigin.Begin);
 
