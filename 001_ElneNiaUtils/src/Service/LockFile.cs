@@ -28,10 +28,10 @@ namespace ElneNia.Utils.Service
                 try
                 {
                     Thread.Sleep(20);
-                    // FileShare.Delete refuses any other open for reading or writing, so a second
-                    // LockFile on the same path waits until this one is disposed.
+                    // FileShare.None refuses any other open (on Linux too, where only None takes an
+                    // exclusive lock), so a second LockFile on the same path waits until this one is disposed.
                     fileLockStream = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,
-                        FileShare.Delete);
+                        FileShare.None);
                 }
                 catch (Exception ex)
                 {
