@@ -576,7 +576,7 @@ namespace ElneNia.TM1.REST.Server
 				}
 
 				var responseTask =
-					RESTFactory.RunSinglePostQuery<Tuple<ISubset, Version>, SubsetAddPostTask>(_connection, requestLabel: "SubsetAdd", escapedResourcePath: escapedResourcePath, requestValue: new Tuple<ISubset, Version>(new Subset(subsetName, $"[{dimensionName}][{(hierarchyName ?? dimensionName)}].[{subsetName}]", alias, expression, isPublic ? SubsetType.Public : SubsetType.Private, expandAbove, 0, (List<IElement>)null), _serverVersion))
+					RESTFactory.RunSinglePostQuery<Tuple<ISubset, Version>, SubsetAddPostTask>(_connection, requestLabel: "SubsetAdd", escapedResourcePath: escapedResourcePath, requestValue: new Tuple<ISubset, Version>(new Subset(subsetName, $"[{dimensionName}][{(hierarchyName ?? dimensionName)}].[{subsetName}]", alias, expression, isPublic ? SubsetType.Public : SubsetType.Private, expandAbove, 0, (List<string>)null), _serverVersion))
 						.ConfigureAwait(false).GetAwaiter().GetResult();
 				RESTTools.CheckForAndThrowRestResponseException(responseTask);
 				return responseTask.ParsedResponseValue;

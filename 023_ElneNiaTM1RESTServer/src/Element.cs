@@ -20,6 +20,15 @@ namespace ElneNia.TM1.REST.Server
         }
 
         /// <summary>
+        /// The shorter form for replies without attributes: the element gets an empty attribute
+        /// dictionary that ignores case and spaces, and no components.
+        /// </summary>
+        public Element(string name, int index, int level, ElementType type, string uniqueName)
+            : this(name, index, level, type, uniqueName, new Dictionary<string, object>(new CaseAndSpaceInsensitiveComparer()))
+        {
+        }
+
+        /// <summary>
         /// Attribute lookups on this instance ignore case and spaces, unlike the other constructor,
         /// which keeps the caller's dictionary and comparer.
         /// </summary>

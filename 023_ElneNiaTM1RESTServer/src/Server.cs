@@ -1737,7 +1737,7 @@ namespace ElneNia.TM1.REST.Server
       Stream contentStream;
       try
       {
-        var documentResponse = await RESTTools.ExecuteGetQuery(_connection.GetHttpClient(), url, cancel, checkReady: true, throwIfUnreachable: false);
+        var documentResponse = await RESTTools.ExecuteGetQuery(_connection.GetHttpClient(), url, cancel);
         if (!documentResponse.IsSuccessStatusCode)
         {
           var content = await documentResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -1795,7 +1795,7 @@ namespace ElneNia.TM1.REST.Server
       {
         var streamContent = new StreamContent(content);
         streamContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        var documentResponse = await RESTTools.ExecutePatchQuery(_connection.GetHttpClient(), url, streamContent, cancel, checkReady: true, throwIfUnreachable: false);
+        var documentResponse = await RESTTools.ExecutePatchQuery(_connection.GetHttpClient(), url, streamContent, cancel);
         if (!documentResponse.IsSuccessStatusCode)
         {
           var content2 = await documentResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -2608,6 +2608,89 @@ namespace ElneNia.TM1.REST.Server
       }
       response?.Dispose();
 			return result;
+    }
+
+    // The rules functions below read the element model of the dimension's default hierarchy
+    // (elements with their components and weights) and match names ignoring case and spaces.
+
+    public int DIMIX(string dimensionName, string elementName)
+    {
+      return FindElement(GetDimensionElements(dimensionName), elementName)?.Index ?? 0;
+    }
+
+    public string DTYPE(string dimensionName, string elementName)
+    {
+      var element = FindElement(GetDimensionElements(dimensionName), elementName);
+      return element == null ? "" : element.Type == ElementType.Consolidated ? "C" : element.Type == ElementType.String ? "S" : "N";
+    }
+
+    public string ELCOMP(string dimensionName, string elementName, int index)
+    {
+      var components = FindElement(GetDimensionElementsWithComponents(dimensionName), elementName)?.Components;
+      return components != null && index >= 1 && index <= components.Count ? components[index - 1].ChildName : "";
+    }
+
+    public int ELCOMPN(string dimensionName, string elementName)
+    {
+      return FindElement(GetDimensionElementsWithComponents(dimensionName), elementName)?.Components.Count ?? 0;
+    }
+
+    public int ELLEV(string dimensionName, string elementName)
+    {
+      return FindElement(GetDimensionElements(dimensionName), elementName)?.Level ?? 0;
+    }
+
+    public string ELPAR(string dimensionName, string elementName, int index)
+    {
+      var parents = GetElementParentNames(dimensionName, elementName);
+      return index >= 1 && index <= parents.Count ? parents[index - 1] : "";
+    }
+
+    public int ELPARPN(string dimensionName, string elementName)
+    {
+      return GetElementParentNames(dimensionName, elementName).Count;
+    }
+
+    public int ELISPAR_and_ELISCOMP(string dimensionName, string elementName, string parentName)
+    {
+      var components = FindElement(GetDimensionElementsWithComponents(dimensionName), parentName)?.Components;
+      return components != null && components.Any(c => SameName(c.ChildName, elementName)) ? 1 : 0;
+    }
+
+    public int ELSLEN(string dimensionName, string elementName)
+    {
+      return string.Join(",", GetElementParentNames(dimensionName, elementName)).Length;
+    }
+
+    public int SUBSIZ(string dimensionName, string subsetName)
+    {
+      return Dimensions.GetSubsetInfoWithElementList(dimensionName, dimensionName, subsetName)?.ElementList?.Count ?? 0;
+    }
+
+    public string GetElementAtIndex(string dimensionName, int index)
+    {
+      return GetDimensionElements(dimensionName).FirstOrDefault(e => e.Index == index)?.Name ?? "";
+    }
+
+    private static bool SameName(string a, string b)
+    {
+      return StringHelperFunctions.StripSpacesFromString(a ?? "").ToLowerInvariant() == StringHelperFunctions.StripSpacesFromString(b ?? "").ToLowerInvariant();
+    }
+
+    private static IElement FindElement(List<IElement> elements, string elementName)
+    {
+      return elements?.FirstOrDefault(e => SameName(e.Name, elementName));
+    }
+
+    /// <summary>
+    /// Parents of an element in the order of the dimension's elements.
+    /// </summary>
+    private List<string> GetElementParentNames(string dimensionName, string elementName)
+    {
+      return GetDimensionElementsWithComponents(dimensionName)
+        .Where(e => e.Components.Any(c => SameName(c.ChildName, elementName)))
+        .Select(e => e.Name)
+        .ToList();
     }
     #endregion Data Methods
 

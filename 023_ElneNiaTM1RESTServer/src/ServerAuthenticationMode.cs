@@ -6,6 +6,7 @@ namespace ElneNia.TM1.REST.Server;
 [Flags]
 public enum ServerAuthenticationMode
 {
+    None = 0,
     /// <summary>
     /// Flags: NativeOrIntegrated is 3, so a server can report more than one mode at once.
     /// </summary>

@@ -16,7 +16,7 @@ namespace ElneNia.TM1.REST.Server
         /// </summary>
         /// <param name="stringToReformat">The String to be reformatted</param>
         /// <returns>a space freed string</returns>
-        public static string StripSpacesFromString( string stringToReformat )
+        public static string StripSpacesFromString( this string stringToReformat )
         {
             return stringToReformat?.Replace(SpaceChar, EmptyChar).Replace(NbSpaceChar, EmptyChar);
         }

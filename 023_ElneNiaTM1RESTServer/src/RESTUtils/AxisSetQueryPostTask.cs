@@ -118,10 +118,10 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                             // Attribute lookups ignore case and spaces, and an
                                             // empty dictionary is used when attributes are absent.
                                             var elementAttributes =
-                                                (jsonElement[nameof(Element.Attributes)] != null) &&
-                                                (jsonElement[nameof(Element.Attributes)].HasValues)
+                                                (jsonElement["Attributes"] != null) &&
+                                                (jsonElement["Attributes"].HasValues)
                                                     ? new Dictionary<string, dynamic>(
-                                                        jsonElement[nameof(Element.Attributes)]
+                                                        jsonElement["Attributes"]
                                                             .ToObject<Dictionary<string, dynamic>>(),
                                                         new CaseAndSpaceInsensitiveComparer())
                                                     : new Dictionary<string, dynamic>(
@@ -157,10 +157,10 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                                 EnumConversion.ToMemberType(
                                                     member[nameof(CellsetTupleMember.Type)]),
                                                 PrimitiveConversion.ToIntValue(
-                                                    member[nameof(CellsetTupleMember.DisplayInfo)],
+                                                    member["DisplayInfo"],
                                                     -1),
                                                 PrimitiveConversion.ToIntValue(
-                                                    member[nameof(CellsetTupleMember.DisplayInfoAbove)],
+                                                    member["DisplayInfoAbove"],
                                                     -1),
                                                 element));
                                     }

@@ -3,7 +3,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils;
 /// <summary>
 ///     Any task that runs against the REST API - either an HTTP Get or and HTTP Post, etc.
 /// </summary>
-internal interface IRESTTask
+internal interface IRESTTask : IDisposable
 {
     RESTConnection Connection { get; }
     string? Id { get; set; }

@@ -177,18 +177,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
                         if (_properties == null)
                         {
-                            _properties = new RESTServerProperties(
-                                name: _configuration.Name,
-                                ClientPort: _configuration.NonRestClientPortNumber ?? 0,
-                                ServerPort: _configuration.NonRestServerPortNumber ?? 0,
-                                HttpPortNumber: _configuration.RestPortNumber ?? 0,
-                                UseSsl: _configuration.UseSsl,
-                                licenseExpirationDate: null,
-                                licenseType: null,
-                                authenticatioMode: AuthenticationOptions.AuthenticationMode,
-                                cognosGatewayUrl: AuthenticationOptions.CognosGatewayUrl,
-                                localeId: 0
-                            );
+                            _properties = new RESTServerProperties(null, _configuration.Name,
+                                _configuration.NonRestServerPortNumber ?? 0, _configuration.NonRestClientPortNumber ?? 0, _configuration.RestPortNumber ?? 0,
+                                _configuration.UseSsl, null, null, AuthenticationOptions.AuthenticationMode, AuthenticationOptions.CognosGatewayUrl, 0);
                         }
                     }
 

@@ -24,7 +24,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         /// The preflight level chooses between no check, a state check only, and a check that also
         /// retests the connection and authentication before the request is sent.
         /// </summary>
-        public static async Task<T> RunSingleGetQuery<T>(RESTConnection connection, CancellationToken cancelToken, string id, string query, RESTCallPreflightCheckLevel preflightCheckLevel = RESTCallPreflightCheckLevel.CheckConnectionAndAuth, bool sendAsync = false, bool disableETags = true) where T : IRESTGetTask, new()
+        public static async Task<T> RunSingleGetQuery<T>(RESTConnection connection, CancellationToken cancel, string id, string query, RESTCallPreflightCheckLevel preflightCheckLevel = RESTCallPreflightCheckLevel.CheckConnectionAndAuth, bool sendAsync = false, bool disableETags = true, bool includeResponseHeaders = false) where T : IRESTGetTask, new()
         {
             var task = new T()
             {
@@ -37,9 +37,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             // Only the GET path runs a preflight check. The PATCH, POST and DELETE helpers send
             // straight away.
             if (preflightCheckLevel != RESTCallPreflightCheckLevel.None)
-                connection.ValidateStateBeforeCall(retestConnectionAndAuth: preflightCheckLevel == RESTCallPreflightCheckLevel.CheckConnectionAndAuth);
+                connection.ValidateStateBeforeCall(authRequired: preflightCheckLevel == RESTCallPreflightCheckLevel.CheckConnectionAndAuth);
 
-            await task.ExecuteTask(connection, cancelToken).ConfigureAwait(false);
+            await task.ExecuteTask(connection, cancel).ConfigureAwait(false);
 
             // Parsing runs only when the task implements IResponseParseable. Parse failures are
             // kept on the task and are not thrown here.
@@ -90,13 +90,13 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         /// IRequestParseable of that same T. Otherwise the content is dropped and the request goes
         /// out without a body.
         /// </summary>
-        public static async Task<U> RunSinglePostQuery<T, U>(RESTConnection connection, CancellationToken cancelToken, string id, string query, T requestContent, bool sendAsync = false, bool disableETags = true) where U : IRESTPostTask, new()
+        public static async Task<U> RunSinglePostQuery<T, U>(RESTConnection connection, CancellationToken cancelToken, string id, string query, T requestContent, bool sendAsyncRequest = false, bool disableETags = true) where U : IRESTPostTask, new()
         {
             var task = new U()
             {
                 Id = id,
                 RESTQuery = query,
-                SendAsync = sendAsync,
+                SendAsync = sendAsyncRequest,
                 DisableETags = disableETags
             };
 
@@ -116,7 +116,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         }
 
 
-        public static async Task<T> RunSingleDeleteQuery<T>(RESTConnection connection, CancellationToken cancelToken, string id, string query, object requestContent, bool sendAsync = false, bool disableETags = true) where T : IRESTDeleteTask, new()
+        public static async Task<T> RunSingleDeleteQuery<T>(RESTConnection connection, CancellationToken cancelToken, string id, string query, object requestContent = null, bool sendAsync = false, bool disableETags = true) where T : IRESTDeleteTask, new()
         {
             var task = new T()
             {
@@ -132,5 +132,27 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
             return task;
         }
+
+        // The forms below are the same calls under the parameter names that other callers use:
+        // (requestLabel, escapedResourcePath, requestValue) and (cancellationToken, taskId,
+        // requestUrl, requestData).
+
+        public static Task<T> RunSingleGetQuery<T>(RESTConnection connection, string requestLabel, string escapedResourcePath, CancellationToken cancellationToken = default) where T : IRESTGetTask, new()
+            => RunSingleGetQuery<T>(connection, cancellationToken, requestLabel, escapedResourcePath);
+
+        public static Task<T> RunSingleGetQuery<T>(RESTConnection connection, CancellationToken cancellationToken, string taskId, string requestUrl) where T : IRESTGetTask, new()
+            => RunSingleGetQuery<T>(connection, cancellationToken, taskId, requestUrl, RESTCallPreflightCheckLevel.CheckConnectionAndAuth);
+
+        public static Task<T> RunSingleGetQuery<T>(RESTConnection connection, RESTCallPreflightCheckLevel preFlightCheckLevel, CancellationToken cancellationToken, string taskId, string requestUrl) where T : IRESTGetTask, new()
+            => RunSingleGetQuery<T>(connection, cancellationToken, taskId, requestUrl, preFlightCheckLevel);
+
+        public static Task<U> RunSinglePostQuery<T, U>(RESTConnection connection, string requestLabel, string escapedResourcePath, T requestValue, CancellationToken cancellationToken = default) where U : IRESTPostTask, new()
+            => RunSinglePostQuery<T, U>(connection, cancellationToken, requestLabel, escapedResourcePath, requestValue);
+
+        public static Task<U> RunSinglePostQuery<T, U>(RESTConnection connection, CancellationToken cancellationToken, string taskId, string requestUrl, T requestData) where U : IRESTPostTask, new()
+            => RunSinglePostQuery<T, U>(connection, cancellationToken, taskId, requestUrl, requestData, false);
+
+        public static Task<T> RunSingleDeleteQuery<T>(RESTConnection connection, string requestLabel, string escapedResourcePath, CancellationToken cancellationToken = default) where T : IRESTDeleteTask, new()
+            => RunSingleDeleteQuery<T>(connection, cancellationToken, requestLabel, escapedResourcePath);
     }
 }

@@ -70,7 +70,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         /// <param name="cancelToken">A cancellation token that can be used to cancel the operation.</param>
         /// <returns>A task that represents the asynchronous execution of the GET request. The response
         /// is stored in <see cref="ResponseMessage"/> and <see cref="ResponseContent"/>.</returns>
-        public async Task ExecuteTask(RESTConnection connection, CancellationToken cancelToken)
+        public async Task ExecuteTask(RESTConnection connection, CancellationToken cancelToken = default)
         {
             Connection = connection;
 

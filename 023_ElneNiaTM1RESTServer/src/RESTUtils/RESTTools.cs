@@ -263,7 +263,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             }
         }
 
-        public static async Task<HttpResponseMessage> ExecuteGetQuery(HttpClient client, string query, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
+        public static async Task<HttpResponseMessage> ExecuteGetQuery(this HttpClient client, string query, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
         {
             HttpRequestMessage getMessage = GetQueryRequestMessage(HttpMethod.Get, query, disableETags, sendAsync);
 
@@ -293,7 +293,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             return responseMessage;
         }
 
-        public static async Task<HttpResponseMessage> ExecuteDeleteQuery(HttpClient client, string query, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
+        public static async Task<HttpResponseMessage> ExecuteDeleteQuery(this HttpClient client, string query, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
         {
             // Create Initial DELETE Request
             HttpRequestMessage deleteMessage = GetQueryRequestMessage(HttpMethod.Delete, query, disableETags, sendAsync);
@@ -330,7 +330,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             return queryMessage;
         }
 
-        public static HttpStatusCode ExtractAsyncResponseStatus(HttpResponseMessage response)
+        public static HttpStatusCode ExtractAsyncResponseStatus(this HttpResponseMessage response)
         {
             // Returns OK when the AsyncResult header is missing, shorter than three characters,
             // not numeric, or not a known HttpStatusCode. Only the first three characters are
@@ -349,7 +349,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             return returnStatus;
         }
 
-        public static async Task<string> GetAsyncResponseContent(HttpResponseMessage response, CancellationToken cancelToken)
+        public static async Task<string> GetAsyncResponseContent(this HttpResponseMessage response, CancellationToken cancelToken)
         {
             string requestString = await response.Content.ReadAsStringAsync(cancelToken).ConfigureAwait(false);
 
@@ -405,7 +405,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         }
 
         //This method is used to ensure that certain characters, like "." and "/", are not unescaped by the Uri.ToString().
-        public static void DontUnescapePathDotsAndSlashes(Uri uri)
+        public static void DontUnescapePathDotsAndSlashes(this Uri uri)
         {
             if (uri == null)
                 throw new ArgumentNullException("uri");

@@ -8,6 +8,6 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
     /// </summary>
     internal class SimpleGetBatch : RESTGetBatchBase
     {
-        internal SimpleGetBatch(RESTConnection connection, CancellationToken cancelToken) : base(connection, cancelToken) {}
+        internal SimpleGetBatch(RESTConnection connection, CancellationToken cancelToken = default) : base(connection, cancelToken) {}
     }
 }

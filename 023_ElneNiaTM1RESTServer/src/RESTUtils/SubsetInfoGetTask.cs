@@ -39,14 +39,14 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         }
                         
                         ParsedResponseValue = new Subset(
-                            subsetName:      StringConversion.ToStringValue(responseJson["Name"]),
-                            uniqueName:      StringConversion.ToStringValue(responseJson["UniqueName"]),
-                            subsetAlias:     StringConversion.ToStringValue(responseJson["Alias"]),
-                            expression:      StringConversion.ToStringValue(responseJson["Expression"]),
-                            type:            RESTQuery.Contains(@"/PrivateSubsets(") ? SubsetType.Private : SubsetType.Public,
-                            expandedAbove:   RESTQuery.Contains(@"ExpandAbove") && PrimitiveConversion.ToBoolValue(responseJson["ExpandAbove"]),
-                            count:           count,
-                            subsetElementList:   subsetElementList
+                                  StringConversion.ToStringValue(responseJson["Name"]),
+                                  StringConversion.ToStringValue(responseJson["UniqueName"]),
+                                 StringConversion.ToStringValue(responseJson["Alias"]),
+                                  StringConversion.ToStringValue(responseJson["Expression"]),
+                                        RESTQuery.Contains(@"/PrivateSubsets(") ? SubsetType.Private : SubsetType.Public,
+                               RESTQuery.Contains(@"ExpandAbove") && PrimitiveConversion.ToBoolValue(responseJson["ExpandAbove"]),
+                                       count,
+                               subsetElementList
                         );
                     }
                 }

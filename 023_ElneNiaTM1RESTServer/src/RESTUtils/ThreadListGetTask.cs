@@ -28,22 +28,22 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         // One malformed thread makes the whole list fail and stay null, since the
                         // error is caught outside the loop.
                         parsedValues.AddRange(responseJsonChildren.Select(thread => new ServerThread(
-                            threadID:     PrimitiveConversion.ToUlongValue  (thread["ID"]),
-                            sessionID:   PrimitiveConversion.ToUlongValue  (thread["Session"].HasValues ? thread["Session"]["ID"] : 0),
-                            type:         EnumConversion.ToThreadType(thread["Type"]),
-                            threadName:      StringConversion.ToStringValue(thread["Name"]),
-                            context:         StringConversion.ToStringValue(thread["Context"]),
-                            state:        EnumConversion.ToThreadState       (thread["State"]),
-                            stateParsed:  StringConversion.ToStringValue(thread["State"]),
-                            function:        StringConversion.ToStringValue(thread["Function"]),
-                            objectType:      StringConversion.ToStringValue(thread["ObjectType"]),
-                            objectName:      StringConversion.ToStringValue(thread["ObjectName"]),
-                            rLocks:       PrimitiveConversion.ToUintValue   (thread["RLocks"]),
-                            ixLocks:      PrimitiveConversion.ToUintValue   (thread["IXLocks"]),
-                            wLocks:       PrimitiveConversion.ToUintValue   (thread["WLocks"]),
-                            elapsedTime:     DateConversion.ToTimespanValue (thread["ElapsedTime"]),
-                            waitTime:        DateConversion.ToTimespanValue (thread["WaitTime"]),
-                            info:            StringConversion.ToStringValue(thread["Info"])
+                                 PrimitiveConversion.ToUlongValue  (thread["ID"]),
+                               PrimitiveConversion.ToUlongValue  (thread["Session"].HasValues ? thread["Session"]["ID"] : 0),
+                                     EnumConversion.ToThreadType(thread["Type"]),
+                                  StringConversion.ToStringValue(thread["Name"]),
+                                     StringConversion.ToStringValue(thread["Context"]),
+                                    EnumConversion.ToThreadState       (thread["State"]),
+                              StringConversion.ToStringValue(thread["State"]),
+                                    StringConversion.ToStringValue(thread["Function"]),
+                                  StringConversion.ToStringValue(thread["ObjectType"]),
+                                  StringConversion.ToStringValue(thread["ObjectName"]),
+                                   PrimitiveConversion.ToUintValue   (thread["RLocks"]),
+                                  PrimitiveConversion.ToUintValue   (thread["IXLocks"]),
+                                   PrimitiveConversion.ToUintValue   (thread["WLocks"]),
+                                 DateConversion.ToTimespanValue (thread["ElapsedTime"]),
+                                    DateConversion.ToTimespanValue (thread["WaitTime"]),
+                                        StringConversion.ToStringValue(thread["Info"])
                         )));
 
                         ParsedResponseValue = parsedValues;

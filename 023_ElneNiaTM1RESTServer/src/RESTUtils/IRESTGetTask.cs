@@ -1,0 +1,8 @@
+namespace ElneNia.TM1.REST.Server.RESTUtils;
+
+/// <summary>
+///     A REST request run through an HTTP GET against the server; disposing it drops the response.
+/// </summary>
+internal interface IRESTGetTask : IRESTTask, IPreferAsyncAware, IDisposable
+{
+}
