@@ -818,7 +818,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             {
                 //check if the tm1 server is available like expected
                 //at this specialized endpoint with output
-                var task = RESTFactory.RunSingleGetQuery<ActiveSessionGetTask>(this, CancellationToken.None, "ActiveSession", "ActiveSession").ConfigureAwait(false).GetAwaiter().GetResult();
+                var task = RESTFactory.RunSingleGetQuery<ActiveSessionGetTask>(this, CancellationToken.None, "ActiveSession", "ActiveSession", RESTCallPreflightCheckLevel.None).ConfigureAwait(false).GetAwaiter().GetResult();
 
                 if (task != null && task.ResponseParsingIsComplete && task.ResponseMessage != null)
                 {
