@@ -186,7 +186,7 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
         public async Task<HttpResponseMessage> ExecutePostCommandAsync(string restCommand, HttpContent requestContent)
         {
             var response = await GetServerHttpClient().PostAsync(restCommand, requestContent).ConfigureAwait(false);
-            if (restCommand != "security/connect" && response.StatusCode == HttpStatusCode.Unauthorized && TryConnectIfUnauthorized())
+            if (restCommand != "security/connect" && restCommand != "security/disconnect" && response.StatusCode == HttpStatusCode.Unauthorized && TryConnectIfUnauthorized())
             {
                 _logger.LogDebug("Retry of POST command '" + restCommand + "' needed after authorization was required.");
                 return await GetServerHttpClient().PostAsync(restCommand, requestContent).ConfigureAwait(false);
@@ -199,7 +199,7 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
         {
             var response = await GetServerHttpClient().PostAsync(restCommand, requestContent, cancellationToken)
                 .ConfigureAwait(false);
-            if (restCommand != "security/connect" && response.StatusCode == HttpStatusCode.Unauthorized &&
+            if (restCommand != "security/connect" && restCommand != "security/disconnect" && response.StatusCode == HttpStatusCode.Unauthorized &&
                 TryConnectIfUnauthorized())
             {
                 _logger.LogDebug("Retry of POST command '" + restCommand + "' needed after authorization was required.");

@@ -33,7 +33,7 @@ namespace ElneNia.SoltaRo.Client.REST.Tasks
         /// <summary>
         /// A missing connection is logged and thrown before any request is attempted.
         /// </summary>
-        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken)
+        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken = default)
         {
             if (Connection == null)
             {

@@ -31,7 +31,7 @@ namespace ElneNia.SoltaRo.Client.REST.Tasks
         /// Throws NullConnectionException when the connection is null; otherwise returns whatever
         /// response the connection gives, without checking its status.
         /// </summary>
-        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken)
+        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken = default)
         {
             if (Connection == null)
             {

@@ -34,7 +34,7 @@ namespace ElneNia.SoltaRo.Client.REST.Tasks
         /// Fails fast on a null connection, then passes the stored body through unchanged; its
         /// content type was set when it was built.
         /// </summary>
-        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken)
+        public async Task<HttpResponseMessage> Execute(CancellationToken cancelToken = default)
         {
             if (Connection == null)
             {

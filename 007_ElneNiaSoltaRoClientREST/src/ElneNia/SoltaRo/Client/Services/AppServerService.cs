@@ -2,14 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using ElneNia.SoltaRo.Client.REST.Connections;
 using ElneNia.SoltaRo.Client.REST.Tasks;
+using ElneNia.SoltaRo.Client.REST.Utils;
 using ElneNia.SoltaRo.Client.Utils;
 using ElneNia.SoltaRo.Framework.Data;
 using ElneNia.SoltaRo.Framework.Data.Configuration;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Framework.Data.Discovery;
+using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.Framework.Data.Security;
 
@@ -665,6 +669,72 @@ namespace ElneNia.SoltaRo.Client.Services
                     // identified from the exception alone.
                     throw new ArgumentException($"Failed to delete the specified entry: {entryNumber}");                    
                 }
+            }
+        }
+
+        /// <summary>
+        /// This method gets the intercompany consolidation nodes configured for the specified cube.
+        /// </summary>
+        /// <param name="dimensionName">Name of the cube whose consolidation nodes are read.</param>
+        /// <returns>List of IntercoConsolidationNodeDto objects, or null if the request failed.</returns>
+        public List<IntercoConsolidationNodeDto> GetIntercoNodes(string dimensionName)
+        {
+            return GetIntercoResult<List<IntercoConsolidationNodeDto>>($"interco/cubes/{dimensionName.EncodeForUrlString()}/nodes");
+        }
+
+        /// <summary>
+        /// This method gets the names of the members of the specified dimension that can become consolidation nodes.
+        /// </summary>
+        /// <param name="dimensionName">Name of the dimension.</param>
+        /// <returns>List of member names, or null if the request failed.</returns>
+        public List<string> GetIntercoNodeCandidates(string dimensionName)
+        {
+            return GetIntercoResult<List<string>>($"interco/dimensions/{dimensionName.EncodeForUrlString()}/candidates");
+        }
+
+        /// <summary>
+        /// This method deletes an intercompany consolidation node from the cube configuration.
+        /// </summary>
+        /// <param name="cubeName">Name of the SoltaRo Cube.</param>
+        /// <param name="hierarchyToDelete">Member name of the node to delete.</param>
+        /// <returns>True if the server removed the node.</returns>
+        public bool DeleteIntercoNode(string cubeName, string hierarchyToDelete)
+        {
+            using (var response = _connection.ExecuteDeleteCommandAsync($"interco/cubes/{cubeName.EncodeForUrlString()}/nodes/{hierarchyToDelete.EncodeForUrlString()}").ConfigureAwait(false).GetAwaiter().GetResult())
+            {
+                return response.StatusCode == HttpStatusCode.NoContent;
+            }
+        }
+
+        /// <summary>
+        /// This method adds or updates an intercompany consolidation node in the cube configuration.
+        /// </summary>
+        /// <param name="cubeName">Name of the SoltaRo Cube.</param>
+        /// <param name="newConsolidationNode">The node to save.</param>
+        /// <exception cref="ArgumentException">Exception detailing the failure if unable to save the node.</exception>
+        public void PutIntercoNode(string cubeName, IntercoConsolidationNodeDto newConsolidationNode)
+        {
+            var requestBody = new StringContent(JsonConvert.SerializeObject(newConsolidationNode));
+            RESTUtils.AddApplicationJsonContentTypeToRequest(requestBody);
+            using (var response = _connection.ExecutePostCommandAsync($"interco/cubes/{cubeName.EncodeForUrlString()}/nodes", requestBody).ConfigureAwait(false).GetAwaiter().GetResult())
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new ArgumentException($"Failed to save the consolidation node: {newConsolidationNode?.MemberName}");
+                }
+            }
+        }
+
+        private T GetIntercoResult<T>(string restCommand) where T : class
+        {
+            using (var response = _connection.ExecuteGetCommandAsync(restCommand).ConfigureAwait(false).GetAwaiter().GetResult())
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    _logger.LogError($"Request '{restCommand}' failed with status code {response.StatusCode}.");
+                    return null;
+                }
+                return JsonConvert.DeserializeObject<T>(response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult());
             }
         }
     }

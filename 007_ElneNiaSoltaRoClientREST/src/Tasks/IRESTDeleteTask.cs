@@ -1,0 +1,6 @@
+namespace ElneNia.SoltaRo.Client.REST.Tasks
+{
+    public interface IRESTDeleteTask : IRESTTask
+    {
+    }
+}
