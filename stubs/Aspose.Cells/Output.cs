@@ -1,0 +1,160 @@
+// Stand-in for Aspose.Cells: file output. xlsx goes through ClosedXML, then DocumentFormat.OpenXml adds what
+// ClosedXML does not keep (cached formula results, worksheet custom properties); on load the same parts and
+// the web extensions are read back. HTML and CSV are written here as plain tables.
+using System.Globalization;
+using System.Net;
+using System.Text;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using S = DocumentFormat.OpenXml.Spreadsheet;
+using Aspose.Cells.WebExtensions;
+
+namespace Aspose.Cells
+{
+    internal static class Output
+    {
+        internal static void WriteXlsx(Workbook book, Stream stream)
+        {
+            using var ms = new MemoryStream();
+            book.X.SaveAs(ms);
+            ms.Position = 0;
+            using (var doc = SpreadsheetDocument.Open(ms, true))
+            {
+                var wbPart = doc.WorkbookPart;
+                foreach (var sheetEl in wbPart.Workbook.Sheets.Elements<S.Sheet>())
+                {
+                    var ws = book.Worksheets[sheetEl.Name.Value];
+                    if (ws == null) continue;
+                    var part = (WorksheetPart)wbPart.GetPartById(sheetEl.Id.Value);
+                    WriteResults(ws, part);
+                    WriteCustomProperties(ws, part);
+                }
+                if (wbPart.Workbook.CalculationProperties == null) wbPart.Workbook.Append(new S.CalculationProperties());
+                wbPart.Workbook.CalculationProperties.FullCalculationOnLoad = true;
+                doc.Save();
+            }
+            ms.Position = 0;
+            ms.CopyTo(stream);
+        }
+
+        private static void WriteResults(Worksheet ws, WorksheetPart part)
+        {
+            foreach (var c in part.Worksheet.Descendants<S.Cell>())
+            {
+                if (c.CellFormula == null || c.CellReference == null) continue;
+                if (!CellsHelper.TryParseCell(c.CellReference.Value, out var r, out var col)) continue;
+                var v = ws.Cells[r, col].Value;
+                c.CellValue?.Remove();
+                c.DataType = null;
+                switch (v)
+                {
+                    case null: continue;
+                    case double d: c.CellValue = new S.CellValue(d.ToString("R", CultureInfo.InvariantCulture)); break;
+                    case bool b: c.CellValue = new S.CellValue(b ? "1" : "0"); c.DataType = S.CellValues.Boolean; break;
+                    case DateTime dt: c.CellValue = new S.CellValue(dt.ToOADate().ToString("R", CultureInfo.InvariantCulture)); break;
+                    case string s when Values.IsError(s): c.CellValue = new S.CellValue(s); c.DataType = S.CellValues.Error; break;
+                    default: c.CellValue = new S.CellValue(Values.Text(v, null)); c.DataType = S.CellValues.String; break;
+                }
+            }
+        }
+
+        private static void WriteCustomProperties(Worksheet ws, WorksheetPart part)
+        {
+            if (ws.CustomProperties.Count == 0) return;
+            var list = new S.CustomProperties();
+            foreach (var p in ws.CustomProperties)
+            {
+                var propPart = part.AddNewPart<CustomPropertyPart>("application/vnd.openxmlformats-officedocument.spreadsheetml.customProperty", null);
+                using (var w = new StreamWriter(propPart.GetStream(FileMode.Create), new UnicodeEncoding(false, true))) w.Write(p.Value ?? "");
+                list.Append(new S.CustomProperty { Name = p.Name, Id = part.GetIdOfPart(propPart) });
+            }
+            // customProperties comes after the print settings and before the drawing parts in the schema order.
+            var after = part.Worksheet.Elements<OpenXmlElement>().LastOrDefault(e => e is S.SheetData || e is S.SheetCalculationProperties || e is S.SheetProtection
+                || e is S.ProtectedRanges || e is S.Scenarios || e is S.AutoFilter || e is S.SortState || e is S.DataConsolidate || e is S.CustomSheetViews
+                || e is S.MergeCells || e is S.PhoneticProperties || e is S.ConditionalFormatting || e is S.DataValidations || e is S.Hyperlinks
+                || e is S.PrintOptions || e is S.PageMargins || e is S.PageSetup || e is S.HeaderFooter || e is S.RowBreaks || e is S.ColumnBreaks);
+            if (after != null) after.InsertAfterSelf(list); else part.Worksheet.Append(list);
+        }
+
+        /// <summary>Reads the parts that ClosedXML skips: worksheet custom properties and web extensions.</summary>
+        internal static void ReadExtras(Workbook book, byte[] bytes)
+        {
+            try
+            {
+                using var ms = new MemoryStream(bytes);
+                using var doc = SpreadsheetDocument.Open(ms, false);
+                var wbPart = doc.WorkbookPart;
+                foreach (var sheetEl in wbPart.Workbook.Sheets.Elements<S.Sheet>())
+                {
+                    var ws = book.Worksheets[sheetEl.Name.Value];
+                    if (ws == null || wbPart.GetPartById(sheetEl.Id.Value) is not WorksheetPart part) continue;
+                    foreach (var cp in part.Worksheet.Descendants<S.CustomProperty>())
+                    {
+                        if (cp.Id?.Value == null || part.GetPartById(cp.Id.Value) is not CustomPropertyPart propPart) continue;
+                        using var s = propPart.GetStream();
+                        using var reader = new StreamReader(s, Encoding.Unicode, true);
+                        ws.CustomProperties.Add(cp.Name?.Value, reader.ReadToEnd().TrimEnd('\0'));
+                    }
+                }
+                var taskPanes = doc.WebExTaskpanesPart;
+                var extensions = new List<OpenXmlPart>();
+                if (taskPanes != null) extensions.AddRange(taskPanes.WebExtensionParts);
+                foreach (var part in extensions)
+                {
+                    var we = new WebExtension();
+                    var root = part.RootElement;
+                    if (root == null) continue;
+                    we.Id = root.GetAttributes().FirstOrDefault(a => a.LocalName == "id").Value;
+                    foreach (var el in root.Descendants().Where(e => e.LocalName == "property"))
+                    {
+                        var attrs = el.GetAttributes();
+                        we.Properties.Add(new WebExtensionProperty { Name = attrs.FirstOrDefault(a => a.LocalName == "name").Value, Value = attrs.FirstOrDefault(a => a.LocalName == "value").Value });
+                    }
+                    book.Worksheets.WebExtensions.Add(we);
+                }
+            }
+            catch (Exception) when (bytes.Length > 0 && bytes[0] != 'P') { }
+        }
+
+        internal static void WriteHtml(Workbook book, Stream stream, HtmlSaveOptions options)
+        {
+            var sb = new StringBuilder("<html><head><meta charset=\"utf-8\"/></head><body>");
+            var sheets = options.ExportActiveWorksheetOnly ? new[] { book.Worksheets[book.Worksheets.ActiveSheetIndex] } : book.Worksheets.ToArray();
+            foreach (var ws in sheets)
+            {
+                var area = options.ExportActiveWorksheetOnly && (options.ExportArea.EndRow > 0 || options.ExportArea.EndColumn > 0) ? options.ExportArea
+                    : CellArea.CreateCellArea(0, 0, ws.Cells.MaxDataRow, ws.Cells.MaxDataColumn);
+                sb.Append("<table>");
+                for (int r = area.StartRow; r <= area.EndRow; r++)
+                {
+                    sb.Append("<tr>");
+                    for (int c = area.StartColumn; c <= area.EndColumn; c++)
+                    {
+                        var cell = ws.Cells[r, c];
+                        var st = cell.GetStyle();
+                        sb.Append("<td style=\"").Append(st.Font.IsBold ? "font-weight:bold;" : "").Append(st.Font.IsItalic ? "font-style:italic;" : "").Append("\">")
+                          .Append(WebUtility.HtmlEncode(cell.StringValue)).Append("</td>");
+                    }
+                    sb.Append("</tr>");
+                }
+                sb.Append("</table>");
+            }
+            sb.Append("</body></html>");
+            var bytes = Encoding.UTF8.GetBytes(sb.ToString());
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        internal static void WriteCsv(Worksheet ws, Stream stream)
+        {
+            var sb = new StringBuilder();
+            for (int r = 0; r <= ws.Cells.MaxDataRow; r++)
+                sb.AppendLine(string.Join(",", Enumerable.Range(0, ws.Cells.MaxDataColumn + 1).Select(c =>
+                {
+                    var s = ws.Cells[r, c].StringValue;
+                    return s.IndexOfAny(new[] { ',', '"', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+                })));
+            var bytes = Encoding.UTF8.GetBytes(sb.ToString());
+            stream.Write(bytes, 0, bytes.Length);
+        }
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for Aspose.Cells: Workbook on top of ClosedXML (load and save xlsx), with the stand-in's own
+// formula evaluator (Evaluator.cs); formula results go into the saved file as cached values.
+using ClosedXML.Excel;
+using Aspose.Cells.Properties;
+using Aspose.Cells.Rendering;
+
+namespace Aspose.Cells
+{
+    public class Workbook : IDisposable
+    {
+        internal XLWorkbook X;
+        public WorksheetCollection Worksheets { get; }
+        public CustomDocumentPropertyCollection CustomDocumentProperties { get; }
+        public BuiltInDocumentPropertyCollection BuiltInDocumentProperties { get; }
+        public WorkbookSettings Settings { get; } = new WorkbookSettings();
+        public string FileName { get; set; }
+        public bool HasMacro { get; private set; }
+        public ContentTypePropertyCollection ContentTypeProperties { get; } = new ContentTypePropertyCollection();
+        public CustomXmlPartCollection CustomXmlParts { get; } = new CustomXmlPartCollection();
+
+        public Workbook() : this(new XLWorkbook()) => X.AddWorksheet("Sheet1");
+        public Workbook(string file) : this(file, null) { }
+        public Workbook(string file, LoadOptions options) : this(File.ReadAllBytes(file)) { FileName = file; HasMacro = file.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase); }
+        public Workbook(Stream stream) : this(stream, null) { }
+        public Workbook(Stream stream, LoadOptions options) : this(ReadAll(stream)) { }
+
+        private Workbook(byte[] bytes) : this(new XLWorkbook(new MemoryStream(bytes))) => Output.ReadExtras(this, bytes);
+
+        private static byte[] ReadAll(Stream stream)
+        {
+            using var ms = new MemoryStream();
+            stream.CopyTo(ms);
+            return ms.ToArray();
+        }
+
+        private Workbook(XLWorkbook x)
+        {
+            X = x;
+            Worksheets = new WorksheetCollection(this);
+            CustomDocumentProperties = new CustomDocumentPropertyCollection(x);
+            BuiltInDocumentProperties = new BuiltInDocumentPropertyCollection(x);
+        }
+
+        public void Save(string file) => Save(file, SaveFormatOf(file));
+        public void Save(string file, SaveFormat format) { using var fs = File.Create(file); Save(fs, format); }
+        public void Save(string file, SaveOptions options) { using var fs = File.Create(file); Save(fs, options); }
+        public void Save(Stream stream, SaveOptions options)
+        {
+            if (options is HtmlSaveOptions html) Output.WriteHtml(this, stream, html);
+            else Save(stream, options?.SaveFormat ?? SaveFormat.Xlsx);
+        }
+
+        public void Save(Stream stream, SaveFormat format)
+        {
+            switch (format)
+            {
+                case SaveFormat.Html: Output.WriteHtml(this, stream, new HtmlSaveOptions()); break;
+                case SaveFormat.Csv: Output.WriteCsv(Worksheets[Worksheets.ActiveSheetIndex], stream); break;
+                default: Output.WriteXlsx(this, stream); break;
+            }
+        }
+
+        private static SaveFormat SaveFormatOf(string file) => Path.GetExtension(file).ToLowerInvariant() switch
+        {
+            ".pdf" => SaveFormat.Pdf,
+            ".html" or ".htm" => SaveFormat.Html,
+            ".csv" => SaveFormat.Csv,
+            ".xlsm" => SaveFormat.Xlsm,
+            _ => SaveFormat.Xlsx
+        };
+
+        public void CalculateFormula() => CalculateFormula(new CalculationOptions());
+        public void CalculateFormula(bool ignoreError) => CalculateFormula(new CalculationOptions { IgnoreError = ignoreError });
+        public void CalculateFormula(CalculationOptions options) => new Evaluator(this, options).CalculateAll(null);
+        public bool RefreshDynamicArrayFormulas(bool calculate, CalculationOptions options)
+        {
+            if (calculate) CalculateFormula(options);
+            return true;
+        }
+
+        public void RemoveUnusedStyles() { }
+        public void UpdateLinkedDataSource(Workbook[] books) { }
+        public void UpdateCustomFunctionDefinition(object definition) { }
+        public Style CreateStyle() => new Style();
+        public Style GetNamedStyle(string name) => null;
+        public void CopyTheme(Workbook source) { }
+        public void Copy(Workbook source)
+        {
+            using var ms = new MemoryStream();
+            source.Save(ms, SaveFormat.Xlsx);
+            ms.Position = 0;
+            X = new XLWorkbook(ms);
+            Worksheets.Reload();
+        }
+
+        public void Dispose() => X?.Dispose();
+    }
+
+    public class WorkbookSettings
+    {
+        public bool CheckExcelRestriction { get; set; }
+        public bool CreateCalcChain { get; set; }
+        public bool RecalculateBeforeSave { get; set; }
+        public string Author { get; set; }
+        public bool IsHidden { get; set; }
+        public bool ReCalculateOnOpen { get; set; }
+        public FormulaSettings FormulaSettings { get; } = new FormulaSettings();
+        public CultureInfoWrapper CultureInfo { get; set; }
+    }
+
+    public class FormulaSettings
+    {
+        public bool EnableCalculationChain { get; set; }
+        public bool CalculateOnOpen { get; set; }
+        public bool ForceFullCalculation { get; set; }
+    }
+
+    public class CultureInfoWrapper { }
+
+    public class ContentTypePropertyCollection : List<object> { }
+    public class CustomXmlPart { public string ID { get; set; } public byte[] Data { get; set; } public string SchemaNamespace { get; set; } }
+    public class CustomXmlPartCollection : List<CustomXmlPart>
+    {
+        public int Add(byte[] data, byte[] shemaData) { Add(new CustomXmlPart { Data = data, ID = Guid.NewGuid().ToString() }); return Count - 1; }
+        public CustomXmlPart SelectByID(string id) => Find(p => p.ID == id);
+    }
+
+    public class License
+    {
+        public void SetLicense(string file) { }
+        public void SetLicense(Stream stream) { }
+    }
+}
