@@ -24,7 +24,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             {
                 var testName = sheetToScan.Names.Item(nameToFind, Type.Missing, Type.Missing);
                 // The found Name is released at once because only its existence matters here.
-                Marshal.ReleaseComObject(testName);
+                if (Marshal.IsComObject(testName)) Marshal.ReleaseComObject(testName);
 
                 return true;
             }
@@ -49,7 +49,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             try
             {
                 var testName = bookToScan.Names.Item(nameToFind, Type.Missing, Type.Missing);
-                Marshal.ReleaseComObject(testName);
+                if (Marshal.IsComObject(testName)) Marshal.ReleaseComObject(testName);
 
                 return true;
             }
@@ -116,7 +116,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
                 if (GetCleanName(name).Contains(containsPattern)) name.Delete();
 
                 // Each Name is released whether or not it was deleted.
-                Marshal.ReleaseComObject(name);
+                if (Marshal.IsComObject(name)) Marshal.ReleaseComObject(name);
             }
         }
 
@@ -177,7 +177,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             else
                 nameToCheck.RefersTo = namedRangeAddress;
 
-            if (nameToCheck != null) Marshal.ReleaseComObject(nameToCheck);
+            if (nameToCheck != null) if (Marshal.IsComObject(nameToCheck)) Marshal.ReleaseComObject(nameToCheck);
         }
         /// <summary>
         /// Stores stringValue as a quoted string constant, for example "abc" becomes ="abc".
@@ -218,7 +218,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             else
                 nameToCheck.RefersTo = stringValue;
 
-            if (nameToCheck != null) Marshal.ReleaseComObject(nameToCheck);
+            if (nameToCheck != null) if (Marshal.IsComObject(nameToCheck)) Marshal.ReleaseComObject(nameToCheck);
         }
         /// <summary>
         /// Returns the 'clean' name for the item. If the name starts with '[Sheet]'

@@ -58,7 +58,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
                     // A multi-cell Value2 is a 2-D array, flattened in row-major order; empty
                     // cells become "".
                     var vals = interopRange.Value2 as object[,];
-                    Marshal.ReleaseComObject(interopRange);
+                    if (Marshal.IsComObject(interopRange)) Marshal.ReleaseComObject(interopRange);
                     // If Value2 is not a 2-D array, such as a single cell, vals is null, the cast
                     // throws, and the result is empty.
                     var rngselectorValues = vals.Cast<object>().ToList();
@@ -112,7 +112,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
                 }
                 finally
                 {
-                    if (interopRange != null) Marshal.ReleaseComObject(interopRange);
+                    if (interopRange != null) if (Marshal.IsComObject(interopRange)) Marshal.ReleaseComObject(interopRange);
                 }
 
                 return dataValues;
