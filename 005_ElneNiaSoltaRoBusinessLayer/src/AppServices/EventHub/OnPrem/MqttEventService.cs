@@ -107,7 +107,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem
                     var workspaceId = topicParts[2];
                     var executionId = topicParts[3];
                     var messageType = topicParts[4];
-                    var body = e.ApplicationMessage.Payload != null ? Encoding.UTF8.GetString(e.ApplicationMessage.Payload) : string.Empty;
+                    var body = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
                     _logger.LogDebug("CloudEventService.OnMessageReceived customerId='' type={messageType} executionId={workspaceId} executionId={executionId}", messageType, workspaceId, executionId);
 
