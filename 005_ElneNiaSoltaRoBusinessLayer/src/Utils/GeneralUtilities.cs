@@ -219,7 +219,7 @@ public static class GeneralUtilities
             case JournalEntryStatus.Deleted: return "Deleted";
             case JournalEntryStatus.Posted: return "Posted";
             case JournalEntryStatus.Saved: return "Saved";
-            case JournalEntryStatus.RePosted: return "Reposted";
+            case JournalEntryStatus.Unposted: return "Unposted";
             // Any value not listed here, including values added to the enum later, is shown as
             // "Unsaved".
             default: return "Unsaved";

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using ElneNia.SoltaRo.BusinessLayer.Utilities.Validation;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.License
 {
