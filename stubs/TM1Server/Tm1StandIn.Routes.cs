@@ -335,8 +335,13 @@ public sealed partial class Tm1StandIn
             return Ok(List(_model.Processes.Select(p => new JObject
             {
                 ["Name"] = p.Name,
-                ["Parameters"] = new JArray(p.Parameters.Select(x => new JObject { ["Name"] = x.Name, ["Prompt"] = x.Prompt, ["Value"] = x.Value, ["Type"] = x.Type })),
+                ["Parameters"] = new JArray(p.Parameters.Select(x => new JObject
+                {
+                    ["Name"] = x.Name, ["Prompt"] = x.Prompt, ["Type"] = x.Type,
+                    ["Value"] = x.Type == "Numeric" ? JToken.FromObject(double.Parse(x.Value, CultureInfo.InvariantCulture)) : x.Value
+                })),
                 ["Variables"] = new JArray(),
+                ["VariablesUIData"] = new JArray(),
                 ["DataSource"] = new JObject { ["Type"] = "None" }
             })));
         }

@@ -15,4 +15,92 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(new[] { "Region", "Measure" }, server.GetCubeDimensionList("Sales"));
         Assert.True(server.Dimensions.Exists("region"));
     }
+
+    [Fact]
+    public void ReadsHierarchyWithParentsAndLevels()
+    {
+        var server = _tm1.Connect();
+        var elements = server.GetDimensionElementsWithComponents("Region");
+        var world = elements.Single(e => e.Name == "World");
+        Assert.Equal(ElementType.Consolidated, world.Type);
+        Assert.Equal(2, world.Level);
+        Assert.Equal(new[] { "Europe", "USA" }, world.Components.Select(c => c.ChildName));
+        Assert.Equal(0, elements.Single(e => e.Name == "France").Level);
+        Assert.Equal(3, server.DNLEV("Region"));
+        Assert.Equal("Europe", Assert.Single(server.Dimensions.GetParentElements("Region", "France")).ParentName);
+    }
+
+    [Fact]
+    public void ReadsAndWritesCellValues()
+    {
+        var server = _tm1.Connect();
+        var sales = server.Cubes["Sales"];
+        double Units(string region) => (double)sales.GetValue(new List<string> { region, "Units" }).Value;
+        // Other tests write USA and Germany; France is written only here.
+        var world = Units("World");
+        Assert.Equal(Units("France") + Units("Germany") + Units("USA"), world);
+
+        sales.SetValues(new List<Tuple<List<string>, object>> { new(new List<string> { "France", "Price" }, 7.5) });
+        Assert.Equal(7.5, sales.GetValue(new List<string> { "France", "Price" }).Value);
+
+        var cellset = server.Cellsets.AddCellset("select {([Measure].[Measure].[Units]),([Measure].[Measure].[Note])} on 0, {([Region].[Region].[France])} on 1 from [Sales]");
+        Assert.Equal(new object[] { 10.0, "ok" }, cellset.Cells.Select(c => c.Value));
+        cellset.SetValues(new List<Tuple<int, object>> { new(0, 11) });
+        cellset.Destroy();
+        Assert.Equal(world + 1, Units("World"));
+    }
+
+    [Fact]
+    public void RunsProcessAndChore()
+    {
+        var server = _tm1.Connect();
+        var result = server.Processes["SetUnits"].Execute(new List<KeyValuePair<string, string>> { new("pRegion", "USA"), new("pUnits", "8") });
+        Assert.True(result.Succeeded, result.ErrorMessage);
+        Assert.Equal(8.0, server.Cubes["Sales"].GetValue(new List<string> { "USA", "Units" }).Value);
+
+        Assert.True(server.Chores["Nightly"].Execute().Succeeded);
+        Assert.Equal(42.0, server.Cubes["Sales"].GetValue(new List<string> { "Germany", "Units" }).Value);
+    }
+
+    [Fact]
+    public void RulesFunctionsFollowTheElementModel()
+    {
+        var server = _tm1.Connect();
+        Assert.Equal(3, server.DIMIX("Region", "france"));
+        Assert.Equal(0, server.DIMIX("Region", "Spain"));
+        Assert.Equal("C", server.DTYPE("Region", "Europe"));
+        Assert.Equal("S", server.DTYPE("Measure", "Note"));
+        Assert.Equal("Germany", server.ELCOMP("Region", "Europe", 2));
+        Assert.Equal("", server.ELCOMP("Region", "Europe", 3));
+        Assert.Equal(2, server.ELCOMPN("Region", "World"));
+        Assert.Equal(1, server.ELLEV("Region", "Europe"));
+        Assert.Equal("World", server.ELPAR("Region", "USA", 1));
+        Assert.Equal(1, server.ELPARPN("Region", "France"));
+        Assert.Equal(1, server.ELISPAR_and_ELISCOMP("Region", "France", "Europe"));
+        Assert.Equal(0, server.ELISPAR_and_ELISCOMP("Region", "USA", "Europe"));
+        Assert.Equal("Europe".Length, server.ELSLEN("Region", "Germany"));
+        Assert.Equal(2, server.SUBSIZ("Region", "Europe"));
+        Assert.Equal("USA", server.GetElementAtIndex("Region", 5));
+    }
+
+    [Fact]
+    public async Task ListsApplicationFoldersAndDocuments()
+    {
+        var server = _tm1.Connect();
+        var folder = Assert.Single(await server.GetApplicationFolders(""));
+        Assert.Equal("Planning", folder.Name);
+        Assert.Equal(1, folder.SubfolderCount);
+        var document = Assert.Single(await server.GetApplicationDocuments("Planning/Reports"));
+        Assert.Equal("Budget.xlsx", document.Name);
+        Assert.Equal("Planning/Reports", document.ParentPath);
+    }
+
+    [Fact]
+    public void WrongPasswordAndUnknownCubeGiveTheClientsErrors()
+    {
+        Assert.Throws<ArgumentException>(() => _tm1.Connect(password: "wrong"));
+        var server = _tm1.Connect();
+        Assert.Null(server.Cubes["Nowhere"]);
+        Assert.Throws<RESTResponseException>(() => server.GetCubeDimensionList("Nowhere"));
+    }
 }
