@@ -2,7 +2,8 @@
 // the REST API v1 routes (/api/v1/...) that 022 and 023 call, computed from the model: Basic
 // authentication against the model's users, cubes, dimensions, hierarchies with edges and levels,
 // subsets, cell reads through simple MDX cellsets (consolidations are weighted sums), cell writes
-// kept in memory, process and chore runs that write their cell, and application folders.
+// kept in memory, process and chore runs that write their cell, application folders, and the
+// admin host's server list (Servers) naming this server.
 // It refuses (400) an MDX or OData form that it does not know.
 using System.Collections.Concurrent;
 using System.Text;
@@ -69,7 +70,16 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
         Result result;
         try
         {
-            if (!Authenticate(ctx))
+            if (ctx.Request.Path.Value == "/api/v1/Servers")
+            {
+                // The admin host's server list needs no login.
+                result = Ok(new JObject { ["value"] = new JArray(new JObject
+                {
+                    ["Name"] = _model.ServerName, ["IPAddress"] = "127.0.0.1", ["IPAddressV6"] = "::1", ["PortNumber"] = 0,
+                    ["ClientMessagePortNumber"] = 0, ["HTTPPortNumber"] = Port, ["UsingSSL"] = false, ["AcceptingClients"] = true
+                }) });
+            }
+            else if (!Authenticate(ctx))
             {
                 ctx.Response.Headers.WWWAuthenticate = "Basic realm=\"TM1\"";
                 result = Error(401, "278", "Login failed.");
