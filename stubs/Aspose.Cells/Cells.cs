@@ -313,6 +313,8 @@ namespace Aspose.Cells
         internal Row(Worksheet ws, int index) { _ws = ws; Index = index; }
         private IXLRow X => _ws.X.Row(Index + 1);
         public bool IsHidden { get => X.IsHidden; set { if (value) X.Hide(); else X.Unhide(); } }
+        public bool IsCollapsed { get => X.IsHidden && X.OutlineLevel > 0; set { if (value) X.Collapse(); else X.Expand(); } }
+        public int GroupLevel => X.OutlineLevel;
         public double Height { get => X.Height; set => X.Height = value; }
         public bool IsBlank => X.IsEmpty();
         public int FirstCell => (X.FirstCellUsed()?.Address.ColumnNumber ?? 0) - 1;
@@ -341,6 +343,8 @@ namespace Aspose.Cells
         internal Column(Worksheet ws, int index) { _ws = ws; Index = index; }
         private IXLColumn X => _ws.X.Column(Index + 1);
         public bool IsHidden { get => X.IsHidden; set { if (value) X.Hide(); else X.Unhide(); } }
+        public bool IsCollapsed { get => X.IsHidden && X.OutlineLevel > 0; set { if (value) X.Collapse(); else X.Expand(); } }
+        public int GroupLevel => X.OutlineLevel;
         public double Width { get => X.Width; set => X.Width = value; }
         public Style GetStyle() => Style.From(X.Style);
         public void SetStyle(Style style) => style.ApplyTo(X.Style, null);

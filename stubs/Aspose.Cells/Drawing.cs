@@ -21,6 +21,8 @@ namespace Aspose.Cells.Drawing
         public int UpperLeftColumn => X.TopLeftCell.Address.ColumnNumber - 1;
         public int Top => X.Top;
         public int Left => X.Left;
+        public int TopToCorner => X.Top + (int)Enumerable.Range(1, UpperLeftRow).Sum(r => X.Worksheet.Row(r).Height * 96 / 72);
+        public int LeftToCorner => X.Left + (int)Enumerable.Range(1, UpperLeftColumn).Sum(c => X.Worksheet.Column(c).Width * 7 + 5);
         public byte[] Data { get { using var ms = new MemoryStream(); X.ImageStream.Position = 0; X.ImageStream.CopyTo(ms); return ms.ToArray(); } }
         public ImageType ImageType => X.Format switch { XLPictureFormat.Png => ImageType.Png, XLPictureFormat.Jpeg => ImageType.Jpeg, XLPictureFormat.Gif => ImageType.Gif, XLPictureFormat.Bmp => ImageType.Bmp, _ => ImageType.Unknown };
         /// <summary>Writes the picture's own image bytes (no re-encoding or scaling).</summary>
@@ -57,7 +59,12 @@ namespace Aspose.Cells.Drawing
         public int UpperLeftRow { get; set; }
         public int UpperLeftColumn { get; set; }
         public bool IsHidden { get; set; }
+        public int TopToCorner { get; set; }
+        public int LeftToCorner { get; set; }
+        public void AlignTopRightCorner(int topRow, int rightColumn) { UpperLeftRow = topRow; UpperLeftColumn = rightColumn + 1; }
     }
+
+    public class CommentShape : Shape { }
 
     public class ShapeCollection : List<Shape>
     {
@@ -100,6 +107,9 @@ namespace Aspose.Cells.Drawing.Texts
         public double LineSpace { get; set; }
         public double SpaceBefore { get; set; }
         public double SpaceAfter { get; set; }
+        public double FirstLineIndent { get; set; }
+        public double LeftMargin { get; set; }
+        public double RightMargin { get; set; }
     }
 
     public class TextParagraphCollection : List<TextParagraph> { }
@@ -134,10 +144,49 @@ namespace Aspose.Cells.Charts
 
 namespace Aspose.Cells.Pivot
 {
-    public enum PivotFilterType { Count, Sum, Value, Caption }
+    public enum PivotFilterType { Count, Sum, Value, Caption, CaptionEqual, CaptionNotEqual, ValueEqual }
+    public enum FilterOperatorType { None, LessOrEqual, LessThan, Equal, GreaterThan, NotEqual, GreaterOrEqual, BeginsWith, EndsWith, Contains }
+
+    /// <summary>A pivot field; a pivot engine is not part of this stand-in, so items are what was set.</summary>
+    public class PivotField
+    {
+        public string Name { get; set; }
+        public int BaseIndex { get; set; }
+        public string[] Items { get; set; } = Array.Empty<string>();
+        public short CurrentPageItem { get; set; }
+    }
+
+    public class PivotFieldCollection : List<PivotField>
+    {
+        public PivotField this[string name] => Find(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public class PivotFilterAutoFilter
+    {
+        public int FieldIndex; public FilterOperatorType Operator; public object Criteria;
+        public void Custom(int fieldIndex, FilterOperatorType operatorType, object criteria) { FieldIndex = fieldIndex; Operator = operatorType; Criteria = criteria; }
+    }
+
+    public class PivotFilter
+    {
+        public int FieldIndex { get; set; }
+        public PivotFilterType FilterType { get; set; }
+        public PivotFilterAutoFilter AutoFilter { get; } = new PivotFilterAutoFilter();
+    }
+
+    public class PivotFilterCollection : List<PivotFilter>
+    {
+        public int Add(int fieldIndex, PivotFilterType type) { Add(new PivotFilter { FieldIndex = fieldIndex, FilterType = type }); return Count - 1; }
+        public void ClearFilter(int fieldIndex) => RemoveAll(f => f.FieldIndex == fieldIndex);
+    }
+
     public class PivotTable
     {
         public string Name { get; set; }
+        public PivotFieldCollection PageFields { get; } = new PivotFieldCollection();
+        public PivotFieldCollection BaseFields { get; } = new PivotFieldCollection();
+        public PivotFilterCollection PivotFilters { get; } = new PivotFilterCollection();
+        public void ClearData() { }
         public CellArea TableRange1 { get; set; }
         public CellArea TableRange2 { get; set; }
         public bool RefreshDataOnOpeningFile { get; set; }

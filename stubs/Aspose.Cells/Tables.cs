@@ -25,7 +25,8 @@ namespace Aspose.Cells.Tables
             }
         }
         public ListColumnCollection ListColumns => new ListColumnCollection(X.Fields.Select(f => new ListColumn { Name = f.Name }));
-        public AutoFilter AutoFilter => new AutoFilter(this);
+        private AutoFilter _filter;
+        public AutoFilter AutoFilter => _filter ??= new AutoFilter(this);
         public void Resize(int startRow, int startColumn, int endRow, int endColumn, bool hasHeaders) =>
             X.Resize(_ws.X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1));
         public void UpdateColumnName() { }
@@ -37,18 +38,11 @@ namespace Aspose.Cells.Tables
     public class AutoFilter
     {
         private readonly ListObject _table;
-        internal AutoFilter(ListObject table) => _table = table;
-        public DataSorter Sorter => new DataSorter(_table);
+        internal AutoFilter(ListObject table) { _table = table; Sorter = new DataSorter(table); }
+        public DataSorter Sorter { get; }
         public void Refresh() { }
     }
 
-    /// <summary>Sorts the table by the sort columns stored with its filter, as ClosedXML keeps them.</summary>
-    public class DataSorter
-    {
-        private readonly ListObject _table;
-        internal DataSorter(ListObject table) => _table = table;
-        public void Sort() { var f = _table.X.AutoFilter; if (f.Sorted) f.Sort(f.SortColumn, f.SortOrder); }
-    }
 
     public class ListObjectCollection : IEnumerable<ListObject>
     {

@@ -81,6 +81,7 @@ namespace Aspose.Cells
         public void RemoveUnusedStyles() { }
         public void UpdateLinkedDataSource(Workbook[] books) { }
         public void UpdateCustomFunctionDefinition(object definition) { }
+        public DataSorter DataSorter { get; } = new DataSorter(null);
         public Style CreateStyle() => new Style();
         public Style GetNamedStyle(string name) => null;
         public void CopyTheme(Workbook source) { }

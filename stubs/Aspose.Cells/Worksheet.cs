@@ -148,7 +148,7 @@ namespace Aspose.Cells
         public PictureCollection Pictures { get; }
         public ShapeCollection Shapes { get; } = new ShapeCollection();
         public TextBoxCollection TextBoxes { get; } = new TextBoxCollection();
-        public CommentCollection Comments { get; } = new CommentCollection();
+        public CommentCollection Comments { get; }
         public ListObjectCollection ListObjects { get; }
         public PivotTableCollection PivotTables { get; } = new PivotTableCollection();
         public ConditionalFormattingCollection ConditionalFormattings { get; } = new ConditionalFormattingCollection();
@@ -167,6 +167,7 @@ namespace Aspose.Cells
             Cells = new Cells(this);
             PageSetup = new PageSetup(this);
             Pictures = new PictureCollection(this);
+            Comments = new CommentCollection(this);
             ListObjects = new ListObjectCollection(this);
             HorizontalPageBreaks = new HorizontalPageBreakCollection(this);
             VerticalPageBreaks = new VerticalPageBreakCollection(this);
@@ -246,7 +247,6 @@ namespace Aspose.Cells
         public void AutoFitRow(int row) => X.Row(row + 1).AdjustToContents();
         public void AutoFitRow(int row, int firstCol, int lastCol) => X.Row(row + 1).AdjustToContents(firstCol + 1, lastCol + 1);
 
-        public Range GetRangeByNameOrAddress(string name) => Workbook.Worksheets.GetRangeByName(name.Contains('!') ? name : "'" + Name.Replace("'", "''") + "'!" + name);
         public void RemoveAutoFilter() => X.AutoFilter.Clear();
         public void FreezePanes(int row, int column, int freezedRows, int freezedColumns) { X.SheetView.FreezeRows(freezedRows); X.SheetView.FreezeColumns(freezedColumns); }
         public void UnFreezePanes() { X.SheetView.FreezeRows(0); X.SheetView.FreezeColumns(0); }
@@ -274,11 +274,41 @@ namespace Aspose.Cells
     public enum ValidationType { AnyValue, WholeNumber, Decimal, List, Date, Time, TextLength, Custom }
     public class ValidationCollection : List<Validation> { }
     public class ConditionalFormattingCollection : List<object> { }
-    public class CommentCollection : List<Comment>
+    /// <summary>Cell comments, kept by ClosedXML.</summary>
+    public class CommentCollection : IEnumerable<Comment>
     {
-        public Comment this[string cellName] => Find(c => c.CellName == cellName);
+        private readonly Worksheet _ws;
+        internal CommentCollection(Worksheet ws) => _ws = ws;
+        private List<Comment> All() => _ws.X.CellsUsed(XLCellsUsedOptions.Comments).Select(c => new Comment(c)).ToList();
+        public int Count => All().Count;
+        public Comment this[int index] => All()[index];
+        public Comment this[string cellName] => All().FirstOrDefault(c => c.CellName == cellName);
+        public Comment this[int row, int column] => this[CellsHelper.CellIndexToName(row, column)];
+        public int Add(int row, int column)
+        {
+            var cell = _ws.X.Cell(row + 1, column + 1);
+            if (!cell.HasComment) cell.CreateComment();
+            return All().FindIndex(c => c.CellName == CellsHelper.CellIndexToName(row, column));
+        }
+        public int Add(string cellName) { CellsHelper.CellNameToIndex(cellName, out var r, out var c); return Add(r, c); }
+        public void RemoveAt(string cellName) { var c = this[cellName]; c?.X.Clear(XLClearOptions.Comments); }
+        public void Clear() { foreach (var c in All()) c.X.Clear(XLClearOptions.Comments); }
+        public IEnumerator<Comment> GetEnumerator() => All().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
-    public class Comment { public string CellName { get; set; } public string Note { get; set; } public string Author { get; set; } }
+    public class Comment
+    {
+        internal readonly IXLCell X;
+        internal Comment(IXLCell x) { X = x; }
+        public string CellName => X.Address.ToStringRelative();
+        public int Row => X.Address.RowNumber - 1;
+        public int Column => X.Address.ColumnNumber - 1;
+        public string Note { get => X.GetComment().Text; set { var c = X.GetComment(); c.ClearText(); c.AddText(value ?? ""); } }
+        public string Author { get => X.GetComment().Author; set => X.GetComment().Author = value; }
+        public bool AutoSize { get => X.GetComment().Style.Alignment.AutomaticSize; set => X.GetComment().Style.Alignment.AutomaticSize = value; }
+        public bool IsVisible { get => X.GetComment().Visible; set => X.GetComment().Visible = value; }
+        public Drawing.CommentShape CommentShape => new Drawing.CommentShape();
+    }
 
     public class ExternalLink { public string DataSource { get; set; } public bool IsReferred { get; set; } }
     public class ExternalLinkCollection : List<ExternalLink>
