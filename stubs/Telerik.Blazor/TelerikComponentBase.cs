@@ -56,24 +56,28 @@ namespace Telerik.Blazor.Components
                     current = dictionary.Contains(name) ? dictionary[name] : null;
                     continue;
                 }
-                var property = current.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                if (property == null)
-                {
-                    var fieldInfo = current.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                    if (fieldInfo == null)
-                        return null;
-                    current = fieldInfo.GetValue(current);
-                }
-                else
-                    current = property.GetValue(current);
+                var member = Member(current.GetType(), name);
+                if (member == null)
+                    return null;
+                current = member is PropertyInfo property ? property.GetValue(current) : ((FieldInfo)member).GetValue(current);
             }
             return current;
         }
 
         public static bool Has(object item, string field) =>
-            item != null && !string.IsNullOrEmpty(field) &&
-            (item.GetType().GetProperty(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase) != null ||
-             item.GetType().GetField(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase) != null);
+            item != null && !string.IsNullOrEmpty(field) && (item is IDictionary d ? d.Contains(field) : Member(item.GetType(), field) != null);
+
+        /// <summary>The public property or field of that name: exact case first, the most derived one when hidden.</summary>
+        private static MemberInfo Member(Type type, string name)
+        {
+            var members = type.GetMembers(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => m is PropertyInfo { CanRead: true } p && p.GetIndexParameters().Length == 0 || m is FieldInfo)
+                .Where(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            return members.FirstOrDefault(m => m.Name == name && m.DeclaringType == type)
+                ?? members.FirstOrDefault(m => m.Name == name)
+                ?? members.FirstOrDefault();
+        }
 
         /// <summary>The field's value when the item has it, else the item itself (lists of plain strings or numbers).</summary>
         public static object GetOrSelf(object item, string field) => Has(item, field) ? Get(item, field) : item;
