@@ -14,6 +14,18 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace AddinExpress.MSO
 {
+    public interface IRibbonUI
+    {
+        void Invalidate();
+    }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        object Context { get; }
+        string Tag { get; }
+    }
+
     public enum ADXOfficeHostApp { ohaExcel = 1 }
     public enum ADXRibbons { msrExcelWorkbook = 1 }
     public enum ADXRibbonXControlSize { Regular = 0, Large = 1 }

@@ -589,7 +589,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                var range = RefersToRange as RangeImpl;
+                var range = _book.App.Evaluate(_refersTo, Sheet) as RangeImpl;
                 return range == null ? _refersTo : "=" + range.Sheet.QualifiedPrefix + range.Address(true, true, XlReferenceStyle.xlR1C1, false, null);
             }
         }

@@ -1,5 +1,5 @@
-// Stand-in for Microsoft.Office.Core (office.dll): the COM add-ins list of the host, the ribbon
-// callback interfaces and the command bar button, as far as the add-in calls them.
+// Stand-in for Microsoft.Office.Core (office.dll): the COM add-ins list of the host and the command
+// bar button, as far as the add-in calls them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,18 +7,6 @@ using System.Linq;
 
 namespace Microsoft.Office.Core
 {
-    public interface IRibbonUI
-    {
-        void Invalidate();
-    }
-
-    public interface IRibbonControl
-    {
-        string Id { get; }
-        object Context { get; }
-        string Tag { get; }
-    }
-
     public class CommandBarButton
     {
         public bool Enabled { get; set; } = true;
