@@ -168,13 +168,19 @@ namespace Telerik.Blazor.Components
             var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             if (string.IsNullOrEmpty(text))
                 return default;
-            object parsed = target == typeof(TimeSpan) ? TimeSpan.Parse(text, CultureInfo.InvariantCulture)
-                : target == typeof(TimeOnly) ? TimeOnly.Parse(text, CultureInfo.InvariantCulture)
-                : target == typeof(DateOnly) ? DateOnly.Parse(text, CultureInfo.InvariantCulture)
-                : target == typeof(DateTimeOffset) ? DateTimeOffset.Parse(text, CultureInfo.InvariantCulture)
-                : InputType == "time" && Value is DateTime old ? old.Date + TimeSpan.Parse(text, CultureInfo.InvariantCulture)
-                : InputType == "time" ? DateTime.Today + TimeSpan.Parse(text, CultureInfo.InvariantCulture)
-                : DateTime.Parse(text, CultureInfo.InvariantCulture);
+            object parsed;
+            if (target == typeof(TimeSpan))
+                parsed = TimeSpan.Parse(text, CultureInfo.InvariantCulture);
+            else if (target == typeof(TimeOnly))
+                parsed = TimeOnly.Parse(text, CultureInfo.InvariantCulture);
+            else if (target == typeof(DateOnly))
+                parsed = DateOnly.Parse(text, CultureInfo.InvariantCulture);
+            else if (target == typeof(DateTimeOffset))
+                parsed = DateTimeOffset.Parse(text, CultureInfo.InvariantCulture);
+            else if (InputType == "time")
+                parsed = ((object)Value is DateTime old ? old.Date : DateTime.Today) + TimeSpan.Parse(text, CultureInfo.InvariantCulture);
+            else
+                parsed = DateTime.Parse(text, CultureInfo.InvariantCulture);
             return (T)parsed;
         }
     }
