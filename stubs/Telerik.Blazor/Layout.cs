@@ -372,21 +372,24 @@ namespace Telerik.Blazor.Components
             foreach (var model in _shown.ToList())
             {
                 builder.OpenElement(1, "div");
-                builder.AddAttribute(2, "class", Css("k-notification-container", "k-notification", model.ThemeColor == null ? null : "k-notification-" + model.ThemeColor));
-                builder.AddAttribute(3, "style", "background:white;border:1px solid #ccc;padding:6px 10px;margin:4px;");
+                builder.AddAttribute(2, "class", "k-animation-container");
+                builder.OpenElement(3, "div");
+                builder.AddAttribute(4, "class", Css("k-notification-container", "k-notification", model.ThemeColor == null ? null : "k-notification-" + model.ThemeColor));
+                builder.AddAttribute(5, "style", "background:white;border:1px solid #ccc;padding:6px 10px;margin:4px;");
                 if (Template != null)
-                    builder.AddContent(4, Template(model));
+                    builder.AddContent(6, Template(model));
                 else
-                    builder.AddContent(5, model.Text);
+                    builder.AddContent(7, model.Text);
                 if (model.Closable)
                 {
-                    builder.OpenElement(6, "button");
-                    builder.AddAttribute(7, "type", "button");
-                    builder.AddAttribute(8, "class", "k-notification-close-action");
-                    builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hide(model)));
-                    builder.AddContent(10, "\u00D7");
+                    builder.OpenElement(8, "button");
+                    builder.AddAttribute(9, "type", "button");
+                    builder.AddAttribute(10, "class", "k-notification-close-action");
+                    builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hide(model)));
+                    builder.AddContent(12, "\u00D7");
                     builder.CloseElement();
                 }
+                builder.CloseElement();
                 builder.CloseElement();
             }
             builder.CloseElement();

@@ -1,4 +1,5 @@
 // Stand-in for Telerik UI for Blazor: TreeView as nested lists over hierarchical Data, with expansion, selection, double click and drag and drop.
+using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -21,10 +22,13 @@ namespace Telerik.Blazor.Components
     {
     }
 
+    /// <summary>Raised by the tree an item was dragged from; the destination may be another tree of the page.</summary>
     public class TreeViewDropEventArgs : EventArgs
     {
         public object Item { get; set; }
+        /// <summary>The item dropped on, or null for a drop on the tree's empty space.</summary>
         public object DestinationItem { get; set; }
+        public TelerikTreeView DestinationTreeView { get; set; }
         public TreeViewDropPosition DropPosition { get; set; }
     }
 
@@ -62,8 +66,20 @@ namespace Telerik.Blazor.Components
         [Parameter] public EventCallback<TreeViewItemDoubleClickEventArgs> OnItemDoubleClick { get; set; }
         [Parameter] public EventCallback<TreeViewDropEventArgs> OnDrop { get; set; }
 
+        [Inject] private NavigationManager Navigation { get; set; }
+
         private readonly List<TreeViewBinding> _bindings = new();
-        private object _dragged;
+
+        /// <summary>The item being dragged in one user's page (keyed by that circuit's NavigationManager), shared by its trees.</summary>
+        private sealed class DragState
+        {
+            public TelerikTreeView Source;
+            public object Item;
+        }
+
+        private static readonly ConditionalWeakTable<NavigationManager, DragState> Drags = new();
+
+        private DragState Drag => Drags.GetValue(Navigation, _ => new DragState());
 
         internal void AddBinding(TreeViewBinding binding)
         {
@@ -92,7 +108,11 @@ namespace Telerik.Blazor.Components
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenElement(0, "div");
-            AddRootAttributes(builder, "k-treeview");
+            AddRootAttributes(builder, "k-treeview", "min-height:1.5em;");
+            builder.AddEventPreventDefaultAttribute(904, "ondragover", true);
+            builder.AddAttribute(905, "ondragover", EventCallback.Factory.Create<DragEventArgs>(this, () => { }));
+            builder.AddEventPreventDefaultAttribute(906, "ondrop", true);
+            builder.AddAttribute(907, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, e => DropAsync(null, e)));
             builder.OpenComponent<CascadingValue<TelerikTreeView>>(1);
             builder.AddComponentParameter(2, "Value", this);
             builder.AddComponentParameter(3, "IsFixed", true);
@@ -136,18 +156,19 @@ namespace Telerik.Blazor.Components
                 if (Draggable)
                 {
                     builder.AddAttribute(25, "draggable", "true");
-                    builder.AddAttribute(26, "ondragstart", EventCallback.Factory.Create<DragEventArgs>(this, () => _dragged = item));
-                    builder.AddEventPreventDefaultAttribute(27, "ondragover", true);
-                    builder.AddAttribute(28, "ondragover", EventCallback.Factory.Create<DragEventArgs>(this, () => { }));
-                    builder.AddEventPreventDefaultAttribute(29, "ondrop", true);
-                    builder.AddAttribute(30, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, e => DropAsync(item, e)));
+                    builder.AddAttribute(26, "ondragstart", EventCallback.Factory.Create<DragEventArgs>(this, () => { Drag.Source = this; Drag.Item = item; }));
                 }
+                builder.AddEventPreventDefaultAttribute(27, "ondragover", true);
+                builder.AddAttribute(28, "ondragover", EventCallback.Factory.Create<DragEventArgs>(this, () => { }));
+                builder.AddEventPreventDefaultAttribute(29, "ondrop", true);
+                builder.AddEventStopPropagationAttribute(30, "ondrop", true);
+                builder.AddAttribute(31, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, e => DropAsync(item, e)));
                 if (binding.ItemTemplate != null)
-                    builder.AddContent(31, binding.ItemTemplate(item));
+                    builder.AddContent(34, binding.ItemTemplate(item));
                 else
                 {
                     TelerikButtonBase.BuildIcon(builder, FieldAccessor.Get(item, binding.IconField));
-                    builder.AddContent(32, FieldAccessor.Text(FieldAccessor.GetOrSelf(item, binding.TextField)));
+                    builder.AddContent(35, FieldAccessor.Text(FieldAccessor.GetOrSelf(item, binding.TextField)));
                 }
                 builder.CloseElement();
                 if (expanded && children.Count > 0)
@@ -186,14 +207,18 @@ namespace Telerik.Blazor.Components
             await SelectedItemsChanged.InvokeAsync(selected);
         }
 
+        /// <summary>Hands a drop on this tree (on an item, or on its empty space when destination is null) to the tree the drag began in.</summary>
         private async Task DropAsync(object destination, DragEventArgs e)
         {
-            if (_dragged == null || Equals(_dragged, destination))
+            var drag = Drag;
+            var source = drag.Source;
+            var item = drag.Item;
+            drag.Source = null;
+            drag.Item = null;
+            if (source == null || source == this && Equals(item, destination))
                 return;
-            var item = _dragged;
-            _dragged = null;
-            var position = e.OffsetY < 5 ? TreeViewDropPosition.Before : e.OffsetY > 15 ? TreeViewDropPosition.After : TreeViewDropPosition.Over;
-            await OnDrop.InvokeAsync(new TreeViewDropEventArgs { Item = item, DestinationItem = destination, DropPosition = position });
+            var position = destination == null ? TreeViewDropPosition.Over : e.OffsetY < 5 ? TreeViewDropPosition.Before : e.OffsetY > 15 ? TreeViewDropPosition.After : TreeViewDropPosition.Over;
+            await source.OnDrop.InvokeAsync(new TreeViewDropEventArgs { Item = item, DestinationItem = destination, DestinationTreeView = this, DropPosition = position });
         }
     }
 }
