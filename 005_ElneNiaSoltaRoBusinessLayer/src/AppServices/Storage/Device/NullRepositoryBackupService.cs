@@ -1,5 +1,5 @@
 using System;
-using IRepositoryBackupService = ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.Interfaces.IRepositoryBackupService;
+using IRepositoryBackupService = ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.IRepositoryBackupService;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 
