@@ -12,6 +12,17 @@ namespace ElneNia.SoltaRo.Plugin.Common.Utils
         OnPremJobRunner,
         CloudMultiTenantWebApp,
         CloudMultiTenantJobApp,
-        CloudMultiTenantJobRunner
+        CloudMultiTenantJobRunner,
+        // Modes the web app, the business layer and the plugins ask for.
+        OnPrem,
+        Cloud,
+        Online,
+        Standalone,
+        ServerMode,
+        WebAuthentication,
+        JobRig,
+        Cluster,
+        SaaSMultiTenant,
+        Development
     }
 }

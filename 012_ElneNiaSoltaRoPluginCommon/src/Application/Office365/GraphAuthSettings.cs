@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 
 namespace ElneNia.SoltaRo.Plugin.Common.Application.Office365
 {

@@ -1,5 +1,6 @@
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Extensions;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;

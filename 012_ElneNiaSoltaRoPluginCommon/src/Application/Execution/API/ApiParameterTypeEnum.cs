@@ -29,6 +29,12 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.API
         [EnumMember(Value = "sql")]
         Sql,
         [EnumMember(Value = "adaptive")]
-        Adaptive
+        Adaptive,
+        // Names the plugins use for the same types; None is the invalid type.
+        Invalid = None,
+        ListValueModel = List,
+        SQLQuery = Sql,
+        MDX = Mdx,
+        AIValue = Adaptive
     }
 }

@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Results;
 using ElneNia.SoltaRo.Plugin.Common.Application.GlobalVariables;
 using ElneNia.SoltaRo.Plugin.Common.Application.Variables;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.Utils.Static.LinqExtensions;

@@ -12,5 +12,15 @@ namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model
         Word,
         PowerPoint,
         CSV,
+        PdfAndHtml,
+        // Names the callers use for the same types.
+        XLSX = Excel,
+        ExcelFile = Excel,
+        Pdf = PDF,
+        PdfFile = PDF,
+        Powerpoint = PowerPoint,
+        Pptx = PowerPoint,
+        PowerPointFile = PowerPoint,
+        CsvFile = CSV,
     }
 }

@@ -1,7 +1,7 @@
 using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.LiveModel;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.SaveModel;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.PluginHost;
+using ElneNia.SoltaRo.Plugin.Common.Application;
 
 namespace ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.LiveModel;
 

@@ -25,6 +25,15 @@ namespace ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvid
         Unknown,
 
         [Display(Name = "Microsoft PowerPoint")]
-        PowerPoint
+        PowerPoint,
+
+        [Display(Name = "Adobe PDF")]
+        Pdf = PDF,
+
+        /// <summary>
+        /// A file-based (Excel) report, whose worksheets are read from the file.
+        /// </summary>
+        [Display(Name = "Microsoft Excel")]
+        LocalFile = Excel
     }
 }
