@@ -119,6 +119,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem
             };
         }
 
+        public Task Start(string clientPrefix)
+        {
+            // Only the overload that takes the settings repository is supported here: the broker's
+            // host and port come from the settings.
+            throw new NotSupportedException();
+        }
+
         public async Task Start(string clientPrefix, ISettingsRepositoryService settingsRepositoryService)
         {
             var settings = settingsRepositoryService.GetSettings();

@@ -70,7 +70,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.I
         /// <summary>
         /// closeSession set to true marks the session as closed; false only updates it.
         /// </summary>
-        Task UpdateAuditUserSession(string sessionId, bool closeSession);
+        Task UpdateAuditUserSession(string sessionId, bool closeSession = false);
 
         Task CreateAuditUserSessionActivity(string sessionId, string area, string activity, string identifier, string message);
 
