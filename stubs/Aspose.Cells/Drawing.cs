@@ -112,13 +112,13 @@ namespace Aspose.Cells.Drawing.Texts
         public double RightMargin { get; set; }
     }
 
-    public class TextParagraphCollection : List<TextParagraph> { }
+    public class TextParagraphCollection : List<TextParagraph> { public TextParagraphCollection(IEnumerable<TextParagraph> items) : base(items) { } }
 
     /// <summary>The runs of a text box: paragraphs followed by their font settings.</summary>
     public class TextBody : List<FontSetting>
     {
         public string Text { get; set; } = "";
-        public TextParagraphCollection TextParagraphs => new TextParagraphCollection(); 
+        public TextParagraphCollection TextParagraphs => new TextParagraphCollection(this.OfType<TextParagraph>());
     }
 }
 
