@@ -293,6 +293,12 @@ namespace Aspose.Cells
             return new Range(Worksheet, a.StartRow, a.StartColumn, a.EndRow - a.StartRow + 1, a.EndColumn - a.StartColumn + 1);
         }
         public ReferredArea[] GetPrecedents() => Evaluator.References(this).ToArray();
+        /// <summary>Cells whose formulas refer to this cell (directly; isAll looks in every sheet, else this sheet only).</summary>
+        public Cell[] GetDependents(bool isAll) =>
+            Worksheet.Workbook.Worksheets.Where(ws => isAll || ws == Worksheet).SelectMany(ws => ws.Cells.Where(c => c.IsFormula))
+                .Where(c => Evaluator.References(c).Any(a => a.Sheet == Worksheet && Row >= a.StartRow && Row <= a.EndRow && Column >= a.StartColumn && Column <= a.EndColumn)).ToArray();
+        public override bool Equals(object obj) => obj is Cell c && c.Worksheet == Worksheet && c.Row == Row && c.Column == Column;
+        public override int GetHashCode() => HashCode.Combine(Worksheet, Row, Column);
         public void Copy(Cell source) { source.X.CopyTo(X); if (source.Worksheet.Results.TryGetValue(source.Key, out var v)) Worksheet.Results[Key] = v; }
         public void RemoveArrayFormula(bool leaveNormalFormula) { }
         public override string ToString() => $"Aspose.Cells.Cell [ {Name}; {Type}; {StringValue} ]";

@@ -30,7 +30,7 @@ namespace Aspose.Cells
         }
 
         /// <summary>Sorts the area's rows (values, formulas and styles move with them); returns for each
-        /// position the original row offset now found there.</summary>
+        /// position the row index the moved row came from.</summary>
         public int[] Sort(Cells cells, CellArea area)
         {
             int first = area.StartRow + (HasHeaders ? 1 : 0), count = area.EndRow - first + 1;
@@ -46,7 +46,7 @@ namespace Aspose.Cells
                 }
                 return a.CompareTo(b);
             });
-            if (order.SequenceEqual(Enumerable.Range(0, count))) return order.ToArray();
+            if (order.SequenceEqual(Enumerable.Range(0, count))) return order.Select(o => first + o).ToArray();
             var ws = cells.Sheet;
             var width = area.EndColumn - area.StartColumn + 1;
             // Copy the area aside on a scratch sheet, then write the rows back in their new order.
@@ -69,7 +69,7 @@ namespace Aspose.Cells
                 }
             }
             finally { scratch.Delete(); }
-            return order.ToArray();
+            return order.Select(o => first + o).ToArray();
         }
     }
 }

@@ -129,6 +129,13 @@ namespace Aspose.Cells
         public Range EntireColumn => new Range(Worksheet, 0, FirstColumn, 1048576, ColumnCount);
         public bool IsIntersect(Range other) => other.Worksheet == Worksheet && other.FirstRow < FirstRow + RowCount && FirstRow < other.FirstRow + other.RowCount
             && other.FirstColumn < FirstColumn + ColumnCount && FirstColumn < other.FirstColumn + other.ColumnCount;
+        public Range Intersect(Range range)
+        {
+            if (!IsIntersect(range)) return null;
+            int r1 = Math.Max(FirstRow, range.FirstRow), c1 = Math.Max(FirstColumn, range.FirstColumn);
+            int r2 = Math.Min(FirstRow + RowCount, range.FirstRow + range.RowCount), c2 = Math.Min(FirstColumn + ColumnCount, range.FirstColumn + range.ColumnCount);
+            return new Range(Worksheet, r1, c1, r2 - r1, c2 - c1);
+        }
         public void AddHyperlink(string address, string textToDisplay, string screenTip) => X.FirstCell().SetHyperlink(new XLHyperlink(address, screenTip));
         public double ColumnWidth { set { for (int c = 0; c < ColumnCount; c++) Worksheet.X.Column(FirstColumn + c + 1).Width = value; } }
         public double RowHeight { set { for (int r = 0; r < RowCount; r++) Worksheet.X.Row(FirstRow + r + 1).Height = value; } }

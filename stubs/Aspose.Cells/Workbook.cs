@@ -18,7 +18,7 @@ namespace Aspose.Cells
         public ContentTypePropertyCollection ContentTypeProperties { get; } = new ContentTypePropertyCollection();
         public CustomXmlPartCollection CustomXmlParts { get; } = new CustomXmlPartCollection();
 
-        public Workbook() : this(new XLWorkbook()) => X.AddWorksheet("Sheet1");
+        public Workbook() : this(new XLWorkbook()) { X.AddWorksheet("Sheet1"); Worksheets.Reload(); }
         public Workbook(string file) : this(file, null) { }
         public Workbook(string file, LoadOptions options) : this(File.ReadAllBytes(file)) { FileName = file; HasMacro = file.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase); }
         public Workbook(Stream stream) : this(stream, null) { }
@@ -47,6 +47,7 @@ namespace Aspose.Cells
         public void Save(Stream stream, SaveOptions options)
         {
             if (options is HtmlSaveOptions html) Output.WriteHtml(this, stream, html);
+            else if (options is PdfSaveOptions) PdfOutput.Write(this, stream);
             else Save(stream, options?.SaveFormat ?? SaveFormat.Xlsx);
         }
 
@@ -54,6 +55,7 @@ namespace Aspose.Cells
         {
             switch (format)
             {
+                case SaveFormat.Pdf: PdfOutput.Write(this, stream); break;
                 case SaveFormat.Html: Output.WriteHtml(this, stream, new HtmlSaveOptions()); break;
                 case SaveFormat.Csv: Output.WriteCsv(Worksheets[Worksheets.ActiveSheetIndex], stream); break;
                 default: Output.WriteXlsx(this, stream); break;

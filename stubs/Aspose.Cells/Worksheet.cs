@@ -126,8 +126,6 @@ namespace Aspose.Cells
             return new Range(ws, first.RowNumber - 1, first.ColumnNumber - 1, last.RowNumber - first.RowNumber + 1, last.ColumnNumber - first.ColumnNumber + 1) { NameValue = dn.Name };
         }
 
-        public Worksheet[] GetWorksheetsByNames(string[] names) => names.Select(n => this[n]).Where(s => s != null).ToArray();
-
         internal int IndexOf(Worksheet ws) => _sheets.IndexOf(ws);
         internal Worksheet Find(IXLWorksheet x) => _sheets.FirstOrDefault(s => s.X == x);
         internal void Move(Worksheet ws, int index) { _sheets.Remove(ws); _sheets.Insert(index, ws); ws.X.Position = index + 1; }
@@ -151,7 +149,7 @@ namespace Aspose.Cells
         public CommentCollection Comments { get; }
         public ListObjectCollection ListObjects { get; }
         public PivotTableCollection PivotTables { get; } = new PivotTableCollection();
-        public ConditionalFormattingCollection ConditionalFormattings { get; } = new ConditionalFormattingCollection();
+        public ConditionalFormattingCollection ConditionalFormattings { get; }
         public HorizontalPageBreakCollection HorizontalPageBreaks { get; }
         public VerticalPageBreakCollection VerticalPageBreaks { get; }
         public HyperlinkCollection Hyperlinks { get; } = new HyperlinkCollection();
@@ -168,6 +166,7 @@ namespace Aspose.Cells
             PageSetup = new PageSetup(this);
             Pictures = new PictureCollection(this);
             Comments = new CommentCollection(this);
+            ConditionalFormattings = new ConditionalFormattingCollection(this);
             ListObjects = new ListObjectCollection(this);
             HorizontalPageBreaks = new HorizontalPageBreakCollection(this);
             VerticalPageBreaks = new VerticalPageBreakCollection(this);
@@ -273,7 +272,39 @@ namespace Aspose.Cells
     public class Validation { public string Formula1 { get; set; } public ValidationType Type { get; set; } public List<CellArea> Areas { get; } = new(); }
     public enum ValidationType { AnyValue, WholeNumber, Decimal, List, Date, Time, TextLength, Custom }
     public class ValidationCollection : List<Validation> { }
-    public class ConditionalFormattingCollection : List<object> { }
+    /// <summary>The sheet's conditional formats (ClosedXML keeps them), each with the areas it covers.</summary>
+    public class ConditionalFormattingCollection : IEnumerable<FormatConditionCollection>
+    {
+        private readonly Worksheet _ws;
+        internal ConditionalFormattingCollection(Worksheet ws) => _ws = ws;
+        public int Count => _ws.X.ConditionalFormats.Count();
+        public FormatConditionCollection this[int index] => this.ElementAt(index);
+        /// <summary>Takes the area out of every conditional format; formats left with no area are removed.</summary>
+        public void RemoveArea(int startRow, int startColumn, int totalRows, int totalColumns)
+        {
+            var cut = _ws.X.Range(startRow + 1, startColumn + 1, startRow + totalRows, startColumn + totalColumns);
+            foreach (var cf in _ws.X.ConditionalFormats.ToList())
+                foreach (var r in cf.Ranges.ToList())
+                    if (cut.Contains(r)) cf.Ranges.Remove(r);
+            _ws.X.ConditionalFormats.Remove(cf => !cf.Ranges.Any());
+        }
+        public IEnumerator<FormatConditionCollection> GetEnumerator() => _ws.X.ConditionalFormats.Select(cf => new FormatConditionCollection(_ws, cf)).ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class FormatConditionCollection
+    {
+        private readonly Worksheet _ws;
+        private readonly IXLConditionalFormat _x;
+        internal FormatConditionCollection(Worksheet ws, IXLConditionalFormat x) { _ws = ws; _x = x; }
+        public int RangeCount => _x.Ranges.Count();
+        public CellArea GetCellArea(int index) => CellArea.Of(_x.Ranges.ElementAt(index));
+        public int AddArea(CellArea area)
+        {
+            _x.Ranges.Add(_ws.X.Range(area.StartRow + 1, area.StartColumn + 1, area.EndRow + 1, area.EndColumn + 1));
+            return RangeCount - 1;
+        }
+    }
     /// <summary>Cell comments, kept by ClosedXML.</summary>
     public class CommentCollection : IEnumerable<Comment>
     {
