@@ -118,7 +118,16 @@ namespace Aspose.Cells
                 }
             }
         }
-        public string PrintTitleRows { get; set; }
+        /// <summary>Rows repeated on each printed page, as "1:3" or "$1:$3".</summary>
+        public string PrintTitleRows
+        {
+            get => X.FirstRowToRepeatAtTop > 0 ? $"${X.FirstRowToRepeatAtTop}:${X.LastRowToRepeatAtTop}" : null;
+            set
+            {
+                var parts = (value ?? "").Replace("$", "").Split(':');
+                if (parts.Length == 2 && int.TryParse(parts[0], out var first) && int.TryParse(parts[1], out var last)) X.SetRowsToRepeatAtTop(first, last);
+            }
+        }
         public string PrintTitleColumns { get; set; }
         public PageOrientationType Orientation
         {

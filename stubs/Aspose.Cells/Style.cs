@@ -196,6 +196,12 @@ namespace Aspose.Cells
         }
     }
 
+    /// <summary>Makes styles that belong to no workbook.</summary>
+    public class CellsFactory
+    {
+        public Style CreateStyle() => new Style();
+    }
+
     public class StyleFlag
     {
         public bool All { get; set; }

@@ -243,6 +243,7 @@ namespace Aspose.Cells
         public void AutoFitRows() => X.Rows().AdjustToContents();
         public void AutoFitRows(AutoFitterOptions options) => AutoFitRows();
         public void AutoFitRows(bool onlyAuto) => AutoFitRows();
+        public void AutoFitRows(int startRow, int endRow) => X.Rows(startRow + 1, endRow + 1).AdjustToContents();
         public void AutoFitRow(int row) => X.Row(row + 1).AdjustToContents();
         public void AutoFitRow(int row, int firstCol, int lastCol) => X.Row(row + 1).AdjustToContents(firstCol + 1, lastCol + 1);
 
