@@ -17,6 +17,11 @@ namespace Aspose.Cells
         public override string ToString() => Text;
     }
 
+    internal sealed class UnknownFunctionException : Exception
+    {
+        public UnknownFunctionException(string name) : base($"Function {name} is not known") { }
+    }
+
     internal sealed class RefVal
     {
         public Worksheet Sheet; public int R1, C1, R2, C2;
@@ -61,6 +66,13 @@ namespace Aspose.Cells
                 result = Output(v is RefVal rv ? Scalar(rv) : v);
             }
             catch (CellsException) { throw; }
+            catch (Exception e) when (e is FormatException || e is UnknownFunctionException)
+            {
+                // A formula this evaluator cannot read, or a function it does not know and no engine answered,
+                // keeps the result stored in the file; without one it shows the error Excel would.
+                var cached = Values.FromXL(cell.X.CachedValue);
+                result = cached ?? (e is FormatException ? Err.Value.Text : Err.Name.Text);
+            }
             catch (Exception) when (_options.IgnoreError) { result = Err.Value.Text; }
             finally { _current = previous; }
             ws.Results[ws.KeyOf(r, c)] = result;
@@ -440,7 +452,7 @@ namespace Aspose.Cells
                 engine.Calculate(data);
                 if (data.HasValue) return FromEngine(data.CalculatedValue);
             }
-            if (!isBuiltin) return Err.Name;
+            if (!isBuiltin) throw new UnknownFunctionException(name);
             return Functions[builtin](this, n.Args, cell);
         }
 
@@ -638,7 +650,7 @@ namespace Aspose.Cells
             {
                 if (ev.Eval(a[0], c) is not RefVal r) return Err.Value;
                 if (ev.ArgNum(a, 1, c) is not double dr || ev.ArgNum(a, 2, c) is not double dc) return Err.Value;
-                var h = a.Length > 3 ? ev.ArgNum(a, 3, c, r.Rows) : r.Rows; var w = a.Length > 4 ? ev.ArgNum(a, 4, c, r.Cols) : r.Cols;
+                var h = a.Length > 3 ? ev.ArgNum(a, 3, c, r.Rows) : (double)r.Rows; var w = a.Length > 4 ? ev.ArgNum(a, 4, c, r.Cols) : (double)r.Cols;
                 if (h is not double hh || w is not double ww || r.R1 + dr < 0 || r.C1 + dc < 0) return Err.Ref;
                 return new RefVal { Sheet = r.Sheet, R1 = r.R1 + (int)dr, C1 = r.C1 + (int)dc, R2 = r.R1 + (int)dr + (int)hh - 1, C2 = r.C1 + (int)dc + (int)ww - 1 };
             },
@@ -648,6 +660,18 @@ namespace Aspose.Cells
                 try { var n = Parse(text); return n.Kind is K.Ref or K.Name ? ev.Resolve(n, c) : Err.Ref; } catch (FormatException) { return Err.Ref; }
             },
             ["SUMIF"] = (ev, a, c) => CondAgg(ev, a, c, true),
+            ["SUMIFS"] = (ev, a, c) => MultiCond(ev, a.Skip(1).ToArray(), c, ev.Grid(ev.Eval(a[0], c))),
+            ["COUNTIFS"] = (ev, a, c) => MultiCond(ev, a, c, null),
+            ["SUMPRODUCT"] = (ev, a, c) =>
+            {
+                var grids = a.Select(x => ev.Grid(ev.Eval(x, c))).ToList();
+                if (grids.Any(g => g.GetLength(0) != grids[0].GetLength(0) || g.GetLength(1) != grids[0].GetLength(1))) return Err.Value;
+                double total = 0;
+                for (int i = 0; i < grids[0].GetLength(0); i++)
+                    for (int j = 0; j < grids[0].GetLength(1); j++)
+                        total += grids.Aggregate(1d, (p, g) => p * (g[i, j] is double d ? d : 0));
+                return total;
+            },
             ["COUNTIF"] = (ev, a, c) => CondAgg(ev, a, c, false),
             ["HYPERLINK"] = (ev, a, c) => a.Length > 1 ? ev.Arg(a, 1, c) : ev.Arg(a, 0, c),
             ["TODAY"] = (ev, a, c) => DateTime.Today.ToOADate(),
@@ -703,7 +727,25 @@ namespace Aspose.Cells
                         count++;
                         if (sum && i < sums.GetLength(0) && j < sums.GetLength(1) && sums[i, j] is double d) total += d;
                     }
-            return sum ? total : count;
+            return sum ? total : (double)count;
+        }
+
+        /// <summary>Pairs of (range, criterion): counts the positions meeting all of them, or sums those of sumRange.</summary>
+        private static object MultiCond(Evaluator ev, Node[] a, Cell c, object[,] sumRange)
+        {
+            var pairs = new List<(object[,] range, Func<object, bool> test)>();
+            for (int k = 0; k + 1 < a.Length; k += 2) pairs.Add((ev.Grid(ev.Eval(a[k], c)), Criterion(ev.Arg(a, k + 1, c))));
+            if (pairs.Count == 0) return Err.Value;
+            var shape = sumRange ?? pairs[0].range;
+            double total = 0; int count = 0;
+            for (int i = 0; i < shape.GetLength(0); i++)
+                for (int j = 0; j < shape.GetLength(1); j++)
+                    if (pairs.All(p => i < p.range.GetLength(0) && j < p.range.GetLength(1) && p.test(p.range[i, j])))
+                    {
+                        count++;
+                        if (sumRange != null && sumRange[i, j] is double d) total += d;
+                    }
+            return sumRange != null ? total : (double)count;
         }
 
         private static Func<object, bool> Criterion(object crit)
