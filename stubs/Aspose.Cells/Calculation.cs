@@ -5,21 +5,15 @@ namespace Aspose.Cells
     public class CalculationOptions
     {
         public bool IgnoreError { get; set; } = true;
-        public bool Recursive { get; set; } = true;
         public AbstractCalculationEngine CustomEngine { get; set; }
         public AbstractCalculationMonitor CalculationMonitor { get; set; }
-        public int CalcStackSize { get; set; }
-        public Cell PrecisionStrategy { get; set; }
     }
 
     /// <summary>Gets each function call of a formula before the built-in evaluation; setting CalculatedValue answers it.</summary>
     public abstract class AbstractCalculationEngine
     {
         public virtual bool ProcessBuiltInFunctions => false;
-        public virtual bool IsParamLiteralRequired => false;
-        public virtual bool IsParamArrayModeRequired => false;
         public abstract void Calculate(CalculationData data);
-        public virtual void ForceRecalculate(string functionName) { }
     }
 
     public abstract class AbstractCalculationMonitor
@@ -27,7 +21,6 @@ namespace Aspose.Cells
         internal string InterruptMessage;
         public virtual void BeforeCalculate(int sheetIndex, int rowIndex, int colIndex) { }
         public virtual void AfterCalculate(int sheetIndex, int rowIndex, int colIndex) { }
-        public virtual bool OnCircular(IEnumerator<CalculationCell> circularCellsData) => true;
         public void Interrupt(string msg) => InterruptMessage = msg ?? "Interrupted";
     }
 
@@ -54,8 +47,6 @@ namespace Aspose.Cells
         public Cell Cell { get; }
         public Worksheet Worksheet => Cell?.Worksheet;
         public Workbook Workbook => Cell?.Worksheet.Workbook;
-        public int CellRow => Cell?.Row ?? -1;
-        public int CellColumn => Cell?.Column ?? -1;
         public int ParamCount => _args.Length;
 
         public object CalculatedValue
@@ -73,7 +64,6 @@ namespace Aspose.Cells
 
         /// <summary>The argument as written in the formula.</summary>
         public string GetParamText(int index) => _args[index].Text;
-        public object GetParamValueInArrayMode(int index, int maxRowCount, int maxColumnCount) => GetParamValue(index);
         public override string ToString() => $"{FunctionName}({string.Join(",", _args.Select(a => a.Text))})";
     }
 }

@@ -16,24 +16,16 @@ namespace Aspose.Cells
         public Cell this[int row, int column] => new Cell(Sheet, row, column);
         public Cell this[string name] { get { CellsHelper.CellNameToIndex(name, out var r, out var c); return new Cell(Sheet, r, c); } }
         public Cell GetCell(int row, int column) => this[row, column];
-        public Cell CheckCell(int row, int column) => X.Cell(row + 1, column + 1).IsEmpty() && !X.Cell(row + 1, column + 1).HasFormula ? null : this[row, column];
 
         public int MaxDataRow => (X.LastRowUsed(XLCellsUsedOptions.Contents)?.RowNumber() ?? 0) - 1;
         public int MaxDataColumn => (X.LastColumnUsed(XLCellsUsedOptions.Contents)?.ColumnNumber() ?? 0) - 1;
         public int MinDataRow => (X.FirstRowUsed(XLCellsUsedOptions.Contents)?.RowNumber() ?? 0) - 1;
         public int MinDataColumn => (X.FirstColumnUsed(XLCellsUsedOptions.Contents)?.ColumnNumber() ?? 0) - 1;
         public int MaxRow => (X.LastRowUsed(XLCellsUsedOptions.All)?.RowNumber() ?? 0) - 1;
-        public int MaxColumn => (X.LastColumnUsed(XLCellsUsedOptions.All)?.ColumnNumber() ?? 0) - 1;
-        public int MinRow => (X.FirstRowUsed(XLCellsUsedOptions.All)?.RowNumber() ?? 0) - 1;
-        public int MinColumn => (X.FirstColumnUsed(XLCellsUsedOptions.All)?.ColumnNumber() ?? 0) - 1;
-        public Cell LastCell => MaxRow < 0 ? null : this[MaxRow, MaxColumn];
-        public Cell FirstCell => MinRow < 0 ? null : this[MinRow, MinColumn];
+        public Cell LastCell => MaxRow < 0 ? null : this[MaxRow, (X.LastColumnUsed(XLCellsUsedOptions.All)?.ColumnNumber() ?? 1) - 1];
         public int Count => X.CellsUsed(XLCellsUsedOptions.Contents).Count();
         public RowCollection Rows => new RowCollection(Sheet);
         public ColumnCollection Columns => new ColumnCollection(Sheet);
-        public System.Collections.ArrayList MergedCells => new System.Collections.ArrayList(X.MergedRanges.Select(r => (object)CellArea.Of(r)).ToList());
-        public double StandardWidth { get => X.ColumnWidth; set => X.ColumnWidth = value; }
-        public double StandardHeight { get => X.RowHeight; set => X.RowHeight = value; }
 
         public Range CreateRange(int firstRow, int firstColumn, int totalRows, int totalColumns) => new Range(Sheet, firstRow, firstColumn, totalRows, totalColumns);
         public Range CreateRange(string address)
@@ -43,11 +35,8 @@ namespace Aspose.Cells
             return new Range(Sheet, r1, c1, r2 - r1 + 1, c2 - c1 + 1);
         }
         public Range CreateRange(string upperLeft, string lowerRight) => CreateRange(upperLeft + ":" + lowerRight);
-        public Range CreateRange(int firstIndex, int number, bool isVertical) =>
-            isVertical ? new Range(Sheet, 0, firstIndex, 1048576, number) : new Range(Sheet, firstIndex, 0, number, 16384);
 
         public void Merge(int firstRow, int firstColumn, int totalRows, int totalColumns) => new Range(Sheet, firstRow, firstColumn, totalRows, totalColumns).Merge();
-        public void UnMerge(int firstRow, int firstColumn, int totalRows, int totalColumns) => new Range(Sheet, firstRow, firstColumn, totalRows, totalColumns).UnMerge();
 
         public void InsertRow(int rowIndex) => InsertRows(rowIndex, 1);
         public void InsertRows(int rowIndex, int totalRows) => InsertRows(rowIndex, totalRows, true);
@@ -57,7 +46,6 @@ namespace Aspose.Cells
             Sheet.ShiftResults(rowIndex, totalRows, true);
             X.Row(rowIndex + 1).InsertRowsAbove(totalRows);
         }
-        public void DeleteRow(int rowIndex) => DeleteRows(rowIndex, 1, true);
         public bool DeleteRows(int rowIndex, int totalRows) => DeleteRows(rowIndex, totalRows, true);
         public bool DeleteRows(int rowIndex, int totalRows, bool updateReference)
         {
@@ -66,7 +54,6 @@ namespace Aspose.Cells
             Sheet.ShiftResults(rowIndex, -totalRows, true);
             return true;
         }
-        public void InsertColumn(int columnIndex) => InsertColumns(columnIndex, 1);
         public void InsertColumns(int columnIndex, int totalColumns) => InsertColumns(columnIndex, totalColumns, true);
         public void InsertColumns(int columnIndex, int totalColumns, bool updateReference)
         {
@@ -102,17 +89,12 @@ namespace Aspose.Cells
         public double GetColumnWidth(int column) => X.Column(column + 1).Width;
         public int GetColumnWidthPixel(int column) => (int)Math.Round(X.Column(column + 1).Width * 7 + 5);
         public void SetColumnWidth(int column, double width) => X.Column(column + 1).Width = width;
-        public void SetColumnWidthPixel(int column, int pixels) => X.Column(column + 1).Width = Math.Max(0, (pixels - 5) / 7.0);
         public double GetRowHeight(int row) => X.Row(row + 1).Height;
         public int GetRowHeightPixel(int row) => (int)Math.Round(X.Row(row + 1).Height * 96 / 72);
-        public void SetRowHeight(int row, double height) => X.Row(row + 1).Height = height;
-        public void SetRowHeightPixel(int row, int pixels) => X.Row(row + 1).Height = pixels * 72.0 / 96;
         public void HideRow(int row) => X.Row(row + 1).Hide();
         public void UnhideRow(int row, double height) { X.Row(row + 1).Unhide(); if (height > 0) X.Row(row + 1).Height = height; }
         public void HideColumn(int column) => X.Column(column + 1).Hide();
         public void UnhideColumn(int column, double width) { X.Column(column + 1).Unhide(); if (width > 0) X.Column(column + 1).Width = width; }
-        public void HideRows(int row, int totalRows) { for (int i = 0; i < totalRows; i++) HideRow(row + i); }
-        public void HideColumns(int column, int totalColumns) { for (int i = 0; i < totalColumns; i++) HideColumn(column + i); }
 
         public void ImportArray(object[] array, int firstRow, int firstColumn, bool isVertical)
         {
@@ -120,14 +102,11 @@ namespace Aspose.Cells
                 (isVertical ? this[firstRow + i, firstColumn] : this[firstRow, firstColumn + i]).PutValue(array[i]);
         }
         public void ImportArray(string[] array, int firstRow, int firstColumn, bool isVertical) => ImportArray(array.Cast<object>().ToArray(), firstRow, firstColumn, isVertical);
-        public void ImportArray(double[] array, int firstRow, int firstColumn, bool isVertical) => ImportArray(array.Cast<object>().ToArray(), firstRow, firstColumn, isVertical);
         public void ImportArray(object[,] array, int firstRow, int firstColumn)
         {
             for (int r = 0; r < array.GetLength(0); r++)
                 for (int c = 0; c < array.GetLength(1); c++) this[firstRow + r, firstColumn + c].PutValue(array[r, c]);
         }
-        public int ImportDataTable(DataTable table, bool isFieldNameShown, int firstRow, int firstColumn) =>
-            ImportData(table, firstRow, firstColumn, new ImportTableOptions { IsFieldNameShown = isFieldNameShown });
         public int ImportData(DataTable table, int firstRow, int firstColumn, ImportTableOptions options)
         {
             int row = firstRow;
@@ -165,18 +144,9 @@ namespace Aspose.Cells
             }
             if (options?.ExportColumnName == true) { start++; totalRows--; }
             for (int r = 0; r < totalRows; r++)
-                table.Rows.Add(Enumerable.Range(0, totalColumns).Select(c => options?.ExportAsString == true ? this[start + r, firstColumn + c].StringValue : this[start + r, firstColumn + c].Value).ToArray());
+                table.Rows.Add(Enumerable.Range(0, totalColumns).Select(c => this[start + r, firstColumn + c].Value).ToArray());
             return table;
         }
-
-        public void ClearContents(int startRow, int startColumn, int endRow, int endColumn) =>
-            X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1).Clear(XLClearOptions.Contents);
-        public void ClearFormats(int startRow, int startColumn, int endRow, int endColumn) =>
-            X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1).Clear(XLClearOptions.AllFormats);
-        public void ClearRange(int startRow, int startColumn, int endRow, int endColumn) =>
-            X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1).Clear();
-        public void RemoveFormulas() { foreach (var c in this) if (c.IsFormula) c.PutValue(c.Value); }
-        public void Clear() => X.Clear();
 
         public IEnumerator<Cell> GetEnumerator() =>
             X.CellsUsed(XLCellsUsedOptions.Contents).Select(c => new Cell(Sheet, c.Address.RowNumber - 1, c.Address.ColumnNumber - 1)).ToList().GetEnumerator();
@@ -188,20 +158,11 @@ namespace Aspose.Cells
         public bool IsFieldNameShown { get; set; } = true;
         public bool InsertRows { get; set; }
         public bool ConvertNumericData { get; set; } = true;
-        public bool ShiftFirstRowDown { get; set; } = true;
-        public bool IsHtmlString { get; set; }
-        public string DateFormat { get; set; }
     }
 
     public class ExportTableOptions
     {
         public bool ExportColumnName { get; set; }
-        public bool ExportAsString { get; set; }
-        public bool SkipErrorValue { get; set; }
-        public bool CheckMixedValueType { get; set; }
-        public bool PlotVisibleRows { get; set; }
-        public bool PlotVisibleColumns { get; set; }
-        public bool FormatStrategy { get; set; }
     }
 
     public class Cell
@@ -216,18 +177,14 @@ namespace Aspose.Cells
         public string Name => CellsHelper.CellIndexToName(Row, Column);
         public bool IsFormula => X.HasFormula;
         public bool IsSharedFormula => X.HasFormula && X.FormulaReference != null && !X.HasArrayFormula;
-        public bool IsArrayFormula => X.HasArrayFormula;
         public bool IsMerged => X.IsMerged();
-        public bool IsErrorValue => Type == CellValueType.IsError;
         public bool IsNumericValue => Type == CellValueType.IsNumeric || Type == CellValueType.IsDateTime;
-        public bool IsRichText() => X.HasRichText;
 
         public string Formula
         {
             get => X.HasFormula ? "=" + X.FormulaA1 : null;
             set => SetFormula(value, null, null);
         }
-        public string R1C1Formula { get => X.HasFormula ? "=" + X.FormulaR1C1 : null; set { X.FormulaR1C1 = value?.TrimStart('='); Worksheet.Results.Remove(Key); } }
 
         public void SetFormula(string formula, FormulaParseOptions options, object value)
         {
@@ -236,7 +193,6 @@ namespace Aspose.Cells
             X.FormulaA1 = formula.StartsWith("=") ? formula.Substring(1) : formula;
             if (value != null) Worksheet.Results[Key] = value;
         }
-        public void SetFormula(string formula, object value) => SetFormula(formula, null, value);
         public void SetSharedFormula(string formula, int rowNumber, int columnNumber)
         {
             for (int r = 0; r < rowNumber; r++)
@@ -265,24 +221,17 @@ namespace Aspose.Cells
             if (isConverted && value != null && double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) PutValue(d);
             else PutValue(value);
         }
-        public void PutValue(string value, bool isConverted, bool setStyle) => PutValue(value, isConverted);
 
         public CellValueType Type => Values.TypeOf(Value);
         public string StringValue => Values.Text(Value, X.Style.NumberFormat.Format);
         public string DisplayStringValue => StringValue;
-        public string StringValueWithoutFormat => Values.Text(Value, null);
         public double DoubleValue => Values.ToDouble(Value);
         public int IntValue => (int)DoubleValue;
         public bool BoolValue => Value is bool b ? b : DoubleValue != 0;
-        public DateTime DateTimeValue => Value is DateTime dt ? dt : DateTime.FromOADate(DoubleValue);
-        public string HtmlString { get => System.Net.WebUtility.HtmlEncode(StringValue); set => PutValue(value); }
 
         public Style GetStyle() => Style.From(X.Style);
-        public Style GetStyle(bool checkBorders) => GetStyle();
         public Style GetDisplayStyle() => GetStyle();
-        public Style GetDisplayStyle(bool includeMergedBorders) => GetStyle();
         public void SetStyle(Style style) => style?.ApplyTo(X.Style, null);
-        public void SetStyle(Style style, bool explicitFlag) => SetStyle(style);
         public void SetStyle(Style style, StyleFlag flag) => style?.ApplyTo(X.Style, flag);
 
         public Range GetMergedRange()
@@ -292,7 +241,6 @@ namespace Aspose.Cells
             var a = CellArea.Of(m);
             return new Range(Worksheet, a.StartRow, a.StartColumn, a.EndRow - a.StartRow + 1, a.EndColumn - a.StartColumn + 1);
         }
-        public ReferredArea[] GetPrecedents() => Evaluator.References(this).ToArray();
         /// <summary>Cells whose formulas refer to this cell (directly; isAll looks in every sheet, else this sheet only).</summary>
         public Cell[] GetDependents(bool isAll) =>
             Worksheet.Workbook.Worksheets.Where(ws => isAll || ws == Worksheet).SelectMany(ws => ws.Cells.Where(c => c.IsFormula))
@@ -300,7 +248,6 @@ namespace Aspose.Cells
         public override bool Equals(object obj) => obj is Cell c && c.Worksheet == Worksheet && c.Row == Row && c.Column == Column;
         public override int GetHashCode() => HashCode.Combine(Worksheet, Row, Column);
         public void Copy(Cell source) { source.X.CopyTo(X); if (source.Worksheet.Results.TryGetValue(source.Key, out var v)) Worksheet.Results[Key] = v; }
-        public void RemoveArrayFormula(bool leaveNormalFormula) { }
         public override string ToString() => $"Aspose.Cells.Cell [ {Name}; {Type}; {StringValue} ]";
     }
 
@@ -308,8 +255,6 @@ namespace Aspose.Cells
     {
         public bool CheckAddIn { get; set; } = true;
         public bool Parse { get; set; } = true;
-        public bool R1C1Style { get; set; }
-        public bool LocaleDependent { get; set; }
     }
 
     public class Row
@@ -320,7 +265,6 @@ namespace Aspose.Cells
         private IXLRow X => _ws.X.Row(Index + 1);
         public bool IsHidden { get => X.IsHidden; set { if (value) X.Hide(); else X.Unhide(); } }
         public bool IsCollapsed { get => X.IsHidden && X.OutlineLevel > 0; set { if (value) X.Collapse(); else X.Expand(); } }
-        public int GroupLevel => X.OutlineLevel;
         public double Height { get => X.Height; set => X.Height = value; }
         public bool IsBlank => X.IsEmpty();
         public int FirstCell => (X.FirstCellUsed()?.Address.ColumnNumber ?? 0) - 1;
@@ -350,7 +294,6 @@ namespace Aspose.Cells
         private IXLColumn X => _ws.X.Column(Index + 1);
         public bool IsHidden { get => X.IsHidden; set { if (value) X.Hide(); else X.Unhide(); } }
         public bool IsCollapsed { get => X.IsHidden && X.OutlineLevel > 0; set { if (value) X.Collapse(); else X.Expand(); } }
-        public int GroupLevel => X.OutlineLevel;
         public double Width { get => X.Width; set => X.Width = value; }
         public Style GetStyle() => Style.From(X.Style);
         public void SetStyle(Style style) => style.ApplyTo(X.Style, null);
@@ -372,12 +315,6 @@ namespace Aspose.Cells
         public int StartRow, StartColumn, EndRow, EndColumn;
         public static CellArea CreateCellArea(int startRow, int startColumn, int endRow, int endColumn) =>
             new CellArea { StartRow = startRow, StartColumn = startColumn, EndRow = endRow, EndColumn = endColumn };
-        public static CellArea CreateCellArea(string startCellName, string endCellName)
-        {
-            CellsHelper.CellNameToIndex(startCellName, out var r1, out var c1);
-            CellsHelper.CellNameToIndex(endCellName, out var r2, out var c2);
-            return CreateCellArea(r1, c1, r2, c2);
-        }
         internal static CellArea Of(IXLRangeBase r) => CreateCellArea(r.RangeAddress.FirstAddress.RowNumber - 1, r.RangeAddress.FirstAddress.ColumnNumber - 1,
             r.RangeAddress.LastAddress.RowNumber - 1, r.RangeAddress.LastAddress.ColumnNumber - 1);
         public override string ToString() => CellsHelper.CellIndexToName(StartRow, StartColumn) + ":" + CellsHelper.CellIndexToName(EndRow, EndColumn);
@@ -409,7 +346,6 @@ namespace Aspose.Cells
         {
             if (!TryParseCell(cellName, out row, out column)) throw new CellsException(ExceptionType.InvalidData, $"Invalid cell name '{cellName}'");
         }
-        public static int RowNameToIndex(string rowName) => int.Parse(rowName) - 1;
         public static string RowIndexToName(int row) => (row + 1).ToString();
 
         internal static bool TryParseCell(string name, out int row, out int column)

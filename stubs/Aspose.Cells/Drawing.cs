@@ -19,12 +19,8 @@ namespace Aspose.Cells.Drawing
         public int HeightScale { get; set; } = 100;
         public int UpperLeftRow => X.TopLeftCell.Address.RowNumber - 1;
         public int UpperLeftColumn => X.TopLeftCell.Address.ColumnNumber - 1;
-        public int Top => X.Top;
-        public int Left => X.Left;
         public int TopToCorner => X.Top + (int)Enumerable.Range(1, UpperLeftRow).Sum(r => X.Worksheet.Row(r).Height * 96 / 72);
         public int LeftToCorner => X.Left + (int)Enumerable.Range(1, UpperLeftColumn).Sum(c => X.Worksheet.Column(c).Width * 7 + 5);
-        public byte[] Data { get { using var ms = new MemoryStream(); X.ImageStream.Position = 0; X.ImageStream.CopyTo(ms); return ms.ToArray(); } }
-        public ImageType ImageType => X.Format switch { XLPictureFormat.Png => ImageType.Png, XLPictureFormat.Jpeg => ImageType.Jpeg, XLPictureFormat.Gif => ImageType.Gif, XLPictureFormat.Bmp => ImageType.Bmp, _ => ImageType.Unknown };
         /// <summary>Writes the picture's own image bytes (no re-encoding or scaling).</summary>
         public bool ToImage(Stream stream, Rendering.ImageOrPrintOptions options) { X.ImageStream.Position = 0; X.ImageStream.CopyTo(stream); return true; }
     }
@@ -40,8 +36,6 @@ namespace Aspose.Cells.Drawing
             _ws.X.AddPicture(stream).MoveTo(_ws.X.Cell(upperLeftRow + 1, upperLeftColumn + 1));
             return Count - 1;
         }
-        public int Add(int upperLeftRow, int upperLeftColumn, string fileName) { using var fs = File.OpenRead(fileName); return Add(upperLeftRow, upperLeftColumn, fs); }
-        public void RemoveAt(int index) => _ws.X.Pictures.Delete(this[index].X);
         public IEnumerator<Picture> GetEnumerator() => _ws.X.Pictures.Select(p => new Picture(p)).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -49,19 +43,15 @@ namespace Aspose.Cells.Drawing
     public class Shape
     {
         public string Name { get; set; }
-        public string Text { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
         public int WidthPt { get => Width; set => Width = value; }
         public int HeightPt { get => Height; set => Height = value; }
         public int WidthScale { get; set; } = 100;
         public int HeightScale { get; set; } = 100;
-        public int UpperLeftRow { get; set; }
-        public int UpperLeftColumn { get; set; }
-        public bool IsHidden { get; set; }
         public int TopToCorner { get; set; }
         public int LeftToCorner { get; set; }
-        public void AlignTopRightCorner(int topRow, int rightColumn) { UpperLeftRow = topRow; UpperLeftColumn = rightColumn + 1; }
+        public void AlignTopRightCorner(int topRow, int rightColumn) { }
     }
 
     public class CommentShape : Shape { }
@@ -104,9 +94,6 @@ namespace Aspose.Cells.Drawing.Texts
     {
         public Bullet Bullet { get; } = new Bullet();
         public TextAlignmentType AlignmentType { get; set; }
-        public double LineSpace { get; set; }
-        public double SpaceBefore { get; set; }
-        public double SpaceAfter { get; set; }
         public double FirstLineIndent { get; set; }
         public double LeftMargin { get; set; }
         public double RightMargin { get; set; }
@@ -130,10 +117,8 @@ namespace Aspose.Cells.Charts
         public string PivotSource { get; set; }
         public Drawing.Shape ChartObject { get; } = new Drawing.Shape();
         public void RefreshPivotData() { }
-        public void Calculate() { }
         /// <summary>A chart renderer is not part of this stand-in: the image is the plain placeholder of Rendering.</summary>
         public bool ToImage(Stream stream, Rendering.ImageOrPrintOptions options) { Rendering.Placeholder.Write(stream, options, Name, ChartObject.Width, ChartObject.Height); return true; }
-        public bool ToImage(string fileName, Rendering.ImageOrPrintOptions options) { using var fs = File.Create(fileName); return ToImage(fs, options); }
     }
 
     public class ChartCollection : List<Chart>
@@ -188,8 +173,6 @@ namespace Aspose.Cells.Pivot
         public PivotFilterCollection PivotFilters { get; } = new PivotFilterCollection();
         public void ClearData() { }
         public CellArea TableRange1 { get; set; }
-        public CellArea TableRange2 { get; set; }
-        public bool RefreshDataOnOpeningFile { get; set; }
         public void RefreshData() { }
         public void CalculateData() { }
     }

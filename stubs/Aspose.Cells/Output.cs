@@ -96,6 +96,14 @@ namespace Aspose.Cells
                         ws.CustomProperties.Add(cp.Name?.Value, reader.ReadToEnd().TrimEnd('\0'));
                     }
                 }
+                foreach (var xml in wbPart.CustomXmlParts)
+                {
+                    using var s = xml.GetStream();
+                    using var ms2 = new MemoryStream();
+                    s.CopyTo(ms2);
+                    var id = xml.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value;
+                    book.CustomXmlParts.Add(new CustomXmlPart { ID = id, Data = ms2.ToArray() });
+                }
                 var taskPanes = doc.WebExTaskpanesPart;
                 var extensions = new List<OpenXmlPart>();
                 if (taskPanes != null) extensions.AddRange(taskPanes.WebExtensionParts);

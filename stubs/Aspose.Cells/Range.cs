@@ -79,7 +79,6 @@ namespace Aspose.Cells
         public void Merge() => X.Merge();
         public void UnMerge() => X.Unmerge();
         public void SetStyle(Style style) => style?.ApplyTo(X.Style, null);
-        public void SetStyle(Style style, bool explicitFlag) => SetStyle(style);
         public void ApplyStyle(Style style, StyleFlag flag) => style?.ApplyTo(X.Style, flag);
         public void SetOutlineBorders(CellBorderType borderStyle, System.Drawing.Color borderColor)
         {
@@ -100,9 +99,6 @@ namespace Aspose.Cells
                 case BorderType.RightBorder: s.ApplyTo(X.LastColumn().Style, new StyleFlag { RightBorder = true }); break;
             }
         }
-        public void PutValue(string value, bool isConverted, bool setStyle) { foreach (var cell in AllCells()) cell.PutValue(value, isConverted); }
-        public void ClearContents() => X.Clear(XLClearOptions.Contents);
-        public void ClearFormats() => X.Clear(XLClearOptions.AllFormats);
 
         public void Copy(Range source) => Copy(source, new PasteOptions { PasteType = PasteType.All });
         public void Copy(Range source, PasteOptions options)
@@ -113,7 +109,6 @@ namespace Aspose.Cells
             foreach (var c in source.AllCells())
                 if (c.Worksheet.Results.TryGetValue(c.Key, out var v)) Worksheet.Results[Worksheet.KeyOf(FirstRow + c.Row - source.FirstRow, FirstColumn + c.Column - source.FirstColumn)] = v;
         }
-        public void CopyData(Range source) => Copy(source);
         public void CopyValue(Range source)
         {
             for (int r = 0; r < source.RowCount; r++) for (int c = 0; c < source.ColumnCount; c++) this[r, c].PutValue(source[r, c].Value);
@@ -123,10 +118,6 @@ namespace Aspose.Cells
             for (int r = 0; r < source.RowCount; r++) for (int c = 0; c < source.ColumnCount; c++) this[r, c].X.Style = source[r, c].X.Style;
         }
 
-        public Range GetOffset(int rowOffset, int columnOffset) => new Range(Worksheet, FirstRow + rowOffset, FirstColumn + columnOffset, RowCount, ColumnCount);
-        public Range Resize(int rowCount, int columnCount) => new Range(Worksheet, FirstRow, FirstColumn, rowCount, columnCount);
-        public Range EntireRow => new Range(Worksheet, FirstRow, 0, RowCount, 16384);
-        public Range EntireColumn => new Range(Worksheet, 0, FirstColumn, 1048576, ColumnCount);
         public bool IsIntersect(Range other) => other.Worksheet == Worksheet && other.FirstRow < FirstRow + RowCount && FirstRow < other.FirstRow + other.RowCount
             && other.FirstColumn < FirstColumn + ColumnCount && FirstColumn < other.FirstColumn + other.ColumnCount;
         public Range Intersect(Range range)
@@ -136,9 +127,6 @@ namespace Aspose.Cells
             int r2 = Math.Min(FirstRow + RowCount, range.FirstRow + range.RowCount), c2 = Math.Min(FirstColumn + ColumnCount, range.FirstColumn + range.ColumnCount);
             return new Range(Worksheet, r1, c1, r2 - r1, c2 - c1);
         }
-        public void AddHyperlink(string address, string textToDisplay, string screenTip) => X.FirstCell().SetHyperlink(new XLHyperlink(address, screenTip));
-        public double ColumnWidth { set { for (int c = 0; c < ColumnCount; c++) Worksheet.X.Column(FirstColumn + c + 1).Width = value; } }
-        public double RowHeight { set { for (int r = 0; r < RowCount; r++) Worksheet.X.Row(FirstRow + r + 1).Height = value; } }
         public override string ToString() => $"Aspose.Cells.Range [ {Quote(Worksheet.Name)}!{Address} ]";
 
         /// <summary>Cells that hold a value or a formula, row by row.</summary>
@@ -154,9 +142,6 @@ namespace Aspose.Cells
     public class PasteOptions
     {
         public PasteType PasteType { get; set; }
-        public bool SkipBlanks { get; set; }
-        public bool OnlyVisibleCells { get; set; }
-        public bool Transpose { get; set; }
     }
 
     public class CopyOptions
@@ -177,11 +162,6 @@ namespace Aspose.Cells
         public int StartColumn { get; internal set; }
         public int EndRow { get; internal set; }
         public int EndColumn { get; internal set; }
-        public bool IsExternalLink { get; internal set; }
-        public string ExternalFileName { get; internal set; }
-        public bool IsArea => StartRow != EndRow || StartColumn != EndColumn;
-        public bool IsEntireRow => StartColumn == 0 && EndColumn == 16383;
-        public bool IsEntireColumn => StartRow == 0 && EndRow == 1048575;
 
         internal ReferredArea(Worksheet sheet, int r1, int c1, int r2, int c2)
         {
@@ -189,19 +169,8 @@ namespace Aspose.Cells
         }
         internal ReferredArea(Range r) : this(r.Worksheet, r.FirstRow, r.FirstColumn, r.FirstRow + r.RowCount - 1, r.FirstColumn + r.ColumnCount - 1) { }
 
-        /// <summary>One cell gives its value; a block gives a two-dimensional array.</summary>
-        public object GetValues() => GetValues(true);
-        public object GetValues(bool calculateFormulas)
-        {
-            if (Sheet == null) return null;
-            if (!IsArea) return Sheet.Cells[StartRow, StartColumn].Value;
-            var a = new object[EndRow - StartRow + 1, EndColumn - StartColumn + 1];
-            for (int r = StartRow; r <= EndRow; r++) for (int c = StartColumn; c <= EndColumn; c++) a[r - StartRow, c - StartColumn] = Sheet.Cells[r, c].Value;
-            return a;
-        }
         public object GetValue(int rowOffset, int colOffset) => Sheet?.Cells[StartRow + rowOffset, StartColumn + colOffset].Value;
-        public object GetValue(int rowOffset, int colOffset, bool calculateFormulas) => GetValue(rowOffset, colOffset);
 
-        public override string ToString() => Range.Quote(SheetName ?? "") + "!" + CellsHelper.CellIndexToName(StartRow, StartColumn) + (IsArea ? ":" + CellsHelper.CellIndexToName(EndRow, EndColumn) : "");
+        public override string ToString() => Range.Quote(SheetName ?? "") + "!" + CellsHelper.CellIndexToName(StartRow, StartColumn) + (StartRow != EndRow || StartColumn != EndColumn ? ":" + CellsHelper.CellIndexToName(EndRow, EndColumn) : "");
     }
 }

@@ -15,10 +15,8 @@ namespace Aspose.Cells
     {
         public string Name { get; set; } = "Calibri";
         public double Size { get; set; } = 11;
-        public double DoubleSize { get => Size; set => Size = value; }
         public bool IsBold { get; set; }
         public bool IsItalic { get; set; }
-        public bool IsStrikeout { get; set; }
         public bool IsSubscript { get; set; }
         public bool IsSuperscript { get; set; }
         public FontUnderlineType Underline { get; set; }
@@ -35,8 +33,6 @@ namespace Aspose.Cells
     {
         private readonly Dictionary<BorderType, Border> _borders = new();
         public Border this[BorderType type] => _borders.TryGetValue(type, out var b) ? b : _borders[type] = new Border();
-        public void SetStyle(CellBorderType style) { foreach (var t in new[] { BorderType.LeftBorder, BorderType.RightBorder, BorderType.TopBorder, BorderType.BottomBorder }) this[t].LineStyle = style; }
-        public void SetColor(Color color) { foreach (var t in new[] { BorderType.LeftBorder, BorderType.RightBorder, BorderType.TopBorder, BorderType.BottomBorder }) this[t].Color = color; }
     }
 
     public class Style
@@ -50,41 +46,16 @@ namespace Aspose.Cells
         public TextAlignmentType HorizontalAlignment { get; set; }
         public TextAlignmentType VerticalAlignment { get; set; } = TextAlignmentType.Bottom;
         public bool IsTextWrapped { get; set; }
-        public bool ShrinkToFit { get; set; }
         public int IndentLevel { get; set; }
-        public int RotationAngle { get; set; }
         public bool IsLocked { get; set; } = true;
-        public bool IsFormulaHidden { get; set; }
         public int Number { get; set; }
         public string Custom { get; set; }
-        public string CultureCustom { get => Custom; set => Custom = value; }
-        public bool IsDateTime => Custom != null && System.Text.RegularExpressions.Regex.IsMatch(Custom, "[dmyhs]") || Number is >= 14 and <= 22;
-
-        public void Copy(Style style)
-        {
-            var x = new XLWorkbook().AddWorksheet().Cell(1, 1);
-            style.ApplyTo(x.Style, null);
-            var copy = From(x.Style);
-            Name = style.Name; Font.Name = copy.Font.Name; Font.Size = copy.Font.Size; Font.IsBold = copy.Font.IsBold; Font.IsItalic = copy.Font.IsItalic;
-            Font.IsStrikeout = copy.Font.IsStrikeout; Font.Underline = copy.Font.Underline; Font.Color = copy.Font.Color;
-            Font.IsSubscript = copy.Font.IsSubscript; Font.IsSuperscript = copy.Font.IsSuperscript;
-            foreach (BorderType t in Enum.GetValues<BorderType>()) { Borders[t].LineStyle = style.Borders[t].LineStyle; Borders[t].Color = style.Borders[t].Color; }
-            ForegroundColor = style.ForegroundColor; BackgroundColor = style.BackgroundColor; Pattern = style.Pattern;
-            HorizontalAlignment = style.HorizontalAlignment; VerticalAlignment = style.VerticalAlignment; IsTextWrapped = style.IsTextWrapped;
-            ShrinkToFit = style.ShrinkToFit; IndentLevel = style.IndentLevel; RotationAngle = style.RotationAngle; IsLocked = style.IsLocked;
-            Number = style.Number; Custom = style.Custom;
-        }
-
-        public void SetBorder(BorderType borderEdge, CellBorderType borderStyle, Color borderColor)
-        {
-            Borders[borderEdge].LineStyle = borderStyle; Borders[borderEdge].Color = borderColor;
-        }
 
         internal static Style From(IXLStyle x)
         {
             var s = new Style();
             s.Font.Name = x.Font.FontName; s.Font.Size = x.Font.FontSize; s.Font.IsBold = x.Font.Bold; s.Font.IsItalic = x.Font.Italic;
-            s.Font.IsStrikeout = x.Font.Strikethrough; s.Font.Color = ToColor(x.Font.FontColor, Color.Black);
+            s.Font.Color = ToColor(x.Font.FontColor, Color.Black);
             s.Font.Underline = x.Font.Underline switch { XLFontUnderlineValues.Single => FontUnderlineType.Single, XLFontUnderlineValues.Double => FontUnderlineType.Double, XLFontUnderlineValues.SingleAccounting => FontUnderlineType.Accounting, XLFontUnderlineValues.DoubleAccounting => FontUnderlineType.DoubleAccounting, _ => FontUnderlineType.None };
             s.Font.IsSubscript = x.Font.VerticalAlignment == XLFontVerticalTextAlignmentValues.Subscript;
             s.Font.IsSuperscript = x.Font.VerticalAlignment == XLFontVerticalTextAlignmentValues.Superscript;
@@ -104,8 +75,8 @@ namespace Aspose.Cells
                 XLAlignmentVerticalValues.Justify => TextAlignmentType.Justify, XLAlignmentVerticalValues.Distributed => TextAlignmentType.Distributed,
                 _ => TextAlignmentType.Bottom
             };
-            s.IsTextWrapped = x.Alignment.WrapText; s.ShrinkToFit = x.Alignment.ShrinkToFit; s.IndentLevel = x.Alignment.Indent;
-            s.RotationAngle = x.Alignment.TextRotation; s.IsLocked = x.Protection.Locked; s.IsFormulaHidden = x.Protection.Hidden;
+            s.IsTextWrapped = x.Alignment.WrapText; s.IndentLevel = x.Alignment.Indent;
+            s.IsLocked = x.Protection.Locked;
             s.Number = x.NumberFormat.NumberFormatId < 0 ? 0 : x.NumberFormat.NumberFormatId;
             s.Custom = string.IsNullOrEmpty(x.NumberFormat.Format) ? null : x.NumberFormat.Format;
             Read(s.Borders[BorderType.LeftBorder], x.Border.LeftBorder, x.Border.LeftBorderColor);
@@ -124,10 +95,9 @@ namespace Aspose.Cells
             if (all || f.FontSize) x.Font.FontSize = Font.Size;
             if (all || f.FontBold) x.Font.Bold = Font.IsBold;
             if (all || f.FontItalic) x.Font.Italic = Font.IsItalic;
-            if (all || f.FontStrike) x.Font.Strikethrough = Font.IsStrikeout;
             if (all || f.FontColor) x.Font.FontColor = XLColor.FromColor(Font.Color.IsEmpty ? Color.Black : Font.Color);
             if (all || f.FontUnderline) x.Font.Underline = Font.Underline switch { FontUnderlineType.Single => XLFontUnderlineValues.Single, FontUnderlineType.Double => XLFontUnderlineValues.Double, FontUnderlineType.Accounting => XLFontUnderlineValues.SingleAccounting, FontUnderlineType.DoubleAccounting => XLFontUnderlineValues.DoubleAccounting, _ => XLFontUnderlineValues.None };
-            if (all || f.FontScript) x.Font.VerticalAlignment = Font.IsSubscript ? XLFontVerticalTextAlignmentValues.Subscript : Font.IsSuperscript ? XLFontVerticalTextAlignmentValues.Superscript : XLFontVerticalTextAlignmentValues.Baseline;
+            if (all) x.Font.VerticalAlignment = Font.IsSubscript ? XLFontVerticalTextAlignmentValues.Subscript : Font.IsSuperscript ? XLFontVerticalTextAlignmentValues.Superscript : XLFontVerticalTextAlignmentValues.Baseline;
             if (all || f.CellShading)
             {
                 if (Pattern == BackgroundType.None || ForegroundColor.IsEmpty) x.Fill.PatternType = XLFillPatternValues.None;
@@ -147,11 +117,8 @@ namespace Aspose.Cells
                 _ => XLAlignmentVerticalValues.Bottom
             };
             if (all || f.WrapText) x.Alignment.WrapText = IsTextWrapped;
-            if (all || f.ShrinkToFit) x.Alignment.ShrinkToFit = ShrinkToFit;
             if (all || f.Indent) x.Alignment.Indent = IndentLevel;
-            if (all || f.Rotation) x.Alignment.TextRotation = RotationAngle;
             if (all || f.Locked) x.Protection.Locked = IsLocked;
-            if (all || f.HideFormula) x.Protection.Hidden = IsFormulaHidden;
             if (all || f.NumberFormat)
             {
                 if (!string.IsNullOrEmpty(Custom)) x.NumberFormat.Format = Custom;
@@ -214,20 +181,15 @@ namespace Aspose.Cells
         public bool HorizontalAlignment { get; set; }
         public bool VerticalAlignment { get; set; }
         public bool Indent { get; set; }
-        public bool Rotation { get; set; }
         public bool WrapText { get; set; }
-        public bool ShrinkToFit { get; set; }
-        public bool Font { set { FontName = FontSize = FontBold = FontItalic = FontStrike = FontColor = FontUnderline = FontScript = value; } }
+        public bool Font { set { FontName = FontSize = FontBold = FontItalic = FontColor = FontUnderline = value; } }
         public bool FontName { get; set; }
         public bool FontSize { get; set; }
         public bool FontBold { get; set; }
         public bool FontItalic { get; set; }
-        public bool FontStrike { get; set; }
         public bool FontColor { get; set; }
         public bool FontUnderline { get; set; }
-        public bool FontScript { get; set; }
         public bool CellShading { get; set; }
         public bool Locked { get; set; }
-        public bool HideFormula { get; set; }
     }
 }

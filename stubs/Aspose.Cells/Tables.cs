@@ -9,13 +9,10 @@ namespace Aspose.Cells.Tables
         internal readonly IXLTable X;
         internal ListObject(Worksheet ws, IXLTable x) { _ws = ws; X = x; }
         public string DisplayName { get => X.Name; set => X.Name = value; }
-        public string Comment { get; set; }
         public int StartRow => X.RangeAddress.FirstAddress.RowNumber - 1;
         public int StartColumn => X.RangeAddress.FirstAddress.ColumnNumber - 1;
         public int EndRow => X.RangeAddress.LastAddress.RowNumber - 1;
         public int EndColumn => X.RangeAddress.LastAddress.ColumnNumber - 1;
-        public bool ShowHeaderRow { get => X.ShowHeaderRow; set => X.ShowHeaderRow = value; }
-        public bool ShowTotals { get => X.ShowTotalsRow; set => X.ShowTotalsRow = value; }
         public Range DataRange
         {
             get
@@ -24,25 +21,16 @@ namespace Aspose.Cells.Tables
                 return _ws.Cells.CreateRange(first, StartColumn, Math.Max(1, last - first + 1), EndColumn - StartColumn + 1);
             }
         }
-        public ListColumnCollection ListColumns => new ListColumnCollection(X.Fields.Select(f => new ListColumn { Name = f.Name }));
         private AutoFilter _filter;
         public AutoFilter AutoFilter => _filter ??= new AutoFilter(this);
-        public void Resize(int startRow, int startColumn, int endRow, int endColumn, bool hasHeaders) =>
-            X.Resize(_ws.X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1));
-        public void UpdateColumnName() { }
     }
-
-    public class ListColumn { public string Name { get; set; } }
-    public class ListColumnCollection : List<ListColumn> { public ListColumnCollection(IEnumerable<ListColumn> c) : base(c) { } }
 
     public class AutoFilter
     {
         private readonly ListObject _table;
         internal AutoFilter(ListObject table) { _table = table; Sorter = new DataSorter(table); }
         public DataSorter Sorter { get; }
-        public void Refresh() { }
     }
-
 
     public class ListObjectCollection : IEnumerable<ListObject>
     {
@@ -51,11 +39,6 @@ namespace Aspose.Cells.Tables
         public int Count => _ws.X.Tables.Count();
         public ListObject this[int index] => this.ElementAt(index);
         public ListObject this[string name] => this.FirstOrDefault(t => string.Equals(t.DisplayName, name, StringComparison.OrdinalIgnoreCase));
-        public int Add(int startRow, int startColumn, int endRow, int endColumn, bool hasHeaders)
-        {
-            _ws.X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1).CreateTable();
-            return Count - 1;
-        }
         public IEnumerator<ListObject> GetEnumerator() => _ws.X.Tables.Select(t => new ListObject(_ws, t)).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

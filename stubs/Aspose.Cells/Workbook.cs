@@ -11,11 +11,9 @@ namespace Aspose.Cells
         internal XLWorkbook X;
         public WorksheetCollection Worksheets { get; }
         public CustomDocumentPropertyCollection CustomDocumentProperties { get; }
-        public BuiltInDocumentPropertyCollection BuiltInDocumentProperties { get; }
         public WorkbookSettings Settings { get; } = new WorkbookSettings();
         public string FileName { get; set; }
         public bool HasMacro { get; private set; }
-        public ContentTypePropertyCollection ContentTypeProperties { get; } = new ContentTypePropertyCollection();
         public CustomXmlPartCollection CustomXmlParts { get; } = new CustomXmlPartCollection();
 
         public Workbook() : this(new XLWorkbook()) { X.AddWorksheet("Sheet1"); Worksheets.Reload(); }
@@ -38,7 +36,6 @@ namespace Aspose.Cells
             X = x;
             Worksheets = new WorksheetCollection(this);
             CustomDocumentProperties = new CustomDocumentPropertyCollection(x);
-            BuiltInDocumentProperties = new BuiltInDocumentPropertyCollection(x);
         }
 
         public void Save(string file) => Save(file, SaveFormatOf(file));
@@ -72,7 +69,6 @@ namespace Aspose.Cells
         };
 
         public void CalculateFormula() => CalculateFormula(new CalculationOptions());
-        public void CalculateFormula(bool ignoreError) => CalculateFormula(new CalculationOptions { IgnoreError = ignoreError });
         public void CalculateFormula(CalculationOptions options) => new Evaluator(this, options).CalculateAll(null);
         public bool RefreshDynamicArrayFormulas(bool calculate, CalculationOptions options)
         {
@@ -80,13 +76,11 @@ namespace Aspose.Cells
             return true;
         }
 
-        public void RemoveUnusedStyles() { }
-        public void UpdateLinkedDataSource(Workbook[] books) { }
-        public void UpdateCustomFunctionDefinition(object definition) { }
         public DataSorter DataSorter { get; } = new DataSorter(null);
         public Style CreateStyle() => new Style();
+        /// <summary>External links are not followed by this stand-in: their cached values stay.</summary>
+        public void UpdateLinkedDataSource(Workbook[] books) { }
         public Style GetNamedStyle(string name) => null;
-        public void CopyTheme(Workbook source) { }
         public void Copy(Workbook source)
         {
             using var ms = new MemoryStream();
@@ -101,14 +95,6 @@ namespace Aspose.Cells
 
     public class WorkbookSettings
     {
-        public bool CheckExcelRestriction { get; set; }
-        public bool CreateCalcChain { get; set; }
-        public bool RecalculateBeforeSave { get; set; }
-        public string Author { get; set; }
-        public bool IsHidden { get; set; }
-        public bool ReCalculateOnOpen { get; set; }
-        public FormulaSettings FormulaSettings { get; } = new FormulaSettings();
-        public CultureInfoWrapper CultureInfo { get; set; }
     }
 
     public class FormulaSettings
@@ -118,15 +104,8 @@ namespace Aspose.Cells
         public bool ForceFullCalculation { get; set; }
     }
 
-    public class CultureInfoWrapper { }
-
-    public class ContentTypePropertyCollection : List<object> { }
-    public class CustomXmlPart { public string ID { get; set; } public byte[] Data { get; set; } public string SchemaNamespace { get; set; } }
-    public class CustomXmlPartCollection : List<CustomXmlPart>
-    {
-        public int Add(byte[] data, byte[] shemaData) { Add(new CustomXmlPart { Data = data, ID = Guid.NewGuid().ToString() }); return Count - 1; }
-        public CustomXmlPart SelectByID(string id) => Find(p => p.ID == id);
-    }
+    public class CustomXmlPart { public string ID { get; set; } public byte[] Data { get; set; } }
+    public class CustomXmlPartCollection : List<CustomXmlPart> { }
 
     public class License
     {

@@ -36,7 +36,6 @@ namespace Aspose.Cells
         public NameCollection Names => new NameCollection(_book);
         public ExternalLinkCollection ExternalLinks { get; } = new ExternalLinkCollection();
         public WebExtensionCollection WebExtensions { get; } = new WebExtensionCollection();
-        public WebExtensionTaskPaneCollection WebExtensionTaskPanes { get; } = new WebExtensionTaskPaneCollection();
 
         public int Add() => Add(SheetType.Worksheet);
         public int Add(SheetType type)
@@ -51,13 +50,6 @@ namespace Aspose.Cells
         {
             var ws = new Worksheet(_book, _book.X.AddWorksheet(name));
             _sheets.Add(ws);
-            return ws;
-        }
-
-        public Worksheet Insert(int index, SheetType type, string name)
-        {
-            var ws = new Worksheet(_book, _book.X.AddWorksheet(name, index + 1));
-            _sheets.Insert(index, ws);
             return ws;
         }
 
@@ -93,10 +85,7 @@ namespace Aspose.Cells
             if (ws != null) RemoveAt(ws.Index);
         }
 
-        public void Clear() { while (_sheets.Count > 0) RemoveAt(0); }
-
         public Range[] GetNamedRanges() => _book.X.DefinedNames.Select(n => RangeOf(n)).Where(r => r != null).ToArray();
-        public Range[] GetNamedRangesAndTables() => GetNamedRanges();
 
         public Range GetRangeByName(string name) => GetRangeByName(name, -1, false);
         public Range GetRangeByName(string name, int sheetIndex, bool includeTable)
@@ -144,7 +133,6 @@ namespace Aspose.Cells
         public CustomPropertyCollection CustomProperties { get; } = new CustomPropertyCollection();
         public ChartCollection Charts { get; } = new ChartCollection();
         public PictureCollection Pictures { get; }
-        public ShapeCollection Shapes { get; } = new ShapeCollection();
         public TextBoxCollection TextBoxes { get; } = new TextBoxCollection();
         public CommentCollection Comments { get; }
         public ListObjectCollection ListObjects { get; }
@@ -152,9 +140,6 @@ namespace Aspose.Cells
         public ConditionalFormattingCollection ConditionalFormattings { get; }
         public HorizontalPageBreakCollection HorizontalPageBreaks { get; }
         public VerticalPageBreakCollection VerticalPageBreaks { get; }
-        public HyperlinkCollection Hyperlinks { get; } = new HyperlinkCollection();
-        public ValidationCollection Validations { get; } = new ValidationCollection();
-        public WorksheetViewCollection Views { get; } = new WorksheetViewCollection();
         public string CodeName { get; set; }
         public string UniqueId { get; } = Guid.NewGuid().ToString();
         public SheetType Type => SheetType.Worksheet;
@@ -181,7 +166,6 @@ namespace Aspose.Cells
         {
             get => Workbook.Worksheets.IndexOf(this);
         }
-        public void MoveTo(int index) => Workbook.Worksheets.Move(this, index);
 
         public bool IsVisible
         {
@@ -194,8 +178,6 @@ namespace Aspose.Cells
             set => X.Visibility = (XLWorksheetVisibility)(int)value;
         }
         public bool IsSelected { get => X.TabSelected; set => X.TabSelected = value; }
-        public bool IsGridlinesVisible { get => X.ShowGridLines; set => X.ShowGridLines = value; }
-        public bool IsRowColumnHeadersVisible { get => X.ShowRowColHeaders; set => X.ShowRowColHeaders = value; }
         public int Zoom { get => X.SheetView.ZoomScale; set => X.SheetView.ZoomScale = value; }
         public System.Drawing.Color TabColor
         {
@@ -236,28 +218,13 @@ namespace Aspose.Cells
 
         public void CalculateFormula(CalculationOptions options, bool recursive) => new Evaluator(Workbook, options).CalculateAll(this);
         public void AutoFitColumns() => X.Columns().AdjustToContents();
-        public void AutoFitColumns(int first, int last) => X.Columns(first + 1, last + 1).AdjustToContents();
-        public void AutoFitColumns(AutoFitterOptions options) => AutoFitColumns();
         public void AutoFitColumn(int col) => X.Column(col + 1).AdjustToContents();
-        public void AutoFitColumn(int col, int firstRow, int lastRow) => X.Column(col + 1).AdjustToContents(firstRow + 1, lastRow + 1);
         public void AutoFitRows() => X.Rows().AdjustToContents();
-        public void AutoFitRows(AutoFitterOptions options) => AutoFitRows();
-        public void AutoFitRows(bool onlyAuto) => AutoFitRows();
         public void AutoFitRows(int startRow, int endRow) => X.Rows(startRow + 1, endRow + 1).AdjustToContents();
         public void AutoFitRow(int row) => X.Row(row + 1).AdjustToContents();
-        public void AutoFitRow(int row, int firstCol, int lastCol) => X.Row(row + 1).AdjustToContents(firstCol + 1, lastCol + 1);
 
-        public void RemoveAutoFilter() => X.AutoFilter.Clear();
-        public void FreezePanes(int row, int column, int freezedRows, int freezedColumns) { X.SheetView.FreezeRows(freezedRows); X.SheetView.FreezeColumns(freezedColumns); }
-        public void UnFreezePanes() { X.SheetView.FreezeRows(0); X.SheetView.FreezeColumns(0); }
-        public void ClearComments() { }
-        public void Protect(ProtectionType type) { }
-        public void Unprotect() { }
-        public bool IsProtected => X.IsProtected;
         public override string ToString() => Name;
     }
-
-    public enum ProtectionType { All, Contents, Objects, Scenarios, Structure, Windows, None }
 
     public class AutoFitterOptions
     {
@@ -266,13 +233,6 @@ namespace Aspose.Cells
         public bool IgnoreHidden { get; set; }
     }
 
-    public class WorksheetView { public int Zoom { get; set; } public bool DisplayZeros { get; set; } = true; }
-    public class WorksheetViewCollection : List<WorksheetView> { }
-    public class Hyperlink { public string Address { get; set; } public string TextToDisplay { get; set; } public CellArea Area { get; set; } }
-    public class HyperlinkCollection : List<Hyperlink> { }
-    public class Validation { public string Formula1 { get; set; } public ValidationType Type { get; set; } public List<CellArea> Areas { get; } = new(); }
-    public enum ValidationType { AnyValue, WholeNumber, Decimal, List, Date, Time, TextLength, Custom }
-    public class ValidationCollection : List<Validation> { }
     /// <summary>The sheet's conditional formats (ClosedXML keeps them), each with the areas it covers.</summary>
     public class ConditionalFormattingCollection : IEnumerable<FormatConditionCollection>
     {
@@ -315,16 +275,12 @@ namespace Aspose.Cells
         public int Count => All().Count;
         public Comment this[int index] => All()[index];
         public Comment this[string cellName] => All().FirstOrDefault(c => c.CellName == cellName);
-        public Comment this[int row, int column] => this[CellsHelper.CellIndexToName(row, column)];
         public int Add(int row, int column)
         {
             var cell = _ws.X.Cell(row + 1, column + 1);
             if (!cell.HasComment) cell.CreateComment();
             return All().FindIndex(c => c.CellName == CellsHelper.CellIndexToName(row, column));
         }
-        public int Add(string cellName) { CellsHelper.CellNameToIndex(cellName, out var r, out var c); return Add(r, c); }
-        public void RemoveAt(string cellName) { var c = this[cellName]; c?.X.Clear(XLClearOptions.Comments); }
-        public void Clear() { foreach (var c in All()) c.X.Clear(XLClearOptions.Comments); }
         public IEnumerator<Comment> GetEnumerator() => All().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -333,20 +289,15 @@ namespace Aspose.Cells
         internal readonly IXLCell X;
         internal Comment(IXLCell x) { X = x; }
         public string CellName => X.Address.ToStringRelative();
-        public int Row => X.Address.RowNumber - 1;
-        public int Column => X.Address.ColumnNumber - 1;
         public string Note { get => X.GetComment().Text; set { var c = X.GetComment(); c.ClearText(); c.AddText(value ?? ""); } }
         public string Author { get => X.GetComment().Author; set => X.GetComment().Author = value; }
         public bool AutoSize { get => X.GetComment().Style.Alignment.AutomaticSize; set => X.GetComment().Style.Alignment.AutomaticSize = value; }
-        public bool IsVisible { get => X.GetComment().Visible; set => X.GetComment().Visible = value; }
         public Drawing.CommentShape CommentShape => new Drawing.CommentShape();
     }
 
     public class ExternalLink { public string DataSource { get; set; } public bool IsReferred { get; set; } }
     public class ExternalLinkCollection : List<ExternalLink>
     {
-        public void Clear(bool updateReferencesAsLocal) => Clear();
-        public void RemoveAt(int index, bool updateReferencesAsLocal) => RemoveAt(index);
     }
 
     public class HorizontalPageBreakCollection : IEnumerable<HorizontalPageBreak>
@@ -408,7 +359,6 @@ namespace Aspose.Cells
         public string FullText => SheetIndex < 0 ? _x.Name : _book.Worksheets[SheetIndex].Name + "!" + _x.Name;
         public int SheetIndex { get; }
         public bool IsVisible { get => _x.Visible; set => _x.Visible = value; }
-        public string Comment { get => _x.Comment; set => _x.Comment = value; }
         public string RefersTo
         {
             get => "=" + _x.RefersTo;
@@ -420,14 +370,7 @@ namespace Aspose.Cells
                 scope.Add(name, value.TrimStart('='));
             }
         }
-        public bool IsReferred => true;
         public Range GetRange() => _book.Worksheets.RangeOf(_x);
-        public Range GetRange(int sheetIndex, int row, int column) => GetRange();
-        public ReferredArea[] GetReferredAreas(bool recalculate)
-        {
-            var r = GetRange();
-            return r == null ? null : new[] { new ReferredArea(r) };
-        }
         public override string ToString() => FullText;
     }
 }
