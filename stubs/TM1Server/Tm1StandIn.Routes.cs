@@ -51,6 +51,8 @@ public sealed partial class Tm1StandIn
         switch (s[1].Name)
         {
             case "Dimensions": return Ok(List(cube.Dimensions.Select(d => new JObject { ["Name"] = _model.Dimension(d).Name })));
+            // The measures dimension is the cube's last one.
+            case "MeasuresDimension": return Ok(new JObject { ["Name"] = cube.Dimensions.Last() });
             case "Views" when s[1].Key == null:
                 return Ok(List(_model.Views.Where(v => Model.Same(v.Cube, cube.Name)).Select(v => new JObject { ["Name"] = v.Name })));
             case "Views":
@@ -145,9 +147,10 @@ public sealed partial class Tm1StandIn
     {
         if (string.IsNullOrEmpty(filter)) return elements;
         var m = Regex.Match(filter, @"^Index eq (?<i>\d+)$");
-        if (!m.Success) throw new BadRequest($"Filter '{filter}' is not supported.");
-        int index = int.Parse(m.Groups["i"].Value);
-        return elements.Where(e => dim.IndexOf(e) == index);
+        if (m.Success) return elements.Where(e => dim.IndexOf(e) == int.Parse(m.Groups["i"].Value));
+        m = Regex.Match(filter, @"^Type eq\s+ibm\.tm1\.api\.v1\.ElementType'(?<t>\w+)'$");
+        if (m.Success) return elements.Where(e => TypeOf(dim, e) == m.Groups["t"].Value);
+        throw new BadRequest($"Filter '{filter}' is not supported.");
     }
 
     private JObject HierarchyJson(DimensionDef dim) => new()
@@ -188,7 +191,7 @@ public sealed partial class Tm1StandIn
         public List<List<(DimensionDef Dim, ElementDef Element)>> Cells = new();
     }
 
-    private static readonly Regex MdxRegex = new(@"^\s*select\s*\{(?<a0>.*)\}\s*on\s*(0|columns)\s*(,\s*\{(?<a1>.*)\}\s*on\s*(1|rows)\s*)?from\s*\[(?<cube>(?:[^\]]|\]\])+)\]\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static readonly Regex MdxRegex = new(@"^\s*select\s+(?<i0>tm1ignore_badtuples\s+)?\{(?<a0>.*?)\}\s*on\s*(0|columns)\s*(,\s*(?<i1>tm1ignore_badtuples\s+)?\{(?<a1>.*?)\}\s*on\s*(1|rows)\s*)?from\s*\[(?<cube>(?:[^\]]|\]\])+)\]\s*(where\s*\((?<where>[^()]*)\))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex MemberRegex = new(@"\[(?<d>(?:[^\]]|\]\])+)\]\.\[(?<h>(?:[^\]]|\]\])+)\]\.\[(?<e>(?:[^\]]|\]\])+)\]");
 
     private Result ExecuteMdx(string mdx)
@@ -197,27 +200,42 @@ public sealed partial class Tm1StandIn
         if (!m.Success) throw new BadRequest($"MDX form not supported: {mdx}");
         var cube = _model.Cube(m.Groups["cube"].Value.Replace("]]", "]")) ?? throw new NotFound($"Cube '{m.Groups["cube"].Value}' not found.");
         var cellset = new Cellset { Cube = cube };
-        foreach (var axis in new[] { m.Groups["a0"], m.Groups["a1"] }.Where(g => g.Success))
+        // An axis set lists tuples, each in parentheses or a single member; with tm1ignore_badtuples
+        // a tuple naming an unknown element is left out instead of failing the query.
+        List<List<(DimensionDef, ElementDef)>> Tuples(string set, bool ignoreBad)
         {
             var tuples = new List<List<(DimensionDef, ElementDef)>>();
-            foreach (Match t in Regex.Matches(axis.Value, @"\((?<t>[^()]*)\)|(?<t>\[[^(){}]*\])"))
+            foreach (Match t in Regex.Matches(set, @"\((?<t>[^()]*)\)|(?<t>\[[^(){},]*\])"))
             {
-                var tuple = new List<(DimensionDef, ElementDef)>();
-                foreach (Match mm in MemberRegex.Matches(t.Groups["t"].Value))
-                {
-                    var dim = _model.Dimension(mm.Groups["d"].Value.Replace("]]", "]")) ?? throw new NotFound($"Dimension '{mm.Groups["d"].Value}' not found.");
-                    var el = dim.Element(mm.Groups["e"].Value.Replace("]]", "]")) ?? throw new NotFound($"Element '{mm.Groups["e"].Value}' not found in '{dim.Name}'.");
-                    tuple.Add((dim, el));
-                }
-                tuples.Add(tuple);
+                var tuple = Members(t.Groups["t"].Value, ignoreBad);
+                if (tuple != null) tuples.Add(tuple);
             }
-            cellset.Axes.Add(tuples);
+            return tuples;
         }
-        // Cells run with axis 0 fastest.
+        List<(DimensionDef, ElementDef)> Members(string text, bool ignoreBad)
+        {
+            var tuple = new List<(DimensionDef, ElementDef)>();
+            foreach (Match mm in MemberRegex.Matches(text))
+            {
+                var dim = _model.Dimension(mm.Groups["d"].Value.Replace("]]", "]"));
+                var el = dim?.Element(mm.Groups["e"].Value.Replace("]]", "]"));
+                if (el == null)
+                {
+                    if (ignoreBad) return null;
+                    throw new NotFound(dim == null ? $"Dimension '{mm.Groups["d"].Value}' not found." : $"Element '{mm.Groups["e"].Value}' not found in '{dim.Name}'.");
+                }
+                tuple.Add((dim, el));
+            }
+            return tuple;
+        }
+        cellset.Axes.Add(Tuples(m.Groups["a0"].Value, m.Groups["i0"].Success));
+        if (m.Groups["a1"].Success) cellset.Axes.Add(Tuples(m.Groups["a1"].Value, m.Groups["i1"].Success));
+        var slicer = m.Groups["where"].Success ? Members(m.Groups["where"].Value, false) : new List<(DimensionDef, ElementDef)>();
+        // Cells run with axis 0 fastest; the slicer's members belong to every cell.
         var rows = cellset.Axes.Count > 1 ? cellset.Axes[1] : new List<List<(DimensionDef, ElementDef)>> { new() };
         foreach (var row in rows)
             foreach (var col in cellset.Axes[0])
-                cellset.Cells.Add(row.Concat(col).ToList());
+                cellset.Cells.Add(slicer.Concat(row).Concat(col).ToList());
         if (cellset.Cells.Any(c => c.Count != cube.Dimensions.Count)) throw new BadRequest("Every cell must name one element of each dimension of the cube.");
         var id = Guid.NewGuid().ToString("N");
         _cellsets[id] = cellset;
@@ -361,7 +379,6 @@ public sealed partial class Tm1StandIn
     {
         var values = process.Parameters.ToDictionary(p => p.Name, p => given.TryGetValue(p.Name, out var v) ? v : p.Value, StringComparer.OrdinalIgnoreCase);
         string Fill(string text) => Regex.Replace(text, "%(?<p>[^%]+)%", m => values.GetValueOrDefault(m.Groups["p"].Value, m.Value));
-        lock (_lock) ProcessRuns.Add(process.Name + "(" + string.Join(",", values.Select(v => v.Key + "=" + v.Value)) + ")");
         if (process.Writes != null)
         {
             var cube = _model.Cube(process.Writes.Cube) ?? throw new BadRequest($"Process '{process.Name}' writes to an unknown cube.");

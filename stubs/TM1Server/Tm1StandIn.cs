@@ -29,8 +29,6 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
 
     public Uri BaseAddress { get; private set; }
     public int Port => BaseAddress.Port;
-    /// <summary>Every process run, in order: the process name and its parameters.</summary>
-    public List<string> ProcessRuns { get; } = new();
 
     private Tm1StandIn(WebApplication app, Model model)
     {

@@ -41,7 +41,8 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(Units("France") + Units("Germany") + Units("USA"), world);
 
         sales.SetValues(new List<Tuple<List<string>, object>> { new(new List<string> { "France", "Price" }, 7.5) });
-        Assert.Equal(7.5, sales.GetValue(new List<string> { "France", "Price" }).Value);
+        var values = sales.GetValues(new List<List<string>> { new() { "France", "Price" }, new() { "France", "Note" } });
+        Assert.Equal(new object[] { 7.5, "ok" }, values.Select(v => v.Value));
 
         var cellset = server.Cellsets.AddCellset("select {([Measure].[Measure].[Units]),([Measure].[Measure].[Note])} on 0, {([Region].[Region].[France])} on 1 from [Sales]");
         Assert.Equal(new object[] { 10.0, "ok" }, cellset.Cells.Select(c => c.Value));
