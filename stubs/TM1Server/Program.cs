@@ -15,8 +15,6 @@ public static class Program
         }
         await using var server = await Tm1StandIn.StartAsync(model, port);
         Console.WriteLine($"TM1 stand-in listening on {server.BaseAddress} (model {model}); Ctrl+C stops it.");
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-        await stop.Task;
+        await server.WaitForShutdownAsync();
     }
 }
