@@ -25,26 +25,26 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     JObject responseJson = JObject.Parse(ResponseContent);
 
                     ParsedResponseValue = new ServerConfiguration(
-                                               StringConversion.ToStringValue(responseJson["AdminHost"]),
-                                          StringConversion.ToStringValue(responseJson["ProductVersion"]),
-                                              PrimitiveConversion.ToUintValue  (responseJson["PortNumber"]),
-                                       PrimitiveConversion.ToUintValue  (responseJson["ClientMessagePortNumber"]),
-                                          PrimitiveConversion.ToUintValue  (responseJson["HTTPPortNumber"]),
-                                            EnumConversion.ToAuthenticationType   (responseJson["SecurityMode"]),
-                                  PrimitiveConversion.ToBoolValue  (responseJson["IntegratedSecurityMode"]),
-                                    StringConversion.ToStringValue(responseJson["ServicePrincipalName"]),
-                                     StringConversion.ToStringValue(responseJson["SecurityPackageName"]),
-                                            StringConversion.ToStringValue(responseJson["ServerCAMURI"]),
-                                            new List<string> { StringConversion.ToStringValue(responseJson["ClientCAMURI"]) },
-                                               StringConversion.ToStringValue(responseJson["WebCAMURI"]),
-                                   PrimitiveConversion.ToUintValue  (responseJson["ClientPingCAMPassport"]),
-                                 PrimitiveConversion.ToBoolValue  (responseJson["AllowSeparateNandCRules"]),
-                                    StringConversion.ToStringValue(responseJson["DistributedOutputDir"]),
-                                       PrimitiveConversion.ToBoolValue  (responseJson["DisableSandboxing"]),
-                                              PrimitiveConversion.ToBoolValue  (responseJson["JobQueuing"]),
-                         PrimitiveConversion.ToBoolValue(responseJson["ForceReevaluationOfFeedersForFedCellsOnDataChange"]),
-                                       StringConversion.ToStringValue(responseJson["DataBaseDirectory"]),
-                                   PrimitiveConversion.ToBoolValue  (responseJson["UnicodeUpperLowerCase"])
+                        StringConversion.ToStringValue(responseJson["AdminHost"]),
+                        StringConversion.ToStringValue(responseJson["ProductVersion"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["PortNumber"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["ClientMessagePortNumber"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["HTTPPortNumber"]),
+                        EnumConversion.ToAuthenticationType   (responseJson["SecurityMode"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["IntegratedSecurityMode"]),
+                        StringConversion.ToStringValue(responseJson["ServicePrincipalName"]),
+                        StringConversion.ToStringValue(responseJson["SecurityPackageName"]),
+                        StringConversion.ToStringValue(responseJson["ServerCAMURI"]),
+                        new List<string> { StringConversion.ToStringValue(responseJson["ClientCAMURI"]) },
+                        StringConversion.ToStringValue(responseJson["WebCAMURI"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["ClientPingCAMPassport"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["AllowSeparateNandCRules"]),
+                        StringConversion.ToStringValue(responseJson["DistributedOutputDir"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["DisableSandboxing"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["JobQueuing"]),
+                        PrimitiveConversion.ToBoolValue(responseJson["ForceReevaluationOfFeedersForFedCellsOnDataChange"]),
+                        StringConversion.ToStringValue(responseJson["DataBaseDirectory"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["UnicodeUpperLowerCase"])
                     );
                 }
                 catch (Exception parseEx) { ResponseParseException = parseEx; }

@@ -23,17 +23,17 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     JObject responseJson = JObject.Parse(ResponseContent);
 
                     ParsedResponseValue = new RESTServerProperties(
-                                 StringConversion.ToStringValue(responseJson["ProductVersion"]),
-                              StringConversion.ToStringValue(responseJson["Name"]),
-                              PrimitiveConversion.ToUintValue  (responseJson["PortNumber"]),
-                               PrimitiveConversion.ToUintValue  (responseJson["ClientMessagePortNumber"]),
-                                  PrimitiveConversion.ToUintValue  (responseJson["HTTPPortNumber"]),
-                                        PrimitiveConversion.ToBoolValue  (responseJson["UsingSSL"]),
-                             StringConversion.ToStringValue(responseJson["SecurityPackageName"]),
-                            StringConversion.ToStringValue(responseJson["ServicePrincipalName"]),
-                                    EnumConversion.ToAuthenticationType   (responseJson["IntegratedSecurityMode"]),
-                                    StringConversion.ToStringValue(responseJson["ClientCAMURI"]),
-                           PrimitiveConversion.ToUintValue  (responseJson["ClientPingCAMPassport"])
+                        StringConversion.ToStringValue(responseJson["ProductVersion"]),
+                        StringConversion.ToStringValue(responseJson["Name"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["PortNumber"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["ClientMessagePortNumber"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["HTTPPortNumber"]),
+                        PrimitiveConversion.ToBoolValue  (responseJson["UsingSSL"]),
+                        StringConversion.ToStringValue(responseJson["SecurityPackageName"]),
+                        StringConversion.ToStringValue(responseJson["ServicePrincipalName"]),
+                        EnumConversion.ToAuthenticationType   (responseJson["IntegratedSecurityMode"]),
+                        StringConversion.ToStringValue(responseJson["ClientCAMURI"]),
+                        PrimitiveConversion.ToUintValue  (responseJson["ClientPingCAMPassport"])
                     );
                 }
                 catch (Exception parseEx) { ResponseParseException = parseEx; }

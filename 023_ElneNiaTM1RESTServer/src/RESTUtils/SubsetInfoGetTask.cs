@@ -39,14 +39,14 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         }
                         
                         ParsedResponseValue = new Subset(
-                                  StringConversion.ToStringValue(responseJson["Name"]),
-                                  StringConversion.ToStringValue(responseJson["UniqueName"]),
-                                 StringConversion.ToStringValue(responseJson["Alias"]),
-                                  StringConversion.ToStringValue(responseJson["Expression"]),
-                                        RESTQuery.Contains(@"/PrivateSubsets(") ? SubsetType.Private : SubsetType.Public,
-                               RESTQuery.Contains(@"ExpandAbove") && PrimitiveConversion.ToBoolValue(responseJson["ExpandAbove"]),
-                                       count,
-                               subsetElementList
+                            StringConversion.ToStringValue(responseJson["Name"]),
+                            StringConversion.ToStringValue(responseJson["UniqueName"]),
+                            StringConversion.ToStringValue(responseJson["Alias"]),
+                            StringConversion.ToStringValue(responseJson["Expression"]),
+                            RESTQuery.Contains(@"/PrivateSubsets(") ? SubsetType.Private : SubsetType.Public,
+                            RESTQuery.Contains(@"ExpandAbove") && PrimitiveConversion.ToBoolValue(responseJson["ExpandAbove"]),
+                            count,
+                            subsetElementList
                         );
                     }
                 }

@@ -28,22 +28,22 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         // One malformed thread makes the whole list fail and stay null, since the
                         // error is caught outside the loop.
                         parsedValues.AddRange(responseJsonChildren.Select(thread => new ServerThread(
-                                 PrimitiveConversion.ToUlongValue  (thread["ID"]),
-                               PrimitiveConversion.ToUlongValue  (thread["Session"].HasValues ? thread["Session"]["ID"] : 0),
-                                     EnumConversion.ToThreadType(thread["Type"]),
-                                  StringConversion.ToStringValue(thread["Name"]),
-                                     StringConversion.ToStringValue(thread["Context"]),
-                                    EnumConversion.ToThreadState       (thread["State"]),
-                              StringConversion.ToStringValue(thread["State"]),
-                                    StringConversion.ToStringValue(thread["Function"]),
-                                  StringConversion.ToStringValue(thread["ObjectType"]),
-                                  StringConversion.ToStringValue(thread["ObjectName"]),
-                                   PrimitiveConversion.ToUintValue   (thread["RLocks"]),
-                                  PrimitiveConversion.ToUintValue   (thread["IXLocks"]),
-                                   PrimitiveConversion.ToUintValue   (thread["WLocks"]),
-                                 DateConversion.ToTimespanValue (thread["ElapsedTime"]),
-                                    DateConversion.ToTimespanValue (thread["WaitTime"]),
-                                        StringConversion.ToStringValue(thread["Info"])
+                            PrimitiveConversion.ToUlongValue  (thread["ID"]),
+                            PrimitiveConversion.ToUlongValue  (thread["Session"].HasValues ? thread["Session"]["ID"] : 0),
+                            EnumConversion.ToThreadType(thread["Type"]),
+                            StringConversion.ToStringValue(thread["Name"]),
+                            StringConversion.ToStringValue(thread["Context"]),
+                            EnumConversion.ToThreadState       (thread["State"]),
+                            StringConversion.ToStringValue(thread["State"]),
+                            StringConversion.ToStringValue(thread["Function"]),
+                            StringConversion.ToStringValue(thread["ObjectType"]),
+                            StringConversion.ToStringValue(thread["ObjectName"]),
+                            PrimitiveConversion.ToUintValue   (thread["RLocks"]),
+                            PrimitiveConversion.ToUintValue   (thread["IXLocks"]),
+                            PrimitiveConversion.ToUintValue   (thread["WLocks"]),
+                            DateConversion.ToTimespanValue (thread["ElapsedTime"]),
+                            DateConversion.ToTimespanValue (thread["WaitTime"]),
+                            StringConversion.ToStringValue(thread["Info"])
                         )));
 
                         ParsedResponseValue = parsedValues;
