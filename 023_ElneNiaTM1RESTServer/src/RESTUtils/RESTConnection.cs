@@ -167,7 +167,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     //return nothing if the connection is not available or supported
                     if (_properties == null && Available && IsSupported && !IsStoppedOrStarting)
                     {
-                        var task = RESTFactory.RunSingleGetQuery<ServerPropertiesGetTask>(this, new CancellationToken(), "Properties", "Server", RESTCallPreflightCheckLevel.CheckConnectionOnly, includeResponseHeaders: true).ConfigureAwait(false).GetAwaiter().GetResult();
+                        var task = RESTFactory.RunSingleGetQuery<ServerPropertiesGetTask>(this, new CancellationToken(), "Properties", "Server", RESTCallPreflightCheckLevel.CheckConnectionOnly).ConfigureAwait(false).GetAwaiter().GetResult();
 
                         if (task != null && task.ValidateTask())
                         {

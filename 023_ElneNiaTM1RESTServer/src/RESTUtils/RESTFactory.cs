@@ -24,7 +24,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         /// The preflight level chooses between no check, a state check only, and a check that also
         /// retests the connection and authentication before the request is sent.
         /// </summary>
-        public static async Task<T> RunSingleGetQuery<T>(RESTConnection connection, CancellationToken cancel, string id, string query, RESTCallPreflightCheckLevel preflightCheckLevel = RESTCallPreflightCheckLevel.CheckConnectionAndAuth, bool sendAsync = false, bool disableETags = true, bool includeResponseHeaders = false) where T : IRESTGetTask, new()
+        public static async Task<T> RunSingleGetQuery<T>(RESTConnection connection, CancellationToken cancel, string id, string query, RESTCallPreflightCheckLevel preflightCheckLevel = RESTCallPreflightCheckLevel.CheckConnectionAndAuth, bool sendAsync = false, bool disableETags = true) where T : IRESTGetTask, new()
         {
             var task = new T()
             {
