@@ -13,6 +13,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.True(server.Connected);
         Assert.Equal(new[] { "Sales" }, server.GetCubeList());
         Assert.Equal(new[] { "Region", "Measure" }, server.GetCubeDimensionList("Sales"));
+        Assert.Equal(new[] { "Region", "Measure" }, server.Dimensions.Select(d => d.Name));
         Assert.True(server.Dimensions.Exists("region"));
     }
 
