@@ -86,6 +86,12 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
                 ctx.Response.Headers.WWWAuthenticate = "Basic realm=\"TM1\"";
                 result = Error(401, "278", "Login failed.");
             }
+            else if (ctx.Request.Method == "POST" && ctx.Request.Path.Value == "/api/v1/ActiveSession/tm1.Close")
+            {
+                // Logging out ends the session that the cookie names.
+                if (ctx.Request.Cookies.TryGetValue("TM1SessionId", out var sid)) _sessions.TryRemove(sid, out _);
+                result = NoContent();
+            }
             else
             {
                 var segments = Segments(ctx.Request.Path.Value.Substring("/api/v1/".Length));
