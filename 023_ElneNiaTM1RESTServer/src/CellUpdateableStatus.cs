@@ -1,14 +1,13 @@
 namespace ElneNia.TM1.REST.Server;
 
 /// <summary>
-///     Whether a cell can be written; the values are the server's Updateable codes.
+///     The server's Updateable flags of a cell: each set flag is a reason the cell can not be
+///     written, so 0 is a writable cell (see Cell.IsUpdateSupported).
 /// </summary>
+[Flags]
 public enum CellUpdateableStatus
 {
-    Unknown = -10,
-    ReadOnly = 0,
-    Updateable = 1,
-    RuleDerived = 2,
-    VirtualLeaf = 3,
-    LeafInRuleDerivedSliceset = 4
+    Updateable = 0,
+    ReadOnly = 1,
+    RuleDerived = 2
 }

@@ -267,7 +267,8 @@ public sealed partial class Tm1StandIn
                 {
                     ["Ordinal"] = i,
                     ["Value"] = JToken.FromObject(Value(cs.Cube, c) ?? JValue.CreateNull()),
-                    ["Updateable"] = consolidated ? 0 : 1,
+                    // Updateable flags: 0 writable, 1 read-only (a consolidation is not written).
+                    ["Updateable"] = consolidated ? 1 : 0,
                     ["Consolidated"] = consolidated,
                     ["RuleDerived"] = false,
                     ["Members"] = new JArray(c.Select(MemberJson))

@@ -42,6 +42,9 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(Units("France") + Units("Germany") + Units("USA"), world);
 
         sales.SetValues(new List<Tuple<List<string>, object>> { new(new List<string> { "France", "Price" }, 7.5) });
+        var options = new CellRequestOptions { UpdateableStatus = true, ConsolidatedStatus = true, RuleDerivedStatus = true };
+        Assert.True(sales.GetValue(new List<string> { "France", "Price" }, options: options).IsUpdateSupported());
+        Assert.False(sales.GetValue(new List<string> { "Europe", "Price" }, options: options).IsUpdateSupported());
         var values = sales.GetValues(new List<List<string>> { new() { "France", "Price" }, new() { "France", "Note" } });
         Assert.Equal(new object[] { 7.5, "ok" }, values.Select(v => v.Value));
 
