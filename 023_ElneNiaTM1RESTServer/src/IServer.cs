@@ -809,12 +809,11 @@ public interface IServer
     string ELCOMP(string dimensionName, string elementName, int index);
 
     /// <summary>
-    ///     Retrieves the total number of characters (including commas) in the names of all of its component elements. Commas
-    ///     are used to separate the component elements.
+    ///     Retrieves the number of components (children) of an element; 0 for an element that is not consolidated.
     /// </summary>
     /// <param name="dimensionName">The dimension name from which to retrieve the element component(s).</param>
     /// <param name="elementName">The element name for which to retrieve the component(s).</param>
-    /// <returns>The total number of characters (including commas) in the names of all the component elements.</returns>
+    /// <returns>The number of the element's components.</returns>
     int ELCOMPN(string dimensionName, string elementName);
 
     /// <summary>
@@ -858,12 +857,11 @@ public interface IServer
     int ELISPAR_and_ELISCOMP(string dimensionName, string elementName, string parentName);
 
     /// <summary>
-    ///     Retrieves the total number of characters (including separator characters) of the names of all element parents.
-    ///     Commas are used to separate the element parents.
+    ///     Retrieves the number of characters in the name of an element (0 when the element does not exist).
     /// </summary>
-    /// <param name="dimensionName">The dimension name from which to retrieve the element's parent(s).</param>
-    /// <param name="elementName">The element name for which to retrieve the parent(s).</param>
-    /// <returns>The total number of characters (including commas) in the names of all the parents.</returns>
+    /// <param name="dimensionName">The dimension name in which the element resides.</param>
+    /// <param name="elementName">The element name whose length to retrieve.</param>
+    /// <returns>The number of characters in the element's name.</returns>
     int ELSLEN(string dimensionName, string elementName);
 
     /// <summary>

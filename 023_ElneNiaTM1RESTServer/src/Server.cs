@@ -2620,6 +2620,13 @@ namespace ElneNia.TM1.REST.Server
 
     public string DTYPE(string dimensionName, string elementName)
     {
+      // On "}ElementAttributes_<dimension>" the element is an attribute of that dimension: AA, AN or AS.
+      const string attributesPrefix = "}ElementAttributes_";
+      if (dimensionName.Length > attributesPrefix.Length && dimensionName.StartsWith(attributesPrefix, StringComparison.OrdinalIgnoreCase))
+      {
+        var attribute = Dimensions.GetElementAttributeDefinitions(dimensionName.Substring(attributesPrefix.Length)).FirstOrDefault(a => SameName(a.Name, elementName));
+        return attribute == null ? "" : attribute.Type == AttributeType.Alias ? "AA" : attribute.Type == AttributeType.Numeric ? "AN" : "AS";
+      }
       var element = FindElement(GetDimensionElements(dimensionName), elementName);
       return element == null ? "" : element.Type == ElementType.Consolidated ? "C" : element.Type == ElementType.String ? "S" : "N";
     }
@@ -2659,7 +2666,7 @@ namespace ElneNia.TM1.REST.Server
 
     public int ELSLEN(string dimensionName, string elementName)
     {
-      return string.Join(",", GetElementParentNames(dimensionName, elementName)).Length;
+      return FindElement(GetDimensionElements(dimensionName), elementName)?.Name.Length ?? 0;
     }
 
     public int SUBSIZ(string dimensionName, string subsetName)

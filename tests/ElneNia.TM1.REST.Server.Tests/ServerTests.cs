@@ -75,6 +75,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(0, server.DIMIX("Region", "Spain"));
         Assert.Equal("C", server.DTYPE("Region", "Europe"));
         Assert.Equal("S", server.DTYPE("Measure", "Note"));
+        Assert.Equal("AS", server.DTYPE("}ElementAttributes_Region", "Currency"));
         Assert.Equal("Germany", server.ELCOMP("Region", "Europe", 2));
         Assert.Equal("", server.ELCOMP("Region", "Europe", 3));
         Assert.Equal(2, server.ELCOMPN("Region", "World"));
@@ -83,7 +84,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(1, server.ELPARPN("Region", "France"));
         Assert.Equal(1, server.ELISPAR_and_ELISCOMP("Region", "France", "Europe"));
         Assert.Equal(0, server.ELISPAR_and_ELISCOMP("Region", "USA", "Europe"));
-        Assert.Equal("Europe".Length, server.ELSLEN("Region", "Germany"));
+        Assert.Equal(7, server.ELSLEN("Region", "Germany"));
         Assert.Equal(2, server.SUBSIZ("Region", "Europe"));
         Assert.Equal("USA", server.GetElementAtIndex("Region", 5));
     }
