@@ -2671,6 +2671,12 @@ namespace ElneNia.TM1.REST.Server
 
     public int SUBSIZ(string dimensionName, string subsetName)
     {
+      // No subset, or "All", is the whole dimension, as for GetSubsetElementByElementIndex.
+      var normalizedSubsetName = StringHelperFunctions.StripSpacesFromString(subsetName ?? "").ToLowerInvariant();
+      if (normalizedSubsetName == "" || normalizedSubsetName == "all")
+      {
+        return DIMSIZ(dimensionName);
+      }
       return Dimensions.GetSubsetInfoWithElementList(dimensionName, dimensionName, subsetName)?.ElementList?.Count ?? 0;
     }
 

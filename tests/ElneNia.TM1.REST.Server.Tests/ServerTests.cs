@@ -86,6 +86,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(0, server.ELISPAR_and_ELISCOMP("Region", "USA", "Europe"));
         Assert.Equal(7, server.ELSLEN("Region", "Germany"));
         Assert.Equal(2, server.SUBSIZ("Region", "Europe"));
+        Assert.Equal(5, server.SUBSIZ("Region", "All"));
         Assert.Equal("USA", server.GetElementAtIndex("Region", 5));
     }
 
