@@ -1,8 +1,8 @@
 namespace ElneNia.TM1.REST.Server.RESTUtils;
 
 /// <summary>
-///     A REST request run through an HTTP GET against the server; disposing it drops the response.
+///     A REST request run through an HTTP GET against the server.
 /// </summary>
-internal interface IRESTGetTask : IRESTTask, IPreferAsyncAware, IDisposable
+internal interface IRESTGetTask : IRESTTask, IPreferAsyncAware
 {
 }
