@@ -38,12 +38,12 @@ namespace Aspose.Cells
 
         internal Evaluator(Workbook book, CalculationOptions options) { _book = book; _options = options ?? new CalculationOptions(); }
 
-        internal void CalculateAll(Worksheet only)
+        internal void CalculateAll(Worksheet only, bool arrayFormulasOnly = false)
         {
             foreach (var ws in _book.Worksheets)
             {
                 if (only != null && ws != only) continue;
-                foreach (var x in ws.X.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula).ToList())
+                foreach (var x in ws.X.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && (!arrayFormulasOnly || c.HasArrayFormula)).ToList())
                     Calc(ws, x.Address.RowNumber - 1, x.Address.ColumnNumber - 1);
             }
         }

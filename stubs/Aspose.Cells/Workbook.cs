@@ -70,9 +70,10 @@ namespace Aspose.Cells
 
         public void CalculateFormula() => CalculateFormula(new CalculationOptions());
         public void CalculateFormula(CalculationOptions options) => new Evaluator(this, options).CalculateAll(null);
+        /// <summary>Recalculates the array formulas (the ones a dynamic array spills from).</summary>
         public bool RefreshDynamicArrayFormulas(bool calculate, CalculationOptions options)
         {
-            if (calculate) CalculateFormula(options);
+            if (calculate) new Evaluator(this, options).CalculateAll(null, true);
             return true;
         }
 
