@@ -178,21 +178,6 @@ namespace Aspose.Cells
             set => X.Visibility = (XLWorksheetVisibility)(int)value;
         }
         public bool IsSelected { get => X.TabSelected; set => X.TabSelected = value; }
-        public int Zoom { get => X.SheetView.ZoomScale; set => X.SheetView.ZoomScale = value; }
-        public System.Drawing.Color TabColor
-        {
-            get => X.TabColor.HasValue && X.TabColor.ColorType == XLColorType.Color ? X.TabColor.Color : System.Drawing.Color.Empty;
-            set => X.SetTabColor(value.IsEmpty ? XLColor.NoColor : XLColor.FromColor(value));
-        }
-
-        public void Copy(Worksheet source)
-        {
-            // Aspose-style copy into this sheet: the content of the source replaces this sheet's.
-            X.Clear();
-            source.X.RangeUsed()?.CopyTo(X.Cell(source.X.RangeUsed().RangeAddress.FirstAddress.RowNumber, source.X.RangeUsed().RangeAddress.FirstAddress.ColumnNumber));
-            CopyResults(source);
-        }
-
         internal long KeyOf(int row, int column) => ((long)row << 16) | (uint)column;
 
         /// <summary>Moves kept formula results when rows or columns are inserted (delta &gt; 0) or deleted (delta &lt; 0).</summary>
@@ -224,13 +209,6 @@ namespace Aspose.Cells
         public void AutoFitRow(int row) => X.Row(row + 1).AdjustToContents();
 
         public override string ToString() => Name;
-    }
-
-    public class AutoFitterOptions
-    {
-        public bool OnlyAuto { get; set; }
-        public bool AutoFitMergedCells { get; set; }
-        public bool IgnoreHidden { get; set; }
     }
 
     /// <summary>The sheet's conditional formats (ClosedXML keeps them), each with the areas it covers.</summary>
