@@ -1,12 +1,14 @@
 // Stand-in for Aspose.Cells: file output. xlsx goes through ClosedXML, then DocumentFormat.OpenXml adds what
-// ClosedXML does not keep (cached formula results, worksheet custom properties); on load the same parts and
-// the web extensions are read back. HTML and CSV are written here as plain tables.
+// ClosedXML does not keep (cached formula results, worksheet custom properties); on load the same parts,
+// the custom XML parts, the charts' names and the web extensions are read back. HTML and CSV are written here as plain tables.
 using System.Globalization;
 using System.Net;
 using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using S = DocumentFormat.OpenXml.Spreadsheet;
+using C = DocumentFormat.OpenXml.Drawing.Charts;
+using Xdr = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using Aspose.Cells.WebExtensions;
 
 namespace Aspose.Cells
@@ -88,6 +90,7 @@ namespace Aspose.Cells
                 {
                     var ws = book.Worksheets[sheetEl.Name.Value];
                     if (ws == null || wbPart.GetPartById(sheetEl.Id.Value) is not WorksheetPart part) continue;
+                    ReadCharts(ws, part);
                     foreach (var cp in part.Worksheet.Descendants<S.CustomProperty>())
                     {
                         if (cp.Id?.Value == null || part.GetPartById(cp.Id.Value) is not CustomPropertyPart propPart) continue;
@@ -122,6 +125,30 @@ namespace Aspose.Cells
                 }
             }
             catch (Exception) when (bytes.Length > 0 && bytes[0] != 'P') { }
+        }
+
+        /// <summary>The sheet's charts by name, size (pixels, from the anchor) and pivot source; ClosedXML does not keep them.</summary>
+        private static void ReadCharts(Worksheet ws, WorksheetPart part)
+        {
+            var drawing = part.DrawingsPart;
+            if (drawing?.WorksheetDrawing == null) return;
+            foreach (var anchor in drawing.WorksheetDrawing.Elements<OpenXmlCompositeElement>())
+            {
+                var frame = anchor.Descendants<Xdr.GraphicFrame>().FirstOrDefault();
+                var chartRef = frame?.Descendants<C.ChartReference>().FirstOrDefault();
+                if (chartRef?.Id?.Value == null || drawing.GetPartById(chartRef.Id.Value) is not ChartPart chartPart) continue;
+                var chart = new Charts.Chart
+                {
+                    Name = frame.NonVisualGraphicFrameProperties?.NonVisualDrawingProperties?.Name?.Value,
+                    PivotSource = chartPart.ChartSpace?.GetFirstChild<C.PivotSource>()?.PivotTableName?.Text
+                };
+                if (anchor is Xdr.TwoCellAnchor two && two.FromMarker != null && two.ToMarker != null)
+                {
+                    chart.ChartObject.Width = (int.Parse(two.ToMarker.ColumnId.Text) - int.Parse(two.FromMarker.ColumnId.Text)) * 64;
+                    chart.ChartObject.Height = (int.Parse(two.ToMarker.RowId.Text) - int.Parse(two.FromMarker.RowId.Text)) * 20;
+                }
+                ws.Charts.Add(chart);
+            }
         }
 
         internal static void WriteHtml(Workbook book, Stream stream, HtmlSaveOptions options)
