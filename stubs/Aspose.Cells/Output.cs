@@ -31,8 +31,6 @@ namespace Aspose.Cells
                     WriteResults(ws, part);
                     WriteCustomProperties(ws, part);
                 }
-                if (wbPart.Workbook.CalculationProperties == null) wbPart.Workbook.Append(new S.CalculationProperties());
-                wbPart.Workbook.CalculationProperties.FullCalculationOnLoad = true;
                 doc.Save();
             }
             ms.Position = 0;
