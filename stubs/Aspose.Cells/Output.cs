@@ -60,6 +60,13 @@ namespace Aspose.Cells
 
         private static void WriteCustomProperties(Worksheet ws, WorksheetPart part)
         {
+            // ClosedXML carries the loaded file's list over as it was; the sheet's current list replaces it.
+            foreach (var old in part.Worksheet.Elements<S.CustomProperties>().ToList())
+            {
+                foreach (var cp in old.Elements<S.CustomProperty>())
+                    if (cp.Id?.Value != null && part.TryGetPartById(cp.Id.Value, out var oldPart)) part.DeletePart(oldPart);
+                old.Remove();
+            }
             if (ws.CustomProperties.Count == 0) return;
             var list = new S.CustomProperties();
             foreach (var p in ws.CustomProperties)
