@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ElneNia.SoltaRo.Framework.Data.Configuration;
 
 // ReSharper disable once CheckNamespace
 namespace ElneNia.SoltaRo.BusinessLayer.V4.Database.V3_8

@@ -4,6 +4,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP;
 using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.Framework.Data.Data;
+using ElneNia.SoltaRo.Framework.Data.Security;
 using ElneNia.TM1.REST.Server;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;

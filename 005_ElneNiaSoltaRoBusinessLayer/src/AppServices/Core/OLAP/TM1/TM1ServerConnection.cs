@@ -9,6 +9,7 @@ using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Framework.Data.Interco;
+using ElneNia.SoltaRo.Framework.Data.Security;
 using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
