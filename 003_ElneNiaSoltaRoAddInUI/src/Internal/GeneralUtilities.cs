@@ -244,7 +244,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     return "Posted";
                 case DataJournals.JournalEntryStatus.Saved:
                     return "Saved";
-                case DataJournals.JournalEntryStatus.Reposted:
+                case DataJournals.JournalEntryStatus.Unposted:
                     return "Reposted";
                 case DataJournals.JournalEntryStatus.Unsaved:
                 default:
@@ -636,7 +636,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         public static bool GetBoolSettingValueFromCwConfig(Dictionary<string, DataConfig.SoltaRoSettingDto> settings, string settingKey, bool defaultValue) {
             if (settings == null) return defaultValue;
             if (!settings.ContainsKey(settingKey)) return defaultValue;
-            if (settings[settingKey].Type != DataConfig.SettingType.Bool) return defaultValue;
+            if (settings[settingKey].Type != DataConfig.SettingType.Boolean) return defaultValue;
             if ((settings[settingKey].SettingValues == null) || (settings[settingKey].SettingValues.Count == 0)) return defaultValue;
 
             if (bool.TryParse(settings[settingKey].SettingValues[0], out var boolVal)) {
@@ -1219,7 +1219,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                         existingHeaderSels.Add(cubeSessionDim.Name, currentEntry.HeaderSelections[cubeSessionDim.Name]);
                     }
                 }
-                if (!ServiceUtilities.UpdateEntryViaWebService(session.GetService(), cubeName, existingHeaderSels, DataJournals.JournalEntryAction.Revise, packagedEntry.Descriptor.EntryNumber, out reviseFailReason)) {
+                if (!ServiceUtilities.UpdateEntryViaWebService(session.GetService(), cubeName, existingHeaderSels, DataJournals.JournalEntryAction.Unpost, packagedEntry.Descriptor.EntryNumber, out reviseFailReason)) {
                     actionResult = reviseFailReason;
                     return false;
                 }

@@ -17,6 +17,11 @@ public class SoltaRoMemberDto
     public string DisplayName { get; set; }
     
     /// <summary>
+    /// The member's level in its hierarchy (0 for a leaf).
+    /// </summary>
+    public int Level { get; set; }
+
+    /// <summary>
     /// The member's attribute values keyed by attribute name.
     /// </summary>
     public Dictionary<string, string> AttributeValues { get; set; }

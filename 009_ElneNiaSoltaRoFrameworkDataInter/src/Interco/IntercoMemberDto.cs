@@ -11,6 +11,8 @@ namespace ElneNia.SoltaRo.Framework.Data.Interco
 
         public string DisplayName { get; set; }
 
+        public bool IsLeaf { get; set; }
+
         public bool IsValid { get; set; }
     }
 }

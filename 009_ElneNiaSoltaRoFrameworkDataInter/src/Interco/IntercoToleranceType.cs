@@ -7,5 +7,5 @@ public enum IntercoToleranceType
 {
     Absolute = 0,
     Percentage,
-    AbsoluteThenPercentage
+    AbsoluteTestPercentage
 }
