@@ -122,7 +122,9 @@ public class AppServerServiceTests : IDisposable
                     OriginalEntryNumber = a.Key, RequestedAction = a.Value, UpdateResult = a.Value == JournalEntryAction.Post
                 }));
             case ("DELETE", "journals", "entries"):
-                return Decode(parts[4]) == "JE-7" ? (204, null) : (400, "could not be deleted");
+                if (Decode(parts[4]) != "JE-7") return (400, "could not be deleted");
+                _calls.Add("deleted JE-7 from " + Decode(parts[2]));
+                return (204, null);
         }
         return (404, null);
     }
@@ -178,7 +180,7 @@ public class AppServerServiceTests : IDisposable
         Assert.Equal(new[] { ("JE-7", true), ("JE-8", false) }, results.Select(r => (r.OriginalEntryNumber, r.UpdateResult)));
 
         client.DeleteEntry("GL Cube", "JE-7");
-        Assert.Contains(_calls, c => c.StartsWith("DELETE journals/cubes/"));
+        Assert.Contains("deleted JE-7 from GL Cube", _calls);
     }
 
     [Fact]
