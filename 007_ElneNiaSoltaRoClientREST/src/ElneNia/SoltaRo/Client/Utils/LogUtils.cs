@@ -37,7 +37,7 @@ namespace ElneNia.SoltaRo.Client.Utils
             // anywhere else.
             LogManager.Configuration = config;
 
-            ILoggerFactory loggerFactory = new Microsoft.Extensions.Logging.LoggerFactory().AddNLog();
+            ILoggerFactory loggerFactory = new Microsoft.Extensions.Logging.LoggerFactory(new[] { new NLogLoggerProvider() });
             return loggerFactory.CreateLogger("");
         }
 
