@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace ElneNia.SoltaRo.Client.Utils
@@ -5,11 +6,11 @@ namespace ElneNia.SoltaRo.Client.Utils
     public static class GeneralUtils
     {
         /// <summary>
-        /// The folder that holds the client library's assembly.
+        /// The folder the client library's assembly was loaded from (its code base, not a shadow copy).
         /// </summary>
         public static string GetCodeBasePath()
         {
-            return Path.GetDirectoryName(typeof(GeneralUtils).Assembly.Location);
+            return Path.GetDirectoryName(new Uri(typeof(GeneralUtils).Assembly.CodeBase).LocalPath);
         }
     }
 }
