@@ -827,16 +827,16 @@ namespace ElneNia.SoltaRo.AddIn.COM
             switch (control.Id)
             {
                 case "SoltaRo.Journals.Btn.SaveEntry":
-                    jeStatus = JournalEntryStatus.jeSaved;
+                    jeStatus = JournalEntryStatus.Saved;
                     break;
                 case "SoltaRo.Journals.Btn.ApproveEntry":
-                    jeStatus = JournalEntryStatus.jeApproved;
+                    jeStatus = JournalEntryStatus.Approved;
                     break;
                 case "SoltaRo.Journals.Btn.PostEntry":
-                    jeStatus = JournalEntryStatus.jePosted;
+                    jeStatus = JournalEntryStatus.Posted;
                     break;
                 case "SoltaRo.Journals.Btn.DeleteEntry":
-                    jeStatus = JournalEntryStatus.jeDeleted;
+                    jeStatus = JournalEntryStatus.Deleted;
                     break;
                 default:
                     System.Windows.Forms.MessageBox.Show("Unsupported journal action selected: " + control.Id + ".", MessageBoxTitle,
@@ -905,7 +905,7 @@ namespace ElneNia.SoltaRo.AddIn.COM
                         {
                             ExcelApp.Goto(cellReference, true);
                             // The COM reference to the range is released once Goto has used it.
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(cellReference);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(cellReference)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cellReference);
                         }
                     }
                     else
@@ -945,7 +945,7 @@ namespace ElneNia.SoltaRo.AddIn.COM
 
             // jeNone with the flag set to false lets the batch operation run without a preset
             // status.
-            GeneralUtilities.InitiateBatchPostOperation(CwController, CachedSoltaRoSession, false, JournalEntryStatus.jeNone);
+            GeneralUtilities.InitiateBatchPostOperation(CwController, CachedSoltaRoSession, false, JournalEntryStatus.Unsaved);
         }
 
         private void adxRibbonButtonShowHelp_OnClick(object sender, IRibbonControl control, bool pressed)
@@ -1185,16 +1185,16 @@ namespace ElneNia.SoltaRo.AddIn.COM
             switch (journalAction.ToUpper())
             {
                 case "APPROVE":
-                    jeStatus = JournalEntryStatus.jeApproved;
+                    jeStatus = JournalEntryStatus.Approved;
                     break;
                 case "POST":
-                    jeStatus = JournalEntryStatus.jePosted;
+                    jeStatus = JournalEntryStatus.Posted;
                     break;
                 case "DELETE":
-                    jeStatus = JournalEntryStatus.jeDeleted;
+                    jeStatus = JournalEntryStatus.Deleted;
                     break;
                 case "SAVE":
-                    jeStatus = JournalEntryStatus.jeSaved;
+                    jeStatus = JournalEntryStatus.Saved;
                     break;
                 default:
                     System.Windows.Forms.MessageBox.Show("You have specified an invalid journal entry action: \n\n" + journalAction, MessageBoxTitle,
@@ -1226,16 +1226,16 @@ namespace ElneNia.SoltaRo.AddIn.COM
             switch (journalAction.ToUpper())
             {
                 case "APPROVE":
-                    jeStatus = JournalEntryStatus.jeApproved;
+                    jeStatus = JournalEntryStatus.Approved;
                     break;
                 case "POST":
-                    jeStatus = JournalEntryStatus.jePosted;
+                    jeStatus = JournalEntryStatus.Posted;
                     break;
                 case "DELETE":
-                    jeStatus = JournalEntryStatus.jeDeleted;
+                    jeStatus = JournalEntryStatus.Deleted;
                     break;
                 case "SAVE":
-                    jeStatus = JournalEntryStatus.jeSaved;
+                    jeStatus = JournalEntryStatus.Saved;
                     break;
                 default:
                     System.Windows.Forms.MessageBox.Show("You have specified an invalid journal entry action: \n\n" + journalAction, MessageBoxTitle,

@@ -10,6 +10,7 @@ using System.Reflection;
 using ElneNia.Toolkit.Office.ADX;
 using ElneNia.Toolkit.Office.Excel.Utils;
 using ElneNia.SoltaRo.AddIn.Data.Cache;
+using ElneNia.SoltaRo.Framework.Data.Journals;
 
 namespace ElneNia.SoltaRo.AddIn.XLL
 {
@@ -557,7 +558,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 						// Saved, Approved, Posted. Each test means "past the previous stage", so a
 						// reposted entry also counts as saved, approved and posted. Reordering or
 						// inserting enum members changes every flag.
-						if (entryStatus.StatusId > (int)EntryStatus.None)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved)
 						{
 							return 1;
 						}
@@ -579,7 +580,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)EntryStatus.Saved)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Saved)
 						{
 							return 1;
 						}
@@ -601,7 +602,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)EntryStatus.Approved)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Approved)
 						{
 							return 1;
 						}
@@ -623,7 +624,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)EntryStatus.Posted)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -647,7 +648,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						// This is the same test as CWGetEntryIsSaved, so exists and saved always
 						// agree.
-						if (entryStatus.StatusId > (int)EntryStatus.None)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved)
 						{
 							return 1;
 						}
@@ -686,7 +687,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 				finally
 				{
 					if (addInInstance != null)
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(addInInstance);
+						if (System.Runtime.InteropServices.Marshal.IsComObject(addInInstance)) System.Runtime.InteropServices.Marshal.ReleaseComObject(addInInstance);
 				}
 			}
 			catch
@@ -697,9 +698,9 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 				// Released in finally so the references are freed on success and on failure. addIn
 				// goes before host, the reverse of the order they were taken.
 				if (addIn != null)
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(addIn);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(addIn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(addIn);
 				if (host != null)
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(host);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(host)) System.Runtime.InteropServices.Marshal.ReleaseComObject(host);
 			}
 			return null;
 		}

@@ -244,8 +244,8 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     return "Posted";
                 case DataJournals.JournalEntryStatus.Saved:
                     return "Saved";
-                case DataJournals.JournalEntryStatus.Reposted:
-                    return "Reposted";
+                case DataJournals.JournalEntryStatus.Unposted:
+                    return "Unposted";
                 case DataJournals.JournalEntryStatus.Unsaved:
                 default:
                     return "Unsaved";
@@ -429,7 +429,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     // Value2 is read only to force evaluation, so that an address that does not
                     // resolve throws inside the try.
                     var cellValue = rangeValue.Value2;     // To evaluate the range - to get the evaluate exception
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                 }
 
                 return true;
@@ -456,7 +456,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     } else {
                         hasError = CheckForErrorValue(activeWorksheet, rangeValue);
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                 } else {
                     hasError = false;
                     return addressToCheck;
@@ -519,17 +519,17 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                             string resultVal = thisError ? "*ERROR*" : ary[j, k] == null ? null : ary[j, k].ToString();
                             returnedStrings.Add(resultVal);
                         }
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeCols);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(rangeCols)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeCols);
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeRows);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(rangeRows)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeRows);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                     return returnedStrings;
                 }
                 // For a single cell Value2 is not an array. A null Value2 throws on ToString and
                 // is caught, so the raw address is returned.
                 hasError = CheckForErrorValue(activeWorksheet, rangeValue);
                 returnedStrings.Add(hasError ? "*ERROR*" : cellValue.ToString());
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                 return returnedStrings;
             } catch {
                 returnedStrings.Add(addressToCheck);
@@ -636,7 +636,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         public static bool GetBoolSettingValueFromCwConfig(Dictionary<string, DataConfig.SoltaRoSettingDto> settings, string settingKey, bool defaultValue) {
             if (settings == null) return defaultValue;
             if (!settings.ContainsKey(settingKey)) return defaultValue;
-            if (settings[settingKey].Type != DataConfig.SettingType.Bool) return defaultValue;
+            if (settings[settingKey].Type != DataConfig.SettingType.Boolean) return defaultValue;
             if ((settings[settingKey].SettingValues == null) || (settings[settingKey].SettingValues.Count == 0)) return defaultValue;
 
             if (bool.TryParse(settings[settingKey].SettingValues[0], out var boolVal)) {
@@ -828,17 +828,17 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                         JournalSubset = cubeDim.JournalSubset,
                         JournalSubsetAlias = cubeDim.JournalSubsetAlias
                     };
-                    // Types other than Session, Line and None are not copied, so dimDef keeps its
+                    // Types other than Adhoc, Numeric and Text are not copied, so dimDef keeps its
                     // default Type for them.
                     switch (cubeDim.Type) {
-                        case DataConfig.DimensionType.Session:
-                            dimDef.Type = DataConfig.DimensionType.Session;
+                        case DataConfig.DimensionType.Adhoc:
+                            dimDef.Type = DataConfig.DimensionType.Adhoc;
                             break;
-                        case DataConfig.DimensionType.Line:
-                            dimDef.Type = DataConfig.DimensionType.Line;
+                        case DataConfig.DimensionType.Numeric:
+                            dimDef.Type = DataConfig.DimensionType.Numeric;
                             break;
-                        case DataConfig.DimensionType.None:
-                            dimDef.Type = DataConfig.DimensionType.None;
+                        case DataConfig.DimensionType.Text:
+                            dimDef.Type = DataConfig.DimensionType.Text;
                             break;
                     }
 
@@ -865,7 +865,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 // A cube counts as valid for journals only when it has at least one line dimension
                 // and its account dimension is one of the line dimensions.
                 bool isValidCube = cubeDef.LineDimensions.Count != 0 && cubeDef.AccountDimension != null &&
-                                   cubeDef.AccountDimension.Type == DataConfig.DimensionType.Line;
+                                   cubeDef.LineDimensions.Contains(cubeDef.AccountDimension);
                 cubeDef.IsValidConfiguration = isValidCube;
 
                 controller.SoltaRoCache.PutCubeDefinitionCache(cubeDef);
@@ -1219,7 +1219,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                         existingHeaderSels.Add(cubeSessionDim.Name, currentEntry.HeaderSelections[cubeSessionDim.Name]);
                     }
                 }
-                if (!ServiceUtilities.UpdateEntryViaWebService(session.GetService(), cubeName, existingHeaderSels, DataJournals.JournalEntryAction.Revise, packagedEntry.Descriptor.EntryNumber, out reviseFailReason)) {
+                if (!ServiceUtilities.UpdateEntryViaWebService(session.GetService(), cubeName, existingHeaderSels, DataJournals.JournalEntryAction.Unpost, packagedEntry.Descriptor.EntryNumber, out reviseFailReason)) {
                     actionResult = reviseFailReason;
                     return false;
                 }

@@ -92,7 +92,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
             {
                 var journalEntrySortOption = new JournalEntrySortOption()
                 {
-                    SortType = JournalEntrySortType.Number,
+                    SortType = JournalEntrySortType.EntryNumberSort,
                     SortAscending = true
                 };
 
@@ -104,7 +104,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                 {
                     var numberFilter = new JournalEntryFilterDto()
                     {
-                        FilterType = JournalEntryFilterType.Number,
+                        FilterType = JournalEntryFilterType.EntryNumber,
                         FilterOption = JournalEntryFilterOption.Equal,
                         FilterParameter1 = entry.Id
                     };
@@ -130,7 +130,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                         List<string> entryIds = pair.Value.Select(filter => filter.FilterParameter1).ToList();
                         var numberFilter = new JournalEntryFilterDto()
                         {
-                            FilterType = JournalEntryFilterType.Ids,
+                            FilterType = JournalEntryFilterType.EntryNumberList,
                             FilterOption = JournalEntryFilterOption.Equal,
                             FilterParameter1 = Newtonsoft.Json.JsonConvert.SerializeObject(entryIds)
                         };
@@ -203,14 +203,14 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                 List<JournalEntryFilterDto> filterDtos = new List<JournalEntryFilterDto>(1);
                 JournalEntryFilterDto numberFilterDto = new JournalEntryFilterDto()
                 {
-                    FilterType = JournalEntryFilterType.Number,
+                    FilterType = JournalEntryFilterType.EntryNumber,
                     FilterOption = JournalEntryFilterOption.Equal,
                     FilterParameter1 = entryNumber,
                 };
                 filterDtos.Add(numberFilterDto);
                 JournalEntrySortOption sortOptionDto = new JournalEntrySortOption()
                 {
-                    SortType = JournalEntrySortType.Number,
+                    SortType = JournalEntrySortType.EntryNumberSort,
                     SortAscending = true
                 };
                 journalEntries = service.GetEntries(cubeName, filterDtos, sortOptionDto);

@@ -504,14 +504,14 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 };
 
                 // The loop does not break, so if several cube dimensions share the key, the last
-                // one decides. Account-type dimensions go to SessionElems. All others, including
+                // one decides. Session dimensions of the cube go to SessionElems. All others, including
                 // keys with no matching dimension, go to HeaderElems.
                 var isSessionElem = false;
                 foreach (var cubeDimension in cubeDefinition.CubeDimensions)
                 {
                     if (cubeDimension.Name == sessionAndHeaderElement.SettingKey)
                     {
-                        isSessionElem = (cubeDimension.Type == DimensionType.Account);
+                        isSessionElem = cubeDefinition.SessionDimensions.Contains(cubeDimension);
                     }
                 }
 

@@ -116,17 +116,17 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
 
             if (XlApp != null)
             {
-                Marshal.ReleaseComObject(_xlApp);
+                if (Marshal.IsComObject(_xlApp)) Marshal.ReleaseComObject(_xlApp);
             }
 
             if (ParentWorkbook != null)
             {
-                Marshal.ReleaseComObject(_parentWorkbook);
+                if (Marshal.IsComObject(_parentWorkbook)) Marshal.ReleaseComObject(_parentWorkbook);
             }
 
             if (ParentWorksheet != null)
             {
-                Marshal.ReleaseComObject(_parentWorksheet);
+                if (Marshal.IsComObject(_parentWorksheet)) Marshal.ReleaseComObject(_parentWorksheet);
             }             
         }
 
