@@ -158,16 +158,15 @@ namespace AddinExpress.MSO
             var method = GetType().GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                 .Select(t => t.GetMethod(descriptor.FunctionName, BindingFlags.Public | BindingFlags.Static))
                 .First(m => m != null);
-            var parameters = new object[method.GetParameters().Length];
-            for (var i = 0; i < parameters.Length; i++) parameters[i] = i < args.Length ? args[i] : Missing.Value;
+            // Omitted arguments arrive as Missing; they are passed as values, not as "use the default".
+            var arguments = method.GetParameters().Select((p, i) =>
+                (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Constant(i < args.Length ? args[i] : Missing.Value, p.ParameterType));
+            var call = System.Linq.Expressions.Expression.Lambda<Func<object>>(
+                System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Call(method, arguments), typeof(object))).Compile();
             _caller = caller;
             try
             {
-                return method.Invoke(null, parameters);
-            }
-            catch (TargetInvocationException e)
-            {
-                throw e.InnerException;
+                return call();
             }
             finally
             {
