@@ -1,8 +1,9 @@
 using System.Collections.Generic;
-using System.IO;
+using System.Reflection;
 using ElneNia.SoltaRo.AddIn.COM;
 using ElneNia.SoltaRo.AddIn.Data.Cache;
 using ElneNia.SoltaRo.AddIn.UI.Internal;
+using ElneNia.SoltaRo.AddIn.UI.Login;
 using ElneNia.SoltaRo.AddIn.UI.UISettings;
 using ElneNia.SoltaRo.AddIn.XLL;
 using ElneNia.SoltaRo.Client.Services;
@@ -19,8 +20,9 @@ namespace ElneNia.SoltaRo.AddIn.Tests
     public class AddInJobTests
     {
         private const string Cube = "Journals";
+        private const string DropDown = "SoltaRo.Journals.DropDown.SelectEntry";
 
-        private static (ApplicationClass app, Worksheet sheet, AddinModule addin, XLLModule xll) LoadExcel()
+        private static (Worksheet sheet, AddinModule addin, XLLModule xll) LoadExcel()
         {
             var app = new ApplicationClass();
             var sheet = app.Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
@@ -29,7 +31,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             addin.Connect(app);
             var xll = new XLLModule();
             xll.Connect(app);
-            return (app, sheet, addin, xll);
+            return (sheet, addin, xll);
         }
 
         private static CubeDefinition JournalCube()
@@ -40,10 +42,14 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             return cube;
         }
 
-        /// <summary>A journal sheet: header cells, two lines and a blank third, and its entry definition.</summary>
+        /// <summary>
+        /// A journal sheet: entry numbers in B1 and C1, two lines and a blank third, and two entry
+        /// definitions over them, stored in the sheet as the Edit Entry dialog stores them.
+        /// </summary>
         private static void WriteJournalSheet(Worksheet sheet, AddinModule addin, string account2)
         {
             sheet.Range["B1"].Value = "JE/100";
+            sheet.Range["C1"].Value = "JE/200";
             sheet.Range["B2"].Value = "Accrual";
             sheet.Range["A5"].Value = "4000";
             sheet.Range["A6"].Value = account2;
@@ -51,57 +57,88 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             sheet.Range["C5"].Value = 100.004;
             sheet.Range["D6"].Value = 100;
             sheet.Range["E5"].Value = "first line";
-            var definition = new EntryDefinition
-            {
-                Name = "Month End", Cube = Cube, Id = "$B$1", Description = "$B$2", Group = "",
-                Debits = "$C$5:$C$7", Credits = "$D$5:$D$7", Comments = "$E$5:$E$7"
-            };
-            definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Account", Element = "$A$5:$A$7" });
-            definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Company", Element = "$B$5" });
             addin.CwController.SoltaRoCache.PutCubeDefinitionCache(JournalCube());
-            addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, definition, true);
-        }
-
-        [Fact]
-        public void WorksheetFunctions_ReadEntryStatusesThroughTheComAddIn()
-        {
-            var (_, sheet, addin, xll) = LoadExcel();
-            var cell = sheet.Range["F1"];
-            using (var server = new LoopbackAppServer())
+            foreach (var (name, id) in new[] { ("Month End", "$B$1"), ("Reversal", "$C$1") })
             {
-                server.Entries[Cube] = new Dictionary<string, JournalEntryDto>
+                var definition = new EntryDefinition
                 {
-                    { "JE/1", new JournalEntryDto { Descriptor = new JournalEntryDescriptorDto { EntryNumber = "JE/1", Status = JournalEntryStatus.Approved, LastAuthor = "ann" } } },
-                    { "JE/2", new JournalEntryDto { Descriptor = new JournalEntryDescriptorDto { EntryNumber = "JE/2", Status = JournalEntryStatus.Posted, LastAuthor = "bob" } } }
+                    Name = name, Cube = Cube, Id = id, Description = "$B$2", Group = "",
+                    Debits = "$C$5:$C$7", Credits = "$D$5:$D$7", Comments = "$E$5:$E$7"
                 };
-
-                // Before a refresh the add-in only knows that the entries are wanted.
-                Assert.Equal("Refresh needed...", xll.CallFunction(cell, "CWGetEntryStatus", "TM1:" + Cube, "JE/1"));
-                xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/2");
-                xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/9");
-
-                addin.CwController.SoltaRoCache.PutCubeDefinitionCache(JournalCube());
-                ServiceUtilities.UpdateDirtyCachedEntriesStatus(server.Connect("ann", "secret"), addin.CwController.SoltaRoCache, out var error);
-                Assert.Null(error);
+                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Account", Element = "$A$5:$A$7" });
+                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Company", Element = "$B$5" });
+                addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, definition, true);
             }
+        }
 
-            Assert.Equal("Approved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/1"));
-            Assert.Equal((int)JournalEntryStatus.Approved, xll.CallFunction(cell, "CWGetEntryStatusId", Cube, "JE/1"));
-            Assert.Equal("ann", xll.CallFunction(cell, "CWGetEntryLastAuthor", Cube, "JE/1"));
-            Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/1"));
-            Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/1"));
-            Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/2"));
-            Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsReposted", Cube, "JE/2"));
-            Assert.StartsWith("Posted by bob on ", (string)xll.CallFunction(cell, "CWGetEntryInfo", Cube, "JE/2"));
-            // An entry the server does not know stays unsaved.
-            Assert.Equal("Entry not found", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/9"));
-            Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/9"));
+        private static LoopbackAppServer JournalServer()
+        {
+            var server = new LoopbackAppServer();
+            server.Entries[Cube] = new Dictionary<string, JournalEntryDto>();
+            server.Members["Account"] = new List<string> { "4000", "5000" };
+            server.Members["Company"] = new List<string> { "ACME" };
+            return server;
+        }
+
+        /// <summary>A session pointed at the server, logged on as the logon dialog does after Connect.</summary>
+        private static UserSession LogOn(UserSession session, string password)
+        {
+            Assert.True(session.CheckIfServerIsAvailable());
+            new LoginViewClass { UserId = "ann", CachedUserSession = session }.Login(password);
+            return session;
+        }
+
+        private static UserSession NewSession(LoopbackAppServer server)
+        {
+            var settings = new ClientSettingsService();
+            settings.CurrentSettings.ServerAddress = "127.0.0.1";
+            settings.CurrentSettings.ServerPort = server.Port;
+            settings.CurrentSettings.UseSSL = false;
+            return new UserSession(settings);
         }
 
         [Fact]
-        public void JournalSheet_IsPackagedSavedApprovedPostedAndDeleted()
+        public void AddIn_SavesInBatchApprovesAndPostsFromTheRibbon_AndTheWorksheetFunctionsFollow()
         {
-            var (_, sheet, addin, _) = LoadExcel();
+            using (var server = JournalServer())
+            {
+                // Settings saved from the Settings dialog are what the add-in connects with.
+                Assert.True(new SettingsViewClass(new ClientSettingsService()) { ServerUrl = "127.0.0.1", PortNumber = server.Port, UseSsl = false }.SaveSettings());
+                var (sheet, addin, xll) = LoadExcel();
+                WriteJournalSheet(sheet, addin, "5000");
+                var cell = sheet.Range["G1"];
+                Assert.Equal("Refresh needed...", xll.CallFunction(cell, "CWGetEntryStatus", "TM1:" + Cube, "JE/100"));
+
+                LogOn((UserSession)typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin), "secret");
+                addin.CwRefreshEntryStatusesForActiveSheet();
+                Assert.Equal("Entry not found", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/100"));
+
+                var summary = MessageBoxes.Answer(() => addin.CwExecuteActionForAllJournals("Save"));
+                Assert.Equal("Results of batch Save operation:\n\n  Month End - Journal has been Saved: JE/100\n  Reversal - Journal has been Saved: JE/200", Assert.Single(summary));
+                addin.CwRefreshEntryStatusesForActiveSheet();
+                Assert.Equal("Saved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
+
+                addin.SelectRibbonItem(DropDown, 1);
+                Assert.Equal(new[] { "Month End - Journal has been Approved: JE/100" },
+                    MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.ApproveEntry")));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/100"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/100"));
+
+                Assert.Equal(new[] { "Month End - Journal has been Posted: JE/100" },
+                    MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.PostEntry")));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/100"));
+                Assert.Equal((int)JournalEntryStatus.Posted, xll.CallFunction(cell, "CWGetEntryStatusId", Cube, "JE/100"));
+                Assert.Equal("ann", xll.CallFunction(cell, "CWGetEntryLastAuthor", Cube, "JE/100"));
+                Assert.StartsWith("Posted by ann on ", (string)xll.CallFunction(cell, "CWGetEntryInfo", Cube, "JE/100"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/200"));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+            }
+        }
+
+        [Fact]
+        public void PackageJournal_ReadsTheSheetByItsDefinition()
+        {
+            var (sheet, addin, _) = LoadExcel();
             WriteJournalSheet(sheet, addin, "5000");
 
             var entry = GeneralUtilities.PackageJournal(addin.CwController, "Month End", out var cube);
@@ -109,63 +146,63 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             Assert.Equal("JE/100", entry.Descriptor.EntryNumber);
             Assert.Equal(2, entry.Lines.Count); // the blank third line is dropped
             Assert.Equal(100.0, entry.Lines[0].DebitAmount); // rounded to the cube's precision
+            Assert.Equal("first line", entry.Lines[0].Comment);
             Assert.Equal("acme", entry.Lines[1].LineSelections["Company"]); // one cell repeats on every line
             Assert.True(GeneralUtilities.ValidateJournalStructure(entry, out _));
+        }
 
-            using (var server = new LoopbackAppServer())
+        [Fact]
+        public void JournalWorkflow_SavesApprovesDeletesAndPosts()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            using (var server = JournalServer())
             {
-                server.Entries[Cube] = new Dictionary<string, JournalEntryDto>();
-                var service = server.Connect("ann", "secret");
+                var session = LogOn(NewSession(server), "secret");
+                Assert.True(session.ConnectedToSoltaRo);
+                string Act(JournalEntryStatus status)
+                {
+                    GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", status, out var message);
+                    return message;
+                }
 
-                var saved = ServiceUtilities.SaveEntryToWebService(service, Cube, entry, out var error);
-                Assert.Null(error);
-                Assert.Equal(JournalEntryStatus.Saved, saved.Descriptor.Status);
-                Assert.Equal("first line", ServiceUtilities.GetSingleJeFromWebService(service, Cube, "JE/100", out _).Lines[0].Comment);
-
-                Assert.True(ServiceUtilities.UpdateEntryViaWebService(service, Cube, new Dictionary<string, string>(), JournalEntryAction.Approve, "JE/100", out error), error);
-                Assert.True(ServiceUtilities.UpdateEntryViaWebService(service, Cube, new Dictionary<string, string>(), JournalEntryAction.Post, "JE/100", out error), error);
-                Assert.Equal(JournalEntryStatus.Posted, server.Entries[Cube]["JE/100"].Descriptor.Status);
-
-                Assert.True(ServiceUtilities.DeleteEntryViaWebService(service, Cube, "JE/100", out error), error);
+                Assert.Equal("Journal has been Saved: JE/100", Act(JournalEntryStatus.Saved));
+                Assert.Equal("ACME", server.Entries[Cube]["JE/100"].Lines[1].LineSelections["Company"]);
+                Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
+                Assert.Equal("Cannot save an approved or posted entry: JE/100", Act(JournalEntryStatus.Saved));
+                Assert.Equal("This entry has been deleted: JE/100", Act(JournalEntryStatus.Deleted));
                 Assert.Empty(server.Entries[Cube]);
-                Assert.False(ServiceUtilities.UpdateEntryViaWebService(service, Cube, new Dictionary<string, string>(), JournalEntryAction.Post, "JE/100", out error));
-                Assert.Contains("does not exist", error);
+
+                Assert.Equal("Journal has been Posted: JE/100", Act(JournalEntryStatus.Posted));
+                Assert.Equal(JournalEntryStatus.Posted, server.Entries[Cube]["JE/100"].Descriptor.Status);
+                Assert.Equal("Cannot delete a posted entry: JE/100", Act(JournalEntryStatus.Deleted));
             }
         }
 
         [Fact]
-        public void UnknownMember_IsReportedAndKnownOnesTakeTheServerSpelling()
+        public void JournalWorkflow_RefusesAnUnknownMember()
         {
-            var (_, sheet, addin, _) = LoadExcel();
+            var (sheet, addin, _) = LoadExcel();
             WriteJournalSheet(sheet, addin, "9999");
-            var cache = addin.CwController.SoltaRoCache;
-            var entry = GeneralUtilities.PackageJournal(addin.CwController, "Month End", out _);
-
-            using (var server = new LoopbackAppServer())
+            using (var server = JournalServer())
             {
-                server.Members["Account"] = new List<string> { "4000", "5000" };
-                server.Members["Company"] = new List<string> { "ACME" };
-                GeneralUtilities.SetCachedElementMappingsFromJournalEntry(cache, Cube, entry);
-                ServiceUtilities.ValidateDirtyCachedElementMappings(server.Connect("ann", "secret"), Cube, cache, out var error);
-                Assert.Null(error);
+                var session = LogOn(NewSession(server), "secret");
+                Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out var message));
+                Assert.StartsWith("This entry has 1 elements that are not valid in SoltaRo: JE/100", message);
+                Assert.Contains("Account (1 elements)", message);
+                Assert.Empty(server.Entries[Cube]);
             }
-
-            GeneralUtilities.ValidateElementsInJournalEntryFromCache(cache, Cube, entry, out var invalid);
-            Assert.Equal(new[] { "Account" }, invalid.Keys);
-            Assert.Equal("9999", Assert.Single(invalid["Account"]).UserSpecifiedName);
-            Assert.Equal("ACME", entry.Lines[0].LineSelections["Company"]);
         }
 
         [Fact]
-        public void Settings_AreSavedAndReadBack()
+        public void WrongPassword_IsRefusedWithTheAddInsMessage()
         {
-            var view = new SettingsViewClass(new ClientSettingsService()) { ServerUrl = "127.0.0.1", PortNumber = 8123, UseSsl = false };
-            Assert.True(view.SaveSettings());
-
-            var reloaded = new ClientSettingsService().CurrentSettings;
-            Assert.Equal("127.0.0.1", reloaded.ServerAddress);
-            Assert.Equal(8123, reloaded.ServerPort);
-            Assert.False(reloaded.UseSSL);
+            using (var server = JournalServer())
+            {
+                var session = LogOn(NewSession(server), "wrong");
+                Assert.False(session.ConnectedToSoltaRo);
+                Assert.StartsWith("Error connecting to SoltaRo Server:", System.Windows.MessageBox.Shown[System.Windows.MessageBox.Shown.Count - 1]);
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Office.Interop.Excel;
+using ElneNia.Toolkit.Office.Excel.Utils;
 
 namespace ElneNia.SoltaRo.AddIn.UI.Shared
 {
@@ -33,7 +34,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
             // becoming an empty string.
             if (string.IsNullOrWhiteSpace(initialValue) && _parentWorksheet != null)
             {
-                TxtRefEdit.Text += ExcelUtility.RangeInvoke<string>((object)_xlApp.Selection, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                TxtRefEdit.Text += RangeUtilities.RangeInvoke<string>((object)_xlApp.Selection, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
             }
             else
             {
@@ -198,11 +199,11 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
                         if (this.AllowSingleCellOnly)
                         {
                             // In single-cell mode only the top-left cell of each area is used.
-                            selectionAddress += ExcelUtility.RangeInvoke<string>((object)area.Cells[1, System.Type.Missing], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                            selectionAddress += RangeUtilities.RangeInvoke<string>((object)area.Cells[1, System.Type.Missing], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
                         }
                         else
                         {
-                            selectionAddress += ExcelUtility.RangeInvoke<string>(area, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                            selectionAddress += RangeUtilities.RangeInvoke<string>(area, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
                         }
                     }
                 }
@@ -210,7 +211,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
                 {
                     if (this.AllowSingleCellOnly)
                     {
-                        selectionAddress += ExcelUtility.RangeInvoke<string>((object)target.Cells[1, System.Type.Missing], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                        selectionAddress += RangeUtilities.RangeInvoke<string>((object)target.Cells[1, System.Type.Missing], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
                     }
                     else
                     {
@@ -218,11 +219,11 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
                         {
                             // Without non-contiguous selection only the first area is used, with
                             // Areas indexed from 1.
-                            selectionAddress += ExcelUtility.RangeInvoke<string>(target.Areas[1], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                            selectionAddress += RangeUtilities.RangeInvoke<string>(target.Areas[1], "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
                         }
                         else
                         {
-                            selectionAddress += ExcelUtility.RangeInvoke<string>(target, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
+                            selectionAddress += RangeUtilities.RangeInvoke<string>(target, "Address", new object[] { true, true, XlReferenceStyle.xlA1 });
                         }
                     }
                 }
