@@ -115,7 +115,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
 
                 var summary = MessageBoxes.Answer(() => addin.CwExecuteActionForAllJournals("Save"));
                 Assert.Equal("Results of batch Save operation:\n\n  Month End - Journal has been Saved: JE/100\n  Reversal - Journal has been Saved: JE/200", Assert.Single(summary));
-                addin.CwRefreshEntryStatusesForActiveSheet();
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
                 Assert.Equal("Saved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
 
                 addin.SelectRibbonItem(DropDown, 1);
