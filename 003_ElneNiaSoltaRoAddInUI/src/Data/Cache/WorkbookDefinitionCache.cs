@@ -86,19 +86,12 @@ namespace ElneNia.SoltaRo.AddIn.Data.Cache
         /// </summary>
         public void PutEntryDefinition(ref Worksheet sheet, EntryDefinition definition, bool namesVisible)
         {
-            RemoveEntryDefinition(ref sheet, definition.Name, false);
             var prefix = EntryDefinition.NamePrefix + NamedRangeUtilities.GetNamedRangeKeyFromFriendlyName(definition.Name) + NamedRangeUtilities.DefaultNamedRangeDelimiter;
+            NamedRangeUtilities.RemoveNamesMatchingPattern(ref sheet, prefix);
             foreach (var field in definition.GetStoredFields())
                 NamedRangeUtilities.PutNamedRangeAsString(ref sheet, prefix + field.Key, field.Value, namesVisible);
 
             PopulateEntryViewFromSheet(ref sheet);
-        }
-
-        public void RemoveEntryDefinition(ref Worksheet sheet, string definitionName, bool reread = true)
-        {
-            var prefix = EntryDefinition.NamePrefix + NamedRangeUtilities.GetNamedRangeKeyFromFriendlyName(definitionName) + NamedRangeUtilities.DefaultNamedRangeDelimiter;
-            NamedRangeUtilities.RemoveNamesMatchingPattern(ref sheet, prefix);
-            if (reread) PopulateEntryViewFromSheet(ref sheet);
         }
     }
 }
