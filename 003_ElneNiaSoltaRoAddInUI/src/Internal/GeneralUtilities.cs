@@ -245,7 +245,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 case DataJournals.JournalEntryStatus.Saved:
                     return "Saved";
                 case DataJournals.JournalEntryStatus.Unposted:
-                    return "Unposted";
+                    return "Reposted";
                 case DataJournals.JournalEntryStatus.Unsaved:
                 default:
                     return "Unsaved";
