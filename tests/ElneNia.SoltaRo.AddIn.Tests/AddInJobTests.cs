@@ -1,0 +1,208 @@
+using System.Collections.Generic;
+using System.Reflection;
+using ElneNia.SoltaRo.AddIn.COM;
+using ElneNia.SoltaRo.AddIn.Data.Cache;
+using ElneNia.SoltaRo.AddIn.UI.Internal;
+using ElneNia.SoltaRo.AddIn.UI.Login;
+using ElneNia.SoltaRo.AddIn.UI.UISettings;
+using ElneNia.SoltaRo.AddIn.XLL;
+using ElneNia.SoltaRo.Client.Services;
+using ElneNia.SoltaRo.Framework.Data.Configuration;
+using ElneNia.SoltaRo.Framework.Data.Journals;
+using Microsoft.Office.Interop.Excel;
+
+namespace ElneNia.SoltaRo.AddIn.Tests
+{
+    /// <summary>
+    /// The add-in's jobs in the ExcelHost stand-in, against a loopback server. One class, so the
+    /// tests (which share the add-in's settings file and static state) run one after another.
+    /// </summary>
+    public class AddInJobTests
+    {
+        private const string Cube = "Journals";
+        private const string DropDown = "SoltaRo.Journals.DropDown.SelectEntry";
+
+        private static (Worksheet sheet, AddinModule addin, XLLModule xll) LoadExcel()
+        {
+            var app = new ApplicationClass();
+            var sheet = app.Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
+            sheet.Activate();
+            var addin = new AddinModule();
+            addin.Connect(app);
+            var xll = new XLLModule();
+            xll.Connect(app);
+            return (sheet, addin, xll);
+        }
+
+        private static CubeDefinition JournalCube()
+        {
+            var cube = new CubeDefinition { Name = Cube, PrecisionSetting = 2, IsValidConfiguration = true };
+            cube.CubeDimensions.Add(new DimensionDefinition { Name = "Account", Type = DimensionType.Adhoc });
+            cube.CubeDimensions.Add(new DimensionDefinition { Name = "Company", Type = DimensionType.Adhoc });
+            return cube;
+        }
+
+        /// <summary>
+        /// A journal sheet: entry numbers in B1 and C1, two lines and a blank third, and two entry
+        /// definitions over them, stored in the sheet as the Edit Entry dialog stores them.
+        /// </summary>
+        private static void WriteJournalSheet(Worksheet sheet, AddinModule addin, string account2)
+        {
+            sheet.Range["B1"].Value = "JE/100";
+            sheet.Range["C1"].Value = "JE/200";
+            sheet.Range["B2"].Value = "Accrual";
+            sheet.Range["A5"].Value = "4000";
+            sheet.Range["A6"].Value = account2;
+            sheet.Range["B5"].Value = "acme";
+            sheet.Range["C5"].Value = 100.004;
+            sheet.Range["D6"].Value = 100;
+            sheet.Range["E5"].Value = "first line";
+            addin.CwController.SoltaRoCache.PutCubeDefinitionCache(JournalCube());
+            foreach (var (name, id) in new[] { ("Month End", "$B$1"), ("Reversal", "$C$1") })
+            {
+                var definition = new EntryDefinition
+                {
+                    Name = name, Cube = Cube, Id = id, Description = "$B$2", Group = "",
+                    Debits = "$C$5:$C$7", Credits = "$D$5:$D$7", Comments = "$E$5:$E$7"
+                };
+                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Account", Element = "$A$5:$A$7" });
+                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Company", Element = "$B$5" });
+                addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, definition, true);
+            }
+        }
+
+        private static LoopbackAppServer JournalServer()
+        {
+            var server = new LoopbackAppServer();
+            server.Entries[Cube] = new Dictionary<string, JournalEntryDto>();
+            server.Members["Account"] = new List<string> { "4000", "5000" };
+            server.Members["Company"] = new List<string> { "ACME" };
+            return server;
+        }
+
+        /// <summary>A session pointed at the server, logged on as the logon dialog does after Connect.</summary>
+        private static UserSession LogOn(UserSession session, string password)
+        {
+            Assert.True(session.CheckIfServerIsAvailable());
+            new LoginViewClass { UserId = "ann", CachedUserSession = session }.Login(password);
+            return session;
+        }
+
+        private static UserSession NewSession(LoopbackAppServer server)
+        {
+            var settings = new ClientSettingsService();
+            settings.CurrentSettings.ServerAddress = "127.0.0.1";
+            settings.CurrentSettings.ServerPort = server.Port;
+            settings.CurrentSettings.UseSSL = false;
+            return new UserSession(settings);
+        }
+
+        [Fact]
+        public void AddIn_SavesInBatchApprovesAndPostsFromTheRibbon_AndTheWorksheetFunctionsFollow()
+        {
+            using (var server = JournalServer())
+            {
+                // Settings saved from the Settings dialog are what the add-in connects with.
+                Assert.True(new SettingsViewClass(new ClientSettingsService()) { ServerUrl = "127.0.0.1", PortNumber = server.Port, UseSsl = false }.SaveSettings());
+                var (sheet, addin, xll) = LoadExcel();
+                WriteJournalSheet(sheet, addin, "5000");
+                var cell = sheet.Range["G1"];
+                Assert.Equal("Refresh needed...", xll.CallFunction(cell, "CWGetEntryStatus", "TM1:" + Cube, "JE/100"));
+
+                LogOn((UserSession)typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin), "secret");
+                addin.CwRefreshEntryStatusesForActiveSheet();
+                Assert.Equal("Entry not found", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/100"));
+
+                var summary = MessageBoxes.Answer(() => addin.CwExecuteActionForAllJournals("Save"));
+                Assert.Equal("Results of batch Save operation:\n\n  Month End - Journal has been Saved: JE/100\n  Reversal - Journal has been Saved: JE/200", Assert.Single(summary));
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
+                Assert.Equal("Saved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
+
+                addin.SelectRibbonItem(DropDown, 1);
+                Assert.Equal(new[] { "Month End - Journal has been Approved: JE/100" },
+                    MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.ApproveEntry")));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/100"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/100"));
+
+                Assert.Equal(new[] { "Month End - Journal has been Posted: JE/100" },
+                    MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.PostEntry")));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsPosted", Cube, "JE/100"));
+                Assert.Equal((int)JournalEntryStatus.Posted, xll.CallFunction(cell, "CWGetEntryStatusId", Cube, "JE/100"));
+                Assert.Equal("ann", xll.CallFunction(cell, "CWGetEntryLastAuthor", Cube, "JE/100"));
+                Assert.StartsWith("Posted by ann on ", (string)xll.CallFunction(cell, "CWGetEntryInfo", Cube, "JE/100"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/200"));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+            }
+        }
+
+        [Fact]
+        public void PackageJournal_ReadsTheSheetByItsDefinition()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+
+            var entry = GeneralUtilities.PackageJournal(addin.CwController, "Month End", out var cube);
+            Assert.Equal(Cube, cube);
+            Assert.Equal("JE/100", entry.Descriptor.EntryNumber);
+            Assert.Equal(2, entry.Lines.Count); // the blank third line is dropped
+            Assert.Equal(100.0, entry.Lines[0].DebitAmount); // rounded to the cube's precision
+            Assert.Equal("first line", entry.Lines[0].Comment);
+            Assert.Equal("acme", entry.Lines[1].LineSelections["Company"]); // one cell repeats on every line
+            Assert.True(GeneralUtilities.ValidateJournalStructure(entry, out _));
+        }
+
+        [Fact]
+        public void JournalWorkflow_SavesApprovesDeletesAndPosts()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            using (var server = JournalServer())
+            {
+                var session = LogOn(NewSession(server), "secret");
+                Assert.True(session.ConnectedToSoltaRo);
+                string Act(JournalEntryStatus status)
+                {
+                    GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", status, out var message);
+                    return message;
+                }
+
+                Assert.Equal("Journal has been Saved: JE/100", Act(JournalEntryStatus.Saved));
+                Assert.Equal("ACME", server.Entries[Cube]["JE/100"].Lines[1].LineSelections["Company"]);
+                Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
+                Assert.Equal("Cannot save an approved or posted entry: JE/100", Act(JournalEntryStatus.Saved));
+                Assert.Equal("This entry has been deleted: JE/100", Act(JournalEntryStatus.Deleted));
+                Assert.Empty(server.Entries[Cube]);
+
+                Assert.Equal("Journal has been Posted: JE/100", Act(JournalEntryStatus.Posted));
+                Assert.Equal(JournalEntryStatus.Posted, server.Entries[Cube]["JE/100"].Descriptor.Status);
+                Assert.Equal("Cannot delete a posted entry: JE/100", Act(JournalEntryStatus.Deleted));
+            }
+        }
+
+        [Fact]
+        public void JournalWorkflow_RefusesAnUnknownMember()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "9999");
+            using (var server = JournalServer())
+            {
+                var session = LogOn(NewSession(server), "secret");
+                Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out var message));
+                Assert.StartsWith("This entry has 1 elements that are not valid in SoltaRo: JE/100", message);
+                Assert.Contains("Account (1 elements)", message);
+                Assert.Empty(server.Entries[Cube]);
+            }
+        }
+
+        [Fact]
+        public void WrongPassword_IsRefusedWithTheAddInsMessage()
+        {
+            using (var server = JournalServer())
+            {
+                var session = LogOn(NewSession(server), "wrong");
+                Assert.False(session.ConnectedToSoltaRo);
+                Assert.StartsWith("Error connecting to SoltaRo Server:", System.Windows.MessageBox.Shown[System.Windows.MessageBox.Shown.Count - 1]);
+            }
+        }
+    }
+}
