@@ -7,5 +7,7 @@ public enum FilterDaysModeEnum
 {
     Disabled = 0,
     Inclusion, //On these specific days ONLY
-    Exclusion //NOT on these specific days
+    Exclusion, //NOT on these specific days
+    Whitelist = Inclusion,
+    Blacklist = Exclusion
 }
