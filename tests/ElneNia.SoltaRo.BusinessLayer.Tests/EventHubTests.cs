@@ -10,13 +10,6 @@ namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
 public class EventHubTests
 {
-    private class FixedSettings(ICommonSettings settings) : ISettingsRepositoryService
-    {
-        public event Action OnSettingsChanged;
-        public ICommonSettings GetSettings() => settings;
-        public void SetSettings(ICommonSettings value) { }
-    }
-
     [Fact]
     public async Task MqttEventService_IssuedMessageComesBackThroughTheBroker()
     {

@@ -7,17 +7,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
 public class PlatformTests
 {
-    private static string NewFolder()
-    {
-        var path = Path.Combine(Path.GetTempPath(), "cw-bl-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
     [Fact]
     public void BootstrapperSettings_LoadDefaultsThenTheInstallFoldersSettingsJson()
     {
-        var install = NewFolder();
+        var install = TempFolder.Create();
 
         var defaults = new BootstrapperSettingsService(install);
         Assert.Equal(8400, defaults.Settings.ListenPortNumber);

@@ -448,7 +448,9 @@ public class FileRepositoryStorageService : IRepositoryStorageService
         zip.Entries.Where(o => o.Name != string.Empty && Path.HasExtension(o.FullName)).ToList()
             .ForEach(e =>
             {
-                e.ExtractToFile(Path.Combine(folderName, e.FullName), true);
+                var target = Path.Combine(folderName, e.FullName.Replace('\\', '/').TrimStart('/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                e.ExtractToFile(target, true);
             });
     }
 
@@ -467,7 +469,7 @@ public class FileRepositoryStorageService : IRepositoryStorageService
 
     private string ExpandFilePath(string filename)
     {
-        return Path.Combine(_baseFolder, filename.Replace("/", "\\"));
+        return Path.Combine(_baseFolder, filename.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
     }
 
     private string GetFileCacheMarker(string filename)

@@ -118,8 +118,8 @@ public class RepositoryBackupService : IRepositoryBackupService
             {
                 ignoredDirectories.Add(Path.Combine(segment, "Preview"));
                 ignoredDirectories.Add(Path.Combine(segment, "Execution"));
-                ignoredDirectories.Add(Path.Combine(segment, "Writeback\\History"));
-                ignoredDirectories.Add(Path.Combine(segment, "Writeback\\Upload"));
+                ignoredDirectories.Add(Path.Combine(segment, "Writeback", "History"));
+                ignoredDirectories.Add(Path.Combine(segment, "Writeback", "Upload"));
             }
 
             // zip everything else (according to the ignored directory list)
@@ -127,7 +127,7 @@ public class RepositoryBackupService : IRepositoryBackupService
             {
                 if (!ignoredDirectories.Any(x => fileName.StartsWith(x)))
                 {
-                    var entryName = fileName.Replace(repoPath, String.Empty).TrimStart('\\');
+                    var entryName = fileName.Replace(repoPath, String.Empty).TrimStart('\\', '/');
                     zip.CreateEntryFromFile(fileName, entryName, CompressionLevel.Fastest);
                 }
             }
