@@ -16,6 +16,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
 {
@@ -574,6 +575,78 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
         {
             _logger.LogCall(this, path.Into(nameof(path)));
             _repositoryCacheService.ClearCache(path);
+        }
+
+        /// <summary>
+        /// Uploads every file of the zip under the named folder, keeping the entries' relative paths.
+        /// </summary>
+        public void Restore(ZipArchive zip, string folderName)
+        {
+            _logger.LogCall(this, folderName.Into(nameof(folderName)));
+            _repositoryCacheService.ClearCache();
+            UploadZipEntries(zip, folderName);
+        }
+
+        /// <summary>
+        /// Zips the named blobs, each under its own name; a name that is no blob is taken as a
+        /// folder and its blobs are zipped under the folder's name.
+        /// </summary>
+        public byte[] GetZippedFilesAsBytes(List<string> filenames)
+        {
+            _logger.LogCall(this);
+            using var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            {
+                foreach (var filename in filenames)
+                {
+                    var blob = GetBlobClient(filename);
+                    if (blob.Exists())
+                    {
+                        AddBlobToZip(zip, blob, filename.Split('/').Last());
+                        continue;
+                    }
+
+                    var folder = ExpandVariables(filename).TrimEnd('/');
+                    var parent = folder.Contains('/') ? folder[..(folder.LastIndexOf('/') + 1)] : string.Empty;
+                    foreach (var item in GetBlobContainerClient().GetBlobs(BlobTraits.None, BlobStates.None, folder + "/"))
+                    {
+                        if (item.Name.EndsWith(_emptyFolderPlaceHolder))
+                            continue;
+                        AddBlobToZip(zip, GetBlobContainerClient().GetBlobClient(item.Name), item.Name[parent.Length..]);
+                    }
+                }
+            }
+
+            return ms.ToArray();
+        }
+
+        public async Task ImportZipStream(Stream zipStream, string targetFolder)
+        {
+            _logger.LogCall(this, targetFolder.Into(nameof(targetFolder)));
+            using var ms = new MemoryStream();
+            await zipStream.CopyToAsync(ms);
+            ms.Rewind();
+            using var zip = new ZipArchive(ms);
+            CreateFolder(targetFolder);
+            UploadZipEntries(zip, targetFolder);
+        }
+
+        private void UploadZipEntries(ZipArchive zip, string folderName)
+        {
+            foreach (var entry in zip.Entries.Where(x => x.Name != string.Empty))
+            {
+                using var entryStream = entry.Open();
+                var data = new MemoryStream();
+                entryStream.CopyTo(data);
+                data.Rewind();
+                SetItem($"{folderName.TrimEnd('/')}/{entry.FullName.Replace('\\', '/').TrimStart('/')}", data);
+            }
+        }
+
+        private static void AddBlobToZip(ZipArchive zip, BlobClient blob, string entryName)
+        {
+            using var entryStream = zip.CreateEntry(entryName).Open();
+            blob.DownloadTo(entryStream);
         }
 
         private string ExpandVariables(string filename)
