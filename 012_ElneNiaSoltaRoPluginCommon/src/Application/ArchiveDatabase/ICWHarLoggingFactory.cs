@@ -1,4 +1,5 @@
 using System.Net.Http;
+using ElneNia.HttpRecorder.Factories;
 
 namespace ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 
@@ -6,7 +7,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 /// Makes the message handlers through which datasource connections send their requests, so the
 /// host can record them (HAR logging) under LoggerName; the handler given does the sending.
 /// </summary>
-public interface ICWHarLoggingFactory
+public interface ICWHarLoggingFactory : IHarLoggingFactory
 {
 	string LoggerName { get; set; }
 
