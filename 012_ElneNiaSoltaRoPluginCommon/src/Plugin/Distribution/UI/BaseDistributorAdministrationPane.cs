@@ -46,16 +46,24 @@ public abstract class BaseDistributorAdministrationPane : BaseAdministrationPane
         _baseDistributorSettings.CheckThrowValid();
     }
 
+    /// <summary>
+    /// Builds the distributor from the edited settings and runs its test off the UI context.
+    /// </summary>
+    protected virtual Task PerformTest()
+    {
+        return Task.Run(async () =>
+        {
+            using var distributor = PluginServiceProviderHost.CreateDistributor(_baseDistributorSettings);
+            await distributor.Test();
+        });
+    }
+
     public async Task OnTest()
     {
         LoadingVisible = true;
         try
         {
-            await Task.Run(async () =>
-            {
-                using var distributor = PluginServiceProviderHost.CreateDistributor(_baseDistributorSettings);
-                await distributor.Test();
-            });
+            await PerformTest();
 
             LoadingVisible = false;
             StateHasChanged();
