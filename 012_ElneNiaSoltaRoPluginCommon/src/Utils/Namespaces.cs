@@ -1,30 +1,5 @@
-// Namespaces of this part that files here and in the plugins import but from which they use no
-// type. Declared here so the imports resolve.
+// Namespaces that files of this part import but from which they use no type. Declared here so
+// the imports resolve.
 namespace ElneNia.SoltaRo.Plugin.Common.Application.Common.Helper { }
 namespace ElneNia.SoltaRo.Plugin.Common.Utils.Logging { }
 namespace ElneNia.SoltaRo.Plugin.Common.Utils.Extensions { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.StoredFileServices { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Commands.System.UserCommands { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.SourceReportProvider { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.IO { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Connections { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Configuration { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Runtime { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Exceptions.Workbook { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Exceptions.Sheet { }
-namespace ElneNia.SoltaRo.Plugin.Common.Application.Databases { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Work.Progress { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Server.Plugin.Drilldown { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.API.Datasource.Calculation.Formulas { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.UI { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections.UI.Edit { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Exceptions { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Helpers { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Metadata { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Extensions { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostcs { }
-namespace ElneNia.SoltaRo.Plugin.Common.Utils.Compression { }
-namespace ElneNia.SoltaRo.Plugin.Common.UIHandler.IO { }
-namespace ElneNia.SoltaRo.Plugin.Common.UI.Control { }
-namespace ElneNia.SoltaRo.Plugin.Common.Security.Authorization { }
-namespace ElneNia.SoltaRo.Plugin.Common.Authentication { }
