@@ -139,7 +139,7 @@ public class NativeRestTM1MetadataWrapper : ITM1MetadataWrapper
             {
                 // Flag test on the user type. A user whose type has several bits set is a data
                 // admin whenever the Admin bit is among them.
-                _userIsDataAdmin = (_metadataServerConnection.ActiveSession.User.Type & ClientType.Admin) != 0;
+                _userIsDataAdmin = (_metadataServerConnection.ActiveSession.User.Type & UserTypes.Admin) != 0;
             }
 
             return _userIsDataAdmin ?? false;
@@ -155,7 +155,7 @@ public class NativeRestTM1MetadataWrapper : ITM1MetadataWrapper
         {
             if (!_userIsSecurityAdmin.HasValue && ValidateSession())
             {
-                _userIsSecurityAdmin = (_metadataServerConnection.ActiveSession.User.Type & ClientType.SecurityAdmin) != 0;
+                _userIsSecurityAdmin = (_metadataServerConnection.ActiveSession.User.Type & UserTypes.SecurityAdmin) != 0;
             }
 
             return _userIsSecurityAdmin ?? false;

@@ -8,7 +8,7 @@ using ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery;
 using ElneNia.TM1.REST.Server;
 using ElneNia.TM1.REST.Server.Applications;
 using ElneNia.TM1.REST.Server.RESTUtils;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.Toolkit.Extensions;
 using ElneNia.Toolkit.Utils;
 using System.Net.Http.Headers;

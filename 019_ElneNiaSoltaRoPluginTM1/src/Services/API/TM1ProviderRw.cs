@@ -5,7 +5,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.CalcService.Exceptions;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.TM1.REST.Server;
 using ElneNia.TM1.REST.Server.Applications;
 using ElneNia.TM1.REST.Server.RESTUtils;

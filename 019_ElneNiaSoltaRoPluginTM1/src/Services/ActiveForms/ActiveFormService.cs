@@ -6,7 +6,7 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.SoltaRo.Plugin.TM1.Services.Metadata.Model;
 using ElneNia.SoltaRo.Plugin.TM1.Services.Utils;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.TM1.REST.Server;
 using Range = Aspose.Cells.Range;
 

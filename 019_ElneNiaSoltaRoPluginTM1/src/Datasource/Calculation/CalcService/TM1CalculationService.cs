@@ -16,7 +16,7 @@ using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Service;
 using ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 
 using System;

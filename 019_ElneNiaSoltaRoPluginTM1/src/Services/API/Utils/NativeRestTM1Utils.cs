@@ -22,7 +22,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.API.Utils
                    !(element.Type == ElementType.Consolidated &&
                      expectedType != PAMemberTypes.Consolidated) &&
                    !(element.Type == ElementType.Numeric
-                     && expectedType != PAMemberTypes.Numeric) &&
+                     && expectedType != PAMemberTypes.Simple) &&
                    !(element.Type == ElementType.String
                      && expectedType != PAMemberTypes.String);
         }
@@ -79,12 +79,12 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.API.Utils
             {
                 // A null value is treated as a string and stored as an empty string.
                 var valueType = cell.Value is string || cell.Value == null
-                    ? PAViewValueTypes.String
-                    : PAViewValueTypes.Numeric;
+                    ? PAViewValueTypes.StringValue
+                    : PAViewValueTypes.NumericValue;
 
                 viewData[rowCount + titleHeight, colCount + titleWidth, 0] = valueType;
                 viewData[rowCount + titleHeight, colCount + titleWidth, 1] = cell.Value ??
-                    ((valueType == PAViewValueTypes.Numeric) ? 0d : (object)"");
+                    ((valueType == PAViewValueTypes.NumericValue) ? 0d : (object)"");
 
                 // Row labels are written once per row, on its first cell.
                 if (colCount == 0)

@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using ElneNia.Toolkit.Utils;
+using ElneNia.TM1.REST.Server;
 
 namespace ElneNia.SoltaRo.Plugin.TM1.Services.API.Utils
 {

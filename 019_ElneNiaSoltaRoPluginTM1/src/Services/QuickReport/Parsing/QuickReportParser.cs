@@ -1,5 +1,6 @@
 using Aspose.Cells;
 using Aspose.Cells.Properties;
+using Range = Aspose.Cells.Range;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Model;
 using System;

@@ -11,7 +11,7 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Model;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.TM1.REST.Server;
 using ElneNia.Utils.Static;
 
