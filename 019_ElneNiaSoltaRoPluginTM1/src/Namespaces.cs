@@ -15,5 +15,6 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Settings { }
 namespace ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider { }
 namespace ElneNia.SoltaRo.Plugin.TM1.TM1Plugin.Diagnostics { }
 namespace ElneNia.SoltaRo.Plugin.TM1.Utilities { }
+namespace ElneNia.SoltaRo.Plugin.TM1.Gateways { }
 namespace ElneNia.TM1.REST.Server.Helpers { }
-namespace ElneNia.Toolkit.Security { }
+namespace ElneNia.Toolkit.Extensions { }

@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.API;
 using ElneNia.SoltaRo.Plugin.Common.Application.IO;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
@@ -148,6 +149,24 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Plugin {
 
                 return _tm1RestClientWrappers[serverName];
             }
+        }
+
+        // This variant logs on for user lists only: it calculates nothing and offers no
+        // parameters, report providers or exports; TM1ServiceProviderRw does those.
+        public Task<List<IDatasourceCalculationService>> GetCalculationServices(SerializableMetadataModel jobMetadata, SerializableMetadataModel contactMetadata, IEvaluatorService evaluatorService) {
+            return Task.FromResult(new List<IDatasourceCalculationService>());
+        }
+
+        public Task<IParameterValueModel> ResolveApiParameter(ApiParameter apiParameter) {
+            return Task.FromResult<IParameterValueModel>(null);
+        }
+
+        public IReportProvider CreateReportProvider(ISourceReportProviderSettings providerSetting, ILogger logger) {
+            return null;
+        }
+
+        public IExportProvider CreateExportProvider(string exportId, ILogger logger) {
+            return null;
         }
 
         public IDistributor CreateDistributor(IDistributorSettings distributorSettings, ILogger logger) {

@@ -7,6 +7,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.API;
 using ElneNia.SoltaRo.Plugin.Common.Application.IO;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
@@ -200,7 +201,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Plugin {
             }
 
             // Repeater MDX is accepted without being run against the server.
-            if (apiParameter.Type == ApiParameterTypeEnum.MDXRepeater) {
+            if (apiParameter.Type == ApiParameterTypeEnum.MdxRepeater) {
                 return Task.FromResult(new MDXRepeaterValueModel(apiParameter.Server, apiParameter.Value, apiParameter.Alias, apiParameter.RepeatParameter) as IParameterValueModel);
             }
 

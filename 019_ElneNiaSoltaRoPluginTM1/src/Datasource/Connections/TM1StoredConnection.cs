@@ -16,7 +16,7 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.TM1.REST.Server;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging.Abstractions;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 using System.Runtime.Serialization;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.Utils.Static;
@@ -196,7 +196,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
             return !string.IsNullOrEmpty(Address) && !string.IsNullOrEmpty(System);
         }
 
-        public IServer Connect(ConnectionTypeEnum connectionType, ILogger logger, ICWHarLoggingFactory appHarLoggingFactory)
+        public IServer Connect(ConnectionTypeEnum connectionType, ILogger logger, ICWHarLoggingFactory appHarLoggingFactory, string impersonateAsUser = null)
         {
             CheckThrowValid();
             IServer server = null;
@@ -274,7 +274,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
                 throw new Exception("This TM1 system is either in startup mode or is running a version that is not supported");
             }
 
-            var authenticationMode = server.AuthenticationOptions?.AuthenticationMode ?? ServerAuthenticationMode.Basic;
+            var authenticationMode = server.AuthenticationOptions?.AuthenticationMode ?? ServerAuthenticationMode.Native;
             var userToUse = connectionType == ConnectionTypeEnum.Distribution ? Username : (UseSeparateWritebackCredentials ? UsernameWriteback : Username);
             var passwordToUse = connectionType == ConnectionTypeEnum.Distribution ? Password : (UseSeparateWritebackCredentials ? PasswordWriteback : Password);
             var namespaceToUse = connectionType == ConnectionTypeEnum.Distribution ? Namespace : (UseSeparateWritebackCredentials ? NamespaceWriteback : Namespace);
@@ -304,6 +304,8 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
             }
 
             var credentials = GetCredentials(authenticationMode, userToUse, passwordToUse, namespaceToUse, integratedLoginToUse, token?.AccessToken);
+            credentials.UseImpersonation = !string.IsNullOrEmpty(impersonateAsUser);
+            credentials.ImpersonateAsUser = impersonateAsUser;
             try
             {
                 server.Connect(credentials);
@@ -333,7 +335,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
                 throw new Exception("Username is required.");
             }
 
-            if (mode == ServerAuthenticationMode.SecurityLevel1 || ((mode == ServerAuthenticationMode.Native) && useIntegratedLogin))
+            if (mode == ServerAuthenticationMode.Integrated || ((mode == ServerAuthenticationMode.Native) && useIntegratedLogin))
             {
                 if (string.IsNullOrEmpty(username))
                 {
@@ -513,7 +515,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
             {
                 throw new Exception("This TM1 system version is not supported");
             }
-            return server.AuthenticationOptions?.AuthenticationMode ?? ServerAuthenticationMode.Basic;
+            return server.AuthenticationOptions?.AuthenticationMode ?? ServerAuthenticationMode.Native;
         }
     }
 }

@@ -195,7 +195,7 @@ public class TM1Provider : ITM1Provider
                                 AddCall("GetCellset");
                                 var cellset = ExecuteWithRetry(_server,
                                     () => _server.Cellsets.AddCellset(batchQuery.MDXQuery,
-                                        _allowDrillDown: false));
+                                        true));
 
                                 foreach (var cell in cellset.Cells)
                                 {
@@ -250,10 +250,10 @@ public class TM1Provider : ITM1Provider
                                 }
 
                                 var cellValues = ExecuteWithRetry(_server, () => cube.GetValues(batchList,
-                                    isRealValuesInResult: true,
-                                    pageSize: cubeValueSettings.CubeBatchSize,
-                                    isDrillDownOnRules: false,
-                                    setProgressCallBackAction: IgnoreProgress));
+                                    true,
+                                    cubeValueSettings.CubeBatchSize,
+                                    false,
+                                    IgnoreProgress));
 
                                 foreach (var cellValue in cellValues)
                                 {
@@ -733,7 +733,7 @@ public class TM1Provider : ITM1Provider
         {
             var cellset = ExecuteWithRetry(_server,
                 () => _server.Cellsets.AddCellset(query,
-                    _allowDrillDown: true,
+                    true,
                     new CellRequestOptions() { UseStreamingParser = StoredConnection.GetMetadataProperty("UseStreamingParser", true) }));
             foreach (var cell in cellset.Cells)
             {
@@ -768,7 +768,7 @@ public class TM1Provider : ITM1Provider
         var folders = new List<ApplicationFolder>(0);
         await ExecuteWithRetry(_server, async () =>
         {
-            var applicationFolders = await _server.GetApplicationFolders(path, useRetry: false);
+            var applicationFolders = await _server.GetApplicationFolders(path, false);
             folders = applicationFolders;
         });
         return folders;
@@ -780,7 +780,7 @@ public class TM1Provider : ITM1Provider
         var documents = new List<ApplicationDocument>(0);
         await ExecuteWithRetry(_server, async () =>
         {
-            var applicationDocuments = await _server.GetApplicationDocuments(path, useRetry: false);
+            var applicationDocuments = await _server.GetApplicationDocuments(path, false);
             documents = applicationDocuments;
         });
         return documents;
@@ -790,7 +790,7 @@ public class TM1Provider : ITM1Provider
     {
         AddCall("GetApplicationDocument");
         return await ExecuteWithRetry(_server, async () =>
-            await _server.GetApplicationDocument(pathToDocument, useRetry: false));
+            await _server.GetApplicationDocument(pathToDocument, false));
     }
 
 
@@ -798,7 +798,7 @@ public class TM1Provider : ITM1Provider
     {
         AddCall("GetApplicationDocumentContent");
         return await ExecuteWithRetry(_server, async () =>
-            await _server.GetApplicationDocumentContent(pathToDocument, useRetry: false));
+            await _server.GetApplicationDocumentContent(pathToDocument, false));
     }
 
     public async Task DeleteApplicationFolderContent(string pathToContent)
@@ -806,7 +806,7 @@ public class TM1Provider : ITM1Provider
         AddCall("DeleteApplicationFolderContent");
         await ExecuteWithRetry(_server, async () =>
         {
-            await _server.DeleteApplicationFolder(pathToContent, useRetry: false);
+            await _server.DeleteApplicationFolder(pathToContent);
         });
     }
 

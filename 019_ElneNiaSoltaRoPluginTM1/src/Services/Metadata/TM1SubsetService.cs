@@ -129,10 +129,10 @@ public class TM1SubsetService : ITM1SubsetService, IDisposable
             {
                 Name = attribute.Name,
                 Type = attribute.Type == AttributeType.String
-                    ? AttributeTypes.STRING
+                    ? AttributeTypes.String
                     : attribute.Type == AttributeType.Alias
-                        ? AttributeTypes.ALIAS
-                        : AttributeTypes.UNKNOWN
+                        ? AttributeTypes.Alias
+                        : AttributeTypes.Numeric
             });
 
         return clientList;

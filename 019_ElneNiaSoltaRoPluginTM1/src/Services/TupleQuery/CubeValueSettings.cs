@@ -1,3 +1,5 @@
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
+
 namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
 {
     /// <summary>
@@ -14,5 +16,13 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
         public int MaxCrosstabCells { get; set; } = 3000;
         public int MaxCrosstabCellsLastPage { get; set; } = 4500;
         public int CrossTabRowEfficiency { get; set; } = 30;
+
+        /// <summary>
+        /// Takes the settings that the workbook's evaluation holds. The evaluator holds none of
+        /// these today, so the connection's values stand.
+        /// </summary>
+        public void Load(IEvaluatorService evaluatorService)
+        {
+        }
     }
 }

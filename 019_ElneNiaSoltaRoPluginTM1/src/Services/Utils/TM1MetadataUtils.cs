@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using ElneNia.SoltaRo.Plugin.TM1.Services.ActiveForms;
 using ElneNia.SoltaRo.Plugin.TM1.Services.Metadata.Model;
 using ElneNia.TM1.REST.Server;
 
@@ -32,20 +33,24 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.Utils
         }
 
         /// <summary>
-        /// Element details of one axis member. element and attributes default to the member's own
-        /// element and its attribute values; alias names the attribute shown as DisplayName.
+        /// Element details of one axis member. A member that stands for a temporary rollup (a
+        /// calculated member of an active form) takes the name of the element it refers to from
+        /// rollupMappings; alias names the attribute shown as DisplayName.
         /// </summary>
-        public static ElementInfo GetElementInfoFromTupleMember(ITupleMember member, IElement element, Dictionary<string, object> attributes,
-            bool expandAbove, string alias)
+        public static ElementInfo GetElementInfoFromTupleMember(this ITupleMember member, string dimension, CustomRollupMappings rollupMappings,
+            bool expandAbove, string alias = null)
         {
-            element ??= member.Element;
-            attributes ??= element?.AttributeValues ?? new Dictionary<string, object>();
+            var element = member.Element;
+            var attributes = element?.AttributeValues ?? new Dictionary<string, object>();
+            var name = element?.Name ?? member.Name;
+            if (rollupMappings != null && dimension != null)
+                name = rollupMappings.GetRollupMapping(dimension, member.Name) ?? name;
 
             var info = new ElementInfo
             {
                 Ordinal = member.Ordinal,
                 Index = element?.Index ?? 0,
-                Name = element?.Name ?? member.Name,
+                Name = name,
                 UniqueName = member.UniqueName,
                 Level = element?.Level ?? 0,
                 Attributes = attributes,

@@ -25,7 +25,8 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
                 return;
 
             // The element is not checked first, so an unknown element gives 0 without a warning.
-            var element = TM1Provider.GetElement(Dimension, Element);
+            ElneNia.TM1.REST.Server.Element element = null;
+            try { element = TM1Provider.GetElementByName(Dimension, Element); } catch (CalcService.Exceptions.InvalidElementException) { }
             SetValue(element?.Index ?? DefaultValue);
         }
 

@@ -103,10 +103,10 @@ internal class TM1ELLISTFormula : TM1FormulaRequest, IHaveServer, ISpillFormula
             {
                 try
                 {
-                    var subsetInfo = server.GetSubsetInfo(Dimension, Subset);
+                    var subsetInfo = server.GetSubsetInfo(Dimension, Subset, calcMode);
                     // The subset's private or public type is passed as the third argument, so the
                     // lookup has to happen before the MDX is built.
-                    mdx = $"TM1SubsetToSet([{Dimension}].[{Dimension}],'{Subset}', '{(subsetInfo.Type == TM1.REST.Server.SubsetType.Private?"private":"public")}')";
+                    mdx = $"TM1SubsetToSet([{Dimension}].[{Dimension}],'{Subset}', '{(subsetInfo.Type == ElneNia.TM1.REST.Server.SubsetType.Private?"private":"public")}')";
                 }
                 catch (Exception exception)
                 {

@@ -1,6 +1,6 @@
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 using System;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;

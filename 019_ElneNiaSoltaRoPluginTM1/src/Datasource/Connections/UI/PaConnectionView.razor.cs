@@ -21,15 +21,15 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI
         [Parameter]
         public string? ConnectionId { get; set; }
 
-        protected TM1StoredImpersonatingConnection _datasource;
+        protected TM1StoredConnection _datasource;
 
         public List<Tm1AuthenticationTypeItem> AuthTypes { get; set; }
 
         protected override Task OnInitializedAsync()
         {
             // Default is left out so the user must pick a concrete hosting type.
-            AuthTypes = Enum.GetValues<Tm1AuthenticationType>().Where(x => x != Tm1AuthenticationType.Default).Select(x => new Tm1AuthenticationTypeItem { AuthEnum = x }).ToList();
-            _datasource = DatasourceRepositoryService.GetConnectionById<TM1StoredImpersonatingConnection>(ConnectionId);
+            AuthTypes = Enum.GetValues<Tm1AuthenticationType>().Where(x => x != Tm1AuthenticationType.None).Select(x => new Tm1AuthenticationTypeItem { AuthEnum = x }).ToList();
+            _datasource = DatasourceRepositoryService.GetConnectionById<TM1StoredConnection>(ConnectionId);
 
             // Cloud defaults are filled only where the stored value is empty, so saved settings
             // are never overwritten on load.

@@ -86,7 +86,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Service
                         _logger.LogDebug("Data range location: " + qr.DataRange?.GetAddress());
                         var mdx = qr.GetMDXQuery(restWrapper);
                         _logger.LogDebug("MDXQuery: " + mdx);
-                        cellset = restWrapper.GetCellset(qr.Cube, mdx);
+                        cellset = restWrapper.GetCellset(qr.Cube, mdx, null);
                         _logger.LogDebug($"Cells: {cellset.Cells.Count}");
                         foreach (var axis in cellset.Axes)
                         {
