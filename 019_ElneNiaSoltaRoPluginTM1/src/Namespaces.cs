@@ -1,6 +1,5 @@
 // Namespaces that files of this plugin import without using a type from them; declared here so
 // that those imports resolve.
-namespace ElneNia.SoltaRo.BusinessLayer.Utils { }
 namespace ElneNia.SoltaRo.Plugin.TM1.DataSources { }
 namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.Exceptions { }
 namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.Factories { }
@@ -18,3 +17,13 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Utilities { }
 namespace ElneNia.SoltaRo.Plugin.TM1.Gateways { }
 namespace ElneNia.TM1.REST.Server.Helpers { }
 namespace ElneNia.Toolkit.Extensions { }
+namespace ElneNia.SoltaRo.Plugin.Common.Application.IO { }
+namespace ElneNia.SoltaRo.Plugin.Common.Application.SourceReportProvider { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.API.Datasource.Calculation.Formulas { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Helpers { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Metadata { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostcs { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Extensions { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Server.Plugin.Drilldown { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Work.Progress { }
+namespace ElneNia.SoltaRo.Web.Common.UI.Controls.Common { }

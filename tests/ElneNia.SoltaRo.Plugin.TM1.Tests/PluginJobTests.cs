@@ -1,0 +1,144 @@
+using System.Data;
+using Aspose.Cells;
+using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.API;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Common.Utils;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.LiveModel;
+using ElneNia.SoltaRo.Plugin.TM1.Export;
+using ElneNia.SoltaRo.Plugin.TM1.Plugin;
+using ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider;
+using ElneNia.TM1.REST.AdminHost;
+using ElneNia.Utils.Service;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ElneNia.SoltaRo.Plugin.TM1.Tests;
+
+public class PluginJobTests : TestHost
+{
+    /// <summary>A cell of the Sales cube as a new login reads it.</summary>
+    private double Units(string region)
+    {
+        using var provider = NewProvider();
+        var tm1 = provider.GetTM1Provider("Planning");
+        var tuple = new Services.TupleQuery.Tm1Tuple("Sales", true);
+        foreach (var element in new[] { region, "Units" })
+            tuple.AddItem(tm1, tm1.GetCubeDimensionList("Sales"), element);
+        return Convert.ToDouble(tm1.GetCubeValue("Sales", tuple));
+    }
+
+    [Fact]
+    public async Task A_stored_connection_tests_good_with_the_right_password_and_fails_with_a_wrong_one()
+    {
+        await NewConnection("apple").TestConnection(NullLogger.Instance, new NullHarLoggingFactory());
+        await Assert.ThrowsAnyAsync<Exception>(() => NewConnection("plum").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
+    }
+
+    [Fact]
+    public void The_editors_list_cubes_dimensions_elements_and_attributes()
+    {
+        var connection = Repository.GetConnection<TM1StoredConnection>("Planning");
+        Assert.Equal(["Sales"], connection.Connect(ConnectionTypeEnum.Parameters, NullLogger.Instance, new NullHarLoggingFactory()).GetCubeList(true, null));
+        var tm1 = Provider.GetTM1Provider("Planning");
+        Assert.Equal(["Region", "Measure"], tm1.GetCubeDimensionList("Sales"));
+        var metadata = Provider.GetPASubsetService("Planning");
+        Assert.Equal(["Region", "Measure"], metadata.GetDimensionNames());
+        Assert.Equal("Currency", Assert.Single(metadata.GetElementAttributesForDimension("Region")).Name);
+        Assert.Equal(5, tm1.GetDimensionElementCount("Region"));
+    }
+
+    [Fact]
+    public async Task A_report_workbook_calculates_to_the_server_values_and_writes_back_through_DBS()
+    {
+        using var source = new MemoryStream();
+        new Workbook().Save(source, SaveFormat.Xlsx);
+        var workbook = AsposeUtils.LoadWorkbook(source);
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A1"].Formula = "=DBRW(\"Planning:Sales\",\"France\",\"Units\")";
+        cells["A2"].Formula = "=DBRW(\"Planning:Sales\",\"Europe\",\"Units\")";
+        cells["A3"].Formula = "=DBRA(\"Planning:Region\",\"France\",\"Currency\")";
+        cells["A4"].Formula = "=ELPAR(\"Planning:Region\",\"France\",1)";
+        cells["A5"].Formula = "=DIMNM(\"Planning:Region\",3)";
+        cells["A6"].Formula = "=SUBNM(\"Planning:Region\",\"Europe\",2)";
+        cells["A7"].Formula = "=DBS(7,\"Planning:Sales\",\"USA\",\"Units\")";
+        var evaluator = new TestEvaluator(this);
+        var services = await Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+
+        await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
+
+        Assert.Equal(10d, Convert.ToDouble(cells["A1"].Value));
+        Assert.Equal(30d, Convert.ToDouble(cells["A2"].Value));
+        Assert.Equal("EUR", cells["A3"].StringValue);
+        Assert.Equal("Europe", cells["A4"].StringValue);
+        Assert.Equal("France", cells["A5"].StringValue);
+        Assert.Equal("Germany", cells["A6"].StringValue);
+
+        services.Single().ProcessInput(workbook, new NullArchiveLogger(), CancellationToken.None);
+        Assert.Equal(7d, Units("USA"));
+    }
+
+    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
+    public async Task Subsets_are_listed_and_dimension_MDX_and_subset_parameters_resolve_their_values()
+    {
+        Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
+
+        var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");
+        Assert.Equal(["France", "USA"], await dimension.GetItems(this));
+
+        var subset = await ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.Subset, Server = "Planning", Dimension = "Region", Value = "Europe" });
+        Assert.Equal(["France", "Germany"], await subset.GetItems(this));
+
+        var mdx = await ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.MDX, Server = "Planning", Dimension = "Region", Value = "{[Region].[Region].[Europe].Children}" });
+        Assert.Equal(["France", "Germany"], await mdx.GetItems(this));
+    }
+
+    [Fact]
+    public void The_cube_export_writes_the_rows_into_the_cube()
+    {
+        var settings = new PropertyStorageBag(new SavePropertyStorageBag());
+        settings.SetProperty("ServerName", "Planning");
+        settings.SetProperty("CubeName", "Sales");
+        settings.SetProperty("DIM.Region", "Fields.Region");
+        settings.SetProperty("DIM.Measure", "Units");
+        settings.SetProperty("MeasureField", "Fields.Value");
+        var data = new DataTable();
+        data.Columns.Add("Fields.Region");
+        data.Columns.Add("Fields.Value");
+        data.Rows.Add("Germany", "21");
+
+        CreateExportProvider(ExportTm1CubeService.ExportId).Export(settings, data);
+
+        Assert.Equal(21d, Units("Germany"));
+    }
+
+    [Fact(Skip = "the TM1 stand-in serves application folders at the root, not under Contents('Applications') as the server does")]
+    public async Task The_application_folder_provider_lists_folders_and_loads_a_report()
+    {
+        var reports = CreateReportProvider(new AppFolderReportProviderSettings { ProviderInstanceID = "apps" });
+        var server = Assert.Single(await reports.GetFolders());
+        var planning = Assert.Single(await reports.GetFolders(server));
+        Assert.Equal("Planning", planning.Name);
+        var folder = Assert.Single(await reports.GetFolders(planning));
+        var file = Assert.Single(await reports.GetFiles(folder));
+        Assert.Equal("Budget.xlsx", file.Filename);
+
+        using var streams = new StreamFactory();
+        var loaded = await reports.LoadReport(streams, file);
+        Assert.Equal("budget", new StreamReader(loaded.Stream).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task The_admin_host_server_list_fills_the_connection_view_list()
+    {
+        // The view asks only for the admin host's address and uses the admin host's default port.
+        await using var adminHost = await TM1Server.Tm1StandIn.StartAsync(Path.Combine(AppContext.BaseDirectory, "model.json"), (int)AdminServerConnectionConfiguration.DefaultPortNoSsl);
+        var admin = new AdminServer(new AdminServerConnectionConfiguration { Address = "127.0.0.1" }, NullLogger.Instance);
+        var entry = Assert.Single(admin.AdminServerEntries);
+        Assert.Equal("Planning", entry.Name);
+    }
+}
