@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 
@@ -29,8 +30,6 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
 
     public Uri BaseAddress { get; private set; }
     public int Port => BaseAddress.Port;
-    /// <summary>Every process run, in order: the process name and its parameters.</summary>
-    public List<string> ProcessRuns { get; } = new();
 
     private Tm1StandIn(WebApplication app, Model model)
     {
@@ -53,6 +52,9 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
         server.BaseAddress = new Uri(address.TrimEnd('/') + "/api/v1/");
         return server;
     }
+
+    /// <summary>Completes when the host is told to stop (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {
@@ -83,6 +85,12 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
             {
                 ctx.Response.Headers.WWWAuthenticate = "Basic realm=\"TM1\"";
                 result = Error(401, "278", "Login failed.");
+            }
+            else if (ctx.Request.Method == "POST" && ctx.Request.Path.Value == "/api/v1/ActiveSession/tm1.Close")
+            {
+                // Logging out ends the session that the cookie names.
+                if (ctx.Request.Cookies.TryGetValue("TM1SessionId", out var sid)) _sessions.TryRemove(sid, out _);
+                result = NoContent();
             }
             else
             {

@@ -13,6 +13,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.True(server.Connected);
         Assert.Equal(new[] { "Sales" }, server.GetCubeList());
         Assert.Equal(new[] { "Region", "Measure" }, server.GetCubeDimensionList("Sales"));
+        Assert.Equal(new[] { "Region", "Measure" }, server.Dimensions.Select(d => d.Name));
         Assert.True(server.Dimensions.Exists("region"));
     }
 
@@ -41,7 +42,11 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(Units("France") + Units("Germany") + Units("USA"), world);
 
         sales.SetValues(new List<Tuple<List<string>, object>> { new(new List<string> { "France", "Price" }, 7.5) });
-        Assert.Equal(7.5, sales.GetValue(new List<string> { "France", "Price" }).Value);
+        var options = new CellRequestOptions { UpdateableStatus = true, ConsolidatedStatus = true, RuleDerivedStatus = true };
+        Assert.True(sales.GetValue(new List<string> { "France", "Price" }, options: options).IsUpdateSupported());
+        Assert.False(sales.GetValue(new List<string> { "Europe", "Price" }, options: options).IsUpdateSupported());
+        var values = sales.GetValues(new List<List<string>> { new() { "France", "Price" }, new() { "France", "Note" } });
+        Assert.Equal(new object[] { 7.5, "ok" }, values.Select(v => v.Value));
 
         var cellset = server.Cellsets.AddCellset("select {([Measure].[Measure].[Units]),([Measure].[Measure].[Note])} on 0, {([Region].[Region].[France])} on 1 from [Sales]");
         Assert.Equal(new object[] { 10.0, "ok" }, cellset.Cells.Select(c => c.Value));
@@ -70,6 +75,7 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(0, server.DIMIX("Region", "Spain"));
         Assert.Equal("C", server.DTYPE("Region", "Europe"));
         Assert.Equal("S", server.DTYPE("Measure", "Note"));
+        Assert.Equal("AS", server.DTYPE("}ElementAttributes_Region", "Currency"));
         Assert.Equal("Germany", server.ELCOMP("Region", "Europe", 2));
         Assert.Equal("", server.ELCOMP("Region", "Europe", 3));
         Assert.Equal(2, server.ELCOMPN("Region", "World"));
@@ -78,8 +84,9 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         Assert.Equal(1, server.ELPARPN("Region", "France"));
         Assert.Equal(1, server.ELISPAR_and_ELISCOMP("Region", "France", "Europe"));
         Assert.Equal(0, server.ELISPAR_and_ELISCOMP("Region", "USA", "Europe"));
-        Assert.Equal("Europe".Length, server.ELSLEN("Region", "Germany"));
+        Assert.Equal(7, server.ELSLEN("Region", "Germany"));
         Assert.Equal(2, server.SUBSIZ("Region", "Europe"));
+        Assert.Equal(5, server.SUBSIZ("Region", "All"));
         Assert.Equal("USA", server.GetElementAtIndex("Region", 5));
     }
 
