@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.Office365;
 using ElneNia.Utils.Service;
 using ElneNia.Utils.Static;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.Utils.Static.Logging;
 using ElneNia.Utils.Static.LinqExtensions;
 using SmtpClientIgnoreBadRecipients = ElneNia.SoltaRo.Plugin.Office365.Utils.SmtpClientIgnoreBadRecipients;
@@ -38,7 +38,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Distribution.Email
         private readonly List<DateTime> _messageSends = new List<DateTime>();
 
         public async Task SendEmail(EmailDistributorSettings emailSettings, EmailDetails details,
-            ILogger logger, StreamFactory streamFactory, IOffice365ServiceFactory office365ServiceFactory, CancellationToken cancellationToken)
+            ILogger logger, StreamFactory streamFactory = null, IOffice365ServiceFactory office365ServiceFactory = null, CancellationToken cancellationToken = default)
         {
             logger.LogCall(this, new Dictionary<string, string>
             {

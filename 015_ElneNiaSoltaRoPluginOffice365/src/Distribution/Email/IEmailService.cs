@@ -4,7 +4,6 @@ using MailKit.Security;
 using Microsoft.Extensions.Logging;
 using MimeKit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Office365;
-using ElneNia.Utils.Extensions;
 using ElneNia.Utils.Service;
 using System.Net.Mail;
 
@@ -16,6 +15,6 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Distribution.Email
 		/// Implementations receive every factory they might need, so one contract covers each
 		/// sign-in method; the token allows sending to be abandoned.
 		/// </summary>
-		public Task SendEmail(EmailDistributorSettings emailSettings, EmailDetails details, ILogger logger, StreamFactory streamFactory, IOffice365ServiceFactory office365ServiceFactory, CancellationToken cancellationToken);
+		public Task SendEmail(EmailDistributorSettings emailSettings, EmailDetails details, ILogger logger, StreamFactory streamFactory = null, IOffice365ServiceFactory office365ServiceFactory = null, CancellationToken cancellationToken = default);
 	}
 }

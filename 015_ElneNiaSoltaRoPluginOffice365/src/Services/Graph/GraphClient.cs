@@ -10,6 +10,11 @@ public class GraphClient
 {
     private readonly IOffice365ServiceFactory _office365ServiceFactory;
 
+    /// <summary>
+    /// The Graph service root every client of this plug-in calls; the start may point it elsewhere.
+    /// </summary>
+    public static string GraphBaseUrl { get; set; } = "https://graph.microsoft.com/v1.0";
+
     private GraphServiceClient? _graphClient;
     protected GraphServiceClient Client 
     {
@@ -27,7 +32,7 @@ public class GraphClient
         if(_graphClient == null)
         {
             // Kiota asks GraphTokenProvider for a bearer token on each request.
-            _graphClient = new GraphServiceClient(new BaseBearerTokenAuthenticationProvider(new GraphTokenProvider(_office365ServiceFactory)));
+            _graphClient = new GraphServiceClient(new BaseBearerTokenAuthenticationProvider(new GraphTokenProvider(_office365ServiceFactory)), GraphBaseUrl);
         }
             
         return _graphClient;

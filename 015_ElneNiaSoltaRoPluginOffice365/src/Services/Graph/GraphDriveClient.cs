@@ -187,7 +187,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Services.Graph
 
 				// Site search is called directly over HTTP. Results are paged, and each page is
 				// followed through its next link until none is left.
-				var response = await httpClient.GetAsync("https://graph.microsoft.com/v1.0/sites?search=*");
+				var response = await httpClient.GetAsync(GraphBaseUrl + "/sites?search=*");
 				response.EnsureSuccessStatusCode();
 				var json = await response.Content.ReadAsStringAsync();
 				var sites = JsonConvert.DeserializeObject<SiteCollectionResponse>(json);
