@@ -17,7 +17,6 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.LiveModel;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.SaveModel;
-using ElneNia.SoltaRo.Web.Common.UI.Datasource;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 {
@@ -42,12 +41,12 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
         {
             return new List<PluginParameterInfo>()
             {
-                new PluginParameterInfo(pluginFactory: this,
+                new PluginParameterInfo(this,
                                         typeof(AdaptiveStoredConnection),
-                                        pluginParameterTypeName: "Workday Adaptive Dimension",
+                                        "Workday Adaptive Dimension",
                                         typeof(ParameterEditorWADimensionView),
                                         typeof(AIValueModel),
-                                        pluginParameterIdentifier: false),
+                                        false),
             };
         }
 

@@ -88,7 +88,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 				throw new Exception("A Workday Adaptive Planning server connection is required");
 			}
 
-			_adaptiveUnsecuredMetadata = await GetAdaptiveApi().GetAdaptiveMetadata();
+			_adaptiveUnsecuredMetadata = await GetAdaptiveApi().GetAdaptiveMetadata(CancellationToken.None);
 			_storedConnectionService.SetMetadata(connection, "adaptive-metadata.json", _adaptiveUnsecuredMetadata);
 		}
 
@@ -112,7 +112,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 			return metadata?.AsOfDate;
 		}
 
-		public async Task<AdaptiveMetadata?> GetAdaptiveMetadata(List<SaveAdaptiveAccessRule>? accessRules)
+		public async Task<AdaptiveMetadata?> GetAdaptiveMetadata(List<SaveAdaptiveAccessRule>? accessRules = null)
 		{
 			_logger.LogCall(this);
 
@@ -128,7 +128,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 
 			// Freshness window in hours. It defaults to 24, so metadata stamped 23.9 hours ago is
 			// still served and at 24.0 it is reloaded.
-			var hours = connection.GetMetadataProperty<int>("MetadataFreshnessHours", 24);
+			var hours = connection.GetMetadataProperty("MetadataFreshnessHours", 24);
 			var hasAccessRules = accessRules != null && accessRules.Any();
 			// Fast path without the lock. It applies only to unsecured requests with fresh
 			// in-memory metadata.
@@ -238,8 +238,8 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 					// Only when the QA flag and an override time are both present does the
 					// relative start date use that time as "now".
 					var metadata = jobMetadata?.GetMetadata<SharedPluginMetadata>();
-					var isHaarTestRun = metadata.GetProperty<bool>("IsQATestRun", false);
-					var DateTimeTestRunOverride = metadata.GetProperty<DateTime?>("OverrideDateTime", null);
+					var isHaarTestRun = metadata.GetProperty("IsQATestRun", false);
+					var DateTimeTestRunOverride = metadata.GetProperty("OverrideDateTime", (DateTime?)null);
 					if (isHaarTestRun && DateTimeTestRunOverride.HasValue)
 					{
 						relativeStartDateOptions.OverrideDateTimeNow = DateTimeTestRunOverride.Value;
@@ -280,7 +280,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 				// An empty rule list counts as having no rules, so API parameters resolve against
 				// unsecured metadata.
 				var adaptiveMetadata = await GetAdaptiveMetadata(new List<SaveAdaptiveAccessRule>());
-				if (apiParameter.BurstType == ApiAdaptiveBurstTypeEnum.Manual)
+				if (apiParameter.BurstType == ApiAdaptiveBurstTypeEnum.List)
 				{
 					BurstTypeEnum burstType = BurstTypeEnum.Manual;
 					var manualEntries = apiParameter.Value.Split(apiParameter.Delimiter);

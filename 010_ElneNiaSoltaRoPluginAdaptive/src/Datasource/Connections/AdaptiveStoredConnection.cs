@@ -11,6 +11,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Connections
 {
+    using Toolkit = ElneNia.Utils.Static;
     public class AdaptiveStoredConnection : BaseDatasourceConnection
     {
         public const string MetadataFreshnessHours = "MetadataFreshnessHours";
@@ -214,7 +215,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Connections
         public IAdaptiveAPI Connect(ConnectionTypeEnum connectionType, ILogger logger, ICWHarLoggingFactory harLoggingFactory, string versionOverride = null)
         {
             CheckThrowValid();
-            string baseURL = "https://api.adaptiveinsights.com/api/";
+            string baseURL = GetMetadataProperty("ApiAddress", "https://api.adaptiveinsights.com/api/");
             string versionToUse = "v23";
             string deploymentIdentifier = "YOUR-DEPLOYMENT-ID";
             // Distribution always uses the main credentials. Any other connection type uses the

@@ -10,7 +10,6 @@ using System.IO.Compression;
 using ElneNia.Utils.Static;
 using static ElneNia.Utils.Static.Utility;
 using static ElneNia.Utils.Static.XmlExtensions;
-using Aspose.Cells.Markup;
 using System.Globalization;
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport;
 #pragma warning disable IDE1006 // Naming Styles

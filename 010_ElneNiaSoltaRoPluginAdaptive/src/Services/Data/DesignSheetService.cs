@@ -10,7 +10,7 @@ using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Telemetry;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 using System;

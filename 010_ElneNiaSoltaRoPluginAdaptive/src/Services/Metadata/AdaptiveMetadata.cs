@@ -14,6 +14,7 @@ using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
+using AccessRules = ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model.AccessRules;
 
 public class AdaptiveMetadata
 {
@@ -324,7 +325,7 @@ public class AdaptiveMetadata
     /// returns the short name when it is set and the name otherwise, and -99 returns the sheet
     /// name. Any other value returns the id as text. An id missing from the cache returns null.
     /// </summary>
-    public string GetElementName(EntityType entityType, int entityId, int id, int labelType)
+    public string GetElementName(EntityType entityType, int entityId, int id, int labelType = 0)
     {
         if (!_elementNameCache.ContainsKey(entityType)) return null;
         // Id 0 for an attribute is answered with an account name found by entityId, not with an

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 using Newtonsoft.Json;
 
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport;
@@ -499,7 +499,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.CalcService
                         } 
                         else
                         {
-                            element = new Element(metadata.GetUncategorizedElementId(type, dimensionType, id, UncategorizedIdTypeEnum.ParentIdUsedForDataQuery), type, dimensionType, true);
+                            element = new Element(metadata.GetUncategorizedElementId(type, dimensionType, id, AdaptiveMetadata.UncategorizedIdTypeEnum.ParentIdUsedForDataQuery), type, dimensionType, true);
                         }
 
                         result.Add(element);

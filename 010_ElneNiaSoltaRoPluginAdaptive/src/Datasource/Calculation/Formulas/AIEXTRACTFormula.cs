@@ -1,6 +1,5 @@
 using Aspose.Cells;
 using Aspose.Cells.Tables;
-using ElneNia.SoltaRo.Plugin.Adaptive.Constants;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues;

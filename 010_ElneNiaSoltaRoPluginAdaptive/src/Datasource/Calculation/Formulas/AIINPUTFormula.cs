@@ -90,7 +90,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.Formulas
 
             try
             {
-                if (this.UploadType == AIInputDataType.Unknown)
+                if (this.UploadType == AIInputDataType.None)
                 {
                     throw new Exception($"Missing Upload Type input cell Row {this.InputRow} Col {this.InputCol}");
                 }

@@ -7,7 +7,6 @@ using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections.UI;
 using ElneNia.SoltaRo.Web.Common.UI.Controls;
 using ElneNia.SoltaRo.Web.Common.UI.License;
-using ElneNia.Utils.ArgumentValidation;
 using Telerik.Blazor.Components;
 using PropertyListControls = ElneNia.SoltaRo.Web.Common.UI.Controls.PropertyList;
 

@@ -1,4 +1,3 @@
-using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Database.SaveModel.SerializationHelper;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Database.SaveModel;
-using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Parameters.Input;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Parameters.SaveModel;
 using ElneNia.SoltaRo.Plugin.Adaptive.Plugin;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;

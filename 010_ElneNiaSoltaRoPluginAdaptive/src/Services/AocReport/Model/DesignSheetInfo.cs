@@ -95,7 +95,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
 
         foreach (var group in this.Groups)
         {
-          if (group.GroupTier.EntityType == EntityType.Unknown_0_Forbidden) { throw new Exception("Missing Entity Type"); }
+          if (group.GroupTier.EntityType == EntityType.None) { throw new Exception("Missing Entity Type"); }
 
           // Parts that match no row or column are dropped; groups with none left are skipped.
           var existingGroupEntities = group.Parts.Select(part => this.Rows.FirstOrDefault(x => x.Id == part.PartId) ?? this.Columns.FirstOrDefault(x => x.Id == part.PartId)).Where(x => x != null).OrderBy(x => x.Location.CellAddressRow + x.Location.CellAddressCol).ToList();

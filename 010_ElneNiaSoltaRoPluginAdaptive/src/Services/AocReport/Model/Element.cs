@@ -173,7 +173,7 @@ public class Element : IEquatable<Element>, IDateComponentElement
     {
         // Uncategorized elements send the id resolved from metadata for data queries instead of
         // their own Id.
-        return IsUncategorized ? metadata.GetUncategorizedElementId(EntityType, EntityId, Id, UncategorizedIdTypeEnum.ParentIdUsedForDataQuery) : Id;
+        return IsUncategorized ? metadata.GetUncategorizedElementId(EntityType, EntityId, Id, AdaptiveMetadata.UncategorizedIdTypeEnum.ParentIdUsedForDataQuery) : Id;
     }
 
     public override int GetHashCode()

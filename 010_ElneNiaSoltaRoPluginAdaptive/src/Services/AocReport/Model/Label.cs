@@ -79,6 +79,9 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
         public int Type { get; set; }
         public int AdapterId { get; set; }
 
+        /// <summary>Values of Type: fixed text such as the refresh date, or the name of a report element.</summary>
+        public static class LabelTypeEnum { public const int Fixed = 0; public const int ReportDimension = 1; }
+
 
         public LabelDefinition()
         {

@@ -33,7 +33,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
         public DateTime GetDate(DateTime defaultDate)
         {
             // Off ignores every other field and returns the caller's date unchanged.
-            if (DateOverride == DateOverrideType.Off) return defaultDate;
+            if (DateOverride == DateOverrideType.None) return defaultDate;
             if (DateOverride == DateOverrideType.Absolute) return AbsoluteStartDate;
             // A set OverrideDateTimeNow pins "today" for the relative calculation. The time of day
             // is kept through rounding and offsets.
@@ -84,7 +84,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
 
         public string GetSummary()
         {
-            if (DateOverride == DateOverrideType.Off)
+            if (DateOverride == DateOverrideType.None)
                 return string.Empty;
             if (DateOverride == DateOverrideType.Absolute)
                 return "Start date: " + AbsoluteStartDate.ToShortDateString();
@@ -92,7 +92,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
             if (DateOverride == DateOverrideType.Relative)
             {
                 // A RoundDate value not listed here gives an empty prefix.
-                var beginning = RoundDate == RoundDateType.Off ? "Today" : (RoundDate == RoundDateType.BeginningMonth ? "Beginning of Month" : (RoundDate == RoundDateType.EndMonth ? "End of Month" : (RoundDate == RoundDateType.BeginningWeek ? "Beginning of Week" : "")));
+                var beginning = RoundDate == RoundDateType.Today ? "Today" : (RoundDate == RoundDateType.BeginningMonth ? "Beginning of Month" : (RoundDate == RoundDateType.EndMonth ? "End of Month" : (RoundDate == RoundDateType.BeginningWeek ? "Beginning of Week" : "")));
 
                 if (OffsetValue == 0)
                     return $"{beginning}";

@@ -255,7 +255,7 @@ public class AdaptiveDimension
     public List<AdaptiveMember> GetFilteredElements(BurstTypeEnum burstType, ManualOptions manualOptions, AttributeOptions attributeOptions)
     {
         List<AdaptiveMember> availableElements = GetVisibleItems();
-        if (burstType == BurstTypeEnum.Off)
+        if (burstType == BurstTypeEnum.None)
         {
             return new List<AdaptiveMember>();
         }

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Parameters.CommonModel;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model.Parameters;
 using ElneNia.SoltaRo.Plugin.Common.Application;

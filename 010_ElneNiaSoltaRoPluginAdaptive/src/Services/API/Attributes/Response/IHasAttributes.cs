@@ -10,7 +10,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Attributes.Response
     public interface IHasAttributes
     {
         int Id { get; }
-        List<AIAttribute> Attributes { get; }
+        List<Shared.Response.AIAttribute> Attributes { get; }
         bool IsUncategorized { get; }
     }
 }

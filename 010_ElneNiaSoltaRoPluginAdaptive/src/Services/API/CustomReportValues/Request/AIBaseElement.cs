@@ -5,7 +5,6 @@ using System.Xml;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Shared.Response;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model;
-using ElneNia.SoltaRo.Plugin.Adaptive.Services.Exceptions;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues.Request;

@@ -6,12 +6,8 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Response;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model;
-using ElneNia.SoltaRo.Plugin.Adaptive.Services.Exceptions;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
-using ElneNia.SoltaRo.Plugin.Adaptive.Services.Repositories.Arguments;
-using ElneNia.Utils.Interfaces;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues.Request;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
-using ElneNia.Utils.Interfaces;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues.Request;

@@ -14,7 +14,7 @@ public class AITimeElement : AIBaseElement
     /// <summary>
     /// Key order is type, stratum, as-of, which differs from the constructor's parameter order.
     /// </summary>
-    public override string Key => $"{ComplexType}:{StratumId}:{AsOf}";
+    public override string Key { get => $"{ComplexType}:{StratumId}:{AsOf}"; protected set => throw new NotSupportedException(); }
 
     public AITimeElement(string complexType, int asOf, int stratumId)
     {

@@ -1,5 +1,6 @@
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Attributes.Response;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Shared.Response;
+using AIAttribute = ElneNia.SoltaRo.Plugin.Adaptive.Services.API.Shared.Response.AIAttribute;
 using ElneNia.Utils.Static;
 using System.Xml;
 

@@ -1,0 +1,74 @@
+// Missing own helpers of 010: the tree and set extensions that the metadata, request and
+// parameter code call from ElneNia.Utils.Static.LinqExtensions.Net6. Internal, so that they
+// stay out of the way of a public copy in 001.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ElneNia.Utils.Static.LinqExtensions.Net6
+{
+internal static class AdaptiveLinqExtensions
+{
+    /// <summary>
+    /// Every item of a tree, depth first, each parent before its children; null child lists are
+    /// skipped.
+    /// </summary>
+    public static IEnumerable<T> Flatten<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> children)
+    {
+        if (source == null) yield break;
+        foreach (var item in source)
+        {
+            yield return item;
+            foreach (var child in Flatten(children(item), children))
+                yield return child;
+        }
+    }
+
+    /// <summary>
+    /// Every combination taking one item from each list, in list order: [[a,b],[1,2]] gives
+    /// [a,1], [a,2], [b,1], [b,2]. No lists give one empty combination.
+    /// </summary>
+    public static IEnumerable<IEnumerable<T>> Cartesian<T>(this IEnumerable<IEnumerable<T>> sequences)
+    {
+        IEnumerable<IEnumerable<T>> result = new[] { Enumerable.Empty<T>() };
+        foreach (var sequence in sequences)
+        {
+            var items = sequence.ToList();
+            result = result.SelectMany(combination => items.Select(item => combination.Append(item))).ToList();
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// The items that every list holds; no lists give none.
+    /// </summary>
+    public static IEnumerable<T> IntersectAll<T>(this IEnumerable<IEnumerable<T>> sequences)
+    {
+        IEnumerable<T>? result = null;
+        foreach (var sequence in sequences)
+            result = result == null ? sequence.Distinct().ToList() : result.Intersect(sequence).ToList();
+        return result ?? Enumerable.Empty<T>();
+    }
+
+    /// <summary>
+    /// The item before the given one in the list, or the default when it is the first or absent.
+    /// </summary>
+    public static T? GetPrevious<T>(this IList<T> list, T item)
+    {
+        var index = list.IndexOf(item);
+        return index > 0 ? list[index - 1] : default;
+    }
+}
+}
+
+namespace ElneNia.Utils.Static.LinqExtensions
+{
+    /// <summary>
+    /// The same tree walk for callers that import the base namespace.
+    /// </summary>
+    internal static class AdaptiveLinqExtensions
+    {
+        public static IEnumerable<T> Flatten<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> children)
+            => Net6.AdaptiveLinqExtensions.Flatten(source, children);
+    }
+}
