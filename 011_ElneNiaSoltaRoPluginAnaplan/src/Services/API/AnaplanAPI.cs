@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Exceptions;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.REST;
+using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
 
 namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.API
 {

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation;
+using CalcService = ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model.Enums;
@@ -181,7 +182,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             // Get Dims
             foreach (var dim in _api.GetModuleDimensions(WorkspaceId, ModelId, ModuleId.ToString()))
             {
-                var dimmembers = _api.GetDimensionMembers(WorkspaceId, ModelId, ModuleId.ToString(), dim.ID.ToString(), dimensionMemberPageSize);
+                var dimmembers = _api.GetDimensionMembers(WorkspaceId, ModelId, ModuleId.ToString(), dim.ID.ToString(), dimensionMemberPageSize, 0);
 
                 // Dimensions is appended to and never cleared, so calling this twice duplicates
                 // every dimension. LineItems is replaced instead.
@@ -193,7 +194,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             }
 
             // Get Line Items
-            var lineitems = _api.GetModuleLineItems(WorkspaceId, ModelId, ModuleId.ToString(), dimensionMemberPageSize);
+            var lineitems = _api.GetModuleLineItems(WorkspaceId, ModelId, ModuleId.ToString(), dimensionMemberPageSize, 0);
 
             LineItems = lineitems.LineItems.ToList();
 

@@ -26,5 +26,21 @@ public enum QueryCode
     MutationInvalid = 202,
     DataStale = 203,
     AccessDenied = 204,
-    AwaitingSubmission = 205
+    AwaitingSubmission = 205,
+
+    // The names the status polls compare with; the first ones stand for the codes above.
+    QuerySucceeded = Success,
+    QueryFailed = Failure,
+    QueryTimeout = Timeout,
+    QueryStale = MetadataStale,
+    ResourceNotFound = ResourceNotRecognized,
+    ModelInBadStateOrNotExists = ModelUnavailable,
+    QueryAwaitingResources = 109,
+    QuerySucceededAfterRetries = 110,
+    QuerySucceededButRequestQueueNotEmpty = 111,
+    QuerySuccededWithIgnoredUserFilters = 112,
+    QueryNotSupportedInPaging = 113,
+    QueryTooBig = 114,
+    WorkspaceClosedOrNotExists = 115,
+    ResourceInBadState = 116
 }
