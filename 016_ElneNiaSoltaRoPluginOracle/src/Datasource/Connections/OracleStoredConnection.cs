@@ -4,7 +4,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections.UI.Edit;
 using ElneNia.SoltaRo.Plugin.Oracle.Services.API;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 
 namespace ElneNia.SoltaRo.Plugin.Oracle.Datasource.Connections;
 

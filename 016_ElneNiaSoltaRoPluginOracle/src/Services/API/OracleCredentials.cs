@@ -1,5 +1,5 @@
 using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using System.Net;
 using System.Security;
 

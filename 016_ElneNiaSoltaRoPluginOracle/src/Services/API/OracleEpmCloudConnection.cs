@@ -6,7 +6,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Configuration;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 
 namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API;
 

@@ -8,7 +8,7 @@ using ElneNia.SoltaRo.Web;
 using ElneNia.SoltaRo.Web.Common.Json;
 using ElneNia.SoltaRo.Web.Common.Json.Converters;
 using ElneNia.HttpRecorder;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,7 @@ using ElneNia.SoltaRo.Plugin.Pigment.Services.API;
 using ElneNia.SoltaRo.Plugin.Pigment.Services.API.REST;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 using ElneNia.SoltaRo.Plugin.Pigment.Datasource.Parameters.SaveModel;
 
 #endregion

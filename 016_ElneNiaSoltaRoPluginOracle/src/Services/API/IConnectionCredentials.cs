@@ -1,7 +1,7 @@
 using System.Net;
 using System.Security;
 
-namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API.REST
+namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
 {
     public interface IConnectionCredentials
     {
