@@ -27,6 +27,8 @@ public class PigmentStoredConnection : BaseDatasourceConnection
 	public override string ConnectionTypeName => kProviderType;
 
 	public string Token { get; set; }
+	/// <summary>The Pigment address; empty means the public service.</summary>
+	public string Address { get; set; }
 	public string EncryptedUserName { get; set; }
 	public string EncryptedPassword { get; set; }
 
@@ -108,8 +110,9 @@ public class PigmentStoredConnection : BaseDatasourceConnection
 
 		// Every call builds a new REST connection. PigmentServiceProvider caches one to avoid
 		// reconnecting.
-		var connection = new PigmentRestConnection(logger, harLoggingFactory);
+		var connection = new PigmentRestConnection(logger, harLoggingFactory, Address);
 		connection.SetCredentials(Username, Password);
+		if (!string.IsNullOrEmpty(Token)) connection.SetToken(Token);
 		// Certificate validation stays on.
 		connection.Configuration.AcceptAllCertificates = false;
 		connection.Configuration.KeepAlive = true;

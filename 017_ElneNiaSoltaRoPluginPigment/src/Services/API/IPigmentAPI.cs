@@ -14,5 +14,6 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API
         List<string> GetDimensions();
         List<string> GetElements(string dimension);
         PigmentDataResult GetData(PigmentQuery query);
+        void SaveData(PigmentInputTuple input, object value);
     }
 }

@@ -91,6 +91,44 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API
             }
         }
 
+        /// <summary>
+        /// The dimensions are the lists of the workspace's applications that are dimensions.
+        /// </summary>
+        public List<string> GetDimensions()
+        {
+            var workspace = GetWorkspace();
+            return workspace.Applications
+                .SelectMany(x => _connection.GetApplicationLists(x.Id).ConfigureAwait(false).GetAwaiter().GetResult())
+                .Where(x => x.IsDimension)
+                .Select(x => x.Id)
+                .Distinct()
+                .ToList();
+        }
+
+        /// <summary>
+        /// The elements of a dimension list: the display value of each of its items.
+        /// </summary>
+        public List<string> GetElements(string dimension)
+        {
+            var response = _connection.ExecuteGetCommandAsync($"api/list/{dimension}/FindDisplayData").ConfigureAwait(false).GetAwaiter().GetResult();
+            if (!response.IsSuccessStatusCode)
+                throw new RESTException($"Unable to read the elements of dimension '{dimension}'.", new Exception(response.Content.ReadAsStringAsync().Result));
+            var data = Newtonsoft.Json.JsonConvert.DeserializeObject<REST.FindDisplayData.FindDisplayData>(response.Content.ReadAsStringAsync().Result);
+            return data.data.Select(x => x.values.First().stringValue).ToList();
+        }
+
+        /// <summary>
+        /// Posts the value and the member of each dimension to the metric's cell write endpoint.
+        /// </summary>
+        public void SaveData(Calculation.PigmentInputTuple input, object value)
+        {
+            var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { viewId = input.ViewId, coordinates = input.Tuple, value });
+            var response = _connection.ExecutePostCommandAsync($"api/workspace/{input.ApplicationId}/metric/{input.MetricId}/SetCellValue",
+                new StringContent(body, System.Text.Encoding.UTF8, "application/json")).ConfigureAwait(false).GetAwaiter().GetResult();
+            if (!response.IsSuccessStatusCode)
+                throw new RESTException($"Unable to write to metric '{input.MetricId}'.", new Exception(response.Content.ReadAsStringAsync().Result));
+        }
+
         public void Dispose()
         {
         }

@@ -9,4 +9,7 @@ public interface IPigmentDataProvider
     /// Synchronous; cancellation relies only on the passed token.
     /// </summary>
     PigmentDataResult LoadData(PigmentQuery query, CancellationToken cancellationToken);
+
+    /// <summary>Writes one value back to the cell that the tuple names.</summary>
+    void SaveData(PigmentInputTuple input, object value, CancellationToken cancellationToken);
 }

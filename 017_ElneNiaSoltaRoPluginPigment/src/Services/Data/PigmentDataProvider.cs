@@ -36,6 +36,11 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Data
             return _api.GetData(query);
         }
 
+        public void SaveData(PigmentInputTuple input, object value, CancellationToken cancellationToken)
+        {
+            _api.SaveData(input, value);
+        }
+
         public DataResult LoadDataAsTupleTable(PigmentQuery query, CancellationToken cancellationToken)
         {
             // Data comes from the query, while the view is always read from the fixed JSON text

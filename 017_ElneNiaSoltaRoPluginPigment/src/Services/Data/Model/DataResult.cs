@@ -3,6 +3,7 @@ using ElneNia.SoltaRo.Plugin.Pigment.Services.Calculation;
 using System.Collections.Generic;
 using System.Linq;
 using static ElneNia.SoltaRo.Plugin.Pigment.Services.Calculation.PigmentDataResult;
+using Value = ElneNia.SoltaRo.Plugin.Pigment.Services.Calculation.PigmentDataResult.Value;
 
 namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Data.Model
 {
