@@ -107,6 +107,8 @@ namespace Aspose.Cells
             for (int r = 0; r < array.GetLength(0); r++)
                 for (int c = 0; c < array.GetLength(1); c++) this[firstRow + r, firstColumn + c].PutValue(array[r, c]);
         }
+        public int ImportDataTable(DataTable table, bool isFieldNameShown, int firstRow, int firstColumn) =>
+            ImportData(table, firstRow, firstColumn, new ImportTableOptions { IsFieldNameShown = isFieldNameShown });
         public int ImportData(DataTable table, int firstRow, int firstColumn, ImportTableOptions options)
         {
             int row = firstRow;

@@ -100,6 +100,8 @@ namespace Aspose.Cells
             }
         }
 
+        public void ClearContents() => X.Clear(XLClearOptions.Contents);
+
         public void Copy(Range source) => Copy(source, new PasteOptions { PasteType = PasteType.All });
         public void Copy(Range source, PasteOptions options)
         {
@@ -162,6 +164,7 @@ namespace Aspose.Cells
         public int StartColumn { get; internal set; }
         public int EndRow { get; internal set; }
         public int EndColumn { get; internal set; }
+        public bool IsArea => StartRow != EndRow || StartColumn != EndColumn;
 
         internal ReferredArea(Worksheet sheet, int r1, int c1, int r2, int c2)
         {

@@ -13,6 +13,7 @@ namespace Aspose.Cells.Tables
         public int StartColumn => X.RangeAddress.FirstAddress.ColumnNumber - 1;
         public int EndRow => X.RangeAddress.LastAddress.RowNumber - 1;
         public int EndColumn => X.RangeAddress.LastAddress.ColumnNumber - 1;
+        public bool ShowHeaderRow { get => X.ShowHeaderRow; set => X.ShowHeaderRow = value; }
         public Range DataRange
         {
             get
@@ -23,6 +24,8 @@ namespace Aspose.Cells.Tables
         }
         private AutoFilter _filter;
         public AutoFilter AutoFilter => _filter ??= new AutoFilter(this);
+        public void Resize(int startRow, int startColumn, int endRow, int endColumn, bool hasHeaders) =>
+            X.Resize(_ws.X.Range(startRow + 1, startColumn + 1, endRow + 1, endColumn + 1));
     }
 
     public class AutoFilter
