@@ -2,6 +2,7 @@ using Azure;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Blobs.Specialized;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.Interfaces;
@@ -332,7 +333,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
             var copyOperation = copyTemplate.StartCopyFromUri(blob.Uri);
             while (!copyOperation.HasCompleted)
             {
-                copyOperation.WaitForCompletion(TimeSpan.FromSeconds(1));
+                copyOperation.WaitForCompletion(TimeSpan.FromSeconds(1), default);
             }
 
             // If the source vanished between the existence check and the delete, false is returned
@@ -608,7 +609,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
 
                     var folder = ExpandVariables(filename).TrimEnd('/');
                     var parent = folder.Contains('/') ? folder[..(folder.LastIndexOf('/') + 1)] : string.Empty;
-                    foreach (var item in GetBlobContainerClient().GetBlobs(BlobTraits.None, BlobStates.None, folder + "/"))
+                    foreach (var item in GetBlobContainerClient().GetBlobs(BlobTraits.None, BlobStates.None, folder + "/", default))
                     {
                         if (item.Name.EndsWith(_emptyFolderPlaceHolder))
                             continue;
