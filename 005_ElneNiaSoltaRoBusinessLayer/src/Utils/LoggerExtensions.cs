@@ -9,8 +9,8 @@ namespace ElneNia.Utils.Static.Logging;
 /// </summary>
 public static class LoggerExtensions
 {
-    public static void LogCall(this ILogger logger, object instance, string name, string value, [CallerMemberName] string memberName = "")
+    public static void LogCall(this ILogger logger, object instance, string name, object value, [CallerMemberName] string memberName = "")
     {
-        logger.LogCall(instance, new Dictionary<string, string> { [name] = value }, memberName);
+        logger.LogCall(instance, new Dictionary<string, string> { [name] = value?.ToString() }, memberName);
     }
 }
