@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API;

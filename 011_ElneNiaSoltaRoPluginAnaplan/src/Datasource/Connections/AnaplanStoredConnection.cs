@@ -5,7 +5,7 @@ using ElneNia.SoltaRo.Plugin.Anaplan.Services.API;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.REST;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
-using ElneNia.Toolkit.Security;
+using ElneNia.Utils.Static.Security;
 
 namespace ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Connections;
 

@@ -9,7 +9,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.HttpRecorder;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 
 namespace ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService
@@ -202,7 +202,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService
                     try
                     {
                         cancellationToken.CheckCancel();
-                        query.DataResult = query.ModuleDataProvider.LoadData(query.RowsAxis, query.ColsAxis, query.PagesAxis);
+                        query.DataResult = query.ModuleDataProvider.LoadData(query.RowsAxis, query.ColsAxis, query.PagesAxis, cancellationToken);
                         DataPointsProcessed += query.CellCount;
                     }
                     catch (Exception ex)

@@ -31,4 +31,12 @@ public class SaveAnaplanValueModel : ISaveParameterValueModel
         // Copies the list so later changes to the caller's list do not alter the saved value.
         MemberIds = [.. memberIds];
     }
+
+    /// <summary>
+    /// The value as AnaplanValueModel.ParseImport reads it: workspace:model:module:dimension:ids.
+    /// </summary>
+    public string GetValue()
+    {
+        return $"{WorkspaceId}:{ModelId}:{ModuleId}:{DimensionId}:{string.Join(";", MemberIds ?? [])}";
+    }
 }

@@ -76,7 +76,7 @@ public class ParameterEditorAnaplanView : ParameterEditorBase
                         _selectedDimension = model.DimensionId;
 
                         MemberTreeSource =
-                            _api.GetDimensionMembers(model.WorkspaceId, model.ModelId, model.ModuleId.ToString(), model.DimensionId.ToString())
+                            _api.GetDimensionMembers(model.WorkspaceId, model.ModelId, model.ModuleId.ToString(), model.DimensionId.ToString(), 0, 0)
                                 .Members.Select(x
                                     => new SelectionViewModel(x.ID.ToString(), x.Name, null, true, false, null, null)).ToList();
                         // Members may be nested, so the list is flattened before matching stored
@@ -137,7 +137,7 @@ public class ParameterEditorAnaplanView : ParameterEditorBase
             InitialDimensionTreeSelection = [$"{_selectedWorkspace}/{_selectedModel}/{_selectedModule}/{_selectedDimension}"];
 
             // Replacing the member list drops any ticked members from the previous dimension.
-            MemberTreeSource = _api.GetDimensionMembers(_selectedWorkspace, _selectedModel, _selectedModule.ToString(), _selectedDimension.ToString()).Members.Select(x
+            MemberTreeSource = _api.GetDimensionMembers(_selectedWorkspace, _selectedModel, _selectedModule.ToString(), _selectedDimension.ToString(), 0, 0).Members.Select(x
                 => new SelectionViewModel(x.ID.ToString(), x.Name, null, true, false, null, null)).ToList();
         }
         catch (Exception ex)
@@ -217,7 +217,7 @@ public class ParameterEditorAnaplanView : ParameterEditorBase
         __builder.AddComponentParameter(15, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Collections.Generic.List<ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview.SelectionViewModel>>(MemberTreeSource));
         // Multi-select lets several members be ticked; their IsSelected flags are read back in
         // GetParameterValueModel.
-        __builder.AddComponentParameter(16, "SelectionMode", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview.TreeSelectionModeEnum>(ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview.TreeSelectionModeEnum.MultiSelect));
+        __builder.AddComponentParameter(16, "SelectionMode", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview.TreeSelectionModeEnum>(ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview.TreeSelectionModeEnum.Multiple));
         __builder.AddComponentParameter(17, "IsIndeterminate", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(false));
         __builder.CloseComponent();
     }
