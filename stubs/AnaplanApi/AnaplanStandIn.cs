@@ -96,7 +96,7 @@ public sealed class AnaplanStandIn : IAsyncDisposable
 
     private JToken Route(string[] p, HttpRequest request, string body, JObject user, string dataCenter)
     {
-        if (p.Length == 6 && p[0] == "a" && p[1] == "feature-access-control-service" && p[2] == (string)user["customerId"])
+        if (p.Length == 5 && p[0] == "a" && p[1] == "feature-access-control-service" && p[2] == (string)user["customerId"] && p[3] == "features")
         {
             var flag = _model["features"]?[p[4]];
             return flag == null ? null : new JObject { ["name"] = p[4], ["value"] = flag };

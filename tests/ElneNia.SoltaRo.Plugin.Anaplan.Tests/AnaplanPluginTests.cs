@@ -1,0 +1,90 @@
+using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService;
+using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Parameters.LiveModel;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Exceptions;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.LiveModel;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ElneNia.SoltaRo.Plugin.Anaplan.Tests;
+
+public class AnaplanPluginTests(AnaplanHost anaplan) : IClassFixture<AnaplanHost>
+{
+    [Fact]
+    public async Task A_connection_tests_good_and_fails_with_a_wrong_password()
+    {
+        await anaplan.Connection("pear").TestConnection(NullLogger.Instance, NullHarLoggingFactory.Instance);
+
+        var refused = await Assert.ThrowsAsync<RESTException>(() => anaplan.Connection("apple").TestConnection(NullLogger.Instance, NullHarLoggingFactory.Instance));
+        Assert.Contains("login", refused.InnerException.Message);
+    }
+
+    [Fact]
+    public void The_browse_calls_list_what_the_model_holds()
+    {
+        var data = anaplan.Provider.GetAnaplanDataProvider();
+
+        Assert.Equal(["Finance"], data.GetWorkspaces().Select(x => x.Name));
+        Assert.Equal(["Budget"], data.GetModels(AnaplanHost.Workspace).Select(x => x.Name));
+        Assert.Equal(["Revenue"], data.GetModules(AnaplanHost.Workspace, AnaplanHost.Model).Select(x => x.Name));
+        var module = data.GetModuleDataProvider(AnaplanHost.Workspace, AnaplanHost.Model, AnaplanHost.Module);
+        Assert.Equal(["Region", "Product"], module.Dimensions.Select(x => x.Dimension.Name));
+        Assert.Equal(["Units", "Price"], module.LineItems.Select(x => x.Name));
+        Assert.Equal("Red Apples", module.GetMemberName(101000000002, 301));
+        Assert.Equal("Line Items", module.GetDimensionAndMember(402).DimensionName);
+        var api = anaplan.Provider.GetAnaplanApi();
+        Assert.Equal("planner@example.com", api.GetActiveUser().Email);
+        Assert.True(api.GetSupportedFeatures().OfficeAddInWriteBackEnabled);
+    }
+
+    [Fact]
+    public async Task A_workbook_calculates_its_module_query_into_its_named_range_and_ANAPLANINPUT_writes_back()
+    {
+        var workbook = AnaplanHost.ViewWorkbook();
+        var cells = workbook.Worksheets[0].Cells;
+        var evaluator = new TestEvaluator();
+        var service = Assert.Single(await anaplan.Provider.GetCalculationServices(null, null, evaluator.Service));
+
+        evaluator.Recalculate(workbook, anaplan.Host);
+        var refreshed = await service.Calculate(workbook, null, CancellationToken.None);
+
+        Assert.Empty(refreshed.Exceptions);
+        Assert.Equal([10d, 20d, 30d, 40d], new[] { "B3", "C3", "B4", "C4" }.Select(x => Convert.ToDouble(cells[x].Value)));
+        Assert.Equal("Line Items - Units", cells["E4"].Value);
+
+        cells["B3"].PutValue(99);
+        evaluator.Service.WriteBackMode = true;
+        evaluator.Recalculate(workbook, anaplan.Host);
+        var written = service.ProcessInput(workbook, null, CancellationToken.None);
+
+        Assert.Empty(written.Exceptions);
+        Assert.Equal("Success", Assert.Single(written.InputTuples).Status);
+        evaluator.Formulas.Clear();
+        var again = AnaplanHost.ViewWorkbook();
+        await service.Calculate(again, null, CancellationToken.None);
+        Assert.Equal(99d, Convert.ToDouble(again.Worksheets[0].Cells["B3"].Value));
+    }
+
+    [Fact]
+    public async Task The_dimension_parameter_resolves_its_members()
+    {
+        var value = await anaplan.Factory.ImportParameterValue(anaplan.Host, AnaplanValueModel.PARSEID,
+            $"{AnaplanHost.Workspace}:{AnaplanHost.Model}:{AnaplanHost.Module}:101000000002:301;302");
+
+        Assert.Equal(["Red Apples", "Pears"], await value.GetDisplayItems(anaplan.Host));
+        Assert.Equal(2, (await value.GetCycleJobItems(anaplan.Host, [])).Count);
+        var saved = anaplan.Factory.CreateParameterInstance(value.GetSaveModel());
+        Assert.Equal(["301", "302"], await saved.GetItems(anaplan.Host));
+        Assert.IsType<NoneValueModel>(AnaplanValueModel.ParseImport("ws:model:module"));
+    }
+
+    [Fact]
+    public void A_stored_input_tuple_must_match_the_module_dimensions()
+    {
+        var tuple = AnaplanCellTuple.ParseVectorKey("w|m|42|1;2|10;20|3.5");
+
+        Assert.Equal([20L, 10L], tuple.GetMembersInDimensionOrder([2, 1]));
+        Assert.Equal(3.5m, tuple.Value);
+        Assert.Throws<Exception>(() => tuple.GetMembersInDimensionOrder([1, 3]));
+        Assert.Throws<Exception>(() => AnaplanCellTuple.ParseVectorKey("w|m|42|1;x|10;20|3.5"));
+    }
+}
