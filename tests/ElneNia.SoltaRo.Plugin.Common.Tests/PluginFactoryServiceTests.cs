@@ -36,7 +36,7 @@ public class PluginFactoryServiceTests
         Assert.Contains("\"$type\": \"TestPluginMetadata\"", json);
         var loaded = Assert.IsType<SaveJobModelRw>(Assert.Single(copy.SaveProjectModels));
         Assert.Equal("East", loaded.Metadata.GetMetadata<TestPluginMetadata>().Region);
-        Assert.True(loaded.Metadata.GetMetadata<SharedPluginMetadata>().GetProperty("IsQATestRun", false));
+        Assert.True(loaded.Metadata.GetMetadata<SharedPluginMetadata>().GetProperty<bool>("IsQATestRun", false));
         Assert.Equal("East;West", Assert.IsType<SaveListValueModel>(loaded.Parameters.Single().Value).GetValue());
     }
 

@@ -51,4 +51,19 @@ public class SharedPluginMetadata : ISerializableType
 
 		return value;
 	}
+
+	/// <summary>
+	/// The typed reads above, chosen by T (bool, int, DateTime? or string).
+	/// </summary>
+	public T GetProperty<T>(string name, T defaultValue)
+	{
+		if (typeof(T) == typeof(bool))
+			return (T)(object)GetProperty(name, (bool)(object)defaultValue);
+		if (typeof(T) == typeof(int))
+			return (T)(object)GetProperty(name, (int)(object)defaultValue);
+		if (typeof(T) == typeof(DateTime?) || typeof(T) == typeof(DateTime))
+			return (T)(object)GetProperty(name, (DateTime?)(object)defaultValue);
+		var value = GetProperty(name);
+		return string.IsNullOrEmpty(value) ? defaultValue : (T)(object)value;
+	}
 }
