@@ -65,6 +65,8 @@ public class PluginJobTests : TestHost
         cells["A5"].Formula = "=DIMNM(\"Planning:Region\",3)";
         cells["A6"].Formula = "=SUBNM(\"Planning:Region\",\"Europe\",2)";
         cells["A7"].Formula = "=DBS(7,\"Planning:Sales\",\"USA\",\"Units\")";
+        cells["A8"].Formula = "=DBRW(\"Planning:Sales\",\"Germany\",\"Units\")";
+        cells["A9"].Formula = "=DBRW(\"Planning:Sales\",\"France\",\"Price\")";
         var evaluator = new TestEvaluator(this);
         var services = await Provider.GetCalculationServices(null, null, evaluator);
         evaluator.SetCalcService(services);
@@ -77,6 +79,11 @@ public class PluginJobTests : TestHost
         Assert.Equal("Europe", cells["A4"].StringValue);
         Assert.Equal("France", cells["A5"].StringValue);
         Assert.Equal("Germany", cells["A6"].StringValue);
+        Assert.Equal(20d, Convert.ToDouble(cells["A8"].Value));
+        // The DBRWs vary in two dimensions, so one crosstab query answers them all.
+        var calls = Provider.GetTM1Provider("Planning").CallCounter;
+        Assert.True(calls.ContainsKey("GetCellset"));
+        Assert.False(calls.ContainsKey("GetCubeValuesInBulk"));
 
         services.Single().ProcessInput(workbook, new NullArchiveLogger(), CancellationToken.None);
         Assert.Equal(7d, Units("USA"));

@@ -62,9 +62,14 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
             Members.Add(new TupleArg(dimension, dimension, found.Name, uniqueName, found.Type));
         }
 
+        /// <summary>
+        /// The key of a cell: the cube and its members' qualified names. The names are taken in
+        /// sorted order, because callers list them in cube order, in crosstab axis order or as
+        /// the server returns a cell's members, and each name carries its dimension.
+        /// </summary>
         public static string CreateTupleKey(string cubeName, IEnumerable<string> qualifiedNames)
         {
-            return cubeName + "|" + string.Join("|", qualifiedNames);
+            return cubeName + "|" + string.Join("|", qualifiedNames.OrderBy(x => x.Replace(" ", "").ToLowerInvariant(), StringComparer.Ordinal));
         }
 
         /// <summary>
