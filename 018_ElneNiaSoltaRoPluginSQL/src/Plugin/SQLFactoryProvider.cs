@@ -19,7 +19,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace ElneNia.SoltaRo.Plugin.SQL.Plugin
 {
-    public class SQLFactoryProvider : IPluginFactoryDatasource
+    public class SQLFactoryProvider : IPluginFactory, IPluginFactoryDatasource
     {
         public string PluginName => "SQL Provider";
 

@@ -20,8 +20,6 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Export;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.Utils.Static.Logging;
-using ElneNia.SoltaRo.Plugin.Common.Application.Databases;
-using ElneNia.SoltaRo.Plugin.Common.Application.Runtime;
 
 namespace ElneNia.SoltaRo.Plugin.SQL.Plugin
 {
@@ -78,7 +76,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Plugin
             null;
 
         public IExportProvider CreateExportProvider(string exportId, ILogger logger)=>
-            throw new NotSupportedException();
+            null;
 
         public void Dispose()
         {

@@ -10,8 +10,8 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
-using ElneNia.SoltaRo.Plugin.SQL.Utils;
-using ElneNia.Toolkit.Security;
+using ElneNia.SoltaRo.Plugin.SQL.Services.API.Exceptions;
+using ElneNia.Utils.Static.Security;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 using File = System.IO.File;
 
@@ -21,7 +21,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
     /// Stored SQL Server connection. Only EncryptedConnectionString is serialized, and the plain
     /// connection string is decrypted again on every read.
     /// </summary>
-    public class SqlNativeStoredConnection : BaseDatasourceConnection, ISQLStoredConnection, ISerializableType
+    public class SqlNativeStoredConnection : BaseDatasourceConnection, ISQLStoredConnection, ISQLStoredConnectionRw, ISerializableType
     {
         public static string kProviderType => "SQL";
 
@@ -138,9 +138,8 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
             }
 
             // The row count and the write run as separate commands on this one open connection.
-            using (var conn = new SqlConnection(ConnectionString))
+            using (var conn = OpenConnection())
             {
-                conn.Open();
                 int rowCount = GetRowCount(table, idColumnName, idColumnValue, conn);
                 if (rowCount > 1)
                 {
@@ -240,6 +239,52 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
             }
 
             await ExecuteScalarQueryAsync(TestQuery);
+        }
+
+        /// <summary>
+        /// Runs the query with values bound in order to @Param_1, @Param_2 ... and returns its rows.
+        /// </summary>
+        public DataTable Connect(string query, List<object> values = null)
+        {
+            using var conn = OpenConnection();
+            using var cmd = GetSqlCommandForQuery(conn, query);
+            AddParameterValues(values, cmd);
+            var results = new DataTable();
+            using (var reader = cmd.ExecuteReader())
+            {
+                results.Load(reader);
+            }
+            return results;
+        }
+
+        public DataTable ExecuteSQLQuery(string query, List<object> values = null) =>
+            Connect(query, values);
+
+        public int ExecuteNonQuery(string query, List<object> values = null)
+        {
+            using var conn = OpenConnection();
+            using var cmd = GetSqlCommandForQuery(conn, query);
+            AddParameterValues(values, cmd);
+            return cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// A server that can't be reached gives the plugin's own SqlNotConnectedException.
+        /// </summary>
+        private SqlConnection OpenConnection()
+        {
+            CheckThrowValid();
+            var conn = GetSqlConnection();
+            try
+            {
+                conn.Open();
+            }
+            catch (SqlException)
+            {
+                conn.Dispose();
+                throw new SqlNotConnectedException();
+            }
+            return conn;
         }
 
         private static void AddParameterValues(List<object> values, SqlCommand cmd)

@@ -4,11 +4,10 @@ using System.Threading.Tasks;
 using Aspose.Cells;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Exceptions;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas.Types;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 
 namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.CalcService
 {

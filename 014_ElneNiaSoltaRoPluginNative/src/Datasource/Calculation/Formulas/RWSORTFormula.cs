@@ -3,10 +3,11 @@ using Aspose.Cells.Tables;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Exceptions;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Range = Aspose.Cells.Range;
 
 namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas
 {

@@ -2,7 +2,7 @@ using Aspose.Cells;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Exceptions;
 using ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas.Types;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using System.Collections.Generic;
 using System.Threading;
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
-using ElneNia.SoltaRo.Services.Implementation.InstanceConfiguration.Administration.SettingsProvider;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.UI;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
 using ElneNia.SoltaRo.Web.Common.UI.Controls;

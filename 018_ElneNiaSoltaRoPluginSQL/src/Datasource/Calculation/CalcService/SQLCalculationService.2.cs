@@ -2,14 +2,11 @@ using Aspose.Cells;
 using Aspose.Cells.Pivot;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
-using ElneNia.SoltaRo.Plugin.Common.Application.Exceptions.Sheet;
-using ElneNia.SoltaRo.Plugin.Common.Application.Exceptions.Workbook;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Exceptions;
-using ElneNia.SoltaRo.Plugin.Common.Utils.Compression;
 using ElneNia.SoltaRo.Plugin.SQL.Datasource.Calculation.Formulas;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 
 namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Calculation.CalcService
 {

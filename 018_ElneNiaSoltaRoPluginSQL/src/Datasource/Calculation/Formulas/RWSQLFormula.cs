@@ -8,7 +8,6 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Excep
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.SQL.Plugin;
-using ElneNia.SoltaRo.Plugin.SQL.Utils;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 using Range = Aspose.Cells.Range;
 

@@ -3,7 +3,7 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.CalcService;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Exceptions;
 using ElneNia.SoltaRo.Plugin.SQL.Plugin;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 
 namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Calculation.Formulas
 {
