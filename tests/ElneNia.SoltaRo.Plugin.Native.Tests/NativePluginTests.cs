@@ -175,6 +175,13 @@ public class NativePluginTests : IDisposable
         Assert.Equal(("#finance", "Monthly pack", "Pack.pdf", "content of Pack.pdf"),
             (post.Channel, post.Text, post.FileName, System.Text.Encoding.UTF8.GetString(post.Content)));
 
+        // The preview's test send overrides the channel through the distribution details.
+        var details = distributor.GetDistributionDetails();
+        details.DistributorFields["Channel"] = "#test";
+        distributor.LoadFromDistributionDetails(details);
+        await distributor.Distribute(new StreamFactory(), null!, null!, new List<ISendFile>(), NullLogger.Instance, CancellationToken.None);
+        Assert.Equal(("#test", "Monthly pack"), (slack.Posts.Last().Channel, slack.Posts.Last().Text));
+
         settings.AccessToken = "wrong";
         Assert.Equal("Slack: Unable to connect.", await distributor.ConnectionError(Substitute.For<ITokenReplacer>()));
     }

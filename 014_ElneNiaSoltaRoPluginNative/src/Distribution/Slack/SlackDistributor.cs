@@ -57,16 +57,19 @@ public class SlackDistributor : IDistributor
         {
             DistributorFields = new Dictionary<string, string>
             {
-                { "SlackChannel", SlackChannel },
-                { "SlackMessage", SlackMessage }
+                { "Channel", SlackChannel },
+                { "Text", SlackMessage }
             }
         };
     }
 
+    /// <summary>
+    /// The preview reads and overrides the channel under "Channel" and the message under "Text".
+    /// </summary>
     public void LoadFromDistributionDetails(DistributionDetails details)
     {
-        SlackChannel = details.DistributorFields.GetValueOrDefault("SlackChannel", "");
-        SlackMessage = details.DistributorFields.GetValueOrDefault("SlackMessage", "");
+        SlackChannel = details.DistributorFields.GetValueOrDefault("Channel", "");
+        SlackMessage = details.DistributorFields.GetValueOrDefault("Text", "");
     }
 
     public async Task Distribute(StreamFactory streamFactory, ITempFileService tempFolder, RuntimeJobV5 job, List<ISendFile> files, ILogger logger, CancellationToken cancellationToken)
