@@ -11,7 +11,7 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Model;
 using ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.TM1.REST.Server;
 using ElneNia.Utils.Static;
 
@@ -86,7 +86,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Service
                         _logger.LogDebug("Data range location: " + qr.DataRange?.GetAddress());
                         var mdx = qr.GetMDXQuery(restWrapper);
                         _logger.LogDebug("MDXQuery: " + mdx);
-                        cellset = restWrapper.GetCellset(qr.Cube, mdx);
+                        cellset = restWrapper.GetCellset(qr.Cube, mdx, null);
                         _logger.LogDebug($"Cells: {cellset.Cells.Count}");
                         foreach (var axis in cellset.Axes)
                         {
