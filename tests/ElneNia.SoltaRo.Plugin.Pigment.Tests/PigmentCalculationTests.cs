@@ -1,0 +1,72 @@
+using Aspose.Cells;
+using Aspose.Cells.WebExtensions;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using ElneNia.SoltaRo.Plugin.Pigment.Datasource.Connections;
+using ElneNia.SoltaRo.Plugin.Pigment.Plugin;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+
+namespace ElneNia.SoltaRo.Plugin.Pigment.Tests;
+
+public class PigmentCalculationTests(PigmentFixture fx) : IClassFixture<PigmentFixture>
+{
+    private PigmentStoredConnection Connection() =>
+        new() { Address = fx.Server.BaseAddress.ToString(), Token = "api-token-1", Enabled = true };
+
+    private PigmentServiceProvider Provider() => new(new Repository(Connection()), NullLogger.Instance, new NullHarLoggingFactory());
+
+    /// <summary>A workbook as the add-in leaves it: the view's pages and its anchor cell B2.</summary>
+    private static (Workbook, Worksheet) PigmentBook()
+    {
+        var book = new Workbook();
+        var sheet = book.Worksheets.Add("Revenue");
+        var pages = new JObject
+        {
+            [sheet.UniqueId] = new JObject
+            {
+                ["metricId"] = "revenue", ["viewId"] = "view-1",
+                ["dimensions"] = new JObject { ["country"] = new JArray("fr", "de"), ["month"] = new JArray("jan") },
+                ["scenarios"] = new JArray(new JObject { ["kind"] = "Specific", ["modalityId"] = "actuals" })
+            }
+        };
+        var connections = new JArray(new JObject { ["applicationId"] = "app-1", ["viewId"] = "view-1", ["workSheetId"] = sheet.UniqueId, ["topLeftCellAddress"] = "B2" });
+        var extension = new WebExtension();
+        extension.Properties.Add(new WebExtensionProperty { Name = "connections", Value = connections.ToString() });
+        extension.Properties.Add(new WebExtensionProperty { Name = "latestPagesSelection", Value = pages.ToString() });
+        book.Worksheets.WebExtensions.Add(extension);
+        return (book, sheet);
+    }
+
+    [Fact]
+    public async Task Workbook_calculates_to_the_views_values_and_PIGMENTINPUT_writes_back()
+    {
+        var (book, sheet) = PigmentBook();
+        var evaluator = new Evaluator();
+        var service = (await Provider().GetCalculationServices(null, null, evaluator)).Single();
+        service.RegisterCustomFormulas();
+
+        var result = await service.Calculate(book, null, CancellationToken.None);
+        Assert.Empty(result.Exceptions);
+        Assert.Equal("fr", sheet.Cells["B3"].StringValue);
+        Assert.Equal(120, sheet.Cells["E3"].DoubleValue);
+        Assert.Equal(80, sheet.Cells["E4"].DoubleValue);
+
+        sheet.Cells["E4"].PutValue(85);
+        sheet.Cells["H1"].Formula = "=PIGMENTINPUT(E4)";
+        evaluator.RecalcFormulas(book);
+        var input = service.ProcessInput(book, null, CancellationToken.None);
+        Assert.Empty(input.Exceptions);
+        Assert.Equal("Success", input.InputTuples.Single().Status);
+        Assert.Equal(85, fx.Server.Value("app-1", "revenue", "actuals", "de", "jan"));
+    }
+
+    [Fact]
+    public async Task Dimension_parameter_resolves()
+    {
+        var factory = new PigmentFactoryProvider();
+        Assert.Contains(factory.GetPluginParameterInfos(), x => x.ParameterName == "Pigment Dimension");
+        var parameter = await factory.ImportParameterValue(null, "PIGMENT", "sample:1:2:3:4");
+        Assert.Equal("PIGMENT|sample:", await parameter.GetExportString(null));
+        Assert.Equal(["a", "b", "c"], await parameter.GetItems(null));
+    }
+}
