@@ -279,10 +279,10 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
             {
                 conn.Open();
             }
-            catch (SqlException)
+            catch (SqlException e)
             {
                 conn.Dispose();
-                throw new SqlNotConnectedException();
+                throw new SqlNotConnectedException(e);
             }
             return conn;
         }
