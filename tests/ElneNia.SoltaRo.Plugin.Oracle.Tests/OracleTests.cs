@@ -12,10 +12,10 @@ public class OracleTests(OracleFixture fx) : IClassFixture<OracleFixture>
         new(new Repository(connection), NullLogger.Instance, new NullHarLoggingFactory());
 
     /// <summary>A Smart View sheet: Scenario in the point of view, periods across, accounts down.</summary>
-    private static Workbook SmartViewBook()
+    private static Workbook SmartViewBook(Workbook book = null, string name = "Report")
     {
-        var book = new Workbook();
-        var sheet = book.Worksheets.Add("Report");
+        book ??= new Workbook();
+        var sheet = book.Worksheets.Add(name);
         sheet.CustomProperties.Add("HyperionPOVXML", "<POV><DIM><DIMNAME>Scenario</DIMNAME><MBR>Actual</MBR></DIM></POV>");
         sheet.CustomProperties.Add("SheetOptions", "<options><option key=\"supRowsZeros\" value=\"0\"/></options>");
         sheet.CustomProperties.Add("ConnPOV", "<conn><kvpair key=\"provider\" value=\"Vision\"/><kvpair key=\"cube\" value=\"Plan1\"/></conn>");
@@ -26,12 +26,12 @@ public class OracleTests(OracleFixture fx) : IClassFixture<OracleFixture>
         return book;
     }
 
-    private static async Task<Worksheet> Calculate(OracleServiceProvider provider, Workbook book)
+    private static async Task<Worksheet> Calculate(OracleServiceProvider provider, Workbook book, bool clean = true)
     {
         var service = (await provider.GetCalculationServices(null, null, null)).Single();
         var result = await service.Calculate(book, null, CancellationToken.None);
         Assert.Empty(result.Exceptions);
-        Assert.True(string.IsNullOrEmpty(result.AdditionalReportDetails), result.AdditionalReportDetails);
+        Assert.Equal(clean, string.IsNullOrEmpty(result.AdditionalReportDetails));
         return book.Worksheets["Report"];
     }
 
@@ -74,5 +74,15 @@ public class OracleTests(OracleFixture fx) : IClassFixture<OracleFixture>
         var sheet = await Calculate(Provider(fx.Connection()), book);
         Assert.Equal(90, sheet.Cells["B2"].DoubleValue);
         Assert.Equal(95, sheet.Cells["C2"].DoubleValue);
+    }
+
+    [Fact]
+    public async Task Sheet_missing_a_dimension_is_reported_and_the_others_still_calculate()
+    {
+        var book = SmartViewBook(SmartViewBook(), "NoScenario");
+        book.Worksheets["NoScenario"].CustomProperties.Remove("HyperionPOVXML");
+
+        var sheet = await Calculate(Provider(fx.Connection()), book, clean: false);
+        Assert.Equal(100, sheet.Cells["B2"].DoubleValue);
     }
 }
