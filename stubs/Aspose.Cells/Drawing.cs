@@ -186,7 +186,10 @@ namespace Aspose.Cells.Pivot
 namespace Aspose.Cells.WebExtensions
 {
     public class WebExtensionProperty { public string Name { get; set; } public string Value { get; set; } }
-    public class WebExtensionPropertyCollection : List<WebExtensionProperty> { }
+    public class WebExtensionPropertyCollection : List<WebExtensionProperty>
+    {
+        public WebExtensionProperty this[string name] => Find(p => p.Name == name);
+    }
     public class WebExtensionReference { public string Id { get; set; } public string StoreName { get; set; } public string Version { get; set; } }
     public class WebExtension
     {
