@@ -14,7 +14,9 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider;
 using ElneNia.TM1.REST.AdminHost;
 using ElneNia.Utils.Service;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 
 namespace ElneNia.SoltaRo.Plugin.TM1.Tests;
 
@@ -36,6 +38,26 @@ public class PluginJobTests : TestHost
     {
         await NewConnection("apple").TestConnection(NullLogger.Instance, new NullHarLoggingFactory());
         await Assert.ThrowsAnyAsync<Exception>(() => NewConnection("plum").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
+    }
+
+    [Fact(Skip = "the TM1 stand-in's Users carry no Type, which 023 requires")]
+    public void The_impersonating_plugin_lists_the_users_of_its_connection()
+    {
+        var stored = NewConnection("apple");
+        var connection = new TM1StoredImpersonatingConnection
+        {
+            Id = "users", FriendlyName = "Users", Enabled = true, Address = stored.Address, Port = stored.Port,
+            System = stored.System, Username = stored.Username, Password = stored.Password
+        };
+        var repository = new Connections();
+        repository.AddConnection(connection);
+        var services = new ServiceCollection()
+            .AddSingleton<IDatasourceRepositoryService>(repository)
+            .AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory())
+            .BuildServiceProvider();
+        using var provider = (TM1ServiceProvider)new TM1FactoryProvider().CreateServiceProvider(services, NullLogger.Instance);
+
+        Assert.Equal(["admin", "planner"], provider.GetTM1Provider("Planning").GetUserList().Select(x => x.Name));
     }
 
     [Fact]
