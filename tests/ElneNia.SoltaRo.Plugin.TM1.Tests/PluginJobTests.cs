@@ -14,7 +14,14 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider;
 using ElneNia.TM1.REST.AdminHost;
 using ElneNia.Utils.Service;
+using Bunit;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
+using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using NSubstitute;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 
@@ -166,8 +173,22 @@ public class PluginJobTests : TestHost
     {
         // The view asks only for the admin host's address and uses the admin host's default port.
         await using var adminHost = await TM1Server.Tm1StandIn.StartAsync(Path.Combine(AppContext.BaseDirectory, "model.json"), (int)AdminServerConnectionConfiguration.DefaultPortNoSsl);
-        var admin = new AdminServer(new AdminServerConnectionConfiguration { Address = "127.0.0.1" }, NullLogger.Instance);
-        var entry = Assert.Single(admin.AdminServerEntries);
-        Assert.Equal("Planning", entry.Name);
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        var notify = Substitute.For<IUserNotifyService>();
+        notify.ShowPrompt(default, default).ReturnsForAnyArgs("127.0.0.1");
+        ui.Services.AddSingleton<ILogger>(NullLogger.Instance)
+            .AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory())
+            .AddSingleton<IDatasourceRepositoryService>(Repository)
+            .AddSingleton(notify)
+            .AddSingleton(Substitute.For<ISideBarService>())
+            .AddSingleton(Substitute.For<IServerLicenseProvider>());
+        var connection = Repository.GetConnections<TM1StoredConnection>().Single();
+        var view = ui.Render<PaConnectionView>(p => p.Add(x => x.ConnectionId, connection.Id));
+
+        await view.InvokeAsync(view.Instance.LoadFromAdminHost);
+
+        Assert.Equal("Planning", Assert.Single(view.Instance.DatabaseItems).Name);
+        Assert.Equal(adminHost.Port, connection.Port);
     }
 }
