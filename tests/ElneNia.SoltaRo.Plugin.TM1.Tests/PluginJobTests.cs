@@ -118,13 +118,17 @@ public class PluginJobTests : TestHost
         Assert.Equal(7d, Units("USA"));
     }
 
-    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
-    public async Task Subsets_are_listed_and_dimension_MDX_and_subset_parameters_resolve_their_values()
+    [Fact]
+    public async Task A_dimension_parameter_resolves_its_elements()
     {
-        Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
-
         var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");
         Assert.Equal(["France", "USA"], await dimension.GetItems(this));
+    }
+
+    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
+    public async Task Subsets_are_listed_and_MDX_and_subset_parameters_resolve_their_values()
+    {
+        Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
 
         var subset = await ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.Subset, Server = "Planning", Dimension = "Region", Value = "Europe" });
         Assert.Equal(["France", "Germany"], await subset.GetItems(this));
