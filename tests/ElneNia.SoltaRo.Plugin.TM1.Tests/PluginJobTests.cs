@@ -96,6 +96,8 @@ public class PluginJobTests : TestHost
         cells["A7"].Formula = "=DBS(7,\"Planning:Sales\",\"USA\",\"Units\")";
         cells["A8"].Formula = "=DBRW(\"Planning:Sales\",\"Germany\",\"Units\")";
         cells["A9"].Formula = "=DBRW(\"Planning:Sales\",\"France\",\"Price\")";
+        cells["A10"].Formula = "=DBRW(\"Planning:Sales\",\"Atlantis\",\"Units\")";
+        cells["A11"].Formula = "=DBRW(\"Planning:Sales\",\"France\")";
         var evaluator = new TestEvaluator(this);
         var services = await Provider.GetCalculationServices(null, null, evaluator);
         evaluator.SetCalcService(services);
@@ -109,6 +111,9 @@ public class PluginJobTests : TestHost
         Assert.Equal("France", cells["A5"].StringValue);
         Assert.Equal("Germany", cells["A6"].StringValue);
         Assert.Equal(20d, Convert.ToDouble(cells["A8"].Value));
+        // An element the dimension lacks and a missing dimension give errors, not values.
+        Assert.Equal("#VALUE!", cells["A10"].StringValue);
+        Assert.Equal("#VALUE!", cells["A11"].StringValue);
         // The DBRWs vary in two dimensions, so one crosstab query answers them all.
         var calls = Provider.GetTM1Provider("Planning").CallCounter;
         Assert.True(calls.ContainsKey("GetCellset"));
