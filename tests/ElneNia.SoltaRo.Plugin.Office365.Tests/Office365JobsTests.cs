@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.SharePoint;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Teams;
@@ -46,6 +49,37 @@ public class Office365JobsTests : IAsyncLifetime
         Assert.Equal(["ann@contoso.example"], recipients);
         Assert.Equal(MimeKit.MessagePriority.Urgent, message.Priority);
         Assert.Equal("Sales.pdf", Assert.Single(message.Attachments).ContentDisposition.FileName);
+    }
+
+    [Fact]
+    public async Task Combined_steps_to_the_same_recipients_go_out_as_one_email_with_all_outputs()
+    {
+        var settings = new EmailDistributorSettings { Enabled = true, EmailAuthType = SMTPAuthenticationType.Graph };
+        var step = EmailStep("ann@contoso.example");
+        step["AllowCombineFiles"] = "True";
+        using var temp = new TempFiles();
+        var first = (IEmailDistributor)CreateDistributor(settings, step);
+        var second = (IEmailDistributor)CreateDistributor(settings, step);
+        var other = (IEmailDistributor)CreateDistributor(settings, new(step) { ["EmailTo"] = "bob@contoso.example" });
+        foreach (var (distributor, file) in new[] { (first, "Sales.pdf"), (second, "Costs.pdf"), (other, "Other.pdf") })
+            await ((IDistributor)distributor).Distribute(new StreamFactory(), temp, null, [File(file, Pdf)], NullLogger.Instance, default);
+
+        Assert.Empty(_graph.SentMails);
+        Assert.True(first.Combine(second));
+        Assert.False(first.Combine(other));
+        await first.SendDeferredEmails(NullLogger.Instance, new StreamFactory(), default);
+        await second.SendDeferredEmails(NullLogger.Instance, new StreamFactory(), default);
+
+        var mail = Assert.Single(_graph.SentMails)!["Message"]!;
+        Assert.Equal(["Sales.pdf", "Costs.pdf"], mail["attachments"]!.AsArray().Select(x => x!["name"]!.GetValue<string>()));
+    }
+
+    private sealed class TempFiles : ITempFileService
+    {
+        private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+        public string CreateTempFile(string extension = "") => Path.Combine(_folder, Guid.NewGuid() + extension);
+        public string CreateTempFolder() => Directory.CreateDirectory(Path.Combine(_folder, Guid.NewGuid().ToString())).FullName;
+        public void Dispose() => Directory.Delete(_folder, true);
     }
 
     [Fact]
