@@ -307,7 +307,8 @@ public class GraphStandIn : IAsyncDisposable
             await NotFound(ctx, "drive");
             return;
         }
-        var item = Items.FirstOrDefault(x => x.Id == (m.Groups[3].Success ? m.Groups[3].Value : drive.RootId) && x.DriveId == drive.Id);
+        var itemId = m.Groups[3].Success && m.Groups[3].Value != "root" ? m.Groups[3].Value : drive.RootId;
+        var item = Items.FirstOrDefault(x => x.Id == itemId && x.DriveId == drive.Id);
         var subPath = m.Groups[4].Success ? m.Groups[4].Value : null;
         var action = m.Groups[5].Success ? m.Groups[5].Value : "";
         if (item == null)

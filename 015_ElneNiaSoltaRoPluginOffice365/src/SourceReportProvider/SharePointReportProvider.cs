@@ -157,11 +157,8 @@ public class SharePointReportProvider : IReportProvider
     public async Task UploadFile(ReportFolder reportFolder, string fileName, Stream stream)
     {
         var (driveId, itemId) = SplitId(reportFolder.FolderId);
-        if (itemId == driveId)
-        {
-            itemId = (await _driveClient.GetFolders(driveId, null)).FirstOrDefault()?.ParentReference?.Id ?? itemId;
-        }
-        await _driveClient.CreateFile(driveId, itemId, fileName, stream);
+        // Graph names a library's root folder "root" among its items.
+        await _driveClient.CreateFile(driveId, itemId == driveId ? "root" : itemId, fileName, stream);
     }
 
     public async Task DeleteFile(ReportFile reportFile)
