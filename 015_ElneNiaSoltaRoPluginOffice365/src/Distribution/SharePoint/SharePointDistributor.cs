@@ -92,10 +92,8 @@ public class SharePointDistributor : IDistributor
     public async Task Test()
     {
         _settings.CheckThrowValid();
-        await new GraphSharePointClient(_office365ServiceFactory, NullLoggerInstance).CheckSiteFolderExists(_settings.TestSiteUrl);
+        await new GraphSharePointClient(_office365ServiceFactory, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).CheckSiteFolderExists(_settings.TestSiteUrl);
     }
-
-    private static ILogger NullLoggerInstance => Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
 
     public void Dispose()
     {

@@ -109,7 +109,7 @@ public class TeamsDistributor : IDistributor
     public async Task Test()
     {
         _settings.CheckThrowValid();
-        await new GraphTeamsClient(_office365ServiceFactory, null).SendChannelMessageWithFile([_settings.TestTeamChannel],
+        await new GraphTeamsClient(_office365ServiceFactory, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).SendChannelMessageWithFile([_settings.TestTeamChannel],
             "SoltaRo test message", new List<ISendFile>());
     }
 
