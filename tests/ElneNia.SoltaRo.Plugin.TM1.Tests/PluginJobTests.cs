@@ -14,7 +14,16 @@ using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider;
 using ElneNia.TM1.REST.AdminHost;
 using ElneNia.Utils.Service;
+using Bunit;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
+using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using NSubstitute;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 
 namespace ElneNia.SoltaRo.Plugin.TM1.Tests;
 
@@ -36,6 +45,26 @@ public class PluginJobTests : TestHost
     {
         await NewConnection("apple").TestConnection(NullLogger.Instance, new NullHarLoggingFactory());
         await Assert.ThrowsAnyAsync<Exception>(() => NewConnection("plum").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
+    }
+
+    [Fact(Skip = "the TM1 stand-in's Users carry no Type, which 023 requires")]
+    public void The_impersonating_plugin_lists_the_users_of_its_connection()
+    {
+        var stored = NewConnection("apple");
+        var connection = new TM1StoredImpersonatingConnection
+        {
+            Id = "users", FriendlyName = "Users", Enabled = true, Address = stored.Address, Port = stored.Port,
+            System = stored.System, Username = stored.Username, Password = stored.Password
+        };
+        var repository = new Connections();
+        repository.AddConnection(connection);
+        var services = new ServiceCollection()
+            .AddSingleton<IDatasourceRepositoryService>(repository)
+            .AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory())
+            .BuildServiceProvider();
+        using var provider = (TM1ServiceProvider)new TM1FactoryProvider().CreateServiceProvider(services, NullLogger.Instance);
+
+        Assert.Equal(["admin", "planner"], provider.GetTM1Provider("Planning").GetUserList().Select(x => x.Name));
     }
 
     [Fact]
@@ -67,6 +96,8 @@ public class PluginJobTests : TestHost
         cells["A7"].Formula = "=DBS(7,\"Planning:Sales\",\"USA\",\"Units\")";
         cells["A8"].Formula = "=DBRW(\"Planning:Sales\",\"Germany\",\"Units\")";
         cells["A9"].Formula = "=DBRW(\"Planning:Sales\",\"France\",\"Price\")";
+        cells["A10"].Formula = "=DBRW(\"Planning:Sales\",\"Atlantis\",\"Units\")";
+        cells["A11"].Formula = "=DBRW(\"Planning:Sales\",\"France\")";
         var evaluator = new TestEvaluator(this);
         var services = await Provider.GetCalculationServices(null, null, evaluator);
         evaluator.SetCalcService(services);
@@ -80,6 +111,9 @@ public class PluginJobTests : TestHost
         Assert.Equal("France", cells["A5"].StringValue);
         Assert.Equal("Germany", cells["A6"].StringValue);
         Assert.Equal(20d, Convert.ToDouble(cells["A8"].Value));
+        // An element the dimension lacks and a missing dimension give errors, not values.
+        Assert.Equal("#VALUE!", cells["A10"].StringValue);
+        Assert.Equal("#VALUE!", cells["A11"].StringValue);
         // The DBRWs vary in two dimensions, so one crosstab query answers them all.
         var calls = Provider.GetTM1Provider("Planning").CallCounter;
         Assert.True(calls.ContainsKey("GetCellset"));
@@ -89,13 +123,17 @@ public class PluginJobTests : TestHost
         Assert.Equal(7d, Units("USA"));
     }
 
-    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
-    public async Task Subsets_are_listed_and_dimension_MDX_and_subset_parameters_resolve_their_values()
+    [Fact]
+    public async Task A_dimension_parameter_resolves_its_elements()
     {
-        Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
-
         var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");
         Assert.Equal(["France", "USA"], await dimension.GetItems(this));
+    }
+
+    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
+    public async Task Subsets_are_listed_and_MDX_and_subset_parameters_resolve_their_values()
+    {
+        Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
 
         var subset = await ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.Subset, Server = "Planning", Dimension = "Region", Value = "Europe" });
         Assert.Equal(["France", "Germany"], await subset.GetItems(this));
@@ -144,8 +182,22 @@ public class PluginJobTests : TestHost
     {
         // The view asks only for the admin host's address and uses the admin host's default port.
         await using var adminHost = await TM1Server.Tm1StandIn.StartAsync(Path.Combine(AppContext.BaseDirectory, "model.json"), (int)AdminServerConnectionConfiguration.DefaultPortNoSsl);
-        var admin = new AdminServer(new AdminServerConnectionConfiguration { Address = "127.0.0.1" }, NullLogger.Instance);
-        var entry = Assert.Single(admin.AdminServerEntries);
-        Assert.Equal("Planning", entry.Name);
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        var notify = Substitute.For<IUserNotifyService>();
+        notify.ShowPrompt(default, default).ReturnsForAnyArgs("127.0.0.1");
+        ui.Services.AddSingleton<ILogger>(NullLogger.Instance)
+            .AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory())
+            .AddSingleton<IDatasourceRepositoryService>(Repository)
+            .AddSingleton(notify)
+            .AddSingleton(Substitute.For<ISideBarService>())
+            .AddSingleton(Substitute.For<IServerLicenseProvider>());
+        var connection = Repository.GetConnections<TM1StoredConnection>().Single();
+        var view = ui.Render<PaConnectionView>(p => p.Add(x => x.ConnectionId, connection.Id));
+
+        await view.InvokeAsync(view.Instance.LoadFromAdminHost);
+
+        Assert.Equal("Planning", Assert.Single(view.Instance.DatabaseItems).Name);
+        Assert.Equal(adminHost.Port, connection.Port);
     }
 }
