@@ -46,11 +46,6 @@ public class GoogleJobsTests : IAsyncLifetime
         return stream.ToArray();
     }
 
-    private record SendFile(string OutputFileName, Stream SourceStream, JobStepOutputFileType FileType) : ISendFile
-    {
-        public JobStepOutputFileType FileType { get; set; } = FileType;
-    }
-
     [Fact]
     public async Task A_drive_step_uploads_xlsx_as_a_sheet_and_other_files_as_they_are_into_its_folder_as_the_impersonated_user()
     {
@@ -66,8 +61,8 @@ public class GoogleJobsTests : IAsyncLifetime
         {
             await distributor.Distribute(new StreamFactory(), null, null,
             [
-                new SendFile("Sales.xlsx", new MemoryStream(Xlsx(version)), JobStepOutputFileType.XLSX),
-                new SendFile("Notes.pdf", new MemoryStream("%PDF-1.4"u8.ToArray()), JobStepOutputFileType.PDF)
+                new SendFile { OutputFileName = "Sales.xlsx", SourceStream = new MemoryStream(Xlsx(version)), FileType = JobStepOutputFileType.XLSX },
+                new SendFile { OutputFileName = "Notes.pdf", SourceStream = new MemoryStream("%PDF-1.4"u8.ToArray()), FileType = JobStepOutputFileType.PDF }
             ], NullLogger.Instance, default);
         }
 

@@ -38,12 +38,8 @@ public static class TestHost
         return distributor;
     }
 
-    public static ISendFile File(string name, byte[] content, JobStepOutputFileType type = JobStepOutputFileType.Excel) => new SendFile(name, new MemoryStream(content), type);
-
-    private record SendFile(string OutputFileName, Stream SourceStream, JobStepOutputFileType FileType) : ISendFile
-    {
-        public JobStepOutputFileType FileType { get; set; } = FileType;
-    }
+    public static ISendFile File(string name, byte[] content) =>
+        new SendFile { OutputFileName = name, SourceStream = new MemoryStream(content), FileType = SendFile.GetFileType(name) };
 
     /// <summary>A user already signed in to Microsoft 365: every token request gets a token.</summary>
     private class SignedIn : IOffice365ServiceFactory
