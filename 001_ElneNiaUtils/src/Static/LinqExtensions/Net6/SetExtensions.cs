@@ -1,13 +1,12 @@
-// Missing own helpers of 010: the tree and set extensions that the metadata, request and
-// parameter code call from ElneNia.Utils.Static.LinqExtensions.Net6. Internal, so that they
-// stay out of the way of a public copy in 001.
+// The tree and set extensions that callers across the parts import from
+// ElneNia.Utils.Static.LinqExtensions.Net6 (and, for Flatten and Cartesian, the base namespace).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace ElneNia.Utils.Static.LinqExtensions.Net6
 {
-internal static class AdaptiveLinqExtensions
+public static class SetExtensions
 {
     /// <summary>
     /// Every item of a tree, depth first, each parent before its children; null child lists are
@@ -40,6 +39,12 @@ internal static class AdaptiveLinqExtensions
     }
 
     /// <summary>
+    /// The number of combinations: the product of the lists' lengths (1 for no lists).
+    /// </summary>
+    public static int MultiplyCount<T>(this IEnumerable<IEnumerable<T>> lists)
+        => lists.Aggregate(1, (product, list) => product * list.Count());
+
+    /// <summary>
     /// The items that every list holds; no lists give none.
     /// </summary>
     public static IEnumerable<T> IntersectAll<T>(this IEnumerable<IEnumerable<T>> sequences)
@@ -64,11 +69,14 @@ internal static class AdaptiveLinqExtensions
 namespace ElneNia.Utils.Static.LinqExtensions
 {
     /// <summary>
-    /// The same tree walk for callers that import the base namespace.
+    /// The same tree walk and product for callers that import the base namespace.
     /// </summary>
-    internal static class AdaptiveLinqExtensions
+    public static class SetExtensions
     {
         public static IEnumerable<T> Flatten<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> children)
-            => Net6.AdaptiveLinqExtensions.Flatten(source, children);
+            => Net6.SetExtensions.Flatten(source, children);
+
+        public static IEnumerable<IEnumerable<T>> Cartesian<T>(this IEnumerable<IEnumerable<T>> sequences)
+            => Net6.SetExtensions.Cartesian(sequences);
     }
 }
