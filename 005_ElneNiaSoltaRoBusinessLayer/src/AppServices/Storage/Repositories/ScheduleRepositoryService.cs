@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
+using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
