@@ -1,4 +1,8 @@
 using System.IO.Compression;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -9,6 +13,34 @@ public class StorageTests
     private class Item
     {
         public string Name { get; set; }
+    }
+
+    private class Workspace : IWorkspaceLocator
+    {
+        public string GetWorkspaceId() => "ws1";
+    }
+
+    [Fact]
+    public void FileRepository_StoresListsReadsAndDeletesSchedules()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var schedules = new ScheduleRepositoryService(new Workspace(), storage, new NullAuditService());
+
+        var nightly = new ScheduledItem { Name = "Nightly", Frequency = "0 2 * * *", ItemList = new List<string> { "job1" } };
+        schedules.AddUpdateSchedule(nightly);
+        schedules.AddUpdateSchedule(new ScheduledItem { Name = "Weekly", Frequency = "0 8 * * 1" });
+        schedules.SetSchedulerSettings(new SchedulerSettings { Enabled = false });
+
+        Assert.False(string.IsNullOrEmpty(nightly.Id));
+        Assert.Equal(new[] { "Nightly", "Weekly" }, schedules.GetSchedules().Select(x => x.Name).OrderBy(x => x));
+        var read = schedules.GetSchedule(nightly.Id);
+        Assert.Equal("0 2 * * *", read.Frequency);
+        Assert.Equal("job1", Assert.Single(read.ItemList));
+        Assert.False(schedules.GetSchedulerSettings().Enabled);
+
+        schedules.DeleteSchedule(nightly.Id);
+        Assert.Equal("Weekly", Assert.Single(schedules.GetSchedules()).Name);
+        Assert.Throws<Exception>(() => schedules.DeleteSchedule(nightly.Id));
     }
 
     [Fact]
