@@ -40,7 +40,14 @@ public class WriteDef { public string Cube { get; set; } public List<string> Tup
 public class ProcessDef { public string Name { get; set; } public List<ParameterDef> Parameters { get; set; } = new(); public WriteDef Writes { get; set; } }
 public class ChoreStepDef { public string Process { get; set; } public Dictionary<string, string> Parameters { get; set; } = new(); }
 public class ChoreDef { public string Name { get; set; } public List<ChoreStepDef> Steps { get; set; } = new(); }
-public class DocumentDef { public string Name { get; set; } public string Content { get; set; } = ""; }
+public class DocumentDef
+{
+    public string Name { get; set; }
+    public string Content { get; set; } = "";
+    /// <summary>Binary content (a workbook), base64; without it the document holds Content as text.</summary>
+    public string ContentBase64 { get; set; }
+    public byte[] Bytes => ContentBase64 != null ? Convert.FromBase64String(ContentBase64) : System.Text.Encoding.UTF8.GetBytes(Content);
+}
 public class FolderDef { public string Name { get; set; } = ""; public List<FolderDef> Folders { get; set; } = new(); public List<DocumentDef> Documents { get; set; } = new(); }
 
 public class DimensionDef

@@ -19,13 +19,23 @@ public sealed partial class Tm1StandIn
                 if (s.Count >= 2 && s[1].Name == "ProductVersion") return Text(_model.ProductVersion);
                 return Ok(new JObject { ["Name"] = _model.ServerName, ["ProductVersion"] = _model.ProductVersion, ["SecurityMode"] = "Basic" });
             case "Cubes": return CubesRoute(method, s, q, body);
-            case "Dimensions": return DimensionsRoute(s, q);
+            case "Dimensions": return DimensionsRoute(method, s, q, body);
             case "ExecuteMDX" when method == "POST": return ExecuteMdx(JObject.Parse(body)["MDX"]?.ToString() ?? "");
+            case "ExecuteMDXSetExpression" when method == "POST": return ExecuteMdxSet(JObject.Parse(body)["MDX"]?.ToString() ?? "");
             case "Cellsets" when s[0].Key != null: return CellsetRoute(method, s, body);
             case "Processes": return ProcessesRoute(method, s, body);
             case "Chores": return ChoresRoute(method, s);
+            // The model's folders are the server's Applications folder; the root lists them too.
+            case "Contents" when Model.Same(s[0].Key, "Applications") && !_model.ApplicationFolders.Folders.Any(f => Model.Same(f.Name, "Applications")):
+                return s.Count == 1 ? Ok(FolderJson(new FolderDef { Name = "Applications", Folders = _model.ApplicationFolders.Folders }))
+                    : ContentsRoute(method, s.Skip(1).ToList(), q, _model.ApplicationFolders, "");
             case "Contents": return ContentsRoute(method, s, q, _model.ApplicationFolders, "");
-            case "Users": return Ok(List(_model.Users.Select(u => new JObject { ["Name"] = u.Name, ["FriendlyName"] = u.Name })));
+            // A user's type follows its admin groups; a user with an open session is active.
+            case "Users": return Ok(List(_model.Users.Select(u => new JObject
+            {
+                ["Name"] = u.Name, ["FriendlyName"] = u.Name, ["IsActive"] = _sessions.Values.Any(x => Model.Same(x, u.Name)),
+                ["Type"] = new[] { "Admin", "SecurityAdmin", "DataAdmin", "OperationsAdmin" }.FirstOrDefault(t => u.Groups.Any(g => Model.Same(g, t))) ?? "User"
+            })));
             case "Groups": return Ok(List(_model.Users.SelectMany(u => u.Groups).Distinct().Select(g => new JObject { ["Name"] = g })));
         }
         throw new NotFound($"Resource '{s[0].Name}' not found.");
@@ -79,7 +89,7 @@ public sealed partial class Tm1StandIn
 
     // ---------------------------------------------------------------- dimensions and hierarchies
 
-    private Result DimensionsRoute(List<Segment> s, IQueryCollection q)
+    private Result DimensionsRoute(string method, List<Segment> s, IQueryCollection q, string body)
     {
         if (s[0].Key == null)
         {
@@ -121,6 +131,15 @@ public sealed partial class Tm1StandIn
             case "Levels":
                 if (rest.Count > 1 && rest[1].Name == "$count") return Count(dim.Depth);
                 return Ok(List(Enumerable.Range(0, dim.Depth).Select(l => new JObject { ["Number"] = l, ["Name"] = $"level{l:000}", ["Cardinality"] = dim.Elements.Count(e => dim.Level(e.Name) == l) })));
+            // The model's subsets are public; a session has no private ones.
+            case "Subsets" when rest[0].Key == null: return Ok(List(dim.Subsets.Select(x => new JObject { ["Name"] = x.Name, ["Alias"] = "" })));
+            case "PrivateSubsets" when rest[0].Key == null: return Ok(List(Array.Empty<JToken>()));
+            case "tm1.CreateSessionSubset" when method == "POST": return CreateSessionSubset(dim, body);
+            case "SessionSubsets" when rest[0].Key != null:
+                if (!_sessionSubsets.TryGetValue(rest[0].Key, out var session) || session.Dim != dim) throw new NotFound($"Subset '{rest[0].Key}' not found.");
+                if (method == "DELETE") { _sessionSubsets.TryRemove(rest[0].Key, out _); return NoContent(); }
+                if (rest.Count > 1 && rest[1].Name == "Elements") return Ok(List(session.Elements.Select(e => ElementJson(dim, e, false))));
+                return Ok(new JObject { ["Name"] = rest[0].Key });
             case "Subsets" or "PrivateSubsets" when rest[0].Key != null:
                 var subset = rest[0].Name == "Subsets" ? dim.Subsets.FirstOrDefault(x => Model.Same(x.Name, rest[0].Key)) : null;
                 if (subset == null) throw new NotFound($"Subset '{rest[0].Key}' not found.");
@@ -180,7 +199,7 @@ public sealed partial class Tm1StandIn
         return json;
     }
 
-    private static string TypeOf(DimensionDef dim, ElementDef e) => dim.Children(e.Name).Count > 0 ? "Consolidated" : e.Type == "String" ? "String" : "Numeric";
+    private static string TypeOf(DimensionDef dim, ElementDef e) => e is CalculatedElement || dim.Children(e.Name).Count > 0 ? "Consolidated" : e.Type == "String" ? "String" : "Numeric";
 
     // ---------------------------------------------------------------- cells
 
@@ -189,57 +208,16 @@ public sealed partial class Tm1StandIn
         public CubeDef Cube;
         public List<List<List<(DimensionDef Dim, ElementDef Element)>>> Axes = new();
         public List<List<(DimensionDef Dim, ElementDef Element)>> Cells = new();
-    }
 
-    private static readonly Regex MdxRegex = new(@"^\s*select\s+(?<i0>tm1ignore_badtuples\s+)?\{(?<a0>.*?)\}\s*on\s*(0|columns)\s*(,\s*(?<i1>tm1ignore_badtuples\s+)?\{(?<a1>.*?)\}\s*on\s*(1|rows)\s*)?from\s*\[(?<cube>(?:[^\]]|\]\])+)\]\s*(where\s*\((?<where>[^()]*)\))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    private static readonly Regex MemberRegex = new(@"\[(?<d>(?:[^\]]|\]\])+)\]\.\[(?<h>(?:[^\]]|\]\])+)\]\.\[(?<e>(?:[^\]]|\]\])+)\]");
-
-    private Result ExecuteMdx(string mdx)
-    {
-        var m = MdxRegex.Match(mdx);
-        if (!m.Success) throw new BadRequest($"MDX form not supported: {mdx}");
-        var cube = _model.Cube(m.Groups["cube"].Value.Replace("]]", "]")) ?? throw new NotFound($"Cube '{m.Groups["cube"].Value}' not found.");
-        var cellset = new Cellset { Cube = cube };
-        // An axis set lists tuples, each in parentheses or a single member; with tm1ignore_badtuples
-        // a tuple naming an unknown element is left out instead of failing the query.
-        List<List<(DimensionDef, ElementDef)>> Tuples(string set, bool ignoreBad)
+        /// <summary>Cells run with axis 0 fastest; the slicer's members belong to every cell.</summary>
+        public void Fill(List<(DimensionDef, ElementDef)> slicer)
         {
-            var tuples = new List<List<(DimensionDef, ElementDef)>>();
-            foreach (Match t in Regex.Matches(set, @"\((?<t>[^()]*)\)|(?<t>\[[^(){},]*\])"))
-            {
-                var tuple = Members(t.Groups["t"].Value, ignoreBad);
-                if (tuple != null) tuples.Add(tuple);
-            }
-            return tuples;
+            Cells.Clear();
+            var rows = Axes.Count > 1 ? Axes[1] : new List<List<(DimensionDef, ElementDef)>> { new() };
+            foreach (var row in rows)
+                foreach (var col in Axes[0])
+                    Cells.Add(slicer.Concat(row).Concat(col).ToList());
         }
-        List<(DimensionDef, ElementDef)> Members(string text, bool ignoreBad)
-        {
-            var tuple = new List<(DimensionDef, ElementDef)>();
-            foreach (Match mm in MemberRegex.Matches(text))
-            {
-                var dim = _model.Dimension(mm.Groups["d"].Value.Replace("]]", "]"));
-                var el = dim?.Element(mm.Groups["e"].Value.Replace("]]", "]"));
-                if (el == null)
-                {
-                    if (ignoreBad) return null;
-                    throw new NotFound(dim == null ? $"Dimension '{mm.Groups["d"].Value}' not found." : $"Element '{mm.Groups["e"].Value}' not found in '{dim.Name}'.");
-                }
-                tuple.Add((dim, el));
-            }
-            return tuple;
-        }
-        cellset.Axes.Add(Tuples(m.Groups["a0"].Value, m.Groups["i0"].Success));
-        if (m.Groups["a1"].Success) cellset.Axes.Add(Tuples(m.Groups["a1"].Value, m.Groups["i1"].Success));
-        var slicer = m.Groups["where"].Success ? Members(m.Groups["where"].Value, false) : new List<(DimensionDef, ElementDef)>();
-        // Cells run with axis 0 fastest; the slicer's members belong to every cell.
-        var rows = cellset.Axes.Count > 1 ? cellset.Axes[1] : new List<List<(DimensionDef, ElementDef)>> { new() };
-        foreach (var row in rows)
-            foreach (var col in cellset.Axes[0])
-                cellset.Cells.Add(slicer.Concat(row).Concat(col).ToList());
-        if (cellset.Cells.Any(c => c.Count != cube.Dimensions.Count)) throw new BadRequest("Every cell must name one element of each dimension of the cube.");
-        var id = Guid.NewGuid().ToString("N");
-        _cellsets[id] = cellset;
-        return Created(CellsetJson(id, cellset));
     }
 
     private JObject CellsetJson(string id, Cellset cs)
@@ -303,6 +281,16 @@ public sealed partial class Tm1StandIn
         }
         var parent = ordered[consolidated];
         double sum = 0;
+        if (parent.Element is CalculatedElement calculated)
+        {
+            foreach (var member in calculated.Set)
+            {
+                var child = ordered.ToList();
+                child[consolidated] = (parent.Dim, member);
+                if (Value(cube, child) is double d) sum += d;
+            }
+            return sum;
+        }
         foreach (var edge in parent.Dim.Children(parent.Element.Name))
         {
             var child = ordered.ToList();
@@ -431,7 +419,7 @@ public sealed partial class Tm1StandIn
         if (s.Count == 1) return Ok(DocumentJson(doc, q["$expand"].ToString().Contains("Document")));
         if (s.Count == 3 && s[1].Name == "Document" && s[2].Name == "Content")
         {
-            if (method == "GET") return new Result(200, doc.Content, "application/octet-stream");
+            if (method == "GET") return new Result(200, doc.Bytes, "application/octet-stream");
         }
         throw new NotFound($"Resource '{s[1].Name}' not found.");
     }
@@ -447,7 +435,7 @@ public sealed partial class Tm1StandIn
         if (withDocument)
             json["Document"] = new JObject
             {
-                ["ID"] = d.Name, ["Name"] = d.Name, ["Size"] = d.Content.Length, ["LastUpdated"] = "2026-01-01T00:00:00Z",
+                ["ID"] = d.Name, ["Name"] = d.Name, ["Size"] = d.Bytes.Length, ["LastUpdated"] = "2026-01-01T00:00:00Z",
                 ["Content@odata.mediaContentType"] = "application/octet-stream"
             };
         return json;

@@ -27,6 +27,7 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
     private readonly Dictionary<string, object> _values = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, Cellset> _cellsets = new();
     private readonly ConcurrentDictionary<string, string> _sessions = new();
+    private readonly ConcurrentDictionary<string, (DimensionDef Dim, List<ElementDef> Elements)> _sessionSubsets = new();
 
     public Uri BaseAddress { get; private set; }
     public int Port => BaseAddress.Port;
@@ -105,6 +106,11 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
         {
             ctx.Response.ContentType = result.ContentType ?? "application/json; charset=utf-8";
             await ctx.Response.WriteAsync(text);
+        }
+        else if (result.Body is byte[] bytes)
+        {
+            ctx.Response.ContentType = result.ContentType;
+            await ctx.Response.Body.WriteAsync(bytes);
         }
         else if (result.Body is JToken json)
         {

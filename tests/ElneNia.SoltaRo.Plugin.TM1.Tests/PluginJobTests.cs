@@ -47,7 +47,7 @@ public class PluginJobTests : TestHost
         await Assert.ThrowsAnyAsync<Exception>(() => NewConnection("plum").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
     }
 
-    [Fact(Skip = "the TM1 stand-in's Users carry no Type, which 023 requires")]
+    [Fact]
     public void The_impersonating_plugin_lists_the_users_of_its_connection()
     {
         var stored = NewConnection("apple");
@@ -130,7 +130,7 @@ public class PluginJobTests : TestHost
         Assert.Equal(["France", "USA"], await dimension.GetItems(this));
     }
 
-    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
+    [Fact]
     public async Task Subsets_are_listed_and_MDX_and_subset_parameters_resolve_their_values()
     {
         Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
@@ -161,7 +161,7 @@ public class PluginJobTests : TestHost
         Assert.Equal(21d, Units("Germany"));
     }
 
-    [Fact(Skip = "the TM1 stand-in serves application folders at the root, not under Contents('Applications') as the server does")]
+    [Fact]
     public async Task The_application_folder_provider_lists_folders_and_loads_a_report()
     {
         var reports = CreateReportProvider(new AppFolderReportProviderSettings { ProviderInstanceID = "apps" });
