@@ -162,19 +162,19 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
-    public async Task The_application_folder_provider_lists_folders_and_loads_a_report()
+    public async Task The_application_folder_provider_lists_folders_and_loads_a_workbook()
     {
         var reports = CreateReportProvider(new AppFolderReportProviderSettings { ProviderInstanceID = "apps" });
         var server = Assert.Single(await reports.GetFolders());
         var planning = Assert.Single(await reports.GetFolders(server));
         Assert.Equal("Planning", planning.Name);
-        var folder = Assert.Single(await reports.GetFolders(planning));
-        var file = Assert.Single(await reports.GetFiles(folder));
-        Assert.Equal("Budget.xlsx", file.Filename);
+        Assert.Equal("Reports", Assert.Single(await reports.GetFolders(planning)).Name);
+        var file = (await reports.GetFiles(planning)).Single(x => x.Filename == "Sales.xlsx");
 
         using var streams = new StreamFactory();
-        var loaded = await reports.LoadReport(streams, file);
-        Assert.Equal("budget", new StreamReader(loaded.Stream).ReadToEnd());
+        var cells = (await reports.LoadWorkbook(streams, file)).Workbook.Worksheets[0].Cells;
+        Assert.Equal("France", cells["A1"].StringValue);
+        Assert.Equal(10d, Convert.ToDouble(cells["B1"].Value));
     }
 
     [Fact]
