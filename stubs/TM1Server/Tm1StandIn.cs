@@ -1,9 +1,10 @@
 // Stand-in for a TM1 / Planning Analytics server: an ASP.NET Core host on 127.0.0.1 that answers
 // the REST API v1 routes (/api/v1/...) that 022 and 023 call, computed from the model: Basic
 // authentication against the model's users, cubes, dimensions, hierarchies with edges and levels,
-// subsets, cell reads through simple MDX cellsets (consolidations are weighted sums), cell writes
-// kept in memory, process and chore runs that write their cell, application folders, and the
-// admin host's server list (Servers) naming this server.
+// subsets (public and session ones), MDX set expressions and cellsets (Tm1StandIn.Mdx.cs;
+// consolidations are weighted sums), cell writes kept in memory, process and chore runs that write
+// their cell, users with their types, application folders under Contents('Applications') with
+// their documents' bytes, and the admin host's server list (Servers) naming this server.
 // It refuses (400) an MDX or OData form that it does not know.
 using System.Collections.Concurrent;
 using System.Text;

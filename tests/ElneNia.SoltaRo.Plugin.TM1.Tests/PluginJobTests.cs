@@ -143,6 +143,33 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
+    public async Task An_active_form_fills_one_row_per_subset_member_with_its_values()
+    {
+        // The form's data range is a name of its sheet, as the add-in writes it.
+        using var source = new MemoryStream();
+        using (var book = new ClosedXML.Excel.XLWorkbook())
+        {
+            book.AddWorksheet("Sheet1").DefinedNames.Add("TM1RPTDATARNG1", "Sheet1!$10:$10");
+            book.SaveAs(source);
+        }
+        var workbook = AsposeUtils.LoadWorkbook(source);
+        var sheet = workbook.Worksheets[0];
+        var cells = sheet.Cells;
+        cells["C2"].PutValue("Units");
+        cells["A1"].Formula = "=TM1RPTVIEW(\"Planning:Sales:1\",0,TM1RPTTITLE(\"Planning:Measure\",$C$2))";
+        cells["A10"].Formula = "=TM1RPTROW($A$1,\"Planning:Region\",\"Big\")";
+        cells["B10"].Formula = "=DBRW($A$1,$A10,$C$2)";
+        var evaluator = new TestEvaluator(this);
+        var services = await Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+
+        await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
+
+        Assert.Equal(["France", "USA", ""], new[] { "A10", "A11", "A12" }.Select(x => cells[x].StringValue));
+        Assert.Equal([10d, 5d], new[] { "B10", "B11" }.Select(x => Convert.ToDouble(cells[x].Value)));
+    }
+
+    [Fact]
     public void The_cube_export_writes_the_rows_into_the_cube()
     {
         var settings = new PropertyStorageBag(new SavePropertyStorageBag());
