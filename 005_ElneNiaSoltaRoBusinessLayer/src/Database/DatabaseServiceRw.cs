@@ -12,7 +12,6 @@ using ElneNia.SoltaRo.BusinessLayer.Database.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
-using ElneNia.SoltaRo.Plugin.Common.Application.Database.ModelBase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;

@@ -1,5 +1,4 @@
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
-using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Schedule;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution;
 

@@ -17,9 +17,9 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
-using static ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
-using static ElneNia.SoltaRo.Plugin.Common.Application.Execution.API;
-using static ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Application.ApiServices;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.API;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using static ElneNia.SoltaRo.Plugin.Common.Utils.Serialization.KnownTypesBinder;
 using static ElneNia.SoltaRo.Plugin.Common.Utils.Serialization.SerializableMetadataModel;
 

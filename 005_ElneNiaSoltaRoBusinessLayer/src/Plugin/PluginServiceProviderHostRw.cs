@@ -112,7 +112,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Plugin
         {
             // Providers get a clone, so anything they change on the settings never leaks back into
             // the caller's object.
-            var settings = distributorSettings.CloneObject();
+            var settings = KnownTypesBinder.CloneObject(distributorSettings);
             var pluginProviders = GetPluginServiceProviders();
             foreach (var pluginProvider in pluginProviders)
             {

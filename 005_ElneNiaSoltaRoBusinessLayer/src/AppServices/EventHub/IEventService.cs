@@ -21,7 +21,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub
         /// Overload that also takes a settings repository; the other overload takes only the client
         /// prefix.
         /// </summary>
-        Task Start(string clientPrefix, Plugin.Common.Application.Settings.ISettingsRepositoryService settingsRepositoryService);
+        Task Start(string clientPrefix, ElneNia.SoltaRo.Plugin.Common.Application.Settings.ISettingsRepositoryService settingsRepositoryService);
         Task Start(string clientPrefix);
         Task Stop();
 

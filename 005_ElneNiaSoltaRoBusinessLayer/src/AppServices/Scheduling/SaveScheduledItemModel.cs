@@ -2,8 +2,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling
 {
     using System;
     using System.Collections.Generic;
-    using Plugin.Common.Application.Database.SaveModelRW;
-    using Plugin.Common.Utils.Serialization;
+    using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+    using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 
     /// <summary>
     /// Save payload for a scheduled item. Strings and lists start empty rather than null, so a

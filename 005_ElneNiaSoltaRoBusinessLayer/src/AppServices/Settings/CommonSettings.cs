@@ -2,8 +2,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Settings
 {
     using System;
     using System.Runtime.Serialization;
-    using Plugin.Common.Application.Settings;
-    using Plugin.Common.Utils.Serialization;
+    using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+    using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 
     /// <summary>
     /// Limits are enforced only on deserialization; values set in code are not clamped.

@@ -3,9 +3,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Plugin.Common.Application;
-    using Plugin.Common.Plugin.SourceReportProvider.ReportProvider;
-    using Plugin.Common.Plugin.SourceReportProvider.Storage;
+    using ElneNia.SoltaRo.Plugin.Common.Application;
+    using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider;
+    using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
     using Microsoft.Extensions.Logging;
     using ElneNia.Utils.Static;
     using ElneNia.Utils.Static.Logging;

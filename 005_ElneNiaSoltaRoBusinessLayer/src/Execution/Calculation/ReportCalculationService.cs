@@ -2,7 +2,6 @@ using Aspose.Cells;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Calculation;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Calculation.Model;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;

@@ -10,7 +10,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Contact;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Parameters;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net.Mail;
 using System.Net;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Server;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using Microsoft.Extensions.Logging;

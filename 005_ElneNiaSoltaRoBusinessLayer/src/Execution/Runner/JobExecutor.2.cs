@@ -3,37 +3,21 @@ using System.IO;
 using System.Linq;
 using Aspose.Cells;
 using Microsoft.Extensions.Logging;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Calculator;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
 using ElneNia.SoltaRo.BusinessLayer.Utils;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Email.Metadata;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job.Finalize;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job.Finalize.FileTransfer;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job.Finalize.ReportToPdf;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job.Finalize.Sftp;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Email;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.EmailAttachment;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.QbMetadata;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.WorksheetOutput;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
 using ElneNia.SoltaRo.Plugin.Common;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
-using ElneNia.SoltaRo.Plugin.Common.Application.Logger;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.Plugin.Native;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 using ElneNia.Utils.Static;
-using ElneNia.Utils.Static.IO;
 using ElneNia.Utils.Service;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Collections.Concurrent;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
-using ElneNia.SoltaRo.Plugin.Common.Services;
-using ElneNia.SoltaRo.Plugin.Common.Application.ModelRw.Types;
-using ElneNia.SoltaRo.Framework.Data.DbService.Interface;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
 {

@@ -4,22 +4,10 @@ using Azure.Core;
 
 using Microsoft.Extensions.Logging;
 
-using ElneNia.SoltaRo.BusinessLayer.Execution.Exceptions;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Runtime;
-using ElneNia.SoltaRo.BusinessLayer.Interfaces;
-using ElneNia.SoltaRo.BusinessLayer.Jobs;
-using ElneNia.SoltaRo.BusinessLayer.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.Utils;
-using ElneNia.SoltaRo.Framework.Data.Middleware.Exceptions;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
-using ElneNia.SoltaRo.Plugin.Common.Application.Exception;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
-using ElneNia.SoltaRo.Plugin.Common.Application.Setting;
-using ElneNia.SoltaRo.Plugin.Common.Application.Setting.Exceptions;
-using ElneNia.SoltaRo.Plugin.Common.Constants;
-using ElneNia.SoltaRo.Plugin.Common.Exceptions;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
-using ElneNia.ReportWORQ.BusinessLayer.Utils;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 

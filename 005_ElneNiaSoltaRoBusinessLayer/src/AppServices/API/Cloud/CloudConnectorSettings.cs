@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
-using ElneNia.Toolkit.Security;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud
 {

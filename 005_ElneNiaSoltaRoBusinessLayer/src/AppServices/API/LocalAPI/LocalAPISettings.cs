@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using ElneNia.Toolkit.Security;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
-using ElneNia.SoltaRo.Plugin.Common.Utils.Types;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.API.LocalAPI
 {

@@ -9,7 +9,6 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using System;
 using System.Threading.Tasks;
-using ElneNia.Toolkit.Security;
 using System.Collections.Specialized;
 using System.Web;
 using Microsoft.Extensions.Logging;

@@ -146,7 +146,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database.Model.Job
       {
         Id = Id,
         Name = Name,
-        File = File.Clone(),
+        File = new SourceFileDescriptor(File),
         Worksheets = Worksheets.Select(x => x.ToSaveModel()).ToList()
       };
     }

@@ -77,7 +77,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
                         SetValue(variableInfo.ContactModel);
                 }
 
-                private void SetValue(Plugin.Common.Application.Database.SaveModelRW.SaveContactModel contactModel)
+                private void SetValue(ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SaveContactModel contactModel)
                 {
                         // Matching is exact and case-sensitive; "name" would fall through and
                         // leave the value unchanged.

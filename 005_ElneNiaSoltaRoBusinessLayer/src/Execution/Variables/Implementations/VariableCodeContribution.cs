@@ -4,7 +4,6 @@ using ElneNia.Utils.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.LinqExtensions;

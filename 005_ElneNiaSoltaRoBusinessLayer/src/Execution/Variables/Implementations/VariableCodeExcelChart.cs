@@ -92,7 +92,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
                         }
                 }
 
-                public override void ProcessForContribution(Plugin.Common.Application.Variables.IDataCollectionVariableInfo variableInfo)
+                public override void ProcessForContribution(ElneNia.SoltaRo.Plugin.Common.Application.Variables.IDataCollectionVariableInfo variableInfo)
                 {
                         throw new NotSupportedException();
                 }

@@ -1,4 +1,3 @@
-using ElneNia.SoltaRo.BusinessLayer.Execution.Utils;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Variables;
 using ElneNia.Utils.Service;

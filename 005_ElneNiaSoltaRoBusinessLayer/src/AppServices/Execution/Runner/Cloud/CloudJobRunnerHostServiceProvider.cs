@@ -21,7 +21,6 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Web.Common.UI.License;
-using ElneNia.Toolkit.Application;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 

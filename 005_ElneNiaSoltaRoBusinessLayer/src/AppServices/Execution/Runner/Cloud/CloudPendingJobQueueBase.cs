@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant;
-using ElneNia.Toolkit.Application;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 using IConfiguration = ElneNia.Toolkit.Application.IConfiguration;
