@@ -1,3 +1,5 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Transfer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.Framework.Data.Security;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
@@ -111,7 +113,7 @@ public interface ISoltaRoDataService
     //
     // Biz Rule:  get dimensions for a cube, and hierarchy for each
     //
-    Task<List<DimensionModel>> GetCubeDimensionSettings(string cubeName, SoltaRoSortType sortOption = SoltaRoSortType.ByDimensionConfigSettings);
+    Task<List<DimensionModel>> GetCubeDimensionSettings(string cubeName, SoltaRoSortType sortOption = SoltaRoSortType.SoltaRoOrder);
     //
     // Biz Rule:  retrieve a cell value and/or comment based on coords in set.
     //

@@ -5,18 +5,14 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Utils.OLAP;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Filters;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Utilities;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
 using ElneNia.SoltaRo.BusinessLayer.Utils;
-using ElneNia.SoltaRo.BusinessLayer.Utils.UI.Types;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types;
-using ElneNia.TM1.REST.Items;
 using ElneNia.TM1.REST.Server;
 using ElneNia.Utils.Static;
 using System;
@@ -27,7 +23,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using static ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Utils.OLAP.OLAPFileExportUtilities;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 

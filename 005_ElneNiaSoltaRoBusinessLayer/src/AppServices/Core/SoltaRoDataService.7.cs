@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Transfer;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;

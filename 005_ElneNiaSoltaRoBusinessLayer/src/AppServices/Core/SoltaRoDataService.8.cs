@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -205,7 +206,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             JournalEntryDto entryToPrepare,
             CubeModel cubeConfig,
             IOLAPServerConnection server,
-            PrepareEntriesOptions prepareOptions)
+            JournalEntryPrepareOptions prepareOptions)
         {
             var entriesToPrepare = new List<JournalEntryDto>(1);
             entriesToPrepare.Add(entryToPrepare);

@@ -1,5 +1,6 @@
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Transfer;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Temp;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP;
 using ElneNia.SoltaRo.Framework.Data.Interco;

@@ -1,4 +1,4 @@
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Temp;
+using ElneNia.SoltaRo.Framework.Data.Security;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.Framework.Data.Journals;

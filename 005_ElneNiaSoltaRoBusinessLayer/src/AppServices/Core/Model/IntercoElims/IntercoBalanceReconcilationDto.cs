@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
+using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
-using ElneNia.SoltaRo.BusinessLayer.Types;
 using System.Collections.Generic;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.IntercoElims

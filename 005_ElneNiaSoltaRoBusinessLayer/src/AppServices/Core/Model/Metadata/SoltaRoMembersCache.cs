@@ -1,3 +1,4 @@
+using ElneNia.Toolkit.Utils;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.Utils.Static.General;
 
@@ -41,13 +42,13 @@ public class SoltaRoMembersCache
     _membersInJournalsCache[key][referenceId] = member;
 
     // Cache the member's name and display name with the correlation ID
-    if (!string.IsNullOrEmpty(s: member.Member?.Name))
+    if (!string.IsNullOrEmpty(value: member.Member?.Name))
     {
       AddMember(dimensionName, hierarchyName, memberValidationResult.ValidatedMember.Name);
       _membersInJournalsCache[key][memberValidationResult.ValidatedMember.Name] = member;
     }
 
-    if (!string.IsNullOrEmpty(s: member.Member?.DisplayName))
+    if (!string.IsNullOrEmpty(value: member.Member?.DisplayName))
     {
       AddMember(dimensionName, hierarchyName, memberValidationResult.ValidatedMember.DisplayName);
       _membersInJournalsCache[key][memberValidationResult.ValidatedMember.DisplayName] = member;

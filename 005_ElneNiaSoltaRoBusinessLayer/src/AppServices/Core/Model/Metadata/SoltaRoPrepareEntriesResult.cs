@@ -262,7 +262,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata
                 // returned, gets values only when PrepareForUnpost is set.
                 if ((entry.Descriptor.Status != JournalEntryStatus.Posted || Options.PrepareForReturn) &&
                     entry.Descriptor.Status != JournalEntryStatus.Approved && entry.Descriptor.Status != JournalEntryStatus.Saved && 
-                    entry.Descriptor.Status != JournalEntryStatus.New) return Options.PrepareForUnpost;
+                    entry.Descriptor.Status != JournalEntryStatus.Unsaved) return Options.PrepareForUnpost;
                 return true;
             }
 
@@ -441,7 +441,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata
                         abl.LogDebug($"Finished retrieving cube values for '{item.Descriptor?.EntryNumber}' requires cube values.");
 
                     }
-                    else if (item.Descriptor.Status == JournalEntryStatus.Posted || item.Descriptor.Status == JournalEntryStatus.History)
+                    else if (item.Descriptor.Status == JournalEntryStatus.Posted)
                     {
                         foreach(var line in item.Lines)
                         {

@@ -1,9 +1,9 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Transfer;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Cache;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Temp;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;

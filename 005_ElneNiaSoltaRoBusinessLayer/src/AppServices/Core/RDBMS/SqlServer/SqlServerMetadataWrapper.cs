@@ -1,10 +1,10 @@
+using ElneNia.SoltaRo.Framework.Data.Configuration;
+using ElneNia.SoltaRo.Framework.Data.Security;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Helpers;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Temp;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;

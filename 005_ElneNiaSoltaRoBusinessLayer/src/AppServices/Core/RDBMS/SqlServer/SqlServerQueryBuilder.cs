@@ -101,14 +101,14 @@ public class SqlServerQueryBuilder
 	{
 		get
 		{
-			// Only EntryNumber and LastUpdated produce an order by. Any other sort type returns an
+			// Only EntryNumberSort and EntryDateSort produce an order by. Any other sort type returns an
 			// empty clause and leaves the row order to the server.
 			var orderDir = SortOptions.SortAscending ? "asc" : "desc";
 			switch (SortOptions.SortType)
 			{
-				case JournalEntrySortType.EntryNumber:
+				case JournalEntrySortType.EntryNumberSort:
 					return " order by [JournalEntries].[EntryNumber] " + orderDir;
-				case JournalEntrySortType.LastUpdated:
+				case JournalEntrySortType.EntryDateSort:
 					return " order by [JournalEntries].[LastUpdated] " + orderDir;
 			}
 			return "";
@@ -221,7 +221,7 @@ public class SqlServerQueryBuilder
 				// The closing ")" matches the "(" opened by the dimension left-hand side.
 				_dimensionMemberWhereClauseItems.Add(lhs + rhs + ")");
 			}
-			else if (filter.FilterType == JournalEntryFilterType.CommentText)
+			else if (filter.FilterType == JournalEntryFilterType.EntryLineComment)
 			{
 				_lineWhereClauseItems.Add(lhs + rhs);
 			}
@@ -230,14 +230,14 @@ public class SqlServerQueryBuilder
 				_whereClauseItems.Add(lhs + rhs);
 			}
 
-			// A Custom filter embeds its values inline, so it adds no parameter.
-			if (filter.FilterType != JournalEntryFilterType.Custom)
+			// An EntryNumberList filter embeds its values inline, so it adds no parameter.
+			if (filter.FilterType != JournalEntryFilterType.EntryNumberList)
 			{
 				// add 1st filter param
 				_queryParameters.Add(GetWhereClauseParameterForFilter(filter, filterIdx, 0));
 			}
 
-			if (filter.FilterOption == JournalEntryFilterOption.BetweenInclusive)
+			if (filter.FilterOption == JournalEntryFilterOption.Between)
 			{
 				// add 2nd filter param as well
 				_queryParameters.Add(GetWhereClauseParameterForFilter(filter, filterIdx, 1));
@@ -253,25 +253,25 @@ public class SqlServerQueryBuilder
 		switch (filter.FilterType)
 		{
 			case JournalEntryFilterType.EntryNumber:
-			case JournalEntryFilterType.Custom:
+			case JournalEntryFilterType.EntryNumberList:
 				result = "[JournalEntries].[EntryNumber]";
 				break;
-			case JournalEntryFilterType.Status:
+			case JournalEntryFilterType.EntryStatus:
 				result = "[JournalEntryStatus].[StatusShortDescription]";
 				break;
-			case JournalEntryFilterType.User:
+			case JournalEntryFilterType.AuthorId:
 				result = "[Users].[UserDisplayName]";
 				break;
-			case JournalEntryFilterType.AssignedGroup:
+			case JournalEntryFilterType.Group:
 				result = "[Groups].[GroupName]";
 				break;
-			case JournalEntryFilterType.ModificationDate:
+			case JournalEntryFilterType.LastUpdated:
 				result = "[JournalEntries].[LastUpdated]";
 				break;
-			case JournalEntryFilterType.Notes:
+			case JournalEntryFilterType.EntryDescription:
 				result = "[JournalEntries].[Description]";
 				break;
-			case JournalEntryFilterType.CommentText:
+			case JournalEntryFilterType.EntryLineComment:
 				result = "[JournalEntryLines].[Comment]";
 				break;
 		}
@@ -303,7 +303,7 @@ public class SqlServerQueryBuilder
 
 	private string? GetWhereClauseRhsForFilter(JournalEntryFilterDto filter, int filterIdx)
 	{
-		if (filter.FilterType == JournalEntryFilterType.Custom)
+		if (filter.FilterType == JournalEntryFilterType.EntryNumberList)
 		{
 			List<string>? entryIDs;
 			try
@@ -323,31 +323,31 @@ public class SqlServerQueryBuilder
 		}
 		switch (filter.FilterOption)
 		{
-			case JournalEntryFilterOption.Equals:
+			case JournalEntryFilterOption.Equal:
 				return " = " + GetParamFilterId1(filterIdx);
 			case JournalEntryFilterOption.Contains:
 				// The wildcards are concatenated in SQL around the parameter, so any % or _ inside
 				// the value still acts as a pattern character.
 				return " like '%' + " + GetParamFilterId1(filterIdx) + " + '%'";
-			case JournalEntryFilterOption.StartsWith:
+			case JournalEntryFilterOption.BeginsWith:
 				return " like " + GetParamFilterId1(filterIdx) + " + '%'";
 			case JournalEntryFilterOption.EndsWith:
 				return " like '%' + " + GetParamFilterId1(filterIdx);
-			case JournalEntryFilterOption.BetweenInclusive:
+			case JournalEntryFilterOption.Between:
 				return " between " + GetParamFilterId1(filterIdx) + " and " + GetParamFilterId2(filterIdx);
 			case JournalEntryFilterOption.GreaterThan:
 				return " > " + GetParamFilterId1(filterIdx);
 			case JournalEntryFilterOption.LessThan:
 				return " < " + GetParamFilterId1(filterIdx);
-			case JournalEntryFilterOption.GreaterThanOrEqual:
+			case JournalEntryFilterOption.GreaterThanOrEqualTo:
 				return " >= " + GetParamFilterId1(filterIdx);
-			case JournalEntryFilterOption.LessThanOrEqual:
+			case JournalEntryFilterOption.LessThanOrEqualTo:
 				return " <= " + GetParamFilterId1(filterIdx);
-			case JournalEntryFilterOption.NotEquals:
+			case JournalEntryFilterOption.NotEqual:
 				return " <> " + GetParamFilterId1(filterIdx);
 			case JournalEntryFilterOption.DoesNotContain:
 				return " not like '%' + " + GetParamFilterId1(filterIdx) + " + '%'";
-			case JournalEntryFilterOption.DoesNotStartWith:
+			case JournalEntryFilterOption.DoesNotBeginWith:
 				return " not like " + GetParamFilterId1(filterIdx) + " + '%'";
 			case JournalEntryFilterOption.DoesNotEndWith:
 				return " not like '%' + " + GetParamFilterId1(filterIdx);
@@ -419,14 +419,14 @@ public class SqlServerQueryBuilder
 
 	private SqlDbType GetParameterTypeForFilter(JournalEntryFilterType filterType)
 	{
-		if (filterType == JournalEntryFilterType.ModificationDate)
+		if (filterType == JournalEntryFilterType.LastUpdated)
 			return SqlDbType.DateTime;
 
 		return SqlDbType.NVarChar;
 	}
 
 	private bool IsFilterOnNullableField(JournalEntryFilterDto filter)
-		=> filter.FilterType == JournalEntryFilterType.CommentText || filter.FilterType == JournalEntryFilterType.AssignedGroup;
+		=> filter.FilterType == JournalEntryFilterType.EntryLineComment || filter.FilterType == JournalEntryFilterType.Group;
 
 	private const string DescriptorsSelectStatementSnippet1 =
 		@"

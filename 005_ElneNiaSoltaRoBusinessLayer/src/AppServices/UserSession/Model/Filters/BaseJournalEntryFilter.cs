@@ -5,6 +5,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Filters;
 
 public abstract partial class BaseJournalEntryFilter : IJournalEntryFilter, ICloneable
 {
+    protected BaseJournalEntryFilter(JournalEntryFilterType filterType)
+    {
+        FilterType = filterType;
+    }
+
     public JournalEntryFilterOption FilterOption { get; set; }
 
     public string FilterParameter1 { get; set; }

@@ -7,7 +7,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Filters;
 /// </summary>
 public class LastUpdatedFilter : BaseJournalEntryFilter
 {
-    public LastUpdatedFilter() : base(JournalEntryFilterType.LastUpdatedDate)
+    public LastUpdatedFilter() : base(JournalEntryFilterType.LastUpdated)
     {
     }
 }
