@@ -134,7 +134,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                     {
                         // A legacy job step turns into a standalone job. Report names that match
                         // no report, or match one without a source file name, are skipped.
-                        var newJobStep = new Plugin.Common.Application.Database.SaveModelRW.SaveJobModelRw()
+                        var newJobStep = new global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SaveJobModelRw()
                         {
                             Id = Utility.CreateId(),
                             ParentId = parentId,
@@ -147,7 +147,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                     // all have to point to this same report.
                                     string reportId = Utility.CreateId();
 
-                                    return new Plugin.Common.Application.Database.SaveModelRW.SaveReportModel()
+                                    return new global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SaveReportModel()
                                     {
                                         Id = reportId,
                                         Name = saveReportModel.Name,

@@ -249,7 +249,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                     int index = tokenizedText.IndexOf(replacementToken.Token, StringComparison.CurrentCultureIgnoreCase);
                     while (index >= 0)
                     {
-                        var guid = Utils.Static.Utility.CreateId();
+                        var guid = global::ElneNia.Utils.Static.Utility.CreateId();
                         if (replacementToken.Name == "Name")
                         {
                             parseResponse.Tokens.Add(new ParseTokenItem() { Type = "contact", Identifier = guid, VariableCode = "{\"field\":\"name\"}" });
@@ -285,7 +285,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                     for (int i = matches.Count - 1; i >= 0; i--)
                     {
                         Match match = matches[i];
-                        var guid = Utils.Static.Utility.CreateId();
+                        var guid = global::ElneNia.Utils.Static.Utility.CreateId();
                         parseResponse.Tokens.Add(new ParseTokenItem()
                         {
                             Type = replacementToken.Name == "CustomTime" ? "timestamp" : "parameter",
@@ -333,7 +333,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                             // Unknown modes are left untouched in the text and produce no token.
                             continue;
                         }
-                        var guid = Utils.Static.Utility.CreateId();
+                        var guid = global::ElneNia.Utils.Static.Utility.CreateId();
                         parseResponse.Tokens.Add(new ParseTokenItem()
                         {
                             Type = type,

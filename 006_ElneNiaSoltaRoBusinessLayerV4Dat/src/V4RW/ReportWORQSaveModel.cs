@@ -93,13 +93,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW
             {
                 if (!jobStep.DestinationTypes.Any())
                 {
-                    if (jobStep.DestinationType == Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystem || jobStep.DestinationType == Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystemAndEmail)
+                    if (jobStep.DestinationType == global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystem || jobStep.DestinationType == global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystemAndEmail)
                         jobStep.DestinationTypes.Add(FileShareDistributor.DistributorID);
 
-                    if (jobStep.DestinationType == Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.Email || jobStep.DestinationType == Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystemAndEmail)
+                    if (jobStep.DestinationType == global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.Email || jobStep.DestinationType == global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.FileSystemAndEmail)
                         jobStep.DestinationTypes.Add(EmailDistributor.DistributorID);
 
-                    if (jobStep.DestinationType == Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.SharePointOffice365)
+                    if (jobStep.DestinationType == global::ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.JobStepDestinationType.SharePointOffice365)
                         jobStep.DestinationTypes.Add(SharePointDistributor.DistributorID);
                 }
             }

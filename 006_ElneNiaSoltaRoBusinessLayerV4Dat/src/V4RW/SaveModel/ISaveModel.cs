@@ -1,7 +1,5 @@
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.ParameterTypes;
-using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Models;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.DataModel;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.SaveModel;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.Types;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
@@ -9,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq.Expressions;
-using LogLevel = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types.LogLevel;
 
 namespace ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel
 {

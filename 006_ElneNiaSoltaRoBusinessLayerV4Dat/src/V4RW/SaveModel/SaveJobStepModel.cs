@@ -1,6 +1,7 @@
 using System.Runtime.Serialization;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.SharePoint;
 using ElneNia.SoltaRo.Plugin.Native.Distribution.Slack;

@@ -17,6 +17,19 @@ public class SaveVariableValueModel: ISaveParameterValueModel, ISerializableType
     public string ImageTransparency { get; set; } = bool.TrueString;
     public string ImageType { get; set; } = "Png";
 
+    public SaveVariableValueModel() { }
+
+    /// <summary>
+    /// Reads the "Type:Scale" text that GetValue writes; a part that is missing or unknown keeps its
+    /// default.
+    /// </summary>
+    public SaveVariableValueModel(string value)
+    {
+        var split = (value ?? string.Empty).Split(':');
+        if (Enum.TryParse(split[0], true, out ParameterVariableTypeEnum variableType)) VariableType = variableType;
+        if (split.Length > 1 && int.TryParse(split[1], out var imageScale)) ImageScale = imageScale;
+    }
+
     /// <summary>
     /// Only VariableType and ImageScale are included. With the defaults this gives "Values:100".
     /// </summary>
