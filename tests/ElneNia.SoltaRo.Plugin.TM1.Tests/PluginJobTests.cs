@@ -47,7 +47,7 @@ public class PluginJobTests : TestHost
         await Assert.ThrowsAnyAsync<Exception>(() => NewConnection("plum").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
     }
 
-    [Fact(Skip = "the TM1 stand-in's Users carry no Type, which 023 requires")]
+    [Fact]
     public void The_impersonating_plugin_lists_the_users_of_its_connection()
     {
         var stored = NewConnection("apple");
@@ -130,7 +130,7 @@ public class PluginJobTests : TestHost
         Assert.Equal(["France", "USA"], await dimension.GetItems(this));
     }
 
-    [Fact(Skip = "the TM1 stand-in lists no subsets (Dimensions(..)/DefaultHierarchy/Subsets) and runs no MDX set expressions (ExecuteMDXSetExpression)")]
+    [Fact]
     public async Task Subsets_are_listed_and_MDX_and_subset_parameters_resolve_their_values()
     {
         Assert.Contains("Europe", Provider.GetPASubsetService("Planning").GetSubsets("Region"));
@@ -140,6 +140,33 @@ public class PluginJobTests : TestHost
 
         var mdx = await ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.MDX, Server = "Planning", Dimension = "Region", Value = "{[Region].[Region].[Europe].Children}" });
         Assert.Equal(["France", "Germany"], await mdx.GetItems(this));
+    }
+
+    [Fact]
+    public async Task An_active_form_fills_one_row_per_subset_member_with_its_values()
+    {
+        // The form's data range is a name of its sheet, as the add-in writes it.
+        using var source = new MemoryStream();
+        using (var book = new ClosedXML.Excel.XLWorkbook())
+        {
+            book.AddWorksheet("Sheet1").DefinedNames.Add("TM1RPTDATARNG1", "Sheet1!$10:$10");
+            book.SaveAs(source);
+        }
+        var workbook = AsposeUtils.LoadWorkbook(source);
+        var sheet = workbook.Worksheets[0];
+        var cells = sheet.Cells;
+        cells["C2"].PutValue("Units");
+        cells["A1"].Formula = "=TM1RPTVIEW(\"Planning:Sales:1\",0,TM1RPTTITLE(\"Planning:Measure\",$C$2))";
+        cells["A10"].Formula = "=TM1RPTROW($A$1,\"Planning:Region\",\"Big\")";
+        cells["B10"].Formula = "=DBRW($A$1,$A10,$C$2)";
+        var evaluator = new TestEvaluator(this);
+        var services = await Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+
+        await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
+
+        Assert.Equal(["France", "USA", ""], new[] { "A10", "A11", "A12" }.Select(x => cells[x].StringValue));
+        Assert.Equal([10d, 5d], new[] { "B10", "B11" }.Select(x => Convert.ToDouble(cells[x].Value)));
     }
 
     [Fact]
@@ -161,20 +188,20 @@ public class PluginJobTests : TestHost
         Assert.Equal(21d, Units("Germany"));
     }
 
-    [Fact(Skip = "the TM1 stand-in serves application folders at the root, not under Contents('Applications') as the server does")]
-    public async Task The_application_folder_provider_lists_folders_and_loads_a_report()
+    [Fact]
+    public async Task The_application_folder_provider_lists_folders_and_loads_a_workbook()
     {
         var reports = CreateReportProvider(new AppFolderReportProviderSettings { ProviderInstanceID = "apps" });
         var server = Assert.Single(await reports.GetFolders());
         var planning = Assert.Single(await reports.GetFolders(server));
         Assert.Equal("Planning", planning.Name);
-        var folder = Assert.Single(await reports.GetFolders(planning));
-        var file = Assert.Single(await reports.GetFiles(folder));
-        Assert.Equal("Budget.xlsx", file.Filename);
+        Assert.Equal("Reports", Assert.Single(await reports.GetFolders(planning)).Name);
+        var file = (await reports.GetFiles(planning)).Single(x => x.Filename == "Sales.xlsx");
 
         using var streams = new StreamFactory();
-        var loaded = await reports.LoadReport(streams, file);
-        Assert.Equal("budget", new StreamReader(loaded.Stream).ReadToEnd());
+        var cells = (await reports.LoadWorkbook(streams, file)).Workbook.Worksheets[0].Cells;
+        Assert.Equal("France", cells["A1"].StringValue);
+        Assert.Equal(10d, Convert.ToDouble(cells["B1"].Value));
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 namespace ElneNia.SoltaRo.BusinessLayer.Database;
 
 /// <summary>
-/// The job database (jobs and their folders), the registration of JobDatabaseServiceRw.
+/// The job tree: DatabaseServiceRw for the job kind.
 /// </summary>
 public interface IJobDatabaseServiceRw : IDatabaseServiceRW
 {
