@@ -107,7 +107,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Calculation
         /// <summary>
         /// Exclude Any formulas that were binds or requested outside of the normal @ symbol workflow.
         /// </summary>
-        public (int total, int done) GetFormulaCount()
+        public (int ResultCount, int MissCount) GetFormulaCount()
         {
             lock (_lock)
             {

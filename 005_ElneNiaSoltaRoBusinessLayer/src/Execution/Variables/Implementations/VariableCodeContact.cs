@@ -2,7 +2,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Variables;
 using ElneNia.Utils.Service;
-using ElneNia.Utils.Static.DictionaryExtensions;
+using ElneNia.Utils.Static;
 using System.Linq;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
