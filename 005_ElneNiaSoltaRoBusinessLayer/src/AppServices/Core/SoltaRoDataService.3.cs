@@ -44,19 +44,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             // Attribute filters are not rewritten here; the matching member names are only
             // collected into the shared list, and the clone is returned with its parameters
             // unchanged.
-            if (filter.FilterType is JournalEntryFilterType.FilterOnElementAndAttributeEquals or JournalEntryFilterType.FilterOnElementAndAttributeContains)
+            if (filter.FilterType is JournalEntryFilterType.MdxExpression)
             {
-                //Perform search on dimension (OLAP) - only on non-regex
-                var searchString = filter.FilterType == JournalEntryFilterType.FilterOnElementAndAttributeEquals
-                        ? filter.FilterParameter1
-                        : filter.FilterParameter2;
-                // Equals searches on FilterParameter1 and Contains on FilterParameter2, so each
-                // filter type reads a different parameter slot.
-                var searchType = filter.FilterType == JournalEntryFilterType.FilterOnElementAndAttributeEquals
-                    ? MemberFilterType.Equals
-                    : MemberFilterType.Contains;
+                //Perform search on dimension (OLAP)
+                var searchString = filter.FilterParameter1;
+                var searchType = MemberFilterType.Expression;
                 // No subset is passed, so the search runs over the whole dimension.
-                var returnedElements = server.GetOLAPDimensionMemberNames(filter.FilterOnObject, null, searchType, searchString, MemberSortType.None, true);
+                var returnedElements = server.GetOLAPDimensionMemberNames(filter.FilterOnObject, null, searchType, searchString, MemberSortType.None, true, false);
 
                 // An empty search result adds nothing, so a dimension with no matches never gets a
                 // key in the list.
@@ -72,9 +66,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 }
             }
 
-            // Only FilterOnDimensionElement rewrites parameters; every other filter type comes
+            // Only DimensionMember rewrites parameters; every other filter type comes
             // back as a plain clone.
-            if (filter.FilterType is JournalEntryFilterType.FilterOnDimensionElement)
+            if (filter.FilterType is JournalEntryFilterType.DimensionMember)
             {
                 //Validate!
                 if (!string.IsNullOrWhiteSpace(filter.FilterParameter1))
@@ -103,9 +97,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     });
                 }
 
-                // The call never creates missing members (allowCreate is false), so an unknown
+                // The call never creates missing members, so an unknown
                 // name only produces an invalid result.
-                var validationResults = server.ValidateOLAPMemberNames(memberValidationReqs, cubeConfig.Dimensions.ToList(), allowCreate: false, validateAgainstSubset: validateAgainstSubset);
+                var validationResults = server.ValidateOLAPMemberNames(memberValidationReqs, cubeConfig.Dimensions.ToList(), includeAttributesInOutput: false, validateAgainstSubset: validateAgainstSubset);
                 // Results are read by position, which assumes one result per request in the same
                 // order. When only FilterParameter2 was sent, its result lands in filterOneResult
                 // and is written to FilterParameter1.
@@ -138,12 +132,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
         /// </summary>
         private void ValidateSupportedFilterForJournalHeadersQuery(IJournalEntryFilter filter, CubeModel cubeConfig)
         {
-            if (filter.FilterType is JournalEntryFilterType.FilterOnElementAndAttributeEquals or JournalEntryFilterType.FilterOnElementAndAttributeContains)
+            if (filter.FilterType is JournalEntryFilterType.MdxExpression)
             {
                 throw new NotSupportedException($"The following filter type is not supported in journal entry queries: {filter.FilterType}.");
             }
 
-            if (filter.FilterType == JournalEntryFilterType.FilterOnDimensionElement)
+            if (filter.FilterType == JournalEntryFilterType.DimensionMember)
             {
                 //Verify that this filter type has a filter on object/dimension selected first
                 if (string.IsNullOrWhiteSpace(filter.FilterOnObject))
@@ -278,12 +272,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
         {
             var filters = new List<IJournalEntryFilter>(1);
             // Exact entry-number match, sorted ascending, so the first result is the entry itself.
-            var filter = new EntryNumberFilter() { FilterParameter1 = entryNumber, FilterOption = JournalEntryFilterOption.Equals };
+            var filter = new EntryNumberFilter() { FilterParameter1 = entryNumber, FilterOption = JournalEntryFilterOption.Equal };
             filters.Add(filter);
 
             var sort = new JournalEntrySortOption()
             {
-                SortType = JournalEntrySortType.EntryNumber,
+                SortType = JournalEntrySortType.EntryNumberSort,
                 SortAscending = true
             };
 

@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.Framework.Data.Security;
 using Cronos;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
@@ -78,7 +79,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                         Group = "",
                         LastAuthor = _userSession.UserName,
                         LastUpdated = DateTime.Now,
-                        Status = JournalEntryStatus.New
+                        Status = JournalEntryStatus.Unsaved
                     },
                     HeaderDimensionNames = headerDimensions.Select(dimension => dimension.Name).ToList(),
                     LineDimensionNames = lineDimensions.Select(dimension => dimension.Name).ToList(),
@@ -313,12 +314,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 
             var existingDescriptor = await TryGetExistingDescriptor(cubeName, entry.Descriptor.EntryNumber);
 
-            // Only entries that are Unposted, Locked, AutoLocked or New may be overwritten; any
+            // Only entries that are Unposted, Saved, Approved or Unsaved may be overwritten; any
             // other stored status stops the save before the entry is changed. A missing descriptor
             // counts as a new entry and is allowed.
             if (existingDescriptor != null && existingDescriptor.Status != JournalEntryStatus.Unposted
-                && existingDescriptor.Status != JournalEntryStatus.Locked && existingDescriptor.Status != JournalEntryStatus.AutoLocked
-                && existingDescriptor.Status != JournalEntryStatus.New)
+                && existingDescriptor.Status != JournalEntryStatus.Saved && existingDescriptor.Status != JournalEntryStatus.Approved
+                && existingDescriptor.Status != JournalEntryStatus.Unsaved)
             {
                 var error = $"Cannot save the entry because its current status doesn't allow further changes: {existingDescriptor.Status}.";
                 _logger.LogError(error);
@@ -341,7 +342,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             // by the client.
             entry.Descriptor.IntercoBatchId = existingDescriptor?.IntercoBatchId ?? entry.Descriptor.IntercoBatchId;
 
-            var preparedEntry = PrepareEntry(entry);
+            var preparedEntry = PrepareSingleEntry(entry, cubeConfig, server, prepareOptions);
 
             // A null prepared entry is handled the same way as an invalid one; the reason is
             // logged but not included in the thrown message.
@@ -355,10 +356,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             _sqlMetadataWrapper.PutEntry(cubeName, entry, _userSession.UserName);
             _logger.LogError("Saved the specified entry '" + entry.Descriptor.EntryNumber + "' in the database.");
 
-            // This flag is set after the options object was built and is not passed to
-            // PrepareEntry here.
             prepareOptions.PrepareForReturn = true;
-            var resultEntry = PrepareEntry(entry);
+            var resultEntry = PrepareSingleEntry(entry, cubeConfig, server, prepareOptions);
 
             return resultEntry;
         }
@@ -376,7 +375,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 {
                         new EntryNumberFilter()
                         {
-                            FilterOption = JournalEntryFilterOption.Equals,
+                            FilterOption = JournalEntryFilterOption.Equal,
                             FilterParameter1 = entryNumber
                         },
                         new EntryStatusFilter()
@@ -393,10 +392,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 var scandSortOption = new JournalEntrySortOption()
                 {
                     SortAscending = true,
-                    SortType = JournalEntrySortType.LastAuthor,
+                    SortType = JournalEntrySortType.EntryDateSort,
                 };
-                // When several descriptors share the entry number, the first after sorting by last
-                // author ascending is used.
+                // When several descriptors share the entry number, the oldest is used.
                 var existingDescriptors = await GetJournalDescriptors(cubeName, filters, scandSortOption);
 
                 if (existingDescriptors.Count == 0)
@@ -411,14 +409,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     return null;
                 }
 
-                // A Locked or AutoLocked match is reported as not found, so for those the caller's
-                // status check never sees the lock.
-                if (existingDescriptor.Status != JournalEntryStatus.Locked && existingDescriptor.Status != JournalEntryStatus.AutoLocked)
-                {
-                    return existingDescriptor;
-                }                
-
-                return null;
+                return existingDescriptor;
             }
             catch
             {

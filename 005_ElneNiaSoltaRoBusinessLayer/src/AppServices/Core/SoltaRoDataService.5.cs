@@ -40,7 +40,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         var server = GetImpersonatingOrDefaultServer();
         var userRoles = await GetCubeAppRoles(cubeName);
 
-        double precisionThreshold = (double)cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision.GetJournalEntryPrecisionForJournals();
+        double precisionThreshold = (double)GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
 
         //based off the passed entry identifier, determine the entry and retrieve
         var jePrepareOptions = new JournalEntryPrepareOptions()
@@ -54,7 +54,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         bool containsNewEntryAction = updateRequest.EntryActions.Any(x =>
         {
             var action = x.Value;
-            if (action == JournalEntryAction.Duplicate || action == JournalEntryAction.Reverse)
+            if (action == JournalEntryAction.MakeCurrent || action == JournalEntryAction.Reverse)
                 return true;
             return false;
         });
@@ -105,13 +105,13 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
 
             if (journalEntry == null)
             {
-                AppendErrorMessage($"Entry could not be found or you don't have access to one or more dimension elements: {entryNumber}.", responseMessage);
+                HandleUpdateEntryError($"Entry could not be found or you don't have access to one or more dimension elements: {entryNumber}.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
             else if (journalEntry.IsInvalid)
             {
-                AppendErrorMessage($"Entry is invalid or you don't have access to one or more dimension elements: {journalEntry.IsInvalidReason}.", responseMessage);
+                HandleUpdateEntryError($"Entry is invalid or you don't have access to one or more dimension elements: {journalEntry.IsInvalidReason}.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
@@ -119,7 +119,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             //check that the action is in sync with the entry status
             if (!CheckActionIsCompatibleWithEntryStatus(updateAction, journalEntry))
             {
-                AppendErrorMessage($"The specified action '{updateAction.GetDisplayName()}' is not compatible with the current status '{journalEntry.Descriptor.Status.GetDisplayName()}' of the entry '{journalEntry.Descriptor}'.", responseMessage);
+                HandleUpdateEntryError($"The specified action '{updateAction.GetDisplayName()}' is not compatible with the current status '{journalEntry.Descriptor.Status.GetDisplayName()}' of the entry '{journalEntry.Descriptor}'.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
@@ -128,7 +128,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             // read, before any later step changes it.
             if (!ValidateUserHasRequiredRolesForUpdateAction(updateAction, journalEntry.Descriptor.LastAuthor, userRoles))
             {
-                AppendErrorMessage($"You do not have the required role to {updateAction.GetDisplayName()} the entry '{journalEntry.Descriptor}'.", responseMessage);
+                HandleUpdateEntryError($"You do not have the required role to {updateAction.GetDisplayName()} the entry '{journalEntry.Descriptor}'.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
@@ -136,9 +136,9 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             // The balance check applies only to Review, Post and Unpost. It uses the amounts as
             // read, before any Unpost swap; the swap changes only which side each amount is on,
             // not the balance.
-            if ((updateAction == JournalEntryAction.Review || updateAction == JournalEntryAction.Post || updateAction == JournalEntryAction.Unpost) && !CheckEntryIsInBalance(journalEntry, precisionThreshold))
+            if ((updateAction == JournalEntryAction.Approve || updateAction == JournalEntryAction.Post || updateAction == JournalEntryAction.Unpost) && !CheckEntryIsInBalance(journalEntry, precisionThreshold))
             {
-                AppendErrorMessage($"The entry '{journalEntry.Descriptor.EntryNumber}' is not in balance and a {updateAction.GetDisplayName()} cannot be performed.", responseMessage);
+                HandleUpdateEntryError($"The entry '{journalEntry.Descriptor.EntryNumber}' is not in balance and a {updateAction.GetDisplayName()} cannot be performed.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
@@ -153,7 +153,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                 continue;
             }
 
-            if (updateAction == JournalEntryAction.Duplicate || updateAction == JournalEntryAction.Reverse)
+            if (updateAction == JournalEntryAction.MakeCurrent || updateAction == JournalEntryAction.Reverse)
             {
 
                 string entryPrefix = "";
@@ -201,7 +201,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                     }
                     else
                     {
-                        AppendErrorMessage($"The specified entry could not be updated because its structure is invalid: '{entryNumber}' => '{journalEntry.Descriptor.EntryNumber}'.", responseMessage);
+                        HandleUpdateEntryError($"The specified entry could not be updated because its structure is invalid: '{entryNumber}' => '{journalEntry.Descriptor.EntryNumber}'.", responseMessage);
                         break;
                     }
                 }
@@ -242,49 +242,49 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                 // cells the cube write will actually target.
                 if (journalEntry.Lines.Any(line => line.IsReadOnly))
                 {
-                    AppendErrorMessage($"The specified entry '{entryNumber}' could not be updated because the user does not have write access to one or more referenced values in the target cube.", responseMessage);
+                    HandleUpdateEntryError($"The specified entry '{entryNumber}' could not be updated because the user does not have write access to one or more referenced values in the target cube.", responseMessage);
                     updateResults.Add(responseMessage);
                     continue;
                 }
             }
 
             // For duplicate or reverse we need to save and update the id in the db
-            if (updateAction == JournalEntryAction.Duplicate || updateAction == JournalEntryAction.Reverse)
+            if (updateAction == JournalEntryAction.MakeCurrent || updateAction == JournalEntryAction.Reverse)
             {
                 try
                 {
-                    SaveEntry(journalEntry);
+                    SaveEntry(journalEntry, cubeName);
                     responseMessage.NewEntryDescriptor = journalEntry.Descriptor;
                 }
                 catch (Exception exp)
                 {
-                    HandleUpdateEntriesException(exp, entryNumber, updateAction, responseMessage);
+                    HandleUpdateEntryActionError(exp, entryNumber, updateAction, responseMessage);
                     updateResults.Add(responseMessage);
                     continue;
                 }
             }
 
             //reviewing or posting a saved entry first marks it as reviewed
-            if (journalEntry.Descriptor.Status == JournalEntryStatus.Saved && (updateAction == JournalEntryAction.Review || updateAction == JournalEntryAction.Post))
+            if (journalEntry.Descriptor.Status == JournalEntryStatus.Saved && (updateAction == JournalEntryAction.Approve || updateAction == JournalEntryAction.Post))
             {
                 try
                 {
-                    journalEntry.Descriptor.Status = JournalEntryStatus.Reviewed;
+                    journalEntry.Descriptor.Status = JournalEntryStatus.Approved;
 
-                    SaveEntry(journalEntry);
+                    SaveEntry(journalEntry, cubeName);
 
                     responseMessage.NewEntryDescriptor = journalEntry.Descriptor;
                 }
                 catch (Exception exp)
                 {
-                    HandleUpdateEntriesException(exp, entryNumber, updateAction, responseMessage);
+                    HandleUpdateEntryActionError(exp, entryNumber, updateAction, responseMessage);
                     updateResults.Add(responseMessage);
                     continue;
                 }
             }
 
             //if we're posting or unposting then we need to apply current post adjustments to the target cube
-            if (((updateAction == JournalEntryAction.Post && journalEntry.Descriptor.Status == JournalEntryStatus.Reviewed) ||
+            if (((updateAction == JournalEntryAction.Post && journalEntry.Descriptor.Status == JournalEntryStatus.Approved) ||
                 (updateAction == JournalEntryAction.Unpost && journalEntry.Descriptor.Status == JournalEntryStatus.Posted)))
             {
                 try
@@ -297,12 +297,12 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                     // SaveEntry throws, the cube already holds the new values while the stored
                     // entry keeps its old status.
                     UpdateValuesForPostOrUnpost(server, cubeName, journalEntry);
-                    SaveEntry(journalEntry);
+                    SaveEntry(journalEntry, cubeName);
                     responseMessage.NewEntryDescriptor = journalEntry.Descriptor;
                 }
                 catch (Exception exp)
                 {
-                    HandleUpdateEntriesException(exp, entryNumber, updateAction, responseMessage);
+                    HandleUpdateEntryActionError(exp, entryNumber, updateAction, responseMessage);
                     updateResults.Add(responseMessage);
                     continue;
                 }
@@ -324,7 +324,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         switch (action)
         {
             // we can review a saved entry
-            case JournalEntryAction.Review:
+            case JournalEntryAction.Approve:
                 {
                     return entry.Descriptor.Status == JournalEntryStatus.Saved;
                 }
@@ -332,7 +332,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             case JournalEntryAction.Post:
             case JournalEntryAction.Delete:
                 {
-                    return entry.Descriptor.Status == JournalEntryStatus.Saved || entry.Descriptor.Status == JournalEntryStatus.Reviewed;
+                    return entry.Descriptor.Status == JournalEntryStatus.Saved || entry.Descriptor.Status == JournalEntryStatus.Approved;
                 }
             // we can unpost a posted entry
             case JournalEntryAction.Unpost:
@@ -490,10 +490,10 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
 
         switch (action)
         {
-            case JournalEntryAction.Duplicate:
+            case JournalEntryAction.MakeCurrent:
             case JournalEntryAction.Reverse:
                 return roles.JECanSave;
-            case JournalEntryAction.Review:
+            case JournalEntryAction.Approve:
                 return (_comparer.Equals(currentUser, entryLastUserId) && roles.JECanApproveOwn) ||
                     roles.JECanApprove;
             case JournalEntryAction.Post:

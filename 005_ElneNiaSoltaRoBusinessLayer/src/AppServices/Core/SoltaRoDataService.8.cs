@@ -60,7 +60,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     var response = server.GetSingleOLAPDimensionMember(
                         companyDimension, 
                         hierarchy.Name, 
-                        returnNodeNoFoundException: true);
+                        includeAttributesInOutput: false);
 
                     result.Add(
                         new IntercoConsolidationNodeDto

@@ -328,7 +328,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                 ActionType = OLAPServerActionType.Add,
                 ParentObjectName = dimensionName,
                 ObjectName = subset.Name,
-                ObjectType = subset.IsPrivate ? OLAPServerObjectType.PrivateSubset : OLAPServerObjectType.Subset
+                ObjectType = subset.IsPrivate ? OLAPServerObjectType.SubsetPrivate : OLAPServerObjectType.SubsetPublic
             }
         });
     }

@@ -928,7 +928,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
 
             // A subset filter must name a public or a private subset. "All" and a blank name count
             // as existing.
-            if ((memberFilterType == MemberFilterType.Subset || memberFilterType == MemberFilterType.MemberOrSubset)
+            if ((memberFilterType == MemberFilterType.Subset)
                 && !(CheckSubsetExistsInDimension(dimensionName, memberFilterValue, false)
                 || CheckSubsetExistsInDimension(dimensionName, memberFilterValue, true)))
             {
@@ -941,7 +941,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                 var hierarchy = cache.GetDimension(dimensionName).GetHierarchy(dimensionName);
                 // The cache can only give member order or alphabetical order. Expression filters,
                 // hierarchical sorts and index sorts always go to the server.
-                if ((memberFilterType == MemberFilterType.None || memberFilterType == MemberFilterType.Subset || memberFilterType == MemberFilterType.MemberOrSubset)
+                if ((memberFilterType == MemberFilterType.None || memberFilterType == MemberFilterType.Subset)
                     && memberSortType != MemberSortType.Hierarchical && memberSortType != MemberSortType.MemberIndex)
                 {
                     List<MemberCacheItem> cachedMembers = null;
@@ -950,7 +950,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                     {
                         cachedMembers = GetCachedMembersForDimension(dimensionName, dimensionName);
                     }
-                    else if (memberFilterType == MemberFilterType.Subset || memberFilterType == MemberFilterType.MemberOrSubset)
+                    else if (memberFilterType == MemberFilterType.Subset)
                     {
                         cachedSubset = GetEffectiveCachedSubsetForDimension(dimensionName, dimensionName, memberFilterValue);
                         cachedMembers = GetEffectiveCachedSubsetMembersForDimension(dimensionName, dimensionName, memberFilterValue);
@@ -1781,7 +1781,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                 }
                 var server = GetServer();
                 var cache = GetCache();
-                if (action.ActionType == OLAPServerActionType.Create)
+                if (action.ActionType == OLAPServerActionType.Add)
                 {
                     if (!cache.IsDimensionInCache(action.ParentObjectName))
                     {
@@ -2093,11 +2093,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                         var result = results[valueIndex];
                         result.ErrorMessage = value.IsError ? "The cell value calculates as an error." : null;
                         // A cell counts as writable only when the server reports that updates are
-                        // supported. Any other cell gets the reason Updates, which
+                        // supported. Any other cell gets the reason NoAccess, which
                         // UpdateOLAPCubeValues treats as "cannot write".
                         result.IsReadOnly = !value.IsUpdateSupported();
-                        result.NoWriteReason = !result.IsReadOnly ? CubeValueNoWriteReason.Unknown : CubeValueNoWriteReason.Updates;
-                        _logger.LogDebug($"Retrieved cube value '{value.Value}'. Is read only: {result.NoWriteReason != CubeValueNoWriteReason.Unknown}.");
+                        result.NoWriteReason = !result.IsReadOnly ? CubeValueNoWriteReason.CanWrite : CubeValueNoWriteReason.NoAccess;
+                        _logger.LogDebug($"Retrieved cube value '{value.Value}'. Is read only: {result.NoWriteReason != CubeValueNoWriteReason.CanWrite}.");
                         if (value.Value is double v)
                         {
                             result.ValueType = CubeValueType.Numeric;
@@ -2208,9 +2208,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                 throw new CubeValueBatchRequestInvalidException("Unable to perform cube value updates because one or more requested values are invalid.");
             }
 
-            // Unknown is the reason GetOLAPCubeValues gives only to writable cells, so any other
+            // CanWrite is the reason GetOLAPCubeValues gives only to writable cells, so any other
             // reason means at least one cell is read-only.
-            if (cachedValues.Any(value => value.NoWriteReason != CubeValueNoWriteReason.Unknown))
+            if (cachedValues.Any(value => value.NoWriteReason != CubeValueNoWriteReason.CanWrite))
             {
                 _logger.LogError("Failed to perform cube value updates. One or more referenced cube values cannot be written to.");
                 throw new CubeValueBatchRequestInvalidException("Unable to perform cube value updates because one or more requested values cannot be written to.");

@@ -150,7 +150,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
         {
             SoltaRoCubeDto ret = new SoltaRoCubeDto
             {
-                Dimensions = new List<string>()
+                Dimensions = new List<SoltaRoDimensionDto>()
             };
 
             SqlConnection conn = GetSqlConnection();
@@ -209,7 +209,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
 
             while (rdr.Read())
             {
-                ret.Dimensions.Add((string)rdr["DimensionName"]);
+                ret.Dimensions.Add(new SoltaRoDimensionDto { Name = (string)rdr["DimensionName"] });
             }
 
             rdr.Close();
@@ -381,8 +381,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
             {
                 try
                 {
-                    if (rsmAction.ActionType == RelationalServerMetadataActionType.ACTION_TYPE_ADD_NEW &&
-                        rsmAction.ObjectType == RelationalServerMetadataObjectType.OBJECT_TYPE_CUBE_JOURNAL_ENTRY_SUFFIX)
+                    if (rsmAction.ActionType == RelationalServerActionType.Add &&
+                        rsmAction.ObjectType == RelationalServerObjectType.JournalsSuffix)
                     {
                         SqlCommand cmd = new SqlCommand("select [JournalEntrySuffixDefinitions].[SuffixID] \r\n" +
                                                         "from [JournalEntrySuffixDefinitions] \r\n" +
@@ -614,7 +614,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
             return GetEntryDescriptors(cubeName, null,
             new JournalEntrySortOption
             {
-                SortType = JournalEntrySortType.ModifiedAndGroup,
+                SortType = JournalEntrySortType.EntryDateSort,
                 SortAscending = false
             }, batchIDs, limitToMaxDisplaySetting: false);
         }
