@@ -3,12 +3,10 @@ using MQTTnet;
 using MudBlazor;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Security.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
-using ElneNia.SoltaRo.Plugin.Common.Utils.PropertyStorage;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using System.ComponentModel.DataAnnotations;
 

@@ -19,11 +19,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Activity;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using System.Threading;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
-using static ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.GeneratePasswordStatusCommentAction.GeneratePasswordStatusCommentAction;
 using ElneNia.SoltaRo.Web.Common.UI.License;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.GeneratePasswordStatusTrigger;
 using Cronos;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.GeneratePasswordStatusAction;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation
 {

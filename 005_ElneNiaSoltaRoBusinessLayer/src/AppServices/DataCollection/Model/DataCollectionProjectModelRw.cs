@@ -13,18 +13,15 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 using ElneNia.SoltaRo.Plugin.Common.Message.Constants;
 using ElneNia.SoltaRo.Plugin.Common.Message.Constants.Content;
-using ElneNia.SoltaRo.Plugin.Common.Models.Config;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
-using ElneNia.Utils.Enums;
 using ElneNia.Utils.Static.LinqExtensions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Export;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Distributor;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;

@@ -39,7 +39,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage
 
         Plugin.Common.Application.Execution.Model.RuntimeJobV5 GetInputFormFileJob(string projectId, string formId, string fileId);
 
-        Stream GetInputFormFileStream(string projectId, string formId, string fileId, Utils.Service.StreamFactory streamFactory);
+        Stream GetInputFormFileStream(string projectId, string formId, string fileId, ElneNia.Utils.Service.StreamFactory streamFactory);
 
         /// <summary>
         /// Records the file together with the form and the job it belongs to, so

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using ElneNia.Utils.Static.Json;
 using System.Collections.Generic;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.Utils.Static;
-using ElneNia.Utils.Static.Json;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using ElneNia.Utils.Static;
-using ElneNia.Utils.Static.Json;
 using System;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model

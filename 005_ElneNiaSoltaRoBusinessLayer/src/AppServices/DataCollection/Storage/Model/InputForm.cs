@@ -3,6 +3,7 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Framework.Data;
 using ElneNia.Utils.Static;
+using Utility = ElneNia.Utils.Static.Utility;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 
@@ -328,7 +329,7 @@ public class InputForm
             LastUpdated = DateTime.Now,
             Status = InputFormStatusEnum.None,
             FrameComment = frameToCopy?.FrameComment,
-            CellValues = frameToCopy?.CellValues ?? (IList<TupleValue>)new List<TupleValue>(),
+            CellValues = frameToCopy?.CellValues ?? new List<TupleValue>(),
             CellComments = frameToCopy?.CellComments ?? new List<TupleComment>()
         };
     }

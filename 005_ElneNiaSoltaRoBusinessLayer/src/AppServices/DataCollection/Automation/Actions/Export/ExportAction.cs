@@ -1,12 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Model;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.DataTypes;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
-using ElneNia.SoltaRo.Plugin.Common.Utils.PropertyStorage;
 using ElneNia.Utils.Static;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Export

@@ -2,7 +2,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
-using ElneNia.SoltaRo.Plugin.Common.Application.Storage.Models;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using System.Collections.Generic;
 

@@ -10,6 +10,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
     /// </summary>
     public class AdhocAutomationTriggerContextInfo : BaseTriggerContextInfo
     {
+        public AdhocAutomationTriggerContextInfo(AdhocAutomationTriggerStateInfo stateInfo) : base(stateInfo, stateInfo.ProjectId)
+        {
+            AutomationTask = stateInfo.AutomationTask;
+        }
+
         public AutomationTaskModel AutomationTask { get; set; }
 
         public override object ToActivityServiceModel()

@@ -1,0 +1,31 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
+
+/// <summary>
+/// A change of an input form's workflow status, as raised by DataCollectionService and matched by
+/// form status triggers. The upper-case members are the names the notification editor uses.
+/// </summary>
+public enum FormStatusChangeTypeEnum
+{
+    Unknown,
+    [Display(Name = "Submitted")] Submitted,
+    [Display(Name = "Approved")] Approved,
+    [Display(Name = "Rejected")] Rejected,
+    [Display(Name = "Submission Recalled")] RecallSubmitted,
+    [Display(Name = "Approval Recalled")] RecallApproved,
+    [Display(Name = "Awaiting Approval")] AwaitingApproval,
+    [Display(Name = "Changes Requested")] ChangesRequested,
+    [Display(Name = "Cancelled")] Cancelled,
+    [Display(Name = "Copied")] Copied,
+    [Display(Name = "Rejected by Contributor")] ContributorRejected,
+    [Display(Name = "Rejected by Approver")] ApproverRejected,
+    [Display(Name = "Approved by Approver")] ApproverApproved,
+    SUBMITTED,
+    APPROVED,
+    REJECTED,
+    SUBMISSION_RECALLED,
+    APPROVAL_RECALLED,
+    SUBMISSION,
+    APPROVAL
+}

@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
+
+/// <summary>
+/// Which contacts a notification goes to; NotificationAction picks its recipients by these.
+/// </summary>
+public enum MessageFilterTypeEnum
+{
+    [Display(Name = "All")] All,
+    [Display(Name = "Incomplete")] Incomplete,
+    [Display(Name = "Complete, not submitted")] CompleteNotSubmitted,
+    [Display(Name = "Submitted")] Submitted,
+    [Display(Name = "Incomplete during period")] IncompleteDuringPeriod,
+    [Display(Name = "Complete, not submitted during period")] CompleteNotSubmittedDuringPeriod,
+    [Display(Name = "Approvers: all forms")] ApproverListAllForms,
+    [Display(Name = "Approvers: pending forms only")] ApproverListPendingFormsOnly,
+    [Display(Name = "Submitters: all forms")] SubmitterListAllForms,
+    [Display(Name = "Submitters: pending forms only")] SubmitterListPendingFormsOnly,
+    [Display(Name = "Submitters or approvers: selected forms")] SubmitOrApproverListSelectedForms,
+    [Display(Name = "Submitters: selected forms")] SubmitterListSelectedForms,
+    [Display(Name = "Only the approver of the form")] OnlyApproverForForm,
+    [Display(Name = "Only the contributor of the form")] OnlyContributorForForm,
+    [Display(Name = "All approvers")] ApproAll,
+    [Display(Name = "Approvers with incomplete forms")] ApproInc,
+    [Display(Name = "Next approver")] ApproNext,
+    [Display(Name = "All contributors")] ContAll,
+    [Display(Name = "Contributors with incomplete forms")] ContInc,
+    [Display(Name = "Contributors by status")] ContStatus
+}
