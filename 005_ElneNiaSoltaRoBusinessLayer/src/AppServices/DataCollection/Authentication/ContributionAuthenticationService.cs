@@ -26,7 +26,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authenticatio
 
         public ContributionLicenseInfo GetContributionLicenseInfo()
         {
-            return new ContributionLicenseInfo();
+            var license = _serverLicenseProvider.GetLicense();
+            return new ContributionLicenseInfo
+            {
+                HasContribution = license.AllowAccess,
+                RemainingUsers = license.UserCount - GetContributionUsers().Count(x => x.IsContributor || x.IsApprover)
+            };
         }
 
         /// <summary>

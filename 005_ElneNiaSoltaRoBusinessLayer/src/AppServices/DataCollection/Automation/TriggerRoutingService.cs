@@ -83,7 +83,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation
         {
             foreach (var stateInfo in _triggerQueue.GetConsumingEnumerable(cancellationToken))
             {
-                _hasContribution = false;
+                _hasContribution = _hasContribution || _serverLicenseProvider.GetLicense().AllowAccess;
                 if (_hasContribution)
                 {
                     _logger.LogDebug("Processing Trigger " + stateInfo.TriggerTypeId);
