@@ -336,14 +336,14 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
         return ICElimsToleranceType.Absolute;
     }
 
-    private DimensionJournalEntryType GetNewEntryType(SoltaRo.BusinessLayer.V4.Database.V3_8.DimensionJournalEntryType type)
+    private DimensionJournalEntryType GetNewEntryType(SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType type)
     {
         // Any legacy value other than these three maps to Session.
         return type switch
         {
-            SoltaRo.BusinessLayer.V4.Database.V3_8.DimensionJournalEntryType.Session => DimensionJournalEntryType.Session,
-            SoltaRo.BusinessLayer.V4.Database.V3_8.DimensionJournalEntryType.Header => DimensionJournalEntryType.Header,
-            SoltaRo.BusinessLayer.V4.Database.V3_8.DimensionJournalEntryType.Line => DimensionJournalEntryType.Line,
+            SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType.Session => DimensionJournalEntryType.Session,
+            SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType.Header => DimensionJournalEntryType.Header,
+            SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType.Line => DimensionJournalEntryType.Line,
             _ => DimensionJournalEntryType.Session
         };
     }
@@ -530,7 +530,7 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
                 Name = (string)rdrDims["DimensionName"],
                 CubeOrdinal = (byte)ConvertValueForSqlServerNullableField(rdrDims["CubeOrder"]),
                 DisplayOrdinal = (byte)ConvertValueForSqlServerNullableField(rdrDims["DisplayOrder"]),
-                JournalEntryType = (V3_8.DimensionJournalEntryType)Enum.Parse(typeof(V3_8.DimensionJournalEntryType), (string)rdrDims["JournalEntryType"])
+                JournalEntryType = (SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType)Enum.Parse(typeof(SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType), (string)rdrDims["JournalEntryType"])
             };
 
             try

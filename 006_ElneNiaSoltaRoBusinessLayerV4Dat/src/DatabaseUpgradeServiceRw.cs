@@ -7,7 +7,6 @@ using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
-using ElneNia.SoltaRo.BusinessLayer.Validation;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -24,7 +23,6 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
-using ElneNia.Utils.Static.Logging.Types;
 using SaveJobModel = ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.SaveJobModel;
 using SaveRecipientModel = ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.SaveRecipientModel;
 using SaveWorksheetModel = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SaveWorksheetModel;
@@ -55,7 +53,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
         public NetworkReportProvider GetOrCreateDefaultProvider()
         {
-            _logger.LogCall(this, nameof(GetOrCreateDefaultProvider));
+            _logger.LogCall(this, memberName: nameof(GetOrCreateDefaultProvider));
             var currentSetting =
                 _sourceReportRepositoryService.GetSourceReportProviderSettings()
                     .Where(x => x.Enabled)
