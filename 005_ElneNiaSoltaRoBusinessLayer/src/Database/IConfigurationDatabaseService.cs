@@ -1,7 +1,7 @@
 namespace ElneNia.SoltaRo.BusinessLayer.Database;
 
 /// <summary>
-/// The configuration database (cubes and app settings of the journals) as the web app injects it.
+/// The cube and app-settings store of the journals configuration.
 /// </summary>
 public interface IConfigurationDatabaseService : IDatabaseService
 {
