@@ -459,10 +459,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
                 if (token.Type == "timestamp")
                 {
-                    // Uses the text after the first ':' inside the surrounding '%' signs. A code
-                    // with no ':' causes an index exception, and anything after a second ':' is
-                    // lost.
-                    var format = token.VariableCode.TrimStart('%').TrimEnd('%').Split(':')[1];
+                    // Uses the text after the first ':' or '_' inside the surrounding '%' signs,
+                    // the two separators the older syntax allows (%ts:HH:mm% keeps "HH:mm").
+                    var format = token.VariableCode.TrimStart('%').TrimEnd('%').Split(new[] { ':', '_' }, 2)[1];
                     var variableCodeTimestamp = new VariableCodeTimestamp()
                     {
                         Format = format
@@ -473,7 +472,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                 if (token.Type == "parameter")
                 {
                     // Grab parameter name
-                    var parameterName = token.VariableCode.TrimStart('%').TrimEnd('%').Split(':')[1];
+                    var parameterName = token.VariableCode.TrimStart('%').TrimEnd('%').Split(new[] { ':', '_' }, 2)[1];
 
                     var findParameter = legacyVariables.FirstOrDefault(x => x.Name == parameterName);
 

@@ -1,0 +1,48 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+
+namespace ElneNia.SoltaRo.BusinessLayer.V4.Tests;
+
+public class RestoreTests
+{
+    private class OneWorkspace : IWorkspaceLocator
+    {
+        public string GetWorkspaceId() => "ws1";
+    }
+
+    [Fact]
+    public async Task A_v4_backup_restores_into_the_job_and_contact_repositories_with_upgraded_text()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "cw-v4-" + Guid.NewGuid().ToString("N"));
+        var storage = new FileRepositoryStorageService(new RepoPathService(root), new NullRepositoryCacheService());
+        var audit = new NullAuditService();
+        var events = new NullCustomerEventService();
+        var jobs = new DatabaseRepositoryServiceRw(new OneWorkspace(), storage, audit, events);
+        var contacts = new ContactRepositoryService(new OneWorkspace(), storage, audit, events);
+        var reports = new SourceReportRepositoryService(new OneWorkspace(), storage, audit);
+        var service = new DatabaseUpgradeServiceRw(new JobDatabaseServiceRw(jobs, reports), jobs, contacts, reports, audit);
+
+        await service.Restore(BackupZip.Create());
+
+        var restoredContacts = contacts.GetContacts();
+        Assert.Equal(["Ann", "Bob"], restoredContacts.Select(x => x.Name).Order());
+        // A job of one step has no folder and its step takes the job's name.
+        var job = Assert.IsType<SaveJobModelRw>(Assert.Single(jobs.GetJobs(JobTypeEnum.Single)));
+        Assert.Equal("Monthly", job.Name);
+        Assert.DoesNotContain("%", job.OutputFileName);
+        var subject = job.DistributorMetadata.Single(x => x.Id == EmailDistributor.DistributorID).Settings["EmailSubject"];
+        Assert.StartsWith("Sales for {", subject);
+        Assert.Contains("Region", subject);
+        Assert.Equal(restoredContacts.Select(x => x.Id).Order(),
+            job.Metadata.GetMetadata<JobBurstStaticMetadata>().BurstSets.Select(x => x.ContactId).Order());
+    }
+}
