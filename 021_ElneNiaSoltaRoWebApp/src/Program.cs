@@ -1,0 +1,218 @@
+using System.Security.Cryptography.X509Certificates;
+using CommandLine;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Utils;
+using ElneNia.SoltaRo.WebApp.Services.Bootstrap;
+using ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace ElneNia.SoltaRo.WebApp;
+
+/// <summary>
+/// Starts the web app, the job rig or a job runner, by the mode given on the command line.
+/// </summary>
+public class Program
+{
+    public class Options
+    {
+        /// <summary>OnPremWebApp (default), OnPremJobApp, OnPremJobRunner, CloudMultiTenantWebApp, CloudMultiTenantJobApp.</summary>
+        [Option("appmode", Required = false)]
+        public string? AppMode { get; set; }
+
+        /// <summary>Install folder that holds settings.json; the folder of the program when not given.</summary>
+        [Option("install", Required = false)]
+        public string? InstallDirectory { get; set; }
+
+        [Option("repo", Required = false)]
+        public string? Repo { get; set; }
+
+        [Option("workspace", Required = false)]
+        public string? Workspace { get; set; }
+
+        [Option("id", Required = false)]
+        public string? Id { get; set; }
+
+        /// <summary>Job runner mode: writeback or distribution.</summary>
+        [Option("mode", Required = false)]
+        public string? Mode { get; set; }
+    }
+
+    public static LoggingLevelSwitch LogLevelSwitch { get; } = new(LogEventLevel.Information);
+
+    public static bool AppIsReady { get; set; }
+
+    public static bool IsAppRestarting { get; private set; }
+
+    private static bool _restartRequested;
+    private static string? _installDirectory;
+
+    public static string GetInstallDirectory()
+    {
+        return _installDirectory ?? AppContext.BaseDirectory;
+    }
+
+    /// <summary>
+    /// Asks for the host to be built and run again once the running one stops.
+    /// </summary>
+    public static void Restart()
+    {
+        _restartRequested = true;
+        IsAppRestarting = true;
+    }
+
+    public static async Task<int> Main(string[] args)
+    {
+        // The runner's verbose switch comes with a single dash.
+        if (args.Contains("-logging"))
+            LogLevelSwitch.MinimumLevel = LogEventLevel.Verbose;
+
+        var parsed = new Parser(s => s.IgnoreUnknownArguments = true)
+            .ParseArguments<Options>(args.Where(a => a != "-logging"));
+        if (parsed is not Parsed<Options> { Value: var options })
+            return 1;
+
+        if (!string.IsNullOrEmpty(options.InstallDirectory))
+            _installDirectory = Path.GetFullPath(options.InstallDirectory);
+
+        var appMode = Enum.TryParse<ApplicationModeEnum>(options.AppMode, true, out var m) ? m : ApplicationModeEnum.OnPremWebApp;
+        Globals.ApplicationMode = appMode switch
+        {
+            ApplicationModeEnum.OnPremJobApp or ApplicationModeEnum.CloudMultiTenantJobApp => ApplicationModeEnum.JobRig,
+            ApplicationModeEnum.CloudMultiTenantWebApp or ApplicationModeEnum.CloudMultiTenantJobRunner => ApplicationModeEnum.Cloud,
+            _ => ApplicationModeEnum.OnPrem
+        };
+
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.ControlledBy(LogLevelSwitch)
+            .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+            .Enrich.FromLogContext()
+            .WriteTo.Console()
+            .WriteTo.File(Path.Combine(GetInstallDirectory(), "Logs", "soltaro-.log"), rollingInterval: RollingInterval.Day)
+            .CreateLogger();
+
+        try
+        {
+            InitializePlugins();
+
+            if (appMode == ApplicationModeEnum.OnPremJobRunner)
+            {
+                var logger = new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger).CreateLogger<Program>();
+                await new OnPremJobRunnerHost(logger).Run(options.Repo ?? string.Empty, options.Id ?? string.Empty, options.Mode ?? string.Empty, options.Workspace ?? string.Empty);
+                return 0;
+            }
+
+            do
+            {
+                _restartRequested = false;
+                AppIsReady = false;
+                var host = CreateHostBuilder(args, appMode).Build();
+                IsAppRestarting = false;
+                await host.RunAsync();
+            } while (_restartRequested);
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Log.Fatal(e, "SoltaRo stopped on an error");
+            return 1;
+        }
+        finally
+        {
+            await Log.CloseAndFlushAsync();
+        }
+    }
+
+    /// <summary>
+    /// Hands every plugin's factory to the plugin host.
+    /// </summary>
+    private static void InitializePlugins()
+    {
+        var plugins = new List<IPluginFactory>
+        {
+            new Plugin.Native.Plugin.NativeFactoryProvider(),
+            new Plugin.TM1.Plugin.TM1FactoryProviderRw(),
+            new Plugin.TM1.Plugin.TM1FactoryProvider(),
+            new Plugin.SQL.Plugin.SQLFactoryProvider(),
+            new Plugin.Office365.Plugin.Office365FactoryProvider(),
+            new Plugin.Google.Plugin.GoogleFactoryProvider(),
+            new Plugin.Adaptive.Plugin.AdaptiveFactoryProvider(),
+            new Plugin.Anaplan.Plugin.AnaplanFactoryProvider(),
+            new Plugin.Oracle.Plugin.OracleFactoryProvider(),
+            new Plugin.Pigment.Plugin.PigmentFactoryProvider(),
+        };
+        PluginFactoryService.Initialize(plugins, new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger).CreateLogger<Program>());
+    }
+
+    private static IHostBuilder CreateHostBuilder(string[] args, ApplicationModeEnum appMode)
+    {
+        var bootstrapper = new BootstrapperSettingsService(GetInstallDirectory());
+        var settings = bootstrapper.Settings;
+
+        return Host.CreateDefaultBuilder(args)
+            .UseContentRoot(AppContext.BaseDirectory)
+            .UseSerilog()
+            .ConfigureAppConfiguration(config =>
+            {
+                // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
+                var built = config.Build();
+                if (!string.IsNullOrEmpty(built["GraphBaseUrl"]))
+                    Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = built["GraphBaseUrl"]!;
+                if (!string.IsNullOrEmpty(built["GoogleBaseUrl"]))
+                    Plugin.Google.Services.SheetsDriveService.BaseUrl = built["GoogleBaseUrl"]!;
+            })
+            .ConfigureWebHostDefaults(webBuilder =>
+            {
+                webBuilder.UseStaticWebAssets();
+                webBuilder.ConfigureKestrel(kestrel =>
+                {
+                    kestrel.ListenAnyIP(settings.ListenPortNumber, listen =>
+                    {
+                        if (settings.UseSSL && !string.IsNullOrEmpty(settings.CertificateFile))
+                            listen.UseHttps(X509CertificateLoader.LoadPkcs12FromFile(settings.CertificateFile, settings.UnencryptedCertificatePassword));
+                    });
+                });
+                switch (appMode)
+                {
+                    case ApplicationModeEnum.OnPremJobApp:
+                        webBuilder.UseStartup<OnPremJobRigStartup>();
+                        break;
+                    case ApplicationModeEnum.CloudMultiTenantWebApp:
+                        webBuilder.UseStartup<CloudWebAppStartup>();
+                        break;
+                    case ApplicationModeEnum.CloudMultiTenantJobApp:
+                        webBuilder.UseStartup<CloudJobRigStartup>();
+                        break;
+                    default:
+                        webBuilder.UseStartup<OnPremWebAppStartup>();
+                        break;
+                }
+            })
+            .ConfigureServices(services =>
+            {
+                switch (appMode)
+                {
+                    case ApplicationModeEnum.OnPremJobApp:
+                        OnPremJobRigStartup.ConfigureHostedServices(services);
+                        break;
+                    case ApplicationModeEnum.OnPremWebApp:
+                        OnPremWebAppStartup.ConfigureHostedServices(services);
+                        // Defined for the web app and registered by no startup.
+                        services.AddHostedService<OnPremJobQueueConsumerHostedService>();
+                        services.AddHostedService<OnPremCubeMonitorHostedService>();
+                        services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
+                        services.AddHostedService<OnPremTriggerHostedService>();
+                        break;
+                }
+            });
+    }
+}

@@ -1,0 +1,101 @@
+// The functions that the app calls through JS interop.
+(function () {
+    var distributionViews = {};
+    var cronInstances = {};
+    var burstSetInstance = null;
+    var jobTabsInstance = null;
+
+    // Posts JSON to a URL from the browser and returns the response text.
+    window.postUrlData = async function (url, data) {
+        var response = await fetch(url, {
+            method: 'POST',
+            headers: { 'Content-Type': 'application/json' },
+            body: JSON.stringify(data)
+        });
+        return await response.text();
+    };
+
+    // Message template editors: the editor's DotNet object loads and saves its template.
+    window.setDistributionViewDotNetInstance = function (dotNetRef, editorId) {
+        distributionViews[editorId] = dotNetRef;
+        return null;
+    };
+    window.removeDistributionViewDotNetInstance = function (editorId) {
+        delete distributionViews[editorId];
+    };
+
+    window.setAppBodyDotNetInstance = function (dotNetRef) {
+        window.appBodyDotNetInstance = dotNetRef;
+    };
+
+    window.setJobTabsViewDotNetInstance = function (dotNetRef) {
+        jobTabsInstance = dotNetRef;
+        return null;
+    };
+
+    window.setBurstSetInstance = function (dotNetRef) {
+        burstSetInstance = dotNetRef;
+        return null;
+    };
+
+    // Variables editor: hands the saved variable back to the page.
+    window.onSidebarSave = function (json) {
+        document.dispatchEvent(new CustomEvent('soltaro-sidebar-save', { detail: json }));
+        return null;
+    };
+
+    // Cron editor: a plain text input under the element with the given id; changes are sent to
+    // the DotNet object's InvokeSetCron.
+    window.setCronDotNetInstance = function (cronId, dotNetRef) {
+        cronInstances[cronId] = dotNetRef;
+        return null;
+    };
+    window.renderCronComponent = function (cronId, cron) {
+        var host = document.getElementById(cronId);
+        if (!host) return;
+        host.innerHTML = '';
+        var input = document.createElement('input');
+        input.className = 'k-textbox cron-input';
+        input.value = cron || '';
+        input.addEventListener('change', function () {
+            var ref = cronInstances[cronId];
+            if (ref) ref.invokeMethodAsync('InvokeSetCron', input.value);
+        });
+        host.appendChild(input);
+    };
+
+    window.setTextBoxFocus = function (id) {
+        var el = document.getElementById(id);
+        if (!el) return;
+        var input = el.tagName === 'INPUT' ? el : el.querySelector('input,textarea');
+        (input || el).focus();
+    };
+
+    window.scrollToItem = function (selector) {
+        var el = document.querySelector(selector);
+        if (el) el.scrollIntoView({ block: 'nearest' });
+    };
+
+    // Path of the last visible node of the navigation tree (data-path attribute).
+    window.getLastVisibleNavTreeElement = function () {
+        var nodes = document.querySelectorAll('[data-path]');
+        var last = null;
+        nodes.forEach(function (n) {
+            var r = n.getBoundingClientRect();
+            if (r.height > 0 && r.top < window.innerHeight) last = n;
+        });
+        return last ? last.getAttribute('data-path') : null;
+    };
+
+    // Shows an image streamed from .NET in the element with the given id.
+    window.setImage = async function (id, streamRef) {
+        var buffer = await streamRef.arrayBuffer();
+        var url = URL.createObjectURL(new Blob([buffer]));
+        var el = document.getElementById(id);
+        if (el) el.src = url;
+    };
+
+    window.removeOverlayClick = function () {
+        document.querySelectorAll('.k-overlay').forEach(function (o) { o.onclick = null; });
+    };
+})();
