@@ -652,9 +652,9 @@ public class NativeLogonView : ComponentBase
             await emailService.SendEmail(emailSettings, emailDetail, _logger, office365ServiceFactory: _office365ServiceFactory);
 
 
-            var msg = $"Reset password request for '{AuthUser.UserName}' completed successfully.";
-            _logger.LogInformation(msg);
-            _auditService.LogMessage(msg);
+            var doneMsg = $"Reset password request for '{AuthUser.UserName}' completed successfully.";
+            _logger.LogInformation(doneMsg);
+            _auditService.LogMessage(doneMsg);
             
             _navigationManager.NavigateTo("/", true);
         }
