@@ -74,7 +74,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Authentication.Middleware
                 _logger.LogError(ex, "CookieLoginMiddleware Failure");
             }
 
-            using (auditService.SetUserContext(context.User.Identity?.Name))
+            using (auditService.SetUserContext(context.User.Identity?.Name, null))
             {
                 await _next(context);
             }
