@@ -28,7 +28,7 @@ public class Program
         [Option("appmode", Required = false)]
         public string? AppMode { get; set; }
 
-        /// <summary>Install folder that holds settings.json; the folder of the program when not given.</summary>
+        /// <summary>Install folder that holds settings.json; when not given, two levels above the program (install/Versions/&lt;version&gt;), as the job runner reads it.</summary>
         [Option("install", Required = false)]
         public string? InstallDirectory { get; set; }
 
@@ -57,7 +57,7 @@ public class Program
 
     public static string GetInstallDirectory()
     {
-        return _installDirectory ?? AppContext.BaseDirectory;
+        return _installDirectory ?? Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", ".."));
     }
 
     /// <summary>
