@@ -37,7 +37,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage
 
         InputFile GetInputFormFile(string projectId, string formId, string fileId);
 
-        Plugin.Common.Application.Execution.Model.RuntimeJobV5 GetInputFormFileJob(string projectId, string formId, string fileId);
+        global::ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.RuntimeJobV5 GetInputFormFileJob(string projectId, string formId, string fileId);
 
         Stream GetInputFormFileStream(string projectId, string formId, string fileId, ElneNia.Utils.Service.StreamFactory streamFactory);
 
@@ -45,7 +45,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage
         /// Records the file together with the form and the job it belongs to, so
         /// GetInputFormFileJob can later return that job for the same file id.
         /// </summary>
-        void RecordInputFormFile(string projectId, InputForm inputForm, InputFile inputFile, Plugin.Common.Application.Execution.Model.RuntimeJobV5 job, Stream fileStream);
+        void RecordInputFormFile(string projectId, InputForm inputForm, InputFile inputFile, global::ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.RuntimeJobV5 job, Stream fileStream);
 
         List<InputFormLockFile> GetLocks(string projectId);
 
