@@ -312,8 +312,13 @@ namespace Aspose.Cells
         public Name this[string text] => All().FirstOrDefault(n => string.Equals(n.Text, text, StringComparison.OrdinalIgnoreCase) || string.Equals(n.FullText, text, StringComparison.OrdinalIgnoreCase));
         public int Add(string text)
         {
-            _book.X.DefinedNames.Add(text, "#REF!");
-            return Count - 1;
+            // "Sheet!Name" adds Name in that sheet's scope; a plain name is a workbook name.
+            int bang = text.LastIndexOf('!');
+            var sheet = bang > 0 ? _book.Worksheets[text.Substring(0, bang).Trim('\'').Replace("''", "'")] : null;
+            if (sheet == null) { _book.X.DefinedNames.Add(text, "#REF!"); return Count - 1; }
+            var local = text.Substring(bang + 1);
+            sheet.X.DefinedNames.Add(local, "#REF!");
+            return All().ToList().FindIndex(n => n.SheetIndex == sheet.Index && n.Text == local);
         }
         public void Remove(string text)
         {

@@ -25,10 +25,10 @@ public sealed partial class Tm1StandIn
             case "Cellsets" when s[0].Key != null: return CellsetRoute(method, s, body);
             case "Processes": return ProcessesRoute(method, s, body);
             case "Chores": return ChoresRoute(method, s);
-            // The model's folders are the server's Applications folder; the root lists them too.
-            case "Contents" when Model.Same(s[0].Key, "Applications") && !_model.ApplicationFolders.Folders.Any(f => Model.Same(f.Name, "Applications")):
-                return s.Count == 1 ? Ok(FolderJson(new FolderDef { Name = "Applications", Folders = _model.ApplicationFolders.Folders }))
-                    : ContentsRoute(method, s.Skip(1).ToList(), q, _model.ApplicationFolders, "");
+            // The model's folders are the server's Applications folder, which the root lists.
+            case "Contents" when !_model.ApplicationFolders.Folders.Any(f => Model.Same(f.Name, "Applications")):
+                var applications = new FolderDef { Name = "Applications", Folders = _model.ApplicationFolders.Folders, Documents = _model.ApplicationFolders.Documents };
+                return ContentsRoute(method, s, q, new FolderDef { Folders = { applications } }, "");
             case "Contents": return ContentsRoute(method, s, q, _model.ApplicationFolders, "");
             // A user's type follows its admin groups; a user with an open session is active.
             case "Users": return Ok(List(_model.Users.Select(u => new JObject

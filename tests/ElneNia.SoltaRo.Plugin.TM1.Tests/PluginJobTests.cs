@@ -143,30 +143,27 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
-    public async Task An_active_form_fills_one_row_per_subset_member_with_its_values()
+    public async Task An_active_form_fills_one_row_per_member_with_its_values_under_a_subset_title()
     {
-        // The form's data range is a name of its sheet, as the add-in writes it.
         using var source = new MemoryStream();
-        using (var book = new ClosedXML.Excel.XLWorkbook())
-        {
-            book.AddWorksheet("Sheet1").DefinedNames.Add("TM1RPTDATARNG1", "Sheet1!$10:$10");
-            book.SaveAs(source);
-        }
+        new Workbook().Save(source, SaveFormat.Xlsx);
         var workbook = AsposeUtils.LoadWorkbook(source);
-        var sheet = workbook.Worksheets[0];
-        var cells = sheet.Cells;
-        cells["C2"].PutValue("Units");
-        cells["A1"].Formula = "=TM1RPTVIEW(\"Planning:Sales:1\",0,TM1RPTTITLE(\"Planning:Measure\",$C$2))";
-        cells["A10"].Formula = "=TM1RPTROW($A$1,\"Planning:Region\",\"Big\")";
-        cells["B10"].Formula = "=DBRW($A$1,$A10,$C$2)";
+        // The form's data range is a name of its sheet, as the add-in writes it.
+        workbook.Worksheets.Names[workbook.Worksheets.Names.Add("Sheet1!TM1RPTDATARNG1")].RefersTo = "=Sheet1!$10:$10";
+        var cells = workbook.Worksheets[0].Cells;
+        // The title is the subset Big (France and USA), so its values are the subset's totals.
+        cells["C2"].PutValue("Big");
+        cells["A1"].Formula = "=TM1RPTVIEW(\"Planning:Sales:1\",0,TM1RPTTITLE(\"Planning:Region\",$C$2))";
+        cells["A10"].Formula = "=TM1RPTROW($A$1,\"Planning:Measure\",\"\",\"\",\"\",0,\"{[Measure].[Units],[Measure].[Price]}\")";
+        cells["B10"].Formula = "=DBRW($A$1,$C$2,$A10)";
         var evaluator = new TestEvaluator(this);
         var services = await Provider.GetCalculationServices(null, null, evaluator);
         evaluator.SetCalcService(services);
 
         await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
 
-        Assert.Equal(["France", "USA", ""], new[] { "A10", "A11", "A12" }.Select(x => cells[x].StringValue));
-        Assert.Equal([10d, 5d], new[] { "B10", "B11" }.Select(x => Convert.ToDouble(cells[x].Value)));
+        Assert.Equal(["Units", "Price", ""], new[] { "A10", "A11", "A12" }.Select(x => cells[x].StringValue));
+        Assert.Equal([15d, 0d], new[] { "B10", "B11" }.Select(x => Convert.ToDouble(cells[x].Value)));
     }
 
     [Fact]

@@ -94,12 +94,12 @@ public class ServerTests : IClassFixture<Tm1Fixture>
     public async Task ListsApplicationFoldersAndDocuments()
     {
         var server = _tm1.Connect();
-        var folder = Assert.Single(await server.GetApplicationFolders(""));
+        var folder = Assert.Single(await server.GetApplicationFolders("Applications"));
         Assert.Equal("Planning", folder.Name);
         Assert.Equal(1, folder.SubfolderCount);
-        var document = Assert.Single(await server.GetApplicationDocuments("Planning/Reports"));
+        var document = Assert.Single(await server.GetApplicationDocuments("Applications/Planning/Reports"));
         Assert.Equal("Budget.xlsx", document.Name);
-        Assert.Equal("Planning/Reports", document.ParentPath);
+        Assert.Equal("Applications/Planning/Reports", document.ParentPath);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Aspose.Cells;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.CalcService.Exceptions;
 using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.TM1.REST.Server;
 
@@ -47,8 +48,9 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
         public string QualifiedKey => CreateTupleKey(CubeName, Members.Select(x => x.QualifiedName));
 
         /// <summary>
-        /// Adds the element for the next dimension of the cube. An element that the dimension does
-        /// not hold throws the provider's InvalidElementException.
+        /// Adds the element for the next dimension of the cube. A name that is no element but a
+        /// subset of the dimension adds the subset, whose members a crosstab query aggregates; any
+        /// other name throws the provider's InvalidElementException.
         /// </summary>
         public void AddItem(ITM1ProviderRw server, List<string> dimensions, string element)
         {
@@ -57,9 +59,30 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
                 throw new ArgumentException($"The cube {CubeName} has only {dimensions.Count} dimensions.");
 
             var dimension = dimensions[Members.Count];
-            var found = server.GetElementByName(dimension, element);
+            Element found;
+            try
+            {
+                found = server.GetElementByName(dimension, element);
+            }
+            catch (InvalidElementException) when (SubsetExists(server, dimension, element))
+            {
+                Members.Add(new TupleArg(dimension, dimension, element, $"[{dimension}].[{dimension}].[{element}]", ElementType.Consolidated, CellTupleItemType.Subset));
+                return;
+            }
             var uniqueName = string.IsNullOrEmpty(found.UniqueName) ? $"[{dimension}].[{dimension}].[{found.Name}]" : found.UniqueName;
             Members.Add(new TupleArg(dimension, dimension, found.Name, uniqueName, found.Type));
+        }
+
+        private bool SubsetExists(ITM1ProviderRw server, string dimension, string subset)
+        {
+            try
+            {
+                return server.GetSubsetInfo(dimension, subset, IsPACalcMode) != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>

@@ -9,14 +9,14 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
     /// </summary>
     public class TupleArg : ICellTupleItem
     {
-        public TupleArg(string dimension, string hierarchy, string name, string qualifiedName, ElementType elementType)
+        public TupleArg(string dimension, string hierarchy, string name, string qualifiedName, ElementType elementType, CellTupleItemType type = CellTupleItemType.Member)
         {
             Dimension = dimension;
             Hierarchy = hierarchy;
             Name = name;
             QualifiedName = qualifiedName;
             ElementType = elementType;
-            Type = CellTupleItemType.Member;
+            Type = type;
         }
 
         public string Dimension { get; }
