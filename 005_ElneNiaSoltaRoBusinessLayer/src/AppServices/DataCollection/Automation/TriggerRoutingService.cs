@@ -181,7 +181,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation
                 var triggerStorageService = serviceProvider.GetRequiredService<ITriggerStorageService>();
                 var dataCollectionProjectRepositoryService = serviceProvider.GetRequiredService<Storage.IDataCollectionRepositoryService>();
                 var dataCollectionDatabaseService = serviceProvider.GetRequiredService<IDataCollectionDatabaseServiceRw>();
-                var runningProjects = dataCollectionProjectRepositoryService.GetProjects().Where(x => x.ProjectStatus == Plugin.Common.Application.DataCollection.Types.ProjectStatusTypeEnum.Running).ToList();
+                var runningProjects = dataCollectionProjectRepositoryService.GetProjects().Where(x => x.ProjectStatus == ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types.ProjectStatusTypeEnum.Running).ToList();
 				projects.AddRange(runningProjects.Select(x => new RunningProjectModel
                 {
                     Project = x,
