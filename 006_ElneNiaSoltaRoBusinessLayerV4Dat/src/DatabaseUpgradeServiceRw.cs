@@ -7,7 +7,6 @@ using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
-using ElneNia.SoltaRo.BusinessLayer.Validation;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -24,7 +23,6 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
-using ElneNia.Utils.Static.Logging.Types;
 using SaveJobModel = ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.SaveJobModel;
 using SaveRecipientModel = ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel.SaveRecipientModel;
 using SaveWorksheetModel = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SaveWorksheetModel;
@@ -55,7 +53,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
         public NetworkReportProvider GetOrCreateDefaultProvider()
         {
-            _logger.LogCall(this, nameof(GetOrCreateDefaultProvider));
+            _logger.LogCall(this, memberName: nameof(GetOrCreateDefaultProvider));
             var currentSetting =
                 _sourceReportRepositoryService.GetSourceReportProviderSettings()
                     .Where(x => x.Enabled)
@@ -461,10 +459,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
                 if (token.Type == "timestamp")
                 {
-                    // Uses the text after the first ':' inside the surrounding '%' signs. A code
-                    // with no ':' causes an index exception, and anything after a second ':' is
-                    // lost.
-                    var format = token.VariableCode.TrimStart('%').TrimEnd('%').Split(':')[1];
+                    // Uses the text after the first ':' or '_' inside the surrounding '%' signs,
+                    // the two separators the older syntax allows (%ts:HH:mm% keeps "HH:mm").
+                    var format = token.VariableCode.TrimStart('%').TrimEnd('%').Split(new[] { ':', '_' }, 2)[1];
                     var variableCodeTimestamp = new VariableCodeTimestamp()
                     {
                         Format = format
@@ -475,7 +472,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                 if (token.Type == "parameter")
                 {
                     // Grab parameter name
-                    var parameterName = token.VariableCode.TrimStart('%').TrimEnd('%').Split(':')[1];
+                    var parameterName = token.VariableCode.TrimStart('%').TrimEnd('%').Split(new[] { ':', '_' }, 2)[1];
 
                     var findParameter = legacyVariables.FirstOrDefault(x => x.Name == parameterName);
 
