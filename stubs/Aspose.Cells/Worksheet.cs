@@ -204,6 +204,7 @@ namespace Aspose.Cells
         public void CalculateFormula(CalculationOptions options, bool recursive) => new Evaluator(Workbook, options).CalculateAll(this);
         public void AutoFitColumns() => X.Columns().AdjustToContents();
         public void AutoFitColumn(int col) => X.Column(col + 1).AdjustToContents();
+        public void AutoFitColumns(int firstColumn, int lastColumn) => X.Columns(firstColumn + 1, lastColumn + 1).AdjustToContents();
         public void AutoFitRows() => X.Rows().AdjustToContents();
         public void AutoFitRows(int startRow, int endRow) => X.Rows(startRow + 1, endRow + 1).AdjustToContents();
         public void AutoFitRow(int row) => X.Row(row + 1).AdjustToContents();
