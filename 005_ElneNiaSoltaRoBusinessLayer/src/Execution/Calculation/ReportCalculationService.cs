@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.BusinessLayer.Utils;
 using Aspose.Cells;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Calculation;

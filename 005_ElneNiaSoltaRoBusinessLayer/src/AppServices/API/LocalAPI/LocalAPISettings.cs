@@ -1,3 +1,4 @@
+using ElneNia.Utils.Static.Security;
 using System;
 using System.Runtime.Serialization;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;

@@ -1,4 +1,5 @@
 #nullable enable
+using ElneNia.Utils.Static.Security;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
