@@ -161,15 +161,6 @@ public class Program
         return Host.CreateDefaultBuilder(args)
             .UseContentRoot(AppContext.BaseDirectory)
             .UseSerilog()
-            .ConfigureAppConfiguration(config =>
-            {
-                // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
-                var built = config.Build();
-                if (!string.IsNullOrEmpty(built["GraphBaseUrl"]))
-                    Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = built["GraphBaseUrl"]!;
-                if (!string.IsNullOrEmpty(built["GoogleBaseUrl"]))
-                    Plugin.Google.Services.SheetsDriveService.BaseUrl = built["GoogleBaseUrl"]!;
-            })
             .ConfigureWebHostDefaults(webBuilder =>
             {
                 webBuilder.UseStaticWebAssets();
@@ -197,8 +188,14 @@ public class Program
                         break;
                 }
             })
-            .ConfigureServices(services =>
+            .ConfigureServices((context, services) =>
             {
+                // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
+                if (!string.IsNullOrEmpty(context.Configuration["GraphBaseUrl"]))
+                    Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = context.Configuration["GraphBaseUrl"]!;
+                if (!string.IsNullOrEmpty(context.Configuration["GoogleBaseUrl"]))
+                    Plugin.Google.Services.SheetsDriveService.BaseUrl = context.Configuration["GoogleBaseUrl"]!;
+
                 switch (appMode)
                 {
                     case ApplicationModeEnum.OnPremJobApp:
