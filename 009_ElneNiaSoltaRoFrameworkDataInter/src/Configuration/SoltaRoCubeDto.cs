@@ -20,6 +20,7 @@ namespace ElneNia.SoltaRo.Framework.Data.Configuration
         }
         
         public string Name { get; set; }
+        public int TotalDimensions { get; set; }
         public List<SoltaRoDimensionDto> Dimensions { get; set; }
         public Dictionary<string, SoltaRoSettingDto> JournalsConfigSettings { get; set; }
         public Dictionary<string, SoltaRoSettingDto> IntercoConfigSettings { get; set; }
