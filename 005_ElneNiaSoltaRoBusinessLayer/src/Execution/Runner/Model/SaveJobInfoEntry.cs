@@ -100,7 +100,7 @@ public class SaveJobInfoEntry : ISerializableType
         ErrorDetails = errors.Select(x => x.MakeErrorDetails()).ToList();
         // Steps that ended in Error count as complete alongside Success, so StepsComplete measures
         // finished steps, not successful ones; any other state is left out.
-        StepsComplete = jobState.JobStepStatusList.Count(x => x.State == Plugin.Common.Application.Execution.Model.Results.JobStepStatusState.Success || x.State == Plugin.Common.Application.Execution.Model.Results.JobStepStatusState.Error);
+        StepsComplete = jobState.JobStepStatusList.Count(x => x.State == global::ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Results.JobStepStatusState.Success || x.State == global::ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Results.JobStepStatusState.Error);
         StepsTotal = jobState.JobStepStatusList.Count;
     }
 

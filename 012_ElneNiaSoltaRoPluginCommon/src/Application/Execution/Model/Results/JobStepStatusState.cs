@@ -20,6 +20,10 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Results
         Distributing = 4,
         Complete = 5,
         EmailPending = 6,
-        Cancelled = 7
+        Cancelled = 7,
+        CompleteWithErrors = 8,
+        // The names that the job history entries use for the same two end states.
+        Success = Complete,
+        Error = CompleteWithErrors
     }
 }
