@@ -27,6 +27,7 @@ public class ContextMenuItem
     public string Icon { get; set; }
     public bool Separator { get; set; }
     public bool Disabled { get; set; }
+    public string Value { get; set; }
     public List<ContextMenuItem> Items { get; set; }
 
     public override string ToString() => Id;

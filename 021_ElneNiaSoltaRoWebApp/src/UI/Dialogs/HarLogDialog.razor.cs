@@ -29,7 +29,7 @@ public class HarLogDialog : ComponentBase
     private IUserNotifyService _notificationService { get; set; }
 
     [CascadingParameter]
-    MudDialogInstance MudDialog { get; set; }
+    IMudDialogInstance MudDialog { get; set; }
 
     [Parameter]
     public string Title { get; set; }

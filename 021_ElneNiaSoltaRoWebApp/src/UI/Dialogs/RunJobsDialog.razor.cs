@@ -37,7 +37,7 @@ public partial class RunJobsDialog : ComponentBase
     [Inject]
     private IServerLicenseProvider _serverLicenseProvider { get; set; }
 
-    [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+    [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
     [Parameter]
     public List<string> InitialSelectedItems { get; set; }

@@ -24,7 +24,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Dialogs;
 
 public partial class RunTestsDialog {
     [CascadingParameter]
-    private MudDialogInstance MudDialog { get; set; }
+    private IMudDialogInstance MudDialog { get; set; }
 
     [Inject]
     private IServerLicenseProvider _serverLicenseProvider { get; set; }

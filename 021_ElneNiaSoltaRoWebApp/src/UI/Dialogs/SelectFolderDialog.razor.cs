@@ -33,7 +33,7 @@ public partial class SelectFolderDialog
     public List<FlatFileEntry> Files { get; set; } = new();
 
     [Inject] private IUserScopedPluginServiceProviderHostRw pluginServiceProviderHost { get; set; }
-    [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+    [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
     [Parameter]
     public bool AllowMultiSelect { get; set; }

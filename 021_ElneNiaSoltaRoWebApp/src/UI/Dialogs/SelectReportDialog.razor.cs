@@ -20,7 +20,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Dialogs
         
         [Inject] private IUserNotifyService _notificationService { get; set; }
         [Inject] private IUserScopedPluginServiceProviderHostRw pluginServiceProviderHost { get; set; }
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
         [Inject] private ISourceReportService _sourceReportService { get; set; }
 
         [Parameter] public bool AllowMultiSelect { get; set; } = false;

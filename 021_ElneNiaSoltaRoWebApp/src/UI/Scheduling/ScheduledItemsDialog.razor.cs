@@ -22,7 +22,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
 
         /// <summary>The dialog instance.</summary>
         [CascadingParameter]
-        private MudDialogInstance MudDialog { get; set; }
+        private IMudDialogInstance MudDialog { get; set; }
 
         /// <summary>The job database service.</summary>
         [Inject]

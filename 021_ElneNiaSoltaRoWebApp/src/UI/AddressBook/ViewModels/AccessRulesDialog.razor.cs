@@ -30,7 +30,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
     {
         [Inject] private IUserNotifyService _notificationService { get; set; }
         [Inject] private IUserScopedPluginServiceProviderHostRw _pluginServiceProviderHost { get; set; }
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
         [Parameter] public SaveAdaptiveAccessRule AccessRule { get; set; }
 

@@ -26,7 +26,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
 {
     public class RunProjectsDialog : ComponentBase
     {
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
         [Inject] private IAuditService _auditService { get; set; }
         [Inject] private IServerLicenseProvider _serverLicenseProvider { get; set; }
         [Inject] private IJobInfoFactory _jobInfoFactory { get; set; }

@@ -12,7 +12,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations.Dialogs
         /// Supplied by MudBlazor when this component is shown as a dialog content; OnCancel closes
         /// through it.
         /// </summary>
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; } = null!;
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
 
         [Parameter]
         public List<JournalEntryBatchUpdateItemViewModel> BatchJournals { get; set; }

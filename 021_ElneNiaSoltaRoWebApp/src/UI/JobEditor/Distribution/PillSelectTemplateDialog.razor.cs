@@ -22,7 +22,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
     /// </summary>
     public class PillSelectTemplateDialog : ComponentBase
     {
-        [CascadingParameter] MudBlazor.MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] MudBlazor.IMudDialogInstance MudDialog { get; set; }
         /// <summary>
         /// This is the first selected tree node, or null when nothing is selected or the node is
         /// not a MessageTemplateItem. It drives the OK button's Enabled state.

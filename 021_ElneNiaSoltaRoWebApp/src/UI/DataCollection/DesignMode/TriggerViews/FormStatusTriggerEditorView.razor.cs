@@ -24,7 +24,7 @@ public class FormStatusTriggerEditorView : ComponentBase
     /// shown as a dialog.
     /// </summary>
     [CascadingParameter]
-    MudDialogInstance MudDialog { get; set; }
+    IMudDialogInstance MudDialog { get; set; }
 
     [Parameter]
     public FormStatusTrigger TriggerModel { get; set; }

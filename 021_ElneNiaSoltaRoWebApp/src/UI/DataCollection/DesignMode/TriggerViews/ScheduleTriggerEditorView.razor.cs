@@ -19,7 +19,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews
 		private bool _reRenderCronComponent = false;
 
 		[CascadingParameter]
-		private MudDialogInstance MudDialog { get; set; }
+		private IMudDialogInstance MudDialog { get; set; }
 
 		[Parameter]
 		public ScheduleTrigger TriggerModel { get; set; }

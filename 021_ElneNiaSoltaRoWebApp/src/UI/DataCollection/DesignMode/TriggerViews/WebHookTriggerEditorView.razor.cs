@@ -19,7 +19,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews
         [Inject] private IUserNotifyService _notificationService { get; set; }
         [Inject] private ClipboardService _clipboardService { get; set; }
 
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
         [Parameter] public WebHookTrigger TriggerModel { get; set; } = null!;
         [Parameter] public DataCollectionProjectModelRw CollectionProject { get; set; } = null!;

@@ -26,7 +26,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode.Dialogs
             /// </summary>
             public bool Success { get; set; }
         }
-        [CascadingParameter] private MudDialogInstance MudDialog { get; set; }
+        [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
 
         [Parameter]
