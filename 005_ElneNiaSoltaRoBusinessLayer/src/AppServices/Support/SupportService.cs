@@ -10,6 +10,8 @@ using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Model;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.Utils.Service;
 using ElneNia.Utils.Static;
@@ -20,12 +22,14 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support
     {
         private readonly IServerLicenseProvider _licensingService;
         private readonly IRepositoryBackupService _repositoryBackupService;
+        private readonly IJobHistoryDatabaseRepositoryService _jobHistoryDatabaseRepositoryService;
         private readonly ILogger<ISupportService> _logger;
 
-        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, ILogger<ISupportService> logger = null)
+        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IJobHistoryDatabaseRepositoryService jobHistoryDatabaseRepositoryService, ILogger<ISupportService> logger = null)
         {
             _licensingService = licensingService;
             _repositoryBackupService = repositoryBackupService;
+            _jobHistoryDatabaseRepositoryService = jobHistoryDatabaseRepositoryService;
             _logger = logger?.GetLoggerOrDefault<ISupportService>();
         }
 
@@ -45,6 +49,23 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support
 
            using var response = await client.PostAsync($"https://updates.vendor.example/almefen/api/Support/Upload?key={key}", content);
            return await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// Sends the zipped execution database of one run to the vendor's support server
+        /// </summary>
+        public async Task<string> SendHistoryToSupport(string executionId)
+        {
+            var key = _licensingService.GetLicense().LicenseKey;
+            var filePath = $"{executionId}.zip";
+            var buffer = _jobHistoryDatabaseRepositoryService.GetJobExecutionDatabaseFileAsZip(executionId, JobDatabaseStorageType.History);
+
+            using var client = new HttpClient();
+            using var content = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
+            content.Add(new StreamContent(new MemoryStream(buffer)), "files", filePath);
+
+            using var response = await client.PostAsync($"https://updates.vendor.example/almefen/api/Support/Upload?key={key}", content);
+            return await response.Content.ReadAsStringAsync();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.Utils.Static;
+using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -7,5 +7,8 @@ public enum JobDatabaseStorageType
 {
     None,
     History,
-    Temporary
+    Temporary,
+    // names the callers use: a test run is stored as a preview, the backup copy is the history copy
+    Test = Temporary,
+    Backup = History
 }
