@@ -238,7 +238,7 @@ public class SoltaRoAPIrw : ISoltaRoAPI {
 
         return new {
             RequestResult = "Jobs Running: '" + jobConfiguration.RuntimeJobs.Select(x => x.NameForLogging).ToDelimitedList(", ") + "'.",
-            ExecutionId = ids.Count == 1 ? ids[0] : ids
+            ExecutionId = ids.Count == 1 ? (object)ids[0] : ids
         };
     }
 

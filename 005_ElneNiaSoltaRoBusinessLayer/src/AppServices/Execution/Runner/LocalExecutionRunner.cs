@@ -37,7 +37,7 @@ public class LocalExecutionRunner : IExecutionRunner
         await _jobRunnerHost.Run(
             repoPathOrCustomerId: _repoPathOrCustomerId,
             executionId: executionId,
-            executionModeName: executionModeName,
+            mode: executionModeName,
             workspaceId: workspaceId);
     }
 

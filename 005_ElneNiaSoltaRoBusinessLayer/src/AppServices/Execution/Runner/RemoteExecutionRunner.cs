@@ -29,7 +29,7 @@ public class RemoteExecutionRunner : IExecutionRunner
     public Task Execute(string executionId, string workspaceId,
         RemoteRunnerExecutionModeEnum executionMode, bool verboseLogging)
     {
-        var runnerPath = Path.Combine(Utility.GetCodeBasePath(), "ElneNia.SoltaRo.WebApp.exe");
+        var runnerPath = Path.Combine(Utility.GetCodeBasePath(), "ElneNia.SoltaRo.WebApp.dll");
         if (!File.Exists(runnerPath))
         {
             throw new Exception($"Unable to find External Runner Process at {runnerPath}.");
@@ -54,7 +54,9 @@ public class RemoteExecutionRunner : IExecutionRunner
         p.StartInfo.RedirectStandardError = true;
         // Redirecting stdout and stderr requires UseShellExecute to be false.
         p.StartInfo.UseShellExecute = false;
-        p.StartInfo.FileName = runnerPath;
+        // The web app runs again under the dotnet host that runs this process.
+        p.StartInfo.FileName = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath! : "dotnet";
+        p.StartInfo.ArgumentList.Add(runnerPath);
         p.StartInfo.ArgumentList.Add($"--appmode={_runnerAppMode}");
         p.StartInfo.ArgumentList.Add($"--repo={_repoPathOrCustomerId}");
         p.StartInfo.ArgumentList.Add($"--workspace={workspaceId}");

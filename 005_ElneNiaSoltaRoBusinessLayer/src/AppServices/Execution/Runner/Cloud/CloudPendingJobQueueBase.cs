@@ -5,7 +5,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
-using IConfiguration = ElneNia.Toolkit.Application.IConfiguration;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Cloud;
 

@@ -28,7 +28,7 @@ public class OnPremJobRunnerHost : IJobRunnerHost
         _logger.LogDebug($"OnPremJobRunnerHost starting for executionId '{executionId}'");
 
         // Settings are read from two directory levels above the code base path.
-        var basePath = Path.Combine(Utility.GetCodeBasePath(), "..\\..");
+        var basePath = Path.Combine(Utility.GetCodeBasePath(), "..", "..");
         var bootstrapperSettings = new BootstrapperSettingsService(basePath);
         
         var customerId = bootstrapperSettings.GetEffectiveRepositoryPath();
