@@ -119,6 +119,18 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User
         TenantUser,
         StaffUser,
         UnknownUser,
-        System
+        System,
+        Unknown,
+        Workspace,
+        Invalid,
+        User,
+        Unauthorized,
+        Admin,
+        Anonymous,
+        AccountUser,
+        Expired,
+        Employee,
+        Customer,
+        Uninitialized
     }
 }

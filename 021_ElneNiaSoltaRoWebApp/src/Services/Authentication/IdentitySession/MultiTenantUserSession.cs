@@ -7,6 +7,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.Utils.Static;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -146,6 +147,17 @@ namespace ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession
         public void InitializeAsSystem(string workspaceId)
         {
         }
+
+        // A tenant has the one workspace that GetWorkspaceId names, so there is nothing to switch.
+        public List<WorkspaceSettings> GetUserWorkspaces() => [new WorkspaceSettings { Id = GetWorkspaceId(), Name = GetWorkspaceId() }];
+
+        public Task SetActiveWorkspace(string workspaceSettingsId) => Task.CompletedTask;
+
+        public void SetWizardMode()
+        {
+        }
+
+        public void SetUserMode(UserTypeEnum userType) => UserType = userType;
 
         public CustomerUserEntry CustomerUserEntry { get; private set; }
         public CustomerAccountEntry CustomerAccountEntry { get; set; }
