@@ -22,6 +22,7 @@ using ElneNia.SoltaRo.Plugin.SQL.Services.API.Exceptions;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
+using IntercoConsolidationNodeDto = ElneNia.SoltaRo.BusinessLayer.V4.Database.V3_8.IntercoConsolidationNodeDto;
 
 namespace ElneNia.SoltaRo.BusinessLayer.V4.Database;
 
