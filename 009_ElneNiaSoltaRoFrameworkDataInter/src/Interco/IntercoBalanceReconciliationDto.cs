@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ElneNia.SoltaRo.Framework.Data.Interco
 {
@@ -9,6 +10,11 @@ namespace ElneNia.SoltaRo.Framework.Data.Interco
     /// </summary>
     public class IntercoBalanceReconciliationDto
     {
+        /// <summary>
+        /// Key of the balance: the other members, the account, the company and the partner joined by '|'.
+        /// </summary>
+        public string InternalId { get; set; }
+        public bool CheckAgree { get; set; }
         public IntercoToleranceType ToleranceType { get; set; }
         /// <summary>
         /// How Tolerance1 and Tolerance2 are read depends on ToleranceType; this type never checks
@@ -41,5 +47,26 @@ namespace ElneNia.SoltaRo.Framework.Data.Interco
         public double OffsetAmount { get; set; }
         public bool IsWithinTolerance { get; set; }
         public bool IsValid { get; set; }
+
+        /// <summary>
+        /// True when the company, partner, accounts or (unless ignored, as before it is assigned) the
+        /// elimination company is missing or invalid.
+        /// </summary>
+        public bool HasIncompleteDimensionMembers(bool ignoreEliminationCompany) => GetIncompleteMembers(ignoreEliminationCompany).Count > 0;
+
+        public string GetIsInvalidReasons(bool ignoreEliminationCompany) =>
+            string.Join(" ", GetIncompleteMembers(ignoreEliminationCompany).Select(name => $"The {name} is missing or invalid."));
+
+        private List<string> GetIncompleteMembers(bool ignoreEliminationCompany)
+        {
+            var members = new Dictionary<string, IntercoMemberDto>
+            {
+                { "company", Company }, { "partner company", PartnerCompany },
+                { "intercompany account", IntercompanyAccount }, { "corresponding account", CorrespondingAccount }
+            };
+            if (!ignoreEliminationCompany)
+                members.Add("elimination company", EliminationCompany);
+            return members.Where(member => member.Value == null || !member.Value.IsValid).Select(member => member.Key).ToList();
+        }
     }
 }

@@ -36,4 +36,9 @@ public class JournalEntryDescriptorDto
     /// The last updated date for the journal entry.
     /// </summary>
     public DateTime LastUpdated { get; set; }
+
+    /// <summary>
+    /// The intercompany batch that generated this entry, if any.
+    /// </summary>
+    public string IntercoBatchId { get; set; }
 }

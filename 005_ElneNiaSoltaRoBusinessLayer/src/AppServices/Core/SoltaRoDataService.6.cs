@@ -22,324 +22,91 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using ElneNia.SoltaRo.BusinessLayer.Utils;
+using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 {
     public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
     {
         /// <summary>
-        /// Returns one reconciliation entry per match produced by the server-side rule evaluation,
-        /// with parent, elimination company, descriptions and common parents added. The server
-        /// connection is closed on every path, and any failure is logged and rethrown.
+        /// Reads the balances of each intercompany account pair under the top member for the session
+        /// context, then gives each the elimination company of the lowest common parent that has
+        /// one, its offset and its tolerance and validity.
         /// </summary>
         public async Task<List<IntercoBalanceReconciliationDto>> GetIntercompanyTransactions(string cubeName, string intercoHierarchyTopMemberName, List<SessionElement> sessionElements)
         {
-            _logger.Log(LogLevel.Debug, $"Start GetIntercompanyTransactions | cube: {cubeName}"
-                                            + "; rollup company: "
-                                            + intercoHierarchyTopMemberName
-                                            + "; element count: " + sessionElements.Count);
+            var cubeConfig = await GetIntercoEnabledCube(cubeName);
+            var server = GetImpersonatingOrDefaultServer();
+            var dimensions = cubeConfig.Dimensions.ToList();
+            var accounts = cubeConfig.GetMetadata<AccountDimensionMetadata>();
+            var companyMetadata = cubeConfig.GetMetadata<CompanyDimensionMetadata>();
+            var companyDimName = companyMetadata.DimensionName;
+            var partnerDimName = cubeConfig.GetMetadata<OtherCompanyDimensionMetadata>().DimensionName;
+            var tolerance = await GetIntercompanyToleranceSettings(cubeName);
+            var precisionThreshold = GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
+            var sessionMembers = ValidateMemberList(server, dimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Normal).ToList(),
+                sessionElements.ToDictionary(element => element.DimensionName, element => element.ElementName));
 
-            var result = new List<IntercoBalanceReconciliationDto>(0);
+            var subsets = GetICSubsetDefinitions(cubeConfig, server);
+            var ignores = GetICIgnoreMatchDefinitions(cubeConfig, server, subsets);
+            var leaves = GetLeafCompaniesInHierarchy(server, companyDimName, intercoHierarchyTopMemberName, subsets[companyDimName].Alias);
+            var rollups = GetRollupCompaniesInHierarchy(server, companyDimName, intercoHierarchyTopMemberName, subsets[companyDimName].Alias);
+            var eliminationCompanies = GetEliminationCompanyMappings(rollups, companyMetadata.EliminationCompanyAttribute, server, companyDimName);
+            var commonParents = GetCommonEliminationCompanyParents(rollups.Where(rollup => eliminationCompanies.ContainsKey(rollup.Name)).ToList(), leaves, server, companyDimName);
 
-            var cubeConfig = await _databaseConfigurationService.GetCubeConfiguration(cubeName);
-            var metadata = cubeConfig.GetMetadata<CubeIntercoElimsMetadata>();
-
-            var server = _olapDataService.OpenServerConnection(metadata.TM1ServerName);
-
-            try
+            // Session and ignore-match dimensions slice the query; company and partner take the
+            // leaves under the top member, the others their subsets. Accounts go on rows per pair.
+            var columns = new List<string>();
+            var slicers = new List<string>();
+            foreach (var dimension in dimensions.Where(dimension => !_comparer.Equals(dimension.Name, accounts.DimensionName)))
             {
-                var companyDimName = metadata.CompanyDimension;
-                var measureDimName = metadata.MeasureDimension;
-                var imputedMeasureDimName = metadata.ImputedMeasureDimension;
-                var eliminationAccountAttributeName = metadata.ElimAccountAttr;
+                if (sessionMembers.TryGetValue(dimension.Name, out var sessionMember))
+                    slicers.Add(GetMdxSetForElementList(dimension.Name, dimension.Name, [sessionMember]).Trim('{', '}', ' '));
+                else if (_comparer.Equals(dimension.Name, companyDimName))
+                    columns.Add(GetMdxSetForElementList(companyDimName, companyDimName, leaves));
+                else if (_comparer.Equals(dimension.Name, partnerDimName))
+                    columns.Add(GetMdxSetForElementList(partnerDimName, partnerDimName, GetPartnerCompaniesInHierarchy(server, partnerDimName, leaves, subsets[partnerDimName])));
+                else if (ignores.TryGetValue(dimension.Name, out var ignore))
+                    slicers.Add(GetMdxSetForElementList(dimension.Name, dimension.Name, [new SoltaRoMemberDto { Name = ignore.IgnoreUsingRollupMember.Name }]).Trim('{', '}', ' '));
+                else
+                    columns.Add(GetMdxSetForSubset(dimension.Name, subsets[dimension.Name]));
+            }
 
-                // First throws when no session element belongs to the measure dimension or that
-                // element carries no names, so a measure selection is required.
-                var measureName = sessionElements.First(el => _comparer.Equals(el.DimensionName, measureDimName)).ElementNames.First();
+            var headerDimensionNames = dimensions.Where(dimension => dimension.JEType is DimensionJournalEntryType.Entry or DimensionJournalEntryType.Column).Select(dimension => dimension.Name).ToList();
+            var lineDimensionNames = dimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Line).Select(dimension => dimension.Name).ToList();
+            var accountSubset = subsets[accounts.DimensionName];
+            var transactions = new List<IntercoBalanceReconciliationDto>();
+            foreach (var account in GetICAccounts(server, accountSubset, accounts.DimensionName, accounts.AccountTypeAttribute, accounts.IsICAccountAttribute,
+                         accounts.CheckAgreeAttribute, accounts.CorrespondingAccountAttribute, accounts.OutOfBalanceAccountAttribute, accountSubset.Alias))
+            {
+                var rows = GetMdxSetForElementList(accounts.DimensionName, accounts.DimensionName, [new SoltaRoMemberDto { Name = account.Account.Name }, new SoltaRoMemberDto { Name = account.CorrespondingAccount.Name }]);
+                var mdx = $"SELECT NON EMPTY TM1IGNORE_BADTUPLES {{ {string.Join(" * ", columns)} }} ON 0, {rows} ON 1 FROM [{RESTTools.EncodeBracketedObjectNameForMdx(cubeConfig.Name)}]"
+                          + (slicers.Count > 0 ? $" WHERE ( {string.Join(", ", slicers)} )" : "");
+                transactions.AddRange(server.GetOLAPIntercompanyTransactions(cubeConfig.Name, intercoHierarchyTopMemberName, sessionMembers, headerDimensionNames, lineDimensionNames,
+                    ignores, subsets, companyDimName, partnerDimName, account, precisionThreshold, tolerance.ToleranceType, tolerance.Tolerance1, tolerance.Tolerance2, mdx));
+            }
 
-                // get the element count
-                var specElemCount = metadata.ElementCount;
+            foreach (var transaction in transactions)
+            {
+                commonParents.TryGetValue(GetLookupKeyForEliminationCompanyMapping(transaction.Company.Name, transaction.PartnerCompany.Name), out var parents);
+                var eliminationCompany = parents?.OrderBy(parent => parent.Level).Select(parent => eliminationCompanies[parent.Name]).FirstOrDefault();
+                if (eliminationCompany != null)
+                    transaction.EliminationCompany = new IntercoMemberDto { DimensionName = companyDimName, Name = eliminationCompany.Name, DisplayName = eliminationCompany.DisplayName, IsLeaf = true, IsValid = true };
 
-                // get the subset definitions for all dimensions
-                var subsets = GetICSubsetDefinitions(cubeConfig, server);
-
-                // get the ignore match definitions for all dimensions
-                var ignores = GetICIgnoreMatchDefinitions(cubeConfig, server, subsets);
-
-                // get the rollup companies underneath the interco top member.
-                var rollupCompaniesInHierarchy = GetRollupCompaniesInHierarchy(server, companyDimName, intercoHierarchyTopMemberName, null);
-
-                // get the elimination company mappings
-                var companyEliminationMappings = GetEliminationCompanyMappings(rollupCompaniesInHierarchy, metadata.ElimCompanyAttr, server, companyDimName);
-
-                // get the leaf companies underneath the interco top member
-                var leavesInHierarchy = GetLeafCompaniesInHierarchy(server, metadata.CompanyDimension, intercoHierarchyTopMemberName, null);
-
-                // Keys are built from pairs of leaf names, so the lookup at the end of the match
-                // loop uses the same key order as GetLookupKeyForEliminationCompanyMapping.
-                var commonEliminationParents = GetCommonEliminationCompanyParents(rollupCompaniesInHierarchy, leavesInHierarchy, server, companyDimName);
-
-                // Partner descriptions come from the company dimension's subset, filtered to
-                // leaves under the top member.
-                var partnerCompaniesInScope = GetPartnerCompaniesInHierarchy(server, cubeConfig.GetDimension(companyDimName).GetMetadata<DimensionICElimsMetadata>().PartnerDimension, leavesInHierarchy, subsets[companyDimName]);
-
-                // A leaf under several rollups appears once per rollup here, so the list may hold
-                // duplicates. The lookup below only tests membership, so duplicates do no harm.
-                var companiesInRollup = rollupCompaniesInHierarchy.SelectMany(c => GetLeafCompaniesInHierarchy(server, companyDimName, c.Name, null))
-                                                                       .ToList();
-
-                var companyLookup = companiesInRollup.ToLookup(c => c.Name, c => true);
-
-                // get the partner dimension name
-                var partnerDimName = cubeConfig.GetDimension(companyDimName).GetMetadata<DimensionICElimsMetadata>().PartnerDimension;
-
-                // get the rollup to leaf member mappings
-                var rollupLeafMappings = GetEliminationCompanyLeafToRollupMappings(rollupCompaniesInHierarchy, server, companyDimName);
-
-                // get the intercompany elimination rules
-                var eliminationRules = await _ruleService.GetIntercoEliminationRulesForCube(cubeName, measureName);
-
-                // sort the rules in descending order of evaluation for the rules to use to determine match candidates
-                var rulesMatchSet = eliminationRules.ToDictionary(r => r.RuleConfigModel.RuleName, r => r);
-                var rulesMatchSet_sorted = new List<string[]>();
-                // Orders by the rule objects themselves, so the sequence follows their own
-                // comparison, not the rule name.
-                var keys = rulesMatchSet.Keys.OrderByDescending(k => rulesMatchSet[k]);
-                foreach (var k in keys)
+                // Balances that agree sum to zero; the rest goes to the offset account.
+                var difference = transaction.Amount + transaction.CorrespondingAmount;
+                transaction.OffsetAmount = -difference;
+                var percentage = transaction.Amount == 0 ? 100 : Math.Abs(difference / transaction.Amount) * 100;
+                transaction.IsWithinTolerance = tolerance.ToleranceType switch
                 {
-                    // Each entry is a pair of rule name and description, in the shape the request
-                    // template expects for RULE_EVALUATIONS.
-                    rulesMatchSet_sorted.Add(new string[2] { k, rulesMatchSet[k].Description });
-                }
-
-                //analyze rules set to determine which extra intersection dimensions exist for each rule and where they are
-                var dimensionNames = cubeConfig.Dimensions.Select(d => d.Name).ToList();
-                // This is only a capacity hint. For example, 4 rules with an element count of 25
-                // reserve room for 100 entries.
-                var intersections = new Dictionary<string, IntercoRuleIntersectionMetadata>(eliminationRules.Count * specElemCount, _comparer);
-                foreach (var rule in eliminationRules)
-                {
-                    var datasheet = new PlanningDatasheetModel(false);
-                    rule.BuildVariables(datasheet, metadata.VariableStringBuilder);
-                    rule.BuildAreas(datasheet, metadata.QueryStringBuilder);
-                    datasheet.MetaData.RecomposePlanningDatasheetAreas();
-
-                    // Areas-perspective variables are dropped. The remaining list is read by
-                    // source member position below, so it must hold at least as many entries as
-                    // the rule has source members.
-                    var vars = datasheet.MetaData.PlanningDatasheetVariables.Where(v => v.VariableName.ToLower().EndsWith("_areasperspective") == false).ToList();
-
-                    foreach (var filter in rule.RuleFilters)
-                    {
-                        var dimensionName = filter.DimensionOrHierarchyName;
-
-                        // Filters on dimensions the cube does not have are skipped, because they
-                        // cannot form an intersection.
-                        if (!dimensionNames.Any(name => name.Equals(dimensionName, StringComparison.InvariantCultureIgnoreCase)))
-                        {
-                            continue;
-                        }
-
-                        // The pipes make the match a whole token. Statements are lowercased and
-                        // stripped of spaces, so a filter on "Entity" looks for "|entity|".
-                        var varName = '|' + dimensionName.ToLower() + '|';
-
-                        for (var i = 0; i < rule.SourceMembers.Count; i++)
-                        {
-                            var name = rule.SourceMembers[i];
-                            // vars[i] pairs with SourceMembers[i]. Fewer variables than source
-                            // members throws ArgumentOutOfRangeException.
-                            var v = vars[i];
-                            var dim = v.PlanningDatasheetElements[0].PlanningDatasheetDimension;
-                            var idm = dim.InScopeDimensionMap;
-                            var hasMatch = false;
-
-                            // process SeekAncestor variables first
-                            var statement = (v.SeekAncestorCommand?.ToLower() ?? string.Empty).Replace(" ", string.Empty);
-                            // SeekAncestor is tested first. The member name or the $HLEVEL /
-                            // $PARENT tokens count as a match.
-                            if (statement.Contains(varName))
-                            {
-                                if ((v.SeekAncestorName.Contains($"\"{name.ToLower()}\"", StringComparison.InvariantCultureIgnoreCase)
-                                     || v.SeekAncestorName.Contains($"\"$HLEVEL\"", StringComparison.InvariantCultureIgnoreCase)
-                                     || v.SeekAncestorName.Contains($"\"$PARENT\"", StringComparison.InvariantCultureIgnoreCase)))
-                                {
-                                    hasMatch = true;
-                                }
-                            }
-
-                            // process PickArray variables second
-                            statement = (v.PickArrayDescriptor?.ToLower() ?? string.Empty).Replace(" ", string.Empty);
-                            // PickArray is only consulted when SeekAncestor gave no match, so one
-                            // variable is never counted twice.
-                            if (!hasMatch && statement.Contains(varName))
-                            {
-                                if (v.PickArrayValues.Select(pv => pv.Value).Contains(name, StringComparer.InvariantCultureIgnoreCase))
-                                {
-                                    hasMatch = true;
-                                }
-                            }
-
-                            if (hasMatch)
-                            {
-                                // Entries are keyed by the variable's dimension, not by the
-                                // filter's dimension name, so several filters on one dimension
-                                // share an entry.
-                                if (!intersections.ContainsKey(dim.DimensionName))
-                                {
-                                    // The first match seeds the universe from the in-scope map and
-                                    // the overlay with this source member.
-                                    intersections.Add(dim.DimensionName, new IntercoRuleIntersectionMetadata(dimensionName, idm.Select(e => e.Name).Distinct().ToList(), rule.DimensionMembershipMode, new List<string>(1) { name }, dim.DimensionAlias));
-                                }
-                                else
-                                {
-                                    var filterIntersection = intersections[dim.DimensionName];
-                                    // Later matches widen the same entry. The overlay gains the
-                                    // filter element, and the universe gains any in-scope names
-                                    // not already present, compared with _comparer.
-                                    filterIntersection.OverlaySourceMemberNames.AddDistinct(filter.ElementOrHierarchyName);
-                                    foreach (var el in idm)
-                                    {
-                                        if (!filterIntersection.UniverseMemberNames.Any(n => _comparer.Equals(n, el.Name)))
-                                        {
-                                            filterIntersection.UniverseMemberNames.AddDistinct(el.Name);
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
-                }
-
-                // A rule whose evaluation dimension collected an intersection uses that entry's
-                // alias, falling back to the measure name. Any other rule asks the server for its
-                // intersection metadata.
-                var rulesMetadata = eliminationRules.Select(r => intersections.ContainsKey(r.EvaluationLevel.DimensionName)
-                                                                     ? new IntercoRuleMetadata(r, intersections[r.EvaluationLevel.DimensionName].Alias ?? measureName,
-                                                                                               r.EvaluationLevel.DimensionName, measureName, measureDimName, intersections[r.EvaluationLevel.DimensionName].Alias)
-                                                                     : new IntercoRuleMetadata(r, server.GetRuleIntersectionMetadataFromPrimaryDimensionOrHierarchyName(cubeName, r.EvaluationLevel.DimensionName,
-                                                                                                                                                                       measureDimName, measureName, r.SourceMembers,
-                                                                                                                                                                       r.DimensionMembershipMode),
-                                                                                               r.EvaluationLevel.DimensionName, measureName, measureDimName))
-                                                    .ToDictionary(r => r.Rule.RuleConfigModel.RuleName, r => r, _comparer);
-
-                // Server credentials are added after the rule list, so the template receives both
-                // in one parameter set.
-                var queryParams = new Dictionary<string, object>()
-                {
-                    { "RULE_EVALUATIONS", rulesMatchSet_sorted }
+                    IntercoToleranceType.Percentage => percentage <= tolerance.Tolerance1,
+                    IntercoToleranceType.AbsoluteTestPercentage => Math.Abs(difference) <= tolerance.Tolerance1 && percentage <= tolerance.Tolerance2,
+                    _ => Math.Abs(difference) <= tolerance.Tolerance1
                 };
-                queryParams.AddRange(_miscUtils.GetValidRESTServerCredentialQueryParameters(metadata.TM1ServerName));
-
-                // create the query string
-                var queryString = await _apiTemplatingService.PrepareTemplatedStringAsync("~/AppServices/Core/Templates/RESTCore/RESTRuleEvaluationsRequest.json", queryParams);
-
-                // invoke the SQL via the REST API to a call-response execute
-                Dictionary<string, string> evaluations = null;
-                try
-                {
-                    evaluations = server.GetExecutionAsResponseFromSQL("SYSTEM", "SYSTEM", queryString);
-                }
-                catch (TM1.REST.Client.Utils.Exceptions.TM1ODataException odex)
-                {
-                    // Only the "REST API Exception" code is turned into the generic message below.
-                    // Any other OData error is rethrown as is.
-                    if (string.Compare("REST API Exception", odex.ErrorCode, StringComparison.InvariantCultureIgnoreCase) != 0)
-                    {
-                        throw odex;
-                    }
-                    "Unknown Error has occurred. Unable to execute this operation.".Error(_logger);
-                    throw new Exception("Unable to retrieve interco plug-in intercompany balance reconciliation details from a long-running process in application core.");
-                }
-
-                // map the result to the exposed structure and set any values (post-MDX)
-                result = _commonConversionTools.FromJsonString<List<IntercoBalanceReconciliationDto>>(evaluations["Document"]);
-                foreach (var ev in result)
-                {
-                    // This gives a composite key of account, rule, company and partner joined by
-                    // '|'. For example, "4000|R1|C01|C02".
-                    ev.MatchData.MemberName = $"{ev.MatchData.AccountName}|{ev.MatchData.RuleName}|{ev.MatchData.CompanyName}|{ev.MatchData.PartnerCompanyName}";
-
-                    // A company found in companiesInRollup takes its parent from the rollup list.
-                    // Any other company came in as a partner and is resolved in the else branch.
-                    if (companyLookup.Contains(ev.MatchData.CompanyName))
-                    {
-                        // FirstOrDefault returns the first rollup in hierarchy order, or null when
-                        // none is found.
-                        ev.MatchData.ParentCompanyName = rollupCompaniesInHierarchy.FirstOrDefault(companyInRollup => companiesInRollup.Any(companyInHierarchy => _comparer.Equals(companyInHierarchy.Name, ev.MatchData.CompanyName)))?.Name;
-                    }
-                    else // must have been a partner company as part of the match process from all companies in the cube
-                    {
-                        try
-                        {
-                            // The partner's rollup is preferred. When the partner resolves to
-                            // nothing, the company's own rollup is used.
-                            ev.MatchData.ParentCompanyName = rollupCompaniesInHierarchy.FirstOrDefault(companyInRollup => companiesInRollup.Any(companyInHierarchy => _comparer.Equals(companyInHierarchy.Name, ev.MatchData.PartnerCompanyName)))?.Name
-                                                                                                                                     ?? rollupCompaniesInHierarchy.FirstOrDefault(companyInRollup => companiesInRollup.Any(companyInHierarchy => _comparer.Equals(companyInHierarchy.Name, ev.MatchData.CompanyName)))?.Name;
-                        }
-                        catch
-                        {
-                            throw new Exception("Found two rollup companies with the same name in the rollup hierarchy.");
-                        }
-                    }
-
-                    try
-                    {
-                        // A rollup without a mapped elimination company is missing from this
-                        // dictionary. The resulting KeyNotFoundException is reported as a rule
-                        // configuration error below.
-                        var eliminationCompany = companyEliminationMappings[ev.MatchData.ParentCompanyName];
-                        ev.MatchData.EliminateUsingCompanyName = eliminationCompany.Name;
-                        // Both the pre and post no-match results post to the elimination company.
-                        ev.AmountsData.PreNoMatchResult.MemberName = eliminationCompany.Name;
-                        ev.AmountsData.PostNoMatchResult.MemberName = eliminationCompany.Name;
-
-                        var ruleMetadata = rulesMetadata[ev.MatchData.RuleName];
-
-                        // First throws when the company is not a leaf under the top member, so
-                        // only in-scope companies may appear as CompanyName.
-                        ev.MetaData.CompanyDescription = leavesInHierarchy.First(c => _comparer.Equals(c.Name, ev.MatchData.CompanyName)).DisplayName;
-                        ev.MetaData.PartnerCompanyDescription = partnerCompaniesInScope.SingleOrDefault(c => _comparer.Equals(c.Name, ev.MatchData.PartnerCompanyName))?.DisplayName ?? partnerCompaniesInScope.FirstOrDefault(c => _comparer.Equals(c.Name, ev.MatchData.PartnerCompanyName))?.DisplayName;
-                        ev.MetaData.ParentCompanyDescription = rollupCompaniesInHierarchy.First(c => _comparer.Equals(c.Name, ev.MatchData.ParentCompanyName)).DisplayName;
-                        ev.MetaData.EliminateUsingCompanyDescription = companyEliminationMappings[ev.MatchData.ParentCompanyName].DisplayName;
-                        ev.MetaData.AdjustmentsSubsetName = ev.MatchData.AdjustmentsSubsetName;
-                        // Every rule's adjustments dimension must have a subset entry, because
-                        // GetICSubsetDefinitions covers every cube dimension.
-                        ev.MetaData.AdjustmentsSubsetAlias = subsets[ruleMetadata.Rule.RuleConfigModel.AdjustmentsDimensionName].Alias;
-
-                        // Only pairs whose leaves both sit under some rollup have an entry. A pair
-                        // without one raises KeyNotFoundException, which is handled below.
-                        var commonParents = commonEliminationParents[GetLookupKeyForEliminationCompanyMapping(ev.MatchData.CompanyName, ev.MatchData.PartnerCompanyName)];
-                        ev.MatchData.CommonParentsToEliminateAt = commonParents.Select(mem => mem.Name).ToList();
-                        ev.MetaData.CommonParentsToEliminateAtDescriptions = commonParents.Select(mem => mem.DisplayName).ToList();
-                    }
-                    catch (KeyNotFoundException kex)
-                    {
-                        // Any missing key in this block is reported as the rule not naming a
-                        // company for the account, and the original exception is kept as the inner
-                        // exception.
-                        throw new Exception("Rule " + ev.MatchData.RuleName + " does not specify a " + companyDimName + " for " + metadata.BalancingDimension + " " + ev.MatchData.AccountName + ". " + kex.Message, kex);
-                    }
-                    catch
-                    {
-                        throw;
-                    }
-                }
+                transaction.IsValid = !transaction.HasIncompleteDimensionMembers(false);
             }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Unable to retrieve interco plug-in intercompany balance reconciliation details.");
-                throw;
-            }
-            finally
-            {
-                // This runs on success and on failure, so the connection opened above never
-                // outlives the call.
-                OpenTM1InterfaceHelper.CloseConnectionIfOpen(server);
-            }
-
-            _logger.Log(LogLevel.Debug, $"Finish GetIntercompanyTransactions");
-            return result;
+            return transactions;
         }
 
         private string GetMdxSetForSubset(string subsetKey, SoltaRoSubsetDto subsetValue)
