@@ -166,7 +166,7 @@ public class XlBook : IDisposable
         {
             IgnoreError = true,
             CustomEngine = engine,
-            CalculationMonitor = new EvaluatorCalcMonitor()
+            CalculationMonitor = new EvaluatorCalcMonitor(CancellationToken.None)
         });
 
         var calculateResult = new CalculateResult(engine, TimeSpan.Zero, []);
@@ -195,7 +195,7 @@ public class XlBook : IDisposable
         {
             IgnoreError = true,
             CustomEngine = engine,
-            CalculationMonitor = new EvaluatorCalcMonitor()
+            CalculationMonitor = new EvaluatorCalcMonitor(CancellationToken.None)
         });
 
         var calculateResult = new CalculateResult(engine, TimeSpan.Zero, []);
@@ -222,7 +222,7 @@ public class XlBook : IDisposable
         {
             IgnoreError = true,
             CustomEngine = engine,
-            CalculationMonitor = new EvaluatorCalcMonitor()
+            CalculationMonitor = new EvaluatorCalcMonitor(CancellationToken.None)
         });
 
         var calculateResult = new CalculateResult(engine, TimeSpan.Zero, []);
@@ -261,7 +261,7 @@ public class XlBook : IDisposable
         {
             IgnoreError = true,
             CustomEngine = engine,
-            CalculationMonitor = new EvaluatorCalcMonitor()
+            CalculationMonitor = new EvaluatorCalcMonitor(CancellationToken.None)
         });
 
         var calculateResult = new CalculateResult(engine, TimeSpan.Zero, []);

@@ -15,10 +15,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
 		}
 
 		/// <summary>
-		/// Has no body. Nothing is queued through this method.
+		/// Queues a webhook trigger for the project; the automation tasks whose webhook trigger
+		/// has this action name run with the call's parameters.
 		/// </summary>
-		public void RunWebHook(string actionName)
+		public void RunWebHook(string projectId, string actionName, Dictionary<string, string> parameters)
 		{
+			_triggerRoutingService.Trigger(new WebHookTriggerStateInfo(projectId, actionName, parameters));
 		}
 	}
 }
