@@ -184,12 +184,16 @@ public class AppServerServiceTests : IDisposable
     }
 
     [Fact]
-    public void Refused_Login_Gives_ConnectionFailedException()
+    public void Refused_Login_And_Unreachable_Server_Give_ConnectionFailedException()
     {
         var client = Client();
         client.SetUserCredentials("alice@example.com", "wrong");
         var ex = Assert.Throws<ConnectionFailedException>(() => client.WhoAmI());
         Assert.Contains("BadRequest", ex.Message);
+
+        _listener.Close();
+        ex = Assert.Throws<ConnectionFailedException>(() => Client().PingApiServer());
+        Assert.IsType<HttpRequestException>(ex.InnerException);
     }
 
     [Fact]

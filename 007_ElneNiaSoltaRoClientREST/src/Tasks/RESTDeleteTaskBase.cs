@@ -55,6 +55,8 @@ namespace ElneNia.SoltaRo.Client.REST.Tasks
             catch (Exception exception)
             {
                 _logger.LogDebug(exception, $"Exception retrieving Http response: '{exception}");
+                if (exception is HttpRequestException)
+                    throw new ConnectionFailedException("An error occurred trying to connect to the REST server.", exception);
                 throw;
             }
         }

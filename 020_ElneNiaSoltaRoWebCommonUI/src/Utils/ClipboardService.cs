@@ -3,7 +3,7 @@ using Microsoft.JSInterop;
 namespace ElneNia.SoltaRo.Web.Common.Utils;
 
 /// <summary>
-/// Copies text to the user's clipboard through the browser (navigator.clipboard).
+/// Copies text to and reads text from the user's clipboard through the browser (navigator.clipboard).
 /// </summary>
 public class ClipboardService
 {
@@ -17,5 +17,10 @@ public class ClipboardService
     public ValueTask WriteTextAsync(string text)
     {
         return _jsRuntime.InvokeVoidAsync("navigator.clipboard.writeText", text ?? string.Empty);
+    }
+
+    public ValueTask<string> ReadTextAsync()
+    {
+        return _jsRuntime.InvokeAsync<string>("navigator.clipboard.readText");
     }
 }

@@ -1,10 +1,12 @@
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using ElneNia.Utils.Static.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -16,7 +18,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
     public class OnPremSchedulerHostedService : BackgroundService
     {
         /// <summary>
-        /// Registers a 60-unit schedule timer. Its delegate currently does nothing on each tick.
+        /// Registers a 60-unit schedule timer that checks each workspace's schedules on each tick.
         /// </summary>
         private readonly ITimerTaskService _timerTaskService;
         private readonly IWorkspaceServiceScopeProvider _workspaceServiceScopeProvider;
@@ -41,6 +43,12 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
 
         private async Task DoWorkDelegate()
         {
+            foreach (var serviceProvider in _workspaceServiceScopeProvider.GetWorkspaceServiceProviders())
+            {
+                var scheduledJobService = serviceProvider.GetRequiredService<IScheduledJobService>();
+
+                await scheduledJobService.CheckSchedules();
+            }
         }
     }
 }

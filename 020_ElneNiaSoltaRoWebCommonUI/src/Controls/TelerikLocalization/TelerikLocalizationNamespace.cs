@@ -1,0 +1,8 @@
+// The ElneNia.SoltaRo.Web.Common.UI.Controls.TelerikLocalization namespace that a caller (021's
+// ActivityHistoryDiagnosticsView) imports; it uses nothing from it.
+namespace ElneNia.SoltaRo.Web.Common.UI.Controls.TelerikLocalization
+{
+    internal static class TelerikLocalizationNamespace
+    {
+    }
+}
