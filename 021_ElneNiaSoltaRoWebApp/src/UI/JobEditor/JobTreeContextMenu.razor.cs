@@ -576,7 +576,7 @@ public class JobTreeContextMenu : ComponentBase
     {
         try
         {
-            var options = new DialogOptions {FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true};
+            var options = new DialogOptions {FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true};
             var parameters = new DialogParameters();
 
             parameters.Add("InitialSelectedItems", navigationViewModel.Select(x => x.Id).ToList());

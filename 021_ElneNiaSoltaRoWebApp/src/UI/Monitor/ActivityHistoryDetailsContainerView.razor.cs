@@ -139,7 +139,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
                     new DialogOptions()
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true,
                     }).Result;
             }

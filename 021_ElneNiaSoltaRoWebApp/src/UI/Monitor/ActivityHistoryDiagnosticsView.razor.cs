@@ -367,7 +367,7 @@ public class ActivityHistoryDiagnosticsView : ComponentBase
                     // PNG data is passed to the dialog as Base64. The other listed types are
                     // decoded as UTF-8 text.
                     string body = extension == ".png" ? byteArray.ToBase64String() : Encoding.UTF8.GetString(byteArray);
-                    var dialog = _dialogService.Show<LogReportDialog>(fileEntry.Filename, new DialogParameters { { "Filename", fileEntry.Filename }, { "Body", body } }, new DialogOptions { FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true });
+                    var dialog = _dialogService.Show<LogReportDialog>(fileEntry.Filename, new DialogParameters { { "Filename", fileEntry.Filename }, { "Body", body } }, new DialogOptions { FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true });
                     // The dialog result is awaited only so exceptions surface here; its value is
                     // not used.
                     var result = await dialog.Result;
@@ -399,7 +399,7 @@ public class ActivityHistoryDiagnosticsView : ComponentBase
                 return;
             try
             {
-                var dialog = _dialogService.Show<HarLogDialog>("Http Trace", new DialogParameters { { "HttpArchiveEntry", httpTrace } }, new DialogOptions { FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true });
+                var dialog = _dialogService.Show<HarLogDialog>("Http Trace", new DialogParameters { { "HttpArchiveEntry", httpTrace } }, new DialogOptions { FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true });
                 var result = await dialog.Result;
                 return;
             }

@@ -293,7 +293,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
                     new DialogOptions()
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true,
                     });
 
@@ -315,7 +315,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
                     new DialogOptions()
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true,
                     });
 

@@ -870,7 +870,7 @@ using Telerik.Blazor.Components;
             parameters.Add("Body", details.ErrorDetails);
             var results = await _dialogService.Show<LogReportDialog>("Details", 
                 parameters,
-                new DialogOptions() { FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true}).Result;
+                new DialogOptions() { FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true}).Result;
         }
         catch(Exception exc)
         {
@@ -887,7 +887,7 @@ using Telerik.Blazor.Components;
             parameters.Add("Body", JobExecutionDatabase.GetRuntimeJobLogReport(RuntimeJobHistory.EntryBasePath));
             var results = await _dialogService.Show<LogReportDialog>($"{RuntimeJobHistory.JobResult.NameForLogging} Report", 
                 parameters,
-                new DialogOptions() { FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true}).Result;
+                new DialogOptions() { FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true}).Result;
         }
         catch(Exception exc)
         {

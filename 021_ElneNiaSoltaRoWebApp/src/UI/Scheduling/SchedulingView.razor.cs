@@ -429,7 +429,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
                     scheduledJobSetting.Name, parameters, new DialogOptions()
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true,
                     });
                 // Waits until the dialog is closed so any error from it is caught here.

@@ -247,7 +247,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode
                     new DialogOptions
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true
                     });
             }

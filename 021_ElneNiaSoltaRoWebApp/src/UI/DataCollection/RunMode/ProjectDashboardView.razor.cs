@@ -446,7 +446,7 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
                 parameters, new DialogOptions()
                 {
                     FullWidth = true,
-                    DisableBackdropClick = false,
+                    BackdropClick = true,
                     CloseOnEscapeKey = true
                 });
             var result = await dialog.Result;

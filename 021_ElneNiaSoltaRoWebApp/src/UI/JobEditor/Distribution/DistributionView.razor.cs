@@ -167,7 +167,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
                 }, new DialogOptions()
                 {
                     FullWidth = true,
-                    DisableBackdropClick = false,
+                    BackdropClick = true,
                     CloseOnEscapeKey = true
                 }).Result;
 

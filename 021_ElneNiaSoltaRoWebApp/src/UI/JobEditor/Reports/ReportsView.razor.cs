@@ -689,7 +689,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 				}, dialogOptions: new DialogOptions
 				{
 					FullWidth = true,
-					DisableBackdropClick = false,
+					BackdropClick = true,
 					CloseOnEscapeKey = true,
 				}).Result;
 
@@ -802,7 +802,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 					["FileFilters"] = fileFilters,
 				}, dialogOptions: new DialogOptions
 				{
-					DisableBackdropClick = false,
+					BackdropClick = true,
 					CloseOnEscapeKey = true,
 				}).Result;					
 

@@ -93,7 +93,7 @@ public class ExcelFileBurstSets : ComponentBase
             {
                 {nameof(SelectReportDialog.AllowMultiSelect), false },
                 {nameof(SelectReportDialog.FileFilters), new List<ReportSourceFileType> { ReportSourceFileType.Form } },
-            }, new MudBlazor.DialogOptions() { FullWidth = true, DisableBackdropClick = false, CloseOnEscapeKey = true });
+            }, new MudBlazor.DialogOptions() { FullWidth = true, BackdropClick = true, CloseOnEscapeKey = true });
 
             var dialogResult = await dialogFactory.Result;
 

@@ -100,7 +100,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution.Components
                     new DialogOptions()
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true
                     }
                 ).Result;
