@@ -74,7 +74,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
                     // Closing goes through OnOK, so the dialog result is always Ok with Success
                     // true.
                     actionsBuilder.AddComponentParameter(14, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnOK));
-                    actionsBuilder.AddComponentParameter(15, "ButtonType", ButtonType.Submit);
+                    actionsBuilder.AddComponentParameter(15, "ButtonType", Telerik.Blazor.ButtonType.Submit);
                     actionsBuilder.AddAttribute(16, "ChildContent", (RenderFragment)(buttonBuilder =>
                     {
                         buttonBuilder.AddContent(17, "Close");

@@ -127,7 +127,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             builder.SetKey(TreeListKey);
             builder.AddAttribute(23, "Resizable", true);
             builder.AddAttribute(24, "Sortable", true);
-            builder.AddAttribute(25, "SortMode", SortMode.Single);
+            builder.AddAttribute(25, "SortMode", Telerik.Blazor.SortMode.Single);
             builder.AddAttribute(26, "IdField", "Id");
             builder.AddAttribute(27, "Data", ScheduleData);
             builder.AddAttribute(28, "Class", "property-grid-with-header schedule-tree-list");
@@ -350,7 +350,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // Only scheduled invocations for this schedule's Id are listed, one line per
                 // history entry.
-                var historyItems = _jobHistoryRepositoryService.GetHistory(InvocationMethodEnum.Scheduled).Where(x => x.ScheduleId == scheduledJobSetting.Id);
+                var historyItems = _jobHistoryRepositoryService.GetHistory(InvocationMethodEnum.Schedule).Where(x => x.ScheduleId == scheduledJobSetting.Id);
                 var str = historyItems.Select(x => $"{scheduledJobSetting.Name} {x.Created.ToString()} {x.Status}").ToDelimitedList(Environment.NewLine);
                 await _notificationService.ShowAlert("History", str);
             }
