@@ -1,0 +1,41 @@
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.WebApp.UI.Scheduling;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+public class SchedulingViewTests
+{
+    [Fact]
+    public void AddedSchedule_IsSavedWithItsJobs_AndListed()
+    {
+        using var ctx = ViewTestSupport.CreateContext();
+        var job = new NavigationModelRw(new SaveNavigationModel { Id = "job1", Name = "Monthly Pack", Type = JobTypeEnum.Job });
+        ctx.Services.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
+        ctx.Services.AddSingleton<ITimerTaskService>(new TimerTaskService(new ConfigurationBuilder().Build(), null));
+        ctx.Services.AddSingleton(Fake<IJobHistoryRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IJobDatabaseServiceRw>.Create(new() { ["GetNavigationHierarchy"] = _ => new List<NavigationModelRw> { job } }));
+
+        var cut = ctx.Render<SchedulingView>();
+        cut.FindAll("button").First(b => b.TextContent.Contains("Add Schedule")).Click();
+        cut.Find("input.schedule-name").Change("Month end");
+        cut.Find(".schedule-items input[type=checkbox]").Change(true);
+        cut.Find("button.schedule-update").Click();
+
+        var saved = Assert.Single(ctx.Services.GetRequiredService<IScheduleRepositoryService>().GetSchedules());
+        Assert.Equal("Month end", saved.Name);
+        Assert.Equal("0 8 * * 1", saved.Frequency);
+        Assert.Equal("job1", Assert.Single(saved.ItemList));
+        Assert.Empty(cut.FindAll(".schedule-editor"));
+        Assert.Contains("Month end", cut.Markup);
+    }
+}

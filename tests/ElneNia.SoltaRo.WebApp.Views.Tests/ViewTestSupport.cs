@@ -1,0 +1,63 @@
+using System.Reflection;
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+/// <summary>
+/// A bUnit context with the services the views share (MudBlazor, notify, side bar) and a file
+/// repository in a fresh folder.
+/// </summary>
+internal static class ViewTestSupport
+{
+    public static BunitContext CreateContext()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddScoped<IUserNotifyService, UserNotifyService>();
+        ctx.Services.AddScoped<ISideBarService, SideBarService>();
+        ctx.Services.AddSingleton<IWorkspaceLocator, Workspace>();
+        ctx.Services.AddSingleton<IAuditService, NullAuditService>();
+        var folder = Path.Combine(Path.GetTempPath(), "cw-views-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        ctx.Services.AddSingleton<IRepositoryStorageService>(new FileRepositoryStorageService(new RepoPathService(folder), new NullRepositoryCacheService()));
+        return ctx;
+    }
+
+    private class Workspace : IWorkspaceLocator
+    {
+        public string GetWorkspaceId() => "ws1";
+    }
+}
+
+/// <summary>
+/// An interface whose members answer from the given functions by member name, and with default
+/// values otherwise; for the services around a view that the test does not follow.
+/// </summary>
+public class Fake<T> : DispatchProxy where T : class
+{
+    private Dictionary<string, Func<object[], object>> _answers = new();
+
+    public static T Create(Dictionary<string, Func<object[], object>> answers = null)
+    {
+        var proxy = Create<T, Fake<T>>();
+        ((Fake<T>)(object)proxy)._answers = answers ?? new();
+        return proxy;
+    }
+
+    protected override object Invoke(MethodInfo targetMethod, object[] args)
+    {
+        if (_answers.TryGetValue(targetMethod.Name, out var answer))
+            return answer(args);
+        var type = targetMethod.ReturnType;
+        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+    }
+}
