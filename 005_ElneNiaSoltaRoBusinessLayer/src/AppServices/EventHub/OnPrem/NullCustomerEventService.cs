@@ -58,5 +58,17 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem
             add { }
             remove { }
         }
+
+        public Task IssueCancel(string workspaceId, string executionId) => Task.CompletedTask;
+
+        public Task IssuePending(string workspaceId, string executionId, string name) => Task.CompletedTask;
+
+        public Task IssueLoading(string workspaceId, string executionId, string name) => Task.CompletedTask;
+
+        public Task IssueStatus(JobInfoConfiguration jobInfoConfiguration, RemoteJobInfoState remoteState) => Task.CompletedTask;
+
+        public Task IssueComplete(string workspaceId, string executionId) => Task.CompletedTask;
+
+        public Task InvokeEvent(string eventName, string eventArgs = null) => Task.CompletedTask;
     }
 }

@@ -20,6 +20,7 @@ using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
+using Utility = ElneNia.Utils.Static.Utility;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 
@@ -35,6 +36,8 @@ public class AuthenticationRepositoryService : IAuthenticationRepositoryService,
 
     private readonly string _settingsFileName = "Authentication/settings.json";
     private readonly string _legacyAdminAccountEmail = "admin@mycorp.com";
+    // folder names under Authentication/{type}
+    private const string Users = nameof(Users), Accounts = nameof(Accounts), Permissions = nameof(Permissions);
     
     public AuthenticationRepositoryService(
         IRepositoryStorageService repositoryStorageService,

@@ -105,7 +105,7 @@ public class DatabaseRepositoryServiceRw : Interfaces.IDatabaseRepositoryService
 	
 	public ISaveProjectModelRw GetJob(JobTypeEnum jobType, string id)
 	{
-		_logger.LogCall(this, id);
+		_logger.LogCall(this, nameof(id), id);
 		
 		if (string.IsNullOrEmpty(id))
 		{
@@ -159,7 +159,7 @@ public class DatabaseRepositoryServiceRw : Interfaces.IDatabaseRepositoryService
 
 	public void DeleteJob(JobTypeEnum jobType, string id)
 	{
-		_logger.LogCall(this, id);
+		_logger.LogCall(this, nameof(id), id);
 		
 		// The job is loaded before deleting. This makes an unknown id throw, and it supplies the
 		// name for the audit context.

@@ -229,7 +229,7 @@ public class JobHistoryDatabaseRepositoryService : IJobHistoryDatabaseRepository
         sb.AppendLine($"Job Execution Failed '{name}'");
         sb.AppendLine(description);
         sb.AppendLine(Utility.MakeErrorDetails(runError));
-        logger.LogItem("", "logreport.txt", sb.ToString(), append:false);
+        logger.LogItem("", "logreport.txt", sb.ToString(), overwrite:true);
         
         // The log consumer must finish before commit so that both logged items are in the database
         // file that is copied into storage.

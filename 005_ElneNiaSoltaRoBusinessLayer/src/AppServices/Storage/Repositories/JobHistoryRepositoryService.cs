@@ -5,7 +5,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Helpers;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;

@@ -4,6 +4,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Office365;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.Utils.Static;
+using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

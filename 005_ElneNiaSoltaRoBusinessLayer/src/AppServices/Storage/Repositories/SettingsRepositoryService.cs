@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.Utils.Static;
+using ElneNia.Utils.Static.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -18,6 +18,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.E
         Schedule,
 
         [Description("Execution was initiated by an API call.")]
-        Api
+        Api,
+
+        // names the job execution audit uses for the same callers
+        Manual = User,
+        ScheduledJob = Schedule
     }
 }

@@ -6,7 +6,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfa
 /// Hands out temporary folders under one base folder of the tenant; disposing the provider deletes
 /// them all.
 /// </summary>
-public interface IGlobalTransientStorageProvider : IDisposable
+public interface IGlobalTransientStorageProvider : ITransientStorageProvider
 {
     IDisposableSessionFolder GetTemporaryFolder();
 }

@@ -6,7 +6,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfa
 /// Hands out temporary folders under one base folder of the user's session; disposing the provider
 /// deletes them all.
 /// </summary>
-public interface IUserTransientStorageProvider : IDisposable
+public interface IUserTransientStorageProvider : ITransientStorageProvider
 {
     IDisposableSessionFolder GetTemporaryFolder();
 }
