@@ -119,6 +119,21 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User
         TenantUser,
         StaffUser,
         UnknownUser,
-        System
+        System,
+        Unauthorized,
+
+        // names the web app's sessions and views use for the same types: on-prem the signed-in
+        // workspace user, in the cloud the customer's account user and the staff employee
+        Uninitialized = None,
+        Anonymous = None,
+        Customer = TenantUser,
+        AccountUser = TenantUser,
+        Workspace = TenantUser,
+        User = TenantUser,
+        Admin = TenantUser,
+        Employee = StaffUser,
+        Unknown = UnknownUser,
+        Invalid = Unauthorized,
+        Expired = Unauthorized
     }
 }
