@@ -27,8 +27,8 @@ public static class ExcelCompare
         // formulas, indents and format strings.
         var differences = new List<string>();
 
-        var expectedWorkbook = expectedFile.LoadWorkbook();
-        var outputWorkbook = outputFile.LoadWorkbook();
+        var expectedWorkbook = AsposeUtils.LoadWorkbook(expectedFile);
+        var outputWorkbook = AsposeUtils.LoadWorkbook(outputFile);
 
         var excels = GetExcelData(expectedWorkbook);
         var outputExcels = GetExcelData(outputWorkbook);

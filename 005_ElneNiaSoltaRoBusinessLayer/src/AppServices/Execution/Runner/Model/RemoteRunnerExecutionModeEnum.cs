@@ -9,6 +9,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model
        
         Distribution,
 
-        Writeback
+        Writeback,
+
+        // The names the web app's queue consumers use for a whole run.
+        OnPremJobRigExecute = Distribution,
+        FullRun = Distribution
     }
 }
