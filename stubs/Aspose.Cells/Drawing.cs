@@ -127,10 +127,14 @@ namespace Aspose.Cells.Charts
     }
 }
 
+namespace Aspose.Cells
+{
+    public enum FilterOperatorType { None, LessOrEqual, LessThan, Equal, GreaterThan, NotEqual, GreaterOrEqual, BeginsWith, EndsWith, Contains }
+}
+
 namespace Aspose.Cells.Pivot
 {
     public enum PivotFilterType { Count, Sum, Value, Caption, CaptionEqual, CaptionNotEqual, ValueEqual }
-    public enum FilterOperatorType { None, LessOrEqual, LessThan, Equal, GreaterThan, NotEqual, GreaterOrEqual, BeginsWith, EndsWith, Contains }
 
     /// <summary>A pivot field; a pivot engine is not part of this stand-in, so items are what was set.</summary>
     public class PivotField

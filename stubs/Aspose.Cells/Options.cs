@@ -29,6 +29,10 @@ namespace Aspose.Cells
         public PrintingPageType PrintingPageType { get; set; }
     }
 
+    /// <summary>What an HTML export writes of each cell; the stand-in's HTML writer writes values and styles whatever is set.</summary>
+    [Flags]
+    public enum HtmlExportDataOptions { None = 0, Value = 1, Style = 2, All = 0xFF }
+
     public class HtmlSaveOptions : SaveOptions
     {
         public HtmlSaveOptions() { SaveFormat = SaveFormat.Html; }
@@ -42,7 +46,7 @@ namespace Aspose.Cells
         public bool ExportImagesAsBase64 { get; set; }
         public bool PresentationPreference { get; set; }
         public bool ExportActiveWorksheetOnly { get; set; }
-        public bool ExportDataOptions { get; set; }
+        public HtmlExportDataOptions ExportDataOptions { get; set; }
         public bool ExportFrameScriptsAndProperties { get; set; }
         public bool SaveAsSingleFile { get; set; }
         public CellArea ExportArea { get; set; }

@@ -40,6 +40,8 @@ namespace Aspose.Cells.Properties
         public void Remove(string name) { var p = this[name]; if (p != null) _x.CustomProperties.Delete(p.Name); }
         public void RemoveAt(int index) => Remove(this[index].Name);
         public void Clear() { foreach (var p in All()) Remove(p.Name); }
+        /// <summary>Updates properties linked to a cell range from that range; the stand-in loads no linked properties, so none change.</summary>
+        public void UpdateLinkedPropertyValue() { }
         public IEnumerator<DocumentProperty> GetEnumerator() => All().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

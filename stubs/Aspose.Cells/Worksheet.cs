@@ -167,6 +167,9 @@ namespace Aspose.Cells
             get => Workbook.Worksheets.IndexOf(this);
         }
 
+        /// <summary>Moves the sheet to the given 0-based position in the workbook.</summary>
+        public void MoveTo(int index) => Workbook.Worksheets.Move(this, Math.Max(0, Math.Min(Workbook.Worksheets.Count - 1, index)));
+
         public bool IsVisible
         {
             get => X.Visibility == XLWorksheetVisibility.Visible;

@@ -1,3 +1,4 @@
+using ElneNia.Utils.Static;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,3 +1,4 @@
+using ElneNia.Utils.Static;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Calculation

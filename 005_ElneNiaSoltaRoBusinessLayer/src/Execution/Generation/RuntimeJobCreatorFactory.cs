@@ -36,12 +36,12 @@ public class RuntimeJobCreatorFactory : IRuntimeJobCreatorFactory
         _variableService = variableService;
 
         _logger = logger.GetLoggerOrDefault<IRuntimeJobCreatorFactory>();
-        this.LogConstruction();
+        _logger.LogConstruction(this);
     }
 
     public IRuntimeJobCreatorV5 CreateInstance()
     {
-        this.LogCall();
+        _logger.LogCall(this);
         // Dependencies are passed in fixed positional order and must match the RuntimeJobCreatorV5
         // constructor exactly. _jobDatabaseServiceRw is never assigned here, so it is not passed
         // on.

@@ -10,6 +10,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Contact;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Parameters;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
@@ -22,6 +23,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.GlobalVariables;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.LiveModel;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
@@ -64,7 +66,7 @@ public class RuntimeJobCreatorV5 : IRuntimeJobCreatorV5
         {
             jobModelRw.DestinationTypes = new List<string>() { DataCollectionDistributor.DistributorID };
             jobModelRw.OutputFileType = JobStepOutputFileType.Excel;
-            jobModelRw.GetMetadata<JobExcelMetadata>().ExcelRemoveFormulas = RemoveFormulasEnum.ValuesOnly;
+            jobModelRw.GetMetadata<JobExcelMetadata>().ExcelRemoveFormulas = RemoveFormulasEnum.RemoveAll;
             jobModelRw.GetMetadata<JobFileDistributionMetadata>().AdditionalFiles.Clear();
             jobModelRw.GetMetadata<JobFileDistributionMetadata>().ZipOutput = false;
         }

@@ -23,7 +23,7 @@ public class PowerPointExcelSource
     public PowerPointExcelSource(OutputFile outputFile)
     {
         Title = outputFile.Title;
-        Workbook = outputFile.OutputFileStream.LoadFromStream();
+        Workbook = AsposeUtils.LoadFromStream(outputFile.OutputFileStream);
 
         // Build the SheetMap
         foreach (var worksheet in Workbook.Worksheets)

@@ -4,6 +4,7 @@ using Aspose.Cells.Drawing;
 using Aspose.Cells.Rendering;
 using Aspose.Slides;
 using Aspose.Slides.Export;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.Utils.Static;

@@ -1,3 +1,4 @@
+using ElneNia.Utils.Static;
 using Aspose.Slides;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.PowerPoint;

@@ -74,8 +74,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_ORIGINAL_REPORTNAME", runtimeReport.Name);
                     // Names and values are hashed separately. Sheets from the same group share
                     // RW_SET_ID, while RW_SET_VALUE tells the parameter sets apart.
-                    runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_SET_ID", setIdList.Hash());
-                    runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_SET_VALUE", setValue.Hash());
+                    runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_SET_ID", HashUtils.Hash(setIdList));
+                    runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_SET_VALUE", HashUtils.Hash(setValue));
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("RW_SET_PARAMETERS", parameterList);
 
 
@@ -169,7 +169,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
                 var zsm = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetSuppressionMetadata>();
 
                 // Suppression only runs when it is enabled and a location is set.
-                if (zsm.Mode != ZeroSuppressionModeEnum.Disable && !string.IsNullOrEmpty(zsm.Location))
+                if (zsm.Mode == SuppressionOptionsEnum.CellReference && !string.IsNullOrEmpty(zsm.Location))
                 {
                     var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(zsm.Location);
                     logger.LogDebug("Zero Suppression cell " + zsm.Location + "=" + value);
@@ -205,9 +205,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
 
                 var bn = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetNameMetadata>();
 
-                // NoChange records the source name as the bookmark but leaves the sheet name as it
+                // None records the source name as the bookmark but leaves the sheet name as it
                 // is.
-                if (bn.ValueType == OptionValueTypeEnum.NoChange)
+                if (bn.ValueType == OptionValueTypeEnum.None)
                 {
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWBOOKMARKNAME", runtimeWorksheet.State.SourceWorksheetName);
                 }
@@ -229,7 +229,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
                 }
                 var pn = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetParentBookmarkNameMetadata>();
 
-                if (pn.ValueType == OptionValueTypeEnum.NoChange)
+                if (pn.ValueType == OptionValueTypeEnum.None)
                 {
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWPARENTBOOKMARKNAME", runtimeReport.Name);
                     runtimeWorksheet.State.OutputParentBookmarkName = runtimeReport.Name;

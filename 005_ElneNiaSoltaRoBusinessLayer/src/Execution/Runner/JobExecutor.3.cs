@@ -15,8 +15,6 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.M
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.Utils.Service;
 using ElneNia.Utils.Static;
-using TM1.Services;
-using UserContextType = ElneNia.SoltaRo.Plugin.Common.Plugin.ServiceProvider.UserContextType;
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
 {
     public partial class JobExecutor : IJobExecutor

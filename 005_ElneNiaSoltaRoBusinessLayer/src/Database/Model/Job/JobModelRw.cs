@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Parameters;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
@@ -11,6 +12,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Parameters.LiveModel;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Variables;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
