@@ -5,7 +5,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.TemplateModelContainer;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database;
