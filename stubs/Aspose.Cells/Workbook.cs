@@ -81,6 +81,19 @@ namespace Aspose.Cells
         public Style CreateStyle() => new Style();
         /// <summary>External links are not followed by this stand-in: their cached values stay.</summary>
         public void UpdateLinkedDataSource(Workbook[] books) { }
+        /// <summary>Appends copies of the other workbook's sheets, with their values and custom properties; a
+        /// name that is taken gets a " (n)" suffix.</summary>
+        public void Combine(Workbook secondWorkbook)
+        {
+            foreach (var src in secondWorkbook.Worksheets)
+            {
+                var name = src.Name;
+                for (int n = 2; Worksheets[name] != null; n++) name = $"{(src.Name.Length > 26 ? src.Name.Substring(0, 26) : src.Name)} ({n})";
+                var copy = Worksheets.Append(src.X.CopyTo(X, name));
+                copy.CopyResults(src);
+                foreach (var p in src.CustomProperties) copy.CustomProperties.Add(p.Name, p.Value);
+            }
+        }
         public Style GetNamedStyle(string name) => null;
         public void Copy(Workbook source)
         {

@@ -116,6 +116,7 @@ namespace Aspose.Cells
         }
 
         internal int IndexOf(Worksheet ws) => _sheets.IndexOf(ws);
+        internal Worksheet Append(IXLWorksheet x) { var ws = new Worksheet(_book, x); _sheets.Add(ws); return ws; }
         internal Worksheet Find(IXLWorksheet x) => _sheets.FirstOrDefault(s => s.X == x);
         internal void Move(Worksheet ws, int index) { _sheets.Remove(ws); _sheets.Insert(index, ws); ws.X.Position = index + 1; }
 

@@ -46,6 +46,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Calculation
         private IEvaluatorService? _evaluatorService;
 
         /// <summary>
+        /// The evaluator shared by the data sources; its formula cache tells which cells hold their
+        /// formulas.
+        /// </summary>
+        public IEvaluatorService EvaluatorService => _evaluatorService;
+
+        /// <summary>
         /// With no job there is no metadata, and AutoRemoveSharedFormulas is forced on.
         /// </summary>
         public static async Task<ReportCalculationService> Create(IPluginServiceProviderHostRw pluginServiceProviderHost)
