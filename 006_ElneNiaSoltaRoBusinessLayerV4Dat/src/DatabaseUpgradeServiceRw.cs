@@ -223,8 +223,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                                     OptionValueTypeEnum.None :
                                                                     (ExcelUtils.IsValidCellReference(
                                                                          w.OutputNameAddress)
-                                                                    ? OptionValueTypeEnum.Location
-                                                                    : OptionValueTypeEnum.Literal),
+                                                                    ? OptionValueTypeEnum.CellReference
+                                                                    : OptionValueTypeEnum.LiteralText),
                                                             Location =
                                                                 (string.IsNullOrEmpty(w.OutputNameAddress) ||
                                                                     !ExcelUtils.IsValidCellReference(
@@ -243,17 +243,17 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                             ValueType =
                                                                 string.IsNullOrEmpty(w.OutputOrderAddress) ?
                                                                     OptionValueTypeEnum.None :
-                                                                    OptionValueTypeEnum.Location,
+                                                                    OptionValueTypeEnum.CellReference,
                                                             Location = w.OutputOrderAddress
                                                         }},
                                                         {"WorksheetParentBookmarkNameMetadata", new WorksheetParentBookmarkNameMetadata()
                                                         {
-                                                            ValueType = w.OutputNameAddress != null && w.OutputNameAddress.Contains("||") ? OptionValueTypeEnum.Literal : OptionValueTypeEnum.None,
+                                                            ValueType = w.OutputNameAddress != null && w.OutputNameAddress.Contains("||") ? OptionValueTypeEnum.LiteralText : OptionValueTypeEnum.None,
                                                             LiteralValue = (w.OutputNameAddress != null && w.OutputNameAddress.Contains("||")) ? w.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() : string.Empty
                                                         }},
                                                         {"WorksheetSuppressionMetadata", new WorksheetSuppressionMetadata()
                                                         {
-                                                            Mode = string.IsNullOrEmpty(w.ZeroSuppressAddress) ? SuppressionOptionsEnum.None : SuppressionOptionsEnum.RemoveSheetsWithNoData,
+                                                            Mode = string.IsNullOrEmpty(w.ZeroSuppressAddress) ? SuppressionOptionsEnum.None : SuppressionOptionsEnum.CellReference,
                                                             Location = w.ZeroSuppressAddress
                                                         }},
                                                         {
@@ -266,7 +266,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                 }
                                             };
                                         }).ToList(),
-                                        File = (() =>
+                                        File = new Func<SourceFileDescriptor>(() =>
                                         {
                                             var xlsx = zip.GetEntry($@"SourceFiles\{saveReportModel?.Name}\{saveReportModel?.SourceFileName}");
 
@@ -295,9 +295,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                     {"JobExcelMetadata", new JobExcelMetadata()
                                     {
                                         ExcelRemoveFormulas =
-                                            j.ReplaceAllFormulas ? RemoveFormulasEnum.All :
-                                            j.ReplaceTM1Formulas ? RemoveFormulasEnum.TM1 :
-                                            j.ReplaceTM1FormulasKeepDBS ? RemoveFormulasEnum.TM1_KeepDBS : RemoveFormulasEnum.None,
+                                            j.ReplaceAllFormulas ? RemoveFormulasEnum.RemoveAll :
+                                            j.ReplaceTM1Formulas ? RemoveFormulasEnum.RemoveTM1 :
+                                            j.ReplaceTM1FormulasKeepDBS ? RemoveFormulasEnum.KeepDBS : RemoveFormulasEnum.None,
                                     }},
 
                                     // File Distribution Metadata
