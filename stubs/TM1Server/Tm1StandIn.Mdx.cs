@@ -1,6 +1,7 @@
 // Stand-in for a TM1 / Planning Analytics server: the MDX it evaluates against the model. Sets are
 // brace lists of members and tuples, [Dim].[Hier].[Elem] or [Dim].[Elem] members, .Children and
-// .Members, TM1SUBSETALL and TM1SUBSETTOSET; queries take WITH MEMBER ... AS AGGREGATE(set),
+// .Members, TM1SUBSETALL, TM1SUBSETTOSET, DISTINCT, INTERSECT, crossjoins (*), TM1FILTERBYLEVEL,
+// TM1DRILLDOWNMEMBER, DESCENDANTS, HIERARCHIZE and FILTER on ISLEAF or a property; queries take WITH MEMBER ... AS AGGREGATE(set),
 // NON EMPTY, TM1IGNORE_BADTUPLES and a WHERE tuple. Any other form is refused (400).
 using System.Text;
 using System.Text.RegularExpressions;
@@ -90,9 +91,114 @@ public sealed partial class Tm1StandIn
             return new() { (dim, element) };
         }
 
-        /// <summary>A set: tuples of members.</summary>
+        /// <summary>A set: tuples of members; sets joined by '*' give their crossjoin.</summary>
         public List<List<(DimensionDef Dim, ElementDef Element)>> Set(bool ignoreBad = false)
         {
+            var set = Primary(ignoreBad);
+            while (Accept("*"))
+            {
+                var other = Primary(ignoreBad);
+                set = set.SelectMany(t => other.Select(u => t.Concat(u).ToList())).ToList();
+            }
+            return set;
+        }
+
+        private List<List<(DimensionDef Dim, ElementDef Element)>> Single(DimensionDef dim, IEnumerable<ElementDef> elements) =>
+            elements.Select(e => new List<(DimensionDef, ElementDef)> { (dim, e) }).ToList();
+
+        /// <summary>The element and all below it, each parent before its children.</summary>
+        private static IEnumerable<ElementDef> Descendants(DimensionDef dim, ElementDef element) =>
+            new[] { element }.Concat(dim.Children(element.Name).SelectMany(c => Descendants(dim, dim.Element(c.Child))));
+
+        /// <summary>FILTER's condition on the current member: ISLEAF, Properties('a') = 'v', NOT and OR.</summary>
+        private Func<DimensionDef, ElementDef, bool> Condition()
+        {
+            Func<DimensionDef, ElementDef, bool> term;
+            if (Accept("NOT"))
+            {
+                var inner = Condition();
+                return (d, e) => !inner(d, e);
+            }
+            if (Accept("ISLEAF"))
+            {
+                Expect("(");
+                CurrentMember();
+                Expect(")");
+                term = (d, e) => d.Children(e.Name).Count == 0;
+            }
+            else
+            {
+                CurrentMember();
+                Expect(".");
+                Expect("Properties");
+                Expect("(");
+                var attribute = Text();
+                Expect(")");
+                Expect("=");
+                var value = Text();
+                term = (d, e) => d.AttributeValues.GetValueOrDefault(e.Name)?.GetValueOrDefault(attribute)?.ToString() == value;
+            }
+            if (!Accept("OR")) return term;
+            var rest = Condition();
+            return (d, e) => term(d, e) || rest(d, e);
+        }
+
+        private void CurrentMember()
+        {
+            Names();
+            Expect(".");
+            Expect("CurrentMember");
+        }
+
+        private List<List<(DimensionDef Dim, ElementDef Element)>> Primary(bool ignoreBad)
+        {
+            if (Accept("TM1FILTERBYLEVEL"))
+            {
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(",");
+                var level = int.Parse(_tokens[_pos++]);
+                Expect(")");
+                return set.Where(t => t[0].Dim.Level(t[0].Element.Name) == level).ToList();
+            }
+            if (Accept("TM1DRILLDOWNMEMBER"))
+            {
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(",");
+                Expect("ALL");
+                Expect(",");
+                Expect("RECURSIVE");
+                Expect(")");
+                return set.SelectMany(t => Single(t[0].Dim, Descendants(t[0].Dim, t[0].Element))).ToList();
+            }
+            if (Accept("DESCENDANTS"))
+            {
+                Expect("(");
+                var member = Reference().Single();
+                Expect(")");
+                return Single(member.Item1, Descendants(member.Item1, member.Item2));
+            }
+            if (Accept("HIERARCHIZE"))
+            {
+                // Parents come before their children, in the order of the dimension's roots.
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(")");
+                var dim = set.FirstOrDefault()?[0].Dim;
+                if (dim == null) return set;
+                var order = dim.Elements.Where(e => dim.Parents(e.Name).Count == 0).SelectMany(e => Descendants(dim, e)).ToList();
+                return set.OrderBy(t => order.IndexOf(t[0].Element)).ToList();
+            }
+            if (Accept("FILTER"))
+            {
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(",");
+                var condition = Condition();
+                Expect(")");
+                return set.Where(t => condition(t[0].Dim, t[0].Element)).ToList();
+            }
             if (Accept("{"))
             {
                 var tuples = new List<List<(DimensionDef, ElementDef)>>();
@@ -139,6 +245,22 @@ public sealed partial class Tm1StandIn
                 if (Accept(",") && !Model.Same(Text(), "public")) throw new NotFound($"Private subset '{name}' not found.");
                 Expect(")");
                 return _server.SubsetMembers(dim, name).Select(e => new List<(DimensionDef, ElementDef)> { (dim, e) }).ToList();
+            }
+            if (Accept("DISTINCT"))
+            {
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(")");
+                return set.DistinctBy(t => string.Join("|", t.Select(m => m.Dim.Name + "|" + m.Element.Name))).ToList();
+            }
+            if (Accept("INTERSECT"))
+            {
+                Expect("(");
+                var first = Set(ignoreBad);
+                Expect(",");
+                var second = Set(ignoreBad);
+                Expect(")");
+                return first.Where(t => second.Any(u => u.SequenceEqual(t))).ToList();
             }
             if (Peek.StartsWith("[")) return Reference().Select(m => new List<(DimensionDef, ElementDef)> { m }).ToList();
             throw new BadRequest($"MDX: '{Peek}' not supported.");

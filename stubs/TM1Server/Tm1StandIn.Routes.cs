@@ -13,11 +13,18 @@ public sealed partial class Tm1StandIn
         if (s.Count == 0) throw new NotFound("No resource.");
         switch (s[0].Name)
         {
-            case "ActiveSession": return Ok(new JObject { ["ID"] = 1, ["Context"] = "" });
             case "Server":
             case "Configuration":
                 if (s.Count >= 2 && s[1].Name == "ProductVersion") return Text(_model.ProductVersion);
                 return Ok(new JObject { ["Name"] = _model.ServerName, ["ProductVersion"] = _model.ProductVersion, ["SecurityMode"] = "Basic" });
+            // A change set counts the cube writes made under its id until it is ended.
+            case "BeginChangeSet" when method == "POST":
+                var changeSet = Guid.NewGuid().ToString("N");
+                _changeSets[changeSet] = 0;
+                return Ok(new JObject { ["value"] = changeSet });
+            case "EndChangeSet" when method == "POST":
+                _changeSets.TryRemove(JObject.Parse(body)["ChangeSetID"]?.ToString() ?? "", out var changes);
+                return Ok(new JObject { ["value"] = changes });
             case "Cubes": return CubesRoute(method, s, q, body);
             case "Dimensions": return DimensionsRoute(method, s, q, body);
             case "ExecuteMDX" when method == "POST": return ExecuteMdx(JObject.Parse(body)["MDX"]?.ToString() ?? "");
@@ -31,15 +38,17 @@ public sealed partial class Tm1StandIn
                 return ContentsRoute(method, s, q, new FolderDef { Folders = { applications } }, "");
             case "Contents": return ContentsRoute(method, s, q, _model.ApplicationFolders, "");
             // A user's type follows its admin groups; a user with an open session is active.
-            case "Users": return Ok(List(_model.Users.Select(u => new JObject
-            {
-                ["Name"] = u.Name, ["FriendlyName"] = u.Name, ["IsActive"] = _sessions.Values.Any(x => Model.Same(x, u.Name)),
-                ["Type"] = new[] { "Admin", "SecurityAdmin", "DataAdmin", "OperationsAdmin" }.FirstOrDefault(t => u.Groups.Any(g => Model.Same(g, t))) ?? "User"
-            })));
+            case "Users": return Ok(List(_model.Users.Select(UserJson)));
             case "Groups": return Ok(List(_model.Users.SelectMany(u => u.Groups).Distinct().Select(g => new JObject { ["Name"] = g })));
         }
         throw new NotFound($"Resource '{s[0].Name}' not found.");
     }
+
+    private JObject UserJson(UserDef u) => new()
+    {
+        ["Name"] = u.Name, ["FriendlyName"] = u.Name, ["IsActive"] = _sessions.Values.Any(x => Model.Same(x, u.Name)),
+        ["Type"] = new[] { "Admin", "SecurityAdmin", "DataAdmin", "OperationsAdmin" }.FirstOrDefault(t => u.Groups.Any(g => Model.Same(g, t))) ?? "User"
+    };
 
     private static JObject List(IEnumerable<JToken> items) => new() { ["value"] = new JArray(items) };
 
@@ -72,6 +81,7 @@ public sealed partial class Tm1StandIn
             case "tm1.Update" when method == "POST":
                 foreach (JObject update in JArray.Parse(body))
                 {
+                    if (_changeSets.ContainsKey(q["!ChangeSet"].ToString())) _changeSets.AddOrUpdate(q["!ChangeSet"].ToString(), 1, (_, n) => n + 1);
                     var paths = update["Cells"][0]["Tuple@odata.bind"].Select(t => Segments(t.ToString()).Last().Key).ToList();
                     Write(cube, paths, update["Value"]);
                 }

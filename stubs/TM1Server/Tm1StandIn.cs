@@ -2,7 +2,8 @@
 // the REST API v1 routes (/api/v1/...) that 022 and 023 call, computed from the model: Basic
 // authentication against the model's users, cubes, dimensions, hierarchies with edges and levels,
 // subsets (public and session ones), MDX set expressions and cellsets (Tm1StandIn.Mdx.cs;
-// consolidations are weighted sums), cell writes kept in memory, process and chore runs that write
+// consolidations are weighted sums), cell writes kept in memory (in change sets, and answered
+// asynchronously when the client prefers), process and chore runs that write
 // their cell, users with their types, application folders under Contents('Applications') with
 // their documents' bytes, and the admin host's server list (Servers) naming this server.
 // It refuses (400) an MDX or OData form that it does not know.
@@ -28,6 +29,8 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
     private readonly Dictionary<string, object> _values = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, Cellset> _cellsets = new();
     private readonly ConcurrentDictionary<string, string> _sessions = new();
+    private readonly ConcurrentDictionary<string, int> _changeSets = new();
+    private readonly ConcurrentDictionary<string, Result> _asyncResults = new();
     private readonly ConcurrentDictionary<string, (DimensionDef Dim, List<ElementDef> Elements)> _sessionSubsets = new();
 
     public Uri BaseAddress { get; private set; }
@@ -94,10 +97,31 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
                 if (ctx.Request.Cookies.TryGetValue("TM1SessionId", out var sid)) _sessions.TryRemove(sid, out _);
                 result = NoContent();
             }
+            else if (ctx.Request.Path.Value == "/api/v1/ActiveSession")
+            {
+                // The session with its user: the one just logged on, or the one the cookie names.
+                var name = ctx.Items["user"] is UserDef logon ? logon.Name : _sessions[ctx.Request.Cookies["TM1SessionId"]];
+                result = Ok(new JObject { ["ID"] = 1, ["Context"] = "", ["User"] = UserJson(_model.Users.First(u => Model.Same(u.Name, name))) });
+            }
+            else if (ctx.Request.Path.Value.StartsWith("/api/v1/_async("))
+            {
+                // The result of an asynchronous request, with its own status in AsyncResult.
+                _asyncResults.TryRemove(Segments(ctx.Request.Path.Value.Substring("/api/v1/".Length))[0].Key, out result);
+                result ??= Error(404, "278", "Asynchronous result not found.");
+                ctx.Response.Headers["AsyncResult"] = result.Status.ToString();
+            }
             else
             {
                 var segments = Segments(ctx.Request.Path.Value.Substring("/api/v1/".Length));
                 result = Route(ctx.Request.Method, segments, ctx.Request.Query, body);
+                if (ctx.Request.Headers["Prefer"].ToString().Contains("respond-async"))
+                {
+                    // An asynchronous request runs at once; its result waits under a token until polled.
+                    var token = Guid.NewGuid().ToString("N");
+                    _asyncResults[token] = result;
+                    ctx.Response.Headers.Location = $"/api/v1/_async('{token}')";
+                    result = new Result(202, null);
+                }
             }
         }
         catch (NotFound nf) { result = Error(404, "278", nf.Message); }

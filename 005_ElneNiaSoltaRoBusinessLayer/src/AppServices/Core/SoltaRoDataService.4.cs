@@ -50,13 +50,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 await VerifyCubeConfigurationAgainstOLAPServer(cubeConfig, server);
 
                 var allDimensions = cubeConfig.Dimensions.ToList();
-                // Only Entry dimensions are session dimensions that the caller must supply and
+                // Only Session dimensions are session dimensions that the caller must supply and
                 // that are checked on the server; Line dimensions stay out of the header.
-                var dimensions = allDimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Entry).ToList();
+                var dimensions = allDimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Session).ToList();
                 var lineDimensions = allDimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Line).ToList();
-                var columnDimensions = allDimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Column).ToList();            
+                var columnDimensions = allDimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Header).ToList();            
                 
-                // The header lists Entry dimensions first and then Column dimensions.
+                // The header lists Session dimensions first and then Header dimensions.
                 var headerDimensions = dimensions.ToList();
                 headerDimensions.AddRange(columnDimensions.ToList());
 
@@ -86,8 +86,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     PrecisionThreshold = precisionThreshold,
                 };
 
-                // Every header dimension starts empty; only Entry dimensions get a validated
-                // member name, so Column selections stay empty in a new entry.
+                // Every header dimension starts empty; only Session dimensions get a validated
+                // member name, so Header selections stay empty in a new entry.
                 var headerSelections = headerDimensions.ToDictionary(dimension => dimension.Name, dimension => "");
                 foreach (var lookup in validatedMembersLookup)
                 {
@@ -334,8 +334,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 ValidateMembersAgainstSubset = true,
             };
 
-            // The entry is always stored as Unposted, whatever status the caller sent.
-            entry.Descriptor.Status = JournalEntryStatus.Unposted;
+            // The entry is always stored as Saved, whatever status the caller sent.
+            entry.Descriptor.Status = JournalEntryStatus.Saved;
             entry.Descriptor.LastAuthor = _userSession.UserName;
             entry.Descriptor.LastUpdated = DateTime.Now;
             // A batch id already stored on the existing entry takes precedence over the one sent

@@ -45,7 +45,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             var partnerDimName = cubeConfig.GetMetadata<OtherCompanyDimensionMetadata>().DimensionName;
             var tolerance = await GetIntercompanyToleranceSettings(cubeName);
             var precisionThreshold = GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
-            var sessionMembers = ValidateMemberList(server, dimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Normal).ToList(),
+            var sessionMembers = ValidateMemberList(server, dimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Session).ToList(),
                 sessionElements.ToDictionary(element => element.DimensionName, element => element.ElementName));
 
             var subsets = GetICSubsetDefinitions(cubeConfig, server);
@@ -73,7 +73,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     columns.Add(GetMdxSetForSubset(dimension.Name, subsets[dimension.Name]));
             }
 
-            var headerDimensionNames = dimensions.Where(dimension => dimension.JEType is DimensionJournalEntryType.Entry or DimensionJournalEntryType.Column).Select(dimension => dimension.Name).ToList();
+            var headerDimensionNames = dimensions.Where(dimension => dimension.JEType is DimensionJournalEntryType.Session or DimensionJournalEntryType.Header).Select(dimension => dimension.Name).ToList();
             var lineDimensionNames = dimensions.Where(dimension => dimension.JEType == DimensionJournalEntryType.Line).Select(dimension => dimension.Name).ToList();
             var accountSubset = subsets[accounts.DimensionName];
             var transactions = new List<IntercoBalanceReconciliationDto>();
@@ -87,6 +87,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                     ignores, subsets, companyDimName, partnerDimName, account, precisionThreshold, tolerance.ToleranceType, tolerance.Tolerance1, tolerance.Tolerance2, mdx));
             }
 
+            // A pair with no balance on either side has nothing to eliminate.
+            transactions.RemoveAll(transaction => transaction.Amount == 0 && transaction.CorrespondingAmount == 0);
             foreach (var transaction in transactions)
             {
                 commonParents.TryGetValue(GetLookupKeyForEliminationCompanyMapping(transaction.Company.Name, transaction.PartnerCompany.Name), out var parents);

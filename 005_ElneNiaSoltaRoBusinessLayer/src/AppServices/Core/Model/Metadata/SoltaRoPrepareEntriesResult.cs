@@ -86,21 +86,21 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata
         {
             // Obtain the dimension names for the header and the line properties
             var precision = GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
-            // Header-only dimensions come first, then header-and-line dimensions, each group
+            // Session and header dimensions come first, then header-and-line dimensions, each group
             // sorted by DisplayOrder. Header-and-line dimensions are therefore expected in
             // HeaderSelections, not in LineSelections.
             var headerDimensionNames = cubeConfig.Dimensions.Where(
-                    dimension => dimension.JEType == DimensionJournalEntryType.Header).OrderBy(
+                    dimension => dimension.JEType is DimensionJournalEntryType.Session or DimensionJournalEntryType.Header).OrderBy(
                     dimension => dimension.DisplayOrder).Select(
                     dimension => dimension.Name).ToList();
             headerDimensionNames.AddRange(cubeConfig.Dimensions.Where(
                     dimension => dimension.JEType == DimensionJournalEntryType.HeaderAndLine).OrderBy(
                     dimension => dimension.DisplayOrder).Select(
                     dimension => dimension.Name).ToList());
-            // Only LineOnly dimensions belong to a line. Every line must supply exactly these
+            // Only line dimensions belong to a line. Every line must supply exactly these
             // keys.
             var lineDimensionNames = cubeConfig.Dimensions
-                .Where(dimension => dimension.JEType == DimensionJournalEntryType.LineOnly)
+                .Where(dimension => dimension.JEType is DimensionJournalEntryType.Line or DimensionJournalEntryType.LineOnly)
                 .OrderBy(dimension => dimension.DisplayOrder)
                 .Select(dimension => dimension.Name).ToList();
 
