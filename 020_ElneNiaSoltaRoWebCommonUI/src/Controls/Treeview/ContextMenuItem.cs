@@ -23,6 +23,10 @@ public class ContextMenuItem
     }
 
     public string Id { get; set; }
+    /// <summary>
+    /// The name some click handlers read the entry's Id under.
+    /// </summary>
+    public string CommandName { get => Id; set => Id = value; }
     public string Text { get; set; }
     public string Icon { get; set; }
     public bool Separator { get; set; }

@@ -152,8 +152,8 @@ public class ActivityHistoryDiagnosticsView : ComponentBase
                     }
                     else
                     {
-                        FileEntries = JobExecutionDatabase.GetFileEntries(SelectedJobLogNavigationItem.Path, includeSubpaths: true);
-                        RuntimeJobLogLogEntries = JobExecutionDatabase.GetMessageEntries(SelectedJobLogNavigationItem.Path, includeSubpaths: true);
+                        FileEntries = JobExecutionDatabase.GetFileEntries(SelectedJobLogNavigationItem.Path, includeDescendants: true);
+                        RuntimeJobLogLogEntries = JobExecutionDatabase.GetMessageEntries(SelectedJobLogNavigationItem.Path, includeDescendants: true);
                         // Report logs are stored under "<job path>/RuntimeReports/<report>"; this
                         // keeps only the report part, one per report, for the log chooser menu.
                         // For example "Run1/RuntimeReports/Summary" gives "Summary".
