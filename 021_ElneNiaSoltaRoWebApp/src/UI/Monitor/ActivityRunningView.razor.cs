@@ -23,6 +23,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
     using Web.Common.UI.Notification;
     using BusinessLayer.AppServices.LoadBalancer;
     using WebApp.UI.Dialogs;
+    using ElneNia.Utils.Static;
 
     /// <summary>
     /// Page section that lists the jobs running now in every environment, with a detail grid of
