@@ -116,6 +116,7 @@ namespace Aspose.Cells
         }
 
         internal int IndexOf(Worksheet ws) => _sheets.IndexOf(ws);
+        internal Worksheet Append(IXLWorksheet x) { var ws = new Worksheet(_book, x); _sheets.Add(ws); return ws; }
         internal Worksheet Find(IXLWorksheet x) => _sheets.FirstOrDefault(s => s.X == x);
         internal void Move(Worksheet ws, int index) { _sheets.Remove(ws); _sheets.Insert(index, ws); ws.X.Position = index + 1; }
 
@@ -166,6 +167,9 @@ namespace Aspose.Cells
         {
             get => Workbook.Worksheets.IndexOf(this);
         }
+
+        /// <summary>Moves the sheet to the given 0-based position in the workbook.</summary>
+        public void MoveTo(int index) => Workbook.Worksheets.Move(this, Math.Max(0, Math.Min(Workbook.Worksheets.Count - 1, index)));
 
         public bool IsVisible
         {
