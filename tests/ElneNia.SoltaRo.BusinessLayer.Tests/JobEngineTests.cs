@@ -1,4 +1,31 @@
+using Aspose.Cells;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Plugin.Native.Distribution.TestMode;
+using ElneNia.SoltaRo.Plugin.Native.Plugin;
+using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
@@ -12,5 +39,132 @@ public class JobEngineTests
 
         Assert.Equal("Sales North 2025", replacer.TokenizeText("Sales %param_Region% %param:Year%"));
         Assert.Equal("Sales ", replacer.TokenizeText("Sales %param_Unknown%"));
+    }
+
+    private class Workspace : IWorkspaceLocator
+    {
+        public string GetWorkspaceId() => "ws1";
+    }
+
+    /// <summary>
+    /// The engine as the runner host joins it: the native plugin, a network folder holding the
+    /// report and the test-mode distributor writing into another folder.
+    /// </summary>
+    private class Engine
+    {
+        public readonly string ReportFolder = TempFolder.Create();
+        public readonly string DeliveryFolder = TempFolder.Create();
+        public readonly JobExecutor Executor;
+        public readonly SourceFileDescriptor Report;
+        private readonly GlobalTransientStorageProvider _transient;
+
+        public Engine()
+        {
+            KnownTypesBinder.Initialize(NullLogger.Instance);
+            PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+            var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+            var audit = new NullAuditService();
+            var distributors = new DistributorRepositoryService(storage, audit);
+            distributors.SetDistributorSettings(new TestDistributorSettings());
+            var services = new ServiceCollection()
+                .AddSingleton<IWorkspaceLocator>(new Workspace())
+                .AddSingleton<IRepositoryStorageService>(storage)
+                .AddSingleton<IAuditService>(audit)
+                .AddSingleton<IDistributorRepositoryService>(distributors)
+                .BuildServiceProvider();
+            var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
+            var reports = new SourceReportRepositoryService(new Workspace(), storage, audit);
+            var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = ReportFolder };
+            reports.SetSourceReportProviderSettings(network);
+
+            var book = new Workbook();
+            book.Worksheets[0].Name = "Sales";
+            book.Worksheets[0].Cells["B1"].Formula = "=\"Region \"&A1";
+            book.Worksheets[0].Cells["B2"].Formula = "=6*7";
+            book.Save(Path.Combine(ReportFolder, "Sales.xlsx"));
+            Report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
+
+            _transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+            Executor = new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), _transient, NullLogger.Instance);
+        }
+
+        /// <summary>
+        /// One runtime job over the report's one sheet with the Region parameter in A1.
+        /// </summary>
+        public RuntimeJobV5 CreateJob(JobStepOutputFileType outputType, string region)
+        {
+            var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5>(), new())
+            {
+                Name = "Sales",
+                OutputFileName = "Sales " + region,
+                OutputFileType = outputType,
+                JobPath = "Jobs",
+                JobMetadata = new SerializableMetadataModel(),
+                Variables = new(),
+                CollateParameterNames = new(),
+                DestinationTypes = new List<string> { TestDistributor.DistributorID },
+            };
+            job.SetDistributorMetadata(new List<SavePropertyStorageBag>
+            {
+                new() { Id = TestDistributor.DistributorID, Settings = new() { ["OutputFilePath"] = DeliveryFolder, ["TestFolderName"] = "out" } }
+            });
+            var parameter = new RuntimeReportParameterV5 { Name = "Region", WorksheetLocation = "A1", Value = region, Display = region };
+            var sheet = new RuntimeWorksheetV5(new List<RuntimeReportParameterV5> { parameter }, 0)
+            {
+                SourceSheetName = "Sales", Included = true, WorksheetMetadata = new SerializableMetadataModel()
+            };
+            job.Reports.Add(new RuntimeReportV5("Sales", new List<RuntimeWorksheetV5> { sheet }) { Name = "Sales", ReportFile = Report });
+            return job;
+        }
+
+        /// <summary>
+        /// Runs the jobs in a new job database and returns it, committed and readable.
+        /// </summary>
+        public async Task<IJobExecutionDatabase> Run(params RuntimeJobV5[] jobs)
+        {
+            var configuration = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive) { RuntimeJobs = jobs.ToList() };
+            configuration.SetUniqueName();
+            var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), _transient.GetTemporaryFolder(), NullLogger.Instance);
+            database.BeginLogConsumer();
+            var state = new LiveJobInfoState(configuration.ExecutionId, configuration.Name, "test");
+            state.SetRunning(configuration.GetStatusModels());
+            await Executor.ExecuteRuntimeJob(configuration, state, database, database.GetLogger(), 2);
+            state.SetComplete();
+            await database.EndLogConsumer();
+            return database;
+        }
+    }
+
+    [Fact]
+    public async Task RuntimeJob_WritesItsParameter_CalculatesTheReport_AndDeliversTheWorkbook()
+    {
+        var engine = new Engine();
+        using var database = await engine.Run(engine.CreateJob(JobStepOutputFileType.Excel, "North"));
+
+        var history = Assert.Single(database.GetRuntimeJobHistory());
+        Assert.True(history.JobResult.Success, string.Join(Environment.NewLine, history.JobResult.Exceptions));
+        Assert.Equal("Sales North.xlsx", Assert.Single(history.JobResult.OutputFiles));
+        var output = new Workbook(database.GetRuntimeJobOutputFile(history.EntryBasePath, "Sales North.xlsx").SourceStream);
+        Assert.Equal("Region North", output.Worksheets["Sales"].Cells["B1"].StringValue);
+        Assert.Equal("42", output.Worksheets["Sales"].Cells["B2"].StringValue);
+        Assert.True(File.Exists(Path.Combine(engine.DeliveryFolder, "out", "Sales North.xlsx")));
+        Assert.True(database.GetJobInfo().Success);
+    }
+
+    [Fact]
+    public async Task PdfJob_WritesAPdfPerBurstValue_AndZipsThemWhenAsked()
+    {
+        var engine = new Engine();
+        var north = engine.CreateJob(JobStepOutputFileType.PDF, "North");
+        var south = engine.CreateJob(JobStepOutputFileType.PDF, "South");
+        south.BurstSetEntryIndex = 1;
+        south.JobMetadata.GetMetadata<JobFileDistributionMetadata>().ZipOutput = true;
+        using var database = await engine.Run(north, south);
+
+        var outputs = database.GetRuntimeJobHistory().SelectMany(x => x.JobResult.OutputFiles).OrderBy(x => x).ToList();
+        Assert.Equal(new[] { "Sales North.pdf", "Sales South.zip" }, outputs);
+        var pdf = database.GetRuntimeJobHistory().Single(x => x.JobResult.OutputFiles.Contains("Sales North.pdf"));
+        using var pdfStream = database.GetRuntimeJobOutputFile(pdf.EntryBasePath, "Sales North.pdf").SourceStream;
+        Assert.StartsWith("%PDF", new StreamReader(pdfStream).ReadLine());
     }
 }

@@ -46,13 +46,13 @@ public partial class JobExecutor
     private readonly ISourceReportService _sourceReportService;
     private readonly ISourceReportRepositoryService _sourceReportRepositoryService;
     private readonly INotificationService _notificationService;
-    private readonly ITransientStorageProvider _transientStorageProvider;
+    private readonly IGlobalTransientStorageProvider _transientStorageProvider;
     private readonly ILogger _logger;
     private CancellationToken _cancellationToken;
 
     public JobExecutor(IPluginServiceProviderHostRw pluginServiceProviderHost, ISourceReportService sourceReportService,
         ISourceReportRepositoryService sourceReportRepositoryService, INotificationService notificationService,
-        ITransientStorageProvider transientStorageProvider, ILogger logger)
+        IGlobalTransientStorageProvider transientStorageProvider, ILogger logger)
     {
         _pluginServiceProviderHost = pluginServiceProviderHost;
         _sourceReportService = sourceReportService;
