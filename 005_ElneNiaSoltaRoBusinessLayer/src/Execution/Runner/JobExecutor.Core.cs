@@ -102,7 +102,7 @@ public partial class JobExecutor
         // The held jobs are read back from this run's database; the configuration only names them.
         var storedJobs = jobDatabase.GetRuntimeJobHistory();
         var heldPaths = (jobConfiguration.HistoryJobs ?? new List<RuntimeJobHistory>()).Select(x => x.EntryBasePath).ToList();
-        var streamFactory = new StreamFactory();
+        using var streamFactory = new StreamFactory();
         using var tempFileService = new TempFileService(_transientStorageProvider);
 
         foreach (var history in storedJobs.Where(x => heldPaths.Contains(x.EntryBasePath)))
@@ -166,7 +166,7 @@ public partial class JobExecutor
         var errors = new List<Exception>();
         var outputFileNames = new List<string>();
         var outline = new List<BookmarkOutline>();
-        var streamFactory = new StreamFactory();
+        using var streamFactory = new StreamFactory();
         using var tempFileService = new TempFileService(_transientStorageProvider);
 
         status.Begin();
