@@ -119,7 +119,7 @@ public class DataCollectionService : IDataCollectionService
 
 		var inputFile = new InputFile(fileName);
 
-		var xlBook = new XlBook(fileStream.LoadFromStream(), _settingsService);
+		var xlBook = new XlBook(AsposeUtils.LoadFromStream(fileStream), _settingsService);
 		var data = xlBook.GetInputCells();
 
 		inputForm.FormFields = xlBook.FormFieldsMap;

@@ -57,7 +57,7 @@ public class InputForm
     public bool IsNotStarted => BelongsToContributor && CurrentFrame.CellValues.IsNullOrEmpty();
     public DateTime? LastUpdated => GetLastNonSystemFrame()?.LastUpdated;
 
-    public DataFrameItems GetDataFrameItems(int? frameLimit, bool showSystemRefreshFrames, bool groupSystemRefreshFrames, bool includeWorkInProgress = false)
+    public DataFrameItems GetDataFrameItems(int? frameLimit = null, bool showSystemRefreshFrames = false, bool groupSystemRefreshFrames = false, bool includeWorkInProgress = false)
     {
         // Frames are cloned so that setting OriginalIndex below never touches the stored history.
         var allDataFrames = DataFrames.Select(x => x.Clone()).ToList();
