@@ -6,6 +6,13 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
@@ -13,33 +20,48 @@ namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 public class DataCollectionTests
 {
     [Fact]
-    public void FormWorkflow_SubmitApproveRejectResubmitRecall()
+    public void FormWorkflow_SubmitApproveRejectResubmitRecallAndLock_IsStoredWithTheProject()
     {
-        var values = new List<TupleValue> { new() { CellName = "B2", ModifiedValue = "10" } };
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var repository = new DataCollectionRepositoryService(new OnPremStaticWorkspaceLocator("ws1"), storage, null, new NullAuditService(), new NullCustomerEventService());
+        repository.SetProject(new Project { Id = "p1", ProjectStatus = ProjectStatusTypeEnum.Running });
         var first = new InputForm("a.xlsx", "c1");
         var second = new InputForm("b.xlsx", "c2");
-        Assert.True(first.IsNotStarted);
+        repository.SetInputForm("p1", first, true);
+        repository.SetInputForm("p1", second, true);
+        // Each step reads the stored form, changes it and stores it again, as the service does.
+        InputForm Step(InputForm form, Action<InputForm> change)
+        {
+            var stored = repository.GetInputForm("p1", form.Id);
+            change(stored);
+            repository.SetInputForm("p1", stored, true);
+            return repository.GetInputForm("p1", form.Id);
+        }
 
-        first.SaveContributorModifications(values, new(), "c1");
-        first.ContributorSubmitChanges("done", "c1");
-        second.ContributorSubmitChanges("done", "c2");
-        Assert.True(first.IsSubmitted && first.BelongsToApprover);
-        Assert.Throws<Exception>(() => first.ContributorSubmitChanges("again", "c1"));
+        Assert.Equal(ProjectStatusTypeEnum.Running, repository.GetProject("p1").ProjectStatus);
+        Assert.True(repository.GetInputForm("p1", first.Id).IsNotStarted);
+        Step(first, f => f.SaveContributorModifications(new() { new() { CellName = "B2", ModifiedValue = "10" } }, new(), "c1"));
+        Assert.True(Step(first, f => f.ContributorSubmitChanges("done", "c1")).IsSubmitted);
+        Step(second, f => f.ContributorSubmitChanges("done", "c2"));
+        Assert.Throws<Exception>(() => Step(first, f => f.ContributorSubmitChanges("again", "c1")));
 
-        first.Approve("ok", "owner");
-        second.Reject("fix it", "owner");
-        Assert.True(first.IsApproved);
-        Assert.True(second.IsRejected && second.BelongsToContributor);
+        Assert.True(Step(first, f => f.Approve("ok", "owner")).IsApproved);
+        var rejected = Step(second, f => f.Reject("fix it", "owner"));
+        Assert.True(rejected.IsRejected && rejected.BelongsToContributor);
+        Assert.True(Step(second, f => f.ContributorSubmitChanges("fixed", "c2")).IsSubmitted);
+        var recalled = Step(second, f => f.RecallSubmittedFrame());
+        Assert.True(recalled.BelongsToContributor && recalled.IsRejected);
+        var reopened = Step(first, f => f.RecallApprovedFrame());
+        Assert.True(reopened.BelongsToApprover && reopened.IsSubmitted);
+        Step(first, f => f.SaveApproverModifications(new() { new() { CellName = "B2", Comment = "why?" } }, "owner"));
+        Assert.Throws<Exception>(() => Step(first, f => f.RecallSubmittedFrame()));
+        Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, repository.GetInputForms("p1").Select(x => x.FormName));
 
-        second.ContributorSubmitChanges("fixed", "c2");
-        Assert.True(second.IsSubmitted);
-        second.RecallSubmittedFrame();
-        Assert.True(second.BelongsToContributor && second.IsRejected);
-
-        first.RecallApprovedFrame();
-        Assert.True(first.BelongsToApprover && first.IsSubmitted);
-        first.SaveApproverModifications(new() { new() { CellName = "B2", Comment = "why?" } }, "owner");
-        Assert.Throws<Exception>(() => first.RecallSubmittedFrame());
+        // A form is locked once at a time, until the lock is released.
+        Assert.True(repository.TryCreateLock("p1", first.Id));
+        Assert.False(repository.TryCreateLock("p1", first.Id));
+        repository.ReleaseLock("p1", first.Id);
+        Assert.True(repository.TryCreateLock("p1", first.Id));
     }
 
     [Fact]
@@ -75,15 +97,27 @@ public class DataCollectionTests
     }
 
     [Fact]
-    public void WebHookTrigger_RightNameRunsWrongNameIsRefused()
+    public void WebHook_QueuedByTheService_RightActionNameRunsWrongNameIsRefused()
     {
+        var queue = new QueueRecorder();
+        var service = new WebHookTriggerService(queue);
         var trigger = new WebHookTrigger(new WebHookTriggerSaveModel { ActionName = "refresh-key" });
         var parameters = new Dictionary<string, string> { ["period"] = "Jan" };
 
-        var context = trigger.CheckTrigger("p1", new WebHookTriggerStateInfo("p1", "refresh-key", parameters), new MemoryTriggerStorage(), NullLogger.Instance);
+        service.RunWebHook("p1", "refresh-key", parameters);
+        service.RunWebHook("p1", "wrong-key", parameters);
+        var context = trigger.CheckTrigger("p1", queue.States[0], new MemoryTriggerStorage(), NullLogger.Instance);
         parameters["period"] = "Feb";
         Assert.Equal("Jan", Assert.IsType<WebHookTriggerContextInfo>(context).Parameters["period"]);
-        Assert.Null(trigger.CheckTrigger("p1", new WebHookTriggerStateInfo("p1", "wrong-key", parameters), new MemoryTriggerStorage(), NullLogger.Instance));
+        Assert.Null(trigger.CheckTrigger("p1", queue.States[1], new MemoryTriggerStorage(), NullLogger.Instance));
+        Assert.Null(trigger.CheckTrigger("p2", queue.States[0], new MemoryTriggerStorage(), NullLogger.Instance));
+    }
+
+    private class QueueRecorder : ITriggerRoutingService
+    {
+        public List<ITriggerStateInfo> States { get; } = new();
+        public void Trigger(ITriggerStateInfo stateInfo) => States.Add(stateInfo);
+        public Task RunQueue(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     private class MemoryTriggerStorage : ITriggerStorageService
