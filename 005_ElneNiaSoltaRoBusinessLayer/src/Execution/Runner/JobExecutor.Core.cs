@@ -46,13 +46,13 @@ public partial class JobExecutor
     private readonly ISourceReportService _sourceReportService;
     private readonly ISourceReportRepositoryService _sourceReportRepositoryService;
     private readonly INotificationService _notificationService;
-    private readonly ITransientStorageProvider _transientStorageProvider;
+    private readonly IGlobalTransientStorageProvider _transientStorageProvider;
     private readonly ILogger _logger;
     private CancellationToken _cancellationToken;
 
     public JobExecutor(IPluginServiceProviderHostRw pluginServiceProviderHost, ISourceReportService sourceReportService,
         ISourceReportRepositoryService sourceReportRepositoryService, INotificationService notificationService,
-        ITransientStorageProvider transientStorageProvider, ILogger logger)
+        IGlobalTransientStorageProvider transientStorageProvider, ILogger logger)
     {
         _pluginServiceProviderHost = pluginServiceProviderHost;
         _sourceReportService = sourceReportService;
@@ -102,7 +102,7 @@ public partial class JobExecutor
         // The held jobs are read back from this run's database; the configuration only names them.
         var storedJobs = jobDatabase.GetRuntimeJobHistory();
         var heldPaths = (jobConfiguration.HistoryJobs ?? new List<RuntimeJobHistory>()).Select(x => x.EntryBasePath).ToList();
-        var streamFactory = new StreamFactory();
+        using var streamFactory = new StreamFactory();
         using var tempFileService = new TempFileService(_transientStorageProvider);
 
         foreach (var history in storedJobs.Where(x => heldPaths.Contains(x.EntryBasePath)))
@@ -166,7 +166,7 @@ public partial class JobExecutor
         var errors = new List<Exception>();
         var outputFileNames = new List<string>();
         var outline = new List<BookmarkOutline>();
-        var streamFactory = new StreamFactory();
+        using var streamFactory = new StreamFactory();
         using var tempFileService = new TempFileService(_transientStorageProvider);
 
         status.Begin();
