@@ -2,6 +2,33 @@ using System.Data;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer;
 using ElneNia.SoltaRo.Framework.Data.Journals;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Elements;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Filters;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
+using ElneNia.SoltaRo.Framework.Data.Data;
+using ElneNia.SoltaRo.Framework.Data.Interco;
+using ElneNia.SoltaRo.Framework.Data.Security;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
+using NSubstitute;
+using TM1Server;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -48,5 +75,214 @@ public class JournalTests
             new() { FilterType = JournalEntryFilterType.EntryNumberList, FilterParameter1 = "JE/1" }
         }, null, null, 100);
         Assert.Throws<InvalidJournalFilterException>(() => bad.WhereClauseItems);
+    }
+}
+
+/// <summary>
+/// The journals service as the web app calls it, against the TM1 stand-in holding a journal cube
+/// (GL: Period by session, Company, Partner and Account by line). The journals database is
+/// SQL Server, which can't be had here: entries are kept by an in-memory wrapper.
+/// </summary>
+public class JournalServiceTests : IAsyncLifetime
+{
+    private const string Model = """
+    {
+      "users": [ { "name": "admin", "password": "apple", "groups": [ "ADMIN" ] } ],
+      "dimensions": [
+        { "name": "Period", "elements": [ { "name": "Jan" }, { "name": "Feb" } ],
+          "attributes": [ { "name": "JECode" } ], "attributeValues": { "Jan": { "JECode": "2601" } }, "subsets": [ { "name": "JE", "elements": [ "Jan", "Feb" ] } ] },
+        { "name": "Company", "elements": [ { "name": "Group", "type": "Consolidated" }, { "name": "C1" }, { "name": "C2" }, { "name": "Elim" } ],
+          "edges": [ { "parent": "Group", "child": "C1" }, { "parent": "Group", "child": "C2" }, { "parent": "Group", "child": "Elim" } ],
+          "attributes": [ { "name": "ElimCompany" } ], "attributeValues": { "Group": { "ElimCompany": "Elim" } },
+          "subsets": [ { "name": "JE", "elements": [ "C1", "C2", "Elim" ] } ] },
+        { "name": "Partner", "elements": [ { "name": "C1" }, { "name": "C2" }, { "name": "None" } ], "subsets": [ { "name": "JE", "elements": [ "C1", "C2", "None" ] } ] },
+        { "name": "Account", "elements": [ { "name": "Cash" }, { "name": "Sales" }, { "name": "ICRec" }, { "name": "ICPay" }, { "name": "Diff" } ],
+          "attributes": [ { "name": "AccountType" }, { "name": "IsIC" }, { "name": "CheckAgree" }, { "name": "Corresponding" }, { "name": "OutOfBalance" } ],
+          "attributeValues": { "Cash": { "AccountType": "1" }, "Sales": { "AccountType": "-1" }, "ICPay": { "AccountType": "-1" }, "Diff": { "AccountType": "1" },
+                               "ICRec": { "AccountType": "1", "IsIC": "Y", "CheckAgree": "Y", "Corresponding": "ICPay", "OutOfBalance": "Diff" } },
+          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] }
+      ],
+      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account" ] } ],
+      "cells": [
+        { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
+        { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
+        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": -90 }
+      ]
+    }
+    """;
+
+    private Tm1StandIn _standIn;
+    private SoltaRoDataService _service;
+    private readonly Journals _journals = new();
+    private readonly List<SessionElement> _session = [new SessionElement { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }];
+
+    public async Task InitializeAsync()
+    {
+        if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
+        var modelPath = Path.Combine(TempFolder.Create(), "model.json");
+        File.WriteAllText(modelPath, Model);
+        _standIn = await Tm1StandIn.StartAsync(modelPath, 0);
+
+        var connection = new TM1StoredImpersonatingConnection
+        {
+            Id = "pa", FriendlyName = SoltaRoDataService.PAConnectionId, System = "Planning", Enabled = true,
+            Address = "127.0.0.1", Port = _standIn.Port, Username = "admin", Password = "apple"
+        };
+        var datasources = Substitute.For<IDatasourceRepositoryService>();
+        datasources.HasConnections<TM1StoredImpersonatingConnection>().Returns(true);
+        datasources.GetConnections<TM1StoredImpersonatingConnection>(true).Returns([connection]);
+
+        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }] };
+        var order = 0;
+        foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
+                     ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line) })
+        {
+            var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
+            dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
+            cube.Dimensions.Add(dimension);
+        }
+        cube.Metadata.SetMetadata(new AccountDimensionMetadata
+        {
+            DimensionName = "Account", AccountTypeAttribute = "AccountType", IsICAccountAttribute = "IsIC", CheckAgreeAttribute = "CheckAgree",
+            CorrespondingAccountAttribute = "Corresponding", OutOfBalanceAccountAttribute = "OutOfBalance"
+        });
+        cube.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" });
+        cube.Metadata.SetMetadata(new OtherCompanyDimensionMetadata { DimensionName = "Partner" });
+        cube.Metadata.SetMetadata(new CubeICElimsMetadata { Tolerance1 = 20 });
+        var allRoles = new UserAppRoles { JECanSave = true, JECanApprove = true, JECanPost = true, JECanUnpost = true, JECanDelete = true };
+        cube.Metadata.SetMetadata(new UserRolesMetadata { AppRoles = { ["admin"] = allRoles } });
+        var database = Substitute.For<IDatabaseRepositoryService>();
+        database.GetCubes().Returns(_ => [cube]);
+
+        var authentication = Substitute.For<IAuthenticationRepositoryService>();
+        authentication.GetPermissionSets().Returns([new PermissionSet { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" }]);
+        var userSession = Substitute.For<IUserSession>();
+        userSession.UserName.Returns("admin");
+
+        _service = new SoltaRoDataService(datasources, database, authentication, NullHarLoggingFactory.Instance,
+            Substitute.For<IRelationalServerService>(), _journals,
+            new TM1ServerService(NullHarLoggingFactory.Instance, NullLogger<IOLAPServerService>.Instance), userSession);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _service.Dispose();
+        await _standIn.DisposeAsync();
+    }
+
+    private async Task<JournalEntryDto> SaveNewEntry(string description, double amount)
+    {
+        var entry = await _service.GetNewEntry("GL", _session);
+        entry.Descriptor.Description = description;
+        entry.Lines =
+        [
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, DebitAmount = amount },
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales" }, CreditAmount = amount }
+        ];
+        return await _service.SaveEntry("GL", entry);
+    }
+
+    private async Task Update(string entryNumber, JournalEntryAction action)
+    {
+        var result = Assert.Single(await _service.UpdateEntries("GL", new JournalEntriesUpdateRequestDto
+        {
+            SessionElements = new() { ["Period"] = "Jan" },
+            EntryActions = new() { [entryNumber] = action }
+        }));
+        Assert.True(result.UpdateResult, result.UpdateErrorMessage);
+    }
+
+    private async Task<double> Cash()
+    {
+        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, ReferenceId = "cash" };
+        return Assert.Single(await _service.GetCubeValues("GL", [cell])).NumericValue;
+    }
+
+    [Fact]
+    public async Task SavedEntry_IsListed_AndPostingWritesItsLinesToTheCube_UnpostTakesThemBack()
+    {
+        var saved = await SaveNewEntry("Accrual", 40);
+        Assert.Equal(JournalEntryStatus.Saved, saved.Descriptor.Status);
+        Assert.Matches("^2601/[0-9]{4}$", saved.Descriptor.EntryNumber);
+
+        var listed = await _service.GetJournalDescriptors("GL", [], new JournalEntrySortOption { SortType = JournalEntrySortType.EntryDateSort });
+        Assert.Equal(saved.Descriptor.EntryNumber, Assert.Single(listed).EntryNumber);
+        var read = await _service.GetEntry("GL", saved.Descriptor.EntryNumber);
+        Assert.Equal(500, read.Lines[0].PreAdjAmount);
+
+        await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Post);
+        Assert.Equal(540, await Cash());
+        Assert.Equal(JournalEntryStatus.Posted, (await _service.GetEntry("GL", saved.Descriptor.EntryNumber)).Descriptor.Status);
+
+        await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Unpost);
+        Assert.Equal(500, await Cash());
+    }
+
+    [Fact]
+    public async Task DeletedEntry_LeavesTheList_AndAnEntryWithoutDescriptionIsRefused()
+    {
+        var saved = await SaveNewEntry("To delete", 10);
+        await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Delete);
+        Assert.Empty(_journals.GetEntries("GL", [], null));
+        Assert.Equal(500, await Cash());
+
+        await Assert.ThrowsAnyAsync<Exception>(() => SaveNewEntry("", 10));
+    }
+
+    [Fact]
+    public async Task IntercoBalances_PairBothSides_AtTheEliminationCompany()
+    {
+        var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
+        Assert.Equal(("C1", "C2", "Elim"), (balance.Company.Name, balance.PartnerCompany.Name, balance.EliminationCompany.Name));
+        Assert.Equal((100, -90), (balance.Amount, balance.CorrespondingAmount));
+        Assert.Equal(-10, balance.OffsetAmount);
+        Assert.True(balance.IsValid && balance.IsWithinTolerance && balance.CheckAgree);
+    }
+
+    /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>
+    private class Journals : IRelationalMetadataWrapper
+    {
+        private readonly Dictionary<string, string> _entries = new();
+        private readonly List<string> _users = new();
+
+        private static JournalEntryDto Copy(string json) => JsonConvert.DeserializeObject<JournalEntryDto>(json);
+
+        public List<JournalEntryDto> GetEntries(string cubeName, List<JournalEntryFilterDto> entryFilters, JournalEntrySortOption sortOptions)
+        {
+            var numbers = entryFilters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumberList)
+                .SelectMany(f => JsonConvert.DeserializeObject<List<string>>(f.FilterParameter1))
+                .Concat(entryFilters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumber).Select(f => f.FilterParameter1)).ToList();
+            return _entries.Where(e => numbers.Count == 0 || numbers.Contains(e.Key)).Select(e => Copy(e.Value)).ToList();
+        }
+
+        public List<JournalEntryDescriptorDto> GetEntryDescriptors(string cubeName, List<JournalEntryFilterDto> entryFilters, JournalEntrySortOption sortOptions, List<int> batchIDs, bool limitToMaxDisplaySetting = true) =>
+            GetEntries(cubeName, entryFilters, sortOptions).Select(e => e.Descriptor).ToList();
+
+        public bool EntryExists(string cubeName, string entryNumber) => _entries.ContainsKey(entryNumber);
+        public void DeleteEntry(string cubeName, string entryNumber, string userName) => _entries.Remove(entryNumber);
+        public void PutEntry(string cubeName, JournalEntryDto entryToSave, string userName) => _entries[entryToSave.Descriptor.EntryNumber] = JsonConvert.SerializeObject(entryToSave);
+        public void AddSoltaRoUser(SoltaRoUserDto newUser) => _users.Add(newUser.SoltaRoUserName);
+        public bool SoltaRoUserExists(string userId) => _users.Contains(userId);
+        public int MaxJournalEntryItemsToReturn => 100;
+        public bool Connected => true;
+
+        public List<string> GetAllSoltaRoCubeNames() => throw new NotSupportedException();
+        public void PutSoltaRoCube(CubeModel cube) => throw new NotSupportedException();
+        public void ExecuteMetadataActionsOnRDBServer(List<RelationalServerMetadataAction> actionList) => throw new NotSupportedException();
+        public List<string> GetSoltaRoCubeGroupNames(string cubeName) => throw new NotSupportedException();
+        public List<string> GetSoltaRoCubeDimensionFilterItems(string cubeName, string dimensionName) => throw new NotSupportedException();
+        public List<JournalEntryDescriptorDto> GetEntryDescriptorsForICBatches(string cubeName, List<int> batchIDs) => throw new NotSupportedException();
+        public List<IntercoConsolidationNodeDto> GetIntercompanyConsolidationNodes(string cubeName) => throw new NotSupportedException();
+        public bool CheckIntercoConsolidationNodeExists(string cubeName, string consolidationTopMember) => throw new NotSupportedException();
+        public void DeleteIntercoConsolidationNode(string cubeName, string consolidationTopMember) => throw new NotSupportedException();
+        public void UpdateIntercoConsolidationNode(string cubeName, string originalConsolidationTopMember, string consolidationTopMember, string consolidationFriendlyName) => throw new NotSupportedException();
+        public int AddIntercompanyBatch(string cubeName, string consolidationTopMember, string groupName, string userName, string description, Dictionary<string, SoltaRoMemberDto> sessionElements) => throw new NotSupportedException();
+        public List<int> GetIntercoBatchIDsFromSessionElements(string cubeName, string consolidationTopMember, Dictionary<string, SoltaRoMemberDto> sessionElements) => throw new NotSupportedException();
+        public void DeleteIntercompanyBatches(List<int> intercoBatchIDs) => throw new NotSupportedException();
+        public void UpdateOrAddEntryGroup(string cubeName, string groupName) => throw new NotSupportedException();
+        public void DeleteEntryGroup(string cubeName, string groupName) => throw new NotSupportedException();
+        public SoltaRoUserDto GetSoltaRoUser(string userId) => throw new NotSupportedException();
+        public void UpdateSoltaRoUser(SoltaRoUserDto existingUser) => throw new NotSupportedException();
+        public List<SoltaRoUserDto> GetAllSoltaRoUsers() => throw new NotSupportedException();
     }
 }
