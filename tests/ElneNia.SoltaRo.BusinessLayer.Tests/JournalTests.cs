@@ -230,13 +230,19 @@ public class JournalServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task IntercoBalances_PairBothSides_AtTheEliminationCompany()
+    public async Task IntercoBalances_PairBothSides_AndTheirEliminationEntryBalancesAtTheEliminationCompany()
     {
         var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
         Assert.Equal(("C1", "C2", "Elim"), (balance.Company.Name, balance.PartnerCompany.Name, balance.EliminationCompany.Name));
         Assert.Equal((100, -90), (balance.Amount, balance.CorrespondingAmount));
         Assert.Equal(-10, balance.OffsetAmount);
         Assert.True(balance.IsValid && balance.IsWithinTolerance && balance.CheckAgree);
+
+        var created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
+        Assert.True(created.CreateResult, created.CreateErrorMessage);
+        var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
+        Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
+        Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
     }
 
     /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>
