@@ -426,7 +426,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                         // has been built.
                         newJobStep.Worksheets = newJobStep.Reports.SelectMany(x => x.Worksheets).Select(x => x.Id).ToList();
 
-                        _databaseRepositoryService.SetJob(JobTypeEnum.Single, newJobStep);
+                        _databaseRepositoryService.SetJob(JobTypeEnum.Job, newJobStep);
                     }
                 }
             });

@@ -36,7 +36,7 @@ public class RestoreTests
         var restoredContacts = contacts.GetContacts();
         Assert.Equal(["Ann", "Bob"], restoredContacts.Select(x => x.Name).Order());
         // A job of one step has no folder and its step takes the job's name.
-        var job = Assert.IsType<SaveJobModelRw>(Assert.Single(jobs.GetJobs(JobTypeEnum.Single)));
+        var job = Assert.IsType<SaveJobModelRw>(Assert.Single(jobs.GetJobs(JobTypeEnum.Job)));
         Assert.Equal("Monthly", job.Name);
         Assert.DoesNotContain("%", job.OutputFileName);
         var subject = job.DistributorMetadata.Single(x => x.Id == EmailDistributor.DistributorID).Settings["EmailSubject"];
