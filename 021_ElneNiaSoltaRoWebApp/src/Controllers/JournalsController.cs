@@ -9,7 +9,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Filters;
 using ElneNia.SoltaRo.Framework.Data.Journals;
-using ElneNia.Utils.Static.Html;
 
 namespace ElneNia.SoltaRo.WebApp.Controllers
 {

@@ -98,4 +98,14 @@
     window.removeOverlayClick = function () {
         document.querySelectorAll('.k-overlay').forEach(function (o) { o.onclick = null; });
     };
+
+    // FileExporter.Save: the file's bytes come as base64 and leave as a download named fileName.
+    window.saveAsFile = function (fileName, base64, mimeType) {
+        var link = document.createElement('a');
+        link.download = fileName;
+        link.href = 'data:' + (mimeType || 'application/octet-stream') + ';base64,' + base64;
+        document.body.appendChild(link);
+        link.click();
+        document.body.removeChild(link);
+    };
 })();

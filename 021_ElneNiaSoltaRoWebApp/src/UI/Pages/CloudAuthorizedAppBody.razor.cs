@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Data;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Common.Data;
 using ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession;
 using ElneNia.SoltaRo.WebApp.UI.Administration;
 using ElneNia.SoltaRo.WebApp.UI.Monitor;

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud.Commands;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.LocalAPI;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Security;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
@@ -10,6 +9,8 @@ using ElneNia.SoltaRo.Framework.Data.Configuration;
 using ElneNia.Utils.Static.General;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types;
+using ElneNia.Toolkit.Utils;
+using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
 using ElneNia.SoltaRo.WebApp;
 using ElneNia.SoltaRo.WebApp.Controllers;
 

@@ -2,10 +2,8 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Security;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.Framework.Data.Data;
-using ElneNia.Utils.Static.Html;
 using ElneNia.SoltaRo.WebApp.Controllers;
 
 namespace ElneNia.SoltaRo.AppServer.Controllers;

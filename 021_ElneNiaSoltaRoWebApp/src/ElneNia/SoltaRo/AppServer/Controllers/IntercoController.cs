@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Security;
 
 namespace ElneNia.SoltaRo.AppServer.Controllers;
 

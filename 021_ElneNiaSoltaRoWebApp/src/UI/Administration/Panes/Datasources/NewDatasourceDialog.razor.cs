@@ -20,7 +20,7 @@ public class NewDatasourceDialog : ComponentBase
     private List<PluginConnectionInfo> _datasourceList = new();
 
     [CascadingParameter]
-    private MudDialogInstance MudDialog { get; set; } = null!;
+    private IMudDialogInstance MudDialog { get; set; } = null!;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

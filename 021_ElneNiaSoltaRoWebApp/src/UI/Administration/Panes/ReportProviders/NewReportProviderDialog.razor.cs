@@ -21,7 +21,7 @@ public class NewReportProviderDialog : ComponentBase
     private List<PluginSourceReportProviderInfo> _reportProviderList = new();
 
     [CascadingParameter]
-    private MudDialogInstance MudDialog { get; set; } = null!;
+    private IMudDialogInstance MudDialog { get; set; } = null!;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -5,7 +5,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
-using ElneNia.SoltaRo.Plugin.Common.Application.Security;
 using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.Services.API;
 using ElneNia.SoltaRo.Web.Common.UI.Administration;

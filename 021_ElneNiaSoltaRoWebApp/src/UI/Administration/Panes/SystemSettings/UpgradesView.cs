@@ -114,13 +114,10 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
     using Microsoft.JSInterop;
     using MudBlazor;
     using Blazored.LocalStorage;
-    using ElneNia.SoltaRo.Web.Common.LocalStorage.Models;
     using Microsoft.AspNetCore.Connections;
     using Microsoft.Extensions.Hosting;
     using Microsoft.AspNetCore.Authorization;
-    using ElneNia.SoltaRo.WebApp.Infrastructure.Plugins.Services;
     using ElneNia.SoltaRo.Web.Common;
-    using ElneNia.SoltaRo.BusinessLayer.AppServices.ReportEngine;
     public partial class UpgradesView : ElneNia.SoltaRo.Web.Common.UI.Administration.BaseAdministrationPane
     {
         #pragma warning disable 1998

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using ElneNia.SoltaRo.BusinessLayer;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Configuration.Metadata;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
