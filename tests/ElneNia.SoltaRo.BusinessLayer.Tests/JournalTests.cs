@@ -219,7 +219,7 @@ public class JournalServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task DeletedEntry_LeavesTheList_AndAnEntryWithoutDescriptionIsRefused()
+    public async Task DeletedEntry_LeavesTheList_AndAnEntryWithoutDescriptionOrAnUnknownMemberIsRefused()
     {
         var saved = await SaveNewEntry("To delete", 10);
         await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Delete);
@@ -227,6 +227,13 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.Equal(500, await Cash());
 
         await Assert.ThrowsAnyAsync<Exception>(() => SaveNewEntry("", 10));
+
+        var members = await _service.ValidateCubeDimensionMembers("GL", new SoltaRoValidateMembersQueryDto
+        {
+            MembersToValidate = [new() { DimensionName = "Company", MemberName = "c1", ReferenceId = "a" }, new() { DimensionName = "Company", MemberName = "Nowhere", ReferenceId = "b" }],
+            ValidateAgainstSoltaRoConfig = true
+        });
+        Assert.Equal(new[] { (true, "C1"), (false, "Nowhere") }, members.Select(m => (m.IsValid, m.ValidatedMember.Name)));
     }
 
     [Fact]
