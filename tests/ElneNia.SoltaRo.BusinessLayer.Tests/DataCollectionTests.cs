@@ -13,7 +13,12 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.WebHook;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using System.Net;
+using System.Net.Sockets;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -65,16 +70,33 @@ public class DataCollectionTests
     }
 
     [Fact]
-    public void FormStatusTrigger_MatchesItsProjectAndStatusOnly()
+    public async Task FormStatusTrigger_FiresItsWebHookAction_ForItsProjectAndStatusOnly()
     {
         var trigger = new FormStatusTrigger(new FormStatusTriggerSaveModel { StatusChangeTypes = { FormStatusChangeTypeEnum.Submitted } });
         var storage = new MemoryTriggerStorage();
-
+        Assert.Null(trigger.CheckTrigger("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Approved, "c1"), storage, NullLogger.Instance));
+        Assert.Null(trigger.CheckTrigger("p2", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance));
         var context = trigger.CheckTrigger("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance);
         Assert.Equal("f1", Assert.IsType<FormStatusTriggerContextInfo>(context).InputFormId);
         Assert.Equal("c1", context.InvokeContactId);
-        Assert.Null(trigger.CheckTrigger("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Approved, "c1"), storage, NullLogger.Instance));
-        Assert.Null(trigger.CheckTrigger("p2", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance));
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var received = listener.GetContextAsync();
+        var action = new WebHookAction(new WebHookActionSaveModel { WebhookUrl = $"http://127.0.0.1:{port}/hook" });
+        var services = new ServiceCollection().AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory()).BuildServiceProvider();
+
+        var running = action.ExecuteAction(context, services, NullLogger.Instance);
+        var call = await received;
+        Assert.Equal("/hook", call.Request.Url!.AbsolutePath);
+        call.Response.OutputStream.Write("ok"u8);
+        call.Response.Close();
+        Assert.Equal("ok", Assert.IsType<WebHookActionResultInfo>(await running).ResponseData);
     }
 
     [Fact]
