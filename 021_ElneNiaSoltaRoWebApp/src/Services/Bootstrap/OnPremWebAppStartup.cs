@@ -66,6 +66,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
+using Constants = ElneNia.SoltaRo.Plugin.Common.Utils.Constants;
 using ElneNia.SoltaRo.WebApp.Services.CircuitManagement;
 using ElneNia.SoltaRo.WebApp.Services.Authentication;
 using ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession;

@@ -81,7 +81,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
                 if (now.Hour >= recycleServicetime && now.Hour < recycleServicetime + 1  // once we are in the desired hours
                     && uptimeHours > 2)  // and we have been running for more than 2 hours
                 {
-                    OnPremWebAppStartup.Restart(user:null, false, _auditService);
+                    OnPremWebAppStartup.Restart(navigationManager: null, false, _auditService);
                 }
 
             }

@@ -74,7 +74,7 @@ public class ConfigurationController : ControllerBase
             // A configured cube missing from the server is skipped with a warning rather than
             // failing the whole request, so the response may hold fewer entries than this
             // dictionary.
-            Dictionary<string, CubeModel> soltaRoCubes = _soltaRoDataService.GetSoltaRoCubes(includeAllProperties: true);
+            Dictionary<string, CubeModel> soltaRoCubes = _soltaRoDataService.GetSoltaRoCubes();
             // Capacity is the configured count, which is the upper bound on how many definitions
             // can be returned.
             List<CubeDefinitionDto> cubeDefinitions = new(soltaRoCubes.Count);
@@ -82,7 +82,7 @@ public class ConfigurationController : ControllerBase
             _logger.LogInformation("Getting cube definitions.");
             // Fetches every cube on the server, not just configured ones, so the existence check
             // below can see any configured cube that is still there.
-            List<string> planningAnalyticsCubeNames = _soltaRoDataService.GetAllOLAPCubeNames(getSoltaRoCubesOnly: false);
+            List<string> planningAnalyticsCubeNames = _soltaRoDataService.GetAllOLAPCubeNames();
 
             // We need to make sure that a SoltaRo Cube is actually an existing Cube on the OLAP Server, and if not, ignore it.
             foreach (KeyValuePair<string, CubeModel> cube in soltaRoCubes)
