@@ -7,6 +7,8 @@ using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using System.Globalization;
+using ElneNia.SoltaRo.WebApp.UI.Dialogs;
 using ElneNia.SoltaRo.WebApp.UI.Scheduling;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,9 +18,9 @@ namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 public class SchedulingViewTests
 {
     [Fact]
-    public void AddedSchedule_IsSavedWithItsJobs_AndListed()
+    public async Task AddedSchedule_IsSavedWithItsJobs_AndListed()
     {
-        using var ctx = ViewTestSupport.CreateContext();
+        await using var ctx = ViewTestSupport.CreateContext();
         var job = new NavigationModelRw(new SaveNavigationModel { Id = "job1", Name = "Monthly Pack", Type = JobTypeEnum.Job });
         ctx.Services.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
         ctx.Services.AddSingleton<ITimerTaskService>(new TimerTaskService(new ConfigurationBuilder().Build(), null));
@@ -37,5 +39,21 @@ public class SchedulingViewTests
         Assert.Equal("job1", Assert.Single(saved.ItemList));
         Assert.Empty(cut.FindAll(".schedule-editor"));
         Assert.Contains("Month end", cut.Markup);
+    }
+
+    [Fact]
+    public async Task FilterDays_AreTakenOnePerRow_AndAnInvalidRowIsFlagged()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        await using var ctx = ViewTestSupport.CreateContext();
+        var schedule = new ScheduledItem { Name = "Month end", FilterDaysMode = FilterDaysModeEnum.Exclusion };
+
+        var cut = ctx.Render<EditScheduleFilterDaysDialogView>(p => p.Add(x => x.ScheduledItem, schedule));
+        cut.Find("textarea").Change("12/25/2024\nnot a day");
+        Assert.NotEmpty(cut.FindAll("i.filter-days-invalid"));
+
+        cut.Find("textarea").Change("12/25/2024\n12/30/2024-12/31/2024");
+        Assert.Empty(cut.FindAll("i.filter-days-invalid"));
+        Assert.Equal(new[] { "12/25/2024", "12/30/2024-12/31/2024" }, schedule.FilterDays);
     }
 }
