@@ -16,6 +16,9 @@ using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.WebHook;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using Microsoft.Extensions.DependencyInjection;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Net;
 using System.Net.Sockets;
@@ -133,6 +136,24 @@ public class DataCollectionTests
         Assert.Equal("Jan", Assert.IsType<WebHookTriggerContextInfo>(context).Parameters["period"]);
         Assert.Null(trigger.CheckTrigger("p1", queue.States[1], new MemoryTriggerStorage(), NullLogger.Instance));
         Assert.Null(trigger.CheckTrigger("p2", queue.States[0], new MemoryTriggerStorage(), NullLogger.Instance));
+    }
+
+    [Fact]
+    public void ContributionAccess_StaysBehindTheServerLicence()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        using var licenseProvider = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(storage), new LicenseStorageServiceFactoryWithRepository(storage));
+        var contributionAuthentication = new ContributionAuthenticationService(new NoWorkspaces(), null, licenseProvider);
+
+        var licenseInfo = contributionAuthentication.GetContributionLicenseInfo();
+        Assert.False(licenseInfo.HasContribution);
+        Assert.Equal("A Contribution license is required.", Assert.Throws<Exception>(licenseInfo.CheckThrowAccess).Message);
+    }
+
+    private class NoWorkspaces : IWorkspaceServiceScopeProvider
+    {
+        public List<IServiceProvider> GetWorkspaceServiceProviders() => new();
+        public IServiceProvider GetWorkspaceServiceProviderById(string workspaceId) => null;
     }
 
     private class QueueRecorder : ITriggerRoutingService
