@@ -25,7 +25,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support
         private readonly IJobHistoryDatabaseRepositoryService _jobHistoryDatabaseRepositoryService;
         private readonly ILogger<ISupportService> _logger;
 
-        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IJobHistoryDatabaseRepositoryService jobHistoryDatabaseRepositoryService, ILogger<ISupportService> logger = null)
+        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IJobHistoryDatabaseRepositoryService jobHistoryDatabaseRepositoryService = null, ILogger<ISupportService> logger = null)
         {
             _licensingService = licensingService;
             _repositoryBackupService = repositoryBackupService;
