@@ -10,6 +10,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
@@ -93,14 +94,14 @@ public class JobEngineTests
         /// </summary>
         public RuntimeJobV5 CreateJob(JobStepOutputFileType outputType, string region)
         {
-            var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5>(), new())
+            var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5> { new() { Name = "Region", Values = [region], Displays = [region] } }, new())
             {
                 Name = "Sales",
-                OutputFileName = "Sales " + region,
+                OutputFileName = "Sales {region}",
                 OutputFileType = outputType,
                 JobPath = "Jobs",
                 JobMetadata = new SerializableMetadataModel(),
-                Variables = new(),
+                Variables = new() { new VariableCodeParameter { Parameter = "Region", ReplacementKey = "{region}" } },
                 CollateParameterNames = new(),
                 DestinationTypes = new List<string> { TestDistributor.DistributorID },
             };
@@ -166,5 +167,21 @@ public class JobEngineTests
         var pdf = database.GetRuntimeJobHistory().Single(x => x.JobResult.OutputFiles.Contains("Sales North.pdf"));
         using var pdfStream = database.GetRuntimeJobOutputFile(pdf.EntryBasePath, "Sales North.pdf").SourceStream;
         Assert.StartsWith("%PDF", new StreamReader(pdfStream).ReadLine());
+    }
+
+    [Fact]
+    public async Task ReportThatCannotBeLoaded_FailsItsRuntimeJob_AndTheErrorIsInTheHistory()
+    {
+        var engine = new Engine();
+        var job = engine.CreateJob(JobStepOutputFileType.Excel, "North");
+        job.Reports[0].ReportFile.FileId = "Missing.xlsx";
+        using var database = await engine.Run(job);
+
+        var result = Assert.Single(database.GetRuntimeJobHistory()).JobResult;
+        Assert.False(result.Success);
+        Assert.Empty(result.OutputFiles);
+        Assert.Contains("was not found", Assert.Single(result.Exceptions));
+        Assert.False(database.GetJobInfo().Success);
+        Assert.False(Directory.Exists(Path.Combine(engine.DeliveryFolder, "out")));
     }
 }

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using Aspose.Cells;
+using Range = Aspose.Cells.Range;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
 using ElneNia.SoltaRo.Framework.Data.Interco;
