@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Security;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
@@ -10,6 +9,8 @@ using ElneNia.SoltaRo.Framework.Data.Configuration;
 using ElneNia.Utils.Static.General;
 using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types;
+using ElneNia.Toolkit.Utils;
+using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
 using ElneNia.SoltaRo.WebApp;
 using ElneNia.SoltaRo.WebApp.Controllers;
 
@@ -73,7 +74,7 @@ public class ConfigurationController : ControllerBase
             // A configured cube missing from the server is skipped with a warning rather than
             // failing the whole request, so the response may hold fewer entries than this
             // dictionary.
-            Dictionary<string, CubeModel> soltaRoCubes = _soltaRoDataService.GetSoltaRoCubes(includeAllProperties: true);
+            Dictionary<string, CubeModel> soltaRoCubes = _soltaRoDataService.GetSoltaRoCubes();
             // Capacity is the configured count, which is the upper bound on how many definitions
             // can be returned.
             List<CubeDefinitionDto> cubeDefinitions = new(soltaRoCubes.Count);
@@ -81,7 +82,7 @@ public class ConfigurationController : ControllerBase
             _logger.LogInformation("Getting cube definitions.");
             // Fetches every cube on the server, not just configured ones, so the existence check
             // below can see any configured cube that is still there.
-            List<string> planningAnalyticsCubeNames = _soltaRoDataService.GetAllOLAPCubeNames(getSoltaRoCubesOnly: false);
+            List<string> planningAnalyticsCubeNames = _soltaRoDataService.GetAllOLAPCubeNames();
 
             // We need to make sure that a SoltaRo Cube is actually an existing Cube on the OLAP Server, and if not, ignore it.
             foreach (KeyValuePair<string, CubeModel> cube in soltaRoCubes)
