@@ -510,7 +510,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
     }
 
     /// <summary>
-    /// Validates that the request supplies every Normal-type dimension. It returns the members
+    /// Validates that the request supplies every Session-type dimension. It returns the members
     /// keyed by dimension, and these are later written into the header of each duplicated or
     /// reversed entry.
     /// </summary>
