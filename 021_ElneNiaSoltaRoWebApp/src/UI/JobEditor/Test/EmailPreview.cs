@@ -249,7 +249,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Test
                         new TempFileService(_userTransientStorageProvider),
                         null,
                         files,
-                        _logger);
+                        _logger,
+                        default);
                     // The output streams are disposed only after a successful send. If Distribute
                     // throws, this line is skipped.
                     files.ForEach(x => x.SourceStream.SafeDispose());

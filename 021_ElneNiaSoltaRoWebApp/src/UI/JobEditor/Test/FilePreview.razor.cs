@@ -79,7 +79,7 @@ public partial class FilePreview
                 using var streamFactory = new StreamFactory();
                 var files = JobExecutionDatabase.GetRuntimeJobOutputFiles(PreviewJob.EntryBasePath);
                 await distributor.Distribute(streamFactory,
-                    new TempFileService(_userTransientStorageProvider), null, files, _logger);
+                    new TempFileService(_userTransientStorageProvider), null, files, _logger, default);
             
                 // Source streams are disposed only after a successful Distribute; on an exception
                 // the catch is reached without disposing them.

@@ -108,15 +108,15 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Test
                 var mail = await _notificationService.ShowPrompt("Test Data", "Enter Test Account Email");
                 // A cancelled or blank prompt stops the test send before any file is touched.
                 if (string.IsNullOrEmpty(mail)) return;
-                // The test send differs from a production send only by this EmailTo field on the
-                // copied details.
-                details.DistributorFields["EmailTo"] = mail;
+                // The test send differs from a production send only by the impersonated account on
+                // the copied details.
+                details.DistributorFields["ImpersonateEmail"] = mail;
             }
             else if (!await _notificationService.ShowConfirm("Confirmation",
                          "Are you sure you want to distribute these files to their production location?")) return;
             
             // Loads the distributor from the copy, after the prompt or confirmation, so it picks
-            // up any EmailTo override.
+            // up the test account.
             distributor.LoadFromDistributionDetails(details);
 
             // The upload runs off the render thread so the page stays responsive while files are

@@ -67,7 +67,7 @@ public partial class SharePointPreview
 			{
 				using StreamFactory streamFactory = new();
 				List<ISendFile> sendFiles = JobExecutionDatabase.GetRuntimeJobOutputFiles(PreviewJob.EntryBasePath);
-				await distributor.Distribute(streamFactory, new TempFileService(_userTransientStorageProvider), null, sendFiles, _logger);
+				await distributor.Distribute(streamFactory, new TempFileService(_userTransientStorageProvider), null, sendFiles, _logger, default);
 				// Source streams are disposed only when Distribute returns normally; if it throws,
 				// the catch path leaves them open.
 				sendFiles.ForEach(x => x.SourceStream.SafeDispose());
