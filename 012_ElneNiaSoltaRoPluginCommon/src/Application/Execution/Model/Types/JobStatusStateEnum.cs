@@ -14,6 +14,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types
         Loading,
         Running,
         Complete,
-        Cancelling
+        Cancelling,
+        Rejected
     }
 }

@@ -34,6 +34,9 @@ namespace ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvid
         /// A file-based (Excel) report, whose worksheets are read from the file.
         /// </summary>
         [Display(Name = "Microsoft Excel")]
-        LocalFile = Excel
+        LocalFile = Excel,
+
+        [Display(Name = "Microsoft Excel")]
+        Report = Excel
     }
 }
