@@ -21,6 +21,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.LiveModel;
 using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 using ElneNia.Utils.Static;
+using ElneNia.Utils.Static.LinqExtensions.Net6;
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using System;
@@ -70,7 +71,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public async Task<JobInfoConfiguration> CreateContributionJobInfo(string projectId)
         {
-            _logger.LogCall(this, new { projectId });
+            _logger.LogCall(this, new() { ["projectId"] = projectId });
             try
             {
                 return await CreateJobInfo(
@@ -92,7 +93,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public async Task<JobInfoConfiguration> CreateAPIJobInfo(string jobId, string parameterOverrideList, string notificationList = "")
         {
-            _logger.LogCall(this, new { jobId, parameterOverrideList, notificationList });
+            _logger.LogCall(this, new() { ["jobId"] = jobId, ["parameterOverrideList"] = parameterOverrideList, ["notificationList"] = notificationList });
             try
             {
                 var parameterOverride = ParseParameterString(parameterOverrideList);
@@ -121,7 +122,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public async Task<JobInfoConfiguration> CreateScheduleJobInfo(ScheduledItem scheduledItem, List<string> itemList, List<JobParameterOverrideModel> parameterOverrides, string notification, bool failureOnly, bool holdForDelivery)
         {
-            _logger.LogCall(this, new { itemList = itemList.ToDelimitedList(), parameterOverrideList = parameterOverrides.Select(x => (string)$"{x.Name}={x.Value}").ToDelimitedList(), notificationList = notification });
+            _logger.LogCall(this, new() { ["itemList"] = itemList.ToDelimitedList(), ["parameterOverrideList"] = parameterOverrides.Select(x => (string)$"{x.Name}={x.Value}").ToDelimitedList(), ["notificationList"] = notification });
             try
             {
                 return await CreateJobInfo(itemList, parameterOverrides, notification, failureOnly, holdForDelivery, InvocationMethodEnum.Schedule);
@@ -140,7 +141,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public JobInfoConfiguration CreateReleaseReportsJobInfo(string name, string executionId, List<RuntimeJobHistory> historyJobs)
         {
-            _logger.LogCall(this, new { name, executionId });
+            _logger.LogCall(this, new() { ["name"] = name, ["executionId"] = executionId });
             // Release runs replay the recorded history jobs instead of building runtime jobs, and
             // they send no notification.
             return new JobInfoConfiguration(_customerInfoProvider.CustomerId, _workspaceLocator.GetWorkspaceId(), name, InvocationMethodEnum.None, executionId)
@@ -158,7 +159,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public JobInfoConfiguration CreateJobInfo(string name, List<RuntimeJobV5> runtimeJobs, InvocationMethodEnum invocationMethod)
         {
-            _logger.LogCall(this, new { name });
+            _logger.LogCall(this, new() { ["name"] = name });
             return new JobInfoConfiguration(_customerInfoProvider.CustomerId, _workspaceLocator.GetWorkspaceId(), name, invocationMethod)
             {
                 // Job/report generation level options
@@ -310,7 +311,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public async Task<JobInfoConfiguration> CreateTIProcessJobInfo(string serverListLine, string notificationListLine, string jobLine, bool holdForDelivery = false)
         {
-            _logger.LogCall(this, new { serverListLine, notificationListLine, jobLine, holdForDelivery });
+            _logger.LogCall(this, new() { ["serverListLine"] = serverListLine, ["notificationListLine"] = notificationListLine, ["jobLine"] = jobLine, ["holdForDelivery"] = holdForDelivery.ToString() });
 
             // The first ';' segment is the job id and the rest are "cube!name|value,name|value"
             // groups. For example, "Sales;Plan!Year|2024,Region|EU" overrides Year and Region for
