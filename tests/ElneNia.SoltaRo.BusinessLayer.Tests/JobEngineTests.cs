@@ -121,9 +121,14 @@ public class JobEngineTests
         /// <summary>
         /// Runs the jobs in a new job database and returns it, committed and readable.
         /// </summary>
-        public async Task<IJobExecutionDatabase> Run(params RuntimeJobV5[] jobs)
+        public async Task<IJobExecutionDatabase> Run(params RuntimeJobV5[] jobs) => await Run(false, jobs);
+
+        public IJobExecutionDatabase Reopen(IJobExecutionDatabase database) =>
+            new SqlLiteJobExecutionDatabase(database.DatabaseFile[..^3], _transient.GetTemporaryFolder(), NullLogger.Instance);
+
+        public async Task<IJobExecutionDatabase> Run(bool holdForDelivery, params RuntimeJobV5[] jobs)
         {
-            var configuration = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive) { RuntimeJobs = jobs.ToList() };
+            var configuration = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive) { RuntimeJobs = jobs.ToList(), HoldForDelivery = holdForDelivery };
             configuration.SetUniqueName();
             var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), _transient.GetTemporaryFolder(), NullLogger.Instance);
             database.BeginLogConsumer();
@@ -183,5 +188,28 @@ public class JobEngineTests
         Assert.Contains("was not found", Assert.Single(result.Exceptions));
         Assert.False(database.GetJobInfo().Success);
         Assert.False(Directory.Exists(Path.Combine(engine.DeliveryFolder, "out")));
+    }
+
+    [Fact]
+    public async Task HeldJob_DeliversNothing_UntilItsReportsAreReleased()
+    {
+        var engine = new Engine();
+        using var database = await engine.Run(true, engine.CreateJob(JobStepOutputFileType.Excel, "North"));
+        var delivered = Path.Combine(engine.DeliveryFolder, "out", "Sales North.xlsx");
+        Assert.False(File.Exists(delivered));
+
+        var release = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive)
+        {
+            JobInfoMode = JobInfoModeEnum.History,
+            HistoryJobs = database.GetRuntimeJobHistory()
+        };
+        var state = new LiveJobInfoState(release.ExecutionId, release.Name, "test");
+        using var reopened = engine.Reopen(database);
+        reopened.BeginLogConsumer();
+        await engine.Executor.ReleaseReports(release, state, reopened, reopened.GetLogger(), 1);
+        await reopened.EndLogConsumer();
+
+        Assert.True(File.Exists(delivered));
+        Assert.True(Assert.Single(reopened.GetRuntimeJobHistory()).DistributionHistory.Single().Success);
     }
 }
