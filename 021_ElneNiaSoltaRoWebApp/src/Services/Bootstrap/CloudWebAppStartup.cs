@@ -306,7 +306,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             });
         }
 
-        public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IHostApplicationLifetime appLifetime, IServiceProvider serviceProvider, ILogger logger)
+        public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IHostApplicationLifetime appLifetime, IServiceProvider serviceProvider, Microsoft.Extensions.Logging.ILogger logger)
         {
             
             Program.LogLevelSwitch.MinimumLevel  = LogEventLevel.Debug;

@@ -139,7 +139,7 @@ public class CloudJobQueueConsumerHostedService : BackgroundService
 					// Run the job
 					_logger.LogDebug($"JobQueueConsumerHostedService issued LOADING for job '{executionId}' for customer '{customerId}'");
 					await _eventService.IssueMessage(customerId, "LOADING", workspaceId, executionId, jobName);
-					await runner.Execute(executionId, workspaceId, RemoteRunnerExecutionModeEnum.FullRun, verboseLogging);
+					await runner.Execute(executionId, workspaceId, RemoteRunnerExecutionModeEnum.Distribution, verboseLogging);
 				}
 				catch (Exception ex)
 				{

@@ -117,7 +117,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
                         // any output from the runner.
                         await _eventService.IssueMessage(string.Empty, "LOADING", workspaceId, executionId, jobInfoConfiguration.Name); //Issue a loading event
 
-                        await remoteExecutionRunner.Execute(executionId, workspaceId, RemoteRunnerExecutionModeEnum.OnPremJobRigExecute, jobInfoConfiguration.VerboseLogging);
+                        await remoteExecutionRunner.Execute(executionId, workspaceId, RemoteRunnerExecutionModeEnum.Distribution, jobInfoConfiguration.VerboseLogging);
 
                     }
                     catch (Exception e)
