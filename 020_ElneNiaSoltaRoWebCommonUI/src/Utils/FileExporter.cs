@@ -3,12 +3,32 @@ using Microsoft.JSInterop;
 namespace ElneNia.SoltaRo.Web.Common.Utils;
 
 /// <summary>
-/// Hands a file to the user's browser as a download (the host page's saveAsFile function).
+/// Hands a file to the browser as a download, and reads the file chosen in a file input, through
+/// the module wwwroot/fileExporter.js of this library.
 /// </summary>
 public static class FileExporter
 {
-    public static void Save(IJSRuntime jsRuntime, byte[] data, string mimeType, string fileName)
+    private const string ModulePath = "./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js";
+
+    public static async Task Save(IJSRuntime jsRuntime, byte[] data, string mimeType, string fileName)
     {
-        _ = jsRuntime.InvokeVoidAsync("saveAsFile", fileName, Convert.ToBase64String(data ?? Array.Empty<byte>()), mimeType).AsTask();
+        await using var module = await jsRuntime.InvokeAsync<IJSObjectReference>("import", ModulePath);
+        await module.InvokeVoidAsync("save", fileName, mimeType ?? "application/octet-stream", data ?? Array.Empty<byte>());
     }
+
+    /// <summary>
+    /// The first file chosen in the file input with id inputId; null when none is chosen.
+    /// </summary>
+    public static async Task<UploadedFile> Upload(IJSRuntime jsRuntime, string inputId)
+    {
+        await using var module = await jsRuntime.InvokeAsync<IJSObjectReference>("import", ModulePath);
+        return await module.InvokeAsync<UploadedFile>("upload", inputId);
+    }
+}
+
+public class UploadedFile
+{
+    public string Name { get; set; }
+    public string ContentType { get; set; }
+    public byte[] Data { get; set; }
 }
