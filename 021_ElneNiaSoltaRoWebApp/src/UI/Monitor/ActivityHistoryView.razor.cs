@@ -16,7 +16,6 @@ using Microsoft.JSInterop;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Queues;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Model;
