@@ -84,6 +84,27 @@ namespace Aspose.Cells
         }
 
         /// <summary>Reads the parts that ClosedXML skips: worksheet custom properties and web extensions.</summary>
+        private static void ReadNamedStyles(Workbook book, S.Stylesheet styles)
+        {
+            if (styles?.CellStyles == null) return;
+            var formats = styles.CellStyleFormats?.Elements<S.CellFormat>().ToList() ?? new List<S.CellFormat>();
+            foreach (var cellStyle in styles.CellStyles.Elements<S.CellStyle>())
+            {
+                var xf = formats.ElementAtOrDefault((int)(cellStyle.FormatId?.Value ?? 0));
+                var numFmtId = xf?.NumberFormatId?.Value ?? 0;
+                var style = new Style { Name = cellStyle.Name?.Value, Number = (int)numFmtId };
+                style.Custom = styles.NumberingFormats?.Elements<S.NumberingFormat>().FirstOrDefault(n => n.NumberFormatId?.Value == numFmtId)?.FormatCode?.Value;
+                style.Font.IsBold = styles.Fonts?.Elements<S.Font>().ElementAtOrDefault((int)(xf?.FontId?.Value ?? 0))?.Bold != null;
+                var fill = styles.Fills?.Elements<S.Fill>().ElementAtOrDefault((int)(xf?.FillId?.Value ?? 0))?.PatternFill;
+                if (fill?.PatternType?.Value == S.PatternValues.Solid && fill.ForegroundColor?.Rgb?.Value is string rgb)
+                {
+                    style.Pattern = BackgroundType.Solid;
+                    style.ForegroundColor = System.Drawing.Color.FromArgb(Convert.ToInt32(rgb, 16));
+                }
+                if (style.Name != null) book.NamedStyles[style.Name] = style;
+            }
+        }
+
         internal static void ReadExtras(Workbook book, byte[] bytes)
         {
             try
@@ -104,6 +125,7 @@ namespace Aspose.Cells
                         ws.CustomProperties.Add(cp.Name?.Value, reader.ReadToEnd().TrimEnd('\0'));
                     }
                 }
+                ReadNamedStyles(book, wbPart.WorkbookStylesPart?.Stylesheet);
                 foreach (var xml in wbPart.CustomXmlParts)
                 {
                     using var s = xml.GetStream();

@@ -94,7 +94,9 @@ namespace Aspose.Cells
                 foreach (var p in src.CustomProperties) copy.CustomProperties.Add(p.Name, p.Value);
             }
         }
-        public Style GetNamedStyle(string name) => null;
+        /// <summary>The file's named cell styles (number format, bold font, solid fill), read when it is loaded.</summary>
+        internal Dictionary<string, Style> NamedStyles { get; } = new();
+        public Style GetNamedStyle(string name) => name != null && NamedStyles.TryGetValue(name, out var style) ? style : null;
         public void Copy(Workbook source)
         {
             using var ms = new MemoryStream();

@@ -6,6 +6,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
@@ -211,5 +213,38 @@ public class JobEngineTests
 
         Assert.True(File.Exists(delivered));
         Assert.True(Assert.Single(reopened.GetRuntimeJobHistory()).DistributionHistory.Single().Success);
+    }
+
+    [Fact]
+    public void JournalAccountActivity_IsExportedWithItsLinesAndTotals_AsExcelOrPdf()
+    {
+        var activity = new JournalAccountActivityDto
+        {
+            HeaderElementSelections = { ["Account"] = "4000" },
+            LineItemGroups =
+            {
+                new JournalAccountActivityLineGroupDto
+                {
+                    LineDimensionSelections = { ["Company"] = "C1" },
+                    Lines =
+                    {
+                        new JournalAccountActivityLineDto { EntryNumber = "JE-1", DrAmount = 100, NetAdjustment = 100 },
+                        new JournalAccountActivityLineDto { EntryNumber = "JE-2", CrAmount = 40, NetAdjustment = -40 }
+                    }
+                }
+            }
+        };
+        var export = new JournalExportService();
+
+        var book = new Workbook(export.JournalAccountActivityExportToFile(new() { activity }, new JournalExportOptions { Format = JournalExportFormat.Excel }));
+        var cells = Assert.Single(book.Worksheets).Cells;
+        Assert.Equal("4000", cells["B1"].StringValue);
+        Assert.Equal("JE-2", cells["B6"].StringValue);
+        Assert.Equal("Total", cells["B7"].StringValue);
+        Assert.Equal(60d, Convert.ToDouble(cells["F7"].Value));
+
+        var pdf = export.JournalAccountActivityExportToFile(new() { activity }, new JournalExportOptions { Format = JournalExportFormat.Pdf });
+        pdf.Position = 0;
+        Assert.StartsWith("%PDF", new StreamReader(pdf).ReadLine());
     }
 }

@@ -1,4 +1,6 @@
 using Aspose.Cells;
+using ElneNia.Utils.Service;
+using ElneNia.Utils.Static;
 using Range = Aspose.Cells.Range;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution;
@@ -54,6 +56,26 @@ public static class WorkbookExtensions
                     cell.Formula = formula;
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// A PDF of the sheets at the given indexes; the other sheets are hidden while it is written.
+    /// </summary>
+    public static Stream ConvertWorksheetsToPdf(this Workbook workbook, StreamFactory streamFactory, List<int> sheetIndexes, bool allColumnsInOnePagePerSheet)
+    {
+        var hidden = workbook.Worksheets.Where(x => x.IsVisible && !sheetIndexes.Contains(x.Index)).ToList();
+        hidden.ForEach(x => x.IsVisible = false);
+        try
+        {
+            var stream = streamFactory.CreateStream();
+            workbook.Save(stream, new PdfSaveOptions { AllColumnsInOnePagePerSheet = allColumnsInOnePagePerSheet });
+            stream.Rewind();
+            return stream;
+        }
+        finally
+        {
+            hidden.ForEach(x => x.IsVisible = true);
         }
     }
 
