@@ -1,0 +1,141 @@
+using System.Net;
+using System.Net.Sockets;
+using Aspose.Cells;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.API.LocalAPI;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Compare;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using MQTTnet;
+using MQTTnet.Server;
+
+namespace ElneNia.SoltaRo.BusinessLayer.Tests;
+
+public partial class JobRunnerTests
+{
+    private class Workspace : IWorkspaceLocator
+    {
+        public string GetWorkspaceId() => "ws1";
+    }
+
+    /// <summary>
+    /// The on-prem web app's job side as its startup joins it: the MQTT broker and event service,
+    /// the customer events, the monitor, the pending job queue and the stores behind them.
+    /// </summary>
+    private class OnPremJobSide : IAsyncDisposable
+    {
+        private readonly MqttServer _broker;
+        public readonly MqttEventService Events = new();
+        public readonly OnPremCustomerEventService CustomerEvents;
+        public readonly JobExecutionMonitor Monitor;
+        public readonly OnPremWebAppPendingJobQueue Queue;
+        public readonly RepoPathService RepoPath = new(TempFolder.Create());
+        public readonly FileRepositoryStorageService Storage;
+        public readonly RemoteJobRepositoryService RemoteJobs;
+        public readonly GlobalTransientStorageProvider Transient = new(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+
+        private OnPremJobSide(MqttServer broker)
+        {
+            _broker = broker;
+            CustomerEvents = new OnPremCustomerEventService(Events);
+            Monitor = new JobExecutionMonitor(CustomerEvents);
+            Storage = new FileRepositoryStorageService(RepoPath, new NullRepositoryCacheService());
+            RemoteJobs = new RemoteJobRepositoryService(Storage);
+            Queue = new OnPremWebAppPendingJobQueue(RemoteJobs, CustomerEvents);
+        }
+
+        public static async Task<OnPremJobSide> Start()
+        {
+            KnownTypesBinder.Initialize(NullLogger.Instance);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+            await broker.StartAsync();
+            var side = new OnPremJobSide(broker);
+            // The web app's broker listens on its own port plus one.
+            await side.Events.Start("test", new FixedSettings(new CommonSettings { WebAppHost = "127.0.0.1", WebAppPort = port - 1 }));
+            return side;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Events.Stop();
+            await _broker.StopAsync();
+            _broker.Dispose();
+        }
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 150 && !condition(); i++)
+            await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task LocalApi_ReportsAQueuedJobsStatus_AndItsCancelKeepsTheJobFromRunning()
+    {
+        await using var side = await OnPremJobSide.Start();
+        var api = new SoltaRoAPIrw(new Workspace(), side.Queue, side.Monitor, null, null, null);
+        var job = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.RestApi);
+        side.Queue.EnqueueJobInfo(job);
+        await Until(() => side.Monitor.GetStatusForJobId(job.ExecutionId) != null);
+
+        Assert.Equal("Pending", JObject.FromObject(api.RunStatusCommand("", "jobId=" + job.ExecutionId))["Status"]!.ToString());
+        api.RunCancelCommand("", "jobId=" + job.ExecutionId);
+
+        await Until(() => side.Monitor.JobList.Count == 0);
+        Assert.Null(await side.Queue.DequeueJobInfo());
+    }
+
+    /// <summary>
+    /// A run's database as the engine writes it: one runtime job whose output workbook holds value
+    /// in Sales!B2.
+    /// </summary>
+    private static SqlLiteJobExecutionDatabase WriteRun(int value)
+    {
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+        var database = new SqlLiteJobExecutionDatabase("run", transient.GetTemporaryFolder(), NullLogger.Instance);
+        var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5>(), new()) { Name = "Sales" };
+        var configuration = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive) { RuntimeJobs = new() { job } };
+        configuration.SetUniqueName();
+        var book = new Workbook();
+        book.Worksheets[0].Name = "Sales";
+        book.Worksheets[0].Cells["B2"].PutValue(value);
+        var output = new MemoryStream();
+        book.Save(output, SaveFormat.Xlsx);
+
+        database.BeginLogConsumer();
+        var logger = database.GetLogger(job.UniqueName);
+        logger.LogItem("Assets", "runtimejob.json", job);
+        logger.LogItem("Assets", "result.json", new SaveRuntimeJobResult(job.NameForLogging, job.UniqueName) { Success = true, OutputFiles = { "Sales.xlsx" } }, true);
+        logger.LogItem("Output", "Sales.xlsx", output, true);
+        database.GetLogger().LogItem(string.Empty, "jobinfo.json", new SaveJobInfoEntry(configuration, new LiveJobInfoState(configuration.ExecutionId, "Sales", "test"), true, false, new()), true);
+        database.EndLogConsumer().Wait();
+        return database;
+    }
+
+    [Fact]
+    public void HistoryCompare_PassesTheSameOutput_AndReportsAChangedCell()
+    {
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        using var baseline = WriteRun(42);
+
+        Assert.True(HistoryCompareService.Compare(baseline, WriteRun(42)).Pass);
+        var changed = HistoryCompareService.Compare(baseline, WriteRun(43));
+        Assert.Contains(changed.Checks, x => !x.Pass && x.Name == "Sales.xlsx" && x.Message.Contains("B2"));
+    }
+}
