@@ -11,6 +11,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
@@ -22,7 +24,7 @@ using MQTTnet.Server;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
-public partial class JobRunnerTests
+public class JobRunnerTests
 {
     private class Workspace : IWorkspaceLocator
     {
@@ -83,6 +85,37 @@ public partial class JobRunnerTests
         for (var i = 0; i < 150 && !condition(); i++)
             await Task.Delay(100);
         Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task QueuedJob_RunsThroughJobRunner_TheMonitorFollowsItsStatus_AndHistoryRecordsIt()
+    {
+        await using var side = await OnPremJobSide.Start();
+        var statuses = new List<string>();
+        side.Monitor.OnUpdate += () =>
+        {
+            lock (statuses)
+                statuses.AddRange(side.Monitor.JobList.ToList().Select(x => x.Status + "|" + x.RunningRuntimeJobs.Count));
+        };
+        var history = new JobHistoryDatabaseRepositoryService(new Workspace(), side.Storage, new FixedSettings(new CommonSettings()), side.Transient, side.CustomerEvents);
+        var executor = new JobExecutor(null, null, null, new NullNotificationService(), side.Transient, NullLogger.Instance);
+        var runner = new JobRunner(side.CustomerEvents, side.Transient, history, side.RemoteJobs, new OnPremBaselineService(side.RepoPath, history), executor, NullLogger.Instance);
+        var job = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive)
+        {
+            RuntimeJobs = new List<RuntimeJobV5> { new("Sales job", new List<RuntimeParameterValueV5>(), new()) { Name = "Sales", JobMetadata = new SerializableMetadataModel() } }
+        };
+
+        side.Queue.EnqueueJobInfo(job);
+        await Until(() => side.Monitor.GetStatusForJobId(job.ExecutionId)?.Status == "Pending");
+        var header = await side.Queue.DequeueJobInfo();
+        await runner.Run(header!.ExecutionId, "instance1", 1);
+
+        // The final status reaches the monitor, then the history commit's COMPLETE removes the job.
+        await Until(() => { lock (statuses) return statuses.Contains("Finished - 1 of 1 tasks completed|1"); });
+        await Until(() => side.Monitor.JobList.Count == 0);
+        var info = history.GetJobInfoFromDatabase(job.ExecutionId);
+        Assert.Equal("Sales", info.Name);
+        Assert.True(info.Success);
     }
 
     [Fact]
