@@ -171,6 +171,13 @@ namespace Aspose.Cells
         /// <summary>Moves the sheet to the given 0-based position in the workbook.</summary>
         public void MoveTo(int index) => Workbook.Worksheets.Move(this, Math.Max(0, Math.Min(Workbook.Worksheets.Count - 1, index)));
 
+        /// <summary>The sheet tab's colour; Color.Empty when none is set.</summary>
+        public System.Drawing.Color TabColor
+        {
+            get => X.TabColor == null || X.TabColor == XLColor.NoColor ? System.Drawing.Color.Empty : X.TabColor.Color;
+            set => X.TabColor = value.IsEmpty ? XLColor.NoColor : XLColor.FromColor(value);
+        }
+
         public bool IsVisible
         {
             get => X.Visibility == XLWorksheetVisibility.Visible;

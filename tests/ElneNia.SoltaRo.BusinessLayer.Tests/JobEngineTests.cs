@@ -6,6 +6,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
@@ -84,6 +86,7 @@ public class JobEngineTests
             book.Worksheets[0].Name = "Sales";
             book.Worksheets[0].Cells["B1"].Formula = "=\"Region \"&A1";
             book.Worksheets[0].Cells["B2"].Formula = "=6*7";
+            book.Worksheets[0].Cells["C1"].PutValue("Red");
             book.Save(Path.Combine(ReportFolder, "Sales.xlsx"));
             Report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
 
@@ -116,6 +119,7 @@ public class JobEngineTests
             {
                 SourceSheetName = "Sales", Included = true, WorksheetMetadata = new SerializableMetadataModel()
             };
+            sheet.WorksheetMetadata.SetMetadata(new WorksheetTabColorMetadata { ValueType = SelectionTypeEnum.CellReference, Location = "C1" });
             job.Reports.Add(new RuntimeReportV5("Sales", new List<RuntimeWorksheetV5> { sheet }) { Name = "Sales", ReportFile = Report });
             return job;
         }
@@ -155,6 +159,7 @@ public class JobEngineTests
         var output = new Workbook(database.GetRuntimeJobOutputFile(history.EntryBasePath, "Sales North.xlsx").SourceStream);
         Assert.Equal("Region North", output.Worksheets["Sales"].Cells["B1"].StringValue);
         Assert.Equal("42", output.Worksheets["Sales"].Cells["B2"].StringValue);
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), output.Worksheets["Sales"].TabColor.ToArgb());
         Assert.True(File.Exists(Path.Combine(engine.DeliveryFolder, "out", "Sales North.xlsx")));
         Assert.True(database.GetJobInfo().Success);
     }

@@ -273,6 +273,7 @@ public partial class JobExecutor
         SuppressedWorksheets(workbook, runtimeReport, reportLogger);
         DeleteUnnecessaryWorksheets(runtimeJob, runtimeReport, workbook, reportLogger);
         RenameWorksheets(workbook, runtimeReport, reportLogger);
+        SetTabColors(runtimeReport, reportLogger);
         RemoveFormulas(runtimeJob, calcService, workbook);
 
         runtimeReport.State.OutputFileStream = SaveDestinationWorkbook(workbook, reportLogger, streamFactory);
@@ -296,6 +297,30 @@ public partial class JobExecutor
                 runtimeReport.State.ExceptionCellTriggered = true;
         }
         runtimeReport.State.ExcludeFromOutput = runtimeReport.State.HasExceptionCell && !runtimeReport.State.ExceptionCellTriggered;
+    }
+
+    /// <summary>
+    /// A sheet whose tab colour is a cell reference takes the colour named in that cell (a colour
+    /// name or a hex code such as #333333).
+    /// </summary>
+    private static void SetTabColors(RuntimeReportV5 runtimeReport, ILogger logger)
+    {
+        foreach (var runtimeWorksheet in runtimeReport.Worksheets)
+        {
+            var metadata = runtimeWorksheet.WorksheetMetadata?.GetMetadata<WorksheetTabColorMetadata>();
+            if (metadata?.ValueType != SelectionTypeEnum.CellReference || string.IsNullOrEmpty(metadata.Location))
+                continue;
+            var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(metadata.Location)?.Trim();
+            try
+            {
+                if (!string.IsNullOrEmpty(value))
+                    runtimeWorksheet.State.WorksheetRef.TabColor = System.Drawing.ColorTranslator.FromHtml(value);
+            }
+            catch (Exception e)
+            {
+                logger.LogWarning(e, $"'{value}' in {metadata.Location} is not a colour");
+            }
+        }
     }
 
     /// <summary>
