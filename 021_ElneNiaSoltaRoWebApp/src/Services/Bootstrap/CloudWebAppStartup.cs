@@ -93,7 +93,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
         {
             // The non-generic ILogger is resolved as the startup class's typed logger. This makes
             // it injectable into Configure and into services that ask for a plain ILogger.
-            services.AddSingleton<ILogger>(provider => provider.GetService<ILogger<CloudWebAppStartup>>());
+            services.AddSingleton<Microsoft.Extensions.Logging.ILogger>(provider => provider.GetService<ILogger<CloudWebAppStartup>>());
           
             // Cookies are always issued with the Secure flag. This depends on the request being
             // treated as HTTPS.

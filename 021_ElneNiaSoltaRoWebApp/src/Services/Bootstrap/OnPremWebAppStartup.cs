@@ -303,7 +303,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddScoped<IDatabaseUpgradeService, DatabaseUpgradeService>();
             services.AddScoped<IGlobalTransientStorageProvider, GlobalTransientStorageProvider>();
             services.AddScoped<IPluginServiceProviderHostFactory, PluginServiceProviderHostFactory>();
-            services.AddScoped<ISoltaRoAPI, SoltaRoAPI>();
+            services.AddScoped<ISoltaRoAPI, SoltaRoAPIrw>();
             services.AddScoped<IJournalExportService, JournalExportService>();
             services.AddScoped<ISupportService, SupportService>();
             services.AddScoped<IUserScopedPluginServiceProviderHost, UserScopedPluginServiceProviderHost>();

@@ -113,7 +113,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
                     {
                         new AdminNavigation("serverSettings", "Configuration", typeof(LoadBalancerConfigurationView), null),
                         new AdminNavigation("softwareVersions", "Software Versions", typeof(UpgradesView), null),
-                        new AdminNavigation("hostStatus", "Host Status", typeof(HostStatusView), null)
+                        new AdminNavigation("hostStatus", "Host Status", typeof(LoadBalancerMonitorView), null)
                     }
                 }
             };

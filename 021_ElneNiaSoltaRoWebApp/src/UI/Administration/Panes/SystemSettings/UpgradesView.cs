@@ -18,7 +18,6 @@ using Microsoft.AspNetCore.Components.Forms;
 #nullable disable
 #nullable restore
 #line 2 "D:\a\SoltaRo\SoltaRo\ElneNia.SoltaRo.WebApp\UI\Administration\Panes\SystemSettings\UpgradesView.razor"
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Debug.Logging;
 
 #line default
 #line hidden
@@ -81,7 +80,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 #nullable disable
 #nullable restore
 #line 11 "D:\a\SoltaRo\SoltaRo\ElneNia.SoltaRo.WebApp\UI\Administration\Panes\SystemSettings\UpgradesView.razor"
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Models;
 
 #line default
 #line hidden
@@ -95,7 +93,6 @@ using ElneNia.SoltaRo.Web.Common.UI;
 #nullable disable
 #nullable restore
 #line 13 "D:\a\SoltaRo\SoltaRo\ElneNia.SoltaRo.WebApp\UI\Administration\Panes\SystemSettings\UpgradesView.razor"
-using ElneNia.SoltaRo.Plugin.Common.Storage.Data.BusinessObjects;
 
 #line default
 #line hidden
@@ -926,7 +923,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
         _bootstrapperSettingsService.Settings.Save();
 
         //Backup
-        repositoryBackupService.BackupRepository(BackupType.PreUpgrade);
+        repositoryBackupService.BackupRepository();
 
         //Restart
         OnPremWebAppStartup.Restart(_navigationManager, false, _auditService);
@@ -1061,7 +1058,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
             _bootstrapperSettingsService.Settings.Save();
 
             //Trigger a backup
-            repositoryBackupService.BackupRepository(BackupType.PreUpgrade);
+            repositoryBackupService.BackupRepository();
 
             // The audit context wraps both the log message and the restart, so the restart's own
             // audit entries are attributed to this version switch.
@@ -1164,7 +1161,7 @@ namespace __Blazor.ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings
         }
         public static void CreateTelerikCheckBox_1<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String __arg0, int __seq1, global::System.Boolean __arg1, int __seq2, TValue __arg2)
         {
-        __builder.OpenComponent<global::Telerik.Blazor.Components.TelerikCheckBox>(seq);
+        __builder.OpenComponent<global::Telerik.Blazor.Components.TelerikCheckBox<TValue>>(seq);
         __builder.AddAttribute(__seq0, "Class", __arg0);
         __builder.AddComponentParameter(__seq1, "Enabled", __arg1);
         __builder.AddComponentParameter(__seq2, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<TValue>(__arg2));

@@ -332,17 +332,17 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars
             {
                 // Awaiting Result waits until the dialog closes. The dialog result itself is not
                 // used, and any exception raised while showing it goes to the notification below.
-                var result = await _dialogService.Show<LogReportDialog>(name, new DialogParameters
+                var result = await (await _dialogService.ShowAsync<LogReportDialog>(name, new DialogParameters
                     {
                         { "Filename", $"{name}.txt"},
                         { "Body", data}
                     }, new DialogOptions
                     {
                         FullWidth = true,
-                        DisableBackdropClick = false,
+                        BackdropClick = true,
                         CloseOnEscapeKey = true,
 
-                    }).Result;
+                    })).Result;
             }
             catch (Exception e)
             {
