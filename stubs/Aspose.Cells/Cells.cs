@@ -233,6 +233,7 @@ namespace Aspose.Cells
 
         public Style GetStyle() => Style.From(X.Style);
         public Style GetDisplayStyle() => GetStyle();
+        public Style GetDisplayStyle(bool includeMergedBorders) => GetStyle();
         public void SetStyle(Style style) => style?.ApplyTo(X.Style, null);
         public void SetStyle(Style style, StyleFlag flag) => style?.ApplyTo(X.Style, flag);
 

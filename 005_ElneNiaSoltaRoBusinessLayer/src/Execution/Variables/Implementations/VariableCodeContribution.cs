@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.Utils.Static;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 using ElneNia.Utils.Static.LinqExtensions;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations

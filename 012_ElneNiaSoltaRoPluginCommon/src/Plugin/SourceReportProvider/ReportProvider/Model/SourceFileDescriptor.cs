@@ -25,6 +25,7 @@ public class SourceFileDescriptor
 		Path = file.Path;
 		Filename = file.Filename;
 		Type = file.Type;
+		FileProperties = new Dictionary<string, string>(file.FileProperties ?? new());
 	}
 
 	public string ProviderType { get; set; }
@@ -43,6 +44,10 @@ public class SourceFileDescriptor
 	public string Path { get; set; }
 	public string Filename { get; set; }
 	public ReportSourceFileType Type { get; set; }
+	/// <summary>
+	/// Per-report settings kept with the file ("DynamicPath", "LookupPath").
+	/// </summary>
+	public Dictionary<string, string> FileProperties { get; set; } = new();
 
 	/// <summary>
 	/// "root/folder/file.xlsx", with the provider's current root name where it still exists.
