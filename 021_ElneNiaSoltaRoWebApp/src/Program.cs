@@ -4,8 +4,12 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
 using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.WebApp.Services.Bootstrap;
@@ -203,7 +207,12 @@ public class Program
                         break;
                     case ApplicationModeEnum.OnPremWebApp:
                         OnPremWebAppStartup.ConfigureHostedServices(services);
-                        // Defined for the web app and registered by no startup.
+                        // Defined for the web app and registered by no startup, with the job queue,
+                        // runner factory, monitor and trigger routing they and the local API use.
+                        services.AddSingleton<IPendingJobQueue, OnPremWebAppPendingJobQueue>();
+                        services.AddSingleton<IRemoteExecutionRunnerFactory, OnPremRemoteExecutionRunnerFactory>();
+                        services.AddSingleton<IJobExecutionMonitor, JobExecutionMonitor>();
+                        services.AddSingleton<ITriggerRoutingService, TriggerRoutingService>();
                         services.AddHostedService<OnPremJobQueueConsumerHostedService>();
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
