@@ -414,8 +414,8 @@ public partial class JobExecutor
     }
 
     /// <summary>
-    /// Each destination of the job gets a distributor whose details are recorded; held and test
-    /// runs stop there, other runs send the files.
+    /// Each destination of the job gets a distributor whose details are recorded; a run held for
+    /// delivery stops there (ReleaseReports sends it later), other runs send the files.
     /// </summary>
     private async Task DistributeRuntimeJob(JobInfoConfiguration jobConfiguration, RuntimeJobV5 runtimeJob, List<ISendFile> files, StreamFactory streamFactory, TempFileService tempFileService, IArchiveLogger logger, List<Exception> errors)
     {
