@@ -236,7 +236,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
             // not for selected jobs.
             builder.AddComponentParameter(93, "Enabled", HasRuntimeJobs);
             builder.AddComponentParameter(94, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnOK));
-            builder.AddComponentParameter(95, "ButtonType", ButtonType.Submit);
+            builder.AddComponentParameter(95, "ButtonType", Telerik.Blazor.ButtonType.Submit);
             builder.AddAttribute(96, "ChildContent", (RenderFragment)(content => content.AddContent(97, "Run")));
             builder.CloseComponent();
             builder.AddMarkupContent(98, "\r\n");

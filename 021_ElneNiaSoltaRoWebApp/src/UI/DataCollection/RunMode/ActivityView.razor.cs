@@ -124,7 +124,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode
                 content.OpenComponent<TelerikGrid<DataCollectionActivityModel>>(42);
                 content.AddComponentParameter(43, "Sortable", true);
                 content.AddComponentParameter(44, "FilterMode", GridFilterMode.FilterMenu);
-                content.AddComponentParameter(45, "SortMode", SortMode.Single);
+                content.AddComponentParameter(45, "SortMode", Telerik.Blazor.SortMode.Single);
                 content.AddComponentParameter(46, "Groupable", false);
                 content.AddComponentParameter(47, "Resizable", true);
                 content.AddComponentParameter(48, "Reorderable", true);

@@ -89,7 +89,7 @@ public class ExcelFileBurstSets : ComponentBase
     {
         try
         {
-            var dialogFactory = _dialogService.Show<SelectReportDialog>("Select an Excel File", new MudBlazor.DialogParameters()
+            var dialogFactory = MudBlazor.DialogServiceExtensions.Show<SelectReportDialog>(_dialogService, "Select an Excel File", new MudBlazor.DialogParameters()
             {
                 {nameof(SelectReportDialog.AllowMultiSelect), false },
                 {nameof(SelectReportDialog.FileFilters), new List<ReportSourceFileType> { ReportSourceFileType.Form } },
