@@ -19,6 +19,11 @@ using Microsoft.Extensions.DependencyInjection;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.WebView.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Net;
 using System.Net.Sockets;
@@ -28,48 +33,52 @@ namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 public class DataCollectionTests
 {
     [Fact]
-    public void FormWorkflow_SubmitApproveRejectResubmitRecallAndLock_IsStoredWithTheProject()
+    public void FormWorkflow_SubmitApproveRejectResubmitRecallLock_ThroughTheService()
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
-        var repository = new DataCollectionRepositoryService(new OnPremStaticWorkspaceLocator("ws1"), storage, null, new NullAuditService(), new NullCustomerEventService());
-        repository.SetProject(new Project { Id = "p1", ProjectStatus = ProjectStatusTypeEnum.Running });
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var events = new NullCustomerEventService();
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
+        var queue = new QueueRecorder();
+        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
+            new AuthenticationRepositoryService(storage), queue, events, null);
+        repository.SetProject(new Project { Id = "p1" });
         var first = new InputForm("a.xlsx", "c1");
         var second = new InputForm("b.xlsx", "c2");
         repository.SetInputForm("p1", first, true);
         repository.SetInputForm("p1", second, true);
-        // Each step reads the stored form, changes it and stores it again, as the service does.
-        InputForm Step(InputForm form, Action<InputForm> change)
-        {
-            var stored = repository.GetInputForm("p1", form.Id);
-            change(stored);
-            repository.SetInputForm("p1", stored, true);
-            return repository.GetInputForm("p1", form.Id);
-        }
+        InputForm Read(InputForm form) => repository.GetInputForm("p1", form.Id);
 
+        service.SetProjectStatus("p1", ProjectStatusTypeEnum.Running, "owner");
         Assert.Equal(ProjectStatusTypeEnum.Running, repository.GetProject("p1").ProjectStatus);
-        Assert.True(repository.GetInputForm("p1", first.Id).IsNotStarted);
-        Step(first, f => f.SaveContributorModifications(new() { new() { CellName = "B2", ModifiedValue = "10" } }, new(), "c1"));
-        Assert.True(Step(first, f => f.ContributorSubmitChanges("done", "c1")).IsSubmitted);
-        Step(second, f => f.ContributorSubmitChanges("done", "c2"));
-        Assert.Throws<Exception>(() => Step(first, f => f.ContributorSubmitChanges("again", "c1")));
+        service.RecordContributorFormChanges("p1", first.Id, "c1", new() { new() { CellName = "B2", ModifiedValue = "10" } }, new());
+        service.SubmitForm("c1", "p1", first.Id, "c1", "done");
+        service.SubmitForm("c2", "p1", second.Id, "c2", "done");
+        Assert.True(Read(first).IsSubmitted && Read(first).BelongsToApprover);
+        Assert.Throws<Exception>(() => service.SubmitForm("c1", "p1", first.Id, "c1", "again"));
 
-        Assert.True(Step(first, f => f.Approve("ok", "owner")).IsApproved);
-        var rejected = Step(second, f => f.Reject("fix it", "owner"));
-        Assert.True(rejected.IsRejected && rejected.BelongsToContributor);
-        Assert.True(Step(second, f => f.ContributorSubmitChanges("fixed", "c2")).IsSubmitted);
-        var recalled = Step(second, f => f.RecallSubmittedFrame());
-        Assert.True(recalled.BelongsToContributor && recalled.IsRejected);
-        var reopened = Step(first, f => f.RecallApprovedFrame());
-        Assert.True(reopened.BelongsToApprover && reopened.IsSubmitted);
-        Step(first, f => f.SaveApproverModifications(new() { new() { CellName = "B2", Comment = "why?" } }, "owner"));
-        Assert.Throws<Exception>(() => Step(first, f => f.RecallSubmittedFrame()));
-        Assert.Equal(new[] { "a.xlsx", "b.xlsx" }, repository.GetInputForms("p1").Select(x => x.FormName));
+        service.ApproveForm("owner", "p1", first.Id, "owner", "ok");
+        service.RejectForm("owner", "p1", second.Id, "owner", "fix it");
+        Assert.True(Read(first).IsApproved);
+        Assert.True(Read(second).IsRejected && Read(second).BelongsToContributor);
+        service.SubmitForm("c2", "p1", second.Id, "c2", "fixed");
+        service.RecallSubmittedForm("c2", "p1", second.Id);
+        Assert.True(Read(second).BelongsToContributor && Read(second).IsRejected);
+        service.RecallApprovedForm("owner", "p1", first.Id);
+        Assert.True(Read(first).BelongsToApprover && Read(first).IsSubmitted);
+        service.RecordApproverFormChanges("p1", first.Id, "owner", new() { new() { CellName = "B2", Comment = "why?" } });
+        Assert.Throws<Exception>(() => service.RecallSubmittedForm("c1", "p1", first.Id));
+
+        // Every change queued its trigger and left an activity entry.
+        Assert.Equal(new object[] { ProjectStatusTypeEnum.Running, FormStatusChangeTypeEnum.Submitted, FormStatusChangeTypeEnum.Submitted, FormStatusChangeTypeEnum.Approved, FormStatusChangeTypeEnum.Rejected, FormStatusChangeTypeEnum.Submitted, FormStatusChangeTypeEnum.RecallSubmitted, FormStatusChangeTypeEnum.RecallApproved },
+            queue.States.Select(x => x is FormStatusTriggerStateInfo f ? (object)f.StatusChangeType : ((ProjectStatusTriggerStateInfo)x).StatusChangeType));
+        Assert.Equal(8, repository.GetTasks("p1").Count);
 
         // A form is locked once at a time, until the lock is released.
-        Assert.True(repository.TryCreateLock("p1", first.Id));
-        Assert.False(repository.TryCreateLock("p1", first.Id));
-        repository.ReleaseLock("p1", first.Id);
-        Assert.True(repository.TryCreateLock("p1", first.Id));
+        Assert.NotNull(service.LockForm("p1", first.Id, "c1"));
+        Assert.Null(service.LockForm("p1", first.Id, "c2"));
+        service.UnlockForm("p1", first.Id);
+        Assert.NotNull(service.LockForm("p1", first.Id, "c2"));
     }
 
     [Fact]
@@ -139,21 +148,54 @@ public class DataCollectionTests
     }
 
     [Fact]
-    public void ContributionAccess_StaysBehindTheServerLicence()
+    public async Task ProjectRunsAndContributionAccess_StayBehindTheServerLicence()
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
         using var licenseProvider = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(storage), new LicenseStorageServiceFactoryWithRepository(storage));
-        var contributionAuthentication = new ContributionAuthenticationService(new NoWorkspaces(), null, licenseProvider);
-
-        var licenseInfo = contributionAuthentication.GetContributionLicenseInfo();
+        var licenseInfo = new ContributionAuthenticationService(new NoWorkspaces(), null, licenseProvider).GetContributionLicenseInfo();
         Assert.False(licenseInfo.HasContribution);
         Assert.Equal("A Contribution license is required.", Assert.Throws<Exception>(licenseInfo.CheckThrowAccess).Message);
+
+        // Without a licence, queued triggers never reach the running projects.
+        var workspaces = new NoWorkspaces();
+        var routing = new TriggerRoutingService(workspaces, licenseProvider, new NullTimerTaskService(), NullLogger<ITriggerRoutingService>.Instance);
+        new WebHookTriggerService(routing).RunWebHook("p1", "refresh-key", new());
+        using var stop = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Task.Run(() => routing.RunQueue(stop.Token)));
+        Assert.Equal(0, workspaces.Asked);
     }
 
     private class NoWorkspaces : IWorkspaceServiceScopeProvider
     {
-        public List<IServiceProvider> GetWorkspaceServiceProviders() => new();
+        public int Asked { get; private set; }
+        public List<IServiceProvider> GetWorkspaceServiceProviders()
+        {
+            Asked++;
+            return new();
+        }
         public IServiceProvider GetWorkspaceServiceProviderById(string workspaceId) => null;
+    }
+
+    [Fact]
+    public void WebView_ReadsAWorkbooksInputCellsAndWritesChangesBack()
+    {
+        var workbook = new Aspose.Cells.Workbook();
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A2"].PutValue("North");
+        cells["A3"].PutValue("South");
+        cells["B2"].PutValue(10);
+        cells["B3"].PutValue(20);
+        cells["C1"].Formula = "=RW_INPUT(B2:B3,\"Sales\",\"Region\",A:A)";
+
+        using var book = new XlBook(workbook);
+        var inputs = book.GetInputCells();
+        Assert.Equal(new[] { "'Sheet1'!B2", "'Sheet1'!B3" }, inputs.Select(x => x.CellName).OrderBy(x => x));
+        Assert.Equal(new[] { "Region" }, book.FormFieldsMap["Sales"]);
+
+        var north = inputs.Single(x => x.CellName.EndsWith("!B2"));
+        book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { Tuple = north.Tuple, ModifiedValue = "15" } } });
+        var change = Assert.Single(book.GetCellModifications());
+        Assert.Equal(("'Sheet1'!B2", "10", "15"), (change.CellName, change.OriginalValue, change.ModifiedValue));
     }
 
     private class QueueRecorder : ITriggerRoutingService
