@@ -24,6 +24,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Trigge
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.WebView.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Net;
 using System.Net.Sockets;
@@ -82,28 +84,33 @@ public class DataCollectionTests
     }
 
     [Fact]
-    public async Task FormStatusTrigger_FiresItsWebHookAction_ForItsProjectAndStatusOnly()
+    public async Task AutomationTask_FormStatusTriggerFiresItsWebHookAction_ForItsProjectAndStatusOnly()
     {
-        var trigger = new FormStatusTrigger(new FormStatusTriggerSaveModel { StatusChangeTypes = { FormStatusChangeTypeEnum.Submitted } });
-        var storage = new MemoryTriggerStorage();
-        Assert.Null(trigger.CheckTrigger("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Approved, "c1"), storage, NullLogger.Instance));
-        Assert.Null(trigger.CheckTrigger("p2", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance));
-        var context = trigger.CheckTrigger("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance);
-        Assert.Equal("f1", Assert.IsType<FormStatusTriggerContextInfo>(context).InputFormId);
-        Assert.Equal("c1", context.InvokeContactId);
-
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        // The task is built from its saved form, as the project model loads it.
+        var task = new AutomationTaskModel(new SaveAutomationTaskModel
+        {
+            Id = "t1", Name = "notify", Enabled = true,
+            Triggers = new() { new FormStatusTriggerSaveModel { StatusChangeTypes = { FormStatusChangeTypeEnum.Submitted } } },
+            Action = new WebHookActionSaveModel { WebhookUrl = $"http://127.0.0.1:{port}/hook" }
+        });
+        var storage = new MemoryTriggerStorage();
+        Assert.Null(task.CheckTriggers("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Approved, "c1"), storage, NullLogger.Instance));
+        Assert.Null(task.CheckTriggers("p2", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance));
+        var context = task.CheckTriggers("p1", new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1"), storage, NullLogger.Instance);
+        Assert.Equal("f1", Assert.IsType<FormStatusTriggerContextInfo>(context).InputFormId);
+        Assert.Equal("c1", context.InvokeContactId);
+
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         var received = listener.GetContextAsync();
-        var action = new WebHookAction(new WebHookActionSaveModel { WebhookUrl = $"http://127.0.0.1:{port}/hook" });
         var services = new ServiceCollection().AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory()).BuildServiceProvider();
 
-        var running = action.ExecuteAction(context, services, NullLogger.Instance);
+        var running = task.ActionModel.ExecuteAction(context, services, NullLogger.Instance);
         var call = await received;
         Assert.Equal("/hook", call.Request.Url!.AbsolutePath);
         call.Response.OutputStream.Write("ok"u8);
