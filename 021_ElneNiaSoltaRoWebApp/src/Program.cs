@@ -1,3 +1,13 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using System.Security.Cryptography.X509Certificates;
 using CommandLine;
 using Microsoft.AspNetCore.Hosting;
@@ -182,7 +192,8 @@ public class Program
                         webBuilder.UseStartup<OnPremJobRigStartup>();
                         break;
                     case ApplicationModeEnum.CloudMultiTenantWebApp:
-                        webBuilder.UseStartup<CloudWebAppStartup>();
+                        // CloudWebAppStartup is left out of the build until Services/Editing builds.
+                        throw new NotSupportedException("The cloud web app's startup is not in this build.");
                         break;
                     case ApplicationModeEnum.CloudMultiTenantJobApp:
                         webBuilder.UseStartup<CloudJobRigStartup>();
@@ -217,6 +228,26 @@ public class Program
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
                         services.AddHostedService<OnPremTriggerHostedService>();
+                        services.AddSingleton<IVariableService, VariableService>();
+                        services.AddScoped<IJobInfoFactory, JobInfoFactory>();
+                        services.AddScoped<ISourceReportService, SourceReportService>();
+                        services.AddScoped<IJobDatabaseServiceRw, JobDatabaseServiceRw>();
+                        services.AddScoped<IDataCollectionDatabaseServiceRw, DataCollectionDatabaseServiceRw>();
+                        services.AddScoped<IContactService, ContactService>();
+                        services.AddScoped<IRuntimeJobCreatorFactory, RuntimeJobCreatorFactory>();
+                        services.AddScoped<IDatabaseUpgradeServiceRw, DatabaseUpgradeServiceRw>();
+                        services.AddScoped<IGlobalVariableRepositoryService, GlobalVariableRepositoryService>();
+                        services.AddScoped<IMessageTemplateRepositoryService, MessageTemplateRepositoryService>();
+                        services.AddScoped<IJobHistoryRepositoryService, JobHistoryRepositoryService>();
+                        services.AddScoped<IRemoteJobRepositoryService, RemoteJobRepositoryService>();
+                        services.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
+                        services.AddScoped<IJobHistoryDatabaseRepositoryService, JobHistoryDatabaseRepositoryService>();
+                        services.AddScoped<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+                        services.AddScoped<IContactRepositoryService, ContactRepositoryService>();
+                        services.AddScoped<IUserJobExecutionDatabaseProvider, UserJobExecutionDatabaseProvider>();
+                        services.AddScoped<IReportParametersDiscoveryService, ReportParametersDiscoveryService>();
+                        services.AddScoped<IPluginServiceProviderHostFactoryRw, PluginServiceProviderHostFactoryRw>();
+                        services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
                         break;
                 }
             });

@@ -58,7 +58,7 @@ public class NetworkReportProvider : IReportProvider
             stream.CopyTo(fs);
         }
 
-        return CreateReportFile(fullPath);
+        return new SourceFileDescriptor(CreateReportFile(fullPath));
     }
 
     public Task<LoadReportResult> LoadReport(StreamFactory streamFactory, SourceFileDescriptor fileDescriptor)

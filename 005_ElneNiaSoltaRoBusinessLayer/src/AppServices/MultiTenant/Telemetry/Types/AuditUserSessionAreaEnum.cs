@@ -21,6 +21,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Types
 
         Session,
 
-        AddressBook
+        AddressBook,
+
+        // Other names the callers use for the same areas.
+        Job = JobEditor,
+        FrameworkJob = JobEditor,
+        ConfigureContacts = AddressBook,
+        Login = Session,
+        System = Configuration
     }
 }

@@ -13,6 +13,18 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Types
 
         Delete,
 
-        Access
+        Access,
+
+        LogOn,
+
+        LogOff,
+
+        // Other names the callers use for the same actions.
+        Created = Create,
+        Deleted = Delete,
+        Save = Update,
+        Saved = Update,
+        Open = Access,
+        Opened = Access
     }
 }
