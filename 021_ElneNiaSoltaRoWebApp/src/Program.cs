@@ -1,3 +1,4 @@
+using MQTTnet.AspNetCore;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
@@ -185,6 +186,10 @@ public class Program
                         if (settings.UseSSL && !string.IsNullOrEmpty(settings.CertificateFile))
                             listen.UseHttps(X509CertificateLoader.LoadPkcs12FromFile(settings.CertificateFile, settings.UnencryptedCertificatePassword));
                     });
+                    // The web app hosts the MQTT broker that its job runners and event service
+                    // reach on the web app port plus one.
+                    if (appMode == ApplicationModeEnum.OnPremWebApp)
+                        kestrel.ListenAnyIP(settings.ListenPortNumber + 1, listen => listen.UseMqtt());
                 });
                 switch (appMode)
                 {

@@ -10,6 +10,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
@@ -61,6 +62,7 @@ public class ConfigurationView : BaseAdministrationPane
     [Inject] IScheduleRepositoryService _scheduleRepositoryService { get; set; }
     [Inject] IUserNotifyService _notificationService { get; set; }
     [Inject] ISettingsRepositoryService _settingsService { get; set; }
+    [Inject] IDatabaseUpgradeServiceRw _databaseUpgradeServiceRw { get; set; }
 
     public Telerik.Blazor.Components.TelerikUpload UploadRef { get; set; }
     public Telerik.Blazor.Components.TelerikUpload UpgradeRef { get; set; }
@@ -279,6 +281,9 @@ public class ConfigurationView : BaseAdministrationPane
                         totalRead += bytes;
                         await ms.WriteAsync(buffer, 0, bytes);
                     }
+
+                    ms.Position = 0;
+                    await _databaseUpgradeServiceRw.Restore(ms);
                 });
             }
             catch (Exception e)
@@ -569,6 +574,11 @@ public class ConfigurationView : BaseAdministrationPane
         AddIconButton(builder, 1, "Send Backup to Support",
             EventCallback.Factory.Create<MouseEventArgs>(this, SendBackupToSupport),
             "far fa-floppy-disk-circle-arrow-right");
+        // A backup zip chosen here is restored through OnRestore.
+        builder.OpenComponent<InputFile>(2);
+        builder.AddAttribute(3, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnRestore));
+        builder.AddAttribute(4, "accept", ".zip");
+        builder.CloseComponent();
     }
 
     private void BuildBackupRows(RenderTreeBuilder builder)
