@@ -21,8 +21,10 @@ public enum AuthenticationType
     [Display(Name = "Custom OIDC")]
     CustomOidc = 3,
 
+    // The native accounts are the ones kept per permission set under the default type (see
+    // AuthenticationRepositoryService.GetAccounts): the same value.
     [Display(Name = "Native")]
-    Local = 4,
+    Local = ActiveDirectory,
 
     [Display(Name = "Not Configured")]
     NotConfigured = 5,

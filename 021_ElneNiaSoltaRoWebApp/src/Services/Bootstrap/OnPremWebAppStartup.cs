@@ -224,7 +224,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
                     };
                 });
             }
-            else
+            else if (authenticationRepositoryService.GetAuthenticationType() == AuthenticationType.Native)
             {
                 var nativeAuthenticationSettings = authenticationRepositoryService.GetAuthenticationProviderSettings<NativeAuthenticationSettings>(AuthenticationType.Native);
                 var onPremIdentityOptions = nativeAuthenticationSettings.GetIdentityOptions();
