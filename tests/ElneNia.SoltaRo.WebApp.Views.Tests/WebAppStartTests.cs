@@ -13,24 +13,8 @@ public class WebAppStartTests
     [Fact]
     public async Task FreshInstallServesTheConfigWizard()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        var install = Directory.CreateTempSubdirectory("soltaro").FullName;
-        File.WriteAllText(Path.Combine(install, "settings.json"), $"{{\"ListenPortNumber\": {port}}}");
-
-        var app = typeof(ElneNia.SoltaRo.WebApp.Program).Assembly.Location;
-        using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{app}\" --install={install}")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        var install = NewInstall(out var port);
+        using var process = StartApp(install);
         try
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -54,5 +38,34 @@ public class WebAppStartTests
         {
             process.Kill(true);
         }
+    }
+
+    /// <summary>A fresh install folder whose settings.json sets a free loopback port.</summary>
+    internal static string NewInstall(out int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var install = Directory.CreateTempSubdirectory("soltaro").FullName;
+        File.WriteAllText(Path.Combine(install, "settings.json"), $"{{\"ListenPortNumber\": {port}}}");
+        return install;
+    }
+
+    /// <summary>Starts the app as a user would, on the given install folder.</summary>
+    internal static Process StartApp(string install)
+    {
+        var app = typeof(ElneNia.SoltaRo.WebApp.Program).Assembly.Location;
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{app}\" --install={install}")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
     }
 }
