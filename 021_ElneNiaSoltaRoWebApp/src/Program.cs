@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
 using MQTTnet.AspNetCore;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
@@ -233,6 +234,7 @@ public class Program
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
                         services.AddHostedService<OnPremTriggerHostedService>();
+                        services.AddSingleton<WebHookTriggerService>();
                         services.AddSingleton<IVariableService, VariableService>();
                         services.AddScoped<IJobInfoFactory, JobInfoFactory>();
                         services.AddScoped<ISourceReportService, SourceReportService>();
