@@ -1,5 +1,4 @@
 using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Elements;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.UserSessions.Commands;
 using ElneNia.SoltaRo.BusinessLayer.Utils;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.WebApp.UI.Journals.Utils;
