@@ -14,7 +14,7 @@ using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.Web.Common.Utils;
 using ElneNia.SoltaRo.WebApp.UI.Journals;
-using ElneNia.SoltaRo.WebApp.UI.Journals.JournalsSummaryView;
+using static ElneNia.SoltaRo.WebApp.UI.Journals.JournalsSummaryView;
 using ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel;
 using ElneNia.SoltaRo.WebApp.UI.Reports.ViewModel;
 using ElneNia.Utils.Static;
@@ -630,7 +630,7 @@ public partial class JournalsReportsView
 
                 switch (format)
                 {
-                    case JournalExportFormat.PDF:
+                    case JournalExportFormat.Pdf:
                         {
                             FileExporter.Save(JsRuntime, exportStreamData, "application/pdf", TokenizeFileName($"{reportName}.pdf"));
                             break;
@@ -729,7 +729,7 @@ public partial class JournalsReportsView
 
                 switch (format)
                 {
-                    case JournalExportFormat.PDF:
+                    case JournalExportFormat.Pdf:
                         {
                             FileExporter.Save(JsRuntime, exportStreamData, "application/pdf", TokenizeFileName($"{reportName}.pdf"));
                             break;
@@ -826,7 +826,7 @@ public partial class JournalsReportsView
 
                 switch (format)
                 {
-                    case JournalExportFormat.PDF:
+                    case JournalExportFormat.Pdf:
                         {
                             FileExporter.Save(JsRuntime, exportStreamData, "application/pdf", TokenizeFileName($"{reportName}.pdf"));
                             break;

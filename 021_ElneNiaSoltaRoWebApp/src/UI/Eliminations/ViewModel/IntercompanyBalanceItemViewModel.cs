@@ -1,5 +1,3 @@
-using ElneNia.SoltaRo.Framework.Data.Dimension;
-using ElneNia.SoltaRo.Framework.Data.Exceptions;
 using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.WebApp.UI.Eliminations.Utils;
 

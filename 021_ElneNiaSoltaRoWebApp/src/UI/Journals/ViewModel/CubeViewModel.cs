@@ -25,7 +25,12 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
             SessionDimensions = ForType(dimensions, DimensionJournalEntryType.Session);
             HeaderDimensions = ForType(dimensions, DimensionJournalEntryType.Header);
             LineDimensions = ForType(dimensions, DimensionJournalEntryType.Line);
+            Groups = cube.Groups.Where(g => g.IsEnabled).OrderBy(g => g.DisplayOrder)
+                .Select(g => new JournalsSummaryView.GroupViewModel(g)).ToList();
+            _filterDimensions = dimensions.Where(d => d.GetMetadata<DimensionJEMetadata>().CanFilter).ToList();
         }
+
+        private readonly List<DimensionModel> _filterDimensions;
 
         public string Id { get; }
         public string Name { get; }
@@ -36,6 +41,16 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
         public List<DimensionViewModel> SessionDimensions { get; }
         public List<DimensionViewModel> HeaderDimensions { get; }
         public List<DimensionViewModel> LineDimensions { get; }
+        public List<JournalsSummaryView.GroupViewModel> Groups { get; }
+
+        /// <summary>
+        /// The dimensions the journal settings mark as filterable, each with its journal members
+        /// read from the journals service; a fresh list with no selections on every read.
+        /// </summary>
+        public List<DimensionFilterViewModel> FilterDimensions =>
+            _filterDimensions.Select(d => new DimensionFilterViewModel(d.Name,
+                _soltaRoDataService.GetCubeDimensionMembersForJournals(Name, d.Name).GetAwaiter().GetResult()
+                    .Select(m => new MemberViewModel(m)).ToList())).ToList();
 
         private static List<DimensionViewModel> ForType(List<DimensionModel> dimensions, DimensionJournalEntryType type) =>
             dimensions.Where(d => d.JEType == type).Select(d => new DimensionViewModel(d)).ToList();

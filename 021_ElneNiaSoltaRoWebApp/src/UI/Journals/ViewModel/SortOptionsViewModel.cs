@@ -1,4 +1,3 @@
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Requests;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 
 namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
