@@ -346,7 +346,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
                     // every cached balance, exceptions included.
                     __builder2.AddComponentParameter(102, "Enabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(EnableGenerateJournalsCommand));
                     __builder2.AddComponentParameter(103, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => {
-                        await ExportBalances(JournalExportFormat.PDF);
+                        await ExportBalances(JournalExportFormat.Pdf);
                     })));
                     __builder2.AddAttribute(104, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddMarkupContent(105, "<i class=\"fa far fa-file-pdf\"></i> Export Balances");
@@ -1051,7 +1051,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
                     switch (format)
                     {
 
-                        case JournalExportFormat.PDF:
+                        case JournalExportFormat.Pdf:
                             FileExporter.Save(JsRuntime, arrayData, "application/pdf", TokenizeFileName("Exported Balances.pdf"));
                             break;
 

@@ -52,7 +52,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
                 _soltaRoDataService.GetCubeDimensionMembersForJournals(Name, d.Name).GetAwaiter().GetResult()
                     .Select(m => new MemberViewModel(m)).ToList())).ToList();
 
-        private static List<DimensionViewModel> ForType(List<DimensionModel> dimensions, DimensionJournalEntryType type) =>
-            dimensions.Where(d => d.JEType == type).Select(d => new DimensionViewModel(d)).ToList();
+        private List<DimensionViewModel> ForType(List<DimensionModel> dimensions, DimensionJournalEntryType type) =>
+            dimensions.Where(d => d.JEType == type).Select(d => new DimensionViewModel(d, Name, _soltaRoDataService)).ToList();
     }
 }
