@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
-using ElneNia.SoltaRo.Web.Common.UI.Journals;
-using ElneNia.SoltaRo.Web.Common.UI.Journals.Controls;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 
 namespace ElneNia.SoltaRo.WebApp.UI.Journals
