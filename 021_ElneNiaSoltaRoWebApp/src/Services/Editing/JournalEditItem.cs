@@ -6,7 +6,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Generation.Preview;
-using ElneNia.SoltaRo.BusinessLayer.Extensions.Logging;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
