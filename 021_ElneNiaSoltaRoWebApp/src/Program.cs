@@ -24,6 +24,8 @@ using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.WebApp.Services.Bootstrap;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
 using ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -197,8 +199,7 @@ public class Program
                         webBuilder.UseStartup<OnPremJobRigStartup>();
                         break;
                     case ApplicationModeEnum.CloudMultiTenantWebApp:
-                        // CloudWebAppStartup is left out of the build until Services/Editing builds.
-                        throw new NotSupportedException("The cloud web app's startup is not in this build.");
+                        webBuilder.UseStartup<CloudWebAppStartup>();
                         break;
                     case ApplicationModeEnum.CloudMultiTenantJobApp:
                         webBuilder.UseStartup<CloudJobRigStartup>();
@@ -253,6 +254,10 @@ public class Program
                         services.AddScoped<IReportParametersDiscoveryService, ReportParametersDiscoveryService>();
                         services.AddScoped<IPluginServiceProviderHostFactoryRw, PluginServiceProviderHostFactoryRw>();
                         services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
+                        services.AddScoped<IGlobalEditJobService, OnPremGlobalEditJobService>();
+                        services.AddScoped<IUserEditJobService, UserEditJobService>();
+                        services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
+                        services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
                         break;
                 }
             });
