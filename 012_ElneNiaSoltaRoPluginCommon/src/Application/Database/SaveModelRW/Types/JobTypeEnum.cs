@@ -8,13 +8,14 @@ public enum JobTypeEnum
 {
 	Job,
 	DataCollection,
-	StandardIntegration,
-	DataCollectionJobs,
 	DataCollectionCampaign,
 	FrameworkJob,
 	Spreadsheet,
 	Single,
 	Test,
 	QueMatic,
-	Ixrovex
+	Ixrovex,
+	// The job databases and the repository name the same two kinds differently.
+	StandardIntegration = Job,
+	DataCollectionJobs = DataCollection
 }
