@@ -20,6 +20,14 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model
         
         Slack,
         
-        Contribution
+        Contribution,
+
+        Manual,
+
+        BatchJobUI,
+
+        UserFromDesigner,
+
+        Normal = None
     }
 }
