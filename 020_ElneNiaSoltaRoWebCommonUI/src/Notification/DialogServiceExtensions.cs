@@ -10,9 +10,9 @@ namespace MudBlazor;
 public static class DialogServiceExtensions
 {
     public static IDialogReference Show<TComponent>(this IDialogService dialogService, string title,
-        DialogParameters parameters = null, DialogOptions options = null) where TComponent : IComponent
+        DialogParameters parameters = null, DialogOptions dialogOptions = null) where TComponent : IComponent
     {
-        return dialogService.ShowAsync<TComponent>(title, parameters ?? new DialogParameters(), options ?? new DialogOptions())
+        return dialogService.ShowAsync<TComponent>(title, parameters ?? new DialogParameters(), dialogOptions ?? new DialogOptions())
             .GetAwaiter().GetResult();
     }
 }

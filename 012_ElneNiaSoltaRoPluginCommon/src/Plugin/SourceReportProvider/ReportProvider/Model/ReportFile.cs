@@ -9,4 +9,8 @@ public class ReportFile : SourceFileDescriptor
 	public long Size { get; set; }
 	public DateTime DateCreatedUtc { get; set; }
 	public DateTime DateModifiedUtc { get; set; }
+	/// <summary>
+	/// The MIME type by the file name's extension, for the download of the report.
+	/// </summary>
+	public string MimeType => ElneNia.Utils.Static.ContentTypeUtil.Instance.GetMimeType(Filename);
 }

@@ -42,6 +42,10 @@ public class SourceFileDescriptor
 	/// Folder path inside the provider, without the file name.
 	/// </summary>
 	public string Path { get; set; }
+	/// <summary>
+	/// The folder path under the name the job editor's report properties show it by.
+	/// </summary>
+	public string FolderPath => Path;
 	public string Filename { get; set; }
 	public ReportSourceFileType Type { get; set; }
 	/// <summary>

@@ -3,7 +3,6 @@ using ElneNia.SoltaRo.BusinessLayer;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
-using ElneNia.SoltaRo.BusinessLayer.V4.ApplicationParameters;
 using ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using Telerik.Blazor.Components;

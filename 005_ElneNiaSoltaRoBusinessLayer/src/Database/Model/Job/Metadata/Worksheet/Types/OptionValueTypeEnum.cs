@@ -8,4 +8,7 @@ public enum OptionValueTypeEnum
     None,
     CellReference,
     LiteralText,
+    // The worksheet option dialogs name None and LiteralText so.
+    DoNotModify = None,
+    Literal = LiteralText,
 }

@@ -7,4 +7,6 @@ public enum SelectionTypeEnum
 {
     None,
     CellReference,
+    // The tab colour dialog names None so.
+    DoNotModify = None,
 }

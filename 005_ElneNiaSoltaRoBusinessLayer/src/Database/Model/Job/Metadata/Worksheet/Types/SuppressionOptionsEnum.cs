@@ -8,4 +8,6 @@ public enum SuppressionOptionsEnum
     None,
     Automatic,
     CellReference,
+    // The suppression dialog names None so.
+    DoNotModify = None,
 }
