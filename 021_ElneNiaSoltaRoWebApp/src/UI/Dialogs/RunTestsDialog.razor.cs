@@ -118,9 +118,9 @@ public partial class RunTestsDialog {
                     jobsToTest = jobsToTest.DistinctBy(x => x.Id).ToList();
 
                     foreach (var jobModel in jobsToTest) {
-                        // Jobs are built with empty parameters, so no parameter values are asked
-                        // for in test mode.
-                        List<RuntimeJobV5>? runtimeJobs = await _runtimeJobCreatorFactory.CreateInstance().CreateRuntimeJobs(jobModel as JobModelRw,  useEmptyParameters: true) ;
+                        // Jobs are built as QA test runs, so a job's test date stands in for
+                        // now and the outputs compare with the baseline.
+                        List<RuntimeJobV5>? runtimeJobs = await _runtimeJobCreatorFactory.CreateInstance().CreateRuntimeJobs(jobModel as JobModelRw,  isQATestRun: true) ;
 
                         var jobInfo = _jobInfoFactory.CreateJobInfo(jobModel.Name, runtimeJobs, InvocationMethodEnum.UserFromDesigner);
                         jobInfo.HoldForDelivery = false;

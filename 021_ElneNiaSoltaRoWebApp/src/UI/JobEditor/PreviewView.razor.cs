@@ -12,8 +12,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Utils.Execution;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Utils.Execution.EventHub.Customer.Internal;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.Web.Common.UI;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
