@@ -8,4 +8,6 @@ public enum AdaptiveDimensionStructureType
     None = 0,
     Flat,
     Hierarchy,
+    // The access rules dialog's name for a hierarchy.
+    BalancedTree = Hierarchy,
 }

@@ -14,5 +14,9 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model
         [Display(Name = "This Item")] SingleElement,
         [Display(Name = "This Item + Children")] ElementAndChildren,
         [Display(Name = "This Item + Descendants")] ElementAndDescendants,
+        // The access rules dialog's names for the same types.
+        None = NoAccess,
+        ElementOnly = SingleElement,
+        ElementAndDecendants = ElementAndDescendants,
     }
 }

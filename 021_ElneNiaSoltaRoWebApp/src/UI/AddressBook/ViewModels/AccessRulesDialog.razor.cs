@@ -9,6 +9,7 @@ using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Database.SaveModel;
 using ElneNia.SoltaRo.Plugin.Adaptive.Plugin;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model;
+using AccessRules = ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model.AccessRules;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Web.Common.UI.Controls.Treeview;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
@@ -299,7 +300,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
                 {
                     // Attribute dimensions are group nodes that cannot be selected. Only their
                     // member values are selectable.
-                    var el = new Web.Common.UI.Controls.Treeview.SelectionViewModel(ad.InternalId, ad.Name, null, isSelected: false, isSelectable: false, tag: ad);
+                    var el = new Web.Common.UI.Controls.Treeview.SelectionViewModel(ad.InternalId, ad.Name, null, isSelectable: false, tag: ad);
                     var flatList = ad?.GetFlatList();
                     foreach (var g in flatList)
                     {

@@ -7,7 +7,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.WebView.Model;
 using ElneNia.SoltaRo.BusinessLayer.Database;
-using ElneNia.SoltaRo.BusinessLayer.Static;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput.Model;

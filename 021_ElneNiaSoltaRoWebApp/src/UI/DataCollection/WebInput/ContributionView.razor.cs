@@ -5,27 +5,20 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using MudBlazor;
 using ElneNia.SoltaRo.BusinessLayer;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Application;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Activity;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Implementations.RepositoryService;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Service.Service;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.WebView.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.BusinessLayer.Database;
-using ElneNia.SoltaRo.Framework.Data.Database;
 using ElneNia.SoltaRo.Plugin.Common;
-using ElneNia.SoltaRo.Plugin.Common.Application.Contribution;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
-using ElneNia.SoltaRo.Web.Common.UI.ModalDialog;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput.Model;
@@ -358,7 +351,7 @@ public class ContributionView : ComponentBase, IDisposable
                 ViewOptions.FrameNumber,
                 ViewOptions.ShowSystemRefreshFrames, 
                 ViewOptions.GroupSystemRefreshFrames,
-                persistToDisk: false
+                includeWorkInProgress: false
             );
 
             // NOTE: Workbook contains system files used within Aspose. The caller MUST

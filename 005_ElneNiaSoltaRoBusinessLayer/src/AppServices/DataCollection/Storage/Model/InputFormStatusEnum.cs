@@ -9,6 +9,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model
         Submitted,
         Rejected,
         Approved,
-        SystemRefresh
+        SystemRefresh,
+        // The timeline's names: a frame still being worked on, and a system refresh frame that takes no action.
+        Open = None,
+        Inactive = SystemRefresh
     }
 }

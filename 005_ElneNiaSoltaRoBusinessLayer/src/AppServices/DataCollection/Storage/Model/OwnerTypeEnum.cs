@@ -8,6 +8,15 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model
         None,
         Contributor,
         Approver,
-        System
+        System,
+        // The web input's views name the same owners under their own words.
+        Unknown = None,
+        unknown = None,
+        Public = None,
+        Input = Contributor,
+        ClientUser = Contributor,
+        contributor = Contributor,
+        ClientApprover = Approver,
+        approver = Approver
     }
 }
