@@ -258,6 +258,8 @@ public class Program
                         services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
                         services.AddScoped<IGlobalEditJobService, OnPremGlobalEditJobService>();
                         services.AddScoped<IUserEditJobService, UserEditJobService>();
+                        services.AddScoped<IGlobalEditJEService, GlobalEditJEService>();
+                        services.AddScoped<IUserEditJEService, UserEditJEService>();
                         services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
                         break;

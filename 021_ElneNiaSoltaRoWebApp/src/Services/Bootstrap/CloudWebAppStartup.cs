@@ -261,6 +261,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddScoped<IUserJobExecutionDatabaseProvider, UserJobExecutionDatabaseProvider>();
 
             services.AddScoped<IUserEditJobService, UserEditJobService>();
+            services.AddScoped<IGlobalEditJEService, GlobalEditJEService>();
+            services.AddScoped<IUserEditJEService, UserEditJEService>();
             
 
             services.AddScoped<IReportParametersDiscoveryService, ReportParametersDiscoveryService>();

@@ -24,6 +24,9 @@ public class AppBody : ComponentBase, IDisposable
         ("scheduling", "Scheduling", "fa-calendar", null),
         ("addressbook", "Address Book", "fa-address-book", null),
         ("datacollection", "Data Collection", "fa-table-list", null),
+        ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
+        ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
+        ("reports", "Journal Reports", "fa-file-lines", typeof(Reports.JournalsReportsView)),
         ("settings", "Administration", "fa-cogs", null),
     };
 
