@@ -23,6 +23,63 @@
     window.removeDistributionViewDotNetInstance = function (editorId) {
         delete distributionViews[editorId];
     };
+    window.invokeDistributionView = function (editorId, method) {
+        var ref = distributionViews[editorId];
+        return ref ? ref.invokeMethodAsync(method) : null;
+    };
+
+    // Pill editors (PillEditor): editable HTML whose edits go to the DotNet object's OnEditorInput.
+    // A variable of the Variables box is dragged in as its pill; a click on a pill opens it in the
+    // side bar (the VariablesView registered under the editor's data-distributionview key), and the
+    // saved variable replaces the pill.
+    var editingPill = null;
+    function pillFromMap(map) {
+        var span = document.createElement('span');
+        span.className = 'variable';
+        Object.keys(map).forEach(function (k) { span.setAttribute('data-rw_' + k, map[k]); });
+        span.setAttribute('contenteditable', 'false');
+        span.setAttribute('draggable', 'true');
+        span.textContent = map.description || map.variabletype || '';
+        return span;
+    }
+    window.initPillEditor = function (id, dotNetRef) {
+        var el = document.getElementById(id);
+        if (!el) return;
+        var notify = function () { dotNetRef.invokeMethodAsync('OnEditorInput', el.innerHTML); };
+        el.pillNotify = notify;
+        el.addEventListener('input', notify);
+        el.addEventListener('dragover', function (e) { e.preventDefault(); });
+        el.addEventListener('drop', function (e) {
+            var html = e.dataTransfer.getData('text/html-pill');
+            if (!html) return;
+            e.preventDefault();
+            el.focus();
+            document.execCommand('insertHTML', false, html);
+            notify();
+        });
+        el.addEventListener('click', function (e) {
+            var pill = e.target.closest('span.variable');
+            var view = distributionViews[el.getAttribute('data-distributionview')];
+            if (!pill || !view) return;
+            var map = {};
+            Array.prototype.forEach.call(pill.attributes, function (a) {
+                if (a.name.indexOf('data-rw_') === 0) map[a.name.substring(8)] = a.value;
+            });
+            editingPill = { pill: pill, editor: el };
+            view.invokeMethodAsync('InvokeEditVariable', JSON.stringify(map));
+        });
+    };
+    document.addEventListener('dragstart', function (e) {
+        var t = e.target.closest ? e.target.closest('.variable-template') : null;
+        if (t) e.dataTransfer.setData('text/html-pill', t.getAttribute('data-defaulthtml'));
+    });
+    document.addEventListener('soltaro-sidebar-save', function (e) {
+        if (!editingPill) return;
+        var pill = pillFromMap(JSON.parse(e.detail));
+        editingPill.pill.replaceWith(pill);
+        if (editingPill.editor.pillNotify) editingPill.editor.pillNotify();
+        editingPill = null;
+    });
 
     window.setAppBodyDotNetInstance = function (dotNetRef) {
         window.appBodyDotNetInstance = dotNetRef;

@@ -6,7 +6,6 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.Plugin.Common.Application.Variables;
-using ElneNia.SoltaRo.Web.Common.Services;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using Telerik.Blazor.Components;
 

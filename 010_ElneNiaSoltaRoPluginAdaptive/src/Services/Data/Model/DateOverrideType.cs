@@ -10,6 +10,8 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
     {
         [Display(Name = "Do Not Override")] None,
         [Display(Name = "Absolute Date")] Absolute,
-        [Display(Name = "Relative Date")] Relative
+        [Display(Name = "Relative Date")] Relative,
+        // The job options view names the relative mode Dynamic.
+        Dynamic = Relative
     }
 }

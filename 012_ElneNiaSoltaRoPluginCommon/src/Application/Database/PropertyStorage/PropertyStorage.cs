@@ -44,6 +44,14 @@ public class PropertyStorage
 		return _bags.Select(x => new PropertyStorageBag(x)).ToList();
 	}
 
+	/// <summary>
+	/// A missing bag or name gives null.
+	/// </summary>
+	public string GetStorageBagValue(string id, string name)
+	{
+		return _bags.FirstOrDefault(x => x.Id == id)?.Settings?.GetValueOrDefault(name);
+	}
+
 	public void SetStorageBagValue(string id, string name, string value)
 	{
 		GetStorageBag(id).SetProperty(name, value);

@@ -163,7 +163,7 @@ using ElneNia.SoltaRo.WebApp.Services.Editing;
     {
         try
         {
-            Job.OutputFileType = Plugin.Common.Application.Database.SaveModelRW.Types.JobStepOutputFileType.Excel;
+            Job.OutputFileType = JobStepOutputFileType.Excel;
             ContactMappingMetadata = Job.GetMetadata<JobContactMappingMetadata>();
             var contactModels = _contactService.GetContacts()
                                                .OrderBy(x => x.Name)

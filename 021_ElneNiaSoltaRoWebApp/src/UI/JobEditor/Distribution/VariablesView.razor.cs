@@ -5,13 +5,10 @@ using MudBlazor;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
-using ElneNia.SoltaRo.Plugin.Common.Database.Embedded;
-using ElneNia.SoltaRo.Web.Common.Frameworks.FormHelpers;
 using ElneNia.SoltaRo.Web.Common.UI.Controls;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using ElneNia.SoltaRo.WebApp.UI.Variables;
-using ElneNia.SoltaRo.WebApp.UI.Variables.Collection;
 using ElneNia.Utils.Static;
 using Telerik.Blazor.Components;
 

@@ -20,5 +20,8 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types
         /// </summary>
         [Display(Name = "Remove Provider Formulas (except input)")]
         KeepDBS,
+        // The output options summary names the keep-all default Disabled.
+        [Display(Name = "Keep All Formulas")]
+        Disabled = None,
     }
 }

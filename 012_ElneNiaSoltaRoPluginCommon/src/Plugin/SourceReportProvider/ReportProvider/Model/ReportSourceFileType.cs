@@ -37,6 +37,16 @@ namespace ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvid
         LocalFile = Excel,
 
         [Display(Name = "Microsoft Excel")]
-        Report = Excel
+        Report = Excel,
+
+        // Names the callers use for an Excel workbook picked as a source (burst sets, macro books).
+        [Display(Name = "Microsoft Excel")]
+        Form = Excel,
+
+        [Display(Name = "Microsoft Excel")]
+        ExcelMacroEnabled = Excel,
+
+        [Display(Name = "Microsoft Excel")]
+        ExcelMacroEnabledTemplate = Excel
     }
 }

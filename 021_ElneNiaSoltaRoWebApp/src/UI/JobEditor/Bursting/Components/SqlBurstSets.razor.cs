@@ -10,25 +10,16 @@ using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using ElneNia.SoltaRo.Webapp.Middleware;
 using ElneNia.SoltaRo.BusinessLayer;
-using ElneNia.SoltaRo.BusinessLayer.Constants;
-using ElneNia.SoltaRo.BusinessLayer.Constants.Messaging.Jobs;
-using ElneNia.SoltaRo.BusinessLayer.ContactService;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.InputData;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.DataProcessing;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.FieldBinding;
 using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
-using ElneNia.SoltaRo.WebApp.UI.Common.Components.Portal;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Bursting.Components;
-using ElneNia.SoltaRo.WebApp.UI.JobEditor.Bursting.MSSql.Components;
 using ElneNia.SoltaRo.Web.Common.UI;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
@@ -219,7 +210,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Bursting.Components
             // Only the friendly names are kept, and the dropdown value is bound to
             // SqlDatasourceFriendlyName. Renaming a connection therefore breaks the link stored in
             // the job metadata.
-            SqlSourceList = _datasourceRepositoryService.GetConnections<ISQLStoredConnectionRw>(isOlapSource: true).Select(x => new SqlSourceItem(x.FriendlyName))
+            SqlSourceList = _datasourceRepositoryService.GetConnections<ISQLStoredConnectionRw>(true).Select(x => new SqlSourceItem(x.FriendlyName))
                                                                                                                    .ToList();
 
             // BuildRenderTree dereferences this instance, so it must be set before the first
