@@ -168,11 +168,14 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
             {
                 var zsm = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetSuppressionMetadata>();
 
+                // Automatic reads the flag that the datasource leaves on the sheet ("true" when it wrote no data).
+                var location = zsm.Mode == SuppressionOptionsEnum.Automatic ? "CUSTOMPROP:RW4AISUPPRESS" : zsm.Location;
+
                 // Suppression only runs when it is enabled and a location is set.
-                if (zsm.Mode == SuppressionOptionsEnum.CellReference && !string.IsNullOrEmpty(zsm.Location))
+                if (zsm.Mode != SuppressionOptionsEnum.None && !string.IsNullOrEmpty(location))
                 {
-                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(zsm.Location);
-                    logger.LogDebug("Zero Suppression cell " + zsm.Location + "=" + value);
+                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(location);
+                    logger.LogDebug("Zero Suppression cell " + location + "=" + value);
                     // The flag cell must read "1" or a value bool.TryParse accepts as true, which
                     // ignores case, such as "TRUE". Zero, empty or unreadable values keep the
                     // sheet.

@@ -355,6 +355,8 @@ public partial class JobExecutor
 
         if (runtimeJob.CollateParameterNames?.Any() == true)
             runtimeJob.SetWorksheetOrder();
+        if (runtimeJob.JobMetadata?.GetMetadata<JobSortOptionsMetadata>().ManualCollation == true)
+            SetManualWorksheetOrder(runtimeJob);
         var order = runtimeJob.Reports.SelectMany(x => x.Worksheets)
             .Where(x => x.State.WorksheetId != null)
             .ToDictionary(x => x.State.WorksheetId, x => x.State.RuntimeIndexOrder);
@@ -403,7 +405,7 @@ public partial class JobExecutor
                     .LoadReport(streamFactory, runtimeJob.PowerPointTemplateFile).GetAwaiter().GetResult();
                 var pptOptions = runtimeJob.JobMetadata?.GetMetadata<JobPowerPointOptionsMetadata>() ?? new JobPowerPointOptionsMetadata();
                 var pptx = new PowerPointService(streamFactory).CreatePowerPoint(template.Stream, excelFile, pptOptions);
-                result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = JobStepOutputFileType.PowerPoint, OutputFileStream = pptx });
+                result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = pptOptions.PdfOutput ? JobStepOutputFileType.PDF : JobStepOutputFileType.PowerPoint, OutputFileStream = pptx });
                 break;
             default:
                 result.Files.Add(excelFile);
@@ -411,6 +413,22 @@ public partial class JobExecutor
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Manual collation: a sheet whose output order option gives a number (literal, or read from
+    /// a cell of the calculated sheet) takes that place in the output.
+    /// </summary>
+    private static void SetManualWorksheetOrder(RuntimeJobV5 runtimeJob)
+    {
+        foreach (var runtimeWorksheet in runtimeJob.Reports.SelectMany(x => x.Worksheets).Where(x => x.State.WorksheetRef != null))
+        {
+            var metadata = runtimeWorksheet.WorksheetMetadata?.GetMetadata<WorksheetOutputOrderMetadata>();
+            var value = metadata?.ValueType == OptionValueTypeEnum.LiteralText ? metadata.LiteralValue
+                : metadata?.ValueType == OptionValueTypeEnum.CellReference ? runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(metadata.Location) : null;
+            if (double.TryParse(value, out var order))
+                runtimeWorksheet.State.RuntimeIndexOrder = (int)order;
+        }
     }
 
     /// <summary>
