@@ -230,6 +230,7 @@ public class Program
                         services.AddSingleton<IPendingJobQueue, OnPremWebAppPendingJobQueue>();
                         services.AddSingleton<IRemoteExecutionRunnerFactory, OnPremRemoteExecutionRunnerFactory>();
                         services.AddSingleton<IJobExecutionMonitor, JobExecutionMonitor>();
+                        services.AddSingleton<BusinessLayer.AppServices.LoadBalancer.ILoadBalancerRepositoryService, BusinessLayer.AppServices.LoadBalancer.LoadBalancerRepositoryService>();
                         services.AddSingleton<ITriggerRoutingService, TriggerRoutingService>();
                         services.AddHostedService<OnPremJobQueueConsumerHostedService>();
                         services.AddHostedService<OnPremCubeMonitorHostedService>();

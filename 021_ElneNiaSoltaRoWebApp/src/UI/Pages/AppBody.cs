@@ -20,7 +20,7 @@ public class AppBody : ComponentBase, IDisposable
     public static readonly List<(string Key, string Title, string Icon, Type? View)> Tabs = new()
     {
         ("jobs", "Jobs", "fa-file-chart-column", null),
-        ("monitor", "Activity", "fa-compass", null),
+        ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
         ("scheduling", "Scheduling", "fa-calendar", null),
         ("addressbook", "Address Book", "fa-address-book", null),
         ("datacollection", "Data Collection", "fa-table-list", null),
