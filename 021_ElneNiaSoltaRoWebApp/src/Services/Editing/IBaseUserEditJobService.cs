@@ -36,7 +36,7 @@ public interface IBaseUserEditJobService : IDisposable
 
     public Task RenameFolder(string folderName, string id);
 
-    public Task Move(string sourceId, string parentId, bool copy);
+    public Task Move(string sourceId, string parentId, bool copy = false);
 
     public Task Delete(string name, string id);
 

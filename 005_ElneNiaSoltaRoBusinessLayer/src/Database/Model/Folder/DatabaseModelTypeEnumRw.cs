@@ -7,5 +7,7 @@ public enum DatabaseModelTypeEnumRw
 {
     None = 0,
     Folder,
-    Job
+    Job,
+    // The data-collection browser names a project File.
+    File = Job
 }

@@ -8,7 +8,6 @@ public enum JobTypeEnum
 {
 	Job,
 	DataCollection,
-	DataCollectionCampaign,
 	FrameworkJob,
 	Spreadsheet,
 	Single,
@@ -17,5 +16,7 @@ public enum JobTypeEnum
 	Ixrovex,
 	// The job databases and the repository name the same two kinds differently.
 	StandardIntegration = Job,
-	DataCollectionJobs = DataCollection
+	DataCollectionJobs = DataCollection,
+	// The data-collection browser reads its campaigns' files under this name.
+	DataCollectionCampaign = DataCollection
 }

@@ -16,5 +16,10 @@ public enum ScheduleTypeEnum
     /// <summary>
     /// The date when should the Trigger emit a Single Schedule Occurence.
     /// </summary>
-    SingleOccurrence
+    SingleOccurrence,
+    // The editors name the same two kinds differently.
+    Recurring = Reoccurring,
+    SingleRun = SingleOccurrence,
+    TYPE_CRON = Reoccurring,
+    TYPE_SINGLE = SingleOccurrence
 }
