@@ -260,6 +260,9 @@ public class Program
                         services.AddScoped<IUserEditJobService, UserEditJobService>();
                         services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
                         break;
                 }
             });

@@ -22,7 +22,7 @@ public class AppBody : ComponentBase, IDisposable
         ("jobs", "Jobs", "fa-file-chart-column", null),
         ("monitor", "Activity", "fa-compass", null),
         ("scheduling", "Scheduling", "fa-calendar", null),
-        ("addressbook", "Address Book", "fa-address-book", null),
+        ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
         ("datacollection", "Data Collection", "fa-table-list", null),
         ("settings", "Administration", "fa-cogs", null),
     };
