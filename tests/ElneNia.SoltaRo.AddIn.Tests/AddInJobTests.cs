@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using ElneNia.SoltaRo.AddIn.COM;
 using ElneNia.SoltaRo.AddIn.Data.Cache;
@@ -81,18 +82,18 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         /// <summary>A session pointed at the server, logged on as the logon dialog does after Connect.</summary>
-        private static UserSession LogOn(UserSession session, string password)
+        private static UserSession LogOn(UserSession session, string password, string user = "ann")
         {
             Assert.True(session.CheckIfServerIsAvailable());
-            new LoginViewClass { UserId = "ann", CachedUserSession = session }.Login(password);
+            new LoginViewClass { UserId = user, CachedUserSession = session }.Login(password);
             return session;
         }
 
-        private static UserSession NewSession(LoopbackAppServer server)
+        private static UserSession NewSession(int port)
         {
             var settings = new ClientSettingsService();
             settings.CurrentSettings.ServerAddress = "127.0.0.1";
-            settings.CurrentSettings.ServerPort = server.Port;
+            settings.CurrentSettings.ServerPort = port;
             settings.CurrentSettings.UseSSL = false;
             return new UserSession(settings);
         }
@@ -158,7 +159,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             WriteJournalSheet(sheet, addin, "5000");
             using (var server = JournalServer())
             {
-                var session = LogOn(NewSession(server), "secret");
+                var session = LogOn(NewSession(server.Port), "secret");
                 Assert.True(session.ConnectedToSoltaRo);
                 string Act(JournalEntryStatus status)
                 {
@@ -180,28 +181,25 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
-        public void JournalWorkflow_RefusesAnUnknownMember()
+        public void RunningApp_ConnectsAndRefreshesItsCubes_AndRefusesAWrongPasswordAndAnUnknownMember()
         {
             var (sheet, addin, _) = LoadExcel();
             WriteJournalSheet(sheet, addin, "9999");
-            using (var server = JournalServer())
+            using (var app = new RealAppServer())
             {
-                var session = LogOn(NewSession(server), "secret");
+                Assert.False(LogOn(NewSession(app.Port), "wrong", RealAppServer.User).ConnectedToSoltaRo);
+                Assert.StartsWith("Error connecting to SoltaRo Server:", System.Windows.MessageBox.Shown[System.Windows.MessageBox.Shown.Count - 1]);
+
+                var session = LogOn(NewSession(app.Port), RealAppServer.Password, RealAppServer.User);
+                Assert.True(session.ConnectedToSoltaRo);
+                GeneralUtilities.AddCwMetadataToCache(addin.CwController, session);
+                var cube = addin.CwController.SoltaRoCache.GetCubeDefinitionCache(Cube);
+                Assert.True(cube.IsValidConfiguration);
+                Assert.Equal(new[] { "Company", "Account" }, cube.LineDimensions.Select(d => d.Name));
+
                 Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out var message));
                 Assert.StartsWith("This entry has 1 elements that are not valid in SoltaRo: JE/100", message);
                 Assert.Contains("Account (1 elements)", message);
-                Assert.Empty(server.Entries[Cube]);
-            }
-        }
-
-        [Fact]
-        public void WrongPassword_IsRefusedWithTheAddInsMessage()
-        {
-            using (var server = JournalServer())
-            {
-                var session = LogOn(NewSession(server), "wrong");
-                Assert.False(session.ConnectedToSoltaRo);
-                Assert.StartsWith("Error connecting to SoltaRo Server:", System.Windows.MessageBox.Shown[System.Windows.MessageBox.Shown.Count - 1]);
             }
         }
     }

@@ -845,19 +845,19 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     cubeDef.CubeDimensions.Add(dimDef);
                 }
 
-                string accountDimName = cube.AccountDimension.Name;
+                string accountDimName = cube.AccountDimension?.Name;
                 if (!string.IsNullOrWhiteSpace(accountDimName)) {
                     // If no cube dimension has this name, the account dimension stays null and the
                     // cube is marked invalid below.
                     cubeDef.AccountDimension = cubeDef.CubeDimensions.FirstOrDefault(dimensionDefinition => dimensionDefinition.Name == accountDimName);
                 }
 
-                string companyDimName = cube.CompanyDimension.Name;
+                string companyDimName = cube.CompanyDimension?.Name;
                 if (!string.IsNullOrWhiteSpace(companyDimName)) {
                     cubeDef.CompanyDimension = cubeDef.CubeDimensions.FirstOrDefault(dimensionDefinition => dimensionDefinition.Name == companyDimName);
                 }
 
-                string otherCompanyDimName = cube.OtherCompanyDimension.Name;
+                string otherCompanyDimName = cube.OtherCompanyDimension?.Name;
                 if (!string.IsNullOrWhiteSpace(otherCompanyDimName)) {
                     cubeDef.OtherCompanyDimension = cubeDef.CubeDimensions.FirstOrDefault(dimensionDefinition => dimensionDefinition.Name == otherCompanyDimName);
                 }

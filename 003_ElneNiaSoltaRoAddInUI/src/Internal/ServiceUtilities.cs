@@ -220,9 +220,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                 errorMessage = ex.Message;
             }
 
-            // A service failure leaves the list empty, so this check also replaces the exception
-            // message with the count message.
-            if(journalEntries.Count != 1)
+            // A service failure leaves the list empty (null when the server refuses the query), so
+            // this check also replaces the exception message with the count message.
+            if(journalEntries?.Count != 1)
             {
                 errorMessage = $"Expected only 1 entry to be returned.";
                 return null;
