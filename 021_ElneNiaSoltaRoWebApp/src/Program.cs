@@ -235,6 +235,8 @@ public class Program
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
                         services.AddHostedService<OnPremTriggerHostedService>();
+                        services.AddScoped<BusinessLayer.AppServices.Scheduling.IScheduledJobService, BusinessLayer.AppServices.Scheduling.ScheduledJobService>();
+                        services.AddScoped<BusinessLayer.AppServices.API.CubePolling.ICubeMonitorService, BusinessLayer.AppServices.API.CubePolling.CubeMonitorService>();
                         services.AddSingleton<WebHookTriggerService>();
                         services.AddSingleton<IVariableService, VariableService>();
                         services.AddScoped<IJobInfoFactory, JobInfoFactory>();

@@ -14,7 +14,7 @@ public class WizardBody : ComponentBase
         ("Welcome to SoltaRo", typeof(Welcome)),
         ("License", typeof(License)),
         ("Planning Analytics", typeof(PAServer)),
-        // The SQL Server step (SQLServer) joins here once ISoltaRoDataService is built (issue 11).
+        ("SQL Server", typeof(SQLServer)),
         ("Administrator", typeof(Users)),
         ("Finished", typeof(Finish)),
     };
