@@ -1,6 +1,7 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using Blazored.LocalStorage;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Server;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
@@ -17,11 +18,14 @@ public class CustomAuthenticationStateProvider : ServerAuthenticationStateProvid
 
     private readonly ILocalStorageService _localStorage;
     private readonly IAuthenticationRepositoryService _authenticationRepositoryService;
+    private readonly NavigationManager _navigationManager;
 
-    public CustomAuthenticationStateProvider(ILocalStorageService localStorage, IAuthenticationRepositoryService authenticationRepositoryService)
+    public CustomAuthenticationStateProvider(ILocalStorageService localStorage, IAuthenticationRepositoryService authenticationRepositoryService,
+        NavigationManager navigationManager)
     {
         _localStorage = localStorage;
         _authenticationRepositoryService = authenticationRepositoryService;
+        _navigationManager = navigationManager;
     }
 
     public override async Task<AuthenticationState> GetAuthenticationStateAsync()
@@ -32,6 +36,14 @@ public class CustomAuthenticationStateProvider : ServerAuthenticationStateProvid
 
         try
         {
+            // The logout route signs out and lands on the logon page (/login): the stored token
+            // goes with it.
+            if (new Uri(_navigationManager.Uri).AbsolutePath == "/login" && !_navigationManager.Uri.Contains("key="))
+            {
+                await _localStorage.RemoveItemAsync(TokenKey);
+                return state;
+            }
+
             var token = await _localStorage.GetItemAsync<string>(TokenKey);
             if (string.IsNullOrEmpty(token))
                 return state;

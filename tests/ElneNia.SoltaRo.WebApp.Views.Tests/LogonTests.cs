@@ -1,0 +1,95 @@
+using Bunit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+using ElneNia.SoltaRo.WebApp.Services.Authentication;
+using ElneNia.SoltaRo.WebApp.UI.Logon.OnPrem.Native;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+/// <summary>
+/// The native logon view with the app's identity over the account the wizard made.
+/// </summary>
+public class LogonTests
+{
+    const string Password = "Corr3ct-horse!", NewPassword = "N3w-horse-shoe!";
+
+    [Fact]
+    public async Task WizardUser_SetsAPassword_IsRefusedAWrongOne_LogsOn_AndLogsOut()
+    {
+        await using var ctx = AppViews.CreateContext(out var errors);
+        ctx.Services.GetRequiredService<IAuthenticationRepositoryService>().SetAuthenticationType(AuthenticationType.Native, AppViews.Admin);
+        var cut = ctx.Render<NativeLogonView>();
+
+        // The wizard's account has no password yet: the first logon sets one.
+        Enter(cut, "#loginview_textbox_username input", AppViews.Admin);
+        cut.Find("#loginview_button_login").Click();
+        Assert.Contains("Please set a password", cut.Find("#loginview_div_autherror").TextContent);
+        var fields = cut.FindAll("input[type=password]");
+        fields[0].Change(Password);
+        fields[1].Change(Password);
+        cut.Find("#loginview_button_updatepass").Click();
+        Assert.Equal("Password Updated", cut.Find("#loginview_div_autherror").TextContent);
+
+        Enter(cut, "input[type=password]", "wrong");
+        cut.Find("#loginview_button_login").Click();
+        Assert.Contains("incorrect User Name/Password", cut.Find("#loginview_div_autherror").TextContent);
+        Assert.Empty(ctx.JSInterop.Invocations["localStorage.setItem"]);
+
+        Enter(cut, "input[type=password]", Password);
+        cut.Find("#loginview_button_login").Click();
+        var token = Assert.Single(ctx.JSInterop.Invocations["localStorage.setItem"]).Arguments[1] as string;
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+        Assert.Equal(navigation.BaseUri, navigation.Uri);
+        Assert.Empty(errors);
+
+        // The reloaded page reads the stored token; /logout lands on /login, which drops it.
+        ctx.JSInterop.Setup<string>("localStorage.getItem", "authToken").SetResult(token);
+        var state = ctx.Services.GetRequiredService<AuthenticationStateProvider>();
+        Assert.Equal(AppViews.Admin, (await state.GetAuthenticationStateAsync()).User.Identity!.Name);
+        navigation.NavigateTo("/login");
+        Assert.False((await state.GetAuthenticationStateAsync()).User.Identity!.IsAuthenticated);
+        Assert.Single(ctx.JSInterop.Invocations["localStorage.removeItem"]);
+    }
+
+    [Fact]
+    public async Task PasswordChange_NeedsTheOldPassword_AndForgotPasswordNeedsEmail()
+    {
+        await using var ctx = AppViews.CreateContext(out var errors);
+        var authentication = ctx.Services.GetRequiredService<IAuthenticationRepositoryService>();
+        authentication.SetAuthenticationType(AuthenticationType.Native, AppViews.Admin);
+        var user = authentication.GetAccounts().Single();
+        user.PasswordHash = new Microsoft.AspNetCore.Identity.PasswordHasher<IApplicationUser>().HashPassword(user, Password);
+        user.PasswordExpired = false;
+        authentication.SetAccount(user);
+        var distributors = ctx.Services.GetRequiredService<IDistributorRepositoryService>();
+        var email = distributors.GetDistributorSettings<EmailDistributorSettings>();
+        email.Enabled = true;
+        distributors.SetDistributorSettings(email);
+
+        var cut = ctx.Render<NativeLogonView>();
+        Enter(cut, "#loginview_textbox_username input", AppViews.Admin);
+        cut.Find("#loginview_button_forgot").Click();
+        Assert.Equal("Missing email configuration.", cut.Find("#loginview_div_autherror").TextContent);
+
+        cut.Find("#loginview_button_updatepass").Click();
+        var fields = cut.FindAll("input[type=password]");
+        fields[0].Change("wrong");
+        fields[1].Change(NewPassword);
+        fields[2].Change(NewPassword);
+        cut.Find("#loginview_button_updatepass").Click();
+        Assert.Contains("Old Password combination", cut.Find("#loginview_div_autherror").TextContent);
+
+        cut.FindAll("input[type=password]")[0].Change(Password);
+        cut.Find("#loginview_button_updatepass").Click();
+        Assert.Equal("Password Updated", cut.Find("#loginview_div_autherror").TextContent);
+        var service = ctx.Services.GetRequiredService<IAuthenticationService>();
+        Assert.False((await service.GetLoginResult(new() { Email = AppViews.Admin, Password = Password })).Successful);
+        Assert.True((await service.GetLoginResult(new() { Email = AppViews.Admin, Password = NewPassword })).Successful);
+    }
+
+    private static void Enter(IRenderedComponent<NativeLogonView> cut, string selector, string value) => cut.Find(selector).Change(value);
+}
