@@ -230,11 +230,14 @@ public class Program
                         services.AddSingleton<IPendingJobQueue, OnPremWebAppPendingJobQueue>();
                         services.AddSingleton<IRemoteExecutionRunnerFactory, OnPremRemoteExecutionRunnerFactory>();
                         services.AddSingleton<IJobExecutionMonitor, JobExecutionMonitor>();
+                        services.AddSingleton<BusinessLayer.AppServices.LoadBalancer.ILoadBalancerRepositoryService, BusinessLayer.AppServices.LoadBalancer.LoadBalancerRepositoryService>();
                         services.AddSingleton<ITriggerRoutingService, TriggerRoutingService>();
                         services.AddHostedService<OnPremJobQueueConsumerHostedService>();
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
                         services.AddHostedService<OnPremTriggerHostedService>();
+                        services.AddScoped<BusinessLayer.AppServices.Scheduling.IScheduledJobService, BusinessLayer.AppServices.Scheduling.ScheduledJobService>();
+                        services.AddScoped<BusinessLayer.AppServices.API.CubePolling.ICubeMonitorService, BusinessLayer.AppServices.API.CubePolling.CubeMonitorService>();
                         services.AddSingleton<WebHookTriggerService>();
                         services.AddSingleton<IVariableService, VariableService>();
                         services.AddScoped<IJobInfoFactory, JobInfoFactory>();
@@ -262,6 +265,9 @@ public class Program
                         services.AddScoped<IUserEditJEService, UserEditJEService>();
                         services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
                         break;
                 }
             });

@@ -20,9 +20,9 @@ public class AppBody : ComponentBase, IDisposable
     public static readonly List<(string Key, string Title, string Icon, Type? View)> Tabs = new()
     {
         ("jobs", "Jobs", "fa-file-chart-column", typeof(JobEditor.JobsTabview)),
-        ("monitor", "Activity", "fa-compass", null),
+        ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
         ("scheduling", "Scheduling", "fa-calendar", null),
-        ("addressbook", "Address Book", "fa-address-book", null),
+        ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
         ("datacollection", "Data Collection", "fa-table-list", null),
         ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
         ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
