@@ -1,0 +1,165 @@
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Contact;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.Web.Common.Utils;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
+using ElneNia.SoltaRo.WebApp.UI.Common.Model;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+/// <summary>
+/// The jobs tab (JobsTabview): its tree, the job it opens in a tab (JobView) and the tree's
+/// commands, with the app's job database, edit and repository services on a fresh folder.
+/// Prompts are answered by their title; an error shown to the user fails the test.
+/// </summary>
+public class JobEditorTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private readonly List<string> _errors = new();
+
+    private BunitContext CreateContext()
+    {
+        var ctx = ViewTestSupport.CreateContext();
+        var answers = new Dictionary<string, string> { ["New Job"] = "Board Pack", ["New Folder"] = "Packs", ["Add Parameter"] = "Region" };
+        ctx.Services.AddSingleton(Fake<IUserNotifyService>.Create(new()
+        {
+            ["ShowPrompt"] = a => Task.FromResult(answers[(string)a[0]]),
+            ["ShowConfirm"] = _ => Task.FromResult(true),
+            ["ShowError"] = a => { _errors.Add(a[0]?.ToString()); return null; },
+        }));
+        ctx.Services.AddLogging();
+        ctx.Services.AddSingleton<ILogger>(NullLogger.Instance);
+        ctx.Services.AddScoped<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+        ctx.Services.AddScoped<IJobDatabaseServiceRw, JobDatabaseServiceRw>();
+        ctx.Services.AddScoped<IGlobalEditJobService, OnPremGlobalEditJobService>();
+        ctx.Services.AddScoped<IUserEditJobService, UserEditJobService>();
+        ctx.Services.AddScoped<ISourceReportService, SourceReportService>();
+        ctx.Services.AddSingleton<IAuditCustomerUserSessionActivityService, NullAuditCustomerUserSessionActivityService>();
+        ctx.Services.AddScoped<ClipboardService>();
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["GetUserWorkspaces"] = _ => new List<WorkspaceSettings>() }));
+        // The event hub's messages come straight back, as the app's broker hands them on.
+        OnMessageReceivedEventHandler received = null;
+        ctx.Services.AddSingleton<ICustomerEventService>(new OnPremCustomerEventService(Fake<IEventService>.Create(new()
+        {
+            ["add_OnMessageReceived"] = a => received = (OnMessageReceivedEventHandler)a[0],
+            ["IssueMessage"] = a => { received?.DynamicInvoke(a); return Task.CompletedTask; },
+        })));
+        ctx.Services.AddSingleton(Fake<ISourceReportRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IRuntimeJobCreatorFactory>.Create());
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHost>.Create());
+        ctx.Services.AddSingleton(Fake<IDebugSettingsService>.Create());
+        ctx.Services.AddSingleton(Fake<IJobInfoFactory>.Create());
+        ctx.Services.AddSingleton(Fake<IPendingJobQueue>.Create());
+        ctx.Services.AddSingleton(Fake<IRemoteExecutionRunnerFactory>.Create());
+        ctx.Services.AddSingleton(Fake<IRemoteJobRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IUserJobExecutionDatabaseProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IReportParametersDiscoveryService>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton(Fake<IContactService>.Create(new() { ["GetContacts"] = _ => new List<ContactModel>() }));
+        ctx.Services.AddSingleton(Fake<IDataCollectionRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IDatasourceRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IDistributorRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IMessageTemplateRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IUserEditContributionProjectService>.Create());
+        // As the plugin start does, once the app's assemblies are loaded.
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        return ctx;
+    }
+
+    /// <summary>The jobs as a second session reads them back from the repository.</summary>
+    private static List<JobModelRw> ReadBack(BunitContext ctx)
+    {
+        var repository = new DatabaseRepositoryServiceRw(ctx.Services.GetRequiredService<IWorkspaceLocator>(),
+            ctx.Services.GetRequiredService<IRepositoryStorageService>(), null, Fake<ICustomerEventService>.Create());
+        return new JobDatabaseServiceRw(repository, Fake<ISourceReportRepositoryService>.Create()).GetJobs().Cast<JobModelRw>().ToList();
+    }
+
+    [Fact]
+    public async Task NewJob_OpensInItsTab_AndItsParameterIsSaved()
+    {
+        await using var ctx = CreateContext();
+        var cut = ctx.Render<JobsTabview>();
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("New Job")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("Board Pack", cut.Find(".job-tree-container").TextContent), Wait);
+
+        cut.Find(".tree-report-link button[title=Edit]").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Report Selection", cut.Find(".jobs-content-container").TextContent), Wait);
+
+        cut.FindAll(".job-menu-item").First(x => x.TextContent.Contains("Parameters")).Click();
+        cut.FindAll("button").First(b => b.TextContent.Contains("Add Parameter")).Click();
+        cut.WaitForAssertion(() => Assert.False(cut.Find("button.job-save").HasAttribute("disabled")), Wait);
+        cut.Find("button.job-save").Click();
+
+        Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+        var job = Assert.Single(ReadBack(ctx));
+        Assert.Equal("Board Pack", job.Name);
+        Assert.Contains(job.GetJobParameters(), p => p.Name == "Region");
+    }
+
+    [Fact]
+    public async Task TreeCommands_CopyPaste_Delete_ExportAndImportJobs()
+    {
+        await using var ctx = CreateContext();
+        var exporter = ctx.JSInterop.SetupModule("./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js");
+        exporter.SetupVoid("save", _ => true);
+        var database = ctx.Services.GetRequiredService<IJobDatabaseServiceRw>();
+        var jobId = database.Create(DatabaseModelTypeEnumRw.Job, "Board Pack");
+        var folderId = database.Create(DatabaseModelTypeEnumRw.Folder, "Packs");
+        var cut = ctx.Render<JobsTabview>();
+        NavigationViewModel Node(string id) => cut.Instance.TreeHierarchy.SelectMany(x => new[] { x }.Concat(x.Items ?? new())).First(x => x.Id == id);
+        async Task Select(string id, Func<Task> command)
+        {
+            cut.Instance.TreeSelection = new List<object> { Node(id) };
+            await cut.InvokeAsync(command);
+        }
+
+        await Select(jobId, cut.Instance.InvokeCopy);
+        await Select(folderId, cut.Instance.InvokePaste);
+        Assert.Single(ReadBack(ctx), j => j.Id != jobId);
+
+        await cut.InvokeAsync(() => cut.Instance.JobTreeContextMenuRef.HandleCommand("export", new List<NavigationViewModel> { Node(jobId) }, null));
+        var zip = (byte[])exporter.VerifyInvoke("save").Arguments[2];
+
+        await Select(jobId, cut.Instance.InvokeDelete);
+        Assert.DoesNotContain(ReadBack(ctx), j => j.Id == jobId);
+
+        await cut.InvokeAsync(() => cut.Instance.JobTreeContextMenuRef.HandleCommand("import", new List<NavigationViewModel>(), null));
+        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(zip, "SoltaRo_Jobs_Export.zip"));
+        cut.WaitForAssertion(() => Assert.Equal(2, ReadBack(ctx).Count(j => j.Name == "Board Pack")), Wait);
+        Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+    }
+}
