@@ -84,8 +84,8 @@ namespace Telerik.Blazor.Components
     {
         /// <summary>The column that carries the expand toggle and the indent.</summary>
         [Parameter] public bool Expandable { get; set; }
-        [Parameter] public int? MaxResizableWidth { get; set; }
-        [Parameter] public int? MinResizableWidth { get; set; }
+        [Parameter] public decimal? MaxResizableWidth { get; set; }
+        [Parameter] public decimal? MinResizableWidth { get; set; }
     }
 
     /// <summary>A column whose cells hold the caller's command buttons; ChildContent gets the row's item.</summary>

@@ -149,22 +149,22 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution.Components
             // Every enum member becomes one entry, in declaration order. The anonymous type's
             // property names must match the TextField and ValueField names passed to the
             // dropdowns, because the dropdown reads those properties by name.
-            Enum.GetValues<DateOverrideType>().ToList().ForEach(x => DateOverrideData.Add(new
+            Enum.GetValues<DateOverrideType>().Distinct().ToList().ForEach(x => DateOverrideData.Add(new
             {
-                TextField = x,
-                ValueField = x.GetDisplayName()
+                TextField = x.GetDisplayName(),
+                ValueField = x
             }));
 
             Enum.GetValues<RoundDateType>().ToList().ForEach(x => RoundDateData.Add(new
             {
-                TextField = x,
-                ValueField = x.GetDisplayName()
+                TextField = x.GetDisplayName(),
+                ValueField = x
             }));
             
             Enum.GetValues<OffsetUnitType>().ToList().ForEach(x => OffsetUnitData.Add(new
             {
-                TextField = x,
-                ValueField = x.GetDisplayName()
+                TextField = x.GetDisplayName(),
+                ValueField = x
             }));
 
             base.OnInitialized();
