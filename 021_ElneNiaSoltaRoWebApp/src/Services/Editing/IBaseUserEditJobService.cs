@@ -56,7 +56,8 @@ public interface IBaseUserEditJobService : IDisposable
     public void SetActivePanel(string jobUniqueId);
 
     /// <summary>
-    /// The third argument is passed on as it stands; its name gives no meaning.
+    /// The third argument (copy) is passed on as it stands; the tree's drag and drop leaves it out
+    /// and so moves.
     /// </summary>
-    Task MoveMultiple(List<string> selectedItemIds, string parentId, bool b);
+    Task MoveMultiple(List<string> selectedItemIds, string parentId, bool b = false);
 }

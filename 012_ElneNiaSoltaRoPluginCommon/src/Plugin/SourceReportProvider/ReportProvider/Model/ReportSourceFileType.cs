@@ -47,6 +47,10 @@ namespace ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvid
         ExcelMacroEnabled = Excel,
 
         [Display(Name = "Microsoft Excel")]
-        ExcelMacroEnabledTemplate = Excel
+        ExcelMacroEnabledTemplate = Excel,
+
+        // The worksheet view's name for the default kind, a plain workbook.
+        [Display(Name = "Microsoft Excel")]
+        NONE = Excel
     }
 }
