@@ -12,6 +12,6 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
         [Display(Name = "Absolute Date")] Absolute,
         [Display(Name = "Relative Date")] Relative,
         // The job options view names the relative mode Dynamic.
-        Dynamic = Relative
+        [Display(Name = "Relative Date")] Dynamic = Relative
     }
 }
