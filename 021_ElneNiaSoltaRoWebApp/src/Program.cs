@@ -254,6 +254,7 @@ public class Program
                         services.AddScoped<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
                         services.AddScoped<IContactRepositoryService, ContactRepositoryService>();
                         services.AddScoped<IUserJobExecutionDatabaseProvider, UserJobExecutionDatabaseProvider>();
+                        services.AddScoped<IBaselineService, OnPremBaselineService>();
                         services.AddScoped<IReportParametersDiscoveryService, ReportParametersDiscoveryService>();
                         services.AddScoped<IPluginServiceProviderHostFactoryRw, PluginServiceProviderHostFactoryRw>();
                         services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
