@@ -1,0 +1,101 @@
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.LoadBalancer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.Web.Common.Utils;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
+using ElneNia.SoltaRo.WebApp.UI.Common.Model;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor;
+using ElneNia.SoltaRo.WebApp.UI.Monitor;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+public class RunViewTests
+{
+    /// <summary>
+    /// The job tree's Run command opens the run dialog on the chosen job, whose runtime jobs are
+    /// listed for picking; Run is refused by the app's licence provider (no licence here) and
+    /// nothing is queued.
+    /// </summary>
+    [Fact]
+    public async Task TreeRunCommand_OpensTheRunDialog_AndRunIsRefusedWithoutALicence()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var errors = new List<Exception>();
+        var queued = new List<JobInfoConfiguration>();
+        ctx.Services.AddScoped(_ => Fake<IUserNotifyService>.Create(new() { ["ShowError"] = a => { errors.Add((Exception)a[0]); return null; } }));
+        ctx.Services.AddSingleton<IServerLicenseProvider>(p => new OnPremServerLicenseProvider(
+            new MachineHashServiceFactoryWithRepository(p.GetRequiredService<IRepositoryStorageService>()),
+            new LicenseStorageServiceFactoryWithRepository(p.GetRequiredService<IRepositoryStorageService>())));
+        ctx.Services.AddSingleton(Fake<IPendingJobQueue>.Create(new() { ["EnqueueJobInfo"] = a => { queued.Add((JobInfoConfiguration)a[0]); return null; } }));
+        var job = new JobModelRw(new SaveJobModelRw { Id = "j1", Name = "Board Pack" }, new List<string>());
+        ctx.Services.AddSingleton(Fake<IJobDatabaseServiceRw>.Create(new()
+        {
+            ["GetJobsByIdNameOrPath"] = _ => new List<IProjectModelRw> { job },
+            ["GetNavigationHierarchy"] = _ => new List<NavigationModelRw>()
+        }));
+        var creator = Fake<IRuntimeJobCreatorV5>.Create(new() { ["CreateRuntimeJobs"] = _ => Task.FromResult(new List<RuntimeJobV5> { new("#1 North", new(), new()) }) });
+        ctx.Services.AddSingleton(Fake<IRuntimeJobCreatorFactory>.Create(new() { ["CreateInstance"] = _ => creator }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        ctx.Services.AddSingleton(Fake<IJobInfoFactory>.Create(new() { ["CreateJobInfo"] = a => new JobInfoConfiguration("c1", "ws1", (string)a[0], (InvocationMethodEnum)a[2]) }));
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["GetUserWorkspaces"] = _ => new List<WorkspaceSettings> { new() } }));
+        foreach (var type in new[] { typeof(IDebugSettingsService), typeof(IUserEditContributionProjectService), typeof(IUserEditJobService), typeof(IDataCollectionRepositoryService) })
+            ctx.Services.AddSingleton(type, typeof(Fake<>).MakeGenericType(type).GetMethod("Create")!.Invoke(null, new object[] { null })!);
+        ctx.Services.AddScoped<ClipboardService>();
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var menu = ctx.Render<JobTreeContextMenu>();
+        var node = new NavigationViewModel(new NavigationModelRw(new SaveJobModelRw { Id = "j1", Name = "Board Pack" }));
+        _ = menu.InvokeAsync(() => menu.Instance.HandleCommand(JobTreeContextMenu.kRun, new List<NavigationViewModel> { node }, null));
+
+        dialogs.WaitForAssertion(() => Assert.Contains("#1 North", dialogs.Markup));
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent == "Next" && !b.HasAttribute("disabled")).Click());
+        dialogs.FindAll("button").Single(b => b.TextContent == "Run").Click();
+
+        Assert.StartsWith("Unable to run job", Assert.Single(errors).Message);
+        Assert.Empty(queued);
+        Assert.Contains("Run Jobs", dialogs.Markup);
+    }
+
+    /// <summary>
+    /// The Running Jobs tab lists the monitor's jobs with the status their runner last sent.
+    /// </summary>
+    [Fact]
+    public async Task RunningView_ListsTheMonitorsJobs_WithTheirStatus()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var running = new RunningJobViewModel("ws1", "e1", "Board Pack");
+        running.Update(new RemoteJobInfoState { Name = "Board Pack", Status = "Running - 1 of 3 tasks completed", Progress = 33 });
+        var jobs = new System.Collections.ObjectModel.ObservableCollection<RunningJobViewModel> { running };
+        ctx.Services.AddSingleton(Fake<IJobExecutionMonitor>.Create(new() { ["get_JobList"] = _ => jobs }));
+        ctx.Services.AddSingleton(Fake<IWorkspaceRepositoryService>.Create(new() { ["GetAllWorkspaceSettings"] = _ => new List<WorkspaceSettings>() }));
+        ctx.Services.AddSingleton(Fake<ILoadBalancerRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IServerLicenseProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IDebugSettingsService>.Create());
+
+        var cut = ctx.Render<ActivityRunningView>();
+
+        Assert.Contains("Board Pack", cut.Markup);
+        Assert.Contains("Running - 1 of 3 tasks completed", cut.Markup);
+    }
+}
