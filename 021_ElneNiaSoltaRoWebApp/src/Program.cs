@@ -236,6 +236,8 @@ public class Program
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
                         services.AddHostedService<OnPremJobHistoryRetentionHostedService>();
                         services.AddHostedService<OnPremTriggerHostedService>();
+                        services.AddScoped<BusinessLayer.AppServices.Scheduling.IScheduledJobService, BusinessLayer.AppServices.Scheduling.ScheduledJobService>();
+                        services.AddScoped<BusinessLayer.AppServices.API.CubePolling.ICubeMonitorService, BusinessLayer.AppServices.API.CubePolling.CubeMonitorService>();
                         services.AddSingleton<WebHookTriggerService>();
                         services.AddSingleton<IVariableService, VariableService>();
                         services.AddScoped<IJobInfoFactory, JobInfoFactory>();
@@ -264,6 +266,9 @@ public class Program
                         services.AddScoped<IUserEditJEService, UserEditJEService>();
                         services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
                         break;
                 }
             });
