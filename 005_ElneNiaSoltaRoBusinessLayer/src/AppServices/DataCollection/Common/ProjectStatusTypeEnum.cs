@@ -13,9 +13,11 @@ public enum ProjectStatusTypeEnum
     [Display(Name = "Running")] Running,
     [Display(Name = "Paused")] Paused,
     [Display(Name = "Stopped")] Stopped,
-    [Display(Name = "Active")] Active,
-    [Display(Name = "Started")] Started,
     [Display(Name = "Project Started")] ProjectStarted,
     [Display(Name = "Project Paused")] ProjectPaused,
-    [Display(Name = "Project Stopped")] ProjectStopped
+    [Display(Name = "Project Stopped")] ProjectStopped,
+    // The dashboard starts a project as Started and the contributor list shows Active ones: both
+    // are the Running that the trigger routing reads.
+    Started = Running,
+    Active = Running
 }

@@ -1,0 +1,118 @@
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.WebApp.UI.AddressBook;
+using ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+/// <summary>
+/// Data collection run mode: the contributor's web input and the address book, rendered with the
+/// app's own repositories on a fresh folder.
+/// </summary>
+public class DataCollectionRunTests
+{
+    [Fact]
+    public async Task Contributor_OpensTheFormFromTheirList_AndIsStoppedByTheLicence()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var licenses = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(services.Storage), new LicenseStorageServiceFactoryWithRepository(services.Storage));
+        ctx.Services.AddSingleton<IServerLicenseProvider>(licenses);
+        ctx.Services.AddSingleton<IContributionAuthenticationService>(new ContributionAuthenticationService(
+            Fake<IWorkspaceServiceScopeProvider>.Create(new() { ["GetWorkspaceServiceProviders"] = _ => new List<IServiceProvider>() }), null, licenses));
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "c1", ["get_UserName"] = _ => "ann" }));
+        ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+
+        var form = new InputForm("Sales.xlsx", "c1");
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Repository.SetInputForm("p1", form, true);
+        services.Repository.SetInputForm("p1", new InputForm("Costs.xlsx", "c2"), true);
+        services.Service.SetProjectStatus("p1", ProjectStatusTypeEnum.Started, "owner");
+
+        var cut = ctx.Render<DataCollectionAppView>();
+        Assert.DoesNotContain("Costs", cut.Markup);
+        cut.FindAll("button").First(b => b.TextContent.Contains("Edit Form")).Click();
+
+        // No licence, no form: the view shows the refusal, and the form stays unlocked and untouched.
+        Assert.Contains("A Contribution license is required.", cut.Find("pre.error_report").TextContent);
+        Assert.NotNull(services.Service.LockForm("p1", form.Id, "c2"));
+        Assert.True(services.Repository.GetInputForm("p1", form.Id).IsNotStarted);
+    }
+
+    [Fact]
+    public async Task AddressBook_ContactEdits_AreSavedAndReadBack()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddLogging();
+        ctx.Services.AddSingleton<IDistributorRepositoryService, DistributorRepositoryService>();
+        ctx.Services.AddSingleton<IDatasourceRepositoryService>(new DatasourceRepositoryService(services.Workspace, services.Storage, new NullAuditService()));
+        ctx.Services.AddSingleton<IAuditCustomerUserSessionActivityService, NullAuditCustomerUserSessionActivityService>();
+        ctx.Services.AddSingleton(Fake<IContributionAuthenticationService>.Create());
+        ctx.Services.AddSingleton(Fake<IServerLicenseProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
+        var contacts = ctx.Services.GetRequiredService<IContactService>();
+        contacts.Create("Ann");
+
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find(".k-textbox input").Change("Ann Smith");
+
+        // A new service over the same store reads the edit back.
+        var stored = new ContactService(new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService()));
+        Assert.Equal("Ann Smith", Assert.Single(stored.GetContacts()).Name);
+        Assert.Contains("Ann Smith", cut.Markup);
+    }
+
+    private record DataCollectionServices(IRepositoryStorageService Storage, IWorkspaceLocator Workspace, DataCollectionRepositoryService Repository, DataCollectionService Service);
+
+    /// <summary>The data collection repository and service, as the on-prem app registers them.</summary>
+    private static DataCollectionServices AddDataCollection(BunitContext ctx)
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(Directory.CreateTempSubdirectory("cw-dc").FullName), new NullRepositoryCacheService());
+        ctx.Services.AddSingleton<IRepositoryStorageService>(storage);
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var events = new NullCustomerEventService();
+        var contacts = new ContactRepositoryService(workspace, storage, new NullAuditService(), events);
+        // The project tree holds one data collection project, p1.
+        var project = new DataCollectionProjectModelRw(new SaveDataCollectionModelRw { Id = "p1", Name = "Budget" }, new());
+        var projects = Fake<IDataCollectionDatabaseServiceRw>.Create(new() { ["GetJob"] = _ => project, ["GetJobs"] = _ => new List<IProjectModelRw> { project } });
+        var repository = new DataCollectionRepositoryService(workspace, storage, projects, new NullAuditService(), events);
+        var service = new DataCollectionService(repository, contacts, new AuthenticationRepositoryService(storage), Fake<ITriggerRoutingService>.Create(), events, null);
+        ctx.Services.AddSingleton<IContactRepositoryService>(contacts);
+        ctx.Services.AddSingleton<IContactService, ContactService>();
+        ctx.Services.AddSingleton(projects);
+        ctx.Services.AddSingleton<IDataCollectionRepositoryService>(repository);
+        ctx.Services.AddSingleton<IDataCollectionService>(service);
+        ctx.Services.AddSingleton<ICustomerEventService>(events);
+        return new DataCollectionServices(storage, workspace, repository, service);
+    }
+}
