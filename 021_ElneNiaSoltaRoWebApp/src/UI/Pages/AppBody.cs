@@ -20,10 +20,13 @@ public class AppBody : ComponentBase, IDisposable
     public static readonly List<(string Key, string Title, string Icon, Type? View)> Tabs = new()
     {
         ("jobs", "Jobs", "fa-file-chart-column", null),
-        ("monitor", "Activity", "fa-compass", null),
+        ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
         ("scheduling", "Scheduling", "fa-calendar", null),
         ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
         ("datacollection", "Data Collection", "fa-table-list", null),
+        ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
+        ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
+        ("reports", "Journal Reports", "fa-file-lines", typeof(Reports.JournalsReportsView)),
         ("settings", "Administration", "fa-cogs", null),
     };
 
