@@ -28,7 +28,15 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.WebApp.UI.AddressBook;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ManualTrigger;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
+using ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -68,6 +76,44 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task Dashboard_FollowsTheForms_AndSendsContributorInvitations()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var licenses = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(services.Storage), new LicenseStorageServiceFactoryWithRepository(services.Storage));
+        var triggers = new List<ITriggerStateInfo>();
+        ctx.Services.AddSingleton(Fake<ITriggerRoutingService>.Create(new() { ["Trigger"] = a => { triggers.Add((ITriggerStateInfo)a[0]); return null; } }));
+        ctx.Services.AddSingleton<IContributionAuthenticationService>(new ContributionAuthenticationService(
+            Fake<IWorkspaceServiceScopeProvider>.Create(new() { ["GetWorkspaceServiceProviders"] = _ => new List<IServiceProvider>() }), null, licenses));
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_UserId"] = _ => "owner" }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        // The project opens with its built-in notifications, as the designer creates them.
+        services.Project.CreateDefaults(new MessageTemplateRepositoryService(services.Workspace, services.Storage, new NullCustomerEventService(), new NullAuditService()));
+        var edit = new JobEditItem(JobTypeEnum.Ixrovex, "p1", null, services.Projects, Fake<IDatabaseRepositoryServiceRw>.Create(), NullLogger.Instance);
+        ctx.Services.AddSingleton(Fake<IUserEditContributionProjectService>.Create(new() { ["OpenJob"] = _ => Task.FromResult(edit) }));
+
+        services.Repository.SetProject(new Project { Id = "p1" });
+        var submitted = new InputForm("Sales.xlsx", "c1");
+        services.Repository.SetInputForm("p1", submitted, true);
+        services.Repository.SetInputForm("p1", new InputForm("Costs.xlsx", "c2"), true);
+        services.Service.SubmitForm("c1", "p1", submitted.Id, "c1", "done");
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<ProjectDashboardView>(p => p.Add(x => x.CampaignId, "p1").Add(x => x.CampaignName, "Budget"));
+        Assert.Contains("Submitted (1)", cut.Markup);
+        Assert.Contains("Not Started (1)", cut.Markup);
+
+        cut.FindAll("li").First(x => x.TextContent.Contains("Contributor Invitations (2)")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("send invitations to 2 contributor(s)", dialogs.Markup));
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+
+        // The invitation task is queued for the routing service, which runs it once the licence allows.
+        var manual = Assert.IsType<ManualTriggerStateInfo>(Assert.Single(triggers));
+        var task = edit.GetJob<DataCollectionProjectModelRw>().AutomationTasks.Single(x => x.Name == "contributor_invitation");
+        Assert.NotNull(task.CheckTriggers("p1", manual, null, NullLogger.Instance));
+    }
+
+    [Fact]
     public async Task AddressBook_ContactEdits_AreSavedAndReadBack()
     {
         await using var ctx = ViewTestSupport.CreateContext();
@@ -92,7 +138,8 @@ public class DataCollectionRunTests
         Assert.Contains("Ann Smith", cut.Markup);
     }
 
-    private record DataCollectionServices(IRepositoryStorageService Storage, IWorkspaceLocator Workspace, DataCollectionRepositoryService Repository, DataCollectionService Service);
+    private record DataCollectionServices(IRepositoryStorageService Storage, IWorkspaceLocator Workspace, DataCollectionRepositoryService Repository, DataCollectionService Service,
+        DataCollectionProjectModelRw Project, IDataCollectionDatabaseServiceRw Projects);
 
     /// <summary>The data collection repository and service, as the on-prem app registers them.</summary>
     private static DataCollectionServices AddDataCollection(BunitContext ctx)
@@ -113,6 +160,6 @@ public class DataCollectionRunTests
         ctx.Services.AddSingleton<IDataCollectionRepositoryService>(repository);
         ctx.Services.AddSingleton<IDataCollectionService>(service);
         ctx.Services.AddSingleton<ICustomerEventService>(events);
-        return new DataCollectionServices(storage, workspace, repository, service);
+        return new DataCollectionServices(storage, workspace, repository, service, project, projects);
     }
 }
