@@ -83,6 +83,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
         private async Task<JournalEntryEditViewModel> CreateEditor(string cubeName, JournalEntryDto entry)
         {
             var cube = new CubeViewModel(await _soltaRoDataService.GetSoltaRoCube(cubeName), _soltaRoDataService);
+            // The members the editor lists are read here, off the renderer's thread.
+            await Task.Run(() => cube.HeaderDimensions.Concat(cube.LineDimensions).ToList().ForEach(d => _ = d.Members));
             var roles = new ActiveUserRolesViewModel();
             var appRoles = await _soltaRoDataService.GetCubeAppRoles(cubeName);
             if (appRoles != null) roles.FromUserAppRoles(appRoles);
@@ -148,7 +150,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             _logger.LogCall(this, new Dictionary<string, string> { { "id", journalEditItem.Id } });
 
             var number = await _notificationService.ShowPrompt("Save As", "Entry Number:",
-                await _soltaRoDataService.GetAutoEntryNumber(journalEditItem.CubeName, _sessionElements));
+                (await _soltaRoDataService.GetNewEntry(journalEditItem.CubeName, _sessionElements)).Descriptor.EntryNumber);
             if (string.IsNullOrEmpty(number)) return;
 
             // The copy is a new entry: the editor then follows it, and the original stays as stored.

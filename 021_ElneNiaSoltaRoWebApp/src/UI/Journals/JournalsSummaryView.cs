@@ -14,7 +14,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals {
         public static readonly IReadOnlyList<string> CanApproveStatuses = Names(JournalEntryStatus.Saved);
         public static readonly IReadOnlyList<string> CanPostStatuses = Names(JournalEntryStatus.Approved);
         public static readonly IReadOnlyList<string> CanDeleteStatuses =
-            Names(JournalEntryStatus.Saved, JournalEntryStatus.Approved, JournalEntryStatus.Unposted);
+            Names(JournalEntryStatus.Saved, JournalEntryStatus.Approved);
 
         private static List<string> Names(params JournalEntryStatus[] statuses) =>
             statuses.Select(status => status.GetDisplayName()).ToList();

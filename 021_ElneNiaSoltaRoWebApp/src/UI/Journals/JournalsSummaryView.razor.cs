@@ -56,14 +56,19 @@ public partial class JournalsSummaryView : IDisposable
     private async Task OnCubeChanged(ChangeEventArgs e)
     {
         SelectedCubeId = e.Value?.ToString();
-        SelectedCube = JournalCubes.FirstOrDefault(x => x.Id == SelectedCubeId);
+        var cube = JournalCubes.FirstOrDefault(x => x.Id == SelectedCubeId);
+        SelectedCube = null;
         Descriptors = new();
         SelectedEntryNumbers.Clear();
         ActiveUserRoles.Reset();
-        if (SelectedCube == null) return;
+        if (cube == null) return;
 
         await Run(async () =>
         {
+            // The members are read off the renderer's thread, which the journals service's calls
+            // must not block.
+            await Task.Run(() => cube.SessionDimensions.ForEach(d => _ = d.Members));
+            SelectedCube = cube;
             var roles = await _soltaRoDataService.GetCubeAppRoles(SelectedCube.Name);
             if (roles != null) ActiveUserRoles.FromUserAppRoles(roles);
             // A session dimension with a single member needs no choice.

@@ -81,7 +81,12 @@ public partial class JournalsReportsView
 
     #region Properties
 
-    public List<ReportOptionViewModel> ReportsTreeData { get; set; }
+    public List<ReportOptionViewModel> ReportsTreeData { get; set; } =
+    [
+        new(SummaryReportId, "Journal Summary Report"),
+        new(ByNumberReportId, "Journals By Number Report"),
+        new(ByAccountReportId, "Journals By Account Report")
+    ];
 
     public ReportOptionViewModel SelectedReport => SelectedTreeItems?.FirstOrDefault();
 
@@ -101,7 +106,7 @@ public partial class JournalsReportsView
 
     public string ActiveUserId { get; set; }
 
-    public ActiveUserRolesViewModel ActiveUserRoles { get; set; }
+    public ActiveUserRolesViewModel ActiveUserRoles { get; set; } = new();
     public bool EnableRunReportCommand => ReportSelectionMade && CubeSelectionMade;
 
     public bool CubeSelectionMade => !string.IsNullOrEmpty(SelectedReportingCubeId);
@@ -449,8 +454,6 @@ public partial class JournalsReportsView
     {
         if (SelectedCube == null)
         {
-            // ActiveUserRoles is never assigned here, so it must be provided elsewhere before a
-            // cube is selected.
             ActiveUserRoles.Reset();
             return;
         }
