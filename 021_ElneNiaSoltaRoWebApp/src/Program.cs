@@ -230,6 +230,7 @@ public class Program
                         services.AddSingleton<IPendingJobQueue, OnPremWebAppPendingJobQueue>();
                         services.AddSingleton<IRemoteExecutionRunnerFactory, OnPremRemoteExecutionRunnerFactory>();
                         services.AddSingleton<IJobExecutionMonitor, JobExecutionMonitor>();
+                        services.AddSingleton<BusinessLayer.AppServices.LoadBalancer.ILoadBalancerRepositoryService, BusinessLayer.AppServices.LoadBalancer.LoadBalancerRepositoryService>();
                         services.AddSingleton<ITriggerRoutingService, TriggerRoutingService>();
                         services.AddHostedService<OnPremJobQueueConsumerHostedService>();
                         services.AddHostedService<OnPremCubeMonitorHostedService>();
@@ -260,8 +261,13 @@ public class Program
                         services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
                         services.AddScoped<IGlobalEditJobService, OnPremGlobalEditJobService>();
                         services.AddScoped<IUserEditJobService, UserEditJobService>();
+                        services.AddScoped<IGlobalEditJEService, GlobalEditJEService>();
+                        services.AddScoped<IUserEditJEService, UserEditJEService>();
                         services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
                         break;
                 }
             });
