@@ -103,7 +103,7 @@ internal static class AppViews
 {
     public const string Admin = "ann@example.com";
 
-    public static BunitContext CreateContext(out List<Exception> errors)
+    public static BunitContext CreateContext(out List<Exception> errors, Action<IServiceCollection>? more = null)
     {
         var ctx = ViewTestSupport.CreateContext();
         var s = ctx.Services;
@@ -143,6 +143,7 @@ internal static class AppViews
         s.AddScoped<IAuthenticationService, AuthenticationService>();
         Blazored.LocalStorage.ServiceCollectionExtensions.AddBlazoredLocalStorage(s);
 
+        more?.Invoke(s);
         Plugin.Common.Utils.Globals.ApplicationMode = Plugin.Common.Utils.ApplicationModeEnum.OnPrem;
         // A fresh install as the start leaves it: the default workspace, the plugins registered.
         ctx.Services.GetRequiredService<IWorkspaceRepositoryService>().UpgradeWorkspaces();

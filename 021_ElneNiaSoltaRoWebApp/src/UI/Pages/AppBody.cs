@@ -27,7 +27,7 @@ public class AppBody : ComponentBase, IDisposable
         ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
         ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
         ("reports", "Journal Reports", "fa-file-lines", typeof(Reports.JournalsReportsView)),
-        ("settings", "Administration", "fa-cogs", null),
+        ("settings", "Administration", "fa-cogs", typeof(Administration.AdministrationView)),
     };
 
     [Inject] private IUserNotifyService _notificationService { get; set; } = null!;

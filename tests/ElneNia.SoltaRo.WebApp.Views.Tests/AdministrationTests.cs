@@ -1,0 +1,78 @@
+using AngleSharp.Dom;
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
+using ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+/// <summary>
+/// Administration panes with save logic, with the app's repository services on a fresh install.
+/// </summary>
+public class AdministrationTests
+{
+    [Fact]
+    public async Task AuthenticationPane_AddsAUserToEveryWorkspace_AndKeepsOneAdminEnabled()
+    {
+        var errors = new List<Exception>();
+        await using var ctx = AppViews.CreateContext(out _, s =>
+        {
+            s.AddSingleton(Fake<IUserNotifyService>.Create(new()
+            {
+                ["ShowPrompt"] = _ => Task.FromResult("bob@example.com"),
+                ["ShowError"] = a => { errors.Add((Exception)a[0]); return null; },
+            }));
+            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHost>.Create());
+            s.AddSingleton<IAuditCustomerUserSessionActivityService, NullAuditCustomerUserSessionActivityService>();
+        });
+        var authentication = ctx.Services.GetRequiredService<IAuthenticationRepositoryService>();
+        authentication.SetAuthenticationType(AuthenticationType.Native, AppViews.Admin);
+
+        var cut = ctx.Render<AuthenticationView>();
+        cut.Find("button[title='Create a new Account']").Click();
+        var bob = Assert.Single(authentication.GetPermissionSets(), x => x.Name == "bob@example.com");
+        var workspace = Assert.Single(ctx.Services.GetRequiredService<IWorkspaceRepositoryService>().GetAllWorkspaceSettings());
+        // A new entry is made an admin (CreatePermissionSet), and so a workspace admin.
+        Assert.True(workspace.HasAdmin(bob.Id));
+        Assert.Contains("bob@example.com", cut.Markup);
+
+        // The last enabled admin can't be disabled.
+        IElement Enabled(string name) => cut.FindAll("tr").First(r => r.TextContent.Contains(name)).QuerySelector("input[type=checkbox]")!;
+        Enabled(AppViews.Admin).Change(false);
+        Assert.Empty(errors);
+        Enabled("bob@example.com").Change(false);
+        Assert.Contains("administrative rights", Assert.Single(errors).Message);
+        Assert.Equal(new[] { false, true }, authentication.GetPermissionSets().Select(x => x.Enabled));
+    }
+
+    [Fact]
+    public async Task ConfigurationPane_SavesThePortToTheInstallSettings()
+    {
+        var install = WebAppStartTests.NewInstall(out var port);
+        await using var ctx = AppViews.CreateContext(out var errors, s =>
+        {
+            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(install));
+            s.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddSingleton(Fake<ISupportService>.Create());
+            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+        });
+
+        var cut = ctx.Render<ConfigurationView>(p => p.Add(x => x.CascadingStateHasChanged, () => Task.CompletedTask));
+        cut.FindAll(".property-list-row").First(x => x.TextContent.Contains("Web Server Port")).QuerySelector("input")!.Change((port + 1).ToString());
+        cut.Find("button[title='Save Changes']").Click();
+
+        Assert.Empty(errors);
+        Assert.Equal(port + 1, new BootstrapperSettingsService(install).Settings.ListenPortNumber);
+        Assert.Equal(port + 1, ctx.Services.GetRequiredService<ISettingsRepositoryService>().GetSettings().WebAppPort);
+    }
+}
