@@ -62,7 +62,7 @@ public class AdministrationTests
         await using var ctx = AppViews.CreateContext(out var errors, s =>
         {
             s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(install));
-            s.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
             s.AddSingleton(Fake<ISupportService>.Create());
             s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
         });

@@ -22,6 +22,7 @@ using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.WebApp.Services;
 using ElneNia.SoltaRo.WebApp.Services.Authentication;
+using ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession;
 using ElneNia.SoltaRo.WebApp.Services.Authentication.NativeSecurity;
 using ElneNia.SoltaRo.WebApp.UI.ConfigWizard;
 using ElneNia.SoltaRo.WebApp.UI.Logon.OnPrem.Native;
@@ -66,6 +67,8 @@ public class WizardTests
         var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
         var pa = Assert.Single(datasources.GetConnections(false), x => x.FriendlyName.StartsWith("New "));
         Assert.False(pa.Enabled);
+        // No one is signed in: the steps store into the install's one workspace.
+        Assert.True(ctx.Services.GetRequiredService<IRepositoryStorageService>().ItemExists($"Segments/Default/Datasources/{pa.Id}/connection.json"));
 
         // SQL Server: the app's own SQL connection is made and shown for editing.
         Assert.Contains("SQL Server", cut.Find(".wizard-title").TextContent);
@@ -82,6 +85,7 @@ public class WizardTests
         var authentication = ctx.Services.GetRequiredService<IAuthenticationRepositoryService>();
         Assert.Equal(AuthenticationType.Native, authentication.GetAuthenticationType());
         Assert.True(Assert.Single(authentication.GetPermissionSets()).IsAdmin);
+        Assert.True(Assert.Single(ctx.Services.GetRequiredService<IWorkspaceRepositoryService>().GetAllWorkspaceSettings()).HasAdmin(AppViews.Admin));
 
         AppViews.Click(cut, "Login");
         Assert.False(ctx.Services.GetRequiredService<ISettingsRepositoryService>().GetSettings().InWizard);
@@ -115,7 +119,9 @@ internal static class AppViews
         s.AddSingleton<IRepoPathService>(new RepoPathService(folder));
         s.AddSingleton<IRepositoryStorageService>(new FileRepositoryStorageService(new RepoPathService(folder), new NullRepositoryCacheService()));
         s.AddSingleton(Fake<ICustomerEventService>.Create());
-        s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true }));
+        s.AddScoped<IUserSession, SingleTenantUserSession>();
+        s.AddScoped(p => Fake<IWorkspaceLocator>.Create(new() { ["GetWorkspaceId"] = _ => p.GetRequiredService<IUserSession>().GetWorkspaceId() }));
+        Blazored.SessionStorage.ServiceCollectionExtensions.AddBlazoredSessionStorage(s);
         s.AddSingleton<IAuditServiceFactory, AuditServiceFactory>();
         s.AddSingleton<IRepositoryBackupService, RepositoryBackupService>();
         s.AddSingleton<IAuthenticationRepositoryService, AuthenticationRepositoryService>();

@@ -20,8 +20,12 @@ public class WizardBody : ComponentBase
     };
 
     [Inject] private NavigationManager _navigationManager { get; set; }
+    [Inject] private ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.IUserSession _userSession { get; set; }
 
     public int StepIndex { get; private set; }
+
+    /// <summary>No one is signed in yet: the steps store into the first workspace.</summary>
+    protected override void OnInitialized() => _userSession.SetWizardMode();
 
     public Task NavigateToStep(int offset)
     {
