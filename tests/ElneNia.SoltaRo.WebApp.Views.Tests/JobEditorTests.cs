@@ -120,7 +120,8 @@ public class JobEditorTests
         cut.WaitForAssertion(() => Assert.Contains("Report Selection", cut.Find(".jobs-content-container").TextContent), Wait);
 
         cut.FindAll(".job-menu-item").First(x => x.TextContent.Contains("Parameters")).Click();
-        cut.FindAll("button").First(b => b.TextContent.Contains("Add Parameter")).Click();
+        cut.FindAll(".job-stepper-editor:not(.hidden) button").First(b => b.TextContent.Contains("Add Parameter")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("Region", cut.Find(".job-stepper-editor:not(.hidden)").TextContent), Wait);
         cut.WaitForAssertion(() => Assert.False(cut.Find("button.job-save").HasAttribute("disabled")), Wait);
         cut.Find("button.job-save").Click();
 
