@@ -126,9 +126,12 @@ public class JobEditorTests
         cut.Find("button.job-save").Click();
 
         Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
-        var job = Assert.Single(ReadBack(ctx));
-        Assert.Equal("Board Pack", job.Name);
-        Assert.Contains(job.GetJobParameters(), p => p.Name == "Region");
+        cut.WaitForAssertion(() =>
+        {
+            var job = Assert.Single(ReadBack(ctx));
+            Assert.Equal("Board Pack", job.Name);
+            Assert.Contains(job.GetJobParameters(), p => p.Name == "Region");
+        }, Wait);
     }
 
     [Fact]
