@@ -25,7 +25,16 @@ using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
 using ElneNia.SoltaRo.WebApp.UI.Common.Model;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor;
 using ElneNia.SoltaRo.WebApp.UI.Monitor;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using MudBlazor;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
@@ -97,5 +106,50 @@ public class RunViewTests
 
         Assert.Contains("Board Pack", cut.Markup);
         Assert.Contains("Running - 1 of 3 tasks completed", cut.Markup);
+    }
+    /// <summary>
+    /// A finished run, as the job executor writes it and the history commits it, is listed in the
+    /// History tab; its details list the runtime job and its log report opens.
+    /// </summary>
+    [Fact]
+    public async Task HistoryView_OpensAFinishedRunsDetails_AndItsLogReport()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        var localDisk = new LocalDiskStorage(new RepoPathService(Directory.CreateTempSubdirectory("cw-views").FullName));
+        var transient = new GlobalTransientStorageProvider(localDisk);
+        ctx.Services.AddSingleton<IGlobalTransientStorageProvider>(transient);
+        ctx.Services.AddSingleton(Fake<ICustomerEventService>.Create());
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        ctx.Services.AddSingleton<IJobHistoryDatabaseRepositoryService, JobHistoryDatabaseRepositoryService>();
+        ctx.Services.AddSingleton<IJobHistoryRepositoryService, JobHistoryRepositoryService>();
+        ctx.Services.AddSingleton<IUserTransientStorageProvider>(new UserTransientStorageProvider(localDisk, Fake<IUserSession>.Create()));
+        ctx.Services.AddSingleton<IUserJobExecutionDatabaseProvider, UserJobExecutionDatabaseProvider>();
+        foreach (var type in new[] { typeof(IBaselineService), typeof(IServerLicenseProvider), typeof(IDebugSettingsService), typeof(IJobInfoFactory), typeof(IPendingJobQueue), typeof(Blazored.LocalStorage.ILocalStorageService), typeof(ElneNia.SoltaRo.BusinessLayer.AppServices.Support.ISupportService) })
+            ctx.Services.AddSingleton(type, typeof(Fake<>).MakeGenericType(type).GetMethod("Create")!.Invoke(null, new object[] { null })!);
+
+        var history = ctx.Services.GetRequiredService<IJobHistoryDatabaseRepositoryService>();
+        var run = new JobInfoConfiguration("c1", "ws1", "Board Pack", InvocationMethodEnum.Manual)
+        {
+            RuntimeJobs = new List<RuntimeJobV5> { new("#1 North", new(), new()) { Name = "Board Pack", JobMetadata = new SerializableMetadataModel() } }
+        };
+        run.SetUniqueName();
+        var database = history.CreateJobExecutionDatabase(run.ExecutionId, JobDatabaseStorageType.History);
+        database.BeginLogConsumer();
+        var state = new LiveJobInfoState(run.ExecutionId, run.Name, "instance1");
+        state.SetRunning(run.GetStatusModels());
+        await new JobExecutor(null, null, null, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 1);
+        state.SetComplete();
+        await database.EndLogConsumer();
+        history.CommitToHistory(run.ExecutionId, database, JobDatabaseStorageType.History);
+        database.Dispose();
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<ActivityHistoryView>(p => p.Add(x => x.GridMode, ActivityHistoryView.HistoryGridModeEnum.History));
+        cut.FindAll("button").First(b => b.TextContent.Contains("Board Pack")).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("#1 North", cut.Markup));
+        cut.FindAll("button").First(b => b.TextContent.Contains("Log Report")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Board Pack Report", dialogs.Markup));
     }
 }
