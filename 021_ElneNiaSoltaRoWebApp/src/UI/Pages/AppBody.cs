@@ -19,7 +19,7 @@ public class AppBody : ComponentBase, IDisposable
     /// </summary>
     public static readonly List<(string Key, string Title, string Icon, Type? View)> Tabs = new()
     {
-        ("jobs", "Jobs", "fa-file-chart-column", null),
+        ("jobs", "Jobs", "fa-file-chart-column", typeof(JobEditor.JobsTabview)),
         ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
         ("scheduling", "Scheduling", "fa-calendar", null),
         ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
@@ -27,7 +27,7 @@ public class AppBody : ComponentBase, IDisposable
         ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
         ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
         ("reports", "Journal Reports", "fa-file-lines", typeof(Reports.JournalsReportsView)),
-        ("settings", "Administration", "fa-cogs", null),
+        ("settings", "Administration", "fa-cogs", typeof(Administration.AdministrationView)),
     };
 
     [Inject] private IUserNotifyService _notificationService { get; set; } = null!;
