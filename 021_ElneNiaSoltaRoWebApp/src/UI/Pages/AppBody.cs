@@ -23,7 +23,7 @@ public class AppBody : ComponentBase, IDisposable
         ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
         ("scheduling", "Scheduling", "fa-calendar", null),
         ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
-        ("datacollection", "Data Collection", "fa-table-list", null),
+        ("datacollection", "Data Collection", "fa-table-list", typeof(DataCollection.DataCollectionView)),
         ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
         ("eliminations", "Eliminations", "fa-scale-balanced", typeof(Eliminations.IntercompanyEliminationsView)),
         ("reports", "Journal Reports", "fa-file-lines", typeof(Reports.JournalsReportsView)),
