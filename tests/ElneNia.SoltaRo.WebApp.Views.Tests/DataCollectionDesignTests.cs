@@ -1,0 +1,134 @@
+using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode;
+using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
+
+namespace ElneNia.SoltaRo.WebApp.Views.Tests;
+
+public class DataCollectionDesignTests
+{
+    /// <summary>
+    /// The views' context with the data-collection database, repositories and service on the
+    /// test's file repository.
+    /// </summary>
+    private static BunitContext CreateContext()
+    {
+        // The start joins the plugins, which sets up the serializer that stores the projects' tasks.
+        if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
+        var ctx = ViewTestSupport.CreateContext();
+        ctx.Services.AddSingleton(Fake<ICustomerEventService>.Create());
+        ctx.Services.AddSingleton<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+        ctx.Services.AddSingleton<ISourceReportRepositoryService, SourceReportRepositoryService>();
+        ctx.Services.AddSingleton<IMessageTemplateRepositoryService, MessageTemplateRepositoryService>();
+        ctx.Services.AddSingleton<IDataCollectionDatabaseServiceRw, DataCollectionDatabaseServiceRw>();
+        ctx.Services.AddSingleton<IDataCollectionRepositoryService, DataCollectionRepositoryService>();
+        ctx.Services.AddSingleton<IDataCollectionService, DataCollectionService>();
+        ctx.Services.AddSingleton(Fake<IContactRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<ITriggerRoutingService>.Create());
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create());
+        ctx.Services.AddSingleton<ILogger>(NullLogger.Instance);
+        return ctx;
+    }
+
+    [Fact]
+    public async Task DesignedCampaign_KeepsItsOptionsExportAndTriggers_AfterSaving()
+    {
+        await using var ctx = CreateContext();
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var id = db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027");
+        var project = (DataCollectionProjectModelRw)db.GetJob(id);
+        var dialogs = ctx.Render<MudDialogProvider>();
+
+        ctx.Render<ProjectConfigurationView>(p => p.Add(x => x.CollectionProject, project))
+            .Find(".require-approvals input").Change(true);
+
+        var export = project.CreateExportTask("Budget export");
+        var cut = ctx.Render<ProjectExportEditorView>(p => p.Add(x => x.CollectionProject, project).Add(x => x.AutomationTask, export));
+        foreach (var kind in new[] { "Schedule Trigger", "Webhook Trigger", "Form Status Change Trigger" })
+            cut.FindAll("li.k-menu-item").First(x => x.TextContent.Trim() == kind).Click();
+
+        // Each trigger's pencil opens its editor as a dialog.
+        cut.FindAll("i.fa-pencil")[2].ParentElement!.Click();
+        dialogs.WaitForElements(".multi-select-enum-item").First(x => x.TextContent.Contains("Submitted")).QuerySelector("input")!.Change(true);
+        dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Close").Click();
+        cut.FindAll("i.fa-pencil")[0].ParentElement!.Click();
+        dialogs.WaitForElements("button").First(x => x.TextContent.Contains("Recurring Schedule")).Click();
+        dialogs.Find(".schedule-range input").Change("2027-01-15T09:00");
+        dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Close").Click();
+
+        var projectStatus = new ProjectStatusTriggerSaveModel();
+        ctx.Render<ProjectStatusTriggerEditorView>(p => p.Add(x => x.TriggerModel, projectStatus).Add(x => x.CollectionProject, project))
+            .FindAll("label").First(x => x.TextContent.Contains("Started")).QuerySelector("input")!.Change(true);
+        export.Triggers.Add(new ProjectStatusTrigger(projectStatus));
+
+        db.SaveJob(project);
+        var saved = (DataCollectionProjectModelRw)db.GetJob(id);
+
+        Assert.True(saved.Options.RequireApprovals);
+        Assert.Equal(7, saved.AutomationTasks.Count);
+        var triggers = saved.AutomationTasks.Single(x => x.Name == "Budget export").Triggers;
+        var schedule = Assert.IsType<ScheduleTrigger>(triggers[0]);
+        Assert.Equal(ScheduleTypeEnum.SingleOccurrence, schedule.ScheduleType);
+        Assert.Equal(new DateTime(2027, 1, 15, 9, 0, 0), schedule.SingleRunTime);
+        Assert.IsType<WebHookTrigger>(triggers[1]);
+        Assert.Equal(FormStatusChangeTypeEnum.Submitted, Assert.Single(Assert.IsType<FormStatusTrigger>(triggers[2]).StatusChangeTypes));
+        Assert.Equal(ProjectStatusTypeEnum.ProjectStarted, Assert.Single(Assert.IsType<ProjectStatusTrigger>(triggers[3]).StatusChangeTypes));
+    }
+
+    [Fact]
+    public async Task RunProjects_WithoutALicence_IsRefusedAndQueuesNothing()
+    {
+        await using var ctx = CreateContext();
+        ctx.Services.AddSingleton<IServerLicenseProvider>(sp => new OnPremServerLicenseProvider(
+            new MachineHashServiceFactoryWithRepository(sp.GetRequiredService<IRepositoryStorageService>()),
+            new LicenseStorageServiceFactoryWithRepository(sp.GetRequiredService<IRepositoryStorageService>())));
+        var queued = 0;
+        ctx.Services.AddSingleton(Fake<IPendingJobQueue>.Create(new() { ["EnqueueJobInfo"] = _ => queued++ }));
+        ctx.Services.AddSingleton(Fake<IJobInfoFactory>.Create());
+        var creator = Fake<IRuntimeJobCreatorV5>.Create(new() { ["CreateRuntimeJobs"] = _ => Task.FromResult(new List<RuntimeJobV5> { new("Budget 2027", new(), new()) }) });
+        ctx.Services.AddSingleton(Fake<IRuntimeJobCreatorFactory>.Create(new() { ["CreateInstance"] = _ => creator }));
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var project = (DataCollectionProjectModelRw)db.GetJob(db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027"));
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        await dialogs.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<RunProjectsDialog>("Run",
+            new DialogParameters { ["CollectionProject"] = project }));
+        dialogs.WaitForAssertion(() => Assert.False(dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Run").HasAttribute("disabled")));
+        dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Run").Click();
+
+        dialogs.WaitForAssertion(() => Assert.Contains("Unable to run job", dialogs.Markup));
+        Assert.Equal(0, queued);
+        Assert.NotEmpty(dialogs.FindAll(".run-project-dialog"));
+    }
+}
