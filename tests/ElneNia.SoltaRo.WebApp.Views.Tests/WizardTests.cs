@@ -107,6 +107,10 @@ internal static class AppViews
 {
     public const string Admin = "ann@example.com";
 
+    // The start registers the plugins (and their serializable types) once per process.
+    private static readonly Lazy<object?> Plugins = new(() =>
+        typeof(Program).GetMethod("InitializePlugins", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+
     public static BunitContext CreateContext(out List<Exception> errors, Action<IServiceCollection>? more = null)
     {
         var ctx = ViewTestSupport.CreateContext();
@@ -153,7 +157,7 @@ internal static class AppViews
         Plugin.Common.Utils.Globals.ApplicationMode = Plugin.Common.Utils.ApplicationModeEnum.OnPrem;
         // A fresh install as the start leaves it: the default workspace, the plugins registered.
         ctx.Services.GetRequiredService<IWorkspaceRepositoryService>().UpgradeWorkspaces();
-        typeof(Program).GetMethod("InitializePlugins", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+        _ = Plugins.Value;
         ((IHostEnvironmentAuthenticationStateProvider)ctx.Services.GetRequiredService<AuthenticationStateProvider>())
             .SetAuthenticationState(Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity()))));
         return ctx;
