@@ -12,7 +12,12 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
+using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
 using Microsoft.Extensions.DependencyInjection;
+using TM1Server;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -74,5 +79,35 @@ public class AdministrationTests
         Assert.Empty(errors);
         Assert.Equal(port + 1, new BootstrapperSettingsService(install).Settings.ListenPortNumber);
         Assert.Equal(port + 1, ctx.Services.GetRequiredService<ISettingsRepositoryService>().GetSettings().WebAppPort);
+    }
+
+    [Fact]
+    public async Task PaConnectionPane_SavesTheServer_AndTestsItAgainstTheTm1StandIn()
+    {
+        await using var tm1 = await Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
+        var alerts = new List<string>();
+        var errors = new List<Exception>();
+        await using var ctx = AppViews.CreateContext(out _, s => s.AddSingleton(Fake<IUserNotifyService>.Create(new()
+        {
+            ["ShowAlert"] = a => { alerts.Add((string)a[1]); return Task.CompletedTask; },
+            ["ShowError"] = a => { errors.Add((Exception)a[0]); return null; },
+        })));
+        // The app's own PA connection, with the credentials its advanced settings hold.
+        var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
+        var pa = ctx.Services.GetRequiredService<ISoltaRoDataService>().GetPAConnection();
+        (pa.System, pa.Username, pa.Password) = ("Planning", "admin", "apple");
+        datasources.AddConnection(pa);
+
+        var cut = ctx.Render<PaConnectionView>(p => p.Add(x => x.ConnectionId, pa.Id).Add(x => x.CascadingStateHasChanged, () => Task.CompletedTask));
+        IElement Row(string title) => cut.FindAll(".property-list-row").First(x => x.TextContent.Trim().StartsWith(title)).QuerySelector("input")!;
+        Row("Address").Change(" http://127.0.0.1/ ");
+        Row("Port").Change(tm1.Port.ToString());
+        cut.Find("button[title='Save Changes']").Click();
+        cut.Find("button[title='Test Connection']").Click();
+        cut.WaitForAssertion(() => Assert.Equal("Success", Assert.Single(alerts)), TimeSpan.FromSeconds(20));
+
+        Assert.Empty(errors);
+        var saved = datasources.GetConnectionById<TM1StoredImpersonatingConnection>(pa.Id);
+        Assert.Equal(("127.0.0.1", tm1.Port), (saved.Address, saved.Port));
     }
 }
