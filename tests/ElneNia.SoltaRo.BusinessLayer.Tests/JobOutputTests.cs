@@ -133,6 +133,20 @@ public class JobOutputTests
     }
 
     [Fact]
+    public async Task SeveralOutputFormats_WriteOneFileEach()
+    {
+        var book = new Workbook();
+        book.Worksheets[0].Name = "Sales";
+        book.Worksheets[0].Cells["A1"].Formula = "=1+2";
+        var job = CreateJob(book, JobStepOutputFileType.Excel | JobStepOutputFileType.PDF, "Sales");
+
+        var (database, history) = await Run(job);
+        using var _ = database;
+
+        Assert.Equal(new[] { "Sales.pdf", "Sales.xlsx" }, history.JobResult.OutputFiles.Order());
+    }
+
+    [Fact]
     public async Task WorksheetOptions_ManualOrderSortsTheSheets_AndAutomaticSuppressionDropsTheSheetsFlaggedEmpty()
     {
         var book = new Workbook();

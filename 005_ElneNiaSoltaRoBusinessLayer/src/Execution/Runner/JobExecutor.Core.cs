@@ -344,7 +344,7 @@ public partial class JobExecutor
 
     /// <summary>
     /// Builds the job's output files from the saved report workbooks: one workbook holding every
-    /// report's sheets in runtime order, and from it the PDF, CSV or PowerPoint file.
+    /// report's sheets in runtime order, and from it each format that the job's output flags ask for.
     /// </summary>
     private GenerateOutputResult GenerateOutput(RuntimeJobV5 runtimeJob, StreamFactory streamFactory, ILogger logger)
     {
@@ -376,40 +376,41 @@ public partial class JobExecutor
             OutputFileStream = SaveDestinationWorkbook(workbook, logger, streamFactory)
         };
 
-        switch (runtimeJob.OutputFileType)
+        var types = runtimeJob.OutputFileType;
+        if (types.HasFlag(JobStepOutputFileType.Excel) || (types & (JobStepOutputFileType.PDF | JobStepOutputFileType.CSV | JobStepOutputFileType.PowerPoint)) == 0)
+            result.Files.Add(excelFile);
+        if (types.HasFlag(JobStepOutputFileType.PDF))
         {
-            case JobStepOutputFileType.PDF:
-                var pdfOptions = runtimeJob.JobMetadata?.GetMetadata<JobPDFOptionsMetadata>() ?? new JobPDFOptionsMetadata();
-                var pageInfos = workbook.Worksheets.Where(x => x.IsVisible).Select(x => x.GetPrintInfo()).ToList();
-                result.Outline = BookmarkOutline.GenerateOutline(runtimeJob.Name, pageInfos);
-                var pdfStream = streamFactory.CreateStream();
-                workbook.Save(pdfStream, new PdfSaveOptions());
-                pdfStream.Rewind();
-                Stream pdf = pdfStream;
-                if (pdfOptions.AddPageNumbers || pdfOptions.AddCoverPage)
-                    pdf = new AsposePdfMerger(streamFactory, logger).MergeDocuments(runtimeJob.Name, new List<Stream> { pdfStream }, pdfOptions.AddPageNumbers, pdfOptions.AddCoverPage, result.Outline);
-                result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = JobStepOutputFileType.PDF, PageInfos = pageInfos, OutputFileStream = pdf });
-                break;
-            case JobStepOutputFileType.CSV:
-                var separator = runtimeJob.JobMetadata?.GetMetadata<JobCSVMetadata>().Separator ?? ",";
-                var csv = string.Join(Environment.NewLine, workbook.Worksheets.Where(x => x.IsVisible).SelectMany(x =>
-                    Enumerable.Range(0, x.Cells.MaxDataRow + 1).Select(r => string.Join(separator,
-                        Enumerable.Range(0, x.Cells.MaxDataColumn + 1).Select(c => x.Cells[r, c].StringValue)))));
-                var csvStream = streamFactory.CreateStream();
-                var bytes = System.Text.Encoding.UTF8.GetBytes(csv);
-                csvStream.Write(bytes, 0, bytes.Length);
-                result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = JobStepOutputFileType.CSV, OutputFileStream = csvStream });
-                break;
-            case JobStepOutputFileType.PowerPoint:
-                var template = _sourceReportService.GetReportProvider(runtimeJob.PowerPointTemplateFile.ProviderInstanceId, _pluginServiceProviderHost)
-                    .LoadReport(streamFactory, runtimeJob.PowerPointTemplateFile).GetAwaiter().GetResult();
-                var pptOptions = runtimeJob.JobMetadata?.GetMetadata<JobPowerPointOptionsMetadata>() ?? new JobPowerPointOptionsMetadata();
-                var pptx = new PowerPointService(streamFactory).CreatePowerPoint(template.Stream, excelFile, pptOptions);
-                result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = pptOptions.PdfOutput ? JobStepOutputFileType.PDF : JobStepOutputFileType.PowerPoint, OutputFileStream = pptx });
-                break;
-            default:
-                result.Files.Add(excelFile);
-                break;
+            var pdfOptions = runtimeJob.JobMetadata?.GetMetadata<JobPDFOptionsMetadata>() ?? new JobPDFOptionsMetadata();
+            var pageInfos = workbook.Worksheets.Where(x => x.IsVisible).Select(x => x.GetPrintInfo()).ToList();
+            result.Outline = BookmarkOutline.GenerateOutline(runtimeJob.Name, pageInfos);
+            var pdfStream = streamFactory.CreateStream();
+            workbook.Save(pdfStream, new PdfSaveOptions());
+            pdfStream.Rewind();
+            Stream pdf = pdfStream;
+            if (pdfOptions.AddPageNumbers || pdfOptions.AddCoverPage)
+                pdf = new AsposePdfMerger(streamFactory, logger).MergeDocuments(runtimeJob.Name, new List<Stream> { pdfStream }, pdfOptions.AddPageNumbers, pdfOptions.AddCoverPage, result.Outline);
+            result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = JobStepOutputFileType.PDF, PageInfos = pageInfos, OutputFileStream = pdf });
+        }
+        if (types.HasFlag(JobStepOutputFileType.CSV))
+        {
+            var separator = runtimeJob.JobMetadata?.GetMetadata<JobCSVMetadata>().Separator ?? ",";
+            var csv = string.Join(Environment.NewLine, workbook.Worksheets.Where(x => x.IsVisible).SelectMany(x =>
+                Enumerable.Range(0, x.Cells.MaxDataRow + 1).Select(r => string.Join(separator,
+                    Enumerable.Range(0, x.Cells.MaxDataColumn + 1).Select(c => x.Cells[r, c].StringValue)))));
+            var csvStream = streamFactory.CreateStream();
+            var bytes = System.Text.Encoding.UTF8.GetBytes(csv);
+            csvStream.Write(bytes, 0, bytes.Length);
+            result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = JobStepOutputFileType.CSV, OutputFileStream = csvStream });
+        }
+        if (types.HasFlag(JobStepOutputFileType.PowerPoint))
+        {
+            var template = _sourceReportService.GetReportProvider(runtimeJob.PowerPointTemplateFile.ProviderInstanceId, _pluginServiceProviderHost)
+                .LoadReport(streamFactory, runtimeJob.PowerPointTemplateFile).GetAwaiter().GetResult();
+            var pptOptions = runtimeJob.JobMetadata?.GetMetadata<JobPowerPointOptionsMetadata>() ?? new JobPowerPointOptionsMetadata();
+            var pptx = new PowerPointService(streamFactory).CreatePowerPoint(template.Stream, excelFile, pptOptions);
+            result.Files.Add(new OutputFile { Title = runtimeJob.Name, FileType = pptOptions.PdfOutput ? JobStepOutputFileType.PDF : JobStepOutputFileType.PowerPoint, OutputFileStream = pptx });
+            excelFile.OutputFileStream.Rewind();
         }
 
         return result;

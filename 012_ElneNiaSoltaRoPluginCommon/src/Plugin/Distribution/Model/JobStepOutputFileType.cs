@@ -1,18 +1,19 @@
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model
 {
     /// <summary>
-    /// Values are implicit ordinals, so append new members at the end.
+    /// A job's output formats are a set of these flags, so each new member takes the next power of two.
     /// </summary>
+    [System.Flags]
     public enum JobStepOutputFileType
     {
-        None,
-        Excel,
-        PDF,
-        HTML,
-        Word,
-        PowerPoint,
-        CSV,
-        PdfAndHtml,
+        None = 0,
+        Excel = 1,
+        PDF = 2,
+        HTML = 4,
+        Word = 8,
+        PowerPoint = 16,
+        CSV = 32,
+        PdfAndHtml = 64,
         // Names the callers use for the same types.
         XLSX = Excel,
         ExcelFile = Excel,
