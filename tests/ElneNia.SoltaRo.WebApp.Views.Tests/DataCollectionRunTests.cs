@@ -117,14 +117,8 @@ public class DataCollectionRunTests
     public async Task AddressBook_ContactEdits_AreSavedAndReadBack()
     {
         await using var ctx = ViewTestSupport.CreateContext();
-        var services = AddDataCollection(ctx);
-        ctx.Services.AddLogging();
-        ctx.Services.AddSingleton<IDistributorRepositoryService, DistributorRepositoryService>();
+        var services = AddAddressBook(ctx);
         ctx.Services.AddSingleton<IDatasourceRepositoryService>(new DatasourceRepositoryService(services.Workspace, services.Storage, new NullAuditService()));
-        ctx.Services.AddSingleton<IAuditCustomerUserSessionActivityService, NullAuditCustomerUserSessionActivityService>();
-        ctx.Services.AddSingleton(Fake<IContributionAuthenticationService>.Create());
-        ctx.Services.AddSingleton(Fake<IServerLicenseProvider>.Create());
-        ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
         var contacts = ctx.Services.GetRequiredService<IContactService>();
         contacts.Create("Ann");
@@ -140,6 +134,19 @@ public class DataCollectionRunTests
 
     private record DataCollectionServices(IRepositoryStorageService Storage, IWorkspaceLocator Workspace, DataCollectionRepositoryService Repository, DataCollectionService Service,
         DataCollectionProjectModelRw Project, IDataCollectionDatabaseServiceRw Projects);
+
+    /// <summary>The address book's services around the contact store.</summary>
+    private static DataCollectionServices AddAddressBook(BunitContext ctx)
+    {
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddLogging();
+        ctx.Services.AddSingleton<IDistributorRepositoryService, DistributorRepositoryService>();
+        ctx.Services.AddSingleton<IAuditCustomerUserSessionActivityService, NullAuditCustomerUserSessionActivityService>();
+        ctx.Services.AddSingleton(Fake<IContributionAuthenticationService>.Create());
+        ctx.Services.AddSingleton(Fake<IServerLicenseProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
+        return services;
+    }
 
     /// <summary>The data collection repository and service, as the on-prem app registers them.</summary>
     private static DataCollectionServices AddDataCollection(BunitContext ctx)
