@@ -24,6 +24,12 @@ public static class SetExtensions
     }
 
     /// <summary>
+    /// The source passed through transform when condition holds, else the source as it is.
+    /// </summary>
+    public static IEnumerable<T> If<T>(this IEnumerable<T> source, bool condition, Func<IEnumerable<T>, IEnumerable<T>> transform)
+        => condition ? transform(source) : source;
+
+    /// <summary>
     /// Every combination taking one item from each list, in list order: [[a,b],[1,2]] gives
     /// [a,1], [a,2], [b,1], [b,2]. No lists give one empty combination.
     /// </summary>
