@@ -89,7 +89,7 @@ public class JobEditorTests
         ctx.Services.AddSingleton(Fake<IContactService>.Create(new() { ["GetContacts"] = _ => new List<ContactModel>() }));
         ctx.Services.AddSingleton(Fake<IDataCollectionRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<IDatasourceRepositoryService>.Create());
-        ctx.Services.AddSingleton(Fake<IDistributorRepositoryService>.Create());
+        ctx.Services.AddSingleton<IDistributorRepositoryService, DistributorRepositoryService>();
         ctx.Services.AddSingleton(Fake<IMessageTemplateRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
@@ -119,8 +119,8 @@ public class JobEditorTests
         cut.Find(".tree-report-link button[title=Edit]").Click();
         cut.WaitForAssertion(() => Assert.Contains("Report Selection", cut.Find(".jobs-content-container").TextContent), Wait);
 
-        cut.FindAll(".job-menu-item").First(x => x.TextContent.Contains("Parameters")).Click();
-        cut.FindAll(".job-stepper-editor:not(.hidden) button").First(b => b.TextContent.Contains("Add Parameter")).Click();
+        cut.WaitForAssertion(() => cut.FindAll(".job-menu-item").First(x => x.TextContent.Contains("Parameters")).Click(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".job-stepper-editor:not(.hidden) button").First(b => b.TextContent.Contains("Add Parameter")).Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Region", cut.Find(".job-stepper-editor:not(.hidden)").TextContent), Wait);
         cut.WaitForAssertion(() => Assert.False(cut.Find("button.job-save").HasAttribute("disabled")), Wait);
         cut.Find("button.job-save").Click();
