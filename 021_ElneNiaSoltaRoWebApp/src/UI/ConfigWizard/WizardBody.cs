@@ -14,14 +14,18 @@ public class WizardBody : ComponentBase
         ("Welcome to SoltaRo", typeof(Welcome)),
         ("License", typeof(License)),
         ("Planning Analytics", typeof(PAServer)),
-        // The SQL Server step (SQLServer) joins here once ISoltaRoDataService is built (issue 11).
+        ("SQL Server", typeof(SQLServer)),
         ("Administrator", typeof(Users)),
         ("Finished", typeof(Finish)),
     };
 
     [Inject] private NavigationManager _navigationManager { get; set; }
+    [Inject] private ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.IUserSession _userSession { get; set; }
 
     public int StepIndex { get; private set; }
+
+    /// <summary>No one is signed in yet: the steps store into the first workspace.</summary>
+    protected override void OnInitialized() => _userSession.SetWizardMode();
 
     public Task NavigateToStep(int offset)
     {
