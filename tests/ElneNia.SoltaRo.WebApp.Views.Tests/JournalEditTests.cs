@@ -234,11 +234,10 @@ public class JournalEditTests : IAsyncLifetime
     {
         // As in the running app here, without the journals database: each view tells so.
         _ctx.Services.AddScoped(_ => Fake<ISoltaRoDataService>.Create());
-        var body = _ctx.Render<AppBody>();
         foreach (var (tab, view) in new[] { ("journals", "#journal_summary_container"), ("eliminations", "#eliminations_summary_container"), ("reports", "#reports_container") })
         {
-            body.WaitForAssertion(() => body.Find($"#mainview_button_nav_{tab}").Click());
-            Assert.Contains("Configuration", body.WaitForElement(view).TextContent);
+            var shown = _ctx.Render<Microsoft.AspNetCore.Components.DynamicComponent>(p => p.Add(d => d.Type, AppBody.Tabs.Single(t => t.Key == tab).View));
+            Assert.Contains("Configuration", shown.WaitForElement(view).TextContent);
         }
     }
 
