@@ -21,7 +21,7 @@ public class AppBody : ComponentBase, IDisposable
     {
         ("jobs", "Jobs", "fa-file-chart-column", typeof(JobEditor.JobsTabview)),
         ("monitor", "Activity", "fa-compass", typeof(Monitor.ActivityView)),
-        ("scheduling", "Scheduling", "fa-calendar", null),
+        ("scheduling", "Scheduling", "fa-calendar", typeof(Scheduling.SchedulingView)),
         ("addressbook", "Address Book", "fa-address-book", typeof(AddressBook.AddressBookView)),
         ("datacollection", "Data Collection", "fa-table-list", typeof(DataCollection.DataCollectionView)),
         ("journals", "Journals", "fa-book", typeof(Journals.JournalsSummaryView)),
