@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
@@ -8,6 +9,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
@@ -58,6 +61,8 @@ public class DataCollectionRunTests
         ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "c1", ["get_UserName"] = _ => "ann" }));
         ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        var running = new RunningJobViewModel("ws1", "e1", "Budget") { Status = "Running", Progress = 40 };
+        ctx.Services.AddSingleton(Fake<IJobExecutionMonitor>.Create(new() { ["get_JobList"] = _ => new ObservableCollection<RunningJobViewModel> { running } }));
 
         var form = new InputForm("Sales.xlsx", "c1");
         services.Repository.SetProject(new Project { Id = "p1" });
@@ -67,6 +72,7 @@ public class DataCollectionRunTests
 
         var cut = ctx.Render<DataCollectionAppView>();
         Assert.DoesNotContain("Costs", cut.Markup);
+        Assert.Contains("Budget: Running (40%)", cut.Find(".footer").TextContent);
         cut.FindAll("button").First(b => b.TextContent.Contains("Edit Form")).Click();
 
         // No licence, no form: the view shows the refusal, and the form stays unlocked and untouched.
