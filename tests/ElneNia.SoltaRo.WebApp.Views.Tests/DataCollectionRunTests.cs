@@ -37,6 +37,13 @@ using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 using ElneNia.SoltaRo.WebApp.Services.Editing;
 using ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode;
+using AdaptiveApi;
+using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Connections;
+using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Database.SaveModel;
+using ElneNia.SoltaRo.Plugin.Adaptive.Plugin;
+using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model.AccessRules;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using MudBlazor;
@@ -136,6 +143,43 @@ public class DataCollectionRunTests
         var stored = new ContactService(new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService()));
         Assert.Equal("Ann Smith", Assert.Single(stored.GetContacts()).Name);
         Assert.Contains("Ann Smith", cut.Markup);
+    }
+
+    [Fact]
+    public async Task AddressBook_AccessRuleEdits_AreSavedAndReadBack()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddAddressBook(ctx);
+        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "model.xml"), model);
+        await using var server = await AdaptiveStandIn.StartAsync(model);
+        KnownTypesBinder.Initialize(NullLogger.Instance); // as the plugin factory's start does, once the plugin is loaded
+        var datasources = new DatasourceRepositoryService(services.Workspace, services.Storage, new NullAuditService());
+        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
+        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
+        datasources.AddConnection(connection);
+        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
+        ctx.Services.AddSingleton<IDatasourceRepositoryService>(datasources);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        var contacts = ctx.Services.GetRequiredService<IContactService>();
+        contacts.Create("Ann");
+        var ann = contacts.GetContacts().Single();
+        ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Region", AccessType = AccessTypeEnum.Manual }];
+        contacts.SaveContact(ann);
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find("button:has(.fa-pencil)").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("East", dialogs.Markup), TimeSpan.FromSeconds(10));
+        dialogs.Find("#accessitem_51").Change(true);
+        dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
+
+        // A new service over the same store reads the rule back: East alone, by its id.
+        var stored = new ContactService(new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService()));
+        var rule = Assert.Single(Assert.Single(stored.GetContacts()).GetMetadata<ContactAdaptiveMetadata>().AccessRules);
+        Assert.Equal(AccessTypeEnum.Manual, rule.AccessType);
+        Assert.Equal([51], rule.SingleElementSelection);
+        Assert.Empty(rule.ElementAndChildrenSelection.Concat(rule.ElementAndDescendantsSelection));
     }
 
     private record DataCollectionServices(IRepositoryStorageService Storage, IWorkspaceLocator Workspace, DataCollectionRepositoryService Repository, DataCollectionService Service,
