@@ -34,6 +34,19 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Native.Plugin;
+using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.BuiltIn;
+using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
+using ElneNia.SoltaRo.WebApp.UI.Dialogs;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports.ViewModels;
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -165,5 +178,57 @@ public class JobEditorTests
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(zip, "SoltaRo_Jobs_Export.zip"));
         cut.WaitForAssertion(() => Assert.Equal(2, ReadBack(ctx).Count(j => j.Name == "Board Pack")), Wait);
         Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+    }
+
+    [Fact]
+    public async Task Report_AddedFromTheProvider_ItsSuppressionOptionIsSaved()
+    {
+        await using var ctx = CreateContext();
+        // The app's report store and plugin host, with the Native plugin's own report provider
+        // configured in the workspace's report store, holding one workbook.
+        ctx.Services.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
+        ctx.Services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
+        // The file the user picks in the report dialog.
+        List<ReportFile> picked = null;
+        ctx.Services.AddSingleton(Fake<IDialogService>.Create(new()
+        {
+            ["ShowAsync"] = _ => Task.FromResult(Fake<IDialogReference>.Create(new() { ["get_Result"] = _ => Task.FromResult(DialogResult.Ok(
+                new SelectReportDialog.CompleteEventArgs { Success = true, ReportFiles = picked })) })),
+        }));
+        PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+        var settings = new BuiltInReportProviderSettings { Enabled = true, RootDisplayName = "Drive" };
+        ctx.Services.GetRequiredService<ISourceReportRepositoryService>().SetSourceReportProviderSettings(settings);
+        var provider = ctx.Services.GetRequiredService<IUserScopedPluginServiceProviderHostRw>().CreateReportProvider(settings);
+        using (var book = new MemoryStream())
+        {
+            new Aspose.Cells.Workbook().Save(book, Aspose.Cells.SaveFormat.Xlsm);
+            book.Position = 0;
+            await provider.UploadFile(null, "Pack.xlsm", book);
+        }
+        picked = await provider.GetFiles();
+        SideBarOptions opened = null;
+        ctx.Services.GetRequiredService<ISideBarService>().OnShowSideBar += options => opened = options;
+        var cut = ctx.Render<JobsTabview>();
+        cut.FindAll("button").First(b => b.TextContent.Contains("New Job")).Click();
+        cut.WaitForAssertion(() => cut.Find(".tree-report-link button[title=Edit]").Click(), Wait);
+
+        cut.WaitForAssertion(() => cut.FindAll("button[title='Add a Report']").First().Click(), Wait);
+        var reports = cut.FindComponent<ReportsView>();
+        cut.WaitForAssertion(() => Assert.Single(reports.Instance.ReportTreeData), Wait);
+        reports.Instance.SelectedTreeItems = new List<TreeViewModel> { ((TreeReportViewModel)reports.Instance.ReportTreeData[0]).Items[0] };
+        await reports.InvokeAsync(() => reports.Render());
+        cut.FindAll(".option-row").First(x => x.TextContent.Contains("Sheet Suppression")).QuerySelector(".value-text")!.Click();
+        var dialog = ctx.Render<DynamicComponent>(p => p.Add(x => x.Type, opened.ComponentType).Add(x => x.Parameters, opened.Parameters));
+        dialog.FindAll("input").ElementAt((int)SuppressionOptionsEnum.Automatic).Click();
+        await cut.InvokeAsync(opened.CloseCallback);
+
+        cut.WaitForAssertion(() => Assert.False(cut.Find("button.job-save").HasAttribute("disabled")), Wait);
+        cut.Find("button.job-save").Click();
+        Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+        cut.WaitForAssertion(() =>
+        {
+            var report = Assert.Single(Assert.Single(ReadBack(ctx)).Reports);
+            Assert.Equal(SuppressionOptionsEnum.Automatic, report.Worksheets.First().GetMetadata<WorksheetSuppressionMetadata>().Mode);
+        }, Wait);
     }
 }
