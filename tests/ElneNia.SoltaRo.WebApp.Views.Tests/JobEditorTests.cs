@@ -37,9 +37,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
-using ElneNia.SoltaRo.Plugin.Common.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
-using ElneNia.SoltaRo.Plugin.Native.Plugin;
 using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.BuiltIn;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using ElneNia.SoltaRo.WebApp.UI.Dialogs;
@@ -188,6 +186,8 @@ public class JobEditorTests
         // configured in the workspace's report store, holding one workbook.
         ctx.Services.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
         ctx.Services.AddScoped<IUserScopedPluginServiceProviderHostRw, UserScopedPluginServiceProviderHostRw>();
+        ctx.Services.AddSingleton(Fake<ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase.ICWHarLoggingFactory>.Create());
+        ctx.Services.AddSingleton(Fake<ElneNia.SoltaRo.Plugin.Common.Application.Office365.IOffice365ServiceFactory>.Create());
         // The file the user picks in the report dialog.
         List<ReportFile> picked = null;
         ctx.Services.AddSingleton(Fake<IDialogService>.Create(new()
@@ -195,7 +195,8 @@ public class JobEditorTests
             ["ShowAsync"] = _ => Task.FromResult(Fake<IDialogReference>.Create(new() { ["get_Result"] = _ => Task.FromResult(DialogResult.Ok(
                 new SelectReportDialog.CompleteEventArgs { Success = true, ReportFiles = picked })) })),
         }));
-        PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+        // The plugins as the start registers them (once per process).
+        typeof(Program).GetMethod("InitializePlugins", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null);
         var settings = new BuiltInReportProviderSettings { Enabled = true, RootDisplayName = "Drive" };
         ctx.Services.GetRequiredService<ISourceReportRepositoryService>().SetSourceReportProviderSettings(settings);
         var provider = ctx.Services.GetRequiredService<IUserScopedPluginServiceProviderHostRw>().CreateReportProvider(settings);
