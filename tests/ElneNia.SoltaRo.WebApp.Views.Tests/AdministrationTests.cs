@@ -18,6 +18,13 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
 using Microsoft.Extensions.DependencyInjection;
 using TM1Server;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel;
+using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
+using ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars;
+using Microsoft.AspNetCore.Components;
+using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -109,5 +116,37 @@ public class AdministrationTests
         Assert.Empty(errors);
         var saved = datasources.GetConnectionById<TM1StoredImpersonatingConnection>(pa.Id);
         Assert.Equal(("127.0.0.1", tm1.Port), (saved.Address, saved.Port));
+    }
+
+    [Fact]
+    public async Task AppSettingsPane_ListsTheStandInsCube_AndSavesItsJournalSettings()
+    {
+        await using var tm1 = await Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
+        await using var ctx = AppViews.CreateContext(out var errors);
+        var pa = ctx.Services.GetRequiredService<ISoltaRoDataService>().GetPAConnection();
+        (pa.System, pa.Address, pa.Port, pa.Username, pa.Password) = ("Planning", "127.0.0.1", tm1.Port, "admin", "apple");
+        ctx.Services.GetRequiredService<IDatasourceRepositoryService>().AddConnection(pa);
+        // A journal cube configured as ApiTests seeds it: the stand-in's Sales cube with its dimension roles.
+        var database = ctx.Services.GetRequiredService<IDatabaseRepositoryService>();
+        var cube = new SaveCubeModel { Id = "je", Name = "Sales", IsEnabled = true };
+        cube.Dimensions.Add(new SaveDimensionModel { Id = "Region", Name = "Region", JEType = DimensionJournalEntryType.Header, CubeOrder = 0 });
+        cube.Dimensions.Add(new SaveDimensionModel { Id = "Measure", Name = "Measure", JEType = DimensionJournalEntryType.Line, CubeOrder = 1 });
+        database.SetCube(cube);
+        SideBarOptions opened = null;
+        ctx.Services.GetRequiredService<ISideBarService>().OnShowSideBar += o => opened = o;
+
+        var cut = ctx.Render<AppConfigurationView>();
+        Assert.Equal("Sales", Assert.Single(cut.FindAll(".property-list-row-title")).TextContent);
+        cut.FindAll("button").First(b => b.TextContent.Contains("Cube Settings")).Click();
+        var sidebar = ctx.Render<DynamicComponent>(p => p.Add(x => x.Type, opened.ComponentType).Add(x => x.Parameters, opened.Parameters));
+        sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("JE Code Attribute")).QuerySelector("input")!.Change("JournalCode");
+        await cut.InvokeAsync(() => opened.SaveCallback(null));
+
+        Assert.Empty(errors);
+        // Read back as another session would: a new scope over the stored configuration.
+        using var scope = ctx.Services.CreateScope();
+        var saved = scope.ServiceProvider.GetRequiredService<ISoltaRoDataService>().GetSoltaRoCubes()["Sales"];
+        Assert.Equal("JournalCode", saved.GetMetadata<CubeJEMetadata>().JECodeAttribute);
+        Assert.Equal(["Region", "Measure"], saved.Dimensions.Select(x => x.Name));
     }
 }
