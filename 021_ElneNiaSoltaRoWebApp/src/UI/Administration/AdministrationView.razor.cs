@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Web.Common.UI;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
@@ -32,6 +33,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
 
         [Inject]
         private IDatasourceRepositoryService _datasourceRepositoryService { get; set; }
+
+        [Inject]
+        private ISourceReportRepositoryService _sourceReportRepositoryService { get; set; }
 
         [Inject]
         private IDebugSettingsService _debugSettings { get; set; }
@@ -147,9 +151,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
 
             if (_userSession.IsSystemAdministrator)
             {
-                // System administrators get three categories. Only the "configuration" container
+                // System administrators get four categories. Only the container categories
                 // can carry an OnNewTask button in the header.
-                TreeHierarchy = new List<AdminNavigation>(3)
+                TreeHierarchy = new List<AdminNavigation>(4)
                 {
                     new AdminNavigation("systemSettings", "Administration", null)
                     {
@@ -170,6 +174,10 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
                             new DatasourceAdminNavigation(_soltaRoDataService.GetPAConnection()),
                             new AdminNavigation("soltaRoConfig", "App Settings", typeof(Panes.SystemSettings.AppConfigurationView))
                         }
+                    },
+                    new ContainerAdminNavigation("reportProviders", "Report Providers", OnNewReportProvider)
+                    {
+                        Items = _sourceReportRepositoryService.GetSourceReportProviderSettings().Select(x => (AdminNavigation)new ReportProviderAdminNavigation(x)).ToList()
                     },
                     new AdminNavigation("integrations", "Integrations", null)
                     {
@@ -202,6 +210,29 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
             var defaultAdmin = flatTreeHierarchy.FirstOrDefault(x => x.Id == "serverSettings");
 
             await OnSelectItem(selectedAdmin ?? defaultAdmin);
+        }
+
+        private async Task OnNewReportProvider()
+        {
+            try
+            {
+                var dialog = await _dialogService.ShowAsync<Panes.ReportProviders.NewReportProviderDialog>("New Report Provider");
+                var result = await dialog.Result;
+                if (result.Canceled || result.Data is not Type settingsType) return;
+
+                // As the other new items: stored disabled, named "New " plus the type name.
+                if (Activator.CreateInstance(settingsType) is ISourceReportProviderSettings providerSettings)
+                {
+                    providerSettings.Enabled = false;
+                    providerSettings.RootDisplayName = "New " + providerSettings.ProviderTypeDisplayName;
+                    _sourceReportRepositoryService.SetSourceReportProviderSettings(providerSettings);
+                    await LoadTree(ReportProviderAdminNavigation.CreateId(providerSettings));
+                }
+            }
+            catch (Exception ex)
+            {
+                _notificationService.ShowError(ex);
+            }
         }
 
         private async Task<bool> NavigateAwayFromCurrentPage()
