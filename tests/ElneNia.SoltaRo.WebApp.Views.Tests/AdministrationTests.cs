@@ -18,6 +18,11 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
 using Microsoft.Extensions.DependencyInjection;
 using TM1Server;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.WebApp.UI.Administration;
+using MudBlazor;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -109,5 +114,32 @@ public class AdministrationTests
         Assert.Empty(errors);
         var saved = datasources.GetConnectionById<TM1StoredImpersonatingConnection>(pa.Id);
         Assert.Equal(("127.0.0.1", tm1.Port), (saved.Address, saved.Port));
+    }
+
+    [Fact]
+    public async Task ReportProviders_NewItem_SavesAndListsTheChosenProvider()
+    {
+        await using var ctx = AppViews.CreateContext(out var errors, s =>
+        {
+            s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
+            s.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+            s.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
+            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
+            // The default page (Configuration).
+            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
+            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddSingleton(Fake<ISupportService>.Create());
+            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+        });
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AdministrationView>();
+
+        cut.FindAll(".administration-panelbar-category").First(x => x.TextContent.Contains("Report Providers")).QuerySelector("button[title='New Item']")!.Click();
+        dialogs.WaitForElements(".new-datasource-item").First(x => x.TextContent.Contains("SoltaRo Drive")).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("New SoltaRo Drive", cut.Find(".k-selected").TextContent));
+        var saved = Assert.Single(ctx.Services.GetRequiredService<ISourceReportRepositoryService>().GetSourceReportProviderSettings());
+        Assert.Equal(("New SoltaRo Drive", false), (saved.RootDisplayName, saved.Enabled));
+        Assert.Empty(errors);
     }
 }
