@@ -169,6 +169,7 @@ public class AdministrationTests
             s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
             s.AddSingleton(Fake<ISupportService>.Create());
             s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+            s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
         });
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AdministrationView>();
@@ -179,6 +180,10 @@ public class AdministrationTests
         cut.WaitForAssertion(() => Assert.Contains("New SoltaRo Drive", cut.Find(".k-selected").TextContent));
         var saved = Assert.Single(ctx.Services.GetRequiredService<ISourceReportRepositoryService>().GetSourceReportProviderSettings());
         Assert.Equal(("New SoltaRo Drive", false), (saved.RootDisplayName, saved.Enabled));
+
+        // Its delete button asks, and Yes removes the provider.
+        cut.Find(".k-selected button[title='Delete Item']").Click();
+        cut.WaitForAssertion(() => Assert.Empty(ctx.Services.GetRequiredService<ISourceReportRepositoryService>().GetSourceReportProviderSettings()));
         Assert.Empty(errors);
     }
 }

@@ -277,6 +277,12 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
                     if (!deleteConnection) return;
                     _datasourceRepositoryService.Remove(datasourceAdminNavigation.StoredConnection.Id);
                 }
+                else if (item is ReportProviderAdminNavigation reportProviderAdminNavigation)
+                {
+                    var deleteProvider = await _notificationService.ShowConfirm("Delete Report Provider", $"Are you sure you want to delete the report provider '{reportProviderAdminNavigation.ProviderSettings.RootDisplayName}'?");
+                    if (!deleteProvider) return;
+                    _sourceReportRepositoryService.RemoveSourceReportProviderSettings(reportProviderAdminNavigation.ProviderSettings.ProviderInstanceID);
+                }
 
                 // SelectedNavigationItem is null at this point, so LoadTree falls back to the
                 // "serverSettings" default page.
