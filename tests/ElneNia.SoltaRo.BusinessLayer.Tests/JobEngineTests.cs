@@ -55,12 +55,13 @@ public class JobEngineTests
     /// The engine as the runner host joins it: the native plugin, a network folder holding the
     /// report and the test-mode distributor writing into another folder.
     /// </summary>
-    private class Engine
+    internal class Engine
     {
         public readonly string ReportFolder = TempFolder.Create();
         public readonly string DeliveryFolder = TempFolder.Create();
         public readonly JobExecutor Executor;
         public readonly SourceFileDescriptor Report;
+        public readonly NetworkReportProvider Network;
         private readonly GlobalTransientStorageProvider _transient;
 
         public Engine()
@@ -88,7 +89,8 @@ public class JobEngineTests
             book.Worksheets[0].Cells["B2"].Formula = "=6*7";
             book.Worksheets[0].Cells["C1"].PutValue("Red");
             book.Save(Path.Combine(ReportFolder, "Sales.xlsx"));
-            Report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
+            Network = (NetworkReportProvider)host.CreateReportProvider(network);
+            Report = new SourceFileDescriptor(Network.ImportFile("Sales.xlsx", null));
 
             _transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
             Executor = new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), _transient, NullLogger.Instance);

@@ -38,42 +38,14 @@ namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 /// </summary>
 public class JobOutputTests
 {
-    private class Workspace : IWorkspaceLocator
-    {
-        public string GetWorkspaceId() => "ws1";
-    }
-
-    private readonly string _folder = TempFolder.Create();
-    private readonly NetworkReportProvider _network;
-    private readonly GlobalTransientStorageProvider _transient = new(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
-    private readonly JobExecutor _executor;
-
-    public JobOutputTests()
-    {
-        KnownTypesBinder.Initialize(NullLogger.Instance);
-        PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
-        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
-        var audit = new NullAuditService();
-        var services = new ServiceCollection()
-            .AddSingleton<IWorkspaceLocator>(new Workspace())
-            .AddSingleton<IRepositoryStorageService>(storage)
-            .AddSingleton<IAuditService>(audit)
-            .AddSingleton<IDistributorRepositoryService>(new DistributorRepositoryService(storage, audit))
-            .BuildServiceProvider();
-        var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
-        var reports = new SourceReportRepositoryService(new Workspace(), storage, audit);
-        var settings = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = _folder };
-        reports.SetSourceReportProviderSettings(settings);
-        _network = (NetworkReportProvider)host.CreateReportProvider(settings);
-        _executor = new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), _transient, NullLogger.Instance);
-    }
+    private readonly JobEngineTests.Engine _engine = new();
 
     /// <summary>
     /// A job over the report "Sales.xlsx" with one runtime worksheet per sheet name given.
     /// </summary>
     private RuntimeJobV5 CreateJob(Workbook report, JobStepOutputFileType outputType, params string[] sheets)
     {
-        report.Save(Path.Combine(_folder, "Sales.xlsx"));
+        report.Save(Path.Combine(_engine.ReportFolder, "Sales.xlsx"));
         var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5>(), new())
         {
             Name = "Sales", OutputFileName = "Sales", OutputFileType = outputType, JobPath = "Jobs",
@@ -83,20 +55,13 @@ public class JobOutputTests
         {
             SourceSheetName = name, Included = true, WorksheetMetadata = new SerializableMetadataModel()
         }).ToList();
-        job.Reports.Add(new RuntimeReportV5("Sales", worksheets) { Name = "Sales", ReportFile = new SourceFileDescriptor(_network.ImportFile("Sales.xlsx", null)) });
+        job.Reports.Add(new RuntimeReportV5("Sales", worksheets) { Name = "Sales", ReportFile = new SourceFileDescriptor(_engine.Network.ImportFile("Sales.xlsx", null)) });
         return job;
     }
 
     private async Task<(IJobExecutionDatabase Database, RuntimeJobHistory History)> Run(RuntimeJobV5 job)
     {
-        var configuration = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive) { RuntimeJobs = new() { job } };
-        configuration.SetUniqueName();
-        var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), _transient.GetTemporaryFolder(), NullLogger.Instance);
-        database.BeginLogConsumer();
-        var state = new LiveJobInfoState(configuration.ExecutionId, configuration.Name, "test");
-        state.SetRunning(configuration.GetStatusModels());
-        await _executor.ExecuteRuntimeJob(configuration, state, database, database.GetLogger(), 1);
-        await database.EndLogConsumer();
+        var database = await _engine.Run(job);
         var history = Assert.Single(database.GetRuntimeJobHistory());
         Assert.True(history.JobResult.Success, string.Join(Environment.NewLine, history.JobResult.Exceptions));
         return (database, history);
@@ -111,7 +76,7 @@ public class JobOutputTests
         var job = CreateJob(book, JobStepOutputFileType.PowerPoint, "Sales");
 
         // The template's shape links to the report's sheet by its alternative text (report, sheet).
-        using (var doc = PresentationDocument.Create(Path.Combine(_folder, "Deck.pptx"), DocumentFormat.OpenXml.PresentationDocumentType.Presentation))
+        using (var doc = PresentationDocument.Create(Path.Combine(_engine.ReportFolder, "Deck.pptx"), DocumentFormat.OpenXml.PresentationDocumentType.Presentation))
         {
             var pres = doc.AddPresentationPart();
             var slide = pres.AddNewPart<SlidePart>();
@@ -122,7 +87,7 @@ public class JobOutputTests
                     new P.ShapeProperties(), new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text("Total {B2} EUR"))))))));
             pres.Presentation = new P.Presentation(new P.SlideIdList(new P.SlideId { Id = 256, RelationshipId = pres.GetIdOfPart(slide) }));
         }
-        job.PowerPointTemplateFile = new SourceFileDescriptor(_network.ImportFile("Deck.pptx", null));
+        job.PowerPointTemplateFile = new SourceFileDescriptor(_engine.Network.ImportFile("Deck.pptx", null));
 
         var (database, history) = await Run(job);
         using var _ = database;
