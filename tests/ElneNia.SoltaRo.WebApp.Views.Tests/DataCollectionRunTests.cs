@@ -47,6 +47,13 @@ using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using MudBlazor;
+using Microsoft.AspNetCore.Components;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -92,14 +99,66 @@ public class DataCollectionRunTests
     public async Task Dashboard_FollowsTheForms_AndSendsContributorInvitations()
     {
         await using var ctx = ViewTestSupport.CreateContext();
+        var triggers = new List<ITriggerStateInfo>();
+        var (cut, dialogs, edit) = RenderDashboard(ctx, triggers);
+        Assert.Contains("Submitted (1)", cut.Markup);
+        Assert.Contains("Not Started (1)", cut.Markup);
+
+        cut.FindAll("li").First(x => x.TextContent.Contains("Contributor Invitations (2)")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("send invitations to 2 contributor(s)", dialogs.Markup));
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+
+        // The invitation task is queued for the routing service, which runs it once the licence allows.
+        var manual = Assert.IsType<ManualTriggerStateInfo>(Assert.Single(triggers));
+        var task = edit.GetJob<DataCollectionProjectModelRw>().AutomationTasks.Single(x => x.Name == "contributor_invitation");
+        Assert.NotNull(task.CheckTriggers("p1", manual, null, NullLogger.Instance));
+    }
+
+    [Fact]
+    public async Task Dashboard_CustomMessage_IsQueuedForTheChosenAudience_AndNotWithoutOne()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var triggers = new List<ITriggerStateInfo>();
+        var (cut, dialogs, _) = RenderDashboard(ctx, triggers);
+        cut.FindAll("li").First(x => x.TextContent.Contains("Custom Message")).Click();
+        Assert.Contains("Budget - Custom Message", cut.Markup);
+
+        // Without an audience nothing is queued and the view stays open.
+        cut.FindAll("button").First(b => b.TextContent.Contains("Send & Close")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Select an audience before sending", dialogs.Markup));
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("OK")).Click();
+        Assert.Empty(triggers);
+        Assert.Contains("Budget - Custom Message", cut.Markup);
+
+        cut.Find("select.k-multiselect").Change(new ChangeEventArgs { Value = new[] { "3" } });
+        await cut.InvokeAsync(() => cut.FindComponents<PillEditor>()[0].Instance.OnEditorInput("Please review"));
+        cut.FindAll("button").First(b => b.TextContent.Contains("Send & Close")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("send this message?", dialogs.Markup));
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+
+        // One ad hoc task, sent by e-mail to the submitted forms' contacts.
+        dialogs.WaitForAssertion(() => Assert.Single(triggers));
+        var adhoc = Assert.IsType<AdhocAutomationTriggerStateInfo>(triggers[0]);
+        var action = Assert.IsType<NotificationAction>(adhoc.AutomationTask.ActionModel);
+        Assert.Equal([MessageFilterTypeEnum.Submitted], action.RecipientFilters);
+        Assert.Contains(EmailDistributor.DistributorID, action.DestinationTypes);
+        Assert.Equal("Please review", action.DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID).GetProperty("EmailSubject", ""));
+    }
+
+    /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
+    private static (IRenderedComponent<ProjectDashboardView>, IRenderedComponent<MudDialogProvider>, JobEditItem) RenderDashboard(BunitContext ctx, List<ITriggerStateInfo> triggers)
+    {
         var services = AddDataCollection(ctx);
         var licenses = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(services.Storage), new LicenseStorageServiceFactoryWithRepository(services.Storage));
-        var triggers = new List<ITriggerStateInfo>();
         ctx.Services.AddSingleton(Fake<ITriggerRoutingService>.Create(new() { ["Trigger"] = a => { triggers.Add((ITriggerStateInfo)a[0]); return null; } }));
         ctx.Services.AddSingleton<IContributionAuthenticationService>(new ContributionAuthenticationService(
             Fake<IWorkspaceServiceScopeProvider>.Create(new() { ["GetWorkspaceServiceProviders"] = _ => new List<IServiceProvider>() }), null, licenses));
         ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_UserId"] = _ => "owner" }));
         ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IMessageTemplateRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IDistributorRepositoryService>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
         // The project opens with its built-in notifications, as the designer creates them.
         services.Project.CreateDefaults(new MessageTemplateRepositoryService(services.Workspace, services.Storage, new NullCustomerEventService(), new NullAuditService()));
         var edit = new JobEditItem(JobTypeEnum.Ixrovex, "p1", null, services.Projects, Fake<IDatabaseRepositoryServiceRw>.Create(), NullLogger.Instance);
@@ -113,17 +172,7 @@ public class DataCollectionRunTests
 
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<ProjectDashboardView>(p => p.Add(x => x.CampaignId, "p1").Add(x => x.CampaignName, "Budget"));
-        Assert.Contains("Submitted (1)", cut.Markup);
-        Assert.Contains("Not Started (1)", cut.Markup);
-
-        cut.FindAll("li").First(x => x.TextContent.Contains("Contributor Invitations (2)")).Click();
-        dialogs.WaitForAssertion(() => Assert.Contains("send invitations to 2 contributor(s)", dialogs.Markup));
-        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
-
-        // The invitation task is queued for the routing service, which runs it once the licence allows.
-        var manual = Assert.IsType<ManualTriggerStateInfo>(Assert.Single(triggers));
-        var task = edit.GetJob<DataCollectionProjectModelRw>().AutomationTasks.Single(x => x.Name == "contributor_invitation");
-        Assert.NotNull(task.CheckTriggers("p1", manual, null, NullLogger.Instance));
+        return (cut, dialogs, edit);
     }
 
     [Fact]
