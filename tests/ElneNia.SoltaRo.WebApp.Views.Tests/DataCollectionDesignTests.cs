@@ -16,6 +16,9 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
@@ -25,6 +28,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews;
 using Microsoft.Extensions.DependencyInjection;
@@ -104,6 +108,29 @@ public class DataCollectionDesignTests
         Assert.IsType<WebHookTrigger>(triggers[1]);
         Assert.Equal(FormStatusChangeTypeEnum.Submitted, Assert.Single(Assert.IsType<FormStatusTrigger>(triggers[2]).StatusChangeTypes));
         Assert.Equal(ProjectStatusTypeEnum.ProjectStarted, Assert.Single(Assert.IsType<ProjectStatusTrigger>(triggers[3]).StatusChangeTypes));
+        // It fires when the dashboard starts the project.
+        Assert.NotNull(triggers[3].CheckTrigger(id, new ProjectStatusTriggerStateInfo(ProjectStatusTypeEnum.Started, id, "owner"), null, NullLogger.Instance));
+    }
+
+    [Fact]
+    public async Task NotificationWorkflowEvents_AreTheStatusesTheFormsRaise()
+    {
+        await using var ctx = CreateContext();
+        ctx.Services.AddSingleton(Fake<IDistributorRepositoryService>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var id = db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027");
+        var project = (DataCollectionProjectModelRw)db.GetJob(id);
+        var task = project.AutomationTasks.Single(x => x.Name == "approver_workflow");
+        var edit = new JobEditItem(JobTypeEnum.Ixrovex, id, null, db, ctx.Services.GetRequiredService<IDatabaseRepositoryServiceRw>(), NullLogger.Instance);
+        var cut = ctx.Render<ProjectNotificationSlimEditorView>(p => p.Add(x => x.JobEditItem, edit).Add(x => x.CollectionProject, project).Add(x => x.AutomationTask, task));
+
+        // The built-in approver workflow waits for Approved; the editor shows it, and a tick on
+        // Submitted makes a submitted form send the notification.
+        Assert.True(cut.FindAll("label").First(x => x.TextContent.Trim() == "Approved").QuerySelector("input")!.HasAttribute("checked"));
+        cut.FindAll("label").First(x => x.TextContent.Trim() == "Submitted").QuerySelector("input")!.Change(true);
+        Assert.NotNull(task.CheckTriggers(id, new FormStatusTriggerStateInfo(id, "f1", FormStatusChangeTypeEnum.Submitted, "c1"), null, NullLogger.Instance));
     }
 
     [Fact]

@@ -4,7 +4,8 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 
 /// <summary>
 /// A change of an input form's workflow status, as raised by DataCollectionService and matched by
-/// form status triggers. The upper-case members are the names the notification editor uses.
+/// form status triggers. The upper-case members are the names the notification editor uses for
+/// the same values.
 /// </summary>
 public enum FormStatusChangeTypeEnum
 {
@@ -21,11 +22,9 @@ public enum FormStatusChangeTypeEnum
     [Display(Name = "Rejected by Contributor")] ContributorRejected,
     [Display(Name = "Rejected by Approver")] ApproverRejected,
     [Display(Name = "Approved by Approver")] ApproverApproved,
-    SUBMITTED,
-    APPROVED,
-    REJECTED,
-    SUBMISSION_RECALLED,
-    APPROVAL_RECALLED,
-    SUBMISSION,
-    APPROVAL
+    [Display(Name = "Submitted")] SUBMITTED = Submitted,
+    [Display(Name = "Approved")] APPROVED = Approved,
+    [Display(Name = "Rejected")] REJECTED = Rejected,
+    [Display(Name = "Submission Recalled")] SUBMISSION_RECALLED = RecallSubmitted,
+    [Display(Name = "Approval Recalled")] APPROVAL_RECALLED = RecallApproved
 }
