@@ -1,6 +1,7 @@
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
@@ -31,6 +32,7 @@ using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.WebApp.Services.Editing;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -110,6 +112,23 @@ public class DataCollectionDesignTests
         Assert.Equal(ProjectStatusTypeEnum.ProjectStarted, Assert.Single(Assert.IsType<ProjectStatusTrigger>(triggers[3]).StatusChangeTypes));
         // It fires when the dashboard starts the project.
         Assert.NotNull(triggers[3].CheckTrigger(id, new ProjectStatusTriggerStateInfo(ProjectStatusTypeEnum.Started, id, "owner"), null, NullLogger.Instance));
+    }
+
+    [Fact]
+    public async Task UploadedForms_AreListedAtOnce()
+    {
+        await using var ctx = CreateContext();
+        ctx.Services.AddSingleton(Fake<IContributionAuthenticationService>.Create(new() { ["GetContributionUsers"] = _ => new List<ContributionContactUser>() }));
+        ctx.Services.AddSingleton(Fake<IContactService>.Create());
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var project = (DataCollectionProjectModelRw)db.GetJob(db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027"));
+        var book = new MemoryStream();
+        new Aspose.Cells.Workbook().Save(book, Aspose.Cells.SaveFormat.Xlsx);
+
+        var cut = ctx.Render<ProjectFormsView>(p => p.Add(x => x.CollectionProject, project));
+        cut.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(book.ToArray(), "Sales East.xlsx"));
+
+        cut.WaitForAssertion(() => Assert.Contains("Sales East", cut.Find(".contributor-tree-list").TextContent));
     }
 
     [Fact]
