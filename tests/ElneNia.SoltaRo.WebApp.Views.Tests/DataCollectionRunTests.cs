@@ -145,6 +145,27 @@ public class DataCollectionRunTests
         Assert.Equal("Please review", action.DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID).GetProperty("EmailSubject", ""));
     }
 
+    [Fact]
+    public async Task FormProgress_ShowsTheFormsWorkbook()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create());
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A1"].PutValue("Region East");
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Sales.xlsx", file);
+
+        var cut = ctx.Render<InputFormProgressView>(p => p.Add(x => x.CampaignId, "p1").Add(x => x.CampaignName, "Budget").Add(x => x.CloseView, () => { })
+            .Add(x => x.CollectionRunProject, new Project { Id = "p1" }).Add(x => x.InputForm, services.Repository.GetInputForms("p1").Single()));
+
+        Assert.Contains("Region East", cut.Find(".inputform-container").TextContent);
+    }
+
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
     private static (IRenderedComponent<ProjectDashboardView>, IRenderedComponent<MudDialogProvider>, JobEditItem) RenderDashboard(BunitContext ctx, List<ITriggerStateInfo> triggers)
     {
