@@ -146,7 +146,7 @@ public class DataCollectionRunTests
     }
 
     [Fact]
-    public async Task FormProgress_ShowsTheFormsWorkbook()
+    public async Task FormProgress_ShowsTheFormsWorkbook_AndHidesSystemMessages()
     {
         await using var ctx = ViewTestSupport.CreateContext();
         var services = AddDataCollection(ctx);
@@ -164,6 +164,10 @@ public class DataCollectionRunTests
             .Add(x => x.CollectionRunProject, new Project { Id = "p1" }).Add(x => x.InputForm, services.Repository.GetInputForms("p1").Single()));
 
         Assert.Contains("Region East", cut.Find(".inputform-container").TextContent);
+        // Hiding the system messages takes the data refresh out of the history.
+        Assert.Contains("System - Data Refresh", cut.Markup);
+        cut.FindAll("li").First(x => x.TextContent.Trim() == "Hide System Messages").Click();
+        Assert.DoesNotContain("System - Data Refresh", cut.Markup);
     }
 
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>

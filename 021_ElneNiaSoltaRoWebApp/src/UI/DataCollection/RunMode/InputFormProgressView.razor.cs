@@ -69,6 +69,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.RunMode
         {
             try
             {
+                // The history follows the system-message options of the side bar, so it is read again.
+                LoadForm();
                 StateHasChanged();
             }
             catch (Exception e)
