@@ -54,6 +54,10 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.GlobalVariables;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -112,6 +116,38 @@ public class DataCollectionRunTests
         var manual = Assert.IsType<ManualTriggerStateInfo>(Assert.Single(triggers));
         var task = edit.GetJob<DataCollectionProjectModelRw>().AutomationTasks.Single(x => x.Name == "contributor_invitation");
         Assert.NotNull(task.CheckTriggers("p1", manual, null, NullLogger.Instance));
+    }
+
+    [Fact]
+    public async Task ContributorInvitation_OnceRun_GoesToEachFormsContributor()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var sentTo = new List<string>();
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateDistributor"] = a =>
+        {
+            sentTo.Add(((PropertyStorage)a[1]).GetStorageBag("email").GetProperty("EmailTo", ""));
+            return Fake<IDistributor>.Create(new() { ["Distribute"] = _ => Task.CompletedTask });
+        } }));
+        ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+        ctx.Services.AddSingleton(Fake<IGlobalVariableRepositoryService>.Create(new() { ["GetGlobalVariables"] = _ => new List<GlobalVariableItem>() }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        var contacts = new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService());
+        foreach (var id in new[] { "c1", "c2" })
+            contacts.SetContact(new SaveContactModel { Id = id, Name = id, DataCollectionContact = { IsContributor = true, Email = id + "@example.com" } });
+        services.Project.CreateDefaults(new MessageTemplateRepositoryService(services.Workspace, services.Storage, new NullCustomerEventService(), new NullAuditService()));
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Repository.SetInputForm("p1", new InputForm("Sales.xlsx", "c1"), true);
+        services.Repository.SetInputForm("p1", new InputForm("Costs.xlsx", "c2"), true);
+
+        // As the routing service runs the dashboard's invitation once the licence allows it.
+        var task = services.Project.AutomationTasks.Single(x => x.Name == "contributor_invitation");
+        var context = task.CheckTriggers("p1", new ManualTriggerStateInfo("p1", task.Id, "owner"), null, NullLogger.Instance);
+        await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
+
+        Assert.Equal(["c1@example.com", "c2@example.com"], sentTo.Order());
     }
 
     [Fact]

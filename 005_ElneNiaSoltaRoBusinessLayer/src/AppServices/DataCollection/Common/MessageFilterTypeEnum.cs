@@ -21,10 +21,11 @@ public enum MessageFilterTypeEnum
     [Display(Name = "Submitters: selected forms")] SubmitterListSelectedForms,
     [Display(Name = "Only the approver of the form")] OnlyApproverForForm,
     [Display(Name = "Only the contributor of the form")] OnlyContributorForForm,
-    [Display(Name = "All approvers")] ApproAll,
-    [Display(Name = "Approvers with incomplete forms")] ApproInc,
-    [Display(Name = "Next approver")] ApproNext,
-    [Display(Name = "All contributors")] ContAll,
-    [Display(Name = "Contributors with incomplete forms")] ContInc,
-    [Display(Name = "Contributors by status")] ContStatus
+    // The built-in notifications name the recipients NotificationAction picks by the names above.
+    [Display(Name = "All approvers")] ApproAll = ApproverListAllForms,
+    [Display(Name = "Approvers with incomplete forms")] ApproInc = ApproverListPendingFormsOnly,
+    [Display(Name = "Next approver")] ApproNext = OnlyApproverForForm,
+    [Display(Name = "All contributors")] ContAll = SubmitterListAllForms,
+    [Display(Name = "Contributors with incomplete forms")] ContInc = SubmitterListPendingFormsOnly,
+    [Display(Name = "Contributors by status")] ContStatus = OnlyContributorForForm
 }
