@@ -396,6 +396,59 @@ public class AddressBookView : ComponentBase, IDisposable
                 }));
                 categories.CloseComponent();
             }
+
+            //Data collection: the contributor's e-mail (their logon) and flags
+            categories.OpenComponent<PropertyListControls.Category>(14);
+            categories.AddComponentParameter(15, "Title", "Data Collection");
+            categories.AddAttribute(16, "ChildContent", (RenderFragment)(rows =>
+            {
+                rows.OpenComponent<PropertyListControls.Row>(0);
+                rows.AddComponentParameter(1, "Title", "Email");
+                rows.AddAttribute(2, "CommandContent", (RenderFragment)(commands =>
+                {
+                    commands.OpenComponent<TelerikButton>(0);
+                    commands.AddComponentParameter(1, "Title", "Unlock Account");
+                    commands.AddComponentParameter(2, "Icon", "far fa-unlock");
+                    commands.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnUnlock));
+                    commands.CloseComponent();
+                    commands.OpenComponent<TelerikButton>(4);
+                    commands.AddComponentParameter(5, "Title", "Reset Password");
+                    commands.AddComponentParameter(6, "Icon", "far fa-key");
+                    commands.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnResetPassword));
+                    commands.CloseComponent();
+                }));
+                rows.AddAttribute(3, "ChildContent", (RenderFragment)(editor =>
+                {
+                    editor.OpenComponent<TelerikTextBox>(0);
+                    editor.AddComponentParameter(1, "Width", "100%");
+                    editor.AddComponentParameter(2, "Class", "recipients-email-editor");
+                    editor.AddComponentParameter(3, "Value", SelectedContact.Email);
+                    editor.AddComponentParameter(4, "OnChange", EventCallback.Factory.Create<object>(this,
+                        (object value) => { SelectedContact.Email = value?.ToString(); }));
+                    editor.CloseComponent();
+                }));
+                rows.CloseComponent();
+
+                foreach (var (title, value, set) in new (string, bool, Action<bool>)[]
+                {
+                    ("Contributor", SelectedContact.IsContributor, v => SelectedContact.IsContributor = v),
+                    ("Approver", SelectedContact.IsApprover, v => SelectedContact.IsApprover = v)
+                })
+                {
+                    rows.OpenComponent<PropertyListControls.Row>(4);
+                    rows.AddComponentParameter(5, "Title", title);
+                    rows.AddAttribute(6, "ChildContent", (RenderFragment)(editor =>
+                    {
+                        editor.OpenComponent<TelerikCheckBox<bool>>(0);
+                        editor.AddComponentParameter(1, "Class", "recipients-" + title.ToLower() + "-editor");
+                        editor.AddComponentParameter(2, "Value", value);
+                        editor.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<bool>(this, set));
+                        editor.CloseComponent();
+                    }));
+                    rows.CloseComponent();
+                }
+            }));
+            categories.CloseComponent();
         }));
         builder.CloseComponent();
     }

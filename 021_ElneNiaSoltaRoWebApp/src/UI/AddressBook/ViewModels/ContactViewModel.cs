@@ -39,7 +39,35 @@ public class ContactViewModel
         }
     }
 
-    public string Email => _model.GetEmail();
+    public string Email
+    {
+        get => _model.GetEmail();
+        set
+        {
+            _model.SetEmail(value);
+            Save();
+        }
+    }
+
+    public bool IsContributor
+    {
+        get => _model.GetIsContributor();
+        set
+        {
+            _model.SetContributor(value);
+            Save();
+        }
+    }
+
+    public bool IsApprover
+    {
+        get => _model.GetIsApprover();
+        set
+        {
+            _model.SetApprover(value);
+            Save();
+        }
+    }
 
     public List<string> Tags
     {
