@@ -186,4 +186,36 @@ public class AdministrationTests
         cut.WaitForAssertion(() => Assert.Empty(ctx.Services.GetRequiredService<ISourceReportRepositoryService>().GetSourceReportProviderSettings()));
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public async Task Datasources_NewItem_SavesAndListsTheChosenConnection()
+    {
+        await using var ctx = AppViews.CreateContext(out var errors, s =>
+        {
+            s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
+            s.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+            s.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
+            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
+            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
+            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddSingleton(Fake<ISupportService>.Create());
+            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+            s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
+        });
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AdministrationView>();
+        var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
+
+        cut.FindAll(".administration-panelbar-category").First(x => x.TextContent.Contains("Datasources")).QuerySelector("button[title='New Item']")!.Click();
+        dialogs.WaitForElements(".new-datasource-item").First(x => x.TextContent.Contains("Anaplan")).Click();
+
+        // Stored disabled under its placeholder name, listed and opened in its editor.
+        cut.WaitForAssertion(() => Assert.Contains("New Anaplan", cut.Find(".k-selected").TextContent));
+        var saved = Assert.Single(datasources.GetConnections(false), x => x.FriendlyName == "New Anaplan");
+        Assert.False(saved.Enabled);
+
+        cut.Find(".k-selected button[title='Delete Item']").Click();
+        cut.WaitForAssertion(() => Assert.DoesNotContain(datasources.GetConnections(false), x => x.FriendlyName == "New Anaplan"));
+        Assert.Empty(errors);
+    }
 }

@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Web.Common.UI;
 using ElneNia.SoltaRo.Web.Common.UI.License;
@@ -148,12 +149,14 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
         private async Task LoadTree(string selectedId)
         {
             var connections = _datasourceRepositoryService.GetConnections(false).ToList();
+            var sqlConnection = _soltaRoDataService.GetSqlConnection();
+            var paConnection = _soltaRoDataService.GetPAConnection();
 
             if (_userSession.IsSystemAdministrator)
             {
-                // System administrators get four categories. Only the container categories
+                // System administrators get five categories. Only the container categories
                 // can carry an OnNewTask button in the header.
-                TreeHierarchy = new List<AdminNavigation>(4)
+                TreeHierarchy = new List<AdminNavigation>(5)
                 {
                     new AdminNavigation("systemSettings", "Administration", null)
                     {
@@ -170,10 +173,16 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
                     {
                         Items = new List<AdminNavigation>(3)
                         {
-                            new DatasourceAdminNavigation(_soltaRoDataService.GetSqlConnection()),
-                            new DatasourceAdminNavigation(_soltaRoDataService.GetPAConnection()),
+                            new DatasourceAdminNavigation(sqlConnection),
+                            new DatasourceAdminNavigation(paConnection),
                             new AdminNavigation("soltaRoConfig", "App Settings", typeof(Panes.SystemSettings.AppConfigurationView))
                         }
+                    },
+                    // The datasource connections that the SoltaRo Configuration category does not show.
+                    new ContainerAdminNavigation("datasources", "Datasources", OnNewDatasource)
+                    {
+                        Items = connections.Where(x => x.Id != sqlConnection.Id && x.Id != paConnection.Id)
+                            .Select(x => (AdminNavigation)new DatasourceAdminNavigation(x) { HasDelete = true }).ToList()
                     },
                     new ContainerAdminNavigation("reportProviders", "Report Providers", OnNewReportProvider)
                     {
@@ -210,6 +219,29 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
             var defaultAdmin = flatTreeHierarchy.FirstOrDefault(x => x.Id == "serverSettings");
 
             await OnSelectItem(selectedAdmin ?? defaultAdmin);
+        }
+
+        private async Task OnNewDatasource()
+        {
+            try
+            {
+                var dialog = await _dialogService.ShowAsync<Panes.Datasources.NewDatasourceDialog>("New Datasource");
+                var result = await dialog.Result;
+                if (result.Canceled || result.Data is not Type connectionType) return;
+
+                // As the wizard's new connections: stored disabled, named "New " plus the type name.
+                if (Activator.CreateInstance(connectionType) is IDatasourceConnection connection)
+                {
+                    connection.Enabled = false;
+                    connection.FriendlyName = "New " + connection.ConnectionTypeName;
+                    connection = _datasourceRepositoryService.AddConnection(connection);
+                    await LoadTree(DatasourceAdminNavigation.CreateId(connection));
+                }
+            }
+            catch (Exception ex)
+            {
+                _notificationService.ShowError(ex);
+            }
         }
 
         private async Task OnNewReportProvider()
