@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.API.LocalAPI;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
@@ -82,6 +83,8 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
             cube.Metadata.SetMetadata(new AccountDimensionMetadata { DimensionName = "Account" });
             cube.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Company" });
             repository.SetItem("Segments/Default/Database/Cubes/je.json", cube);
+            // The workspace's access token, as the web hook trigger's editor hands it out.
+            repository.SetItem("Segments/Default/LocalAPI/settings.json", new LocalAPISettings { AccessTokenNew = "hook-token" });
 
             _app = WebAppStartTests.StartApp(install);
             for (var i = 0; i < 60 && !_app.HasExited; i++)
@@ -127,6 +130,14 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "4000", ReferenceId = "a" },
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "9999", ReferenceId = "b" }], false, true);
         Assert.Equal([("a", true), ("b", false)], members.Select(m => (m.OriginalReferenceId, m.IsValid)));
+    }
+
+    [Fact]
+    public async Task WebHook_TakesTheWorkspacesAccessToken_AndRefusesAnother()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{app.Port}/") };
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.GetAsync("api/v1/webhook/p1/export?accessToken=hook-token&period=Jan")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/webhook/p1/export?accessToken=other")).StatusCode);
     }
 
     [Fact]

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.AccessToken;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
 
@@ -22,14 +24,17 @@ public class WebHookController : ControllerBase
     private readonly ILogger<WebHookController> _logger;
     private readonly IAccessTokenService _accessTokenService;
     private readonly WebHookTriggerService _webHookTriggerService;
+    private readonly IWorkspaceServiceScopeProvider _workspaceServiceScopeProvider;
 
     public WebHookController(ILogger<WebHookController> logger,
         IAccessTokenService accessTokenService,
-        WebHookTriggerService webHookTriggerService)
+        WebHookTriggerService webHookTriggerService,
+        IWorkspaceServiceScopeProvider workspaceServiceScopeProvider)
     {
         _logger = logger;
         _accessTokenService = accessTokenService;
         _webHookTriggerService = webHookTriggerService;
+        _workspaceServiceScopeProvider = workspaceServiceScopeProvider;
     }
 
     [HttpGet("{projectId}/{actionName}")]
@@ -39,7 +44,10 @@ public class WebHookController : ControllerBase
     {
         try
         {
-            _accessTokenService.CheckToken(accessToken);
+            // An anonymous call has no workspace of its own: the token is the one of the workspace
+            // whose editor handed out the URL, as the trigger routing looks in every workspace.
+            if (!_workspaceServiceScopeProvider.GetWorkspaceServiceProviders().Any(x => x.GetRequiredService<IAccessTokenService>().TokenMatches(accessToken)))
+                _accessTokenService.CheckToken(accessToken);
         }
         catch (Exception ex)
         {
