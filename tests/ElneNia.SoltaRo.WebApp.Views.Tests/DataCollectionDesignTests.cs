@@ -1,3 +1,5 @@
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection;
@@ -103,6 +105,9 @@ public class DataCollectionDesignTests
 
         Assert.True(saved.Options.RequireApprovals);
         Assert.Equal(7, saved.AutomationTasks.Count);
+        // The built-in notifications start with the default templates' text.
+        var invitation = (NotificationAction)saved.AutomationTasks.Single(x => x.Name == "contributor_invitation").ActionModel;
+        Assert.Equal("You are invited to contribute", invitation.DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID).GetProperty("EmailSubject", ""));
         var triggers = saved.AutomationTasks.Single(x => x.Name == "Budget export").Triggers;
         var schedule = Assert.IsType<ScheduleTrigger>(triggers[0]);
         Assert.Equal(ScheduleTypeEnum.SingleOccurrence, schedule.ScheduleType);

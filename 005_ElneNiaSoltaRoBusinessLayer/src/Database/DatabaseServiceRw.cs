@@ -232,6 +232,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
 
                         if (job is DataCollectionProjectModelRw dataCollect)
                         {
+                            // The built-in notifications take their text from the default templates.
+                            _messageTemplateRepositoryService.LoadDefaults();
                             dataCollect.CreateDefaults(_messageTemplateRepositoryService);
                         }
 
