@@ -158,19 +158,7 @@ public class AdministrationTests
     [Fact]
     public async Task ReportProviders_NewItem_SavesAndListsTheChosenProvider()
     {
-        await using var ctx = AppViews.CreateContext(out var errors, s =>
-        {
-            s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
-            s.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
-            s.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
-            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
-            // The default page (Configuration).
-            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
-            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
-            s.AddSingleton(Fake<ISupportService>.Create());
-            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
-            s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
-        });
+        await using var ctx = CreateAdministrationContext(out var errors);
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AdministrationView>();
 
@@ -190,18 +178,7 @@ public class AdministrationTests
     [Fact]
     public async Task Datasources_NewItem_SavesAndListsTheChosenConnection()
     {
-        await using var ctx = AppViews.CreateContext(out var errors, s =>
-        {
-            s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
-            s.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
-            s.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
-            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
-            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
-            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
-            s.AddSingleton(Fake<ISupportService>.Create());
-            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
-            s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
-        });
+        await using var ctx = CreateAdministrationContext(out var errors);
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AdministrationView>();
         var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
@@ -218,4 +195,20 @@ public class AdministrationTests
         cut.WaitForAssertion(() => Assert.DoesNotContain(datasources.GetConnections(false), x => x.FriendlyName == "New Anaplan"));
         Assert.Empty(errors);
     }
+
+    /// <summary>The administration view for a system administrator, confirms answered Yes.</summary>
+    private static BunitContext CreateAdministrationContext(out List<Exception> errors) =>
+        AppViews.CreateContext(out errors, s =>
+        {
+            s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
+            s.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+            s.AddScoped<ISourceReportRepositoryService, SourceReportRepositoryService>();
+            s.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create());
+            // The default page (Configuration).
+            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
+            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddSingleton(Fake<ISupportService>.Create());
+            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+            s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
+        });
 }

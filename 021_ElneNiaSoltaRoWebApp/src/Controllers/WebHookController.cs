@@ -22,17 +22,14 @@ namespace ElneNia.SoltaRo.WebApp.Controllers;
 public class WebHookController : ControllerBase
 {
     private readonly ILogger<WebHookController> _logger;
-    private readonly IAccessTokenService _accessTokenService;
     private readonly WebHookTriggerService _webHookTriggerService;
     private readonly IWorkspaceServiceScopeProvider _workspaceServiceScopeProvider;
 
     public WebHookController(ILogger<WebHookController> logger,
-        IAccessTokenService accessTokenService,
         WebHookTriggerService webHookTriggerService,
         IWorkspaceServiceScopeProvider workspaceServiceScopeProvider)
     {
         _logger = logger;
-        _accessTokenService = accessTokenService;
         _webHookTriggerService = webHookTriggerService;
         _workspaceServiceScopeProvider = workspaceServiceScopeProvider;
     }
@@ -47,7 +44,7 @@ public class WebHookController : ControllerBase
             // An anonymous call has no workspace of its own: the token is the one of the workspace
             // whose editor handed out the URL, as the trigger routing looks in every workspace.
             if (!_workspaceServiceScopeProvider.GetWorkspaceServiceProviders().Any(x => x.GetRequiredService<IAccessTokenService>().TokenMatches(accessToken)))
-                _accessTokenService.CheckToken(accessToken);
+                throw new Exception("Invalid Access Token");
         }
         catch (Exception ex)
         {
