@@ -34,6 +34,7 @@ using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.WebApp.Services.Editing;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode;
 using ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.TriggerViews;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -134,6 +135,39 @@ public class DataCollectionDesignTests
         cut.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(book.ToArray(), "Sales East.xlsx"));
 
         cut.WaitForAssertion(() => Assert.Contains("Sales East", cut.Find(".contributor-tree-list").TextContent));
+    }
+
+    [Fact]
+    public async Task FormAssignments_FromTheAddressBook_AreSavedWithTheForm()
+    {
+        await using var ctx = CreateContext();
+        ctx.Services.AddSingleton<IContactRepositoryService, ContactRepositoryService>();
+        ctx.Services.AddSingleton<IContactService, ContactService>();
+        ctx.Services.AddSingleton(sp => Fake<IContributionAuthenticationService>.Create(new() { ["GetContributionUsers"] = _ => sp.GetRequiredService<IContactRepositoryService>().GetContributionContacts() }));
+        var contacts = ctx.Services.GetRequiredService<IContactService>();
+        var ids = new[] { "Ann", "Bob" }.Select(name =>
+        {
+            var contact = contacts.GetContact(contacts.Create(name));
+            contact.SetEmail(name.ToLower() + "@example.com");
+            contact.SetContributor(name == "Ann");
+            contact.SetApprover(name == "Bob");
+            contacts.SaveContact(contact);
+            return contact.Id;
+        }).ToList();
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var project = (DataCollectionProjectModelRw)db.GetJob(db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027"));
+        project.Options.RequireApprovals = true;
+        var book = new MemoryStream();
+        new Aspose.Cells.Workbook().Save(book, Aspose.Cells.SaveFormat.Xlsx);
+        ctx.Services.GetRequiredService<IDataCollectionService>().RefreshInputForm(project.Id, null, "Sales East.xlsx", book);
+
+        var cut = ctx.Render<ProjectFormsView>(p => p.Add(x => x.CollectionProject, project));
+        cut.Find(".contributor-tree-list .k-combobox input").Change("Ann");
+        cut.Find(".contributor-tree-list select.k-multiselect").Change(new ChangeEventArgs { Value = new[] { "1" } });
+
+        var form = Assert.Single(ctx.Services.GetRequiredService<IDataCollectionRepositoryService>().GetInputForms(project.Id));
+        Assert.Equal(ids[0], form.ContactId);
+        Assert.Equal([ids[1]], form.ApproverIds);
     }
 
     [Fact]
