@@ -172,11 +172,15 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
                 Assert.Equal("Cannot save an approved or posted entry: JE/100", Act(JournalEntryStatus.Saved));
                 Assert.Equal("This entry has been deleted: JE/100", Act(JournalEntryStatus.Deleted));
-                Assert.Empty(server.Entries[Cube]);
+                Assert.Equal(JournalEntryStatus.Deleted, server.Entries[Cube]["JE/100"].Descriptor.Status); // kept, marked deleted
 
                 Assert.Equal("Journal has been Posted: JE/100", Act(JournalEntryStatus.Posted));
                 Assert.Equal(JournalEntryStatus.Posted, server.Entries[Cube]["JE/100"].Descriptor.Status);
                 Assert.Equal("Cannot delete a posted entry: JE/100", Act(JournalEntryStatus.Deleted));
+
+                // A delete the server refuses (it deletes only saved or approved entries) is reported as failed.
+                server.Entries[Cube]["JE/100"].Descriptor.Status = JournalEntryStatus.Unposted;
+                Assert.Equal("Failed to delete the specified entry: JE/100", Act(JournalEntryStatus.Deleted));
             }
         }
 

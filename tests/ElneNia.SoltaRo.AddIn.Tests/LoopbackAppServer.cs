@@ -73,22 +73,22 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 ? Encoding.UTF8.GetString(Convert.FromBase64String(p.Substring(1).Replace("-", "+").Replace("_", "/")))
                 : p).ToArray();
 
-            if (path == "security/ping") { Reply(context, 200, "pong"); return; }
+            if (path == "security/ping") { Reply(context, 200, "Service is running."); return; }
             if (path == "security/connect")
             {
                 var login = JsonConvert.DeserializeObject<SoltaRoLoginRequestDto>(body);
                 if (login != null && Users.TryGetValue(login.UserName ?? "", out var password) && password == login.Password)
-                    Reply(context, 200, new { Token = _token + ":" + login.UserName });
+                    Reply(context, 200, new { Successful = true, Token = _token + ":" + login.UserName });
                 else
-                    Reply(context, 401, "Invalid user name or password.");
+                    Reply(context, 400, new { Successful = false, Error = "Username and password are invalid.", Token = (string)null });
                 return;
             }
             var auth = request.Headers["Authorization"] ?? "";
-            if (!auth.StartsWith("Bearer " + _token + ":")) { Reply(context, 401, "Not authenticated."); return; }
+            if (!auth.StartsWith("Bearer " + _token + ":")) { Reply(context, 401, null); return; }
             var user = auth.Substring(("Bearer " + _token + ":").Length);
 
-            if (path == "security/whoami") { Reply(context, 200, new SoltaRoUserDto { SoltaRoUserName = user }); return; }
-            if (path == "security/disconnect") { Reply(context, 200, ""); return; }
+            if (path == "security/whoami") { Reply(context, 200, user); return; }
+            if (path == "security/disconnect") { Reply(context, 204, null); return; }
 
             if (parts[0] == "data" && parts[3] == "members")
             {
@@ -125,6 +125,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                     return;
                 case "saveentry":
                     var entry = JsonConvert.DeserializeObject<JournalEntryDto>(body);
+                    // As the data service: an entry stored in a status that allows no changes is not overwritten.
+                    if (entries.TryGetValue(entry.Descriptor.EntryNumber, out var stored) && (stored.Descriptor.Status == JournalEntryStatus.Posted || stored.Descriptor.Status == JournalEntryStatus.Invalid))
+                    {
+                        Reply(context, 500, $"Failed to save SoltaRo cube '{cube}' journal entry '{entry.Descriptor.EntryNumber}': Cannot save the entry because its current status doesn't allow further changes: {stored.Descriptor.Status}.");
+                        return;
+                    }
                     entry.Descriptor.Status = JournalEntryStatus.Saved;
                     entry.Descriptor.LastAuthor = user;
                     entry.Descriptor.LastUpdated = DateTime.Now;
@@ -133,38 +139,64 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                     return;
                 case "batchupdate":
                     var update = JsonConvert.DeserializeObject<JournalEntriesUpdateRequestDto>(body);
-                    Reply(context, 200, update.EntryActions.Select(action =>
-                    {
-                        var result = new JournalEntryUpdateResultDto { OriginalEntryNumber = action.Key, RequestedAction = action.Value };
-                        if (!entries.TryGetValue(action.Key, out var existing))
-                        {
-                            result.UpdateErrorMessage = "The specified journal entry does not exist: '" + action.Key + "'.";
-                            return result;
-                        }
-                        existing.Descriptor.Status = action.Value == JournalEntryAction.Approve ? JournalEntryStatus.Approved
-                            : action.Value == JournalEntryAction.Post ? JournalEntryStatus.Posted
-                            : action.Value == JournalEntryAction.Unpost ? JournalEntryStatus.Unposted
-                            : existing.Descriptor.Status;
-                        existing.Descriptor.LastAuthor = user;
-                        result.UpdateResult = true;
-                        result.NewEntryDescriptor = existing.Descriptor;
-                        return result;
-                    }).ToList());
+                    Reply(context, 200, Update(entries, update.EntryActions, user));
                     return;
                 case "entries":
-                    if (entries.Remove(parts[4])) Reply(context, 204, "");
-                    else Reply(context, 404, "The specified journal entry does not exist in cube '" + cube + "': '" + parts[4] + "'.");
+                    // As the controller: a delete is a one-entry batch update; a refused one is a 400.
+                    var deleted = Update(entries, new Dictionary<string, JournalEntryAction> { { parts[4], JournalEntryAction.Delete } }, user);
+                    if (deleted[0].UpdateResult) Reply(context, 204, null);
+                    else Reply(context, 400, $"The specified entry '{parts[4]}' for cube '{cube}' could not be deleted because it is already in a posted/unposted state.");
                     return;
             }
             Reply(context, 404, "Unknown route: " + path);
         }
 
+        /// <summary>
+        /// The data service's batch update: each action checked against the entry's status; a delete
+        /// only marks the entry Deleted (it is still found by its number); approving or posting a
+        /// saved entry approves it first.
+        /// </summary>
+        private static List<JournalEntryUpdateResultDto> Update(Dictionary<string, JournalEntryDto> entries, Dictionary<string, JournalEntryAction> actions, string user)
+        {
+            return actions.Select(action =>
+            {
+                var result = new JournalEntryUpdateResultDto { OriginalEntryNumber = action.Key, RequestedAction = action.Value, UpdateResult = true };
+                if (!entries.TryGetValue(action.Key, out var existing))
+                {
+                    result.UpdateResult = false;
+                    result.UpdateErrorMessage = $"Entry could not be found or you don't have access to one or more dimension elements: {action.Key}.";
+                    return result;
+                }
+                var status = existing.Descriptor.Status;
+                var compatible = action.Value == JournalEntryAction.Approve ? status == JournalEntryStatus.Saved
+                    : action.Value == JournalEntryAction.Post || action.Value == JournalEntryAction.Delete ? status == JournalEntryStatus.Saved || status == JournalEntryStatus.Approved
+                    : action.Value == JournalEntryAction.Unpost ? status == JournalEntryStatus.Posted
+                    : true;
+                if (!compatible)
+                {
+                    result.UpdateResult = false;
+                    result.UpdateErrorMessage = $"The specified action '{action.Value}' is not compatible with the current status '{status}' of the entry '{existing.Descriptor}'.";
+                    return result;
+                }
+                existing.Descriptor.Status = action.Value == JournalEntryAction.Approve ? JournalEntryStatus.Approved
+                    : action.Value == JournalEntryAction.Post ? JournalEntryStatus.Posted
+                    : action.Value == JournalEntryAction.Unpost ? JournalEntryStatus.Unposted
+                    : action.Value == JournalEntryAction.Delete ? JournalEntryStatus.Deleted
+                    : status;
+                existing.Descriptor.LastAuthor = user;
+                existing.Descriptor.LastUpdated = DateTime.Now;
+                result.NewEntryDescriptor = existing.Descriptor;
+                return result;
+            }).ToList();
+        }
+
+        /// <summary>Answers as the app does to the client's Accept: application/json (a message too is a JSON string).</summary>
         private static void Reply(HttpListenerContext context, int status, object content)
         {
-            var text = content as string ?? JsonConvert.SerializeObject(content);
+            var text = content == null ? "" : JsonConvert.SerializeObject(content);
             var bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
-            context.Response.ContentType = content is string ? "text/plain" : "application/json";
+            context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();

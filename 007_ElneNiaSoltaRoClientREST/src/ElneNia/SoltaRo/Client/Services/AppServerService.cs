@@ -659,16 +659,13 @@ namespace ElneNia.SoltaRo.Client.Services
             var entryDeleteTask = new DeleteJournalEntryTask(_logger, _connection, "DeleteEntry", cubeName, entryNumber);
             var entryDeleteTaskResult = new DeleteTaskResult(_logger, entryDeleteTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
 
-            // If validation fails, the method returns silently. Only a validated response whose
-            // status is not 204 No Content throws.
-            if (entryDeleteTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
+            // Any response but 204 No Content throws, a refused delete (400) included.
+            if (!entryDeleteTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult()
+                || entryDeleteTaskResult.ResponseMessage.StatusCode != HttpStatusCode.NoContent)
             {
-                if (entryDeleteTaskResult.ResponseMessage.StatusCode != HttpStatusCode.NoContent)
-                {
                     // The entry number is included in the message so the failing entry can be
                     // identified from the exception alone.
                     throw new ArgumentException($"Failed to delete the specified entry: {entryNumber}");                    
-                }
             }
         }
 
