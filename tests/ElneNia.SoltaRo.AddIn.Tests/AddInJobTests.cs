@@ -204,6 +204,11 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out var message));
                 Assert.StartsWith("This entry has 1 elements that are not valid in SoltaRo: JE/100", message);
                 Assert.Contains("Account (1 elements)", message);
+
+                // With the member mended, the app refuses the save (no journals database here): the add-in says so.
+                sheet.Range["A6"].Value = "5000";
+                Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out message));
+                Assert.Equal("Failed to save journal entry.", message);
             }
         }
     }

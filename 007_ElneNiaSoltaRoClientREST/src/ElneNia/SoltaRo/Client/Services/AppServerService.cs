@@ -596,17 +596,13 @@ namespace ElneNia.SoltaRo.Client.Services
                 var entriesSaveTask = new PostJournalEntrySaveTask(_logger, _connection, "PutEntry", cubeName, queryRequestTask.RequestBody);
 
                 var entrySaveTaskResult = new GetJournalEntryResponseTaskResult(_logger, entriesSaveTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
-                if (entrySaveTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
-                {
-                    // Saving expects 200 OK, unlike the configuration saves, which treat Created
-                    // specially. Any other validated status throws.
-                    return entrySaveTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK ? entrySaveTaskResult.ResponseParser.ParseResponse(entrySaveTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : throw new ArgumentException("Failed to save journal entry.");
-                }
+                // Saving expects 200 OK, unlike the configuration saves, which treat Created
+                // specially. Any other status throws, a save the server refuses (4xx, 5xx) included.
+                return entrySaveTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK ? entrySaveTaskResult.ResponseParser.ParseResponse(entrySaveTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : throw new ArgumentException("Failed to save journal entry.");
             }
             else
             {
-                // A request body that fails validation throws, while a failed result validation
-                // returns null below.
+                // A request body that fails validation throws.
                 throw new ArgumentException("Failed to save journal entry request.");
             }
 
