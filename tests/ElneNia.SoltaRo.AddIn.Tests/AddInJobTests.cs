@@ -167,6 +167,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                     return message;
                 }
 
+                // The server cannot validate the members (its cube is gone): the add-in says so, not that they are invalid.
+                var entries = server.Entries[Cube];
+                server.Entries.Remove(Cube);
+                Assert.Equal("Failed to read/validate specified elements for entry. Failed to validate elements.", Act(JournalEntryStatus.Saved));
+                server.Entries[Cube] = entries;
+
                 Assert.Equal("Journal has been Saved: JE/100", Act(JournalEntryStatus.Saved));
                 Assert.Equal("ACME", server.Entries[Cube]["JE/100"].Lines[1].LineSelections["Company"]);
                 Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));

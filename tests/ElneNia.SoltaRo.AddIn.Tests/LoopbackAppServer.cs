@@ -92,6 +92,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
 
             if (parts[0] == "data" && parts[3] == "members")
             {
+                if (!Entries.ContainsKey(parts[2])) { Reply(context, 500, $"Failed to validate members for cube '{parts[2]}': The cube '{parts[2]}' does not exist."); return; }
                 var queries = JsonConvert.DeserializeObject<List<SoltaRoValidateMemberQueryDto>>(body);
                 Reply(context, 200, queries.Select(q =>
                 {

@@ -360,19 +360,13 @@ namespace ElneNia.SoltaRo.Client.Services
                 var soltaRoValidateMembersTask = new PostSoltaRoValidateMembersTask(_logger, _connection, "AddOrUpdateUser", cubeName, includeAttributes, validateAgainstConfig, request.RequestBody);
                 var soltaRoValidateMembersTaskResult = new GetSoltaRoValidateMembersResponseTaskResult(_logger, soltaRoValidateMembersTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
                 
-                if (soltaRoValidateMembersTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
+                // Only 200 OK yields parsed results. Any other status throws, a server that cannot
+                // validate (4xx, 5xx) included, rather than returning null.
+                if (soltaRoValidateMembersTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK)
                 {
-                    // Only 200 OK yields parsed results. A validated result with any other status
-                    // throws below rather than returning null.
-                    if (soltaRoValidateMembersTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK)
-                    {
-                        return soltaRoValidateMembersTaskResult.ResponseParser.ParseResponse(soltaRoValidateMembersTaskResult).ConfigureAwait(false).GetAwaiter().GetResult();                        
-                    }
-                    // This exception differs from the null return at the end: null means the
-                    // result failed validation, while this means validation passed but the status
-                    // was not OK.
-                    throw new ArgumentException("Failed to validate elements.");
+                    return soltaRoValidateMembersTaskResult.ResponseParser.ParseResponse(soltaRoValidateMembersTaskResult).ConfigureAwait(false).GetAwaiter().GetResult();                        
                 }
+                throw new ArgumentException("Failed to validate elements.");
             }
             else
             {
@@ -380,9 +374,6 @@ namespace ElneNia.SoltaRo.Client.Services
                 // saves, which return null in that case.
                 throw new ArgumentException("Failed to validate elements.");
             }
-
-            // Reached only when the request was valid but the server result failed validation.
-            return null;
         }
 
         /// <summary>
