@@ -554,11 +554,11 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					// that may be stale.
 					if (entryStatus != null)
 					{
-						// These flags rely on EntryStatus values rising in workflow order: None,
-						// Saved, Approved, Posted. Each test means "past the previous stage", so a
-						// reposted entry also counts as saved, approved and posted. Reordering or
-						// inserting enum members changes every flag.
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved)
+						// These flags rely on the server's statuses rising in workflow order: Unsaved,
+						// Saved, Approved, Posted. Each test means "past the previous stage". Deleted,
+						// Unposted and Invalid come after Posted and count as none of these stages (the
+						// server has no reposted status). Reordering or inserting enum members changes every flag.
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -580,7 +580,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Saved)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Saved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -602,7 +602,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Approved)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Approved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -624,7 +624,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Posted)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Posted && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -648,7 +648,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						// This is the same test as CWGetEntryIsSaved, so exists and saved always
 						// agree.
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved)
+						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}

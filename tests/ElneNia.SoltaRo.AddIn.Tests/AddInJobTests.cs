@@ -133,6 +133,13 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.StartsWith("Posted by ann on ", (string)xll.CallFunction(cell, "CWGetEntryInfo", Cube, "JE/100"));
                 Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/200"));
                 Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+
+                // A deleted entry (the server keeps it, marked Deleted) no longer exists and is at no stage of the workflow.
+                server.Entries[Cube]["JE/200"].Descriptor.Status = JournalEntryStatus.Deleted;
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
+                Assert.Equal("Deleted", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsReposted", Cube, "JE/200"));
             }
         }
 
