@@ -268,6 +268,7 @@ public class Program
                         services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
                         services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
                         services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+                        services.AddScoped<ITriggerStorageService, BusinessLayer.AppServices.DataCollection.Storage.TriggerStorageService>();
                         services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
                         break;
                 }

@@ -84,6 +84,18 @@ public class DataCollectionTests
     }
 
     [Fact]
+    public void BuiltinApproverWorkflow_FiresWhenAContributorSubmits()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var project = new DataCollectionProjectModelRw(new SaveDataCollectionModelRw { Id = "p1" }, new());
+        project.CreateDefaults(new MessageTemplateRepositoryService(new OnPremStaticWorkspaceLocator("ws1"), storage, new NullCustomerEventService(), new NullAuditService()));
+
+        // The state SubmitForm raises: the form now awaits its approver.
+        var submitted = new FormStatusTriggerStateInfo("p1", "f1", FormStatusChangeTypeEnum.Submitted, "c1");
+        Assert.NotNull(project.AutomationTasks.Single(x => x.Name == "approver_workflow").CheckTriggers("p1", submitted, null, NullLogger.Instance));
+    }
+
+    [Fact]
     public async Task AutomationTask_FormStatusTriggerFiresItsWebHookAction_ForItsProjectAndStatusOnly()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

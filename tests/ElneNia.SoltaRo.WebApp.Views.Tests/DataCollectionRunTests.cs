@@ -53,6 +53,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -204,6 +205,24 @@ public class DataCollectionRunTests
         Assert.Contains("System - Data Refresh", cut.Markup);
         cut.FindAll("li").First(x => x.TextContent.Trim() == "Hide System Messages").Click();
         Assert.DoesNotContain("System - Data Refresh", cut.Markup);
+    }
+
+    [Fact]
+    public void TriggerRouting_ReadsTheRunningProjects_FromTheAppsWorkspaceServices()
+    {
+        // The on-prem web app's own services, built as its start builds them, with one workspace.
+        var install = WebAppStartTests.NewInstall(out _);
+        Directory.CreateDirectory(Path.Combine(install, "Repository", "Segments", "ws1"));
+        File.WriteAllText(Path.Combine(install, "Repository", "Segments", "ws1", "workspace.json"), "{\"Id\": \"ws1\", \"Name\": \"Default\"}");
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(Program).GetField("_installDirectory", flags)!.SetValue(null, install);
+        var builder = (Microsoft.Extensions.Hosting.IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", flags)!
+            .Invoke(null, new object[] { Array.Empty<string>(), ElneNia.SoltaRo.Plugin.Common.Utils.ApplicationModeEnum.OnPremWebApp })!;
+        using var host = builder.Build();
+
+        // What RunQueue asks of every workspace for each trigger once the licence allows it.
+        var routing = Assert.IsType<TriggerRoutingService>(host.Services.GetRequiredService<ITriggerRoutingService>());
+        Assert.Empty(routing.GetRunningProjects());
     }
 
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>

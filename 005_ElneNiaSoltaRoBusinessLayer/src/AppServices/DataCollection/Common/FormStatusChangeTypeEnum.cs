@@ -15,7 +15,6 @@ public enum FormStatusChangeTypeEnum
     [Display(Name = "Rejected")] Rejected,
     [Display(Name = "Submission Recalled")] RecallSubmitted,
     [Display(Name = "Approval Recalled")] RecallApproved,
-    [Display(Name = "Awaiting Approval")] AwaitingApproval,
     [Display(Name = "Changes Requested")] ChangesRequested,
     [Display(Name = "Cancelled")] Cancelled,
     [Display(Name = "Copied")] Copied,
@@ -26,5 +25,7 @@ public enum FormStatusChangeTypeEnum
     [Display(Name = "Approved")] APPROVED = Approved,
     [Display(Name = "Rejected")] REJECTED = Rejected,
     [Display(Name = "Submission Recalled")] SUBMISSION_RECALLED = RecallSubmitted,
-    [Display(Name = "Approval Recalled")] APPROVAL_RECALLED = RecallApproved
+    [Display(Name = "Approval Recalled")] APPROVAL_RECALLED = RecallApproved,
+    // A submitted form awaits its approver: the built-in approver workflow waits for the submission.
+    [Display(Name = "Submitted")] AwaitingApproval = Submitted
 }
