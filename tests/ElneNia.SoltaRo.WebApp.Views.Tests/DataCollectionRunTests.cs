@@ -54,6 +54,8 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Tokenizer;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -149,6 +151,43 @@ public class DataCollectionRunTests
         await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
 
         Assert.Equal(["c1@example.com", "c2@example.com"], sentTo.Order());
+    }
+
+    [Fact]
+    public async Task ContributorWorkflow_OnARejection_SendsTheApproversComment()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var sent = new List<string>();
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateDistributor"] = a =>
+        {
+            var message = ((PropertyStorage)a[1]).GetStorageBag("email").GetProperty("EmailMessage", "");
+            return Fake<IDistributor>.Create(new() { ["ExecuteTokenizer"] = t => { sent.Add(((ITokenReplacer)t[0]).TokenizeText(message)); return null; },
+                ["Distribute"] = _ => Task.CompletedTask });
+        } }));
+        ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+        ctx.Services.AddSingleton(Fake<IGlobalVariableRepositoryService>.Create(new() { ["GetGlobalVariables"] = _ => new List<GlobalVariableItem>() }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService())
+            .SetContact(new SaveContactModel { Id = "c1", Name = "c1", DataCollectionContact = { IsContributor = true, Email = "c1@example.com" } });
+        services.Project.CreateDefaults(new MessageTemplateRepositoryService(services.Workspace, services.Storage, new NullCustomerEventService(), new NullAuditService()));
+        var task = services.Project.AutomationTasks.Single(x => x.Name == "contributor_workflow");
+        ((NotificationAction)task.ActionModel).DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID)
+            .SetProperty("EmailMessage", "{\"VariableType\":\"VariableCodeContribution\",\"FieldName\":\"WORKFLOW_MESSAGE\"}");
+        services.Repository.SetProject(new Project { Id = "p1" });
+        var form = new InputForm("Sales.xlsx", "c1") { ApproverIds = { "a1" } };
+        form.RecordSystemRefresh("f1", new());
+        services.Repository.SetInputForm("p1", form, true);
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        services.Service.RejectForm("a1", "p1", form.Id, "a1", "Please fix B2");
+
+        // As the routing service runs the task for the rejection the service raised.
+        var context = task.CheckTriggers("p1", new FormStatusTriggerStateInfo("p1", form.Id, FormStatusChangeTypeEnum.Rejected, "a1"), null, NullLogger.Instance);
+        await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
+
+        Assert.Equal(["Please fix B2"], sent);
     }
 
     [Fact]

@@ -19,13 +19,14 @@ public enum FormStatusChangeTypeEnum
     [Display(Name = "Cancelled")] Cancelled,
     [Display(Name = "Copied")] Copied,
     [Display(Name = "Rejected by Contributor")] ContributorRejected,
-    [Display(Name = "Rejected by Approver")] ApproverRejected,
-    [Display(Name = "Approved by Approver")] ApproverApproved,
     [Display(Name = "Submitted")] SUBMITTED = Submitted,
     [Display(Name = "Approved")] APPROVED = Approved,
     [Display(Name = "Rejected")] REJECTED = Rejected,
     [Display(Name = "Submission Recalled")] SUBMISSION_RECALLED = RecallSubmitted,
     [Display(Name = "Approval Recalled")] APPROVAL_RECALLED = RecallApproved,
     // A submitted form awaits its approver: the built-in approver workflow waits for the submission.
-    [Display(Name = "Submitted")] AwaitingApproval = Submitted
+    [Display(Name = "Submitted")] AwaitingApproval = Submitted,
+    // Approving and rejecting are the approver's actions, which the e-mail's workflow message reads.
+    [Display(Name = "Rejected")] ApproverRejected = Rejected,
+    [Display(Name = "Approved")] ApproverApproved = Approved
 }
