@@ -56,6 +56,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Action
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Export;
+using ElneNia.SoltaRo.Plugin.Native.Export;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -188,6 +190,42 @@ public class DataCollectionRunTests
         await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
 
         Assert.Equal(["Please fix B2"], sent);
+    }
+
+    [Fact]
+    public async Task Export_OnceRun_WritesTheApprovedFormsDataToItsFile()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateExportProvider"] = a => (string)a[0] == ExportFileService.ExportId ? new ExportFileService() : null }));
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
+        var form = services.Repository.GetInputForms("p1").Single();
+        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var north = form.GetDataFrameItems().SystemFrame.CellValues.Single();
+        services.Service.RecordContributorFormChanges("p1", form.Id, "c1", [new() { FormName = north.FormName, CellName = north.CellName, Tuple = north.Tuple, OriginalValue = north.OriginalValue, ModifiedValue = "15" }], []);
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        services.Service.ApproveForm("a1", "p1", form.Id, "a1", "ok");
+
+        // The export as the designer makes it, run as the dashboard's Run Export has it run.
+        var task = services.Project.CreateExportTask("Sales export");
+        var export = (ExportAction)task.ActionModel;
+        (export.DataModelName, export.ExportType) = ("Sales", ExportFileService.ExportId);
+        var target = Path.Combine(Directory.CreateTempSubdirectory("cw-export").FullName, "sales.xlsx");
+        export.ExportMetadata.GetStorageBag(ExportFileService.ExportId).SetProperty("Filename", target);
+        var context = task.CheckTriggers("p1", new ManualTriggerStateInfo("p1", task.Id, "owner"), null, NullLogger.Instance);
+        await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
+
+        var cells = new Aspose.Cells.Workbook(target).Worksheets[0].Cells;
+        var row = Enumerable.Range(0, cells.MaxDataColumn + 1).ToDictionary(c => cells[0, c].StringValue, c => cells[1, c].StringValue);
+        Assert.Equal(("North", "15", "Budget"), (row["Fields.Region"], row["Data.NewValue"], row["Form.Name"]));
     }
 
     [Fact]
