@@ -53,6 +53,11 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Export;
+using ElneNia.SoltaRo.Plugin.Native.Export;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -151,6 +156,79 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task ContributorWorkflow_OnARejection_SendsTheApproversComment()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var sent = new List<string>();
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateDistributor"] = a =>
+        {
+            var message = ((PropertyStorage)a[1]).GetStorageBag("email").GetProperty("EmailMessage", "");
+            return Fake<IDistributor>.Create(new() { ["ExecuteTokenizer"] = t => { sent.Add(((ITokenReplacer)t[0]).TokenizeText(message)); return null; },
+                ["Distribute"] = _ => Task.CompletedTask });
+        } }));
+        ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
+        ctx.Services.AddSingleton<IVariableService, VariableService>();
+        ctx.Services.AddSingleton<IDebugSettingsService>(new OnPremDebugSettingsService());
+        ctx.Services.AddSingleton(Fake<IGlobalVariableRepositoryService>.Create(new() { ["GetGlobalVariables"] = _ => new List<GlobalVariableItem>() }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService())
+            .SetContact(new SaveContactModel { Id = "c1", Name = "c1", DataCollectionContact = { IsContributor = true, Email = "c1@example.com" } });
+        services.Project.CreateDefaults(new MessageTemplateRepositoryService(services.Workspace, services.Storage, new NullCustomerEventService(), new NullAuditService()));
+        var task = services.Project.AutomationTasks.Single(x => x.Name == "contributor_workflow");
+        ((NotificationAction)task.ActionModel).DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID)
+            .SetProperty("EmailMessage", "{\"VariableType\":\"VariableCodeContribution\",\"FieldName\":\"WORKFLOW_MESSAGE\"}");
+        services.Repository.SetProject(new Project { Id = "p1" });
+        var form = new InputForm("Sales.xlsx", "c1") { ApproverIds = { "a1" } };
+        form.RecordSystemRefresh("f1", new());
+        services.Repository.SetInputForm("p1", form, true);
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        services.Service.RejectForm("a1", "p1", form.Id, "a1", "Please fix B2");
+
+        // As the routing service runs the task for the rejection the service raised.
+        var context = task.CheckTriggers("p1", new FormStatusTriggerStateInfo("p1", form.Id, FormStatusChangeTypeEnum.Rejected, "a1"), null, NullLogger.Instance);
+        await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
+
+        Assert.Equal(["Please fix B2"], sent);
+    }
+
+    [Fact]
+    public async Task Export_OnceRun_WritesTheApprovedFormsDataToItsFile()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateExportProvider"] = a => (string)a[0] == ExportFileService.ExportId ? new ExportFileService() : null }));
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
+        var form = services.Repository.GetInputForms("p1").Single();
+        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var north = form.GetDataFrameItems().SystemFrame.CellValues.Single();
+        services.Service.RecordContributorFormChanges("p1", form.Id, "c1", [new() { FormName = north.FormName, CellName = north.CellName, Tuple = north.Tuple, OriginalValue = north.OriginalValue, ModifiedValue = "15" }], []);
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        services.Service.ApproveForm("a1", "p1", form.Id, "a1", "ok");
+
+        // The export as the designer makes it, run as the dashboard's Run Export has it run.
+        var task = services.Project.CreateExportTask("Sales export");
+        var export = (ExportAction)task.ActionModel;
+        (export.DataModelName, export.ExportType) = ("Sales", ExportFileService.ExportId);
+        var target = Path.Combine(Directory.CreateTempSubdirectory("cw-export").FullName, "sales.xlsx");
+        export.ExportMetadata.GetStorageBag(ExportFileService.ExportId).SetProperty("Filename", target);
+        var context = task.CheckTriggers("p1", new ManualTriggerStateInfo("p1", task.Id, "owner"), null, NullLogger.Instance);
+        await task.ActionModel.ExecuteAction(context, ctx.Services, NullLogger.Instance);
+
+        var cells = new Aspose.Cells.Workbook(target).Worksheets[0].Cells;
+        var row = Enumerable.Range(0, cells.MaxDataColumn + 1).ToDictionary(c => cells[0, c].StringValue, c => cells[1, c].StringValue);
+        Assert.Equal(("North", "15", "Budget"), (row["Fields.Region"], row["Data.NewValue"], row["Form.Name"]));
+    }
+
+    [Fact]
     public async Task Dashboard_CustomMessage_IsQueuedForTheChosenAudience_AndNotWithoutOne()
     {
         await using var ctx = ViewTestSupport.CreateContext();
@@ -204,6 +282,24 @@ public class DataCollectionRunTests
         Assert.Contains("System - Data Refresh", cut.Markup);
         cut.FindAll("li").First(x => x.TextContent.Trim() == "Hide System Messages").Click();
         Assert.DoesNotContain("System - Data Refresh", cut.Markup);
+    }
+
+    [Fact]
+    public void TriggerRouting_ReadsTheRunningProjects_FromTheAppsWorkspaceServices()
+    {
+        // The on-prem web app's own services, built as its start builds them, with one workspace.
+        var install = WebAppStartTests.NewInstall(out _);
+        Directory.CreateDirectory(Path.Combine(install, "Repository", "Segments", "ws1"));
+        File.WriteAllText(Path.Combine(install, "Repository", "Segments", "ws1", "workspace.json"), "{\"Id\": \"ws1\", \"Name\": \"Default\"}");
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(Program).GetField("_installDirectory", flags)!.SetValue(null, install);
+        var builder = (Microsoft.Extensions.Hosting.IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", flags)!
+            .Invoke(null, new object[] { Array.Empty<string>(), ElneNia.SoltaRo.Plugin.Common.Utils.ApplicationModeEnum.OnPremWebApp })!;
+        using var host = builder.Build();
+
+        // What RunQueue asks of every workspace for each trigger once the licence allows it.
+        var routing = Assert.IsType<TriggerRoutingService>(host.Services.GetRequiredService<ITriggerRoutingService>());
+        Assert.Empty(routing.GetRunningProjects());
     }
 
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
