@@ -73,6 +73,7 @@ public class JournalEditTests : IAsyncLifetime
     private BunitContext _ctx;
     private readonly Dictionary<string, string> _entries = new();
     private readonly List<string> _notices = new();
+    private List<JournalEntryFilterDto> _lastFilters = new();
 
     public async Task InitializeAsync()
     {
@@ -160,6 +161,7 @@ public class JournalEditTests : IAsyncLifetime
     {
         List<JournalEntryDto> Entries(List<JournalEntryFilterDto> filters)
         {
+            _lastFilters = filters;
             var numbers = filters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumberList)
                 .SelectMany(f => JsonConvert.DeserializeObject<List<string>>(f.FilterParameter1))
                 .Concat(filters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumber).Select(f => f.FilterParameter1)).ToList();
@@ -302,6 +304,23 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
+    public void JournalEditor_DeletingALineTakesItOutOfTheTotals()
+    {
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_new:not([disabled])").Click());
+        Do(() => cut.Find("input.journal-debit").Change("40"));
+        Do(() => cut.Find("#journal_button_addline").Click());
+        Do(() => cut.FindAll("input.journal-credit")[1].Change("25"));
+        Do(() => Assert.Contains("25", cut.Find("tr.journal-total-line").TextContent));
+        Do(() => cut.FindAll("button.journal-delete-line")[1].Click());
+        Do(() => Assert.DoesNotContain("25", cut.Find("tr.journal-total-line").TextContent));
+    }
+
+    [Fact]
     public async Task EliminationsTab_FindsTheBalanceAndCreatesItsEliminationJournal()
     {
         var cut = _ctx.Render<IntercompanyEliminationsView>();
@@ -346,6 +365,13 @@ public class JournalEditTests : IAsyncLifetime
                 cut.WaitForAssertion(() => Assert.Equal(count + 1, exporter.Invocations.Count(i => i.Identifier == "save")));
             }
         }
+
+        // The user chosen in the filters reaches the journals database with the report's query.
+        cut.WaitForAssertion(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journal Summary Report")).Click());
+        cut.WaitForAssertion(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        cut.WaitForAssertion(() => cut.Find("input[placeholder='Select a User']").Change("admin"));
+        cut.WaitForAssertion(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        cut.WaitForAssertion(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.AuthorId && f.FilterParameter1 == "admin"));
 
         var saved = exporter.Invocations.Where(i => i.Identifier == "save").Select(i => ((string)i.Arguments[0], (byte[])i.Arguments[2])).ToList();
         Assert.Equal(4, saved.Count);

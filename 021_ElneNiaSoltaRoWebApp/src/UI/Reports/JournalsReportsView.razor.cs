@@ -982,6 +982,15 @@ public partial class JournalsReportsView
             });
         }
 
+        if (SupportsUserFilter && !string.IsNullOrEmpty(SelectedJournalUser))
+        {
+            journalEntryFilters.Add(new AuthorIdFilter
+            {
+                FilterOption = JournalEntryFilterOption.Equal,
+                FilterParameter1 = JournalUsers.Where(x => x.Id == SelectedJournalUser).FirstOrDefault()?.Name
+            });
+        }
+
         var sortOption = new JournalEntrySortOption
         {
             SortType = SelectedSortOption?.ColumnName?.Equals(nameof(JournalEntryDescriptorDto.EntryNumber)) == true ? JournalEntrySortType.EntryNumberSort : JournalEntrySortType.EntryDateSort,
