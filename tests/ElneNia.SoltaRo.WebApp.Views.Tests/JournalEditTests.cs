@@ -98,6 +98,7 @@ public class JournalEditTests : IAsyncLifetime
         {
             var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
             dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
+            dimension.Metadata.SetMetadata(new DimensionJEMetadata { CanFilter = name == "Partner" });
             cube.Dimensions.Add(dimension);
         }
         cube.Metadata.SetMetadata(new AccountDimensionMetadata
@@ -175,6 +176,7 @@ public class JournalEditTests : IAsyncLifetime
             ["SoltaRoUserExists"] = _ => true,
             ["GetEntries"] = args => Entries((List<JournalEntryFilterDto>)args[1]),
             ["GetEntryDescriptors"] = args => Entries((List<JournalEntryFilterDto>)args[1]).Select(e => e.Descriptor).ToList(),
+            ["GetSoltaRoCubeDimensionFilterItems"] = args => Entries([]).SelectMany(e => e.Lines).Select(l => l.LineSelections[(string)args[1]]).Distinct().ToList(),
             ["EntryExists"] = args => _entries.ContainsKey((string)args[1]),
             ["PutEntry"] = args => _entries[((JournalEntryDto)args[1]).Descriptor.EntryNumber] = JsonConvert.SerializeObject(args[1]),
             ["DeleteEntry"] = args => _entries.Remove((string)args[1]),
@@ -365,6 +367,9 @@ public class JournalEditTests : IAsyncLifetime
                 cut.WaitForAssertion(() => Assert.Equal(count + 1, exporter.Invocations.Count(i => i.Identifier == "save")));
             }
         }
+
+        // The partner filter offers the members the journals use.
+        Assert.Equal(["None"], cut.FindAll("input[placeholder='Partner Filter'] + datalist option").Select(o => o.GetAttribute("value")));
 
         // The user chosen in the filters reaches the journals database with the report's query.
         cut.WaitForAssertion(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journal Summary Report")).Click());

@@ -44,12 +44,12 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
         public List<JournalsSummaryView.GroupViewModel> Groups { get; }
 
         /// <summary>
-        /// The dimensions the journal settings mark as filterable, each with its journal members
-        /// read from the journals service; a fresh list with no selections on every read.
+        /// The dimensions the journal settings mark as filterable, each with the members its stored
+        /// journals use, read from the journals service; a fresh list with no selections on every read.
         /// </summary>
         public List<DimensionFilterViewModel> FilterDimensions =>
             _filterDimensions.Select(d => new DimensionFilterViewModel(d.Name,
-                _soltaRoDataService.GetCubeDimensionMembersForJournals(Name, d.Name).GetAwaiter().GetResult()
+                _soltaRoDataService.GetCubeDimensionMembersForFilters(Name, d.Name).GetAwaiter().GetResult()
                     .Select(m => new MemberViewModel(m)).ToList())).ToList();
 
         private List<DimensionViewModel> ForType(List<DimensionModel> dimensions, DimensionJournalEntryType type) =>
