@@ -325,6 +325,8 @@ public class JournalEditTests : IAsyncLifetime
     [Fact]
     public async Task EliminationsTab_FindsTheBalanceAndCreatesItsEliminationJournal()
     {
+        var exporter = _ctx.JSInterop.SetupModule("./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js");
+        exporter.SetupVoid("save", _ => true).SetVoidResult();
         var cut = _ctx.Render<IntercompanyEliminationsView>();
         void Do(Action step) => cut.WaitForAssertion(step);
         foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group") })
@@ -334,6 +336,12 @@ public class JournalEditTests : IAsyncLifetime
         }
         Do(() => cut.Find("button[title='Find Balances']:not([disabled])").Click());
         Do(() => Assert.Contains("ICPay", cut.Find("#eliminations_summary_container").TextContent));
+        // Exported, the balance's row holds its accounts and the offset account.
+        Do(() => cut.Find("button[title='Export to Excel']:not([disabled])").Click());
+        cut.WaitForAssertion(() => Assert.Single(exporter.Invocations, i => i.Identifier == "save"));
+        var book = new System.IO.Compression.ZipArchive(new MemoryStream((byte[])exporter.Invocations.Single(i => i.Identifier == "save").Arguments[2]));
+        var xml = string.Concat(book.Entries.Where(e => e.FullName.StartsWith("xl/")).Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        Assert.All(new[] { "ICRec", "ICPay", "Diff" }, account => Assert.Contains(account, xml));
         Do(() => cut.Find("button[title^='Generate']:not([disabled])").Click());
         cut.WaitForAssertion(() => Assert.Single(_entries));
         var lines = JsonConvert.DeserializeObject<JournalEntryDto>(_entries.Values.Single()).Lines;
