@@ -114,6 +114,7 @@ public class JournalServiceTests : IAsyncLifetime
     private Tm1StandIn _standIn;
     private SoltaRoDataService _service;
     private readonly Journals _journals = new();
+    private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly List<SessionElement> _session = [new SessionElement { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }];
 
     public async Task InitializeAsync()
@@ -148,7 +149,7 @@ public class JournalServiceTests : IAsyncLifetime
         });
         cube.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" });
         cube.Metadata.SetMetadata(new OtherCompanyDimensionMetadata { DimensionName = "Partner" });
-        cube.Metadata.SetMetadata(new CubeICElimsMetadata { Tolerance1 = 20 });
+        cube.Metadata.SetMetadata(_tolerance);
         var allRoles = new UserAppRoles { JECanSave = true, JECanApprove = true, JECanPost = true, JECanUnpost = true, JECanDelete = true };
         cube.Metadata.SetMetadata(new UserRolesMetadata { AppRoles = { ["admin"] = allRoles } });
         var database = Substitute.For<IDatabaseRepositoryService>();
@@ -250,6 +251,14 @@ public class JournalServiceTests : IAsyncLifetime
         var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
         Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
+    }
+
+    [Fact]
+    public async Task PercentageTolerance_IsReadAsTheFractionTheEliminationsTabShows()
+    {
+        // 0.2 shows as 20.00 %; the balances of 100 and -90 differ by 10 %.
+        (_tolerance.Type, _tolerance.Tolerance1) = (ICElimsToleranceType.Percentage, 0.2);
+        Assert.True(Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).IsWithinTolerance);
     }
 
     /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>

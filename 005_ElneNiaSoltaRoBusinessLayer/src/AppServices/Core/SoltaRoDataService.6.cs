@@ -99,7 +99,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 // Balances that agree sum to zero; the rest goes to the offset account.
                 var difference = transaction.Amount + transaction.CorrespondingAmount;
                 transaction.OffsetAmount = -difference;
-                var percentage = transaction.Amount == 0 ? 100 : Math.Abs(difference / transaction.Amount) * 100;
+                var percentage = transaction.Amount == 0 ? 1 : Math.Abs(difference / transaction.Amount);
                 transaction.IsWithinTolerance = tolerance.ToleranceType switch
                 {
                     IntercoToleranceType.Percentage => percentage <= tolerance.Tolerance1,
