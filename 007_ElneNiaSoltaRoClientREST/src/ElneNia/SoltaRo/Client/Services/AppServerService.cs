@@ -360,19 +360,13 @@ namespace ElneNia.SoltaRo.Client.Services
                 var soltaRoValidateMembersTask = new PostSoltaRoValidateMembersTask(_logger, _connection, "AddOrUpdateUser", cubeName, includeAttributes, validateAgainstConfig, request.RequestBody);
                 var soltaRoValidateMembersTaskResult = new GetSoltaRoValidateMembersResponseTaskResult(_logger, soltaRoValidateMembersTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
                 
-                if (soltaRoValidateMembersTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
+                // Only 200 OK yields parsed results. Any other status throws, a server that cannot
+                // validate (4xx, 5xx) included, rather than returning null.
+                if (soltaRoValidateMembersTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK)
                 {
-                    // Only 200 OK yields parsed results. A validated result with any other status
-                    // throws below rather than returning null.
-                    if (soltaRoValidateMembersTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK)
-                    {
-                        return soltaRoValidateMembersTaskResult.ResponseParser.ParseResponse(soltaRoValidateMembersTaskResult).ConfigureAwait(false).GetAwaiter().GetResult();                        
-                    }
-                    // This exception differs from the null return at the end: null means the
-                    // result failed validation, while this means validation passed but the status
-                    // was not OK.
-                    throw new ArgumentException("Failed to validate elements.");
+                    return soltaRoValidateMembersTaskResult.ResponseParser.ParseResponse(soltaRoValidateMembersTaskResult).ConfigureAwait(false).GetAwaiter().GetResult();                        
                 }
+                throw new ArgumentException("Failed to validate elements.");
             }
             else
             {
@@ -380,9 +374,6 @@ namespace ElneNia.SoltaRo.Client.Services
                 // saves, which return null in that case.
                 throw new ArgumentException("Failed to validate elements.");
             }
-
-            // Reached only when the request was valid but the server result failed validation.
-            return null;
         }
 
         /// <summary>
@@ -596,17 +587,13 @@ namespace ElneNia.SoltaRo.Client.Services
                 var entriesSaveTask = new PostJournalEntrySaveTask(_logger, _connection, "PutEntry", cubeName, queryRequestTask.RequestBody);
 
                 var entrySaveTaskResult = new GetJournalEntryResponseTaskResult(_logger, entriesSaveTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
-                if (entrySaveTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
-                {
-                    // Saving expects 200 OK, unlike the configuration saves, which treat Created
-                    // specially. Any other validated status throws.
-                    return entrySaveTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK ? entrySaveTaskResult.ResponseParser.ParseResponse(entrySaveTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : throw new ArgumentException("Failed to save journal entry.");
-                }
+                // Saving expects 200 OK, unlike the configuration saves, which treat Created
+                // specially. Any other status throws, a save the server refuses (4xx, 5xx) included.
+                return entrySaveTaskResult.ResponseMessage.StatusCode == HttpStatusCode.OK ? entrySaveTaskResult.ResponseParser.ParseResponse(entrySaveTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : throw new ArgumentException("Failed to save journal entry.");
             }
             else
             {
-                // A request body that fails validation throws, while a failed result validation
-                // returns null below.
+                // A request body that fails validation throws.
                 throw new ArgumentException("Failed to save journal entry request.");
             }
 
@@ -659,16 +646,13 @@ namespace ElneNia.SoltaRo.Client.Services
             var entryDeleteTask = new DeleteJournalEntryTask(_logger, _connection, "DeleteEntry", cubeName, entryNumber);
             var entryDeleteTaskResult = new DeleteTaskResult(_logger, entryDeleteTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
 
-            // If validation fails, the method returns silently. Only a validated response whose
-            // status is not 204 No Content throws.
-            if (entryDeleteTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
+            // Any response but 204 No Content throws, a refused delete (400) included.
+            if (!entryDeleteTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult()
+                || entryDeleteTaskResult.ResponseMessage.StatusCode != HttpStatusCode.NoContent)
             {
-                if (entryDeleteTaskResult.ResponseMessage.StatusCode != HttpStatusCode.NoContent)
-                {
                     // The entry number is included in the message so the failing entry can be
                     // identified from the exception alone.
                     throw new ArgumentException($"Failed to delete the specified entry: {entryNumber}");                    
-                }
             }
         }
 
