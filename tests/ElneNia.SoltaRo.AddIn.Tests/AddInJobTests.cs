@@ -133,6 +133,13 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.StartsWith("Posted by ann on ", (string)xll.CallFunction(cell, "CWGetEntryInfo", Cube, "JE/100"));
                 Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/200"));
                 Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+
+                // A deleted entry (the server keeps it, marked Deleted) no longer exists and is at no stage of the workflow.
+                server.Entries[Cube]["JE/200"].Descriptor.Status = JournalEntryStatus.Deleted;
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
+                Assert.Equal("Deleted", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
+                Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsReposted", Cube, "JE/200"));
             }
         }
 
@@ -167,16 +174,26 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                     return message;
                 }
 
+                // The server cannot validate the members (its cube is gone): the add-in says so, not that they are invalid.
+                var entries = server.Entries[Cube];
+                server.Entries.Remove(Cube);
+                Assert.Equal("Failed to read/validate specified elements for entry. Failed to validate elements.", Act(JournalEntryStatus.Saved));
+                server.Entries[Cube] = entries;
+
                 Assert.Equal("Journal has been Saved: JE/100", Act(JournalEntryStatus.Saved));
                 Assert.Equal("ACME", server.Entries[Cube]["JE/100"].Lines[1].LineSelections["Company"]);
                 Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
                 Assert.Equal("Cannot save an approved or posted entry: JE/100", Act(JournalEntryStatus.Saved));
                 Assert.Equal("This entry has been deleted: JE/100", Act(JournalEntryStatus.Deleted));
-                Assert.Empty(server.Entries[Cube]);
+                Assert.Equal(JournalEntryStatus.Deleted, server.Entries[Cube]["JE/100"].Descriptor.Status); // kept, marked deleted
 
                 Assert.Equal("Journal has been Posted: JE/100", Act(JournalEntryStatus.Posted));
                 Assert.Equal(JournalEntryStatus.Posted, server.Entries[Cube]["JE/100"].Descriptor.Status);
                 Assert.Equal("Cannot delete a posted entry: JE/100", Act(JournalEntryStatus.Deleted));
+
+                // A delete the server refuses (it deletes only saved or approved entries) is reported as failed.
+                server.Entries[Cube]["JE/100"].Descriptor.Status = JournalEntryStatus.Unposted;
+                Assert.Equal("Failed to delete the specified entry: JE/100", Act(JournalEntryStatus.Deleted));
             }
         }
 
@@ -200,6 +217,11 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out var message));
                 Assert.StartsWith("This entry has 1 elements that are not valid in SoltaRo: JE/100", message);
                 Assert.Contains("Account (1 elements)", message);
+
+                // With the member mended, the app refuses the save (no journals database here): the add-in says so.
+                sheet.Range["A6"].Value = "5000";
+                Assert.False(GeneralUtilities.PerformJournalAction(addin.CwController, session, "Month End", JournalEntryStatus.Saved, out message));
+                Assert.Equal("Failed to save journal entry.", message);
             }
         }
     }

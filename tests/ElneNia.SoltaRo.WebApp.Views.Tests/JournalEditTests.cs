@@ -73,6 +73,7 @@ public class JournalEditTests : IAsyncLifetime
     private BunitContext _ctx;
     private readonly Dictionary<string, string> _entries = new();
     private readonly List<string> _notices = new();
+    private List<JournalEntryFilterDto> _lastFilters = new();
 
     public async Task InitializeAsync()
     {
@@ -97,6 +98,7 @@ public class JournalEditTests : IAsyncLifetime
         {
             var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
             dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
+            dimension.Metadata.SetMetadata(new DimensionJEMetadata { CanFilter = name == "Partner" });
             cube.Dimensions.Add(dimension);
         }
         cube.Metadata.SetMetadata(new AccountDimensionMetadata
@@ -160,6 +162,7 @@ public class JournalEditTests : IAsyncLifetime
     {
         List<JournalEntryDto> Entries(List<JournalEntryFilterDto> filters)
         {
+            _lastFilters = filters;
             var numbers = filters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumberList)
                 .SelectMany(f => JsonConvert.DeserializeObject<List<string>>(f.FilterParameter1))
                 .Concat(filters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumber).Select(f => f.FilterParameter1)).ToList();
@@ -173,6 +176,7 @@ public class JournalEditTests : IAsyncLifetime
             ["SoltaRoUserExists"] = _ => true,
             ["GetEntries"] = args => Entries((List<JournalEntryFilterDto>)args[1]),
             ["GetEntryDescriptors"] = args => Entries((List<JournalEntryFilterDto>)args[1]).Select(e => e.Descriptor).ToList(),
+            ["GetSoltaRoCubeDimensionFilterItems"] = args => Entries([]).SelectMany(e => e.Lines).Select(l => l.LineSelections[(string)args[1]]).Distinct().ToList(),
             ["EntryExists"] = args => _entries.ContainsKey((string)args[1]),
             ["PutEntry"] = args => _entries[((JournalEntryDto)args[1]).Descriptor.EntryNumber] = JsonConvert.SerializeObject(args[1]),
             ["DeleteEntry"] = args => _entries.Remove((string)args[1]),
@@ -302,8 +306,27 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
+    public void JournalEditor_DeletingALineTakesItOutOfTheTotals()
+    {
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_new:not([disabled])").Click());
+        Do(() => cut.Find("input.journal-debit").Change("40"));
+        Do(() => cut.Find("#journal_button_addline").Click());
+        Do(() => cut.FindAll("input.journal-credit")[1].Change("25"));
+        Do(() => Assert.Contains("25", cut.Find("tr.journal-total-line").TextContent));
+        Do(() => cut.FindAll("button.journal-delete-line")[1].Click());
+        Do(() => Assert.DoesNotContain("25", cut.Find("tr.journal-total-line").TextContent));
+    }
+
+    [Fact]
     public async Task EliminationsTab_FindsTheBalanceAndCreatesItsEliminationJournal()
     {
+        var exporter = _ctx.JSInterop.SetupModule("./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js");
+        exporter.SetupVoid("save", _ => true).SetVoidResult();
         var cut = _ctx.Render<IntercompanyEliminationsView>();
         void Do(Action step) => cut.WaitForAssertion(step);
         foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group") })
@@ -313,6 +336,12 @@ public class JournalEditTests : IAsyncLifetime
         }
         Do(() => cut.Find("button[title='Find Balances']:not([disabled])").Click());
         Do(() => Assert.Contains("ICPay", cut.Find("#eliminations_summary_container").TextContent));
+        // Exported, the balance's row holds its accounts and the offset account.
+        Do(() => cut.Find("button[title='Export to Excel']:not([disabled])").Click());
+        cut.WaitForAssertion(() => Assert.Single(exporter.Invocations, i => i.Identifier == "save"));
+        var book = new System.IO.Compression.ZipArchive(new MemoryStream((byte[])exporter.Invocations.Single(i => i.Identifier == "save").Arguments[2]));
+        var xml = string.Concat(book.Entries.Where(e => e.FullName.StartsWith("xl/")).Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        Assert.All(new[] { "ICRec", "ICPay", "Diff" }, account => Assert.Contains(account, xml));
         Do(() => cut.Find("button[title^='Generate']:not([disabled])").Click());
         cut.WaitForAssertion(() => Assert.Single(_entries));
         var lines = JsonConvert.DeserializeObject<JournalEntryDto>(_entries.Values.Single()).Lines;
@@ -346,6 +375,16 @@ public class JournalEditTests : IAsyncLifetime
                 cut.WaitForAssertion(() => Assert.Equal(count + 1, exporter.Invocations.Count(i => i.Identifier == "save")));
             }
         }
+
+        // The partner filter offers the members the journals use.
+        Assert.Equal(["None"], cut.FindAll("input[placeholder='Partner Filter'] + datalist option").Select(o => o.GetAttribute("value")));
+
+        // The user chosen in the filters reaches the journals database with the report's query.
+        cut.WaitForAssertion(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journal Summary Report")).Click());
+        cut.WaitForAssertion(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        cut.WaitForAssertion(() => cut.Find("input[placeholder='Select a User']").Change("admin"));
+        cut.WaitForAssertion(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        cut.WaitForAssertion(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.AuthorId && f.FilterParameter1 == "admin"));
 
         var saved = exporter.Invocations.Where(i => i.Identifier == "save").Select(i => ((string)i.Arguments[0], (byte[])i.Arguments[2])).ToList();
         Assert.Equal(4, saved.Count);
