@@ -135,6 +135,8 @@ public class DataCollectionDesignTests
         cut.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(book.ToArray(), "Sales East.xlsx"));
 
         cut.WaitForAssertion(() => Assert.Contains("Sales East", cut.Find(".contributor-tree-list").TextContent));
+        // They can be selected together (the list was empty when the view opened).
+        Assert.False(cut.Find(".header-select-all input").HasAttribute("disabled"));
     }
 
     [Fact]
