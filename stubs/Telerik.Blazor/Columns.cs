@@ -173,6 +173,8 @@ namespace Telerik.Blazor.Components
             builder.AddAttribute(2, "class", "k-checkbox");
             builder.AddAttribute(3, "checked", host?.IsSelected(item) == true);
             builder.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => host?.ToggleSelectionAsync(item, true) ?? Task.CompletedTask));
+            // The click stays on the box: the row's own click would toggle the selection back.
+            builder.AddEventStopPropagationAttribute(5, "onclick", true);
             builder.CloseElement();
         }
 
