@@ -599,6 +599,7 @@ namespace ElneNia.SoltaRo.AddIn.COM
         public void OnFinishedEditingJournalsEventHandler(object sender, UI.Shared.FinishedEditingJournalsEventArgs e)
         {
             EditingJournalDefinitions = false;
+            GeneralUtilities.ActiveWorksheet = ExcelApp.ActiveSheet as Worksheet;
             RefreshJournalDefinitionsInUi(false);
         }
         #endregion

@@ -198,6 +198,29 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void GoTo_AfterTheEntryEditorWasClosedOnAnotherSheet_SelectsTheEntryOfTheSheetTheRibbonLists()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                var other = ((Workbook)sheet.Parent).Worksheets.Add("Other");
+                WriteJournalSheet(sheet, addin, "5000");
+                WriteJournalSheet(other, addin, "5000");
+                typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addin, LogOn(NewSession(server.Port), "secret"));
+                addin.CwRefreshEntryStatusesForActiveSheet();
+
+                // While the Edit Entry dialog is open the user picks a reference on the other sheet, then closes the dialog there.
+                addin.OnStartEditingJournalsEventHandler(null, null);
+                other.Activate();
+                addin.OnFinishedEditingJournalsEventHandler(null, null);
+
+                addin.SelectRibbonItem(DropDown, 2);
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                Assert.Equal("[Book1.xlsx]Other!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
+            }
+        }
+
+        [Fact]
         public void RunningApp_ConnectsAndRefreshesItsCubes_AndRefusesAWrongPasswordAndAnUnknownMember()
         {
             var (sheet, addin, _) = LoadExcel();
