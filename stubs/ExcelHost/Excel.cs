@@ -122,7 +122,7 @@ namespace Microsoft.Office.Interop.Excel
         Areas Areas { get; }
         Worksheet Worksheet { get; }
         object this[object RowIndex, object ColumnIndex] { get; }
-        string Address(object RowAbsolute, object ColumnAbsolute, XlReferenceStyle ReferenceStyle, object External, object RelativeTo);
+        string Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
         object Select();
     }
 
@@ -476,7 +476,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Areas.this[int Index] => Index == 1 ? this : throw new ArgumentOutOfRangeException(nameof(Index));
         int Areas.Count => 1;
 
-        public string Address(object RowAbsolute, object ColumnAbsolute, XlReferenceStyle ReferenceStyle, object External, object RelativeTo)
+        public string Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null)
         {
             var rowAbs = !(RowAbsolute is bool rb) || rb;
             var colAbs = !(ColumnAbsolute is bool cb) || cb;

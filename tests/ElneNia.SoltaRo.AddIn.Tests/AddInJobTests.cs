@@ -10,6 +10,7 @@ using ElneNia.SoltaRo.AddIn.XLL;
 using ElneNia.SoltaRo.Client.Services;
 using ElneNia.SoltaRo.Framework.Data.Configuration;
 using ElneNia.SoltaRo.Framework.Data.Journals;
+using ElneNia.Toolkit.Office.Excel.Utils;
 using Microsoft.Office.Interop.Excel;
 
 namespace ElneNia.SoltaRo.AddIn.Tests
@@ -157,6 +158,14 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             Assert.Equal("first line", entry.Lines[0].Comment);
             Assert.Equal("acme", entry.Lines[1].LineSelections["Company"]); // one cell repeats on every line
             Assert.True(GeneralUtilities.ValidateJournalStructure(entry, out _));
+        }
+
+        [Fact]
+        public void RangeInvoke_GivesTheAddressOfTheSelection_AsTheReferencePickerAsksForIt()
+        {
+            var sheet = new ApplicationClass().Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
+            // The picker passes three of Address's five optional arguments, late-bound.
+            Assert.Equal("$B$2:$C$4", RangeUtilities.RangeInvoke<string>(sheet.Range["B2:C4"].Areas[1], "Address", new object[] { true, true, XlReferenceStyle.xlA1 }));
         }
 
         [Fact]
