@@ -360,7 +360,10 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (App.RaiseWorkbookBeforeClose(this)) return;
             ((WorkbooksImpl)App.Workbooks).Books.Remove(this);
-            if (App.ActiveBook == this) App.ActiveBook = ((WorkbooksImpl)App.Workbooks).Books.LastOrDefault();
+            // As Excel, the workbook it turns to is activated (WorkbookActivate); none is left active after the last.
+            if (App.ActiveBook != this) return;
+            App.ActiveBook = null;
+            ((WorkbooksImpl)App.Workbooks).Books.LastOrDefault()?.Activate();
         }
 
         IEnumerator IEnumerable.GetEnumerator() => SheetList.GetEnumerator();

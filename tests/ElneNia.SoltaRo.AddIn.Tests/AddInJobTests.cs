@@ -99,6 +99,13 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             return new UserSession(settings);
         }
 
+        /// <summary>The add-in logged on to the server (as after Connect and the logon dialog), its ribbon refreshed.</summary>
+        private static void ConnectAndRefresh(AddinModule addin, LoopbackAppServer server)
+        {
+            typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addin, LogOn(NewSession(server.Port), "secret"));
+            addin.CwRefreshEntryStatusesForActiveSheet();
+        }
+
         [Fact]
         public void AddIn_SavesInBatchApprovesAndPostsFromTheRibbon_AndTheWorksheetFunctionsFollow()
         {
@@ -161,6 +168,24 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void ClosingTheActiveWorkbook_TurnsTheRibbonToTheWorkbookExcelActivates()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                WriteJournalSheet(sheet, addin, "5000");
+                ConnectAndRefresh(addin, server);
+                var book2 = sheet.Application.Workbooks.Add("Book2.xlsx");
+                book2.Worksheets.Add("Notes").Activate();
+                book2.Close();
+
+                addin.SelectRibbonItem(DropDown, 2);
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                Assert.Equal("[Book1.xlsx]Journal!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
+            }
+        }
+
+        [Fact]
         public void RangeInvoke_GivesTheAddressOfTheSelection_AsTheReferencePickerAsksForIt()
         {
             var sheet = new ApplicationClass().Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
@@ -215,8 +240,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 var other = ((Workbook)sheet.Parent).Worksheets.Add("Other");
                 WriteJournalSheet(sheet, addin, "5000");
                 WriteJournalSheet(other, addin, "5000");
-                typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addin, LogOn(NewSession(server.Port), "secret"));
-                addin.CwRefreshEntryStatusesForActiveSheet();
+                ConnectAndRefresh(addin, server);
 
                 // While the Edit Entry dialog is open the user picks a reference on the other sheet, then closes the dialog there.
                 addin.OnStartEditingJournalsEventHandler(null, null);
