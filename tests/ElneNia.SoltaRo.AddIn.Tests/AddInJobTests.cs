@@ -4,6 +4,7 @@ using System.Reflection;
 using ElneNia.SoltaRo.AddIn.COM;
 using ElneNia.SoltaRo.AddIn.Data.Cache;
 using ElneNia.SoltaRo.AddIn.UI.Internal;
+using ElneNia.SoltaRo.AddIn.UI.Journals;
 using ElneNia.SoltaRo.AddIn.UI.Login;
 using ElneNia.SoltaRo.AddIn.UI.UISettings;
 using ElneNia.SoltaRo.AddIn.XLL;
@@ -183,6 +184,23 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
                 Assert.Equal("[Book1.xlsx]Journal!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
             }
+        }
+
+        [Fact]
+        public void EntryEditor_RefusesDebitsThatCoverFewerLinesThanTheOtherLineSettings()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            MultiValueJournalSetting Lines(string formula) => new MultiValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = formula, SettingLabel = "Account:" };
+            var view = new JournalDefinitionViewClass
+            {
+                CachedController = addin.CwController, SelectedJournalCubeName = Cube, SelectedJournalDefinitionName = "Month End",
+                JournalNumber = new SingleValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = "$B$1" },
+                JournalDescription = new SingleValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = "$B$2" },
+                JournalDebitSelections = Lines("$C$5:$C$6"), JournalCreditSelections = Lines("$D$5:$D$7"),
+                JournalLineMemberSelections = { Lines("$A$5:$A$7") }
+            };
+            var message = Assert.Single(MessageBoxes.Answer(() => Assert.False(view.IsCurrentEntryDefinitionValid())));
+            Assert.EndsWith("\n\n- Number of debit amounts not compatible with one or more other line settings.", message);
         }
 
         [Fact]

@@ -419,10 +419,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                     numLines = selection.SettingValues.Count;
             }
 
-            if (!string.IsNullOrWhiteSpace(this.JournalDebitSelections.SettingFormula) && this.JournalDebitSelections.SettingValues.Count == 0)
+            if (!string.IsNullOrWhiteSpace(this.JournalDebitSelections.SettingFormula) && this.JournalDebitSelections.SettingValues.Count != 0)
             {
-                // This block runs only when a debit formula is set but yields no values, so the
-                // count comparison inside sees zero debit values.
+                // This block runs only when a debit formula is set and yields values.
                 if ((numLines != this.JournalDebitSelections.SettingValues.Count) && (this.JournalDebitSelections.SettingValues.Count != 1))
                 {
                     invalidReasons.Add("- Number of debit amounts not compatible with one or more other line settings.");
@@ -430,7 +429,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(this.JournalCreditSelections.SettingFormula) && this.JournalCreditSelections.SettingValues.Count == 0)
+            if (!string.IsNullOrWhiteSpace(this.JournalCreditSelections.SettingFormula) && this.JournalCreditSelections.SettingValues.Count != 0)
             {
                 if ((numLines != this.JournalCreditSelections.SettingValues.Count) && (this.JournalCreditSelections.SettingValues.Count != 1))
                 {
@@ -439,7 +438,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(this.JournalCommentSelections.SettingFormula) && this.JournalCommentSelections.SettingValues.Count == 0)
+            if (!string.IsNullOrWhiteSpace(this.JournalCommentSelections.SettingFormula) && this.JournalCommentSelections.SettingValues.Count != 0)
             {
                 if ((numLines != this.JournalCommentSelections.SettingValues.Count) && (this.JournalCommentSelections.SettingValues.Count != 1))
                 {
