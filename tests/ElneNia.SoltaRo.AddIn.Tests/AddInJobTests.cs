@@ -187,6 +187,18 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void NewEntry_WithNoWorksheetActive_IsRefusedWithAMessage()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                ConnectAndRefresh(addin, server);
+                sheet.Application.Workbooks.Add("Book2.xlsx"); // active, with no worksheet (as a chart sheet is)
+                Assert.Equal(new[] { "You must first connect to SoltaRo!" }, MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.AddEntry")));
+            }
+        }
+
+        [Fact]
         public void EntryEditor_RefusesDebitsThatCoverFewerLinesThanTheOtherLineSettings()
         {
             var (sheet, addin, _) = LoadExcel();

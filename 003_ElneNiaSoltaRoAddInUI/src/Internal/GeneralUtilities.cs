@@ -691,9 +691,8 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
             EventHandler<Shared.StartEditingJournalsEventArgs> startEditingHandler, EventHandler<Shared.FinishedEditingJournalsEventArgs> finishedEditingHandler) {
 
             var activeSheet = ActiveWorksheet;
-            // Both conditions must be true to stop here. A connected session with no active sheet,
-            // or a sheet without a session, carries on.
-            if (!session.ConnectedToSoltaRo && (activeSheet == null)) {
+            // Either one stops here: no session, or no active worksheet to hold the definition.
+            if (!session.ConnectedToSoltaRo || (activeSheet == null)) {
                 System.Windows.Forms.MessageBox.Show("You must first connect to SoltaRo!", MessageBoxTitle,
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return;
