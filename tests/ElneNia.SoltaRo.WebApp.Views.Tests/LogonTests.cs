@@ -91,5 +91,31 @@ public class LogonTests
         Assert.True((await service.GetLoginResult(new() { Email = AppViews.Admin, Password = NewPassword })).Successful);
     }
 
+    [Fact]
+    public async Task FiveWrongPasswords_LockTheAccount_UntilItIsUnlocked()
+    {
+        await using var ctx = AppViews.CreateContext(out _);
+        var authentication = ctx.Services.GetRequiredService<IAuthenticationRepositoryService>();
+        authentication.SetAuthenticationType(AuthenticationType.Native, AppViews.Admin);
+        var user = authentication.GetAccounts().Single();
+        user.PasswordHash = new Microsoft.AspNetCore.Identity.PasswordHasher<IApplicationUser>().HashPassword(user, Password);
+        authentication.SetAccount(user);
+
+        var cut = ctx.Render<NativeLogonView>();
+        Enter(cut, "#loginview_textbox_username input", AppViews.Admin);
+        for (var i = 0; i < 5; i++)
+        {
+            Enter(cut, "input[type=password]", "wrong");
+            cut.Find("#loginview_button_login").Click();
+        }
+        Enter(cut, "input[type=password]", Password);
+        cut.Find("#loginview_button_login").Click();
+        Assert.Contains("due to lockout", cut.Find("#loginview_div_autherror").TextContent);
+
+        authentication.UnlockAccount(user.Id);
+        cut.Find("#loginview_button_login").Click();
+        Assert.Single(ctx.JSInterop.Invocations["localStorage.setItem"]);
+    }
+
     private static void Enter(IRenderedComponent<NativeLogonView> cut, string selector, string value) => cut.Find(selector).Change(value);
 }

@@ -8,6 +8,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage.CustomOidc;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage.Google;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage.Microsoft;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage.Native;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
@@ -425,7 +426,8 @@ public class AuthenticationRepositoryService : IAuthenticationRepositoryService,
                         NormalizedEmail = role.Name,
                         UserName = role.Name,
                         Email = role.Name,
-                        EmailConfirmed = true
+                        EmailConfirmed = true,
+                        LockoutEnabled = GetAuthenticationProviderSettings<NativeAuthenticationSettings>(AuthenticationType.Native).NewUsersCanBeLockedOut
                     };
                     // This creates a missing account file for a permission set as a side effect of
                     // reading, so listing accounts can write to storage, write audit entries and
