@@ -94,6 +94,28 @@ public class AdministrationTests
     }
 
     [Fact]
+    public async Task ConfigurationPane_RestartAsksFirst_AndNoLeavesTheServiceRunning()
+    {
+        await using var ctx = AppViews.CreateContext(out _, s =>
+        {
+            s.AddSingleton<IBootstrapperSettingsService>(new BootstrapperSettingsService(WebAppStartTests.NewInstall(out _)));
+            s.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
+            s.AddSingleton(Fake<ISupportService>.Create());
+            s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
+            s.AddScoped<IUserNotifyService, UserNotifyService>();
+        });
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<ConfigurationView>(p => p.Add(x => x.CascadingStateHasChanged, () => Task.CompletedTask));
+
+        // The page goes on while the dialog asks (waiting for its render on the page's thread blocked it for good).
+        var restart = Task.Run(() => cut.InvokeAsync(() => cut.Find("button[title='Restart the SoltaRo Service']").Click()));
+        Assert.True(restart.Wait(TimeSpan.FromSeconds(10)));
+        dialogs.WaitForAssertion(() => Assert.Contains("Are you sure you would like to restart", dialogs.Markup));
+        dialogs.FindAll("button").First(b => b.TextContent.Trim() == "No").Click();
+        dialogs.WaitForAssertion(() => Assert.DoesNotContain("Are you sure", dialogs.Markup), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public async Task PaConnectionPane_SavesTheServer_AndTestsItAgainstTheTm1StandIn()
     {
         await using var tm1 = await Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));

@@ -15,7 +15,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.SourceReportProvider
 
         public bool Enabled { get; set; } = true;
 
-        public string ProviderInstanceID { get; set; }
+        public string ProviderInstanceID { get; set; } = Guid.NewGuid().ToString();
 
         public string RootDisplayName { get; set; } = "Planning Analytics Applications";
 

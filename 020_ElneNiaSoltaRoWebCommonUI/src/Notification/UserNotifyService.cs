@@ -83,6 +83,13 @@ public class UserNotifyService : IUserNotifyService
             { nameof(MudMessageBox.YesText), "Yes" },
             { nameof(MudMessageBox.CancelText), "No" },
         };
-        return _dialogService.ShowAsync<MudMessageBox>(title, parameters).GetAwaiter().GetResult();
+        // The dialog is added at once and renders after this call returns: waiting here for its render
+        // would block the page's own thread, which that render needs.
+        IDialogReference reference = null;
+        Task Added(IDialogReference added) { reference ??= added; return Task.CompletedTask; }
+        _dialogService.DialogInstanceAddedAsync += Added;
+        try { _ = _dialogService.ShowAsync<MudMessageBox>(title, parameters); }
+        finally { _dialogService.DialogInstanceAddedAsync -= Added; }
+        return reference;
     }
 }

@@ -15,6 +15,11 @@
         return await response.text();
     };
 
+    // Reads a URL from the browser and returns the response text.
+    window.getUrlData = async function (url) {
+        return await (await fetch(url)).text();
+    };
+
     // Message template editors: the editor's DotNet object loads and saves its template.
     window.setDistributionViewDotNetInstance = function (dotNetRef, editorId) {
         distributionViews[editorId] = dotNetRef;
