@@ -21,6 +21,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using MQTTnet;
 using MQTTnet.Server;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.Plugin.TM1.Plugin;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -170,5 +172,15 @@ public class JobRunnerTests
         Assert.True(HistoryCompareService.Compare(baseline, WriteRun(42)).Pass);
         var changed = HistoryCompareService.Compare(baseline, WriteRun(43));
         Assert.Contains(changed.Checks, x => !x.Pass && x.Name == "Sales.xlsx" && x.Message.Contains("B2"));
+    }
+
+    [Fact]
+    public void RunnerContainer_ServesWhatTheTM1PluginNeeds_SoAJobsReportsCanBeLoaded()
+    {
+        var install = TempFolder.Create();
+        using var services = OnPremJobRunnerHostServiceProvider.CreateServiceProvider(new BootstrapperSettingsService(install), install, "ws1", NullLogger.Instance);
+
+        // The run's plugin host asks every plugin factory for its service provider before it loads a report.
+        Assert.NotNull(new TM1FactoryProviderRw().CreateServiceProvider(services, NullLogger.Instance));
     }
 }

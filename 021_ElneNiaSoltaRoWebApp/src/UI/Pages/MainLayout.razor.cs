@@ -41,6 +41,8 @@ public class MainLayout : LayoutComponentBase
         builder.AddMarkupContent(7, "\r\n        ");
         builder.OpenComponent<MudBlazor.MudSnackbarProvider>(8);
         builder.CloseComponent();
+        builder.OpenComponent<MudBlazor.MudPopoverProvider>(42);
+        builder.CloseComponent();
         builder.AddMarkupContent(9, "\r\n        ");
 
         // Reconnect modal used by the Blazor circuit.

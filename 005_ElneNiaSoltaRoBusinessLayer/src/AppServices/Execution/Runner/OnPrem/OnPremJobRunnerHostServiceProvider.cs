@@ -27,6 +27,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
@@ -114,6 +115,7 @@ public static class OnPremJobRunnerHostServiceProvider
         serviceCollection.AddSingleton<INotificationService, NotificationServiceV5>();
         serviceCollection.AddSingleton<IOffice365ServiceFactory, Office365ServiceFactory>();
         serviceCollection.AddSingleton<IPluginServiceProviderHostRw, PluginServiceProviderHostRw>();
+        serviceCollection.AddSingleton<ICWHarLoggingFactory>(NullHarLoggingFactory.Instance);
 
         serviceCollection.AddSingleton<IServerLicenseProvider, OnPremServerLicenseProvider>();
 
