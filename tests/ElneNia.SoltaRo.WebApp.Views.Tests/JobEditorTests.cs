@@ -146,6 +146,27 @@ public class JobEditorTests
     }
 
     [Fact]
+    public async Task ParameterEditedInItsDrawer_OnePagePerItemWithCollate_IsSavedCollated()
+    {
+        await using var ctx = CreateContext();
+        SideBarOptions drawer = null;
+        ctx.Services.GetRequiredService<ISideBarService>().OnShowSideBar += o => drawer = o;
+        var cut = ctx.Render<JobsTabview>();
+        cut.FindAll("button").First(b => b.TextContent.Contains("New Job")).Click();
+        cut.WaitForAssertion(() => cut.Find(".tree-report-link button[title=Edit]").Click(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".job-menu-item").First(x => x.TextContent.Contains("Parameters")).Click(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".job-stepper-editor:not(.hidden) button").First(b => b.TextContent.Contains("Add Parameter")).Click(), Wait);
+        cut.WaitForAssertion(() => cut.Find(".job-stepper-editor:not(.hidden) button:has(.fa-pencil)").Click(), Wait);
+
+        // The drawer's Save & Close hands its dialog, set to "One page per item" with "Group & collate" ticked.
+        await cut.InvokeAsync(() => drawer.SaveCallback(new EditParametersViewDialog { SelectedReplicationType = Plugin.Common.Application.Database.SaveModelRW.Types.ReplicationModeType.Page, CollateWorksheets = true }));
+        cut.WaitForAssertion(() => cut.Find("button.job-save").Click(), Wait);
+
+        Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+        cut.WaitForAssertion(() => Assert.True(Assert.Single(ReadBack(ctx)).GetJobParameters().Single(p => p.Name == "Region").CollateWorksheets), Wait);
+    }
+
+    [Fact]
     public async Task TreeCommands_CopyPaste_Delete_ExportAndImportJobs()
     {
         await using var ctx = CreateContext();

@@ -287,9 +287,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Parameters
                         // Values are written straight onto the parameter object the grid already
                         // shows, so no list rebuild is needed.
                         parameter.AllowForBursting = dialog.AllowForBursting;
-                        // CollateWorksheets can only be true in Collate mode. Picking another mode
-                        // clears it even if the checkbox was left ticked.
-                        parameter.CollateWorksheets = dialog.SelectedReplicationType == ReplicationModeType.Collate && dialog.CollateWorksheets;
+                        // CollateWorksheets can only be true in Page mode, where the dialog offers it.
+                        // Picking another mode clears it even if the checkbox was left ticked.
+                        parameter.CollateWorksheets = dialog.SelectedReplicationType == ReplicationModeType.Page && dialog.CollateWorksheets;
                         parameter.ReplicationMode = dialog.SelectedReplicationType;
                         parameter.Value = dialog.GetParameterValue();
                         
