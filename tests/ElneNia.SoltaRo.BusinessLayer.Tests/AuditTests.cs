@@ -2,7 +2,15 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit.Repository;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.Interfaces;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
@@ -36,5 +44,33 @@ public class AuditTests
         Assert.Equal("OnPrem", entry.Environment.HostingType);
         Assert.Contains(entry.TraceMessages, x => x.Message == "saving from the schedule editor");
         Assert.DoesNotContain(entries, x => x.Message == "not audited");
+    }
+
+    /// <summary>
+    /// As the web app joins them: the audit service is built while the settings it reads are
+    /// written through the storage's audit factory, and a schedule saved in a user's scope is
+    /// audited under its object context.
+    /// </summary>
+    [Fact]
+    public void ScheduleSaved_InAScope_IsAudited()
+    {
+        var repoPath = TempFolder.Create();
+        var services = new ServiceCollection().AddLogging();
+        services.AddSingleton<IRepoPathService>(new RepoPathService(repoPath));
+        services.AddSingleton<IRepositoryCacheService, NullRepositoryCacheService>();
+        services.AddSingleton<IRepositoryStorageService, FileRepositoryStorageService>();
+        services.AddSingleton<ISettingsRepositoryService, SettingsRepositoryService>();
+        services.AddSingleton<IAuditServiceRepository, OnPremAuditServiceRepository>();
+        services.AddSingleton<IAuditServiceFactory, AuditServiceFactory>();
+        services.AddSingleton<IAuditService, OnPremWebAuditService>();
+        services.AddSingleton<IWorkspaceLocator>(new OnPremStaticWorkspaceLocator("ws1"));
+        services.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
+        using var provider = services.BuildServiceProvider();
+
+        using (var scope = provider.CreateScope())
+            scope.ServiceProvider.GetRequiredService<IScheduleRepositoryService>().AddUpdateSchedule(new ScheduledItem { Name = "Nightly" });
+
+        var repository = provider.GetRequiredService<IAuditServiceRepository>();
+        Assert.Contains(repository.GetAuditFiles().SelectMany(repository.GetLogEntries), x => x.ObjectContext.ObjectName == "Nightly");
     }
 }

@@ -43,6 +43,17 @@ public class SchedulingTests
     }
 
     [Fact]
+    public void ScheduledItem_PassesOverAnOccurrenceOnAFilteredDay_AndRunsAtItsNextOccurrence()
+    {
+        var day = DateTime.Today.AddDays(-5);
+        var schedule = new ScheduledItem { Enabled = true, Frequency = "0 8 * * *", LastRunTime = day.AddDays(-1).AddHours(8), FilterDaysMode = FilterDaysModeEnum.Exclusion, FilterDays = new List<string> { day.ToShortDateString() } };
+
+        Assert.Equal(day.AddDays(1).AddHours(8), schedule.GetNextRunTime());
+        Assert.False(schedule.IsDue(day.AddDays(1).AddMinutes(30)));
+        Assert.True(schedule.IsDue(day.AddDays(1).AddHours(8).AddMinutes(1)));
+    }
+
+    [Fact]
     public void ScheduledItem_DescribesItsFrequency()
     {
         Assert.Equal("At 08:00, only on Monday", new ScheduledItem { Frequency = "0 8 * * 1" }.GetFrequencyMessage());

@@ -28,7 +28,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Audit
         /// AsyncLocal gives each async call flow its own current scope. A scope set inside an
         /// awaited child flow does not become current in the caller.
         /// </summary>
-        private readonly AsyncLocal<AuditScope> _currentScope = new AsyncLocal<AuditScope>();
+        private static readonly AsyncLocal<AuditScope> _currentScope = new AsyncLocal<AuditScope>();
         private readonly IAuditServiceRepository _auditServiceRepository;
 
         public string MachineName { get; } = Environment.MachineName;
@@ -350,7 +350,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Audit
                 if (_isDisposed)
                     return;
 
-                _service._currentScope.Value = Parent;
+                _currentScope.Value = Parent;
                 _isDisposed = true;
             }
         }

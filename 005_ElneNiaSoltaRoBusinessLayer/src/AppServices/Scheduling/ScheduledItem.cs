@@ -95,8 +95,8 @@ public partial class ScheduledItem
     }
 
     /// <summary>
-    /// The next occurrence after the last run (after now when it never ran), in local time; null
-    /// when the frequency does not parse.
+    /// The next occurrence after the last run (after now when it never ran) on a day that passes
+    /// the filter, in local time; null when the frequency does not parse.
     /// </summary>
     public DateTime? GetNextRunTime()
     {
@@ -104,7 +104,10 @@ public partial class ScheduledItem
         {
             var expression = CronExpression.Parse(Frequency);
             var from = LastRunTime ?? DateTimeOffset.Now;
-            return expression.GetNextOccurrence(from, TimeZoneInfo.Local)?.LocalDateTime;
+            var next = expression.GetNextOccurrence(from, TimeZoneInfo.Local);
+            for (var i = 0; i < 3660 && next != null && !IsDayAllowed(next.Value.LocalDateTime.Date); i++)
+                next = expression.GetNextOccurrence(new DateTimeOffset(next.Value.LocalDateTime.Date.AddDays(1)), TimeZoneInfo.Local, true);
+            return next?.LocalDateTime;
         }
         catch (Exception)
         {
@@ -130,7 +133,7 @@ public partial class ScheduledItem
         }
 
         var nextRunTime = GetNextRunTime();
-        return nextRunTime != null && nextRunTime.Value <= now.LocalDateTime && IsDayAllowed(now.LocalDateTime.Date);
+        return nextRunTime != null && nextRunTime.Value <= now.LocalDateTime && IsDayAllowed(nextRunTime.Value.Date);
     }
 
     /// <summary>
