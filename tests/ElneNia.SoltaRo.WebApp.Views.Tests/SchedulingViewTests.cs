@@ -1,4 +1,7 @@
 using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
@@ -39,6 +42,34 @@ public class SchedulingViewTests
         Assert.Equal("job1", Assert.Single(saved.ItemList));
         Assert.Empty(cut.FindAll(".schedule-editor"));
         Assert.Contains("Month end", cut.Markup);
+    }
+
+    /// <summary>
+    /// Run on a list read before the scheduler last ran the schedule starts it once, not a
+    /// second time for the occurrence the scheduler already ran.
+    /// </summary>
+    [Fact]
+    public async Task RunSchedule_FromAListReadBeforeTheSchedulerRan_RunsItOnce()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        ctx.Services.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
+        ctx.Services.AddSingleton<ITimerTaskService>(new TimerTaskService(new ConfigurationBuilder().Build(), null));
+        ctx.Services.AddSingleton(Fake<IJobHistoryRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<IJobDatabaseServiceRw>.Create(new() { ["GetNavigationHierarchy"] = _ => new List<NavigationModelRw>() }));
+        var schedules = ctx.Services.GetRequiredService<IScheduleRepositoryService>();
+        schedules.AddUpdateSchedule(new ScheduledItem { Name = "Hourly", Enabled = true, Frequency = "0 * * * *", LastRunTime = DateTimeOffset.Now.AddHours(-2) });
+        var queued = 0;
+        var scheduler = new ScheduledJobService(schedules,
+            Fake<IJobInfoFactory>.Create(new() { ["CreateScheduleJobInfo"] = _ => Task.FromResult(new JobInfoConfiguration("c1", "ws1", "Hourly", InvocationMethodEnum.Schedule)) }),
+            Fake<IPendingJobQueue>.Create(new() { ["EnqueueJobInfo"] = _ => queued++ }));
+
+        var cut = ctx.Render<SchedulingView>();
+        await scheduler.CheckSchedules();
+        cut.Find("#RunSchedule").Click();
+        await scheduler.CheckSchedules();
+        await scheduler.CheckSchedules();
+
+        Assert.Equal(2, queued);
     }
 
     [Fact]

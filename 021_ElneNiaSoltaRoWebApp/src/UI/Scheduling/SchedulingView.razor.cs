@@ -366,6 +366,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // The flag must be saved before the timer is forced, otherwise the forced poll
                 // could read the schedule without the flag and skip it.
+                scheduledJobSetting = _scheduleRepositoryService.GetSchedule(scheduledJobSetting.Id);
                 scheduledJobSetting.RunNowFlag = true;
                 _scheduleRepositoryService.AddUpdateSchedule(scheduledJobSetting);
                 // Forces the polling timer to run at once so the schedule just flagged with
