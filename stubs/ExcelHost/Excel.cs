@@ -122,7 +122,7 @@ namespace Microsoft.Office.Interop.Excel
         Areas Areas { get; }
         Worksheet Worksheet { get; }
         object this[object RowIndex, object ColumnIndex] { get; }
-        string Address(object RowAbsolute, object ColumnAbsolute, XlReferenceStyle ReferenceStyle, object External, object RelativeTo);
+        string Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
         object Select();
     }
 
@@ -360,7 +360,10 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (App.RaiseWorkbookBeforeClose(this)) return;
             ((WorkbooksImpl)App.Workbooks).Books.Remove(this);
-            if (App.ActiveBook == this) App.ActiveBook = ((WorkbooksImpl)App.Workbooks).Books.LastOrDefault();
+            // As Excel, the workbook it turns to is activated (WorkbookActivate); none is left active after the last.
+            if (App.ActiveBook != this) return;
+            App.ActiveBook = null;
+            ((WorkbooksImpl)App.Workbooks).Books.LastOrDefault()?.Activate();
         }
 
         IEnumerator IEnumerable.GetEnumerator() => SheetList.GetEnumerator();
@@ -476,7 +479,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Areas.this[int Index] => Index == 1 ? this : throw new ArgumentOutOfRangeException(nameof(Index));
         int Areas.Count => 1;
 
-        public string Address(object RowAbsolute, object ColumnAbsolute, XlReferenceStyle ReferenceStyle, object External, object RelativeTo)
+        public string Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null)
         {
             var rowAbs = !(RowAbsolute is bool rb) || rb;
             var colAbs = !(ColumnAbsolute is bool cb) || cb;

@@ -4,12 +4,14 @@ using System.Reflection;
 using ElneNia.SoltaRo.AddIn.COM;
 using ElneNia.SoltaRo.AddIn.Data.Cache;
 using ElneNia.SoltaRo.AddIn.UI.Internal;
+using ElneNia.SoltaRo.AddIn.UI.Journals;
 using ElneNia.SoltaRo.AddIn.UI.Login;
 using ElneNia.SoltaRo.AddIn.UI.UISettings;
 using ElneNia.SoltaRo.AddIn.XLL;
 using ElneNia.SoltaRo.Client.Services;
 using ElneNia.SoltaRo.Framework.Data.Configuration;
 using ElneNia.SoltaRo.Framework.Data.Journals;
+using ElneNia.Toolkit.Office.Excel.Utils;
 using Microsoft.Office.Interop.Excel;
 
 namespace ElneNia.SoltaRo.AddIn.Tests
@@ -98,6 +100,13 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             return new UserSession(settings);
         }
 
+        /// <summary>The add-in logged on to the server (as after Connect and the logon dialog), its ribbon refreshed.</summary>
+        private static void ConnectAndRefresh(AddinModule addin, LoopbackAppServer server)
+        {
+            typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addin, LogOn(NewSession(server.Port), "secret"));
+            addin.CwRefreshEntryStatusesForActiveSheet();
+        }
+
         [Fact]
         public void AddIn_SavesInBatchApprovesAndPostsFromTheRibbon_AndTheWorksheetFunctionsFollow()
         {
@@ -160,6 +169,61 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void ClosingTheActiveWorkbook_TurnsTheRibbonToTheWorkbookExcelActivates()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                WriteJournalSheet(sheet, addin, "5000");
+                ConnectAndRefresh(addin, server);
+                var book2 = sheet.Application.Workbooks.Add("Book2.xlsx");
+                book2.Worksheets.Add("Notes").Activate();
+                book2.Close();
+
+                addin.SelectRibbonItem(DropDown, 2);
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                Assert.Equal("[Book1.xlsx]Journal!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
+            }
+        }
+
+        [Fact]
+        public void NewEntry_WithNoWorksheetActive_IsRefusedWithAMessage()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                ConnectAndRefresh(addin, server);
+                sheet.Application.Workbooks.Add("Book2.xlsx"); // active, with no worksheet (as a chart sheet is)
+                Assert.Equal(new[] { "You must first connect to SoltaRo!" }, MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.AddEntry")));
+            }
+        }
+
+        [Fact]
+        public void EntryEditor_RefusesDebitsThatCoverFewerLinesThanTheOtherLineSettings()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            MultiValueJournalSetting Lines(string formula) => new MultiValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = formula, SettingLabel = "Account:" };
+            var view = new JournalDefinitionViewClass
+            {
+                CachedController = addin.CwController, SelectedJournalCubeName = Cube, SelectedJournalDefinitionName = "Month End",
+                JournalNumber = new SingleValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = "$B$1" },
+                JournalDescription = new SingleValueJournalSetting { CurrentWorksheet = sheet, SettingFormula = "$B$2" },
+                JournalDebitSelections = Lines("$C$5:$C$6"), JournalCreditSelections = Lines("$D$5:$D$7"),
+                JournalLineMemberSelections = { Lines("$A$5:$A$7") }
+            };
+            var message = Assert.Single(MessageBoxes.Answer(() => Assert.False(view.IsCurrentEntryDefinitionValid())));
+            Assert.EndsWith("\n\n- Number of debit amounts not compatible with one or more other line settings.", message);
+        }
+
+        [Fact]
+        public void RangeInvoke_GivesTheAddressOfTheSelection_AsTheReferencePickerAsksForIt()
+        {
+            var sheet = new ApplicationClass().Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
+            // The picker passes three of Address's five optional arguments, late-bound.
+            Assert.Equal("$B$2:$C$4", RangeUtilities.RangeInvoke<string>(sheet.Range["B2:C4"].Areas[1], "Address", new object[] { true, true, XlReferenceStyle.xlA1 }));
+        }
+
+        [Fact]
         public void JournalWorkflow_SavesApprovesDeletesAndPosts()
         {
             var (sheet, addin, _) = LoadExcel();
@@ -194,6 +258,28 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 // A delete the server refuses (it deletes only saved or approved entries) is reported as failed.
                 server.Entries[Cube]["JE/100"].Descriptor.Status = JournalEntryStatus.Unposted;
                 Assert.Equal("Failed to delete the specified entry: JE/100", Act(JournalEntryStatus.Deleted));
+            }
+        }
+
+        [Fact]
+        public void GoTo_AfterTheEntryEditorWasClosedOnAnotherSheet_SelectsTheEntryOfTheSheetTheRibbonLists()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                var other = ((Workbook)sheet.Parent).Worksheets.Add("Other");
+                WriteJournalSheet(sheet, addin, "5000");
+                WriteJournalSheet(other, addin, "5000");
+                ConnectAndRefresh(addin, server);
+
+                // While the Edit Entry dialog is open the user picks a reference on the other sheet, then closes the dialog there.
+                addin.OnStartEditingJournalsEventHandler(null, null);
+                other.Activate();
+                addin.OnFinishedEditingJournalsEventHandler(null, null);
+
+                addin.SelectRibbonItem(DropDown, 2);
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                Assert.Equal("[Book1.xlsx]Other!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
             }
         }
 
