@@ -45,11 +45,13 @@ public class SchedulingViewTests
     }
 
     /// <summary>
-    /// Run on a list read before the scheduler last ran the schedule starts it once, not a
-    /// second time for the occurrence the scheduler already ran.
+    /// Run on a list read, or Update in an editor opened, before the scheduler last ran the
+    /// schedule starts it once, not a second time for the occurrence the scheduler already ran.
     /// </summary>
-    [Fact]
-    public async Task RunSchedule_FromAListReadBeforeTheSchedulerRan_RunsItOnce()
+    [Theory]
+    [InlineData("#RunSchedule")]
+    [InlineData("button.schedule-update")]
+    public async Task ScheduleSaved_FromAViewReadBeforeTheSchedulerRan_RunsOnce(string button)
     {
         await using var ctx = ViewTestSupport.CreateContext();
         ctx.Services.AddSingleton<IScheduleRepositoryService, ScheduleRepositoryService>();
@@ -64,12 +66,13 @@ public class SchedulingViewTests
             Fake<IPendingJobQueue>.Create(new() { ["EnqueueJobInfo"] = _ => queued++ }));
 
         var cut = ctx.Render<SchedulingView>();
+        cut.Find(".option-link").Click();
         await scheduler.CheckSchedules();
-        cut.Find("#RunSchedule").Click();
+        cut.Find(button).Click();
         await scheduler.CheckSchedules();
         await scheduler.CheckSchedules();
 
-        Assert.Equal(2, queued);
+        Assert.Equal(button == "#RunSchedule" ? 2 : 1, queued);
     }
 
     [Fact]

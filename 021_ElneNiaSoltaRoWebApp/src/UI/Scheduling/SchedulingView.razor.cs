@@ -407,6 +407,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // The editor is closed only after a successful save; on failure it stays open with
                 // the user's changes and the error is shown.
+                if (!string.IsNullOrEmpty(updatedItem.Id))
+                    updatedItem.LastRunTime = _scheduleRepositoryService.GetSchedule(updatedItem.Id).LastRunTime;
                 _scheduleRepositoryService.AddUpdateSchedule(updatedItem);
                 EditSchedule = null;
                 await OnParametersSetAsync();
