@@ -474,7 +474,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
                 if (await _notificationService.ShowConfirm("Confirmation", "Are you sure you want to cancel the release hold on this job?") == false)
                     return;
 
-                var database = _userJobExecutionDatabaseProvider.GetJobExecutionDatabase(parentJob.ExecutionId,
+                using var database = _userJobExecutionDatabaseProvider.GetJobExecutionDatabase(parentJob.ExecutionId,
                     JobDatabaseStorageType.History);
 
 
