@@ -3,7 +3,11 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
@@ -44,5 +48,39 @@ public class MonitorViewTests
 
         Assert.Contains("Board Pack", cut.Markup);
         Assert.DoesNotContain("Daily Flash", cut.Markup);
+    }
+
+    /// <summary>
+    /// Cancel Hold on a held run clears its hold, and the run's details open afterwards.
+    /// </summary>
+    [Fact]
+    public async Task CancelHold_ClearsTheHold_AndTheRunsDetailsOpen()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var errors = new List<Exception>();
+        ctx.Services.AddScoped(_ => Fake<IUserNotifyService>.Create(new() { ["ShowError"] = a => { errors.Add((Exception)a[0]); return null; }, ["ShowConfirm"] = _ => Task.FromResult(true) }));
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(Path.Combine(Path.GetTempPath(), "cw-views-" + Guid.NewGuid().ToString("N")))));
+        ctx.Services.AddSingleton<IGlobalTransientStorageProvider>(transient);
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
+        ctx.Services.AddSingleton<IJobHistoryDatabaseRepositoryService, JobHistoryDatabaseRepositoryService>();
+        ctx.Services.AddSingleton<IJobHistoryRepositoryService, JobHistoryRepositoryService>();
+        ctx.Services.AddSingleton<IUserJobExecutionDatabaseProvider>(p => new UserJobExecutionDatabaseProvider(p.GetRequiredService<IJobHistoryDatabaseRepositoryService>(),
+            Fake<IUserTransientStorageProvider>.Create(new() { ["GetTemporaryFolder"] = _ => transient.GetTemporaryFolder() })));
+        foreach (var type in new[] { typeof(ICustomerEventService), typeof(IUserTransientStorageProvider), typeof(IBaselineService), typeof(IServerLicenseProvider), typeof(IDebugSettingsService), typeof(IJobInfoFactory), typeof(IPendingJobQueue), typeof(Blazored.LocalStorage.ILocalStorageService), typeof(ElneNia.SoltaRo.BusinessLayer.AppServices.Support.ISupportService) })
+            ctx.Services.AddSingleton(type, typeof(Fake<>).MakeGenericType(type).GetMethod("Create")!.Invoke(null, new object[] { null })!);
+        await ctx.Services.GetRequiredService<IJobHistoryDatabaseRepositoryService>().RecordJobFailure("Board Pack", "held", null, InvocationMethodEnum.Schedule, new Exception("no reports"));
+        var storage = ctx.Services.GetRequiredService<IRepositoryStorageService>();
+        var name = storage.GetItemNames("Segments/ws1/Execution").Single(x => x.EndsWith(".json"));
+        var entry = storage.GetItem<SaveJobInfoEntry>($"Segments/ws1/Execution/{name}");
+        entry.HoldForDelivery = true;
+        storage.SetItem($"Segments/ws1/Execution/{name}", entry);
+
+        var cut = ctx.Render<ActivityHistoryView>(p => p.Add(x => x.GridMode, ActivityHistoryView.HistoryGridModeEnum.HoldForDelivery));
+        cut.Find("button[title='Cancel Hold']").Click();
+        cut.Find(".grid-name-link").Click();
+
+        Assert.Empty(errors);
+        Assert.False(ctx.Services.GetRequiredService<IJobHistoryRepositoryService>().GetHistory().Single().HoldForDelivery);
+        Assert.NotNull(cut.FindComponent<ActivityHistoryDetailsContainerView>());
     }
 }
