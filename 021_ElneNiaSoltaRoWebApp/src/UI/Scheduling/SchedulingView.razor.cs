@@ -366,6 +366,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // The flag must be saved before the timer is forced, otherwise the forced poll
                 // could read the schedule without the flag and skip it.
+                scheduledJobSetting = _scheduleRepositoryService.GetSchedule(scheduledJobSetting.Id);
                 scheduledJobSetting.RunNowFlag = true;
                 _scheduleRepositoryService.AddUpdateSchedule(scheduledJobSetting);
                 // Forces the polling timer to run at once so the schedule just flagged with
@@ -406,6 +407,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // The editor is closed only after a successful save; on failure it stays open with
                 // the user's changes and the error is shown.
+                if (!string.IsNullOrEmpty(updatedItem.Id))
+                    updatedItem.LastRunTime = _scheduleRepositoryService.GetSchedule(updatedItem.Id).LastRunTime;
                 _scheduleRepositoryService.AddUpdateSchedule(updatedItem);
                 EditSchedule = null;
                 await OnParametersSetAsync();
