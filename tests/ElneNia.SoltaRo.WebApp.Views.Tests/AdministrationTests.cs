@@ -129,20 +129,21 @@ public class AdministrationTests
         // The app's own PA connection, with the credentials its advanced settings hold.
         var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
         var pa = ctx.Services.GetRequiredService<ISoltaRoDataService>().GetPAConnection();
-        (pa.System, pa.Username, pa.Password) = ("Planning", "admin", "apple");
+        (pa.System, pa.Username, pa.Password, pa.Enabled) = ("Planning", "admin", "apple", false); // disabled, as the wizard adds it
         datasources.AddConnection(pa);
 
         var cut = ctx.Render<PaConnectionView>(p => p.Add(x => x.ConnectionId, pa.Id).Add(x => x.CascadingStateHasChanged, () => Task.CompletedTask));
         IElement Row(string title) => cut.FindAll(".property-list-row").First(x => x.TextContent.Trim().StartsWith(title)).QuerySelector("input")!;
         Row("Address").Change(" http://127.0.0.1/ ");
         Row("Port").Change(tm1.Port.ToString());
+        Row("Enable datasource connection").Change(true);
         cut.Find("button[title='Save Changes']").Click();
         cut.Find("button[title='Test Connection']").Click();
         cut.WaitForAssertion(() => Assert.Equal("Success", Assert.Single(alerts)), TimeSpan.FromSeconds(20));
 
         Assert.Empty(errors);
         var saved = datasources.GetConnectionById<TM1StoredImpersonatingConnection>(pa.Id);
-        Assert.Equal(("127.0.0.1", tm1.Port), (saved.Address, saved.Port));
+        Assert.Equal(("127.0.0.1", tm1.Port, true), (saved.Address, saved.Port, saved.Enabled));
     }
 
     [Fact]

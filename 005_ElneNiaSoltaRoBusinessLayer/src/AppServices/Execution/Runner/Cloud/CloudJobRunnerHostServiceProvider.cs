@@ -12,6 +12,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
 using ElneNia.SoltaRo.BusinessLayer.Execution;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
@@ -141,6 +142,7 @@ public static class CloudJobRunnerHostServiceProvider
         cloudServiceCollection.AddSingleton<IOffice365ServiceFactory, Office365ServiceFactory>();
 
         cloudServiceCollection.AddSingleton<IPluginServiceProviderHostRw, PluginServiceProviderHostRw>();
+        cloudServiceCollection.AddSingleton<ICWHarLoggingFactory>(NullHarLoggingFactory.Instance);
 
         // Register license provider
         cloudServiceCollection.AddSingleton<IServerLicenseProvider, AppServices.License.CloudServerLicenseProvider>(); // USED In CLOUD 
