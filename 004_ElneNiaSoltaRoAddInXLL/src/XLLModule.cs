@@ -555,10 +555,9 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					if (entryStatus != null)
 					{
 						// These flags rely on the server's statuses rising in workflow order: Unsaved,
-						// Saved, Approved, Posted. Each test means "past the previous stage". Deleted,
-						// Unposted and Invalid come after Posted and count as none of these stages (the
-						// server has no reposted status). Reordering or inserting enum members changes every flag.
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
+						// Saved, Approved, Posted. Each test means "past the previous stage", read through
+						// WorkflowStage. Reordering or inserting enum members changes every flag.
+						if (WorkflowStage(entryStatus) > (int)JournalEntryStatus.Unsaved)
 						{
 							return 1;
 						}
@@ -580,7 +579,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Saved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
+						if (WorkflowStage(entryStatus) > (int)JournalEntryStatus.Saved)
 						{
 							return 1;
 						}
@@ -602,7 +601,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Approved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
+						if (WorkflowStage(entryStatus) > (int)JournalEntryStatus.Approved)
 						{
 							return 1;
 						}
@@ -624,7 +623,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					IEntryStatusInterface entryStatus = GetEntryStatusFromCwAddIn(forCube, forId);
 					if (entryStatus != null)
 					{
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Posted && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
+						if (WorkflowStage(entryStatus) > (int)JournalEntryStatus.Posted)
 						{
 							return 1;
 						}
@@ -648,7 +647,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						// This is the same test as CWGetEntryIsSaved, so exists and saved always
 						// agree.
-						if (entryStatus.StatusId > (int)JournalEntryStatus.Unsaved && entryStatus.StatusId <= (int)JournalEntryStatus.Posted)
+						if (WorkflowStage(entryStatus) > (int)JournalEntryStatus.Unsaved)
 						{
 							return 1;
 						}
@@ -657,6 +656,13 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 				}
 			}
 		}
+
+		/// <summary>
+		/// The entry's stage for the flags: Deleted, Unposted and Invalid, which come after Posted, are at
+		/// no stage of the workflow (the server has no reposted status).
+		/// </summary>
+		private static int WorkflowStage(Data.Cache.IEntryStatusInterface entryStatus) =>
+			entryStatus.StatusId <= (int)JournalEntryStatus.Posted ? entryStatus.StatusId : (int)JournalEntryStatus.Unsaved;
 
 		/// <summary>
 		/// Looks the entry up in the companion add-in (ProgID "ElneNia.SoltaRo.Addin") by

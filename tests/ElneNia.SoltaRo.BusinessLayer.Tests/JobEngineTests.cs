@@ -66,8 +66,12 @@ public class JobEngineTests
 
         public Engine()
         {
-            KnownTypesBinder.Initialize(NullLogger.Instance);
-            PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+            // The plugin registry is static and not thread-safe; the test classes that build an engine run in parallel.
+            lock (typeof(PluginFactoryService))
+            {
+                KnownTypesBinder.Initialize(NullLogger.Instance);
+                PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+            }
             var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
             var audit = new NullAuditService();
             var distributors = new DistributorRepositoryService(storage, audit);
