@@ -176,7 +176,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 if (!compatible)
                 {
                     result.UpdateResult = false;
-                    result.UpdateErrorMessage = $"The specified action '{action.Value}' is not compatible with the current status '{status}' of the entry '{existing.Descriptor}'.";
+                    result.UpdateErrorMessage = $"The specified action '{action.Value}' is not compatible with the current status '{status}' of the entry '{existing.Descriptor.EntryNumber}'.";
                     return result;
                 }
                 existing.Descriptor.Status = action.Value == JournalEntryAction.Approve ? JournalEntryStatus.Approved

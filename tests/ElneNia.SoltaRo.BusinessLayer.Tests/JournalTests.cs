@@ -261,6 +261,15 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.True(Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).IsWithinTolerance);
     }
 
+    [Fact]
+    public async Task RefusedAction_NamesTheEntryByItsNumber()
+    {
+        var number = (await SaveNewEntry("Posted", 5)).Descriptor.EntryNumber;
+        await Update(number, JournalEntryAction.Post);
+        var refused = Assert.Single(await _service.UpdateEntries("GL", new JournalEntriesUpdateRequestDto { EntryActions = { [number] = JournalEntryAction.Delete } }));
+        Assert.EndsWith($"of the entry '{number}'.", refused.UpdateErrorMessage);
+    }
+
     /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>
     private class Journals : IRelationalMetadataWrapper
     {

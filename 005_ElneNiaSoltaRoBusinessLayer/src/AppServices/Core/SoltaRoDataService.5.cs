@@ -119,7 +119,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             //check that the action is in sync with the entry status
             if (!CheckActionIsCompatibleWithEntryStatus(updateAction, journalEntry))
             {
-                HandleUpdateEntryError($"The specified action '{updateAction.GetDisplayName()}' is not compatible with the current status '{journalEntry.Descriptor.Status.GetDisplayName()}' of the entry '{journalEntry.Descriptor}'.", responseMessage);
+                HandleUpdateEntryError($"The specified action '{updateAction.GetDisplayName()}' is not compatible with the current status '{journalEntry.Descriptor.Status.GetDisplayName()}' of the entry '{journalEntry.Descriptor.EntryNumber}'.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
@@ -128,7 +128,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             // read, before any later step changes it.
             if (!ValidateUserHasRequiredRolesForUpdateAction(updateAction, journalEntry.Descriptor.LastAuthor, userRoles))
             {
-                HandleUpdateEntryError($"You do not have the required role to {updateAction.GetDisplayName()} the entry '{journalEntry.Descriptor}'.", responseMessage);
+                HandleUpdateEntryError($"You do not have the required role to {updateAction.GetDisplayName()} the entry '{journalEntry.Descriptor.EntryNumber}'.", responseMessage);
                 updateResults.Add(responseMessage);
                 continue;
             }
