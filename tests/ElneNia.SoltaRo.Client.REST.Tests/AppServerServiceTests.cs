@@ -197,6 +197,16 @@ public class AppServerServiceTests : IDisposable
     }
 
     [Fact]
+    public void DebugLogging_WritesTheRequestsToTheClientLog()
+    {
+        var log = Path.Combine(AppContext.BaseDirectory, "Logs", $"SoltaRoClient_{DateTime.Now:yyyyMMdd}.log");
+        if (File.Exists(log)) File.Delete(log);
+        Assert.True(new AppServerService(new ConnectionConfiguration { Address = "127.0.0.1", PortNumber = (uint)Port }, true).PingApiServer());
+        NLog.LogManager.Flush();
+        Assert.Contains("| DEBUG |", File.Exists(log) ? File.ReadAllText(log) : "");
+    }
+
+    [Fact]
     public void ClientSettingsService_Saves_And_Reads_Its_Settings_File()
     {
         var service = new ClientSettingsService();

@@ -39,10 +39,7 @@ namespace ElneNia.SoltaRo.Client.Services
            // Logs are written under the Logs folder of the base directory, using the layout token
            // that the logging utility receives.
            _logger = LogUtils.CreateClientLogger("${baseDir}/Logs/");
-            if (debugLogging)
-                _logger.IsEnabled(LogLevel.Debug);
-            else
-                _logger.IsEnabled(LogLevel.Information);
+            LogUtils.SetLoggerState(debugLogging);
 
             // This constructor always uses a bearer-token connection built from the configuration.
             // Use the other constructor to supply a different IConnection.
