@@ -149,6 +149,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal("Deleted", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
                 Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
                 Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsReposted", Cube, "JE/200"));
+
+                // Saved again from the ribbon, the entry's status follows the server.
+                addin.SelectRibbonItem(DropDown, 2);
+                Assert.Equal(new[] { "Reversal - Journal has been Saved: JE/200" },
+                    MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.SaveEntry")));
+                Assert.Equal("Saved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
             }
         }
 

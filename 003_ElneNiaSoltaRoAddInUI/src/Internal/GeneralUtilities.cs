@@ -1256,6 +1256,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 if (proposedEntryStatus == DataJournals.JournalEntryStatus.Saved) {
                     actionResult = "Journal has been Saved: " + packagedEntry.Descriptor.EntryNumber;
                     SetCachedElementMappingsFromJournalEntry(controller.SoltaRoCache, cubeName, savedEntry);
+                    controller.SoltaRoCache.CachedEntryStatuses.InvalidateEntryStatusCache(cubeName, packagedEntry.Descriptor.EntryNumber);
                     return true;
                 }
 
