@@ -155,6 +155,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal(new[] { "Reversal - Journal has been Saved: JE/200" },
                     MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.SaveEntry")));
                 Assert.Equal("Saved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
+
+                // The macro a workbook's VBA calls: one definition by name, the action in any case.
+                Assert.Equal(new[] { "Reversal - Journal has been Approved: JE/200" }, MessageBoxes.Answer(() => addin.CwExecuteActionForSingleJournal("Reversal", "approve")));
+                Assert.Equal(new[] { "You have specified an invalid journal entry action: \n\nRevise" }, MessageBoxes.Answer(() => addin.CwExecuteActionForSingleJournal("Reversal", "Revise")));
+                addin.CwRefreshEntryStatusesForActiveSheet();
+                Assert.Equal("Approved", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/200"));
             }
         }
 
