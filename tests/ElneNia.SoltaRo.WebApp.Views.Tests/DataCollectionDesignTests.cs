@@ -24,6 +24,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
@@ -74,6 +75,8 @@ public class DataCollectionDesignTests
     public async Task DesignedCampaign_KeepsItsOptionsExportAndTriggers_AfterSaving()
     {
         await using var ctx = CreateContext();
+        var raised = new List<ITriggerStateInfo>();
+        ctx.Services.AddSingleton(Fake<ITriggerRoutingService>.Create(new() { ["Trigger"] = a => { raised.Add((ITriggerStateInfo)a[0]); return null; } }));
         var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
         var id = db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027");
         var project = (DataCollectionProjectModelRw)db.GetJob(id);
@@ -84,7 +87,7 @@ public class DataCollectionDesignTests
 
         var export = project.CreateExportTask("Budget export");
         var cut = ctx.Render<ProjectExportEditorView>(p => p.Add(x => x.CollectionProject, project).Add(x => x.AutomationTask, export));
-        foreach (var kind in new[] { "Schedule Trigger", "Webhook Trigger", "Form Status Change Trigger" })
+        foreach (var kind in new[] { "Schedule Trigger", "Webhook Trigger", "Form Status Change Trigger", "Project Status Change Trigger" })
             cut.FindAll("li.k-menu-item").First(x => x.TextContent.Trim() == kind).Click();
 
         // Each trigger's pencil opens its editor as a dialog.
@@ -96,10 +99,8 @@ public class DataCollectionDesignTests
         dialogs.Find(".schedule-range input").Change("2027-01-15T09:00");
         dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Close").Click();
 
-        var projectStatus = new ProjectStatusTriggerSaveModel();
-        ctx.Render<ProjectStatusTriggerEditorView>(p => p.Add(x => x.TriggerModel, projectStatus).Add(x => x.CollectionProject, project))
-            .FindAll("label").First(x => x.TextContent.Contains("Started")).QuerySelector("input")!.Change(true);
-        export.Triggers.Add(new ProjectStatusTrigger(projectStatus));
+        cut.FindAll("i.fa-pencil")[3].ParentElement!.Click();
+        dialogs.WaitForElements("label").First(x => x.TextContent.Contains("Project is Started")).QuerySelector("input")!.Change(true);
 
         db.SaveJob(project);
         var saved = (DataCollectionProjectModelRw)db.GetJob(id);
@@ -117,7 +118,8 @@ public class DataCollectionDesignTests
         Assert.Equal(FormStatusChangeTypeEnum.Submitted, Assert.Single(Assert.IsType<FormStatusTrigger>(triggers[2]).StatusChangeTypes));
         Assert.Equal(ProjectStatusTypeEnum.ProjectStarted, Assert.Single(Assert.IsType<ProjectStatusTrigger>(triggers[3]).StatusChangeTypes));
         // It fires when the dashboard starts the project.
-        Assert.NotNull(triggers[3].CheckTrigger(id, new ProjectStatusTriggerStateInfo(ProjectStatusTypeEnum.Started, id, "owner"), null, NullLogger.Instance));
+        ctx.Services.GetRequiredService<IDataCollectionService>().SetProjectStatus(id, ProjectStatusTypeEnum.Started, "owner");
+        Assert.NotNull(saved.AutomationTasks.Single(x => x.Name == "Budget export").CheckTriggers(id, Assert.Single(raised), null, NullLogger.Instance));
     }
 
     [Fact]

@@ -180,6 +180,13 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
                             }
                             ));
                             __builder5.CloseComponent();
+                            __builder5.OpenComponent<global::Telerik.Blazor.Components.DropDownButtonItem>(122);
+                            __builder5.AddComponentParameter(123, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddProjectStatusTrigger));
+                            __builder5.AddAttribute(124, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
+                                __builder6.AddContent(125, "Project Status Change Trigger");
+                            }
+                            ));
+                            __builder5.CloseComponent();
                         }
                         ));
                         __builder4.CloseComponent();
@@ -492,6 +499,15 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
         }
     }
 
+    void AddProjectStatusTrigger() {
+        try {
+            AutomationTask.Triggers.Add(new ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger.ProjectStatusTrigger(new ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger.ProjectStatusTriggerSaveModel()));
+            StateHasChanged();
+        } catch (Exception e) {
+            _notificationService.ShowError(e);
+        }
+    }
+
     /// <summary>
     /// A dialog is chosen by the trigger's concrete type. A type not listed opens nothing but still
     /// re-renders.
@@ -520,6 +536,15 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
             } else if(triggerModel is ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger.WebHookTrigger webHookTrigger) {
                 await _dialogService.Show<TriggerViews.WebHookTriggerEditorView>("Edit WebHook Trigger", new DialogParameters() {
                     { "CollectionProject", CollectionProject }, { "TriggerModel", webHookTrigger }
+                }, new DialogOptions() {
+                    MaxWidth = MaxWidth.Large,
+                    Position = DialogPosition.Center,
+                    CloseOnEscapeKey = true
+                }).Result;
+            } else if(triggerModel is ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger.ProjectStatusTrigger projectStatusTrigger) {
+                // The editor takes the save model, which shares the trigger's status list.
+                await _dialogService.Show<TriggerViews.ProjectStatusTriggerEditorView>("Edit Project Status Trigger", new DialogParameters() {
+                    { "CollectionProject", CollectionProject }, { "TriggerModel", projectStatusTrigger.ToSaveModel() }
                 }, new DialogOptions() {
                     MaxWidth = MaxWidth.Large,
                     Position = DialogPosition.Center,
