@@ -63,6 +63,10 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.GlobalVariables;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.WebView.Model;
+using ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput.Model;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -226,6 +230,61 @@ public class DataCollectionRunTests
         var cells = new Aspose.Cells.Workbook(target).Worksheets[0].Cells;
         var row = Enumerable.Range(0, cells.MaxDataColumn + 1).ToDictionary(c => cells[0, c].StringValue, c => cells[1, c].StringValue);
         Assert.Equal(("North", "15", "Budget"), (row["Fields.Region"], row["Data.NewValue"], row["Form.Name"]));
+    }
+
+    [Fact]
+    public async Task UpdateForms_TheRunsWorkbook_BecomesTheProjectsForm()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton<IDistributorRepositoryService>(new DistributorRepositoryService(services.Storage, new NullAuditService()));
+        var file = new MemoryStream();
+        new Aspose.Cells.Workbook().Save(file, Aspose.Cells.SaveFormat.Xlsx);
+
+        // As the job runner distributes a data collection run: to the project's own destination.
+        var host = new PluginServiceProviderHostRw(ctx.Services, NullLogger.Instance);
+        using var distributor = host.CreateDistributor(services.Project.DistributionJob.DestinationTypes.Single(), services.Project.DistributionJob.DistributorMetadata);
+        await distributor.Distribute(null, null, null, [new SendFile { OutputFileName = "Sales East.xlsx", SourceStream = file }], NullLogger.Instance, CancellationToken.None);
+
+        Assert.Equal("Sales East", Assert.Single(services.Repository.GetInputForms("p1")).FormNameWithoutExtension);
+    }
+
+    [Fact]
+    public async Task Contributor_FillsTheFormsInputCell_AndSubmitsIt()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "c1" }));
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
+        var form = services.Repository.GetInputForms("p1").Single();
+        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", [], "owner");
+
+        // The form as ContributionView opens it for its contributor once the licence allows.
+        using var streams = new ElneNia.Utils.Service.StreamFactory();
+        var book = new XlBook(ElneNia.SoltaRo.Plugin.Common.Utils.AsposeUtils.LoadFromStream(
+            services.Repository.GetInputFormFileStream("p1", form.Id, form.GetDataFrameItems().SystemFrame.InputFileId, streams)));
+        book.OnRecalculate += () => services.Service.RecordContributorFormChanges("p1", form.Id, "c1", book.GetCellModifications(), book.GetCellComments());
+        var cut = ctx.Render<BookView>(p => p.Add(x => x.Book, book).Add(x => x.EditingPermitted, true).Add(x => x.UserType, OwnerTypeEnum.Contributor));
+        cut.FindAll(".dc-input-cell").Single().Click();
+        cut.Find(".dc-edit-cell input").Change("15");
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        form = services.Repository.GetInputForm("p1", form.Id);
+        var sidebar = ctx.Render<BookSidebar>(p => p.Add(x => x.Book, book).Add(x => x.InputForm, form).Add(x => x.ProjectId, "p1").Add(x => x.FormId, form.Id)
+            .Add(x => x.UserType, OwnerTypeEnum.Contributor).Add(x => x.ViewOptions, new ContributionViewOptions()).Add(x => x.DataFrameItems, form.GetDataFrameItems()));
+        sidebar.FindAll("button").First(b => b.TextContent == "Submit").Click();
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+
+        Assert.True(services.Repository.GetInputForm("p1", form.Id).IsSubmitted);
+        Assert.Equal(15m, services.Service.GetDataModelData("p1", "Sales", true).Rows.Cast<System.Data.DataRow>().Single()["Data.NewValue"]);
     }
 
     [Fact]

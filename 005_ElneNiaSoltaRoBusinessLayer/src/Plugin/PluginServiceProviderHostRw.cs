@@ -103,6 +103,14 @@ namespace ElneNia.SoltaRo.BusinessLayer.Plugin
 
         public IDistributor CreateDistributor(string distributorId, PropertyStorage? propertyStorage = null)
         {
+            // A data collection run's destination: its workbook becomes the project's input form.
+            if (distributorId == AppServices.DataCollection.Distributor.DataCollectionDistributor.DistributorID)
+            {
+                var dataCollectionDistributor = new AppServices.DataCollection.Distributor.DataCollectionDistributor(_serviceProvider.GetRequiredService<AppServices.DataCollection.IDataCollectionService>());
+                if (propertyStorage != null)
+                    dataCollectionDistributor.SetJobStepInfo(propertyStorage.GetStorageBag(distributorId));
+                return dataCollectionDistributor;
+            }
             var distributorService = _serviceProvider.GetRequiredService<IDistributorRepositoryService>();
             var distributorSettings = distributorService.GetDistributorSettings(distributorId);
             return CreateDistributor(distributorSettings, propertyStorage);
