@@ -218,17 +218,24 @@ public class JournalEditTests : IAsyncLifetime
             cut.FindAll("tr.journal-line select")[line * 3 + i].Change(members[i]);
     }
 
-    private async Task<string> PostedEntry()
+    private async Task<string> SavedEntry(string number = null)
     {
         var service = _ctx.Services.GetRequiredService<ISoltaRoDataService>();
         var entry = await service.GetNewEntry("GL", [new() { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }]);
+        entry.Descriptor.EntryNumber = number ?? entry.Descriptor.EntryNumber;
         entry.Descriptor.Description = "Accrual";
         entry.Lines =
         [
             new() { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, DebitAmount = 40 },
             new() { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales" }, CreditAmount = 40 }
         ];
-        var number = (await service.SaveEntry("GL", entry)).Descriptor.EntryNumber;
+        return (await service.SaveEntry("GL", entry)).Descriptor.EntryNumber;
+    }
+
+    private async Task<string> PostedEntry()
+    {
+        var service = _ctx.Services.GetRequiredService<ISoltaRoDataService>();
+        var number = await SavedEntry();
         await service.UpdateEntries("GL", new() { SessionElements = new() { ["Period"] = "Jan" }, EntryActions = new() { [number] = JournalEntryAction.Post } });
         return number;
     }
@@ -320,6 +327,24 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => Assert.Contains("25", cut.Find("tr.journal-total-line").TextContent));
         Do(() => cut.FindAll("button.journal-delete-line")[1].Click());
         Do(() => Assert.DoesNotContain("25", cut.Find("tr.journal-total-line").TextContent));
+    }
+
+    [Fact]
+    public async Task JournalEditor_SavesAnOpenedEntryUnderItsOwnNumber()
+    {
+        // A number typed in Save As, or uploaded from the add-in, need not hold the prefix's "/".
+        await SavedEntry("ACC-1");
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => cut.Find("#journal_input_description").Change("Accrual reviewed"));
+        Do(() => cut.Find("#journal_button_save").Click());
+        Do(() => Assert.Contains("Accrual reviewed", Assert.Single(_entries).Value));
+        Assert.Equal("ACC-1", _entries.Keys.Single());
     }
 
     [Fact]

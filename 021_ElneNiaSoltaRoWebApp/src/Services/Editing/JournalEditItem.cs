@@ -50,13 +50,12 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
         }
 
         /// <summary>
-        /// The entry with the editor's number, description, group, header selections and lines;
-        /// blank lines and the total line are left out.
+        /// The entry, under its own number, with the editor's description, group, header selections
+        /// and lines; blank lines and the total line are left out.
         /// </summary>
         public JournalEntryDto ToEntry()
         {
             var entry = JsonConvert.DeserializeObject<JournalEntryDto>(JsonConvert.SerializeObject(Entry));
-            entry.Descriptor.EntryNumber = Editor.EntryNumber;
             entry.Descriptor.Description = Editor.Description ?? "";
             entry.Descriptor.Group = Editor.SelectedGroup ?? "";
             foreach (var sessionElement in Editor.JournalSessionElements)
