@@ -238,6 +238,17 @@ public class JournalServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task NewEntryNumbers_SpanTheirSuffixFormat()
+    {
+        // A "0000" suffix holds 10,000 numbers; drawn from 0-40 only, new entries of a period soon
+        // took the number of a stored entry, whose save then overwrote it.
+        var suffixes = new List<int>();
+        for (var i = 0; i < 20; i++)
+            suffixes.Add(int.Parse((await _service.GetNewEntry("GL", _session)).Descriptor.EntryNumber.Split('/')[1]));
+        Assert.Contains(suffixes, suffix => suffix > 40);
+    }
+
+    [Fact]
     public async Task IntercoBalances_PairBothSides_AndTheirEliminationEntryBalancesAtTheEliminationCompany()
     {
         var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));

@@ -252,10 +252,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             // Doubled braces escape to literal braces, so a counter format of "000" yields the
             // composite format string "{0:000}".
             var suffixString = $"{{0:{jeSuffix.SuffixCounterFormat}}}";
-            // The upper bound is ten times the format's character count, plus one to make it
-            // inclusive; for a format of "0000" (length 4) the draw is 0 to 40, which is then
-            // padded to "0000" through "0040".
-            string result = string.Format(suffixString, rand.Next(10 * jeSuffix.SuffixCounterFormat.Length + 1));
+            // The draw spans the numbers the format's digits hold: for "0000", "0000" through "9999".
+            string result = string.Format(suffixString, rand.Next((int)Math.Pow(10, jeSuffix.SuffixCounterFormat.Length)));
             return result;
         }
 
