@@ -106,7 +106,7 @@ public class JournalServiceTests : IAsyncLifetime
       "cells": [
         { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
         { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
-        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": -90 }
+        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": 90 }
       ]
     }
     """;
@@ -193,9 +193,11 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.True(result.UpdateResult, result.UpdateErrorMessage);
     }
 
-    private async Task<double> Cash()
+    private Task<double> Cash() => Cell("C1", "None", "Cash");
+
+    private async Task<double> Cell(string company, string partner, string account)
     {
-        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, ReferenceId = "cash" };
+        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = company, ["Partner"] = partner, ["Account"] = account }, ReferenceId = "cash" };
         return Assert.Single(await _service.GetCubeValues("GL", [cell])).NumericValue;
     }
 
@@ -242,7 +244,8 @@ public class JournalServiceTests : IAsyncLifetime
     {
         var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
         Assert.Equal(("C1", "C2", "Elim"), (balance.Company.Name, balance.PartnerCompany.Name, balance.EliminationCompany.Name));
-        Assert.Equal((100, -90), (balance.Amount, balance.CorrespondingAmount));
+        // ICPay is a credit account: its credit balance of 90 stands as 90, as posting keeps it.
+        Assert.Equal((100, 90), (balance.Amount, balance.CorrespondingAmount));
         Assert.Equal(-10, balance.OffsetAmount);
         Assert.True(balance.IsValid && balance.IsWithinTolerance && balance.CheckAgree);
 
@@ -251,6 +254,10 @@ public class JournalServiceTests : IAsyncLifetime
         var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
         Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
+
+        // Posted, the entry takes both balances out of the group.
+        await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);
+        Assert.Equal((0d, 0d), (await Cell("Group", "C2", "ICRec"), await Cell("Group", "C1", "ICPay")));
     }
 
     [Fact]

@@ -96,8 +96,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 if (eliminationCompany != null)
                     transaction.EliminationCompany = new IntercoMemberDto { DimensionName = companyDimName, Name = eliminationCompany.Name, DisplayName = eliminationCompany.DisplayName, IsLeaf = true, IsValid = true };
 
-                // Balances that agree sum to zero; the rest goes to the offset account.
-                var difference = transaction.Amount + transaction.CorrespondingAmount;
+                // Balances that agree sum to zero, read debit-positive; the rest goes to the offset account.
+                var difference = DebitBalance(transaction.IntercompanyAccount, transaction.Amount) + DebitBalance(transaction.CorrespondingAccount, transaction.CorrespondingAmount);
                 transaction.OffsetAmount = -difference;
                 var percentage = transaction.Amount == 0 ? 1 : Math.Abs(difference / transaction.Amount);
                 transaction.IsWithinTolerance = tolerance.ToleranceType switch

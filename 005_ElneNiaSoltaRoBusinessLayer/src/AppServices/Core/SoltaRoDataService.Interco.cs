@@ -142,10 +142,10 @@ public partial class SoltaRoDataService
                 entry.Descriptor.Description = $"Elimination {transaction.Company?.Name} / {transaction.PartnerCompany?.Name}";
                 entry.Lines = new List<JournalEntryLineDto>
                 {
-                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, transaction.Amount),
-                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.Company?.Name, transaction.CorrespondingAccount?.Name, transaction.CorrespondingAmount)
+                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, DebitBalance(transaction.IntercompanyAccount, transaction.Amount)),
+                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.Company?.Name, transaction.CorrespondingAccount?.Name, DebitBalance(transaction.CorrespondingAccount, transaction.CorrespondingAmount))
                 };
-                var difference = transaction.Amount + transaction.CorrespondingAmount;
+                var difference = -transaction.OffsetAmount;
                 if (difference != 0 && transaction.OffsetAccount != null)
                 {
                     entry.Lines.Add(GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.OffsetAccount.Name, -difference));
@@ -163,7 +163,13 @@ public partial class SoltaRoDataService
     }
 
     /// <summary>
-    /// A line that reverses the balance: a positive balance is credited, a negative one debited.
+    /// The cube value as a debit-positive balance: a credit account holds its credit balance as a
+    /// positive value, as posting adds credits to it.
+    /// </summary>
+    private static double DebitBalance(IntercoAccountMemberDto account, double value) => account?.IsCreditAccount == true ? -value : value;
+
+    /// <summary>
+    /// A line that reverses the debit-positive balance: a debit balance is credited, a credit one debited.
     /// </summary>
     private static JournalEntryLineDto GetEliminationLine(IntercoSpecialDimensionSettingsDto dimensions, string company, string partnerCompany, string account, double balance)
     {
