@@ -80,7 +80,7 @@ public class JournalTests
 
 /// <summary>
 /// The journals service as the web app calls it, against the TM1 stand-in holding a journal cube
-/// (GL: Period by session, Company, Partner and Account by line). The journals database is
+/// (GL: Period by session, Company, Partner, Account and Unit by line). The journals database is
 /// SQL Server, which can't be had here: entries are kept by an in-memory wrapper.
 /// </summary>
 public class JournalServiceTests : IAsyncLifetime
@@ -100,13 +100,14 @@ public class JournalServiceTests : IAsyncLifetime
           "attributes": [ { "name": "AccountType" }, { "name": "IsIC" }, { "name": "CheckAgree" }, { "name": "Corresponding" }, { "name": "OutOfBalance" } ],
           "attributeValues": { "Cash": { "AccountType": "1" }, "Sales": { "AccountType": "-1" }, "ICPay": { "AccountType": "-1" }, "Diff": { "AccountType": "1" },
                                "ICRec": { "AccountType": "1", "IsIC": "Y", "CheckAgree": "Y", "Corresponding": "ICPay", "OutOfBalance": "Diff" } },
-          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] }
+          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] },
+        { "name": "Unit", "elements": [ { "name": "U1" } ], "subsets": [ { "name": "JE", "elements": [ "U1" ] } ] }
       ],
-      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account" ] } ],
+      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account", "Unit" ] } ],
       "cells": [
-        { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
-        { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
-        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": 90 }
+        { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash", "U1" ], "value": 500 },
+        { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec", "U1" ], "value": 100 },
+        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay", "U1" ], "value": 90 }
       ]
     }
     """;
@@ -136,7 +137,7 @@ public class JournalServiceTests : IAsyncLifetime
         var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }] };
         var order = 0;
         foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
-                     ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line) })
+                     ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line), ("Unit", DimensionJournalEntryType.Line) })
         {
             var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
             dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
@@ -177,8 +178,8 @@ public class JournalServiceTests : IAsyncLifetime
         entry.Descriptor.Description = description;
         entry.Lines =
         [
-            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, DebitAmount = amount },
-            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales" }, CreditAmount = amount }
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash", ["Unit"] = "U1" }, DebitAmount = amount },
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales", ["Unit"] = "U1" }, CreditAmount = amount }
         ];
         return await _service.SaveEntry("GL", entry);
     }
@@ -197,7 +198,7 @@ public class JournalServiceTests : IAsyncLifetime
 
     private async Task<double> Cell(string company, string partner, string account)
     {
-        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = company, ["Partner"] = partner, ["Account"] = account }, ReferenceId = "cash" };
+        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = company, ["Partner"] = partner, ["Account"] = account, ["Unit"] = "U1" }, ReferenceId = "cash" };
         return Assert.Single(await _service.GetCubeValues("GL", [cell])).NumericValue;
     }
 
@@ -253,7 +254,7 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.True(created.CreateResult, created.CreateErrorMessage);
         var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
-        Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
+        Assert.All(lines, l => Assert.Equal(("Elim", "U1"), (l.LineSelections["Company"], l.LineSelections["Unit"])));
 
         // Posted, the entry takes both balances out of the group.
         await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);

@@ -150,6 +150,14 @@ public partial class SoltaRoDataService
                 {
                     entry.Lines.Add(GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.OffsetAccount.Name, -difference));
                 }
+                // The balance's other members are posted to: a line dimension's on every line, a header dimension's in the header.
+                foreach (var member in transaction.OtherDimensionPostMembers ?? [])
+                {
+                    if (transaction.LineDimensionNames?.Contains(member.Key, _comparer) == true)
+                        entry.Lines.ForEach(line => line.LineSelections[member.Key] = member.Value.Name);
+                    else if (transaction.HeaderDimensionNames?.Contains(member.Key, _comparer) == true)
+                        entry.HeaderSelections[member.Key] = member.Value.Name;
+                }
                 var saved = await SaveEntry(cubeName, entry);
                 results.Add(new IntercoJournalCreateMessageDto { CreateResult = true, CreatedEntryDescriptor = saved.Descriptor });
             }
