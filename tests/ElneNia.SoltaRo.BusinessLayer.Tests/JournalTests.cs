@@ -1,4 +1,7 @@
 using System.Data;
+using Aspose.Cells;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer;
 using ElneNia.SoltaRo.Framework.Data.Journals;
@@ -75,6 +78,19 @@ public class JournalTests
             new() { FilterType = JournalEntryFilterType.EntryNumberList, FilterParameter1 = "JE/1" }
         }, null, null, 100);
         Assert.Throws<InvalidJournalFilterException>(() => bad.WhereClauseItems);
+    }
+
+    [Fact]
+    public void ByNumberReport_ExportHoldsTheEntrysHeader_LinesWithTheirNotes_AndTotals()
+    {
+        var entry = new JournalEntryDto { HeaderDimensionNames = ["Period"], LineDimensionNames = ["Account"] };
+        (entry.Descriptor.EntryNumber, entry.HeaderSelections["Period"]) = ("JE1", "Jan");
+        entry.Lines.Add(new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Cash" }, DebitAmount = 40, Comment = "accrual" });
+        entry.Lines.Add(new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Sales" }, CreditAmount = 40 });
+
+        var cells = Assert.Single(new Workbook(new JournalExportService().JournalExportToFile([entry], new JournalExportOptions { Format = JournalExportFormat.Excel })).Worksheets).Cells;
+        Assert.Equal(("Jan", "Notes", "Cash", "accrual"), (cells["B9"].StringValue, cells["G11"].StringValue, cells["B12"].StringValue, cells["G12"].StringValue));
+        Assert.Equal((40d, 40d, 0d), (Convert.ToDouble(cells["D14"].Value), Convert.ToDouble(cells["E14"].Value), Convert.ToDouble(cells["F14"].Value)));
     }
 }
 

@@ -438,6 +438,7 @@ public partial class JournalExportService : IJournalExportService
                 worksheet.Cells[currentRow + internalOffset, column + 1].Value = journalLine.DebitAmount;
                 worksheet.Cells[currentRow + internalOffset, column + 2].Value = journalLine.CreditAmount;
                 worksheet.Cells[currentRow + internalOffset, column + 3].Value = journalLine.PostAdjAmount;
+                worksheet.Cells[currentRow + internalOffset, column + 4].Value = journalLine.Comment;
                 // Pre- and post-adjusted amounts are not totalled; the totals row holds debit,
                 // credit and their difference.
                 totalDebit += journalLine.DebitAmount;
