@@ -1,4 +1,7 @@
 using System.Data;
+using Aspose.Cells;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Exceptions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer;
 using ElneNia.SoltaRo.Framework.Data.Journals;
@@ -76,11 +79,24 @@ public class JournalTests
         }, null, null, 100);
         Assert.Throws<InvalidJournalFilterException>(() => bad.WhereClauseItems);
     }
+
+    [Fact]
+    public void ByNumberReport_ExportHoldsTheEntrysHeader_LinesWithTheirNotes_AndTotals()
+    {
+        var entry = new JournalEntryDto { HeaderDimensionNames = ["Period"], LineDimensionNames = ["Account"] };
+        (entry.Descriptor.EntryNumber, entry.HeaderSelections["Period"]) = ("JE1", "Jan");
+        entry.Lines.Add(new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Cash" }, DebitAmount = 40, Comment = "accrual" });
+        entry.Lines.Add(new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Sales" }, CreditAmount = 40 });
+
+        var cells = Assert.Single(new Workbook(new JournalExportService().JournalExportToFile([entry], new JournalExportOptions { Format = JournalExportFormat.Excel })).Worksheets).Cells;
+        Assert.Equal(("Jan", "Notes", "Cash", "accrual"), (cells["B9"].StringValue, cells["G11"].StringValue, cells["B12"].StringValue, cells["G12"].StringValue));
+        Assert.Equal((40d, 40d, 0d), (Convert.ToDouble(cells["D14"].Value), Convert.ToDouble(cells["E14"].Value), Convert.ToDouble(cells["F14"].Value)));
+    }
 }
 
 /// <summary>
 /// The journals service as the web app calls it, against the TM1 stand-in holding a journal cube
-/// (GL: Period by session, Company, Partner and Account by line). The journals database is
+/// (GL: Period by session, Company, Partner, Account and Unit by line). The journals database is
 /// SQL Server, which can't be had here: entries are kept by an in-memory wrapper.
 /// </summary>
 public class JournalServiceTests : IAsyncLifetime
@@ -100,13 +116,14 @@ public class JournalServiceTests : IAsyncLifetime
           "attributes": [ { "name": "AccountType" }, { "name": "IsIC" }, { "name": "CheckAgree" }, { "name": "Corresponding" }, { "name": "OutOfBalance" } ],
           "attributeValues": { "Cash": { "AccountType": "1" }, "Sales": { "AccountType": "-1" }, "ICPay": { "AccountType": "-1" }, "Diff": { "AccountType": "1" },
                                "ICRec": { "AccountType": "1", "IsIC": "Y", "CheckAgree": "Y", "Corresponding": "ICPay", "OutOfBalance": "Diff" } },
-          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] }
+          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] },
+        { "name": "Unit", "elements": [ { "name": "U1" } ], "subsets": [ { "name": "JE", "elements": [ "U1" ] } ] }
       ],
-      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account" ] } ],
+      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account", "Unit" ] } ],
       "cells": [
-        { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
-        { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
-        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": -90 }
+        { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash", "U1" ], "value": 500 },
+        { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec", "U1" ], "value": 100 },
+        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay", "U1" ], "value": 90 }
       ]
     }
     """;
@@ -136,7 +153,7 @@ public class JournalServiceTests : IAsyncLifetime
         var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }] };
         var order = 0;
         foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
-                     ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line) })
+                     ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line), ("Unit", DimensionJournalEntryType.Line) })
         {
             var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
             dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
@@ -177,8 +194,8 @@ public class JournalServiceTests : IAsyncLifetime
         entry.Descriptor.Description = description;
         entry.Lines =
         [
-            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, DebitAmount = amount },
-            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales" }, CreditAmount = amount }
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash", ["Unit"] = "U1" }, DebitAmount = amount },
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales", ["Unit"] = "U1" }, CreditAmount = amount }
         ];
         return await _service.SaveEntry("GL", entry);
     }
@@ -193,9 +210,11 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.True(result.UpdateResult, result.UpdateErrorMessage);
     }
 
-    private async Task<double> Cash()
+    private Task<double> Cash() => Cell("C1", "None", "Cash");
+
+    private async Task<double> Cell(string company, string partner, string account)
     {
-        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash" }, ReferenceId = "cash" };
+        var cell = new SoltaRoCubeCellQueryDto { MemberNames = new() { ["Period"] = "Jan", ["Company"] = company, ["Partner"] = partner, ["Account"] = account, ["Unit"] = "U1" }, ReferenceId = "cash" };
         return Assert.Single(await _service.GetCubeValues("GL", [cell])).NumericValue;
     }
 
@@ -253,7 +272,8 @@ public class JournalServiceTests : IAsyncLifetime
     {
         var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
         Assert.Equal(("C1", "C2", "Elim"), (balance.Company.Name, balance.PartnerCompany.Name, balance.EliminationCompany.Name));
-        Assert.Equal((100, -90), (balance.Amount, balance.CorrespondingAmount));
+        // ICPay is a credit account: its credit balance of 90 stands as 90, as posting keeps it.
+        Assert.Equal((100, 90), (balance.Amount, balance.CorrespondingAmount));
         Assert.Equal(-10, balance.OffsetAmount);
         Assert.True(balance.IsValid && balance.IsWithinTolerance && balance.CheckAgree);
 
@@ -261,7 +281,11 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.True(created.CreateResult, created.CreateErrorMessage);
         var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
-        Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
+        Assert.All(lines, l => Assert.Equal(("Elim", "U1"), (l.LineSelections["Company"], l.LineSelections["Unit"])));
+
+        // Posted, the entry takes both balances out of the group.
+        await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);
+        Assert.Equal((0d, 0d), (await Cell("Group", "C2", "ICRec"), await Cell("Group", "C1", "ICPay")));
     }
 
     [Fact]

@@ -142,13 +142,21 @@ public partial class SoltaRoDataService
                 entry.Descriptor.Description = $"Elimination {transaction.Company?.Name} / {transaction.PartnerCompany?.Name}";
                 entry.Lines = new List<JournalEntryLineDto>
                 {
-                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, transaction.Amount),
-                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.Company?.Name, transaction.CorrespondingAccount?.Name, transaction.CorrespondingAmount)
+                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, DebitBalance(transaction.IntercompanyAccount, transaction.Amount)),
+                    GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.Company?.Name, transaction.CorrespondingAccount?.Name, DebitBalance(transaction.CorrespondingAccount, transaction.CorrespondingAmount))
                 };
-                var difference = transaction.Amount + transaction.CorrespondingAmount;
+                var difference = -transaction.OffsetAmount;
                 if (difference != 0 && transaction.OffsetAccount != null)
                 {
                     entry.Lines.Add(GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.OffsetAccount.Name, -difference));
+                }
+                // The balance's other members are posted to: a line dimension's on every line, a header dimension's in the header.
+                foreach (var member in transaction.OtherDimensionPostMembers ?? [])
+                {
+                    if (transaction.LineDimensionNames?.Contains(member.Key, _comparer) == true)
+                        entry.Lines.ForEach(line => line.LineSelections[member.Key] = member.Value.Name);
+                    else if (transaction.HeaderDimensionNames?.Contains(member.Key, _comparer) == true)
+                        entry.HeaderSelections[member.Key] = member.Value.Name;
                 }
                 var saved = await SaveEntry(cubeName, entry);
                 results.Add(new IntercoJournalCreateMessageDto { CreateResult = true, CreatedEntryDescriptor = saved.Descriptor });
@@ -163,7 +171,13 @@ public partial class SoltaRoDataService
     }
 
     /// <summary>
-    /// A line that reverses the balance: a positive balance is credited, a negative one debited.
+    /// The cube value as a debit-positive balance: a credit account holds its credit balance as a
+    /// positive value, as posting adds credits to it.
+    /// </summary>
+    private static double DebitBalance(IntercoAccountMemberDto account, double value) => account?.IsCreditAccount == true ? -value : value;
+
+    /// <summary>
+    /// A line that reverses the debit-positive balance: a debit balance is credited, a credit one debited.
     /// </summary>
     private static JournalEntryLineDto GetEliminationLine(IntercoSpecialDimensionSettingsDto dimensions, string company, string partnerCompany, string account, double balance)
     {
