@@ -658,11 +658,11 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 		}
 
 		/// <summary>
-		/// The entry's stage for the flags: Deleted, Unposted and Invalid, which come after Posted, are at
-		/// no stage of the workflow (the server has no reposted status).
+		/// The entry's stage for the flags: Unposted is the reposted stage, after Posted, as the add-in
+		/// shows it; Deleted and Invalid are at no stage of the workflow.
 		/// </summary>
 		private static int WorkflowStage(Data.Cache.IEntryStatusInterface entryStatus) =>
-			entryStatus.StatusId <= (int)JournalEntryStatus.Posted ? entryStatus.StatusId : (int)JournalEntryStatus.Unsaved;
+			entryStatus.StatusId <= (int)JournalEntryStatus.Posted || entryStatus.StatusId == (int)JournalEntryStatus.Unposted ? entryStatus.StatusId : (int)JournalEntryStatus.Unsaved;
 
 		/// <summary>
 		/// Looks the entry up in the companion add-in (ProgID "ElneNia.SoltaRo.Addin") by

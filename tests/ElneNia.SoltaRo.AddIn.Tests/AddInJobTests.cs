@@ -143,6 +143,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal(0, xll.CallFunction(cell, "CWGetEntryIsApproved", Cube, "JE/200"));
                 Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryExists", Cube, "JE/200"));
 
+                // An unposted entry is shown as reposted, and its flag says so.
+                server.Entries[Cube]["JE/100"].Descriptor.Status = JournalEntryStatus.Unposted;
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
+                Assert.Equal("Reposted", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/100"));
+                Assert.Equal(1, xll.CallFunction(cell, "CWGetEntryIsReposted", Cube, "JE/100"));
+
                 // A deleted entry (the server keeps it, marked Deleted) no longer exists and is at no stage of the workflow.
                 server.Entries[Cube]["JE/200"].Descriptor.Status = JournalEntryStatus.Deleted;
                 addin.ClickRibbonControl("SoltaRo.Connect.Btn.Refresh");
