@@ -180,10 +180,13 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
                             }
                             ));
                             __builder5.CloseComponent();
-                            __builder5.OpenComponent<global::Telerik.Blazor.Components.DropDownButtonItem>(122);
-                            __builder5.AddComponentParameter(123, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddProjectStatusTrigger));
-                            __builder5.AddAttribute(124, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
-                                __builder6.AddContent(125, "Project Status Change Trigger");
+                            __builder5.AddMarkupContent(122, "\r\n                            ");
+                            __builder5.OpenComponent<global::Telerik.Blazor.Components.DropDownButtonItem>(123);
+                            __builder5.AddComponentParameter(124, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+                                                                      AddProjectStatusTrigger
+                            )));
+                            __builder5.AddAttribute(125, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
+                                __builder6.AddContent(126, "Project Status Change Trigger");
                             }
                             ));
                             __builder5.CloseComponent();
