@@ -266,8 +266,10 @@ public class JournalServiceTests : IAsyncLifetime
         Assert.Equal(-10, balance.OffsetAmount);
         Assert.True(balance.IsValid && balance.IsWithinTolerance && balance.CheckAgree);
 
+        _tolerance.PostToGroup = "Elims";
         var created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
         Assert.True(created.CreateResult, created.CreateErrorMessage);
+        Assert.Equal("Elims", created.CreatedEntryDescriptor.Group);
         var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
         Assert.All(lines, l => Assert.Equal(("Elim", "U1"), (l.LineSelections["Company"], l.LineSelections["Unit"])));

@@ -133,6 +133,7 @@ public partial class SoltaRoDataService
     {
         var dimensions = await GetIntercompanySpecialDimensionSettings(cubeName);
         var transactions = await GetIntercompanyTransactions(cubeName, intercoHierarchyTopMemberName, sessionElements);
+        var postToGroup = (await GetIntercoEnabledCube(cubeName)).GetMetadata<CubeICElimsMetadata>().PostToGroup;
         var results = new List<IntercoJournalCreateMessageDto>(transactions.Count);
         foreach (var transaction in transactions.Where(transaction => transaction.IsValid))
         {
@@ -140,6 +141,7 @@ public partial class SoltaRoDataService
             {
                 var entry = await GetNewEntry(cubeName, sessionElements);
                 entry.Descriptor.Description = $"Elimination {transaction.Company?.Name} / {transaction.PartnerCompany?.Name}";
+                entry.Descriptor.Group = postToGroup ?? entry.Descriptor.Group;
                 entry.Lines = new List<JournalEntryLineDto>
                 {
                     GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, DebitBalance(transaction.IntercompanyAccount, transaction.Amount)),
