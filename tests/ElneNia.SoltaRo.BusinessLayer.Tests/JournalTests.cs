@@ -257,6 +257,17 @@ public class JournalServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task NewEntryNumbers_SpanTheirSuffixFormat()
+    {
+        // A "0000" suffix holds 10,000 numbers; drawn from 0-40 only, new entries of a period soon
+        // took the number of a stored entry, whose save then overwrote it.
+        var suffixes = new List<int>();
+        for (var i = 0; i < 20; i++)
+            suffixes.Add(int.Parse((await _service.GetNewEntry("GL", _session)).Descriptor.EntryNumber.Split('/')[1]));
+        Assert.Contains(suffixes, suffix => suffix > 40);
+    }
+
+    [Fact]
     public async Task IntercoBalances_PairBothSides_AndTheirEliminationEntryBalancesAtTheEliminationCompany()
     {
         var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
@@ -285,6 +296,15 @@ public class JournalServiceTests : IAsyncLifetime
         // 0.2 shows as 20.00 %; the balances of 100 and -90 differ by 10 %.
         (_tolerance.Type, _tolerance.Tolerance1) = (ICElimsToleranceType.Percentage, 0.2);
         Assert.True(Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).IsWithinTolerance);
+    }
+
+    [Fact]
+    public async Task RefusedAction_NamesTheEntryByItsNumber()
+    {
+        var number = (await SaveNewEntry("Posted", 5)).Descriptor.EntryNumber;
+        await Update(number, JournalEntryAction.Post);
+        var refused = Assert.Single(await _service.UpdateEntries("GL", new JournalEntriesUpdateRequestDto { EntryActions = { [number] = JournalEntryAction.Delete } }));
+        Assert.EndsWith($"of the entry '{number}'.", refused.UpdateErrorMessage);
     }
 
     /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>
