@@ -64,7 +64,7 @@ public class JournalEditTests : IAsyncLifetime
       "cells": [
         { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
         { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
-        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": -90 }
+        { "cube": "GL", "tuple": [ "Jan", "C2", "C1", "ICPay" ], "value": 90 }
       ]
     }
     """;
