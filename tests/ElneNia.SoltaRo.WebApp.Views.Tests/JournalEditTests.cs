@@ -58,9 +58,10 @@ public class JournalEditTests : IAsyncLifetime
           "attributes": [ { "name": "AccountType" }, { "name": "IsIC" }, { "name": "CheckAgree" }, { "name": "Corresponding" }, { "name": "OutOfBalance" } ],
           "attributeValues": { "Cash": { "AccountType": "1" }, "Sales": { "AccountType": "-1" }, "ICPay": { "AccountType": "-1" }, "Diff": { "AccountType": "1" },
                                "ICRec": { "AccountType": "1", "IsIC": "Y", "CheckAgree": "Y", "Corresponding": "ICPay", "OutOfBalance": "Diff" } },
-          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] }
+          "subsets": [ { "name": "JE", "elements": [ "Cash", "Sales", "ICRec", "ICPay", "Diff" ] } ] },
+        { "name": "Version", "elements": [ { "name": "Actual" } ], "subsets": [ { "name": "JE", "elements": [ "Actual" ] } ] }
       ],
-      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account" ] } ],
+      "cubes": [ { "name": "GL", "dimensions": [ "Period", "Company", "Partner", "Account" ] }, { "name": "Plan", "dimensions": [ "Version", "Account" ] } ],
       "cells": [
         { "cube": "GL", "tuple": [ "Jan", "C1", "None", "Cash" ], "value": 500 },
         { "cube": "GL", "tuple": [ "Jan", "C1", "C2", "ICRec" ], "value": 100 },
@@ -113,6 +114,11 @@ public class JournalEditTests : IAsyncLifetime
         {
             JECanSave = true, JECanApproveOwn = true, JECanPostOwn = true, JECanUnpostOwn = true, JECanDelete = true
         } } });
+        // A second journal cube, with a session dimension of its own.
+        var plan = new SaveCubeModel { Id = "plan", Name = "Plan", IsEnabled = true, JESuffixes = cube.JESuffixes };
+        plan.Dimensions.Add(new SaveDimensionModel { Id = "Version", Name = "Version", JEType = DimensionJournalEntryType.Session });
+        plan.Dimensions.Add(new SaveDimensionModel { Id = "PlanAccount", Name = "Account", JEType = DimensionJournalEntryType.Line, CubeOrder = 1 });
+        plan.Metadata.SetMetadata(new AccountDimensionMetadata { DimensionName = "Account", AccountTypeAttribute = "AccountType" });
 
         _ctx = ViewTestSupport.CreateContext();
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
@@ -122,7 +128,7 @@ public class JournalEditTests : IAsyncLifetime
             ["HasConnections"] = _ => true,
             ["GetConnections"] = _ => new List<TM1StoredImpersonatingConnection> { connection }
         }));
-        services.AddSingleton(Fake<IDatabaseRepositoryService>.Create(new() { ["GetCubes"] = _ => new List<ISaveProjectModel> { cube } }));
+        services.AddSingleton(Fake<IDatabaseRepositoryService>.Create(new() { ["GetCubes"] = _ => new List<ISaveProjectModel> { cube, plan } }));
         services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create(new()
         {
             ["GetPermissionSets"] = _ => new List<PermissionSet> { new() { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" } },
@@ -345,6 +351,35 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => cut.Find("#journal_button_save").Click());
         Do(() => Assert.Contains("Accrual reviewed", Assert.Single(_entries).Value));
         Assert.Equal("ACC-1", _entries.Keys.Single());
+    }
+
+    [Fact]
+    public async Task JournalEditor_KeepsToItsEntrysCube_WhenAnotherCubeIsChosen()
+    {
+        var number = await SavedEntry();
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => cut.Find("#journals_select_cube").Change("plan"));
+        Do(() => Assert.Equal("Actual", cut.Find("select.journals-session").GetAttribute("value")));
+
+        // Reloaded, saved twice and saved as, the entry stays in its cube and its period.
+        Do(() => cut.Find("#journal_button_reload:not([disabled])").Click());
+        Do(() => Assert.Contains($"{number} (Saved)", cut.Find(".journal-description-title").TextContent));
+        foreach (var description in new[] { "Accrual 1", "Accrual 2" })
+        {
+            Do(() => cut.Find("#journal_input_description").Change(description));
+            Do(() => cut.Find("#journal_button_save").Click());
+            Do(() => Assert.Contains(description, _entries[number]));
+        }
+        Do(() => cut.Find("#journal_button_saveas").Click());
+        Do(() => Assert.Equal(2, _entries.Count));
+        Assert.All(_entries.Values, json => Assert.Equal("Jan", JsonConvert.DeserializeObject<JournalEntryDto>(json).HeaderSelections["Period"]));
+        Assert.Empty(_notices);
     }
 
     [Fact]

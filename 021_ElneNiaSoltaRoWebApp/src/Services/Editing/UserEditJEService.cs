@@ -89,7 +89,9 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             var appRoles = await _soltaRoDataService.GetCubeAppRoles(cubeName);
             if (appRoles != null) roles.FromUserAppRoles(appRoles);
             GeneralUtilities.SplitEntryNumberPrefixAndSuffix(entry.Descriptor.EntryNumber, out var prefix, out _);
-            return new JournalEntryEditViewModel(cube, entry, prefix, _sessionElements, _soltaRoDataService.GetActiveUserId(), roles);
+            // The entry's session is its own cube's, as its header holds it, whichever cube is chosen now.
+            var session = cube.SessionDimensions.Select(d => new SessionElement { DimensionName = d.Name, HierarchyName = d.Name, ElementName = entry.HeaderSelections.GetValueOrDefault(d.Name) }).ToList();
+            return new JournalEntryEditViewModel(cube, entry, prefix, session, _soltaRoDataService.GetActiveUserId(), roles);
         }
 
         private async Task<JournalEditItem> AddEditItem(string cubeName, JournalEntryDto entry)
@@ -150,7 +152,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             _logger.LogCall(this, new Dictionary<string, string> { { "id", journalEditItem.Id } });
 
             var number = await _notificationService.ShowPrompt("Save As", "Entry Number:",
-                (await _soltaRoDataService.GetNewEntry(journalEditItem.CubeName, _sessionElements)).Descriptor.EntryNumber);
+                (await _soltaRoDataService.GetNewEntry(journalEditItem.CubeName, journalEditItem.Editor.JournalSessionElements)).Descriptor.EntryNumber);
             if (string.IsNullOrEmpty(number)) return;
 
             // The copy is a new entry: the editor then follows it, and the original stays as stored.
@@ -171,7 +173,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
 
             // Unsaved changes are dropped without a prompt.
             CloseJournalInternal(journalEditItem);
-            return await OpenJournal(journalEditItem.Id);
+            return await AddEditItem(journalEditItem.CubeName, await _soltaRoDataService.GetEntry(journalEditItem.CubeName, journalEditItem.Id));
         }
 
         public async Task Delete(string name, string id)
