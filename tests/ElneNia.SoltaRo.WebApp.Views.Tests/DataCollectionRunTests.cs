@@ -344,6 +344,33 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task AppStart_ReleasesTheFormLocksOfTheLastRun()
+    {
+        // A form left open (locked) when the app stopped.
+        var install = WebAppStartTests.NewInstall(out var port);
+        var lockFile = Path.Combine(install, "Repository", "Segments", "ws1", "Contribution", "Projects", "p1", "Locks", "f1.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(lockFile)!);
+        File.WriteAllText(lockFile, "{\"Id\": \"f1\"}");
+
+        using var app = WebAppStartTests.StartApp(install);
+        try
+        {
+            using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            for (var i = 0; i < 60 && !app.HasExited; i++)
+            {
+                try { await client.GetStringAsync($"http://127.0.0.1:{port}/"); break; }
+                catch (System.Net.Http.HttpRequestException) { await Task.Delay(1000); }
+            }
+        }
+        finally
+        {
+            app.Kill(true);
+        }
+
+        Assert.False(File.Exists(lockFile));
+    }
+
+    [Fact]
     public void TriggerRouting_ReadsTheRunningProjects_FromTheAppsWorkspaceServices()
     {
         // The on-prem web app's own services, built as its start builds them, with one workspace.

@@ -376,6 +376,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
 
             var workspaceServiceScopeProvider = serviceProvider.GetRequiredService<IWorkspaceServiceScopeProvider>();
             var serviceProviders = workspaceServiceScopeProvider.GetWorkspaceServiceProviders();
+            // No form is open at start: the data collection form locks of the last run are released.
+            serviceProviders.ForEach(x => x.GetRequiredService<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService>().Cleanup());
 
             if (serviceProviders.Count == 1)
             {
