@@ -344,13 +344,17 @@ public class DataCollectionRunTests
     }
 
     [Fact]
-    public async Task AppStart_ReleasesTheFormLocksOfTheLastRun()
+    public async Task AppStart_ReleasesTheFormLocksOfTheLastRun_AndTakesOnTheOldContactList()
     {
         // A form left open (locked) when the app stopped.
         var install = WebAppStartTests.NewInstall(out var port);
         var lockFile = Path.Combine(install, "Repository", "Segments", "ws1", "Contribution", "Projects", "p1", "Locks", "f1.json");
         Directory.CreateDirectory(Path.GetDirectoryName(lockFile)!);
         File.WriteAllText(lockFile, "{\"Id\": \"f1\"}");
+        // And the address book as older versions kept it, in one list.
+        var database = Path.Combine(install, "Repository", "Segments", "ws1", "Database");
+        Directory.CreateDirectory(database);
+        File.WriteAllText(Path.Combine(database, "contacts.json"), "[{\"Id\": \"c1\", \"Name\": \"Ann\"}]");
 
         using var app = WebAppStartTests.StartApp(install);
         try
@@ -368,6 +372,7 @@ public class DataCollectionRunTests
         }
 
         Assert.False(File.Exists(lockFile));
+        Assert.Contains("Ann", File.ReadAllText(Path.Combine(database, "Contacts", "c1.json")));
     }
 
     [Fact]
