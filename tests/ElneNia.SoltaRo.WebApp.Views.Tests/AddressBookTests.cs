@@ -55,7 +55,7 @@ public class AddressBookTests
         await using var ctx = ViewTestSupport.CreateContext();
         var contacts = AddAddressBook(ctx, out _);
         var ann = contacts.GetContact(contacts.Create("Ann"));
-        ann.SetTags(["VIP"]);
+        ann.SetTags(["VIP", "Board"]);
         contacts.SaveContact(ann);
         var exporter = ctx.JSInterop.SetupModule("./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js");
         exporter.SetupVoid("save", _ => true);
@@ -68,7 +68,7 @@ public class AddressBookTests
 
         var back = Assert.Single(contacts.GetContacts());
         Assert.Equal("Ann", back.Name);
-        Assert.Equal(["VIP"], back.GetTags());
+        Assert.Equal(["VIP", "Board"], back.GetTags());
         cut.WaitForAssertion(() => Assert.Contains("Ann", cut.Find(".recipients-tree").TextContent));
     }
 

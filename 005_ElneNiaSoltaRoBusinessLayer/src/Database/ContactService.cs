@@ -148,8 +148,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 var colVals = new List<string?>();
                 colVals.Add(contact.Id);
                 colVals.Add(contact.Name);
-                // Tags are joined with ", "; import splits on ',' alone, so the leading space
-                // stays on every tag after the first.
+                // Tags are joined with ", "; import splits on ',' and trims each tag.
                 colVals.Add(contact.GetTags().ToDelimitedList(", "));
                 // Values must be added in exactly the same loop order as the headers above, or
                 // they land under the wrong column.
@@ -250,11 +249,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                     // be cleared through import.
                     if (val != null)
                     {
-                        contact.SetTags(val.Split(',')
+                        contact.SetTags(val.Split(',', StringSplitOptions.TrimEntries)
                             .Where(x =>
                             {
-                                // Empty entries from ",," or a trailing comma are dropped; entries
-                                // that are only spaces are kept.
+                                // Empty entries from ",," or a trailing comma are dropped.
                                 return !string.IsNullOrEmpty(x);
                             })
                             .ToList());
