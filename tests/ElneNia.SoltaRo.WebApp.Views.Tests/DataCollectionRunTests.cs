@@ -344,7 +344,7 @@ public class DataCollectionRunTests
     }
 
     [Fact]
-    public async Task AppStart_ReleasesTheFormLocksOfTheLastRun_AndTakesOnTheOldContactList()
+    public async Task AppStart_ReleasesTheFormLocksOfTheLastRun_AndTakesOnTheOldContactAndVariableLists()
     {
         // A form left open (locked) when the app stopped.
         var install = WebAppStartTests.NewInstall(out var port);
@@ -355,6 +355,9 @@ public class DataCollectionRunTests
         var database = Path.Combine(install, "Repository", "Segments", "ws1", "Database");
         Directory.CreateDirectory(database);
         File.WriteAllText(Path.Combine(database, "contacts.json"), "[{\"Id\": \"c1\", \"Name\": \"Ann\"}]");
+        var variables = Path.Combine(install, "Repository", "Segments", "ws1", "GlobalVariables");
+        Directory.CreateDirectory(variables);
+        File.WriteAllText(Path.Combine(variables, "global_variables.json"), "[{\"Name\": \"Region\", \"Value\": \"EMEA\"}]");
 
         using var app = WebAppStartTests.StartApp(install);
         try
@@ -373,6 +376,7 @@ public class DataCollectionRunTests
 
         Assert.False(File.Exists(lockFile));
         Assert.Contains("Ann", File.ReadAllText(Path.Combine(database, "Contacts", "c1.json")));
+        Assert.Contains("EMEA", File.ReadAllText(Assert.Single(Directory.GetFiles(variables), f => !f.EndsWith("global_variables.json"))));
     }
 
     [Fact]

@@ -378,8 +378,9 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             var serviceProviders = workspaceServiceScopeProvider.GetWorkspaceServiceProviders();
             // No form is open at start: the data collection form locks of the last run are released.
             serviceProviders.ForEach(x => x.GetRequiredService<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService>().Cleanup());
-            // Contacts kept in one list by older versions are split into the address book's items.
+            // Contacts and global variables kept in one list by older versions are split into items.
             serviceProviders.ForEach(x => x.GetRequiredService<IContactRepositoryService>().UpgradeStorage());
+            serviceProviders.ForEach(x => x.GetRequiredService<IGlobalVariableRepositoryService>().UpgradeStorage());
 
             if (serviceProviders.Count == 1)
             {
