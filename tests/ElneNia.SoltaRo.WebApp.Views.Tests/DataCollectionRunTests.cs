@@ -288,6 +288,49 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task Approver_RejectsTheSubmittedForm_WithAComment_AndTheHistoryShowsIt()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "a1" }));
+        new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService())
+            .SetContact(new SaveContactModel { Id = "a1", Name = "Bob", DataCollectionContact = { IsApprover = true, Email = "a1@example.com" } });
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
+        var form = services.Repository.GetInputForms("p1").Single();
+        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+
+        // The approver's form as ContributionView opens it once the licence allows.
+        form = services.Repository.GetInputForm("p1", form.Id);
+        using var streams = new ElneNia.Utils.Service.StreamFactory();
+        var book = new XlBook(ElneNia.SoltaRo.Plugin.Common.Utils.AsposeUtils.LoadFromStream(
+            services.Repository.GetInputFormFileStream("p1", form.Id, form.GetDataFrameItems().SystemFrame.InputFileId, streams)));
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var sidebar = ctx.Render<BookSidebar>(p => p.Add(x => x.Book, book).Add(x => x.InputForm, form).Add(x => x.ProjectId, "p1").Add(x => x.FormId, form.Id)
+            .Add(x => x.UserType, OwnerTypeEnum.Approver).Add(x => x.ViewOptions, new ContributionViewOptions()).Add(x => x.DataFrameItems, form.GetDataFrameItems()));
+        sidebar.Find(".submit-message textarea").Change("Please fix B2");
+        sidebar.FindAll("button").First(b => b.TextContent == "Reject").Click();
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+
+        form = services.Repository.GetInputForm("p1", form.Id);
+        Assert.True(form.IsRejected);
+        Assert.True(form.BelongsToContributor);
+        sidebar.Render(p => p.Add(x => x.InputForm, form).Add(x => x.DataFrameItems, form.GetDataFrameItems()));
+        var rejected = sidebar.FindAll(".frame-entry-approver").Single();
+        Assert.Contains("Rejected", rejected.TextContent);
+        Assert.Contains("Please fix B2", rejected.TextContent);
+        Assert.Contains("Bob", rejected.TextContent);
+    }
+
+    [Fact]
     public async Task Dashboard_CustomMessage_IsQueuedForTheChosenAudience_AndNotWithoutOne()
     {
         await using var ctx = ViewTestSupport.CreateContext();
