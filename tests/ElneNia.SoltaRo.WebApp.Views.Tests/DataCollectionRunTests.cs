@@ -331,6 +331,36 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task FormView_ReleasesItsLockOnce_AndNotTheApproversLockTakenSince()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var services = AddDataCollection(ctx);
+        var licenses = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(services.Storage), new LicenseStorageServiceFactoryWithRepository(services.Storage));
+        ctx.Services.AddSingleton<IContributionAuthenticationService>(new ContributionAuthenticationService(
+            Fake<IWorkspaceServiceScopeProvider>.Create(new() { ["GetWorkspaceServiceProviders"] = _ => new List<IServiceProvider>() }), null, licenses));
+        ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "c1" }));
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        var form = new InputForm("Sales.xlsx", "c1") { ApproverIds = { "a1", "a2" } };
+        form.RecordSystemRefresh("f1", new());
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Repository.SetInputForm("p1", form, true);
+        var options = new ContributionViewOptions();
+        var cut = ctx.Render<ContributionView>(p => p.Add(x => x.ProjectId, "p1").Add(x => x.FormId, form.Id).Add(x => x.UserType, OwnerTypeEnum.Contributor)
+            .Add(x => x.ViewMode, ContributionViewModeEnum.AllowEditing).Add(x => x.ViewOptions, options).Add(x => x.CloseFormView, () => { }));
+
+        // The lock the contributor's load takes once the licence allows; then they submit and the view reloads.
+        typeof(ContributionView).GetField("_inputFormLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(cut.Instance, services.Service.LockForm("p1", form.Id, "c1"));
+        services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        cut.Render(p => p.Add(x => x.ViewOptions, options));
+
+        // The approver opens the form; the contributor's view reloads again: the approver's lock stays.
+        Assert.NotNull(services.Service.LockForm("p1", form.Id, "a1"));
+        cut.Render(p => p.Add(x => x.ViewOptions, options));
+        Assert.Null(services.Service.LockForm("p1", form.Id, "a2"));
+    }
+
+    [Fact]
     public async Task Dashboard_CustomMessage_IsQueuedForTheChosenAudience_AndNotWithoutOne()
     {
         await using var ctx = ViewTestSupport.CreateContext();

@@ -307,6 +307,7 @@ public class ContributionView : ComponentBase, IDisposable
             // that reloading the same form (for example after OnFormChanged) does not keep a stale
             // lock while a new one is requested below.
             _inputFormLock?.SafeDispose();
+            _inputFormLock = null;
             EditingPermitted = false;
             IsLockedForEditing = false;
             LoadError = null;
