@@ -234,6 +234,43 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void EntryEditor_SavesANewDefinitionInTheSheet_AsThePackagingReadsIt()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            var cube = JournalCube();
+            cube.CubeDimensions.Add(new DimensionDefinition { Name = "Source", Type = DimensionType.Text });
+            addin.CwController.SoltaRoCache.PutCubeDefinitionCache(cube);
+            sheet.Range["B3"].Value = "Adj";
+            // The editor as New Entry opens it: the cube's dimensions, then the references the user picks.
+            var view = new JournalDefinitionViewClass { CachedController = addin.CwController, CurrentWorksheet = sheet, SelectedJournalCubeName = Cube, SelectedJournalDefinitionName = "Accrual" };
+            view.UpdateFormWithCubeSelection();
+            foreach (var (setting, formula) in new[] { (view.JournalNumber, "$B$1"), (view.JournalDescription, "$B$2"), (view.JournalGroup, null), (view.JournalSessionAndHeaderMemberSelections[0], "$B$3") })
+            {
+                setting.CurrentWorksheet = sheet;
+                setting.SettingFormula = formula;
+            }
+            foreach (var (setting, formula) in new[] { (view.JournalDebitSelections, "$C$5:$C$7"), (view.JournalCreditSelections, "$D$5:$D$7"), (view.JournalCommentSelections, ""), (view.JournalLineMemberSelections[0], "$A$5:$A$7"), (view.JournalLineMemberSelections[1], "$B$5") })
+            {
+                setting.CurrentWorksheet = sheet;
+                setting.SettingFormula = formula;
+            }
+            Assert.True(view.IsCurrentEntryDefinitionValid());
+            addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, view.BuildEntryDefinitionFromCurrent(), true);
+
+            var entry = GeneralUtilities.PackageJournal(addin.CwController, "Accrual", out var cubeName);
+            Assert.Equal((Cube, "JE/100", "Adj"), (cubeName, entry.Descriptor.EntryNumber, entry.HeaderSelections["Source"]));
+            Assert.Equal(new[] { "4000", "5000" }, entry.Lines.Select(line => line.LineSelections["Account"]));
+
+            // Opened again by Edit Entry, the editor shows the stored references.
+            var sheetView = addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").GetSheetEntryView("Journal");
+            var edit = new JournalDefinitionViewClass { CachedController = addin.CwController, CurrentWorksheet = sheet, AvailableJournalCubes = new List<string> { Cube }, AvailableJournalDefinitions = sheetView.GetEntryDefinitionList(), SelectedJournalDefinitionName = "Accrual" };
+            var shown = MessageBoxes.Answer(() => edit.UpdateFormWithJournalSelection());
+            Assert.Empty(shown);
+            Assert.Equal(("$B$1", "$B$3", "$A$5:$A$7", "$B$5", "$C$5:$C$7", ""), (edit.JournalNumber.SettingFormula, edit.JournalSessionAndHeaderMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[1].SettingFormula, edit.JournalDebitSelections.SettingFormula, edit.JournalCommentSelections.SettingFormula));
+        }
+
+        [Fact]
         public void RangeInvoke_GivesTheAddressOfTheSelection_AsTheReferencePickerAsksForIt()
         {
             var sheet = new ApplicationClass().Workbooks.Add("Book1.xlsx").Worksheets.Add("Journal");
