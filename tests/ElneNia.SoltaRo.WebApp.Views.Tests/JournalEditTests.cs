@@ -354,6 +354,26 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task JournalsTab_AnOpenEntryApprovedFromTheListReopensApproved()
+    {
+        var number = await SavedEntry();
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Contains($"{number} (Saved)", cut.Find(".journal-description-title").TextContent));
+        Do(() => cut.Find("table.journal-descriptors input[type=checkbox]").Change(true));
+        Do(() => cut.Find("#journals_button_approve:not([disabled])").Click());
+        Do(() => Assert.Contains("Approved", cut.Find("table.journal-descriptors").TextContent));
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Contains($"{number} (Approved)", cut.Find(".journal-description-title").TextContent));
+        Assert.True(cut.Find("#journal_input_description").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task JournalEditor_KeepsToItsEntrysCube_WhenAnotherCubeIsChosen()
     {
         var number = await SavedEntry();

@@ -148,10 +148,9 @@ public partial class JournalsSummaryView : IDisposable
 
         await Run(async () =>
         {
-            // An open editor of a deleted entry is closed with it.
-            if (action == JournalEntryAction.Delete)
-                foreach (var number in numbers)
-                    await _userEditJEService.CloseJournal(number);
+            // An open editor of a changed entry is closed with it, so that it reopens with its new status.
+            foreach (var number in numbers)
+                await _userEditJEService.CloseJournal(number);
 
             var results = await _soltaRoDataService.UpdateEntries(SelectedCube.Name, new JournalEntriesUpdateRequestDto
             {
