@@ -347,6 +347,7 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Equal("Entry ACC-1 (Saved)", cut.Find(".journal-description-title").TextContent));
         Do(() => cut.Find("#journal_input_description").Change("Accrual reviewed"));
         Do(() => cut.Find("#journal_button_save").Click());
         Do(() => Assert.Contains("Accrual reviewed", Assert.Single(_entries).Value));
