@@ -347,10 +347,31 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Equal("Entry ACC-1 (Saved)", cut.Find(".journal-description-title").TextContent));
         Do(() => cut.Find("#journal_input_description").Change("Accrual reviewed"));
         Do(() => cut.Find("#journal_button_save").Click());
         Do(() => Assert.Contains("Accrual reviewed", Assert.Single(_entries).Value));
         Assert.Equal("ACC-1", _entries.Keys.Single());
+    }
+
+    [Fact]
+    public async Task JournalsTab_AnOpenEntryApprovedFromTheListReopensApproved()
+    {
+        var number = await SavedEntry();
+        var cut = _ctx.Render<JournalsSummaryView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
+        Do(() => cut.Find("#journals_select_cube").Change("gl"));
+        Do(() => cut.Find("select.journals-session").Change("Jan"));
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Contains($"{number} (Saved)", cut.Find(".journal-description-title").TextContent));
+        Do(() => cut.Find("table.journal-descriptors input[type=checkbox]").Change(true));
+        Do(() => cut.Find("#journals_button_approve:not([disabled])").Click());
+        Do(() => Assert.Contains("Approved", cut.Find("table.journal-descriptors").TextContent));
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Contains($"{number} (Approved)", cut.Find(".journal-description-title").TextContent));
+        Assert.True(cut.Find("#journal_input_description").HasAttribute("disabled"));
     }
 
     [Fact]
