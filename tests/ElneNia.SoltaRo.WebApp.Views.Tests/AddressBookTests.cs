@@ -12,6 +12,7 @@ using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Database.SaveModel;
 using ElneNia.SoltaRo.Plugin.Adaptive.Plugin;
+using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata.Model.AccessRules;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
@@ -97,6 +98,36 @@ public class AddressBookTests
 
         var rule = Assert.Single(contacts.GetContact(ann.Id).GetMetadata<ContactAdaptiveMetadata>().AccessRules);
         Assert.Equal("Levels", rule.Dimension);
+    }
+
+    [Fact]
+    public async Task AttributeAccessRule_OpenedAndConfirmed_KeepsItsAttributeValue()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var contacts = AddAddressBook(ctx, out var datasources);
+        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
+        File.WriteAllText(model, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")).Replace("<attributes seqNo=\"1\" />",
+            "<attributes seqNo=\"1\"><attribute id=\"70\" name=\"Zone\" type=\"dimension\" dimension-id=\"50\"><attributeValue id=\"71\" name=\"Coast\" /></attribute></attributes>"));
+        await using var server = await AdaptiveStandIn.StartAsync(model);
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
+        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
+        datasources.AddConnection(connection);
+        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        var zone = (await adaptive.GetAdaptiveMetadata()).GetDimension("Zone").InternalId;
+        var ann = contacts.GetContact(contacts.Create("Ann"));
+        ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Region", AccessType = AccessTypeEnum.Attribute, AttributeDimension = zone, AttributeElement = 71 }];
+        contacts.SaveContact(ann);
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find("button:has(.fa-pencil)").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Zone", dialogs.Markup), TimeSpan.FromSeconds(10));
+        dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
+
+        var rule = Assert.Single(contacts.GetContact(ann.Id).GetMetadata<ContactAdaptiveMetadata>().AccessRules);
+        Assert.Equal((zone, 71L), (rule.AttributeDimension, rule.AttributeElement));
     }
 
     /// <summary>The services the address book view injects, around the app's own contact store.</summary>

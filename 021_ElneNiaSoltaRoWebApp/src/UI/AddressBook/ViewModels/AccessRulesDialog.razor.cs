@@ -310,6 +310,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
                         if (save.AccessType == AccessRules.AccessTypeEnum.Attribute && ad.InternalId == save.AttributeDimension && g.Id == save.AttributeElement)
                         {
                             item.IsSelected = true;
+                            (_selectedAttributeDimension, _selectedAttribute) = (ad, g);
                         }
                         el.Children.Add(item);
                     }
