@@ -1,3 +1,31 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Plugin.Native.Distribution.TestMode;
+using ElneNia.SoltaRo.Plugin.Native.Plugin;
+using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
@@ -215,6 +243,67 @@ public class DataCollectionTests
         book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { Tuple = north.Tuple, ModifiedValue = "15" } } });
         var change = Assert.Single(book.GetCellModifications());
         Assert.Equal(("'Sheet1'!B2", "10", "15"), (change.CellName, change.OriginalValue, change.ModifiedValue));
+    }
+
+    [Fact]
+    public async Task ProjectRun_AsRunProjectsDialogCreatesIt_GivesEachContactAFormThatKeepsItsInputCells()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), new NullCustomerEventService());
+        repository.SetProject(new Project { Id = "p1" });
+        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), new NullCustomerEventService()),
+            new AuthenticationRepositoryService(storage), new QueueRecorder(), new NullCustomerEventService(), null);
+        var services = new ServiceCollection().AddSingleton<IWorkspaceLocator>(workspace).AddSingleton<IRepositoryStorageService>(storage)
+            .AddSingleton<IAuditService>(new NullAuditService()).AddSingleton<IDataCollectionService>(service).BuildServiceProvider();
+        lock (typeof(PluginFactoryService))
+        {
+            KnownTypesBinder.Initialize(NullLogger.Instance);
+            PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+        }
+        var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
+        var reports = new SourceReportRepositoryService(workspace, storage, new NullAuditService());
+        var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = TempFolder.Create() };
+        reports.SetSourceReportProviderSettings(network);
+        var book = new Aspose.Cells.Workbook();
+        book.Worksheets[0].Name = "Sales";
+        book.Worksheets[0].Cells["B2"].PutValue(10);
+        book.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        book.Save(Path.Combine(network.NetworkRootPath, "Sales.xlsx"));
+        var report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
+        var project = new DataCollectionProjectModelRw(new SaveDataCollectionModelRw { Id = "p1" }, new());
+        RuntimeJobV5 Form(string region, string contactId)
+        {
+            // What CreateRuntimeJobs makes of the project's distribution job per burst contact, without isDataCollection.
+            var job = new RuntimeJobV5(region, [new() { Name = "Region", Values = [region], Displays = [region] }], new())
+            {
+                Name = "Sales", OutputFileName = "Sales {region}", OutputFileType = JobStepOutputFileType.Excel, JobMetadata = new SerializableMetadataModel(),
+                Variables = [new VariableCodeParameter { Parameter = "Region", ReplacementKey = "{region}" }], CollateParameterNames = [],
+                DestinationTypes = project.DistributionJob.DestinationTypes, SaveContactModel = new SaveContactModel { Id = contactId }
+            };
+            job.SetDistributorMetadata(project.DistributionJob.DistributorMetadata.GetSaveModel());
+            var sheet = new RuntimeWorksheetV5([new RuntimeReportParameterV5 { Name = "Region", WorksheetLocation = "A2", Value = region, Display = region }], 0)
+                { SourceSheetName = "Sales", Included = true, WorksheetMetadata = new SerializableMetadataModel() };
+            job.Reports.Add(new RuntimeReportV5("Sales", [sheet]) { Name = "Sales", ReportFile = report });
+            return job;
+        }
+        var stripped = Form("South", "c2");
+        // What isDataCollection would force on every form.
+        stripped.JobMetadata.GetMetadata<JobExcelMetadata>().ExcelRemoveFormulas = RemoveFormulasEnum.RemoveAll;
+
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+        var run = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.BatchJobUI) { RuntimeJobs = [Form("North", "c1"), stripped] };
+        run.SetUniqueName();
+        using var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
+        database.BeginLogConsumer();
+        var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
+        state.SetRunning(run.GetStatusModels());
+        await new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 2);
+        await database.EndLogConsumer();
+
+        var forms = repository.GetInputForms("p1").ToDictionary(x => x.FormNameWithoutExtension);
+        Assert.Equal(("c1", "North"), (forms["Sales North"].ContactId, forms["Sales North"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
+        Assert.Empty(forms["Sales South"].GetDataFrameItems().SystemFrame.CellValues);
     }
 
     private class QueueRecorder : ITriggerRoutingService
