@@ -1,3 +1,8 @@
+using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.BusinessLayer.Database;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
@@ -246,16 +251,18 @@ public class DataCollectionTests
     }
 
     [Fact]
-    public async Task ProjectRun_AsRunProjectsDialogCreatesIt_GivesEachContactAFormThatKeepsItsInputCells()
+    public async Task ProjectRun_GivesEachBurstContactAFormThatKeepsItsInputCells_WhichIsDataCollectionWouldStrip()
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
         var workspace = new OnPremStaticWorkspaceLocator("ws1");
         var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), new NullCustomerEventService());
         repository.SetProject(new Project { Id = "p1" });
-        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), new NullCustomerEventService()),
-            new AuthenticationRepositoryService(storage), new QueueRecorder(), new NullCustomerEventService(), null);
+        var contacts = new ContactRepositoryService(workspace, storage, new NullAuditService(), new NullCustomerEventService());
+        contacts.SetContact(new SaveContactModel { Id = "c1", Name = "Ann" });
+        contacts.SetContact(new SaveContactModel { Id = "c2", Name = "Bob" });
+        var service = new DataCollectionService(repository, contacts, new AuthenticationRepositoryService(storage), new QueueRecorder(), new NullCustomerEventService(), null);
         var services = new ServiceCollection().AddSingleton<IWorkspaceLocator>(workspace).AddSingleton<IRepositoryStorageService>(storage)
-            .AddSingleton<IAuditService>(new NullAuditService()).AddSingleton<IDataCollectionService>(service).BuildServiceProvider();
+            .AddSingleton<IAuditService>(new NullAuditService()).AddSingleton<IDataCollectionService>(service).AddSingleton<Microsoft.Extensions.Logging.ILogger>(NullLogger.Instance).BuildServiceProvider();
         lock (typeof(PluginFactoryService))
         {
             KnownTypesBinder.Initialize(NullLogger.Instance);
@@ -271,39 +278,39 @@ public class DataCollectionTests
         book.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
         book.Save(Path.Combine(network.NetworkRootPath, "Sales.xlsx"));
         var report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
-        var project = new DataCollectionProjectModelRw(new SaveDataCollectionModelRw { Id = "p1" }, new());
-        RuntimeJobV5 Form(string region, string contactId)
-        {
-            // What CreateRuntimeJobs makes of the project's distribution job per burst contact, without isDataCollection.
-            var job = new RuntimeJobV5(region, [new() { Name = "Region", Values = [region], Displays = [region] }], new())
-            {
-                Name = "Sales", OutputFileName = "Sales {region}", OutputFileType = JobStepOutputFileType.Excel, JobMetadata = new SerializableMetadataModel(),
-                Variables = [new VariableCodeParameter { Parameter = "Region", ReplacementKey = "{region}" }], CollateParameterNames = [],
-                DestinationTypes = project.DistributionJob.DestinationTypes, SaveContactModel = new SaveContactModel { Id = contactId }
-            };
-            job.SetDistributorMetadata(project.DistributionJob.DistributorMetadata.GetSaveModel());
-            var sheet = new RuntimeWorksheetV5([new RuntimeReportParameterV5 { Name = "Region", WorksheetLocation = "A2", Value = region, Display = region }], 0)
-                { SourceSheetName = "Sales", Included = true, WorksheetMetadata = new SerializableMetadataModel() };
-            job.Reports.Add(new RuntimeReportV5("Sales", [sheet]) { Name = "Sales", ReportFile = report });
-            return job;
-        }
-        var stripped = Form("South", "c2");
-        // What isDataCollection would force on every form.
-        stripped.JobMetadata.GetMetadata<JobExcelMetadata>().ExcelRemoveFormulas = RemoveFormulasEnum.RemoveAll;
-
+        // The designer's project: one form per contact, each burst set giving the contact's region.
+        var save = new SaveDataCollectionModelRw { Id = "p1", Name = "Budget" };
+        save.DistributionJob = new SaveJobModelRw { Id = "j1", Name = "Sales", OutputFileName = "Sales {\"VariableType\":\"VariableCodeParameter\",\"Parameter\":\"Region\"}",
+            Parameters = [new SaveJobParameterModel { Name = "Region", AllowForBursting = true, Value = new SaveListValueModel(["North", "South"]) }] };
+        save.DistributionJob.Metadata.SetMetadata(new JobBurstStaticMetadata { BurstSets = [
+            new() { ContactId = "c1", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["North"]) }] },
+            new() { ContactId = "c2", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["South"]) }] }] });
+        var project = new DataCollectionProjectModelRw(save, new());
+        var sourceReports = new SourceReportService(reports);
+        await project.DistributionJob.AddReport(new ReportFile { ProviderType = report.ProviderType, ProviderInstanceId = report.ProviderInstanceId, FileId = report.FileId, Path = report.Path, Filename = report.Filename, Name = "Sales" }, sourceReports, host);
+        project.DistributionJob.GetWorksheets().Single().AddParameter("Region").Location = "A2";
+        var creator = new RuntimeJobCreatorFactory(new ContactService(contacts), sourceReports, null, null, new PluginServiceProviderHostFactoryRw(services), new VariableService(null)).CreateInstance();
         var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
-        var run = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.BatchJobUI) { RuntimeJobs = [Form("North", "c1"), stripped] };
-        run.SetUniqueName();
-        using var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
-        database.BeginLogConsumer();
-        var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
-        state.SetRunning(run.GetStatusModels());
-        await new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 2);
-        await database.EndLogConsumer();
+        async Task<Dictionary<string, InputForm>> Run(List<RuntimeJobV5> forms)
+        {
+            var run = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.BatchJobUI) { RuntimeJobs = forms };
+            run.SetUniqueName();
+            using var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
+            database.BeginLogConsumer();
+            var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
+            state.SetRunning(run.GetStatusModels());
+            await new JobExecutor(host, sourceReports, reports, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 2);
+            await database.EndLogConsumer();
+            return repository.GetInputForms("p1").ToDictionary(x => x.FormNameWithoutExtension);
+        }
 
-        var forms = repository.GetInputForms("p1").ToDictionary(x => x.FormNameWithoutExtension);
-        Assert.Equal(("c1", "North"), (forms["Sales North"].ContactId, forms["Sales North"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
-        Assert.Empty(forms["Sales South"].GetDataFrameItems().SystemFrame.CellValues);
+        // As RunProjectsDialog and the Refresh Forms action create the runs: without isDataCollection.
+        var made = await Run(await creator.CreateRuntimeJobs(project.DistributionJob));
+        Assert.Equal(("c1", "North"), (made["Sales North"].ContactId, made["Sales North"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
+        Assert.Equal(("c2", "South"), (made["Sales South"].ContactId, made["Sales South"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
+        // isDataCollection would have all formulas removed, RW_INPUT too: the refreshed forms would have no input cells.
+        made = await Run(await creator.CreateRuntimeJobs(project.DistributionJob, isDataCollection: true));
+        Assert.Empty(made["Sales North"].GetDataFrameItems().SystemFrame.CellValues);
     }
 
     private class QueueRecorder : ITriggerRoutingService
