@@ -205,6 +205,43 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void SwitchingSheets_ListsEachSheetsEntries_AndTheEntryPickedOnASheetIsPickedAgainOnReturn()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                var other = ((Workbook)sheet.Parent).Worksheets.Add("Other");
+                WriteJournalSheet(sheet, addin, "5000");
+                ConnectAndRefresh(addin, server);
+                addin.SelectRibbonItem(DropDown, 2);
+
+                other.Activate(); // no definitions: only "All Entries" is listed
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                sheet.Activate();
+                Assert.Empty(MessageBoxes.Answer(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.GoToSelected")));
+                Assert.Equal("[Book1.xlsx]Journal!$C$1", ((Range)sheet.Application.Selection).Address(true, true, XlReferenceStyle.xlA1, true, null));
+            }
+        }
+
+        [Fact]
+        public void Disconnect_ForgetsTheStatuses_AndTurnsTheRibbonBackToConnect()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, xll) = LoadExcel();
+                WriteJournalSheet(sheet, addin, "5000");
+                ConnectAndRefresh(addin, server);
+                Assert.Equal("Entry not found", xll.CallFunction(sheet.Range["G1"], "CWGetEntryStatus", Cube, "JE/100"));
+
+                addin.ClickRibbonControl("SoltaRo.Connect.Btn.Disconnect");
+                Assert.Equal("Refresh needed...", xll.CallFunction(sheet.Range["G1"], "CWGetEntryStatus", Cube, "JE/100"));
+                Assert.Throws<System.InvalidOperationException>(() => addin.SelectRibbonItem(DropDown, 1));
+                Assert.Throws<System.InvalidOperationException>(() => addin.ClickRibbonControl("SoltaRo.Journals.Btn.SaveEntry"));
+                Assert.True(((AddinExpress.MSO.ADXRibbonButton)typeof(AddinModule).GetField("adxRibbonButtonConnect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin)).Enabled);
+            }
+        }
+
+        [Fact]
         public void NewEntry_WithNoWorksheetActive_IsRefusedWithAMessage()
         {
             using (var server = JournalServer())
