@@ -1,3 +1,36 @@
+using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Plugin;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Plugin.Native.Distribution.TestMode;
+using ElneNia.SoltaRo.Plugin.Native.Plugin;
+using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
@@ -215,6 +248,69 @@ public class DataCollectionTests
         book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { Tuple = north.Tuple, ModifiedValue = "15" } } });
         var change = Assert.Single(book.GetCellModifications());
         Assert.Equal(("'Sheet1'!B2", "10", "15"), (change.CellName, change.OriginalValue, change.ModifiedValue));
+    }
+
+    [Fact]
+    public async Task ProjectRun_GivesEachBurstContactAFormThatKeepsItsInputCells_WhichIsDataCollectionWouldStrip()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), new NullCustomerEventService());
+        repository.SetProject(new Project { Id = "p1" });
+        var contacts = new ContactRepositoryService(workspace, storage, new NullAuditService(), new NullCustomerEventService());
+        contacts.SetContact(new SaveContactModel { Id = "c1", Name = "Ann" });
+        contacts.SetContact(new SaveContactModel { Id = "c2", Name = "Bob" });
+        var service = new DataCollectionService(repository, contacts, new AuthenticationRepositoryService(storage), new QueueRecorder(), new NullCustomerEventService(), null);
+        var services = new ServiceCollection().AddSingleton<IWorkspaceLocator>(workspace).AddSingleton<IRepositoryStorageService>(storage)
+            .AddSingleton<IAuditService>(new NullAuditService()).AddSingleton<IDataCollectionService>(service).AddSingleton<Microsoft.Extensions.Logging.ILogger>(NullLogger.Instance).BuildServiceProvider();
+        lock (typeof(PluginFactoryService))
+        {
+            KnownTypesBinder.Initialize(NullLogger.Instance);
+            PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+        }
+        var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
+        var reports = new SourceReportRepositoryService(workspace, storage, new NullAuditService());
+        var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = TempFolder.Create() };
+        reports.SetSourceReportProviderSettings(network);
+        var book = new Aspose.Cells.Workbook();
+        book.Worksheets[0].Name = "Sales";
+        book.Worksheets[0].Cells["B2"].PutValue(10);
+        book.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        book.Save(Path.Combine(network.NetworkRootPath, "Sales.xlsx"));
+        var report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
+        // The designer's project: one form per contact, each burst set giving the contact's region.
+        var save = new SaveDataCollectionModelRw { Id = "p1", Name = "Budget" };
+        save.DistributionJob = new SaveJobModelRw { Id = "j1", Name = "Sales", OutputFileName = "Sales {\"VariableType\":\"VariableCodeParameter\",\"Parameter\":\"Region\"}",
+            Parameters = [new SaveJobParameterModel { Name = "Region", AllowForBursting = true, Value = new SaveListValueModel(["North", "South"]) }] };
+        save.DistributionJob.Metadata.SetMetadata(new JobBurstStaticMetadata { BurstSets = [
+            new() { ContactId = "c1", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["North"]) }] },
+            new() { ContactId = "c2", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["South"]) }] }] });
+        var project = new DataCollectionProjectModelRw(save, new());
+        var sourceReports = new SourceReportService(reports);
+        await project.DistributionJob.AddReport(new ReportFile { ProviderType = report.ProviderType, ProviderInstanceId = report.ProviderInstanceId, FileId = report.FileId, Path = report.Path, Filename = report.Filename, Name = "Sales" }, sourceReports, host);
+        project.DistributionJob.GetWorksheets().Single().AddParameter("Region").Location = "A2";
+        var creator = new RuntimeJobCreatorFactory(new ContactService(contacts), sourceReports, null, null, new PluginServiceProviderHostFactoryRw(services), new VariableService(null)).CreateInstance();
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+        async Task<Dictionary<string, InputForm>> Run(List<RuntimeJobV5> forms)
+        {
+            var run = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.BatchJobUI) { RuntimeJobs = forms };
+            run.SetUniqueName();
+            using var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
+            database.BeginLogConsumer();
+            var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
+            state.SetRunning(run.GetStatusModels());
+            await new JobExecutor(host, sourceReports, reports, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 2);
+            await database.EndLogConsumer();
+            return repository.GetInputForms("p1").ToDictionary(x => x.FormNameWithoutExtension);
+        }
+
+        // As RunProjectsDialog and the Refresh Forms action create the runs: without isDataCollection.
+        var made = await Run(await creator.CreateRuntimeJobs(project.DistributionJob));
+        Assert.Equal(("c1", "North"), (made["Sales North"].ContactId, made["Sales North"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
+        Assert.Equal(("c2", "South"), (made["Sales South"].ContactId, made["Sales South"].GetDataFrameItems().SystemFrame.CellValues.Single().Tuple));
+        // isDataCollection would have all formulas removed, RW_INPUT too: the refreshed forms would have no input cells.
+        made = await Run(await creator.CreateRuntimeJobs(project.DistributionJob, isDataCollection: true));
+        Assert.Empty(made["Sales North"].GetDataFrameItems().SystemFrame.CellValues);
     }
 
     private class QueueRecorder : ITriggerRoutingService
