@@ -130,6 +130,35 @@ public class AddressBookTests
         Assert.Equal((zone, 71L), (rule.AttributeDimension, rule.AttributeElement));
     }
 
+    [Fact]
+    public async Task TreeAccessRule_SelectNone_LeavesNoInheritedAccess()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var contacts = AddAddressBook(ctx, out var datasources);
+        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "model.xml"), model);
+        await using var server = await AdaptiveStandIn.StartAsync(model);
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
+        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
+        datasources.AddConnection(connection);
+        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        var ann = contacts.GetContact(contacts.Create("Ann"));
+        ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Levels", AccessType = AccessTypeEnum.Manual, ElementAndChildrenSelection = [10] }];
+        contacts.SaveContact(ann);
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find("button:has(.fa-pencil)").Click();
+        dialogs.WaitForElement(".accessrules-tree .k-treeview-toggle", TimeSpan.FromSeconds(10)).Click();
+        Assert.Contains("ImplicitAccess.svg\" title", dialogs.Find(".accessrules-tree").InnerHtml);
+        dialogs.Find(".tree-search button").Click();
+        dialogs.FindAll(".k-context-menu li").First(x => x.TextContent.Contains("Select None")).Click();
+
+        Assert.DoesNotContain("ImplicitAccess.svg\" title", dialogs.Find(".accessrules-tree").InnerHtml);
+    }
+
     /// <summary>The services the address book view injects, around the app's own contact store.</summary>
     private static ContactService AddAddressBook(BunitContext ctx, out DatasourceRepositoryService datasources)
     {

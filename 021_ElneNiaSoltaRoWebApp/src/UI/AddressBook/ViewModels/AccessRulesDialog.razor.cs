@@ -395,6 +395,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
                         // For a tree, Select None clears every item, including ones hidden by a
                         // filter.
                         _entireList.ForEach(x => x.HasFlatAccess = false);
+                        _entireTree.ForEach(x => x.UpdateEffectiveAccess(false, false));
                     }
                 }
                 else if (itm.Id == "toggleview")
