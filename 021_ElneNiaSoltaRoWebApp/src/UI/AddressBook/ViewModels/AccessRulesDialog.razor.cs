@@ -395,7 +395,6 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
                         // For a tree, Select None clears every item, including ones hidden by a
                         // filter.
                         _entireList.ForEach(x => x.HasFlatAccess = false);
-                        _entireTree.ForEach(x => x.UpdateEffectiveAccess(false, false));
                     }
                 }
                 else if (itm.Id == "toggleview")
@@ -407,6 +406,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.AddressBook.ViewModels
                     UpdateItemsView();
                 }
 
+                _entireTree.ForEach(x => x.UpdateEffectiveAccess(false, false));
                 // A re-render is needed so checkboxes and images reflect the changed values.
                 StateHasChanged();
             }
