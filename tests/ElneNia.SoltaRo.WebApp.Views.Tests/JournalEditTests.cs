@@ -75,6 +75,7 @@ public class JournalEditTests : IAsyncLifetime
     private readonly Dictionary<string, string> _entries = new();
     private readonly List<string> _notices = new();
     private List<JournalEntryFilterDto> _lastFilters = new();
+    private SaveCubeModel _plan;
 
     public async Task InitializeAsync()
     {
@@ -115,7 +116,7 @@ public class JournalEditTests : IAsyncLifetime
             JECanSave = true, JECanApproveOwn = true, JECanPostOwn = true, JECanUnpostOwn = true, JECanDelete = true
         } } });
         // A second journal cube, with a session dimension of its own.
-        var plan = new SaveCubeModel { Id = "plan", Name = "Plan", IsEnabled = true, JESuffixes = cube.JESuffixes };
+        var plan = _plan = new SaveCubeModel { Id = "plan", Name = "Plan", IsEnabled = true, JESuffixes = cube.JESuffixes };
         plan.Dimensions.Add(new SaveDimensionModel { Id = "Version", Name = "Version", JEType = DimensionJournalEntryType.Session });
         plan.Dimensions.Add(new SaveDimensionModel { Id = "PlanAccount", Name = "Account", JEType = DimensionJournalEntryType.Line, CubeOrder = 1 });
         plan.Metadata.SetMetadata(new AccountDimensionMetadata { DimensionName = "Account", AccountTypeAttribute = "AccountType" });
@@ -428,6 +429,22 @@ public class JournalEditTests : IAsyncLifetime
         var lines = JsonConvert.DeserializeObject<JournalEntryDto>(_entries.Values.Single()).Lines;
         Assert.Equal(new[] { "ICRec", "ICPay", "Diff" }, lines.Select(l => l.LineSelections["Account"]));
         Assert.All(lines, l => Assert.Equal("Elim", l.LineSelections["Company"]));
+    }
+
+    [Fact]
+    public void EliminationsTab_AnotherCubeStartsWithNoHierarchyChosen()
+    {
+        // Plan, made an eliminations cube too, has no hierarchies: the one chosen for GL is not its own.
+        _plan.IsICElimsEnabled = true;
+        _plan.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Account" });
+        var cut = _ctx.Render<IntercompanyEliminationsView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group"), ("Cube", "Plan"), ("Version", "Actual") })
+        {
+            Do(() => cut.Find($"option[value='{choice}']"));
+            Do(() => cut.Find($"input[placeholder='Select a {combo}']").Change(choice));
+        }
+        Do(() => Assert.True(cut.Find("button[title='Find Balances']").HasAttribute("disabled")));
     }
 
     [Fact]

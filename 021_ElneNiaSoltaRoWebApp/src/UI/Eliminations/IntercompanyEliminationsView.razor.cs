@@ -616,6 +616,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
                     SessionDimensions = new List<DimensionViewModel>();
                     OtherDimensions = new List<string>();
                     IntercompanyHierarchies = new List<IntercompanyHierarchyViewModel>();
+                    SelectedIntercompanyHierarchyName = null;
                     IntercompanyBalanceItems = new ObservableCollection<IntercompanyBalanceItemViewModel>();
                     CachedSourceIntercompanyBalances = new List<IntercoBalanceReconciliationDto>();
                     _screenOptionsHash = string.Empty;
