@@ -448,6 +448,24 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
+    public void EliminationsTab_ComingBackRestoresTheChoices()
+    {
+        var cut = _ctx.Render<IntercompanyEliminationsView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group") })
+        {
+            Do(() => cut.Find($"option[value='{choice}']"));
+            Do(() => cut.Find($"input[placeholder='Select a {combo}']").Change(choice));
+        }
+        Do(() => cut.Find("button[title='Find Balances']:not([disabled])"));
+        var saved = (string)_ctx.JSInterop.Invocations["localStorage.setItem"].Last().Arguments[1];
+        _ctx.JSInterop.Setup<bool>("localStorage.hasOwnProperty", _ => true).SetResult(true);
+        _ctx.JSInterop.Setup<string>("localStorage.getItem", _ => true).SetResult(saved);
+        var again = _ctx.Render<IntercompanyEliminationsView>();
+        again.WaitForAssertion(() => again.Find("button[title='Find Balances']:not([disabled])"));
+    }
+
+    [Fact]
     public async Task ReportsTab_RunsTheThreeReportsAndExportsThemToExcelAndPdf()
     {
         var number = await PostedEntry();
