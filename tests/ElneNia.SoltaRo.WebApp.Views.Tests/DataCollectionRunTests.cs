@@ -470,6 +470,36 @@ public class DataCollectionRunTests
         Assert.Empty(routing.GetRunningProjects());
     }
 
+    [Fact]
+    public async Task Dashboard_UnlocksAndResetsAForm_AndViewActivityShowsTheReset()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var (cut, dialogs, _) = RenderDashboard(ctx, new List<ITriggerStateInfo>());
+        var repository = ctx.Services.GetRequiredService<IDataCollectionRepositoryService>();
+        var service = ctx.Services.GetRequiredService<IDataCollectionService>();
+        // A generated form (first in the list), submitted by its contributor and left open (locked).
+        var workbook = new MemoryStream();
+        new Aspose.Cells.Workbook().Save(workbook, Aspose.Cells.SaveFormat.Xlsx);
+        workbook.Position = 0;
+        service.RefreshInputForm("p1", null, "Audit.xlsx", workbook);
+        var form = repository.GetInputForms("p1").Single(x => x.FormName == "Audit.xlsx");
+        service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        service.LockForm("p1", form.Id, "c1");
+        cut.Render();
+
+        cut.Find("i.fa-lock").Click();
+        Assert.Empty(repository.GetLocks("p1"));
+        Assert.DoesNotContain("fa-lock", cut.Markup);
+
+        cut.FindAll("li").First(x => x.TextContent.Trim() == "Reset Form").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("reset this form", dialogs.Markup));
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+        Assert.True(repository.GetInputForm("p1", form.Id).IsNotStarted);
+
+        cut.FindAll("button").First(b => b.GetAttribute("title") == "View Activity").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Data for 'Audit' was reset", cut.Markup));
+    }
+
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
     private static (IRenderedComponent<ProjectDashboardView>, IRenderedComponent<MudDialogProvider>, JobEditItem) RenderDashboard(BunitContext ctx, List<ITriggerStateInfo> triggers)
     {
