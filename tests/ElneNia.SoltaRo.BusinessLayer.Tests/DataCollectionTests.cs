@@ -1,36 +1,11 @@
-using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
-using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
 using ElneNia.SoltaRo.BusinessLayer.Database;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
-using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Export.Model;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
-using ElneNia.SoltaRo.Plugin.Common.Application;
-using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
-using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
-using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
-using ElneNia.SoltaRo.Plugin.Common.Plugin;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
-using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
-using ElneNia.SoltaRo.Plugin.Native.Distribution.TestMode;
-using ElneNia.SoltaRo.Plugin.Native.Plugin;
-using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
-using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Generation;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.SaveModel;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
@@ -261,23 +236,13 @@ public class DataCollectionTests
         contacts.SetContact(new SaveContactModel { Id = "c1", Name = "Ann" });
         contacts.SetContact(new SaveContactModel { Id = "c2", Name = "Bob" });
         var service = new DataCollectionService(repository, contacts, new AuthenticationRepositoryService(storage), new QueueRecorder(), new NullCustomerEventService(), null);
-        var services = new ServiceCollection().AddSingleton<IWorkspaceLocator>(workspace).AddSingleton<IRepositoryStorageService>(storage)
-            .AddSingleton<IAuditService>(new NullAuditService()).AddSingleton<IDataCollectionService>(service).AddSingleton<Microsoft.Extensions.Logging.ILogger>(NullLogger.Instance).BuildServiceProvider();
-        lock (typeof(PluginFactoryService))
-        {
-            KnownTypesBinder.Initialize(NullLogger.Instance);
-            PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
-        }
-        var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
-        var reports = new SourceReportRepositoryService(workspace, storage, new NullAuditService());
-        var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = TempFolder.Create() };
-        reports.SetSourceReportProviderSettings(network);
+        var engine = new JobEngineTests.Engine(x => x.AddSingleton<IDataCollectionService>(service).AddSingleton<Microsoft.Extensions.Logging.ILogger>(NullLogger.Instance));
         var book = new Aspose.Cells.Workbook();
         book.Worksheets[0].Name = "Sales";
         book.Worksheets[0].Cells["B2"].PutValue(10);
         book.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
-        book.Save(Path.Combine(network.NetworkRootPath, "Sales.xlsx"));
-        var report = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null));
+        book.Save(Path.Combine(engine.ReportFolder, "Sales.xlsx"));
+        var report = new SourceFileDescriptor(engine.Network.ImportFile("Sales.xlsx", null));
         // The designer's project: one form per contact, each burst set giving the contact's region.
         var save = new SaveDataCollectionModelRw { Id = "p1", Name = "Budget" };
         save.DistributionJob = new SaveJobModelRw { Id = "j1", Name = "Sales", OutputFileName = "Sales {\"VariableType\":\"VariableCodeParameter\",\"Parameter\":\"Region\"}",
@@ -286,21 +251,12 @@ public class DataCollectionTests
             new() { ContactId = "c1", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["North"]) }] },
             new() { ContactId = "c2", BurstParameters = [new() { Name = "Region", Value = new SaveListValueModel(["South"]) }] }] });
         var project = new DataCollectionProjectModelRw(save, new());
-        var sourceReports = new SourceReportService(reports);
-        await project.DistributionJob.AddReport(new ReportFile { ProviderType = report.ProviderType, ProviderInstanceId = report.ProviderInstanceId, FileId = report.FileId, Path = report.Path, Filename = report.Filename, Name = "Sales" }, sourceReports, host);
+        await project.DistributionJob.AddReport(new ReportFile { ProviderType = report.ProviderType, ProviderInstanceId = report.ProviderInstanceId, FileId = report.FileId, Path = report.Path, Filename = report.Filename, Name = "Sales" }, engine.SourceReports, engine.Host);
         project.DistributionJob.GetWorksheets().Single().AddParameter("Region").Location = "A2";
-        var creator = new RuntimeJobCreatorFactory(new ContactService(contacts), sourceReports, null, null, new PluginServiceProviderHostFactoryRw(services), new VariableService(null)).CreateInstance();
-        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+        var creator = new RuntimeJobCreatorFactory(new ContactService(contacts), engine.SourceReports, null, null, new PluginServiceProviderHostFactoryRw(engine.Services), new VariableService(null)).CreateInstance();
         async Task<Dictionary<string, InputForm>> Run(List<RuntimeJobV5> forms)
         {
-            var run = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.BatchJobUI) { RuntimeJobs = forms };
-            run.SetUniqueName();
-            using var database = new SqlLiteJobExecutionDatabase(Path.Combine(TempFolder.Create(), "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
-            database.BeginLogConsumer();
-            var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
-            state.SetRunning(run.GetStatusModels());
-            await new JobExecutor(host, sourceReports, reports, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 2);
-            await database.EndLogConsumer();
+            using var database = await engine.Run(forms.ToArray());
             return repository.GetInputForms("p1").ToDictionary(x => x.FormNameWithoutExtension);
         }
 

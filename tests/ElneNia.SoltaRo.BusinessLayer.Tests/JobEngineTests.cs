@@ -62,9 +62,13 @@ public class JobEngineTests
         public readonly JobExecutor Executor;
         public readonly SourceFileDescriptor Report;
         public readonly NetworkReportProvider Network;
+        public readonly ServiceProvider Services;
+        public readonly PluginServiceProviderHostRw Host;
+        public readonly SourceReportService SourceReports;
         private readonly GlobalTransientStorageProvider _transient;
 
-        public Engine()
+        /// <param name="addServices">Further services of the runner host's container.</param>
+        public Engine(Action<IServiceCollection>? addServices = null)
         {
             // The plugin registry is static and not thread-safe; the test classes that build an engine run in parallel.
             lock (typeof(PluginFactoryService))
@@ -80,9 +84,10 @@ public class JobEngineTests
                 .AddSingleton<IWorkspaceLocator>(new Workspace())
                 .AddSingleton<IRepositoryStorageService>(storage)
                 .AddSingleton<IAuditService>(audit)
-                .AddSingleton<IDistributorRepositoryService>(distributors)
-                .BuildServiceProvider();
-            var host = new PluginServiceProviderHostRw(services, NullLogger.Instance);
+                .AddSingleton<IDistributorRepositoryService>(distributors);
+            addServices?.Invoke(services);
+            Services = services.BuildServiceProvider();
+            var host = Host = new PluginServiceProviderHostRw(Services, NullLogger.Instance);
             var reports = new SourceReportRepositoryService(new Workspace(), storage, audit);
             var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = ReportFolder };
             reports.SetSourceReportProviderSettings(network);
@@ -97,7 +102,8 @@ public class JobEngineTests
             Report = new SourceFileDescriptor(Network.ImportFile("Sales.xlsx", null));
 
             _transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
-            Executor = new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), _transient, NullLogger.Instance);
+            SourceReports = new SourceReportService(reports);
+            Executor = new JobExecutor(host, SourceReports, reports, new NullNotificationService(), _transient, NullLogger.Instance);
         }
 
         /// <summary>

@@ -78,15 +78,8 @@ public class AddressBookTests
     {
         await using var ctx = ViewTestSupport.CreateContext();
         var contacts = AddAddressBook(ctx, out var datasources);
-        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "model.xml"), model);
-        await using var server = await AdaptiveStandIn.StartAsync(model);
-        KnownTypesBinder.Initialize(NullLogger.Instance);
-        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
-        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
-        datasources.AddConnection(connection);
-        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
-        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        var (server, _) = await StartAdaptive(ctx, datasources, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")));
+        await using var standIn = server;
         var ann = contacts.GetContact(contacts.Create("Ann"));
         ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Region" }, new SaveAdaptiveAccessRule { Dimension = "Levels" }];
         contacts.SaveContact(ann);
@@ -105,16 +98,9 @@ public class AddressBookTests
     {
         await using var ctx = ViewTestSupport.CreateContext();
         var contacts = AddAddressBook(ctx, out var datasources);
-        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
-        File.WriteAllText(model, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")).Replace("<attributes seqNo=\"1\" />",
+        var (server, adaptive) = await StartAdaptive(ctx, datasources, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")).Replace("<attributes seqNo=\"1\" />",
             "<attributes seqNo=\"1\"><attribute id=\"70\" name=\"Zone\" type=\"dimension\" dimension-id=\"50\"><attributeValue id=\"71\" name=\"Coast\" /></attribute></attributes>"));
-        await using var server = await AdaptiveStandIn.StartAsync(model);
-        KnownTypesBinder.Initialize(NullLogger.Instance);
-        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
-        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
-        datasources.AddConnection(connection);
-        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
-        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        await using var standIn = server;
         var zone = (await adaptive.GetAdaptiveMetadata()).GetDimension("Zone").InternalId;
         var ann = contacts.GetContact(contacts.Create("Ann"));
         ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Region", AccessType = AccessTypeEnum.Attribute, AttributeDimension = zone, AttributeElement = 71 }];
@@ -135,15 +121,8 @@ public class AddressBookTests
     {
         await using var ctx = ViewTestSupport.CreateContext();
         var contacts = AddAddressBook(ctx, out var datasources);
-        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "model.xml"), model);
-        await using var server = await AdaptiveStandIn.StartAsync(model);
-        KnownTypesBinder.Initialize(NullLogger.Instance);
-        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
-        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
-        datasources.AddConnection(connection);
-        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
-        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        var (server, _) = await StartAdaptive(ctx, datasources, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")));
+        await using var standIn = server;
         var ann = contacts.GetContact(contacts.Create("Ann"));
         ann.GetMetadata<ContactAdaptiveMetadata>().AccessRules = [new SaveAdaptiveAccessRule { Dimension = "Levels", AccessType = AccessTypeEnum.Manual, ElementAndChildrenSelection = [10] }];
         contacts.SaveContact(ann);
@@ -157,6 +136,21 @@ public class AddressBookTests
         dialogs.FindAll(".k-context-menu li").First(x => x.TextContent.Contains("Select None")).Click();
 
         Assert.DoesNotContain("ImplicitAccess.svg\" title", dialogs.Find(".accessrules-tree").InnerHtml);
+    }
+
+    /// <summary>The Adaptive stand-in on the given model, as the datasource the access rules read.</summary>
+    private static async Task<(AdaptiveStandIn, AdaptiveServiceProvider)> StartAdaptive(BunitContext ctx, DatasourceRepositoryService datasources, string modelXml)
+    {
+        var model = Path.Combine(Directory.CreateTempSubdirectory("cw-adaptive").FullName, "model.xml");
+        File.WriteAllText(model, modelXml);
+        var server = await AdaptiveStandIn.StartAsync(model);
+        KnownTypesBinder.Initialize(NullLogger.Instance);
+        var connection = new AdaptiveStoredConnection { Id = "1", FriendlyName = "Adaptive", Enabled = true, Username = "planner@example.com", Password = "secret" };
+        connection.SetMetadataProperty("ApiAddress", server.BaseAddress.ToString());
+        datasources.AddConnection(connection);
+        var adaptive = new AdaptiveServiceProvider(datasources, Fake<ISettingsRepositoryService>.Create(), NullHarLoggingFactory.Instance, NullLogger.Instance);
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["GetPluginServiceProvider"] = _ => adaptive }));
+        return (server, adaptive);
     }
 
     /// <summary>The services the address book view injects, around the app's own contact store.</summary>

@@ -202,17 +202,7 @@ public class DataCollectionRunTests
         await using var ctx = ViewTestSupport.CreateContext();
         var services = AddDataCollection(ctx);
         ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateExportProvider"] = a => (string)a[0] == ExportFileService.ExportId ? new ExportFileService() : null }));
-        var workbook = new Aspose.Cells.Workbook();
-        workbook.Worksheets[0].Cells["A2"].PutValue("North");
-        workbook.Worksheets[0].Cells["B2"].PutValue(10);
-        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
-        var file = new MemoryStream();
-        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
-        file.Position = 0;
-        services.Repository.SetProject(new Project { Id = "p1" });
-        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
-        var form = services.Repository.GetInputForms("p1").Single();
-        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var form = AddSalesForm(services, ["a1"]);
         var north = form.GetDataFrameItems().SystemFrame.CellValues.Single();
         services.Service.RecordContributorFormChanges("p1", form.Id, "c1", [new() { FormName = north.FormName, CellName = north.CellName, Tuple = north.Tuple, OriginalValue = north.OriginalValue, ModifiedValue = "15" }], []);
         services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
@@ -255,17 +245,7 @@ public class DataCollectionRunTests
         await using var ctx = ViewTestSupport.CreateContext();
         var services = AddDataCollection(ctx);
         ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "c1" }));
-        var workbook = new Aspose.Cells.Workbook();
-        workbook.Worksheets[0].Cells["A2"].PutValue("North");
-        workbook.Worksheets[0].Cells["B2"].PutValue(10);
-        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
-        var file = new MemoryStream();
-        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
-        file.Position = 0;
-        services.Repository.SetProject(new Project { Id = "p1" });
-        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
-        var form = services.Repository.GetInputForms("p1").Single();
-        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", [], "owner");
+        var form = AddSalesForm(services, []);
 
         // The form as ContributionView opens it for its contributor once the licence allows.
         using var streams = new ElneNia.Utils.Service.StreamFactory();
@@ -295,17 +275,7 @@ public class DataCollectionRunTests
         ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_ContributionContactId"] = _ => "a1" }));
         new ContactRepositoryService(services.Workspace, services.Storage, new NullAuditService(), new NullCustomerEventService())
             .SetContact(new SaveContactModel { Id = "a1", Name = "Bob", DataCollectionContact = { IsApprover = true, Email = "a1@example.com" } });
-        var workbook = new Aspose.Cells.Workbook();
-        workbook.Worksheets[0].Cells["A2"].PutValue("North");
-        workbook.Worksheets[0].Cells["B2"].PutValue(10);
-        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
-        var file = new MemoryStream();
-        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
-        file.Position = 0;
-        services.Repository.SetProject(new Project { Id = "p1" });
-        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
-        var form = services.Repository.GetInputForms("p1").Single();
-        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var form = AddSalesForm(services, ["a1"]);
         services.Service.SubmitForm("c1", "p1", form.Id, "c1", "done");
 
         // The approver's form as ContributionView opens it once the licence allows.
@@ -600,6 +570,23 @@ public class DataCollectionRunTests
         ctx.Services.AddSingleton(Fake<IServerLicenseProvider>.Create());
         ctx.Services.AddSingleton(Fake<IAuthenticationRepositoryService>.Create());
         return services;
+    }
+
+    /// <summary>Project p1 with its form Budget, whose B2 is the Sales input for North, given to c1 and the approvers.</summary>
+    private static InputForm AddSalesForm(DataCollectionServices services, List<string> approvers)
+    {
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        services.Repository.SetProject(new Project { Id = "p1" });
+        services.Service.RefreshInputForm("p1", null, "Budget.xlsx", file);
+        var form = services.Repository.GetInputForms("p1").Single();
+        services.Service.UpdateFormConfiguration("p1", form.Id, "c1", approvers, "owner");
+        return form;
     }
 
     /// <summary>The data collection repository and service, as the on-prem app registers them.</summary>

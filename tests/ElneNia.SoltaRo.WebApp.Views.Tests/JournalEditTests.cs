@@ -225,6 +225,16 @@ public class JournalEditTests : IAsyncLifetime
             cut.FindAll("tr.journal-line select")[line * 3 + i].Change(members[i]);
     }
 
+    /// <summary>The journals tab with cube GL and period Jan chosen, each step waiting for a settled element.</summary>
+    private IRenderedComponent<JournalsSummaryView> RenderOnJanuary()
+    {
+        var cut = _ctx.Render<JournalsSummaryView>();
+        cut.WaitForAssertion(() => cut.Find("#journals_select_cube option[value=gl]"));
+        cut.WaitForAssertion(() => cut.Find("#journals_select_cube").Change("gl"));
+        cut.WaitForAssertion(() => cut.Find("select.journals-session").Change("Jan"));
+        return cut;
+    }
+
     private async Task<string> SavedEntry(string number = null)
     {
         var service = _ctx.Services.GetRequiredService<ISoltaRoDataService>();
@@ -262,12 +272,9 @@ public class JournalEditTests : IAsyncLifetime
     [Fact]
     public async Task JournalsTab_CreatesEditsSavesFindsPostsAndDeletesEntries()
     {
-        var cut = _ctx.Render<JournalsSummaryView>();
+        var cut = RenderOnJanuary();
         // The view renders from background work as well: each step waits for a settled element.
         void Do(Action step) => cut.WaitForAssertion(step);
-        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
-        Do(() => cut.Find("#journals_select_cube").Change("gl"));
-        Do(() => cut.Find("select.journals-session").Change("Jan"));
 
         // A new entry, its lines chosen and balanced, saved; then found in the list.
         string NewEntry()
@@ -322,11 +329,8 @@ public class JournalEditTests : IAsyncLifetime
     [Fact]
     public void JournalEditor_DeletingALineTakesItOutOfTheTotals()
     {
-        var cut = _ctx.Render<JournalsSummaryView>();
+        var cut = RenderOnJanuary();
         void Do(Action step) => cut.WaitForAssertion(step);
-        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
-        Do(() => cut.Find("#journals_select_cube").Change("gl"));
-        Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_new:not([disabled])").Click());
         Do(() => cut.Find("input.journal-debit").Change("40"));
         Do(() => cut.Find("#journal_button_addline").Click());
@@ -341,11 +345,8 @@ public class JournalEditTests : IAsyncLifetime
     {
         // A number typed in Save As, or uploaded from the add-in, need not hold the prefix's "/".
         await SavedEntry("ACC-1");
-        var cut = _ctx.Render<JournalsSummaryView>();
+        var cut = RenderOnJanuary();
         void Do(Action step) => cut.WaitForAssertion(step);
-        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
-        Do(() => cut.Find("#journals_select_cube").Change("gl"));
-        Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
         Do(() => Assert.Equal("Entry ACC-1 (Saved)", cut.Find(".journal-description-title").TextContent));
@@ -359,11 +360,8 @@ public class JournalEditTests : IAsyncLifetime
     public async Task JournalsTab_AnOpenEntryApprovedFromTheListReopensApproved()
     {
         var number = await SavedEntry();
-        var cut = _ctx.Render<JournalsSummaryView>();
+        var cut = RenderOnJanuary();
         void Do(Action step) => cut.WaitForAssertion(step);
-        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
-        Do(() => cut.Find("#journals_select_cube").Change("gl"));
-        Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
         Do(() => Assert.Contains($"{number} (Saved)", cut.Find(".journal-description-title").TextContent));
@@ -379,11 +377,8 @@ public class JournalEditTests : IAsyncLifetime
     public async Task JournalEditor_KeepsToItsEntrysCube_WhenAnotherCubeIsChosen()
     {
         var number = await SavedEntry();
-        var cut = _ctx.Render<JournalsSummaryView>();
+        var cut = RenderOnJanuary();
         void Do(Action step) => cut.WaitForAssertion(step);
-        Do(() => cut.Find("#journals_select_cube option[value=gl]"));
-        Do(() => cut.Find("#journals_select_cube").Change("gl"));
-        Do(() => cut.Find("select.journals-session").Change("Jan"));
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
         Do(() => cut.Find("#journals_select_cube").Change("plan"));

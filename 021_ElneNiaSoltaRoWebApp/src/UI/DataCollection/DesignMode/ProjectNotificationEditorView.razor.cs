@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ProjectStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
@@ -114,19 +113,6 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
             }
         }
 
-        private void AddProjectStatusTrigger()
-        {
-            try
-            {
-                AutomationTask.Triggers.Add(new ProjectStatusTrigger(new ProjectStatusTriggerSaveModel() { }));
-                StateHasChanged();
-            }
-            catch (Exception ex)
-            {
-                _notificationService.ShowError(ex);
-            }
-        }
-
         /// <summary>
         /// Opens the matching editor dialog and waits for it to close; the dialog edits the trigger
         /// object in place, so nothing is copied back here. A trigger of any other type opens no
@@ -183,23 +169,6 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
                              Position = DialogPosition.Center,
                              CloseOnEscapeKey = true
                          }).Result;
-                }
-                else if (triggerModel is ProjectStatusTrigger projectStatusTrigger)
-                {
-                    // The editor takes the save model, which shares the trigger's status list.
-                    await _dialogService.Show<ProjectStatusTriggerEditorView>(
-                        "Edit Project Status Trigger",
-                        new DialogParameters()
-                        {
-                            ["CollectionProject"] = CollectionProject,
-                            ["TriggerModel"] = projectStatusTrigger.ToSaveModel()
-                        },
-                        new DialogOptions()
-                        {
-                            MaxWidth = MaxWidth.Large,
-                            Position = DialogPosition.Center,
-                            CloseOnEscapeKey = true
-                        }).Result;
                 }
                 // Re-render after the dialog closes so the row title and description show the
                 // edited trigger.
