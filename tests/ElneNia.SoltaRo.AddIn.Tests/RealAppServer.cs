@@ -31,7 +31,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             }
 
             var tm1Port = FreePort();
-            Port = FreePort();
+            Port = FreePortPair();
             File.WriteAllText(Path.Combine(install, "settings.json"), "{\"ListenPortNumber\": " + Port + "}");
             var connection = Path.Combine(install, "Repository", "Segments", "Default", "Datasources", "pa", "connection.json");
             File.WriteAllText(connection, File.ReadAllText(connection).Replace("\"Port\": 0", "\"Port\": " + tm1Port));
@@ -79,6 +79,30 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        // The app's port, whose next port (the app's MQTT broker) is free too. Both lie below the
+        // ephemeral ports (32768 up), so no outgoing connection takes one before the app binds it.
+        private static int FreePortPair()
+        {
+            var random = new Random();
+            while (true)
+            {
+                var port = random.Next(20000, 32000);
+                try
+                {
+                    foreach (var candidate in new[] { port, port + 1 })
+                    {
+                        var listener = new TcpListener(IPAddress.Any, candidate);
+                        listener.Start();
+                        listener.Stop();
+                    }
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
         }
 
         public void Dispose()

@@ -40,13 +40,28 @@ public class WebAppStartTests
         }
     }
 
-    /// <summary>A fresh install folder whose settings.json sets a free loopback port.</summary>
+    /// <summary>
+    /// A fresh install folder whose settings.json sets a free port whose next port, where the app
+    /// hosts its MQTT broker, is free too. Both lie below the ephemeral ports (32768 up), so no
+    /// outgoing connection of another test takes one before the app binds it.
+    /// </summary>
     internal static string NewInstall(out int port)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        while (true)
+        {
+            port = Random.Shared.Next(20000, 32000);
+            try
+            {
+                foreach (var candidate in new[] { port, port + 1 })
+                {
+                    var listener = new TcpListener(IPAddress.Any, candidate);
+                    listener.Start();
+                    listener.Stop();
+                }
+                break;
+            }
+            catch (SocketException) { }
+        }
 
         var install = Directory.CreateTempSubdirectory("soltaro").FullName;
         File.WriteAllText(Path.Combine(install, "settings.json"), $"{{\"ListenPortNumber\": {port}}}");
