@@ -138,6 +138,48 @@ public class AddressBookTests
         Assert.DoesNotContain("ImplicitAccess.svg\" title", dialogs.Find(".accessrules-tree").InnerHtml);
     }
 
+    [Fact]
+    public async Task ContactDelete_AfterTheConfirm_RemovesItAndSelectsTheNext()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var contacts = AddAddressBook(ctx, out _);
+        contacts.Create("Ann");
+        contacts.Create("Bob");
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find("button[title='Delete Contact']").Click();
+        dialogs.WaitForElements("button").First(b => b.TextContent.Contains("Yes", StringComparison.OrdinalIgnoreCase)).Click();
+
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Ann", cut.Find(".recipients-tree").TextContent));
+        Assert.Equal(["Bob"], contacts.GetContacts().Select(x => x.Name));
+        Assert.Equal("Bob", cut.Instance.SelectedContact.Name);
+    }
+
+    [Fact]
+    public async Task AccessRule_AddedAndSetToASelection_LimitsTheMembersTheContactSees()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var contacts = AddAddressBook(ctx, out var datasources);
+        var (server, adaptive) = await StartAdaptive(ctx, datasources, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.xml")));
+        await using var standIn = server;
+        var ann = contacts.Create("Ann");
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var cut = ctx.Render<AddressBookView>();
+        cut.Find("button[title='Add an Access Rule']").Click();
+        dialogs.WaitForElement("select.select-item-dialog-value", TimeSpan.FromSeconds(10)).Change("Region");
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "OK").Click());
+        cut.WaitForElement("button:has(.fa-pencil)").Click();
+        dialogs.WaitForElement("input[type=radio]", TimeSpan.FromSeconds(10)).Change(true);
+        dialogs.WaitForElement(".accessrules-tree input[type=checkbox]").Change(true);
+        dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
+
+        var rules = contacts.GetContact(ann).GetMetadata<ContactAdaptiveMetadata>().AccessRules;
+        Assert.Equal(["East"], (await adaptive.GetAdaptiveMetadata(rules)).GetDimension("Region").GetVisibleItems().Select(x => x.Name));
+        cut.WaitForAssertion(() => Assert.Contains("1 Entries: East", cut.Markup));
+    }
+
     /// <summary>The Adaptive stand-in on the given model, as the datasource the access rules read.</summary>
     private static async Task<(AdaptiveStandIn, AdaptiveServiceProvider)> StartAdaptive(BunitContext ctx, DatasourceRepositoryService datasources, string modelXml)
     {
