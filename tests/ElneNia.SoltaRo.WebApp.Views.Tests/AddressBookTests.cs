@@ -2,6 +2,7 @@ using AdaptiveApi;
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authentication;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
@@ -180,6 +181,30 @@ public class AddressBookTests
         cut.WaitForAssertion(() => Assert.Contains("1 Entries: East", cut.Markup));
     }
 
+
+    [Fact]
+    public async Task ContactDeletedElsewhere_IsNoLongerSelected_SoAnEditDoesNotStoreItAgain()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        Action<string, string> handler = null;
+        // The app's event service hands each contact change back to every open address book.
+        var events = Fake<ICustomerEventService>.Create(new()
+        {
+            ["add_OnInvokeEvent"] = a => handler += (Action<string, string>)a[0],
+            ["InvokeEvent"] = a => { handler?.Invoke((string)a[0], (string)a[1]); return Task.CompletedTask; },
+        });
+        var contacts = AddAddressBook(ctx, out _, events);
+        var ann = contacts.Create("Ann");
+        contacts.Create("Bob");
+
+        var cut = ctx.Render<AddressBookView>();
+        contacts.DeleteContact(ann);
+        cut.Find(".recipients-email-editor input").Change("bob@example.com");
+
+        Assert.Equal(["Bob"], contacts.GetContacts().Select(x => x.Name));
+        Assert.Equal("bob@example.com", contacts.GetContacts().Single().GetEmail());
+    }
+
     /// <summary>The Adaptive stand-in on the given model, as the datasource the access rules read.</summary>
     private static async Task<(AdaptiveStandIn, AdaptiveServiceProvider)> StartAdaptive(BunitContext ctx, DatasourceRepositoryService datasources, string modelXml)
     {
@@ -196,11 +221,11 @@ public class AddressBookTests
     }
 
     /// <summary>The services the address book view injects, around the app's own contact store.</summary>
-    private static ContactService AddAddressBook(BunitContext ctx, out DatasourceRepositoryService datasources)
+    private static ContactService AddAddressBook(BunitContext ctx, out DatasourceRepositoryService datasources, ICustomerEventService events = null)
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(Directory.CreateTempSubdirectory("cw-ab").FullName), new NullRepositoryCacheService());
         var workspace = new OnPremStaticWorkspaceLocator("ws1");
-        var contacts = new ContactRepositoryService(workspace, storage, new NullAuditService(), new NullCustomerEventService());
+        var contacts = new ContactRepositoryService(workspace, storage, new NullAuditService(), events ?? new NullCustomerEventService());
         var service = new ContactService(contacts);
         datasources = new DatasourceRepositoryService(workspace, storage, new NullAuditService());
         ctx.Services.AddLogging();

@@ -549,6 +549,8 @@ public class AddressBookView : ComponentBase, IDisposable
                         tempSelectedRecipient
                     };
                 }
+                else
+                    SelectedTreeItems = new List<TreeRecipientViewModel>();
             }
 
             if (!SelectedTreeItems.Any())
