@@ -193,6 +193,13 @@ public class DataCollectionDesignTests
         Assert.True(cut.FindAll("label").First(x => x.TextContent.Trim() == "Approved").QuerySelector("input")!.HasAttribute("checked"));
         cut.FindAll("label").First(x => x.TextContent.Trim() == "Submitted").QuerySelector("input")!.Change(true);
         Assert.NotNull(task.CheckTriggers(id, new FormStatusTriggerStateInfo(id, "f1", FormStatusChangeTypeEnum.Submitted, "c1"), null, NullLogger.Instance));
+
+        // The contributor workflow starts with Submitted (also named AwaitingApproval): untick it and a submission no longer sends.
+        var contributor = project.AutomationTasks.Single(x => x.Name == "contributor_workflow");
+        cut.Render(p => p.Add(x => x.AutomationTask, contributor));
+        cut.FindAll("label").First(x => x.TextContent.Trim() == "Submitted").QuerySelector("input")!.Change(false);
+        Assert.False(cut.FindAll("label").First(x => x.TextContent.Trim() == "Submitted").QuerySelector("input")!.HasAttribute("checked"));
+        Assert.Null(contributor.CheckTriggers(id, new FormStatusTriggerStateInfo(id, "f1", FormStatusChangeTypeEnum.Submitted, "c1"), null, NullLogger.Instance));
     }
 
     [Fact]

@@ -545,7 +545,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
             }
             else if (!value && HasWorkflow(status))
             {
-                FormStatusTriggerModel.StatusChangeTypes.Remove(status);
+                FormStatusTriggerModel.StatusChangeTypes.RemoveAll(x => x == status);
             }
         }
 
