@@ -33,7 +33,8 @@ public class SchedulingTests
 
         var excluded = Every5Minutes();
         excluded.FilterDaysMode = FilterDaysModeEnum.Exclusion;
-        excluded.FilterDays = new List<string> { today };
+        // Yesterday too: just after midnight, the occurrence after the last run falls on the day before.
+        excluded.FilterDays = new List<string> { now.LocalDateTime.AddDays(-1).ToShortDateString(), today };
         Assert.False(excluded.IsDue(now));
         excluded.FilterDaysMode = FilterDaysModeEnum.Inclusion;
         Assert.True(excluded.IsDue(now));
