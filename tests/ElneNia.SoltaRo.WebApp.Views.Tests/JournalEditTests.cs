@@ -122,7 +122,6 @@ public class JournalEditTests : IAsyncLifetime
         plan.Metadata.SetMetadata(new AccountDimensionMetadata { DimensionName = "Account", AccountTypeAttribute = "AccountType" });
 
         _ctx = ViewTestSupport.CreateContext();
-        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
         var services = _ctx.Services;
         services.AddSingleton(Fake<IDatasourceRepositoryService>.Create(new()
         {

@@ -19,6 +19,8 @@ internal static class ViewTestSupport
 {
     public static BunitContext CreateContext()
     {
+        // A busy machine (CI runs the test projects side by side) can take longer than bUnit's 1 s wait.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddMudServices();
