@@ -62,16 +62,15 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             sheet.Range["E5"].Value = "first line";
             addin.CwController.SoltaRoCache.PutCubeDefinitionCache(JournalCube());
             foreach (var (name, id) in new[] { ("Month End", "$B$1"), ("Reversal", "$C$1") })
-            {
-                var definition = new EntryDefinition
-                {
-                    Name = name, Cube = Cube, Id = id, Description = "$B$2", Group = "",
-                    Debits = "$C$5:$C$7", Credits = "$D$5:$D$7", Comments = "$E$5:$E$7"
-                };
-                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Account", Element = "$A$5:$A$7" });
-                definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Company", Element = "$B$5" });
-                addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, definition, true);
-            }
+                PutDefinition(sheet, addin, name, id, "$C$5:$C$7", "$D$5:$D$7", "$E$5:$E$7", "$A$5:$A$7");
+        }
+
+        private static void PutDefinition(Worksheet sheet, AddinModule addin, string name, string id, string debits, string credits, string comments, string accounts)
+        {
+            var definition = new EntryDefinition { Name = name, Cube = Cube, Id = id, Description = "$B$2", Group = "", Debits = debits, Credits = credits, Comments = comments };
+            definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Account", Element = accounts });
+            definition.LineElems.Add(new EntryDefinitionElem { Dimension = "Company", Element = "$B$5" });
+            addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").PutEntryDefinition(ref sheet, definition, true);
         }
 
         private static LoopbackAppServer JournalServer()
@@ -184,6 +183,29 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             Assert.Equal("first line", entry.Lines[0].Comment);
             Assert.Equal("acme", entry.Lines[1].LineSelections["Company"]); // one cell repeats on every line
             Assert.True(GeneralUtilities.ValidateJournalStructure(entry, out _));
+        }
+
+        [Fact]
+        public void PackageJournal_AnEmptyOneCellComment_GivesTheLineNoComment()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            PutDefinition(sheet, addin, "One Line", "$B$1", "$C$5", "$D$5", "$E$6", "$A$5");
+            Assert.Null(Assert.Single(GeneralUtilities.PackageJournal(addin.CwController, "One Line", out _).Lines).Comment);
+        }
+
+        [Fact]
+        public void Save_OfAmountRowsOnOneAccountCell_SendsEachRowAsALineOnThatAccount()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            PutDefinition(sheet, addin, "Same Account", "$B$1", "$C$5:$C$6", "$D$5:$D$6", "", "$A$5");
+            using (var server = JournalServer())
+            {
+                Assert.True(GeneralUtilities.PerformJournalAction(addin.CwController, LogOn(NewSession(server.Port), "secret"), "Same Account", JournalEntryStatus.Saved, out var message), message);
+                var lines = server.Entries[Cube]["JE/100"].Lines;
+                Assert.Equal(new[] { ("4000", "ACME", 100.0, 0.0), ("4000", "ACME", 0.0, 100.0) }, lines.Select(l => (l.LineSelections["Account"], l.LineSelections["Company"], l.DebitAmount, l.CreditAmount)));
+            }
         }
 
         [Fact]

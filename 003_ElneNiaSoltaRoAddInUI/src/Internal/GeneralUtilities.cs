@@ -501,7 +501,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 }
 
                 var cellValue = rangeValue.Value2;
-                var typeRetVal = cellValue.GetType();
+                var typeRetVal = (cellValue ?? "").GetType();
 
                 if (typeRetVal.IsArray) {
                     var ary = (object[,])cellValue;
@@ -525,10 +525,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                     return returnedStrings;
                 }
-                // For a single cell Value2 is not an array. A null Value2 throws on ToString and
-                // is caught, so the raw address is returned.
+                // For a single cell Value2 is not an array. An empty cell gives null.
                 hasError = CheckForErrorValue(activeWorksheet, rangeValue);
-                returnedStrings.Add(hasError ? "*ERROR*" : cellValue.ToString());
+                returnedStrings.Add(hasError ? "*ERROR*" : cellValue?.ToString());
                 if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                 return returnedStrings;
             } catch {
@@ -994,7 +993,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
             }
 
             // Put the dimension values into each journal line, where line input has varialbe number of rows
-            int maximumLines = dimensionsToLinesDict.Max(x => x.Value.Count);
+            int maximumLines = maximumRows;
             foreach (var dim in journal.LineDimensionNames) {
                 var repeatLine = false;
                 var repeatValue = "";
@@ -1002,10 +1001,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     repeatLine = true;
                     repeatValue = dimensionsToLinesDict[dim][0];
                 }
-                // Every line up to the longest dimension column is filled. A dimension whose range
-                // has exactly one value repeats it on every line; for example, a one-cell company
-                // with five account rows gives five lines with the same company. Max throws when
-                // the definition has no line dimensions.
+                // Every line is filled. A dimension whose range has exactly one value repeats it
+                // on every line; for example, a one-cell company with five account rows gives five
+                // lines with the same company.
                 for (int i = 0; i < maximumLines; i++) {
                     if (repeatLine) {
                         AddJournalLineDimensionMember(journal, i, dim, repeatValue);
