@@ -195,6 +195,24 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void PackageJournal_InAGermanExcel_KeepsALineOfHalfAUnitWhoseAccountIsMissing()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            sheet.Range["C7"].Value = 0.5; // the account cell A7 is left empty
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(3, GeneralUtilities.PackageJournal(addin.CwController, "Month End", out _).Lines.Count);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void Save_OfAmountRowsOnOneAccountCell_SendsEachRowAsALineOnThatAccount()
         {
             var (sheet, addin, _) = LoadExcel();

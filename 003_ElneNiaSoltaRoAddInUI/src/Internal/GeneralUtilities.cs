@@ -386,10 +386,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         public static bool IsJournalLineBlank(DataJournals.JournalEntryLineDto line, int precisionSetting) {
             // Builds the smallest amount that counts for the given number of decimals. For
             // example, precision 2 gives "0.01" and precision 3 gives "0.001", while 0 or 1 give
-            // "0.1". The parse uses the current culture, so if it fails the threshold falls back
-            // to 0.1.
+            // "0.1". If the parse fails the threshold falls back to 0.1.
             string precisionArg = $"0.{(precisionSetting > 1 ? new string('0', precisionSetting - 1) : "")}1";
-            if (!double.TryParse(precisionArg, out double precisionThreshold)) {
+            if (!double.TryParse(precisionArg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double precisionThreshold)) {
                 precisionThreshold = 0.1;
             }
 
