@@ -992,7 +992,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
             }
 
             // Put the dimension values into each journal line, where line input has varialbe number of rows
-            int maximumLines = maximumRows;
+            int maximumLines = dimensionsToLinesDict.Max(x => x.Value.Count);
             foreach (var dim in journal.LineDimensionNames) {
                 var repeatLine = false;
                 var repeatValue = "";
@@ -1000,10 +1000,11 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     repeatLine = true;
                     repeatValue = dimensionsToLinesDict[dim][0];
                 }
-                // Every line is filled. A dimension whose range has exactly one value repeats it
-                // on every line; for example, a one-cell company with five account rows gives five
-                // lines with the same company.
-                for (int i = 0; i < maximumLines; i++) {
+                // Every line up to the longest dimension column is filled. A dimension whose range
+                // has exactly one value repeats it on every line, amount rows included; for example,
+                // a one-cell company with five account rows gives five lines with the same company.
+                // Max throws when the definition has no line dimensions.
+                for (int i = 0; i < (repeatLine ? journal.Lines.Count : maximumLines); i++) {
                     if (repeatLine) {
                         AddJournalLineDimensionMember(journal, i, dim, repeatValue);
                     } else {
