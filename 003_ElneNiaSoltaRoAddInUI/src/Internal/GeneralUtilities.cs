@@ -386,10 +386,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         public static bool IsJournalLineBlank(DataJournals.JournalEntryLineDto line, int precisionSetting) {
             // Builds the smallest amount that counts for the given number of decimals. For
             // example, precision 2 gives "0.01" and precision 3 gives "0.001", while 0 or 1 give
-            // "0.1". The parse uses the current culture, so if it fails the threshold falls back
-            // to 0.1.
+            // "0.1". If the parse fails the threshold falls back to 0.1.
             string precisionArg = $"0.{(precisionSetting > 1 ? new string('0', precisionSetting - 1) : "")}1";
-            if (!double.TryParse(precisionArg, out double precisionThreshold)) {
+            if (!double.TryParse(precisionArg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double precisionThreshold)) {
                 precisionThreshold = 0.1;
             }
 
@@ -501,7 +500,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 }
 
                 var cellValue = rangeValue.Value2;
-                var typeRetVal = cellValue.GetType();
+                var typeRetVal = (cellValue ?? "").GetType();
 
                 if (typeRetVal.IsArray) {
                     var ary = (object[,])cellValue;
@@ -525,10 +524,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                     return returnedStrings;
                 }
-                // For a single cell Value2 is not an array. A null Value2 throws on ToString and
-                // is caught, so the raw address is returned.
+                // For a single cell Value2 is not an array. An empty cell gives null.
                 hasError = CheckForErrorValue(activeWorksheet, rangeValue);
-                returnedStrings.Add(hasError ? "*ERROR*" : cellValue.ToString());
+                returnedStrings.Add(hasError ? "*ERROR*" : cellValue?.ToString());
                 if (System.Runtime.InteropServices.Marshal.IsComObject(rangeValue)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rangeValue);
                 return returnedStrings;
             } catch {
@@ -1003,10 +1001,10 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     repeatValue = dimensionsToLinesDict[dim][0];
                 }
                 // Every line up to the longest dimension column is filled. A dimension whose range
-                // has exactly one value repeats it on every line; for example, a one-cell company
-                // with five account rows gives five lines with the same company. Max throws when
-                // the definition has no line dimensions.
-                for (int i = 0; i < maximumLines; i++) {
+                // has exactly one value repeats it on every line, amount rows included; for example,
+                // a one-cell company with five account rows gives five lines with the same company.
+                // Max throws when the definition has no line dimensions.
+                for (int i = 0; i < (repeatLine ? journal.Lines.Count : maximumLines); i++) {
                     if (repeatLine) {
                         AddJournalLineDimensionMember(journal, i, dim, repeatValue);
                     } else {
