@@ -220,9 +220,31 @@ public class DataCollectionTests
         Assert.Equal(new[] { "Region" }, book.FormFieldsMap["Sales"]);
 
         var north = inputs.Single(x => x.CellName.EndsWith("!B2"));
-        book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { Tuple = north.Tuple, ModifiedValue = "15" } } });
+        book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { FormName = "Sales", Tuple = north.Tuple, ModifiedValue = "15" } } });
         var change = Assert.Single(book.GetCellModifications());
         Assert.Equal(("'Sheet1'!B2", "10", "15"), (change.CellName, change.OriginalValue, change.ModifiedValue));
+    }
+
+    [Fact]
+    public void WebView_ASavedValueReturnsToItsOwnDataModel_NotToTheSameRegionOnAnotherSheet()
+    {
+        // One form, two sheets: Sales and Costs, each by Region with a North row.
+        var workbook = new Aspose.Cells.Workbook();
+        var sales = workbook.Worksheets[0].Cells;
+        sales["A2"].PutValue("North");
+        sales["B2"].PutValue(10);
+        sales["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A)";
+        var costs = workbook.Worksheets.Add("Costs").Cells;
+        costs["A2"].PutValue("North");
+        costs["B2"].PutValue(7);
+        costs["C1"].Formula = "=RW_INPUT(B2:B2,\"Costs\",\"Region\",A:A)";
+        using var book = new XlBook(workbook);
+
+        // The contributor's saved Sales value, as the form view loads it back.
+        book.LoadValueModifications(new DataFrame { CellValues = { new TupleValue { FormName = "Sales", Tuple = "North", OriginalValue = "10", ModifiedValue = "15" } } });
+
+        var change = Assert.Single(book.GetCellModifications());
+        Assert.Equal(("Sales", "'Sheet1'!B2", "15"), (change.FormName, change.CellName, change.ModifiedValue));
     }
 
     [Fact]

@@ -63,13 +63,13 @@ public class XlBook : IDisposable
             return;
         }
         
-        // Several cells can share one tuple, so a lookup is used and every matching input cell
-        // receives the saved value.
-        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => x.Tuple, x => x);
+        // Several cells can share one form's tuple, so a lookup is used and every matching input
+        // cell receives the saved value.
+        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => (x.FormName, x.Tuple), x => x);
         
         foreach (var dataPoint in frame.CellValues)
         {
-            var cellMatches = cellLookup[dataPoint.Tuple];
+            var cellMatches = cellLookup[(dataPoint.FormName, dataPoint.Tuple)];
             // The false argument is passed so that loaded values are applied without the usual
             // edit handling.
             cellMatches.ToList().ForEach(x => x.SetCellValue(dataPoint.ModifiedValue, false));
@@ -83,11 +83,11 @@ public class XlBook : IDisposable
             return;
         }
         
-        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => x.Tuple, x => x);
+        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => (x.FormName, x.Tuple), x => x);
         
         foreach (var cellComment in frame.CellComments)
         {
-            var cellMatches = cellLookup[cellComment.Tuple];
+            var cellMatches = cellLookup[(cellComment.FormName, cellComment.Tuple)];
             cellMatches.ToList().ForEach(x => x.Comment = cellComment.Comment);
         }
     }
@@ -98,7 +98,7 @@ public class XlBook : IDisposable
     /// </summary>
     public void LoadCommentHistory(List<DataFrame> dataFrames)
     {
-        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => x.Tuple, x => x);
+        var cellLookup = _cellLookup.Values.Where(x => x.IsInput).ToLookup(x => (x.FormName, x.Tuple), x => x);
 
         foreach (var dataFrame in dataFrames)
         {
@@ -106,7 +106,7 @@ public class XlBook : IDisposable
             {
                 // A lookup returns an empty sequence for an unknown tuple, so comments for tuples
                 // with no input cell are dropped.
-                var cellMatches = cellLookup[cellComment.Tuple];
+                var cellMatches = cellLookup[(cellComment.FormName, cellComment.Tuple)];
                 cellMatches.ToList().ForEach(x => x.AddCellComment(dataFrame.OwnerType, dataFrame.LastUpdated, cellComment.Comment));
             }
         }
