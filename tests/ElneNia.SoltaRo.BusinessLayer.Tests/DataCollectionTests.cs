@@ -248,6 +248,28 @@ public class DataCollectionTests
     }
 
     [Fact]
+    public void WebView_AMergeOverTwoRows_TakesNoCellOfTheRowBelow()
+    {
+        // A1:A2 merged as the 'Region' heading over the two heading rows.
+        var workbook = new Aspose.Cells.Workbook();
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A1"].PutValue("Region");
+        cells.Merge(0, 0, 2, 1);
+        cells["B1"].PutValue("Q1");
+        cells["B2"].PutValue("Plan");
+        cells["A3"].PutValue("North");
+        cells["B3"].PutValue(1);
+
+        using var book = new XlBook(workbook);
+
+        // The second row starts under Q1, as the first row's rowspan covers its first column.
+        var rows = book.Sheets[0].Rows.Select(r => r.Cells.Select(c => c.CellName).ToList()).ToList();
+        Assert.Equal(["'Sheet1'!A1", "'Sheet1'!B1"], rows[0]);
+        Assert.Equal(["'Sheet1'!B2"], rows[1]);
+        Assert.Equal(["'Sheet1'!A3", "'Sheet1'!B3"], rows[2]);
+    }
+
+    [Fact]
     public async Task ProjectRun_GivesEachBurstContactAFormThatKeepsItsInputCells_WhichIsDataCollectionWouldStrip()
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());

@@ -76,6 +76,13 @@ public class XlSheet
                 }
 
                 var sourceCell = worksheet.Cells[row.RowNumber, col.ColNumber];
+                // Below the first row of a merge the cells are covered by its rowspan.
+                if (sourceCell.IsMerged && sourceCell.GetMergedRange().FirstRow < row.RowNumber)
+                {
+                    pendingCols = sourceCell.GetMergedRange().ColumnCount;
+                    continue;
+                }
+
                 var cell = new XlCell(_xlBook, sourceCell);
                 row.Cells.Add(cell);
                 // A merge spanning 3 columns skips the next 2 visible columns.
