@@ -270,6 +270,37 @@ public class DataCollectionTests
     }
 
     [Fact]
+    public void Export_TakesASmallNumberTheContributorTyped_AsItsValue()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var events = new NullCustomerEventService();
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
+        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
+            new AuthenticationRepositoryService(storage), new QueueRecorder(), events, null);
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("North");
+        workbook.Worksheets[0].Cells["B2"].PutValue(0.0001);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Rate\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        repository.SetProject(new Project { Id = "p1" });
+        service.RefreshInputForm("p1", null, "Rates.xlsx", file);
+        var form = repository.GetInputForms("p1").Single();
+        service.UpdateFormConfiguration("p1", form.Id, "c1", [], "owner");
+
+        // The contributor types 0.00005 into B2 (the cell keeps it as the text a double gives).
+        using var book = new XlBook(new Aspose.Cells.Workbook(new MemoryStream(file.ToArray())));
+        book.Sheets[0].Rows[1].Cells[1].SetCellValue("0.00005");
+        service.RecordContributorFormChanges("p1", form.Id, "c1", book.GetCellModifications(), []);
+        service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+
+        var row = service.GetDataModelData("p1", "Rate", true).Rows.Cast<System.Data.DataRow>().Single();
+        Assert.Equal((0.00005m, 0.0001m), ((decimal)row["Data.NewValue"], (decimal)row["Data.OldValue"]));
+    }
+
+    [Fact]
     public async Task ProjectRun_GivesEachBurstContactAFormThatKeepsItsInputCells_WhichIsDataCollectionWouldStrip()
     {
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());

@@ -483,8 +483,10 @@ public class DataCollectionService : IDataCollectionService
 
 				// A value that fails to parse becomes 0 in the decimal columns; the raw text is
 				// still kept in the *String columns.
-				decimal.TryParse(tuple.ModifiedValue, out var modifiedValue);
-				decimal.TryParse(tuple.OriginalValue, out var originalValue);
+				// The values are a double's text, which writes small and large numbers with an
+				// exponent (0.00005 as 5E-05).
+				decimal.TryParse(tuple.ModifiedValue, System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent, null, out var modifiedValue);
+				decimal.TryParse(tuple.OriginalValue, System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent, null, out var originalValue);
 
 				row["Data.TupleId"] = HashUtils.Hash(hashList.ToDelimitedList("|"));
 				row["Data.CellName"] = tuple.CellName;
