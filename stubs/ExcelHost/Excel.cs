@@ -77,7 +77,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface Worksheet
     {
-        string Name { get; }
+        string Name { get; set; }
         object Parent { get; }
         Names Names { get; }
         XlSheetType Type { get; }
@@ -383,7 +383,8 @@ namespace Microsoft.Office.Interop.Excel
             Range = new WorksheetRange(this);
         }
 
-        public string Name { get; }
+        /// <summary>Renaming the sheet, as the user does on its tab; references to it follow.</summary>
+        public string Name { get; set; }
         public object Parent => Book;
         public Names Names => _names;
         public XlSheetType Type => XlSheetType.xlWorksheet;
@@ -561,6 +562,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly SheetImpl Sheet;
         internal readonly string LocalName;
         private string _refersTo;
+        private RangeImpl _range;
 
         internal NameImpl(BookImpl book, SheetImpl sheet, string localName)
         {
@@ -574,17 +576,16 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application => _book.App;
 
         /// <summary>Stored as a formula; a reference without a sheet is tied to the name's own sheet.</summary>
+        /// <summary>A reference is kept as its cells, so it follows a renamed sheet as in Excel.</summary>
         public object RefersTo
         {
-            get => _refersTo;
+            get => _range != null ? "=" + _range.Sheet.QualifiedPrefix + _range.Address(true, true, XlReferenceStyle.xlA1, false, null) : _refersTo;
             set
             {
                 var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
                 if (!text.StartsWith("=")) text = "=\"" + text.Replace("\"", "\"\"") + "\"";
-                var range = _book.App.ParseReference(text.Substring(1), Sheet ?? _book.ActiveSheet);
-                _refersTo = range != null
-                    ? "=" + range.Sheet.QualifiedPrefix + range.Address(true, true, XlReferenceStyle.xlA1, false, null)
-                    : text;
+                _range = _book.App.ParseReference(text.Substring(1), Sheet ?? _book.ActiveSheet);
+                _refersTo = text;
             }
         }
 
@@ -592,12 +593,12 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                var range = _book.App.Evaluate(_refersTo, Sheet) as RangeImpl;
+                var range = _range ?? _book.App.Evaluate(_refersTo, Sheet) as RangeImpl;
                 return range == null ? _refersTo : "=" + range.Sheet.QualifiedPrefix + range.Address(true, true, XlReferenceStyle.xlR1C1, false, null);
             }
         }
 
-        public Range RefersToRange => _book.App.Evaluate(_refersTo, Sheet) as Range
+        public Range RefersToRange => _range ?? _book.App.Evaluate(_refersTo, Sheet) as Range
                                       ?? throw new System.Runtime.InteropServices.COMException("The name does not refer to a range.");
 
         public void Delete() => _book.BookNames.All.Remove(this);

@@ -213,6 +213,19 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void PackageJournal_AfterTheSheetIsRenamed_ReadsTheCellsThePickedReferencesPointAt()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            // The editor's reference picker puts the sheet in each address.
+            PutDefinition(sheet, addin, "Picked", "Journal!$B$1", "Journal!$C$5:$C$7", "Journal!$D$5:$D$7", "Journal!$E$5:$E$7", "Journal!$A$5:$A$7");
+            sheet.Name = "Adjustments";
+            sheet.Range["B2"].Value = "Accrual"; // an edit reads the sheet's definitions again
+            var entry = GeneralUtilities.PackageJournal(addin.CwController, "Picked", out _);
+            Assert.Equal(("JE/100", "5000"), (entry.Descriptor.EntryNumber, entry.Lines[1].LineSelections["Account"]));
+        }
+
+        [Fact]
         public void Save_OfAmountRowsOnOneAccountCell_SendsEachRowAsALineOnThatAccount()
         {
             var (sheet, addin, _) = LoadExcel();
@@ -339,12 +352,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             Assert.Equal((Cube, "JE/100", "Adj"), (cubeName, entry.Descriptor.EntryNumber, entry.HeaderSelections["Source"]));
             Assert.Equal(new[] { "4000", "5000" }, entry.Lines.Select(line => line.LineSelections["Account"]));
 
-            // Opened again by Edit Entry, the editor shows the stored references.
+            // Opened again by Edit Entry, the editor shows the stored references (with their sheet, as Excel gives a name's reference).
             var sheetView = addin.CwController.SoltaRoCache.GetWorkbookDefinitionCache("Book1.xlsx").GetSheetEntryView("Journal");
             var edit = new JournalDefinitionViewClass { CachedController = addin.CwController, CurrentWorksheet = sheet, AvailableJournalCubes = new List<string> { Cube }, AvailableJournalDefinitions = sheetView.GetEntryDefinitionList(), SelectedJournalDefinitionName = "Accrual" };
             var shown = MessageBoxes.Answer(() => edit.UpdateFormWithJournalSelection());
             Assert.Empty(shown);
-            Assert.Equal(("$B$1", "$B$3", "$A$5:$A$7", "$B$5", "$C$5:$C$7", ""), (edit.JournalNumber.SettingFormula, edit.JournalSessionAndHeaderMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[1].SettingFormula, edit.JournalDebitSelections.SettingFormula, edit.JournalCommentSelections.SettingFormula));
+            Assert.Equal(("Journal!$B$1", "Journal!$B$3", "Journal!$A$5:$A$7", "Journal!$B$5", "Journal!$C$5:$C$7", ""), (edit.JournalNumber.SettingFormula, edit.JournalSessionAndHeaderMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[0].SettingFormula, edit.JournalLineMemberSelections[1].SettingFormula, edit.JournalDebitSelections.SettingFormula, edit.JournalCommentSelections.SettingFormula));
         }
 
         [Fact]

@@ -88,8 +88,13 @@ namespace ElneNia.SoltaRo.AddIn.Data.Cache
         {
             var prefix = EntryDefinition.NamePrefix + NamedRangeUtilities.GetNamedRangeKeyFromFriendlyName(definition.Name) + NamedRangeUtilities.DefaultNamedRangeDelimiter;
             NamedRangeUtilities.RemoveNamesMatchingPattern(ref sheet, prefix);
+            // The sheet references are stored as references (so Excel moves them with their cells
+            // and renames them with their sheet); the names of the definition, cube and dimensions as text.
             foreach (var field in definition.GetStoredFields())
-                NamedRangeUtilities.PutNamedRangeAsString(ref sheet, prefix + field.Key, field.Value, namesVisible);
+                if (field.Key == "Name" || field.Key == "Cube" || field.Key.EndsWith(".Dimension"))
+                    NamedRangeUtilities.PutNamedRangeAsString(ref sheet, prefix + field.Key, field.Value, namesVisible);
+                else
+                    NamedRangeUtilities.PutNamedRange(ref sheet, prefix + field.Key, field.Value, namesVisible);
 
             PopulateEntryViewFromSheet(ref sheet);
         }
