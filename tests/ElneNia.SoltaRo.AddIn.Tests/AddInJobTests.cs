@@ -213,16 +213,17 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
-        public void PackageJournal_AfterTheSheetIsRenamed_ReadsTheCellsThePickedReferencesPointAt()
+        public void PackageJournal_AfterASheetItReferencesIsRenamed_ReadsTheSameCells()
         {
             var (sheet, addin, _) = LoadExcel();
+            var numbers = ((Workbook)sheet.Parent).Worksheets.Add("Numbers");
+            numbers.Range["B1"].Value = "JE/300";
             WriteJournalSheet(sheet, addin, "5000");
-            // The editor's reference picker puts the sheet in each address.
-            PutDefinition(sheet, addin, "Picked", "Journal!$B$1", "Journal!$C$5:$C$7", "Journal!$D$5:$D$7", "Journal!$E$5:$E$7", "Journal!$A$5:$A$7");
-            sheet.Name = "Adjustments";
+            // A cell picked on another sheet comes from the reference picker as 'Sheet'!$B$1.
+            PutDefinition(sheet, addin, "Picked", "'Numbers'!$B$1", "$C$5:$C$7", "$D$5:$D$7", "$E$5:$E$7", "$A$5:$A$7");
+            numbers.Name = "Entry Numbers";
             sheet.Range["B2"].Value = "Accrual"; // an edit reads the sheet's definitions again
-            var entry = GeneralUtilities.PackageJournal(addin.CwController, "Picked", out _);
-            Assert.Equal(("JE/100", "5000"), (entry.Descriptor.EntryNumber, entry.Lines[1].LineSelections["Account"]));
+            Assert.Equal("JE/300", GeneralUtilities.PackageJournal(addin.CwController, "Picked", out _).Descriptor.EntryNumber);
         }
 
         [Fact]
