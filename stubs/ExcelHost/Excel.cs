@@ -575,8 +575,10 @@ namespace Microsoft.Office.Interop.Excel
         public bool Visible { get; set; }
         public Application Application => _book.App;
 
-        /// <summary>Stored as a formula; a reference without a sheet is tied to the name's own sheet.</summary>
-        /// <summary>A reference is kept as its cells, so it follows a renamed sheet as in Excel.</summary>
+        /// <summary>
+        /// A reference is kept as its cells, so it follows a renamed sheet; one without a sheet is
+        /// tied to the active sheet, as in Excel.
+        /// </summary>
         public object RefersTo
         {
             get => _range != null ? "=" + _range.Sheet.QualifiedPrefix + _range.Address(true, true, XlReferenceStyle.xlA1, false, null) : _refersTo;
@@ -584,7 +586,7 @@ namespace Microsoft.Office.Interop.Excel
             {
                 var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
                 if (!text.StartsWith("=")) text = "=\"" + text.Replace("\"", "\"\"") + "\"";
-                _range = _book.App.ParseReference(text.Substring(1), Sheet ?? _book.ActiveSheet);
+                _range = _book.App.ParseReference(text.Substring(1), _book.ActiveSheet ?? Sheet);
                 _refersTo = text;
             }
         }

@@ -89,12 +89,14 @@ namespace ElneNia.SoltaRo.AddIn.Data.Cache
             var prefix = EntryDefinition.NamePrefix + NamedRangeUtilities.GetNamedRangeKeyFromFriendlyName(definition.Name) + NamedRangeUtilities.DefaultNamedRangeDelimiter;
             NamedRangeUtilities.RemoveNamesMatchingPattern(ref sheet, prefix);
             // The sheet references are stored as references (so Excel moves them with their cells
-            // and renames them with their sheet); the names of the definition, cube and dimensions as text.
+            // and renames them with their sheet), with this sheet's name where they have none (Excel
+            // would tie them to the active sheet); the names of the definition, cube and dimensions as text.
             foreach (var field in definition.GetStoredFields())
                 if (field.Key == "Name" || field.Key == "Cube" || field.Key.EndsWith(".Dimension"))
                     NamedRangeUtilities.PutNamedRangeAsString(ref sheet, prefix + field.Key, field.Value, namesVisible);
                 else
-                    NamedRangeUtilities.PutNamedRange(ref sheet, prefix + field.Key, field.Value, namesVisible);
+                    NamedRangeUtilities.PutNamedRange(ref sheet, prefix + field.Key, string.IsNullOrEmpty(field.Value) || field.Value.Contains("!") || RangeUtilities.get_cell_value(ref sheet, field.Value).Count == 0
+                        ? field.Value : "'" + sheet.Name + "'!" + field.Value, namesVisible);
 
             PopulateEntryViewFromSheet(ref sheet);
         }
