@@ -248,6 +248,23 @@ public class DataCollectionTests
     }
 
     [Fact]
+    public void WebView_AFieldOnAnotherSheet_IsReadFromThatSheet()
+    {
+        // Region by row on the form's sheet, Year from one cell of a Settings sheet.
+        var workbook = new Aspose.Cells.Workbook();
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A2"].PutValue("North");
+        cells["B1"].PutValue("Plan");
+        cells["B2"].PutValue(10);
+        cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Region\",A:A,\"Year\",Settings!B1)";
+        workbook.Worksheets.Add("Settings").Cells["B1"].PutValue(2025);
+
+        using var book = new XlBook(workbook);
+
+        Assert.Equal("North####2025", Assert.Single(book.GetInputCells()).Tuple);
+    }
+
+    [Fact]
     public void WebView_AMergeOverTwoRows_TakesNoCellOfTheRowBelow()
     {
         // A1:A2 merged as the 'Region' heading over the two heading rows.

@@ -84,12 +84,12 @@ public class RWINPUTFormula : FormulaRequest
                 var fields = new List<string>();
                 foreach (var axis in Axes)
                 {
-                    // Field values always come from the input range's sheet: a row axis is read in
-                    // the current column, a column axis in the current row, and any other axis at
-                    // its fixed cell.
-                    if (axis.AxisType == CrosstabAxisTypeEnum.Row) fields.Add(Location.Workbook.Worksheets[inputRange.SheetName].Cells[axis.RowNumber, crossTableColumn].StringValue);
-                    else if (axis.AxisType == CrosstabAxisTypeEnum.Column) fields.Add(Location.Workbook.Worksheets[inputRange.SheetName].Cells[crossTableRow, axis.ColNumber].StringValue);
-                    else fields.Add(Location.Workbook.Worksheets[inputRange.SheetName].Cells[axis.RowNumber, axis.ColNumber].StringValue);
+                    // Field values come from the axis's own sheet: a row axis is read in the
+                    // current column, a column axis in the current row, and any other axis at its
+                    // fixed cell.
+                    if (axis.AxisType == CrosstabAxisTypeEnum.Row) fields.Add(Location.Workbook.Worksheets[axis.Sheet ?? inputRange.SheetName].Cells[axis.RowNumber, crossTableColumn].StringValue);
+                    else if (axis.AxisType == CrosstabAxisTypeEnum.Column) fields.Add(Location.Workbook.Worksheets[axis.Sheet ?? inputRange.SheetName].Cells[crossTableRow, axis.ColNumber].StringValue);
+                    else fields.Add(Location.Workbook.Worksheets[axis.Sheet ?? inputRange.SheetName].Cells[axis.RowNumber, axis.ColNumber].StringValue);
                 }
 
                 var inputRow = crossTableRow - inputRange.StartRow;
