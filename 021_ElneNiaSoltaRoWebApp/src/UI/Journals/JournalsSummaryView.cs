@@ -12,7 +12,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals {
     /// </summary>
     public partial class JournalsSummaryView {
         public static readonly IReadOnlyList<string> CanApproveStatuses = Names(JournalEntryStatus.Saved);
-        public static readonly IReadOnlyList<string> CanPostStatuses = Names(JournalEntryStatus.Approved);
+        public static readonly IReadOnlyList<string> CanPostStatuses = Names(JournalEntryStatus.Saved, JournalEntryStatus.Approved);
         public static readonly IReadOnlyList<string> CanDeleteStatuses =
             Names(JournalEntryStatus.Saved, JournalEntryStatus.Approved);
 
