@@ -1,4 +1,5 @@
 using System.Reflection;
+using AngleSharp.Dom;
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
@@ -11,6 +12,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
 using ElneNia.SoltaRo.Framework.Data.Interco;
@@ -25,6 +27,7 @@ using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars;
 using ElneNia.SoltaRo.WebApp.UI.Eliminations;
 using ElneNia.SoltaRo.WebApp.UI.Journals;
 using ElneNia.SoltaRo.WebApp.UI.Pages;
@@ -337,6 +340,33 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => Assert.Contains("25", cut.Find("tr.journal-total-line").TextContent));
         Do(() => cut.FindAll("button.journal-delete-line")[1].Click());
         Do(() => Assert.DoesNotContain("25", cut.Find("tr.journal-total-line").TextContent));
+    }
+
+    [Fact]
+    public async Task JournalsTab_PostsASavedEntryStraightFromTheList()
+    {
+        // The journals service posts a saved entry, approving it on the way, as the add-in does.
+        await SavedEntry();
+        var cut = RenderOnJanuary();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("table.journal-descriptors input[type=checkbox]").Change(true));
+        Do(() => cut.Find("#journals_button_post:not([disabled])").Click());
+        Do(() => Assert.Contains("Posted", cut.Find("table.journal-descriptors").TextContent));
+        Assert.Empty(_notices);
+    }
+
+    [Fact]
+    public void CubeSettings_ICSuffixAndPercentageToleranceSetTheirOwnValues()
+    {
+        var cube = new CubeModel(new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true });
+        cube.GetMetadata<CubeICElimsMetadata>().Type = ICElimsToleranceType.AbsoluteThenPercentage;
+        var cut = _ctx.Render<CubeSettingsSidebar>(p => p.Add(s => s.CubeModel, cube));
+        IElement Box(string row) => cut.FindAll(".property-list-row").Single(r => r.QuerySelector(".property-list-row-title")?.TextContent.Trim() == row).QuerySelector("input")!;
+        Box("IC Entry Suffix Definition").Change("ICX");
+        Box("Percentage Tolerance").Change("0.05");
+        Assert.Equal(("JE", "ICX"), (cube.GetMetadata<CubeJEMetadata>().SuffixDefinition, cube.GetMetadata<CubeICElimsMetadata>().SuffixDefinition));
+        Assert.Equal((10d, 0.05), (cube.GetMetadata<CubeICElimsMetadata>().Tolerance1, cube.GetMetadata<CubeICElimsMetadata>().Tolerance2));
     }
 
     [Fact]

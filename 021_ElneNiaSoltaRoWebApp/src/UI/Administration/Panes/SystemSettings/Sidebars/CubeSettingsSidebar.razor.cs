@@ -28,14 +28,14 @@ public class CubeSettingsSidebar : ComponentBase
 
     /// <summary>
     /// Label of the first tolerance box changes with the tolerance type, e.g. "Absolute Tolerance"
-    /// when Type is Percentage.
+    /// when Type is AbsoluteThenPercentage.
     /// </summary>
     public string Tolerance1Label
     {
         get
         {
             var tolerance1Label = "Tolerance";
-            if (CubeICElimsMetadata.Type is ICElimsToleranceType.Percentage)
+            if (CubeICElimsMetadata.Type is ICElimsToleranceType.AbsoluteThenPercentage)
                 tolerance1Label = "Absolute Tolerance";
             return tolerance1Label;
         }
@@ -122,16 +122,16 @@ public class CubeSettingsSidebar : ComponentBase
                             () => CubeICElimsMetadata.Tolerance1,
                             value => CubeICElimsMetadata.Tolerance1 = value,
                             () => CubeICElimsMetadata.Tolerance1)));
-                    // Rendered only for the Percentage type; sequence number 13 is fixed so rows
-                    // after it keep their identity when it appears or disappears.
-                    if (CubeICElimsMetadata.Type is ICElimsToleranceType.Percentage)
+                    // Rendered only for the AbsoluteThenPercentage type, whose percentage test reads
+                    // Tolerance2; sequence number 13 is fixed so rows after it keep their identity
+                    // when it appears or disappears.
+                    if (CubeICElimsMetadata.Type is ICElimsToleranceType.AbsoluteThenPercentage)
                     {
-                        // This box binds to Tolerance1, the same value as the row above.
                         categoryBuilder.AddContent(13, Row("Percentage Tolerance",
                             NumericTextBox(0d, null,
-                                () => CubeICElimsMetadata.Tolerance1,
-                                value => CubeICElimsMetadata.Tolerance1 = value,
-                                () => CubeICElimsMetadata.Tolerance1)));
+                                () => CubeICElimsMetadata.Tolerance2,
+                                value => CubeICElimsMetadata.Tolerance2 = value,
+                                () => CubeICElimsMetadata.Tolerance2)));
                     }
                     categoryBuilder.AddContent(14, Row("Post IC Entries to Group",
                         TextBox(() => CubeICElimsMetadata.PostToGroup,
@@ -141,12 +141,10 @@ public class CubeSettingsSidebar : ComponentBase
                         TextBox(() => CubeICElimsMetadata.ICCodeAttribute,
                             value => CubeICElimsMetadata.ICCodeAttribute = value,
                             () => CubeICElimsMetadata.ICCodeAttribute)));
-                    // Bound to CubeJEMetadata.SuffixDefinition, the same value as the journal
-                    // entry suffix row.
                     categoryBuilder.AddContent(16, Row("IC Entry Suffix Definition",
-                        TextBox(() => CubeJEMetadata.SuffixDefinition,
-                            value => CubeJEMetadata.SuffixDefinition = value,
-                            () => CubeJEMetadata.SuffixDefinition)));
+                        TextBox(() => CubeICElimsMetadata.SuffixDefinition,
+                            value => CubeICElimsMetadata.SuffixDefinition = value,
+                            () => CubeICElimsMetadata.SuffixDefinition)));
                 }));
                 listBuilder.CloseComponent();
             }
