@@ -36,6 +36,9 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Net;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Actions.Export;
+using ElneNia.SoltaRo.Plugin.Common.Application;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using System.Net.Sockets;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
@@ -315,6 +318,53 @@ public class DataCollectionTests
 
         var row = service.GetDataModelData("p1", "Rate", true).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal((0.00005m, 0.0001m), ((decimal)row["Data.NewValue"], (decimal)row["Data.OldValue"]));
+    }
+
+    [Fact]
+    public async Task CubeExport_AnElementMappedToTheFormName_IsTakenFromEachRow()
+    {
+        // One form per region (France.xlsx), its input cells by Measure; the editor maps Region to Form.Name.
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var events = new NullCustomerEventService();
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
+        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
+            new AuthenticationRepositoryService(storage), new QueueRecorder(), events, null);
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue("Units");
+        workbook.Worksheets[0].Cells["B2"].PutValue(10);
+        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Measure\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        repository.SetProject(new Project { Id = "p1" });
+        service.RefreshInputForm("p1", null, "France.xlsx", file);
+        var form = repository.GetInputForms("p1").Single();
+        service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var units = form.GetDataFrameItems().SystemFrame.CellValues.Single();
+        service.RecordContributorFormChanges("p1", form.Id, "c1", [new() { FormName = "Sales", CellName = units.CellName, Tuple = "Units", OriginalValue = "10", ModifiedValue = "33" }], []);
+        service.SubmitForm("c1", "p1", form.Id, "c1", "done");
+        service.ApproveForm("a1", "p1", form.Id, "a1", "ok");
+        await using var tm1 = await TM1Server.Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
+        var datasources = NSubstitute.Substitute.For<IDatasourceRepositoryService>();
+        NSubstitute.SubstituteExtensions.Returns(datasources.GetConnection<ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.TM1StoredConnection>(NSubstitute.Arg.Any<string>()),
+            new ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.TM1StoredConnection { Id = "pa", FriendlyName = "Planning", System = "Planning", Enabled = true, Address = "127.0.0.1", Port = tm1.Port, Username = "admin", Password = "apple" });
+        using var tm1Plugin = (ElneNia.SoltaRo.Plugin.TM1.Plugin.TM1ServiceProviderRw)new ElneNia.SoltaRo.Plugin.TM1.Plugin.TM1FactoryProviderRw().CreateServiceProvider(
+            new ServiceCollection().AddSingleton(datasources).AddSingleton<ICWHarLoggingFactory>(new NullHarLoggingFactory()).BuildServiceProvider(), NullLogger.Instance);
+        var host = NSubstitute.Substitute.For<IUserScopedPluginServiceProviderHostRw>();
+        NSubstitute.SubstituteExtensions.Returns(host.CreateExportProvider("export_tm1_cube"), tm1Plugin.CreateExportProvider("export_tm1_cube", NullLogger.Instance));
+
+        var export = new ExportAction { DataModelName = "Sales", ExportType = "export_tm1_cube" };
+        var bag = export.ExportMetadata.GetStorageBag("export_tm1_cube");
+        foreach (var (key, value) in new[] { ("ServerName", "Planning"), ("CubeName", "Sales"), ("DIM.Region", "Form.Name"), ("DIM.Measure", "Fields.Measure"), ("MeasureField", "Data.NewValue") })
+            bag.SetProperty(key, value);
+        var context = NSubstitute.Substitute.For<ITriggerContextInfo>();
+        NSubstitute.SubstituteExtensions.Returns(context.ProjectId, "p1");
+        await export.ExecuteAction(context, new ServiceCollection().AddSingleton(host).AddSingleton<IDataCollectionService>(service).BuildServiceProvider(), NullLogger.Instance);
+
+        var server = tm1Plugin.GetTM1Provider("Planning");
+        var cell = new ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery.Tm1Tuple("Sales", false);
+        foreach (var element in new[] { "France", "Units" }) cell.AddItem(server, server.GetCubeDimensionList("Sales"), element);
+        Assert.Equal(33d, Convert.ToDouble(server.GetCubeValue("Sales", cell)));
     }
 
     [Fact]

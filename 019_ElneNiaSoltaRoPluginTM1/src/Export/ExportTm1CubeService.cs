@@ -52,10 +52,10 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Export {
                         }
 
                         var value = fieldMapping;
-                        // A mapping starting with "Fields." names a column of the table, and that
-                        // column's value in this row is used. Any other mapping is used as a
-                        // literal element for every row.
-                        if (fieldMapping.StartsWith("Fields.")) {
+                        // A mapping that names a column of the table (the editor offers them all:
+                        // Fields.*, Form.*, Data.*) takes that column's value in this row. Any other
+                        // mapping is used as a literal element for every row.
+                        if (data.Columns.Contains(fieldMapping)) {
                             var colIndex = data.Columns.IndexOf(fieldMapping);
                             value = row[colIndex].ToString();
                         }
