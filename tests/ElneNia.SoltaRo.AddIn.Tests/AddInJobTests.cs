@@ -227,6 +227,15 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void PackageJournal_OnASheetWhoseNameHoldsAnExclamationMark_FindsItsDefinition()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            sheet.Name = "Done! Journal";
+            WriteJournalSheet(sheet, addin, "5000");
+            Assert.Equal("JE/100", GeneralUtilities.PackageJournal(addin.CwController, "Month End", out _).Descriptor.EntryNumber);
+        }
+
+        [Fact]
         public void Save_OfAmountRowsOnOneAccountCell_SendsEachRowAsALineOnThatAccount()
         {
             var (sheet, addin, _) = LoadExcel();

@@ -229,10 +229,10 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
         /// <returns></returns>
         public static string GetCleanName(Name nameToCheck)
         {
-            // Text after the first '!' is the name without its sheet prefix. Without a '!', the
-            // value of the referenced range is returned, not the name.
+            // Text after the last '!' is the name without its sheet prefix (a sheet name may hold a
+            // '!', a name may not). Without a '!', the value of the referenced range is returned, not the name.
             return nameToCheck.Name.Contains("!")
-                       ? nameToCheck.Name.Substring(nameToCheck.Name.IndexOf("!", StringComparison.Ordinal) + 1)
+                       ? nameToCheck.Name.Substring(nameToCheck.Name.LastIndexOf("!", StringComparison.Ordinal) + 1)
                        : nameToCheck.RefersToRange.Value.ToString();
         }
 
