@@ -234,10 +234,10 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private static readonly Regex RefPattern = new Regex(
-            @"^(?:(?:'(?<sheet>[^']+)'|(?<sheet>[A-Za-z_][\w\.]*))!)?\$?(?<c1>[A-Za-z]{1,3})\$?(?<r1>\d+)(?::\$?(?<c2>[A-Za-z]{1,3})\$?(?<r2>\d+))?$");
+            @"^(?:(?:'(?<sheet>(?:[^']|'')+)'|(?<sheet>[A-Za-z_][\w\.]*))!)?\$?(?<c1>[A-Za-z]{1,3})\$?(?<r1>\d+)(?::\$?(?<c2>[A-Za-z]{1,3})\$?(?<r2>\d+))?$");
 
         private static readonly Regex R1C1Pattern = new Regex(
-            @"^(?:(?:'(?<sheet>[^']+)'|(?<sheet>[A-Za-z_][\w\.]*))!)?R(?<r1>\d+)C(?<c1>\d+)(?::R(?<r2>\d+)C(?<c2>\d+))?$");
+            @"^(?:(?:'(?<sheet>(?:[^']|'')+)'|(?<sheet>[A-Za-z_][\w\.]*))!)?R(?<r1>\d+)C(?<c1>\d+)(?::R(?<r2>\d+)C(?<c2>\d+))?$");
 
         internal RangeImpl ParseReference(string text, SheetImpl context)
         {
@@ -255,7 +255,7 @@ namespace Microsoft.Office.Interop.Excel
             var sheet = context;
             if (m.Groups["sheet"].Success)
             {
-                sheet = (context?.Book ?? ActiveBook)?.FindSheet(m.Groups["sheet"].Value);
+                sheet = (context?.Book ?? ActiveBook)?.FindSheet(m.Groups["sheet"].Value.Replace("''", "'"));
                 if (sheet == null) return null;
             }
             if (sheet == null) return null;
@@ -405,7 +405,7 @@ namespace Microsoft.Office.Interop.Excel
         internal NameImpl FindName(string name) =>
             Book.BookNames.All.FirstOrDefault(n => n.Sheet == this && string.Equals(n.LocalName, name, StringComparison.OrdinalIgnoreCase));
 
-        internal string QualifiedPrefix => (Regex.IsMatch(Name, @"^[A-Za-z_][\w\.]*$") ? Name : "'" + Name + "'") + "!";
+        internal string QualifiedPrefix => (Regex.IsMatch(Name, @"^[A-Za-z_][\w\.]*$") ? Name : "'" + Name.Replace("'", "''") + "'") + "!";
     }
 
     internal class RangeImpl : Range, Areas

@@ -227,12 +227,15 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
-        public void PackageJournal_OnASheetWhoseNameHoldsAnExclamationMark_FindsItsDefinition()
+        public void PackageJournal_OnASheetWhoseNameHoldsAnExclamationMarkOrAnApostrophe_ReadsItsDefinitionsCells()
         {
-            var (sheet, addin, _) = LoadExcel();
-            sheet.Name = "Done! Journal";
-            WriteJournalSheet(sheet, addin, "5000");
-            Assert.Equal("JE/100", GeneralUtilities.PackageJournal(addin.CwController, "Month End", out _).Descriptor.EntryNumber);
+            foreach (var name in new[] { "Done! Journal", "Ann's Journal" })
+            {
+                var (sheet, addin, _) = LoadExcel();
+                sheet.Name = name;
+                WriteJournalSheet(sheet, addin, "5000");
+                Assert.Equal("JE/100", GeneralUtilities.PackageJournal(addin.CwController, "Month End", out _).Descriptor.EntryNumber);
+            }
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace ElneNia.SoltaRo.AddIn.Data.Cache
                     NamedRangeUtilities.PutNamedRangeAsString(ref sheet, prefix + field.Key, field.Value, namesVisible);
                 else
                     NamedRangeUtilities.PutNamedRange(ref sheet, prefix + field.Key, string.IsNullOrEmpty(field.Value) || field.Value.Contains("!") || RangeUtilities.get_cell_value(ref sheet, field.Value).Count == 0
-                        ? field.Value : "'" + sheet.Name + "'!" + field.Value, namesVisible);
+                        ? field.Value : "'" + sheet.Name.Replace("'", "''") + "'!" + field.Value, namesVisible);
 
             PopulateEntryViewFromSheet(ref sheet);
         }
