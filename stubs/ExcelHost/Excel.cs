@@ -98,8 +98,9 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                var first = _sheet.Book.App.ParseReference(Convert.ToString(Cell1, CultureInfo.InvariantCulture), _sheet)
-                            ?? throw new ArgumentException("Invalid range: " + Cell1);
+                // As in Excel, a worksheet's Range takes no reference to another sheet.
+                var first = _sheet.Book.App.ParseReference(Convert.ToString(Cell1, CultureInfo.InvariantCulture), _sheet) is RangeImpl r && r.Sheet == _sheet ? r
+                            : throw new ArgumentException("Invalid range: " + Cell1);
                 if (Cell2 == null || Cell2 is System.Reflection.Missing) return first;
                 var second = _sheet.Book.App.ParseReference(Convert.ToString(Cell2, CultureInfo.InvariantCulture), _sheet)
                              ?? throw new ArgumentException("Invalid range: " + Cell2);

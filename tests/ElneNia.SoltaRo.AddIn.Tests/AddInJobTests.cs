@@ -224,6 +224,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
             numbers.Name = "Entry Numbers";
             sheet.Range["B2"].Value = "Accrual"; // an edit reads the sheet's definitions again
             Assert.Equal("JE/300", GeneralUtilities.PackageJournal(addin.CwController, "Picked", out _).Descriptor.EntryNumber);
+            // A sheet whose name holds an apostrophe or a '!' is quoted as Excel quotes it.
+            numbers.Name = "Ann's Numbers!";
+            PutDefinition(sheet, addin, "Typed", "'Ann''s Numbers!'!$B$1", "$C$5:$C$7", "$D$5:$D$7", "$E$5:$E$7", "$A$5:$A$7");
+            numbers.Name = "Numbers";
+            sheet.Range["B2"].Value = "Accrual";
+            Assert.Equal("JE/300", GeneralUtilities.PackageJournal(addin.CwController, "Typed", out _).Descriptor.EntryNumber);
         }
 
         [Fact]

@@ -22,9 +22,9 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
         /// <returns></returns>
         public static List<string> get_cell_value(ref Worksheet sheetToCheck, string range)
         {
-            // A sheet prefix such as 'My Sheet'!A1 is split off and its quotes removed before the
-            // sheet lookup.
-            var args      = range.Split('!');
+            // A sheet prefix such as 'My Sheet'!A1 is split off at the last '!' and unquoted
+            // ('Ann''s'!A1 is sheet Ann's) before the sheet lookup.
+            var args      = range.LastIndexOf('!') > 0 ? new[] { range.Substring(0, range.LastIndexOf('!')), range.Substring(range.LastIndexOf('!') + 1) } : new[] { range };
             var sourceSht = sheetToCheck;
 
             if (args.Count() > 1)
@@ -33,7 +33,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
                     // If that sheet is not found, the whole original string, prefix included, is
                     // used as the range on the starting sheet.
                     sourceSht =
-                        (Worksheet) ((Workbook) sheetToCheck.Parent).Worksheets[args[0].Replace("'", "")];
+                        (Worksheet) ((Workbook) sheetToCheck.Parent).Worksheets[args[0].Trim('\'').Replace("''", "'")];
                     range = args[1];
                 }
                 catch
