@@ -72,6 +72,32 @@ public class DataCollectionDesignTests
     }
 
     [Fact]
+    public async Task CubeExportEditor_ExpandingAServer_ListsThatServersCubes()
+    {
+        // Two PA servers, no cube chosen yet: the repository finds a server by its name.
+        await using var tm1 = await TM1Server.Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
+        await using var ctx = CreateContext();
+        var servers = new[] { "Planning", "Forecast" }.Select(system => new ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.TM1StoredConnection
+            { Id = system, FriendlyName = system, System = system, Enabled = true, Address = "127.0.0.1", Port = tm1.Port, Username = "admin", Password = "apple" }).ToList();
+        var datasources = Fake<ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.IDatasourceRepositoryService>.Create(new()
+        {
+            ["GetConnections"] = _ => servers,
+            ["GetConnection"] = a => servers.SingleOrDefault(x => x.System == (string)a[0]),
+        });
+        ctx.Services.AddSingleton<ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.IDatasourceRepositoryService>(datasources)
+            .AddSingleton(Fake<ElneNia.SoltaRo.Web.Common.UI.Notification.IUserNotifyService>.Create())
+            .AddSingleton<ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase.ICWHarLoggingFactory>(new ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase.NullHarLoggingFactory());
+        var bag = new ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage.PropertyStorageBag(new ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.SavePropertyStorageBag());
+        var cut = ctx.Render<ElneNia.SoltaRo.Plugin.TM1.Export.ExportTm1CubeView>(p => p.Add(x => x.StorageBag, bag).Add(x => x.DataModelColumns, ["Fields.Region"]).Add(x => x.DataModelFields, ["Region"]));
+
+        cut.WaitForState(() => cut.Instance.CubeTreeItems.Count == 2);
+        var forecast = cut.Instance.CubeTreeItems.Single(x => x.Id == "Forecast");
+        await cut.InvokeAsync(() => cut.Instance.CubeTreeLoadVirtual(forecast));
+
+        Assert.Equal(["Sales"], forecast.Children.Select(x => x.Id));
+    }
+
+    [Fact]
     public async Task DesignedCampaign_KeepsItsOptionsExportAndTriggers_AfterSaving()
     {
         await using var ctx = CreateContext();

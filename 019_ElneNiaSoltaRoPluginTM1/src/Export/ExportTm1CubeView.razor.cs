@@ -121,11 +121,11 @@ public partial class ExportTm1CubeView : ComponentBase
     }
 
     /// <summary>
-    /// Opens a new connection on every call, using the ServerName held in the storage bag.
+    /// Opens a new connection on every call, to the server whose node is expanded.
     /// </summary>
-    private void LoadCubes()
+    private void LoadCubes(string serverName)
     {
-        var server = datasourceRepositoryService.GetConnection<TM1StoredConnection>(ServerName)
+        var server = datasourceRepositoryService.GetConnection<TM1StoredConnection>(serverName)
             .Connect(ConnectionTypeEnum.Parameters, _logger, _harLoggingFactory);
         _cubeNames = server.GetCubeList(true, null);
     }
@@ -173,7 +173,7 @@ public partial class ExportTm1CubeView : ComponentBase
     public void CubeTreeLoadVirtual(SelectionViewModel item)
     {
         _logger.LogDebug($"{nameof(CubeTreeLoadVirtual)} {item.DisplayName}");
-        LoadCubes();
+        LoadCubes(item.Id);
         // Cubes are fetched only when a server node is expanded, and each expansion reconnects and
         // reloads them. The cube name serves as both the id and the display text.
         item.Children = _cubeNames.Select(x => new SelectionViewModel(x, x, item, true, false, x)).ToList();
