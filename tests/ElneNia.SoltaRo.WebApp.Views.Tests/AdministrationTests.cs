@@ -26,6 +26,7 @@ using ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars;
 using Microsoft.AspNetCore.Components;
 using DimensionJournalEntryType = ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel.Types.DimensionJournalEntryType;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.WebApp.UI.Administration;
@@ -176,6 +177,24 @@ public class AdministrationTests
         var saved = scope.ServiceProvider.GetRequiredService<ISoltaRoDataService>().GetSoltaRoCubes()["Sales"];
         Assert.Equal("JournalCode", saved.GetMetadata<CubeJEMetadata>().JECodeAttribute);
         Assert.Equal(["Region", "Measure"], saved.Dimensions.Select(x => x.Name));
+    }
+
+    [Fact]
+    public async Task UserRolesSidebar_ListsEachUser_AndStoresTheTickedRole()
+    {
+        await using var ctx = AppViews.CreateContext(out var errors);
+        var authentication = ctx.Services.GetRequiredService<IAuthenticationRepositoryService>();
+        authentication.SetAuthenticationType(AuthenticationType.Native, AppViews.Admin);
+        authentication.CreatePermissionSet("bob@example.com");
+        var cube = new CubeModel(new SaveCubeModel { Id = "je", Name = "Sales", IsEnabled = true });
+
+        // A user who has no roles yet is listed, so that the first role can be given.
+        var cut = ctx.Render<UserRolesSettingsSidebar>(p => p.Add(x => x.CubeModel, cube));
+        var bob = cut.FindAll("tr").First(r => r.TextContent.Contains("bob@example.com"));
+        bob.QuerySelectorAll("li").First(x => x.TextContent.Trim() == "Post").QuerySelector("input")!.Change(true);
+
+        Assert.Empty(errors);
+        Assert.True(cube.GetMetadata<UserRolesMetadata>().AppRoles["bob@example.com"].JECanPost);
     }
 
     [Fact]

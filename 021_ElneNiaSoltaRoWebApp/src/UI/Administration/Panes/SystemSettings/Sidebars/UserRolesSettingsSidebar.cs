@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using ElneNia.SoltaRo.BusinessLayer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
@@ -172,8 +173,13 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars
         /// </summary>
         [Inject]
         private IUserNotifyService _notificationService { get; set; }
+        [Inject]
+        private ISoltaRoDataService _soltaRoDataService { get; set; }
         protected override async Task OnInitializedAsync()
         {
+            // Every user is listed (the roles are edited only for users in the metadata).
+            foreach (var userName in _soltaRoDataService.GetAllSoltaRoUserNames().Where(x => !string.IsNullOrEmpty(x)))
+                UserRolesMetadata.AppRoles.TryAdd(userName, new UserAppRoles());
             await base.OnInitializedAsync();
         }
 
