@@ -531,4 +531,22 @@ public class JournalEditTests : IAsyncLifetime
         Assert.All(saved, file => Assert.Equal(file.Item1.EndsWith(".pdf") ? "%PDF" : "PK\u0003\u0004", System.Text.Encoding.Latin1.GetString(file.Item2, 0, 4)));
         Assert.Empty(_notices);
     }
+
+    [Fact]
+    public void ReportsTab_AGroupOfOneCubeIsNoFilterInAnother()
+    {
+        _ctx.Services.GetRequiredService<IDatabaseRepositoryService>().GetCubes().OfType<SaveCubeModel>().First().Groups.Add(new() { Id = "acc", Name = "Accruals", IsEnabled = true });
+        var cut = _ctx.Render<JournalsReportsView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journal Summary Report")).Click());
+        foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Group", "Accruals"), ("Cube", "Plan") })
+        {
+            Do(() => cut.Find($"option[value='{choice}']"));
+            Do(() => cut.Find($"input[placeholder='Select a {combo}']").Change(choice));
+        }
+        Do(() => Assert.Empty(cut.FindAll("input[placeholder='Select a Group'] + datalist option")));
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        Do(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.EntryStatus));
+        Assert.DoesNotContain(_lastFilters, f => f.FilterType == JournalEntryFilterType.Group);
+    }
 }

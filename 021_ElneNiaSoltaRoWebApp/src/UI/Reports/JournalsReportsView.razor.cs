@@ -430,6 +430,8 @@ public partial class JournalsReportsView
         FilterDimensions = SelectedCube.FilterDimensions;
 
         JournalGroups = new ObservableCollection<GroupViewModel>(SelectedCube.Groups.ToList());
+        // A group belongs to its cube: the cube's own cached choice is restored after this.
+        SelectedJournalGroupId = null;
 
         // Only these three statuses can be chosen. Deleted and Invalid are reachable only through
         // the default exclusion filters.
