@@ -533,7 +533,7 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
-    public void ReportsTab_AGroupOfOneCubeIsNoFilterInAnother()
+    public void ReportsTab_AnotherCubeOrReportStartsAfresh()
     {
         _ctx.Services.GetRequiredService<IDatabaseRepositoryService>().GetCubes().OfType<SaveCubeModel>().First().Groups.Add(new() { Id = "acc", Name = "Accruals", IsEnabled = true });
         var cut = _ctx.Render<JournalsReportsView>();
@@ -548,5 +548,10 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
         Do(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.EntryStatus));
         Assert.DoesNotContain(_lastFilters, f => f.FilterType == JournalEntryFilterType.Group);
+
+        // Another report shows no output until it is run.
+        Do(() => Assert.Contains("No records", cut.Find(".reports-summary-output-body").TextContent));
+        Do(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journals By Account Report")).Click());
+        Do(() => Assert.Empty(cut.FindAll(".reports-byaccount-output-body")));
     }
 }

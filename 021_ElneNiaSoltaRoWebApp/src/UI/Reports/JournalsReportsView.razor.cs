@@ -231,6 +231,7 @@ public partial class JournalsReportsView
         // Selecting any tree row, including a null item, drops the previous report's results, the
         // open journal and the query hash.
         ClearCachedReportData();
+        SelectedReportExecuted = false;
     }
 
     #endregion
