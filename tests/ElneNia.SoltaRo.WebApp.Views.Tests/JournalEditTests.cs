@@ -548,6 +548,9 @@ public class JournalEditTests : IAsyncLifetime
         Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
         Do(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.EntryStatus));
         Assert.DoesNotContain(_lastFilters, f => f.FilterType == JournalEntryFilterType.Group);
+        Do(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        Do(() => Assert.Equal("Accruals", cut.Find("input[placeholder='Select a Group']").GetAttribute("value")));
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
 
         // Another report shows no output until it is run.
         Do(() => Assert.Contains("No records", cut.Find(".reports-summary-output-body").TextContent));
