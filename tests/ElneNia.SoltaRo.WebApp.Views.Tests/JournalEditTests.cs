@@ -554,6 +554,15 @@ public class JournalEditTests : IAsyncLifetime
 
         // Another report shows no output until it is run.
         Do(() => Assert.Contains("No records", cut.Find(".reports-summary-output-body").TextContent));
+        // Cleared, the entry # filter hides that output too, and stays cleared for the cube.
+        Do(() => cut.Find("input[placeholder='Entry # Filter']").Change("ACC"));
+        Do(() => cut.Find("input[placeholder='Entry # Filter']").Blur());
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        Do(() => cut.Find(".reports-summary-output-body"));
+        Do(() => cut.Find("span.k-clear-value").Click());
+        Do(() => Assert.Empty(cut.FindAll(".reports-summary-output-body")));
+        Do(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        Do(() => Assert.Equal("", cut.Find("input[placeholder='Entry # Filter']").GetAttribute("value")));
         Do(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journals By Account Report")).Click());
         Do(() => Assert.Empty(cut.FindAll(".reports-byaccount-output-body")));
     }
