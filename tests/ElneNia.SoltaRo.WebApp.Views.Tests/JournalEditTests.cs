@@ -531,4 +531,39 @@ public class JournalEditTests : IAsyncLifetime
         Assert.All(saved, file => Assert.Equal(file.Item1.EndsWith(".pdf") ? "%PDF" : "PK\u0003\u0004", System.Text.Encoding.Latin1.GetString(file.Item2, 0, 4)));
         Assert.Empty(_notices);
     }
+
+    [Fact]
+    public void ReportsTab_AnotherCubeOrReportStartsAfresh()
+    {
+        _ctx.Services.GetRequiredService<IDatabaseRepositoryService>().GetCubes().OfType<SaveCubeModel>().First().Groups.Add(new() { Id = "acc", Name = "Accruals", IsEnabled = true });
+        var cut = _ctx.Render<JournalsReportsView>();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        Do(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journal Summary Report")).Click());
+        foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Group", "Accruals"), ("Cube", "Plan") })
+        {
+            Do(() => cut.Find($"option[value='{choice}']"));
+            Do(() => cut.Find($"input[placeholder='Select a {combo}']").Change(choice));
+        }
+        Do(() => Assert.Empty(cut.FindAll("input[placeholder='Select a Group'] + datalist option")));
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        Do(() => Assert.Contains(_lastFilters, f => f.FilterType == JournalEntryFilterType.EntryStatus));
+        Assert.DoesNotContain(_lastFilters, f => f.FilterType == JournalEntryFilterType.Group);
+        Do(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        Do(() => Assert.Equal("Accruals", cut.Find("input[placeholder='Select a Group']").GetAttribute("value")));
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+
+        // Another report shows no output until it is run.
+        Do(() => Assert.Contains("No records", cut.Find(".reports-summary-output-body").TextContent));
+        // Cleared, the entry # filter hides that output too, and stays cleared for the cube.
+        Do(() => cut.Find("input[placeholder='Entry # Filter']").Change("ACC"));
+        Do(() => cut.Find("input[placeholder='Entry # Filter']").Blur());
+        Do(() => cut.Find("button[title='Run Report']:not([disabled])").Click());
+        Do(() => cut.Find(".reports-summary-output-body"));
+        Do(() => cut.Find("span.k-clear-value").Click());
+        Do(() => Assert.Empty(cut.FindAll(".reports-summary-output-body")));
+        Do(() => cut.Find("input[placeholder='Select a Cube']").Change("GL"));
+        Do(() => Assert.Equal("", cut.Find("input[placeholder='Entry # Filter']").GetAttribute("value")));
+        Do(() => cut.FindAll(".reports-tree tr").First(row => row.TextContent.Contains("Journals By Account Report")).Click());
+        Do(() => Assert.Empty(cut.FindAll(".reports-byaccount-output-body")));
+    }
 }
