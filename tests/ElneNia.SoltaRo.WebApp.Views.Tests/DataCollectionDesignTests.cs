@@ -253,4 +253,19 @@ public class DataCollectionDesignTests
         Assert.Equal(0, queued);
         Assert.NotEmpty(dialogs.FindAll(".run-project-dialog"));
     }
+
+    [Fact]
+    public async Task CopiedFolder_HoldsACopyOfItsCampaign()
+    {
+        await using var ctx = CreateContext();
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var folder = db.Create(DatabaseModelTypeEnumRw.Folder, "2027");
+        var id = db.Create(DatabaseModelTypeEnumRw.Job, "Budget", folder);
+
+        // The campaign list's Copy and Paste of a folder.
+        db.Move(folder, null, true);
+
+        var copy = Assert.Single(db.GetJobs(), x => x.Id != id);
+        Assert.Equal(((DataCollectionProjectModelRw)db.GetJob(id)).AutomationTasks.Count, ((DataCollectionProjectModelRw)copy).AutomationTasks.Count);
+    }
 }

@@ -427,11 +427,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 );
 
                 // Copied jobs keep their names because the new folder starts empty. The copies are
-                // built through JobModelRw for either job type.
+                // built through the model of the folder's job type.
                 var moveJobs = jobModels.Where(x => x.ParentId == sourceId).ToList();
                 foreach (var job in moveJobs)
                 {
-                    var jobCopyModel = new JobModelRw(job, null).ToSaveModel();
+                    var jobCopyModel = _jobType == JobTypeEnum.DataCollection ? new DataCollectionProjectModelRw(job, null).ToSaveModel() : new JobModelRw(job, null).ToSaveModel();
                     jobCopyModel.Id = Utility.CreateId();
                     jobCopyModel.ParentId = newId;
 
