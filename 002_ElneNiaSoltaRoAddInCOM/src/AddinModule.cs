@@ -686,10 +686,10 @@ namespace ElneNia.SoltaRo.AddIn.COM
 
         private void adxExcelEvents_SheetChange(object sender, object sheet, object range)
         {
-            // The cache is keyed by the active workbook's name, not by the changed sheet's parent,
-            // so both are assumed to be the same workbook.
-            var cachedWorkbook = CwController.SoltaRoCache.GetWorkbookDefinitionCache(ExcelApp.ActiveWorkbook.Name);
+            // The cache is keyed by the changed sheet's own workbook (a macro may write into another one).
             var workSheet = sheet as Worksheet;
+            if (!(workSheet?.Parent is Workbook changedWorkbook)) return;
+            var cachedWorkbook = CwController.SoltaRoCache.GetWorkbookDefinitionCache(changedWorkbook.Name);
             cachedWorkbook.PopulateEntryViewFromSheet(ref workSheet);
         }
 

@@ -474,5 +474,21 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal("Failed to save journal entry.", message);
             }
         }
+
+        [Fact]
+        public void MacroWritingIntoAnotherWorkbook_LeavesTheActiveWorkbooksEntries()
+        {
+            using (var server = JournalServer())
+            {
+                var (sheet, addin, _) = LoadExcel();
+                var other = sheet.Application.Workbooks.Add("Book2.xlsx").Worksheets.Add("Journal"); // same sheet name, no entries
+                sheet.Activate();
+                WriteJournalSheet(sheet, addin, "5000");
+                ConnectAndRefresh(addin, server);
+                other.Range["B1"].Value = "JE/900"; // a macro fills the other workbook, then saves this one's entries
+                Assert.Equal(new[] { "Results of batch Save operation:\n\n  Month End - Journal has been Saved: JE/100\n  Reversal - Journal has been Saved: JE/200" },
+                    MessageBoxes.Answer(() => addin.CwExecuteActionForAllJournals("Save")));
+            }
+        }
     }
 }
