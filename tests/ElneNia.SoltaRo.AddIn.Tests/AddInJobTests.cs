@@ -412,6 +412,12 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 Assert.Equal("ACME", server.Entries[Cube]["JE/100"].Lines[1].LineSelections["Company"]);
                 Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
                 Assert.Equal("Cannot save an approved or posted entry: JE/100", Act(JournalEntryStatus.Saved));
+                // Edited in the sheet, an approved entry is approved again with its new lines; unchanged, it is already approved.
+                sheet.Range["C5"].Value = 120;
+                sheet.Range["D6"].Value = 120;
+                Assert.Equal("Journal has been Approved: JE/100", Act(JournalEntryStatus.Approved));
+                Assert.Equal((120.0, JournalEntryStatus.Approved), (server.Entries[Cube]["JE/100"].Lines[0].DebitAmount, server.Entries[Cube]["JE/100"].Descriptor.Status));
+                Assert.Equal("This entry has already been updated, as specified, in SoltaRo: JE/100", Act(JournalEntryStatus.Approved));
                 Assert.Equal("This entry has been deleted: JE/100", Act(JournalEntryStatus.Deleted));
                 Assert.Equal(JournalEntryStatus.Deleted, server.Entries[Cube]["JE/100"].Descriptor.Status); // kept, marked deleted
 

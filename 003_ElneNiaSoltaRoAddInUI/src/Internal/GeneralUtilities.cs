@@ -1116,8 +1116,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
 
             // Approving an entry that is already posted is reported as already approved.
             if (proposedEntryStatus == DataJournals.JournalEntryStatus.Approved) {
-                if ((currentEntry != null) &&
-                    ((currentEntry.Descriptor.Status == DataJournals.JournalEntryStatus.Approved) || (currentEntry.Descriptor.Status == DataJournals.JournalEntryStatus.Posted))) {
+                if ((currentEntry != null) && (currentEntry.Descriptor.Status == DataJournals.JournalEntryStatus.Posted)) {
                     actionResult = "This entry is already approved: " + packagedEntry.Descriptor.EntryNumber;
                     return false;
                 }
