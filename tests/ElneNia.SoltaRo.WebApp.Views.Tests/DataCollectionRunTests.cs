@@ -470,6 +470,17 @@ public class DataCollectionRunTests
         cut.WaitForAssertion(() => Assert.Contains("Data for 'Audit' was reset", cut.Markup));
     }
 
+    [Fact]
+    public async Task Dashboard_StatusFilterTypedInTheSearchBox_ListsThatStatusForms()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var (cut, _, _) = RenderDashboard(ctx, new List<ITriggerStateInfo>());
+
+        // As the status buttons write it, but typed with capitals: the prefix is taken whatever its case.
+        cut.Find(".browse-search-container input").Change("Status:submitted");
+        Assert.Equal(["Sales"], cut.FindAll(".tree-name-link").Select(x => x.TextContent.Trim()));
+    }
+
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
     private static (IRenderedComponent<ProjectDashboardView>, IRenderedComponent<MudDialogProvider>, JobEditItem) RenderDashboard(BunitContext ctx, List<ITriggerStateInfo> triggers)
     {

@@ -397,7 +397,7 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
         // names and finds nothing.
         if (TreeSearchFilter.ToLower().StartsWith("status:"))
         {
-            var filter = TreeSearchFilter.Replace("status:", "").ToLower();
+            var filter = TreeSearchFilter.ToLower().Replace("status:", "");
             if (filter == "nonstarted") return InputForms.Where(x => x.InputForm.IsNotStarted).ToList();
             if (filter == "inprogress") return InputForms.Where(x => x.InputForm.BelongsToContributor).ToList();
             if (filter == "submitted") return InputForms.Where(x => x.InputForm.IsSubmitted).ToList();
