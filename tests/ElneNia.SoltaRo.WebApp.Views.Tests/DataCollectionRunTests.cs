@@ -481,6 +481,21 @@ public class DataCollectionRunTests
         Assert.Equal(["Sales"], cut.FindAll(".tree-name-link").Select(x => x.TextContent.Trim()));
     }
 
+    [Fact]
+    public async Task Dashboard_UpdateFormsRunWithNoFormChosen_LeavesUpdateFormsEnabled()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        // The generation dialog closed with Run and no form chosen: no job is queued and its id is empty.
+        var result = DialogResult.Ok(new ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode.RunProjectsDialog.CompleteEventArgs { Success = true, ExecutionId = "" });
+        var dialog = Fake<IDialogReference>.Create(new() { ["get_Result"] = _ => Task.FromResult<DialogResult?>(result) });
+        ctx.Services.AddSingleton(Fake<IDialogService>.Create(new() { ["ShowAsync"] = _ => Task.FromResult(dialog) }));
+        var (cut, _, _) = RenderDashboard(ctx, new List<ITriggerStateInfo>());
+
+        cut.Find("button[title='Regenerate Input Forms']").Click();
+        // No run completes for an empty id, so Update Forms would stay disabled for good.
+        Assert.False(cut.Find("button[title='Regenerate Input Forms']").HasAttribute("disabled"));
+    }
+
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>
     private static (IRenderedComponent<ProjectDashboardView>, IRenderedComponent<MudDialogProvider>, JobEditItem) RenderDashboard(BunitContext ctx, List<ITriggerStateInfo> triggers)
     {

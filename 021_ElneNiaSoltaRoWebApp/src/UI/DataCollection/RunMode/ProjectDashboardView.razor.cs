@@ -451,7 +451,7 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             var executionId = arg.ExecutionId;
             // Tracking the id disables Update Forms until a completion or cancel event for this id
             // comes back.
-            _executionIds.Add(executionId);
+            if (!string.IsNullOrEmpty(executionId)) _executionIds.Add(executionId);
         }
         catch (Exception e)
         {
