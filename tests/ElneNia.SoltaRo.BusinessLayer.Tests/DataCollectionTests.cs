@@ -292,23 +292,7 @@ public class DataCollectionTests
     [Fact]
     public void Export_TakesASmallNumberTheContributorTyped_AsItsValue()
     {
-        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
-        var workspace = new OnPremStaticWorkspaceLocator("ws1");
-        var events = new NullCustomerEventService();
-        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
-        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
-            new AuthenticationRepositoryService(storage), new QueueRecorder(), events, null);
-        var workbook = new Aspose.Cells.Workbook();
-        workbook.Worksheets[0].Cells["A2"].PutValue("North");
-        workbook.Worksheets[0].Cells["B2"].PutValue(0.0001);
-        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Rate\",\"Region\",A:A)";
-        var file = new MemoryStream();
-        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
-        file.Position = 0;
-        repository.SetProject(new Project { Id = "p1" });
-        service.RefreshInputForm("p1", null, "Rates.xlsx", file);
-        var form = repository.GetInputForms("p1").Single();
-        service.UpdateFormConfiguration("p1", form.Id, "c1", [], "owner");
+        var (service, form, file) = UploadForm("Rates.xlsx", "Rate", "Region", "North", 0.0001, []);
 
         // The contributor types 0.00005 into B2 (the cell keeps it as the text a double gives).
         using var book = new XlBook(new Aspose.Cells.Workbook(new MemoryStream(file.ToArray())));
@@ -324,22 +308,7 @@ public class DataCollectionTests
     public async Task CubeExport_AnElementMappedToTheFormName_IsTakenFromEachRow()
     {
         // One form per region (France.xlsx), its input cells by Measure; the editor maps Region to Form.Name.
-        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
-        var workspace = new OnPremStaticWorkspaceLocator("ws1");
-        var events = new NullCustomerEventService();
-        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
-        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
-            new AuthenticationRepositoryService(storage), new QueueRecorder(), events, null);
-        var workbook = new Aspose.Cells.Workbook();
-        workbook.Worksheets[0].Cells["A2"].PutValue("Units");
-        workbook.Worksheets[0].Cells["B2"].PutValue(10);
-        workbook.Worksheets[0].Cells["C1"].Formula = "=RW_INPUT(B2:B2,\"Sales\",\"Measure\",A:A)";
-        var file = new MemoryStream();
-        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
-        repository.SetProject(new Project { Id = "p1" });
-        service.RefreshInputForm("p1", null, "France.xlsx", file);
-        var form = repository.GetInputForms("p1").Single();
-        service.UpdateFormConfiguration("p1", form.Id, "c1", ["a1"], "owner");
+        var (service, form, _) = UploadForm("France.xlsx", "Sales", "Measure", "Units", 10, ["a1"]);
         var units = form.GetDataFrameItems().SystemFrame.CellValues.Single();
         service.RecordContributorFormChanges("p1", form.Id, "c1", [new() { FormName = "Sales", CellName = units.CellName, Tuple = "Units", OriginalValue = "10", ModifiedValue = "33" }], []);
         service.SubmitForm("c1", "p1", form.Id, "c1", "done");
@@ -434,5 +403,31 @@ public class DataCollectionTests
 
         public void SetStorageBag(string projectId, string storageId, PropertyStorageBag storageBag) =>
             _bags[projectId + storageId] = storageBag.GetSaveModel();
+    }
+
+    /// <summary>
+    /// Project p1 on a fresh repository with the form <paramref name="fileName"/>, whose B2 (<paramref name="value"/>) is the
+    /// <paramref name="dataModel"/> input for the A2 member of <paramref name="axis"/>, given to c1 and the approvers.
+    /// </summary>
+    static (DataCollectionService, InputForm, MemoryStream) UploadForm(string fileName, string dataModel, string axis, string member, double value, List<string> approvers)
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var workspace = new OnPremStaticWorkspaceLocator("ws1");
+        var events = new NullCustomerEventService();
+        var repository = new DataCollectionRepositoryService(workspace, storage, null, new NullAuditService(), events);
+        var service = new DataCollectionService(repository, new ContactRepositoryService(workspace, storage, new NullAuditService(), events),
+            new AuthenticationRepositoryService(storage), new QueueRecorder(), events, null);
+        var workbook = new Aspose.Cells.Workbook();
+        workbook.Worksheets[0].Cells["A2"].PutValue(member);
+        workbook.Worksheets[0].Cells["B2"].PutValue(value);
+        workbook.Worksheets[0].Cells["C1"].Formula = $"=RW_INPUT(B2:B2,\"{dataModel}\",\"{axis}\",A:A)";
+        var file = new MemoryStream();
+        workbook.Save(file, Aspose.Cells.SaveFormat.Xlsx);
+        file.Position = 0;
+        repository.SetProject(new Project { Id = "p1" });
+        service.RefreshInputForm("p1", null, fileName, file);
+        var form = repository.GetInputForms("p1").Single();
+        service.UpdateFormConfiguration("p1", form.Id, "c1", approvers, "owner");
+        return (service, form, file);
     }
 }
