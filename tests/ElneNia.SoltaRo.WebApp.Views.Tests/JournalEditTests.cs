@@ -386,6 +386,33 @@ public class JournalEditTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task JournalEditor_OpenedEntrysLinesAndNotesAreSavedAndPostedToBothAccounts()
+    {
+        var number = await SavedEntry();
+        var cut = RenderOnJanuary();
+        void Do(Action step) => cut.WaitForAssertion(step);
+        IElement Note() => cut.FindAll("tr.journal-line input:not(.journal-debit):not(.journal-credit)")[0];
+        Do(() => cut.Find("#journals_button_find").Click());
+        Do(() => cut.Find("a.journal-open").Click());
+        Do(() => cut.FindAll("input.journal-debit")[0].Change("60"));
+        Do(() => cut.FindAll("input.journal-credit")[1].Change("60"));
+        Do(() => Note().Change("fix"));
+        Do(() => cut.Find("#journal_button_save").Click());
+        Do(() => Assert.Contains("fix", _entries[number]));
+        Do(() => cut.Find("#journal_button_reload").Click());
+        Do(() => Assert.Equal(("fix", "60"), (Note().GetAttribute("value"), cut.FindAll("input.journal-debit")[0].GetAttribute("value"))));
+
+        // Posted, the debit account (Cash, 500) rises by 60 and the credit account (Sales) holds its credit of 60.
+        Do(() => cut.Find("table.journal-descriptors input[type=checkbox]").Change(true));
+        Do(() => cut.Find("#journals_button_post:not([disabled])").Click());
+        Do(() => Assert.Contains("Posted", cut.Find("table.journal-descriptors").TextContent));
+        SoltaRoCubeCellQueryDto Cell(string account) => new() { MemberNames = new() { ["Period"] = "Jan", ["Company"] = "C1", ["Partner"] = "None", ["Account"] = account }, ReferenceId = account };
+        var values = await _ctx.Services.GetRequiredService<ISoltaRoDataService>().GetCubeValues("GL", [Cell("Cash"), Cell("Sales")]);
+        Assert.Equal(new[] { 560d, 60d }, values.Select(v => v.NumericValue));
+        Assert.Empty(_notices);
+    }
+
+    [Fact]
     public async Task JournalsTab_AnOpenEntryApprovedFromTheListReopensApproved()
     {
         var number = await SavedEntry();
