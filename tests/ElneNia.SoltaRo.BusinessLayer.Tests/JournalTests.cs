@@ -103,7 +103,7 @@ public class JournalServiceTests : IAsyncLifetime
 {
     private const string Model = """
     {
-      "users": [ { "name": "admin", "password": "apple", "groups": [ "ADMIN" ] } ],
+      "users": [ { "name": "admin", "password": "apple", "groups": [ "ADMIN" ] }, { "name": "bob", "password": "pear" } ],
       "dimensions": [
         { "name": "Period", "elements": [ { "name": "Jan" }, { "name": "Feb" } ],
           "attributes": [ { "name": "JECode" } ], "attributeValues": { "Jan": { "JECode": "2601" } }, "subsets": [ { "name": "JE", "elements": [ "Jan", "Feb" ] } ] },
@@ -129,7 +129,11 @@ public class JournalServiceTests : IAsyncLifetime
     """;
 
     private Tm1StandIn _standIn;
+    private string _modelPath;
     private SoltaRoDataService _service;
+    private TM1StoredImpersonatingConnection _connection;
+    private IDatasourceRepositoryService _datasources;
+    private readonly PermissionSet _admin = new() { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" };
     private readonly Journals _journals = new();
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly List<SessionElement> _session = [new SessionElement { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }];
@@ -137,16 +141,16 @@ public class JournalServiceTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
-        var modelPath = Path.Combine(TempFolder.Create(), "model.json");
+        var modelPath = _modelPath = Path.Combine(TempFolder.Create(), "model.json");
         File.WriteAllText(modelPath, Model);
         _standIn = await Tm1StandIn.StartAsync(modelPath, 0);
 
-        var connection = new TM1StoredImpersonatingConnection
+        var connection = _connection = new TM1StoredImpersonatingConnection
         {
             Id = "pa", FriendlyName = SoltaRoDataService.PAConnectionId, System = "Planning", Enabled = true,
             Address = "127.0.0.1", Port = _standIn.Port, Username = "admin", Password = "apple"
         };
-        var datasources = Substitute.For<IDatasourceRepositoryService>();
+        var datasources = _datasources = Substitute.For<IDatasourceRepositoryService>();
         datasources.HasConnections<TM1StoredImpersonatingConnection>().Returns(true);
         datasources.GetConnections<TM1StoredImpersonatingConnection>(true).Returns([connection]);
 
@@ -173,7 +177,7 @@ public class JournalServiceTests : IAsyncLifetime
         database.GetCubes().Returns(_ => [cube]);
 
         var authentication = Substitute.For<IAuthenticationRepositoryService>();
-        authentication.GetPermissionSets().Returns([new PermissionSet { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" }]);
+        authentication.GetPermissionSets().Returns([_admin]);
         var userSession = Substitute.For<IUserSession>();
         userSession.UserName.Returns("admin");
 
@@ -305,6 +309,21 @@ public class JournalServiceTests : IAsyncLifetime
         await Update(number, JournalEntryAction.Post);
         var refused = Assert.Single(await _service.UpdateEntries("GL", new JournalEntriesUpdateRequestDto { EntryActions = { [number] = JournalEntryAction.Delete } }));
         Assert.EndsWith($"of the entry '{number}'.", refused.UpdateErrorMessage);
+    }
+
+    [Fact]
+    public async Task ChangedConnection_ReachesAUserWhoseJournalsRunAsHisMappedServerUser()
+    {
+        // The app user "admin" works on the server as "bob", through a connection kept under bob's name.
+        _admin.MappedPAUserId = "bob";
+        Assert.Equal(500, await Cash());
+
+        // Pointed at another server, the journals read (and post to) that server.
+        File.WriteAllText(_modelPath, Model.Replace("\"value\": 500", "\"value\": 700"));
+        await using var other = await Tm1StandIn.StartAsync(_modelPath, 0);
+        _connection.Port = other.Port;
+        _datasources.OnConnectionsChanged += Raise.Event<Action>();
+        Assert.Equal(700, await Cash());
     }
 
     /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>

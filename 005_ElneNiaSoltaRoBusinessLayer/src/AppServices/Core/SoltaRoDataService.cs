@@ -175,7 +175,10 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
 
             if (connection != null)
             {
-                _tm1ServerService.RemoveServerConnection(connection, impersonateAsUser);
+                // Callers name the app user; its connection is kept under the server user it is mapped to.
+                var serverUser = impersonateAsUser == null ? null : _authenticationRepositoryService.GetPermissionSets()
+                    .FirstOrDefault(x => x.Name == impersonateAsUser)?.MappedPAUserId ?? impersonateAsUser;
+                _tm1ServerService.RemoveServerConnection(connection, serverUser);
             }
         }
         catch (Exception e)
