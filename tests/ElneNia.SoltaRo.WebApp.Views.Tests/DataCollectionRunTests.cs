@@ -9,6 +9,8 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
@@ -494,6 +496,39 @@ public class DataCollectionRunTests
         cut.Find("button[title='Regenerate Input Forms']").Click();
         // No run completes for an empty id, so Update Forms would stay disabled for good.
         Assert.False(cut.Find("button[title='Regenerate Input Forms']").HasAttribute("disabled"));
+    }
+
+    [Fact]
+    public async Task CampaignList_FolderReachedFromTheBreadcrumb_ListsTheCampaignCreatedSince()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
+        // The on-prem event service, its broker relaying each message back at once.
+        OnMessageReceivedEventHandler relay = null;
+        var broker = Fake<IEventService>.Create(new() { ["add_OnMessageReceived"] = a => relay += (OnMessageReceivedEventHandler)a[0],
+            ["IssueMessage"] = a => { relay?.Invoke((string)a[0], (string)a[1], (string)a[2], (string)a[3], (string)a[4]); return Task.CompletedTask; } });
+        ctx.Services.AddSingleton<ICustomerEventService>(new OnPremCustomerEventService(broker));
+        ctx.Services.AddSingleton<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+        ctx.Services.AddSingleton<ISourceReportRepositoryService, SourceReportRepositoryService>();
+        ctx.Services.AddSingleton<IMessageTemplateRepositoryService, MessageTemplateRepositoryService>();
+        ctx.Services.AddSingleton<IDataCollectionDatabaseServiceRw, DataCollectionDatabaseServiceRw>();
+        ctx.Services.AddSingleton<IDataCollectionRepositoryService, DataCollectionRepositoryService>();
+        ctx.Services.AddSingleton(Fake<IUserEditContributionProjectService>.Create());
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var alpha = db.Create(DatabaseModelTypeEnumRw.Folder, "Alpha");
+        db.Create(DatabaseModelTypeEnumRw.Folder, "Beta", alpha);
+        var cut = ctx.Render<ElneNia.SoltaRo.WebApp.UI.DataCollection.DataCollectionView>();
+        void Open(string name) => cut.FindAll(".tree-name-link button").First(b => b.TextContent.Trim() == name).Click();
+        Open("Alpha");
+        Open("Beta");
+
+        // New Campaign in Beta; the list reloads, then the user goes back to Alpha by its crumb and into Beta again.
+        var beta = db.GetNavigationHierarchy().Single().Children.Single().Id;
+        db.Create(DatabaseModelTypeEnumRw.File, "Budget", beta);
+        cut.WaitForAssertion(() => Assert.Contains("Budget", cut.Markup));
+        cut.FindAll(".browser-breadcrumb a").First(x => x.TextContent.Trim() == "Alpha").Click();
+        Open("Beta");
+        Assert.Contains("Budget", cut.Find(".browser-items").TextContent);
     }
 
     /// <summary>The dashboard of p1 with two forms, one submitted; triggers are collected instead of run.</summary>

@@ -523,7 +523,8 @@ public class DataCollectionView : ComponentBase, IDisposable
     {
         try
         {
-            TreeActiveFolder = context;
+            // A crumb holds the folder as it was when the crumbs were built: the tree as now loaded is shown.
+            TreeActiveFolder = context == null ? null : TreeHierarchy.Flatten(x => x.Items).FirstOrDefault(x => x.Id == context.Id) ?? context;
             // Clears the selection across the whole tree, not just the visible rows, so bulk
             // actions never reach items in a folder that is no longer shown.
             TreeHierarchy.Flatten(x => x.Items).ToList().ForEach(x => x.IsSelected = false);
