@@ -168,6 +168,25 @@ public class DataCollectionDesignTests
     }
 
     [Fact]
+    public async Task GenerateForms_RunWithNoFormChosen_LeavesGenerateFormsEnabled()
+    {
+        await using var ctx = CreateContext();
+        ctx.Services.AddSingleton(Fake<IContributionAuthenticationService>.Create(new() { ["GetContributionUsers"] = _ => new List<ContributionContactUser>() }));
+        ctx.Services.AddSingleton(Fake<IContactService>.Create());
+        // The generation dialog closed with Run and no form chosen: no job is queued and its id is empty.
+        var result = DialogResult.Ok(new RunProjectsDialog.CompleteEventArgs { Success = true, ExecutionId = "" });
+        var dialog = Fake<IDialogReference>.Create(new() { ["get_Result"] = _ => Task.FromResult<DialogResult?>(result) });
+        ctx.Services.AddSingleton(Fake<IDialogService>.Create(new() { ["ShowAsync"] = _ => Task.FromResult(dialog) }));
+        var db = ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>();
+        var project = (DataCollectionProjectModelRw)db.GetJob(db.Create(DatabaseModelTypeEnumRw.File, "Budget 2027"));
+
+        var cut = ctx.Render<ProjectFormsView>(p => p.Add(x => x.CollectionProject, project));
+        cut.Find("button[title='Regenerate Input Forms']").Click();
+        // No run completes for an empty id, so Generate Forms would stay disabled for good.
+        Assert.False(cut.Find("button[title='Regenerate Input Forms']").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task FormAssignments_FromTheAddressBook_AreSavedWithTheForm()
     {
         await using var ctx = CreateContext();
