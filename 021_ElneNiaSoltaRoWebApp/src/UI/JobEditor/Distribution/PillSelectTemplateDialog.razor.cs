@@ -357,7 +357,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
             // The item being renamed is left out of the check, so confirming its unchanged name is
             // not reported as a duplicate. The comparison is exact and case-sensitive, so "A" and
             // "a" count as different names.
-            var nameExists = _messageTemplateRepositoryService.GetTemplates().Except(new[] { item }).Any(x => x.Name == newFileName);
+            var nameExists = _messageTemplateRepositoryService.GetTemplates().Any(x => x.Id != item.Id && x.Name == newFileName);
             if (nameExists)
             {
                 // This exception reaches ContextMenuClickHandler's catch and is shown to the user.
