@@ -225,7 +225,7 @@ namespace Aspose.Cells
         }
 
         public CellValueType Type => Values.TypeOf(Value);
-        public string StringValue => Values.Text(Value, X.Style.NumberFormat.Format);
+        public string StringValue => Values.Text(Value, X.Style.NumberFormat.Format, X.Style.NumberFormat.NumberFormatId);
         public string DisplayStringValue => StringValue;
         public double DoubleValue => Values.ToDouble(Value);
         public int IntValue => (int)DoubleValue;

@@ -290,6 +290,26 @@ public class DataCollectionTests
     }
 
     [Fact]
+    public void WebView_AnInputCellInABuiltInFormat_ShowsThroughIt()
+    {
+        // A form saved by Excel names its percent format by id alone (9, "0%").
+        var workbook = new ClosedXML.Excel.XLWorkbook();
+        var sheet = workbook.AddWorksheet("Sheet1");
+        sheet.Cell("A2").Value = "North";
+        sheet.Cell("B2").Value = 0.25;
+        sheet.Cell("B2").Style.NumberFormat.NumberFormatId = 9;
+        sheet.Cell("C1").FormulaA1 = "RW_INPUT(B2:B2,\"Rate\",\"Region\",A:A)";
+        var file = new MemoryStream();
+        workbook.SaveAs(file);
+        file.Position = 0;
+
+        using var book = new XlBook(new Aspose.Cells.Workbook(file));
+
+        // The contributor reads 25%, not 0.25 (which would have them type 30 for 30%).
+        Assert.Equal("25%", book.Sheets[0].Rows[1].Cells[1].DisplayValue);
+    }
+
+    [Fact]
     public void Export_TakesASmallNumberTheContributorTyped_AsItsValue()
     {
         var (service, form, file) = UploadForm("Rates.xlsx", "Rate", "Region", "North", 0.0001, []);
