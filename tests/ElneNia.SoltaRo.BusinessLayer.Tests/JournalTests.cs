@@ -111,7 +111,7 @@ public class JournalServiceTests : IAsyncLifetime
           "edges": [ { "parent": "Group", "child": "C1" }, { "parent": "Group", "child": "C2" }, { "parent": "Group", "child": "Elim" } ],
           "attributes": [ { "name": "ElimCompany" } ], "attributeValues": { "Group": { "ElimCompany": "Elim" } },
           "subsets": [ { "name": "JE", "elements": [ "C1", "C2", "Elim" ] } ] },
-        { "name": "Partner", "elements": [ { "name": "C1" }, { "name": "C2" }, { "name": "None" } ], "subsets": [ { "name": "JE", "elements": [ "C1", "C2", "None" ] } ] },
+        { "name": "Partner", "elements": [ { "name": "C1" }, { "name": "C2" }, { "name": "None" } ], "subsets": [ { "name": "JE", "elements": [ "C1", "C2", "None" ] }, { "name": "IC", "elements": [ "C1" ] } ] },
         { "name": "Account", "elements": [ { "name": "Cash" }, { "name": "Sales" }, { "name": "ICRec" }, { "name": "ICPay" }, { "name": "Diff" } ],
           "attributes": [ { "name": "AccountType" }, { "name": "IsIC" }, { "name": "CheckAgree" }, { "name": "Corresponding" }, { "name": "OutOfBalance" } ],
           "attributeValues": { "Cash": { "AccountType": "1" }, "Sales": { "AccountType": "-1" }, "ICPay": { "AccountType": "-1" }, "Diff": { "AccountType": "1" },
@@ -132,6 +132,7 @@ public class JournalServiceTests : IAsyncLifetime
     private SoltaRoDataService _service;
     private readonly Journals _journals = new();
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
+    private readonly DimensionICElimsMetadata _partnerIcElims = new() { MustMatch = true };
     private readonly List<SessionElement> _session = [new SessionElement { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }];
 
     public async Task InitializeAsync()
@@ -156,7 +157,7 @@ public class JournalServiceTests : IAsyncLifetime
                      ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line), ("Unit", DimensionJournalEntryType.Line) })
         {
             var dimension = new SaveDimensionModel { Id = name, Name = name, JEType = type, CubeOrder = order, DisplayOrder = order++ };
-            dimension.Metadata.SetMetadata(new DimensionICElimsMetadata { MustMatch = true });
+            dimension.Metadata.SetMetadata(name == "Partner" ? _partnerIcElims : new DimensionICElimsMetadata { MustMatch = true });
             cube.Dimensions.Add(dimension);
         }
         cube.Metadata.SetMetadata(new AccountDimensionMetadata
@@ -296,6 +297,30 @@ public class JournalServiceTests : IAsyncLifetime
         // 0.2 shows as 20.00 %; the balances of 100 and -90 differ by 10 %.
         (_tolerance.Type, _tolerance.Tolerance1) = (ICElimsToleranceType.Percentage, 0.2);
         Assert.True(Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).IsWithinTolerance);
+    }
+
+    [Fact]
+    public async Task IcSubset_IsTheOneThePartnersAreReadFrom()
+    {
+        // C2 is no partner of the IC subset: C1's receivable from C2 is not read, C2's payable to C1 is.
+        _partnerIcElims.Subset = "IC";
+        var balance = Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session));
+        Assert.Equal((0d, 90d), (balance.Amount, balance.CorrespondingAmount));
+    }
+
+    [Fact]
+    public async Task AgreeingBalances_ShowNoNegativeOffset()
+    {
+        // C2 books the missing 10 of its payable: the balances agree, the offset is 0.00 (not -0.00).
+        var entry = await _service.GetNewEntry("GL", _session);
+        entry.Descriptor.Description = "Payable";
+        entry.Lines =
+        [
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C2", ["Partner"] = "C1", ["Account"] = "ICPay", ["Unit"] = "U1" }, CreditAmount = 10 },
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C2", ["Partner"] = "None", ["Account"] = "Cash", ["Unit"] = "U1" }, DebitAmount = 10 }
+        ];
+        await Update((await _service.SaveEntry("GL", entry)).Descriptor.EntryNumber, JournalEntryAction.Post);
+        Assert.Equal("0.00", Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).OffsetAmount.ToString("N2"));
     }
 
     [Fact]

@@ -98,7 +98,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 
                 // Balances that agree sum to zero, read debit-positive; the rest goes to the offset account.
                 var difference = DebitBalance(transaction.IntercompanyAccount, transaction.Amount) + DebitBalance(transaction.CorrespondingAccount, transaction.CorrespondingAmount);
-                transaction.OffsetAmount = -difference;
+                transaction.OffsetAmount = difference == 0 ? 0 : -difference;
                 var percentage = transaction.Amount == 0 ? 1 : Math.Abs(difference / transaction.Amount);
                 transaction.IsWithinTolerance = tolerance.ToleranceType switch
                 {
@@ -385,7 +385,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 // alias override is used only when that gives nothing.
                 if (!string.IsNullOrWhiteSpace(meta.Subset))
                 {
-                    subsetDef = GetSubsetInfo(server, dimension.Name, dimension.Name, jemeta.Subset, meta.Subset, attributes);
+                    subsetDef = GetSubsetInfo(server, dimension.Name, dimension.Name, meta.Subset, jemeta.SubsetAliasOverride, attributes);
                 }
                 // now try grabbing the subset from the journal entry subset metadata specification
                 if (subsetDef == null && !string.IsNullOrWhiteSpace(jemeta.Subset))
