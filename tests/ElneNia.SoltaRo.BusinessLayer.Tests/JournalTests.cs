@@ -133,6 +133,7 @@ public class JournalServiceTests : IAsyncLifetime
     private readonly Journals _journals = new();
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly DimensionICElimsMetadata _partnerIcElims = new() { MustMatch = true };
+    private readonly CompanyDimensionMetadata _company = new() { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" };
     private readonly List<SessionElement> _session = [new SessionElement { DimensionName = "Period", HierarchyName = "Period", ElementName = "Jan" }];
 
     public async Task InitializeAsync()
@@ -165,7 +166,7 @@ public class JournalServiceTests : IAsyncLifetime
             DimensionName = "Account", AccountTypeAttribute = "AccountType", IsICAccountAttribute = "IsIC", CheckAgreeAttribute = "CheckAgree",
             CorrespondingAccountAttribute = "Corresponding", OutOfBalanceAccountAttribute = "OutOfBalance"
         });
-        cube.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" });
+        cube.Metadata.SetMetadata(_company);
         cube.Metadata.SetMetadata(new OtherCompanyDimensionMetadata { DimensionName = "Partner" });
         cube.Metadata.SetMetadata(_tolerance);
         var allRoles = new UserAppRoles { JECanSave = true, JECanApprove = true, JECanPost = true, JECanUnpost = true, JECanDelete = true };
@@ -321,6 +322,17 @@ public class JournalServiceTests : IAsyncLifetime
         ];
         await Update((await _service.SaveEntry("GL", entry)).Descriptor.EntryNumber, JournalEntryAction.Post);
         Assert.Equal("0.00", Assert.Single(await _service.GetIntercompanyTransactions("GL", "Group", _session)).OffsetAmount.ToString("N2"));
+    }
+
+    [Fact]
+    public async Task IntercoExport_ListsABalanceWithNoEliminationCompany_AsInvalid()
+    {
+        // No rollup names an elimination company: the balance is an exception on screen, and in the export.
+        _company.EliminationCompanyAttribute = "Elimination";
+        var balances = await _service.GetIntercompanyTransactions("GL", "Group", _session);
+        var export = new JournalExportService().IntercompanyTransactionsExportToFile("GL", "Group", new() { ["Period"] = "Jan" }, balances, new JournalExportOptions { Format = JournalExportFormat.Excel });
+        var cells = Assert.Single(new Workbook(export).Worksheets).Cells;
+        Assert.Equal(("r", "C1", "ICRec", ""), (cells["A8"].StringValue, cells["C8"].StringValue, cells["D8"].StringValue, cells["I8"].StringValue));
     }
 
     [Fact]

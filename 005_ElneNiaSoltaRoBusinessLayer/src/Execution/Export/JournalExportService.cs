@@ -229,7 +229,7 @@ public partial class JournalExportService : IJournalExportService
             worksheet.Cells[row, column + 4].Value = intercoBalance.CorrespondingAccount.DisplayName;
             worksheet.Cells[row, column + 5].Value = intercoBalance.CorrespondingAmount;
 
-            worksheet.Cells[row, column + 6].Value = intercoBalance.EliminationCompany.DisplayName;
+            worksheet.Cells[row, column + 6].Value = intercoBalance.EliminationCompany?.DisplayName;
 
             // Offset values are written only for valid, agreeing balances; otherwise the offset
             // cells stay empty.
