@@ -411,6 +411,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
         private SoltaRoSubsetDto GetSubsetInfo(IOLAPServerConnection server, string dimensionName, string hierarchyName, string subsetName, string aliasOverride, List<SoltaRoMemberAttributeDto> elementAttributes)
         {
             var subset = server.GetSubsetForDimensionHierarchy(dimensionName, hierarchyName, subsetName);
+            if (subset == null)
+                return null;
 
             var result = new SoltaRoSubsetDto()
             {
