@@ -74,11 +74,11 @@ namespace Aspose.Cells
             _ => 0
         };
 
-        /// <summary>The text a cell shows: numbers through their number format where .NET can apply it.</summary>
         /// <summary>Excel's built-in number formats that a file names by id alone, as a number shows through them.</summary>
         private static readonly Dictionary<int, string> BuiltInFormats = new() { [1] = "0", [2] = "0.00", [3] = "#,##0", [4] = "#,##0.00", [9] = "0%", [10] = "0.00%",
             [11] = "0.00E+00", [14] = "m/d/yyyy", [15] = "d-mmm-yy", [16] = "d-mmm", [17] = "mmm-yy", [20] = "h:mm", [21] = "h:mm:ss", [22] = "m/d/yyyy h:mm" };
 
+        /// <summary>The text a cell shows: numbers through their number format where .NET can apply it.</summary>
         internal static string Text(object v, string format, int numberFormatId = 0)
         {
             if (v is double && string.IsNullOrEmpty(format)) format = BuiltInFormats.GetValueOrDefault(numberFormatId);
