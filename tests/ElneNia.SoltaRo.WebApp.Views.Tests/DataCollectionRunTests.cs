@@ -484,6 +484,21 @@ public class DataCollectionRunTests
     }
 
     [Fact]
+    public async Task Dashboard_Refreshed_CountsTheRemindersByTheFormsAsTheyNowStand()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var (cut, _, _) = RenderDashboard(ctx, new List<ITriggerStateInfo>());
+        var repository = ctx.Services.GetRequiredService<IDataCollectionRepositoryService>();
+        Assert.Contains("Contributor Reminders (1)", cut.Markup);
+
+        // Costs' contributor submits it: no contributor has a form left to fill in.
+        var costs = repository.GetInputForms("p1").Single(x => x.FormName == "Costs.xlsx");
+        ctx.Services.GetRequiredService<IDataCollectionService>().SubmitForm("c2", "p1", costs.Id, "c2", "done");
+        cut.Find("button[title='Refresh']").Click();
+        Assert.Contains("Contributor Reminders (0)", cut.Markup);
+    }
+
+    [Fact]
     public async Task Dashboard_UpdateFormsRunWithNoFormChosen_LeavesUpdateFormsEnabled()
     {
         await using var ctx = ViewTestSupport.CreateContext();

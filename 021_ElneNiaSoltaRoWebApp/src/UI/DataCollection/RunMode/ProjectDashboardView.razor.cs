@@ -146,8 +146,14 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
 
     public int InvitationApproverCount { get; set; }
     public int InvitationContributorCount { get; set; }
-    public int ReminderApproverCount { get; set; }
-    public int ReminderContributorCount { get; set; }
+    // Only forms currently waiting on approvers contribute to the reminder count. Counted from the
+    // forms as they now stand, so a Refresh after a status change counts anew.
+    public int ReminderApproverCount => InputForms.Where(x => x.InputForm.BelongsToApprover)
+        .SelectMany(inputForm => inputForm.InputForm.ApproverIds)
+        .Distinct().Count();
+    public int ReminderContributorCount =>
+        InputForms.Where(x => x.InputForm.BelongsToContributor)
+            .Select(inputForm => inputForm.InputForm.ContactId).Distinct().Count();
 
     public bool ShowActivityScreen { get; set; }
     public bool ShowCustomMessageScreen { get; set; }
@@ -243,13 +249,6 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             // confirmation messages report.
             InvitationApproverCount = InputForms.SelectMany(x => x.InputForm.ApproverIds).Distinct().Count();
             InvitationContributorCount = InputForms.Select(x => x.InputForm.ContactId).Distinct().Count();
-            // Only forms currently waiting on approvers contribute to the reminder count.
-            ReminderApproverCount = InputForms.Where(x => x.InputForm.BelongsToApprover)
-                .SelectMany(inputForm => inputForm.InputForm.ApproverIds)
-                .Distinct().Count();
-            ReminderContributorCount =
-                InputForms.Where(x => x.InputForm.BelongsToContributor)
-                    .Select(inputForm => inputForm.InputForm.ContactId).Distinct().Count();
 
             base.OnParametersSet();
         }
