@@ -251,10 +251,12 @@ public sealed partial class Tm1StandIn
             ["Cells"] = new JArray(cs.Cells.Select((c, i) =>
             {
                 bool consolidated = c.Any(x => TypeOf(x.Dim, x.Element) == "Consolidated");
+                var value = Value(cs.Cube, c);
                 return new JObject
                 {
                     ["Ordinal"] = i,
-                    ["Value"] = JToken.FromObject(Value(cs.Cube, c) ?? JValue.CreateNull()),
+                    // A whole number goes out without a fraction (-1, not -1.0), as the server writes it.
+                    ["Value"] = value is double d && d == Math.Floor(d) && Math.Abs(d) < 1e15 ? new JValue((long)d) : JToken.FromObject(value ?? JValue.CreateNull()),
                     // Updateable flags: 0 writable, 1 read-only (a consolidation is not written).
                     ["Updateable"] = consolidated ? 1 : 0,
                     ["Consolidated"] = consolidated,

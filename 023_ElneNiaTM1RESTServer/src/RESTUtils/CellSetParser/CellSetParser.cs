@@ -232,10 +232,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils.CellSetParser
                     if (currToken == "Value")
                     {
                         // The token type of Value varies between number, string and null, so a
-                        // plain Read keeps whatever the reader produced instead of forcing a type.
+                        // plain Read keeps what the reader produced; a whole number becomes a double,
+                        // as in the tree parser.
                         reader.Read(); // read next token for value since we don't know what it is
 
-                        this.Value = reader.Value;
+                        this.Value = reader.TokenType == JsonToken.Integer ? Convert.ToDouble(reader.Value) : reader.Value;
                     }
 
                     if (currToken == "Status")
