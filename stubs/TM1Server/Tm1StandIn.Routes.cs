@@ -82,7 +82,7 @@ public sealed partial class Tm1StandIn
                 foreach (JObject update in JArray.Parse(body))
                 {
                     if (_changeSets.ContainsKey(q["!ChangeSet"].ToString())) _changeSets.AddOrUpdate(q["!ChangeSet"].ToString(), 1, (_, n) => n + 1);
-                    var paths = update["Cells"][0]["Tuple@odata.bind"].Select(t => Segments(t.ToString()).Last().Key).ToList();
+                    var paths = update["Cells"][0]["Tuple@odata.bind"].Select(t => Segments(Uri.UnescapeDataString(t.ToString())).Last().Key).ToList();
                     Write(cube, paths, update["Value"]);
                 }
                 return NoContent();

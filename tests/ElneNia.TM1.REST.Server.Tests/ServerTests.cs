@@ -56,6 +56,23 @@ public class ServerTests : IClassFixture<Tm1Fixture>
     }
 
     [Fact]
+    public async Task WritesCellsWhoseElementNamesHoldSpacesAndQuotes()
+    {
+        var model = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        File.WriteAllText(model, """
+            { "users": [ { "name": "admin", "password": "apple" } ],
+              "dimensions": [ { "name": "Cost Center", "elements": [ { "name": "O'Neil Ltd" } ] }, { "name": "Measure", "elements": [ { "name": "Units" } ] } ],
+              "cubes": [ { "name": "Cost Plan", "dimensions": [ "Cost Center", "Measure" ] } ] }
+            """);
+        await using var standIn = await TM1Server.Tm1StandIn.StartAsync(model, 0);
+        var plan = _tm1.Connect(standIn: standIn).Cubes["Cost Plan"];
+
+        plan.SetValues(new List<Tuple<List<string>, object>> { new(new List<string> { "O'Neil Ltd", "Units" }, 3) });
+
+        Assert.Equal(3.0, plan.GetValue(new List<string> { "O'Neil Ltd", "Units" }).Value);
+    }
+
+    [Fact]
     public void RunsProcessAndChore()
     {
         var server = _tm1.Connect();

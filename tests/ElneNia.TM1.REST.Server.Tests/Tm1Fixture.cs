@@ -14,12 +14,12 @@ public sealed class Tm1Fixture : IAsyncLifetime
     public async Task DisposeAsync() => await StandIn.DisposeAsync();
 
     /// <summary>A server of 023 pointed at the stand-in through its connection settings, logged in.</summary>
-    public IServer Connect(string user = "admin", string password = "apple")
+    public IServer Connect(string user = "admin", string password = "apple", Tm1StandIn standIn = null)
     {
         var configuration = new ServerConnectionConfiguration("Planning", false)
         {
             Address = "127.0.0.1",
-            RestPortNumber = (uint)StandIn.Port,
+            RestPortNumber = (uint)(standIn ?? StandIn).Port,
             BasePath = "/api/v1/"
         };
         var server = ServerFactory.GetServer(configuration);
