@@ -32,7 +32,7 @@ namespace ElneNia.TM1.REST.AdminHost
         [JsonProperty(PropertyName = "IPAddress")]
         public string IpAddress { get; set; }
 
-        [JsonProperty(PropertyName = "IPAddressV6")]
+        [JsonProperty(PropertyName = "IPv6Address")]
         public string IpAddressV6 { get; set; }
 
         /// <summary>

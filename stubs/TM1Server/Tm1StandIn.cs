@@ -82,7 +82,7 @@ public sealed partial class Tm1StandIn : IAsyncDisposable
                 // The admin host's server list needs no login.
                 result = Ok(new JObject { ["value"] = new JArray(new JObject
                 {
-                    ["Name"] = _model.ServerName, ["IPAddress"] = "127.0.0.1", ["IPAddressV6"] = "::1", ["PortNumber"] = 0,
+                    ["Name"] = _model.ServerName, ["IPAddress"] = "127.0.0.1", ["IPv6Address"] = "::1", ["PortNumber"] = 0,
                     ["ClientMessagePortNumber"] = 0, ["HTTPPortNumber"] = Port, ["UsingSSL"] = false, ["AcceptingClients"] = true
                 }) });
             }

@@ -23,7 +23,7 @@ public class AdminServerTests
             var context = await host.GetContextAsync();
             var json = context.Request.Url!.AbsolutePath == "/api/v1/Servers"
                 ? "{\"@odata.context\":\"$metadata#Servers\",\"value\":[" +
-                  "{\"Name\":\"Planning Sample\",\"IPAddress\":\"127.0.0.1\",\"PortNumber\":12345,\"ClientMessagePortNumber\":12346,\"HTTPPortNumber\":12354,\"UsingSSL\":true,\"AcceptingClients\":true}," +
+                  "{\"Name\":\"Planning Sample\",\"IPAddress\":\"127.0.0.1\",\"IPv6Address\":\"::1\",\"PortNumber\":12345,\"ClientMessagePortNumber\":12346,\"HTTPPortNumber\":12354,\"UsingSSL\":true,\"AcceptingClients\":true}," +
                   "{\"Name\":\"SData\",\"IPAddress\":\"127.0.0.1\",\"HTTPPortNumber\":8010,\"UsingSSL\":false,\"AcceptingClients\":false}]}"
                 : "{}";
             var body = Encoding.UTF8.GetBytes(json);
@@ -40,6 +40,7 @@ public class AdminServerTests
         var sample = server.AdminServerEntries[0];
         Assert.Equal((uint)12354, sample.RestPortNumber);
         Assert.True(sample.RequiresSsl);
+        Assert.Equal("::1", sample.IpAddressV6);
         Assert.False(server.AdminServerEntries[1].AcceptingClients);
         await served;
 
