@@ -138,6 +138,7 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{app.Port}/") };
         Assert.Equal(System.Net.HttpStatusCode.OK, (await http.GetAsync("api/v1/webhook/p1/export?accessToken=hook-token&period=Jan")).StatusCode);
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/webhook/p1/export?accessToken=other")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/webhook/p1/export")).StatusCode);
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class WebHookController : ControllerBase
     [HttpGet("{projectId}/{actionName}")]
     [ProducesResponseType(200)]
     [ProducesResponseType(401)]
-    public ActionResult RunWebHook([FromRoute] string projectId, [FromRoute] string actionName, [FromQuery] string accessToken)
+    public ActionResult RunWebHook([FromRoute] string projectId, [FromRoute] string actionName, [FromQuery] string? accessToken)
     {
         try
         {
