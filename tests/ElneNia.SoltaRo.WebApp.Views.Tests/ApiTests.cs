@@ -19,6 +19,10 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using Microsoft.AspNetCore.Identity;
+using System.Security.Claims;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Metadata;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession;
 using Microsoft.Extensions.Logging.Abstractions;
 using TM1Server;
 
@@ -130,6 +134,27 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "4000", ReferenceId = "a" },
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "9999", ReferenceId = "b" }], false, true);
         Assert.Equal([("a", true), ("b", false)], members.Select(m => (m.OriginalReferenceId, m.IsValid)));
+    }
+
+    [Fact]
+    public async Task ApiCall_OpensTheUsersActiveWorkspace()
+    {
+        // The add-in's calls open the workspace the user last worked in, as the web logon does,
+        // not merely the first one the user may open.
+        var repository = new FileRepositoryStorageService(new RepoPathService(Directory.CreateTempSubdirectory().FullName), new NullRepositoryCacheService());
+        var authentication = new AuthenticationRepositoryService(repository);
+        authentication.SetAuthenticationType(AuthenticationType.ActiveDirectory, Email);
+        var user = authentication.GetAccounts().Single();
+        user.Metadata.SetMetadata(new UserWorkspaceMetadata { ActiveWorkspaceId = "Second" });
+        var userManager = new UserManager<IApplicationUser>(Fake<IUserStore<IApplicationUser>>.Create(new() { ["FindByIdAsync"] = _ => Task.FromResult(user) }),
+            null, null, null, null, null, null, null, null);
+        var signIn = new SignInManager<IApplicationUser>(userManager, Fake<Microsoft.AspNetCore.Http.IHttpContextAccessor>.Create(),
+            Fake<IUserClaimsPrincipalFactory<IApplicationUser>>.Create(), null, null, null, null);
+        var workspaces = Fake<IWorkspaceRepositoryService>.Create(new() { ["GetAllWorkspaceSettings"] = _ => new List<WorkspaceSettings> { new() { Id = "Default" }, new() { Id = "Second" } } });
+        var session = new SingleTenantUserSession(signIn, authentication, workspaces, null, null, NullLogger<ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.IUserSession>.Instance);
+
+        await session.AuthenticateUser(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, user.Id)], "Bearer")));
+        Assert.Equal("Second", session.GetWorkspaceId());
     }
 
     [Fact]

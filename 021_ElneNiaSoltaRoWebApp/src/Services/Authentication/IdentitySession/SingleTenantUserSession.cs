@@ -210,7 +210,7 @@ public class SingleTenantUserSession : IUserSession
 
             var workspaces = GetUserWorkspacesInternal(userType, applicationUser);
             string resolvedWorkspaceId;
-            if (userType == UserTypeEnum.Workspace && !string.IsNullOrEmpty(workspaceId) &&
+            if (userType == UserTypeEnum.Workspace && !string.IsNullOrEmpty(userWorkspaceMetadata.ActiveWorkspaceId) &&
                 workspaces.Select(x => x.Id).Contains(userWorkspaceMetadata.ActiveWorkspaceId))
                 resolvedWorkspaceId = userWorkspaceMetadata.ActiveWorkspaceId;
             else
