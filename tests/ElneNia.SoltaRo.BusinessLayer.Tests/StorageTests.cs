@@ -5,6 +5,9 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -65,5 +68,23 @@ public class StorageTests
         Assert.Equal("Nightly", restored.GetItem<Item>("Segments/ws1/Schedules/s1.json").Name);
         Assert.Equal("Nightly", Assert.Single(restored.GetItems<Item>("Segments/ws1/Schedules")).Name);
         Assert.False(restored.ItemExists("Segments/ws1/Execution/run.json"));
+    }
+
+    [Fact]
+    public void JobHistoryRetention_DeletesRunsOlderThanTheDaysToKeep_ButNotPreservedOrRecentOnes()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        foreach (var (id, age) in new[] { ("old", 40), ("kept", 40), ("recent", 2) })
+        {
+            storage.SetItem($"Segments/ws1/Execution/{id}.db", new Item { Name = id });
+            storage.SetItem($"Segments/ws1/Execution/{id}.json", new SaveJobInfoEntry { ExecutionId = id, Name = id, Created = DateTime.Now.AddDays(-age) });
+        }
+        var history = new JobHistoryRepositoryService(new Workspace(), storage, null, new NullCustomerEventService(), new FixedSettings(new CommonSettings { DaysToKeep = 30 }));
+        history.SetPreserveHistoryFlag("kept", true);
+
+        history.EnforceRetention();
+
+        Assert.Equal(new[] { "kept", "recent" }, history.GetHistory().Select(x => x.ExecutionId).OrderBy(x => x));
+        Assert.False(storage.ItemExists("Segments/ws1/Execution/old.json"));
     }
 }
