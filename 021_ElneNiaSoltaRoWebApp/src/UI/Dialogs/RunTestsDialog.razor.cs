@@ -126,6 +126,8 @@ public partial class RunTestsDialog {
                         jobInfo.HoldForDelivery = false;
                         jobInfo.QATestMode = true;
                         jobInfo.QACreateBaseline = CreateBaseline;
+                        jobInfo.TraceLogging = TraceLogging;
+                        jobInfo.VerboseLogging = VerboseLogging;
                         jobInfo.SourceJobId = jobModel.Id;
 
                         _pendingJobQueue.EnqueueJobInfo(jobInfo);
