@@ -1,7 +1,10 @@
 using System.IO.Compression;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
+using ElneNia.SoltaRo.Plugin.Native.Distribution.Slack;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.SharePoint;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.SaveModel;
 
 namespace ElneNia.SoltaRo.BusinessLayer.V4.Tests;
@@ -30,6 +33,22 @@ public class BackupLoadTests
         var ann = model.Recipients[0];
         Assert.Equal("ann@example.com", ann.DistributorMetadata.Single().Settings["EmailAddress"]);
         Assert.Equal("North", Assert.IsType<SaveSubsetValueModel>(ann.ParameterList.Single().ValueModel).Subset);
+    }
+
+    [Fact]
+    public void Legacy_library_path_and_recipient_chat_channel_land_under_the_keys_their_readers_use()
+    {
+        using var zip = new ZipArchive(BackupZip.Create(
+            ("jobs.json", """[{"Name":"Lib","JobSteps":[{"Name":"Put","DestinationType":"SharePointOffice365","OutputFilePath":"/sites/fin"}]}]"""),
+            ("recipients.json", """[{"Name":"Ann","SlackChannel":"#sales"}]""")), ZipArchiveMode.Read);
+        var model = new ReportWORQSaveModel();
+        model.LoadFromZip(zip);
+
+        var sharePoint = new SharePointDistributor(null, null);
+        sharePoint.SetJobStepInfo(new PropertyStorage(model.Jobs.Single().JobSteps.Single().DistributorMetadata).GetStorageBag(SharePointDistributor.DistributorID));
+        Assert.Equal("/sites/fin", sharePoint.OutputFilePath);
+        // "SlackChannel" is the Slack contact field that the native plugin lists (address book, contact variables).
+        Assert.Equal("#sales", new PropertyStorage(model.Recipients.Single().DistributorMetadata).GetStorageBag(SlackDistributor.DistributorID).GetProperty("SlackChannel", ""));
     }
 
     [Fact]

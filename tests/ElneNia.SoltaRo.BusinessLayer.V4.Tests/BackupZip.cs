@@ -12,7 +12,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Tests;
 /// </summary>
 internal static class BackupZip
 {
-    public static MemoryStream Create()
+    public static MemoryStream Create(params (string Name, string Text)[] replace)
     {
         // The binder only sees assemblies already loaded, so the plugin value models are touched first.
         _ = typeof(SaveSubsetValueModel);
@@ -41,6 +41,7 @@ internal static class BackupZip
                  {"Name":"Bob","EmailAddress":"bob@example.com"}]
                 """,
         };
+        foreach (var (name, text) in replace) entries[name] = text;
 
         var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))

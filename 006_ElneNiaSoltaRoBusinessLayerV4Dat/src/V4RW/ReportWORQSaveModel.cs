@@ -77,6 +77,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW
                     if (string.IsNullOrEmpty(jobStep.SharePointFilePath) && !string.IsNullOrEmpty(jobStep.OutputFilePath))
                     {
                         jobStep.SharePointFilePath = jobStep.OutputFilePath;
+                        jobStep.DistributorMetadata.Add(new() { Id = SharePointDistributor.DistributorID, Settings = new() { { nameof(jobStep.SharePointFilePath), jobStep.SharePointFilePath } } });
                     }
                 }
             }

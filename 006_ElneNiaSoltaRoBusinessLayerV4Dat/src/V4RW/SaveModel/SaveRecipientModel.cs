@@ -71,14 +71,12 @@ public class SaveRecipientModel
 
             if (!string.IsNullOrEmpty(SlackChannel))
             {
-                // The chat channel is also stored under "FileLocation". Readers of the chat entry
-                // must use that key.
                 DistributorMetadata.Add(new SavePropertyStorageBag()
                 {
                     Id = SlackDistributor.DistributorID,
                     Settings = new()
                     {
-                        {"FileLocation", SlackChannel}
+                        {"SlackChannel", SlackChannel}
                     }
                 });
             }
