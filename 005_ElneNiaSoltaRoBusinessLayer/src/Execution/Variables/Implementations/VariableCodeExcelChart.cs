@@ -78,7 +78,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
                                         var stream = streamFactory.CreateStream();
 
                                         var isImage = runtimeWorksheet.State.WorksheetRef.GetPictureOrChartImage(
-                                                ChartName,
+                                                string.IsNullOrEmpty(ChartName) ? Range : ChartName,
                                                 stream,
                                                 ParseIntOr100(Scale));
 

@@ -78,7 +78,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
                                         var stream = streamFactory.CreateStream();
 
                                         var isImage = runtimeWorksheet.State.WorksheetRef.GetPictureOrChartImage(
-                                                ImageName,
+                                                string.IsNullOrEmpty(ImageName) ? Range : ImageName,
                                                 stream,
                                                 ParseIntOr100(Scale));
 
