@@ -155,10 +155,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
                                             // The step's output name and distributor settings are
                                             // rewritten once for every worksheet of every report.
-                                            // The first pass swaps out the legacy tokens, so the
-                                            // codes written into the text point to the first
-                                            // worksheet processed, not the last.
-                                            j.OutputFileName = UpgradeV4ParameterText(j.OutputFileName, reportId, worksheetId, legacyVariables);
+                                            // The first pass swaps out the legacy tokens, but for
+                                            // variables, which wait for the worksheet defining them.
+                                            j.OutputFileName = UpgradeV4ParameterText(j.OutputFileName, reportId, worksheetId, legacyVariables, w.ParameterList);
                                             // Settings values are reassigned while their keys are
                                             // being enumerated. Whether a plain dictionary allows
                                             // this depends on the runtime; .NET Core 3.0 and later
@@ -172,7 +171,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                     // tokenizer is never given them.
                                                     if (!string.IsNullOrEmpty(distributorMetadataSavePropertyStorageBag.Settings[key]))
                                                     {
-                                                        distributorMetadataSavePropertyStorageBag.Settings[key] = UpgradeV4ParameterText(distributorMetadataSavePropertyStorageBag.Settings[key], reportId, worksheetId, legacyVariables);
+                                                        distributorMetadataSavePropertyStorageBag.Settings[key] = UpgradeV4ParameterText(distributorMetadataSavePropertyStorageBag.Settings[key], reportId, worksheetId, legacyVariables, w.ParameterList);
                                                     }
                                                 }
                                                 
@@ -437,7 +436,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
         /// TokenReplacer puts into TokenizedText. String.Replace changes every instance of an
         /// identifier, not only the first.
         /// </summary>
-        public static string UpgradeV4ParameterText(string v4Text, string reportId, string sheetId, List<SaveReportParameterModel> legacyVariables)
+        public static string UpgradeV4ParameterText(string v4Text, string reportId, string sheetId, List<SaveReportParameterModel> legacyVariables, List<SaveReportParameterModel> sheetParameters = null)
         {
             var tokenReplacer = new TokenReplacer();
             var result = tokenReplacer.ParseTokens(v4Text);
@@ -475,6 +474,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                     var parameterName = token.VariableCode.TrimStart('%').TrimEnd('%').Split(new[] { ':', '_' }, 2)[1];
 
                     var findParameter = legacyVariables.FirstOrDefault(x => x.Name == parameterName);
+                    // A variable of another worksheet keeps its token for that worksheet's pass.
+                    if (sheetParameters != null && findParameter?.ValueModel is SaveVariableValueModel && !sheetParameters.Contains(findParameter))
+                    {
+                        result.TokenizedText = result.TokenizedText.Replace(token.Identifier, token.VariableCode);
+                        continue;
+                    }
 
                     // Defined but never read. Each branch below either sets the value or is left
                     // with the name it started with.

@@ -19,8 +19,7 @@ public class RestoreTests
         public string GetWorkspaceId() => "ws1";
     }
 
-    [Fact]
-    public async Task A_v4_backup_restores_into_the_job_and_contact_repositories_with_upgraded_text()
+    private static async Task<(DatabaseRepositoryServiceRw Jobs, ContactRepositoryService Contacts)> Restore(params (string Name, string Text)[] replace)
     {
         var root = Path.Combine(Path.GetTempPath(), "cw-v4-" + Guid.NewGuid().ToString("N"));
         var storage = new FileRepositoryStorageService(new RepoPathService(root), new NullRepositoryCacheService());
@@ -31,7 +30,14 @@ public class RestoreTests
         var reports = new SourceReportRepositoryService(new OneWorkspace(), storage, audit);
         var service = new DatabaseUpgradeServiceRw(new JobDatabaseServiceRw(jobs, reports), jobs, contacts, reports, audit);
 
-        await service.Restore(BackupZip.Create());
+        await service.Restore(BackupZip.Create(replace));
+        return (jobs, contacts);
+    }
+
+    [Fact]
+    public async Task A_v4_backup_restores_into_the_job_and_contact_repositories_with_upgraded_text()
+    {
+        var (jobs, contacts) = await Restore();
 
         var restoredContacts = contacts.GetContacts();
         Assert.Equal(["Ann", "Bob"], restoredContacts.Select(x => x.Name).Order());
@@ -44,5 +50,19 @@ public class RestoreTests
         Assert.Contains("Region", subject);
         Assert.Equal(restoredContacts.Select(x => x.Id).Order(),
             job.Metadata.GetMetadata<JobBurstStaticMetadata>().BurstSets.Select(x => x.ContactId).Order());
+    }
+
+    [Fact]
+    public async Task A_variable_in_the_text_points_to_the_worksheet_that_defines_it()
+    {
+        var (jobs, _) = await Restore(("reports.json", """
+            [{"Name":"Sales","SourceFileName":"sales.xlsx","Worksheets":[{"Name":"Cover","Included":true},
+              {"Name":"Summary","Included":true,"ParameterList":[{"Name":"Chart","ParamType":"Variable","ParamValue":"ChartName:50","WorksheetLocation":"D4"}]}]}]
+            """), ("jobs.json", """[{"Name":"Monthly","JobSteps":[{"Name":"Send","DestinationType":"Email","Reports":["Sales"],"EmailSubject":"%param:Chart%"}]}]"""));
+
+        var job = Assert.IsType<SaveJobModelRw>(Assert.Single(jobs.GetJobs(JobTypeEnum.Job)));
+        var subject = job.DistributorMetadata.Single(x => x.Id == EmailDistributor.DistributorID).Settings["EmailSubject"];
+        var summary = job.Reports.Single().Worksheets.Single(x => x.Name == "Summary");
+        Assert.Equal(summary.Id, Newtonsoft.Json.Linq.JObject.Parse(subject)["SheetId"]?.ToString());
     }
 }
