@@ -587,6 +587,8 @@ namespace Microsoft.Office.Interop.Excel
             {
                 var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
                 if (!text.StartsWith("=")) text = "=\"" + text.Replace("\"", "\"\"") + "\"";
+                // Excel refuses a formula whose text constant ends before its closing quote (a lone quote inside it).
+                if (Regex.IsMatch(text, "^=\"(?:[^\"]|\"\")*\"[^\"&+\\-*/^=<>,;)\\s]")) throw new ArgumentException("There's a problem with this formula.");
                 _range = _book.App.ParseReference(text.Substring(1), _book.ActiveSheet ?? Sheet);
                 _refersTo = text;
             }

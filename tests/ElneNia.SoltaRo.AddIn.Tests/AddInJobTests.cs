@@ -233,6 +233,15 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void PackageJournal_OfADefinitionWhoseNameHoldsAQuote_FindsItInTheSheet()
+        {
+            var (sheet, addin, _) = LoadExcel();
+            WriteJournalSheet(sheet, addin, "5000");
+            PutDefinition(sheet, addin, "Accrual \"Q4\"", "$C$1", "$C$5:$C$7", "$D$5:$D$7", "$E$5:$E$7", "$A$5:$A$7");
+            Assert.Equal("JE/200", GeneralUtilities.PackageJournal(addin.CwController, "Accrual \"Q4\"", out _).Descriptor.EntryNumber);
+        }
+
+        [Fact]
         public void PackageJournal_OnASheetWhoseNameHoldsAnExclamationMarkOrAnApostrophe_ReadsItsDefinitionsCells()
         {
             foreach (var name in new[] { "Done! Journal", "Ann's Journal" })

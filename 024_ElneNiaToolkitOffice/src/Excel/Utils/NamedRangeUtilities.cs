@@ -194,8 +194,8 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             }
             else
             {
-                // Embedded double quotes are not doubled before wrapping.
-                stringValue = "=\"" + stringValue + "\"";
+                // Embedded double quotes are doubled, as a text constant in a formula needs.
+                stringValue = "=\"" + stringValue.Replace("\"", "\"\"") + "\"";
             }
 
             var names = sheetToScan.Names;
