@@ -65,6 +65,21 @@ public class AnaplanPluginTests(AnaplanHost anaplan) : IClassFixture<AnaplanHost
     }
 
     [Fact]
+    public void A_module_query_reads_every_page_of_its_cells()
+    {
+        var module = anaplan.Provider.GetAnaplanDataProvider().GetModuleDataProvider(AnaplanHost.Workspace, AnaplanHost.Model, AnaplanHost.Module);
+        // 12,601 regions (South last) by two line items: South's Units is cell 25,200, past the first page.
+        var regions = Enumerable.Range(1000, 12600).Select(x => (long)x).Append(202).ToList();
+        var rows = new Services.Data.Model.AxisQuery([101000000001], [regions]);
+        var cols = new Services.Data.Model.AxisQuery([AnaplanHost.Module], [[401, 402]]);
+        var pages = new Services.Data.Model.AxisQuery([101000000002], [[301]]);
+
+        var data = module.LoadData(rows, cols, pages, CancellationToken.None);
+
+        Assert.Equal(30L, Convert.ToInt64(data.TupleData.Single(x => x.Members.SequenceEqual([301L, 202, 401])).Value));
+    }
+
+    [Fact]
     public async Task The_dimension_parameter_resolves_its_members()
     {
         var value = await anaplan.Factory.ImportParameterValue(anaplan.Host, AnaplanValueModel.PARSEID,

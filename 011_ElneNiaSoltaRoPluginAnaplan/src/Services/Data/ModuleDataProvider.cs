@@ -320,12 +320,14 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             }
             queryTimer.Stop();
 
-            // A single page of up to 25000 items at offset 0 is fetched. Cells beyond that page
-            // are never read and stay null in the grid.
+            // Pages of up to 25000 items are read from offset 0 on, as long as a page comes back
+            // full.
             var dataResultCount = 25000;
             var dataResultOffset = 0;
 
             var result = _api.GetModuleQueryData(WorkspaceId, ModelId, ModuleId.ToString(), query.QueryId, dataResultCount, dataResultOffset);
+            for (var page = result.Items; page.Count == dataResultCount; result.Items.AddRange(page))
+                page = _api.GetModuleQueryData(WorkspaceId, ModelId, ModuleId.ToString(), query.QueryId, dataResultCount, dataResultOffset += dataResultCount).Items;
 
             // Each axis's cell count is the product of its member-list lengths, floored at 1 so an
             // empty axis still yields one row or column. Example: rows with 3 and 4 members give
