@@ -120,7 +120,9 @@ namespace Aspose.Cells
             if (options?.InsertRows == true && table.Rows.Count > 1) InsertRows(row + 1, table.Rows.Count - 1);
             foreach (DataRow dr in table.Rows)
             {
-                for (int c = 0; c < table.Columns.Count; c++) this[row, firstColumn + c].PutValue(dr[c] == DBNull.Value ? null : dr[c]);
+                for (int c = 0; c < table.Columns.Count; c++)
+                    if (dr[c] is string text && (options?.ConvertNumericData ?? true)) this[row, firstColumn + c].PutValue(text, true);
+                    else this[row, firstColumn + c].PutValue(dr[c] == DBNull.Value ? null : dr[c]);
                 row++;
             }
             return table.Rows.Count;

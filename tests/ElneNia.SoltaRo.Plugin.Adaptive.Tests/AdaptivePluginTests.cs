@@ -96,6 +96,8 @@ public class AdaptivePluginTests
         var cells = workbook.Worksheets[0].Cells;
         Assert.Equal([1500d, 1100d], new[] { "B11", "C11" }.Select(x => Convert.ToDouble(cells[x].Value)));
         Assert.Equal(-400d, Convert.ToDouble(cells["B12"].Value));
+        // The values land as numbers, the labels as text.
+        Assert.Equal([CellValueType.IsNumeric, CellValueType.IsString], new[] { "B11", "B10" }.Select(x => cells[x].Type));
     }
 
     /// <summary>A new workbook with the given cells, calculated by the host's evaluator with the plugin's services.</summary>
