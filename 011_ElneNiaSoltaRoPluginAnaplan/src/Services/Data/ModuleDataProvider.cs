@@ -326,8 +326,13 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             var dataResultOffset = 0;
 
             var result = _api.GetModuleQueryData(WorkspaceId, ModelId, ModuleId.ToString(), query.QueryId, dataResultCount, dataResultOffset);
-            for (var page = result.Items; page.Count == dataResultCount; result.Items.AddRange(page))
-                page = _api.GetModuleQueryData(WorkspaceId, ModelId, ModuleId.ToString(), query.QueryId, dataResultCount, dataResultOffset += dataResultCount).Items;
+            var page = result.Items;
+            while (page.Count == dataResultCount)
+            {
+                dataResultOffset += dataResultCount;
+                page = _api.GetModuleQueryData(WorkspaceId, ModelId, ModuleId.ToString(), query.QueryId, dataResultCount, dataResultOffset).Items;
+                result.Items.AddRange(page);
+            }
 
             // Each axis's cell count is the product of its member-list lengths, floored at 1 so an
             // empty axis still yields one row or column. Example: rows with 3 and 4 members give
