@@ -1,6 +1,7 @@
 // Stand-in for Slack's web API: an ASP.NET Core host on 127.0.0.1 that answers the methods the
-// Slack distributor (014) calls, under /api/: auth.test, chat.postMessage and files.upload
-// (multipart). A call must carry "Authorization: Bearer <token>" with the token the stand-in was
+// Slack distributor (014) calls, under /api/: auth.test, chat.postMessage and the file upload
+// flow (files.getUploadURLExternal, a POST of the bytes to the upload_url it gives, then
+// files.completeUploadExternal); files.upload, retired by Slack in 2025, is refused. A call must carry "Authorization: Bearer <token>" with the token the stand-in was
 // started with; answers are Slack's shape, {"ok":true} or {"ok":false,"error":"..."}. Messages
 // and uploaded files are kept in memory for the run.
 using System.Collections.Concurrent;
@@ -26,6 +27,9 @@ public sealed class SlackStandIn : IAsyncDisposable
 
     public ConcurrentQueue<Post> Posts { get; } = new();
 
+    /// <summary>Files asked for by getUploadURLExternal: name, then the bytes posted to their URL.</summary>
+    private readonly ConcurrentDictionary<string, (string Name, byte[] Content)> _uploads = new();
+
     private SlackStandIn(WebApplication app, string token)
     {
         _app = app;
@@ -41,6 +45,7 @@ public sealed class SlackStandIn : IAsyncDisposable
         var app = builder.Build();
         var server = new SlackStandIn(app, token);
         app.MapPost("/api/{method}", server.Handle);
+        app.MapPost("/upload/{id}", server.Upload);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         server.BaseAddress = new Uri(address.TrimEnd('/') + "/api/");
@@ -68,21 +73,40 @@ public sealed class SlackStandIn : IAsyncDisposable
                 Posts.Enqueue(new Post(form["channel"]!, form["text"]!, null, null));
                 return Results.Json(new { ok = true });
             case "files.upload":
-                if (string.IsNullOrEmpty(form?["channels"]))
-                    return Error("channel_not_found");
-                var file = form.Files["file"];
-                if (file == null)
-                    return Error("no_file_data");
-                using (var ms = new MemoryStream())
+                return Error("method_deprecated");
+            case "files.getUploadURLExternal":
+                if (string.IsNullOrEmpty(form?["filename"]) || !int.TryParse(form["length"], out _))
+                    return Error("invalid_arguments");
+                var id = "F" + _uploads.Count.ToString("D8");
+                _uploads[id] = (form["filename"]!, null);
+                return Results.Json(new { ok = true, upload_url = new Uri(BaseAddress, "../upload/" + id).ToString(), file_id = id });
+            case "files.completeUploadExternal":
+                var files = System.Text.Json.JsonDocument.Parse(form?["files"].ToString() is { Length: > 0 } f ? f : "[]").RootElement;
+                if (files.GetArrayLength() == 0)
+                    return Error("invalid_arguments");
+                foreach (var item in files.EnumerateArray())
                 {
-                    await file.CopyToAsync(ms);
-                    var name = string.IsNullOrEmpty(form["filename"]) ? file.FileName : form["filename"].ToString();
-                    Posts.Enqueue(new Post(form["channels"]!, form["initial_comment"]!, name, ms.ToArray()));
+                    if (!_uploads.TryGetValue(item.GetProperty("id").GetString()!, out var upload) || upload.Content == null)
+                        return Error("file_not_found");
+                    // Without channel_id the file stays private: nothing is posted.
+                    if (!string.IsNullOrEmpty(form["channel_id"]))
+                        Posts.Enqueue(new Post(form["channel_id"]!, form["initial_comment"]!, upload.Name, upload.Content));
                 }
                 return Results.Json(new { ok = true });
             default:
                 return Error("unknown_method");
         }
+    }
+
+    /// <summary>The upload URL takes the file's bytes as the request body.</summary>
+    private async Task<IResult> Upload(string id, HttpRequest request)
+    {
+        if (!_uploads.TryGetValue(id, out var upload))
+            return Results.NotFound();
+        using var ms = new MemoryStream();
+        await request.Body.CopyToAsync(ms);
+        _uploads[id] = (upload.Name, ms.ToArray());
+        return Results.Text("OK - " + ms.Length);
     }
 
     private static IResult Error(string error) => Results.Json(new { ok = false, error });

@@ -168,11 +168,11 @@ public class NativePluginTests : IDisposable
         await using var slack = await SlackStandIn.StartAsync("xoxb-1");
         var settings = new SlackDistributorSettings { AccessToken = "xoxb-1", ApiUrl = slack.BaseAddress.ToString() };
         using var distributor = _provider.CreateDistributor(settings, NullLogger.Instance);
-        distributor.SetJobStepInfo(Bag(("SlackChannel", "#finance"), ("SlackMessage", "Monthly pack")));
+        distributor.SetJobStepInfo(Bag(("SlackChannel", "C0FINANCE"), ("SlackMessage", "Monthly pack")));
         await distributor.Test();
         await distributor.Distribute(new StreamFactory(), null!, null!, Files("Pack.pdf"), NullLogger.Instance, CancellationToken.None);
         var post = Assert.Single(slack.Posts);
-        Assert.Equal(("#finance", "Monthly pack", "Pack.pdf", "content of Pack.pdf"),
+        Assert.Equal(("C0FINANCE", "Monthly pack", "Pack.pdf", "content of Pack.pdf"),
             (post.Channel, post.Text, post.FileName, System.Text.Encoding.UTF8.GetString(post.Content)));
 
         // The preview's test send overrides the channel through the distribution details.

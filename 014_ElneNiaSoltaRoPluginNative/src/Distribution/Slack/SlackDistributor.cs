@@ -13,7 +13,8 @@ using Newtonsoft.Json.Linq;
 namespace ElneNia.SoltaRo.Plugin.Native.Distribution.Slack;
 
 /// <summary>
-/// Posts the job's output files to a Slack channel through Slack's web API (files.upload), with
+/// Posts the job's output files to a Slack channel (its ID) through Slack's web API upload flow
+/// (files.getUploadURLExternal, the bytes to the upload URL, files.completeUploadExternal), with
 /// the step's message as the comment; without files only the message is posted.
 /// </summary>
 public class SlackDistributor : IDistributor
@@ -94,15 +95,22 @@ public class SlackDistributor : IDistributor
         foreach (var file in files)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            file.SourceStream.Rewind();
-            using var content = new MultipartFormDataContent
+            var bytes = file.SourceStream.ToBytes();
+            var upload = await Post(client, "files.getUploadURLExternal", new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                { new StringContent(SlackChannel), "channels" },
-                { new StringContent(SlackMessage ?? string.Empty), "initial_comment" },
-                { new StringContent(file.OutputFileName), "filename" },
-                { new StreamContent(file.SourceStream), "file", file.OutputFileName }
-            };
-            await Post(client, "files.upload", content);
+                { "filename", file.OutputFileName },
+                { "length", bytes.Length.ToString() }
+            }));
+            using (var response = await client.PostAsync(upload.Value<string>("upload_url"), new ByteArrayContent(bytes), cancellationToken))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+            await Post(client, "files.completeUploadExternal", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "files", new JArray(new JObject { ["id"] = upload.Value<string>("file_id"), ["title"] = file.OutputFileName }).ToString(Newtonsoft.Json.Formatting.None) },
+                { "channel_id", SlackChannel },
+                { "initial_comment", SlackMessage ?? string.Empty }
+            }));
             logger.LogDebug("Slack upload: " + file.OutputFileName);
         }
     }
@@ -136,7 +144,7 @@ public class SlackDistributor : IDistributor
     /// <summary>
     /// Slack answers 200 with "ok": false and an error code when a call fails.
     /// </summary>
-    private static async Task Post(HttpClient client, string method, HttpContent content)
+    private static async Task<JObject> Post(HttpClient client, string method, HttpContent content)
     {
         using var response = await client.PostAsync(method, content);
         response.EnsureSuccessStatusCode();
@@ -145,6 +153,7 @@ public class SlackDistributor : IDistributor
         {
             throw new Exception($"Slack {method} failed: {json.Value<string>("error")}");
         }
+        return json;
     }
 
     public void Dispose()
