@@ -112,6 +112,21 @@ public class JobOutputTests
     }
 
     [Fact]
+    public async Task AnOutputNameEndingInItsTypesExtension_KeepsThatOneExtension()
+    {
+        var book = new Workbook();
+        book.Worksheets[0].Name = "Sales";
+        book.Worksheets[0].Cells["A1"].Formula = "=1+2";
+        var job = CreateJob(book, JobStepOutputFileType.CSV, "Sales");
+        job.OutputFileName = "Sales.csv";
+
+        var (database, history) = await Run(job);
+        using var _ = database;
+
+        Assert.Equal("Sales.csv", Assert.Single(history.JobResult.OutputFiles));
+    }
+
+    [Fact]
     public async Task WorksheetOptions_ManualOrderSortsTheSheets_AndAutomaticSuppressionDropsTheSheetsFlaggedEmpty()
     {
         var book = new Workbook();

@@ -37,10 +37,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
             {
                 string outputFileNameWithoutExtension = Path.GetFileNameWithoutExtension(outputFilename);
                 string outputFileExtension = Path.GetExtension(outputFilename).ToLower();
-                // Only these four extensions are treated as real extensions; anything else is kept
-                // as part of the base name, so "Sales.v2" stays whole and gets a type extension
-                // appended.
-                if (outputFileExtension != ".pdf" && outputFileExtension != ".html" && outputFileExtension != ".xlsx" && outputFileExtension != ".xlsm")
+                // Only the output types' extensions are treated as real extensions; anything else
+                // is kept as part of the base name, so "Sales.v2" stays whole and gets a type
+                // extension appended.
+                if (outputFileExtension != ".pdf" && outputFileExtension != ".html" && outputFileExtension != ".xlsx" && outputFileExtension != ".xlsm" && outputFileExtension != ".csv" && outputFileExtension != ".pptx")
                 {
                     outputFileNameWithoutExtension = outputFilename;
                     outputFileExtension = "";
