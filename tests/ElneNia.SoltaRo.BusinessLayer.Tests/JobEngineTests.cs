@@ -32,6 +32,12 @@ using ElneNia.SoltaRo.Plugin.Native.Plugin;
 using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.Plugin.Common.Application.Office365;
+using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
+using ElneNia.SoltaRo.Plugin.Office365.Plugin;
+using ElneNia.SoltaRo.Plugin.Office365.Services.Graph;
+using GraphServer;
+using NSubstitute;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -74,7 +80,7 @@ public class JobEngineTests
             lock (typeof(PluginFactoryService))
             {
                 KnownTypesBinder.Initialize(NullLogger.Instance);
-                PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider() }, NullLogger.Instance);
+                PluginFactoryService.Initialize(new List<IPluginFactory> { new NativeFactoryProvider(), new Office365FactoryProvider() }, NullLogger.Instance);
             }
             var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
             var audit = new NullAuditService();
@@ -84,7 +90,8 @@ public class JobEngineTests
                 .AddSingleton<IWorkspaceLocator>(new Workspace())
                 .AddSingleton<IRepositoryStorageService>(storage)
                 .AddSingleton<IAuditService>(audit)
-                .AddSingleton<IDistributorRepositoryService>(distributors);
+                .AddSingleton<IDistributorRepositoryService>(distributors)
+                .AddSingleton(SignedInToMicrosoft365());
             addServices?.Invoke(services);
             Services = services.BuildServiceProvider();
             var host = Host = new PluginServiceProviderHostRw(Services, NullLogger.Instance);
@@ -174,6 +181,35 @@ public class JobEngineTests
         Assert.Equal(System.Drawing.Color.Red.ToArgb(), output.Worksheets["Sales"].TabColor.ToArgb());
         Assert.True(File.Exists(Path.Combine(engine.DeliveryFolder, "out", "Sales North.xlsx")));
         Assert.True(database.GetJobInfo().Success);
+    }
+
+    private static IOffice365ServiceFactory SignedInToMicrosoft365()
+    {
+        var factory = Substitute.For<IOffice365ServiceFactory>();
+        factory.GetToken(Arg.Any<string>()).Returns(new Oauth2Token { AccessTokenNew = "token" });
+        return factory;
+    }
+
+    [Fact]
+    public async Task EmailStepsThatCombineFiles_SendOneEmailWithTheOutputsOfTheRunsJobs()
+    {
+        await using var graph = await GraphStandIn.StartAsync(new GraphUser("u1", "me@contoso.example", "Me"), "https://contoso-my.sharepoint.example/personal/me/Documents");
+        GraphClient.GraphBaseUrl = graph.BaseUrl;
+        var engine = new Engine();
+        engine.Services.GetRequiredService<IDistributorRepositoryService>().SetDistributorSettings(new EmailDistributorSettings { Enabled = true, EmailAuthType = SMTPAuthenticationType.Graph });
+        var jobs = new[] { "North", "South" }.Select((region, i) =>
+        {
+            var job = engine.CreateJob(JobStepOutputFileType.PDF, region);
+            job.BurstSetEntryIndex = i;
+            job.DestinationTypes = [EmailDistributor.DistributorID];
+            job.SetDistributorMetadata([new() { Id = EmailDistributor.DistributorID, Settings = new() { ["EmailTo"] = "ann@contoso.example", ["AllowCombineFiles"] = "True" } }]);
+            return job;
+        }).ToArray();
+
+        using var database = await engine.Run(jobs);
+
+        var mail = Assert.Single(graph.SentMails);
+        Assert.Equal(new[] { "Sales North.pdf", "Sales South.pdf" }, mail["Message"]!["attachments"]!.AsArray().Select(x => x!["name"]!.GetValue<string>()).Order());
     }
 
     [Fact]

@@ -21,6 +21,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Results;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
@@ -49,6 +50,13 @@ public partial class JobExecutor
     private readonly IGlobalTransientStorageProvider _transientStorageProvider;
     private readonly ILogger _logger;
     private CancellationToken _cancellationToken;
+    /// <summary>
+    /// E-mail steps that combine files keep their messages (on the run's streams and temp files)
+    /// until the run's jobs are done; then those to the same recipients are merged and sent.
+    /// </summary>
+    private readonly List<IEmailDistributor> _deferredEmails = new();
+    private StreamFactory _runStreams;
+    private TempFileService _runTempFiles;
 
     public JobExecutor(IPluginServiceProviderHostRw pluginServiceProviderHost, ISourceReportService sourceReportService,
         ISourceReportRepositoryService sourceReportRepositoryService, INotificationService notificationService,
@@ -68,6 +76,8 @@ public partial class JobExecutor
         var results = new List<SaveRuntimeJobResult>();
         var errors = new List<Exception>();
         var runtimeJobs = jobConfiguration.RuntimeJobs ?? new List<RuntimeJobV5>();
+        using var runStreams = _runStreams = new StreamFactory();
+        using var runTempFiles = _runTempFiles = new TempFileService(_transientStorageProvider);
 
         // At most maxThreads runtime jobs run at once.
         using var throttle = new SemaphoreSlim(Math.Max(1, maxThreads));
@@ -92,6 +102,7 @@ public partial class JobExecutor
             }
         }));
 
+        await SendDeferredEmails(rootLogger, errors);
         FinishRun(jobConfiguration, jobState, rootLogger, results.OrderBy(x => x.Order).ToList(), errors);
     }
 
@@ -102,8 +113,8 @@ public partial class JobExecutor
         // The held jobs are read back from this run's database; the configuration only names them.
         var storedJobs = jobDatabase.GetRuntimeJobHistory();
         var heldPaths = (jobConfiguration.HistoryJobs ?? new List<RuntimeJobHistory>()).Select(x => x.EntryBasePath).ToList();
-        using var streamFactory = new StreamFactory();
-        using var tempFileService = new TempFileService(_transientStorageProvider);
+        using var streamFactory = _runStreams = new StreamFactory();
+        using var tempFileService = _runTempFiles = new TempFileService(_transientStorageProvider);
 
         foreach (var history in storedJobs.Where(x => heldPaths.Contains(x.EntryBasePath)))
         {
@@ -131,6 +142,7 @@ public partial class JobExecutor
             errors.AddRange(stepErrors);
         }
 
+        await SendDeferredEmails(rootLogger, errors);
         FinishRun(jobConfiguration, jobState, rootLogger, storedJobs.Select(x => x.JobResult).ToList(), errors);
     }
 
@@ -468,7 +480,11 @@ public partial class JobExecutor
         try
         {
             files.ForEach(x => x.SourceStream.Rewind());
-            await distributor.Distribute(streamFactory, tempFileService, runtimeJob, files, logger, _cancellationToken);
+            var combine = distributor is IEmailDistributor { CombineEmails: true };
+            await distributor.Distribute(combine ? _runStreams : streamFactory, combine ? _runTempFiles : tempFileService, runtimeJob, files, logger, _cancellationToken);
+            if (distributor is IEmailDistributor { HasDeferredEmails: true } email)
+                lock (_deferredEmails)
+                    _deferredEmails.Add(email);
             entry.Success = true;
         }
         catch (Exception e)
@@ -481,6 +497,25 @@ public partial class JobExecutor
         {
             logger.LogItem($"Distribution/{distributor.ID}", "distribution_history.json", entry, true);
         }
+    }
+
+    private async Task SendDeferredEmails(ILogger logger, List<Exception> errors)
+    {
+        foreach (var email in _deferredEmails)
+            foreach (var other in _deferredEmails)
+                email.Combine(other);
+        foreach (var email in _deferredEmails.Where(x => x.HasDeferredEmails))
+        {
+            try
+            {
+                await email.SendDeferredEmails(logger, _runStreams, _cancellationToken);
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                errors.Add(e);
+            }
+        }
+        _deferredEmails.Clear();
     }
 
     /// <summary>
