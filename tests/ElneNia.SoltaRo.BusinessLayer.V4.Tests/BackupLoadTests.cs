@@ -5,6 +5,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Native.Distribution.Slack;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.SharePoint;
+using ElneNia.SoltaRo.Plugin.Office365.Plugin;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.SaveModel;
 
 namespace ElneNia.SoltaRo.BusinessLayer.V4.Tests;
@@ -49,6 +50,20 @@ public class BackupLoadTests
         Assert.Equal("/sites/fin", sharePoint.OutputFilePath);
         // "SlackChannel" is the Slack contact field that the native plugin lists (address book, contact variables).
         Assert.Equal("#sales", new PropertyStorage(model.Recipients.Single().DistributorMetadata).GetStorageBag(SlackDistributor.DistributorID).GetProperty("SlackChannel", ""));
+    }
+
+    [Fact]
+    public void A_legacy_recipients_mail_and_library_folder_land_under_the_contact_fields_their_plugin_lists()
+    {
+        using var zip = new ZipArchive(BackupZip.Create(
+            ("recipients.json", """[{"Name":"Ann","EmailAddress":"ann@example.com","SharepointFolder":"/sites/ann"}]""")), ZipArchiveMode.Read);
+        var model = new ReportWORQSaveModel();
+        model.LoadFromZip(zip);
+
+        var contact = new PropertyStorage(model.Recipients.Single().DistributorMetadata);
+        var fields = new Office365FactoryProvider().GetPluginDistributorInfos().ToDictionary(x => x.DistributionId, x => x.Fields.Single().Id);
+        Assert.Equal("ann@example.com", contact.GetStorageBag(EmailDistributor.DistributorID).GetProperty(fields[EmailDistributor.DistributorID], ""));
+        Assert.Equal("/sites/ann", contact.GetStorageBag(SharePointDistributor.DistributorID).GetProperty(fields[SharePointDistributor.DistributorID], ""));
     }
 
     [Fact]

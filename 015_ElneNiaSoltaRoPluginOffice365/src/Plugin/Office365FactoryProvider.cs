@@ -38,9 +38,10 @@ public class Office365FactoryProvider : IPluginFactory, IPluginFactoryDistributo
 
     public List<PluginDistributorInfo> GetPluginDistributorInfos()
     {
-        var emailFields = new List<DistributorField> { new("EmailTo", "Email Address") };
+        // A contact's fields keep the keys that the upgrade of earlier versions' recipients writes.
+        var emailFields = new List<DistributorField> { new("EmailAddress", "Email Address") };
         var teamsFields = new List<DistributorField> { new("EmailTo", "Teams User or Channel") };
-        var sharePointFields = new List<DistributorField> { new("SharePointFilePath", "SharePoint Folder") };
+        var sharePointFields = new List<DistributorField> { new("SharepointFolder", "SharePoint Folder") };
         return new List<PluginDistributorInfo>
         {
             new(this, EmailDistributor.DistributorID, EmailDistributor.DistributorName, emailFields, typeof(EmailDistributorSettings), typeof(EmailSettingsView), @"fa far fa-envelope", false),
