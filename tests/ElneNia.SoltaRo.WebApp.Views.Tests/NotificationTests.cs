@@ -36,8 +36,11 @@ public class NotificationTests
 
         var dialogs = ctx.Render<MudDialogProvider>();
         await dialogs.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<PillSelectTemplateDialog>("Load a Message Template"));
-        dialogs.Find("button[title='More Options...']").Click();
-        dialogs.FindAll(".jobs-reports-report-selection-contextmenu-item").First(x => x.TextContent.Contains("Rename")).Click();
+        // Each element is found and clicked in one renderer call, so a re-render between the two can't drop its handler.
+        dialogs.WaitForElement("button[title='More Options...']");
+        await dialogs.InvokeAsync(() => dialogs.Find("button[title='More Options...']").Click());
+        dialogs.WaitForAssertion(() => Assert.Contains(dialogs.FindAll(".jobs-reports-report-selection-contextmenu-item"), x => x.TextContent.Contains("Rename")));
+        await dialogs.InvokeAsync(() => dialogs.FindAll(".jobs-reports-report-selection-contextmenu-item").First(x => x.TextContent.Contains("Rename")).Click());
 
         Assert.Empty(errors);
         Assert.Equal("Reminder", Assert.Single(templates.GetTemplates()).Name);
