@@ -1,9 +1,10 @@
 // Stand-in for Slack's web API: an ASP.NET Core host on 127.0.0.1 that answers the methods the
 // Slack distributor (014) calls, under /api/: auth.test, chat.postMessage and the file upload
 // flow (files.getUploadURLExternal, a POST of the bytes to the upload_url it gives, then
-// files.completeUploadExternal); files.upload, retired by Slack in 2025, is refused. A call must carry "Authorization: Bearer <token>" with the token the stand-in was
-// started with; answers are Slack's shape, {"ok":true} or {"ok":false,"error":"..."}. Messages
-// and uploaded files are kept in memory for the run.
+// files.completeUploadExternal); files.upload, retired by Slack in 2025, is refused. A call must
+// carry "Authorization: Bearer <token>" with the token the stand-in was started with; answers are
+// Slack's shape, {"ok":true} or {"ok":false,"error":"..."}. Messages and uploaded files are kept
+// in memory for the run.
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
