@@ -1,3 +1,4 @@
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
@@ -16,6 +17,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
     public class OnPremJobQueueConsumerHostedService : BackgroundService
     {
         private readonly ISettingsRepositoryService _settingsRepositoryService;
+        private readonly IBootstrapperSettingsService _bootstrapperSettingsService;
         private readonly ITimerTaskService _timerTaskService;
         private readonly IPendingJobQueue _pendingJobQueue;
         private readonly IRemoteExecutionRunnerFactory _remoteExecutionRunnerFactory;
@@ -30,6 +32,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
         private object _lock = new object();
 
         public OnPremJobQueueConsumerHostedService(ISettingsRepositoryService settingsRepositoryService,
+            IBootstrapperSettingsService bootstrapperSettingsService,
             IPendingJobQueue pendingJobQueue,
             IRemoteExecutionRunnerFactory remoteExecutionRunnerFactory,
             ITimerTaskService timerTaskService,
@@ -39,6 +42,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
             _timerTaskService = timerTaskService;
             _eventService = eventService;
             _settingsRepositoryService = settingsRepositoryService;
+            _bootstrapperSettingsService = bootstrapperSettingsService;
             _pendingJobQueue = pendingJobQueue;
             _remoteExecutionRunnerFactory = remoteExecutionRunnerFactory;
             _logger = logger;
@@ -80,6 +84,13 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
         {
             try
             {
+                // In load balancer mode the job rigs take the queue through the web app's queue
+                // controller, and this instance runs none of it.
+                if (_bootstrapperSettingsService.Settings.LoadBalancerMode)
+                {
+                    return;
+                }
+
                 // Re-read on every poll so a settings change takes effect without a restart. A
                 // MaxThreads of zero or less means no job is ever dequeued.
                 int maxThreads = _settingsRepositoryService.GetSettings().MaxThreads;

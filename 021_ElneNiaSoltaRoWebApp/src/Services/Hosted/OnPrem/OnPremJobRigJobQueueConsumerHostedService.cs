@@ -2,6 +2,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
+using ElneNia.Utils.Static.Logging;
 
 namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
 {
@@ -16,6 +17,29 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
         private readonly IJobRigRunnerHost _jobRigRunnerHost;
         private readonly ILogger _logger;
         private readonly TimerTaskItem _timerEntry;
+
+        public OnPremJobRigJobQueueConsumerHostedService(ITimerTaskService timerTaskService,
+            ICustomerEventService customerEventService,
+            IJobRigRunnerHost jobRigRunnerHost,
+            ILogger<OnPremJobRigJobQueueConsumerHostedService> logger)
+        {
+            _timerTaskService = timerTaskService;
+            _customerEventService = customerEventService;
+            _jobRigRunnerHost = jobRigRunnerHost;
+            _logger = logger;
+
+            _logger.LogConstruction(this);
+
+            // Attached before the timer entry is registered, so an event that comes in between
+            // finds no entry and skips the forced poll.
+            _customerEventService.OnStatusCancel += CustomerEventServiceOnOnStatusCancel;
+            _customerEventService.OnStatusPending += CustomerEventServiceOnEvent;
+            _customerEventService.OnStatusComplete += CustomerEventServiceOnEvent;
+
+            // The timer drives the polls of the web app's queue; the runner host takes at most one
+            // job per poll.
+            _timerEntry = _timerTaskService.RegisterService("OnPremJobRigJobQueueConsumerHostedService", "PollingInterval", "Checks the web app's queue for jobs to execute", 10, _jobRigRunnerHost.CheckForRemoteJobs);
+        }
 
         /// <summary>
         /// Exceptions are caught and logged so a failing cancel does not propagate back into the
