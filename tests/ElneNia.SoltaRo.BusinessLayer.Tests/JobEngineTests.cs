@@ -2,6 +2,7 @@ using Aspose.Cells;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
@@ -36,6 +37,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Office365;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.Plugin.Office365.Plugin;
 using ElneNia.SoltaRo.Plugin.Office365.Services.Graph;
+using ElneNia.SoltaRo.Web.Common.UI.License;
 using GraphServer;
 using NSubstitute;
 
@@ -73,7 +75,8 @@ public class JobEngineTests
         public readonly SourceReportService SourceReports;
         private readonly GlobalTransientStorageProvider _transient;
 
-        /// <param name="addServices">Further services of the runner host's container.</param>
+        /// <param name="addServices">Further services of the runner host's container; the licence
+        /// provider is a licensed one unless they set another.</param>
         public Engine(Action<IServiceCollection>? addServices = null)
         {
             // The plugin registry is static and not thread-safe; the test classes that build an engine run in parallel.
@@ -91,7 +94,8 @@ public class JobEngineTests
                 .AddSingleton<IRepositoryStorageService>(storage)
                 .AddSingleton<IAuditService>(audit)
                 .AddSingleton<IDistributorRepositoryService>(distributors)
-                .AddSingleton(SignedInToMicrosoft365());
+                .AddSingleton(SignedInToMicrosoft365())
+                .AddSingleton(Licence.Licensed());
             addServices?.Invoke(services);
             Services = services.BuildServiceProvider();
             var host = Host = new PluginServiceProviderHostRw(Services, NullLogger.Instance);
@@ -110,7 +114,7 @@ public class JobEngineTests
 
             _transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
             SourceReports = new SourceReportService(reports);
-            Executor = new JobExecutor(host, SourceReports, reports, new NullNotificationService(), _transient, NullLogger.Instance);
+            Executor = new JobExecutor(host, SourceReports, reports, new NullNotificationService(), _transient, Services.GetRequiredService<IServerLicenseProvider>(), NullLogger.Instance);
         }
 
         /// <summary>
@@ -181,6 +185,27 @@ public class JobEngineTests
         Assert.Equal(System.Drawing.Color.Red.ToArgb(), output.Worksheets["Sales"].TabColor.ToArgb());
         Assert.True(File.Exists(Path.Combine(engine.DeliveryFolder, "out", "Sales North.xlsx")));
         Assert.True(database.GetJobInfo().Success);
+    }
+
+    /// <summary>
+    /// On an install without a licence (the app's own provider on a fresh folder) the run itself is
+    /// refused: it ends failed with the run dialogs' message in its entry and log report, and
+    /// nothing is calculated or delivered.
+    /// </summary>
+    [Fact]
+    public async Task RunWithoutALicence_IsRefusedWithTheLicenceMessage_AndDeliversNothing()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        using var unlicensed = new OnPremServerLicenseProvider(new MachineHashServiceFactoryWithRepository(storage), new LicenseStorageServiceFactoryWithRepository(storage));
+        var engine = new Engine(x => x.AddSingleton<IServerLicenseProvider>(unlicensed));
+        using var database = await engine.Run(engine.CreateJob(JobStepOutputFileType.Excel, "North"));
+
+        var info = database.GetJobInfo();
+        Assert.False(info.Success);
+        Assert.Contains("SoltaRo requires a license.", Assert.Single(info.ErrorDetails));
+        Assert.Contains("SoltaRo requires a license.", database.GetJobLogReport());
+        Assert.Empty(database.GetRuntimeJobHistory());
+        Assert.False(Directory.Exists(Path.Combine(engine.DeliveryFolder, "out")));
     }
 
     private static IOffice365ServiceFactory SignedInToMicrosoft365()

@@ -100,7 +100,7 @@ public class JobRunnerTests
                 statuses.AddRange(side.Monitor.JobList.ToList().Select(x => x.Status + "|" + x.RunningRuntimeJobs.Count));
         };
         var history = new JobHistoryDatabaseRepositoryService(new Workspace(), side.Storage, new FixedSettings(new CommonSettings()), side.Transient, side.CustomerEvents);
-        var executor = new JobExecutor(null, null, null, new NullNotificationService(), side.Transient, NullLogger.Instance);
+        var executor = new JobExecutor(null, null, null, new NullNotificationService(), side.Transient, Licence.Licensed(), NullLogger.Instance);
         var runner = new JobRunner(side.CustomerEvents, side.Transient, history, side.RemoteJobs, new OnPremBaselineService(side.RepoPath, history), executor, NullLogger.Instance);
         var job = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.Interactive)
         {

@@ -58,7 +58,7 @@ public class PreviewRunTests
             var transient = new GlobalTransientStorageProvider(localDisk);
             var history = new JobHistoryDatabaseRepositoryService(new Workspace(), storage, new FixedSettings(new CommonSettings()), transient, customerEvents);
             var runner = new JobRunner(customerEvents, transient, history, remoteJobs, new OnPremBaselineService(repoPath, history),
-                new JobExecutor(null, null, null, new NullNotificationService(), transient, NullLogger.Instance), NullLogger.Instance);
+                new JobExecutor(null, null, null, new NullNotificationService(), transient, Licence.Licensed(), NullLogger.Instance), NullLogger.Instance);
             var jobInfoFactory = new JobInfoFactory(new Workspace(), new StaticCustomerInfoProvider(null), null, null, null, null, null, history, null);
             var userDatabases = new UserJobExecutionDatabaseProvider(history, new UserTransientStorageProvider(localDisk, Substitute.For<IUserSession>()));
 

@@ -138,7 +138,7 @@ public class RunViewTests
         database.BeginLogConsumer();
         var state = new LiveJobInfoState(run.ExecutionId, run.Name, "instance1");
         state.SetRunning(run.GetStatusModels());
-        await new JobExecutor(null, null, null, new NullNotificationService(), transient, NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 1);
+        await new JobExecutor(null, null, null, new NullNotificationService(), transient, ViewTestSupport.Licensed(), NullLogger.Instance).ExecuteRuntimeJob(run, state, database, database.GetLogger(), 1);
         state.SetComplete();
         await database.EndLogConsumer();
         history.CommitToHistory(run.ExecutionId, database, JobDatabaseStorageType.History);

@@ -1,9 +1,12 @@
 using System.Reflection;
+using AlmeFen.Client.Mocks;
 using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,6 +35,22 @@ internal static class ViewTestSupport
         Directory.CreateDirectory(folder);
         ctx.Services.AddSingleton<IRepositoryStorageService>(new FileRepositoryStorageService(new RepoPathService(folder), new NullRepositoryCacheService()));
         return ctx;
+    }
+
+    /// <summary>
+    /// Job runs begin behind the licence: a test that runs a job hands the runner this provider,
+    /// whose licence the 025 mocks activate through the licensing service.
+    /// </summary>
+    public static IServerLicenseProvider Licensed()
+    {
+        var mocks = new MockLicenseServices();
+        mocks.Initialize();
+        mocks.TestValidPerpetualLicense();
+        return Fake<IServerLicenseProvider>.Create(new()
+        {
+            ["GetLicensingService"] = _ => mocks.LicensingService,
+            ["GetLicense"] = _ => new CWServerLicense(mocks.LicensingService.License)
+        });
     }
 
     private class Workspace : IWorkspaceLocator

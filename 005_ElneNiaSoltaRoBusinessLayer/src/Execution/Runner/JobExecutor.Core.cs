@@ -29,6 +29,7 @@ using ElneNia.Utils.Service;
 using ElneNia.Utils.Static;
 using ElneNia.Utils.Static.LinqExtensions.Net6;
 using ElneNia.SoltaRo.BusinessLayer.Utils;
+using ElneNia.SoltaRo.Web.Common.UI.License;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 
@@ -48,6 +49,7 @@ public partial class JobExecutor
     private readonly ISourceReportRepositoryService _sourceReportRepositoryService;
     private readonly INotificationService _notificationService;
     private readonly IGlobalTransientStorageProvider _transientStorageProvider;
+    private readonly IServerLicenseProvider _serverLicenseProvider;
     private readonly ILogger _logger;
     private CancellationToken _cancellationToken;
     /// <summary>
@@ -60,19 +62,22 @@ public partial class JobExecutor
 
     public JobExecutor(IPluginServiceProviderHostRw pluginServiceProviderHost, ISourceReportService sourceReportService,
         ISourceReportRepositoryService sourceReportRepositoryService, INotificationService notificationService,
-        IGlobalTransientStorageProvider transientStorageProvider, ILogger logger)
+        IGlobalTransientStorageProvider transientStorageProvider, IServerLicenseProvider serverLicenseProvider, ILogger logger)
     {
         _pluginServiceProviderHost = pluginServiceProviderHost;
         _sourceReportService = sourceReportService;
         _sourceReportRepositoryService = sourceReportRepositoryService;
         _notificationService = notificationService;
         _transientStorageProvider = transientStorageProvider;
+        _serverLicenseProvider = serverLicenseProvider;
         _logger = logger;
     }
 
     public async Task ExecuteRuntimeJob(JobInfoConfiguration jobConfiguration, LiveJobInfoState jobState, IJobExecutionDatabase jobDatabase, IArchiveLogger rootLogger, int maxThreads)
     {
         _cancellationToken = jobState.CancellationToken;
+        if (RefusedWithoutLicense(jobConfiguration, jobState, rootLogger))
+            return;
         var results = new List<SaveRuntimeJobResult>();
         var errors = new List<Exception>();
         var runtimeJobs = jobConfiguration.RuntimeJobs ?? new List<RuntimeJobV5>();
@@ -109,6 +114,8 @@ public partial class JobExecutor
     public async Task ReleaseReports(JobInfoConfiguration jobConfiguration, LiveJobInfoState jobState, IJobExecutionDatabase jobDatabase, IArchiveLogger rootLogger, int maxThreads)
     {
         _cancellationToken = jobState.CancellationToken;
+        if (RefusedWithoutLicense(jobConfiguration, jobState, rootLogger))
+            return;
         var errors = new List<Exception>();
         // The held jobs are read back from this run's database; the configuration only names them.
         var storedJobs = jobDatabase.GetRuntimeJobHistory();
@@ -144,6 +151,20 @@ public partial class JobExecutor
 
         await SendDeferredEmails(rootLogger, errors);
         FinishRun(jobConfiguration, jobState, rootLogger, storedJobs.Select(x => x.JobResult).ToList(), errors);
+    }
+
+    /// <summary>
+    /// Every start of a run meets here: without a licence the run ends failed with the licence's
+    /// message, before anything is calculated or distributed.
+    /// </summary>
+    private bool RefusedWithoutLicense(JobInfoConfiguration jobConfiguration, LiveJobInfoState jobState, IArchiveLogger rootLogger)
+    {
+        var license = _serverLicenseProvider.GetLicense();
+        if (license.AllowAccess)
+            return false;
+        rootLogger.LogError(license.LicenseValidityMessage);
+        FinishRun(jobConfiguration, jobState, rootLogger, new List<SaveRuntimeJobResult>(), new List<Exception> { new(license.LicenseValidityMessage) });
+        return true;
     }
 
     /// <summary>
