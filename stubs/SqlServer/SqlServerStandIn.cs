@@ -77,7 +77,7 @@ public sealed class SqlServerStandIn : IAsyncDisposable
             _ = Task.Run(() =>
             {
                 try { new Session(this, client.GetStream(), Interlocked.Increment(ref _spid)).Run(); }
-                catch (Exception) { }
+                catch (Exception ex) { Console.Error.WriteLine("SQL Server stand-in: session ended: " + ex); }
                 finally { lock (_clients) _clients.Remove(client); client.Dispose(); }
             });
         }
@@ -246,12 +246,21 @@ public sealed class SqlServerStandIn : IAsyncDisposable
             var procedure = nameLength == 0xFFFF ? reader.UInt16() == 10 ? "sp_executesql" : "?" : reader.Unicode(nameLength);
             reader.UInt16();
             var parameters = new List<(string Name, object? Value, bool IsString)>();
-            while (!reader.End)
+            try
             {
-                var name = reader.Unicode(reader.Byte());
-                reader.Byte();
-                var (value, isString) = reader.Value();
-                parameters.Add((name, value, isString));
+                while (!reader.End)
+                {
+                    var name = reader.Unicode(reader.Byte());
+                    reader.Byte();
+                    var (value, isString) = reader.Value();
+                    parameters.Add((name, value, isString));
+                }
+            }
+            catch (SqlError error)
+            {
+                reply.Error(error.Number, error.Message, error.Severity);
+                reply.Done(0xFE, 0x0002, 0, 0);
+                return;
             }
             if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || parameters.Count == 0 || parameters[0].Value is not string statement)
             {
@@ -349,7 +358,7 @@ internal sealed class TdsReader(byte[] data, int position)
     public bool End => _position >= data.Length || data[_position] is 0xFF or 0x80;
     public byte Byte() => data[_position++];
     public ushort UInt16() { var v = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(_position)); _position += 2; return v; }
-    private uint UInt32() { var v = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(_position)); _position += 4; return v; }
+    public uint UInt32() { var v = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(_position)); _position += 4; return v; }
     private ulong UInt64() { var v = BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(_position)); _position += 8; return v; }
     private byte[] Take(int count) { var v = data.AsSpan(_position, count).ToArray(); _position += count; return v; }
     public string Unicode(int chars) => Encoding.Unicode.GetString(Take(chars * 2));
@@ -424,6 +433,15 @@ internal sealed class TdsReader(byte[] data, int position)
                 {
                     var max = UInt16();
                     return (max == 0xFFFF ? Plp() : Sized(), false);
+                }
+            case 0x63 or 0x23 or 0x22:
+                {
+                    UInt32();
+                    if (type != 0x22) Take(5);
+                    var length = UInt32();
+                    if (length == uint.MaxValue) return (null, type != 0x22);
+                    var bytes = Take((int)length);
+                    return type switch { 0x63 => (Encoding.Unicode.GetString(bytes), true), 0x23 => (Encoding.Latin1.GetString(bytes), true), _ => (bytes, false) };
                 }
             case 0xF1:
                 {

@@ -31,7 +31,9 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using NSubstitute;
+using SqlServer;
 using TM1Server;
+using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -408,5 +410,94 @@ public class JournalServiceTests : IAsyncLifetime
         public SoltaRoUserDto GetSoltaRoUser(string userId) => throw new NotSupportedException();
         public void UpdateSoltaRoUser(SoltaRoUserDto existingUser) => throw new NotSupportedException();
         public List<SoltaRoUserDto> GetAllSoltaRoUsers() => throw new NotSupportedException();
+    }
+}
+/// <summary>
+/// The journals database as the app reaches it: SqlServerMetadataWrapper's own statements, through
+/// SqlServerService's stored connection, against the SQL Server stand-in with the shipped schema.
+/// </summary>
+public class JournalDatabaseTests : IAsyncLifetime
+{
+    private SqlServerStandIn _server;
+    private SqlServerService _sqlServer;
+    private SqlServerMetadataWrapper _journals;
+
+    public async Task InitializeAsync()
+    {
+        if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
+        _server = await SqlServerStandIn.StartAsync(Path.Combine(TempFolder.Create(), "journals.db"), 0);
+        var datasources = Substitute.For<IDatasourceRepositoryService>();
+        datasources.HasConnections<SqlNativeStoredConnection>().Returns(true);
+        datasources.GetConnections<SqlNativeStoredConnection>(true).Returns([new SqlNativeStoredConnection
+        {
+            Id = "sql", FriendlyName = SqlServerService.SqlConnectionId, ConnectionString = _server.ConnectionString, Enabled = true
+        }]);
+        var database = Substitute.For<IDatabaseRepositoryService>();
+        database.GetAppSettings().Returns(new SaveAppSettingsModel { MaxJournalEntriesToDisplay = 50 });
+        _sqlServer = new SqlServerService(datasources);
+        _journals = new SqlServerMetadataWrapper(database, _sqlServer);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _sqlServer.Dispose();
+        await _server.DisposeAsync();
+    }
+
+    private static JournalEntryDto Entry(string number, string description, double amount, string account = "Cash") => new()
+    {
+        Descriptor = { EntryNumber = number, Description = description, Status = JournalEntryStatus.Saved, Group = "Accruals" },
+        HeaderSelections = { ["Period"] = "Jan" },
+        Lines =
+        [
+            new JournalEntryLineDto { LineSelections = new() { ["Account"] = account, ["Company"] = "C1" }, DebitAmount = amount, PostAdjAmount = amount, Comment = "accrual" },
+            new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Sales", ["Company"] = "C1" }, CreditAmount = amount }
+        ]
+    };
+
+    [Fact]
+    public void Entry_IsCreatedListedReadUpdatedAndDeleted_InTheJournalsDatabase()
+    {
+        var cube = new CubeModel(new SaveCubeModel { Id = "gl", Name = "GL", Dimensions = [new SaveDimensionModel { Id = "p", Name = "Period" },
+            new SaveDimensionModel { Id = "a", Name = "Account" }, new SaveDimensionModel { Id = "c", Name = "Company" }] });
+        _journals.PutSoltaRoCube(cube);
+        _journals.PutSoltaRoCube(cube);
+        Assert.Equal(["Period", "Account", "Company"], _journals.GetSoltaRoCubeConfiguration("GL", null).Dimensions.Select(d => d.Name));
+        _journals.UpdateOrAddEntryGroup("GL", "Accruals");
+        Assert.Equal("Accruals", Assert.Single(_journals.GetSoltaRoCubeGroupNames("GL")));
+        _journals.AddSoltaRoUser(new SoltaRoUserDto { SoltaRoUserName = "admin", DisplayName = "Administrator", OLAPUserName = "admin", RelationalUserName = "admin", IsActive = true });
+        Assert.True(_journals.GetSoltaRoUser("admin").IsActive);
+
+        _journals.PutEntry("GL", Entry("JE/1", "Accrual", 40), "admin");
+        _journals.PutEntry("GL", Entry("JE/2", "Rent", 70, "Rent"), "admin");
+        _journals.PutEntry("GL", Entry("XY/3", "Other", 5), "admin");
+        Assert.True(_journals.EntryExists("GL", "JE/1"));
+
+        // Filters on the number, a dimension member, the description and the date; newest first.
+        var byNumber = _journals.GetEntryDescriptors("GL", [new() { FilterType = JournalEntryFilterType.EntryNumber, FilterOption = JournalEntryFilterOption.BeginsWith, FilterParameter1 = "JE" }],
+            new JournalEntrySortOption { SortType = JournalEntrySortType.EntryNumberSort, SortAscending = false }, null);
+        Assert.Equal(["JE/2", "JE/1"], byNumber.Select(d => d.EntryNumber));
+        Assert.Equal(("Administrator", "Accruals", JournalEntryStatus.Saved), (byNumber[0].LastAuthor, byNumber[0].Group, byNumber[0].Status));
+        var byMember = _journals.GetEntryDescriptors("GL", [new() { FilterType = JournalEntryFilterType.DimensionMember, FilterDimension = "Account", FilterOption = JournalEntryFilterOption.Equal, FilterParameter1 = "Rent" },
+            new() { FilterType = JournalEntryFilterType.EntryDescription, FilterOption = JournalEntryFilterOption.Contains, FilterParameter1 = "en" },
+            new() { FilterType = JournalEntryFilterType.LastUpdated, FilterOption = JournalEntryFilterOption.Between, FilterParameter1 = DateTime.Now.AddHours(-1).ToString("s"), FilterParameter2 = DateTime.Now.AddHours(1).ToString("s") }], null, null);
+        Assert.Equal("JE/2", Assert.Single(byMember).EntryNumber);
+        Assert.Equal(["Cash", "Rent", "Sales"], _journals.GetSoltaRoCubeDimensionFilterItems("GL", "Account").Order());
+
+        var read = Assert.Single(_journals.GetEntries("GL", [new() { FilterType = JournalEntryFilterType.EntryNumberList, FilterParameter1 = "[\"JE/1\"]" }], null));
+        Assert.Equal(("Jan", 40d, 40d, "accrual", "Cash"), (read.HeaderSelections["Period"], read.Lines[0].DebitAmount, read.Lines[0].PostAdjAmount, read.Lines[0].Comment, read.Lines[0].LineSelections["Account"]));
+        Assert.Equal((40d, "Sales"), (read.Lines[1].CreditAmount, read.Lines[1].LineSelections["Account"]));
+
+        // Saved again, the entry takes its new status, lines and group; the old rows are replaced.
+        var update = Entry("JE/1", "Accrual (approved)", 45);
+        (update.Descriptor.Status, update.Descriptor.Group) = (JournalEntryStatus.Approved, null);
+        update.Lines.RemoveAt(1);
+        _journals.PutEntry("GL", update, "admin");
+        read = Assert.Single(_journals.GetEntries("GL", [new() { FilterType = JournalEntryFilterType.EntryNumber, FilterOption = JournalEntryFilterOption.Equal, FilterParameter1 = "JE/1" }], null));
+        Assert.Equal((JournalEntryStatus.Approved, "Accrual (approved)", null, 45d), (read.Descriptor.Status, read.Descriptor.Description, read.Descriptor.Group, Assert.Single(read.Lines).DebitAmount));
+
+        _journals.DeleteEntry("GL", "JE/1", "admin");
+        Assert.False(_journals.EntryExists("GL", "JE/1"));
+        Assert.Throws<JournalDeleteFailedException>(() => _journals.DeleteEntry("GL", "JE/9", "admin"));
     }
 }
