@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.LoadBalancer;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 
 namespace ElneNia.SoltaRo.WebApp.Controllers;
@@ -20,29 +19,18 @@ public class JobQueueController : ControllerBase
 {
     private readonly ILogger<JobQueueController> _logger;
     private readonly IPendingJobQueue _pendingJobQueue;
-    private readonly ILoadBalancerRepositoryService _loadBalancerRepositoryService;
 
     public JobQueueController(ILogger<JobQueueController> logger,
-        IPendingJobQueue pendingJobQueue,
-        ILoadBalancerRepositoryService loadBalancerRepositoryService)
+        IPendingJobQueue pendingJobQueue)
     {
         _logger = logger;
         _pendingJobQueue = pendingJobQueue;
-        _loadBalancerRepositoryService = loadBalancerRepositoryService;
     }
 
     [HttpGet("dequeue")]
     [ProducesResponseType(200)]
-    [ProducesResponseType(401)]
     public async Task<ActionResult> DequeueJobInfo([FromHeader(Name = "RW_INSTANCE_ID")] string? instanceId)
     {
-        // Only a rig that registered itself in the repository's load balancer entries takes jobs.
-        if (string.IsNullOrEmpty(instanceId) || _loadBalancerRepositoryService.GetEntry(instanceId) == null)
-        {
-            _logger.LogWarning($"Job queue call refused: instance '{instanceId}' has no load balancer entry");
-            return Unauthorized($"Unknown instance '{instanceId}'");
-        }
-
         var jobInfoConfigurationHeader = await _pendingJobQueue.DequeueJobInfo();
         if (jobInfoConfigurationHeader == null)
         {
