@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -23,6 +25,21 @@ public class PlatformTests
         Assert.True(loaded.Settings.UseSSL);
         Assert.Equal(4, loaded.Settings.MaxRunningJobs);
         Assert.Equal("/srv/repo", loaded.GetEffectiveRepositoryPath());
+    }
+
+    [Fact]
+    public void AppLogs_AreZippedAndClearedFromTheInstallsLogsFolder()
+    {
+        // Where the program writes its log: Logs in the install folder.
+        var install = TempFolder.Create();
+        Directory.CreateDirectory(Path.Combine(install, "Logs"));
+        File.WriteAllText(Path.Combine(install, "Logs", "soltaro-20261214.log"), "started");
+        var support = new SupportService(null, null, new BootstrapperSettingsService(install));
+
+        using (var zip = new ZipArchive(new MemoryStream(support.GetAppLogsZip())))
+            Assert.Equal("started", new StreamReader(Assert.Single(zip.Entries, e => e.Name == "soltaro-20261214.log").Open()).ReadToEnd());
+        support.ClearAppLogs();
+        Assert.False(Directory.Exists(Path.Combine(install, "Logs")));
     }
 
     [Fact]

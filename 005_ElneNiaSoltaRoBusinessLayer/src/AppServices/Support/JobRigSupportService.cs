@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using Microsoft.Extensions.Logging;
@@ -14,9 +15,9 @@ public class JobRigSupportService : ISupportService
 {
     private readonly SupportService _supportService;
 
-    public JobRigSupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, ILogger<ISupportService> logger = null)
+    public JobRigSupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IBootstrapperSettingsService bootstrapperSettingsService, ILogger<ISupportService> logger = null)
     {
-        _supportService = new SupportService(licensingService, repositoryBackupService, null, logger);
+        _supportService = new SupportService(licensingService, repositoryBackupService, bootstrapperSettingsService, null, logger);
     }
 
     public Task<string> SendHistoryToSupport(string executionId)

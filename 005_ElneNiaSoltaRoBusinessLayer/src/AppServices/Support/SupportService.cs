@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Model;
@@ -22,13 +23,15 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support
     {
         private readonly IServerLicenseProvider _licensingService;
         private readonly IRepositoryBackupService _repositoryBackupService;
+        private readonly IBootstrapperSettingsService _bootstrapperSettingsService;
         private readonly IJobHistoryDatabaseRepositoryService _jobHistoryDatabaseRepositoryService;
         private readonly ILogger<ISupportService> _logger;
 
-        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IJobHistoryDatabaseRepositoryService jobHistoryDatabaseRepositoryService = null, ILogger<ISupportService> logger = null)
+        public SupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IBootstrapperSettingsService bootstrapperSettingsService, IJobHistoryDatabaseRepositoryService jobHistoryDatabaseRepositoryService = null, ILogger<ISupportService> logger = null)
         {
             _licensingService = licensingService;
             _repositoryBackupService = repositoryBackupService;
+            _bootstrapperSettingsService = bootstrapperSettingsService;
             _jobHistoryDatabaseRepositoryService = jobHistoryDatabaseRepositoryService;
             _logger = logger?.GetLoggerOrDefault<ISupportService>();
         }
@@ -88,12 +91,17 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support
 
         public void ClearAppLogs()
         {
-            FileStorageService.DeleteDirectory(Path.Combine(Utility.GetCodeBasePath(), @"..\..", "Logs"));
+            FileStorageService.DeleteDirectory(GetLogFolder());
         }
+
+        /// <summary>
+        /// The Logs folder of the install, where the program writes its log.
+        /// </summary>
+        private string GetLogFolder() => Path.Combine(_bootstrapperSettingsService.GetInstallPath(), "Logs");
 
         public byte[] GetAppLogsZip()
         {
-            var logFolder = Path.Combine(Utility.GetCodeBasePath(), @"..\..", "Logs");
+            var logFolder = GetLogFolder();
             byte[] retVal;
             using var compressedFileStream = new MemoryStream();
 

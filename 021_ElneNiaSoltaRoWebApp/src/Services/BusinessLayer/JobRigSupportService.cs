@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.Web.Common.UI.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
@@ -10,8 +11,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
 /// </summary>
 public class JobRigSupportService : SupportService
 {
-    public JobRigSupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, ILogger<ISupportService> logger = null)
-        : base(licensingService, repositoryBackupService, null, logger)
+    public JobRigSupportService(IServerLicenseProvider licensingService, IRepositoryBackupService repositoryBackupService, IBootstrapperSettingsService bootstrapperSettingsService, ILogger<ISupportService> logger = null)
+        : base(licensingService, repositoryBackupService, bootstrapperSettingsService, null, logger)
     {
     }
 }
