@@ -168,6 +168,9 @@ public class Program
             new Plugin.Oracle.Plugin.OracleFactoryProvider(),
             new Plugin.Pigment.Plugin.PigmentFactoryProvider(),
         };
+        // The binder knows the types of the assemblies loaded by now: the V4 upgrade's saved
+        // values (a restored v4 backup's variables) are stored through it too.
+        _ = typeof(BusinessLayer.V4.Database.V4RW.SaveModel.SaveVariableValueModel).Assembly;
         PluginFactoryService.Initialize(plugins, new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger).CreateLogger<Program>());
     }
 

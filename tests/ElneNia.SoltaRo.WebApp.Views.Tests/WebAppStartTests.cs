@@ -2,6 +2,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Loader;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using Newtonsoft.Json;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -37,6 +42,29 @@ public class WebAppStartTests
         finally
         {
             process.Kill(true);
+        }
+    }
+
+    [Fact]
+    public void TheStartsSerializerKnowsTheV4UpgradesSavedValues()
+    {
+        // The app's own assemblies loaded afresh, as a started program has them when it sets up
+        // the serializer; a restored v4 backup's variable is stored through it.
+        var app = new FreshLoad(AppContext.BaseDirectory);
+        Type Load(Type type) => app.LoadFromAssemblyName(type.Assembly.GetName()).GetType(type.FullName!)!;
+        Load(typeof(Program)).GetMethod("InitializePlugins", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+
+        var settings = (JsonSerializerSettings)Load(typeof(KnownTypesBinder)).GetProperty(nameof(KnownTypesBinder.JsonSettings))!.GetValue(null)!;
+        settings.SerializationBinder!.BindToName(Load(typeof(SaveVariableValueModel)), out _, out var name);
+        Assert.Equal("SaveVariableValueModel", name);
+    }
+
+    private class FreshLoad(string folder) : AssemblyLoadContext("fresh start")
+    {
+        protected override Assembly? Load(AssemblyName name)
+        {
+            var path = Path.Combine(folder, name.Name + ".dll");
+            return name.Name!.Contains("SoltaRo", StringComparison.OrdinalIgnoreCase) && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
         }
     }
 
