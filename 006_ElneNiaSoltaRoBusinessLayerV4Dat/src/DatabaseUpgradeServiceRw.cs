@@ -63,6 +63,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
             if (currentSetting == null)
             {
                 currentSetting = NetworkReportProvider.CreateDefault();
+                _sourceReportRepositoryService.SetSourceReportProviderSettings(currentSetting);
             }
 
             return new NetworkReportProvider(currentSetting);

@@ -14,9 +14,10 @@ internal static class BackupZip
 {
     public static MemoryStream Create(params (string Name, string Text)[] replace)
     {
-        // The binder only sees assemblies already loaded, so the plugin value models are touched first.
-        _ = typeof(SaveSubsetValueModel);
-        _ = typeof(V4.Database.V4RW.SaveModel.SaveVariableValueModel);
+        // The binder only sees assemblies already loaded, so the plugins' types are touched first.
+        _ = typeof(SaveSubsetValueModel).Assembly;
+        _ = typeof(ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network.NetworkReportProviderSettings).Assembly;
+        _ = typeof(V4.Database.V4RW.SaveModel.SaveVariableValueModel).Assembly;
         if (KnownTypesBinder.JsonSettings == null) KnownTypesBinder.Initialize(NullLogger.Instance);
 
         var entries = new Dictionary<string, string>

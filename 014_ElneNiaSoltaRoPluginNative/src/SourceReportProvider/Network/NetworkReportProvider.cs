@@ -25,14 +25,16 @@ public class NetworkReportProvider : IReportProvider
     public ISourceReportProviderSettings Settings => _settings;
 
     /// <summary>
-    /// Settings for a provider with no root folder, so that imported paths stay as they were given.
+    /// Settings for a provider on the SourceFiles folder of the repository, where a restored
+    /// backup's workbooks are kept.
     /// </summary>
     public static NetworkReportProviderSettings CreateDefault()
     {
         return new NetworkReportProviderSettings
         {
             Enabled = true,
-            RootDisplayName = "Network"
+            RootDisplayName = "Network",
+            NetworkRootPath = Path.Combine("%RepoPath%", "SourceFiles")
         };
     }
 
@@ -189,7 +191,12 @@ public class NetworkReportProvider : IReportProvider
         }
     }
 
-    private string RootPath => _settings.NetworkRootPath ?? string.Empty;
+    /// <summary>
+    /// The root folder; its %RepoPath% token stands for the repository path once that is known.
+    /// </summary>
+    private string RootPath => string.IsNullOrEmpty(Constants.RepoPathForQAUseOnly)
+        ? _settings.NetworkRootPath ?? string.Empty
+        : (_settings.NetworkRootPath ?? string.Empty).Replace("%RepoPath%", Constants.RepoPathForQAUseOnly);
 
     private string GetFullPath(string relativePath) =>
         string.IsNullOrEmpty(relativePath) ? RootPath : Path.Combine(RootPath, relativePath);
