@@ -1,6 +1,6 @@
 // Stand-in for a TM1 / Planning Analytics server: the MDX it evaluates against the model. Sets are
 // brace lists of members and tuples, [Dim].[Hier].[Elem] or [Dim].[Elem] members, .Children and
-// .Members, TM1SUBSETALL, TM1SUBSETTOSET, DISTINCT, INTERSECT, crossjoins (*), TM1FILTERBYLEVEL,
+// .Members, TM1SUBSETALL, TM1SUBSETTOSET, TM1SORT, TM1SORTBYINDEX, DISTINCT, INTERSECT, crossjoins (*), TM1FILTERBYLEVEL,
 // TM1DRILLDOWNMEMBER, DESCENDANTS, HIERARCHIZE and FILTER on ISLEAF or a property; queries take WITH MEMBER ... AS AGGREGATE(set),
 // NON EMPTY, TM1IGNORE_BADTUPLES and a WHERE tuple. Any other form is refused (400).
 using System.Text;
@@ -234,6 +234,23 @@ public sealed partial class Tm1StandIn
                 var dim = Hierarchy();
                 Expect(")");
                 return dim.Elements.Select(e => new List<(DimensionDef, ElementDef)> { (dim, e) }).ToList();
+            }
+            if (Is("TM1SORT") || Is("TM1SORTBYINDEX"))
+            {
+                // Members by name, or by their index in the dimension, ASC or DESC.
+                bool byIndex = Is("TM1SORTBYINDEX");
+                _pos++;
+                Expect("(");
+                var set = Set(ignoreBad);
+                Expect(",");
+                bool descending = Accept("DESC");
+                if (!descending) Expect("ASC");
+                Expect(")");
+                var sorted = byIndex
+                    ? set.OrderBy(t => t[0].Dim.IndexOf(t[0].Element)).ToList()
+                    : set.OrderBy(t => t[0].Element.Name, StringComparer.OrdinalIgnoreCase).ToList();
+                if (descending) sorted.Reverse();
+                return sorted;
             }
             if (Accept("TM1SUBSETTOSET"))
             {

@@ -41,7 +41,9 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
       "users": [ { "name": "admin", "password": "apple", "groups": [ "ADMIN" ] } ],
       "dimensions": [
         { "name": "Period", "elements": [ { "name": "Jan" } ], "subsets": [ { "name": "JE", "elements": [ "Jan" ] } ] },
-        { "name": "Company", "elements": [ { "name": "ACME" } ], "subsets": [ { "name": "JE", "elements": [ "ACME" ] } ] },
+        { "name": "Company", "elements": [ { "name": "Group", "type": "Consolidated" }, { "name": "Americas", "type": "Consolidated" }, { "name": "ACME" } ],
+          "edges": [ { "parent": "Group", "child": "Americas", "weight": 1 }, { "parent": "Americas", "child": "ACME", "weight": 1 } ],
+          "subsets": [ { "name": "JE", "elements": [ "ACME" ] } ] },
         { "name": "Account", "elements": [ { "name": "4000" }, { "name": "5000" } ], "attributes": [ { "name": "JEAccType" } ], "subsets": [ { "name": "JE", "elements": [ "4000", "5000" ] } ] }
       ],
       "cubes": [ { "name": "Journals", "dimensions": [ "Period", "Company", "Account" ] } ]
@@ -134,6 +136,12 @@ public class ApiTests(ApiTests.App app) : IClassFixture<ApiTests.App>
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "4000", ReferenceId = "a" },
             new SoltaRoValidateMemberQueryDto { DimensionName = "Account", MemberName = "9999", ReferenceId = "b" }], false, true);
         Assert.Equal([("a", true), ("b", false)], members.Select(m => (m.OriginalReferenceId, m.IsValid)));
+    }
+
+    [Fact]
+    public void IntercoNodeCandidates_AreTheDimensionsConsolidatedMembers_ByName()
+    {
+        Assert.Equal(["Americas", "Group"], Client(app.Port, Password).GetIntercoNodeCandidates("Company"));
     }
 
     [Fact]
