@@ -5,7 +5,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Loader;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
+using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
@@ -57,6 +59,15 @@ public class WebAppStartTests
         var settings = (JsonSerializerSettings)Load(typeof(KnownTypesBinder)).GetProperty(nameof(KnownTypesBinder.JsonSettings))!.GetValue(null)!;
         settings.SerializationBinder!.BindToName(Load(typeof(SaveVariableValueModel)), out _, out var name);
         Assert.Equal("SaveVariableValueModel", name);
+    }
+
+    [Fact]
+    public void CloudWebApp_ItsServicesBuild()
+    {
+        // The cloud modes need Azure; their start is followed as far as the host's service validation.
+        var builder = (IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [Array.Empty<string>(), ApplicationModeEnum.CloudMultiTenantWebApp])!;
+        using var host = builder.UseDefaultServiceProvider(o => o.ValidateOnBuild = o.ValidateScopes = true).Build();
     }
 
     private class FreshLoad(string folder) : AssemblyLoadContext("fresh start")

@@ -14,6 +14,10 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.AccessToken;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.Cloud;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
@@ -251,6 +255,13 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddScoped<ISettingsRepositoryService, SettingsRepositoryService>();
 
             services.AddScoped<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+            // The journals' data service, with the repositories and servers it reads, as on-prem.
+            services.AddScoped<ISoltaRoDataService, SoltaRoDataService>();
+            services.AddScoped<IDatabaseRepositoryService, DatabaseRepositoryService>();
+            services.AddScoped<Plugin.Common.Application.Authentication.IAuthenticationRepositoryService, AuthenticationRepositoryService>();
+            services.AddScoped<IRelationalServerService, SqlServerService>();
+            services.AddScoped<IRelationalMetadataWrapper, SqlServerMetadataWrapper>();
+            services.AddSingleton<IOLAPServerService, TM1ServerService>();
 
             services.AddScoped<IContactRepositoryService, ContactRepositoryService>();
         

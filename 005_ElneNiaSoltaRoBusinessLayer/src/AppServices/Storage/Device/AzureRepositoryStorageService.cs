@@ -37,7 +37,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
         /// </summary>
         private const string _emptyFolderPlaceHolder = "$$$.$$$";
 
-        protected AzureRepositoryStorageService(ICustomerInfoProvider customerInfoProvider, ICloudConfiguration cloudConfiguration, IRepositoryCacheService repositoryCacheService,
+        public AzureRepositoryStorageService(ICustomerInfoProvider customerInfoProvider, ICloudConfiguration cloudConfiguration, IRepositoryCacheService repositoryCacheService,
             ICustomerSecureTokenService secureTokenService,
             Microsoft.Extensions.Logging.ILogger<IRepositoryStorageService> logger = null)
         {
