@@ -31,6 +31,20 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.WebApp.UI.Administration;
 using MudBlazor;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.WebApp.Services.Editing;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution.DistributionEditors;
+using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.BusinessLayer.Plugin;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
+using ElneNia.Utils.Service;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -238,8 +252,59 @@ public class AdministrationTests
         Assert.Empty(errors);
     }
 
+    /// <summary>
+    /// A distributor other than Email is listed under Integrations; enabled and saved in its
+    /// pane, it is offered in a job's destinations, and the step set there delivers through the
+    /// run's plugin host as a run's destination does.
+    /// </summary>
+    [Fact]
+    public async Task NetworkFolder_EnabledInItsIntegrationsPane_IsOfferedInAJobsDestinations_AndDelivers()
+    {
+        await using var ctx = CreateAdministrationContext(out var errors, s =>
+        {
+            s.AddScoped<IDatabaseRepositoryServiceRw, DatabaseRepositoryServiceRw>();
+            s.AddScoped<IJobDatabaseServiceRw, JobDatabaseServiceRw>();
+            s.AddScoped<IContactRepositoryService, ContactRepositoryService>();
+            s.AddScoped<IContactService, ContactService>();
+            s.AddScoped<IMessageTemplateRepositoryService, MessageTemplateRepositoryService>();
+            s.AddScoped<IVariableService, VariableService>();
+            s.AddSingleton(Fake<ISourceReportService>.Create());
+        });
+        var database = ctx.Services.GetRequiredService<IJobDatabaseServiceRw>();
+        var editItem = new JobEditItem(JobTypeEnum.Job, database.Create(DatabaseModelTypeEnumRw.Job, "Board Pack"), null, database, ctx.Services.GetRequiredService<IDatabaseRepositoryServiceRw>(), NullLogger.Instance);
+        var job = (JobModelRw)editItem.Job;
+        string[] Offered() => ctx.Render<DistributionView>(p => p.Add(x => x.JobEditItem, editItem).Add(x => x.Job, job))
+            .Find("select[title=Destinations]").QuerySelectorAll("option").Select(x => x.TextContent).ToArray();
+        Assert.DoesNotContain("Network Folder", Offered());
+
+        var cut = ctx.Render<AdministrationView>();
+        // Integrations lists every registered distributor, each disabled at first.
+        Assert.Equal(["Email", "Google Drive", "Microsoft Teams", "Network Folder", "SharePoint", "Slack", "Test Mode"],
+            cut.FindAll("[id^=distributorItem_] .header-name").Select(x => x.TextContent).Order());
+        cut.Find("#distributorItem_file").Click();
+        cut.WaitForAssertion(() => cut.FindAll(".property-list-row").First(x => x.TextContent.Contains("Enable distributor")).QuerySelector("input")!.Change(true));
+        cut.Find("button[title='Save Changes']").Click();
+        Assert.Empty(errors);
+
+        var view = ctx.Render<DistributionView>(p => p.Add(x => x.JobEditItem, editItem).Add(x => x.Job, job));
+        var destinations = view.Find("select[title=Destinations]");
+        var index = destinations.QuerySelectorAll("option").Select(x => x.TextContent).ToList().IndexOf("Network Folder");
+        destinations.Change(new ChangeEventArgs { Value = new[] { index.ToString() } });
+        var folder = Directory.CreateTempSubdirectory("cw-share-").FullName;
+        await view.InvokeAsync(() => view.FindComponent<NetworkFileEditor>().FindComponent<PillEditor>().Instance.OnEditorInput(folder));
+        editItem.Save();
+
+        var saved = (JobModelRw)database.GetJob(job.Id);
+        var destination = Assert.Single(saved.DestinationTypes);
+        using var distributor = new PluginServiceProviderHostRw(ctx.Services, NullLogger.Instance).CreateDistributor(destination, saved.DistributorMetadata);
+        distributor.ExecuteTokenizer(new TokenReplacerV5("Jobs", new(), NullLogger.Instance));
+        var file = Fake<ISendFile>.Create(new() { ["get_OutputFileName"] = _ => "Board Pack.xlsx", ["get_SourceStream"] = _ => new MemoryStream([1, 2, 3]) });
+        await distributor.Distribute(new StreamFactory(), null, null, [file], NullLogger.Instance, CancellationToken.None);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(folder, "Board Pack.xlsx")));
+    }
+
     /// <summary>The administration view for a system administrator, confirms answered Yes.</summary>
-    private static BunitContext CreateAdministrationContext(out List<Exception> errors) =>
+    private static BunitContext CreateAdministrationContext(out List<Exception> errors, Action<IServiceCollection>? more = null) =>
         AppViews.CreateContext(out errors, s =>
         {
             s.AddSingleton(Fake<IUserSession>.Create(new() { ["get_IsSystemAdministrator"] = _ => true, ["GetWorkspaceId"] = _ => "ws1" }));
@@ -252,5 +317,6 @@ public class AdministrationTests
             s.AddSingleton(Fake<ISupportService>.Create());
             s.AddSingleton(Fake<IDatabaseUpgradeServiceRw>.Create());
             s.AddSingleton(Fake<IUserNotifyService>.Create(new() { ["ShowConfirm"] = _ => Task.FromResult(true) }));
+            more?.Invoke(s);
         });
 }

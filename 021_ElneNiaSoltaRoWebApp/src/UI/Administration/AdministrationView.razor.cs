@@ -4,6 +4,7 @@ using MudBlazor;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
@@ -188,12 +189,13 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
                     {
                         Items = _sourceReportRepositoryService.GetSourceReportProviderSettings().Select(x => (AdminNavigation)new ReportProviderAdminNavigation(x)).ToList()
                     },
+                    // Each registered distributor's settings, enabled or not, so that its own pane
+                    // can enable and set it.
                     new AdminNavigation("integrations", "Integrations", null)
                     {
-                        Items = new List<AdminNavigation>(1)
-                        {
-                            new DistributorAdminNavigation(_distributorRepositoryService.GetDistributorSettings<Plugin.Office365.Distribution.Email.EmailDistributorSettings>())
-                        },
+                        Items = PluginFactoryService.GetPluginDistributionInfos()
+                            .Select(x => (AdminNavigation)new DistributorAdminNavigation(_distributorRepositoryService.GetDistributorSettings(x.DistributionId)))
+                            .ToList(),
                     },
                 };
             }
