@@ -215,6 +215,8 @@ public class Program
                 // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
                 if (!string.IsNullOrEmpty(context.Configuration["GraphBaseUrl"]))
                     Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = context.Configuration["GraphBaseUrl"]!;
+                if (!string.IsNullOrEmpty(context.Configuration["GraphLoginUrl"]))
+                    BusinessLayer.AppServices.Office365.Office365Service.LoginBaseUrl = context.Configuration["GraphLoginUrl"]!;
                 if (!string.IsNullOrEmpty(context.Configuration["GoogleBaseUrl"]))
                     Plugin.Google.Services.SheetsDriveService.BaseUrl = context.Configuration["GoogleBaseUrl"]!;
 

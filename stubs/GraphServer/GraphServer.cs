@@ -1,7 +1,11 @@
 // Stand-in for Microsoft Graph (v1.0): a loopback server holding users, SharePoint sites with their
 // document libraries, the signed-in user's OneDrive, chats and sent mail in memory. It serves the
 // routes 015's Graph clients call and keeps what they send (files, messages, mails) for tests to read.
+// It also answers the Microsoft sign-in (authorize and token, under {tenant}/oauth2/v2.0/) that the
+// app's Microsoft 365 pane goes through: a code for the signed-in user, exchanged for a bearer token
+// (no credentials are checked).
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -52,6 +56,8 @@ public class GraphStandIn : IAsyncDisposable
     private readonly object _lock = new();
     private int _nextId;
     private readonly Dictionary<string, (string DriveId, string FolderId, string Name, MemoryStream Data)> _sessions = new();
+    private readonly Dictionary<string, (string ClientId, string RedirectUri, string Challenge)> _codes = new();
+    private readonly HashSet<string> _refreshTokens = new();
 
     public string BaseUrl { get; private set; }
     public List<GraphUser> Users { get; } = new();
@@ -63,6 +69,8 @@ public class GraphStandIn : IAsyncDisposable
     public List<JsonNode> ChatMessages { get; } = new();
     public List<JsonNode> Chats { get; } = new();
     public List<JsonNode> Invites { get; } = new();
+    /// <summary>The access tokens the sign-in has issued.</summary>
+    public List<string> IssuedTokens { get; } = new();
 
     private GraphStandIn(WebApplication app) => _app = app;
 
@@ -219,6 +227,12 @@ public class GraphStandIn : IAsyncDisposable
         if (ctx.Request.Path.StartsWithSegments("/upload"))
         {
             await Upload(ctx);
+            return;
+        }
+        var signIn = Regex.Match(ctx.Request.Path.Value ?? "", "^/[^/]+/oauth2/v2.0/(authorize|token)$");
+        if (signIn.Success)
+        {
+            await (signIn.Groups[1].Value == "authorize" ? Authorize(ctx) : Token(ctx));
             return;
         }
         if (!(ctx.Request.Headers.Authorization.FirstOrDefault()?.StartsWith("Bearer ") ?? false))
@@ -394,6 +408,61 @@ public class GraphStandIn : IAsyncDisposable
             item = Items.First(x => x.Id == item.ParentId);
         }
         return string.Join("/", names);
+    }
+
+    /// <summary>
+    /// The sign-in page's answer: a code for the signed-in user, sent back to the redirect address
+    /// with the caller's state.
+    /// </summary>
+    private Task Authorize(HttpContext ctx)
+    {
+        var query = ctx.Request.Query;
+        var redirectUri = query["redirect_uri"].ToString();
+        var code = NewId("code");
+        lock (_lock) _codes[code] = (query["client_id"], redirectUri, query["code_challenge"]);
+        ctx.Response.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(query["state"].ToString()));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The token request: a code issued to the same client and redirect address, its PKCE verifier
+    /// matching the challenge, or a refresh token issued before.
+    /// </summary>
+    private async Task Token(HttpContext ctx)
+    {
+        var form = await ctx.Request.ReadFormAsync();
+        bool granted;
+        lock (_lock)
+        {
+            if (form["grant_type"] == "refresh_token")
+                granted = _refreshTokens.Remove(form["refresh_token"].ToString());
+            else
+            {
+                var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString())))
+                    .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                granted = form["grant_type"] == "authorization_code" && _codes.Remove(form["code"].ToString(), out var issued)
+                          && issued == (form["client_id"].ToString(), form["redirect_uri"].ToString(), challenge);
+            }
+        }
+        if (!granted)
+        {
+            await Write(ctx, 400, new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "The code or refresh token is not valid for this client." });
+            return;
+        }
+        var token = new JsonObject
+        {
+            ["token_type"] = "Bearer",
+            ["access_token"] = NewId("at-" + Users[0].Id + "-"),
+            ["refresh_token"] = NewId("rt-"),
+            ["expires_in"] = 3600,
+            ["scope"] = form["scope"].ToString()
+        };
+        lock (_lock)
+        {
+            IssuedTokens.Add(token["access_token"]!.GetValue<string>());
+            _refreshTokens.Add(token["refresh_token"]!.GetValue<string>());
+        }
+        await Write(ctx, 200, token);
     }
 
     /// <summary>PUT of one byte range of an upload session; the last range stores the file.</summary>

@@ -23,7 +23,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Office365
 
         public string ClientId => _oAuth2Settings.ClientId;
 
-        public string Authority => "https://login.microsoftonline.com/" + _oAuth2Settings.TenantId + "/v2.0";
+        public string Authority => Office365Service.LoginBaseUrl.TrimEnd('/') + "/" + _oAuth2Settings.TenantId + "/v2.0";
 
         public void UpdateBaseRedirectUrl(string baseRedirectUrl)
         {

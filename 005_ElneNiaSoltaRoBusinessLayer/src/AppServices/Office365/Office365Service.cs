@@ -19,6 +19,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Office365
     public class Office365Service : IOffice365Service
     {
         private static readonly HttpClient HttpClient = new();
+
+        /// <summary>
+        /// The Microsoft sign-in address the connections' authorities stand under; the start may
+        /// point it elsewhere.
+        /// </summary>
+        public static string LoginBaseUrl { get; set; } = "https://login.microsoftonline.com";
+
         private readonly IOffice365OAuthSettings _settings;
         private readonly ILogger _logger;
         private string _codeVerifier;
