@@ -1,6 +1,7 @@
 // Stand-in for Microsoft Graph (v1.0): a loopback server holding users, SharePoint sites with their
 // document libraries, the signed-in user's OneDrive, chats and sent mail in memory. It serves the
 // routes 015's Graph clients call and keeps what they send (files, messages, mails) for tests to read.
+// A team is a group with its own library, whose top folders are its channels.
 // It also answers the Microsoft sign-in (authorize and token, under {tenant}/oauth2/v2.0/) that the
 // app's Microsoft 365 pane goes through: a code for the signed-in user, exchanged for a bearer token
 // (no credentials are checked).
@@ -50,6 +51,8 @@ public class GraphSite
 
 public record GraphUser(string Id, string Mail, string DisplayName);
 
+public record GraphTeam(string Id, string DisplayName, string DriveId);
+
 public class GraphStandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
@@ -63,6 +66,7 @@ public class GraphStandIn : IAsyncDisposable
     public List<GraphUser> Users { get; } = new();
     public List<GraphSite> Sites { get; } = new();
     public List<GraphDrive> Drives { get; } = new();
+    public List<GraphTeam> Teams { get; } = new();
     public List<GraphItem> Items { get; } = new();
     public GraphDrive MyDrive { get; private set; }
     public List<JsonNode> SentMails { get; } = new();
@@ -117,6 +121,17 @@ public class GraphStandIn : IAsyncDisposable
         var site = new GraphSite { Id = NewId("s"), HostPath = uri.Host + ":" + uri.AbsolutePath, DisplayName = displayName, WebUrl = uri.AbsoluteUri, DriveId = drive.Id };
         Sites.Add(site);
         return site;
+    }
+
+    /// <summary>A team the signed-in user has joined, its library at libraryUrl with a folder per channel.</summary>
+    public GraphTeam AddTeam(string displayName, string libraryUrl, params string[] channels)
+    {
+        var drive = AddDrive("Documents", libraryUrl);
+        foreach (var channel in channels)
+            EnsureFolders(drive.Id, [channel]);
+        var team = new GraphTeam(NewId("t"), displayName, drive.Id);
+        Teams.Add(team);
+        return team;
     }
 
     /// <summary>Adds a file (and the folders of its '/'-separated path) to a drive.</summary>
@@ -268,7 +283,9 @@ public class GraphStandIn : IAsyncDisposable
         else if (method == "GET" && path == "/me/drive")
             await Write(ctx, 200, DriveJson(MyDrive));
         else if (method == "GET" && path == "/me/joinedTeams")
-            await Write(ctx, 200, List([]));
+            await Write(ctx, 200, List(Teams.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["displayName"] = x.DisplayName })));
+        else if ((m = Regex.Match(path, "^/(groups|teams)/([^/]+)/(drive|channels)(?:/([^/]+)/(filesFolder|messages))?$")).Success)
+            await TeamRoute(ctx, method, m, body);
         else if (method == "POST" && path == "/me/sendMail")
         {
             lock (_lock) SentMails.Add(body);
@@ -397,6 +414,30 @@ public class GraphStandIn : IAsyncDisposable
                 await NotFound(ctx, method + " " + action);
                 break;
         }
+    }
+
+    private async Task TeamRoute(HttpContext ctx, string method, Match m, JsonNode body)
+    {
+        var team = Teams.FirstOrDefault(x => x.Id == m.Groups[2].Value);
+        var drive = Drives.FirstOrDefault(x => x.Id == team?.DriveId);
+        var channels = Items.Where(x => x.ParentId == drive?.RootId && x.IsFolder).ToList();
+        var channel = channels.FirstOrDefault(x => x.Id == m.Groups[4].Value);
+        if (drive == null || (m.Groups[4].Success && channel == null))
+            await NotFound(ctx, team == null ? "team" : "channel");
+        else if (method == "GET" && m.Groups[3].Value == "drive")
+            await Write(ctx, 200, DriveJson(drive));
+        else if (method == "GET" && !m.Groups[4].Success)
+            await Write(ctx, 200, List(channels.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["displayName"] = x.Name })));
+        else if (method == "GET" && m.Groups[5].Value == "filesFolder")
+            await Write(ctx, 200, ItemJson(channel));
+        else if (method == "POST" && m.Groups[5].Value == "messages")
+        {
+            body!["channelId"] = channel!.Id;
+            lock (_lock) ChatMessages.Add(body);
+            await Write(ctx, 201, new JsonObject { ["id"] = NewId("m") });
+        }
+        else
+            await NotFound(ctx, method + " " + m.Value);
     }
 
     private string ItemPath(GraphItem item)
