@@ -43,8 +43,16 @@ using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution.DistributionEditors;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElneNia.SoltaRo.BusinessLayer.Plugin;
-using ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer;
-using ElneNia.Utils.Service;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
+using ElneNia.SoltaRo.Plugin.Native.SourceReportProvider.Network;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -254,8 +262,8 @@ public class AdministrationTests
 
     /// <summary>
     /// A distributor other than Email is listed under Integrations; enabled and saved in its
-    /// pane, it is offered in a job's destinations, and the step set there delivers through the
-    /// run's plugin host as a run's destination does.
+    /// pane, it is offered in a job's destinations, and the step set there delivers when the job
+    /// runs (behind the licence).
     /// </summary>
     [Fact]
     public async Task NetworkFolder_EnabledInItsIntegrationsPane_IsOfferedInAJobsDestinations_AndDelivers()
@@ -294,13 +302,34 @@ public class AdministrationTests
         await view.InvokeAsync(() => view.FindComponent<NetworkFileEditor>().FindComponent<PillEditor>().Instance.OnEditorInput(folder));
         editItem.Save();
 
+        // The saved step runs, behind the licence, over a workbook from a network folder.
         var saved = (JobModelRw)database.GetJob(job.Id);
-        var destination = Assert.Single(saved.DestinationTypes);
-        using var distributor = new PluginServiceProviderHostRw(ctx.Services, NullLogger.Instance).CreateDistributor(destination, saved.DistributorMetadata);
-        distributor.ExecuteTokenizer(new TokenReplacerV5("Jobs", new(), NullLogger.Instance));
-        var file = Fake<ISendFile>.Create(new() { ["get_OutputFileName"] = _ => "Board Pack.xlsx", ["get_SourceStream"] = _ => new MemoryStream([1, 2, 3]) });
-        await distributor.Distribute(new StreamFactory(), null, null, [file], NullLogger.Instance, CancellationToken.None);
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(folder, "Board Pack.xlsx")));
+        var reportFolder = Directory.CreateTempSubdirectory("cw-reports-").FullName;
+        new Aspose.Cells.Workbook().Save(Path.Combine(reportFolder, "Sales.xlsx"));
+        var reports = ctx.Services.GetRequiredService<ISourceReportRepositoryService>();
+        var network = new NetworkReportProviderSettings { Enabled = true, RootDisplayName = "Reports", NetworkRootPath = reportFolder };
+        reports.SetSourceReportProviderSettings(network);
+        var host = new PluginServiceProviderHostRw(ctx.Services, NullLogger.Instance);
+        var runtimeJob = new RuntimeJobV5("Board Pack", new(), new())
+        {
+            Name = "Board Pack", OutputFileName = "Board Pack", OutputFileType = JobStepOutputFileType.Excel, JobPath = "Jobs", JobMetadata = new SerializableMetadataModel(),
+            Variables = new(), CollateParameterNames = new(), DestinationTypes = saved.DestinationTypes, SaveDistributorMetadata = saved.DistributorMetadata.GetSaveModel()
+        };
+        var sheet = new RuntimeWorksheetV5(new(), 0) { SourceSheetName = "Sheet1", Included = true, WorksheetMetadata = new SerializableMetadataModel() };
+        runtimeJob.Reports.Add(new RuntimeReportV5("Sales", [sheet]) { Name = "Sales", ReportFile = new SourceFileDescriptor(((NetworkReportProvider)host.CreateReportProvider(network)).ImportFile("Sales.xlsx", null)) });
+        var run = new JobInfoConfiguration("c1", "ws1", "Board Pack", InvocationMethodEnum.Interactive) { RuntimeJobs = [runtimeJob] };
+        run.SetUniqueName();
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(Directory.CreateTempSubdirectory("cw-views").FullName)));
+        using var runDatabase = new SqlLiteJobExecutionDatabase(Path.Combine(Directory.CreateTempSubdirectory("cw-run-").FullName, "run.db"), transient.GetTemporaryFolder(), NullLogger.Instance);
+        runDatabase.BeginLogConsumer();
+        var state = new LiveJobInfoState(run.ExecutionId, run.Name, "test");
+        state.SetRunning(run.GetStatusModels());
+        await new JobExecutor(host, new SourceReportService(reports), reports, new NullNotificationService(), transient, ViewTestSupport.Licensed(), NullLogger.Instance)
+            .ExecuteRuntimeJob(run, state, runDatabase, runDatabase.GetLogger(), 1);
+        await runDatabase.EndLogConsumer();
+
+        Assert.True(runDatabase.GetJobInfo().Success);
+        Assert.True(File.Exists(Path.Combine(folder, "Board Pack.xlsx")));
     }
 
     /// <summary>The administration view for a system administrator, confirms answered Yes.</summary>
