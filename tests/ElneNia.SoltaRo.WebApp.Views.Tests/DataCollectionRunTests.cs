@@ -363,6 +363,76 @@ public class DataCollectionRunTests
         Assert.Equal("Please review", action.DistributorMetadata.GetStorageBag(EmailDistributor.DistributorID).GetProperty("EmailSubject", ""));
     }
 
+    /// <summary>
+    /// The dashboard's Custom Message to Incomplete, run as the routing service runs it once the
+    /// licence allows: Costs is still with c2, Sales was submitted by c1.
+    /// </summary>
+    [Fact]
+    public async Task Dashboard_CustomMessageToIncomplete_ReachesTheContributorsWhoseFormsAreStillWithThem()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var sentTo = AddNotificationSending(ctx);
+        var triggers = new List<ITriggerStateInfo>();
+        var (cut, dialogs, _) = RenderDashboard(ctx, triggers);
+
+        var adhoc = SendCustomMessage(cut, dialogs, triggers, MessageFilterTypeEnum.Incomplete);
+        await adhoc.AutomationTask.ActionModel.ExecuteAction(new AdhocAutomationTriggerContextInfo(adhoc), ctx.Services, NullLogger.Instance);
+
+        Assert.Equal(["c2@example.com"], sentTo);
+    }
+
+    /// <summary>
+    /// A "during period" audience reaches its contributors while now lies between the project's
+    /// start date and submission deadline, and no one once the deadline has passed.
+    /// </summary>
+    [Fact]
+    public async Task Dashboard_CustomMessageDuringPeriod_ReachesNoOneOutsideTheProjectsPeriod()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var sentTo = AddNotificationSending(ctx);
+        var triggers = new List<ITriggerStateInfo>();
+        var (cut, dialogs, _) = RenderDashboard(ctx, triggers);
+        var options = ((DataCollectionProjectModelRw)ctx.Services.GetRequiredService<IDataCollectionDatabaseServiceRw>().GetJob("p1")).Options;
+        (options.StartDate, options.SubmissionDeadline) = (DateTime.Now.AddDays(-7), DateTime.Now.AddDays(7));
+
+        var adhoc = SendCustomMessage(cut, dialogs, triggers, MessageFilterTypeEnum.IncompleteDuringPeriod);
+        await adhoc.AutomationTask.ActionModel.ExecuteAction(new AdhocAutomationTriggerContextInfo(adhoc), ctx.Services, NullLogger.Instance);
+        Assert.Equal(["c2@example.com"], sentTo);
+
+        sentTo.Clear();
+        options.SubmissionDeadline = DateTime.Now.AddDays(-1);
+        await adhoc.AutomationTask.ActionModel.ExecuteAction(new AdhocAutomationTriggerContextInfo(adhoc), ctx.Services, NullLogger.Instance);
+        Assert.Empty(sentTo);
+    }
+
+    /// <summary>The e-mail addresses that notifications are sent to, with the services a notification reads; c1 and c2 are contributors.</summary>
+    private static List<string> AddNotificationSending(BunitContext ctx)
+    {
+        var sentTo = new List<string>();
+        ctx.Services.AddSingleton(Fake<IUserScopedPluginServiceProviderHostRw>.Create(new() { ["CreateDistributor"] = a =>
+        {
+            sentTo.Add(((PropertyStorage)a[1]).GetStorageBag("email").GetProperty("EmailTo", ""));
+            return Fake<IDistributor>.Create(new() { ["Distribute"] = _ => Task.CompletedTask });
+        } }));
+        ctx.Services.AddSingleton(Fake<IUserTransientStorageProvider>.Create());
+        ctx.Services.AddSingleton(Fake<IGlobalVariableRepositoryService>.Create(new() { ["GetGlobalVariables"] = _ => new List<GlobalVariableItem>() }));
+        return sentTo;
+    }
+
+    /// <summary>The dashboard's Custom Message sent by e-mail to the audience; returns the task it queued.</summary>
+    private static AdhocAutomationTriggerStateInfo SendCustomMessage(IRenderedComponent<ProjectDashboardView> cut, IRenderedComponent<MudDialogProvider> dialogs, List<ITriggerStateInfo> triggers, MessageFilterTypeEnum audience)
+    {
+        var contacts = cut.Services.GetRequiredService<IContactRepositoryService>();
+        foreach (var id in new[] { "c1", "c2" })
+            contacts.SetContact(new SaveContactModel { Id = id, Name = id, DataCollectionContact = { IsContributor = true, Email = id + "@example.com" } });
+        cut.FindAll("li").First(x => x.TextContent.Contains("Custom Message")).Click();
+        cut.Find("select.k-multiselect").Change(new ChangeEventArgs { Value = new[] { ((int)audience).ToString() } });
+        cut.FindAll("button").First(b => b.TextContent.Contains("Send & Close")).Click();
+        dialogs.FindAll("button").Last(b => b.TextContent.Contains("Yes")).Click();
+        dialogs.WaitForAssertion(() => Assert.Single(triggers));
+        return Assert.IsType<AdhocAutomationTriggerStateInfo>(triggers[0]);
+    }
+
     [Fact]
     public async Task FormProgress_ShowsTheFormsWorkbook_AndHidesSystemMessages()
     {
@@ -555,7 +625,7 @@ public class DataCollectionRunTests
         ctx.Services.AddSingleton<IContributionAuthenticationService>(new ContributionAuthenticationService(
             Fake<IWorkspaceServiceScopeProvider>.Create(new() { ["GetWorkspaceServiceProviders"] = _ => new List<IServiceProvider>() }), null, licenses));
         ctx.Services.AddSingleton(Fake<IUserSession>.Create(new() { ["get_UserId"] = _ => "owner" }));
-        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create());
+        ctx.Services.AddSingleton(Fake<ISettingsRepositoryService>.Create(new() { ["GetSettings"] = _ => new CommonSettings() }));
         ctx.Services.AddSingleton(Fake<IMessageTemplateRepositoryService>.Create());
         ctx.Services.AddSingleton(Fake<IDistributorRepositoryService>.Create());
         ctx.Services.AddSingleton<IVariableService, VariableService>();

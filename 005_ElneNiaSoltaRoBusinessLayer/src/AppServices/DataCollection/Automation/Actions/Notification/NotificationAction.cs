@@ -88,7 +88,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
                 // The as cast yields null if the job is not a data collection project. The
                 // variable info then carries a null project.
                 var collectionProject = databaseService.GetJob(contextInfo.ProjectId) as DataCollectionProjectModelRw;
-                var distributionTasks = GetNotificationDistributionTasks(contextInfo, dataCollectionRepositoryService, contactRepositoryService);
+                var distributionTasks = GetNotificationDistributionTasks(contextInfo, dataCollectionRepositoryService, contactRepositoryService, collectionProject);
 
                 foreach (var distributionTask in distributionTasks)
                 {
@@ -196,7 +196,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
             return result;
         }
 
-        private List<NotificationDistributionTask> GetNotificationDistributionTasks(ITriggerContextInfo contextInfo, IDataCollectionRepositoryService dataCollectionRepositoryService, IContactRepositoryService contactRepositoryService)
+        private List<NotificationDistributionTask> GetNotificationDistributionTasks(ITriggerContextInfo contextInfo, IDataCollectionRepositoryService dataCollectionRepositoryService, IContactRepositoryService contactRepositoryService, DataCollectionProjectModelRw? collectionProject)
         {
             var tasks = new List<NotificationDistributionTask>();
             // Forms are loaded at most once. The first filter that needs them fills this list, and
@@ -279,6 +279,37 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
                     .Select(x => new NotificationDistributionTask { 
                         ContactId = x,
                         InputForms = filteredInputForms.Where(y => y.ContactId == x).ToList()
+                    });
+
+                tasks.AddRange(contributorTasks);
+            }
+
+            // The Custom Message audiences reach the contributors of the forms they pick, one task
+            // per contributor however many are ticked; the "during period" ones only while now lies
+            // in the project's period, from its start date to its submission deadline.
+            var duringPeriod = DateTime.Now >= collectionProject?.Options.StartDate && DateTime.Now <= collectionProject?.Options.SubmissionDeadline;
+            var audiences = new Dictionary<MessageFilterTypeEnum, Func<InputForm, bool>>
+            {
+                [MessageFilterTypeEnum.All] = x => true,
+                [MessageFilterTypeEnum.Incomplete] = x => x.BelongsToContributor,
+                [MessageFilterTypeEnum.CompleteNotSubmitted] = x => x.IsStarted,
+                [MessageFilterTypeEnum.Submitted] = x => x.IsSubmitted,
+                [MessageFilterTypeEnum.IncompleteDuringPeriod] = x => duringPeriod && x.BelongsToContributor,
+                [MessageFilterTypeEnum.CompleteNotSubmittedDuringPeriod] = x => duringPeriod && x.IsStarted
+            }.Where(x => RecipientFilters.Contains(x.Key)).Select(x => x.Value).ToList();
+
+            if (audiences.Any())
+            {
+                inputForms ??= dataCollectionRepositoryService.GetInputForms(contextInfo.ProjectId);
+                var audienceForms = inputForms.Where(x => audiences.Any(audience => audience(x))).ToList();
+
+                var contributorTasks = audienceForms
+                    .Select(inputForm => inputForm.ContactId)
+                    .Distinct()
+                    .ToList()
+                    .Select(x => new NotificationDistributionTask {
+                        ContactId = x,
+                        InputForms = audienceForms.Where(y => y.ContactId == x).ToList()
                     });
 
                 tasks.AddRange(contributorTasks);
