@@ -126,6 +126,11 @@
         host.appendChild(input);
     };
 
+    // Clicks an element (the job tree's hidden file picker for Import...).
+    window.clickElement = function (element) {
+        element.click();
+    };
+
     window.setTextBoxFocus = function (id) {
         var el = document.getElementById(id);
         if (!el) return;

@@ -489,10 +489,10 @@ public class JobTreeContextMenu : ComponentBase
             else if (commandName == kImport)
             {
                 ImportParentId = parentId;
-                // The hidden file picker is clicked through JS interop; the upload is handled in
-                // OnInputFileChange, which reads ImportParentId, so it has to be stored before
-                // this call.
-                await _jsRuntime.InvokeVoidAsync("HTMLElement.prototype.click.call", _filePicker.Element);
+                // The hidden file picker is clicked through JS interop (soltaro.js); the upload is
+                // handled in OnInputFileChange, which reads ImportParentId, so it has to be stored
+                // before this call.
+                await _jsRuntime.InvokeVoidAsync("clickElement", _filePicker.Element);
             }
             else if (commandName.StartsWith(kSendTo))
             {
