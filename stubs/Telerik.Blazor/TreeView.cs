@@ -32,7 +32,7 @@ namespace Telerik.Blazor.Components
         public TreeViewDropPosition DropPosition { get; set; }
     }
 
-    /// <summary>How the items of one level (or of every level when Level is not set) are read.</summary>
+    /// <summary>How the items of one level (or of every level when Level is not set; such bindings combine) are read.</summary>
     public class TreeViewBinding : ComponentBase, IDisposable
     {
         [Parameter] public int? Level { get; set; }
@@ -93,9 +93,20 @@ namespace Telerik.Blazor.Components
         public void Rebind() => StateHasChanged();
 
         private TreeViewBinding BindingFor(int level) =>
-            _bindings.FirstOrDefault(b => b.Level == level) ?? _bindings.FirstOrDefault(b => b.Level == null) ?? Default;
+            _bindings.FirstOrDefault(b => b.Level == level) ?? Combined(_bindings.Where(b => b.Level == null));
 
         private static readonly TreeViewBinding Default = new();
+
+        /// <summary>The level-less bindings as one: each parameter as the binding that sets it gives it.</summary>
+        private static TreeViewBinding Combined(IEnumerable<TreeViewBinding> bindings)
+        {
+            var combined = new TreeViewBinding();
+            foreach (var binding in bindings)
+                foreach (var p in typeof(TreeViewBinding).GetProperties().Where(p => p.IsDefined(typeof(ParameterAttribute), false)))
+                    if (!Equals(p.GetValue(binding), p.GetValue(Default)))
+                        p.SetValue(combined, p.GetValue(binding));
+            return combined;
+        }
 
         private List<object> ChildrenOf(object item, TreeViewBinding binding) =>
             binding.ParentIdField != null

@@ -1,5 +1,6 @@
 using Bunit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
@@ -10,6 +11,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Model;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Web.Common.UI.License;
@@ -48,6 +50,19 @@ public class MonitorViewTests
 
         Assert.Contains("Board Pack", cut.Markup);
         Assert.DoesNotContain("Daily Flash", cut.Markup);
+    }
+
+    /// <summary>The Diagnostics tree shows the run and its runtime jobs by their log names.</summary>
+    [Fact]
+    public async Task DiagnosticsTree_ListsTheRunsLogs_ByName()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var job = new RuntimeJobV5("Sales job", new List<RuntimeParameterValueV5>(), new()) { Name = "Sales" };
+        var runs = new List<RuntimeJobHistory> { new("Sales_1", job, new SaveRuntimeJobResult("Sales", "Sales_1"), new(), new()) };
+
+        var cut = ctx.Render<ActivityHistoryDiagnosticsView>(p => p.Add(x => x.JobExecutionDatabase, Fake<IJobExecutionDatabase>.Create(new() { ["GetRuntimeJobHistory"] = _ => runs })));
+
+        Assert.Equal(new[] { "Job", "Sales_1" }, cut.FindAll(".k-treeview-leaf-text").Select(x => x.TextContent.Trim()));
     }
 
     /// <summary>
