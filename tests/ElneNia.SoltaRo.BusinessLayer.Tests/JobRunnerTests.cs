@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Aspose.Cells;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.LocalAPI;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Compare;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.History;
@@ -17,7 +18,10 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using Newtonsoft.Json.Linq;
 using MQTTnet;
 using MQTTnet.Server;
@@ -175,12 +179,23 @@ public class JobRunnerTests
     }
 
     [Fact]
-    public void RunnerContainer_ServesWhatTheTM1PluginNeeds_SoAJobsReportsCanBeLoaded()
+    public async Task RunnerContainer_ServesWhatTheTM1PluginNeeds_AndRecordsATraceLoggedRunsHar()
     {
         var install = TempFolder.Create();
         using var services = OnPremJobRunnerHostServiceProvider.CreateServiceProvider(new BootstrapperSettingsService(install), install, "ws1", NullLogger.Instance);
 
         // The run's plugin host asks every plugin factory for its service provider before it loads a report.
         Assert.NotNull(new TM1FactoryProviderRw().CreateServiceProvider(services, NullLogger.Instance));
+
+        // While a trace-logged run logs to its database (as JobRunner links it), the plugins' HTTP calls are kept as HAR.
+        var transient = new GlobalTransientStorageProvider(new LocalDiskStorage(new RepoPathService(TempFolder.Create())));
+        using var database = new SqlLiteJobExecutionDatabase("run", transient.GetTemporaryFolder(), NullLogger.Instance) { TraceLogging = true };
+        database.BeginLogConsumer();
+        ((ArchiveLoggerWrapper)services.GetRequiredService<ILogger>()).SetInnerLogger(database.GetLogger());
+        await using var tm1 = await TM1Server.Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
+        using var client = new HttpClient(services.GetRequiredService<ICWHarLoggingFactory>().GetDelegatingHandler());
+        await client.GetAsync(new Uri(tm1.BaseAddress, "api/v1/Configuration"));
+        await database.EndLogConsumer();
+        Assert.Single(database.GetHarEntries());
     }
 }

@@ -42,9 +42,9 @@ using ElneNia.Utils.Static.Logging;
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
 
 /// <summary>
-/// Builds the service container for one job run of a single workspace. Every service is registered
-/// as a singleton, so one instance is shared across the whole run and is disposed together with the
-/// returned provider.
+/// Builds the service container for one job run of a single workspace. Every service but the HAR
+/// logging factory (one per caller, as in the app) is registered as a singleton, so one instance is
+/// shared across the whole run and is disposed together with the returned provider.
 /// </summary>
 public static class OnPremJobRunnerHostServiceProvider
 {
@@ -115,7 +115,7 @@ public static class OnPremJobRunnerHostServiceProvider
         serviceCollection.AddSingleton<INotificationService, NotificationServiceV5>();
         serviceCollection.AddSingleton<IOffice365ServiceFactory, Office365ServiceFactory>();
         serviceCollection.AddSingleton<IPluginServiceProviderHostRw, PluginServiceProviderHostRw>();
-        serviceCollection.AddSingleton<ICWHarLoggingFactory>(NullHarLoggingFactory.Instance);
+        serviceCollection.AddTransient<ICWHarLoggingFactory, AppHarLoggingFactory>();
 
         serviceCollection.AddSingleton<IServerLicenseProvider, OnPremServerLicenseProvider>();
 
