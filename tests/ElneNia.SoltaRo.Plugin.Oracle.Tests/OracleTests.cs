@@ -3,6 +3,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Oracle.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Oracle.Plugin;
 using Microsoft.Extensions.Logging.Abstractions;
+using Nito.AsyncEx;
 
 namespace ElneNia.SoltaRo.Plugin.Oracle.Tests;
 
@@ -45,7 +46,10 @@ public class OracleTests(OracleFixture fx) : IClassFixture<OracleFixture>
     [Fact]
     public void Metadata_is_listed()
     {
-        var metadata = Provider(fx.Connection()).GetOracleMetadataService("Vision");
+        // Asked for on one thread that waits for it, as a preview run in the app's process does.
+        var load = Task.Run(() => AsyncContext.Run(() => Provider(fx.Connection()).GetOracleMetadataService("Vision")));
+        Assert.True(load.Wait(TimeSpan.FromSeconds(30)), "the metadata load hung");
+        var metadata = load.Result;
         Assert.Equal(["Plan1"], metadata.GetCubes());
         Assert.Equal(["Account", "Period", "Scenario"], metadata.GetDimensions("Plan1"));
         Assert.Equal(["Income", "Sales", "Cost"], metadata.GetElements("Account"));

@@ -83,9 +83,10 @@ public class OracleServiceProvider : IPluginServiceProvider, IDisposable
             {
                 _oracleMetadataService[application] = new OracleMetadataService(GetOracleAPI(), application);
                 // Load is blocked on while the lock is held, so every other caller waits until the
-                // metadata is in; if Load throws, the entry is already stored and later calls
-                // return the half-loaded service.
-                _oracleMetadataService[application].Load().ConfigureAwait(false).GetAwaiter().GetResult();
+                // metadata is in; it runs on the thread pool, so its awaits don't wait for the
+                // caller's (blocked) context. If Load throws, the entry is already stored and later
+                // calls return the half-loaded service.
+                Task.Run(_oracleMetadataService[application].Load).GetAwaiter().GetResult();
             }
 
             return _oracleMetadataService[application];
