@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells: file output. xlsx goes through ClosedXML, then DocumentFormat.OpenXml adds what
-// ClosedXML does not keep (cached formula results, worksheet custom properties); on load the same parts,
+// ClosedXML does not keep (cached formula results, worksheet custom properties); on load the same parts, the sheets' unique ids,
 // the custom XML parts, the charts' names and the web extensions are read back. HTML and CSV are written here as plain tables.
 using System.Globalization;
 using System.Net;
@@ -15,6 +15,9 @@ namespace Aspose.Cells
 {
     internal static class Output
     {
+        /// <summary>The namespace of the worksheet's xr:uid, the sheet's unique id.</summary>
+        private const string Revision = "http://schemas.microsoft.com/office/spreadsheetml/2014/revision";
+
         internal static void WriteXlsx(Workbook book, Stream stream)
         {
             using var ms = new MemoryStream();
@@ -117,6 +120,7 @@ namespace Aspose.Cells
                     var ws = book.Worksheets[sheetEl.Name.Value];
                     if (ws == null || wbPart.GetPartById(sheetEl.Id.Value) is not WorksheetPart part) continue;
                     ReadCharts(ws, part);
+                    ws.UniqueId = part.Worksheet.GetAttributes().FirstOrDefault(a => a.LocalName == "uid" && a.NamespaceUri == Revision).Value ?? ws.UniqueId;
                     foreach (var cp in part.Worksheet.Descendants<S.CustomProperty>())
                     {
                         if (cp.Id?.Value == null || part.GetPartById(cp.Id.Value) is not CustomPropertyPart propPart) continue;

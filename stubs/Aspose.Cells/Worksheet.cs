@@ -142,7 +142,8 @@ namespace Aspose.Cells
         public HorizontalPageBreakCollection HorizontalPageBreaks { get; }
         public VerticalPageBreakCollection VerticalPageBreaks { get; }
         public string CodeName { get; set; }
-        public string UniqueId { get; } = Guid.NewGuid().ToString();
+        /// <summary>The sheet's id as Excel keeps it in the file (xr:uid); a new sheet gets a new one.</summary>
+        public string UniqueId { get; set; } = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         public SheetType Type => SheetType.Worksheet;
 
         internal Worksheet(Workbook book, IXLWorksheet x)

@@ -1,5 +1,9 @@
 using Aspose.Cells;
 using Aspose.Cells.WebExtensions;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using S = DocumentFormat.OpenXml.Spreadsheet;
+using We = DocumentFormat.OpenXml.Office2013.WebExtension;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Pigment.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Pigment.Plugin;
@@ -37,10 +41,31 @@ public class PigmentCalculationTests(PigmentFixture fx) : IClassFixture<PigmentF
         return (book, sheet);
     }
 
+    /// <summary>The workbook as Excel saves it to a file: the sheet's id in its xr:uid, the add-in's settings in a web extension part.</summary>
+    private static (Workbook, Worksheet) SavedAndOpened((Workbook Book, Worksheet Sheet) made)
+    {
+        const string revision = "http://schemas.microsoft.com/office/spreadsheetml/2014/revision";
+        var file = new MemoryStream();
+        made.Book.Save(file, SaveFormat.Xlsx);
+        using (var doc = SpreadsheetDocument.Open(file, true))
+        {
+            var sheet = ((WorksheetPart)doc.WorkbookPart!.GetPartById(doc.WorkbookPart.Workbook.Sheets!.Elements<S.Sheet>().Single(x => x.Name == made.Sheet.Name).Id!)).Worksheet;
+            sheet.AddNamespaceDeclaration("xr", revision);
+            sheet.SetAttribute(new OpenXmlAttribute("xr", "uid", revision, made.Sheet.UniqueId));
+            var taskpanes = doc.AddWebExTaskpanesPart();
+            taskpanes.Taskpanes = new DocumentFormat.OpenXml.Office2013.WebExtentionPane.Taskpanes();
+            taskpanes.AddNewPart<WebExtensionPart>().WebExtension = new We.WebExtension(new We.WebExtensionPropertyBag(
+                made.Book.Worksheets.WebExtensions.Single().Properties.Select(x => new We.WebExtensionProperty { Name = x.Name, Value = x.Value }))) { Id = "{" + Guid.NewGuid() + "}" };
+        }
+        file.Position = 0;
+        var book = new Workbook(file);
+        return (book, book.Worksheets[made.Sheet.Name]);
+    }
+
     [Fact]
     public async Task Workbook_calculates_to_the_views_values_and_PIGMENTINPUT_writes_back()
     {
-        var (book, sheet) = PigmentBook();
+        var (book, sheet) = SavedAndOpened(PigmentBook());
         var evaluator = new Evaluator();
         var service = (await Provider().GetCalculationServices(null, null, evaluator)).Single();
         service.RegisterCustomFormulas();
