@@ -33,6 +33,7 @@ public class SchedulingViewTests
         var cut = ctx.Render<SchedulingView>();
         cut.FindAll("button").First(b => b.TextContent.Contains("Add Schedule")).Click();
         cut.Find("input.schedule-name").Change("Month end");
+        cut.Find("input.schedule-enabled").Change(true);
         cut.Find(".schedule-items input[type=checkbox]").Change(true);
         cut.Find("button.schedule-update").Click();
 
@@ -42,6 +43,10 @@ public class SchedulingViewTests
         Assert.Equal("job1", Assert.Single(saved.ItemList));
         Assert.Empty(cut.FindAll(".schedule-editor"));
         Assert.Contains("Month end", cut.Markup);
+        // The scheduler starts the occurrence that the list shows as the next run.
+        var next = saved.GetNextRunTime()!.Value;
+        Assert.Contains(next.ToString("g"), cut.Markup);
+        Assert.True(saved.IsDue(new DateTimeOffset(next)));
     }
 
     /// <summary>

@@ -407,8 +407,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Scheduling
             {
                 // The editor is closed only after a successful save; on failure it stays open with
                 // the user's changes and the error is shown.
-                if (!string.IsNullOrEmpty(updatedItem.Id))
-                    updatedItem.LastRunTime = _scheduleRepositoryService.GetSchedule(updatedItem.Id).LastRunTime;
+                // A new schedule counts from the time it is saved, as its Next Run shows.
+                updatedItem.LastRunTime = string.IsNullOrEmpty(updatedItem.Id) ? DateTimeOffset.Now : _scheduleRepositoryService.GetSchedule(updatedItem.Id).LastRunTime;
                 _scheduleRepositoryService.AddUpdateSchedule(updatedItem);
                 EditSchedule = null;
                 await OnParametersSetAsync();
