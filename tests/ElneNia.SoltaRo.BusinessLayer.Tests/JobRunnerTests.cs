@@ -122,6 +122,7 @@ public class JobRunnerTests
         var info = history.GetJobInfoFromDatabase(job.ExecutionId);
         Assert.Equal("Sales", info.Name);
         Assert.True(info.Success);
+        Assert.NotNull(info.EndTime);
     }
 
     [Fact]

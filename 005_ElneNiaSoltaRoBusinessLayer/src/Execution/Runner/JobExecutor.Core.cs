@@ -153,6 +153,8 @@ public partial class JobExecutor
     {
         var success = !errors.Any() && results.All(x => x.Success);
         var warnings = results.Any(x => x.HasCalcWarnings);
+        // The run is over once its steps are distributed: the entry keeps its end time and state.
+        jobState.SetComplete();
         var jobInfo = new SaveJobInfoEntry(jobConfiguration, jobState, success, warnings, errors);
         var report = jobInfo.ProduceJobLogReport(results);
         rootLogger.LogItem(string.Empty, "jobinfo.json", jobInfo, true);
