@@ -12,7 +12,7 @@ using ElneNia.HttpRecorder.Logging;
 using ElneNia.HttpRecorder.Repositories.HAR;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 
-namespace ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
+namespace ElneNia.SoltaRo.WebApp.Services;
 
 /// <summary>
 /// The app's HAR logging factory: requests go out through the handler given. When the logger

@@ -14,7 +14,6 @@ using Microsoft.Identity.Abstractions;
 using Microsoft.Identity.Web;
 using Microsoft.Identity.Web.UI;
 using MudBlazor.Services;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner;

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Identity.Web;
 using MudBlazor.Services;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.AccessToken;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;

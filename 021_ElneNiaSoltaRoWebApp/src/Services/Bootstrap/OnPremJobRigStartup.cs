@@ -9,7 +9,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MudBlazor.Services;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub;

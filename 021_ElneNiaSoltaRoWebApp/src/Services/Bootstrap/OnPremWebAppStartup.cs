@@ -20,7 +20,6 @@ using Microsoft.Identity.Web.UI;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using MQTTnet.AspNetCore;
 using PSC.Blazor.Components.Tours;
-using ElneNia.SoltaRo.BusinessLayer.AppServices.ArchiveDatabase;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit.Repository;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.AccessToken;

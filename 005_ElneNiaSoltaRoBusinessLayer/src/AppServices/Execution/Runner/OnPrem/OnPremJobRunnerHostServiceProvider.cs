@@ -38,6 +38,7 @@ using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.Utils.Static.Logging;
+using ElneNia.SoltaRo.WebApp.Services;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.OnPrem;
 
