@@ -27,6 +27,9 @@ public sealed class AnaplanStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<string, JToken> _values = new();
     private readonly ConcurrentDictionary<string, JArray> _queries = new();
 
+    /// <summary>Every call received, method and path in order.</summary>
+    public ConcurrentQueue<string> Calls { get; } = new();
+
     /// <summary>The server's address, e.g. http://127.0.0.1:5123, with no trailing slash.</summary>
     public string BaseAddress { get; private set; }
 
@@ -67,6 +70,7 @@ public sealed class AnaplanStandIn : IAsyncDisposable
 
     private async Task Handle(HttpContext ctx)
     {
+        Calls.Enqueue(ctx.Request.Method + " " + ctx.Request.Path + ctx.Request.QueryString);
         var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
         var path = ctx.Request.Path.Value.TrimEnd('/');
         var auth = ctx.Request.Headers.Authorization.ToString();

@@ -5,6 +5,7 @@
 // (/aif/rest/V1/applications/{app}), a dimension's member tree, and exportdataslice, which returns
 // the model's value for each row and column of the grid (members of the point of view, row and
 // column together; a missing intersection is null).
+using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -43,6 +44,9 @@ public sealed class OracleEpmStandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private readonly Model _model;
+
+    /// <summary>Every call received, method and path in order.</summary>
+    public ConcurrentQueue<string> Calls { get; } = new();
 
     /// <summary>host:port, the form the plugin's Host setting takes.</summary>
     public string Host { get; private set; }
@@ -91,6 +95,7 @@ public sealed class OracleEpmStandIn : IAsyncDisposable
 
     private async Task Handle(HttpContext ctx)
     {
+        Calls.Enqueue(ctx.Request.Method + " " + ctx.Request.Path + ctx.Request.QueryString);
         var path = ctx.Request.Path.Value.TrimEnd('/');
         var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)

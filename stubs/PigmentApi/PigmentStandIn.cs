@@ -5,6 +5,7 @@
 // per requested dimension plus the scenarios, one line per combination, from the metric's values)
 // and a metric cell write (SetCellValue, kept in memory). Every call needs the model's token as a
 // bearer token or one of its users with Basic authentication.
+using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -24,6 +25,9 @@ public sealed class PigmentStandIn : IAsyncDisposable
     private readonly object _lock = new();
 
     public Uri BaseAddress { get; private set; }
+
+    /// <summary>Every call received, method and path in order.</summary>
+    public ConcurrentQueue<string> Calls { get; } = new();
 
     private PigmentStandIn(WebApplication app, JObject model)
     {
@@ -61,6 +65,7 @@ public sealed class PigmentStandIn : IAsyncDisposable
 
     private async Task Handle(HttpContext ctx)
     {
+        Calls.Enqueue(ctx.Request.Method + " " + ctx.Request.Path + ctx.Request.QueryString);
         var parts = ctx.Request.Path.Value.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)
         {

@@ -2,6 +2,7 @@ using Aspose.Cells;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Oracle.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.Oracle.Plugin;
+using ElneNia.SoltaRo.Plugin.Oracle.Services.Metadata;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ElneNia.SoltaRo.Plugin.Oracle.Tests;
@@ -42,10 +43,23 @@ public class OracleTests(OracleFixture fx) : IClassFixture<OracleFixture>
         await Assert.ThrowsAnyAsync<Exception>(async () => await fx.Connection("wrong").TestConnection(NullLogger.Instance, new NullHarLoggingFactory()));
     }
 
-    [Fact]
-    public void Metadata_is_listed()
+    /// <summary>A page's renderer: what is posted to it waits for its thread, which the caller blocks.</summary>
+    private sealed class BlockedPageContext : SynchronizationContext
     {
-        var metadata = Provider(fx.Connection()).GetOracleMetadataService("Vision");
+        public override void Post(SendOrPostCallback d, object state) { }
+    }
+
+    [Fact]
+    public void Metadata_is_listed_from_a_page()
+    {
+        IOracleMetadataService metadata = null;
+        var page = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedPageContext());
+            metadata = Provider(fx.Connection()).GetOracleMetadataService("Vision");
+        }) { IsBackground = true };
+        page.Start();
+        Assert.True(page.Join(TimeSpan.FromSeconds(30)), "the metadata load waits on the page's own thread");
         Assert.Equal(["Plan1"], metadata.GetCubes());
         Assert.Equal(["Account", "Period", "Scenario"], metadata.GetDimensions("Plan1"));
         Assert.Equal(["Income", "Sales", "Cost"], metadata.GetElements("Account"));

@@ -84,8 +84,10 @@ public class OracleServiceProvider : IPluginServiceProvider, IDisposable
                 _oracleMetadataService[application] = new OracleMetadataService(GetOracleAPI(), application);
                 // Load is blocked on while the lock is held, so every other caller waits until the
                 // metadata is in; if Load throws, the entry is already stored and later calls
-                // return the half-loaded service.
-                _oracleMetadataService[application].Load().ConfigureAwait(false).GetAwaiter().GetResult();
+                // return the half-loaded service. It runs on the thread pool: on a page's context
+                // its continuations would wait for the thread blocked here.
+                var service = _oracleMetadataService[application];
+                Task.Run(service.Load).GetAwaiter().GetResult();
             }
 
             return _oracleMetadataService[application];
