@@ -128,6 +128,7 @@ public sealed class TSqlRunner : IDisposable
         var message = ex.Message;
         if (message.Contains("UNIQUE constraint failed")) return new SqlError(2627, "Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key: " + message, 14);
         if (message.Contains("NOT NULL constraint failed")) return new SqlError(515, "Cannot insert the value NULL into column; column does not allow nulls: " + message);
+        if (message.Contains("FOREIGN KEY constraint failed")) return new SqlError(547, "The statement conflicted with a FOREIGN KEY or REFERENCE constraint: " + message);
         if (message.Contains("no such table")) return new SqlError(208, "Invalid object name: " + message);
         if (message.Contains("no such column")) return new SqlError(207, "Invalid column name: " + message);
         return new SqlError(50000, message);
@@ -364,6 +365,7 @@ internal sealed class SqliteText(IList<TSqlParserToken> tokens, ISet<string> str
     {
         if (node.Name.Equals("@@identity", StringComparison.OrdinalIgnoreCase)) Replace(node, "last_insert_rowid()");
         else if (node.Name.Equals("@@rowcount", StringComparison.OrdinalIgnoreCase)) Replace(node, "changes()");
+        else if (node.Name.Equals("@@version", StringComparison.OrdinalIgnoreCase)) Replace(node, "'SQL Server stand-in on SQLite ' || sqlite_version()");
         base.ExplicitVisit(node);
     }
 

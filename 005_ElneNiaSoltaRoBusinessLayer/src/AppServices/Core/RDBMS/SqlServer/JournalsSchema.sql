@@ -78,7 +78,7 @@ create table [IntercompanyHierarchies] (
 create table [IntercompanyJournalBatches] (
     [IntercompanyBatchID] int identity(1,1) not null primary key,
     [StatusID] int not null,
-    [HierarchyID] int not null references [IntercompanyHierarchies] ([HierarchyID]),
+    [HierarchyID] int not null,
     [CubeID] int not null references [Cubes] ([CubeID]),
     [GroupID] int null references [Groups] ([GroupID]),
     [Description] nvarchar(1000) null,
