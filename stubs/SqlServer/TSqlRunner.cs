@@ -3,9 +3,9 @@
 // TOP n (as LIMIT), + on strings (as ||), N'...' literals, getdate() and friends, isnull, len,
 // scope_identity()/@@identity, UPDATE ... FROM ... JOIN and DELETE t FROM t JOIN ... (matched rows
 // first, then written by rowid), qualified SET columns, INSERT without INTO, and CREATE TABLE with
-// IDENTITY and (max) types. Bracketed names, INTERSECT, UNION ALL, NOT IN and derived tables are
-// SQLite's as they stand. A statement of another kind is refused as SQL Server refuses what it
-// can't run: with an error.
+// IDENTITY, (max) types and text compared without case. Bracketed names, INTERSECT, UNION ALL,
+// NOT IN and derived tables are SQLite's as they stand. A statement of another kind is refused as
+// SQL Server refuses what it can't run: with an error.
 using System.Globalization;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -369,7 +369,8 @@ internal sealed class SqliteText(IList<TSqlParserToken> tokens, ISet<string> str
         base.ExplicitVisit(node);
     }
 
-    // CREATE TABLE: an IDENTITY column is SQLite's autoincrementing rowid; (max) sizes drop.
+    // CREATE TABLE: an IDENTITY column is SQLite's autoincrementing rowid; (max) sizes drop; text
+    // compares without case, as under SQL Server's default collation.
     public override void ExplicitVisit(ColumnDefinition node)
     {
         if (node.IdentityOptions != null)
@@ -377,6 +378,9 @@ internal sealed class SqliteText(IList<TSqlParserToken> tokens, ISet<string> str
             Replace(node, $"[{node.ColumnIdentifier.Value}] INTEGER PRIMARY KEY AUTOINCREMENT");
             return;
         }
+        var type = node.DataType?.Name.BaseIdentifier.Value.ToLowerInvariant() ?? "";
+        if (node.Collation == null && (type.Contains("char") || type.Contains("text") || type == "xml"))
+            _append[node.DataType!.LastTokenIndex] = " COLLATE NOCASE";
         base.ExplicitVisit(node);
     }
 
