@@ -97,8 +97,8 @@ public sealed class SqlServerStandIn : IAsyncDisposable
                 while (ReadMessage() is { } message)
                 {
                     var (type, status, payload) = message;
-                    if ((status & 0x08) != 0 && _runner != null) Reset();
                     var reply = new TokenWriter();
+                    if ((status & 0x18) != 0 && _runner != null) Reset(reply, (status & 0x08) != 0);
                     var open = true;
                     switch (type)
                     {
@@ -117,10 +117,11 @@ public sealed class SqlServerStandIn : IAsyncDisposable
             finally { _runner?.Dispose(); }
         }
 
-        private void Reset()
+        // A pooled connection taken again: its transaction ends (unless kept), and the reset is acknowledged.
+        private void Reset(TokenWriter reply, bool endTransaction)
         {
-            _runner!.Rollback();
-            _transaction = 0;
+            if (endTransaction && _runner!.InTransaction) { _runner.Rollback(); _transaction = 0; }
+            reply.EnvChangeBytes(18, [], []);
         }
 
         private (byte Type, byte Status, byte[] Payload)? ReadMessage()
