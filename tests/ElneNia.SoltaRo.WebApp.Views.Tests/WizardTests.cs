@@ -74,6 +74,11 @@ public class WizardTests
         Assert.Contains("SQL Server", cut.Find(".wizard-title").TextContent);
         Assert.Single(datasources.GetConnections<SqlNativeStoredConnection>(true));
         Assert.Contains("Server=localhost", cut.Markup);
+        // A typed connection string is stored by Next and shown again on the way back.
+        cut.Find("textarea").Change("Server=127.0.0.1,9533;Database=SoltaRo");
+        AppViews.Click(cut, "Next");
+        AppViews.Click(cut, "Back");
+        Assert.Contains("Server=127.0.0.1,9533;Database=SoltaRo", cut.Markup);
         AppViews.Click(cut, "Next");
 
         // Administrator: a bad address keeps the step; a good one becomes the native admin.

@@ -3,6 +3,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
+using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections.UI;
 using ElneNia.SoltaRo.WebApp.UI.ConfigWizard.Controls;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.Web.Common.UI.Notification;
@@ -18,6 +19,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.ConfigWizard
         [Inject] private IUserNotifyService _notificationService { get; set; }
 
         private List<WizardSelectionItem> _items = new List<WizardSelectionItem>();
+
+        private SqlNativeConnectionView _connectionView;
 
         protected override Task OnInitializedAsync()
         {
@@ -55,6 +58,11 @@ namespace ElneNia.SoltaRo.WebApp.UI.ConfigWizard
         {
             try
             {
+                // The connection string typed in the view is stored first; a refused save keeps the step.
+                await _connectionView.OnSaveChanges();
+                if (_connectionView.IsDirty())
+                    return;
+
                 var selectedItems = _items.Where(x => x.IsSelected).ToList();
 
                 foreach (var item in selectedItems)
