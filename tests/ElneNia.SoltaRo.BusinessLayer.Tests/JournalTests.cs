@@ -31,9 +31,9 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using NSubstitute;
+using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 using SqlServer;
 using TM1Server;
-using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -98,8 +98,8 @@ public class JournalTests
 
 /// <summary>
 /// The journals service as the web app calls it, against the TM1 stand-in holding a journal cube
-/// (GL: Period by session, Company, Partner, Account and Unit by line). The journals database is
-/// SQL Server, which can't be had here: entries are kept by an in-memory wrapper.
+/// (GL: Period by session, Company, Partner, Account and Unit by line), and the journals database
+/// through the app's SQL Server wrapper on the SQL Server stand-in.
 /// </summary>
 public class JournalServiceTests : IAsyncLifetime
 {
@@ -131,12 +131,13 @@ public class JournalServiceTests : IAsyncLifetime
     """;
 
     private Tm1StandIn _standIn;
+    private SqlServerStandIn _sqlStandIn;
+    private SqlServerMetadataWrapper _journals;
     private string _modelPath;
     private SoltaRoDataService _service;
     private TM1StoredImpersonatingConnection _connection;
     private IDatasourceRepositoryService _datasources;
     private readonly PermissionSet _admin = new() { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" };
-    private readonly Journals _journals = new();
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly DimensionICElimsMetadata _partnerIcElims = new() { MustMatch = true };
     private readonly CompanyDimensionMetadata _company = new() { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" };
@@ -157,8 +158,13 @@ public class JournalServiceTests : IAsyncLifetime
         var datasources = _datasources = Substitute.For<IDatasourceRepositoryService>();
         datasources.HasConnections<TM1StoredImpersonatingConnection>().Returns(true);
         datasources.GetConnections<TM1StoredImpersonatingConnection>(true).Returns([connection]);
+        _sqlStandIn = await SqlServerStandIn.StartAsync(Path.Combine(TempFolder.Create(), "journals.db"));
+        datasources.HasConnections<SqlNativeStoredConnection>().Returns(true);
+        datasources.GetConnections<SqlNativeStoredConnection>(true).Returns(
+            [new SqlNativeStoredConnection { Id = "sql", FriendlyName = SqlServerService.SqlConnectionId, ConnectionString = _sqlStandIn.ConnectionString, Enabled = true }]);
 
-        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }] };
+        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }],
+            ElimsHierarchies = [new SaveICElimsHierarchyModel { Id = "group", Name = "Group", DisplayName = "Group" }] };
         var order = 0;
         foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
                      ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line), ("Unit", DimensionJournalEntryType.Line) })
@@ -179,6 +185,8 @@ public class JournalServiceTests : IAsyncLifetime
         cube.Metadata.SetMetadata(new UserRolesMetadata { AppRoles = { ["admin"] = allRoles } });
         var database = Substitute.For<IDatabaseRepositoryService>();
         database.GetCubes().Returns(_ => [cube]);
+        database.GetAppSettings().Returns(new SaveAppSettingsModel());
+        _journals = new SqlServerMetadataWrapper(database, new SqlServerService(datasources));
 
         var authentication = Substitute.For<IAuthenticationRepositoryService>();
         authentication.GetPermissionSets().Returns([_admin]);
@@ -188,13 +196,19 @@ public class JournalServiceTests : IAsyncLifetime
         _service = new SoltaRoDataService(datasources, database, authentication, NullHarLoggingFactory.Instance,
             Substitute.For<IRelationalServerService>(), _journals,
             new TM1ServerService(NullHarLoggingFactory.Instance, NullLogger<IOLAPServerService>.Instance), userSession);
+        // Stored as App Settings stores it, the cube gets its rows in the journals database.
+        await _service.PutSoltaRoCube(new CubeModel(cube));
     }
 
     public async Task DisposeAsync()
     {
         _service.Dispose();
         await _standIn.DisposeAsync();
+        await _sqlStandIn.DisposeAsync();
     }
+
+    /// <summary>The entries of the journals database that are not deleted (a deleted entry is kept with its status).</summary>
+    private List<JournalEntryDto> StoredEntries() => _journals.GetEntries("GL", [], null).Where(e => e.Descriptor.Status != JournalEntryStatus.Deleted).ToList();
 
     private async Task<JournalEntryDto> SaveNewEntry(string description, double amount)
     {
@@ -251,7 +265,7 @@ public class JournalServiceTests : IAsyncLifetime
     {
         var saved = await SaveNewEntry("To delete", 10);
         await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Delete);
-        Assert.Empty(_journals.GetEntries("GL", [], null));
+        Assert.Empty(StoredEntries());
         Assert.Equal(500, await Cash());
 
         await Assert.ThrowsAnyAsync<Exception>(() => SaveNewEntry("", 10));
@@ -289,9 +303,14 @@ public class JournalServiceTests : IAsyncLifetime
         var created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
         Assert.True(created.CreateResult, created.CreateErrorMessage);
         Assert.Equal("Elims", created.CreatedEntryDescriptor.Group);
-        var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
+        var lines = Assert.Single(StoredEntries()).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
         Assert.All(lines, l => Assert.Equal(("Elim", "U1"), (l.LineSelections["Company"], l.LineSelections["Unit"])));
+
+        // Asked again for the period, the batch is generated anew: one set of entries stays.
+        created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
+        Assert.True(created.CreateResult, created.CreateErrorMessage);
+        Assert.Equal(created.CreatedEntryDescriptor.EntryNumber, Assert.Single(StoredEntries()).Descriptor.EntryNumber);
 
         // Posted, the entry takes both balances out of the group.
         await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);
@@ -363,53 +382,6 @@ public class JournalServiceTests : IAsyncLifetime
         _connection.Port = other.Port;
         _datasources.OnConnectionsChanged += Raise.Event<Action>();
         Assert.Equal(700, await Cash());
-    }
-
-    /// <summary>The journals database kept in memory: entries by number, found by number or list of numbers.</summary>
-    private class Journals : IRelationalMetadataWrapper
-    {
-        private readonly Dictionary<string, string> _entries = new();
-        private readonly List<string> _users = new();
-
-        private static JournalEntryDto Copy(string json) => JsonConvert.DeserializeObject<JournalEntryDto>(json);
-
-        public List<JournalEntryDto> GetEntries(string cubeName, List<JournalEntryFilterDto> entryFilters, JournalEntrySortOption sortOptions)
-        {
-            var numbers = entryFilters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumberList)
-                .SelectMany(f => JsonConvert.DeserializeObject<List<string>>(f.FilterParameter1))
-                .Concat(entryFilters.Where(f => f.FilterType == JournalEntryFilterType.EntryNumber).Select(f => f.FilterParameter1)).ToList();
-            return _entries.Where(e => numbers.Count == 0 || numbers.Contains(e.Key)).Select(e => Copy(e.Value)).ToList();
-        }
-
-        public List<JournalEntryDescriptorDto> GetEntryDescriptors(string cubeName, List<JournalEntryFilterDto> entryFilters, JournalEntrySortOption sortOptions, List<int> batchIDs, bool limitToMaxDisplaySetting = true) =>
-            GetEntries(cubeName, entryFilters, sortOptions).Select(e => e.Descriptor).ToList();
-
-        public bool EntryExists(string cubeName, string entryNumber) => _entries.ContainsKey(entryNumber);
-        public void DeleteEntry(string cubeName, string entryNumber, string userName) => _entries.Remove(entryNumber);
-        public void PutEntry(string cubeName, JournalEntryDto entryToSave, string userName) => _entries[entryToSave.Descriptor.EntryNumber] = JsonConvert.SerializeObject(entryToSave);
-        public void AddSoltaRoUser(SoltaRoUserDto newUser) => _users.Add(newUser.SoltaRoUserName);
-        public bool SoltaRoUserExists(string userId) => _users.Contains(userId);
-        public int MaxJournalEntryItemsToReturn => 100;
-        public bool Connected => true;
-
-        public List<string> GetAllSoltaRoCubeNames() => throw new NotSupportedException();
-        public void PutSoltaRoCube(CubeModel cube) => throw new NotSupportedException();
-        public void ExecuteMetadataActionsOnRDBServer(List<RelationalServerMetadataAction> actionList) => throw new NotSupportedException();
-        public List<string> GetSoltaRoCubeGroupNames(string cubeName) => throw new NotSupportedException();
-        public List<string> GetSoltaRoCubeDimensionFilterItems(string cubeName, string dimensionName) => throw new NotSupportedException();
-        public List<JournalEntryDescriptorDto> GetEntryDescriptorsForICBatches(string cubeName, List<int> batchIDs) => throw new NotSupportedException();
-        public List<IntercoConsolidationNodeDto> GetIntercompanyConsolidationNodes(string cubeName) => throw new NotSupportedException();
-        public bool CheckIntercoConsolidationNodeExists(string cubeName, string consolidationTopMember) => throw new NotSupportedException();
-        public void DeleteIntercoConsolidationNode(string cubeName, string consolidationTopMember) => throw new NotSupportedException();
-        public void UpdateIntercoConsolidationNode(string cubeName, string originalConsolidationTopMember, string consolidationTopMember, string consolidationFriendlyName) => throw new NotSupportedException();
-        public int AddIntercompanyBatch(string cubeName, string consolidationTopMember, string groupName, string userName, string description, Dictionary<string, SoltaRoMemberDto> sessionElements) => throw new NotSupportedException();
-        public List<int> GetIntercoBatchIDsFromSessionElements(string cubeName, string consolidationTopMember, Dictionary<string, SoltaRoMemberDto> sessionElements) => throw new NotSupportedException();
-        public void DeleteIntercompanyBatches(List<int> intercoBatchIDs) => throw new NotSupportedException();
-        public void UpdateOrAddEntryGroup(string cubeName, string groupName) => throw new NotSupportedException();
-        public void DeleteEntryGroup(string cubeName, string groupName) => throw new NotSupportedException();
-        public SoltaRoUserDto GetSoltaRoUser(string userId) => throw new NotSupportedException();
-        public void UpdateSoltaRoUser(SoltaRoUserDto existingUser) => throw new NotSupportedException();
-        public List<SoltaRoUserDto> GetAllSoltaRoUsers() => throw new NotSupportedException();
     }
 }
 /// <summary>

@@ -6,6 +6,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.UserSession.Model.Elements;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Configuration.Metadata;
+using ElneNia.SoltaRo.Framework.Data.Data;
 using ElneNia.SoltaRo.Framework.Data.Interco;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModel;
@@ -94,7 +95,7 @@ public partial class SoltaRoDataService
         {
             saveCube.ElimsHierarchies.Add(node);
         }
-        _databaseRepositoryService.SetCube(saveCube);
+        await PutSoltaRoCube(new CubeModel(saveCube));
     }
 
     public async Task<IntercoToleranceSettingsDto> GetIntercompanyToleranceSettings(string cubeName)
@@ -128,6 +129,8 @@ public partial class SoltaRoDataService
     /// Writes one elimination entry per valid intercompany transaction: at the elimination company
     /// each side's balance is reversed, and any difference goes to the offset account. Each entry is
     /// numbered and saved on its own; a failure is reported in its message and the batch goes on.
+    /// The entries are recorded as one batch of the node and session members; the entries of an
+    /// earlier batch of the same selections are deleted with it, so a period holds one set.
     /// </summary>
     public async Task<List<IntercoJournalCreateMessageDto>> GenerateIntercompanyJournalsBatch(string cubeName, string intercoHierarchyTopMemberName, List<SessionElement> sessionElements)
     {
@@ -135,6 +138,24 @@ public partial class SoltaRoDataService
         var transactions = await GetIntercompanyTransactions(cubeName, intercoHierarchyTopMemberName, sessionElements);
         var postToGroup = (await GetIntercoEnabledCube(cubeName)).GetMetadata<CubeICElimsMetadata>().PostToGroup;
         var results = new List<IntercoJournalCreateMessageDto>(transactions.Count);
+        var sessionMembers = sessionElements.ToDictionary(element => element.DimensionName, element => new SoltaRoMemberDto { Name = element.ElementName });
+        var earlierBatches = _sqlMetadataWrapper.GetIntercoBatchIDsFromSessionElements(cubeName, intercoHierarchyTopMemberName, sessionMembers);
+        if (earlierBatches.Count > 0)
+        {
+            var deleted = await UpdateEntries(cubeName, new JournalEntriesUpdateRequestDto
+            {
+                SessionElements = sessionElements.ToDictionary(element => element.DimensionName, element => element.ElementName),
+                EntryActions = _sqlMetadataWrapper.GetEntryDescriptorsForICBatches(cubeName, earlierBatches).ToDictionary(descriptor => descriptor.EntryNumber, _ => JournalEntryAction.Delete)
+            });
+            var refused = deleted.FirstOrDefault(result => !result.UpdateResult);
+            if (refused != null)
+                throw new JournalUpdateFailedException(new Exception(refused.UpdateErrorMessage), refused.OriginalEntryNumber);
+            _sqlMetadataWrapper.DeleteIntercompanyBatches(earlierBatches);
+        }
+        // A batch belongs to a group of the cube: the one its entries are posted to, else the new entries' own.
+        _sqlMetadataWrapper.UpdateOrAddEntryGroup(cubeName, postToGroup ?? "");
+        var batchId = _sqlMetadataWrapper.AddIntercompanyBatch(cubeName, intercoHierarchyTopMemberName, postToGroup ?? "", _userSession.UserName,
+            $"Eliminations {intercoHierarchyTopMemberName} {string.Join(" ", sessionElements.Select(element => element.ElementName))}", sessionMembers);
         foreach (var transaction in transactions.Where(transaction => transaction.IsValid))
         {
             try
@@ -142,6 +163,7 @@ public partial class SoltaRoDataService
                 var entry = await GetNewEntry(cubeName, sessionElements);
                 entry.Descriptor.Description = $"Elimination {transaction.Company?.Name} / {transaction.PartnerCompany?.Name}";
                 entry.Descriptor.Group = postToGroup ?? entry.Descriptor.Group;
+                entry.Descriptor.IntercoBatchId = batchId.ToString();
                 entry.Lines = new List<JournalEntryLineDto>
                 {
                     GetEliminationLine(dimensions, transaction.EliminationCompany?.Name, transaction.PartnerCompany?.Name, transaction.IntercompanyAccount?.Name, DebitBalance(transaction.IntercompanyAccount, transaction.Amount)),

@@ -19,6 +19,7 @@ using ElneNia.Toolkit.Utils;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
@@ -384,6 +385,15 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         // This saves through the repository's `SetCube`; the cube is converted to its save model
         // first.
         _databaseRepositoryService.SetCube(cube.ToSaveModel());
+        // The journals database keeps the rows that its entries and batches join to: the cube and
+        // its dimensions, suffixes, groups and consolidation nodes.
+        _sqlMetadataWrapper.PutSoltaRoCube(cube);
+        _sqlMetadataWrapper.ExecuteMetadataActionsOnRDBServer(cube.JESuffixes.Select(suffix =>
+            new RelationalServerMetadataAction(suffix.Name, cube.Name, RelationalServerObjectType.JournalsSuffix, RelationalServerActionType.Add)).ToList());
+        foreach (var group in cube.Groups)
+            _sqlMetadataWrapper.UpdateOrAddEntryGroup(cube.Name, group.Name);
+        foreach (var node in cube.ElimsHierarchies.Where(node => !_sqlMetadataWrapper.CheckIntercoConsolidationNodeExists(cube.Name, node.Name)))
+            _sqlMetadataWrapper.UpdateIntercoConsolidationNode(cube.Name, null, node.Name, node.DisplayName);
     }
 
     public async Task DeleteSoltaRoCube(CubeModel cube)
