@@ -16,6 +16,9 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using SqlServer;
 using Microsoft.Extensions.DependencyInjection;
 using TM1Server;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
@@ -148,35 +151,40 @@ public class AdministrationTests
     }
 
     [Fact]
-    public async Task AppSettingsPane_ListsTheStandInsCube_AndSavesItsJournalSettings()
+    public async Task AppSettingsPane_MakesTheStandInsCubeAJournalCube_AndSavesItsJournalSettings()
     {
         await using var tm1 = await Tm1StandIn.StartAsync(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/TM1Server/model.json")));
-        await using var ctx = AppViews.CreateContext(out var errors);
-        var pa = ctx.Services.GetRequiredService<ISoltaRoDataService>().GetPAConnection();
+        await using var sql = await SqlServerStandIn.StartAsync(Path.Combine(Directory.CreateTempSubdirectory("cw-sql-").FullName, "journals.db"));
+        await using var ctx = AppViews.CreateContext(out var errors, s => s.AddScoped<IConfigurationDatabaseService, ConfigurationDatabaseService>());
+        var service = ctx.Services.GetRequiredService<ISoltaRoDataService>();
+        var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();
+        var pa = service.GetPAConnection();
         (pa.System, pa.Address, pa.Port, pa.Username, pa.Password) = ("Planning", "127.0.0.1", tm1.Port, "admin", "apple");
-        ctx.Services.GetRequiredService<IDatasourceRepositoryService>().AddConnection(pa);
-        // A journal cube configured as ApiTests seeds it: the stand-in's Sales cube with its dimension roles.
-        var database = ctx.Services.GetRequiredService<IDatabaseRepositoryService>();
-        var cube = new SaveCubeModel { Id = "je", Name = "Sales", IsEnabled = true };
-        cube.Dimensions.Add(new SaveDimensionModel { Id = "Region", Name = "Region", JEType = DimensionJournalEntryType.Header, CubeOrder = 0 });
-        cube.Dimensions.Add(new SaveDimensionModel { Id = "Measure", Name = "Measure", JEType = DimensionJournalEntryType.Line, CubeOrder = 1 });
-        database.SetCube(cube);
+        datasources.AddConnection(pa);
+        var journalsDatabase = service.GetSqlConnection();
+        journalsDatabase.ConnectionString = sql.ConnectionString;
+        datasources.AddConnection(journalsDatabase);
         SideBarOptions opened = null;
         ctx.Services.GetRequiredService<ISideBarService>().OnShowSideBar += o => opened = o;
 
+        // The stand-in's Sales cube is no journal cube yet: it is offered, and added with its dimensions.
         var cut = ctx.Render<AppConfigurationView>();
-        Assert.Equal("Sales", Assert.Single(cut.FindAll(".property-list-row-title")).TextContent);
-        cut.FindAll("button").First(b => b.TextContent.Contains("Cube Settings")).Click();
+        cut.Find("button[title='Add Journal Cube']").Click();
+        Assert.Equal(["New Journal Cube", "Sales"], cut.FindAll(".property-list-row-title").Select(x => x.TextContent));
+        cut.FindAll("button").First(b => b.TextContent.Contains("Dimension Settings")).Click();
         var sidebar = ctx.Render<DynamicComponent>(p => p.Add(x => x.Type, opened.ComponentType).Add(x => x.Parameters, opened.Parameters));
-        sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("JE Code Attribute")).QuerySelector("input")!.Change("JournalCode");
+        sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("Region")).QuerySelector("select")!.Change("0");
+        sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("Account Type Attribute")).QuerySelector("input")!.Change("Type");
         await cut.InvokeAsync(() => opened.SaveCallback(null));
 
         Assert.Empty(errors);
         // Read back as another session would: a new scope over the stored configuration.
         using var scope = ctx.Services.CreateScope();
         var saved = scope.ServiceProvider.GetRequiredService<ISoltaRoDataService>().GetSoltaRoCubes()["Sales"];
-        Assert.Equal("JournalCode", saved.GetMetadata<CubeJEMetadata>().JECodeAttribute);
-        Assert.Equal(["Region", "Measure"], saved.Dimensions.Select(x => x.Name));
+        Assert.Equal("Type", saved.GetMetadata<AccountDimensionMetadata>().AccountTypeAttribute);
+        Assert.Equal([("Region", DimensionJournalEntryType.Session), ("Measure", DimensionJournalEntryType.Line)], saved.Dimensions.Select(x => (x.Name, x.JEType)));
+        // The journals database holds the cube, which its entries join to.
+        Assert.Contains("Sales", scope.ServiceProvider.GetRequiredService<IRelationalMetadataWrapper>().GetAllSoltaRoCubeNames());
     }
 
     [Fact]
