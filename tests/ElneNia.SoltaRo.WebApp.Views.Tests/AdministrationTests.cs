@@ -175,6 +175,7 @@ public class AdministrationTests
         var sidebar = ctx.Render<DynamicComponent>(p => p.Add(x => x.Type, opened.ComponentType).Add(x => x.Parameters, opened.Parameters));
         sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("Region")).QuerySelector("select")!.Change("0");
         sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("Account Type Attribute")).QuerySelector("input")!.Change("Type");
+        sidebar.FindAll(".property-list-row").First(x => x.TextContent.Contains("Measure: IC Must Match")).QuerySelector("input")!.Change(true);
         await cut.InvokeAsync(() => opened.SaveCallback(null));
 
         Assert.Empty(errors);
@@ -182,7 +183,8 @@ public class AdministrationTests
         using var scope = ctx.Services.CreateScope();
         var saved = scope.ServiceProvider.GetRequiredService<ISoltaRoDataService>().GetSoltaRoCubes()["Sales"];
         Assert.Equal("Type", saved.GetMetadata<AccountDimensionMetadata>().AccountTypeAttribute);
-        Assert.Equal([("Region", DimensionJournalEntryType.Session), ("Measure", DimensionJournalEntryType.Line)], saved.Dimensions.Select(x => (x.Name, x.JEType)));
+        Assert.Equal([("Region", DimensionJournalEntryType.Session, false), ("Measure", DimensionJournalEntryType.Line, true)],
+            saved.Dimensions.Select(x => (x.Name, x.JEType, x.GetMetadata<DimensionICElimsMetadata>().MustMatch)));
         // The journals database holds the cube, which its entries join to.
         Assert.Contains("Sales", scope.ServiceProvider.GetRequiredService<IRelationalMetadataWrapper>().GetAllSoltaRoCubeNames());
     }

@@ -13,8 +13,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration.Panes.SystemSettings.Sidebars
 
 /// <summary>
 /// Sidebar that edits in place what makes the bound CubeModel a journal cube: whether journals and
-/// IC elims are enabled, the part each dimension plays in an entry, and the account and partner
-/// company dimensions with the attributes the journals and eliminations read.
+/// IC elims are enabled, the part each dimension plays in an entry and whether both sides of an IC
+/// balance must match on it, and the account and partner company dimensions with the attributes
+/// the journals and eliminations read.
 /// </summary>
 public class DimensionSettingsSidebar : ComponentBase
 {
@@ -55,6 +56,8 @@ public class DimensionSettingsSidebar : ComponentBase
                         dropDownBuilder.AddComponentParameter(5, "ValueExpression", (Expression<Func<DimensionJournalEntryType>>)(() => dimension.JEType));
                         dropDownBuilder.CloseComponent();
                     }));
+                    var icElims = dimension.GetMetadata<DimensionICElimsMetadata>();
+                    categoryBuilder.AddContent(1, Row($"{dimension.Name}: IC Must Match", CheckBox(() => icElims.MustMatch, value => icElims.MustMatch = value, () => icElims.MustMatch)));
                     categoryBuilder.CloseRegion();
                 }
             }));
