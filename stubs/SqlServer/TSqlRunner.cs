@@ -3,9 +3,9 @@
 // TOP n (as LIMIT), + on strings (as ||), N'...' literals, getdate() and friends, isnull, len,
 // scope_identity()/@@identity, UPDATE ... FROM ... JOIN and DELETE t FROM t JOIN ... (matched rows
 // first, then written by rowid), qualified SET columns, INSERT without INTO, and CREATE TABLE with
-// IDENTITY and (max) types. Bracketed names, INTERSECT, UNION ALL, NOT IN and derived tables are
-// SQLite's as they stand. A statement of another kind is refused as SQL Server refuses what it
-// can't run: with an error.
+// IDENTITY, (max) types and text compared without case. Bracketed names, INTERSECT, UNION ALL,
+// NOT IN and derived tables are SQLite's as they stand. A statement of another kind is refused as
+// SQL Server refuses what it can't run: with an error.
 using System.Globalization;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -128,6 +128,7 @@ public sealed class TSqlRunner : IDisposable
         var message = ex.Message;
         if (message.Contains("UNIQUE constraint failed")) return new SqlError(2627, "Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key: " + message, 14);
         if (message.Contains("NOT NULL constraint failed")) return new SqlError(515, "Cannot insert the value NULL into column; column does not allow nulls: " + message);
+        if (message.Contains("FOREIGN KEY constraint failed")) return new SqlError(547, "The statement conflicted with a FOREIGN KEY or REFERENCE constraint: " + message);
         if (message.Contains("no such table")) return new SqlError(208, "Invalid object name: " + message);
         if (message.Contains("no such column")) return new SqlError(207, "Invalid column name: " + message);
         return new SqlError(50000, message);
@@ -364,10 +365,12 @@ internal sealed class SqliteText(IList<TSqlParserToken> tokens, ISet<string> str
     {
         if (node.Name.Equals("@@identity", StringComparison.OrdinalIgnoreCase)) Replace(node, "last_insert_rowid()");
         else if (node.Name.Equals("@@rowcount", StringComparison.OrdinalIgnoreCase)) Replace(node, "changes()");
+        else if (node.Name.Equals("@@version", StringComparison.OrdinalIgnoreCase)) Replace(node, "'SQL Server stand-in on SQLite ' || sqlite_version()");
         base.ExplicitVisit(node);
     }
 
-    // CREATE TABLE: an IDENTITY column is SQLite's autoincrementing rowid; (max) sizes drop.
+    // CREATE TABLE: an IDENTITY column is SQLite's autoincrementing rowid; (max) sizes drop; text
+    // compares without case, as under SQL Server's default collation.
     public override void ExplicitVisit(ColumnDefinition node)
     {
         if (node.IdentityOptions != null)
@@ -375,6 +378,9 @@ internal sealed class SqliteText(IList<TSqlParserToken> tokens, ISet<string> str
             Replace(node, $"[{node.ColumnIdentifier.Value}] INTEGER PRIMARY KEY AUTOINCREMENT");
             return;
         }
+        var type = node.DataType?.Name.BaseIdentifier.Value.ToLowerInvariant() ?? "";
+        if (node.Collation == null && (type.Contains("char") || type.Contains("text") || type == "xml"))
+            _append[node.DataType!.LastTokenIndex] = " COLLATE NOCASE";
         base.ExplicitVisit(node);
     }
 

@@ -132,6 +132,7 @@ public class JournalServiceTests : IAsyncLifetime
 
     private Tm1StandIn _standIn;
     private SqlServerStandIn _sqlStandIn;
+    private SqlServerService _sqlServer;
     private SqlServerMetadataWrapper _journals;
     private string _modelPath;
     private SoltaRoDataService _service;
@@ -186,7 +187,8 @@ public class JournalServiceTests : IAsyncLifetime
         var database = Substitute.For<IDatabaseRepositoryService>();
         database.GetCubes().Returns(_ => [cube]);
         database.GetAppSettings().Returns(new SaveAppSettingsModel());
-        _journals = new SqlServerMetadataWrapper(database, new SqlServerService(datasources));
+        _sqlServer = new SqlServerService(datasources);
+        _journals = new SqlServerMetadataWrapper(database, _sqlServer);
 
         var authentication = Substitute.For<IAuthenticationRepositoryService>();
         authentication.GetPermissionSets().Returns([_admin]);
@@ -194,7 +196,7 @@ public class JournalServiceTests : IAsyncLifetime
         userSession.UserName.Returns("admin");
 
         _service = new SoltaRoDataService(datasources, database, authentication, NullHarLoggingFactory.Instance,
-            Substitute.For<IRelationalServerService>(), _journals,
+            _sqlServer, _journals,
             new TM1ServerService(NullHarLoggingFactory.Instance, NullLogger<IOLAPServerService>.Instance), userSession);
         // Stored as App Settings stores it, the cube gets its rows in the journals database.
         await _service.PutSoltaRoCube(new CubeModel(cube));
@@ -203,8 +205,9 @@ public class JournalServiceTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         _service.Dispose();
-        await _standIn.DisposeAsync();
+        _sqlServer.Dispose();
         await _sqlStandIn.DisposeAsync();
+        await _standIn.DisposeAsync();
     }
 
     /// <summary>The entries of the journals database that are not deleted (a deleted entry is kept with its status).</summary>
