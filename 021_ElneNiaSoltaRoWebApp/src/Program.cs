@@ -168,6 +168,9 @@ public class Program
             new Plugin.Oracle.Plugin.OracleFactoryProvider(),
             new Plugin.Pigment.Plugin.PigmentFactoryProvider(),
         };
+        // The binder knows the types of the assemblies loaded by now: the V4 upgrade's saved
+        // values (a restored v4 backup's variables) are stored through it too.
+        _ = typeof(BusinessLayer.V4.Database.V4RW.SaveModel.SaveVariableValueModel).Assembly;
         PluginFactoryService.Initialize(plugins, new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger).CreateLogger<Program>());
     }
 
@@ -215,6 +218,8 @@ public class Program
                 // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
                 if (!string.IsNullOrEmpty(context.Configuration["GraphBaseUrl"]))
                     Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = context.Configuration["GraphBaseUrl"]!;
+                if (!string.IsNullOrEmpty(context.Configuration["GraphLoginUrl"]))
+                    BusinessLayer.AppServices.Office365.Office365Service.LoginBaseUrl = context.Configuration["GraphLoginUrl"]!;
                 if (!string.IsNullOrEmpty(context.Configuration["GoogleBaseUrl"]))
                     Plugin.Google.Services.SheetsDriveService.BaseUrl = context.Configuration["GoogleBaseUrl"]!;
 

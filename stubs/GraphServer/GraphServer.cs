@@ -1,7 +1,12 @@
 // Stand-in for Microsoft Graph (v1.0): a loopback server holding users, SharePoint sites with their
 // document libraries, the signed-in user's OneDrive, chats and sent mail in memory. It serves the
 // routes 015's Graph clients call and keeps what they send (files, messages, mails) for tests to read.
+// A team is a group with its own library, whose top folders are its channels.
+// It also answers the Microsoft sign-in (authorize and token, under {tenant}/oauth2/v2.0/) that the
+// app's Microsoft 365 pane goes through: a code for the signed-in user, exchanged for a bearer token
+// (no credentials are checked).
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -46,23 +51,30 @@ public class GraphSite
 
 public record GraphUser(string Id, string Mail, string DisplayName);
 
+public record GraphTeam(string Id, string DisplayName, string DriveId);
+
 public class GraphStandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private readonly object _lock = new();
     private int _nextId;
     private readonly Dictionary<string, (string DriveId, string FolderId, string Name, MemoryStream Data)> _sessions = new();
+    private readonly Dictionary<string, (string ClientId, string RedirectUri, string Challenge)> _codes = new();
+    private readonly HashSet<string> _refreshTokens = new();
 
     public string BaseUrl { get; private set; }
     public List<GraphUser> Users { get; } = new();
     public List<GraphSite> Sites { get; } = new();
     public List<GraphDrive> Drives { get; } = new();
+    public List<GraphTeam> Teams { get; } = new();
     public List<GraphItem> Items { get; } = new();
     public GraphDrive MyDrive { get; private set; }
     public List<JsonNode> SentMails { get; } = new();
     public List<JsonNode> ChatMessages { get; } = new();
     public List<JsonNode> Chats { get; } = new();
     public List<JsonNode> Invites { get; } = new();
+    /// <summary>The access tokens the sign-in has issued.</summary>
+    public List<string> IssuedTokens { get; } = new();
 
     private GraphStandIn(WebApplication app) => _app = app;
 
@@ -109,6 +121,17 @@ public class GraphStandIn : IAsyncDisposable
         var site = new GraphSite { Id = NewId("s"), HostPath = uri.Host + ":" + uri.AbsolutePath, DisplayName = displayName, WebUrl = uri.AbsoluteUri, DriveId = drive.Id };
         Sites.Add(site);
         return site;
+    }
+
+    /// <summary>A team the signed-in user has joined, its library at libraryUrl with a folder per channel.</summary>
+    public GraphTeam AddTeam(string displayName, string libraryUrl, params string[] channels)
+    {
+        var drive = AddDrive("Documents", libraryUrl);
+        foreach (var channel in channels)
+            EnsureFolders(drive.Id, [channel]);
+        var team = new GraphTeam(NewId("t"), displayName, drive.Id);
+        Teams.Add(team);
+        return team;
     }
 
     /// <summary>Adds a file (and the folders of its '/'-separated path) to a drive.</summary>
@@ -221,6 +244,12 @@ public class GraphStandIn : IAsyncDisposable
             await Upload(ctx);
             return;
         }
+        var signIn = Regex.Match(ctx.Request.Path.Value ?? "", "^/[^/]+/oauth2/v2.0/(authorize|token)$");
+        if (signIn.Success)
+        {
+            await (signIn.Groups[1].Value == "authorize" ? Authorize(ctx) : Token(ctx));
+            return;
+        }
         if (!(ctx.Request.Headers.Authorization.FirstOrDefault()?.StartsWith("Bearer ") ?? false))
         {
             await Write(ctx, 401, new JsonObject { ["error"] = new JsonObject { ["code"] = "InvalidAuthenticationToken", ["message"] = "Access token is empty." } });
@@ -254,7 +283,9 @@ public class GraphStandIn : IAsyncDisposable
         else if (method == "GET" && path == "/me/drive")
             await Write(ctx, 200, DriveJson(MyDrive));
         else if (method == "GET" && path == "/me/joinedTeams")
-            await Write(ctx, 200, List([]));
+            await Write(ctx, 200, List(Teams.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["displayName"] = x.DisplayName })));
+        else if ((m = Regex.Match(path, "^/(groups|teams)/([^/]+)/(drive|channels)(?:/([^/]+)/(filesFolder|messages))?$")).Success)
+            await TeamRoute(ctx, method, m, body);
         else if (method == "POST" && path == "/me/sendMail")
         {
             lock (_lock) SentMails.Add(body);
@@ -385,6 +416,30 @@ public class GraphStandIn : IAsyncDisposable
         }
     }
 
+    private async Task TeamRoute(HttpContext ctx, string method, Match m, JsonNode body)
+    {
+        var team = Teams.FirstOrDefault(x => x.Id == m.Groups[2].Value);
+        var drive = Drives.FirstOrDefault(x => x.Id == team?.DriveId);
+        var channels = Items.Where(x => x.ParentId == drive?.RootId && x.IsFolder).ToList();
+        var channel = channels.FirstOrDefault(x => x.Id == m.Groups[4].Value);
+        if (drive == null || (m.Groups[4].Success && channel == null))
+            await NotFound(ctx, team == null ? "team" : "channel");
+        else if (method == "GET" && m.Groups[3].Value == "drive")
+            await Write(ctx, 200, DriveJson(drive));
+        else if (method == "GET" && !m.Groups[4].Success)
+            await Write(ctx, 200, List(channels.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["displayName"] = x.Name })));
+        else if (method == "GET" && m.Groups[5].Value == "filesFolder")
+            await Write(ctx, 200, ItemJson(channel));
+        else if (method == "POST" && m.Groups[5].Value == "messages")
+        {
+            body!["channelId"] = channel!.Id;
+            lock (_lock) ChatMessages.Add(body);
+            await Write(ctx, 201, new JsonObject { ["id"] = NewId("m") });
+        }
+        else
+            await NotFound(ctx, method + " " + m.Value);
+    }
+
     private string ItemPath(GraphItem item)
     {
         var names = new List<string>();
@@ -394,6 +449,61 @@ public class GraphStandIn : IAsyncDisposable
             item = Items.First(x => x.Id == item.ParentId);
         }
         return string.Join("/", names);
+    }
+
+    /// <summary>
+    /// The sign-in page's answer: a code for the signed-in user, sent back to the redirect address
+    /// with the caller's state.
+    /// </summary>
+    private Task Authorize(HttpContext ctx)
+    {
+        var query = ctx.Request.Query;
+        var redirectUri = query["redirect_uri"].ToString();
+        var code = NewId("code");
+        lock (_lock) _codes[code] = (query["client_id"], redirectUri, query["code_challenge"]);
+        ctx.Response.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(query["state"].ToString()));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The token request: a code issued to the same client and redirect address, its PKCE verifier
+    /// matching the challenge, or a refresh token issued before.
+    /// </summary>
+    private async Task Token(HttpContext ctx)
+    {
+        var form = await ctx.Request.ReadFormAsync();
+        bool granted;
+        lock (_lock)
+        {
+            if (form["grant_type"] == "refresh_token")
+                granted = _refreshTokens.Remove(form["refresh_token"].ToString());
+            else
+            {
+                var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString())))
+                    .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                granted = form["grant_type"] == "authorization_code" && _codes.Remove(form["code"].ToString(), out var issued)
+                          && issued == (form["client_id"].ToString(), form["redirect_uri"].ToString(), challenge);
+            }
+        }
+        if (!granted)
+        {
+            await Write(ctx, 400, new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "The code or refresh token is not valid for this client." });
+            return;
+        }
+        var token = new JsonObject
+        {
+            ["token_type"] = "Bearer",
+            ["access_token"] = NewId("at-" + Users[0].Id + "-"),
+            ["refresh_token"] = NewId("rt-"),
+            ["expires_in"] = 3600,
+            ["scope"] = form["scope"].ToString()
+        };
+        lock (_lock)
+        {
+            IssuedTokens.Add(token["access_token"]!.GetValue<string>());
+            _refreshTokens.Add(token["refresh_token"]!.GetValue<string>());
+        }
+        await Write(ctx, 200, token);
     }
 
     /// <summary>PUT of one byte range of an upload session; the last range stores the file.</summary>
