@@ -31,9 +31,9 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using NSubstitute;
+using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 using SqlServer;
 using TM1Server;
-using ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -98,8 +98,8 @@ public class JournalTests
 
 /// <summary>
 /// The journals service as the web app calls it, against the TM1 stand-in holding a journal cube
-/// (GL: Period by session, Company, Partner, Account and Unit by line). The journals database is
-/// SQL Server: the SQL Server stand-in holds it, with the shipped schema.
+/// (GL: Period by session, Company, Partner, Account and Unit by line), and the journals database
+/// through the app's SQL Server wrapper on the SQL Server stand-in.
 /// </summary>
 public class JournalServiceTests : IAsyncLifetime
 {
@@ -131,14 +131,14 @@ public class JournalServiceTests : IAsyncLifetime
     """;
 
     private Tm1StandIn _standIn;
+    private SqlServerStandIn _sqlStandIn;
+    private SqlServerService _sqlServer;
+    private SqlServerMetadataWrapper _journals;
     private string _modelPath;
     private SoltaRoDataService _service;
     private TM1StoredImpersonatingConnection _connection;
     private IDatasourceRepositoryService _datasources;
     private readonly PermissionSet _admin = new() { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" };
-    private SqlServerStandIn _sqlStandIn;
-    private SqlServerService _sqlServer;
-    private SqlServerMetadataWrapper _journals;
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly DimensionICElimsMetadata _partnerIcElims = new() { MustMatch = true };
     private readonly CompanyDimensionMetadata _company = new() { DimensionName = "Company", EliminationCompanyAttribute = "ElimCompany" };
@@ -159,14 +159,13 @@ public class JournalServiceTests : IAsyncLifetime
         var datasources = _datasources = Substitute.For<IDatasourceRepositoryService>();
         datasources.HasConnections<TM1StoredImpersonatingConnection>().Returns(true);
         datasources.GetConnections<TM1StoredImpersonatingConnection>(true).Returns([connection]);
-        _sqlStandIn = await SqlServerStandIn.StartAsync(Path.Combine(TempFolder.Create(), "journals.db"), 0);
+        _sqlStandIn = await SqlServerStandIn.StartAsync(Path.Combine(TempFolder.Create(), "journals.db"));
         datasources.HasConnections<SqlNativeStoredConnection>().Returns(true);
-        datasources.GetConnections<SqlNativeStoredConnection>(true).Returns([new SqlNativeStoredConnection
-        {
-            Id = "sql", FriendlyName = SqlServerService.SqlConnectionId, ConnectionString = _sqlStandIn.ConnectionString, Enabled = true
-        }]);
+        datasources.GetConnections<SqlNativeStoredConnection>(true).Returns(
+            [new SqlNativeStoredConnection { Id = "sql", FriendlyName = SqlServerService.SqlConnectionId, ConnectionString = _sqlStandIn.ConnectionString, Enabled = true }]);
 
-        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }] };
+        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }],
+            ElimsHierarchies = [new SaveICElimsHierarchyModel { Id = "group", Name = "Group", DisplayName = "Group" }] };
         var order = 0;
         foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
                      ("Partner", DimensionJournalEntryType.Line), ("Account", DimensionJournalEntryType.Line), ("Unit", DimensionJournalEntryType.Line) })
@@ -190,8 +189,6 @@ public class JournalServiceTests : IAsyncLifetime
         database.GetAppSettings().Returns(new SaveAppSettingsModel());
         _sqlServer = new SqlServerService(datasources);
         _journals = new SqlServerMetadataWrapper(database, _sqlServer);
-        _journals.PutSoltaRoCube(new CubeModel(cube));
-        _journals.UpdateOrAddEntryGroup("GL", "Elims");
 
         var authentication = Substitute.For<IAuthenticationRepositoryService>();
         authentication.GetPermissionSets().Returns([_admin]);
@@ -201,6 +198,8 @@ public class JournalServiceTests : IAsyncLifetime
         _service = new SoltaRoDataService(datasources, database, authentication, NullHarLoggingFactory.Instance,
             _sqlServer, _journals,
             new TM1ServerService(NullHarLoggingFactory.Instance, NullLogger<IOLAPServerService>.Instance), userSession);
+        // Stored as App Settings stores it, the cube gets its rows in the journals database.
+        await _service.PutSoltaRoCube(new CubeModel(cube));
     }
 
     public async Task DisposeAsync()
@@ -210,6 +209,9 @@ public class JournalServiceTests : IAsyncLifetime
         await _sqlStandIn.DisposeAsync();
         await _standIn.DisposeAsync();
     }
+
+    /// <summary>The entries of the journals database that are not deleted (a deleted entry is kept with its status).</summary>
+    private List<JournalEntryDto> StoredEntries() => _journals.GetEntries("GL", [], null).Where(e => e.Descriptor.Status != JournalEntryStatus.Deleted).ToList();
 
     private async Task<JournalEntryDto> SaveNewEntry(string description, double amount)
     {
@@ -266,8 +268,7 @@ public class JournalServiceTests : IAsyncLifetime
     {
         var saved = await SaveNewEntry("To delete", 10);
         await Update(saved.Descriptor.EntryNumber, JournalEntryAction.Delete);
-        Assert.False(_journals.EntryExists("GL", saved.Descriptor.EntryNumber));
-        Assert.Equal(JournalEntryStatus.Deleted, Assert.Single(_journals.GetEntries("GL", [], null)).Descriptor.Status);
+        Assert.Empty(StoredEntries());
         Assert.Equal(500, await Cash());
 
         await Assert.ThrowsAnyAsync<Exception>(() => SaveNewEntry("", 10));
@@ -305,9 +306,14 @@ public class JournalServiceTests : IAsyncLifetime
         var created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
         Assert.True(created.CreateResult, created.CreateErrorMessage);
         Assert.Equal("Elims", created.CreatedEntryDescriptor.Group);
-        var lines = Assert.Single(_journals.GetEntries("GL", [], null)).Lines;
+        var lines = Assert.Single(StoredEntries()).Lines;
         Assert.Equal(new[] { ("ICRec", 0d, 100d), ("ICPay", 90d, 0d), ("Diff", 10d, 0d) }, lines.Select(l => (l.LineSelections["Account"], l.DebitAmount, l.CreditAmount)));
         Assert.All(lines, l => Assert.Equal(("Elim", "U1"), (l.LineSelections["Company"], l.LineSelections["Unit"])));
+
+        // Asked again for the period, the batch is generated anew: one set of entries stays.
+        created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
+        Assert.True(created.CreateResult, created.CreateErrorMessage);
+        Assert.Equal(created.CreatedEntryDescriptor.EntryNumber, Assert.Single(StoredEntries()).Descriptor.EntryNumber);
 
         // Posted, the entry takes both balances out of the group.
         await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);
