@@ -87,6 +87,17 @@ public class Program
         IsAppRestarting = true;
     }
 
+    /// <summary>Outside addresses (Graph, Google) may be pointed elsewhere by configuration.</summary>
+    private static void SetOutsideAddresses(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    {
+        if (!string.IsNullOrEmpty(configuration["GraphBaseUrl"]))
+            Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = configuration["GraphBaseUrl"]!;
+        if (!string.IsNullOrEmpty(configuration["GraphLoginUrl"]))
+            BusinessLayer.AppServices.Office365.Office365Service.LoginBaseUrl = configuration["GraphLoginUrl"]!;
+        if (!string.IsNullOrEmpty(configuration["GoogleBaseUrl"]))
+            Plugin.Google.Services.SheetsDriveService.BaseUrl = configuration["GoogleBaseUrl"]!;
+    }
+
     public static async Task<int> Main(string[] args)
     {
         // The runner's verbose switch comes with a single dash.
@@ -123,6 +134,8 @@ public class Program
 
             if (appMode == ApplicationModeEnum.OnPremJobRunner)
             {
+                // A job run started by the web app takes the outside addresses from the environment it inherits.
+                SetOutsideAddresses(new Microsoft.Extensions.Configuration.ConfigurationBuilder().AddEnvironmentVariables().Build());
                 var logger = new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger).CreateLogger<Program>();
                 await new OnPremJobRunnerHost(logger).Run(options.Repo ?? string.Empty, options.Id ?? string.Empty, options.Mode ?? string.Empty, options.Workspace ?? string.Empty);
                 return 0;
@@ -215,13 +228,7 @@ public class Program
             })
             .ConfigureServices((context, services) =>
             {
-                // Outside addresses (Graph, Google) may be pointed elsewhere by configuration.
-                if (!string.IsNullOrEmpty(context.Configuration["GraphBaseUrl"]))
-                    Plugin.Office365.Services.Graph.GraphClient.GraphBaseUrl = context.Configuration["GraphBaseUrl"]!;
-                if (!string.IsNullOrEmpty(context.Configuration["GraphLoginUrl"]))
-                    BusinessLayer.AppServices.Office365.Office365Service.LoginBaseUrl = context.Configuration["GraphLoginUrl"]!;
-                if (!string.IsNullOrEmpty(context.Configuration["GoogleBaseUrl"]))
-                    Plugin.Google.Services.SheetsDriveService.BaseUrl = context.Configuration["GoogleBaseUrl"]!;
+                SetOutsideAddresses(context.Configuration);
 
                 switch (appMode)
                 {
