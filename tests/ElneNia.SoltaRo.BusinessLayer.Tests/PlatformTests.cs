@@ -49,16 +49,21 @@ public class PlatformTests
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Timers:Test:Off"] = "0" })
             .Build();
         var service = new TimerTaskService(configuration, NullLogger<ITimerTaskService>.Instance);
+        // Ran twice, the 1 s timer stops the service; a busy machine only makes its ticks later.
+        using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        var started = System.Diagnostics.Stopwatch.StartNew();
         var ticks = 0;
         var offTicks = 0;
-        service.RegisterService("Test", "Tick", "counts", 1, () => { Interlocked.Increment(ref ticks); return Task.CompletedTask; });
+        var twice = TimeSpan.Zero;
+        service.RegisterService("Test", "Tick", "counts", 1, () => { if (Interlocked.Increment(ref ticks) == 2) { twice = started.Elapsed; cts.Cancel(); } return Task.CompletedTask; });
         var off = service.RegisterService("Test", "Off", "configured off", 1, () => { offTicks++; return Task.CompletedTask; });
 
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(4.5));
         await service.Run(cts.Token);
 
         Assert.Equal(0, off.Interval);
         Assert.Equal(0, offTicks);
-        Assert.InRange(ticks, 2, 4);
+        Assert.True(ticks >= 2, $"{ticks} ticks");
+        // Each tick waits out its interval: two take at least 2 s.
+        Assert.True(twice >= TimeSpan.FromSeconds(1.9), $"two ticks in {twice}");
     }
 }

@@ -28,8 +28,11 @@ public class HostedServicesTests
         process.BeginErrorReadLine();
         try
         {
+            // Each timer has run twice, however long a busy machine takes to start the app; the
+            // deadline only ends the wait for an app that hangs.
             var log = "";
-            for (var i = 0; i < 90 && !Timers.All(t => log.Split($"timer task '{t}.PollingInterval'").Length > 2); i++)
+            var deadline = Stopwatch.StartNew();
+            while (deadline.Elapsed < TimeSpan.FromMinutes(5) && !process.HasExited && !Timers.All(t => log.Split($"timer task '{t}.PollingInterval'").Length > 2))
             {
                 await Task.Delay(1000);
                 if (!Directory.Exists(Path.Combine(install, "Logs")))

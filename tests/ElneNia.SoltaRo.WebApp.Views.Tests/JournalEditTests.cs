@@ -455,13 +455,20 @@ public class JournalEditTests : IAsyncLifetime
         Assert.Empty(_notices);
     }
 
+    /// <summary>
+    /// A step on the eliminations tab, taken once no load is under way: the tab loads a chosen cube in
+    /// the background, behind the loader that keeps a user from choosing until it ends.
+    /// </summary>
+    private static void Settled(IRenderedComponent<IntercompanyEliminationsView> cut, Action step) =>
+        cut.WaitForAssertion(() => { Assert.Empty(cut.FindAll(".k-loader-container")); step(); });
+
     [Fact]
     public async Task EliminationsTab_FindsTheBalanceAndCreatesItsEliminationJournal()
     {
         var exporter = _ctx.JSInterop.SetupModule("./_content/ElneNia.SoltaRo.Web.Common/fileExporter.js");
         exporter.SetupVoid("save", _ => true).SetVoidResult();
         var cut = _ctx.Render<IntercompanyEliminationsView>();
-        void Do(Action step) => cut.WaitForAssertion(step);
+        void Do(Action step) => Settled(cut, step);
         foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group") })
         {
             Do(() => cut.Find($"option[value='{choice}']"));
@@ -489,7 +496,7 @@ public class JournalEditTests : IAsyncLifetime
         _plan.IsICElimsEnabled = true;
         _plan.Metadata.SetMetadata(new CompanyDimensionMetadata { DimensionName = "Account" });
         var cut = _ctx.Render<IntercompanyEliminationsView>();
-        void Do(Action step) => cut.WaitForAssertion(step);
+        void Do(Action step) => Settled(cut, step);
         foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group"), ("Cube", "Plan"), ("Version", "Actual") })
         {
             Do(() => cut.Find($"option[value='{choice}']"));
@@ -502,18 +509,19 @@ public class JournalEditTests : IAsyncLifetime
     public void EliminationsTab_ComingBackRestoresTheChoices()
     {
         var cut = _ctx.Render<IntercompanyEliminationsView>();
-        void Do(Action step) => cut.WaitForAssertion(step);
+        void Do(Action step) => Settled(cut, step);
         foreach (var (combo, choice) in new[] { ("Cube", "GL"), ("Period", "Jan"), ("Hierarchy", "Group") })
         {
             Do(() => cut.Find($"option[value='{choice}']"));
             Do(() => cut.Find($"input[placeholder='Select a {combo}']").Change(choice));
         }
         Do(() => cut.Find("button[title='Find Balances']:not([disabled])"));
-        var saved = (string)_ctx.JSInterop.Invocations["localStorage.setItem"].Last().Arguments[1];
+        string saved = null;
+        Do(() => Assert.Contains("Group", saved = (string)_ctx.JSInterop.Invocations["localStorage.setItem"].Last().Arguments[1]));
         _ctx.JSInterop.Setup<bool>("localStorage.hasOwnProperty", _ => true).SetResult(true);
         _ctx.JSInterop.Setup<string>("localStorage.getItem", _ => true).SetResult(saved);
         var again = _ctx.Render<IntercompanyEliminationsView>();
-        again.WaitForAssertion(() => again.Find("button[title='Find Balances']:not([disabled])"));
+        Settled(again, () => again.Find("button[title='Find Balances']:not([disabled])"));
     }
 
     [Fact]
