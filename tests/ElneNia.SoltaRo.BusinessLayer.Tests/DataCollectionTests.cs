@@ -146,18 +146,21 @@ public class DataCollectionTests
     {
         var storage = new MemoryTriggerStorage();
         ScheduleTrigger Create(string cron, string id) => new(new ScheduleTriggerSaveModel { Frequency = cron, ScheduleType = ScheduleTypeEnum.Reoccurring, StorageId = id });
-        var everyMinute = Create("* * * * *", "due");
+        // Due daily at this minute: its run stays recorded however long the checks take (every minute,
+        // a check past the minute's end fired again).
+        var now = DateTime.Now;
+        var daily = Create($"{now.Minute} {now.Hour} * * *", "due");
         var yearly = Create("0 0 1 1 *", "later");
 
         // The first check only records a baseline.
-        Assert.Null(everyMinute.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
+        Assert.Null(daily.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
 
-        storage.Set("due", DateTime.Now.AddMinutes(-2));
-        storage.Set("later", DateTime.Now.AddMinutes(-2));
-        Assert.NotNull(everyMinute.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
+        storage.Set("due", now.AddMinutes(-2));
+        storage.Set("later", now.AddMinutes(-2));
+        Assert.NotNull(daily.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
         Assert.Null(yearly.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
-        // The run was recorded, so the same minute does not fire twice.
-        Assert.Null(everyMinute.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
+        // The run was recorded, so the same occurrence does not fire twice.
+        Assert.Null(daily.CheckTrigger("p1", new ScheduleTriggerStateInfo(), storage, NullLogger.Instance));
     }
 
     [Fact]

@@ -110,7 +110,7 @@ public class AddressBookTests
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AddressBookView>();
         cut.Find("button:has(.fa-pencil)").Click();
-        dialogs.WaitForAssertion(() => Assert.Contains("Zone", dialogs.Markup), TimeSpan.FromSeconds(10));
+        dialogs.WaitForAssertion(() => Assert.Contains("Zone", dialogs.Markup));
         dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
 
         var rule = Assert.Single(contacts.GetContact(ann.Id).GetMetadata<ContactAdaptiveMetadata>().AccessRules);
@@ -131,7 +131,7 @@ public class AddressBookTests
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AddressBookView>();
         cut.Find("button:has(.fa-pencil)").Click();
-        dialogs.WaitForElement(".accessrules-tree .k-treeview-toggle", TimeSpan.FromSeconds(10)).Click();
+        dialogs.WaitForElement(".accessrules-tree .k-treeview-toggle").Click();
         Assert.Contains("ImplicitAccess.svg\" title", dialogs.Find(".accessrules-tree").InnerHtml);
         dialogs.Find(".tree-search button").Click();
         dialogs.FindAll(".k-context-menu li").First(x => x.TextContent.Contains("Select None")).Click();
@@ -169,10 +169,10 @@ public class AddressBookTests
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AddressBookView>();
         cut.Find("button[title='Add an Access Rule']").Click();
-        dialogs.WaitForElement("select.select-item-dialog-value", TimeSpan.FromSeconds(10)).Change("Region");
+        dialogs.WaitForElement("select.select-item-dialog-value").Change("Region");
         await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "OK").Click());
         cut.WaitForElement("button:has(.fa-pencil)").Click();
-        dialogs.WaitForElement("input[type=radio]", TimeSpan.FromSeconds(10)).Change(true);
+        dialogs.WaitForElement("input[type=radio]").Change(true);
         dialogs.WaitForElement(".accessrules-tree input[type=checkbox]").Change(true);
         dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
 

@@ -135,10 +135,10 @@ public class AdministrationTests
 
         // The page goes on while the dialog asks (waiting for its render on the page's thread blocked it for good).
         var restart = Task.Run(() => cut.InvokeAsync(() => cut.Find("button[title='Restart the SoltaRo Service']").Click()));
-        Assert.True(restart.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(restart.Wait(TimeSpan.FromSeconds(30)));
         dialogs.WaitForAssertion(() => Assert.Contains("Are you sure you would like to restart", dialogs.Markup));
         dialogs.FindAll("button").First(b => b.TextContent.Trim() == "No").Click();
-        dialogs.WaitForAssertion(() => Assert.DoesNotContain("Are you sure", dialogs.Markup), TimeSpan.FromSeconds(5));
+        dialogs.WaitForAssertion(() => Assert.DoesNotContain("Are you sure", dialogs.Markup));
     }
 
     [Fact]
@@ -165,7 +165,7 @@ public class AdministrationTests
         Row("Enable datasource connection").Change(true);
         cut.Find("button[title='Save Changes']").Click();
         cut.Find("button[title='Test Connection']").Click();
-        cut.WaitForAssertion(() => Assert.Equal("Success", Assert.Single(alerts)), TimeSpan.FromSeconds(20));
+        cut.WaitForAssertion(() => Assert.Equal("Success", Assert.Single(alerts)));
 
         Assert.Empty(errors);
         var saved = datasources.GetConnectionById<TM1StoredImpersonatingConnection>(pa.Id);

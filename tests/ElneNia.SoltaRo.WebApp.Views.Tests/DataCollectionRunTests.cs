@@ -690,7 +690,7 @@ public class DataCollectionRunTests
         var dialogs = ctx.Render<MudDialogProvider>();
         var cut = ctx.Render<AddressBookView>();
         cut.Find("button:has(.fa-pencil)").Click();
-        dialogs.WaitForAssertion(() => Assert.Contains("East", dialogs.Markup), TimeSpan.FromSeconds(10));
+        dialogs.WaitForAssertion(() => Assert.Contains("East", dialogs.Markup));
         dialogs.Find("#accessitem_51").Change(true);
         dialogs.FindAll("button").First(b => b.TextContent.Contains("Ok")).Click();
 

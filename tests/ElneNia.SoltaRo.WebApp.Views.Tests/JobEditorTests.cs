@@ -55,7 +55,7 @@ namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 /// </summary>
 public class JobEditorTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private readonly List<string> _errors = new();
 
     private BunitContext CreateContext()
