@@ -164,7 +164,7 @@ public class JournalServiceTests : IAsyncLifetime
         datasources.GetConnections<SqlNativeStoredConnection>(true).Returns(
             [new SqlNativeStoredConnection { Id = "sql", FriendlyName = SqlServerService.SqlConnectionId, ConnectionString = _sqlStandIn.ConnectionString, Enabled = true }]);
 
-        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }],
+        var cube = new SaveCubeModel { Id = "gl", Name = "GL", IsICElimsEnabled = true, JESuffixes = [new SaveJESuffixModel { Id = "je", Name = "JE", SuffixCounterFormat = "0000" }, new SaveJESuffixModel { Id = "ic", Name = "IC", SuffixCounterFormat = "00" }],
             ElimsHierarchies = [new SaveICElimsHierarchyModel { Id = "group", Name = "Group", DisplayName = "Group" }] };
         var order = 0;
         foreach (var (name, type) in new[] { ("Period", DimensionJournalEntryType.Session), ("Company", DimensionJournalEntryType.Line),
@@ -318,6 +318,15 @@ public class JournalServiceTests : IAsyncLifetime
         // Posted, the entry takes both balances out of the group.
         await Update(created.CreatedEntryDescriptor.EntryNumber, JournalEntryAction.Post);
         Assert.Equal((0d, 0d), (await Cell("Group", "C2", "ICRec"), await Cell("Group", "C1", "ICPay")));
+    }
+
+    [Fact]
+    public async Task EliminationEntries_AreNumberedWithTheCubesIcSuffix()
+    {
+        // The cube's IC Entry Suffix Definition names a two-digit suffix; the JE one has four digits.
+        _tolerance.SuffixDefinition = "IC";
+        var created = Assert.Single(await _service.GenerateIntercompanyJournalsBatch("GL", "Group", _session));
+        Assert.Matches("^2601/[0-9]{2}$", created.CreatedEntryDescriptor.EntryNumber);
     }
 
     [Fact]

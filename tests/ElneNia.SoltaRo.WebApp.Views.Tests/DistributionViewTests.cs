@@ -10,6 +10,8 @@ using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
+using ElneNia.SoltaRo.BusinessLayer.V4.Database;
+using ElneNia.SoltaRo.BusinessLayer.V4.Tests;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
@@ -107,6 +109,21 @@ public class DistributionViewTests
         Assert.Equal("Packs", Setting(SheetsDistributor.DistributorID, "FolderPath"));
         Assert.Equal(@"\\server\packs", Setting(FileShareDistributor.DistributorID, "OutputFilePath"));
         Assert.Equal("/tmp/tests", Setting(TestDistributor.DistributorID, "OutputFilePath"));
+    }
+
+    [Fact]
+    public async Task RestoredV4EmailStep_OpensInTheEmailEditor()
+    {
+        // The upgrade stores the e-mail fields that the v4 step left unset (priority, Cc, ...) as nulls.
+        var backup = BackupZip.Create();
+        KnownTypesBinder.Initialize(NullLogger.Instance); // as the app's start does, once the plugins are loaded
+        await using var ctx = CreateContext(out var database, out _);
+        await ActivatorUtilities.CreateInstance<DatabaseUpgradeServiceRw>(ctx.Services).Restore(backup);
+        var editItem = new JobEditItem(JobTypeEnum.Job, database.GetJobs().Single(x => x.Name == "Monthly").Id, null, database,
+            ctx.Services.GetRequiredService<IDatabaseRepositoryServiceRw>(), NullLogger.Instance);
+
+        var cut = ctx.Render<DistributionView>(p => p.Add(x => x.JobEditItem, editItem).Add(x => x.Job, (JobModelRw)editItem.Job));
+        Assert.Contains("boss@example.com", cut.FindComponent<EmailEditor>().Markup);
     }
 
     [Fact]

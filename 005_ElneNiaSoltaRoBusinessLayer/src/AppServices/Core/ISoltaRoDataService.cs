@@ -151,7 +151,7 @@ public interface ISoltaRoDataService
     //
     // Biz Rule:  get a new journal entry based on cube+entrynumber/providing element info and filters
     //
-    Task<JournalEntryDto> GetNewEntry(string cubeName, List<SessionElement> sessionElements);
+    Task<JournalEntryDto> GetNewEntry(string cubeName, List<SessionElement> sessionElements, bool interco = false);
     //
     // Biz Rule:  save journal entry
     //

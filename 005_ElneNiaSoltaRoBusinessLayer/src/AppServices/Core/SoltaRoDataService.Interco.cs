@@ -160,7 +160,7 @@ public partial class SoltaRoDataService
         {
             try
             {
-                var entry = await GetNewEntry(cubeName, sessionElements);
+                var entry = await GetNewEntry(cubeName, sessionElements, true);
                 entry.Descriptor.Description = $"Elimination {transaction.Company?.Name} / {transaction.PartnerCompany?.Name}";
                 entry.Descriptor.Group = postToGroup ?? entry.Descriptor.Group;
                 entry.Descriptor.IntercoBatchId = batchId.ToString();

@@ -21,11 +21,11 @@ public class PropertyStorageBag
 	public Dictionary<string, string> Settings => _bag.Settings;
 
 	/// <summary>
-	/// A missing name gives defaultValue.
+	/// A missing name, or one stored as null (as the v4 upgrade stores unset fields), gives defaultValue.
 	/// </summary>
 	public string GetProperty(string name, string defaultValue)
 	{
-		return _bag.Settings.TryGetValue(name, out var value) ? value : defaultValue;
+		return _bag.Settings.GetValueOrDefault(name) ?? defaultValue;
 	}
 
 	public void SetProperty(string name, string value)
