@@ -122,6 +122,7 @@ public sealed partial class Tm1StandIn
                 return Ok(List(Filter(dim.Elements, q["$filter"], dim).Select(e => ElementJson(dim, e, expandEdges))));
             case "Elements":
                 var element = dim.Element(rest[0].Key) ?? throw new NotFound($"Element '{rest[0].Key}' not found.");
+                if (method == "DELETE" && rest.Count == 1) { DeleteElement(dim, element); return NoContent(); }
                 if (rest.Count > 1 && rest[1].Name == "Edges") return Ok(List(dim.Children(element.Name).Select(EdgeJson)));
                 return Ok(ElementJson(dim, element, expandEdges));
             case "Edges" when rest[0].Key == null:
@@ -170,6 +171,21 @@ public sealed partial class Tm1StandIn
                 return Ok(List(dim.Attributes.Select(a => new JObject { ["Name"] = a.Name, ["Type"] = a.Type })));
         }
         throw new NotFound($"Resource '{rest[0].Name}' not found.");
+    }
+
+    /// <summary>A deleted element takes its edges, its attribute values and the cells of every cube that it names with it.</summary>
+    private void DeleteElement(DimensionDef dim, ElementDef element)
+    {
+        dim.Elements.Remove(element);
+        dim.Edges.RemoveAll(e => Model.Same(e.Parent, element.Name) || Model.Same(e.Child, element.Name));
+        foreach (var name in dim.AttributeValues.Keys.Where(k => Model.Same(k, element.Name)).ToList()) dim.AttributeValues.Remove(name);
+        lock (_lock)
+            foreach (var cube in _model.Cubes)
+            {
+                int i = cube.Dimensions.FindIndex(d => Model.Same(d, dim.Name)) + 1;
+                if (i == 0) continue;
+                foreach (var key in _values.Keys.Where(k => k.Split('|') is var t && Model.Same(t[0], cube.Name) && Model.Same(t[i], element.Name)).ToList()) _values.Remove(key);
+            }
     }
 
     private static IEnumerable<ElementDef> Filter(List<ElementDef> elements, string filter, DimensionDef dim)
