@@ -3,6 +3,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 
 namespace Telerik.Blazor.Components
 {
@@ -307,9 +308,10 @@ namespace Telerik.Blazor.Components
 
     /// <summary>
     /// A menu of Data shown at a point by ShowAsync(x, y) and closed by HideAsync or a click on an item (OnClick / OnItemClick
-    /// with the item). Selector names the elements it serves; the callers open it from their own contextmenu handlers.
+    /// with the item). It opens itself at the pointer on a right-click of an element that matches Selector (wwwroot/contextMenu.js),
+    /// unless a handler of the page took that right-click; the callers open it from their own handlers too.
     /// </summary>
-    public class TelerikContextMenu<TItem> : TelerikComponentBase
+    public class TelerikContextMenu<TItem> : TelerikComponentBase, IAsyncDisposable
     {
         [Parameter] public IEnumerable<TItem> Data { get; set; }
         [Parameter] public string Selector { get; set; }
@@ -323,9 +325,35 @@ namespace Telerik.Blazor.Components
         [Parameter] public RenderFragment<IEnumerable<TItem>> Template { get; set; }
         [Parameter] public RenderFragment<TItem> ItemTemplate { get; set; }
 
+        [Inject] private IJSRuntime JS { get; set; }
+
         private bool _shown;
         private double _x, _y;
+        private DotNetObjectReference<TelerikContextMenu<TItem>> _self;
+        private IJSObjectReference _listener;
 
+        protected override async Task OnAfterRenderAsync(bool firstRender)
+        {
+            if (!firstRender || string.IsNullOrEmpty(Selector))
+                return;
+            var module = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/Telerik.Blazor/contextMenu.js");
+            _listener = await module.InvokeAsync<IJSObjectReference>("listen", Selector, _self = DotNetObjectReference.Create(this));
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            try
+            {
+                if (_listener != null)
+                    await _listener.InvokeVoidAsync("dispose");
+            }
+            catch (JSDisconnectedException)
+            {
+            }
+            _self?.Dispose();
+        }
+
+        [JSInvokable]
         public Task ShowAsync(double x, double y)
         {
             _x = x;
