@@ -61,7 +61,9 @@ public class WizardTests
         Assert.False(ctx.Services.GetRequiredService<IServerLicenseProvider>().GetLicensingService().License.AllowAccess);
         AppViews.Click(cut, "Skip");
 
-        // Planning Analytics: the chosen connection type is stored, disabled, to be completed later.
+        // Planning Analytics: a tile whose plugin names an icon class list shows that icon, not an image.
+        Assert.Equal("fa far fa-database", cut.FindAll(".new-item").First(x => x.TextContent.Contains("Sql Server Provider")).QuerySelector("i")?.ClassName);
+        // The chosen connection type is stored, disabled, to be completed later.
         cut.FindAll(".new-item").First(x => x.TextContent.Contains("Planning Analytics")).Click();
         AppViews.Click(cut, "Next");
         var datasources = ctx.Services.GetRequiredService<IDatasourceRepositoryService>();

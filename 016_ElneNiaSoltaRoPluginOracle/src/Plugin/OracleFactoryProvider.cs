@@ -47,7 +47,7 @@ public class OracleFactoryProvider : IPluginFactory, IPluginFactoryDatasource
                 "Oracle SmartView",
                 typeof(OracleStoredConnection),
                 typeof(OracleConnectionView),
-                "oracle.png")
+                "Oracle.png")
         ];
     }
 

@@ -17,8 +17,10 @@ public class WizardSelectionItemView : ComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "new-item" + (Item.IsSelected || Item.IsConfigured ? " selected" : "") + (Item.IsConfigured ? " configured" : ""));
         builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Toggle));
-        builder.OpenElement(3, "img");
-        builder.AddAttribute(4, "src", "images/administration/" + Item.ImageName);
+        // An image name containing "fa " is an icon font class list; otherwise a file under images/administration.
+        var isIcon = Item.ImageName.Contains("fa ");
+        builder.OpenElement(3, isIcon ? "i" : "img");
+        builder.AddAttribute(4, isIcon ? "class" : "src", isIcon ? Item.ImageName : "images/administration/" + Item.ImageName);
         builder.CloseElement();
         builder.OpenElement(5, "div");
         builder.AddAttribute(6, "class", "new-item-text");
