@@ -234,6 +234,13 @@ public class Program
                 {
                     case ApplicationModeEnum.OnPremJobApp:
                         OnPremJobRigStartup.ConfigureHostedServices(services);
+                        AddRigPageServices(services);
+                        break;
+                    case ApplicationModeEnum.CloudMultiTenantJobApp:
+                        AddRigPageServices(services);
+                        break;
+                    case ApplicationModeEnum.CloudMultiTenantWebApp:
+                        AddTabServices(services);
                         break;
                     case ApplicationModeEnum.OnPremWebApp:
                         OnPremWebAppStartup.ConfigureHostedServices(services);
@@ -276,14 +283,45 @@ public class Program
                         services.AddScoped<IUserEditJobService, UserEditJobService>();
                         services.AddScoped<IGlobalEditJEService, GlobalEditJEService>();
                         services.AddScoped<IUserEditJEService, UserEditJEService>();
-                        services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
-                        services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
-                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
-                        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
-                        services.AddScoped<ITriggerStorageService, BusinessLayer.AppServices.DataCollection.Storage.TriggerStorageService>();
-                        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
+                        AddTabServices(services);
                         break;
                 }
             });
+    }
+
+    /// <summary>
+    /// The services that the web app's tabs inject, registered alike by the on-prem and the cloud
+    /// web app: scoped, as the cloud's repository storage is.
+    /// </summary>
+    private static void AddTabServices(IServiceCollection services)
+    {
+        services.AddScoped<IGlobalEditDataCollectionService, OnPremGlobalEditDataCollectionService>();
+        services.AddScoped<IUserEditContributionProjectService, UserEditContributionProjectService>();
+        services.AddScoped<BusinessLayer.AppServices.DataCollection.Storage.IDataCollectionRepositoryService, BusinessLayer.AppServices.DataCollection.Storage.DataCollectionRepositoryService>();
+        services.AddScoped<BusinessLayer.AppServices.DataCollection.IDataCollectionService, BusinessLayer.AppServices.DataCollection.DataCollectionService>();
+        services.AddScoped<ITriggerStorageService, BusinessLayer.AppServices.DataCollection.Storage.TriggerStorageService>();
+        services.AddScoped<BusinessLayer.AppServices.DataCollection.Authentication.IContributionAuthenticationService, BusinessLayer.AppServices.DataCollection.Authentication.ContributionAuthenticationService>();
+        services.AddScoped<BusinessLayer.Database.IConfigurationDatabaseService, BusinessLayer.Database.ConfigurationDatabaseService>();
+        services.AddScoped<BusinessLayer.Execution.Export.IJournalExportService, BusinessLayer.Execution.Export.JournalExportService>();
+        services.AddScoped<IPluginServiceProviderHostFactory, PluginServiceProviderHostFactory>();
+        services.AddScoped<IUserScopedPluginServiceProviderHost, UserScopedPluginServiceProviderHost>();
+        services.AddSingleton<BusinessLayer.AppServices.Upgrade.IUpgradeService, BusinessLayer.AppServices.Upgrade.UpgradeService>();
+        Blazored.LocalStorage.ServiceCollectionExtensions.AddBlazoredLocalStorage(services);
+    }
+
+    /// <summary>
+    /// The services that a job rig's pages (activity, configuration, software versions, host
+    /// status) inject, registered alike by the on-prem and the cloud job app.
+    /// </summary>
+    private static void AddRigPageServices(IServiceCollection services)
+    {
+        services.AddSingleton<Plugin.Common.Application.Settings.ISettingsRepositoryService, BusinessLayer.AppServices.Storage.Repositories.SettingsRepositoryService>();
+        services.AddSingleton<BusinessLayer.AppServices.LoadBalancer.ILoadBalancerRepositoryService, BusinessLayer.AppServices.LoadBalancer.LoadBalancerRepositoryService>();
+        services.AddSingleton<BusinessLayer.AppServices.Upgrade.IUpgradeService, BusinessLayer.AppServices.Upgrade.UpgradeService>();
+        services.AddSingleton<BusinessLayer.AppServices.Support.ISupportService, BusinessLayer.AppServices.Support.JobRigSupportService>();
+        services.AddSingleton<BusinessLayer.AppServices.Storage.Device.IRepositoryBackupService, BusinessLayer.AppServices.Storage.Device.NullRepositoryBackupService>();
+        services.AddSingleton<IJobExecutionMonitor, JobExecutionMonitor>();
+        services.AddSingleton<BusinessLayer.AppServices.Audit.IAuditServiceFactory, BusinessLayer.AppServices.Audit.AuditServiceFactory>();
+        services.AddSingleton<Plugin.Common.Application.Audit.IAuditService, BusinessLayer.AppServices.Audit.NullAuditService>();
     }
 }

@@ -7,6 +7,7 @@ using System.Runtime.Loader;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database.V4RW.SaveModel;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 
@@ -61,14 +62,31 @@ public class WebAppStartTests
         Assert.Equal("SaveVariableValueModel", name);
     }
 
-    [Fact]
-    public void CloudWebApp_ItsServicesBuild()
+    [Theory]
+    [InlineData(ApplicationModeEnum.CloudMultiTenantWebApp, new[] { typeof(UI.Pages.AppBody), typeof(UI.Pages.CloudAuthorizedAppBody), typeof(UI.JobEditor.JobTreeContextMenu),
+        typeof(UI.Monitor.ActivityRunningView), typeof(UI.Monitor.RuntimeJobHistoryView), typeof(UI.JobEditor.Test.EmailPreview), typeof(UI.DataCollection.DesignMode.ProjectDesignView),
+        typeof(UI.DataCollection.DesignMode.ProjectFormsView), typeof(UI.DataCollection.RunMode.ProjectDashboardView), typeof(UI.DataCollection.WebInput.ContributionView),
+        typeof(UI.Administration.Panes.SystemSettings.AuditLogViewer), typeof(UI.Administration.Panes.SystemSettings.AuthenticationView),
+        typeof(UI.Administration.Panes.SystemSettings.UpgradesView), typeof(UI.Administration.Panes.SystemSettings.AppConfigurationView) })]
+    [InlineData(ApplicationModeEnum.CloudMultiTenantJobApp, new[] { typeof(UI.Pages.JobRigAppBody), typeof(UI.Monitor.JobRigActivityRunningView), typeof(UI.Administration.LoadBalancerAdministrationView),
+        typeof(UI.Administration.Panes.SystemSettings.LoadBalancerConfigurationView), typeof(UI.Administration.Panes.SystemSettings.UpgradesView),
+        typeof(UI.Administration.Panes.SystemSettings.LoadBalancerMonitorView) })]
+    public void CloudModes_TheServicesTheirPagesInjectAreRegistered(ApplicationModeEnum mode, Type[] components)
     {
-        // The cloud modes need Azure; their start is followed as far as the host's service validation.
+        // The cloud modes need Azure; their start is followed as far as the host's service validation,
+        // which follows every registration's constructors (the Azure clients, made by factories, stay unresolved).
         var builder = (IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [Array.Empty<string>(), ApplicationModeEnum.CloudMultiTenantWebApp])!;
+            .Invoke(null, [Array.Empty<string>(), mode])!;
         using var host = builder.UseDefaultServiceProvider(o => o.ValidateOnBuild = o.ValidateScopes = true).Build();
+        var registered = host.Services.GetRequiredService<IServiceProviderIsService>();
+        var views = mode == ApplicationModeEnum.CloudMultiTenantWebApp ? components.Concat(UI.Pages.AppBody.Tabs.Select(t => t.View!)) : components;
+        var missing = views.SelectMany(v => Injected(v).Where(t => !registered.IsService(t)).Select(t => $"{v.Name}: {t.Name}"));
+        Assert.False(missing.Any(), "Not registered: " + string.Join(", ", missing.Distinct()));
     }
+
+    private static IEnumerable<Type> Injected(Type component) => component == typeof(object) ? [] :
+        component.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+            .Where(p => p.IsDefined(typeof(Microsoft.AspNetCore.Components.InjectAttribute))).Select(p => p.PropertyType).Concat(Injected(component.BaseType!));
 
     private class FreshLoad(string folder) : AssemblyLoadContext("fresh start")
     {

@@ -32,6 +32,13 @@ using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using Microsoft.AspNetCore.ResponseCompression;
 using ElneNia.SoltaRo.Web.Common.Utils;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.License;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.Interfaces;
+using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
+using ElneNia.SoltaRo.Web.Common.UI.License;
 using ElneNia.Utils.Static;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Http;
@@ -159,6 +166,16 @@ public class CloudJobRigStartup
             var db = new ApplicationDbContext(connectionString);
             return new ApplicationDataService(db, config);
         });
+        // The rig's pages read the repository as the job runs do: Azure storage for the
+        // customer that the static provider names, with the cloud's event, licence and debug services.
+        services.AddSingleton<ICustomerInfoProvider, CloudStaticCustomerInfoProvider>();
+        services.AddSingleton<ICustomerSecureTokenService, CustomerSecureTokenService>();
+        services.AddSingleton<IRepositoryCacheService, RepositoryCacheService>();
+        services.AddSingleton<IRepositoryStorageService, AzureRepositoryStorageService>();
+        services.AddSingleton<IAuditJobExecutionService, AuditJobExecutionService>();
+        services.AddSingleton<ICustomerEventService, CloudCustomerEventService>();
+        services.AddSingleton<IServerLicenseProvider, CloudServerLicenseProvider>();
+        services.AddSingleton<IDebugSettingsService, CloudDebugSettingsService>();
         // Tracking circuit handler - track the number of circuit connections.
         services.AddSingleton<CircuitHandler, TrackingCircuitHandler>();
         

@@ -11,6 +11,11 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Identity.Web;
 using MudBlazor.Services;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit.Repository;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.LoadBalancer;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.AccessToken;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
@@ -264,6 +269,15 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddSingleton<IOLAPServerService, TM1ServerService>();
 
             services.AddScoped<IContactRepositoryService, ContactRepositoryService>();
+            // The tabs' services that the on-prem web app holds as singletons, scoped here as the
+            // storage they read is. No trigger queue runs in this app (the job runs route the
+            // triggers), so the null router takes the views' triggers; the audit log is the null
+            // one, as the audit service is.
+            services.AddScoped<IWorkspaceRepositoryService, WorkspaceRepositoryService>();
+            services.AddScoped<IWorkspaceServiceScopeProvider, WorkspaceServiceScopeProvider>();
+            services.AddScoped<ILoadBalancerRepositoryService, LoadBalancerRepositoryService>();
+            services.AddSingleton<ITriggerRoutingService, NullTriggerRoutingService>();
+            services.AddSingleton<IAuditServiceRepository, NullAuditServiceRepository>();
         
             services.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
             services.AddScoped<IRepositoryCacheService, RepositoryCacheService>();

@@ -81,17 +81,13 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             var repoPath = bss.GetEffectiveRepositoryPath();
             Constants.RepoPathForQAUseOnly = repoPath;
             services.AddSingleton<IBootstrapperSettingsService>(bss);
-            services.AddSingleton<ISettingsRepositoryService, SettingsRepositoryService>();
-            services.AddSingleton<ILoadBalancerRepositoryService, LoadBalancerRepositoryService>();
             services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask.ITimerTaskService, ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask.TimerTaskService>();
             services.AddSingleton<IPendingJobQueue, OnPremJobRigPendingJobQueue>();
             services.AddSingleton<IRemoteJobRepositoryService, RemoteJobRepositoryService>();
             services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces.IRemoteExecutionRunnerFactory, OnPremJobRigRemoteExecutionRunnerFactory>();
             services.AddSingleton<IEventService, MqttEventService>();
             services.AddSingleton<IJobRigRunnerHost, OnPremJobRigRunnerHost>();
-            services.AddSingleton<IUpgradeService, UpgradeService>();
             services.AddSingleton<IDebugSettingsService, OnPremDebugSettingsService>();
-            services.AddSingleton<ISupportService, JobRigSupportService>();
             services.AddSingleton<IServerLicenseProvider, OnPremServerLicenseProvider>();
             services.AddSingleton<ILicenseStorageServiceFactory, LicenseStorageServiceFactoryWithRepository>();
             services.AddSingleton<IMachineHashServiceFactory, MachineHashServiceFactoryWithRepository>();
@@ -101,13 +97,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
                 new ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.RepoPathService(repoPath));
             services.AddSingleton<IRepositoryStorageService, ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.FileRepositoryStorageService>();
             services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.Interfaces.IRepositoryCacheService, ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.RepositoryCacheService>();
-            services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.IRepositoryBackupService, ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device.NullRepositoryBackupService>();
-            services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces.IJobExecutionMonitor, ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.JobExecutionMonitor>();
             services.AddSingleton<ICustomerEventService, OnPremCustomerEventService>();
-            services.AddSingleton<IAuditServiceFactory, AuditServiceFactory>();
-            // Auditing on this node resolves to NullAuditService, and repository backups to
-            // NullRepositoryBackupService.
-            services.AddSingleton<IAuditService, NullAuditService>();
             // Registered as a CircuitHandler so Blazor Server calls TrackingCircuitHandler for
             // each circuit.
             services.AddSingleton<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, TrackingCircuitHandler>();

@@ -286,7 +286,6 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddSingleton<IAuditService, OnPremWebAuditService>();
             services.AddSingleton<ICloudAPIService, CloudAPIService>();
             services.AddSingleton<IOffice365ServiceFactory, Office365ServiceFactory>();
-            services.AddSingleton<IUpgradeService, UpgradeService>();
             services.AddSingleton<IServerLicenseProvider, OnPremServerLicenseProvider>();
             services.AddSingleton<IRepositoryBackupService, RepositoryBackupService>();
             services.AddSingleton<IOLAPServerService, TM1ServerService>();
@@ -296,17 +295,13 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddScoped<ILocalAPIRepositoryService, LocalAPIRepositoryService>();
             services.AddScoped<IScheduleRepositoryService, ScheduleRepositoryService>();
             services.AddScoped<IAccessTokenService, AccessTokenService>();
-            services.AddScoped<IConfigurationDatabaseService, ConfigurationDatabaseService>();
             services.AddScoped<ISoltaRoDataService, SoltaRoDataService>();
             services.AddScoped<IRelationalServerService, SqlServerService>();
             services.AddScoped<IRelationalMetadataWrapper, SqlServerMetadataWrapper>();
             services.AddScoped<IDatabaseUpgradeService, DatabaseUpgradeService>();
             services.AddScoped<IGlobalTransientStorageProvider, GlobalTransientStorageProvider>();
-            services.AddScoped<IPluginServiceProviderHostFactory, PluginServiceProviderHostFactory>();
             services.AddScoped<ISoltaRoAPI, SoltaRoAPIrw>();
-            services.AddScoped<IJournalExportService, JournalExportService>();
             services.AddScoped<ISupportService, SupportService>();
-            services.AddScoped<IUserScopedPluginServiceProviderHost, UserScopedPluginServiceProviderHost>();
             services.AddScoped<IUserTransientStorageProvider, UserTransientStorageProvider>();
             services.AddScoped<ICustomerInfoProvider, StaticCustomerInfoProvider>();
             services.AddScoped<IAuthenticationService, AuthenticationService>();
@@ -326,7 +321,6 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
                 options.RootDirectory = "/UI/Pages";
             });
             MudBlazor.Services.ServiceCollectionExtensions.AddMudServices(services);
-            Blazored.LocalStorage.ServiceCollectionExtensions.AddBlazoredLocalStorage(services);
             Blazored.SessionStorage.ServiceCollectionExtensions.AddBlazoredSessionStorage(services);
             ServiceExtension.UseTour(services);
 
