@@ -270,8 +270,9 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
 
             services.AddScoped<IContactRepositoryService, ContactRepositoryService>();
             // The tabs' services that the on-prem web app holds as singletons, scoped here as the
-            // storage they read is. No trigger queue runs in this app (the job runs route the
-            // triggers), so the null router takes the views' triggers; the audit log is the null
+            // storage they read is. Nothing runs a trigger queue in the cloud (only the on-prem
+            // trigger hosted service does), so the null router takes the views' triggers, which a
+            // router per circuit would queue unread, each with a timer; the audit log is the null
             // one, as the audit service is.
             services.AddScoped<IWorkspaceRepositoryService, WorkspaceRepositoryService>();
             services.AddScoped<IWorkspaceServiceScopeProvider, WorkspaceServiceScopeProvider>();
