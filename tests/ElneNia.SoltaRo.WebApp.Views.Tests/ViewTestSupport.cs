@@ -20,6 +20,18 @@ namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 /// </summary>
 internal static class ViewTestSupport
 {
+    /// <summary>
+    /// The app's assemblies, loaded before any test: the known-types binder that test classes build
+    /// side by side then knows every type, whichever of them builds it last (one built before a
+    /// plugin was loaded replaced another class's binder mid-test).
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void LoadAppAssemblies()
+    {
+        foreach (var dll in Directory.GetFiles(AppContext.BaseDirectory, "ElneNia.SoltaRo.*.dll"))
+            Assembly.Load(AssemblyName.GetAssemblyName(dll));
+    }
+
     public static BunitContext CreateContext()
     {
         // A busy machine (CI runs the test projects side by side) can take longer than bUnit's 1 s wait.
