@@ -437,6 +437,7 @@ public class JournalEditTests : IAsyncLifetime
         void Do(Action step) => cut.WaitForAssertion(step);
         Do(() => cut.Find("#journals_button_find").Click());
         Do(() => cut.Find("a.journal-open").Click());
+        Do(() => Assert.Contains($"{number} (Saved)", cut.Find(".journal-description-title").TextContent));
         Do(() => cut.Find("#journals_select_cube").Change("plan"));
         Do(() => Assert.Equal("Actual", cut.Find("select.journals-session").GetAttribute("value")));
 
