@@ -32,7 +32,8 @@ public class TimerTaskService : ITimerTaskService
     {
         var interval = this.GetAppSetting(sectionName, timerName, suggestedIntervalSeconds);
         var timerTaskItem = new TimerTaskItem(sectionName, timerName, description, interval, doWorkDelegate, shutDownDelegate);
-        TimerTaskItems.Add(timerTaskItem);
+        lock (TimerTaskItems)
+            TimerTaskItems.Add(timerTaskItem);
         return timerTaskItem;
     }
 
@@ -47,8 +48,12 @@ public class TimerTaskService : ITimerTaskService
             {
                 try
                 {
-                    TimerTaskItems.RemoveAll(x => x.Disposed);
-                    var taskItemsToRun = TimerTaskItems.Where(x => x.IsTimeToRun()).ToList();
+                    List<TimerTaskItem> taskItemsToRun;
+                    lock (TimerTaskItems)
+                    {
+                        TimerTaskItems.RemoveAll(x => x.Disposed);
+                        taskItemsToRun = TimerTaskItems.Where(x => x.IsTimeToRun()).ToList();
+                    }
                     foreach (var timerTaskItem in taskItemsToRun)
                     {
                         Task.Run(async () =>

@@ -119,7 +119,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             _logger.LogCall(this, new Dictionary<string, string> { { nameof(id), id } });
 
             // An entry already open is only made active.
-            var journalEditItem = ThreadSafeCopyJournalList().FirstOrDefault(x => x.CubeName == _cubeName && x.Id == id);
+            var cubeName = _cubeName;
+            var journalEditItem = ThreadSafeCopyJournalList().FirstOrDefault(x => x.CubeName == cubeName && x.Id == id);
             if (journalEditItem != null)
             {
                 ActiveJournalUniqueId = journalEditItem.UniqueId;
@@ -127,10 +128,10 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
                 return journalEditItem;
             }
 
-            var entry = await _soltaRoDataService.GetEntry(_cubeName, id);
+            var entry = await _soltaRoDataService.GetEntry(cubeName, id);
             if (entry.IsInvalid)
                 throw new Exception($"The entry '{id}' could not be opened because it is invalid: {entry.IsInvalidReason}.");
-            return await AddEditItem(_cubeName, entry);
+            return await AddEditItem(cubeName, entry);
         }
 
         public void SaveJournal(JournalEditItem journalEditItem)
