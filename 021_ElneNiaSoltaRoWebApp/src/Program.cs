@@ -291,7 +291,7 @@ public class Program
 
     /// <summary>
     /// The services that the web app's tabs inject, registered alike by the on-prem and the cloud
-    /// web app: scoped, as the cloud's repository storage is.
+    /// web app; those that read the repository are scoped, as the cloud's repository storage is.
     /// </summary>
     private static void AddTabServices(IServiceCollection services)
     {
