@@ -307,9 +307,10 @@ namespace Telerik.Blazor.Components
     }
 
     /// <summary>
-    /// A menu of Data shown at a point by ShowAsync(x, y) and closed by HideAsync or a click on an item (OnClick / OnItemClick
-    /// with the item). It opens itself at the pointer on a right-click of an element that matches Selector (wwwroot/contextMenu.js),
-    /// unless a handler of the page took that right-click; the callers open it from their own handlers too.
+    /// A menu of Data shown at a point by ShowAsync(x, y) and closed by HideAsync, a click on an item (OnClick / OnItemClick
+    /// with the item), Escape or a press outside it (so before another menu opens). It opens itself at the pointer on a right-click
+    /// of an element that matches Selector (wwwroot/contextMenu.js), unless a handler of the page took that right-click; the callers
+    /// open it from their own handlers too.
     /// </summary>
     public class TelerikContextMenu<TItem> : TelerikComponentBase, IAsyncDisposable
     {
@@ -331,13 +332,14 @@ namespace Telerik.Blazor.Components
         private double _x, _y;
         private DotNetObjectReference<TelerikContextMenu<TItem>> _self;
         private IJSObjectReference _listener;
+        private readonly string _menuId = Guid.NewGuid().ToString("N");
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (!firstRender || string.IsNullOrEmpty(Selector))
+            if (!firstRender)
                 return;
             var module = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/Telerik.Blazor/contextMenu.js");
-            _listener = await module.InvokeAsync<IJSObjectReference>("listen", Selector, _self = DotNetObjectReference.Create(this));
+            _listener = await module.InvokeAsync<IJSObjectReference>("listen", Selector, _menuId, _self = DotNetObjectReference.Create(this));
         }
 
         public async ValueTask DisposeAsync()
@@ -363,6 +365,7 @@ namespace Telerik.Blazor.Components
             return Task.CompletedTask;
         }
 
+        [JSInvokable]
         public Task HideAsync()
         {
             _shown = false;
@@ -379,6 +382,7 @@ namespace Telerik.Blazor.Components
             builder.OpenElement(0, "div");
             AddRootAttributes(builder, "k-context-menu k-popup",
                 FormattableString.Invariant($"position:fixed;left:{_x}px;top:{_y}px;z-index:10000;background:white;border:1px solid #ccc;"));
+            builder.AddAttribute(904, "data-context-menu", _menuId);
             var items = Data?.ToList() ?? new List<TItem>();
             if (Template != null)
                 builder.AddContent(1, Template(items));
