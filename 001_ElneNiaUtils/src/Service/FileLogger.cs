@@ -30,7 +30,7 @@ namespace ElneNia.Utils.Service
             Filename = filename;
             // The folder is created first because File.AppendText fails when the directory does
             // not exist.
-            if (!Directory.Exists(Path.GetDirectoryName(filename)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(filename)) && !Directory.Exists(Path.GetDirectoryName(filename)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filename));
             }
@@ -52,7 +52,7 @@ namespace ElneNia.Utils.Service
             _traceLogging = traceLogging;
             Filename = filename;
 
-            if (!Directory.Exists(Path.GetDirectoryName(filename)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(filename)) && !Directory.Exists(Path.GetDirectoryName(filename)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filename));
             }
