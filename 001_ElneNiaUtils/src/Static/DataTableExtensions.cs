@@ -269,9 +269,8 @@ namespace ElneNia.Utils.Static
                 dc.SetOrdinal(ordinal);
 
                 // Empty and DBNull cells get default(newType), for example 0 for int.
-                // Activator.CreateInstance throws for a type without a parameterless constructor,
-                // such as string.
-                object deafultValue = Activator.CreateInstance(newType);
+                // A reference type, such as string, gets DBNull instead.
+                object deafultValue = newType.IsValueType ? Activator.CreateInstance(newType) : DBNull.Value;
                 // Get and convert the values of the old column, and insert them into the new
                 foreach (DataRow dr in dt.Rows)
                 {
