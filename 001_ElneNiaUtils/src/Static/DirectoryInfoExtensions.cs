@@ -10,6 +10,8 @@ namespace ElneNia.Utils.Static
         /// </summary>
         public static void DeepCopy(this DirectoryInfo directory, string destinationDir)
         {
+            Directory.CreateDirectory(destinationDir);
+
             // The path is rebased by text replacement, so the source path appearing again deeper
             // in a path would also be replaced.
             foreach (var dirPath in Directory.GetDirectories(directory.FullName, "*",
