@@ -44,8 +44,11 @@ namespace ElneNia.Utils.Static
             // Get the EnumDescriptor attribute value for the enum value
             var type = value.GetType();
             var members = type.GetMember(value.ToString());
-            // Unlike GetDisplayName, this has no check for an empty member list, so a value with
-            // no named member throws here.
+            // Like GetDisplayName, a value with no named member falls back to ToString.
+            if (members.Length == 0)
+            {
+                return value.ToString();
+            }
             var attributesList = members[0].GetCustomAttributes(typeof(EnumDescriptorAttribute), false);
             return attributesList.Length == 0
                 ? value.ToString()
@@ -58,6 +61,10 @@ namespace ElneNia.Utils.Static
             // Get the EnumDescriptor attribute value for the enum value
             var type = value.GetType();
             var members = type.GetMember(value.ToString());
+            if (members.Length == 0)
+            {
+                return value.ToString();
+            }
             var attributesList = members[0].GetCustomAttributes(typeof(EnumDescriptorAttribute), false);
             return attributesList.Length == 0
                 ? value.ToString()
