@@ -33,6 +33,9 @@ namespace ElneNia.Utils.Static.General
 
             var fi = enumValue.GetType().GetField(enumValue.ToString());
 
+            if (fi == null)
+                return output;
+
             DescriptionAttribute[] attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
 
             if (attributes.Length > 0)
@@ -58,7 +61,7 @@ namespace ElneNia.Utils.Static.General
             List<T> enumValList = new List<T>(enumValArray.Length);
 
             // Must use 'Cast' due to 'Array' only implementing 'IEnumerable'
-            enumValList.AddRange(enumValArray.Cast<int>().Select(val => (T)Enum.Parse(enumType, val.ToString())));
+            enumValList.AddRange(enumValArray.Cast<T>());
 
             return enumValList;
         }
