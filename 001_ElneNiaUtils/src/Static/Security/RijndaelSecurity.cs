@@ -41,7 +41,7 @@ namespace ElneNia.Utils.Static.Security
 
             // Create variables to help with read and write.
             var alg = Rijndael.Create();  //Rijndael
-            alg.Padding = PaddingMode.None;
+            alg.Padding = PaddingMode.PKCS7;
             alg.Key = Key;
             alg.IV = IV;
 
