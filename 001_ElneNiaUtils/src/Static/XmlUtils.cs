@@ -14,8 +14,8 @@ namespace ElneNia.Utils.Static
 
             // Determine which version of the string has been encoded correctly (contains the word "xml")
             var xmlString = ansiString;
-            if ((!ansiString.Substring(0, 10).Contains("xml"))
-              && (unicodeString.Substring(0, 10).Contains("xml")))
+            if ((!ansiString.Substring(0, System.Math.Min(10, ansiString.Length)).Contains("xml"))
+              && (unicodeString.Substring(0, System.Math.Min(10, unicodeString.Length)).Contains("xml")))
             {
                 xmlString = unicodeString;
             }
