@@ -954,7 +954,8 @@ namespace ElneNia.SoltaRo.AddIn.COM
             var form = new System.Windows.Forms.Form();
             try
             {
-                System.Windows.Forms.Help.ShowHelp(form, @"..\Documentation\SoltaRo User Guide.chm");
+                var addinFolder = System.IO.Path.GetDirectoryName(new Uri(typeof(AddinModule).Assembly.CodeBase).LocalPath);
+                System.Windows.Forms.Help.ShowHelp(form, System.IO.Path.GetFullPath(System.IO.Path.Combine(addinFolder, @"..\Documentation\SoltaRo User Guide.chm")));
             }
             catch //Catch anything... Not a big deal...
             {
