@@ -32,7 +32,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
             this.UserLoginData = new CachedCredentialsDto() { UserName = userName, Password = password };
             // Service may be null here if GetService has not run yet. Refresh then runs WhoAmI
             // with the new credentials.
-            this.Service.SetUserCredentials(this.UserLoginData.UserName, this.UserLoginData.Password);
+            this.Service?.SetUserCredentials(this.UserLoginData.UserName, this.UserLoginData.Password);
             this.Refresh();
         }
 
