@@ -111,9 +111,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.API.CubePolling
                     });
                 }
 
-                // Ready rows add their key twice; the second delete of the same key happens inside
-                // the same try as all the others.
-                refreshKeys.Add(view[i, 0, 1].ToString());
+                // Ready rows already added their key above, so each key is deleted once.
+                else
+                {
+                    refreshKeys.Add(view[i, 0, 1].ToString());
+                }
             }
 
             try
