@@ -182,6 +182,7 @@ public class ArchiveLogFileEntry : IArchiveLogFileEntry
         }
         catch(Exception e)
         {
+            throw;
         }
     }
 
