@@ -163,7 +163,7 @@ public class ArchiveLogHarEntry : IArchiveLogHarEntry
                 cmd.Parameters.AddWithValue("@method", (object)Method ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@url", (object)Url ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@response_status_code", ResponseStatusCode);
-                cmd.Parameters.AddWithValue("@response_status_message", ResponseStatusMessage);
+                cmd.Parameters.AddWithValue("@response_status_message", (object)ResponseStatusMessage ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@response_size", ResponseSize);
                 cmd.Parameters.AddWithValue("@is_compressed", IsCompressed);
                 cmd.Parameters.AddWithValue("@uncompressed_length", Size);
