@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using System;
+using System.Threading;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Audit
 {
@@ -23,20 +24,25 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Audit
 
 		public IAuditService GetAuditService()
 		{
-			// Read outside the lock. A request made while resolution is in progress gets
+			// A request made on the same thread while resolution is in progress gets
 			// NullAuditService instead of recursing into the container.
-			if (_inGetAuditService)
+			if (_inGetAuditService && Monitor.IsEntered(_lock))
 			{
 				return new NullAuditService();
 			}
 			lock (_lock)
 			{
 				_inGetAuditService = true;
-                var auditService = _serviceProvider.GetRequiredService<IAuditService>();
-                // Not reset when GetRequiredService throws, so after a failed resolution later
-                // calls keep returning NullAuditService.
-                _inGetAuditService = false;
-                return auditService;
+                try
+                {
+                    var auditService = _serviceProvider.GetRequiredService<IAuditService>();
+                    return auditService;
+                }
+                finally
+                {
+                    // Reset even when GetRequiredService throws.
+                    _inGetAuditService = false;
+                }
 			}
 		}
 	}
