@@ -294,12 +294,12 @@ public static class ExcelCompare
             }
 
             // All four matrices start from Value; when Value is already a matrix, GetMatrix
-            // returns that same array each time, so formula, indent and format writes land in one
-            // shared array.
+            // returns that same array each time, so the formula, indent and format matrices are
+            // cloned to keep their writes in separate arrays.
             var values = GetMatrix(usedRange.Value);
-            var formulas = GetMatrix(usedRange.Value);
-            var indents = GetMatrix(usedRange.Value);
-            var formatString = GetMatrix(usedRange.Value);
+            var formulas = (object[,])GetMatrix(usedRange.Value).Clone();
+            var indents = (object[,])GetMatrix(usedRange.Value).Clone();
+            var formatString = (object[,])GetMatrix(usedRange.Value).Clone();
             for (var r = 0; r < values.GetLength(0); r++)
             {
                 for (var c = 0; c < values.GetLength(1); c++)
