@@ -131,7 +131,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Compare
                     // Distribution details are read per runtime job entry and matched on
                     // DistributorId.
                     var actualDistributionDetails = actualJobDatabase.GetRuntimeJobDistributionDetails(actualJobItem.EntryBasePath);
-                    var expectedDistributionDetails = expectedJobDatabase.GetRuntimeJobDistributionDetails(actualJobItem.EntryBasePath);
+                    var expectedDistributionDetails = expectedJobDatabase.GetRuntimeJobDistributionDetails(expectedJobItem.EntryBasePath);
                     var actualDistributorIds = actualDistributionDetails.Select(x => x.DistributorId).ToList();
                     ListCompareResult distributionsResult = new ListCompareResult(expectedDistributionDetails.Select(x => x.DistributorId).ToList(), actualDistributorIds);
                     distributionsResult.ExtraItems.ForEach(x => result.AddCheck(group, $"Check Distribution '{x}' Entry", $"Distribution '{x}' should not exist."));
@@ -156,11 +156,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Compare
                                 // differ.
                                 foreach(var imageKey in expectedDistribution.ImageStreams.Keys)
                                 {
-                                    expectedValue = expectedValue.Replace(imageKey, "[IMAGE]");
+                                    expectedValue = expectedValue?.Replace(imageKey, "[IMAGE]");
                                 }
                                 foreach(var imageKey in actualDistribution.ImageStreams.Keys)
                                 {
-                                    actualValue = actualValue.Replace(imageKey, "[IMAGE]");
+                                    actualValue = actualValue?.Replace(imageKey, "[IMAGE]");
                                 }
 
                                 // For the file distributor the output path depends on the machine,
@@ -170,11 +170,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Compare
                                 {
                                     //We are going to compare from the index in the path - since that is the only meaningful comparison - the full path will never be the same when testing on any different machine
                                     //Get the position of the relative path, and then compare from each value to the end
-                                    if (expectedValue.Contains("\\Repository\\.."))
+                                    if (expectedValue?.Contains("\\Repository\\..") == true)
                                     {
                                         expectedValue = expectedValue.Substring(expectedValue.IndexOf("\\Repository\\.."));
                                     }
-                                    if (actualValue.Contains("\\Repository\\.."))
+                                    if (actualValue?.Contains("\\Repository\\..") == true)
                                     {
                                         actualValue = actualValue.Substring(actualValue.IndexOf("\\Repository\\.."));
                                     }
