@@ -1,7 +1,7 @@
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Cache;
 
 /// <summary>
-/// Writes to the hierarchy map are locked, but reads are not.
+/// Writes to the hierarchy map are locked, as are single-hierarchy lookups.
 /// </summary>
 public class DimensionCacheItem : BaseObjectCacheItem
 {
@@ -24,15 +24,17 @@ public class DimensionCacheItem : BaseObjectCacheItem
 
   public bool IsHierarchyInCache(string hierarchyName)
   {
-    return !string.IsNullOrWhiteSpace(hierarchyName) && CachedHierarchies.ContainsKey(GetHierarchyKey(hierarchyName));
+    if (string.IsNullOrWhiteSpace(hierarchyName)) return false;
+
+    lock (_lock) return CachedHierarchies.ContainsKey(GetHierarchyKey(hierarchyName));
   }
 
   public HierarchyCacheItem GetHierarchy(string hierarchyName)
   {
     // A blank name, or a hierarchy that is not cached, returns null.
-    if (IsHierarchyInCache(hierarchyName)) return CachedHierarchies[GetHierarchyKey(hierarchyName)];
+    if (string.IsNullOrWhiteSpace(hierarchyName)) return null;
 
-    return null;
+    lock (_lock) return CachedHierarchies.TryGetValue(GetHierarchyKey(hierarchyName), out var hierarchy) ? hierarchy : null;
   }
 
   /// <summary>
