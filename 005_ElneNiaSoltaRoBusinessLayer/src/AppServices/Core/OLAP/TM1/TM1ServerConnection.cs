@@ -331,7 +331,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
             // and store it in the cache and refresh the result.
             var result = GetOLAPServerUser(olapUserName);
             // A missing user is also cached, with only a display name and ExistsInOLAPServer left
-            // at its default. Repeated checks for that name are then answered from the cache.
+            // at its default. Such entries are left out of the user list, so they never count as existing.
             if (result == null)
             {
                 var cache = GetCache();
@@ -464,7 +464,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
             _logger.LogDebug("Successfully retrieved all users.");
             // The keys use _tm1Comparer so that GetOLAPServerUser can look names up with the same
             // rules.
-            return cachedUsers.ToDictionary(user => user.Name, user => new OLAPUserDto
+            return cachedUsers.Where(user => user.ExistsInOLAPServer).ToDictionary(user => user.Name, user => new OLAPUserDto
             {
                 UserName = user.Name,
                 DisplayName = user.DisplayName,
@@ -895,6 +895,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
             try
             {
                 var effectiveCachedSubset = GetEffectiveCachedSubsetForDimension(dimensionName, hierarchyName, subsetName);
+                if (effectiveCachedSubset == null)
+                {
+                    return null;
+                }
 
                 return new SoltaRoSubsetDto()
                 {
@@ -953,7 +957,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                     else if (memberFilterType == MemberFilterType.Subset)
                     {
                         cachedSubset = GetEffectiveCachedSubsetForDimension(dimensionName, dimensionName, memberFilterValue);
-                        cachedMembers = GetEffectiveCachedSubsetMembersForDimension(dimensionName, dimensionName, memberFilterValue);
+                        cachedMembers = _tm1Comparer.Equals("All", memberFilterValue) || string.IsNullOrWhiteSpace(memberFilterValue)
+                            ? GetCachedMembersForDimension(dimensionName, dimensionName)
+                            : GetEffectiveCachedSubsetMembersForDimension(dimensionName, dimensionName, memberFilterValue);
                     }
 
                     if (cachedMembers != null)
@@ -1492,7 +1498,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                 return null;
             }
 
-            var hierarchy = GetCache().GetDimension(dimensionName).GetHierarchy(dimensionName);
+            var hierarchy = GetCache().GetDimension(dimensionName)?.GetHierarchy(dimensionName);
 
             if (CheckSubsetExistsInDimension(dimensionName, subsetName, true))
             {
@@ -1927,7 +1933,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                 var item = new SoltaRoMemberDto()
                 {
                     Name = element.Name,
-                    DisplayName = !element.AttributeValues.ContainsKey(selectedAliasName) ? element.Name
+                    DisplayName = selectedAliasName == null || !element.AttributeValues.ContainsKey(selectedAliasName) ? element.Name
                                 : ((string)element.AttributeValues[selectedAliasName] ?? element.Name),
                     Level = element.Level,
                     AttributeValues = new Dictionary<string, string>(0)
