@@ -84,13 +84,25 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
             var tm1Connection = CreateServerConnection(connection, impersonateAsUser);
             
             // TryAdd returns false when another caller added the same key first; in that case this
-            // new connection is not cached and the caller gets TM1NotAvailableException.
+            // new connection is not cached and the caller gets the cached connection instead.
             if (_connectionCache.TryAdd(cacheKey, tm1Connection))
             {
                 return tm1Connection;
             }
             
             // In the unlikely event TryAdd fails (e.g., due to a race condition)
+            if (_connectionCache.TryGetValue(cacheKey, out cachedConnection))
+            {
+                try
+                {
+                    DisposeTM1ServerConnection(tm1Connection);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, $"Non-fatal error disconnecting from unused connection '{cacheKey}'");
+                }
+                return cachedConnection;
+            }
             throw new TM1NotAvailableException();
         }
 
