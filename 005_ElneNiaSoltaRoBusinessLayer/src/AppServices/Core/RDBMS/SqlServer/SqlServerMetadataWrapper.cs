@@ -803,7 +803,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
 	                        "join [Cubes] on [JournalEntries].[CubeID] = [Cubes].[CubeID]\r\n" +
 	                        "join [JournalEntryLines] on [JournalEntries].[EntryID] = [JournalEntryLines].[EntryID]\r\n" +
 	                       "where\r\n" +
-                            "   [JournalEntries].[EntryID] in (" + subSelectIds + ")";
+                            "   [JournalEntries].[EntryID] in (" + subSelectIds + ")\r\n" +
+                            "order by [JournalEntries].[EntryNumber], [JournalEntryLines].[LineNumber]";
 
             cmd.CommandText = query5;
 
@@ -986,9 +987,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                                                                   "[LastUpdatedBy] = @userName\r\n" +
                                                               "from [JournalEntries] \r\n" +
                                                               "inner join [Cubes] on [JournalEntries].[CubeID] = [Cubes].[CubeID]\r\n" +
-                                                              "left join [CubeGroups] on [Cubes].[CubeID] = [CubeGroups].[CubeID]\r\n" +
-                                                              "left join [Groups] on [CubeGroups].[GroupID] = [Groups].[GroupID] and \r\n" +
-                                                                  " [Groups].[GroupName] = @groupName,\r\n" +
+                                                              "left join ([CubeGroups] inner join [Groups] on [CubeGroups].[GroupID] = [Groups].[GroupID] and \r\n" +
+                                                                  " [Groups].[GroupName] = @groupName) on [Cubes].[CubeID] = [CubeGroups].[CubeID],\r\n" +
                                                               "[JournalEntryStatus]\r\n" +
                                                               "where \r\n" +
                                                               "[Cubes].[CubeName] = @cubeName and \r\n" +
@@ -1196,6 +1196,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
             }
             catch (Exception ex)
             {
+                transaction.Rollback();
                 _logger.LogError(ex, "Error encountered while trying to update entry in the database: " + entryToSave.Descriptor.EntryNumber);
                 throw new JournalUpdateFailedException(ex, entryToSave.Descriptor.EntryNumber);
             }
@@ -1815,7 +1816,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                     SqlCommand cmd = new SqlCommand
                     {
                         Connection = conn,
-                        CommandText = "select max([IntercompanyBatchID]) as [NewBatchID] from [IntercompanyJournalBatches]"
+                        CommandText = "select cast(@@IDENTITY as int) as [NewBatchID]"
                     };
 
                     _logger.LogDebug("Query Executing: " + cmd.CommandText);
@@ -2329,8 +2330,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 // This helper maps null to DBNull and leaves a DBNull from the reader unchanged,
                 // so a NULL display name makes the string cast throw.
                 soltaRoUser.DisplayName = (string)ConvertValueForSQLServerNullableField(rdr["UserDisplayName"]);
-                soltaRoUser.RelationalUserName = (string)rdr["MappedRelationalUserName"];
-                soltaRoUser.OLAPUserName = (string)rdr["MappedOLAPUserName"];
+                soltaRoUser.RelationalUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedRelationalUserName"]);
+                soltaRoUser.OLAPUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedOLAPUserName"]);
                 soltaRoUser.IsSoltaRoAdministrator = (bool)rdr["IsAdministrator"];
                 soltaRoUser.IsActive = (bool)rdr["IsActive"];
             }
@@ -2409,8 +2410,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
         }
 
         /// <summary>
-        /// The mapped user name columns are cast straight to string, so a NULL value there throws
-        /// InvalidCastException.
+        /// A NULL value in the mapped user name columns is returned as null.
         /// </summary>
         public List<SoltaRoUserDto> GetAllSoltaRoUsers()
         {
@@ -2429,8 +2429,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 {
                     SoltaRoUserName = (string)rdr["UserName"],
                     DisplayName = (string)ConvertValueForSQLServerNullableField(rdr["UserDisplayName"]),
-                    OLAPUserName = (string)rdr["MappedOLAPUserName"],
-                    RelationalUserName = (string)rdr["MappedRelationalUserName"],
+                    OLAPUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedOLAPUserName"]),
+                    RelationalUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedRelationalUserName"]),
                     IsSoltaRoAdministrator = (bool)rdr["IsAdministrator"],
                     IsActive = (bool)rdr["IsActive"]
                 };
