@@ -150,9 +150,9 @@ public class SqlServerQueryBuilder
 			descriptorQuery += " and " + clause;
 		}
 
-		// Dimension filters are ORed together, and the having clause then requires at least as
-		// many matched element rows per entry as there are filters. For example, two filters need
-		// at least two matches. A single dimension matching twice also passes.
+		// Dimension filters are ORed together, and the having clause then requires every filter to
+		// be matched by at least one element row of the entry. For example, two filters need each
+		// of them matched. A single filter matching twice does not count for the other.
 		if (DimensionMemberWhereClauseItems.Count > 0)
 		{
 			descriptorQueryForDimensionMembers1 += " and ( ";
@@ -166,7 +166,9 @@ public class SqlServerQueryBuilder
 			}
 			descriptorQueryForDimensionMembers1 += " ) ";
 			descriptorQueryForDimensionMembers2 += " ) ";
-			descriptorQueryForDimensionMemberCountFilter += "group by [EntryID] having count([ElementName]) >= " + DimensionMemberWhereClauseItems.Count;
+			descriptorQueryForDimensionMemberCountFilter += "group by [EntryID] having "
+				+ string.Join(" + ", DimensionMemberWhereClauseItems.Select(filter => "max(case when " + filter + " then 1 else 0 end)"))
+				+ " >= " + DimensionMemberWhereClauseItems.Count;
 		}
 
 		// The trailing " ) " closes the "EntryID in (" opened in snippet 2. That subquery is
@@ -319,6 +321,11 @@ public class SqlServerQueryBuilder
 			}
 			// The IDs are inlined as quoted literals, with each single quote doubled. For example,
 			// O'B becomes 'O''B'.
+			if (entryIDs?.Count == 0)
+			{
+				// An empty list matches no entry.
+				return " in (null)";
+			}
 			return " in (" + string.Join(',', entryIDs!.Select(entry => "'" + entry.Replace("'", "''") + "'")) + ")";
 		}
 		switch (filter.FilterOption)
