@@ -101,10 +101,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
                 // name only produces an invalid result.
                 var validationResults = server.ValidateOLAPMemberNames(memberValidationReqs, cubeConfig.Dimensions.ToList(), includeAttributesInOutput: false, validateAgainstSubset: validateAgainstSubset);
                 // Results are read by position, which assumes one result per request in the same
-                // order. When only FilterParameter2 was sent, its result lands in filterOneResult
-                // and is written to FilterParameter1.
-                var filterOneResult = memberValidationReqs.Count >= 1 ? validationResults[0] : null;
-                var filterTwoResult = memberValidationReqs.Count >= 2 ? validationResults[1] : null;
+                // order. The FilterParameter2 request, when present, is always the last one.
+                var filterOneResult = !string.IsNullOrWhiteSpace(filter.FilterParameter1) ? validationResults[0] : null;
+                var filterTwoResult = !string.IsNullOrWhiteSpace(filter.FilterParameter2) ? validationResults[memberValidationReqs.Count - 1] : null;
 
                 if (filterOneResult is not null)
                 {
