@@ -203,9 +203,9 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             return 0;
         });
 
-        // SortedSet keeps each element index once, in ascending order, which is the order KVC and
-        // ELIM enumerate below.
-        var kvcKeysList = kvcDeDup.Select(x => new SortedSet<int>(x)).ToList();
+        // Each key row is copied as a list, keeping one element index per dimension in column
+        // order, which is the order KVC and ELIM enumerate below.
+        var kvcKeysList = kvcDeDup.Select(x => x.ToList()).ToList();
 
         // For each sorted row, KVCOriginal is the last data column at the row's own keys. KVCCalc
         // is the same column read after the rate element is replaced by its FindTERMRollup. A
@@ -432,7 +432,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
             return 0;
         });
 
-        var kvcKeysList = kvcDeDup.Select(x => new SortedSet<int>(x)).ToList();
+        var kvcKeysList = kvcDeDup.Select(x => x.ToList()).ToList();
 
         // Uses the same matching and filtering as GetIntercoBalanceReconciliationData. The two
         // copies must stay in step or the list and tree results will disagree.
@@ -518,7 +518,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
 
         if (_techBuildSetup.GetAlternateIntercoGLCode(_environment, cubeName) is { } altGlCode)
         {
-            intercoAccountCode = _metadata.GetAccounts().GetDimensionMemberByCode(altGlCode).Code;
+            intercoAccountCode = _metadata.GetAccounts().GetDimensionMemberByCode(altGlCode).Name;
         }
 
         // The argument takes precedence over the configured rollup. With neither, the cube config
