@@ -271,9 +271,8 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
     {
         var server = GetDefaultServer();
         _logger.LogDebug("Retrieving all OlAPServer cubes from server.");
-        // The server is always asked for cubes without control objects, whatever the argument
-        // says.
-        return server.GetAllOLAPServerCubeNames(false);
+        // The argument is passed through to decide whether control objects are included.
+        return server.GetAllOLAPServerCubeNames(includeControlObjects);
     }
 
     public List<string> GetAllOLAPDimensionNames(bool includeControlObjects = false)
@@ -367,12 +366,12 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
     }
 
     /// <summary>
-    /// `List.Contains` compares ordinally and case-sensitively. For example, a configured "Sales"
-    /// is hidden when the server reports "SALES"; `_comparer` is not used here.
+    /// Names are matched with `_comparer`, ignoring case and spacing. For example, a configured
+    /// "Sales" stays visible when the server reports "SALES".
     /// </summary>
     private void UpdateCubeVisibility(CubeModel cube, List<string> allOlapCubes)
     {
-        cube.UserCanRead = allOlapCubes.Contains(cube.Name);
+        cube.UserCanRead = allOlapCubes.Contains(cube.Name, _comparer);
     }
 
     public async Task<CubeModel> GetSoltaRoCube(string cubeName)
