@@ -46,6 +46,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
             DestinationTypes = saveModel.DestinationTypes.ToList();
             DistributorMetadata = new PropertyStorage(saveModel.DistributorMetadata);
             RecipientFilters = saveModel.RecipientFilters.ToList();
+            SelectedInputForms = saveModel.SelectedInputForms?.ToList() ?? new();
         }
 
         public NotificationAction()
@@ -61,7 +62,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
             {
                 DestinationTypes = DestinationTypes.ToList(),
                 DistributorMetadata = DistributorMetadata.GetSaveModel(),
-                RecipientFilters = RecipientFilters.ToList()
+                RecipientFilters = RecipientFilters.ToList(),
+                SelectedInputForms = SelectedInputForms.ToList()
             };
         }
 

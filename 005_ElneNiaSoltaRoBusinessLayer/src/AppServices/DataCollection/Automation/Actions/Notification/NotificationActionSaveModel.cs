@@ -42,6 +42,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Ac
         /// Recipient filters are stored as enum values, and an empty list is a valid saved state.
         /// </summary>
         public List<MessageFilterTypeEnum> RecipientFilters { get; set; } = new List<MessageFilterTypeEnum>();
+
+        public List<string> SelectedInputForms { get; set; } = new List<string>();
       
 
     }
