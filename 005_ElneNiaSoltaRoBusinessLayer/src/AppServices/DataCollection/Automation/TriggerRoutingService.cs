@@ -46,7 +46,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation
             _timerTaskService = timerTaskService;
             _serverLicenseProvider = serverLicenseProvider;
             _serverLicenseProvider.OnLicenseUpdated += serverLicenseProvider_OnLicenseUpdated;
-            _logger = logger;
+            _logger = logger.GetLoggerOrDefault();
             // Registers a timer callback with a 60-second default that enqueues a schedule
             // trigger. Whether a schedule task fires is decided later in
             // ScheduleTrigger.CheckTrigger, not here.
