@@ -121,6 +121,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
 				var storageBag = triggerStorageService.GetStorageBag(projectId, StorageId);
 				if (ScheduleType == ScheduleTypeEnum.Reoccurring)
 				{
+					if ((StartDate != null && now < StartDate) || (EndDate != null && now > EndDate))
+					{
+						return null;
+					}
 
 					var lastRecordedRunTimeString = storageBag.GetProperty("LastRunTime", "");
 					// The first check only records a baseline and does not fire. An unreadable
@@ -217,12 +221,12 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
 				}
 
 				var expression = CronExpression.Parse(Frequency);
-				var referenceTime = lastRecordedRunTime != null ? (DateTime)lastRecordedRunTime : DateTime.Now;
+				var referenceTime = lastRecordedRunTime != null ? ((DateTime)lastRecordedRunTime).ToUniversalTime() : DateTime.UtcNow;
 				var nextRunTime = expression.GetNextOccurrence(referenceTime, TimeZoneInfo.Local);
 
 				if (nextRunTime == null)
 				{
-					nextRunTime = expression.GetNextOccurrence(DateTime.Now, TimeZoneInfo.Local);
+					nextRunTime = expression.GetNextOccurrence(DateTime.UtcNow, TimeZoneInfo.Local);
 				}
 
 				if (nextRunTime == null)
@@ -230,7 +234,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
 					return null;
 				}
 
-				return nextRunTime.Value;
+				return nextRunTime.Value.ToLocalTime();
 			}
 			catch (Exception)
 			{
