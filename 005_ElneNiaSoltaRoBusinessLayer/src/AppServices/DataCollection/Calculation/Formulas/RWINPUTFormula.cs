@@ -53,20 +53,18 @@ public class RWINPUTFormula : FormulaRequest
         {
             var fieldName = FieldNames[i];
             var range = ranges[i];
-            // A whole-column axis adds one entry per column it spans, each pointing at the range's
-            // first column.
+            // A whole-column axis adds one entry, pointing at the range's first column.
             if (AsposeUtils.IsEntireColumn(range))
             {
-                for (int r = range.StartColumn; r < range.EndColumn + 1; r++)
+                for (int r = range.StartColumn; r < range.StartColumn + 1; r++)
                 {
                     Axes.Add(new CrosstabAxis(CrosstabAxisTypeEnum.Column, range, addresses[i], fieldName));
                 }
             }
             else if (AsposeUtils.IsEntireRow(range))
             {
-                // A whole-row axis adds one entry per row it spans, each pointing at the range's
-                // first row.
-                for (int c = range.StartRow; c < range.EndRow + 1; c++)
+                // A whole-row axis adds one entry, pointing at the range's first row.
+                for (int c = range.StartRow; c < range.StartRow + 1; c++)
                 {
                     Axes.Add(new CrosstabAxis(CrosstabAxisTypeEnum.Row, range, addresses[i], fieldName));
                 }
