@@ -32,9 +32,9 @@ public class AutomationTaskModel
         Id = saveModel.Id;
         Name = saveModel.Name;
         Enabled = saveModel.Enabled;
-        // Null trigger save models become null entries in the list, not skipped ones. An unknown
+        // Null trigger save models are skipped and not kept in the list. An unknown
         // trigger type throws and fails the whole construction.
-        Triggers = saveModel.Triggers.Select(CreateTrigger!).ToList();
+        Triggers = saveModel.Triggers.Select(CreateTrigger!).Where(x => x != null).ToList();
         ActionModel = CreateAction(saveModel.Action);
     }
 
