@@ -120,6 +120,7 @@ public class DataCollectionProjectModelRw : IProjectModelRw
             {
                 Id = Id,
                 Name = Name,
+                Etag = Etag,
 
                 AutomationTasks = AutomationTasks.Select(x => x.ToSaveModel()).ToList(),
 
