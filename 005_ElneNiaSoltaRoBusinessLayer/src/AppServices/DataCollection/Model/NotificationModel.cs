@@ -32,13 +32,14 @@ public class NotificationModel
     }
 
     /// <summary>
-    /// Enabled and RecipientFilters are not read from the save model here, so a loaded notification
-    /// has Enabled false and no recipient filters.
+    /// RecipientFilters are not read from the save model here, so a loaded notification
+    /// has no recipient filters.
     /// </summary>
     public NotificationModel(SaveNotificationModel notificationSaveModel)
     {
         Id = notificationSaveModel.Id;
         Name = notificationSaveModel.Name;
+        Enabled = notificationSaveModel.Enabled;
         DestinationTypes = notificationSaveModel.DestinationTypes.ToList();
         DistributorMetadata = new PropertyStorage.PropertyStorage(notificationSaveModel.DistributorMetadata);
     }
