@@ -16,6 +16,8 @@ public class XlCell
 {
     private readonly Cell _cell;
 
+    private readonly object _originalRawValue;
+
     private bool _highlightCell;
 
 
@@ -91,7 +93,8 @@ public class XlCell
         // so it must be unique per sheet.
         CellName = "'" + SheetName + "'!" + CellsHelper.CellIndexToName(cell.Row, cell.Column);
         // Captured once here; UndoChanges and IsModified both compare against this snapshot.
-        OriginalValue = _cell.Value?.ToString();
+        _originalRawValue = _cell.Value;
+        OriginalValue = _originalRawValue?.ToString();
     }
 
     public string GetCellValue()
@@ -124,7 +127,8 @@ public class XlCell
     public void UndoChanges()
     {
         // Reset cell value back to its state when instantiated
-        SetCellValue(OriginalValue);
+        _cell.Value = _originalRawValue;
+        Book.Recalculate();
     }
 
     private string CalculateContainerStyle()
