@@ -35,7 +35,7 @@ public class XlSheet
         _worksheet = worksheet;
 
         // Create a Range object that encapsulates all of the cells that had a data value entered(or formatted cells).
-        var printArea = worksheet.Cells.CreateRange(worksheet.Cells.MinDataRow, worksheet.Cells.MinDataColumn, worksheet.Cells.MaxDataRow - worksheet.Cells.MinDataRow + 1, worksheet.Cells.MaxDataColumn - worksheet.Cells.MinDataColumn + 1);
+        var printArea = worksheet.Cells.CreateRange(Math.Max(0, worksheet.Cells.MinDataRow), Math.Max(0, worksheet.Cells.MinDataColumn), worksheet.Cells.MaxDataRow - worksheet.Cells.MinDataRow + 1, worksheet.Cells.MaxDataColumn - worksheet.Cells.MinDataColumn + 1);
 
         if (!string.IsNullOrEmpty(worksheet.PageSetup.PrintArea))
         {
