@@ -164,6 +164,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem
 
                 if (_mqttClient.IsStarted)
                 {
+                    _started = true;
                     return;
                 }
 
