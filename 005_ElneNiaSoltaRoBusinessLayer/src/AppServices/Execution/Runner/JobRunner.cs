@@ -111,7 +111,7 @@ public class JobRunner : IJobRunner
             logger.LogInformation($"Update Interval: {progressUpdateTimerDueDuration}");
              // The handler is subscribed to a shared event service, so it filters on both
              // workspace and execution id. Cancel events for other jobs are ignored.
-             _customerEventService.OnStatusCancel += delegate (string workspaceId, string executionId, string name)
+             void HandleStatusCancel(string workspaceId, string executionId, string name)
             {
                 if (workspaceId != jobInfoConfiguration.WorkspaceId)
                     return;
@@ -120,7 +120,8 @@ public class JobRunner : IJobRunner
                 
                 _processLogger.LogDebug($"OnPremJobRunnerHost received CANCEL for job '{executionId}' with name '{jobInfoConfiguration.Name}'");
                 jobState.Cancel();
-            };
+            }
+            _customerEventService.OnStatusCancel += HandleStatusCancel;
 
             RemoteJobInfoState? previousRemoteJobInfoState = null;
             var statusCounter = 10;
@@ -187,6 +188,7 @@ public class JobRunner : IJobRunner
             }
             finally
             {
+                _customerEventService.OnStatusCancel -= HandleStatusCancel;
                 _processLogger.LogDebug($"Complete for '{jobInfoConfiguration.Name}'");
                 jobState.SetComplete();
             }
