@@ -61,9 +61,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.LoadBalancer
                 { "loadBalancerServerItem", loadBalancerServerItem.Id }
             });
             
-            // _auditService is dereferenced without a null check, so although the constructor
-            // allows it to be omitted, WriteEntry throws when it is missing.
-            using (_auditService.SetObjectContext(ObjectCategoryEnum.Integration, "Internals",
+            // The constructor allows _auditService to be omitted, so the audit context is only
+            // opened when it is present.
+            using (_auditService?.SetObjectContext(ObjectCategoryEnum.Integration, "Internals",
                        loadBalancerServerItem.Id))
             {
                 // The key is built from the Id, so two items with the same Id overwrite each
@@ -101,7 +101,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.LoadBalancer
                 { "id", id }
             });
             
-            using (_auditService.SetObjectContext(ObjectCategoryEnum.Integration, "Internals",
+            using (_auditService?.SetObjectContext(ObjectCategoryEnum.Integration, "Internals",
                        id))
             {
                 // Unlike WriteEntry, deleting raises no change event, so OnChange subscribers are
