@@ -30,6 +30,7 @@ public class SecureTokenService : ISecureTokenService, IDisposable
     /// Development the whole vault is loaded at once.
     /// </summary>
     private readonly Dictionary<string, string> _tenantVaultKeys = new();
+    private readonly object _cacheLock = new();
     private readonly ICloudConfiguration _cloudConfiguration;
     private readonly ILogger _logger;
 
@@ -74,7 +75,10 @@ public class SecureTokenService : ISecureTokenService, IDisposable
                 return;
             }
 
-            _tenantVaultKeys.Clear();
+            lock (_cacheLock)
+            {
+                _tenantVaultKeys.Clear();
+            }
         }
         catch (Exception e)
         {
@@ -105,11 +109,22 @@ public class SecureTokenService : ISecureTokenService, IDisposable
     {
         // Outside Development, each miss builds a new SecretClient and fetches only the requested
         // secret.
-        if (!_tenantVaultKeys.ContainsKey(tokenName))
+        string token;
+        bool found;
+        lock (_cacheLock)
+        {
+            found = _tenantVaultKeys.TryGetValue(tokenName, out token);
+        }
+
+        if (!found)
         {
             if (_cloudConfiguration.AspNetCoreEnvironment == "Development")
             {
                 await LoadDevTokens();
+                lock (_cacheLock)
+                {
+                    found = _tenantVaultKeys.TryGetValue(tokenName, out token);
+                }
             }
             else
             { 
@@ -124,17 +139,22 @@ public class SecureTokenService : ISecureTokenService, IDisposable
                 // The Key Vault client throws when the secret does not exist, so that case never
                 // reaches the check below.
                 var result = await client.GetSecretAsync(tokenName);
-                _tenantVaultKeys[tokenName] = result.Value.Value;
+                token = result.Value.Value;
+                found = true;
+                lock (_cacheLock)
+                {
+                    _tenantVaultKeys[tokenName] = token;
+                }
             }
         }
             
         // Reached in Development when the bulk load found no secret with this name.
-        if (!_tenantVaultKeys.ContainsKey(tokenName))
+        if (!found)
         {
             throw new Exception("Missing secret '" + tokenName + "'");
         }
 
-        return _tenantVaultKeys[tokenName];
+        return token;
     }
     
 
@@ -162,7 +182,11 @@ public class SecureTokenService : ISecureTokenService, IDisposable
         foreach (var secretProps in secrets)
         {
             // One request per secret. The name list itself is paged synchronously.
-            _tenantVaultKeys[secretProps.Name] = (await client.GetSecretAsync(secretProps.Name)).Value.Value;
+            var secretValue = (await client.GetSecretAsync(secretProps.Name)).Value.Value;
+            lock (_cacheLock)
+            {
+                _tenantVaultKeys[secretProps.Name] = secretValue;
+            }
         }
     }
 
