@@ -64,7 +64,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             base.OnConfiguring(optionsBuilder);
-            optionsBuilder.UseSqlServer(_connectionString);
+            if (!optionsBuilder.IsConfigured)
+                optionsBuilder.UseSqlServer(_connectionString);
         }
 
         public DbSet<ApplicationInstance> ApplicationInstances { get; set; }
