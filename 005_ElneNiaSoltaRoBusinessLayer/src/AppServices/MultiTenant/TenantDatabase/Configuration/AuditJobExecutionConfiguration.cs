@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
@@ -41,6 +43,13 @@ public class AuditJobExecutionConfiguration : IEntityTypeConfiguration<AuditJobE
         // An unset caller type is stored as the None member of the enum.
         builder.Property(audit => audit.CallerTypeId).HasDefaultValue(AuditJobExecutionCallerTypesEnum.None);
 
-        builder.Property(audit => audit.CreatedDate).HasDefaultValue(DateTimeOffset.UtcNow);
+        builder.Property(audit => audit.CreatedDate).HasValueGenerator((_, _) => new CreatedDateGenerator()).ValueGeneratedOnAdd();
+    }
+
+    private sealed class CreatedDateGenerator : ValueGenerator<DateTimeOffset>
+    {
+        public override bool GeneratesTemporaryValues => false;
+
+        public override DateTimeOffset Next(EntityEntry entry) => DateTimeOffset.UtcNow;
     }
 }
