@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
@@ -21,7 +23,8 @@ public class CustomerUserConfiguration : IEntityTypeConfiguration<CustomerUser>
         // Licence and role types default to None, and access defaults to off for new users.
         builder.Property(customerUser => customerUser.LicenseTypeId).HasDefaultValue(CustomerUserLicenseTypesEnum.None);
         builder.Property(customerUser => customerUser.RoleTypeId).HasDefaultValue(CustomerUserRoleTypesEnum.None);
-        builder.Property(customerUser => customerUser.CreatedDate).HasDefaultValue(DateTimeOffset.UtcNow);
+        builder.Property(customerUser => customerUser.CreatedDate).HasDefaultValue(DateTimeOffset.UtcNow)
+            .HasValueGenerator<UtcNowValueGenerator>();
         
         // The last known claims are serialized as JSON in this table.
         builder.OwnsOne(customerUser => customerUser.LastKnownClaims,
@@ -31,5 +34,12 @@ public class CustomerUserConfiguration : IEntityTypeConfiguration<CustomerUser>
         builder.HasOne(customerUser => customerUser.CustomerAccount)
             .WithMany()
             .OnDelete(DeleteBehavior.Restrict);        
+    }
+
+    private sealed class UtcNowValueGenerator : ValueGenerator<DateTimeOffset>
+    {
+        public override bool GeneratesTemporaryValues => false;
+
+        public override DateTimeOffset Next(EntityEntry entry) => DateTimeOffset.UtcNow;
     }
 }
