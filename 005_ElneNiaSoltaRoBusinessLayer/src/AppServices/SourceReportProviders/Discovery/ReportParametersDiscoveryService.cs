@@ -49,9 +49,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discov
             });
             
             if (reportModel.File.Type != ReportSourceFileType.Report) return new WorkbookVariableItem(reportModel.Name);
-            // The dictionary has no lock, so concurrent calls for the same id can each load the
-            // workbook; the last write wins.
-            if (!_worksheetMetadataCache.ContainsKey(reportModel.Id))
+            // Concurrent calls for the same id can each load the workbook; the last write wins.
+            WorkbookVariableItem cached;
+            lock (_worksheetMetadataCache)
+            {
+                _worksheetMetadataCache.TryGetValue(reportModel.Id, out cached);
+            }
+            if (cached == null)
             {
                 // The stream factory is disposed when this block ends, so the workbook is fully
                 // loaded before that.
@@ -64,16 +68,23 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discov
                     reportModel.File);
                 
                 var wb = AsposeUtils.LoadWorkbook(reportStream.Stream);
-                _worksheetMetadataCache[reportModel.Id] = new WorkbookVariableItem(reportModel.Name, wb);
+                cached = new WorkbookVariableItem(reportModel.Name, wb);
+                lock (_worksheetMetadataCache)
+                {
+                    _worksheetMetadataCache[reportModel.Id] = cached;
+                }
             }
-            return _worksheetMetadataCache[reportModel.Id];
+            return cached;
         }
 
         public void ClearCache()
         {
             _logger?.LogCall(this);
             
-            _worksheetMetadataCache.Clear();
+            lock (_worksheetMetadataCache)
+            {
+                _worksheetMetadataCache.Clear();
+            }
         }
     }
 
