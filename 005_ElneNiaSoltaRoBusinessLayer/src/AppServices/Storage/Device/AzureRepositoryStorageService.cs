@@ -135,7 +135,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                 var filePath = ExpandVariables(folderName);
                 var prefix = string.IsNullOrEmpty(filePath) ? string.Empty : filePath.TrimEnd('/') + "/";
                 return GetBlobContainerClient().GetBlobsByHierarchy(BlobTraits.None, BlobStates.None, "/", prefix).Where(x => x.IsBlob)
-                    .Where(x => x.Blob.Name != _emptyFolderPlaceHolder)
+                    .Where(x => x.Blob.Name.Split('/').Last() != _emptyFolderPlaceHolder)
                     .Select(x => x.Blob.Name.Split('/').Last()).ToList();
             }
             catch (Exception e)
@@ -151,9 +151,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
             try
             {
                 var items = GetItemNames(folderName);
-                // ExpandVariables is applied inside GetItem, so the folder name is joined raw
-                // here. Items whose JSON is "null" are dropped.
-                return items.Select(filename => GetItem<T>(folderName + "/" + filename)).Where(x => x != null).ToList();
+                // ExpandVariables is applied inside GetItem, so the folder name is joined without
+                // it here. Items whose JSON is "null" are dropped.
+                var prefix = string.IsNullOrEmpty(folderName) ? string.Empty : folderName.TrimEnd('/') + "/";
+                return items.Select(filename => GetItem<T>(prefix + filename)).Where(x => x != null).ToList();
             }
             catch (Exception e)
             {
@@ -181,8 +182,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                             MimeType = x.Blob.Properties.ContentType,
                             Size = x.Blob.Properties.ContentLength,
                             HasSubFolders = false,
-                            DateCreatedUtc = x.Blob.Properties.CreatedOn?.DateTime.ToUniversalTime() ?? DateTime.MinValue,
-                            DateModifiedUtc = x.Blob.Properties.LastModified?.DateTime.ToUniversalTime() ?? DateTime.MinValue,
+                            DateCreatedUtc = x.Blob.Properties.CreatedOn?.UtcDateTime ?? DateTime.MinValue,
+                            DateModifiedUtc = x.Blob.Properties.LastModified?.UtcDateTime ?? DateTime.MinValue,
                             FileProperties = new Dictionary<string, string>()
                         };
                     })
@@ -250,6 +251,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                 var stream = streamFactory.CreateStream();
 
                 download.Value.Content.CopyTo(stream);
+                if (stream.CanSeek)
+                {
+                    stream.Seek(0, SeekOrigin.Begin);
+                }
 
                 return stream;
 
@@ -352,13 +357,17 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
 
         public void RenameFolder(string folderPath, string newName)
         {
-            // Only the placeholder blob is moved. Other blobs under the old folder keep their
-            // paths, so a folder with content still shows up under its old name.
-            folderPath = $"{folderPath}/{_emptyFolderPlaceHolder}";
-            newName = $"{newName}/{_emptyFolderPlaceHolder}";
+            // Every blob under the old folder, the placeholder included, is moved to the same
+            // relative path under the new name.
+            var oldPrefix = ExpandVariables(folderPath).TrimEnd('/') + "/";
+            var newPrefix = ExpandVariables(newName).TrimEnd('/') + "/";
+            var blobNames = GetBlobContainerClient().GetBlobsByHierarchy(BlobTraits.None, BlobStates.None, null, oldPrefix)
+                .Where(x => x.IsBlob).Select(x => x.Blob.Name).ToList();
 
-
-            RenameItem(folderPath, newName);
+            foreach (var blobName in blobNames)
+            {
+                RenameItem(blobName, newPrefix + blobName.Substring(oldPrefix.Length));
+            }
         }
         public void CreateFolder(string folderPath)
         {
@@ -524,17 +533,18 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                 var containerClient = GetBlobContainerClient();
 
                 // With a null delimiter the listing is flat, so every blob under the prefix is
-                // returned, however deep. The prefix is the raw folder path with no trailing
-                // slash, so "a/b" also matches blobs under "a/bc".
-                var items = containerClient.GetBlobsByHierarchy(BlobTraits.None, BlobStates.None, null, filePath);
+                // returned, however deep. The prefix ends in "/", so "a/b" does not also match
+                // blobs under "a/bc".
+                var prefix = string.IsNullOrEmpty(filePath) ? string.Empty : filePath.TrimEnd('/') + "/";
+                var items = containerClient.GetBlobsByHierarchy(BlobTraits.None, BlobStates.None, null, prefix);
 
                 foreach (var item in items)
                 {
                     var storageSegments = item.Blob.Name.TrimEnd('/').Split('/');
 
                     // A blob is deleted only when every segment of the folder path appears among
-                    // its own segments. Position is not checked, so for "a/b" a blob named
-                    // "a/bc/x" is kept, while "a/b/x" and "a/bc/b" are deleted.
+                    // its own segments. Position is not checked, but the listing holds only blobs
+                    // under the folder.
                     var allSegmentsFound = parts.All(x => storageSegments.Contains(x));
                     if (allSegmentsFound)
                     {
