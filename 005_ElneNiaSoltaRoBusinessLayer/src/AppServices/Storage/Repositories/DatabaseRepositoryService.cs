@@ -38,10 +38,9 @@ public class DatabaseRepositoryService : IDatabaseRepositoryService, IDisposable
 
     private void OnCustomerEventServiceOnOnInvokeEvent(string eventName, string? args)
     {
-        // Listens for the DatabaseRepositoryService prefix, while SetCube publishes under the
-        // DatabaseRepositoryServiceRw prefix; OnCubeUpdated fires here only when the two nameof
-        // values give the same text.
-        if (eventName == nameof(DatabaseRepositoryService) + "." + nameof(OnCubeUpdated))
+        // Listens for the DatabaseRepositoryServiceRw prefix, the same prefix SetCube publishes
+        // under, so OnCubeUpdated fires for every saved cube.
+        if (eventName == nameof(DatabaseRepositoryServiceRw) + "." + nameof(OnCubeUpdated))
         {
             // args carries the cube Id sent by SetCube.
             OnCubeUpdated?.Invoke(args);
