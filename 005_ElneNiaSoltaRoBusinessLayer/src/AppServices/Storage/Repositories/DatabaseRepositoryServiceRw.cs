@@ -290,7 +290,10 @@ public class DatabaseRepositoryServiceRw : Interfaces.IDatabaseRepositoryService
 		// normal item readers.
 		await _repositoryStorageService.ImportZipStream(zipStream, importPath);
 		var migrationModel = new MigrationModelRw();
-		var navigationModels = _repositoryStorageService.GetItem<List<SaveNavigationModel>>($"{importPath}/navigation.json").ToList();
+		var navigationFile = (jobType == JobTypeEnum.Job)
+			? "navigation.json"
+			: "datacollection_navigation.json";
+		var navigationModels = _repositoryStorageService.GetItem<List<SaveNavigationModel>>($"{importPath}/{navigationFile}").ToList();
 		migrationModel.NavigationModels = navigationModels;
 		
 		// For any other job type, SaveProjectModels is left at the model's default.
