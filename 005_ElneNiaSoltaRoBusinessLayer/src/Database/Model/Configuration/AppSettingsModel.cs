@@ -46,9 +46,10 @@ public class AppSettingsModel
     public void ReloadInitialState(AppSettingsModel appSettingsModel)
     {
         if (appSettingsModel == null) throw new ArgumentException("saveAppSettingsModel cannot be null.");
-        // Only MaxJournalEntriesToDisplay is restored; DefaultNumericFormat and the metadata keep
-        // their current values.
+        // MaxJournalEntriesToDisplay and DefaultNumericFormat are restored; the metadata keeps
+        // its current value.
         MaxJournalEntriesToDisplay = appSettingsModel.MaxJournalEntriesToDisplay;
+        DefaultNumericFormat = appSettingsModel.DefaultNumericFormat;
     }
 
     /// <summary>
