@@ -149,8 +149,8 @@ public class CubeModel : IProjectModel
         // child but not across children.
         lock (_lock)
         {
-            // Etag is not copied into the save model, so a clone made through ToSaveModel starts
-            // with a null Etag.
+            // Etag is copied into the save model, so a clone made through ToSaveModel keeps
+            // the same Etag.
             return new SaveCubeModel
             {
                 Id = Id,
@@ -161,7 +161,8 @@ public class CubeModel : IProjectModel
                 Groups = _groups.Select(x => x.ToSaveModel()).ToList(),
                 JESuffixes = _jeSuffixes.Select(x => x.ToSaveModel()).ToList(),
                 ElimsHierarchies = _elimsHierarchies.Select(x => x.ToSaveModel()).ToList(),
-                Metadata = _serializableMetadata.Clone()
+                Metadata = _serializableMetadata.Clone(),
+                Etag = Etag
             };
         }
     }
