@@ -196,10 +196,10 @@ public class ContactModel
     /// <param name="approvers">A list of strings, each representing the email address of an approver to be assigned to the contact.</param>
     public void SetApprovers(List<string> approvers)
     {
-        // Clears first, so passing the list returned by GetApprovers would empty it before
-        // AddRange reads it.
+        // Takes a distinct copy before clearing, so the list returned by GetApprovers may be passed in.
+        var distinctApprovers = approvers.Distinct().ToList();
         DataCollectionContact.Approvers.Clear();
-        DataCollectionContact.Approvers.AddRange(approvers.Distinct());
+        DataCollectionContact.Approvers.AddRange(distinctApprovers);
     }
 
     /// <summary>
