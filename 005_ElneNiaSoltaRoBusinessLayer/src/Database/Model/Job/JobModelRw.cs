@@ -380,7 +380,7 @@ public class JobModelRw : IProjectModelRw
 
     public void Util_DisableUnusedBurstParameters()
     {
-        if (BurstMode != BurstModeOptionEnum.Sql)
+        if (BurstMode != BurstModeOptionEnum.Static)
         {
             return;
         }
