@@ -295,9 +295,10 @@ public partial class JournalExportService : IJournalExportService
             case JournalExportFormat.Pdf:
                 List<int> sheetsList = workbook.Worksheets.Select(sheet => sheet.Index).ToList();
                 Stream compiledPdfStream = workbook.ConvertWorksheetsToPdf(new StreamFactory(), sheetsList, false);
-                // The PDF branch does not rewind resultStream, so it is returned positioned at its
-                // end.
+                // The PDF branch also rewinds resultStream, so it is returned positioned at its
+                // start.
                 compiledPdfStream.CopyTo(resultStream);
+                resultStream.Rewind();
                 break;
             case JournalExportFormat.Excel:
             default: //Excel
