@@ -260,7 +260,7 @@ public class RuntimeJobCreatorV5 : IRuntimeJobCreatorV5
 
                 // A repeater that still contains references after resolution cannot be expanded
                 // into cycle items, so this stops the job instead of producing wrong steps.
-                if (p.Value.IsRepeater)
+                if (p.Value.IsRepeater && p.Value.ContainsParameterReferences())
                 {
                     throw new Exception($"Parameter '{p.Name}' contains an unresolved reference to another parameter");
                 }
