@@ -62,6 +62,7 @@ public class AsposePdfMerger : IPdfMerger
                 using (Document doc = new Document(tocStream))
                 {
                     tocPageOffset = doc.Pages.Count;
+                    tocStream = _streamFactory.CreateStream();
                     CreateTOC(tocStream, bookName, outlines, tocPageOffset);
                     tocStream.Rewind();
                     document = new Document(tocStream);
@@ -69,8 +70,9 @@ public class AsposePdfMerger : IPdfMerger
             }
             catch (Exception e)
             {
-                // If the contents page fails, the merge goes on without it and the offset stays at
-                // whatever value was reached.
+                // If the contents page fails, the merge goes on without it and the offset returns to
+                // zero.
+                tocPageOffset = 0;
                 _logger.LogWarning(e,"Error creating TOC.");
             }
         }
@@ -137,6 +139,7 @@ public class AsposePdfMerger : IPdfMerger
 
             var cat = new PdfFileEditor();
             cat.Concatenate(DrawDocument(document), DrawDocument(pdfDocument), stream1);
+            stream1.Rewind();
 
             return new Document(stream1);
         }
