@@ -17,6 +17,6 @@ public static class PropertyExtensions
     /// </summary>
     public static T? GetPropertyValue<T>(this object obj, string propName)
     {
-        return (T?)obj.GetType().GetProperty(propName)?.GetValue(obj, null);
+        return obj.GetType().GetProperty(propName)?.GetValue(obj, null) is object value ? (T?)value : default;
     }
 }
