@@ -56,14 +56,13 @@ public partial class JobExecutor : IJobExecutor
             }
         }
         List<string> alreadyCloned = new List<string>();
+        // All copies are made before any group writes, so every copy starts from the unwritten
+        // source sheet.
+        var preparedClones = new List<Worksheet[]>();
+        var preparedSources = new List<List<Worksheet>>();
         for(int i = 0; i < workSheetGroups.Count; i++)
         {
             var currentWorksheetGroup = workSheetGroups[i];
-            var parameterGroup = worksheetParameterGroups[i];
-            var paramString = parameterGroup.Select(x=>x.Name + "=" + x.Value).ToDelimitedList("|");
-            // Cancellation is checked once per group, before any sheet in it is copied or written.
-            CancellationTokenUtils.CheckCancel(_cancellationToken);
-            reportLogger.LogDebug($"Processing worksheet(s): {currentWorksheetGroup.Select(x => x.SourceSheetName).ToDelimitedList("|")}  in report '{runtimeReport.Name}' for list parameters '{paramString}'");
             
 
             var currentSourceSheetNames = currentWorksheetGroup.Select(x => x.SourceSheetName).ToList();
@@ -72,7 +71,6 @@ public partial class JobExecutor : IJobExecutor
             var clonedWorksheets = new Worksheet[currentWorksheetGroup.Count];
             List<Worksheet> shitty = new List<Worksheet>();
             List<int> whereShitGoes = new List<int>();
-            List<Worksheet> clonedWhatnow;
             for (var j = 0; j < currentWorksheetGroup.Count; j++)
             {
                 var sourceSheetName = currentSourceSheetNames[j];
@@ -102,7 +100,19 @@ public partial class JobExecutor : IJobExecutor
                     clonedWorksheets[whereShitGoes[j]] = oldClones[j];
                 }
             }
-            clonedWhatnow = clonedWorksheets.ToList();
+            preparedClones.Add(clonedWorksheets);
+            preparedSources.Add(sourceSheetList);
+        }
+        for(int i = 0; i < workSheetGroups.Count; i++)
+        {
+            var currentWorksheetGroup = workSheetGroups[i];
+            var parameterGroup = worksheetParameterGroups[i];
+            var paramString = parameterGroup.Select(x=>x.Name + "=" + x.Value).ToDelimitedList("|");
+            // Cancellation is checked once per group, before any sheet in it is written.
+            CancellationTokenUtils.CheckCancel(_cancellationToken);
+            reportLogger.LogDebug($"Processing worksheet(s): {currentWorksheetGroup.Select(x => x.SourceSheetName).ToDelimitedList("|")}  in report '{runtimeReport.Name}' for list parameters '{paramString}'");
+            var sourceSheetList = preparedSources[i];
+            List<Worksheet> clonedWhatnow = preparedClones[i].ToList();
             // The set id hashes only the parameter names and the set value hashes only the values.
             // For names A,B with values 1,2, the hashed strings are "A|B" and "1|2", and
             // paramString is "A=1|B=2".
