@@ -152,7 +152,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Tokenizer
 
                         HtmlDocument linkDoc = new();
                         linkDoc.LoadHtml(link);
-                        link = linkDoc.DocumentNode.InnerText;
+                        link = WebUtility.HtmlDecode(linkDoc.DocumentNode.InnerText);
 
 
                         // The text saved or encoded by HTML doc gets improperly coded as &amp; => &amp;amp;
