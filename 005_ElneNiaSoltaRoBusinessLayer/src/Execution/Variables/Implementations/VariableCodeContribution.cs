@@ -89,8 +89,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations
                                 if (info.WorkflowEvent == FormStatusChangeTypeEnum.ContributorRejected)
                                 {
                                         // On a contributor rejection the email goes to the
-                                        // submitter, so their own frame comment is used.
-                                        _value = info.InputForms.Single().GetDataFrameItems().ContributorFrame.FrameComment;
+                                        // submitter, so the value is blank.
+                                        _value = string.Empty;
                                         return;
                                 }
 
