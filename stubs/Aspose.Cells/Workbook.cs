@@ -79,6 +79,7 @@ namespace Aspose.Cells
 
         public DataSorter DataSorter { get; } = new DataSorter(null);
         public Style CreateStyle() => new Style();
+        public Style DefaultStyle => Style.From(X.Style);
         /// <summary>External links are not followed by this stand-in: their cached values stay.</summary>
         public void UpdateLinkedDataSource(Workbook[] books) { }
         /// <summary>Appends copies of the other workbook's sheets, with their values and custom properties; a

@@ -206,7 +206,7 @@ public class VariableCodeExcelValue : BaseVariableCode
                     // Colour and weight come only from the top-left cell and wrap the whole joined
                     // text, which is HTML-encoded first.
                     var cell0 = range.GetCellOrNull(0, 0);
-                    var cellStyle = cell0.GetDisplayStyle();
+                    var cellStyle = cell0?.GetDisplayStyle() ?? worksheet.Workbook.DefaultStyle;
                     // Builds a hex colour from the RGB parts, for example red 255, green 0, blue
                     // 16 becomes "#FF0010".
                     var fontColor = $"#{cellStyle.Font.Color.R:X2}{cellStyle.Font.Color.G:X2}{cellStyle.Font.Color.B:X2}";
