@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using ElneNia.SoltaRo.Framework.Data.Journals;
 using ElneNia.Utils.Static;
@@ -233,7 +234,7 @@ public static class GeneralUtilities
     public static bool IsJournalLineBlank(JournalEntryLineDto line, int precisionSetting)
     {
         //our precision delta is either the precision grade, or something close to it.
-        if (!double.TryParse("0." + (precisionSetting > 1 ? new string('0', precisionSetting-1) : "") + "1", out var precisionDelta)) precisionDelta = 0.1;
+        if (!double.TryParse("0." + (precisionSetting > 1 ? new string('0', precisionSetting-1) : "") + "1", NumberStyles.Float, CultureInfo.InvariantCulture, out var precisionDelta)) precisionDelta = 0.1;
 
         //test debit & credit amounts:
         if (Math.Abs(line.DebitAmount) >= precisionDelta) return false;
