@@ -529,8 +529,8 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
             var dimModel = new SoltaRoDimensionDto
             {
                 Name = (string)rdrDims["DimensionName"],
-                CubeOrdinal = (byte)ConvertValueForSqlServerNullableField(rdrDims["CubeOrder"]),
-                DisplayOrdinal = (byte)ConvertValueForSqlServerNullableField(rdrDims["DisplayOrder"]),
+                CubeOrdinal = rdrDims["CubeOrder"] as byte? ?? default,
+                DisplayOrdinal = rdrDims["DisplayOrder"] as byte? ?? default,
                 JournalEntryType = (SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType)Enum.Parse(typeof(SoltaRo.Framework.Data.Configuration.DimensionJournalEntryType), (string)rdrDims["JournalEntryType"])
             };
 
@@ -601,7 +601,7 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
             groups.Add(new EntryGroupDto
             {
                 Name = (string)rdr["GroupName"],
-                DisplayOrder = (byte)ConvertValueForSqlServerNullableField(rdr["DisplayOrder"])
+                DisplayOrder = rdr["DisplayOrder"] as byte? ?? default
             });
 
         await rdr.CloseAsync();
@@ -691,7 +691,7 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
                 {
                     soltaRoUserDetails.SoltaRoUserName = (string)userInfoReader["UserName"];
                     soltaRoUserDetails.OLAPUserName = (string)userInfoReader["UserName"];
-                    soltaRoUserDetails.DisplayName = (string)ConvertValueForSqlServerNullableField(userInfoReader["UserDisplayName"]);
+                    soltaRoUserDetails.DisplayName = userInfoReader["UserDisplayName"] as string;
                     soltaRoUserDetails.RelationalUserName = (string)userInfoReader["MappedRelationalUserName"];
                     soltaRoUserDetails.OLAPUserName = (string)userInfoReader["MappedOLAPUserName"];
                     soltaRoUserDetails.IsSoltaRoAdministrator = (bool)userInfoReader["IsAdministrator"];
