@@ -46,7 +46,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
             var tokenList = _tokenDictionary.Values.ToList();
             foreach (var replacementToken in tokenList)
             {
-                if (text.Contains(replacementToken.Value))
+                if (!String.IsNullOrEmpty(replacementToken.Value) && text.Contains(replacementToken.Value))
                 {
                     return true;
                 }
