@@ -59,14 +59,16 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
         {
             get
             {
+                bool refresh;
                 lock(Lock)
                 {
-                    if (!_disposed && !_available.HasValue)
-                    {
-                        Refresh();
-                    }
-                    return _available.GetValueOrDefault();
+                    refresh = !_disposed && !_available.HasValue;
                 }
+                if (refresh)
+                {
+                    Refresh();
+                }
+                return _available.GetValueOrDefault();
             }
         }
 
@@ -82,7 +84,7 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
         {
             get
             {
-                return _client.BaseAddress.ToString();
+                return (_client?.BaseAddress ?? new Uri(Configuration.GetServerUrl(), UriKind.Absolute)).ToString();
             }
         }
 
@@ -328,7 +330,7 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
                     {
                         _logger.LogDebug("Found a bearer token. Attempting to disconnect from server.");
 
-                        ExecutePostCommandAsync("security/disconnect", new StringContent("{}")).ConfigureAwait(false).GetAwaiter().GetResult();
+                        GetServerHttpClient().PostAsync("security/disconnect", new StringContent("{}")).ConfigureAwait(false).GetAwaiter().GetResult();
 
                         _logger.LogDebug("Finished disconnecting from server.");
                     }
@@ -413,7 +415,7 @@ namespace ElneNia.SoltaRo.Client.REST.Connections
                 }
                 if(_client == null)
                 {
-                    _client = new HttpClient(_handler)
+                    _client = new HttpClient(_handler, false)
                     {
                         Timeout = Configuration.RequestTimeout == 0 ?
                             System.Threading.Timeout.InfiniteTimeSpan :
