@@ -19,8 +19,8 @@ namespace ElneNia.SoltaRo.Client.Services
         private readonly object _lock = new object();
 
         /// <summary>
-        /// Logger is still null during this first Load, so nothing from it is logged. A missing or
-        /// unreadable file is replaced with defaults before the constructor returns.
+        /// Logger is still null during this first Load, so nothing from it is logged. A missing
+        /// file is replaced with defaults before the constructor returns.
         /// </summary>
         public ClientSettingsService()
         {
@@ -77,6 +77,7 @@ namespace ElneNia.SoltaRo.Client.Services
             lock (_lock)
             {
                 ClientSettings newSettings = null;
+                var readBlocked = false;
 
                 Logger?.LogDebug("Reloading settings from disk");
 
@@ -84,8 +85,8 @@ namespace ElneNia.SoltaRo.Client.Services
                 // there is a race condition between the updates of the settings and the reads throughout the ribbon
                 if (File.Exists(_settingsFile))
                 {
-                    // Up to 5 attempts, 1 second apart. If all 5 hit an IOException, newSettings
-                    // stays null and the defaults below overwrite the file.
+                    // Up to 5 attempts, 1 second apart. If all 5 hit an IOException, the current
+                    // settings are kept, or defaults are used without overwriting the file.
                     var retries = 5; // Maximum number of retries
                     while (retries > 0)
                     {
@@ -105,6 +106,7 @@ namespace ElneNia.SoltaRo.Client.Services
                             // File is being used by another process, retry after a delay
                             Thread.Sleep(1000); // Wait for 1 second before retrying
                             retries--;
+                            readBlocked = retries == 0;
                         }
                         catch (Exception ex)
                         {
@@ -112,6 +114,12 @@ namespace ElneNia.SoltaRo.Client.Services
                             throw new Exception("Error deserializing config file", ex);
                         }
                     }
+                }
+
+                if (newSettings == null && readBlocked && _currentSettings != null)
+                {
+                    Logger?.LogDebug("Keeping current settings, settings file could not be read");
+                    return;
                 }
 
                 // Also reached when the file holds "null" or is empty, because deserializing
@@ -129,7 +137,8 @@ namespace ElneNia.SoltaRo.Client.Services
                         // we set the DefaultValueHandling to Populate to have always the complete configuraiton template on the first time,
                         //   even if the default-value is 'unset'
                         var data = JsonConvert.SerializeObject(newSettings, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Populate });
-                        File.WriteAllText(_settingsFile, data);
+                        if (!readBlocked)
+                            File.WriteAllText(_settingsFile, data);
                     }
                     catch (Exception ex)
                     {
