@@ -30,9 +30,9 @@ namespace ElneNia.SoltaRo.Client.Utils
             };
             target.Layout = "${date} | ${level: uppercase=true} | ${ndlc} | ${message} | ${exception: format=tostring}";
             config.AddTarget(target);
-            // Only Info, Warn and Error entries are written. Debug is added later by
+            // Only Info, Warn, Error and Fatal entries are written. Debug is added later by
             // SetLoggerState.
-            config.AddRule(LogLevel.Info, LogLevel.Error, target);
+            config.AddRule(LogLevel.Info, LogLevel.Fatal, target);
             // This replaces the whole process-wide NLog configuration, including rules set
             // anywhere else.
             LogManager.Configuration = config;
@@ -52,8 +52,8 @@ namespace ElneNia.SoltaRo.Client.Utils
             LoggingConfiguration config = LogManager.Configuration;
             foreach (var rule in config.LoggingRules)
             {
-                // Only the lower bound changes. The upper bound stays at Error.
-                rule.SetLoggingLevels(enableLogging ? LogLevel.Debug : LogLevel.Info, LogLevel.Error);
+                // Only the lower bound changes. The upper bound stays at Fatal.
+                rule.SetLoggingLevels(enableLogging ? LogLevel.Debug : LogLevel.Info, LogLevel.Fatal);
             }
             // Without this, loggers that already exist keep their old levels until they are next
             // created.
