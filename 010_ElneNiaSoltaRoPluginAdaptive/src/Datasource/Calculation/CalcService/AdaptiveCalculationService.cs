@@ -244,12 +244,12 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.CalcService
                     // Row 5, Column 3 on "Sales" gets the key "Sales_4_2".
                     var lookup = allTuples1.ToLookup(x => $"{x.SheetName}_{x.Row - 1}_{x.Column - 1}", x => x);
                     var mappings = new Dictionary<string, string>();
-                    // The mappings dictionary is created once, outside this loop, and is never
-                    // cleared. Each later sheet's AIINPUT_MAP therefore also holds entries from
-                    // the sheets before it, and an equal R1C1 address from a later sheet
-                    // overwrites the earlier value.
+                    // The mappings dictionary is created once, outside this loop, and is
+                    // cleared for each sheet, so each sheet's AIINPUT_MAP holds only the
+                    // entries of that sheet.
                     foreach (IGrouping<string, AIINPUTFormula> grouping in aiinputFormulas.GroupBy(x => x.Location.SheetName))
                     {
+                        mappings.Clear();
                         foreach (AIINPUTFormula formula in grouping)
                         {
                             try
