@@ -107,7 +107,12 @@ public class AITIERFormula : FormulaRequest
                 foreach (var element in dimension.Items)
                 {
                     // Leaf mode adds only members without children; a top-level member that is
-                    // itself a leaf has no children to walk and so is never added.
+                    // itself a leaf is added directly.
+                    if (!element.HasChildren())
+                    {
+                        var aocElement = new Element((int)element.Id, dimension.EntityType, dimension.EntityId, element.IsUncategorized);
+                        tier.AddElement(new AIElement(aocElement.GetIdForRequest(metadata), aocElement.IsUncategorized));
+                    }
                     AddDescendantsRecurse(metadata, tier, dimension, element, true);
                 }
             }
