@@ -337,8 +337,8 @@ public class AIValueModel : BaseParameterValueModel
 		AdaptiveMetadata adaptiveMetadata = await pluginServiceProviderHost.GetPluginServiceProvider<AdaptiveServiceProvider>().GetAdaptiveMetadata(null);
 		// The attribute form needs exactly three colon-separated parts, and both dimensions and
 		// the element must resolve; anything else imports as NoneValueModel. The attribute
-		// dimension is stored by the name given here, while export and description look it up by
-		// internal id.
+		// dimension is stored by its internal id, which export and description use to look it
+		// up.
 		if (value.Contains(":"))
 		{
 			string[] parts = value.Split(':');
@@ -365,7 +365,7 @@ public class AIValueModel : BaseParameterValueModel
 			}
 			// Imported values always start with DisplayType None, because the export string
 			// carries no display setting.
-			return new AIValueModel(dimensionName, BurstTypeEnum.Attribute, DisplayTypeEnum.None, attributeDimensionName, elementId.Value, new List<int>());
+			return new AIValueModel(dimensionName, BurstTypeEnum.Attribute, DisplayTypeEnum.None, dimension.InternalId, elementId.Value, new List<int>());
 		}
 		List<string> source = value.Split(';').ToList();
 		string manualDimensionName = source.FirstOrDefault();
