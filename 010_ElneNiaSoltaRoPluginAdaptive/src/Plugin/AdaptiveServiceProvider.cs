@@ -175,9 +175,10 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 				}
 
 				// Load new metadata
-				if (_adaptiveUnsecuredMetadata == null)
+				if (_adaptiveUnsecuredMetadata == null || !(DateTime.Now.Subtract(_adaptiveUnsecuredMetadata.AsOfDate).TotalHours < hours))
 				{
 					await ForceReloadAdaptiveMetadata();
+					_adaptiveMetadataCache.Clear();
 				}
 
 				// Covers the case where there are no stored connections, since the reload then
