@@ -153,7 +153,7 @@ public class AISegment
             if (!newElementForAttributeDimension.Any())
             {
                 // elements were removed by the security filter
-                break;
+                continue;
             }
 
             var newElement = AIBaseElement.CreateFromElements(metadata,
