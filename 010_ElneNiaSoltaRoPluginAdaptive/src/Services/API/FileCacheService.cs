@@ -10,8 +10,8 @@ public class FileCacheService : ICacheService
     private readonly string _cacheDirectory;
     public bool Enabled { get; set; }
     /// <summary>
-    /// ClearCache only empties this dictionary, which nothing here fills; files already written
-    /// stay on disk and are still returned.
+    /// ClearCache empties this dictionary, which nothing here fills, and deletes the cached files
+    /// from disk.
     /// </summary>
     private readonly Dictionary<string, string> _cacheDictionary = new Dictionary<string, string>();
 
@@ -27,6 +27,10 @@ public class FileCacheService : ICacheService
     public void ClearCache()
     {
         _cacheDictionary.Clear();
+        foreach (string file in Directory.GetFiles(_cacheDirectory, "*.xml"))
+        {
+            File.Delete(file);
+        }
     }
 
     public string GetCachedCall(string request)
