@@ -25,9 +25,9 @@ public class AIVersionOutput
     
     private AIVersionOutput(XmlNode node)
     {
-        // SeqNo is read from the currencies element, not versions; it is -1 when that attribute is
+        // SeqNo is read from the versions element; it is -1 when that attribute is
         // absent.
-        SeqNo = node.Select("currencies/@seqNo",-1);
+        SeqNo = node.Select("versions/@seqNo",-1);
         // Only top-level versions are listed here; nested ones hang off each AIVersion.
         Versions = node.SelectNodes("versions/version")?.OfType<XmlNode>().Select(x=>new AIVersion(x)).ToList() ?? new List<AIVersion>(0);
     }
