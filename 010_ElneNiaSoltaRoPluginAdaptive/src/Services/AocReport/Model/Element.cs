@@ -65,7 +65,7 @@ public class Element : IEquatable<Element>, IDateComponentElement
             // constructor passes a null service, so it throws on relative calendar nodes.
             Id = stratumMapService.GetRelativePeriodWithOffset(reportDate, DurationTypeId, Offset).Id;
 
-            EntityType = (EntityType)node.Select("typeId/type/@entityType", 0);
+            EntityType = (EntityType)node.Select("type/@entityType", 0);
             EntityId = node.Select("type/@entityId", -1);
         }
         else if (node.Name == "datePartElement")
