@@ -99,9 +99,10 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
         }
         public LabelDefinition Clone()
         {
-            // Type and AdapterId are not part of the clone and are left at their defaults.
             return new LabelDefinition
             {
+                Type = this.Type,
+                AdapterId = this.AdapterId,
                 Id = this.Id,
                 EntityType = this.EntityType,
                 EntityId = this.EntityId,
