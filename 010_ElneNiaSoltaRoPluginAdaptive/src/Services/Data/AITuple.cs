@@ -367,8 +367,8 @@ public class AITuple
             return null;
 
         var cv = Value;
-        // The value is divided only when rounding is allowed and roundTo is at least 2.
-        if (allowRounding && roundTo >= 2)
+        // The value is divided only when rounding is allowed, roundTo is at least 2 and the divisor is non-zero.
+        if (allowRounding && roundTo >= 2 && divisor != 0)
             cv = cv / divisor;
 
         // A Value too small to survive rounding to ten decimal places is returned as exact zero.
