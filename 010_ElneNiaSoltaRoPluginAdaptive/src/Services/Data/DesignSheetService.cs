@@ -489,7 +489,7 @@ public class DesignSheetService
 		for (int columnNumber = 0; columnNumber <= _sheet.Cells.LastCell.Column; columnNumber++)
 		{
 			var cell = _sheet.Cells[rowNumber - 1, columnNumber];
-			if (cell.IsFormula && cell.Type == CellValueType.IsString)
+			if (cell.IsFormula && cell.Type == CellValueType.IsNumeric)
 				if (cell.DoubleValue != 0)
 					return true;
 		}
@@ -502,7 +502,7 @@ public class DesignSheetService
 		for (int rowNumber = 0; rowNumber <= _sheet.Cells.LastCell.Row; rowNumber++)
 		{
 			var cell = _sheet.Cells[rowNumber, colNumber - 1];
-			if (cell.IsFormula && cell.Type == CellValueType.IsString)
+			if (cell.IsFormula && cell.Type == CellValueType.IsNumeric)
 				if (cell.DoubleValue != 0)
 					return true;
 		}
