@@ -328,15 +328,15 @@ public class AdaptiveMetadata
     public string GetElementName(EntityType entityType, int entityId, int id, int labelType = 0)
     {
         if (!_elementNameCache.ContainsKey(entityType)) return null;
-        // Id 0 for an attribute is answered with an account name found by entityId, not with an
-        // attribute value label.
+        // Id 0 for an attribute is answered with the attribute's own name found by entityId, not
+        // with an attribute value label.
         if ((entityType == EntityType.AccountAttribute ||
              entityType == EntityType.LevelAttribute ||
              entityType == EntityType.DimensionAttribute) &&
             id == 0)
         {
             //NOTE: this implies that calling code should clear attribute header on report.
-            return Accounts.Output.Accounts.FirstOrDefault(x => x.Id == entityId)?.Name;
+            return Attributes.Output.Attributes.FirstOrDefault(x => x.Id == entityId)?.Name;
         }
 
         // Id 0 for a custom dimension returns the dimension's own name, not the name of one of its
