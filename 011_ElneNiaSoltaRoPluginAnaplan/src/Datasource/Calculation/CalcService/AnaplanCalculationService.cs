@@ -61,6 +61,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService
                             var tuple = submitGroup.First().InputTuple;
                             var moduleProvider = _dataProvider.GetModuleDataProvider(tuple.WorkspaceId, tuple.ModelId, tuple.ModuleId);
                             var postData = new PostMutationRequest(moduleProvider.GetDimensionListIncludingLineItems().ToList());
+                            var failedMoves = new HashSet<ANAPLANINPUTFormula>();
                             foreach (var move in submitGroup)
                             {
                                 try
@@ -72,14 +73,16 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Calculation.CalcService
                                 catch (Exception ex)
                                 {
                                     move.SetError(ex);
+                                    failedMoves.Add(move);
                                 }
                             }
                             moduleProvider.PostData(postData);
 
                             foreach (var move in submitGroup)
                             {
-                                // After a successful post, each input cell in the group is cleared
-                                // to an empty string.
+                                // After a successful post, each input cell whose value was added
+                                // is cleared to an empty string.
+                                if (failedMoves.Contains(move)) continue;
                                 move.SetValue(string.Empty);
                             }
                         }
