@@ -36,6 +36,7 @@ public class SaveJobModelRw : ISaveProjectModelRw
         if (BurstSets.Any())
         {
             Metadata.GetMetadata<JobBurstStaticMetadata>().BurstSets = BurstSets;
+            BurstSets = new();
         }
     }
 
