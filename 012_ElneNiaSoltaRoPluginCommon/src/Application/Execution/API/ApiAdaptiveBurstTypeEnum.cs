@@ -9,7 +9,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.API
     /// <summary>
     /// Serialized as strings from the EnumMember values; None is written by its member name.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
     public enum ApiAdaptiveBurstTypeEnum
     {
         None,
