@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 
 namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.API
 {
-    [JsonConverter(typeof(StringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
     public enum ApiAdaptiveDisplayTypeEnum
     {
         /// <summary>
