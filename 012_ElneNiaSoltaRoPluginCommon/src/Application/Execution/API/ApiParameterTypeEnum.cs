@@ -10,7 +10,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.Execution.API
     /// Serialized as strings via the EnumMember values; None has no EnumMember so it is written by
     /// its member name.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
     public enum ApiParameterTypeEnum
     {
         None,
