@@ -139,7 +139,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Utils
                 }
                 PivotTable pivotTable = worksheet.PivotTables[address];
                 if (pivotTable != null)
-                    return worksheet.Cells.CreateRange(pivotTable.TableRange1.StartRow, pivotTable.TableRange1.StartColumn, pivotTable.TableRange1.EndRow - pivotTable.TableRange1.StartRow, pivotTable.TableRange1.EndColumn - pivotTable.TableRange1.StartColumn);
+                    return worksheet.Cells.CreateRange(pivotTable.TableRange1.StartRow, pivotTable.TableRange1.StartColumn, pivotTable.TableRange1.EndRow - pivotTable.TableRange1.StartRow + 1, pivotTable.TableRange1.EndColumn - pivotTable.TableRange1.StartColumn + 1);
                 return worksheet.Cells.CreateRange(address);
             }
             catch (Exception ex)
