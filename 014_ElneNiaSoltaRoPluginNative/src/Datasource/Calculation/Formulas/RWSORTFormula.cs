@@ -67,6 +67,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas
             }
             else
             {
+                TargetListObject = null;
                 TargetRange = range;
             }
 
