@@ -102,8 +102,8 @@ public class TestDistributor : IDistributor
             logger.LogDebug("target file: " + targetFile);
 
             using var fs = File.Create(targetFile);
-            // The second argument is the buffer size, here 1 byte, so the copy proceeds a byte at
-            // a time.
+            // The second argument is the rewind flag of the ElneNia.Utils extension: the source is
+            // rewound before the copy, and both streams after it.
             await sndFile.SourceStream.CopyToAsync(fs, true);
             fs.Close();
         }
