@@ -123,7 +123,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Plugin
                 return Task.FromResult<IParameterValueModel>(ListValueModel.ParseImport(value));
             }
             // Any other import type string reaches this return.
-            return null;
+            return Task.FromResult<IParameterValueModel>(null);
         }
 
         public List<PluginDistributorInfo> GetPluginDistributorInfos()
