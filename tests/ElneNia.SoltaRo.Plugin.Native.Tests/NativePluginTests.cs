@@ -123,7 +123,7 @@ public class NativePluginTests : IDisposable
         Assert.Equal(new[] { "North", "South" }, await restored.GetItems(null!));
         var resolved = await _provider.ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.ListValueModel, Value = "a,b", Delimiter = "," });
         Assert.Equal(new[] { "a", "b" }, await resolved.GetItems(null!));
-        Assert.Null(_provider.ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.SQLQuery }));
+        Assert.Null(await _provider.ResolveApiParameter(new ApiParameter { Type = ApiParameterTypeEnum.SQLQuery }));
     }
 
     private static PropertyStorageBag Bag(params (string key, string value)[] settings) =>

@@ -92,8 +92,8 @@ public class NativeServiceProvider : IPluginServiceProvider
     }
 
     /// <summary>
-    /// Only list-typed API parameters are resolved here; every other type yields a null task rather
-    /// than a task holding null.
+    /// Only list-typed API parameters are resolved here; every other type yields a task holding
+    /// null.
     /// </summary>
     public Task<IParameterValueModel?> ResolveApiParameter(ApiParameter apiParameter)
     {
@@ -111,7 +111,7 @@ public class NativeServiceProvider : IPluginServiceProvider
             return Task.FromResult<IParameterValueModel?>(new ListValueModel(split.ToList()));
         }
 
-        return null!;
+        return Task.FromResult<IParameterValueModel?>(null);
     }
 
     /// <summary>
