@@ -271,7 +271,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Distribution.Email
                 if (_messageSends.Count > emailSettings.MessageThrottleCount)
                 {
                     DateTime firstSent = _messageSends.First();
-                    int millisecondsToWait = (int)(1000 + (DateTime.Now - firstSent).TotalMilliseconds);
+                    int millisecondsToWait = (int)(1000 + (firstSent.AddSeconds(emailSettings.MessageThrottleSeconds) - DateTime.Now).TotalMilliseconds);
 
                     if (millisecondsToWait > 0)
                     {
