@@ -39,7 +39,11 @@ public class SharePointUrl
     {
         var url = new Uri(outputUrl);
         var suffix = url.AbsolutePath.EndsWith("/") ? string.Empty : "/";
-        SiteUrl = $"{url.Scheme}://{url.Host}/{url.Segments[1]}{url.Segments[2]}";
+        var isSubSite = url.Segments.Length > 2 &&
+            new[] { "sites/", "teams/", "personal/" }.Contains(url.Segments[1], StringComparer.OrdinalIgnoreCase);
+        SiteUrl = isSubSite
+            ? $"{url.Scheme}://{url.Host}/{url.Segments[1]}{url.Segments[2]}"
+            : $"{url.Scheme}://{url.Host}/";
         FolderUrl = $"{url.AbsoluteUri}{suffix}";
         FileUri = $"{FolderUrl}{fileName.TrimEnd('/').TrimStart('/')}";
         FileName = fileName;
