@@ -57,8 +57,8 @@ public class OracleEpmCloudConnection : IConnection
             UseSsl = existingConnection.Configuration.UseSsl
         };
         Configuration.ConfigurationChanged += OnConnectionConfigurationChanged;
-        // Only the credentials object is copied; the Authorization header is set on the other
-        // connection's client, not on this one.
+        // Only the credentials object is copied; the Authorization header is built from it when
+        // this connection's client is created.
         _credentials = existingConnection._credentials;
     }
 
@@ -115,8 +115,8 @@ public class OracleEpmCloudConnection : IConnection
         lock (Lock)
         {
             _credentials = new OracleCredentials (userName, password);
-            // The header is set on the current client, so anything that later recreates the client
-            // drops it until SetCredentials runs again.
+            // The header is set on the current client; a recreated client gets it again from the
+            // stored credentials.
             var client = GetHttpClient();
 
             // Basic auth token: "user:pass" encoded as ASCII and then base64, so non-ASCII
@@ -277,6 +277,10 @@ public class OracleEpmCloudConnection : IConnection
             if (Configuration.KeepAlive)
                 client.DefaultRequestHeaders.Connection.Add("keep-alive");
 
+            if (_credentials != null)
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                    Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_credentials.UserName}:{_credentials.Password?.ConvertToUnsecureString()}")));
+
             return client;
         }
     }
@@ -311,7 +315,14 @@ public class OracleEpmCloudConnection : IConnection
 
         // Blocks synchronously on the async GET of the base address while the caller holds the
         // lock.
-        return ExecuteGetCommandAsync("/").ConfigureAwait(false).GetAwaiter().GetResult();
+        try
+        {
+            return ExecuteGetCommandAsync("/").ConfigureAwait(false).GetAwaiter().GetResult();
+        }
+        catch (HttpRequestException)
+        {
+            return null;
+        }
     }
 
 
