@@ -93,8 +93,8 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
 
             Configuration.ConfigurationChanged += OnConnectionConfigurationChanged;
 
-            // The basic header lives on the HttpClient, not in the credentials, so callers must
-            // call SetCredentials again before the first request.
+            // The basic header lives on the HttpClient; it is built from these credentials when
+            // this connection's client is created.
             _credentials = existingConnection._credentials;
 
         }
@@ -403,6 +403,12 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
             if (_client == null)
             {
                 var client = CreateHttpClient(Url, GetServerHttpHandler());
+                var credentials = _credentials;
+                if (credentials != null)
+                {
+                    string authorizationValue = credentials.UserName + ":" + credentials.Password?.ConvertToUnsecureString();
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(authorizationValue)));
+                }
                 _client = client;
             }
 
@@ -438,11 +444,22 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
             if (client == null)
                 return null;
 
-            var task = this.ExecuteGetCommandAsync("/");
+            try
+            {
+                var task = this.ExecuteGetCommandAsync("/");
 
-            // Blocks on the async call; ConfigureAwait(false) keeps the continuation off the
-            // caller's context so it does not deadlock.
-            return task.ConfigureAwait(false).GetAwaiter().GetResult();
+                // Blocks on the async call; ConfigureAwait(false) keeps the continuation off the
+                // caller's context so it does not deadlock.
+                return task.ConfigureAwait(false).GetAwaiter().GetResult();
+            }
+            catch (HttpRequestException)
+            {
+                return null;
+            }
+            catch (OperationCanceledException)
+            {
+                return null;
+            }
 
 
         }
@@ -455,9 +472,20 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
 
             // This path requires authentication, unlike "/", so it tests the credentials as well
             // as reachability.
-            var task = this.ExecuteGetCommandAsync("/HyperionPlanning/rest/");
+            try
+            {
+                var task = this.ExecuteGetCommandAsync("/HyperionPlanning/rest/");
 
-            return task.ConfigureAwait(false).GetAwaiter().GetResult();
+                return task.ConfigureAwait(false).GetAwaiter().GetResult();
+            }
+            catch (HttpRequestException)
+            {
+                return null;
+            }
+            catch (OperationCanceledException)
+            {
+                return null;
+            }
 
         }
 
