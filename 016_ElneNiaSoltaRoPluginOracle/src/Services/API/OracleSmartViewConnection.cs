@@ -107,10 +107,21 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
             {
                 lock (Lock)
                 {
-                    var response = CheckSmartViewServer();
-                    // 302 is the usual reply when not signed in, and 200 when signed in; both mean
-                    // the server answered.
-                    return response?.StatusCode == HttpStatusCode.Found || response?.StatusCode == HttpStatusCode.OK;
+                    try
+                    {
+                        var response = CheckSmartViewServer();
+                        // 302 is the usual reply when not signed in, and 200 when signed in; both mean
+                        // the server answered.
+                        return response?.StatusCode == HttpStatusCode.Found || response?.StatusCode == HttpStatusCode.OK;
+                    }
+                    catch (HttpRequestException)
+                    {
+                        return false;
+                    }
+                    catch (TaskCanceledException)
+                    {
+                        return false;
+                    }
                 }
             }
         }
@@ -160,6 +171,7 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
             lock (Lock)
             {
                 _credentials = null;
+                _authToken = null;
             }
         }
 
@@ -384,6 +396,7 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
                 _client = null;
                 _handler?.Dispose();
                 _handler = null;
+                _authToken = null;
             }
         }
 
@@ -415,8 +428,8 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
         /// <returns>The authentication cookie, or null when sign-in fails.</returns>
         private string GetAuthToken() 
         {
-            // Once set, the token is never cleared here, not even by Reset or ClearCredentials, so
-            // later checks return the cached value.
+            // Once set, the token is kept until Reset or ClearCredentials clears it, so later
+            // checks return the cached value.
             if (_authToken == null && _credentials != null)
             {
                 var smartViewResponse = CheckSmartViewServer();
