@@ -85,10 +85,10 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.Metadata
         }
 
         /// <summary>
-        /// Throws if any dimension was left with a null CubeList.
+        /// A dimension left with a null CubeList adds no cubes.
         /// </summary>
         public List<string> GetCubes() =>
-            Dimensions.SelectMany(x => x.CubeList).Distinct().ToList();
+            Dimensions.SelectMany(x => x.CubeList ?? Enumerable.Empty<string>()).Distinct().ToList();
 
         public List<string> GetDimensions(string cubeName = null)
         {
