@@ -38,11 +38,11 @@ public class PigmentValueModel : BaseParameterValueModel
 		IPluginServiceProviderHostRw pluginServiceProviderHost,
 		List<IParameterValue> parameters)
 	{
-		long[] analysisOIDs = (await GetItems(pluginServiceProviderHost)).Select(long.Parse).ToArray();
+		string[] analysisOIDs = (await GetItems(pluginServiceProviderHost)).ToArray();
 
 		var results = analysisOIDs.Select(x =>
 		{
-			var saveModel = new PigmentValueModel("sample");
+			var saveModel = new PigmentValueModel(x);
 			return saveModel;
 		})
 		.ToList<IParameterValueModel>();
