@@ -93,7 +93,7 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Data.Model
                 }
 
                 List<Line> lines = projection.Lines;
-                List<PigmentDataResult.ValueColumn> tableValueHeader = valueColumns;
+                List<PigmentDataResult.ValueColumn> tableValueHeader = projection.ValueLayerIndices.Select(index => valueColumns[index]).ToList();
 
                 List<PivotLine> pivotLines = new List<PivotLine>();
                 foreach (Line line in lines)
