@@ -207,7 +207,10 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
             int retValue;
             // Counts the rows that match this id value. A null or non-numeric scalar throws
             // instead of being read as zero.
-            string query = $"SELECT COUNT({idColumnName}) FROM {table} WHERE {idColumnName}=@id";
+            // The id column is one name, bracketed as the UPDATE below brackets it; the table may
+            // carry a schema.
+            string quotedId = "[" + idColumnName.Replace("]", "]]") + "]";
+            string query = $"SELECT COUNT({quotedId}) FROM {QuoteIdentifier(table)} WHERE {quotedId}=@id";
             using (var cmd = new SqlCommand(query, conn))
             {
                 cmd.CommandTimeout = CommandTimeout;
@@ -219,6 +222,17 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
             }
 
             return retValue;
+        }
+
+        private static string QuoteIdentifier(string name)
+        {
+            return string.Join(".", name.Split('.').Select(part =>
+            {
+                string inner = part.Length >= 2 && part.StartsWith("[") && part.EndsWith("]")
+                    ? part.Substring(1, part.Length - 2).Replace("]]", "]")
+                    : part;
+                return "[" + inner.Replace("]", "]]") + "]";
+            }));
         }
 
         public override string GetShortDescription()
