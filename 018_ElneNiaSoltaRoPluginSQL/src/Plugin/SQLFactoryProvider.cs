@@ -56,7 +56,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Plugin
             if (type == SQLValueModel.PARSEID)
                 return Task.FromResult(SQLValueModel.ParseImport(value));
             else
-                return null;
+                return Task.FromResult<IParameterValueModel>(null);
         }
     }
 }
