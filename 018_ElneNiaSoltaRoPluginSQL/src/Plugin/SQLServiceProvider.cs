@@ -69,7 +69,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Plugin
             if (apiParameter.Type == ApiParameterTypeEnum.SQLQuery)
                 return Task.FromResult<IParameterValueModel>(new SQLValueModel(apiParameter.Connection,apiParameter.Value));
             else
-                return null;
+                return Task.FromResult<IParameterValueModel>(null);
         }
 
         public IReportProvider CreateReportProvider(ISourceReportProviderSettings providerSetting, ILogger logger) =>
