@@ -13,12 +13,15 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
 
         public override void ParseParameters(List<object> parameters)
         {
-            // The base class runs before any count check, so it can read parameters[1] before the
-            // too-few check below runs.
+            // The base class runs before any count check; subclasses may check the count only
+            // after this method, so a call without the element argument warns and stops here.
             base.ParseParameters(parameters);
 
-            // No count check is done first, so a call with only one argument throws here when
-            // parameters[1] is read.
+            if (CheckForTooFewParametersAndIssueWarningAndStopEvaluation(2, parameters.Count))
+            {
+                return;
+            }
+
             var s = parameters[1]?.ToString();
 
             //Check for DNC error
