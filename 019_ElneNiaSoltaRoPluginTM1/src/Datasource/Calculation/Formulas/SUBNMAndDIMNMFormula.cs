@@ -108,7 +108,7 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
         IAttributeDefinition subAttributeDef = null;
         IAttributeDefinition aliasAttributeDef = null;
         string attrName = null;
-        // An Alias argument of Alias type is used first, and the subset's alias only after it.
+        // The subset's alias of Alias type is used first, and an Alias argument only after it.
         if (!string.IsNullOrWhiteSpace(validatedAlias) || !string.IsNullOrWhiteSpace(Alias))
         {
             try
@@ -116,13 +116,13 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
                 subAttributeDef = string.IsNullOrWhiteSpace(validatedAlias) ? null : tm1Svr.GetElementAttributeDefinitions(Dimension, validatedAlias);
                 aliasAttributeDef = string.IsNullOrWhiteSpace(Alias) ? null : tm1Svr.GetElementAttributeDefinitions(Dimension, Alias);
 
-                if (aliasAttributeDef?.Type == AttributeType.Alias)
-                {
-                    attrName = aliasAttributeDef.Name;
-                }
-                else if (subAttributeDef?.Type == AttributeType.Alias)
+                if (subAttributeDef?.Type == AttributeType.Alias)
                 {
                     attrName = subAttributeDef.Name;
+                }
+                else if (aliasAttributeDef?.Type == AttributeType.Alias)
+                {
+                    attrName = aliasAttributeDef.Name;
                 }
                 else
                 {
