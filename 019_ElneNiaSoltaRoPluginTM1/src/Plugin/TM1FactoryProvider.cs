@@ -135,9 +135,8 @@ public class TM1FactoryProvider : IPluginFactory, IPluginFactoryDatasource
             return Task.FromResult<IParameterValueModel?>(PADimensionValueModel.ParseImport(value));
         }
 
-        // This returns a null Task, not a Task holding null, so awaiting an unknown type throws a
-        // NullReferenceException.
-        return null;
+        // This returns a completed Task holding null, so awaiting an unknown type yields null.
+        return Task.FromResult<IParameterValueModel?>(null);
     }
 
     public List<PluginExportInfo> GetPluginExportInfos()
