@@ -134,9 +134,8 @@ public class TM1FactoryProviderRw : IPluginFactory, IPluginFactoryDatasource, IP
             return Task.FromResult<IParameterValueModel?>(PADimensionValueModel.ParseImport(value));
         }
 
-        // This returns a null Task, not a Task holding null, so awaiting an unknown type throws a
-        // NullReferenceException.
-        return null;
+        // An unknown type yields a completed Task holding null.
+        return Task.FromResult<IParameterValueModel?>(null);
     }
 
     public List<PluginExportInfo> GetPluginExportInfos()
