@@ -89,6 +89,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Plugin {
                 _tm1SubsetServices.Clear();
                 _tm1FailedCreateServers.Clear();
                 _tm1RestClientWrappers.Clear();
+                _connectionCache.Clear();
 
                 // Disconnect errors are swallowed so one unreachable server cannot stop the others
                 // from being released or the list from being cleared.
