@@ -81,6 +81,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Plugin {
                 _tm1SubsetServices.Clear();
                 _tm1FailedCreateServers.Clear();
                 _tm1RestClientWrappers.Clear();
+                _connectionCache.Clear();
 
                 // Errors are ignored so every remaining login is still disconnected and the list
                 // still cleared.
