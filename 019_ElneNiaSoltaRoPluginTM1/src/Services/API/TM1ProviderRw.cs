@@ -719,7 +719,7 @@ public class TM1ProviderRw : ITM1ProviderRw
         CallCounter.AddOrUpdate("GetApplicationFolders", 0, (k, v) => Interlocked.Increment(ref v));
         
         List<ApplicationFolder> folders = new List<ApplicationFolder>(0);
-        await ExecuteWithRetry(_server, async () => folders = await _server.GetApplicationFolders(path, false));
+        await ExecuteWithRetryAsync(_server, async () => folders = await _server.GetApplicationFolders(path, false));
         
         return folders;
     }
@@ -729,26 +729,26 @@ public class TM1ProviderRw : ITM1ProviderRw
         CallCounter.AddOrUpdate("GetApplicationDocuments", 0, (k, v) => Interlocked.Increment(ref v));
 
         List<ApplicationDocument> documents = new List<ApplicationDocument>(0);
-        await ExecuteWithRetry(_server, async () => documents = await _server.GetApplicationDocuments(path, false));
+        await ExecuteWithRetryAsync(_server, async () => documents = await _server.GetApplicationDocuments(path, false));
         return documents;
     }
 
     public async Task<ApplicationDocument> GetApplicationDocumentDetails(string pathToDocument)
     {
         CallCounter.AddOrUpdate("GetApplicationDocument", 0, (k, v) => Interlocked.Increment(ref v));
-        return await ExecuteWithRetry(_server, async () => await _server.GetApplicationDocument(pathToDocument, false));
+        return await ExecuteWithRetryAsync(_server, async () => await _server.GetApplicationDocument(pathToDocument, false));
     }
     
     public async Task<Stream> GetApplicationDocumentContent(string pathToDocument)
     {
         CallCounter.AddOrUpdate("GetApplicationDocumentContent", 0, (k, v) => Interlocked.Increment(ref v));
-        return await ExecuteWithRetry(_server, async () => await _server.GetApplicationDocumentContent(pathToDocument, false));
+        return await ExecuteWithRetryAsync(_server, async () => await _server.GetApplicationDocumentContent(pathToDocument, false));
     }
 
     public async Task DeleteApplicationFolderContent(string pathToContent)
     {
         CallCounter.AddOrUpdate("DeleteApplicationFolderContent", 0, (k, v) => Interlocked.Increment(ref v));
-        await ExecuteWithRetry(_server, async () => await _server.DeleteApplicationFolder(pathToContent));
+        await ExecuteWithRetryAsync(_server, async () => { await _server.DeleteApplicationFolder(pathToContent); return 0; });
     }
     
     public Task<ApplicationFolder> RenameApplicationFolder(string pathToFolder, string newName)
@@ -784,7 +784,7 @@ public class TM1ProviderRw : ITM1ProviderRw
                 return _dimListCache[key];
             }
 
-            if (!ExecuteWithRetry(_server, () => _server.Cubes.Exists(cubeName)))
+            if (!ExecuteWithRetry(_server, () => _server.Cubes.Exists(GetStrippedCubeName(cubeName))))
             {
                 // A null entry records a missing cube so later calls throw without another server
                 // request.
@@ -793,7 +793,7 @@ public class TM1ProviderRw : ITM1ProviderRw
             }
 
             CallCounter.AddOrUpdate("GetCubeDimensionList", 0, (k, v) => Interlocked.Increment(ref v));
-            var dimList = ExecuteWithRetry(_server, () => _server.GetCubeDimensionList(cubeName));
+            var dimList = ExecuteWithRetry(_server, () => _server.GetCubeDimensionList(GetStrippedCubeName(cubeName)));
 
             if (!dimList.Any()) throw new Exception($"Cube '{cubeName}' does not have any dimensions");
 
@@ -904,6 +904,7 @@ public class TM1ProviderRw : ITM1ProviderRw
             try
             {
                 result = doWork();
+                _failingWithRestNotLoggedInException = false;
                 break;
             }
             catch (Exception ex) when (ex is RESTNotLoggedInException or UnauthorizedAccessException or InvalidOperationException)
@@ -933,6 +934,39 @@ public class TM1ProviderRw : ITM1ProviderRw
         }
 
         return result;
+    }
+
+    private async Task<T> ExecuteWithRetryAsync<T>(IServer server, Func<Task<T>> doWork)
+    {
+        var maxRetries = 3;
+        while (true)
+        {
+            try
+            {
+                var result = await doWork();
+                _failingWithRestNotLoggedInException = false;
+                return result;
+            }
+            catch (Exception ex) when (ex is RESTNotLoggedInException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                if (maxRetries-- <= 0)
+                {
+                    _failingWithRestNotLoggedInException = true;
+                    throw;
+                }
+
+                await Task.Delay(10000);
+                try
+                {
+                    server.Reconnect();
+                }
+                catch (Exception)
+                {
+                    // Reconnection failure is ignored; the retry continues
+                }
+                _failingWithRestNotLoggedInException = false;
+            }
+        }
     }
 
     #region Dimension element related cached calls
@@ -965,6 +999,9 @@ public class TM1ProviderRw : ITM1ProviderRw
     {
         var children = GetChildElementsFromCache(dimension, parentElementName);
         // No children yields a weight of 0; children that exist but do not match throw.
+        if (children == null)
+            throw new InvalidElementException(
+                $"Unable to retrieve children for [{dimension}].[{dimension}].[{parentElementName}].");
         if (children.Count == 0) return 0;
         foreach (var edge in children)
         {
@@ -1019,7 +1056,7 @@ public class TM1ProviderRw : ITM1ProviderRw
 
             var cube = ExecuteWithRetry(_server, () => _server.Cubes[GetStrippedCubeName(cubeName)]);
             
-            if (cube == null) throw new Exception("Invalid or missing cube " + cubeName);
+            if (cube == null) return null;
 
             _cubeCache[key] = cube;
 
@@ -1121,7 +1158,7 @@ public class TM1ProviderRw : ITM1ProviderRw
             catch (RESTResponseException e)
             {
                 // A null entry is stored for a failed lookup; callers that get it from the cache
-                // treat null as failure, except GetElementWeight, which reads Count.
+                // treat null as failure.
                 _getChildElementsCache[key] = null;
                 throw new InvalidElementException(
                     $"Unable to retrieve children for [{dimension}].[{dimension}].[{element}].", e);
@@ -1167,7 +1204,7 @@ public class TM1ProviderRw : ITM1ProviderRw
     {
         if (_elementIndexMapCache.TryGetValue(dimensionName, out var cache))
         {
-            if (cache.TryGetValue($"{subset}|{index}", out var elementName))
+            if (cache.TryGetValue($"{subset}|{index}", out var elementName) && elementName != null)
             {
                 return GetElementFromCache(dimensionName, elementName);
             }
