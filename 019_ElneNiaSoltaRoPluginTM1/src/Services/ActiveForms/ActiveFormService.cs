@@ -401,9 +401,9 @@ public class ActiveFormService
 
                 var formatIdsCol = formatIdRange.StartColumn;
                 Dictionary<string, int> formatIds = [];
-                // The loop runs EndRow - StartRow times, so the last row of the format ID range is
-                // never added to the map. If an ID appears twice, the lower row wins.
-                for (var i = 0; i < formatIdRange.EndRow - formatIdRange.StartRow; i++)
+                // The loop covers every row of the format ID range, the last row included. If an
+                // ID appears twice, the lower row wins.
+                for (var i = 0; i <= formatIdRange.EndRow - formatIdRange.StartRow; i++)
                 {
                     var nextId = AsposeUtils.GetValue(formatIdRange, i, 0, worksheet.Workbook)?.ToString() ?? "";
                     formatIds[nextId] = formatIdRange.StartRow + i;
