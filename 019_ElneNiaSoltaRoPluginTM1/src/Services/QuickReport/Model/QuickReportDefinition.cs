@@ -189,8 +189,8 @@ public class QuickReportDefinition
     }
 
     /// <summary>
-    /// Only valid title tuples are used. With none, no WHERE clause is written, and the DIMENSION
-    /// and CELL PROPERTIES lists are left out too.
+    /// Only valid title tuples are used. With none, no WHERE clause is written, and the CELL
+    /// PROPERTIES list is left out too.
     /// </summary>
     private string GetWhereClause()
     {
@@ -210,8 +210,7 @@ public class QuickReportDefinition
         if (!axisExpressions.Any())
             return "";
 
-        return $"WHERE ( {axisTupleRangeStatement} )" +
-               $"DIMENSION PROPERTIES MEMBER_UNIQUE_NAME, MEMBER_NAME, MEMBER_CAPTION, LEVEL_NUMBER, CHILDREN_CARDINALITY " +
+        return $"WHERE ( {axisTupleRangeStatement} ) " +
                $"CELL PROPERTIES CELL_ORDINAL, VALUE, FORMATTED_VALUE, FORMAT_STRING, UPDATEABLE, TM1UPDATEABLE, ANNOTATED, CONSOLIDATED";
     }
 
