@@ -36,6 +36,6 @@ public class QuickReportRange
     /// </returns>
     public string GetAddress()
     {
-        return Utility.GetCellAddress(StartRow, StartColumn, false) + ":" + Utility.GetCellAddress(EndRow, EndColumn, false);
+        return Utility.GetCellAddress(StartRow, StartColumn, false) + ":" + Utility.GetCellAddress(EndRow - 1, EndColumn - 1, false);
     }
 }
