@@ -136,6 +136,11 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing
                     }
 
                     QuickReportDataSource dataSource = GetQuickReportDataSource(namedRanges, keyValue.Key);
+                    if (dataSource == null)
+                    {
+                        _logger.LogWarning($"The quick report id '{keyValue.Key}' did not have a host range associated with it and will be ignored.");
+                        continue;
+                    }
 
                     var quickReport = new Model.QuickReportDefinition
                     {
@@ -158,7 +163,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing
                     UpdateQuickReportTuplesFromRanges(workbook, quickReport, namedRanges
                         .Where(range =>
                             range.Text.StartsWith(QuickReportRangeNamePrefix +
-                                                  keyValue.Key) && range.RefersTo.Split('!')[0].EndsWith(worksheetName))
+                                                  keyValue.Key) && range.RefersTo.Split('!')[0].TrimEnd('\'').EndsWith(worksheetName))
                         .ToList());
 
                     returnValue.Add(quickReport);
@@ -376,15 +381,15 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing
         {
             //Slicer Named Range and Tuple Update.
             Name slicerNamedRange = namedRanges.FirstOrDefault(range => range.Text.EndsWith(QuickReportSlicerRangeNameSuffix));
-            // A single-cell slicer returns a string. A multi-cell slicer is read from its first
+            // A single-cell slicer returns a scalar. A multi-cell slicer is read from its first
             // column only, one member per row.
             Range slicerRange = workbook.Worksheets.GetRangeByName(slicerNamedRange?.FullText);
 
             QuickReportTuple slicerTuple = new QuickReportTuple();
 
-            if (slicerRange.Value is string)
+            if (!(slicerRange.Value is object[,]))
             {
-                string slicerIfOneCell = slicerRange.Value.ToString();
+                string slicerIfOneCell = slicerRange.Value?.ToString();
                 // The cell text is used as both the member name and its display value.
                 slicerTuple.Members.Add(new QuickReportTupleMember(slicerIfOneCell, slicerIfOneCell));
             }
@@ -415,12 +420,12 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Parsing
         }
 
         /// <summary>
-        /// A single-cell range returns a string Value, which is wrapped as a 1x1 array. A larger
+        /// A single-cell range returns a scalar Value, which is wrapped as a 1x1 array. A larger
         /// range returns object[,].
         /// </summary>
         private static object[,] GetValuesFromSheetRange(Range range, bool transpose = false)
         {
-            object[,] values = range.Value is string ? new object[,] { { range.Value.ToString() } } : (object[,])range.Value;
+            object[,] values = range.Value as object[,] ?? new object[,] { { range.Value } };
             // Transposing swaps the dimensions so each sheet column becomes one row of the result,
             // and therefore one tuple. For example, a 2x3 block becomes 3x2, with values[r, c]
             // moved to [c, r].
