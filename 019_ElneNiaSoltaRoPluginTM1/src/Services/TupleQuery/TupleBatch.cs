@@ -74,6 +74,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.TupleQuery
             // surviving rows, so the order changes which items survive.
             this.RemoveInefficientIntersections( rowAxis, columnAxis2D, whereElements, cubeName, allTupleKeys );
             this.RemoveInefficientIntersections( columnAxis2D, rowAxis, whereElements, cubeName, allTupleKeys );
+            columnAxis = columnAxis2D.Select( x => x[0] ).ToList();
 
             if( rowAxis.Count == 0 || columnAxis.Count == 0 ) return [];
 
