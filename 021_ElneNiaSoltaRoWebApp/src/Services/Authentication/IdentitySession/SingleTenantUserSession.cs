@@ -210,7 +210,9 @@ public class SingleTenantUserSession : IUserSession
 
             var workspaces = GetUserWorkspacesInternal(userType, applicationUser);
             string resolvedWorkspaceId;
-            if (userType == UserTypeEnum.Workspace && !string.IsNullOrEmpty(userWorkspaceMetadata.ActiveWorkspaceId) &&
+            if (!string.IsNullOrEmpty(workspaceId) && workspaces.Select(x => x.Id).Contains(workspaceId))
+                resolvedWorkspaceId = workspaceId;
+            else if (userType == UserTypeEnum.Workspace && !string.IsNullOrEmpty(userWorkspaceMetadata.ActiveWorkspaceId) &&
                 workspaces.Select(x => x.Id).Contains(userWorkspaceMetadata.ActiveWorkspaceId))
                 resolvedWorkspaceId = userWorkspaceMetadata.ActiveWorkspaceId;
             else
