@@ -128,10 +128,14 @@ public class CloudJobRigStartup
             {
                 // Replaces the redirect URI that would otherwise be built from the incoming
                 // request, so the identity provider returns to the configured public address.
-                options.Events.OnRedirectToIdentityProvider = context =>
+                var previousRedirectHandler = options.Events.OnRedirectToIdentityProvider;
+                options.Events.OnRedirectToIdentityProvider = async context =>
                 {
+                    if (previousRedirectHandler != null)
+                    {
+                        await previousRedirectHandler(context);
+                    }
                     context.ProtocolMessage.RedirectUri = redirectUrl;
-                    return Task.CompletedTask;
                 };
             }
         });
@@ -139,7 +143,7 @@ public class CloudJobRigStartup
         services.AddControllersWithViews()
             .AddMicrosoftIdentityUI();
 
-        services.AddServerSideBlazor(options => { options.DetailedErrors = true; })
+        services.AddServerSideBlazor(options => { options.DetailedErrors = Environment.IsDevelopment(); })
             .AddMicrosoftIdentityConsentHandler();
 
 
