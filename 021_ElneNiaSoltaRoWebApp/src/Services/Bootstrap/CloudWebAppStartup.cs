@@ -168,7 +168,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             services.AddControllersWithViews().AddMicrosoftIdentityUI();
 
             // Handle consent and claims challenge for blazor client
-            services.AddServerSideBlazor(options => { options.DetailedErrors = true; })
+            services.AddServerSideBlazor(options => { options.DetailedErrors = Environment.IsDevelopment(); })
                 .AddMicrosoftIdentityConsentHandler();
 
             // Add Authorization
