@@ -69,7 +69,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
 
             services.AddServerSideBlazor(options =>
             {
-                options.DetailedErrors = true;
+                options.DetailedErrors = this.Environment.IsDevelopment();
             });
 
             services.AddRazorPages();
