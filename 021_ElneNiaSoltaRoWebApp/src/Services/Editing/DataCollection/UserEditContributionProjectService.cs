@@ -425,8 +425,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection
         {
             _logger.LogCall(this, new Dictionary<string, string> { { "id", id }, { "name", name } });
             // The open editor is closed before the item is removed from storage. If the item is
-            // not open, CloseJob returns false and deletion proceeds.
-            await CloseJob(id);
+            // not open, deletion proceeds; declining the close prompt cancels the delete.
+            if (ThreadSafeCopyJobList().Any(x => x.Id == id) && !await CloseJob(id)) return;
             await _userSessionActivity.RecordSessionActivity(AuditUserSessionAreaEnum.Job, AuditUserSessionTypeEnum.Delete, name, $"The item '{name}' was deleted");
             _dataCollectionDatabaseServiceRw.Delete(id);
             _dataCollectionRepositoryService.RemoveProject(id);
