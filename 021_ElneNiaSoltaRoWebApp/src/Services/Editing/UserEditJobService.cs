@@ -505,7 +505,8 @@ public class UserEditJobService : IUserEditJobService
 		_logger.LogCall(this, new Dictionary<string, string> { { "id", id }, { "name", name } });
 
 		// Any open editor for the item is closed before the record is audited and deleted.
-		await CloseJob(id);
+		// Declining the close prompt for an open editor cancels the delete.
+		if (ThreadSafeCopyJobList().Any(x => x.Id == id) && !await CloseJob(id)) return;
 
 		await _userSessionActivity.RecordSessionActivity(AuditUserSessionAreaEnum.FrameworkJob,
 			AuditUserSessionTypeEnum.Deleted, name, $"The item '{name}' was deleted");
