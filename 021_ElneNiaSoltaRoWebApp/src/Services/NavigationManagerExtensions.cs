@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.WebUtilities;
 
@@ -33,7 +34,7 @@ namespace ElneNia.SoltaRo.WebApp.Services
                         return true;
                     }
 
-                    if (typeof(T) == typeof(decimal) && decimal.TryParse(valueFromQueryString, out var valueDecimal))
+                    if (typeof(T) == typeof(decimal) && decimal.TryParse(valueFromQueryString, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var valueDecimal))
                     {
                         value = (T)(object)valueDecimal;
                         return true;
