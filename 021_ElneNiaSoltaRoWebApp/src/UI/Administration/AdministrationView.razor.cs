@@ -294,12 +294,10 @@ namespace ElneNia.SoltaRo.WebApp.UI.Administration
         {
             try
             {
-                var isCurrentPage = item != SelectedNavigationItem;
-                if (isCurrentPage)
-                {
-                    var canNavigate = await NavigateAwayFromCurrentPage();
-                    if (!canNavigate) return;
-                }
+                // The open pane is left whichever item is deleted, so its unsaved changes are
+                // confirmed first.
+                var canNavigate = await NavigateAwayFromCurrentPage();
+                if (!canNavigate) return;
 
                 // The selection is cleared before the delete confirmation, so the content pane is
                 // empty even if the user then cancels.
