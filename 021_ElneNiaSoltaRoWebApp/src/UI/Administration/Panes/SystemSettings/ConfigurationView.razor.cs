@@ -289,15 +289,16 @@ public class ConfigurationView : BaseAdministrationPane
             catch (Exception e)
             {
                 _notificationService.ShowError(e);
+                return;
             }
         }
         finally
         {
             LoadingVisible = false;
-            // This runs in the finally block, so the alert is shown after both success and a
-            // caught error.
-            await _notificationService.ShowAlert("Restore", "Restore Complete.");
         }
+
+        // This runs after the finally block, so the alert is shown only when the read succeeded.
+        await _notificationService.ShowAlert("Restore", "Restore Complete.");
     }
 
     private async Task OnSetCertPassword()
