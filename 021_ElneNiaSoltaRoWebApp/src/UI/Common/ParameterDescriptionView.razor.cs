@@ -24,7 +24,7 @@ public partial class ParameterDescriptionView : ComponentBase {
     /// one, so the label never renders blank.
     /// </summary>
     private async Task<string> GetParamText(IParameterValue parameter) {
-        string? text = await parameter?.Value.GetDescription(_pluginServiceProviderHost, false, false);
+        string? text = parameter == null ? null : await parameter.Value.GetDescription(_pluginServiceProviderHost, false, false);
         text = text ?? "not specified...";
         return string.IsNullOrEmpty(text) ? "not specified..." : text;
     }
