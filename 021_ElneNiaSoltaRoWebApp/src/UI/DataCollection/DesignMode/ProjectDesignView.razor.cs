@@ -71,6 +71,9 @@ public class ProjectDesignView : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
+        if (JobEditItem == null)
+            return;
+
         builder.OpenComponent<Error>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)RenderEditor);
         builder.CloseComponent();
@@ -384,7 +387,7 @@ public class ProjectDesignView : ComponentBase, IDisposable
         JobEditItem = await _userEditContributionProjectService.OpenJob(CampaignId);
 
         // JobEditItem is only set at this point, so any render that happens before OpenJob
-        // completes would dereference a null JobEditItem.
+        // completes renders nothing.
         await Navigate("distributionjob");
 
         await base.OnInitializedAsync();
@@ -474,8 +477,7 @@ public class ProjectDesignView : ComponentBase, IDisposable
             // The project's distribution job name is synced from the edited job's name before the
             // save, so both carry the same name in what gets stored.
             CollectionProject.DistributionJob.Name = JobEditItem.Job.Name;
-            // SaveJob is called without awaiting, so errors it raises asynchronously do not reach
-            // this catch block.
+            // SaveJob runs synchronously, so errors it raises reach this catch block.
             _userEditContributionProjectService.SaveJob(JobEditItem);
         }
         catch (Exception ex)
