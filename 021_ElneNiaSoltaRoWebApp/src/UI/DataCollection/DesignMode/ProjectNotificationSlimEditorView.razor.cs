@@ -250,7 +250,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.DesignMode
                 builder.AddAttribute(1, "Id", "Frequency");
                 builder.AddAttribute(2, "Width", "570px");
                 builder.AddAttribute(3, "Value", ScheduleTriggerModel.Frequency);
-                builder.AddAttribute(4, "ValueChanged", EventCallback.Factory.Create<string>(this, value => ScheduleTriggerModel.Frequency = value));
+                builder.AddAttribute(4, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { ScheduleTriggerModel.Frequency = value; ValidateCronSyntax(); }));
                 builder.AddAttribute(5, "ValueExpression", (Expression<Func<string>>)(() => ScheduleTriggerModel.Frequency));
                 builder.CloseComponent();
 
