@@ -632,5 +632,7 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
     public void Dispose()
     {
         _dataCollectionService.OnFormStatusChanged -= DataCollectionServiceOnOnFormStatusChanged;
+        _customerEventService.OnStatusComplete -= CustomerEventServiceOnOnStatusComplete;
+        _customerEventService.OnStatusCancel -= CustomerEventServiceOnOnStatusComplete;
     }
 }
