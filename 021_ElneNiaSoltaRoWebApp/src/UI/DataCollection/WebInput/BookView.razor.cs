@@ -38,9 +38,10 @@ namespace ElneNia.SoltaRo.WebApp.UI.DataCollection.WebInput
             // SetParametersAsync runs again on every parent render.
             Book.OnRecalculate -= OnRecalculate;
             Book.OnRecalculate += OnRecalculate;
-            // Every parameter set resets the view to the first sheet; FirstOrDefault gives null
-            // for a book without sheets, and SetImages then returns early.
-            await ChangeSheet(Book.Sheets.FirstOrDefault());
+            // The selected sheet is kept while it belongs to the book, else the view goes to the
+            // first sheet; FirstOrDefault gives null for a book without sheets, and SetImages
+            // then returns early.
+            await ChangeSheet(ActiveWorksheet != null && Book.Sheets.Contains(ActiveWorksheet) ? ActiveWorksheet : Book.Sheets.FirstOrDefault());
         }
 
         /// <summary>
