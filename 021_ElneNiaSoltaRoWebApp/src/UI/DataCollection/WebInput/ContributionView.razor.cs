@@ -312,6 +312,11 @@ public class ContributionView : ComponentBase, IDisposable
             IsLockedForEditing = false;
             LoadError = null;
             DataFrameItems = new DataFrameItems();
+            if (Book is not null)
+            {
+                Book.OnRecalculate -= OnRecalculate;
+                Book.SafeDispose();
+            }
             Book = null;
             InputForm = null;
             // The cast assumes that GetJob returns the read/write project model for this id. Any
@@ -568,6 +573,9 @@ public class ContributionView : ComponentBase, IDisposable
     /// </summary>
     private void RecordUpdateFormEntry()
     {
+        if (InputForm is null)
+            return;
+
         string description = $"The form '{InputForm.FormNameWithoutExtension}' was modified by the '{EnumUtils.GetDisplayName(UserType)}'.";
         DataCollectionActivityModel entry = new("Edit Form", description)
         {
