@@ -191,7 +191,10 @@ public partial class SelectFolderDialog
         // Enter and Escape keyed inside the tree do the same as the OK and Cancel buttons.
         if (arg.Key == "Enter")
         {
-            OnOK();
+            if (AllowSelection())
+            {
+                OnOK();
+            }
             return;   
         }
 
