@@ -120,6 +120,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
 
         private string _screenOptionsHash = string.Empty;
 
+        private Task _cubeReloadTask = Task.CompletedTask;
+
         /// <summary>
         /// This is false when there are no rows, so an empty grid never shows as fully selected.
         /// The setter applies the value to every row.
@@ -599,12 +601,15 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
         {
             LoadingIsVisible = true;
             
-            // The reload runs in the background and is not awaited. Renders are marshalled back
-            // through InvokeAsync, and the setter returns before the cube is loaded.
-            _ = Task.Run(async () =>
+            // The reload runs on the renderer's context and is not awaited. Each reload waits for
+            // the previous one to finish, and the setter returns before the cube is loaded.
+            var previousReload = _cubeReloadTask;
+            _cubeReloadTask = InvokeAsync(async () =>
             {
                 try
                 {
+                    await previousReload;
+                    LoadingIsVisible = true;
                     await InvokeAsync(StateHasChanged);
                     
                     // All cube-dependent state is cleared before the lookup. If the id no longer
