@@ -20,7 +20,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
     /// cancelled on Cancel or Escape. The tree's context menu renames or deletes templates through
     /// the repository service.
     /// </summary>
-    public class PillSelectTemplateDialog : ComponentBase
+    public class PillSelectTemplateDialog : ComponentBase, IDisposable
     {
         [CascadingParameter] MudBlazor.IMudDialogInstance MudDialog { get; set; }
         /// <summary>
@@ -287,6 +287,11 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
             MudDialog.Cancel();
         }
 
+        public void Dispose()
+        {
+            _messageTemplateRepositoryService.OnListChanged -= MessageTemplateRepositoryServiceOnOnListChanged;
+        }
+
         private void OnOK()
         {
             MudDialog.Close(MudBlazor.DialogResult.Ok(new CompleteEventArgs()
@@ -320,7 +325,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Distribution
 
         private void KeyUpHandler(KeyboardEventArgs arg)
         {
-            if (arg.Key == "Enter")
+            if (arg.Key == "Enter" && SelectedItem != null)
             {
                 OnOK();
             }
