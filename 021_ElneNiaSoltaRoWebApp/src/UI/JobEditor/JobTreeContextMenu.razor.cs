@@ -650,10 +650,9 @@ public class JobTreeContextMenu : ComponentBase
         }
         catch (Exception ex)
         {
-            // Any other import failure is only written to the console and the user sees no
-            // message.
+            // Any other import failure is written to the console and shown to the user.
             Console.WriteLine(ex.Message);
-            // ignored
+            _notificationService.ShowError(ex);
         }
 
         // The parent is cleared after every import attempt so the next import starts without one.
