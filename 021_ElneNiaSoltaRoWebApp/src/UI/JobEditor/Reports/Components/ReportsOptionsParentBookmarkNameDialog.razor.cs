@@ -210,9 +210,11 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports.Components
                 items.Add(new ContextMenuItem(parameter, parameter, ""));
             }
 
-            // MenuItems is assigned before ShowAsync. The menu receives the new Data on the next
-            // render, which the event callback triggers.
+            // MenuItems is assigned and rendered before ShowAsync, so the menu already holds the
+            // new Data when it opens.
             MenuItems = items;
+            StateHasChanged();
+            await Task.Yield();
             await TreeContextMenu.ShowAsync(e.ClientX, e.ClientY);
         }
 
