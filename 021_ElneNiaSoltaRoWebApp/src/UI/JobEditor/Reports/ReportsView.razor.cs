@@ -923,12 +923,15 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 				},
 				Title = "Fix Report Provider",
 				ShowSave = false,
-				CloseCallback = () =>
+				CloseCallback = async () =>
 				{
-					StateHasChanged();
 					// Closing the fix drawer rebuilds the menu items and reloads the whole tree,
 					// so a repaired provider shows its worksheets and no warning.
-					OnInitialized();
+					await InvokeAsync(() =>
+					{
+						OnInitialized();
+						StateHasChanged();
+					});
 				},
 				SaveCallback = null,
 			};
