@@ -273,10 +273,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Test
         /// </summary>
         public static MarkupString GetHtmlMessage(DistributionDetails details, string field)
         {
-            // A missing field gives null here, and Contains would then throw when images are
-            // present.
+            // A missing field gives null here, and then no images are inserted.
             string html = details.DistributorFields.GetValueOrDefault(field);
-            if (details.ImageStreams != null)
+            if (html != null && details.ImageStreams != null)
             {
                 foreach (var (name, stream) in details.ImageStreams)
                 {
