@@ -236,8 +236,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
         public string IntercoBatchId { get; set; }
 
         /// <summary>
-        /// TotalDrAmount and TotalCrAmount are never assigned in this class; the running totals
-        /// live on the total line.
+        /// TotalDrAmount and TotalCrAmount are copied from the total line whenever UpdateTotals
+        /// runs.
         /// </summary>
         public double DebitMinusCredits { get => TotalDrAmount - TotalCrAmount; }
         /// <summary>
@@ -310,9 +310,9 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
                         "Cannot delete the line from the entry because it is a subtotal.");
                 }
 
-                // Totals are recalculated only if the total line has to be moved; after deleting a
-                // line before it, the total keeps its old sums until UpdateTotals is called.
+                // Totals are recalculated after the line is removed.
                 Lines.RemoveAt(lineIndex);
+                UpdateTotals();
             } else {
                 throw new ArgumentOutOfRangeException(
                     nameof(lineIndex), $"The specified line index does not exist in the entry: {lineIndex}.");
@@ -359,6 +359,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Journals.ViewModel {
                 // The total line's post-adjusted amount is net debits minus credits, e.g. 150 Dr
                 // and 100 Cr give 50.
                 totalLine.PostAdjustedAmount = totalLine.DrAmount - totalLine.CrAmount;
+                TotalDrAmount = totalLine.DrAmount;
+                TotalCrAmount = totalLine.CrAmount;
             }
         }
 
