@@ -601,6 +601,13 @@ public class NativeLogonView : ComponentBase
         _logger.LogInformation($"Reset password request for '{AuthUser.UserName}'.");
         try
         {
+            if (AuthUser.NewPassword != AuthUser.ConfirmNewPassword)
+            {
+                _logger.LogInformation($"The password reset for '{AuthUser.UserName}' could not be completed because the passwords don't match.");
+                AuthErrorMessage = "New Password does not match Confirm New Password.";
+                return;
+            }
+            
             var user = await _userMgr.FindByNameAsync(AuthUser.UserName);
             if (user == null)
             {
