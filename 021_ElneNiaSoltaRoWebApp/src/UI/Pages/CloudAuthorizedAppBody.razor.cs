@@ -137,7 +137,11 @@ namespace ElneNia.SoltaRo.WebApp.UI.Pages
                 await _auditCustomerUserSessionActivityService.RecordSessionActivity(AuditUserSessionAreaEnum.Login, AuditUserSessionTypeEnum.LogOn, UserSession.UserName, $"The user '{UserSession.UserName}' logged on.");
 
                 // Periodically update db to keep it fresh
-                _sessionHeartbeatTimer = new Timer(async _ => await _auditCustomerUserSessionActivityService.UpdateSession(), null, 0, 60000);
+                _sessionHeartbeatTimer = new Timer(async _ =>
+                {
+                    try { await _auditCustomerUserSessionActivityService.UpdateSession(); }
+                    catch (Exception ex) { _logger?.LogError(ex, "Session heartbeat update failed"); }
+                }, null, 0, 60000);
             }
             await base.OnInitializedAsync();
         }
