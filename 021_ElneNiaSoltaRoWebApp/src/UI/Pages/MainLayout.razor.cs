@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Http;
+using System.Net;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using ElneNia.SoltaRo.Plugin.Common.Utils;
@@ -187,8 +189,11 @@ public class MainLayout : LayoutComponentBase
     {
         // If we're running a local SoltaRo_OnPrem instance, then
         // open the Authentication settings dialog when they click the menu item.
+        // The base address is the one the browser reports, so a known remote address of the
+        // connection must be a loopback address too.
         var baseUri = new Uri(_navigationManager.BaseUri);
-        return baseUri.IsLoopback;
+        var remoteAddress = _serviceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.Connection.RemoteIpAddress;
+        return baseUri.IsLoopback && (remoteAddress == null || IPAddress.IsLoopback(remoteAddress));
     }
 
     private void ToggleShowAuthenticationSettings()
