@@ -94,6 +94,7 @@ public class OnPremAuthorizedAppBodyWrapper : ComponentBase
                 _logger.LogError(ex, "Login Error");
                 LoginErrorMessage = ex.Message;
                 _auditService?.LogWarning(ex.Message);
+                return;
             }
         }
         else
