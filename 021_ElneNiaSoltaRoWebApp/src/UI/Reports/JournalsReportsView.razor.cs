@@ -194,6 +194,12 @@ public partial class JournalsReportsView
             });
 
             ReportsUserSelectionState = await GetLastCachedSelectionState();
+
+            if (ReportsUserSelectionState?.CachedReportCubeSelections?.TryGetValue(SelectedReport.Id,
+                    out var cachedReportCubeId) ?? false)
+            {
+                selectedJournalCubeId = cachedReportCubeId;
+            }
         }
         finally
         {
@@ -202,8 +208,8 @@ public partial class JournalsReportsView
 
         if (IsSoltaRoConfigurationValid)
         {
-            // This is always an empty string, so returning to the view clears the cube selection
-            // and triggers OnReportingCubeChanged with no matching cube.
+            // This is the cube cached for the selected report, or an empty string when none is
+            // cached, and it triggers OnReportingCubeChanged.
             SelectedReportingCubeId = selectedJournalCubeId;
         }
 
