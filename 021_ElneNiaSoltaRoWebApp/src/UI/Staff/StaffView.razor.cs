@@ -249,7 +249,7 @@ public class StaffView : LayoutComponentBase
         {
             // Calls the browser's window.open to show the help site in a new tab. The returned
             // value is ignored, and JS interop errors surface as notifications.
-            await _jsRuntime.InvokeAsync<object>("open", "https://docs.vendor.example/help", "_blank");
+            await _jsRuntime.InvokeVoidAsync("open", "https://docs.vendor.example/help", "_blank");
         }
         catch (Exception ex)
         {
