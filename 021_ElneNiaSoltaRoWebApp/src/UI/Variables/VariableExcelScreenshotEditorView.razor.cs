@@ -28,6 +28,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Variables
         public string ImageType { get; set; } = string.Empty;
         public bool ImageTransparency { get; set; }
 
+        private string _worksheetsReportId;
+
         /// <summary>
         /// Sequence numbers are hard-coded so that each source position keeps the same number on
         /// every render, which Blazor's diffing relies on. Keep each block inside its own range of
@@ -220,7 +222,16 @@ namespace ElneNia.SoltaRo.WebApp.UI.Variables
             {
                 var selectedReport = Job.Reports.FirstOrDefault(x => x.Id == SelectedReportId);
                 if(selectedReport != null)
-                      WorksheetList = selectedReport.Worksheets;
+                {
+                    if (_worksheetsReportId != SelectedReportId)
+                    {
+                        SelectedSheetId = null;
+                        Range = string.Empty;
+                        NamedRanges = null;
+                    }
+                    _worksheetsReportId = SelectedReportId;
+                    WorksheetList = selectedReport.Worksheets;
+                }
             }
         }
         
