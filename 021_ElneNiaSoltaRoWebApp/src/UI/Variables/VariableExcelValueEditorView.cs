@@ -221,6 +221,13 @@ public class VariableExcelValueEditorView : VariableEditorBase, ISideBarHelp
 
             if (selectedReport != null)
             {
+                if (!ReferenceEquals(WorksheetList, selectedReport.Worksheets))
+                {
+                    SelectedSheetId = null;
+                    Range = string.Empty;
+                    NamedRanges = null;
+                }
+
                 WorksheetList = selectedReport.Worksheets;
             }
         }
