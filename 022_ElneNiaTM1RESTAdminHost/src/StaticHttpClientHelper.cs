@@ -32,12 +32,16 @@ namespace ElneNia.TM1.REST.AdminHost
             {
                 logger.LogDebug(GeneralConstants.HttpClientLoggerId, "Destroyed old HttpClient instance because of Url change from old: '"
                                                                      + _lastServerUrl + "' to new: '" + serverUrl + "'.");
-                // The old client and handler are disposed here, so any request still running on
-                // them may fail.
+                // The old client is disposed here, so any request still running on it may fail.
+                // A delegating handler that has sent requests cannot take a new inner handler, so
+                // the handler under it is kept.
                 _client.Dispose();
                 _client = null;
-                _handler?.Dispose();
-                _handler = null;
+                if (optionalMessageHandler == null || optionalMessageHandler.InnerHandler != _handler)
+                {
+                    _handler?.Dispose();
+                    _handler = null;
+                }
             }
 
             // The handler is created in a separate step so it can exist before the client and be
@@ -59,13 +63,16 @@ namespace ElneNia.TM1.REST.AdminHost
                 {
                     // The delegating handler is chained onto the shared handler, so one
                     // DelegatingHandler instance can serve only one client at a time.
-                    optionalMessageHandler.InnerHandler = _handler;
+                    if (optionalMessageHandler.InnerHandler != _handler)
+                    {
+                        optionalMessageHandler.InnerHandler = _handler;
+                    }
                     messsageHandlerToUse = optionalMessageHandler;
                 }
 
                 // The base path ends in "/", so the relative "Servers" request resolves to
                 // ".../api/v1/Servers".
-                _client = new HttpClient(messsageHandlerToUse) { BaseAddress = new Uri(serverUrl, UriKind.Absolute) };
+                _client = new HttpClient(messsageHandlerToUse, false) { BaseAddress = new Uri(serverUrl, UriKind.Absolute) };
                 _client.DefaultRequestHeaders.Accept.Clear();
                 _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // These static fields have no lock, so concurrent calls can race when the client
