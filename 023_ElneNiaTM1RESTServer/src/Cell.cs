@@ -91,7 +91,7 @@ namespace ElneNia.TM1.REST.Server
       // Any flag left unset counts as blocking, so a cell whose updateability data is missing is
       // never reported as updatable.
       var rule = this.IsRuleDerived ?? Updateable?.HasFlag(CellUpdateableStatus.RuleDerived) ?? true;
-      var readOnly = Updateable?.HasFlag(CellUpdateableStatus.ReadOnly) ?? true;
+      var readOnly = (Updateable?.HasFlag(CellUpdateableStatus.ReadOnly) | Updateable?.HasFlag((CellUpdateableStatus)8)) ?? true;
       var consolidated = IsConsolidated ?? true;
       // All four conditions must clear; for example a readable, non-rule leaf cell with Updateable
       // of 0 and IsConsolidated false returns true.
