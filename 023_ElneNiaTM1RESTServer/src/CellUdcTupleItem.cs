@@ -14,8 +14,9 @@ namespace ElneNia.TM1.REST.Server
         /// <param name="udc">Pre-existing UDC.</param>
         public CellUdcTupleItem(UserDefinedCalc udc)
         {
-            // Calculation stays null for an existing UDC, so QualifiedName falls back to the
-            // bracketed name.
+            // The existing UDC is kept as the calculation, so QualifiedName can use its resolved
+            // member.
+            Calculation = udc;
             Name = udc.MemberName;
         }
 
