@@ -214,7 +214,10 @@ namespace ElneNia.TM1.REST.Server
     /// </summary>
     public void Refresh()
     {
-      _items = null;
+      lock (_lock)
+      {
+        _items = new List<Cellset>(_items);
+      }
     }
     /// <summary>
     /// Releases resources used by the and optionally releases the managed resources.
