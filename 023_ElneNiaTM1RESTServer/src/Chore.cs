@@ -75,11 +75,12 @@ namespace ElneNia.TM1.REST.Server
         // Steps forward from StartTime by ExecutionFrequency until passing the present; for
         // example a start at 09:00 with 1 hour at 11:30 gives 12:00. A start in the future still
         // moves one step ahead.
+        if (this.ExecutionFrequency <= TimeSpan.Zero) return this.StartTime;
         DateTimeOffset nextExecutionTime = DateTimeOffset.MinValue;
         do
         {
-          // A zero or negative frequency never moves past the current time, so this loop would not
-          // end.
+          // A zero or negative frequency never moves past the current time, so it is handled before
+          // this loop.
           nextExecutionTime = (nextExecutionTime == DateTimeOffset.MinValue ? this.StartTime : nextExecutionTime).Add(this.ExecutionFrequency);
         } while (nextExecutionTime <= DateTimeOffset.UtcNow);
         return nextExecutionTime;
