@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -393,9 +394,9 @@ namespace ElneNia.TM1.REST.Server
 					// on a consolidated cell is sent as "P100".
 					if (!(cell.Value is string) && (cell.IsConsolidated ?? proportionalSpread))
 					{
-						// value.ToString() follows the current culture, so the decimal separator
-						// in the sent text depends on the thread culture.
-						cellsetToUpdate.SetValue("P" + value.ToString(), 0, changeSetId);
+						// The value is formatted with the invariant culture, so the decimal
+						// separator in the sent text does not depend on the thread culture.
+						cellsetToUpdate.SetValue("P" + value.ToString(CultureInfo.InvariantCulture), 0, changeSetId);
 					}
 					else
 					{
