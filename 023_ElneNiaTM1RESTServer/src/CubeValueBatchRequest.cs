@@ -204,7 +204,7 @@ namespace ElneNia.TM1.REST.Server
 			// Results are cached on the first call; later calls return them even if another
 			// connection or options are passed.
 			if (_cachedResults == null) {
-				_cachedResults = new List<CubeValueResult>(_sourceValueRequests.Rows.Count);
+				var results = new List<CubeValueResult>(_sourceValueRequests.Rows.Count);
 				using (var cellsets = new Cellsets(connection, version)) {
 					foreach (var mdxQuery in this.MdxQueries) {
 						var cellset = cellsets.AddCellset(mdxQuery, false, options);
@@ -245,7 +245,7 @@ namespace ElneNia.TM1.REST.Server
 								}
 							}
 
-							_cachedResults.Add(cvr);
+							results.Add(cvr);
 						}
 					} finally {
 						// Each server-side cellset is destroyed even when processing throws.
@@ -253,6 +253,7 @@ namespace ElneNia.TM1.REST.Server
 					}
 					}
 				}
+				_cachedResults = results;
 			}
 			return _cachedResults;
 		}
