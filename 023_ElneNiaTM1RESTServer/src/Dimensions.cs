@@ -555,7 +555,7 @@ namespace ElneNia.TM1.REST.Server
 			if (_connection != null)
 			{
 				string escapedResourcePath = "Dimensions('" + RESTTools.EncodeEntityNameForUrlString(dimensionName) + "')/Hierarchies('" +
-				                             RESTTools.EncodeEntityNameForUrlString(hierarchyName) + "')/" + (isPublic ? "" : "Private") + "Subsets" +
+				                             RESTTools.EncodeEntityNameForUrlString(hierarchyName ?? dimensionName) + "')/" + (isPublic ? "" : "Private") + "Subsets" +
 				                             "?$select=Name,UniqueName,Expression,Alias" +
 				                             (_serverVersion.CompareTo(RESTConstants.ProductVersion_PA_2_0_4) >= 0 ? ",ExpandAbove" : "");
 
@@ -569,7 +569,7 @@ namespace ElneNia.TM1.REST.Server
 						"The specified subset name is blank or a reserved word.");
 				}
 
-				if (SubsetExists(dimensionName, hierarchyName, subsetName, isPublic))
+				if (SubsetExists(dimensionName, hierarchyName ?? dimensionName, subsetName, isPublic))
 				{
 					throw new ObjectAlreadyExistsException(
 						$"A {(isPublic ? "public" : "private")} subset with the name '{subsetName}' already exists in '[{dimensionName}].[{(hierarchyName ?? dimensionName)}]'.");
@@ -589,7 +589,7 @@ namespace ElneNia.TM1.REST.Server
 		{
 			if (_connection != null)
 			{
-				var resourcePath = $"Dimensions('{RESTTools.EncodeEntityNameForUrlString(dimensionName)}')/Hierarchies('{RESTTools.EncodeEntityNameForUrlString(hierarchyName)}')/ElementAttributes";
+				var resourcePath = $"Dimensions('{RESTTools.EncodeEntityNameForUrlString(dimensionName)}')/Hierarchies('{RESTTools.EncodeEntityNameForUrlString(hierarchyName ?? dimensionName)}')/ElementAttributes";
 
 				if (string.IsNullOrWhiteSpace(attributeName))
 				{
