@@ -35,6 +35,7 @@ namespace ElneNia.TM1.REST.Server
         public Element()
         {
             AttributeValues = new Dictionary<string, object>(new CaseAndSpaceInsensitiveComparer());
+            Components = new List<Edge>();
         }
 
         public Dictionary<string, object> AttributeValues { get; }
