@@ -39,7 +39,7 @@ namespace ElneNia.Utils.Static
 
         /// <summary>
         /// Replaces the whole NLog configuration for the process with one file target at Info to
-        /// Error. The date in the file name is fixed when this runs, so the file does not roll over
+        /// Fatal. The date in the file name is fixed when this runs, so the file does not roll over
         /// at midnight.
         /// </summary>
         public static ILogger CreateClientLogger(string logPath = "${baseDir}/Logs/")
@@ -55,7 +55,7 @@ namespace ElneNia.Utils.Static
             config.AddTarget(fileTarget);
 
             // Set a default logging rule
-            config.AddRule(LogLevel.Info, LogLevel.Error, fileTarget);
+            config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget);
 
             // Apply the configuration
             NLog.LogManager.Configuration = config;
@@ -69,15 +69,15 @@ namespace ElneNia.Utils.Static
         }
 
         /// <summary>
-        /// Enabling widens every rule to Debug through Error, and disabling limits it to Info
-        /// through Error. This throws if no NLog configuration is set.
+        /// Enabling widens every rule to Debug through Fatal, and disabling limits it to Info
+        /// through Fatal. This throws if no NLog configuration is set.
         /// </summary>
         public static void SetLoggerState(bool enableLogging)
         {
             // Iterate logging rules and set debug and trace logging based on enable logging property
             foreach (LoggingRule rule in NLog.LogManager.Configuration.LoggingRules)
             {
-                rule.SetLoggingLevels(enableLogging ? LogLevel.Debug : LogLevel.Info, LogLevel.Error);
+                rule.SetLoggingLevels(enableLogging ? LogLevel.Debug : LogLevel.Info, LogLevel.Fatal);
             }
 
             // Existing loggers cache their levels, so they must be reconfigured for the change to
