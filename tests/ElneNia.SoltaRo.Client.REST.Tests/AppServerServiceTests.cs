@@ -148,6 +148,19 @@ public class AppServerServiceTests : IDisposable
     }
 
     [Fact]
+    public void Calls_Still_Succeed_After_A_Setting_Resets_The_Current_Connection()
+    {
+        var configuration = new ConnectionConfiguration { Address = "127.0.0.1", PortNumber = (uint)Port };
+        var client = new AppServerService(NullLogger.Instance, new BearerTokenClientConnection(NullLogger.Instance, configuration));
+        client.SetUserCredentials("alice@example.com", "secret");
+        Assert.Contains("alice@example.com", client.WhoAmI().SoltaRoUserName);
+
+        configuration.RequestTimeout = configuration.RequestTimeout + 30;
+
+        Assert.Contains("alice@example.com", client.WhoAmI().SoltaRoUserName);
+    }
+
+    [Fact]
     public void Validate_Members_Query_Save_Update_And_Delete_Journal_Entries()
     {
         var client = Client();

@@ -50,4 +50,59 @@ public class AdminServerTests
         Assert.False(server.Available);
         Assert.Empty(server.AdminServerEntries);
     }
+
+    [Fact]
+    public void AChangedAddressWithAMessageHandlerStillListsTheServers()
+    {
+        using var first = new ServersHost("First");
+        using var second = new ServersHost("Second");
+        var configuration = new AdminServerConnectionConfiguration
+        {
+            Address = "127.0.0.1", Port = (uint)first.Port, MessageHandler = new PassThroughHandler()
+        };
+        var server = AdminServerFactory.GetAdminServer(configuration);
+        server.Refresh();
+        Assert.Equal("First", Assert.Single(server.AdminServerEntries).Name);
+
+        configuration.Port = (uint)second.Port;
+        server.Refresh();
+        Assert.True(server.Available);
+        Assert.Equal("Second", Assert.Single(server.AdminServerEntries).Name);
+    }
+
+    private sealed class PassThroughHandler : DelegatingHandler
+    {
+    }
+
+    /// <summary>A loopback admin host that lists one server under the given name.</summary>
+    private sealed class ServersHost : IDisposable
+    {
+        private readonly HttpListener _host = new();
+
+        public ServersHost(string serverName)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _host.Prefixes.Add($"http://127.0.0.1:{Port}/api/v1/");
+            _host.Start();
+            Task.Run(async () =>
+            {
+                while (_host.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await _host.GetContextAsync(); } catch { return; }
+                    var body = Encoding.UTF8.GetBytes("{\"value\":[{\"Name\":\"" + serverName + "\",\"IPAddress\":\"127.0.0.1\",\"HTTPPortNumber\":8010}]}");
+                    context.Response.ContentType = "application/json";
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public int Port { get; }
+
+        public void Dispose() => _host.Close();
+    }
 }

@@ -26,4 +26,19 @@ public class DataTableTests
         Assert.Equal(typeof(int), table.Columns[0].DataType);
         Assert.Equal(1234, table.Rows[1]["Id"]);
     }
+
+    [Fact]
+    public void ConvertColumnTypeToStringKeepsOneColumnPerName()
+    {
+        var table = new DataTable();
+        table.Columns.Add("Id", typeof(int));
+        table.Rows.Add(7);
+        table.Rows.Add(DBNull.Value);
+
+        table.ConvertColumnType("Id", typeof(string));
+
+        Assert.Equal(typeof(string), Assert.Single(table.Columns.Cast<DataColumn>()).DataType);
+        Assert.Equal("7", table.Rows[0]["Id"]);
+        Assert.Equal(DBNull.Value, table.Rows[1]["Id"]);
+    }
 }

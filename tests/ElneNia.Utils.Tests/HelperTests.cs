@@ -118,4 +118,23 @@ public class HelperTests
         }
         Assert.Equal("<include versionID=\"3\" attributes=\"true\" />", output.ToString());
     }
+
+    [Fact]
+    public void RijndaelDecryptGivesBackTheEncryptedText()
+    {
+        var encrypted = RijndaelSecurity.Encrypt("abc", "pass");
+        Assert.Equal("abc", RijndaelSecurity.Decrypt(encrypted, "pass"));
+    }
+
+    [Fact]
+    public void DeepCopyCreatesTheDestinationForTopLevelFiles()
+    {
+        var source = Directory.CreateDirectory(TempPath(""));
+        File.WriteAllText(Path.Combine(source.FullName, "a.txt"), "one");
+        var destination = TempPath("");
+
+        source.DeepCopy(destination);
+
+        Assert.Equal("one", File.ReadAllText(Path.Combine(destination, "a.txt")));
+    }
 }
