@@ -314,8 +314,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                 MimeType = properties.ContentType,
                 Size = properties.ContentLength,
                 HasSubFolders = false,
-                DateCreatedUtc = properties.CreatedOn.DateTime.ToUniversalTime(),
-                DateModifiedUtc = properties.LastModified.DateTime.ToUniversalTime(),
+                DateCreatedUtc = properties.CreatedOn.UtcDateTime,
+                DateModifiedUtc = properties.LastModified.UtcDateTime,
                 FileProperties = null
             };
         }
