@@ -490,7 +490,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.PowerPoint
                             if (linkInfo.CopyFormat)
                             {
                                 // Get the first cell's display style and apply it to the portion
-                                var style = range.GetCellOrNull(0, 0).GetDisplayStyle();
+                                var style = range.GetCellOrNull(0, 0)?.GetDisplayStyle() ?? worksheet.Workbook.DefaultStyle;
                                 // Bold is only set, never cleared; a non-bold cell keeps the
                                 // portion's existing bold setting.
                                 portion.PortionFormat.FontBold = style.Font.IsBold ? NullableBool.True : portion.PortionFormat.FontBold;
