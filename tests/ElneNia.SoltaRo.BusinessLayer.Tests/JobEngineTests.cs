@@ -293,6 +293,28 @@ public class JobEngineTests
         Assert.True(Assert.Single(reopened.GetRuntimeJobHistory()).DistributionHistory.Single().Success);
     }
 
+    /// <summary>
+    /// Two sheets of the run from the one report sheet: the second, whose Region is empty, is a copy
+    /// of the report's sheet as it was, not of the first sheet after North was written into it.
+    /// </summary>
+    [Fact]
+    public async Task SecondSheetFromTheSameReportSheet_StartsFromTheReport_NotFromTheFirstSheetsValues()
+    {
+        var engine = new Engine();
+        var job = engine.CreateJob(JobStepOutputFileType.Excel, "North");
+        var report = job.Reports.Single();
+        report.Worksheets.Add(new RuntimeWorksheetV5(new List<RuntimeReportParameterV5> { new() { Name = "Region", WorksheetLocation = "A1", Value = "", Display = "" } }, 1)
+        {
+            SourceSheetName = "Sales", Included = true, WorksheetMetadata = new SerializableMetadataModel()
+        });
+        using var database = await engine.Run(job);
+
+        var history = Assert.Single(database.GetRuntimeJobHistory());
+        Assert.True(history.JobResult.Success, string.Join(Environment.NewLine, history.JobResult.Exceptions));
+        var output = new Workbook(database.GetRuntimeJobOutputFile(history.EntryBasePath, "Sales North.xlsx").SourceStream);
+        Assert.Equal(new[] { "Region", "Region North" }, output.Worksheets.Select(x => x.Cells["B1"].StringValue.Trim()).OrderBy(x => x));
+    }
+
     [Fact]
     public void JournalAccountActivity_IsExportedWithItsLinesAndTotals_AsExcelOrPdf()
     {

@@ -8,6 +8,9 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.EventHub.OnPrem;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Settings;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -86,5 +89,23 @@ public class StorageTests
 
         Assert.Equal(new[] { "kept", "recent" }, history.GetHistory().Select(x => x.ExecutionId).OrderBy(x => x));
         Assert.False(storage.ItemExists("Segments/ws1/Execution/old.json"));
+    }
+
+    [Fact]
+    public async Task DataCollectionProjectsExport_IsImportedBackWithItsNavigationAndProjects()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var database = new DatabaseRepositoryServiceRw(new Workspace(), storage, new NullAuditService(), new NullCustomerEventService());
+        var project = new SaveDataCollectionModelRw { Name = "Budget 2026" };
+        var export = database.GetJobsExportAsZipBytes(JobTypeEnum.DataCollectionJobs, new MigrationModelRw
+        {
+            NavigationModels = [new SaveNavigationModel { Type = JobTypeEnum.DataCollectionJobs, Id = project.Id, Name = "Budget 2026" }],
+            SaveProjectModels = [project]
+        });
+
+        var imported = await database.GetImportModelFromZipStream(JobTypeEnum.DataCollectionJobs, new MemoryStream(export));
+
+        Assert.Equal(project.Id, Assert.Single(imported.NavigationModels).Id);
+        Assert.Equal("Budget 2026", Assert.Single(imported.SaveProjectModels).Name);
     }
 }
