@@ -52,6 +52,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Calculation.Formulas
             }
             else
             {
+                TargetListObject = null;
                 TargetRange = range;
             }
             ConnectionName = parameters[1]?.ToString();
