@@ -81,8 +81,7 @@ public class OracleFactoryProvider : IPluginFactory, IPluginFactoryDatasource
                 return Task.FromResult(OracleValueModel.ParseImport(value));
         }
 
-        // For an unknown type this returns a null Task and not a Task holding null, so awaiting it
-        // throws.
-        return null;
+        // For an unknown type this returns a Task holding null.
+        return Task.FromResult<IParameterValueModel>(null);
     }
 }

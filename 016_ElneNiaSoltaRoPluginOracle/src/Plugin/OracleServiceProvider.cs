@@ -120,7 +120,7 @@ public class OracleServiceProvider : IPluginServiceProvider, IDisposable
 
     public Task<IParameterValueModel> ResolveApiParameter(ApiParameter apiParameter)
     {
-        return null;
+        return Task.FromResult<IParameterValueModel>(null);
     }
 
     public IReportProvider CreateReportProvider(ISourceReportProviderSettings providerSetting, ILogger logger)
