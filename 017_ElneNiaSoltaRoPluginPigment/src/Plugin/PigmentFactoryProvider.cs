@@ -95,14 +95,13 @@ public class PigmentFactoryProvider :
 		string type,
 		string value)
 	{
-		// Matches PigmentValueModel.PARSEID. Any other type returns a null Task itself, not a
-		// completed Task holding null.
+		// Matches PigmentValueModel.PARSEID. Any other type returns a completed Task holding null.
 		if (type == "PIGMENT")
 		{
 			return Task.FromResult(PigmentValueModel.ParseImport(value));
 		}
 
-		return null;
+		return Task.FromResult<IParameterValueModel>(null);
 	}
 
 }

@@ -129,7 +129,7 @@ public class PigmentServiceProvider : IPluginServiceProvider, IDisposable
 	public Task<IParameterValueModel> ResolveApiParameter(
 		ApiParameter apiParameter)
 	{
-		return null;
+		return Task.FromResult<IParameterValueModel>(null);
 	}
 
 	public IReportProvider CreateReportProvider(
