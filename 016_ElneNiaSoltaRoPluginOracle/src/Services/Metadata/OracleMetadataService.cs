@@ -100,9 +100,9 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.Metadata
             }
             else
             {
-                // Also throws on a dimension whose CubeList is null.
+                // A dimension whose CubeList is null is in no cube.
                 return Dimensions
-                    .Where(x => x.CubeList.Contains(cubeName))
+                    .Where(x => x.CubeList?.Contains(cubeName) == true)
                     .Select(x => x.Name)
                     .ToList();
             }
