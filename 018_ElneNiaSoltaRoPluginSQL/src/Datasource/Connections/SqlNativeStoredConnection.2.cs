@@ -151,8 +151,8 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
                 {
                     // For example, columns ["Name","Amount"] give "[Name]=@p0, [Amount]=@p1". The
                     // parameter names match values by index.
-                    string colsString = columns.Select((x, i) => $"[{x}]=@p{i}").ToDelimitedList(", ");
-                    string query = $"UPDATE {table} SET {colsString}  WHERE [{idColumnName}]=@id";
+                    string colsString = columns.Select((x, i) => $"[{x.Replace("]", "]]")}]=@p{i}").ToDelimitedList(", ");
+                    string query = $"UPDATE {QuoteIdentifier(table)} SET {colsString}  WHERE [{idColumnName.Replace("]", "]]")}]=@id";
 
                     using (var cmd = new SqlCommand(query, conn))
                     {
@@ -173,7 +173,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
                         columns = columns.Prepend(idColumnName).ToList();
 
                     string query =
-                        $"INSERT INTO {table} ([{columns.ToDelimitedList("],[")}]) VALUES ({columns.Select((x, i) => "@p" + i).ToDelimitedList(", ")})";
+                        $"INSERT INTO {QuoteIdentifier(table)} ([{columns.Select(x => x.Replace("]", "]]")).ToDelimitedList("],[")}]) VALUES ({columns.Select((x, i) => "@p" + i).ToDelimitedList(", ")})";
 
                     using (var cmd = new SqlCommand(query, conn))
                     {
