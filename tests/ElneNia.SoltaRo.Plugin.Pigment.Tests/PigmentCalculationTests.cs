@@ -94,4 +94,12 @@ public class PigmentCalculationTests(PigmentFixture fx) : IClassFixture<PigmentF
         Assert.Equal("PIGMENT|sample:", await parameter.GetExportString(null));
         Assert.Equal(["a", "b", "c"], await parameter.GetItems(null));
     }
+
+    [Fact]
+    public async Task Dimension_parameter_cycles_one_job_per_item()
+    {
+        var parameter = await new PigmentFactoryProvider().ImportParameterValue(null, "PIGMENT", "sample:1:2:3:4");
+        var items = await parameter.GetCycleJobItems(null, []);
+        Assert.Equal(["PIGMENT|a:", "PIGMENT|b:", "PIGMENT|c:"], await Task.WhenAll(items.Select(x => x.GetExportString(null))));
+    }
 }
