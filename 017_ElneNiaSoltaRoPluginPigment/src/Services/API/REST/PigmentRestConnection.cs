@@ -41,9 +41,22 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API.REST
 
         public IConnectionConfiguration Configuration { get; }
 
-        public bool Available => Send(HttpMethod.Get, "", null, CancellationToken.None).GetAwaiter().GetResult().StatusCode != HttpStatusCode.NotFound;
+        public bool Available => Probe("")?.StatusCode is { } status && status != HttpStatusCode.NotFound;
 
-        public bool Connected => Send(HttpMethod.Get, "users/UserManagement/AccountInfo", null, CancellationToken.None).GetAwaiter().GetResult().IsSuccessStatusCode;
+        public bool Connected => Probe("users/UserManagement/AccountInfo")?.IsSuccessStatusCode == true;
+
+        /// <summary>A server that cannot be reached gives null, so the status properties read false.</summary>
+        private HttpResponseMessage Probe(string restCommand)
+        {
+            try
+            {
+                return Send(HttpMethod.Get, restCommand, null, CancellationToken.None).GetAwaiter().GetResult();
+            }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+            {
+                return null;
+            }
+        }
 
         public string Url => Configuration.GetServerUrl();
 
