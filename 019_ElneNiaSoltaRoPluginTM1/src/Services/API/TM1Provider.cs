@@ -139,9 +139,7 @@ public class TM1Provider : ITM1Provider
         if (cube == null)
         {
             // A missing cube does not throw here. Each tuple gets an InvalidCubeException as its
-            // result, and the whole list is handed over in one callback. GetCubeFromCache throws
-            // rather than returning null for a name it has not seen before, so this branch only
-            // runs for a null that is already in _cubeCache.
+            // result, and the whole list is handed over in one callback.
             tuples.ForEach(x => x.Result = new InvalidCubeException(cubeName));
             doProcessTuples(tuples);
             return;
@@ -766,7 +764,7 @@ public class TM1Provider : ITM1Provider
     {
         AddCall("GetApplicationFolders");
         var folders = new List<ApplicationFolder>(0);
-        await ExecuteWithRetry(_server, async () =>
+        await ExecuteWithRetryAsync(_server, async () =>
         {
             var applicationFolders = await _server.GetApplicationFolders(path, false);
             folders = applicationFolders;
@@ -778,7 +776,7 @@ public class TM1Provider : ITM1Provider
     {
         AddCall("GetApplicationDocuments");
         var documents = new List<ApplicationDocument>(0);
-        await ExecuteWithRetry(_server, async () =>
+        await ExecuteWithRetryAsync(_server, async () =>
         {
             var applicationDocuments = await _server.GetApplicationDocuments(path, false);
             documents = applicationDocuments;
@@ -789,7 +787,7 @@ public class TM1Provider : ITM1Provider
     public async Task<ApplicationDocument> GetApplicationDocumentDetails(string pathToDocument)
     {
         AddCall("GetApplicationDocument");
-        return await ExecuteWithRetry(_server, async () =>
+        return await ExecuteWithRetryAsync(_server, async () =>
             await _server.GetApplicationDocument(pathToDocument, false));
     }
 
@@ -797,14 +795,14 @@ public class TM1Provider : ITM1Provider
     public async Task<Stream> GetApplicationDocumentContent(string pathToDocument)
     {
         AddCall("GetApplicationDocumentContent");
-        return await ExecuteWithRetry(_server, async () =>
+        return await ExecuteWithRetryAsync(_server, async () =>
             await _server.GetApplicationDocumentContent(pathToDocument, false));
     }
 
     public async Task DeleteApplicationFolderContent(string pathToContent)
     {
         AddCall("DeleteApplicationFolderContent");
-        await ExecuteWithRetry(_server, async () =>
+        await ExecuteWithRetryAsync(_server, async () =>
         {
             await _server.DeleteApplicationFolder(pathToContent);
         });
@@ -855,7 +853,7 @@ public class TM1Provider : ITM1Provider
                 return _dimListCache[key];
             }
 
-            var cubeExists = ExecuteWithRetry(_server, () => _server.Cubes.Exists(cubeName));
+            var cubeExists = ExecuteWithRetry(_server, () => _server.Cubes.Exists(GetStrippedCubeName(cubeName)));
             if (!cubeExists)
             {
                 _dimListCache[cubeName] = null;
@@ -864,7 +862,7 @@ public class TM1Provider : ITM1Provider
 
             AddCall("GetCubeDimensionList");
             var cubeDimensions =
-                ExecuteWithRetry(_server, () => _server.GetCubeDimensionList(cubeName));
+                ExecuteWithRetry(_server, () => _server.GetCubeDimensionList(GetStrippedCubeName(cubeName)));
 
             if (cubeDimensions.Any() == false)
             {
@@ -989,6 +987,7 @@ public class TM1Provider : ITM1Provider
             try
             {
                 result = doWork();
+                _failingWithRestNotLoggedInException = false;
                 break;
             }
             catch (Exception e)
@@ -997,8 +996,8 @@ public class TM1Provider : ITM1Provider
             {
                 // When the retries run out, the flag is set before rethrowing. From then on
                 // GetCubeValueFromCacheOrServer stores a "Not Logged In" error for each single
-                // cell and makes no server call, until a later retry in any call clears the flag
-                // again.
+                // cell and makes no server call, until a later success or retry in any call clears
+                // the flag again.
                 if (maxAttempts-- <= 0)
                 {
                     _failingWithRestNotLoggedInException = true;
@@ -1023,6 +1022,46 @@ public class TM1Provider : ITM1Provider
 
         return result;
     }
+
+    /// <summary>
+    /// ExecuteWithRetry for async work: the task is awaited inside the retry, so a lost session
+    /// that faults the task is retried the same way.
+    /// </summary>
+    private async Task<T> ExecuteWithRetryAsync<T>(IServer server, Func<Task<T>> doWork)
+    {
+        var maxAttempts = 3;
+        while (true)
+            try
+            {
+                var result = await doWork();
+                _failingWithRestNotLoggedInException = false;
+                return result;
+            }
+            catch (Exception e)
+                when (e is RESTNotLoggedInException || e is UnauthorizedAccessException ||
+                      e is InvalidOperationException)
+            {
+                if (maxAttempts-- <= 0)
+                {
+                    _failingWithRestNotLoggedInException = true;
+                    throw;
+                }
+
+                await Task.Delay(10000);
+                try
+                {
+                    server.Reconnect();
+                }
+                catch (Exception)
+                {
+                }
+
+                _failingWithRestNotLoggedInException = false;
+            }
+    }
+
+    private Task ExecuteWithRetryAsync(IServer server, Func<Task> doWork) =>
+        ExecuteWithRetryAsync(server, async () => { await doWork(); return 0; });
 
     /// <inheritdoc />
     public Element GetElementChildByIndex(
@@ -1063,6 +1102,8 @@ public class TM1Provider : ITM1Provider
     public int GetElementWeight(string dimension, string parentElementName, string childElementName)
     {
         var edges = GetChildElementsFromCache(dimension, parentElementName);
+        if (edges == null)
+            throw new InvalidElementException($"Unable to retrieve children for [{dimension}].[{dimension}].[{parentElementName}].");
         if (edges.Count == 0)
             return 0;
 
@@ -1121,11 +1162,10 @@ public class TM1Provider : ITM1Provider
     }
 
     /// <summary>
-    /// Gets a cube by name.
+    /// Gets a cube by name, or null when the server has no such cube.
     /// </summary>
     /// <param name="cubeName"></param>
     /// <returns></returns>
-    /// <exception cref="Exception"></exception>
     private Cube? GetCubeFromCache(string cubeName)
     {
         lock (_cubeCache)
@@ -1142,7 +1182,7 @@ public class TM1Provider : ITM1Provider
 
             if (cube == null)
             {
-                throw new Exception("Invalid or missing cube " + cubeName);
+                return null;
             }
 
             _cubeCache[key] = cube;
@@ -1322,7 +1362,7 @@ public class TM1Provider : ITM1Provider
     {
         if (_elementIndexMapCache.TryGetValue(dimensionName, out var indexMap))
         {
-            if (indexMap.TryGetValue($"{subset}|{index}", out var elementName))
+            if (indexMap.TryGetValue($"{subset}|{index}", out var elementName) && elementName != null)
             {
                 return GetElementFromCache(dimensionName, elementName);
             }
