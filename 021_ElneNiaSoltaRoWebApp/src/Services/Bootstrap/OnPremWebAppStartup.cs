@@ -254,7 +254,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
                 .AddMicrosoftIdentityUI();
             services.AddServerSideBlazor(options =>
                 {
-                    options.DetailedErrors = true;
+                    options.DetailedErrors = Environment.IsDevelopment();
                 })
                 .AddMicrosoftIdentityConsentHandler();
             services.AddRazorPages();
