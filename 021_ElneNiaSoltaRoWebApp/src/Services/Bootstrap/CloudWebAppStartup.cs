@@ -156,10 +156,14 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
                     // When RedirectUrl is set, this replaces the OpenID Connect redirect URI that
                     // would otherwise be derived from the request. The identity provider then
                     // sends users back to that fixed public address, not the internal host name.
-                    options.Events.OnRedirectToIdentityProvider = context =>
+                    var previousRedirectHandler = options.Events.OnRedirectToIdentityProvider;
+                    options.Events.OnRedirectToIdentityProvider = async context =>
                     {
+                        if (previousRedirectHandler != null)
+                        {
+                            await previousRedirectHandler(context);
+                        }
                         context.ProtocolMessage.RedirectUri = redirectUrl;
-                        return Task.CompletedTask;
                     };
                 }
             });
