@@ -204,6 +204,30 @@ public class JobEditorTests
     }
 
     [Fact]
+    public async Task Delete_OfAnOpenJobWithUnsavedChanges_DeclinedAtTheClosePrompt_KeepsTheJob()
+    {
+        await using var ctx = CreateContext();
+        // The user answers No when asked to close the edited job.
+        ctx.Services.AddSingleton(Fake<IUserNotifyService>.Create(new()
+        {
+            ["ShowConfirm"] = a => Task.FromResult((string)a[0] != "Close"),
+            ["ShowError"] = a => { _errors.Add(a[0]?.ToString()); return null; },
+        }));
+        var jobId = ctx.Services.GetRequiredService<IJobDatabaseServiceRw>().Create(DatabaseModelTypeEnumRw.Job, "Board Pack");
+        var edits = ctx.Services.GetRequiredService<IUserEditJobService>();
+        var edit = await edits.OpenJob(jobId);
+        ((JobModelRw)edit.Job).AddJobParameter("Region");
+        edit.CheckIsDirty();
+        Assert.True(edit.IsDirty);
+
+        await edits.Delete("Board Pack", jobId);
+
+        Assert.Contains(ReadBack(ctx), j => j.Id == jobId);
+        Assert.Contains(edit, edits.JobEditItems);
+        Assert.True(_errors.Count == 0, string.Join("\n---\n", _errors));
+    }
+
+    [Fact]
     public async Task Report_AddedFromTheProvider_ItsSuppressionOptionIsSaved()
     {
         await using var ctx = CreateContext();
