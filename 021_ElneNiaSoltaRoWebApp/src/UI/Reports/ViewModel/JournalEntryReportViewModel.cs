@@ -42,8 +42,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Reports.ViewModel
         public ObservableCollection<JournalEntryReportLineViewModel> Lines { get; set; } = new ObservableCollection<JournalEntryReportLineViewModel>();
 
         /// <summary>
-        /// TotalDrAmount and TotalCrAmount are not set by the shown code. They are independent of
-        /// the total row that UpdateTotals fills.
+        /// TotalDrAmount and TotalCrAmount are copied from the total row whenever UpdateTotals
+        /// runs.
         /// </summary>
         public double DebitMinusCredits => TotalDrAmount - TotalCrAmount;
         /// <summary>
@@ -126,6 +126,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.Reports.ViewModel
                 // Post-adjustment on the total row is debits minus credits, e.g. 500 Dr and 320 Cr
                 // give 180. Pre-adjustment is left at 0.
                 totalLine.PostAdjustedAmount = totalLine.DrAmount - totalLine.CrAmount;
+                TotalDrAmount = totalLine.DrAmount;
+                TotalCrAmount = totalLine.CrAmount;
             }
         }
 
