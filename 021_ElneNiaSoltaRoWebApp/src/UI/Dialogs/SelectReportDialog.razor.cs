@@ -167,7 +167,10 @@ namespace ElneNia.SoltaRo.WebApp.UI.Dialogs
         {
             if (arg.Key == "Enter")
             {
-                OnOK();
+                if (SelectedItems.Any() && SelectedItems.All(IsFileAvailable))
+                {
+                    OnOK();
+                }
             }
             else if (arg.Key == "Escape")
             {
