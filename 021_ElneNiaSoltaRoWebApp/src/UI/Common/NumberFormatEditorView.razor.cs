@@ -34,6 +34,8 @@ public partial class NumberFormatEditorView : ComponentBase, ISideBarHelp {
     private async Task ParamOnClickHandler(MouseEventArgs e) {
         List<ContextMenuItem> items = GetNumericItems();
         MenuItems = items;
+        StateHasChanged();
+        await Task.Yield();
         await TreeContextMenu.ShowAsync(e.ClientX, e.ClientY);
     }
     

@@ -47,6 +47,8 @@ public partial class VariableTimeStampEditorView : VariableEditorBase, ISideBarH
         // The list is rebuilt on every click, so menu items are never shared between opens.
         var timestampOptions = GetTimeStampItems();
         MenuItems = timestampOptions;
+        StateHasChanged();
+        await Task.Yield();
         // The menu is placed at the click's client coordinates. TreeContextMenu is only set by
         // @ref after the first render.
         await TreeContextMenu.ShowAsync(e.ClientX, e.ClientY);

@@ -55,6 +55,8 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports.Components
             }
 
             MenuItems = list;
+            StateHasChanged();
+            await Task.Yield();
 
             // Relies on the reference captured during rendering; the menu is always rendered, so
             // it exists once the button can be clicked.

@@ -68,9 +68,11 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports.Components
                 parametersubitems.Add(new ContextMenuItem(p, p, ""));
             }
 
-            // MenuItems is replaced before the menu is shown, so the context menu renders the
-            // fresh list.
+            // MenuItems is replaced and rendered before the menu is shown, so the context menu
+            // holds the fresh list when it opens.
             MenuItems = parametersubitems;
+            StateHasChanged();
+            await Task.Yield();
 
             //Show
             await TreeContextMenu.ShowAsync(e.ClientX, e.ClientY);
