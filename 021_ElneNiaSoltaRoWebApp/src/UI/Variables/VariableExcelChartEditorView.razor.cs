@@ -119,7 +119,19 @@ namespace ElneNia.SoltaRo.WebApp.UI.Variables
             {
                 var selectedReport = Job.Reports.FirstOrDefault(x => x.Id == SelectedReportId);
                 if (selectedReport != null)
+                {
+                    // Another report's sheet, range and names do not carry over.
+                    if (!ReferenceEquals(WorksheetList, selectedReport.Worksheets))
+                    {
+                        SelectedSheetId = null;
+                        Range = string.Empty;
+                        ChartName = string.Empty;
+                        NamedRanges = null;
+                        ChartNames = null;
+                    }
+
                     WorksheetList = selectedReport.Worksheets;
+                }
             }
         }
 

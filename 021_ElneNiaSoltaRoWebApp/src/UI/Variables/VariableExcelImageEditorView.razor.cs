@@ -298,6 +298,16 @@ public class VariableExcelImageEditorView : VariableEditorBase, ISideBarHelp
             var report = Job.Reports.FirstOrDefault(x => x.Id == SelectedReportId);
             if (report != null)
             {
+                // Another report's sheet, range and names do not carry over.
+                if (!ReferenceEquals(WorksheetList, report.Worksheets))
+                {
+                    SelectedSheetId = null;
+                    Range = string.Empty;
+                    ImageName = string.Empty;
+                    NamedRanges = null;
+                    PictureNames = null;
+                }
+
                 WorksheetList = report.Worksheets;
             }
         }
