@@ -32,6 +32,8 @@ public partial class JournalsReportsView
 
     private string _screenOptionsHash;
 
+    private Task _cubeReloadTask = Task.CompletedTask;
+
     /// <summary>
     /// This is persisted as JSON in local storage. Report Id maps to cube Id, and cube Id maps to
     /// the last filters.
@@ -244,17 +246,20 @@ public partial class JournalsReportsView
 
     #region Events
     /// <summary>
-    /// Fire-and-forget: the setter cannot await, so the work runs on a pool thread. UI updates are
-    /// marshalled back through InvokeAsync.
+    /// Fire-and-forget: the setter cannot await, so the work runs on the renderer's context and is
+    /// not awaited. Each reload waits for the previous one to finish.
     /// </summary>
     private void OnReportingCubeChanged()
     {
         LoadingIsVisible = true;
 
-        Task.Run(async () =>
+        var previousReload = _cubeReloadTask;
+        _cubeReloadTask = InvokeAsync(async () =>
         {
             try
             {
+                await previousReload;
+                LoadingIsVisible = true;
                 await InvokeAsync(StateHasChanged);
 
                 // Clear previously selected cube data
