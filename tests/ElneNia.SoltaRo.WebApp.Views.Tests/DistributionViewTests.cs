@@ -13,12 +13,15 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables.Implementations;
 using ElneNia.SoltaRo.BusinessLayer.V4.Database;
 using ElneNia.SoltaRo.BusinessLayer.V4.Tests;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders.Discovery;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.MetadataRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.ReportProvider.Model;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.SourceReportProvider.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using ElneNia.SoltaRo.Plugin.Google.Distribution.Sheets;
@@ -178,5 +181,25 @@ public class DistributionViewTests
         var saved = (JobModelRw)database.GetJob(job.Id);
         Assert.StartsWith("Pack {", saved.OutputFileName);
         Assert.IsType<VariableCodeTimestamp>(Assert.Single(saved.GetUsedVariables(variables)));
+    }
+
+    [Fact]
+    public async Task ValueVariable_AnotherReportChosen_IsSavedWithoutTheFirstReportsSheet()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        ctx.Services.AddSingleton(Fake<IReportParametersDiscoveryService>.Create(new() { ["GetWorksheetMetadata"] = _ => Task.FromResult<WorkbookVariableItem>(null) }));
+        SaveReportModel Report(string id) => new()
+        {
+            Id = id, Name = id + ".xlsx", File = new SourceFileDescriptor { Type = ReportSourceFileType.LocalFile },
+            Worksheets = [new SaveWorksheetModel { Id = id + "-summary", ReportId = id, Name = "Summary", MappedParameters = new(), Metadata = new() }],
+        };
+        var job = new JobModelRw(new SaveJobModelRw { Id = "j1", Name = "Board Pack", Reports = [Report("sales"), Report("costs")] }, null);
+        var saved = new VariableCodeExcelValue { ReportId = "sales", SheetId = "sales-summary", Range = "B2" };
+
+        var cut = ctx.Render<VariableExcelValueEditorView>(p => p.Add(x => x.Job, job).Add(x => x.VariableCode, saved));
+        cut.FindAll("select.k-dropdownlist")[0].Change("1");
+
+        var spec = (VariableCodeExcelValue)cut.Instance.GetVariableSpec();
+        Assert.Equal(("costs", null, ""), (spec.ReportId, spec.SheetId, spec.Range));
     }
 }

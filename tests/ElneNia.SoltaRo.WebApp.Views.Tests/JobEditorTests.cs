@@ -43,6 +43,8 @@ using ElneNia.SoltaRo.Web.Common.UI.Sidebar;
 using ElneNia.SoltaRo.WebApp.UI.Dialogs;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports;
 using ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports.ViewModels;
+using ElneNia.SoltaRo.WebApp.UI.JobEditor.Test;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 
@@ -280,5 +282,18 @@ public class JobEditorTests
             var report = Assert.Single(Assert.Single(ReadBack(ctx)).Reports);
             Assert.Equal(SuppressionOptionsEnum.Automatic, report.Worksheets.First().GetMetadata<WorksheetSuppressionMetadata>().Mode);
         }, Wait);
+    }
+
+    [Fact]
+    public async Task SlackPreview_OfAPostWithAnImageAndNoText_IsShown()
+    {
+        await using var ctx = CreateContext();
+        var details = new DistributionDetails("Slack")
+        {
+            DistributorFields = new() { ["Channel"] = "#board" },
+            ImageStreams = new() { ["chart1"] = new MemoryStream(new byte[] { 1, 2, 3 }) },
+        };
+        var cut = ctx.Render<SlackPreview>(p => p.Add(x => x.Details, details));
+        Assert.Contains("#board", cut.Find(".distribution-field").TextContent);
     }
 }
