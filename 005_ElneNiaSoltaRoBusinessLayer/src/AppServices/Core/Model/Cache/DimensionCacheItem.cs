@@ -1,7 +1,7 @@
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Cache;
 
 /// <summary>
-/// Writes to the hierarchy map are locked, as are single-hierarchy lookups.
+/// Writes to the hierarchy map are locked, as are the reads.
 /// </summary>
 public class DimensionCacheItem : BaseObjectCacheItem
 {
@@ -81,11 +81,11 @@ public class DimensionCacheItem : BaseObjectCacheItem
     /// </summary>
     public List<HierarchyCacheItem> GetHierarchies()
     {
-
-      return CachedHierarchies
-                .Values
-                .Where(hierarchy => hierarchy.ExistsInOLAPServer)
-                .ToList();
+      lock (_lock)
+        return CachedHierarchies
+                  .Values
+                  .Where(hierarchy => hierarchy.ExistsInOLAPServer)
+                  .ToList();
     }
 
     /// <summary>

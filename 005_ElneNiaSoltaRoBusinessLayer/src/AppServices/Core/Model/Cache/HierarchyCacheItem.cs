@@ -16,8 +16,11 @@ public class HierarchyCacheItem : BaseObjectCacheItem
     public bool IsMemberInCache(string memberName) =>
         !string.IsNullOrWhiteSpace(memberName) && _members.ContainsKey(memberName);
 
-    public MemberCacheItem GetMember(string memberName) =>
-        IsMemberInCache(memberName) ? _members[memberName] : null;
+    public MemberCacheItem GetMember(string memberName)
+    {
+        if (string.IsNullOrWhiteSpace(memberName)) return null;
+        lock (_lock) return _members.TryGetValue(memberName, out var member) ? member : null;
+    }
 
     public MemberCacheItem GetNewMemberTemplate(string memberName) =>
         new() { Name = memberName, RawMemberName = memberName };
@@ -49,8 +52,11 @@ public class HierarchyCacheItem : BaseObjectCacheItem
     public bool IsSubsetInCache(string subsetName, bool isPrivate) =>
         !string.IsNullOrWhiteSpace(subsetName) && _subsets.ContainsKey(GetSubsetKey(subsetName, isPrivate));
 
-    public SubsetCacheItem GetSubset(string subsetName, bool isPrivate) =>
-        IsSubsetInCache(subsetName, isPrivate) ? _subsets[GetSubsetKey(subsetName, isPrivate)] : null;
+    public SubsetCacheItem GetSubset(string subsetName, bool isPrivate)
+    {
+        if (string.IsNullOrWhiteSpace(subsetName)) return null;
+        lock (_lock) return _subsets.TryGetValue(GetSubsetKey(subsetName, isPrivate), out var subset) ? subset : null;
+    }
 
     public SubsetCacheItem GetNewSubsetTemplate(string subsetName, bool isPrivate) =>
         new() { Name = subsetName, IsPrivate = isPrivate };
@@ -74,8 +80,11 @@ public class HierarchyCacheItem : BaseObjectCacheItem
         && _subsetMemberRawNames.TryGetValue(GetSubsetKey(subsetName, isPrivate), out var rawNames)
         && rawNames.Contains(memberRawName);
 
-    public List<MemberCacheItem> GetSubsetMemberListCache(string subsetName, bool isPrivate) =>
-        IsSubsetInMemberCache(subsetName, isPrivate) ? _subsetMemberLists[GetSubsetKey(subsetName, isPrivate)] : null;
+    public List<MemberCacheItem> GetSubsetMemberListCache(string subsetName, bool isPrivate)
+    {
+        if (!IsSubsetInCache(subsetName, isPrivate)) return null;
+        lock (_lock) return _subsetMemberLists.TryGetValue(GetSubsetKey(subsetName, isPrivate), out var members) ? members : null;
+    }
 
     /// <summary>
     /// Members are kept only for a cached subset that exists on the server.

@@ -67,6 +67,9 @@ public class OLAPMetadataCache
     public bool IsDimensionInCache(string dimensionName) =>
         !string.IsNullOrWhiteSpace(dimensionName) && _dimensions.ContainsKey(dimensionName);
 
-    public DimensionCacheItem GetDimension(string dimensionName) =>
-        IsDimensionInCache(dimensionName) ? _dimensions[dimensionName] : null;
+    public DimensionCacheItem GetDimension(string dimensionName)
+    {
+        if (string.IsNullOrWhiteSpace(dimensionName)) return null;
+        lock (_lock) return _dimensions.TryGetValue(dimensionName, out var dimension) ? dimension : null;
+    }
 }
