@@ -147,7 +147,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
 						{
 							// Falls back to the next occurrence from now when none follows the
 							// last run.
-							nextRunTime = expression.GetNextOccurrence(now, TimeZoneInfo.Local);
+							nextRunTime = expression.GetNextOccurrence((DateTimeOffset)now, TimeZoneInfo.Local);
 							if (nextRunTime == null)
 							{
 								return null;
