@@ -45,4 +45,24 @@ public class ArchiveDatabaseTests
         Assert.Equal(200, har.ResponseStatusCode);
         Assert.Equal("{\"value\":[]}", har.GetHttpArchive().Log.Entries.Single().Response.Content.Text);
     }
+
+    [Fact]
+    public async Task ArchiveLog_KeepsAHarEntryWhoseResponseHasNoStatusText()
+    {
+        using var folder = new DisposableSessionFolder(TempFolder.Create(), NullLogger.Instance);
+        using var database = new SqlLiteDatabaseReaderWriter("archive", folder, NullLogger.Instance) { VerboseLogging = true, TraceLogging = true };
+        database.BeginLogConsumer();
+
+        var logger = database.GetLogger("Job1");
+        var archive = new HttpArchive();
+        archive.Log.Entries.Add(new Entry
+        {
+            Request = new Request { Method = "GET", Url = new Uri("http://127.0.0.1:5000/api/v1/Cubes") },
+            Response = new Response { Status = 204, Content = new Content { Size = 0, Text = "" } }
+        });
+        ((IHarLogger)logger).LogHarArchive("tm1", archive);
+        await database.EndLogConsumer();
+
+        Assert.Equal(204, Assert.Single(database.GetHarEntries()).ResponseStatusCode);
+    }
 }

@@ -73,4 +73,20 @@ public class AuditTests
         var repository = provider.GetRequiredService<IAuditServiceRepository>();
         Assert.Contains(repository.GetAuditFiles().SelectMany(repository.GetLogEntries), x => x.ObjectContext.ObjectName == "Nightly");
     }
+
+    [Fact]
+    public void AuditService_IsResolvedAgain_AfterOneResolutionFailed()
+    {
+        var repository = new OnPremAuditServiceRepository(new RepoPathService(TempFolder.Create()),
+            new FixedSettings(new CommonSettings { EnableAuditLogging = true }), NullLogger<IAuditServiceRepository>.Instance);
+        var audit = new OnPremWebAuditService(repository);
+        var calls = 0;
+        using var provider = new ServiceCollection()
+            .AddTransient<IAuditService>(_ => ++calls == 1 ? throw new InvalidOperationException("settings not ready") : audit)
+            .BuildServiceProvider();
+        var factory = new AuditServiceFactory(provider);
+
+        Assert.Throws<InvalidOperationException>(() => factory.GetAuditService());
+        Assert.Same(audit, factory.GetAuditService());
+    }
 }

@@ -484,4 +484,47 @@ public class JournalDatabaseTests : IAsyncLifetime
         Assert.False(_journals.EntryExists("GL", "JE/1"));
         Assert.Throws<JournalDeleteFailedException>(() => _journals.DeleteEntry("GL", "JE/9", "admin"));
     }
+
+    private void SetUpGl(params string[] groups)
+    {
+        _journals.PutSoltaRoCube(new CubeModel(new SaveCubeModel { Id = "gl", Name = "GL", Dimensions = [new SaveDimensionModel { Id = "p", Name = "Period" },
+            new SaveDimensionModel { Id = "a", Name = "Account" }, new SaveDimensionModel { Id = "c", Name = "Company" }] }));
+        foreach (var group in groups) _journals.UpdateOrAddEntryGroup("GL", group);
+        _journals.AddSoltaRoUser(new SoltaRoUserDto { SoltaRoUserName = "admin", DisplayName = "Administrator", OLAPUserName = "admin", RelationalUserName = "admin", IsActive = true });
+    }
+
+    [Fact]
+    public void TwoMemberFilters_ListOnlyEntriesMatchingBoth()
+    {
+        SetUpGl("Accruals");
+        // JE/1 has the accounts Cash and Sales, both containing "a", but no company C9.
+        _journals.PutEntry("GL", Entry("JE/1", "Accrual", 40), "admin");
+
+        var listed = _journals.GetEntryDescriptors("GL", [
+            new() { FilterType = JournalEntryFilterType.DimensionMember, FilterDimension = "Account", FilterOption = JournalEntryFilterOption.Contains, FilterParameter1 = "a" },
+            new() { FilterType = JournalEntryFilterType.DimensionMember, FilterDimension = "Company", FilterOption = JournalEntryFilterOption.Equal, FilterParameter1 = "C9" }], null, null);
+
+        Assert.Empty(listed);
+    }
+
+    [Fact]
+    public void SavedEntry_KeepsItsGroup_InACubeWithTwoGroups()
+    {
+        SetUpGl("Other", "Accruals");
+        _journals.PutEntry("GL", Entry("JE/1", "Accrual", 40), "admin");
+        _journals.PutEntry("GL", Entry("JE/1", "Accrual", 45), "admin");
+
+        var read = Assert.Single(_journals.GetEntries("GL", [new() { FilterType = JournalEntryFilterType.EntryNumber, FilterOption = JournalEntryFilterOption.Equal, FilterParameter1 = "JE/1" }], null));
+        Assert.Equal("Accruals", read.Descriptor.Group);
+    }
+
+    [Fact]
+    public void UserWithoutMappedNames_IsStillListedAndRead()
+    {
+        SetUpGl();
+        _journals.UpdateSoltaRoUser(new SoltaRoUserDto { SoltaRoUserName = "admin", DisplayName = "Administrator", IsActive = true });
+
+        Assert.Null(Assert.Single(_journals.GetAllSoltaRoUsers()).OLAPUserName);
+        Assert.Null(_journals.GetSoltaRoUser("admin").RelationalUserName);
+    }
 }
