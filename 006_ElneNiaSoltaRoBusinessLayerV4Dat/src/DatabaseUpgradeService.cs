@@ -692,8 +692,8 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
                     soltaRoUserDetails.SoltaRoUserName = (string)userInfoReader["UserName"];
                     soltaRoUserDetails.OLAPUserName = (string)userInfoReader["UserName"];
                     soltaRoUserDetails.DisplayName = userInfoReader["UserDisplayName"] as string;
-                    soltaRoUserDetails.RelationalUserName = (string)userInfoReader["MappedRelationalUserName"];
-                    soltaRoUserDetails.OLAPUserName = (string)userInfoReader["MappedOLAPUserName"];
+                    soltaRoUserDetails.RelationalUserName = userInfoReader["MappedRelationalUserName"] as string;
+                    soltaRoUserDetails.OLAPUserName = userInfoReader["MappedOLAPUserName"] as string;
                     soltaRoUserDetails.IsSoltaRoAdministrator = (bool)userInfoReader["IsAdministrator"];
                     soltaRoUserDetails.IsActive = (bool)userInfoReader["IsActive"];
                 }
