@@ -100,6 +100,24 @@ public class AdaptivePluginTests
         Assert.Equal([CellValueType.IsNumeric, CellValueType.IsString], new[] { "B11", "B10" }.Select(x => cells[x].Type));
     }
 
+    [Fact]
+    public async Task A_leaf_tier_with_no_named_members_keeps_the_childless_top_level_members()
+    {
+        await using var host = await TestHost.StartAsync();
+        var (workbook, _, services) = await Calculate(host,
+            ("E1", "Revenue"), ("E2", "Jan-2024"), ("E3", "Budget"), ("E4", "Company"),
+            ("F1", "=AITIER(\"rows\",\"Region\",E5,\"leaf\")"), ("F2", "=AITIER(\"cols\",\"Time\",E2)"),
+            ("F3", "=AITIER(\"filters\",\"Versions\",E3)"), ("F4", "=AITIER(\"filters\",\"Levels\",E4)"),
+            ("F5", "=AITIER(\"filters\",\"Accounts\",E1)"), ("A1", "=AIEXTRACT(A10:D20,F1:F5,G1)"));
+
+        foreach (var service in services)
+            await service.Calculate(workbook, null, CancellationToken.None);
+
+        // East and West have no children, so both are leaves of Region.
+        var cells = workbook.Worksheets[0].Cells;
+        Assert.Equal([1000d, 500d], new[] { "B11", "B12" }.Select(x => Convert.ToDouble(cells[x].Value)));
+    }
+
     /// <summary>A new workbook with the given cells, calculated by the host's evaluator with the plugin's services.</summary>
     private static async Task<(Workbook, TestEvaluator, List<Common.Plugin.Datasource.Calculation.CalcService.IDatasourceCalculationService>)> Calculate(
         TestHost host, params (string Cell, string Content)[] content)
@@ -146,5 +164,31 @@ public class AdaptivePluginTests
         Assert.Equal([1500d, 1100d, -400d], new[] { "B2", "C2", "B3" }.Select(x => Convert.ToDouble(cells[x].Value)));
         // The crosstab is read in one request, so no cell is left for a request of its own.
         Assert.Single(host.Server.Calls, "customReportValues");
+    }
+
+    [Fact]
+    public async Task Zero_row_suppression_keeps_a_row_whose_formula_shows_a_number()
+    {
+        await using var host = await TestHost.StartAsync();
+        var (workbook, _, services) = await Calculate(host, ("D3", "=1+1"));
+        static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
+        static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
+        workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "MAIN", Data = System.Text.Encoding.UTF8.GetBytes(
+            "<document><reportDate>2024-01-15</reportDate><options rounding='0'/><properties suppressions='8'/><sheets><sheet Id='S1'/></sheets></document>") });
+        workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "S1", Data = System.Text.Encoding.UTF8.GetBytes(
+            "<?xml version='1.0'?><design><Sheet Id='S1' Name='Report'/><reportSheetDefinition>" + Criteria(6, 10) + "<parts>" +
+            Part(2, 0, Criteria(1, 101)) + Part(3, 0, Criteria(1, 102)) + Part(4, 0, Criteria(1, 102)) + Part(0, 2, Criteria(8, 202)) +
+            "</parts></reportSheetDefinition></design>") });
+        workbook.CustomDocumentProperties.Add("AdaptiveReportingVersion", "1");
+        workbook.CustomDocumentProperties.Add("AdaptiveCustomXmlPartId", "main");
+        workbook.Worksheets[0].CustomProperties.Add("AdaptiveReportingSheetKey", "S1");
+
+        foreach (var service in services)
+            Assert.Empty((await service.Calculate(workbook, Fake<IArchiveLogger>.Create(), CancellationToken.None)).Exceptions);
+
+        // Costs has no February value: row 4 is hidden, row 3 shows 2 in D3 and stays.
+        var cells = workbook.Worksheets[0].Cells;
+        Assert.Equal(1100d, Convert.ToDouble(cells["B2"].Value));
+        Assert.Equal([false, false, true], new[] { 1, 2, 3 }.Select(x => cells.Rows[x].IsHidden));
     }
 }
