@@ -167,6 +167,48 @@ public class AdaptivePluginTests
     }
 
     [Fact]
+    public async Task Each_sheet_maps_only_its_own_AIINPUT_cells()
+    {
+        await using var host = await TestHost.StartAsync();
+        using var source = new MemoryStream();
+        var book = new Workbook();
+        book.Worksheets[0].Name = "Report";
+        book.Worksheets[book.Worksheets.Add()].Name = "Other";
+        book.Save(source, SaveFormat.Xlsx);
+        var workbook = Common.Utils.AsposeUtils.LoadWorkbook(source);
+        foreach (var sheet in new[] { "Report", "Other" })
+            workbook.Worksheets[sheet].Cells["D5"].Formula = "=AIINPUT(B2)";
+        var evaluator = new TestEvaluator();
+        var services = await host.Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+        evaluator.RecalcFormulas(workbook);
+        static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
+        static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
+        static string Design(string id, string name, string parts) =>
+            $"<?xml version='1.0'?><design><Sheet Id='{id}' Name='{name}'/><reportSheetDefinition><criteria><elementSet><elements>" +
+            "<element id='11'><type entityType='6'/></element><element id='2'><type entityType='9'/></element></elements></elementSet></criteria>" +
+            $"<parts>{parts}</parts></reportSheetDefinition></design>";
+        workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "MAIN", Data = System.Text.Encoding.UTF8.GetBytes(
+            "<document><reportDate>2024-01-15</reportDate><options rounding='0'/><sheets><sheet Id='S1'/><sheet Id='S2'/></sheets></document>") });
+        // Report has a data cell at B2; Other has its only data cell at C3.
+        workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "S1", Data = System.Text.Encoding.UTF8.GetBytes(
+            Design("S1", "Report", Part(2, 0, Criteria(1, 101)) + Part(0, 2, Criteria(8, 201)))) });
+        workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "S2", Data = System.Text.Encoding.UTF8.GetBytes(
+            Design("S2", "Other", Part(3, 0, Criteria(1, 102)) + Part(0, 3, Criteria(8, 202)))) });
+        workbook.CustomDocumentProperties.Add("AdaptiveReportingVersion", "1");
+        workbook.CustomDocumentProperties.Add("AdaptiveCustomXmlPartId", "main");
+        workbook.Worksheets["Report"].CustomProperties.Add("AdaptiveReportingSheetKey", "S1");
+        workbook.Worksheets["Other"].CustomProperties.Add("AdaptiveReportingSheetKey", "S2");
+
+        foreach (var service in services)
+            Assert.Empty((await service.Calculate(workbook, Fake<IArchiveLogger>.Create(), CancellationToken.None)).Exceptions);
+
+        // Report's input cell maps to its data cell; Other's B2 holds no data, so Other gets no map.
+        Assert.Contains("R1C1", workbook.Worksheets["Report"].CustomProperties["AIINPUT_MAP"]?.Value);
+        Assert.Null(workbook.Worksheets["Other"].CustomProperties["AIINPUT_MAP"]);
+    }
+
+    [Fact]
     public async Task Zero_row_suppression_keeps_a_row_whose_formula_shows_a_number()
     {
         await using var host = await TestHost.StartAsync();
