@@ -40,6 +40,20 @@ public class AdaptivePluginTests
     }
 
     [Fact]
+    public async Task Metadata_older_than_the_freshness_window_is_loaded_again()
+    {
+        await using var host = await TestHost.StartAsync();
+        host.Connection.SetMetadataProperty("MetadataFreshnessHours", 0);
+
+        var metadata = await host.Provider.GetAdaptiveMetadata();
+        var calls = host.Server.Calls.Count;
+        var again = await host.Provider.GetAdaptiveMetadata();
+
+        Assert.NotSame(metadata, again);
+        Assert.True(host.Server.Calls.Count > calls);
+    }
+
+    [Fact]
     public async Task A_dimension_parameter_bursts_into_the_members_the_access_rules_allow()
     {
         await using var host = await TestHost.StartAsync();
