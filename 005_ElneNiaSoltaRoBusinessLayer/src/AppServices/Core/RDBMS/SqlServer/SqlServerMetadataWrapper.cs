@@ -560,7 +560,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 }
 
                 entryDesc.Description = (string)rdr["Description"];
-                entryDesc.LastAuthor = (string)rdr["UserDisplayName"];
+                entryDesc.LastAuthor = (string)ConvertSQLServerNullValueToNull(rdr["UserDisplayName"]);
                 // GroupName may be null in the database. It is mapped to a null Group instead of
                 // failing the string cast.
                 entryDesc.Group = (string)ConvertSQLServerNullValueToNull(rdr["GroupName"]);
@@ -697,7 +697,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 // The batch id is kept as a string, or as null when the column is NULL.
                 entry.Descriptor.IntercoBatchId = (ConvertSQLServerNullValueToNull(rdr["IntercompanyBatchID"]) == null) ? null : ConvertSQLServerNullValueToNull(rdr["IntercompanyBatchID"]).ToString();
                 entry.Descriptor.Description = (string)rdr["Description"];
-                entry.Descriptor.LastAuthor = (string)rdr["UserDisplayName"];
+                entry.Descriptor.LastAuthor = (string)ConvertSQLServerNullValueToNull(rdr["UserDisplayName"]);
                 entry.Descriptor.Group = (string)ConvertSQLServerNullValueToNull(rdr["GroupName"]);
                 entry.Descriptor.LastUpdated = (DateTime)rdr["LastUpdated"];
 
@@ -2329,7 +2329,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 soltaRoUser.OLAPUserName = (string)rdr["UserName"];
                 // This helper maps null to DBNull and leaves a DBNull from the reader unchanged,
                 // so a NULL display name makes the string cast throw.
-                soltaRoUser.DisplayName = (string)ConvertValueForSQLServerNullableField(rdr["UserDisplayName"]);
+                soltaRoUser.DisplayName = (string)ConvertSQLServerNullValueToNull(rdr["UserDisplayName"]);
                 soltaRoUser.RelationalUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedRelationalUserName"]);
                 soltaRoUser.OLAPUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedOLAPUserName"]);
                 soltaRoUser.IsSoltaRoAdministrator = (bool)rdr["IsAdministrator"];
@@ -2428,7 +2428,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS.SqlServer
                 SoltaRoUserDto soltaRoUser = new SoltaRoUserDto
                 {
                     SoltaRoUserName = (string)rdr["UserName"],
-                    DisplayName = (string)ConvertValueForSQLServerNullableField(rdr["UserDisplayName"]),
+                    DisplayName = (string)ConvertSQLServerNullValueToNull(rdr["UserDisplayName"]),
                     OLAPUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedOLAPUserName"]),
                     RelationalUserName = (string)ConvertSQLServerNullValueToNull(rdr["MappedRelationalUserName"]),
                     IsSoltaRoAdministrator = (bool)rdr["IsAdministrator"],
