@@ -72,6 +72,6 @@ public class AnaplanFactoryProvider : IPluginFactory, IPluginFactoryDatasource
             return Task.FromResult(AnaplanValueModel.ParseImport(value));
         }
 
-        return null;
+        return Task.FromResult<IParameterValueModel>(null);
     }
 }

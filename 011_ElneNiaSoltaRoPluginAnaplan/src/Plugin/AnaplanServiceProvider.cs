@@ -122,7 +122,7 @@ public class AnaplanServiceProvider : IPluginServiceProvider
 
     public Task<IParameterValueModel> ResolveApiParameter(ApiParameter apiParameter)
     {
-        return null;
+        return Task.FromResult<IParameterValueModel>(null);
     }
 
     public IReportProvider CreateReportProvider(ISourceReportProviderSettings providerSetting, Microsoft.Extensions.Logging.ILogger logger)
