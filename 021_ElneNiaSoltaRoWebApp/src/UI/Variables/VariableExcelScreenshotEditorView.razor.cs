@@ -28,8 +28,6 @@ namespace ElneNia.SoltaRo.WebApp.UI.Variables
         public string ImageType { get; set; } = string.Empty;
         public bool ImageTransparency { get; set; }
 
-        private string _worksheetsReportId;
-
         /// <summary>
         /// Sequence numbers are hard-coded so that each source position keeps the same number on
         /// every render, which Blazor's diffing relies on. Keep each block inside its own range of
@@ -223,13 +221,14 @@ namespace ElneNia.SoltaRo.WebApp.UI.Variables
                 var selectedReport = Job.Reports.FirstOrDefault(x => x.Id == SelectedReportId);
                 if(selectedReport != null)
                 {
-                    if (_worksheetsReportId != SelectedReportId)
+                    // Another report's sheet, range and names do not carry over.
+                    if (!ReferenceEquals(WorksheetList, selectedReport.Worksheets))
                     {
                         SelectedSheetId = null;
                         Range = string.Empty;
                         NamedRanges = null;
                     }
-                    _worksheetsReportId = SelectedReportId;
+
                     WorksheetList = selectedReport.Worksheets;
                 }
             }

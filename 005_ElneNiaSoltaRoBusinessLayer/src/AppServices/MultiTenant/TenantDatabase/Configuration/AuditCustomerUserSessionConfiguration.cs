@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 
@@ -28,8 +26,8 @@ public class AuditCustomerUserSessionConfiguration : IEntityTypeConfiguration<Au
 
         builder.Property(audit => audit.CloseType).IsRequired(false);
 
-        builder.Property(audit => audit.StartTime).HasValueGenerator<UtcNowGenerator>();
-        builder.Property(audit => audit.CreatedDate).HasValueGenerator<UtcNowGenerator>();
+        builder.Property(audit => audit.StartTime).HasValueGenerator<UtcNowValueGenerator>();
+        builder.Property(audit => audit.CreatedDate).HasValueGenerator<UtcNowValueGenerator>();
 
         // A user or application instance with session audits cannot be deleted until those audits
         // are removed.
@@ -40,12 +38,5 @@ public class AuditCustomerUserSessionConfiguration : IEntityTypeConfiguration<Au
         builder.HasOne(audit => audit.ApplicationInstance)
             .WithMany()
             .OnDelete(DeleteBehavior.Restrict);
-    }
-
-    private sealed class UtcNowGenerator : ValueGenerator<DateTimeOffset>
-    {
-        public override bool GeneratesTemporaryValues => false;
-
-        public override DateTimeOffset Next(EntityEntry entry) => DateTimeOffset.UtcNow;
     }
 }

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Microsoft.EntityFrameworkCore.ChangeTracking;
-using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
@@ -43,13 +41,6 @@ public class AuditJobExecutionConfiguration : IEntityTypeConfiguration<AuditJobE
         // An unset caller type is stored as the None member of the enum.
         builder.Property(audit => audit.CallerTypeId).HasDefaultValue(AuditJobExecutionCallerTypesEnum.None);
 
-        builder.Property(audit => audit.CreatedDate).HasValueGenerator((_, _) => new CreatedDateGenerator()).ValueGeneratedOnAdd();
-    }
-
-    private sealed class CreatedDateGenerator : ValueGenerator<DateTimeOffset>
-    {
-        public override bool GeneratesTemporaryValues => false;
-
-        public override DateTimeOffset Next(EntityEntry entry) => DateTimeOffset.UtcNow;
+        builder.Property(audit => audit.CreatedDate).HasValueGenerator<UtcNowValueGenerator>().ValueGeneratedOnAdd();
     }
 }

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
@@ -34,12 +32,5 @@ public class CustomerUserConfiguration : IEntityTypeConfiguration<CustomerUser>
         builder.HasOne(customerUser => customerUser.CustomerAccount)
             .WithMany()
             .OnDelete(DeleteBehavior.Restrict);        
-    }
-
-    private sealed class UtcNowValueGenerator : ValueGenerator<DateTimeOffset>
-    {
-        public override bool GeneratesTemporaryValues => false;
-
-        public override DateTimeOffset Next(EntityEntry entry) => DateTimeOffset.UtcNow;
     }
 }
