@@ -40,6 +40,7 @@ namespace ElneNia.TM1.REST.Server
             Variables = variables;
             VariablesUIData = variablesUIData;
             Datasource = processDatasource;
+            Changed = false;
             // Keeps the server JSON as it was loaded, so an update response can report the prior
             // definition.
             OriginalJson = processJObj.ToString();
