@@ -194,8 +194,8 @@ namespace ElneNia.TM1.REST.Server
 
         public async Task<bool> Delete(string processName)
         {
-            // The name goes into the URL without encoding, unlike the other calls.
-            var response = await _connection.ExecuteDeleteCommandAsync($"Processes('{processName}')");
+            // The name is encoded for the URL, like the other calls.
+            var response = await _connection.ExecuteDeleteCommandAsync($"Processes('{RESTTools.EncodeEntityNameForUrlString(processName)}')");
 
             return response.IsSuccessStatusCode;
         }
@@ -229,7 +229,7 @@ namespace ElneNia.TM1.REST.Server
             // Loads the full list if it is not cached yet, to get the prior JSON.
             var originalJson = this[processName].OriginalJson;
             
-            var response = await _connection.ExecutePatchCommandAsync($"Processes('{processName}')",
+            var response = await _connection.ExecutePatchCommandAsync($"Processes('{RESTTools.EncodeEntityNameForUrlString(processName)}')",
                 new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
 
             var successful = response.IsSuccessStatusCode;
