@@ -85,8 +85,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public override bool ValidateTask()
         {
-            if (!_responseCodeIsSuccess.HasValue)
-                _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            if (!_responseCodeIsSuccess.HasValue && ResponseMessage != null)
+                _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
 
             // GetValueOrDefault treats an unset cache as failure instead of throwing.
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
