@@ -113,7 +113,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                         var jsonElement = member[nameof(CellsetTupleMember.Element)];
 
                                         // A member without element data keeps a null element.
-                                        if (jsonElement.HasValues)
+                                        if ((jsonElement?.HasValues) ?? false)
                                         {
                                             // Attribute lookups ignore case and spaces, and an
                                             // empty dictionary is used when attributes are absent.
