@@ -102,9 +102,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     }
                 }
 
-                // ValidateTask is called again here, and ResponseMessage is dereferenced without a
-                // null check, unlike the users reader.
-                if (!ValidateTask() && ResponseMessage.StatusCode == HttpStatusCode.BadRequest)
+                // ValidateTask is called again here, and ResponseMessage is checked for null
+                // before its status code is read.
+                if (!ValidateTask() && ResponseMessage != null && ResponseMessage.StatusCode == HttpStatusCode.BadRequest)
                 {
                     try
                     {
