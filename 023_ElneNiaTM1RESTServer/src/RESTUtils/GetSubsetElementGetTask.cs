@@ -47,6 +47,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         // that is not an object makes responseData null.
                         responseData = responseData[@"value"].First as JObject;
                     }
+                    else if (responseData[@"value"] is JArray)
+                    {
+                        // An empty row array means the element is not in the subset
+                        responseData = null;
+                    }
 
                     // No element parsed - the requested element does not exist in the dimension / hierarchy /subset
                     if (responseData == null)
