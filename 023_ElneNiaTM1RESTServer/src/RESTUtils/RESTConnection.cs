@@ -320,6 +320,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     SetAuthenticationHeader(client, "Negotiate");
                     _credentials = credentials.NetworkCredentials;
                     Reset();
+                    client = GetServerHttpClient();
                 }
                 else if ((AuthenticationOptions.AuthenticationMode &ServerAuthenticationMode.Cam) == ServerAuthenticationMode.Cam && !string.IsNullOrWhiteSpace(credentials.CamNamespace) && !string.IsNullOrWhiteSpace(credentials.UserName))
                 {
@@ -835,6 +836,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
                     _sessionId = sessionInfo?.Item2;
                     _connected = _sessionId.GetValueOrDefault() != 0;
+                    _tm1SessionId = _connected == true && _handler != null && _client?.BaseAddress != null
+                        ? _handler.CookieContainer.GetCookies(_client.BaseAddress)["TM1SessionId"]?.Value
+                        : null;
 
                     if (task.ResponseException == null)
                     {
