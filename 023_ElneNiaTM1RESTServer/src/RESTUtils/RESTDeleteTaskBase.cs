@@ -220,6 +220,8 @@ internal abstract class RESTDeleteTaskBase : IRESTDeleteTask, IRESTTask, IPrefer
       ResponseMessage?.Dispose();
       ResponseMessage = null;
       ResponseContent = null;
+      ResponseException = null;
+      ResponseErrorMessage = null;
       // Dropping the connection means a later ExecuteTask has to supply it again.
       Connection = null;
    }
