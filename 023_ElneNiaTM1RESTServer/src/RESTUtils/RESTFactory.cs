@@ -3,6 +3,7 @@ using ElneNia.TM1.REST.Server.RESTTasks.PatchTasks;
 using ElneNia.TM1.REST.Server.RESTTasks.PostTasks;
 using ElneNia.TM1.REST.Server.RESTTasks.DeleteTasks;
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -58,6 +59,14 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                 SendAsync = sendAsync,
                 DisableETags = disableETags
             };
+
+            // A task's body type is known only at run time here, so the content is set through
+            // IRequestParseable of whatever type the task takes.
+            if (task.GetType().GetInterfaces().Any(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IRequestParseable<>)))
+            {
+                ((dynamic)task).RequestContent = (dynamic)requestContent;
+                RESTTools.ParseTaskRequestBody(task);
+            }
 
             await task.ExecuteTask(connection, cancelToken).ConfigureAwait(false);
 
