@@ -100,7 +100,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 						// ResponseMessage, so ValidateTask reports failure with no error details.
 						if (startResponse.IsSuccessStatusCode)
 						{
-							string tokenQuery = RESTTools.ExtractAsyncToken(startResponse);
+							string asyncToken = RESTTools.ExtractAsyncToken(startResponse);
+							string tokenQuery = "_async('" + asyncToken + "')";
 
 							// Disposed before polling; only the extracted token route is kept.
 							startResponse.Dispose();
