@@ -81,7 +81,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                             StringConversion.ToStringValue(data["UniqueName"], null),
                             StringConversion.ToStringValue(data["Alias"], null),
                             StringConversion.ToStringValue(data["Expression"], null),
-                            RESTQuery.Contains("/PrivateSubsets(") ? SubsetType.Private : SubsetType.Public,
+                            RESTQuery.Contains("/PrivateSubsets") ? SubsetType.Private : SubsetType.Public,
                             RESTQuery.Contains("ExpandAbove") && PrimitiveConversion.ToBoolValue(data["ExpandAbove"], false),
                             PrimitiveConversion.ToIntValue(data["Elements@odata.count"], 0));
                     }
