@@ -1359,9 +1359,16 @@ namespace ElneNia.TM1.REST.Server
 			var url = $"Dimensions('{RESTTools.EncodeEntityNameForUrlString(dimensionName)}')/Hierarchies('{RESTTools.EncodeEntityNameForUrlString(hierarchyName)}')";
 			subsetExpression = string.IsNullOrWhiteSpace(subsetExpression) ? "TM1SubsetAll([" + dimensionName + "])" : subsetExpression;
 			var createSubsetPayload = $"{{\"Subset\":{{\"Expression\": \"{RESTTools.ToJsonString(subsetExpression, false)}\"" + (expandAbove ? ", \"ExpandAbove\":true" : "") + (string.IsNullOrWhiteSpace(selectedAlias) ? "" : $", \"Alias\" : \"{RESTTools.ToJsonString(selectedAlias, false)}\"") + $" }} }}";
-			var createSubsetResponse = ExecutePostCommandAsync($"{url}/tm1.CreateSessionSubset", new StringContent(createSubsetPayload, Encoding.UTF8, "application/json")).ConfigureAwait(false).GetAwaiter().GetResult();
-			var responseMessage = createSubsetResponse.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-			var result = (string)JObject.Parse(responseMessage)["Name"];
+			string result;
+			using (var createSubsetResponse = ExecutePostCommandAsync($"{url}/tm1.CreateSessionSubset", new StringContent(createSubsetPayload, Encoding.UTF8, "application/json")).ConfigureAwait(false).GetAwaiter().GetResult())
+			{
+				var responseMessage = createSubsetResponse.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+				if (!createSubsetResponse.IsSuccessStatusCode)
+				{
+					throw new RESTResponseException($"Unable to create session subset in hierarchy [{dimensionName}].[{hierarchyName}]: {responseMessage}");
+				}
+				result = (string)JObject.Parse(responseMessage)["Name"];
+			}
 			methodStopWatch.Stop();
 			_logger.LogDebug($"ElneNia.TM1.REST.Server - " + $"Finished Server.CreateSessionSubset in (ms): {methodStopWatch.ElapsedMilliseconds}");
 			return result;
