@@ -71,7 +71,7 @@ public class ServerThreads
 
     /// <summary>
     /// Assigning a list refreshes using the string lists, not the enum filters. A null list here
-    /// would throw during that refresh.
+    /// applies no state filter during that refresh.
     /// </summary>
     public List<string>? StateFiltersList
     {
@@ -265,7 +265,7 @@ public class ServerThreads
         }
 
         List<string> stateQueries = [];
-        if (StateFiltersList.Count != 0)
+        if (StateFiltersList != null && StateFiltersList.Count != 0)
         {
             foreach (var _state in StateFiltersList)
             {
@@ -278,7 +278,7 @@ public class ServerThreads
             filters.Add($"({string.Join(" or ", stateQueries)})");
 
         List<string> typeQueries = [];
-        if (TypeFiltersList.Count != 0)
+        if (TypeFiltersList != null && TypeFiltersList.Count != 0)
         {
             foreach (var _type in TypeFiltersList)
             {
