@@ -130,11 +130,11 @@ namespace ElneNia.Toolkit.Office.ADX
 
         public static string GetFxnArgAsString(object arg)
         {
-            // From an array argument only the top-left element is used; a non-string value makes
-            // the cast throw.
+            // From an array argument only the top-left element is used; a non-string value is
+            // returned as its text.
             if (arg is object[,] realRef)
             {
-                return (string)realRef[0, 0];
+                return realRef[0, 0]?.ToString();
             }
             else if (arg == null)
             {
@@ -146,11 +146,11 @@ namespace ElneNia.Toolkit.Office.ADX
 
                 if (xllRef != null)
                 {
-                    return (string)xllRef.GetValue();
+                    return xllRef.GetValue()?.ToString();
                 }
                 else
                 {
-                    return (string)arg;
+                    return arg.ToString();
                 }
             }
         }
