@@ -15,9 +15,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         private bool? _responseCodeIsSuccess = null;
         public override bool ValidateTask()
         {
-            // The check is cached on first call. If it is called before the response arrives,
-            // false stays stored even after the response completes, until the task is rebuilt.
-            if (_responseCodeIsSuccess == null) { _responseCodeIsSuccess = (ResponseMessage?.StatusCode == HttpStatusCode.Created); }
+            // The check is cached once the response has arrived.
+            if (_responseCodeIsSuccess == null && ResponseMessage != null) { _responseCodeIsSuccess = (ResponseMessage.StatusCode == HttpStatusCode.Created); }
             return (ResponseIsComplete && _responseCodeIsSuccess == true);
         }
 

@@ -25,13 +25,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public override bool ValidateTask()
         {
-            // The status check is cached on first call, so a response message assigned later is
-            // never re-read.
-            if (!_responseCodeIsSuccess.HasValue)
-                _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            // The status check is cached once a response message is there.
+            if (!_responseCodeIsSuccess.HasValue && ResponseMessage != null)
+                _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
 
-            // Value is safe here because the line above always sets it.
-            return ResponseIsComplete && _responseCodeIsSuccess.Value;
+            return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
 
         public void ParseToRequestBody()

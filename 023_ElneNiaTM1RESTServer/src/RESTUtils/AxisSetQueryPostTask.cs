@@ -209,8 +209,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public override bool ValidateTask()
         {
-            if (!_responseCodeIsSuccess.HasValue)
-                _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            if (!_responseCodeIsSuccess.HasValue && ResponseMessage != null)
+                _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
 
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }

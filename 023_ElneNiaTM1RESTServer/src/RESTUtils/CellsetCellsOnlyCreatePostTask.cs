@@ -154,8 +154,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         {
             // The status check is cached on first use. It is not reset by
             // ClearResponseParsedCache, so a new response message is not re-evaluated.
-            if (!_responseCodeIsSuccess.HasValue)
-                _responseCodeIsSuccess = (ResponseMessage?.StatusCode == System.Net.HttpStatusCode.Created);
+            if (!_responseCodeIsSuccess.HasValue && ResponseMessage != null)
+                _responseCodeIsSuccess = (ResponseMessage.StatusCode == System.Net.HttpStatusCode.Created);
             // Creating a cellset must return 201 Created. Any other status, including 200, counts
             // as failure.
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();

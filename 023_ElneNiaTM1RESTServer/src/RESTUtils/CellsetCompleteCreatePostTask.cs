@@ -269,7 +269,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         {
             // Creating a cellset reports success only with 201 Created; any other code, or no
             // response message, counts as failure.
-            if (_responseCodeIsSuccess == null) _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            if (_responseCodeIsSuccess == null && ResponseMessage != null) _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
 

@@ -80,8 +80,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public override Boolean ValidateTask()
         {
-            // The status is captured on first call and cached; success requires 201 Created.
-            if (_responseCodeIsSuccess == null) _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            // The status is captured once a response message is there and cached; success requires
+            // 201 Created.
+            if (_responseCodeIsSuccess == null && ResponseMessage != null) _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
 

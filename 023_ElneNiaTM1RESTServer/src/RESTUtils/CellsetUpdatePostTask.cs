@@ -43,8 +43,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public override Boolean ValidateTask()
         {
             // A single cell update counts as successful only on 204 No Content; the result is
-            // cached after the first check, so later status changes are not seen.
-            if (_responseCodeIsSuccess == null) _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.NoContent;
+            // cached after the first check that has a response message.
+            if (_responseCodeIsSuccess == null && ResponseMessage != null) _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.NoContent;
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
     }

@@ -41,8 +41,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public override Boolean ValidateTask()
         {
             // Batch updates must also answer 204 No Content; the outcome is cached after the first
-            // validation and never recomputed.
-            if (_responseCodeIsSuccess == null) _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.NoContent;
+            // validation that has a response message and never recomputed.
+            if (_responseCodeIsSuccess == null && ResponseMessage != null) _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.NoContent;
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
     }

@@ -109,8 +109,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public override bool ValidateTask()
         {
-            if (_responseCodeIsSuccess == null)
-                _responseCodeIsSuccess = ResponseMessage?.StatusCode == HttpStatusCode.Created;
+            if (_responseCodeIsSuccess == null && ResponseMessage != null)
+                _responseCodeIsSuccess = ResponseMessage.StatusCode == HttpStatusCode.Created;
 
             return ResponseIsComplete && _responseCodeIsSuccess.GetValueOrDefault();
         }
