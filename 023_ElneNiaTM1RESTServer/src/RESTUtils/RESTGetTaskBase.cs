@@ -116,6 +116,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         {
             ResponseIsComplete = false;
             _responseCodeIsSuccess = default;
+            ResponseException = null;
+            ResponseErrorMessage = null;
             ClearResponseCache();
         }
 

@@ -178,6 +178,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 		{
 			ResponseIsComplete = false;
 			_responseCodeIsSuccess = null;
+			ResponseException = null;
+			ResponseErrorMessage = null;
             ClearResponseCache();
         }
 
@@ -457,6 +459,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 		{
 			ResponseIsComplete = false;
 			_responseCodeIsSuccess = null;
+			ResponseException = null;
+			ResponseErrorMessage = null;
 			ClearResponseCache();
         }
 
