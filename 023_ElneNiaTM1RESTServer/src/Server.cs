@@ -1153,8 +1153,12 @@ namespace ElneNia.TM1.REST.Server
 				}
         sourceHierarchyUrl = $"Dimensions('{RESTTools.EncodeEntityNameForUrlString(dimensionName)}')/" + (string.IsNullOrWhiteSpace(hierarchyName) ? "DefaultHierarchy" : $"Hierarchies('{RESTTools.EncodeEntityNameForUrlString(hierarchyName)}')");
 				var createMdxSubsetPayload = $"{{\"Subset\":{{\"Expression\": \"{RESTTools.ToJsonString(mdxSetExpression, false)}\"" + (expandAbove ? ", \"ExpandAbove\":true" : "") + $" }} }}";
-				var createMdxSubsetResponse = ExecutePostCommandAsync($"{sourceHierarchyUrl}/tm1.CreateSessionSubset", new StringContent(createMdxSubsetPayload, Encoding.UTF8, "application/json")).ConfigureAwait(false).GetAwaiter().GetResult();
+				using var createMdxSubsetResponse = ExecutePostCommandAsync($"{sourceHierarchyUrl}/tm1.CreateSessionSubset", new StringContent(createMdxSubsetPayload, Encoding.UTF8, "application/json")).ConfigureAwait(false).GetAwaiter().GetResult();
 				var responseMessage = createMdxSubsetResponse.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+				if (!createMdxSubsetResponse.IsSuccessStatusCode)
+				{
+					throw new RESTResponseException($"Unable to create session subset in hierarchy [{dimensionName}].[{hierarchyName}]: {responseMessage}");
+				}
 				createdMdxSubset = (string)JObject.Parse(responseMessage)["Name"];
 				setExpression = $"TM1SUBSETTOSET( [{dimensionName}].[{hierarchyName??dimensionName}], '{createdMdxSubset}')";
 			}
