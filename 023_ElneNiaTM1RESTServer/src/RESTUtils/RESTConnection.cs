@@ -536,6 +536,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         {
             var viewDataResults = new ViewResultSet();
             var httpRequestUrlPrefix = GetServerUrlFromConfiguration();
+            // The names are encoded for the URL, like the other calls.
+            cubeName = RESTTools.EncodeEntityNameForUrlString(cubeName);
+            viewName = RESTTools.EncodeEntityNameForUrlString(viewName);
 
             //added to provide titles for view
             var getTitleDimensionsResponse = client.GetStringAsync(
