@@ -66,9 +66,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                     }
 					else
 					{
-						// No body and no response message throws here too, and ends up in
-						// ResponseParseException.
-						if (ResponseMessage.StatusCode == HttpStatusCode.NotFound)
+						// No body and no response message gives the general failure.
+						if (ResponseMessage?.StatusCode == HttpStatusCode.NotFound)
 						{
 							ParsedResponseValue = new ProcessExecuteResponse(false, "The specified process does not exist.");
 						}
