@@ -96,9 +96,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
                         string id = (string)document["ID"];
 
-                        // Unlike Tuples and Members, Hierarchies and Element are read without a
-                        // null check. An axis without Hierarchies, or a member without Element,
-                        // throws here, and the whole parse fails.
+                        // Unlike Tuples and Members, Hierarchies is read without a null check. An
+                        // axis without Hierarchies throws here, and the whole parse fails; a member
+                        // without Element keeps a null element.
                         var axes = (document["Axes"] != null && document["Axes"].HasValues ? 
                         document["Axes"].Children().Select(a =>
                         new Axis(Connection, 
@@ -112,7 +112,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                 t["Members"].Children().Select(m => 
                                 new CellsetTupleMember(Connection, StringConversion.ToStringValue(m["Name"], null), StringConversion.ToStringValue(m["UniqueName"], null), PrimitiveConversion.ToIntValue(m["Ordinal"], default(Int32)), EnumConversion.ToMemberType(m["Type"]), (m["DisplayInfo"] != null ? PrimitiveConversion.ToIntValue(m["DisplayInfo"], default(Int32)) : -1), (m["DisplayInfoAbove"] != null ? PrimitiveConversion.ToIntValue(m["DisplayInfoAbove"], default(Int32)) : -1),
                                         (
-                                            (m["Element"].HasValues ? 
+                                            (m["Element"] != null && m["Element"].HasValues ? 
                                                 new Element(StringConversion.ToStringValue(m["Element"]["Name"], null), PrimitiveConversion.ToIntValue(m["Element"]["Index"], default(Int32)), PrimitiveConversion.ToIntValue(m["Element"]["Level"], default(Int32)), EnumConversion.ToElementType(m["Element"]["Type"]), StringConversion.ToStringValue(m["Element"]["UniqueName"], null), 
                                                   ((m["Element"]["Attributes"] != null && m["Element"]["Attributes"].HasValues) ? new Dictionary<string, object>(m["Element"]["Attributes"].ToObject<Dictionary<string, object>>(), new CaseAndSpaceInsensitiveComparer()) : new Dictionary<string, object>(0, new CaseAndSpaceInsensitiveComparer())),
                                                   null) : null)
@@ -130,7 +130,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                 ((c["Members"] != null && c["Members"].HasValues) ?
                                     c["Members"].Children().Select(m =>
                                     (IMember)new Member(StringConversion.ToStringValue(m["Name"], null), StringConversion.ToStringValue(m["UniqueName"], null), PrimitiveConversion.ToIntValue(m["Ordinal"], default(Int32)), EnumConversion.ToMemberType(m["Type"]),
-                                        (m["Element"].HasValues ?
+                                        (m["Element"] != null && m["Element"].HasValues ?
                                         new Element(StringConversion.ToStringValue(m["Element"]["Name"], null), PrimitiveConversion.ToIntValue(m["Element"]["Index"], default(Int32)), PrimitiveConversion.ToIntValue(m["Element"]["Level"], default(Int32)), EnumConversion.ToElementType(m["Element"]["Type"]), StringConversion.ToStringValue(m["Element"]["UniqueName"], null),
                                           ((m["Element"]["Attributes"] != null && m["Element"]["Attributes"].HasValues) ? new Dictionary<string, object>(m["Element"]["Attributes"].ToObject<Dictionary<string, object>>(), new CaseAndSpaceInsensitiveComparer()) : new Dictionary<string, object>(0, new CaseAndSpaceInsensitiveComparer())),
                                           null) : null))).ToList() : new List<IMember>(0)),
