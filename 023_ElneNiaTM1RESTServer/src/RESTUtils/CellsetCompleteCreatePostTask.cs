@@ -173,10 +173,8 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                                 {
                                     Element element = null;
                                     JToken queryRssAxisTupleMemberElement = queryRssAxisTupleMember["Element"];
-                                    // Element is read without a null check; a member without an
-                                    // Element property throws, while an empty Element object
-                                    // leaves element null.
-                                    if (queryRssAxisTupleMemberElement.HasValues)
+                                    // A member without element data keeps a null element.
+                                    if ((queryRssAxisTupleMemberElement?.HasValues) ?? false)
                                     {
                                         // Attribute lookups ignore case and spaces, so "Full Name"
                                         // and "fullname" resolve to the same key.
@@ -223,7 +221,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
                         {
                             Element element = null;
                             JToken queryRssCellKeyPartElement = queryRssCellKeyPart["Element"];
-                            if (queryRssCellKeyPartElement.HasValues)
+                            if ((queryRssCellKeyPartElement?.HasValues) ?? false)
                             {
                                 Dictionary<String, Object> queryRssCellKeyPartElementAttributes = queryRssCellKeyPartElement["Attributes"] != null && queryRssCellKeyPartElement["Attributes"].HasValues ? new Dictionary<String, Object>(queryRssCellKeyPartElement["Attributes"].ToObject<Dictionary<String, Object>>(), new CaseAndSpaceInsensitiveComparer()) : new Dictionary<String, Object>(0, new CaseAndSpaceInsensitiveComparer());
                                 element = new Element(StringConversion.ToStringValue(queryRssCellKeyPartElement["Name"]), PrimitiveConversion.ToIntValue(queryRssCellKeyPartElement["Index"]), PrimitiveConversion.ToIntValue(queryRssCellKeyPartElement["Level"]), EnumConversion.ToElementType(queryRssCellKeyPartElement["Type"]), StringConversion.ToStringValue(queryRssCellKeyPartElement["UniqueName"]), queryRssCellKeyPartElementAttributes);
