@@ -121,6 +121,9 @@ namespace ElneNia.SoltaRo.AddIn.Tests
                 LogOn((UserSession)typeof(AddinModule).GetProperty("CachedSoltaRoSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin), "secret");
                 addin.CwRefreshEntryStatusesForActiveSheet();
                 Assert.Equal("Entry not found", xll.CallFunction(cell, "CWGetEntryStatus", Cube, "JE/100"));
+                // A number typed in the cell that the function names arrives as a double; it is
+                // looked up by its text, as any entry the add-in has not read yet.
+                Assert.Equal("Refresh needed...", xll.CallFunction(cell, "CWGetEntryStatus", Cube, 100.0));
 
                 var summary = MessageBoxes.Answer(() => addin.CwExecuteActionForAllJournals("Save"));
                 Assert.Equal("Results of batch Save operation:\n\n  Month End - Journal has been Saved: JE/100\n  Reversal - Journal has been Saved: JE/200", Assert.Single(summary));
