@@ -152,13 +152,15 @@ public class AdaptivePluginTests
         return (workbook, evaluator, services);
     }
 
+    /// <summary>A part of a design sheet at a cell, and the criteria of one element.</summary>
+    private static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
+    private static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
+
     [Fact]
     public async Task A_workbook_made_with_the_office_add_in_is_filled_from_its_design_sheet()
     {
         await using var host = await TestHost.StartAsync();
         var (workbook, _, services) = await Calculate(host);
-        static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
-        static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
         workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "MAIN", Data = System.Text.Encoding.UTF8.GetBytes(
             "<document><reportDate>2024-01-15</reportDate><options rounding='0'/><sheets><sheet Id='S1'/></sheets></document>") });
         workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "S1", Data = System.Text.Encoding.UTF8.GetBytes(
@@ -196,8 +198,6 @@ public class AdaptivePluginTests
         var services = await host.Provider.GetCalculationServices(null, null, evaluator);
         evaluator.SetCalcService(services);
         evaluator.RecalcFormulas(workbook);
-        static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
-        static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
         static string Design(string id, string name, string parts) =>
             $"<?xml version='1.0'?><design><Sheet Id='{id}' Name='{name}'/><reportSheetDefinition><criteria><elementSet><elements>" +
             "<element id='11'><type entityType='6'/></element><element id='2'><type entityType='9'/></element></elements></elementSet></criteria>" +
@@ -227,8 +227,6 @@ public class AdaptivePluginTests
     {
         await using var host = await TestHost.StartAsync();
         var (workbook, _, services) = await Calculate(host, ("D3", "=1+1"));
-        static string Part(int row, int col, string body) => $"<part><Location><cellAddress row='{row}' column='{col}'/></Location>{body}</part>";
-        static string Criteria(int entityType, int id) => $"<criteria><elementSet><elements><element id='{id}'><type entityType='{entityType}'/></element></elements></elementSet></criteria>";
         workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "MAIN", Data = System.Text.Encoding.UTF8.GetBytes(
             "<document><reportDate>2024-01-15</reportDate><options rounding='0'/><properties suppressions='8'/><sheets><sheet Id='S1'/></sheets></document>") });
         workbook.CustomXmlParts.Add(new CustomXmlPart { ID = "S1", Data = System.Text.Encoding.UTF8.GetBytes(
