@@ -38,7 +38,7 @@ namespace ElneNia.SoltaRo.AddIn.Tests
 
             Start(Path.Combine(root, "stubs", "TM1Server", "bin", configuration, "net10.0", "TM1Server.dll"),
                 $"--port {tm1Port} --model \"{Path.Combine(install, "model.json")}\"");
-            var app = Start(Path.Combine(root, "021_ElneNiaSoltaRoWebApp", "bin", configuration, "net10.0", "ElneNia.SoltaRo.WebApp.dll"),
+            var app = Start(Path.Combine(root, "ElneNia.SoltaRo.WebApp", "bin", configuration, "net10.0", "ElneNia.SoltaRo.WebApp.dll"),
                 $"--install=\"{install}\"");
             for (var i = 0; i < 90 && !app.HasExited; i++)
             {

@@ -198,7 +198,7 @@ public class JobEditorTests
         await cut.InvokeAsync(() => cut.Instance.JobTreeContextMenuRef.HandleCommand("import", new List<NavigationViewModel>(), null));
         // The file picker opens through a function that the app's script defines.
         var click = ctx.JSInterop.Invocations.Last(x => x.Arguments.Any(a => a is ElementReference)).Identifier;
-        var script = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "021_ElneNiaSoltaRoWebApp", "wwwroot", "js", "soltaro.js");
+        var script = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "ElneNia.SoltaRo.WebApp", "wwwroot", "js", "soltaro.js");
         Assert.Contains($"window.{click} = function", File.ReadAllText(script));
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(zip, "SoltaRo_Jobs_Export.zip"));
         cut.WaitForAssertion(() => Assert.Equal(2, ReadBack(ctx).Count(j => j.Name == "Board Pack")), Wait);
