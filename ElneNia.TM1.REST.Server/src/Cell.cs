@@ -14,8 +14,8 @@ namespace ElneNia.TM1.REST.Server
 
     private Cell()
     {
-      CellUpdateableStatus foo = CellUpdateableStatus.ReadOnly;
-      _ = foo.HasFlag(CellUpdateableStatus.ReadOnly);
+      CellUpdateableStatus status = CellUpdateableStatus.ReadOnly;
+      _ = status.HasFlag(CellUpdateableStatus.ReadOnly);
     }
 
     /// <summary>

@@ -184,7 +184,7 @@ namespace ElneNia.TM1.REST.Server
 			{
 				// Get the results
 
-				Cellset cellset = GetCellsetForCubeValues(tupleRequest, options, out Dictionary<string, UserDefinedCalc> campersCalcMap);
+				Cellset cellset = GetCellsetForCubeValues(tupleRequest, options, out Dictionary<string, UserDefinedCalc> udcLookups);
 
 				if (cellset != null)
 				{
@@ -194,9 +194,9 @@ namespace ElneNia.TM1.REST.Server
 					if (cellset.Cells.Count == 1)
 					{
 						// Cell members whose ids match a user-defined calculation in
-						// campersCalcMap are mapped back, so callers see the members they asked
+						// udcLookups are mapped back, so callers see the members they asked
 						// for rather than the server's internal names.
-						List<IMember> myCellMembers = CubeValueBatchTools.GetMembersWithOriginalSubsetMappings(cellset.Cells[0].Members, campersCalcMap);
+						List<IMember> myCellMembers = CubeValueBatchTools.GetMembersWithOriginalSubsetMappings(cellset.Cells[0].Members, udcLookups);
 
 						CubeValueResult result = new CubeValueResult
 						{
@@ -348,7 +348,7 @@ namespace ElneNia.TM1.REST.Server
 			if ((_connection != null) && (elementNames != null))
 			{
 				// Get a cellset to update with our values.
-				Cellset cellsetToUpdate = GetCellsetForCubeValues(elementNames, null, out Dictionary<string, UserDefinedCalc> campersCalcMap);
+				Cellset cellsetToUpdate = GetCellsetForCubeValues(elementNames, null, out Dictionary<string, UserDefinedCalc> udcLookups);
 
 				if ((cellsetToUpdate != null) && (cellsetToUpdate.Cells.Count == 1))
 				{
@@ -382,7 +382,7 @@ namespace ElneNia.TM1.REST.Server
 			if ((_connection != null) && (elementNames != null))
 			{
 				// Get a cellset to update with our values.
-				Cellset cellsetToUpdate = GetCellsetForCubeValues(elementNames, null, out Dictionary<string, UserDefinedCalc> campersCalcMap);
+				Cellset cellsetToUpdate = GetCellsetForCubeValues(elementNames, null, out Dictionary<string, UserDefinedCalc> udcLookups);
 
 				if ((cellsetToUpdate != null) && (cellsetToUpdate.Cells.Count == 1))
 				{

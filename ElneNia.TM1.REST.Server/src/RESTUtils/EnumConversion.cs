@@ -281,7 +281,7 @@ internal static class EnumConversion
       }
 
       // Any operator other than Or joins the rules with "and".
-      var gorup = valueToConvert.Operator == QueryLogicalOperator.Or ? " or " : " and ";
+      var joiner = valueToConvert.Operator == QueryLogicalOperator.Or ? " or " : " and ";
       List<String> filterList = new List<string>();
       foreach (var rule in valueToConvert.Filters)
       {
@@ -328,6 +328,6 @@ internal static class EnumConversion
          }
       }
       // A single rule gives one expression with no joiner.
-      return String.Join(gorup, filterList);
+      return String.Join(joiner, filterList);
    }
 }
