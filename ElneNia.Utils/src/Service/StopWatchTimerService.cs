@@ -77,7 +77,7 @@ namespace ElneNia.Utils.Service
             // The indent is two dots per level; depth 2 gives "....".
             var tabs = new string('.', depth * 2);
 
-            var xx = string.Format(
+            var logLine = string.Format(
             "\t{0}\t{1}{2}\t{3}{4}\t{5}\t{6}\t{7}",
             depth, tabs, Elapsed, tabs, Step, Extra,
             StartTime.ToLongTimeString(), EndTime.ToLongTimeString());
