@@ -32,8 +32,7 @@ namespace ElneNia.TM1.REST.Server
         var response = await httpClient.PostAsync(tokenEndpointUrl, requestContent, CancellationToken.None);
         if (response.IsSuccessStatusCode)
         {
-          var deserializedResponse = JsonConvert.DeserializeObject<TokenResponseDto>(await response.Content.ReadAsStringAsync());
-          return deserializedResponse;
+          return JsonConvert.DeserializeObject<TokenResponseDto>(await response.Content.ReadAsStringAsync());
         }
         else throw new Exception($"Failed to retrieve a bearer token. Response code was: {response.StatusCode}.");
       }

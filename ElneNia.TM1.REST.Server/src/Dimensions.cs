@@ -610,8 +610,7 @@ namespace ElneNia.TM1.REST.Server
 					requestLabel: "ElementAttributeAdd", escapedResourcePath: resourcePath, requestValue: new AttributeDefinition(attributeName, type))
 					.ConfigureAwait(false).GetAwaiter().GetResult();
 				RESTTools.CheckForAndThrowRestResponseException(responseTask);
-				var responseValue = responseTask.ParsedResponseValue;
-				return responseValue;
+				return responseTask.ParsedResponseValue;
 			}
 
 			throw new RESTNotLoggedInException();

@@ -768,9 +768,7 @@ namespace ElneNia.TM1.REST.Server
 			var fileContent = await patchResponse.Content.ReadAsStringAsync();
 
 			// return the response
-			var response = new ResponseStatus(result, fileContent, originalRule);
-
-			return response;
+			return new ResponseStatus(result, fileContent, originalRule);
 		}
 		
 		/// <summary>

@@ -414,8 +414,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public async Task<HttpResponseMessage> ExecutePostCommandAsync(string restCommand, HttpContent requestContent)
         {
            var client = GetServerHttpClient();
-           var response = await client.PostAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute), requestContent).ConfigureAwait(false);
-           return response;
+           return await client.PostAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute), requestContent).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -428,8 +427,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             var client = GetServerHttpClient();
             HttpRequestMessage message = new HttpRequestMessage(new HttpMethod("PATCH"), new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute));
             message.Content = requestContent;
-            var response = await client.SendAsync(message).ConfigureAwait(false);
-            return response;
+            return await client.SendAsync(message).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -439,8 +437,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public async Task<HttpResponseMessage> ExecuteGetCommandAsync(string restCommand)
         {
             var client = GetServerHttpClient();
-            var response = await client.GetAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).ConfigureAwait(false);
-            return response;
+            return await client.GetAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -450,8 +447,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public async Task<HttpResponseMessage> ExecuteDeleteCommandAsync(string restCommand)
         {
             var client = GetServerHttpClient();
-            var response = await client.DeleteAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).ConfigureAwait(false);
-            return response;
+            return await client.DeleteAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -462,8 +458,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public HttpResponseMessage ExecutePostCommand(string restCommand, HttpContent requestContent)
         {
             var client = GetServerHttpClient();
-            var response = client.PostAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute), requestContent).Result;
-            return response;
+            return client.PostAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute), requestContent).Result;
         }
 
         /// <summary>
@@ -476,8 +471,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             var client = GetServerHttpClient();
             HttpRequestMessage message = new HttpRequestMessage(new HttpMethod("PATCH"), new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute));
             message.Content = requestContent;
-            var response = client.SendAsync(message).Result;
-            return response;
+            return client.SendAsync(message).Result;
         }
 
         /// <summary>
@@ -487,8 +481,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public HttpResponseMessage ExecuteGetCommand(string restCommand)
         {
             var client = GetServerHttpClient();
-            var response = client.GetAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).Result;
-            return response;
+            return client.GetAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).Result;
         }
 
         /// <summary>
@@ -498,8 +491,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public HttpResponseMessage ExecuteDeleteCommand(string restCommand)
         {
             var client = GetServerHttpClient();
-            var response = client.DeleteAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).Result;
-            return response;
+            return client.DeleteAsync(new Uri($"{GetServerUrlFromConfiguration()}{restCommand}", UriKind.Absolute)).Result;
         }
 
         /// <summary>
@@ -1261,8 +1253,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public string? ExtractAsyncToken(HttpResponseMessage message)
         {
-            var token = message?.Headers.Location.OriginalString.Substring(3);
-            return token;
+            return message?.Headers.Location.OriginalString.Substring(3);
         }
     }
 }

@@ -269,18 +269,14 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
             // ResponseHeadersRead returns once the headers arrive, so the body is still streaming
             // and the caller owns disposing the response.
-            HttpResponseMessage responseMessage = await client.SendAsync(getMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
-
-            return responseMessage;
+            return await client.SendAsync(getMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> ExecutePostQuery(HttpClient client, string query, HttpContent requestBody, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
         {
             HttpRequestMessage postMessage = GetQueryRequestMessage(HttpMethod.Post, requestBody, query, disableETags, sendAsync);
 
-            HttpResponseMessage responseMessage = await client.SendAsync(postMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
-
-            return responseMessage;
+            return await client.SendAsync(postMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> ExecutePatchQuery(HttpClient client, string query, HttpContent requestBody, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
@@ -288,9 +284,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             // The PATCH method is created by name.
             HttpRequestMessage patchMessage = GetQueryRequestMessage(new HttpMethod("PATCH"), requestBody, query, disableETags, sendAsync);
 
-            HttpResponseMessage responseMessage = await client.SendAsync(patchMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
-
-            return responseMessage;
+            return await client.SendAsync(patchMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> ExecuteDeleteQuery(this HttpClient client, string query, CancellationToken cancelToken, bool disableETags = true, bool sendAsync = false)
@@ -299,9 +293,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
             HttpRequestMessage deleteMessage = GetQueryRequestMessage(HttpMethod.Delete, query, disableETags, sendAsync);
 
             // Request Response for DELETE Request
-            HttpResponseMessage responseMessage = await client.SendAsync(deleteMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
-
-            return responseMessage;
+            return await client.SendAsync(deleteMessage, HttpCompletionOption.ResponseHeadersRead, cancelToken).ConfigureAwait(false);
         }
 
         private static HttpRequestMessage GetQueryRequestMessage(HttpMethod method, HttpContent body, string query, bool disableETags, bool sendAsync)

@@ -296,14 +296,12 @@ namespace ElneNia.TM1.REST.Server.RESTUtils.CellSetParser
             bool isConsolidated = requestContent.Options?.ConsolidatedStatus ?? false;
             bool isRuleDerived = requestContent.Options?.RuleDerivedStatus ?? false;
 
-            Cell cell = new Cell(connection, this.Ordinal, this.Value, members, isError)
+            return new Cell(connection, this.Ordinal, this.Value, members, isError)
             {
                 Updateable = isUpdateable ? (CellUpdateableStatus?)this.Updateable : null,
                 IsConsolidated = isConsolidated ? (bool?)this.Consolidated : null,
                 IsRuleDerived = isRuleDerived ? (bool?)this.RuleDerived : null
             };
-
-            return cell;
         }
 
         /// <summary>
