@@ -63,8 +63,7 @@ namespace ElneNia.Utils.Static
             ILoggerFactory loggerFactory = new LoggerFactory();
             loggerFactory.AddProvider(new NLogLoggerProvider());
             // An empty category name is passed when creating the logger.
-            ILogger logger = loggerFactory.CreateLogger("");
-            return logger;
+            return loggerFactory.CreateLogger("");
 
         }
 
