@@ -2613,7 +2613,7 @@ namespace ElneNia.TM1.REST.Server
 			var response = RESTFactory.RunSingleGetQuery<ElementWeightGetTask>(Connection, CancellationToken.None, "SubsetElementNameList", query).ConfigureAwait(false).GetAwaiter().GetResult();
       if (response?.ValidateTask() ?? false)
       {
-        result = (double)response.ParsedResponseValue.Value;
+        result = response.ParsedResponseValue.Value;
       }
       response?.Dispose();
 			return result;

@@ -931,7 +931,7 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
                 if (_client == null)
                 {
-                    HttpMessageHandler effectiveHandler = (IHarLoggingFactory) _configuration.HarLoggingFactory is var factory && factory != null
+                    HttpMessageHandler effectiveHandler = _configuration.HarLoggingFactory is var factory && factory != null
                         ? factory.GetDelegatingHandler(_handler)
                         : _handler;
                     _client = new HttpClient(effectiveHandler) { Timeout = _configuration.RequestTimeout != null ? TimeSpan.FromSeconds(_configuration.RequestTimeout.Value) : System.Threading.Timeout.InfiniteTimeSpan, BaseAddress = new Uri(GetServerUrlFromConfiguration(), UriKind.Absolute) };
