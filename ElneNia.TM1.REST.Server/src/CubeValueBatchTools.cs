@@ -26,7 +26,7 @@ namespace ElneNia.TM1.REST.Server {
 			if (cubeValueRequests == null || cubeValueRequests.Count == 0) {
 				throw new ArgumentNullException("cubeValueRequests", "A list of cube value requests is required.");
 			}
-			if (dimensionNames.Count <= 1 || dimensionNames.Count > 256) {
+			if (dimensionNames.Count <= 1 || dimensionNames.Count > Cube.MaximumDimensions) {
 				throw new ArgumentOutOfRangeException("dimensionNames", "Invalid number of dimensions specified in the cube.");
 			}
 			// Duplicates are found without regard to case or spaces; "Region" and "re gion" count

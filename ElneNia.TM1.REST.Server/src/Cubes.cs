@@ -174,7 +174,7 @@ namespace ElneNia.TM1.REST.Server
 				}
 				// A cube needs between 2 and 256 dimensions; the same limits are checked again
 				// when a batch request is built.
-				if (dimensionNames.Count > 256 || dimensionNames.Count < 2) {
+				if (dimensionNames.Count > Cube.MaximumDimensions || dimensionNames.Count < 2) {
 					throw new ArgumentException("Invalid number of dimensions specified for creating a cube.");
 				}
 				foreach (var dimensionName in dimensionNames) {
