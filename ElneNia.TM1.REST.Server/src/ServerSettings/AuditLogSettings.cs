@@ -12,8 +12,8 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         {
             Enable = false;
             UpdateInterval = ServerSettingsDefaults.AuditLogUpdateIntervalSetting;
-            MaxFileSizeKilobytes = 102400;
-            MaxQueryMemoryKilobytes = 102400;
+            MaxFileSizeKilobytes = ServerSettingsDefaults.AuditLogMaxFileSizeKilobytesSetting;
+            MaxQueryMemoryKilobytes = ServerSettingsDefaults.AuditLogMaxQueryMemoryKilobytesSetting;
         }
 
         [DynamicServerSetting]

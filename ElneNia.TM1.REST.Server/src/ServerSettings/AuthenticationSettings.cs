@@ -13,7 +13,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
             SecurityPackageName = "Kerberos";
             ServicePrincipalName = "SYSTEM";
             IntegratedSecurityMode = SecurityMode.Basic;
-            MaximumLoginAttempts = 3;
+            MaximumLoginAttempts = ServerSettingsDefaults.MaximumLoginAttemptsSetting;
         }
 
         [StaticServerSetting]

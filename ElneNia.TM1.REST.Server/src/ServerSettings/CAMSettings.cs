@@ -13,7 +13,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         {
             UseSSL = false;
             ClientPingCAMPassport = ServerSettingsDefaults.ClientPingCAMPassportSetting;
-            ServerCAMURIRetryAttempts = 3;
+            ServerCAMURIRetryAttempts = ServerSettingsDefaults.ServerCAMURIRetryAttemptsSetting;
             CreateNewCAMClients = true;
             // Starts as an empty list, so it is never null on a new instance.
             ServerURIs = new List<string>( 0 );

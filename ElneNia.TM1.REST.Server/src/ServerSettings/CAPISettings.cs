@@ -11,7 +11,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
             MessageCompression = true;
             ProgressMessage = true;
             // The client version maximum and minimum stay at 0 unless they are set.
-            ClientVersionPrecision = 0;
+            ClientVersionPrecision = ServerSettingsDefaults.ClientVersionPrecisionSetting;
         }
 
         [StaticServerSetting]

@@ -10,7 +10,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
     {
         public ClientSettings()
         {
-            PasswordMinimumLength = 0;
+            PasswordMinimumLength = ServerSettingsDefaults.PasswordMinimumLengthSetting;
             PropertiesSyncInterval = ServerSettingsDefaults.PropertiesSyncIntervalSetting;
         }
 

@@ -13,8 +13,8 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         {
             Enable = false;
             ScanFrequency = ServerSettingsDefaults.EventLogScanFrequencySetting;
-            ThresholdForPooledMemoryInMB = 0;
-            ThresholdForThreadBlockingNumber = 5;
+            ThresholdForPooledMemoryInMB = ServerSettingsDefaults.EventLogThresholdForPooledMemoryInMBSetting;
+            ThresholdForThreadBlockingNumber = ServerSettingsDefaults.EventLogThresholdForThreadBlockingNumberSetting;
             ThresholdForThreadRunningTime = ServerSettingsDefaults.EventLogThresholdForThreadRunningTimeSetting;
             ThresholdForThreadWaitingTime = ServerSettingsDefaults.EventLogThresholdForThreadWaitingTimeSetting;
         }

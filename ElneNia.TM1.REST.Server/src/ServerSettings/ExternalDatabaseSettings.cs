@@ -12,11 +12,11 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         public ExternalDatabaseSettings()
         {
             OracleErrorForceRowStatus = OracleErrorForceRowStatus.AutoDetect;
-            SQLRowsetSize = 50;
+            SQLRowsetSize = ServerSettingsDefaults.SQLRowsetSizeSetting;
             SAPConnectorEnabled = false;
             NewSAPConnectorEnabled = false;
             // An ODBC timeout of 0 is the default.
-            ODBCTimeoutInSeconds = 0;
+            ODBCTimeoutInSeconds = ServerSettingsDefaults.ODBCTimeoutInSecondsSetting;
         }
 
         [StaticServerSetting]

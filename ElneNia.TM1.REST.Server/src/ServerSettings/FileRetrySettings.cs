@@ -11,8 +11,8 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
     {
         public FileRetrySettings()
         {
-            FileRetryCount = 5;
-            FileRetryDelayMilliseconds = 2000;
+            FileRetryCount = ServerSettingsDefaults.FileRetryCountSetting;
+            FileRetryDelayMilliseconds = ServerSettingsDefaults.FileRetryDelayMillisecondsSetting;
             FileRetryFileSpec = ServerSettingsDefaults.FileRetryFileSpecSetting;
         }
 

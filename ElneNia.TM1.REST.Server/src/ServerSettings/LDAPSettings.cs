@@ -12,7 +12,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         public LDAPSettings()
         {
             Enable = false;
-            Port = 389;
+            Port = ServerSettingsDefaults.LDAPPortSetting;
             UseServerAccount = true;
             // Starts empty rather than null.
             VerifyCertServerNames = new List<string>();

@@ -9,7 +9,7 @@ namespace ElneNia.TM1.REST.Server.ServerSettings
         public ServerLogSettings()
         {
             Enable = false;
-            LogReleaseLineCount = 5000;
+            LogReleaseLineCount = ServerSettingsDefaults.LogReleaseLineCountSetting;
         }
 
         [StaticServerSetting]
