@@ -151,11 +151,11 @@ namespace ElneNia.TM1.REST.Server
 					var udcs = _udxAggregatesMappings.Values.ToList();
 					var udxMembers = new List<string>(udcs.Count);
 					foreach( var udc in udcs) {
-						bool IsMeasuresDimIf = !string.IsNullOrWhiteSpace(_measuresDimensionName) && comparer.Equals(udc.DimensionName, _measuresDimensionName);
+						bool isMeasuresDimension = !string.IsNullOrWhiteSpace(_measuresDimensionName) && comparer.Equals(udc.DimensionName, _measuresDimensionName);
 						var defn = udc.Expression;
 						// For aggregates on the measures dimension, "aggregate(" is rewritten to
 						// "sum(" by dropping its 10 characters. The match is case-sensitive.
-						if (IsMeasuresDimIf && udc.Expression.StartsWith("aggregate(")) {
+						if (isMeasuresDimension && udc.Expression.StartsWith("aggregate(")) {
 							defn = "sum("+ defn.Substring(10);
 						}
 						udxMembers.Add($"member {udc.InternalMun} as ({defn})");
