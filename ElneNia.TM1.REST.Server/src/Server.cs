@@ -1807,8 +1807,8 @@ namespace ElneNia.TM1.REST.Server
         var documentResponse = await RESTTools.ExecutePatchQuery(_connection.GetHttpClient(), url, streamContent, cancel);
         if (!documentResponse.IsSuccessStatusCode)
         {
-          var content2 = await documentResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
-          var error = content2 != null ? RESTTools.ToErrorMessage(content2) : null;
+          var responseContent = await documentResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+          var error = responseContent != null ? RESTTools.ToErrorMessage(responseContent) : null;
           if (error != null)
           {
             throw new RESTResponseException(error.ErrorCode + ": " + error.ErrorMessage);
