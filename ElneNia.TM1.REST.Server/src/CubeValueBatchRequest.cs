@@ -25,7 +25,7 @@ namespace ElneNia.TM1.REST.Server
 		/// Keys are internal calculation IDs compared without regard to case or spaces. The
 		/// dictionary is replaced during initialization through the ref parameter.
 		/// </summary>
-		private Dictionary<string, UserDefinedCalc> _udxAggregatesMappings = new Dictionary<string, UserDefinedCalc>(0, new CaseAndSpaceInsensitiveComparer());
+		private Dictionary<string, UserDefinedCalc> _udcAggregateMappings = new Dictionary<string, UserDefinedCalc>(0, new CaseAndSpaceInsensitiveComparer());
 		private List<CubeValueResult> _cachedResults;
 
 		/// <summary>
@@ -94,7 +94,7 @@ namespace ElneNia.TM1.REST.Server
 			try {
 				// Any validation failure while building the table is wrapped, so callers only have
 				// to handle CubeValueBatchRequestInvalidException.
-				_sourceValueRequests = CubeValueBatchTools.PopulateDataTableFromCubeRequests(cubeDimensionNames, listOfCellTupleItems, ref _udxAggregatesMappings);
+				_sourceValueRequests = CubeValueBatchTools.PopulateDataTableFromCubeRequests(cubeDimensionNames, listOfCellTupleItems, ref _udcAggregateMappings);
 			} catch (Exception ex) {
 				throw new CubeValueBatchRequestInvalidException("One or more parameters needed to create a new cube value batch are invalid.", ex);
 			}
@@ -148,8 +148,8 @@ namespace ElneNia.TM1.REST.Server
 					
 					var comparer = new CaseAndSpaceInsensitiveComparer();
 
-					var udcs = _udxAggregatesMappings.Values.ToList();
-					var udxMembers = new List<string>(udcs.Count);
+					var udcs = _udcAggregateMappings.Values.ToList();
+					var udcMembers = new List<string>(udcs.Count);
 					foreach( var udc in udcs) {
 						bool isMeasuresDimension = !string.IsNullOrWhiteSpace(_measuresDimensionName) && comparer.Equals(udc.DimensionName, _measuresDimensionName);
 						var defn = udc.Expression;
@@ -158,7 +158,7 @@ namespace ElneNia.TM1.REST.Server
 						if (isMeasuresDimension && udc.Expression.StartsWith("aggregate(")) {
 							defn = "sum("+ defn.Substring(10);
 						}
-						udxMembers.Add($"member {udc.InternalMun} as ({defn})");
+						udcMembers.Add($"member {udc.InternalMun} as ({defn})");
 					}
 					StringBuilder bld = new StringBuilder();
 					for (int i = 0; i < tupleCount; ++i) {
@@ -166,10 +166,10 @@ namespace ElneNia.TM1.REST.Server
 						// every query stands on its own.
 						if (rowsAdded == 0) {
 							bld = new StringBuilder(
-								(udxMembers.Count > 0) ? "with " : ""
+								(udcMembers.Count > 0) ? "with " : ""
 							);
 							bld = bld.Append(
-								string.Join(" ", udxMembers)
+								string.Join(" ", udcMembers)
 							);
 							// tm1ignore_badtuples keeps invalid element tuples from failing the
 							// whole query.
@@ -216,7 +216,7 @@ namespace ElneNia.TM1.REST.Server
 						ProcessedDelegate?.Invoke(cells.Count);
 
 						foreach (var cell in cells) {
-							var theCell = CubeValueBatchTools.GetMembersWithOriginalSubsetMappings(cell.Members, _udxAggregatesMappings);
+							var theCell = CubeValueBatchTools.GetMembersWithOriginalSubsetMappings(cell.Members, _udcAggregateMappings);
 							var cvr = new CubeValueResult() {
 								MemberKeys = theCell.Select(m => m.UniqueName).ToList(),
 								Members = theCell,
