@@ -371,7 +371,7 @@ namespace ElneNia.TM1.REST.Server
 					{
 						var bindResourcePath = "Dimensions('" + RESTTools.EncodeEntityNameForUrlString(dimensionName) + "')/Hierarchies('" + RESTTools.EncodeEntityNameForUrlString(dimensionName) +
 						                       "')/tm1.SetElement";
-						var elementTask = RESTFactory.RunSinglePostQuery<IElement, ElementAddPostTask>(_connection, requestLabel: "ElementAdd", escapedResourcePath: bindResourcePath, requestValue: new Element(currentMemberName, 0, 0, ElementType.Numeric, (string)null, (Dictionary<string, object>)null, (List<Edge>)null))
+						var elementTask = RESTFactory.RunSinglePostQuery<IElement, ElementAddPostTask>(_connection, requestLabel: "ElementAdd", escapedResourcePath: bindResourcePath, requestValue: new Element(currentMemberName, 0, 0, ElementType.Numeric, null, null, null))
 							.ConfigureAwait(false).GetAwaiter().GetResult();
 						RESTTools.CheckForAndThrowRestResponseException(elementTask);
 					}
@@ -435,7 +435,7 @@ namespace ElneNia.TM1.REST.Server
 				var bindResourcePath = "Dimensions('" + RESTTools.EncodeEntityNameForUrlString(dimensionName) + "')/Hierarchies('" + RESTTools.EncodeEntityNameForUrlString(dimensionName) +
 				                       "')/tm1.SetElement";
 				var responseTask =
-					RESTFactory.RunSinglePostQuery<IElement, ElementAddPostTask>(_connection, requestLabel: "ElementAdd", escapedResourcePath: bindResourcePath, requestValue: new Element(elementName, 0, 0, elementType, (string)null, (Dictionary<string, object>)null, (List<Edge>)null))
+					RESTFactory.RunSinglePostQuery<IElement, ElementAddPostTask>(_connection, requestLabel: "ElementAdd", escapedResourcePath: bindResourcePath, requestValue: new Element(elementName, 0, 0, elementType, null, null, null))
 						.ConfigureAwait(false).GetAwaiter().GetResult();
 				RESTTools.CheckForAndThrowRestResponseException(responseTask);
 			}
@@ -576,7 +576,7 @@ namespace ElneNia.TM1.REST.Server
 				}
 
 				var responseTask =
-					RESTFactory.RunSinglePostQuery<Tuple<ISubset, Version>, SubsetAddPostTask>(_connection, requestLabel: "SubsetAdd", escapedResourcePath: escapedResourcePath, requestValue: new Tuple<ISubset, Version>(new Subset(subsetName, $"[{dimensionName}][{(hierarchyName ?? dimensionName)}].[{subsetName}]", alias, expression, isPublic ? SubsetType.Public : SubsetType.Private, expandAbove, 0, (List<string>)null), _serverVersion))
+					RESTFactory.RunSinglePostQuery<Tuple<ISubset, Version>, SubsetAddPostTask>(_connection, requestLabel: "SubsetAdd", escapedResourcePath: escapedResourcePath, requestValue: new Tuple<ISubset, Version>(new Subset(subsetName, $"[{dimensionName}][{(hierarchyName ?? dimensionName)}].[{subsetName}]", alias, expression, isPublic ? SubsetType.Public : SubsetType.Private, expandAbove, 0, null), _serverVersion))
 						.ConfigureAwait(false).GetAwaiter().GetResult();
 				RESTTools.CheckForAndThrowRestResponseException(responseTask);
 				return responseTask.ParsedResponseValue;
