@@ -40,7 +40,7 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         var server = GetImpersonatingOrDefaultServer();
         var userRoles = await GetCubeAppRoles(cubeName);
 
-        double precisionThreshold = (double)GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
+        double precisionThreshold = GeneralUtilities.GetJournalEntryPrecisionForJournals(cubeConfig.GetMetadata<CubeJEMetadata>().JEPrecision);
 
         //based off the passed entry identifier, determine the entry and retrieve
         var jePrepareOptions = new JournalEntryPrepareOptions()

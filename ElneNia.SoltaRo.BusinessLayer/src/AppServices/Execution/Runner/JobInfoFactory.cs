@@ -122,7 +122,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner
 
         public async Task<JobInfoConfiguration> CreateScheduleJobInfo(ScheduledItem scheduledItem, List<string> itemList, List<JobParameterOverrideModel> parameterOverrides, string notification, bool failureOnly, bool holdForDelivery)
         {
-            _logger.LogCall(this, new() { ["itemList"] = itemList.ToDelimitedList(), ["parameterOverrideList"] = parameterOverrides.Select(x => (string)$"{x.Name}={x.Value}").ToDelimitedList(), ["notificationList"] = notification });
+            _logger.LogCall(this, new() { ["itemList"] = itemList.ToDelimitedList(), ["parameterOverrideList"] = parameterOverrides.Select(x => $"{x.Name}={x.Value}").ToDelimitedList(), ["notificationList"] = notification });
             try
             {
                 return await CreateJobInfo(itemList, parameterOverrides, notification, failureOnly, holdForDelivery, InvocationMethodEnum.Schedule);

@@ -839,7 +839,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
                     result.Level = element.Level;
                     if (includeAttributesInOutput)
                     {
-                        result.AttributeValues = ((Dictionary<string, object>)element.AttributeValues).ToDictionary(a => a.Key, a => a.Value.ToString());
+                        result.AttributeValues = element.AttributeValues.ToDictionary(a => a.Key, a => a.Value.ToString());
                     }
 
                     var cachedMember = new MemberCacheItem
@@ -1066,13 +1066,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
 
                     // The display name falls back to the element name when no alias is set or the
                     // element has no value for it.
-                    if (!string.IsNullOrEmpty(selectedAlias) && ((Dictionary<string, object>)element.AttributeValues).TryGetValue(selectedAlias, out var dispName))
+                    if (!string.IsNullOrEmpty(selectedAlias) && element.AttributeValues.TryGetValue(selectedAlias, out var dispName))
                     {
                         item.DisplayName = dispName.ToString();
                     }
 
                     item.AttributeValues = includeAttributesInOutput ?
-                        ((Dictionary<string, object>)element.AttributeValues).ToDictionary(a => a.Key, a => a.Value.ToString()) :
+                        element.AttributeValues.ToDictionary(a => a.Key, a => a.Value.ToString()) :
                         new Dictionary<string, string>(0);
 
                     result.Add(item);
