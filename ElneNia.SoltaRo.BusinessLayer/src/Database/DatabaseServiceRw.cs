@@ -641,9 +641,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 return job;
             }
 
-            var dataCollectJob = new DataCollectionProjectModelRw(saveJobModel, jobNavModelRw.PathParts);
-
-            return dataCollectJob;
+            return new DataCollectionProjectModelRw(saveJobModel, jobNavModelRw.PathParts);
         }
 
 

@@ -16,10 +16,7 @@ public static class GeneralUtilities
     /// </summary>
     public static double GetJournalEntryPrecisionForJournals(int precisionDecimalPlaces)
     {
-        var userDefinedMinRecordVariance = precisionDecimalPlaces;
-        var previousJournalEntryPrecision = 1 / Math.Pow(10, userDefinedMinRecordVariance);
-
-        return previousJournalEntryPrecision;
+        return 1 / Math.Pow(10, precisionDecimalPlaces);
     }
 
     /// <summary>
@@ -287,9 +284,7 @@ public static class GeneralUtilities
 
         // Parts are not padded to the same count, so "1.0" sorts below "1.0.0" rather than equal
         // to it.
-        var versionCheckResult = string.Compare(versionBeingComparedFiveDigits, versionComparingToFiveDigits, StringComparison.InvariantCultureIgnoreCase);
-
-        return versionCheckResult;
+        return string.Compare(versionBeingComparedFiveDigits, versionComparingToFiveDigits, StringComparison.InvariantCultureIgnoreCase);
     }
 
     public static void AddJournalLineDimensionMember(JournalEntryDto journal, int lineNumber, string dimensionName, string value)

@@ -35,8 +35,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Audit
 				_inGetAuditService = true;
                 try
                 {
-                    var auditService = _serviceProvider.GetRequiredService<IAuditService>();
-                    return auditService;
+                    return _serviceProvider.GetRequiredService<IAuditService>();
                 }
                 finally
                 {

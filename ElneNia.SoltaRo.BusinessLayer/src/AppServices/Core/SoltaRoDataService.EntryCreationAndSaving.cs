@@ -165,8 +165,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             {
                 // Lookup is by suffix name through the shared comparer; an unmatched definition
                 // gives null, the same as no definition.
-                var suffix = cubeModel.JESuffixes.FirstOrDefault(suffix => _comparer.Equals(suffix.Name, jeMetadata.SuffixDefinition));
-                return suffix;
+                return cubeModel.JESuffixes.FirstOrDefault(suffix => _comparer.Equals(suffix.Name, jeMetadata.SuffixDefinition));
             }
 
             return null;
@@ -178,8 +177,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 
             if (!string.IsNullOrWhiteSpace(icElimsMetadata.SuffixDefinition))
             {
-                var suffix = cubeModel.JESuffixes.FirstOrDefault(suffix => _comparer.Equals(suffix.Name, icElimsMetadata.SuffixDefinition));
-                return suffix;
+                return cubeModel.JESuffixes.FirstOrDefault(suffix => _comparer.Equals(suffix.Name, icElimsMetadata.SuffixDefinition));
             }
 
             return null;
@@ -253,8 +251,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             // composite format string "{0:000}".
             var suffixString = $"{{0:{jeSuffix.SuffixCounterFormat}}}";
             // The draw spans the numbers the format's digits hold: for "0000", "0000" through "9999".
-            string result = string.Format(suffixString, rand.Next((int)Math.Pow(10, jeSuffix.SuffixCounterFormat.Length)));
-            return result;
+            return string.Format(suffixString, rand.Next((int)Math.Pow(10, jeSuffix.SuffixCounterFormat.Length)));
         }
 
         /// <summary>
@@ -355,9 +352,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             _logger.LogError("Saved the specified entry '" + entry.Descriptor.EntryNumber + "' in the database.");
 
             prepareOptions.PrepareForReturn = true;
-            var resultEntry = PrepareSingleEntry(entry, cubeConfig, server, prepareOptions);
-
-            return resultEntry;
+            return PrepareSingleEntry(entry, cubeConfig, server, prepareOptions);
         }
 
         /// <summary>

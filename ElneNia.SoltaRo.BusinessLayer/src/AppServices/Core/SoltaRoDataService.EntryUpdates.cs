@@ -522,8 +522,6 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
         ValidateSessionDimensionsInRequest(sessionDimensions, sessionElements);
 
         //confirm each passed dimension element belongs to its parent and provide elements as soltaro member DTOs
-        var validatedMemberRetrievalResult = ValidateMemberList(server, sessionDimensions, sessionElements);
-
-        return validatedMemberRetrievalResult;
+        return ValidateMemberList(server, sessionDimensions, sessionElements);
     }
 }

@@ -294,9 +294,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             // Reads the whole subset, then keeps only names that are leaves under the top member.
             var partnerCompanies = server.GetOLAPDimensionMemberNames(partnerCompanyDimName, subset.Alias, MemberFilterType.Subset, subset.Name, MemberSortType.None, true, true);
 
-            var result = partnerCompanies.Where(partnerCompany => leafCompanies.Any(leafCompany => _comparer.Equals(leafCompany.Name, partnerCompany.Name))).ToList();
-
-            return result;
+            return partnerCompanies.Where(partnerCompany => leafCompanies.Any(leafCompany => _comparer.Equals(leafCompany.Name, partnerCompany.Name))).ToList();
         }
 
         /// <summary>

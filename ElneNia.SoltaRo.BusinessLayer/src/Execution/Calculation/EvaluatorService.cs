@@ -72,8 +72,7 @@ public class EvaluatorService : AbstractCalculationEngine, IEvaluatorService
 
     public List<string> GetRegisteredFormulaNames()
     {
-        var formulaNames = _formulaFactoryMap.Keys.ToList();
-        return formulaNames;
+        return _formulaFactoryMap.Keys.ToList();
     }
 
     public void RecalcFormulas(Workbook workbook)
@@ -451,8 +450,7 @@ public class EvaluatorService : AbstractCalculationEngine, IEvaluatorService
 
     private string CreateCellAddress(Cell cell)
     {
-        var cellLocation = CreateCellAddress(cell.Worksheet.Name, cell.Name);
-        return cellLocation;
+        return CreateCellAddress(cell.Worksheet.Name, cell.Name);
     }
 
     private string CreateCellAddress(string sheetName, string cellName)

@@ -584,8 +584,6 @@ public partial class JournalExportService : IJournalExportService
         Assembly assembly = Assembly.GetExecutingAssembly();
         // Returns null when the embedded template name does not match, which fails when the
         // Workbook is created.
-        Stream templateStream = assembly.GetManifestResourceStream(JournalExportTemplateResourcePath);
-
-        return templateStream;
+        return assembly.GetManifestResourceStream(JournalExportTemplateResourcePath);
     }
 }

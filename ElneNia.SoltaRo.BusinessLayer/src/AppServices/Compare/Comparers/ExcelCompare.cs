@@ -241,8 +241,7 @@ public static class ExcelCompare
                 return null;
             }
 
-            var image = new Bitmap(imageStream);
-            return image;
+            return new Bitmap(imageStream);
         }
         catch (Exception)
         {

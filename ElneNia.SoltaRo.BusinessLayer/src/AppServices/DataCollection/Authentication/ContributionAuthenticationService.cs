@@ -42,8 +42,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Authenticatio
         {
             var workspaceProvider = _workspaceServiceScopeProvider.GetWorkspaceServiceProviderById(workspaceId);
             var contactRepositoryService = workspaceProvider.GetRequiredService<IContactRepositoryService>();
-            var contributionContacts = contactRepositoryService.GetContributionContacts();
-            return contributionContacts;
+            return contactRepositoryService.GetContributionContacts();
         }
 
         /// <summary>

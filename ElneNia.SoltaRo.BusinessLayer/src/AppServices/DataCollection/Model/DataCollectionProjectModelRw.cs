@@ -238,8 +238,7 @@ public class DataCollectionProjectModelRw : IProjectModelRw
     /// </summary>
     public DataCollectionProjectModelRw Clone()
     {
-        var clone = new DataCollectionProjectModelRw(ToSaveModel(), PathParts);
-        return clone;
+        return new DataCollectionProjectModelRw(ToSaveModel(), PathParts);
     }
 
     /// <summary>

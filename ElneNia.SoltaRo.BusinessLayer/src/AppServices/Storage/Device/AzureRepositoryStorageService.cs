@@ -221,9 +221,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
                     return default(T);
                 }
 
-                var item = JsonConvert.DeserializeObject<T>(stringData, KnownTypesBinder.JsonSettings);
-
-                return item;
+                return JsonConvert.DeserializeObject<T>(stringData, KnownTypesBinder.JsonSettings);
 
             }
             catch (Exception e)
@@ -690,8 +688,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device
 
             // Each customer has its own container, named "<customerId>-blob-container". For
             // customer "acme" that is "acme-blob-container".
-            var containerClient = blobServiceClient.GetBlobContainerClient(customerId + "-blob-container");
-            return containerClient;
+            return blobServiceClient.GetBlobContainerClient(customerId + "-blob-container");
         }
     }
 }

@@ -494,9 +494,7 @@ public class FileRepositoryStorageService : IRepositoryStorageService
             ms.Flush();
             ms.Rewind();
 
-            var data = ms.ToArray();
-
-            return data;
+            return ms.ToArray();
         }
     }
 

@@ -89,8 +89,7 @@ public class ContactRepositoryService : IContactRepositoryService, IDisposable
         ContextualLoggerUtils.LogCall(_logger, this);
         // Keeps only contributors or approvers that have a name and a valid email address, sorted
         // by name.
-        var res = GetContacts().Where(x => x.DataCollectionContact.IsContributor || x.DataCollectionContact.IsApprover).Select(x => new ContributionContactUser(x)).Where(x => !string.IsNullOrEmpty(x.Name) && !string.IsNullOrEmpty(x.Email) && Utility.IsValidEmail(x.Email)).OrderBy(x => x.Name).ToList();
-        return res;
+        return GetContacts().Where(x => x.DataCollectionContact.IsContributor || x.DataCollectionContact.IsApprover).Select(x => new ContributionContactUser(x)).Where(x => !string.IsNullOrEmpty(x.Name) && !string.IsNullOrEmpty(x.Email) && Utility.IsValidEmail(x.Email)).OrderBy(x => x.Name).ToList();
     }
 
     public void SetContact(SaveContactModel contact, bool raiseEvent = true)

@@ -163,7 +163,6 @@ public static class CloudJobRunnerHostServiceProvider
 
         // Nothing is validated at build time, so a missing dependency only fails when it is first
         // resolved.
-        var serviceProvider = cloudServiceCollection.BuildServiceProvider();
-        return serviceProvider;
+        return cloudServiceCollection.BuildServiceProvider();
     }
 }
