@@ -16,7 +16,7 @@ public class CustomerUserConfiguration : IEntityTypeConfiguration<CustomerUser>
         builder.ToTable("CustomerUsers", "settings");
         builder.HasKey(customerUser => customerUser.Id);
         // RegistrationEmail is capped at 256 characters.
-        builder.Property(customerUser => customerUser.RegistrationEmail).HasMaxLength(256);
+        builder.Property(customerUser => customerUser.RegistrationEmail).HasMaxLength(DataConstants.EmailAddressMaxLength);
         builder.Property(customerUser => customerUser.AccessEnabled).HasDefaultValue(false);
         // Licence and role types default to None, and access defaults to off for new users.
         builder.Property(customerUser => customerUser.LicenseTypeId).HasDefaultValue(CustomerUserLicenseTypesEnum.None);

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Interfaces;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Configuration;
@@ -17,7 +18,7 @@ public abstract class NamedEntityConfiguration<T> : IEntityTypeConfiguration<T>
     /// </summary>
     public virtual void Configure(EntityTypeBuilder<T> builder)
     {
-        builder.Property(o => o.Name).IsRequired(true).HasMaxLength(300);
+        builder.Property(o => o.Name).IsRequired(true).HasMaxLength(DataConstants.NameMaxLength);
         builder.HasIndex(o => o.Name).IsUnique();
     }
 }
