@@ -166,13 +166,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
         {
             foreach (var runtimeWorksheet in runtimeReport.Worksheets.ToList()) // We'll need to clone the list so we can remove worksheets.
             {
-                var zsm = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetSuppressionMetadata>();
+                var suppressionMetadata = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetSuppressionMetadata>();
 
                 // Automatic reads the flag that the datasource leaves on the sheet ("true" when it wrote no data).
-                var location = zsm.Mode == SuppressionOptionsEnum.Automatic ? "CUSTOMPROP:RW4AISUPPRESS" : zsm.Location;
+                var location = suppressionMetadata.Mode == SuppressionOptionsEnum.Automatic ? "CUSTOMPROP:RW4AISUPPRESS" : suppressionMetadata.Location;
 
                 // Suppression only runs when it is enabled and a location is set.
-                if (zsm.Mode != SuppressionOptionsEnum.None && !string.IsNullOrEmpty(location))
+                if (suppressionMetadata.Mode != SuppressionOptionsEnum.None && !string.IsNullOrEmpty(location))
                 {
                     var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(location);
                     logger.LogDebug("Zero Suppression cell " + location + "=" + value);
@@ -206,47 +206,47 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
                 // ToDictionary throws if two parameters share a name.
                 var tokenParser = new SheetTokenReplacerV5(runtimeWorksheet.Parameters.ToDictionary(x => x.Name, x => x.Display), logger);
 
-                var bn = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetNameMetadata>();
+                var sheetNameMetadata = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetNameMetadata>();
 
                 // None records the source name as the bookmark but leaves the sheet name as it
                 // is.
-                if (bn.ValueType == OptionValueTypeEnum.None)
+                if (sheetNameMetadata.ValueType == OptionValueTypeEnum.None)
                 {
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWBOOKMARKNAME", runtimeWorksheet.State.SourceWorksheetName);
                 }
-                else if (bn.ValueType == OptionValueTypeEnum.LiteralText && !string.IsNullOrEmpty(bn.LiteralValue))
+                else if (sheetNameMetadata.ValueType == OptionValueTypeEnum.LiteralText && !string.IsNullOrEmpty(sheetNameMetadata.LiteralValue))
                 {
-                    var literalValue = tokenParser.TokenizeText(bn.LiteralValue);
+                    var literalValue = tokenParser.TokenizeText(sheetNameMetadata.LiteralValue);
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWBOOKMARKNAME", literalValue);
                     // The bookmark keeps the tokenized text even when the sheet name has to be
                     // adjusted to be valid.
                     runtimeWorksheet.State.WorksheetRef.Name = AsposeUtils.MakeValidSheetName(workbook, runtimeWorksheet.State.WorksheetRef, literalValue);
                 }
-                else if (bn.ValueType == OptionValueTypeEnum.CellReference)
+                else if (sheetNameMetadata.ValueType == OptionValueTypeEnum.CellReference)
                 {
                     // If the cell cannot be read, the location text itself becomes the bookmark
                     // and sheet name.
-                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(bn.Location) ?? bn.Location;
+                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(sheetNameMetadata.Location) ?? sheetNameMetadata.Location;
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWBOOKMARKNAME", value);
                     runtimeWorksheet.State.WorksheetRef.Name = AsposeUtils.MakeValidSheetName(workbook, runtimeWorksheet.State.WorksheetRef, value);
                 }
-                var pn = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetParentBookmarkNameMetadata>();
+                var parentBookmarkNameMetadata = runtimeWorksheet.WorksheetMetadata.GetMetadata<WorksheetParentBookmarkNameMetadata>();
 
-                if (pn.ValueType == OptionValueTypeEnum.None)
+                if (parentBookmarkNameMetadata.ValueType == OptionValueTypeEnum.None)
                 {
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWPARENTBOOKMARKNAME", runtimeReport.Name);
                     runtimeWorksheet.State.OutputParentBookmarkName = runtimeReport.Name;
                 }
-                else if (pn.ValueType == OptionValueTypeEnum.LiteralText && !string.IsNullOrEmpty(pn.LiteralValue))
+                else if (parentBookmarkNameMetadata.ValueType == OptionValueTypeEnum.LiteralText && !string.IsNullOrEmpty(parentBookmarkNameMetadata.LiteralValue))
                 {
-                    var literalValue = tokenParser.TokenizeText(pn.LiteralValue);
+                    var literalValue = tokenParser.TokenizeText(parentBookmarkNameMetadata.LiteralValue);
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWPARENTBOOKMARKNAME", literalValue);
                     runtimeWorksheet.State.OutputParentBookmarkName = literalValue;
                 }
-                else if (pn.ValueType == OptionValueTypeEnum.CellReference)
+                else if (parentBookmarkNameMetadata.ValueType == OptionValueTypeEnum.CellReference)
                 {
                     // A null cell value falls back to the location text, as with the sheet name.
-                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(pn.Location) ?? pn.Location;
+                    var value = runtimeWorksheet.State.WorksheetRef.GetRangeValueOrNull(parentBookmarkNameMetadata.Location) ?? parentBookmarkNameMetadata.Location;
                     runtimeWorksheet.State.WorksheetRef.CustomProperties.Add("CUSTOMPROP:RWPARENTBOOKMARKNAME", value);
                     runtimeWorksheet.State.OutputParentBookmarkName = value;
                 }
