@@ -368,16 +368,16 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
         /// </summary>
         private DimensionModel GetSoltaRoCubeDimension(CubeModel cubeConfig, string dimensionName)
         {
-            var cWORQDim = cubeConfig.Dimensions.FirstOrDefault(dimension => _comparer.Equals(dimensionName, dimension.Name));
+            var cubeDimension = cubeConfig.Dimensions.FirstOrDefault(dimension => _comparer.Equals(dimensionName, dimension.Name));
 
-            if (cWORQDim == null)
+            if (cubeDimension == null)
             {
                 // ArgumentException here is caught by the callers' "could not be found" branch, so
                 // an unconfigured dimension is logged the same way as a missing one.
                 throw new ArgumentException($"The specified dimension '{dimensionName}' could not be found in cube '{cubeConfig.Name}' configuration.");
             }
             
-            return cWORQDim;
+            return cubeDimension;
         }
 
         /// <summary>Verifies the cube is properly configured with dimensions that exist on the TM1 server</summary>

@@ -193,11 +193,11 @@ public partial class SoltaRoDataService : ISoltaRoDataService, IDisposable
                 // Every validated session member must already be a header key of the entry. The
                 // first missing key marks the result as failed and stops the loop, so the entry is
                 // neither renumbered further nor saved.
-                foreach (var sk in validatedSessionMembers)
+                foreach (var sessionMember in validatedSessionMembers)
                 {
-                    if (journalEntry.HeaderSelections.TryGetValue(sk.Key, out string? sv))
+                    if (journalEntry.HeaderSelections.TryGetValue(sessionMember.Key, out string? sv))
                     {
-                        journalEntry.HeaderSelections[sk.Key] = sk.Value.Name;
+                        journalEntry.HeaderSelections[sessionMember.Key] = sessionMember.Value.Name;
                     }
                     else
                     {

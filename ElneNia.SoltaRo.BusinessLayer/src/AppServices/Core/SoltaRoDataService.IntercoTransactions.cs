@@ -137,7 +137,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
         {
             _logger.Log(LogLevel.Debug, $"Retrieve common parents between two elimination companies.");
 
-            var companyDimMappingsLukaup = GetEliminationCompanyLeafToRollupMappings(rollupCompaniesInHierarchy, server, companyDimName);
+            var companyDimMappingsLookup = GetEliminationCompanyLeafToRollupMappings(rollupCompaniesInHierarchy, server, companyDimName);
             var leafCompanyNames = leavesInHierarchy.Select(leaf => leaf.Name).ToList();
 
             // we need to do for every pairing
@@ -149,15 +149,15 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 
             foreach (var combination in cross)
             {
-                var rndx = GetLookupKeyForEliminationCompanyMapping(combination.Item1, combination.Item2);
+                var lookupKey = GetLookupKeyForEliminationCompanyMapping(combination.Item1, combination.Item2);
 
                 // we don't need every permutation since A to B is the same as B to A
-                if (!result.ContainsKey(rndx))
+                if (!result.ContainsKey(lookupKey))
                 {
                     // A leaf under no rollup has no mapping, so any pair containing it gets no
                     // entry at all.
-                    var companyaExists = companyDimMappingsLukaup.TryGetValue(combination.Item1, out var companyALookup);
-                    var companybExists = companyDimMappingsLukaup.TryGetValue(combination.Item2, out var companyBLookup);
+                    var companyaExists = companyDimMappingsLookup.TryGetValue(combination.Item1, out var companyALookup);
+                    var companybExists = companyDimMappingsLookup.TryGetValue(combination.Item2, out var companyBLookup);
 
                     if (companyaExists && companybExists)
                     {
@@ -167,7 +167,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
 
                         // Filtering rollupCompaniesInHierarchy keeps hierarchy order and returns
                         // member objects carrying display names.
-                        result[rndx] = rollupCompaniesInHierarchy.Where(company => commonParents.Any(parent => _comparer.Equals(parent, company.Name))).ToList();
+                        result[lookupKey] = rollupCompaniesInHierarchy.Where(company => commonParents.Any(parent => _comparer.Equals(parent, company.Name))).ToList();
                     }
                 }
             }

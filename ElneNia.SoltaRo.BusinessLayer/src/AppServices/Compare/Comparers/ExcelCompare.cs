@@ -96,14 +96,14 @@ public static class ExcelCompare
                 continue;
             }
 
-            // rd and cd are inclusive upper bounds, so the loops use <=.
-            var rd = expectedSheet.Data.GetUpperBound(0);
-            var cd = expectedSheet.Data.GetUpperBound(1);
+            // lastRow and lastColumn are inclusive upper bounds, so the loops use <=.
+            var lastRow = expectedSheet.Data.GetUpperBound(0);
+            var lastColumn = expectedSheet.Data.GetUpperBound(1);
 
             // Row heights and column widths may differ by up to 1 unit without being reported; for
             // example 15.0 against 15.75 passes, 15.0 against 16.5 does not.
             var diff = 1;
-            for (var r = 0; r <= rd; r++)
+            for (var r = 0; r <= lastRow; r++)
             {
                 // RowHeights holds MaxDataRow + 1 entries, the same count as the Data rows for a
                 // real range; for the one cell NULL RANGE placeholder only row 0 is checked.
@@ -119,10 +119,10 @@ public static class ExcelCompare
                 differences.Add($"Row {r + 1} height is '{outputHeightValue}' and should be '{expectedHeightValue}'.");
             }
 
-            for (var c = 0; c <= cd; c++)
+            for (var c = 0; c <= lastColumn; c++)
             {
-                var height = Math.Abs(expectedSheet.ColWidths![c] - outputSheet.ColWidths![c]);
-                if (height <= diff)
+                var width = Math.Abs(expectedSheet.ColWidths![c] - outputSheet.ColWidths![c]);
+                if (width <= diff)
                 {
                     continue;
                 }
@@ -133,9 +133,9 @@ public static class ExcelCompare
                 differences.Add($"Column {c + 1} width is '{outputWidthValue}' and should be '{expectedWidthValue}'.");
             }
 
-            for (var r = 0; r <= rd; r++)
+            for (var r = 0; r <= lastRow; r++)
             {
-                for (var c = 0; c <= cd; c++)
+                for (var c = 0; c <= lastColumn; c++)
                 {
                     var expected = expectedSheet.Data[r, c];
                     var output = outputSheet.Data[r, c];
@@ -186,20 +186,20 @@ public static class ExcelCompare
                         }
                     }
 
-                    var eil = expectedSheet.IndentLevel[r, c]?.ToString();
-                    var oil = outputSheet.IndentLevel[r, c]?.ToString();
+                    var expectedIndentLevel = expectedSheet.IndentLevel[r, c]?.ToString();
+                    var outputIndentLevel = outputSheet.IndentLevel[r, c]?.ToString();
                     // Indent and format string differences are reported only when the expected
                     // side has a value; an empty expected value accepts anything.
-                    if (eil != null && oil != null && eil != oil && !string.IsNullOrEmpty(eil))
+                    if (expectedIndentLevel != null && outputIndentLevel != null && expectedIndentLevel != outputIndentLevel && !string.IsNullOrEmpty(expectedIndentLevel))
                     {
-                        differences.Add($"The range indent level '{AsposeUtils.GetLocationName(expectedSheet.Name, r, c)} is '{oil}' and should be '{eil}'.");
+                        differences.Add($"The range indent level '{AsposeUtils.GetLocationName(expectedSheet.Name, r, c)} is '{outputIndentLevel}' and should be '{expectedIndentLevel}'.");
                     }
 
-                    var efs = expectedSheet.FormatString[r, c]?.ToString();
-                    var ofs = outputSheet.FormatString[r, c]?.ToString();
-                    if (efs != null && ofs != null && efs != ofs && !string.IsNullOrEmpty(efs))
+                    var expectedFormatString = expectedSheet.FormatString[r, c]?.ToString();
+                    var outputFormatString = outputSheet.FormatString[r, c]?.ToString();
+                    if (expectedFormatString != null && outputFormatString != null && expectedFormatString != outputFormatString && !string.IsNullOrEmpty(expectedFormatString))
                     {
-                        differences.Add($"The range format string '{AsposeUtils.GetLocationName(expectedSheet.Name, r, c)} is '{ofs}' and should be '{efs}'.");
+                        differences.Add($"The range format string '{AsposeUtils.GetLocationName(expectedSheet.Name, r, c)} is '{outputFormatString}' and should be '{expectedFormatString}'.");
                     }
                 }
             }
