@@ -128,7 +128,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Calculation
 
             // Calculate percent complete. 
             int progress = 100;
-            // When there is no work the percentage starts at 100, but line 240 reports 0 when
+            // When there is no work the percentage starts at 100, but actualProgress below is 0 when
             // total2 is 0.
             if (total2 > 0)
             {
