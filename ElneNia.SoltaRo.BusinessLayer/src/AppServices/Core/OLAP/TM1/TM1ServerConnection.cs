@@ -2237,8 +2237,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1
             var elementLookup = new Dictionary<string, int>(cubeDimLen, _tm1Comparer);
             for (int ind = 0; ind < cubeDimLen; ind++)
             {
-                int tmp = ind;
-                elementLookup.Add(cubeDimensionNames[ind], tmp);
+                elementLookup.Add(cubeDimensionNames[ind], ind);
             }
 
             var tmpElements = new string[cubeDimLen];
