@@ -8,7 +8,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.IntercoElims
     /// Plain data holder with no logic; nothing here sets IsWithinTolerance or IsValid, so the code
     /// filling it must keep them consistent with the amounts and tolerances.
     /// </summary>
-    public class IntercoBalanceReconciliationDtoxxxxxxxxxxxx
+    public class IntercoBalanceReconciliationDto
     {
         public IntercoToleranceType ToleranceType { get; set; }
         public double Tolerance1 { get; set; }
