@@ -22,7 +22,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Application.SourceReportProvider { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.API.Datasource.Calculation.Formulas { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas.Helpers { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Metadata { }
-namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostcs { }
+namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostics { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Extensions { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Server.Plugin.Drilldown { }
 namespace ElneNia.SoltaRo.Plugin.Common.Plugin.Work.Progress { }

@@ -1,6 +1,6 @@
 using Aspose.Cells;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Datasource.Calculation.Formulas;
-using ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostcs;
+using ElneNia.SoltaRo.Plugin.Common.Plugin.Diagnostics;
 using ElneNia.SoltaRo.Plugin.Common.Plugin.Extensions;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes;
 using ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.Models;
@@ -70,11 +70,11 @@ public class TM1RPTVIEWFormula : TM1FormulaRequest, IUpdateParametersFormula
             // Titles whose unique name does not parse are dropped.
             if ( str != "[Begin Format Range]" && str.StartsWith("["))
             {
-                var qa = TM1MetadataUtils.GetTupleMemberFromMdxUniqueName(str);
-                if (qa != null)
+                var tupleMember = TM1MetadataUtils.GetTupleMemberFromMdxUniqueName(str);
+                if (tupleMember != null)
                 {
-                    var dimName = qa.DimensionName;
-                    var elemName = qa.ElementName;
+                    var dimName = tupleMember.DimensionName;
+                    var elemName = tupleMember.ElementName;
                     Titles.Add(new TM1RPTVIEWTITLE() { Dimension = dimName, Element = elemName });
                 }
             }
