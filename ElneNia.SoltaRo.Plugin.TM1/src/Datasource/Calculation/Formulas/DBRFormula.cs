@@ -56,11 +56,11 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
                         throw new MissingServerException(Server);
                     }
 
-                    var cdl = TM1Provider.GetCubeDimensionList(Cube);
+                    var cubeDimensionList = TM1Provider.GetCubeDimensionList(Cube);
                     // PA calculation mode defaults to true when the connection has no such
                     // metadata.
                     bool isPACalc = TM1Provider.StoredConnection.GetMetadataProperty(TM1StoredConnection.PACalcMode, true);
-                    Tm1Tuple theTuple = GetTuple(isPACalc, cdl, TM1Provider);
+                    Tm1Tuple theTuple = GetTuple(isPACalc, cubeDimensionList, TM1Provider);
                     var value = TM1Provider.GetCubeValue(Cube, theTuple);
                     SetValue(value);
 

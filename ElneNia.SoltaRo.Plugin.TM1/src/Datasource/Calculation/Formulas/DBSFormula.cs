@@ -64,10 +64,10 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
                     throw new MissingServerException(Server);
                 }
 
-                var cdl = TM1Provider.GetCubeDimensionList(Cube);
+                var cubeDimensionList = TM1Provider.GetCubeDimensionList(Cube);
 
                 // Unlike DBR, the tuple is always built with the PA calculation flag true.
-                Tm1Tuple theTuple = GetTuple(true, cdl, TM1Provider);
+                Tm1Tuple theTuple = GetTuple(true, cubeDimensionList, TM1Provider);
 
                 // A null tuple writes nothing and leaves the placeholder value.
                 if (theTuple != null)

@@ -26,15 +26,14 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 return;
             }
 
-            var s = parameters[1]?.ToString();
-            // Despite its name, this holds the second element argument.
-            var alternateHierarchy = parameters[2]?.ToString();
+            var element1 = parameters[1]?.ToString();
+            var element2 = parameters[2]?.ToString();
 
             //Check for DNC error
-            CheckForExcelErrorAndThrowException("Element #1", s);
+            CheckForExcelErrorAndThrowException("Element #1", element1);
 
             //Check for DNC error
-            CheckForExcelErrorAndThrowException("Element #2", alternateHierarchy);
+            CheckForExcelErrorAndThrowException("Element #2", element2);
 
             // A numeric element is still accepted, but its text form may not match the element
             // name.
@@ -48,11 +47,11 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 AddWarning($"Using a numeric value for the element name parameter #2 may produce inconsistent results: {parameters[2]}.");
             }
 
-            Element1 = s;
+            Element1 = element1;
 
             if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element #1", Element1)) return;
 
-            Element2 = alternateHierarchy;
+            Element2 = element2;
 
             if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element #2", Element2)) return;
         }

@@ -22,17 +22,17 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 return;
             }
 
-            var s = parameters[1]?.ToString();
+            var element = parameters[1]?.ToString();
 
             //Check for DNC error
-            CheckForExcelErrorAndThrowException("Element or Alias", s);
+            CheckForExcelErrorAndThrowException("Element or Alias", element);
 
             if (IsNumber(parameters[1]))
             {
                 AddWarning($"Using a numeric value for the element name parameter may produce inconsistent results: {parameters[1]}.");
             }
 
-            Element = s;
+            Element = element;
 
             if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element or Alias", Element)) return;
         }

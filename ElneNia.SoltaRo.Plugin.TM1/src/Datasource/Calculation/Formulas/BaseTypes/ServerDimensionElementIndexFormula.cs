@@ -28,11 +28,11 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 return;
             }
 
-            var s = parameters[1]?.ToString();
+            var element = parameters[1]?.ToString();
             var index = parameters[2]?.ToString();
 
             //Check for DNC error
-            CheckForExcelErrorAndThrowException("Element or Alias", s);
+            CheckForExcelErrorAndThrowException("Element or Alias", element);
 
             //Check for DNC error
             CheckForExcelErrorAndThrowException("Element Index", index);
@@ -42,7 +42,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 AddWarning($"Using a numeric value for the element name parameter may produce inconsistent results: {parameters[1]}.");
             }
 
-            Element = s;
+            Element = element;
 
             if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element or Alias", Element)) return;
             if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Element Index", parameters[2])) return;

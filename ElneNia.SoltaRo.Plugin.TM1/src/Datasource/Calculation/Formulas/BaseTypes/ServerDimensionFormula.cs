@@ -17,19 +17,19 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
             // With no arguments, Server and Dimension stay unset and no warning is issued here.
             if (parameters.Count >= 1)
             {
-                string sTemp = parameters[0]?.ToString();
+                string serverDimension = parameters[0]?.ToString();
 
                 //Check for DNC error
-                CheckForExcelErrorAndThrowException($"{nameof(Server)}:{nameof(Dimension)}", sTemp);
+                CheckForExcelErrorAndThrowException($"{nameof(Server)}:{nameof(Dimension)}", serverDimension);
 
                 // The reference is split before the missing checks, so a warning names the part
                 // that is actually empty.
-                var item = Tm1FormulaUtils.ParseServerItem(sTemp);
+                var item = Tm1FormulaUtils.ParseServerItem(serverDimension);
 
                 Server = item.Server;
                 Dimension = item.Item;
 
-                if (CheckForMissingParamAndIssueWarningAndStopEvaluation($"{nameof(Server)}:{nameof(Dimension)}", sTemp)) return;
+                if (CheckForMissingParamAndIssueWarningAndStopEvaluation($"{nameof(Server)}:{nameof(Dimension)}", serverDimension)) return;
                 if (CheckForMissingParamAndIssueWarningAndStopEvaluation(nameof(Server), Server)) return;
                 if (CheckForMissingParamAndIssueWarningAndStopEvaluation(nameof(Dimension), Dimension)) return;
             }

@@ -35,17 +35,17 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas.BaseTypes
                 return;
             }
 
-            var s = parameters[1]?.ToString();
+            var subset = parameters[1]?.ToString();
 
             //Check for DNC error
-            CheckForExcelErrorAndThrowException("Subset", s);
+            CheckForExcelErrorAndThrowException("Subset", subset);
 
             if (IsNumber(parameters[1]))
             {
                 AddWarning($"Using a numeric value for the subset name parameter may produce inconsistent results: {parameters[1]}.");
             }
 
-            Subset = s;
+            Subset = subset;
 
             // A blank subset is kept as given, with a warning that it means 'All'.
             if (string.IsNullOrWhiteSpace(Subset))
