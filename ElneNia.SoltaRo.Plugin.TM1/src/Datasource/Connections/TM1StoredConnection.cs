@@ -390,13 +390,13 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections
             }
             else if (AuthenticationType == Tm1AuthenticationType.IBMCloud)
             {
-                var am = Address;
-                var amFirstDot = Address.IndexOf(".", StringComparison.Ordinal);
-                if (amFirstDot >= 0)
+                var shortAddress = Address;
+                var firstDotIndex = Address.IndexOf(".", StringComparison.Ordinal);
+                if (firstDotIndex >= 0)
                 {
-                    am = Address.Substring(0, amFirstDot);
+                    shortAddress = Address.Substring(0, firstDotIndex);
                 }
-                return $"IBM Cloud - {System} on {am} as {Username}";
+                return $"IBM Cloud - {System} on {shortAddress} as {Username}";
             }
             return "";
         }
