@@ -126,14 +126,14 @@ public class ActiveForm
 
     private string GetWhereClause(ITM1ProviderRw restWrapper)
     {
-        List<string> titlElements = new List<string>(View.Titles.Count);
+        List<string> titleElements = new List<string>(View.Titles.Count);
 
         foreach (var t in View.Titles)
         {
-            titlElements.Add(GetElementOrSubsetReference(restWrapper, t.Dimension, t.Element));
+            titleElements.Add(GetElementOrSubsetReference(restWrapper, t.Dimension, t.Element));
         }
 
-        var titles = string.Join(",", titlElements);
+        var titles = string.Join(",", titleElements);
 
         // No titles gives an empty string, so the query has no WHERE clause.
         return !titles.Any()
@@ -222,17 +222,17 @@ public class ActiveForm
         var rowSet = GetRowQuery(restWrapper);
         var rowString = string.Join(",", rowSet);
 
-        var wher = GetWhereClause(restWrapper);
+        var pivotWhereClause = GetWhereClause(restWrapper);
 
-        var wthh = _withMemberDefinitions.Count > 0
+        var pivotWithClause = _withMemberDefinitions.Count > 0
             ? "WITH " + string.Join(" ", _withMemberDefinitions)
             : string.Empty;
 
         // The WITH list is read after rows, columns and the WHERE clause are built, because
         // building them registers the subset members it has to define.
-        var q = $"{wthh} SELECT {suppression} TM1IGNORE_BADTUPLES {{ {rowString} }} ON 0, TM1IGNORE_BADTUPLES{{ {columns} }} ON 1 FROM [{View.Cube}] {wher}";
+        var pivotQuery = $"{pivotWithClause} SELECT {suppression} TM1IGNORE_BADTUPLES {{ {rowString} }} ON 0, TM1IGNORE_BADTUPLES{{ {columns} }} ON 1 FROM [{View.Cube}] {pivotWhereClause}";
 
-        return new ActiveFormMdxQuery() { Query = q, RollupMappings = GetReverseMappingForMdxQuery() };
+        return new ActiveFormMdxQuery() { Query = pivotQuery, RollupMappings = GetReverseMappingForMdxQuery() };
     }
 
     /// <summary>

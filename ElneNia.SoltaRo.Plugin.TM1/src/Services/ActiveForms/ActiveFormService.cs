@@ -425,14 +425,14 @@ public class ActiveFormService
                     var formatRowKey = formatId != null && formatIds.ContainsKey(formatId) ? formatIds[formatId] : -1;
                     if (formatRowKey >= 0)
                     {
-                        var i1 = 1 + formatRange.EndColumn - formatRange.StartColumn;
-                        var area = worksheet.Cells.CreateRange(formatRowKey, formatRange.StartColumn, 1, i1);
-                        var target = worksheet.Cells.CreateRange(dataRange.FirstRow + i, formatRange.StartColumn, 1, i1);
+                        var columnCount = 1 + formatRange.EndColumn - formatRange.StartColumn;
+                        var area = worksheet.Cells.CreateRange(formatRowKey, formatRange.StartColumn, 1, columnCount);
+                        var target = worksheet.Cells.CreateRange(dataRange.FirstRow + i, formatRange.StartColumn, 1, columnCount);
                         target.Copy(area, new PasteOptions { PasteType = PasteType.Formats });
                         // Conditional formats already on the target row are cleared first. Rules
                         // covering the format row are then extended to the target row, over the
                         // same columns as their original area.
-                        target.Worksheet.ConditionalFormattings.RemoveArea(target.FirstRow, target.FirstColumn, 1, i1);
+                        target.Worksheet.ConditionalFormattings.RemoveArea(target.FirstRow, target.FirstColumn, 1, columnCount);
                         foreach (FormatConditionCollection formatConditionCollection in worksheet.ConditionalFormattings)
                         {
                             for (var rangeIndex = 0; rangeIndex < formatConditionCollection.RangeCount; rangeIndex++)
