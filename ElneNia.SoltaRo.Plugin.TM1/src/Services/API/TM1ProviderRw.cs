@@ -626,8 +626,7 @@ public class TM1ProviderRw : ITM1ProviderRw
         // been removed.
         var i = index - 1;
         var name = GetCubeDimensionListFromCache(cube)[i];
-        var dimension = GetDimensionByName(name);
-        return dimension;
+        return GetDimensionByName(name);
     }
 
     public Dimension GetDimensionByName(string name)

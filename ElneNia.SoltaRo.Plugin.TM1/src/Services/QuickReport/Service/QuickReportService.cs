@@ -203,9 +203,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Services.QuickReport.Service
         private string LogStats()
         {
             var totalMemory = AsposeUtils.ConvertBytesToMegabytes(GC.GetTotalMemory(false));
-            var result = $"mem: {totalMemory:n0} MB.";
-
-            return result;
+            return $"mem: {totalMemory:n0} MB.";
         }
         /// <summary>
         /// A failed release only logs a warning, so cleanup never hides the report result or the
