@@ -87,7 +87,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.LiveModel.UI
                     LoadingVisible = true;
                     // The server call is synchronous, so it runs on a worker thread to keep the UI
                     // responsive while the loader shows.
-                    var itemTask = Task.Run(() => ((IPluginServiceProviderHostRw)pluginServiceProviderHost).GetPluginServiceProvider<TM1ServiceProviderRw>().GetPASubsetService(SelectedSystem).GetElementsInfoFromMdx(MDXQuery, null, AliasValue, false).Select(x => x.DisplayName).ToList());
+                    var itemTask = Task.Run(() => pluginServiceProviderHost.GetPluginServiceProvider<TM1ServiceProviderRw>().GetPASubsetService(SelectedSystem).GetElementsInfoFromMdx(MDXQuery, null, AliasValue, false).Select(x => x.DisplayName).ToList());
 
                     var items = await itemTask;
 

@@ -135,7 +135,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.LiveModel.UI
         public void DimensionTreeLoadVirtual(SelectionViewModel item)
         {
             Logger.LogDebug($"DimensionTreeLoadVirtual {item.DisplayName}");
-            var serviceProvider = ((IPluginServiceProviderHostRw)pluginServiceProviderHost).GetPluginServiceProvider<TM1ServiceProviderRw>();
+            var serviceProvider = pluginServiceProviderHost.GetPluginServiceProvider<TM1ServiceProviderRw>();
             var dropDown = item.Tag as TM1StoredConnection;
             if (dropDown is not null)
             {
@@ -179,7 +179,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Parameters.LiveModel.UI
             {
                 return;
             }
-            var paService = ((IPluginServiceProviderHostRw)pluginServiceProviderHost).GetPluginServiceProvider<TM1ServiceProviderRw>().GetPASubsetService(_selectedSystemName);
+            var paService = pluginServiceProviderHost.GetPluginServiceProvider<TM1ServiceProviderRw>().GetPASubsetService(_selectedSystemName);
             MemberTreeSource = paService.GetSubsetElements(_selectedDimensionName, _selectedSubsetName, null).Select(x => new SelectionViewModel(x, x, null, true, false)).ToList();
             if (model is not null)
             {
