@@ -144,7 +144,7 @@ namespace ElneNia.SoltaRo.Plugin.Common.Utils
             }
             catch (Exception ex)
             {
-                throw new Exception(string.Format("Invalid range: Sheet \'{0}\' Address \'{1}\'", (object)worksheet.Name, (object)address), ex);
+                throw new Exception(string.Format("Invalid range: Sheet \'{0}\' Address \'{1}\'", worksheet.Name, address), ex);
             }
         }
 
