@@ -103,7 +103,7 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
             }
         }
 
-        //Check to see which attribute name to use - Attribute from subset overrides the specified attribute TM1-162
+        //Check to see which attribute name to use - Attribute from subset overrides the specified attribute
         var validatedAlias = subset?.SelectedAlias;
         IAttributeDefinition subAttributeDef = null;
         IAttributeDefinition aliasAttributeDef = null;
