@@ -155,8 +155,8 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
     {
         // SUBNM takes server:dimension, subset, element or index, and an optional alias: 4 at most
         // and 3 required.
-        const int svrSubNumParms = 4;
-        const int svrSubNumOptParms = 3;
+        const int maxParameterCount = 4;
+        const int requiredParameterCount = 3;
 
         // This is read before any count check, so an empty list fails here.
         var serverItem = Tm1FormulaUtils.ParseServerItem(parameters[0]?.ToString());
@@ -181,25 +181,25 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
             }
 
             // The inserted slot is subtracted, so DIMNM allows 3 real arguments and requires 2.
-            CheckForTooManyParametersAndThrowException(svrSubNumParms - 1, parameters.Count - 1);
+            CheckForTooManyParametersAndThrowException(maxParameterCount - 1, parameters.Count - 1);
 
             if (usePlugin)
-                CheckForTooFewParametersAndThrowException(svrSubNumOptParms - 1, parameters.Count - 1);
+                CheckForTooFewParametersAndThrowException(requiredParameterCount - 1, parameters.Count - 1);
             else
             {
-                if (CheckForTooFewParametersAndIssueWarningAndStopEvaluation(svrSubNumOptParms - 1, parameters.Count - 1))
+                if (CheckForTooFewParametersAndIssueWarningAndStopEvaluation(requiredParameterCount - 1, parameters.Count - 1))
                     return;
             }
         }
         else
         {
-            CheckForTooManyParametersAndThrowException(svrSubNumParms, parameters.Count);
+            CheckForTooManyParametersAndThrowException(maxParameterCount, parameters.Count);
 
             if (usePlugin)
-                CheckForTooFewParametersAndThrowException(svrSubNumOptParms, parameters.Count);
+                CheckForTooFewParametersAndThrowException(requiredParameterCount, parameters.Count);
             else
             {
-                if (CheckForTooFewParametersAndIssueWarningAndStopEvaluation(svrSubNumOptParms, parameters.Count))
+                if (CheckForTooFewParametersAndIssueWarningAndStopEvaluation(requiredParameterCount, parameters.Count))
                     return;
             }
         }
@@ -221,7 +221,7 @@ internal class SUBNMAndDIMNMFormula : TM1FormulaRequest, IHaveServer
         CheckForExcelErrorAndThrowException("Subset", Subset);
 
         // The alias is present only when all four slots are filled.
-        Alias = (parameters.Count == svrSubNumParms) ? parameters[3]?.ToString() : string.Empty;
+        Alias = (parameters.Count == maxParameterCount) ? parameters[3]?.ToString() : string.Empty;
 
         if (usePlugin)
             CheckForExcelErrorAndThrowException("Alias", Alias);
