@@ -73,13 +73,13 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
             {
                 var value = parameters[0]?.ToString();
                 // The first argument holds both server and dimension and is split here.
-                var extSrc = Tm1FormulaUtils.ParseServerItem(value);
+                var serverItem = Tm1FormulaUtils.ParseServerItem(value);
 
                 if (CheckForExcelErrorAndIssueWarningAndStopEvaluation("Server:Dimension", value))
                     return;
 
-                Server = extSrc.Server;
-                Dimension = extSrc.Item;
+                Server = serverItem.Server;
+                Dimension = serverItem.Item;
 
                 if (CheckForMissingParamAndIssueWarningAndStopEvaluation("Server:Dimension", value)
                     || CheckForMissingParamAndIssueWarningAndStopEvaluation("Server", Server)

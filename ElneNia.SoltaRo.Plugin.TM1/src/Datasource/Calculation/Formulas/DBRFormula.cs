@@ -28,10 +28,10 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
 
         public override void Evaluate()
         {
-            var theAPI = DatasourceCalculationServices.OfType<TM1CalculationService>().First();
+            var calcService = DatasourceCalculationServices.OfType<TM1CalculationService>().First();
             // Cells inside active forms are left blank and not counted until the calculation
             // service has processed those forms.
-            if (IsInActiveForm && theAPI.ActiveFormsProcessed == false)
+            if (IsInActiveForm && calcService.ActiveFormsProcessed == false)
             {
                 IncludeInFormulaCount = false;
                 SetValue(string.Empty);
