@@ -164,7 +164,7 @@ public abstract class FormulaRequest : IFormulaRequest
             {
                 // Get parameter cell formulas (if missing server etc)
                 // Ignore all literal values.
-                var literalValue = (x as ReferredArea).GetLiteralValue(loc.Workbook)?.ToString();
+                var literalValue = x.GetLiteralValue(loc.Workbook)?.ToString();
                 return !IsCellOk(literalValue);
             })
             .Select(x => AsposeUtils.GetLocationName(x.SheetName, x.StartRow, x.StartColumn)).ToList();
@@ -177,7 +177,7 @@ public abstract class FormulaRequest : IFormulaRequest
         return ParameterObjects.OfType<ReferredArea>().Where(x =>
             {
                 // Ignore all literal values.
-                var literalValue = (x as ReferredArea).GetLiteralValue(Location.Workbook)?.ToString();
+                var literalValue = x.GetLiteralValue(Location.Workbook)?.ToString();
                 return !IsCellOk(literalValue);
             })
             .Select(x => AsposeUtils.GetLocationName(x.SheetName, x.StartRow, x.StartColumn)).ToList();
