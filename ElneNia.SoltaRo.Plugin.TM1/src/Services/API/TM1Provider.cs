@@ -706,9 +706,8 @@ public class TM1Provider : ITM1Provider
         AddCall("GetAxisTuples");
         try
         {
-            var axis = ExecuteWithRetry(_server,
+            return ExecuteWithRetry(_server,
                 () => _server.GetAxisSetFromMdxQuery(mdxSubsetQuery, dimensionName, dimensionName, expandAbove));
-            return axis;
         }
         catch (Exception ex)
         {
@@ -1120,9 +1119,8 @@ public class TM1Provider : ITM1Provider
     /// <inheritdoc />
     public bool IsChildOfElement(string dimension, string childElementName, string parentElementName)
     {
-        var result =  ExecuteWithRetry(_server,
+        return ExecuteWithRetry(_server,
             () => _server.Dimensions.MemberExistsAsChild(dimension, childElementName, parentElementName));
-        return result;
     }
 
 
