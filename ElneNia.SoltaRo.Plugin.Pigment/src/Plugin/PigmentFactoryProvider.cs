@@ -81,9 +81,9 @@ public class PigmentFactoryProvider :
 		ISaveParameterValueModel saveParameterValueModel)
 	{
 		// Only SavePigmentValueModel is recognised. Any other save model gives null.
-		if (saveParameterValueModel is SavePigmentValueModel benchlinkSaveValueModel)
+		if (saveParameterValueModel is SavePigmentValueModel savePigmentValueModel)
 		{
-			return new PigmentValueModel(benchlinkSaveValueModel);
+			return new PigmentValueModel(savePigmentValueModel);
 		}
 
 		return null;

@@ -79,10 +79,10 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.API
                 }
                 else
                 {
-                    var ex2 = new Exception(response.Content.ReadAsStringAsync().Result);
+                    var responseError = new Exception(response.Content.ReadAsStringAsync().Result);
                     // This exception is caught and wrapped again by the handler below, so it ends
                     // up nested one level deeper.
-                    throw new RESTException($"Unable to execute query for view '{query.ReportSpec.Connection.viewId}' for workspace '{query.ReportSpec.Connection.applicationId}' and sheet '{query.ReportSpec.SheetId}' because the following error occurred.", ex2);
+                    throw new RESTException($"Unable to execute query for view '{query.ReportSpec.Connection.viewId}' for workspace '{query.ReportSpec.Connection.applicationId}' and sheet '{query.ReportSpec.SheetId}' because the following error occurred.", responseError);
                 }
             }
             catch (Exception ex)

@@ -62,25 +62,25 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Calculation
                     var valueByModalityId = partitionedFormulaId["valueByModalityId"];
                     // Only the first entry of valueByModalityId is kept; an empty object makes
                     // First null and the cast throws, which surfaces as the parse error.
-                    var valueByModalityId1 = (JProperty)valueByModalityId.First;
-                    ValueByModalityId valueByModalityId2 =
-                        new ValueByModalityId { ModalityId = valueByModalityId1.Name, ValueId = valueByModalityId1.Value.Value<string>() };
+                    var firstValueByModalityId = (JProperty)valueByModalityId.First;
+                    ValueByModalityId parsedValueByModalityId =
+                        new ValueByModalityId { ModalityId = firstValueByModalityId.Name, ValueId = firstValueByModalityId.Value.Value<string>() };
 
 
-                    PartitionedFormulaId partitionedFormulaId1 =
+                    PartitionedFormulaId parsedPartitionedFormulaId =
                         new PartitionedFormulaId
                         {
-                            PivotFieldId = partitionedFormulaId["pivotFieldId"].Value<string>(), ValueByModalityId = valueByModalityId2,
+                            PivotFieldId = partitionedFormulaId["pivotFieldId"].Value<string>(), ValueByModalityId = parsedValueByModalityId,
                             IsPartitioned = partitionedFormulaId["isPartitioned"].Value<bool>()
                         };
 
-                    ValueColumn valueColumn1 = new ValueColumn
+                    ValueColumn parsedValueColumn = new ValueColumn
                     {
                         sourceId = valueColumn["sourceId"].Value<string>(), valueFieldId = valueColumn["valueFieldId"].Value<string>(), valueType = valueColumn["valueType"].Value<string>(),
-                        partitionedFormulaId = partitionedFormulaId1,
+                        partitionedFormulaId = parsedPartitionedFormulaId,
                     };
 
-                    ValueColumns.Add(valueColumn1);
+                    ValueColumns.Add(parsedValueColumn);
                 }
 
 

@@ -52,9 +52,9 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Data
             GetSomeResult view =
                 JsonConvert.DeserializeObject<List<GetSomeResult>>(GetSomeTextResult()).FirstOrDefault();
 
-            DataResult prasedDataResult = new DataResult(view, dataResult);
-            prasedDataResult.Parse();
-            return prasedDataResult;
+            DataResult parsedDataResult = new DataResult(view, dataResult);
+            parsedDataResult.Parse();
+            return parsedDataResult;
 
         }
         /// <summary>

@@ -101,9 +101,9 @@ public class PigmentValueModel : BaseParameterValueModel
 		IParameterValueModel overrideValue)
 	{
 		// Can this override that
-		if (overrideValue is PigmentValueModel overrideBenchlinkValue)
+		if (overrideValue is PigmentValueModel pigmentValue)
 		{
-			return overrideBenchlinkValue.Clone();
+			return pigmentValue.Clone();
 		}
 
 		return Clone() as PigmentValueModel;

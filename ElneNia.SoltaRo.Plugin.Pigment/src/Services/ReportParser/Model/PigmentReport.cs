@@ -22,11 +22,11 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.ReportParser.Model
             Workbook = workbook;
 
             string connections = GetWebExtensionProperty("connections");
-            string latestPagesCollection = GetWebExtensionProperty("latestPagesSelection");
+            string latestPagesSelection = GetWebExtensionProperty("latestPagesSelection");
 
             // Sheets without a connection come back null from CreateInstance and are dropped here,
             // so the list may be empty.
-            PigmentSheets = workbook.Worksheets.Select(x => PigmentWorksheet.CreateInstance(x, connections, latestPagesCollection)).Where(x => x != null).ToList();
+            PigmentSheets = workbook.Worksheets.Select(x => PigmentWorksheet.CreateInstance(x, connections, latestPagesSelection)).Where(x => x != null).ToList();
         }
 
         /// <summary>

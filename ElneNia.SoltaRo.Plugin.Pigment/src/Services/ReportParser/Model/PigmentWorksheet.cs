@@ -22,12 +22,12 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.ReportParser.Model
             ReportSpec = reportSpec;
         }
 
-        public static PigmentWorksheet CreateInstance(Worksheet worksheet, string connections, string latestPagesCollection)
+        public static PigmentWorksheet CreateInstance(Worksheet worksheet, string connections, string latestPagesSelection)
         {
             // The property value is parsed twice: once to a JSON value, then its text into a
             // JObject keyed by worksheet UniqueId. A null property value makes this throw, which
             // the parser wraps.
-            JObject deserializedLatestPages = JObject.Parse(JsonConvert.DeserializeObject(latestPagesCollection).ToString());
+            JObject deserializedLatestPages = JObject.Parse(JsonConvert.DeserializeObject(latestPagesSelection).ToString());
             JToken latestPages = deserializedLatestPages[worksheet.UniqueId];
             // Returning null here, and for missing dimensions or scenarios below, marks the sheet
             // as unlinked and it is filtered out by PigmentReport.
@@ -76,14 +76,14 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.ReportParser.Model
             reportSpec.Dimensions = new List<PigmentReportDimension>();
             foreach (string orderedDimension in orderedDimensions)
             {
-                List<PigmentReportElement> reportDimensions = new List<PigmentReportElement>();
+                List<PigmentReportElement> elements = new List<PigmentReportElement>();
                 // Each dimension maps to an array of element Id strings; an empty array gives a
                 // dimension with no elements.
                 foreach (string value in dimensions[orderedDimension].Values<string>())
                 {
-                    reportDimensions.Add(new PigmentReportElement() { Id = value });
+                    elements.Add(new PigmentReportElement() { Id = value });
                 }
-                reportSpec.Dimensions.Add(new PigmentReportDimension() { Id = orderedDimension, Elements = reportDimensions });
+                reportSpec.Dimensions.Add(new PigmentReportDimension() { Id = orderedDimension, Elements = elements });
             }
 
 
