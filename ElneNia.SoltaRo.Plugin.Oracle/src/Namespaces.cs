@@ -1,5 +1,5 @@
-// The REST connection contracts stand in 007 (and as other copies in 011); the connections of
-// this plugin implement 007's.
+// The REST connection contracts stand in ElneNia.SoltaRo.Client.REST (and as other copies in
+// ElneNia.SoltaRo.Plugin.Anaplan); the connections of this plugin implement ElneNia.SoltaRo.Client.REST's.
 global using IConnection = ElneNia.SoltaRo.Client.REST.Connections.IConnection;
 global using IConnectionConfiguration = ElneNia.SoltaRo.Client.REST.Connections.IConnectionConfiguration;
 
