@@ -96,8 +96,7 @@ namespace ElneNia.SoltaRo.Plugin.Pigment.Services.Calculation
         /// </summary>
         public PivotColumn GetPivotColumn(int index)
         {
-            var pivotColumn = this.PivotColumns[index];
-            return pivotColumn;
+            return this.PivotColumns[index];
         }
 
         /// <summary>

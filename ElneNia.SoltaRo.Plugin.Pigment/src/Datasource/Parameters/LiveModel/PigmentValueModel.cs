@@ -40,14 +40,11 @@ public class PigmentValueModel : BaseParameterValueModel
 	{
 		string[] analysisOIDs = (await GetItems(pluginServiceProviderHost)).ToArray();
 
-		var results = analysisOIDs.Select(x =>
+		return analysisOIDs.Select(x =>
 		{
-			var saveModel = new PigmentValueModel(x);
-			return saveModel;
+			return new PigmentValueModel(x);
 		})
 		.ToList<IParameterValueModel>();
-
-		return results;
 	}
 
 	public override Task<List<string>> GetItems(
@@ -106,7 +103,7 @@ public class PigmentValueModel : BaseParameterValueModel
 			return pigmentValue.Clone();
 		}
 
-		return Clone() as PigmentValueModel;
+		return Clone();
 	}
 
 	public override ISaveParameterValueModel GetSaveModel()
