@@ -39,15 +39,15 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
             while (true)
                 try
                 {
-                    var oracleApiRequest =
+                    var oracleApiResponse =
                         await _connection.ExecuteGetCommandAsync(command, cancellationToken);
 
                     // A non-success status is turned into an exception so it goes through the same
                     // retry path as transport errors.
-                    if (!oracleApiRequest.IsSuccessStatusCode)
-                        throw new Exception($"Oracle command failed {oracleApiRequest.StatusCode}");
+                    if (!oracleApiResponse.IsSuccessStatusCode)
+                        throw new Exception($"Oracle command failed {oracleApiResponse.StatusCode}");
 
-                    var responseData = await oracleApiRequest.Content.ReadAsStringAsync(cancellationToken);
+                    var responseData = await oracleApiResponse.Content.ReadAsStringAsync(cancellationToken);
 
                     return responseData;
                 }

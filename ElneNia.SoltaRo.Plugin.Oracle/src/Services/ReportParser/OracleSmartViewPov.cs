@@ -466,16 +466,16 @@ public class OracleSmartViewPov
         {
             try
             {
-                var name1 = worksheet.CustomProperties[ name ];
+                var customProperty = worksheet.CustomProperties[ name ];
 
-                if ( name1 is null )
+                if ( customProperty is null )
                 {
                     continue;
                 }
 
                 // Removal is by index, so the index is looked up again for each name after earlier
                 // removals have shifted positions.
-                var index = worksheet.CustomProperties.IndexOf( name1 );
+                var index = worksheet.CustomProperties.IndexOf( customProperty );
                 worksheet.CustomProperties.RemoveAt( index );
             }
             catch ( Exception )

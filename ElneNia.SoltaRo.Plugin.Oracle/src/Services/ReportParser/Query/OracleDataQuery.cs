@@ -80,32 +80,32 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.ReportParser.Query
         {
             // The matrix is sized by column count, but the inner loop runs to each row's value
             // count, so a row with more values than columns would overflow the array.
-            var o = new object[GridDefinition.Rows.Count, GridDefinition.Columns.Count];
+            var matrix = new object[GridDefinition.Rows.Count, GridDefinition.Columns.Count];
             for (int i = 0; i < GridDefinition.Rows.Count; i++)
             {
-                var r = GridDefinition.Rows[i];
-                for (int j = 0; j < r.Values.Count; j++)
+                var row = GridDefinition.Rows[i];
+                for (int j = 0; j < row.Values.Count; j++)
                 {
-                    string s = r.Values[j]?.ToString();
+                    string text = row.Values[j]?.ToString();
                     // Parsing uses the current culture, so the decimal separator accepted here
                     // follows the machine settings.
-                    if (decimal.TryParse(s, out decimal d))
+                    if (decimal.TryParse(text, out decimal number))
                     {
-                        o[i, j] = d;      //Write numbers as decimal so excel recognizes as a number if needed
+                        matrix[i, j] = number;      //Write numbers as decimal so excel recognizes as a number if needed
                     }
-                    else if (string.IsNullOrEmpty(s))
+                    else if (string.IsNullOrEmpty(text))
                     {
                         // Null and empty cells come out as integer 0, which is an int rather than
                         // a decimal.
-                        o[i, j] = 0;      //If null write zero
+                        matrix[i, j] = 0;      //If null write zero
                     }
                     else
                     {
-                        o[i, j] = s;      //Everything else write as a string
+                        matrix[i, j] = text;      //Everything else write as a string
                     }
                 }
             }
-            return o;
+            return matrix;
         }
     }
 }

@@ -210,16 +210,16 @@ public class ParameterEditorOracleDimensionView : ParameterEditorBase
             //  If we have an initialized parameter value. This would
             //  normally be the case if we are editing.
             //
-            if(ParameterValue is OracleValueModel controlm)
+            if(ParameterValue is OracleValueModel oracleValueModel)
             {
                 // Restores a value being edited, including its ticked members.
-                _selectedApplication = controlm.Application;
-                _selectedCube = controlm.Cube;
-                _selectedDimension = controlm.Dimension;
+                _selectedApplication = oracleValueModel.Application;
+                _selectedCube = oracleValueModel.Cube;
+                _selectedDimension = oracleValueModel.Dimension;
                 InitialDimensionTreeValue = $"{_selectedApplication}.{_selectedCube}.{_selectedDimension}";
                 InitialDimensionTreeSelection = new List<string> { $"{_selectedApplication}/{_selectedCube}/{_selectedDimension}" };
 
-                LoadTree(controlm);
+                LoadTree(oracleValueModel);
             }
         }
         catch (Exception ex)
