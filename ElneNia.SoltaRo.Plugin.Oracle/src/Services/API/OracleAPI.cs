@@ -47,9 +47,7 @@ namespace ElneNia.SoltaRo.Plugin.Oracle.Services.API
                     if (!oracleApiResponse.IsSuccessStatusCode)
                         throw new Exception($"Oracle command failed {oracleApiResponse.StatusCode}");
 
-                    var responseData = await oracleApiResponse.Content.ReadAsStringAsync(cancellationToken);
-
-                    return responseData;
+                    return await oracleApiResponse.Content.ReadAsStringAsync(cancellationToken);
                 }
                 catch (Exception ex)
                 {

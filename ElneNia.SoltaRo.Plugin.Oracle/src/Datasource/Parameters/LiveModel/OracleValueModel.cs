@@ -100,8 +100,7 @@ public class OracleValueModel : BaseParameterValueModel
             // An empty members segment gives a list with a single empty string, not an empty list.
             var members = segments[3].Split(';').ToList();
 
-            var valueModel = new OracleValueModel(application, cube, dimension, members);
-            return valueModel;
+            return new OracleValueModel(application, cube, dimension, members);
         }
     }
 }
