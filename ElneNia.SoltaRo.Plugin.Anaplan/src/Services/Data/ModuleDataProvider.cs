@@ -358,10 +358,10 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             {
                 // Item indexes are row-major with the column varying fastest. With 5 columns,
                 // index 17 lands at row 3, column 2.
-                var dim1 = item.Index / colsCount;
-                var dim2 = item.Index % colsCount;
+                var rowIndex = item.Index / colsCount;
+                var colIndex = item.Index % colsCount;
 
-                dataValues[dim1, dim2] = item.Value;
+                dataValues[rowIndex, colIndex] = item.Value;
             }
 
             var rowDim = dataValues.GetLength(0);
@@ -384,13 +384,13 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
                 {
                     var colMembers = colAxisList[col];
 
-                    // The names are crossed: this list holds dimension ids in page, row, column
-                    // order, and the next list holds the matching member ids in the same order, so
-                    // the two line up position by position.
-                    var allMembers = pagesAxis.Dimensions.Concat(rowsAxis.Dimensions.Concat(colsAxis.Dimensions)).ToList();
-                    var allDimensions = pageValues.Concat(rowMembers.Concat(colMembers)).ToList();
+                    // This list holds dimension ids in page, row, column order, and the next list
+                    // holds the matching member ids in the same order, so the two line up position
+                    // by position.
+                    var allDimensions = pagesAxis.Dimensions.Concat(rowsAxis.Dimensions.Concat(colsAxis.Dimensions)).ToList();
+                    var allMembers = pageValues.Concat(rowMembers.Concat(colMembers)).ToList();
 
-                    tupleData.Add(new CalcService.AnaplanTuple(allMembers, allDimensions, dataValues[row, col]));
+                    tupleData.Add(new CalcService.AnaplanTuple(allDimensions, allMembers, dataValues[row, col]));
                 }
             }
 

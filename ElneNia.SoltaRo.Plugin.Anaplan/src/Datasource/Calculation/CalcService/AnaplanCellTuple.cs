@@ -119,12 +119,12 @@ public class AnaplanCellTuple
             throw new System.Exception($"Invalid member list, expected {requestDimensions.Count} items but found {Members.Count} items.");
         }
 
-        var td = Dimensions.OrderBy(x => x).ToDelimitedList(", ");
-        var rd = requestDimensions.OrderBy(x => x).ToDelimitedList(", ");
+        var workbookDimensions = Dimensions.OrderBy(x => x).ToDelimitedList(", ");
+        var moduleDimensions = requestDimensions.OrderBy(x => x).ToDelimitedList(", ");
 
-        if (rd != td)
+        if (moduleDimensions != workbookDimensions)
         {
-            throw new System.Exception("Module dimensionality changed. Module:" + rd + " Workbook:" + td);
+            throw new System.Exception("Module dimensionality changed. Module:" + moduleDimensions + " Workbook:" + workbookDimensions);
         }
 
         // The -1 default cannot be reached once the sets matched, since every requested dimension

@@ -25,7 +25,7 @@ public class AnaplanTupleLogEntry
     {
         var sb = new StringBuilder();
 
-        using var t = new DataTable();
+        using var dataTable = new DataTable();
 
         // Every entry's Tuple must be non-null here, even though the row loop below tolerates
         // null.
@@ -34,23 +34,23 @@ public class AnaplanTupleLogEntry
             .DistinctBy(x => x)
             .ToList();
 
-        t.Columns.Add("Row");
-        t.Columns.Add("Column");
-        t.Columns.Add("Cell");
+        dataTable.Columns.Add("Row");
+        dataTable.Columns.Add("Column");
+        dataTable.Columns.Add("Cell");
 
-        t.Columns.Add("Status");
-        t.Columns.Add("Value");
+        dataTable.Columns.Add("Status");
+        dataTable.Columns.Add("Value");
 
-        t.Columns.Add("Workspace");
-        t.Columns.Add("Model");
-        t.Columns.Add("Module");
-        t.Columns.Add("View");
+        dataTable.Columns.Add("Workspace");
+        dataTable.Columns.Add("Model");
+        dataTable.Columns.Add("Module");
+        dataTable.Columns.Add("View");
 
         // A dimension name equal to a fixed column such as "Row" or "Value" makes the column add
         // throw a duplicate-name error.
         foreach (var item in dimensionNames)
         {
-            t.Columns.Add(item);
+            dataTable.Columns.Add(item);
         }
 
         var rows = tuples.GroupBy(x => x.Cell.Row).OrderBy(x => x.Key);
@@ -60,7 +60,7 @@ public class AnaplanTupleLogEntry
 
             foreach (var c in cols.ToList())
             {
-                var newRow = t.NewRow();
+                var newRow = dataTable.NewRow();
 
                 newRow["Row"] = c.Cell.Row;
                 newRow["Column"] = c.Cell.Column;
@@ -78,13 +78,13 @@ public class AnaplanTupleLogEntry
                     newRow[item] = c?.Tuple?.GetValueOrDefault(item, string.Empty) ?? string.Empty;
                 }
 
-                t.Rows.Add(newRow);
+                dataTable.Rows.Add(newRow);
             }
         }
 
-        sb.AppendLine(t.ToFixedStringTable());
+        sb.AppendLine(dataTable.ToFixedStringTable());
 
-        t.Dispose();
+        dataTable.Dispose();
 
         return sb.ToString();
     }

@@ -128,10 +128,10 @@ public class AnaplanValueModel : BaseParameterValueModel
     {
         // Keys are sorted id lists, so the cache is reused when the same members are chosen in
         // another order, e.g. [3, 1] and [1, 3] both give "1, 3".
-        string newKey = _cachedMemberIds?.OrderBy(x => x).ToDelimitedList(", ");
+        string cachedKey = _cachedMemberIds?.OrderBy(x => x).ToDelimitedList(", ");
         string currentKey = MemberIds?.OrderBy(x => x).ToDelimitedList(", ");
 
-        if (newKey != currentKey)
+        if (cachedKey != currentKey)
         {
             _cachedMemberIds = MemberIds?.ToList();
 
