@@ -239,9 +239,9 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 					// Only when the QA flag and an override time are both present does the
 					// relative start date use that time as "now".
 					var metadata = jobMetadata?.GetMetadata<SharedPluginMetadata>();
-					var isHaarTestRun = metadata.GetProperty("IsQATestRun", false);
+					var isQATestRun = metadata.GetProperty("IsQATestRun", false);
 					var DateTimeTestRunOverride = metadata.GetProperty("OverrideDateTime", (DateTime?)null);
-					if (isHaarTestRun && DateTimeTestRunOverride.HasValue)
+					if (isQATestRun && DateTimeTestRunOverride.HasValue)
 					{
 						relativeStartDateOptions.OverrideDateTimeNow = DateTimeTestRunOverride.Value;
 					}

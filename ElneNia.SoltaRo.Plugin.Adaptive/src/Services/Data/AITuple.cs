@@ -249,9 +249,9 @@ public class AITuple
         if (!string.IsNullOrEmpty(Key)) throw new Exception("Tuple can not be modified after PrepareForDistribution is called.");
 
         //group by the allocation key
-        foreach (var gi in allElementsFromAxis.GroupBy(x => x.DimensionKey).ToList())
+        foreach (var grouping in allElementsFromAxis.GroupBy(x => x.DimensionKey).ToList())
         {
-            var elements = gi.ToList();
+            var elements = grouping.ToList();
 
             var el = elements.First();
 
@@ -366,21 +366,21 @@ public class AITuple
         if (IsBlank && !displayZeroForBlank)
             return null;
 
-        var cv = Value;
+        var cellValue = Value;
         // The value is divided only when rounding is allowed, roundTo is at least 2 and the divisor is non-zero.
         if (allowRounding && roundTo >= 2 && divisor != 0)
-            cv = cv / divisor;
+            cellValue = cellValue / divisor;
 
         // A Value too small to survive rounding to ten decimal places is returned as exact zero.
-        if (cv > -1 && cv < 1)
+        if (cellValue > -1 && cellValue < 1)
         {
-            var isSmall = 10;
-            var v = Math.Round(Value, isSmall);
-            if (v == 0)
-                cv = v;
+            var decimals = 10;
+            var rounded = Math.Round(Value, decimals);
+            if (rounded == 0)
+                cellValue = rounded;
         }
 
-        return cv;
+        return cellValue;
     }
 
     public void ValidateForInput()

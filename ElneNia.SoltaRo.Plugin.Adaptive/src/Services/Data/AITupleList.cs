@@ -68,16 +68,16 @@ public class AITupleList
                 foreach (var groupKey in dimensionKeys)
                 {
                     var thisDimensionsElementKey = baseTuple.GetSpecificCoordinateItemKey(groupKey);
-                    var x = matchedSubTuples.Where(x => x.GetSpecificCoordinateItemKey(groupKey) == thisDimensionsElementKey).ToList();
-                    if (x.Count > nextCount)
+                    var sharingTuples = matchedSubTuples.Where(x => x.GetSpecificCoordinateItemKey(groupKey) == thisDimensionsElementKey).ToList();
+                    if (sharingTuples.Count > nextCount)
                     {
                         nextSetKey = groupKey;
-                        nextCount = x.Count;
-                        nextSet = x;
+                        nextCount = sharingTuples.Count;
+                        nextSet = sharingTuples;
                     }
                     // Every remaining tuple shares this value, so no other key can give a larger
                     // group.
-                    if (x.Count == matchedSubTuples.Count)
+                    if (sharingTuples.Count == matchedSubTuples.Count)
                     {
                         break;
                     }
@@ -100,19 +100,19 @@ public class AITupleList
 
             var report = new AIReport(metadata);
 
-            foreach (var xx in matchedSubTuples.Select(x => x.GetCoordinate(colsKey)).DistinctBy(x => x.Key).ToList())
+            foreach (var coordinate in matchedSubTuples.Select(x => x.GetCoordinate(colsKey)).DistinctBy(x => x.Key).ToList())
             {
 
-                var col = new AITier(xx.Type, xx.EntityId);
-                col.AddElement(xx.Element);
+                var col = new AITier(coordinate.Type, coordinate.EntityId);
+                col.AddElement(coordinate.Element);
                 report.AddCol(new List<AITier>() { col });
             }
 
-            foreach (var xx in matchedSubTuples.Select(x => x.GetCoordinate(rowsKey)).DistinctBy(x => x.Key).ToList())
+            foreach (var coordinate in matchedSubTuples.Select(x => x.GetCoordinate(rowsKey)).DistinctBy(x => x.Key).ToList())
             {
 
-                var row = new AITier(xx.Type, xx.EntityId);
-                row.AddElement(xx.Element);
+                var row = new AITier(coordinate.Type, coordinate.EntityId);
+                row.AddElement(coordinate.Element);
                 report.AddRow(new List<AITier>() { row });
             }
 
@@ -121,10 +121,10 @@ public class AITupleList
             var filters = filterKeys.Select(x => baseTuple.GetCoordinate(x)).ToList();
             if (filters.Count > 0)
             {
-                foreach (var xx in filters)
+                foreach (var coordinate in filters)
                 {
-                    var filter = new AITier(xx.Type, xx.EntityId);
-                    filter.AddElement(xx.Element);
+                    var filter = new AITier(coordinate.Type, coordinate.EntityId);
+                    filter.AddElement(coordinate.Element);
                     report.AddFilter(new List<AITier>() { filter });
                 }
             }

@@ -46,24 +46,24 @@ public class AdaptiveInputTupleTable
             });
         }
 
-        foreach (var by in modeledInputCells)
+        foreach (var modeledInput in modeledInputCells)
         {
             InputTuples.Add(new InputTupleLog()
             {
                 File = "",
-                Sheet = by.Location.SheetName,
-                Row = by.Location.RowNumber + 1,
-                Column = by.Location.ColNumber + 1,
+                Sheet = modeledInput.Location.SheetName,
+                Row = modeledInput.Location.RowNumber + 1,
+                Column = modeledInput.Location.ColNumber + 1,
                 TrackingId = "",
-                Status = by.IsSuccess ? "Success" : "Error",
-                ErrorMessage = by.Exception?.Message,
-                Value = by.InputValue?.ToString(),
-                InfoParts = new Dictionary<string, string>() { { "Adaptive Sheet", by.AdaptiveSheetName } },
+                Status = modeledInput.IsSuccess ? "Success" : "Error",
+                ErrorMessage = modeledInput.Exception?.Message,
+                Value = modeledInput.InputValue?.ToString(),
+                InfoParts = new Dictionary<string, string>() { { "Adaptive Sheet", modeledInput.AdaptiveSheetName } },
                 TupleParts = new Dictionary<string, string>()
                 {
-                        { by.Version, by.Version },
-                        { by.ImportKeyName, by.ImportKeyValue },
-                        { "Import Value", by.InputValueName }
+                        { modeledInput.Version, modeledInput.Version },
+                        { modeledInput.ImportKeyName, modeledInput.ImportKeyValue },
+                        { "Import Value", modeledInput.InputValueName }
                 }
             });
         }

@@ -158,8 +158,8 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.CalcService
                     AocParser.RemoveAdaptiveSpecification(workbook);
 
                     //GetData
-                    int allTuples = designSheetServices.Sum(x => x.TupleTable.GetAllTuples().Count);
-                    DataPointsTotal = allTuples;
+                    int tupleCount = designSheetServices.Sum(x => x.TupleTable.GetAllTuples().Count);
+                    DataPointsTotal = tupleCount;
                     DataPointsProcessed = 0;
                     //Parallelism can be disabled in the Admin Console General Settings tab
                     if (_settingsService.GetSettings().MaxThreads > 1 &&
@@ -217,19 +217,19 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.CalcService
                     reportLogger?.LogDebug("DeferredAutoFits - End");
 
                     //Log Telemetry
-                    DataPointsTotal = allTuples;
+                    DataPointsTotal = tupleCount;
                     // The counter is forced to the total so that progress always ends complete,
                     // whatever was counted during the run.
-                    DataPointsProcessed = allTuples; //Just in case two threads skip adding to processed out of race conditions
+                    DataPointsProcessed = tupleCount; //Just in case two threads skip adding to processed out of race conditions
 
                     // The flat list of tuples feeds both the telemetry and the AIINPUT lookup
                     // below.
-                    List<AITuple> allTuples1 =
+                    List<AITuple> allTuples =
                         designSheetServices.SelectMany(x => x.TupleTable.GetAllTuples()).ToList();
-                    reportLogger?.LogDebug($"All Tuples - {allTuples1.Count}");
-                    if (allTuples1.Any())
+                    reportLogger?.LogDebug($"All Tuples - {allTuples.Count}");
+                    if (allTuples.Any())
                     {
-                        TelemetryTupleTable telemetryTupleTable = new TelemetryTupleTable(allTuples1);
+                        TelemetryTupleTable telemetryTupleTable = new TelemetryTupleTable(allTuples);
                         result.AdditionalReportDetails = telemetryTupleTable.Log;
                     }
 
@@ -242,7 +242,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Calculation.CalcService
                     // Tuple rows and columns are one above the formula's InputRow and InputCol, so
                     // one is subtracted to make both sides use the same key. Example: a tuple at
                     // Row 5, Column 3 on "Sales" gets the key "Sales_4_2".
-                    var lookup = allTuples1.ToLookup(x => $"{x.SheetName}_{x.Row - 1}_{x.Column - 1}", x => x);
+                    var lookup = allTuples.ToLookup(x => $"{x.SheetName}_{x.Row - 1}_{x.Column - 1}", x => x);
                     var mappings = new Dictionary<string, string>();
                     // The mappings dictionary is created once, outside this loop, and is
                     // cleared for each sheet, so each sheet's AIINPUT_MAP holds only the

@@ -296,10 +296,10 @@ public class AIValueModel : BaseParameterValueModel
 		}
 		if (BurstType == BurstTypeEnum.Attribute)
 		{
-			AdaptiveMetadata adaptiveMetadata2 = await adaptiveServiceProvider.GetAdaptiveMetadata(_accessRules);
-			if (adaptiveMetadata2 != null)
+			AdaptiveMetadata adaptiveMetadata = await adaptiveServiceProvider.GetAdaptiveMetadata(_accessRules);
+			if (adaptiveMetadata != null)
 			{
-				AdaptiveDimension dimensionByInternalId = adaptiveMetadata2.GetDimensionByInternalId(AttributeOptions.AttributeDimension);
+				AdaptiveDimension dimensionByInternalId = adaptiveMetadata.GetDimensionByInternalId(AttributeOptions.AttributeDimension);
 				AdaptiveMember elementById = dimensionByInternalId?.GetElementById(AttributeOptions.AttributeElement);
 				if (DisplayType == DisplayTypeEnum.Details)
 				{
@@ -374,14 +374,14 @@ public class AIValueModel : BaseParameterValueModel
 			return new NoneValueModel();
 		}
 		source = source.Skip(1).ToList();
-		AdaptiveDimension dimension2 = adaptiveMetadata.GetDimension(manualDimensionName);
-		if (dimension2 == null)
+		AdaptiveDimension manualDimension = adaptiveMetadata.GetDimension(manualDimensionName);
+		if (manualDimension == null)
 		{
 			return new NoneValueModel();
 		}
 		// Member names that are not found are skipped, so an import whose names all fail still
 		// gives a Manual value with an empty selection.
-		List<int> manualSelection = (from x in source.Select((string x) => dimension2?.GetElementByName(x)?.Id)
+		List<int> manualSelection = (from x in source.Select((string x) => manualDimension?.GetElementByName(x)?.Id)
 			where x.HasValue
 			select (int)x.Value).ToList();
 		return new AIValueModel(manualDimensionName, BurstTypeEnum.Manual, DisplayTypeEnum.None, string.Empty, -1L, manualSelection);
