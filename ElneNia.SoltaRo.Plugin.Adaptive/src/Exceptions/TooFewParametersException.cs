@@ -1,5 +1,5 @@
-// Missing own type of 010: the formulas throw Exceptions.TooFewParametersException from inside the
-// plugin's namespace; it is the shared formula exception of 012 under the plugin's name.
+// The formulas throw Exceptions.TooFewParametersException from inside the plugin's namespace; it
+// is the shared formula exception of ElneNia.SoltaRo.Plugin.Common under the plugin's name.
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Exceptions;
 
 public class TooFewParametersException : Common.Plugin.Datasource.Calculation.Formulas.Exceptions.TooFewParametersException

@@ -1,4 +1,4 @@
-// Missing own class of 010: the client of the planning service's XML API behind IAdaptiveAPI. Each
+// The client of the planning service's XML API behind IAdaptiveAPI. Each
 // call posts one <call method="..."> document with the connection's credentials to the API address
 // and reads the <response> into the DTOs of Services/API.
 using System.Data;

@@ -1,4 +1,4 @@
-// Missing own part of CellMetadataService (010): the elements that stand behind one cell of the
+// The part of CellMetadataService that finds the elements standing behind one cell of the
 // design sheet, which the cell's label is evaluated from.
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data;
 

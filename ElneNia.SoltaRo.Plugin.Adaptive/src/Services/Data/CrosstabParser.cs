@@ -1,4 +1,4 @@
-// Missing own class of 010: turns a design sheet's crosstab (its metadata rows and columns and the
+// Turns a design sheet's crosstab (its metadata rows and columns and the
 // sheet filters) into report requests, so that a grid is read in one call rather than cell by cell.
 // Cells that these requests don't fill are read by the tuple table's own queries afterwards.
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues.Request;

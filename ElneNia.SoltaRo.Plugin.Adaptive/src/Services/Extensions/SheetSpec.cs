@@ -1,4 +1,4 @@
-// Missing own type of 010: the rounding choices of a report sheet that the label captions read.
+// The rounding choices of a report sheet that the label captions read.
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Extensions;
 
 public static class SheetSpec
