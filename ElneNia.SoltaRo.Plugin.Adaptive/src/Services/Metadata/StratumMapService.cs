@@ -338,8 +338,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata
             }
             var stratumId = durationTypeId - 100;
             var period = GetPeriodById(periodId);
-            var foundPeriodList = period.GetPeriodsForStratum(stratumId);
-            return foundPeriodList;
+            return period.GetPeriodsForStratum(stratumId);
         }
 
         /// <summary>
@@ -440,8 +439,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata
                 throw new Exception("Get Period is only valid for Time Elements");
             }
             var period = GetPeriodById(element.Id);
-            var stratum = period.GetStratum(this);
-            return stratum;
+            return period.GetStratum(this);
         }
     }
 }

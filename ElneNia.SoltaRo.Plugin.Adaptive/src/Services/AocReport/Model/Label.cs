@@ -55,13 +55,11 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
 
         public Label Clone()
         {
-            var ret = new Label
+            return new Label
             {
                 Text = this.Text,
                 LabelDefinitions = this.LabelDefinitions?.Select(x => x.Clone()).ToList(),
             };
-
-            return ret;
         }
 
         public override string ToString()

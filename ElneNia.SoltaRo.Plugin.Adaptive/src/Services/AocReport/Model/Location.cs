@@ -41,14 +41,12 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
 
         public Location Clone()
         {
-            var ret = new Location()
+            return new Location()
             {
                 IdType = this.IdType,
                 CellAddressRow = this.CellAddressRow,
                 CellAddressCol = this.CellAddressCol
             };
-
-            return ret;
         }
 
         public override string ToString()

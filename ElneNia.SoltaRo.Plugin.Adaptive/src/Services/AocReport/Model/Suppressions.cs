@@ -35,12 +35,10 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model
 
         public Suppressions Clone()
         {
-            var ret = new Suppressions()
+            return new Suppressions()
             {
                 SuppressRounding = this.SuppressRounding,
             };
-
-            return ret;
         }
 
     }

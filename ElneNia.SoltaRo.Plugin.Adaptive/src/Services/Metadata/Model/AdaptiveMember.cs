@@ -224,7 +224,6 @@ public class AdaptiveMember
 
     public override string ToString()
     {
-        var result = $"{Id} {(IsUncategorized ? "(Uncategorized) " : "")}- {Name}";
-        return result;
+        return $"{Id} {(IsUncategorized ? "(Uncategorized) " : "")}- {Name}";
     }
 }
