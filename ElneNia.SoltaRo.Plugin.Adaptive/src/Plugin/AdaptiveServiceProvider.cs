@@ -128,7 +128,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Plugin
 
 			// Freshness window in hours. It defaults to 24, so metadata stamped 23.9 hours ago is
 			// still served and at 24.0 it is reloaded.
-			var hours = connection.GetMetadataProperty("MetadataFreshnessHours", 24);
+			var hours = connection.GetMetadataProperty(AdaptiveStoredConnection.MetadataFreshnessHours, 24);
 			var hasAccessRules = accessRules != null && accessRules.Any();
 			// Fast path without the lock. It applies only to unsecured requests with fresh
 			// in-memory metadata.

@@ -42,8 +42,8 @@ public class WorkdayConnectionView : BaseDatasourceAdministrationPane
     {
         // Defaults to 24 hours when the connection has no stored MetadataFreshnessHours value. For
         // example, cache made at 08:00 with the default expires at 08:00 the next day.
-        get { return _datasource.GetMetadataProperty("MetadataFreshnessHours", 24); }
-        set { _datasource.SetMetadataProperty("MetadataFreshnessHours", value); }
+        get { return _datasource.GetMetadataProperty(AdaptiveStoredConnection.MetadataFreshnessHours, 24); }
+        set { _datasource.SetMetadataProperty(AdaptiveStoredConnection.MetadataFreshnessHours, value); }
     }
 
     #endregion
