@@ -2,6 +2,7 @@ using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.API.CustomReportValues.Request;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.Metadata;
 using ElneNia.SoltaRo.Plugin.Adaptive.Services.AocReport.Model;
+using ElneNia.SoltaRo.Plugin.Adaptive.Services.Extensions;
 
 namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data;
 
@@ -368,7 +369,7 @@ public class AITuple
 
         var cellValue = Value;
         // The value is divided only when rounding is allowed, roundTo is at least 2 and the divisor is non-zero.
-        if (allowRounding && roundTo >= 2 && divisor != 0)
+        if (allowRounding && roundTo >= (int)SheetSpec.RoundToEnum.CurrencyInHundreds && divisor != 0)
             cellValue = cellValue / divisor;
 
         // A Value too small to survive rounding to ten decimal places is returned as exact zero.
