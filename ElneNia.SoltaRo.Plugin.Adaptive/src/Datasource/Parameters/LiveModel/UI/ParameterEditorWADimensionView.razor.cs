@@ -97,8 +97,8 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Parameters.LiveModel.UI
                 return new AIValueModel(dimension.Name, BurstTypeEnum.None, displayType, string.Empty, 0L, new List<int>(), null);
             }
 
-            var attrElement = string.Empty;
-            long attrDimension = 0;
+            var attrDimension = string.Empty;
+            long attrElement = 0;
 
             // Single-select tree: only the first selected leaf counts. Its parent is the attribute
             // dimension and its own Id is the element.
@@ -106,16 +106,16 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Datasource.Parameters.LiveModel.UI
             if (attributeNode != null)
             {
                 // Parent.Id holds the attribute dimension's InternalId, while the leaf Id is a
-                // numeric element id, e.g. parent "12", leaf "345" gives attrElement "12",
-                // attrDimension 345.
-                attrElement = attributeNode.Parent.Id;
-                attrDimension = int.Parse(attributeNode.Id);
+                // numeric element id, e.g. parent "12", leaf "345" gives attrDimension "12",
+                // attrElement 345.
+                attrDimension = attributeNode.Parent.Id;
+                attrElement = int.Parse(attributeNode.Id);
             }
 
             // Both trees are read whatever the burst type, so a value left over from the other
             // mode is saved too.
             var manualSelection = AIElementTreeSource.Flatten(x => x.Children).Where(x => x.IsSelected).Select(x => int.Parse(x.Id)).ToList();
-            return new AIValueModel(dimension.Name, burstType, displayType, attrElement, attrDimension, manualSelection, null);
+            return new AIValueModel(dimension.Name, burstType, displayType, attrDimension, attrElement, manualSelection, null);
         }
 
         public void OnSelectedDimensionChanged(object selectedItem)
