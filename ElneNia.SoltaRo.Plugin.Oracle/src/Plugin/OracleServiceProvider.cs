@@ -61,8 +61,7 @@ public class OracleServiceProvider : IPluginServiceProvider, IDisposable
                     throw new Exception("An Oracle server connection is required");
                 }
 
-                var connect = connection.Connect(_logger, _harLoggingFactory);
-                _oracleAPI = connect;
+                _oracleAPI = connection.Connect(_logger, _harLoggingFactory);
             }
 
             return _oracleAPI;
