@@ -596,10 +596,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 versionCmp2[i] = intVal.ToString("D5");
             }
 
-            // Despite its name, this variable holds the padded form of versionBeingCompared.
-            var revisedVersionComparingTo = string.Join(".", versionCmp1);
+            var revisedVersionBeingCompared = string.Join(".", versionCmp1);
             var revisedVersionCmp2 = string.Join(".", versionCmp2);
-            return String.Compare(revisedVersionComparingTo, revisedVersionCmp2, global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.CompareOptions.IgnoreCase);
+            return String.Compare(revisedVersionBeingCompared, revisedVersionCmp2, global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.CompareOptions.IgnoreCase);
         }
 
         /// <summary>

@@ -346,40 +346,40 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
 
         internal bool IsCurrentEntryDefinitionValid()
         {
-            // isValid becomes true as soon as any check fails. The method returns its negation, so
+            // isInvalid becomes true as soon as any check fails. The method returns its negation, so
             // a true result means no problems were found.
-            var isValid = false;
+            var isInvalid = false;
             var invalidReasons = new List<string>();
             var numLines = 0;
 
             if (string.IsNullOrWhiteSpace(this.SelectedJournalCubeName))
             {
                 invalidReasons.Add("- Cube not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             if (string.IsNullOrWhiteSpace(this.SelectedJournalDefinitionName))
             {
                 invalidReasons.Add("- Journal definition name not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             if (string.IsNullOrWhiteSpace(this.JournalNumber.SettingFormula))
             {
                 invalidReasons.Add("- Journal number not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             if (string.IsNullOrWhiteSpace(this.JournalDescription.SettingFormula))
             {
                 invalidReasons.Add("- Journal description not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             if (string.IsNullOrWhiteSpace(this.JournalDebitSelections.SettingFormula) || this.JournalDebitSelections.SettingValues.Count == 0)
             {
                 invalidReasons.Add("- Debit amounts not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             // numLines is the largest value count among debits, credits and line dimensions;
@@ -391,7 +391,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
             if (string.IsNullOrWhiteSpace(this.JournalCreditSelections.SettingFormula) || this.JournalCreditSelections.SettingValues.Count == 0)
             {
                 invalidReasons.Add("- Credit amounts not specified.");
-                isValid = true;
+                isInvalid = true;
             }
 
             if (this.JournalCreditSelections.SettingValues.Count > numLines)
@@ -404,7 +404,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if (string.IsNullOrWhiteSpace(selection.SettingFormula))
                 {
                     invalidReasons.Add("- " + selection.SettingLabel + " not specified.");
-                    isValid = true;
+                    isInvalid = true;
                 }
             }
 
@@ -413,7 +413,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if (string.IsNullOrWhiteSpace(selection.SettingFormula) || selection.SettingValues.Count == 0)
                 {
                     invalidReasons.Add("- " + selection.SettingLabel + " not specified.");
-                    isValid = true;
+                    isInvalid = true;
                 }
                 if (selection.SettingValues.Count > numLines)
                     numLines = selection.SettingValues.Count;
@@ -425,7 +425,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if ((numLines != this.JournalDebitSelections.SettingValues.Count) && (this.JournalDebitSelections.SettingValues.Count != 1))
                 {
                     invalidReasons.Add("- Number of debit amounts not compatible with one or more other line settings.");
-                    isValid = true;
+                    isInvalid = true;
                 }
             }
 
@@ -434,7 +434,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if ((numLines != this.JournalCreditSelections.SettingValues.Count) && (this.JournalCreditSelections.SettingValues.Count != 1))
                 {
                     invalidReasons.Add("- Number of credit amounts not compatible with one or more other line settings.");
-                    isValid = true;
+                    isInvalid = true;
                 }
             }
 
@@ -443,7 +443,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if ((numLines != this.JournalCommentSelections.SettingValues.Count) && (this.JournalCommentSelections.SettingValues.Count != 1))
                 {
                     invalidReasons.Add("- Number of per-line comment values not compatible with one or more other line settings.");
-                    isValid = true;
+                    isInvalid = true;
                 }
             }
 
@@ -455,19 +455,19 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 if (numLines != lineMemberSelection.SettingValues.Count && lineMemberSelection.SettingValues.Count != 1)
                 {
                     invalidReasons.Add("- " + lineMemberSelection.SettingLabel + " number of elements not compatible with one or more other line settings.");
-                    isValid = true;
+                    isInvalid = true;
                 }
             }
 
             // All reasons are collected first so the user sees every problem in one message
             // instead of one at a time.
-            if (isValid)
+            if (isInvalid)
             {
                 MessageBox.Show("Please fix the following errors in the journal entry definition: \n\n" + string.Join("\n", invalidReasons),
                     MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
-            return !isValid;
+            return !isInvalid;
         }
 
         /// <summary>
