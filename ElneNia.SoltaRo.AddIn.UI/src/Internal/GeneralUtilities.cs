@@ -21,7 +21,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         public static ClientRest.Connections.IConnectionConfiguration GetConnectionConfigurationFromSettings(
             Client.Services.IClientSettingsService settingsService) {
             // The port setting is cast to UInt32 without a range check.
-            ClientRest.Connections.IConnectionConfiguration configData = new ClientRest.Connections.ConnectionConfiguration {
+            return new ClientRest.Connections.ConnectionConfiguration {
                 Address = settingsService.CurrentSettings.ServerAddress,
                 PortNumber = (UInt32)settingsService.CurrentSettings.ServerPort,
                 UseSsl = settingsService.CurrentSettings.UseSSL,
@@ -30,8 +30,6 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 KeepAlive = true,
                 AcceptAllCertificates = false,
             };
-
-            return configData;
         }
 
         /// <summary>
@@ -216,7 +214,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
         }
 
         public static CacheData.EntryStatus GetEntryStatusFromDescriptor(DataJournals.JournalEntryDescriptorDto descriptor, String cubeName, String isInvalidReason) {
-            CacheData.EntryStatus status = new CacheData.EntryStatus {
+            return new CacheData.EntryStatus {
                 Cube = cubeName,
                 Id = descriptor.EntryNumber,
                 IsDirty = true,
@@ -226,8 +224,6 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 StatusDescr = GetEntryStatusDescriptionFromValue(descriptor.Status),
                 FailReadReason = isInvalidReason
             };
-
-            return status;
         }
 
         /// <summary>
@@ -889,8 +885,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
             }
 
             var entryDef = sheetView.GetEntryDefinition(journalName);
-            var currentCube = entryDef.Cube;
-            cubeName = currentCube;
+            cubeName = entryDef.Cube;
 
             // Read the header values -
             DataJournals.JournalEntryDescriptorDto descriptor = new DataJournals.JournalEntryDescriptorDto {

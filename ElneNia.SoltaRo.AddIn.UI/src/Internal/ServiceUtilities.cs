@@ -235,8 +235,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
             errorMessage = null;
             try
             {
-                JournalEntryDto entryToCache = service.PutEntry(cubeName, entryToSave);
-                return entryToCache;
+                return service.PutEntry(cubeName, entryToSave);
             }
             catch(Exception ex)
             {

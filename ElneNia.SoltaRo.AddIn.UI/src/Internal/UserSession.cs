@@ -85,7 +85,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
             try
             {
                 var service = this.GetService();
-                var pingResult = service.PingApiServer();
+                service.PingApiServer();
                 return true;
             }
             catch { }

@@ -49,14 +49,12 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
             callerParams?.CopyTo(args, 0);
 
             // A return value not of type TRet comes back as null.
-            var returnValue =
+            return
                 obj.GetType().InvokeMember(
                     methodName,
                     activeFlag | BindingFlags.Instance | BindingFlags.Public, null,
                     obj,
                     args) as TRet;
-
-            return returnValue;
         }
 
         // ReSharper disable once UnusedMember.Global

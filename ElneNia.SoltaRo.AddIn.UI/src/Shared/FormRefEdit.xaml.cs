@@ -185,7 +185,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
                             selectionAddress += ",";
                         }
 
-                        Microsoft.Office.Interop.Excel.Range area = (Microsoft.Office.Interop.Excel.Range)item;
+                        Microsoft.Office.Interop.Excel.Range area = item;
 
                         // Capturing the worksheet for the current area...
                         Microsoft.Office.Interop.Excel.Worksheet activeWorksheet = area.Worksheet;
