@@ -19,9 +19,7 @@ namespace ElneNia.Toolkit.Office.ADX
             string excelVersion = (module.HostApplication as Microsoft.Office.Interop.Excel.Application).Version;
             // "9.0" maps to 9, and two-digit versions use their first two characters, for example
             // "16.0" gives 16.
-            var majorVersion    = excelVersion.StartsWith("9.") ? 9 : Convert.ToInt32(excelVersion.Substring(0, 2));
-
-            return majorVersion;
+            return excelVersion.StartsWith("9.") ? 9 : Convert.ToInt32(excelVersion.Substring(0, 2));
         }
 
         /// <summary>
@@ -108,10 +106,8 @@ namespace ElneNia.Toolkit.Office.ADX
         {
             var Caller = module.CallWorksheetFunction(ADXExcelWorksheetFunction.Caller, new object[0]) as ADXExcelRef;
 
-            var bookAndSheet = module.CallWorksheetFunction(ADXExcelWorksheetFunction.SheetNm, new object[] { Caller })
+            return module.CallWorksheetFunction(ADXExcelWorksheetFunction.SheetNm, new object[] { Caller })
                                      .ToString();
-
-            return bookAndSheet;
         }
 
         public static string GetCallerBook(AddinExpress.MSO.ADXXLLModule module, string BookAndSheet)

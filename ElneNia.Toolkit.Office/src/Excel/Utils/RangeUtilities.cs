@@ -70,8 +70,7 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
                         }
                         else
                         {
-                            var retVal = Convert.ToString(dataval);
-                            dataValues.Add(retVal);
+                            dataValues.Add(Convert.ToString(dataval));
                         }
                 }
                 catch
@@ -178,11 +177,9 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
             if (CallerParams != null) CallerParams.CopyTo(Params, 0);
 
             // Use Reflection to bind dynamically to an instance member:
-            var retVal = Obj.GetType().InvokeMember(
-                              MethodName, bindFlags | BindingFlags.Instance | BindingFlags.Public, null, Obj, Params) as TRet;
-
             // The result is null when the return value is not a TRet.
-            return retVal;
+            return Obj.GetType().InvokeMember(
+                              MethodName, bindFlags | BindingFlags.Instance | BindingFlags.Public, null, Obj, Params) as TRet;
         }
 
         public static TRet ApplicationInvoke<TRet>(object Obj, string MethodName)
