@@ -156,19 +156,19 @@ namespace ElneNia.Toolkit.Office.ADX
         /// </summary>
         public static void SetEnablePropertyOfCommandBarButton(ADXCommandBarButton adxCommandBarButton, bool enable)
         {
-            CommandBarButton mb = adxCommandBarButton.ControlObj as CommandBarButton;
+            CommandBarButton commandBarButton = adxCommandBarButton.ControlObj as CommandBarButton;
             try
             {
-                if (mb != null)
+                if (commandBarButton != null)
                 {
-                    mb.Enabled = enable;
+                    commandBarButton.Enabled = enable;
                 }
             }
             finally
             {
-                if (mb != null)
+                if (commandBarButton != null)
                 {
-                    mb = null;
+                    commandBarButton = null;
                 }
             }
         }

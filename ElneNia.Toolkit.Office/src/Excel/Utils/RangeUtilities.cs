@@ -153,8 +153,8 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
 
                 case MemberTypes.Property:
 
-                    var pModel = objType.GetProperty(MethodName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
-                    nParamCount = pModel.GetIndexParameters().Length;
+                    var propertyInfo = objType.GetProperty(MethodName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+                    nParamCount = propertyInfo.GetIndexParameters().Length;
                     bindFlags = BindingFlags.GetProperty;
                     break;
 
