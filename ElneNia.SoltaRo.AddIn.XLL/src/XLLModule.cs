@@ -433,9 +433,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					else if (entryStatus != null && entryStatus.StatusId != 0)
 					{
 						// Output looks like "<status> by <user> on <date>".
-						String description = entryStatus.StatusDescr + " by " + entryStatus.LastUpdatedBy + " on " + entryStatus.LastUpdatedDate.ToString(forDateFormat);
-
-						return description;
+						return entryStatus.StatusDescr + " by " + entryStatus.LastUpdatedBy + " on " + entryStatus.LastUpdatedDate.ToString(forDateFormat);
 					}
 					else
 						return "Entry not found";
