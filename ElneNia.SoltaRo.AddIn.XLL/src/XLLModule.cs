@@ -430,7 +430,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						return "Refresh needed...";
 					}
-					else if (entryStatus != null && entryStatus.StatusId != 0)
+					else if (entryStatus != null && entryStatus.StatusId != (int)JournalEntryStatus.Unsaved)
 					{
 						// Output looks like "<status> by <user> on <date>".
 						return entryStatus.StatusDescr + " by " + entryStatus.LastUpdatedBy + " on " + entryStatus.LastUpdatedDate.ToString(forDateFormat);
@@ -455,7 +455,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						return "Refresh needed...";
 					}
-					else if (entryStatus != null && entryStatus.StatusId != 0)
+					else if (entryStatus != null && entryStatus.StatusId != (int)JournalEntryStatus.Unsaved)
 						return entryStatus.StatusDescr;
 					else
 						return "Entry not found";
@@ -482,7 +482,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						return 0;
 					}
-					else if (entryStatus != null && entryStatus.StatusId != 0)
+					else if (entryStatus != null && entryStatus.StatusId != (int)JournalEntryStatus.Unsaved)
 						return entryStatus.StatusId;
 					else
 						return 0;
@@ -505,7 +505,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						return "Refresh needed...";
 					}
-					else if (entryStatus != null && entryStatus.StatusId != 0)
+					else if (entryStatus != null && entryStatus.StatusId != (int)JournalEntryStatus.Unsaved)
 						return entryStatus.LastUpdatedBy;
 					else
 						return "Entry not found";
@@ -529,7 +529,7 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 					{
 						return "Refresh needed...";
 					}
-					else if (entryStatus != null && entryStatus.StatusId != 0)
+					else if (entryStatus != null && entryStatus.StatusId != (int)JournalEntryStatus.Unsaved)
 						return entryStatus.LastUpdatedDate.ToString(forDateFormat);
 					else
 						return "Entry not found";
