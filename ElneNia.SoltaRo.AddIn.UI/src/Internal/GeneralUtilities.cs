@@ -757,7 +757,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                     BatchPostMessage = null,
                     BatchPostSuccess = false,
                     CubeName = jeCube,
-                    CurrentStatus = (DataJournals.JournalEntryStatus)(entryStatus == null ? 0 : entryStatus.StatusId),
+                    CurrentStatus = (DataJournals.JournalEntryStatus)(entryStatus == null ? (int)DataJournals.JournalEntryStatus.Unsaved : entryStatus.StatusId),
                     JournalDefinitionName = entryDef.Name,
                     JournalNumber = jeNumber,
                     JournalDescription = GetAddressRefersToFirstValue(activeSheet, entryDef.Description, out _),

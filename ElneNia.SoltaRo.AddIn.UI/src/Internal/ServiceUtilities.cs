@@ -170,7 +170,7 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                         IsDirty = false,
                         Cube = newEntry.Cube,
                         Id = newEntry.Id,
-                        StatusId = string.IsNullOrWhiteSpace(newEntry.StatusDescr) ? 0 : newEntry.StatusId,
+                        StatusId = string.IsNullOrWhiteSpace(newEntry.StatusDescr) ? (int)JournalEntryStatus.Unsaved : newEntry.StatusId,
                         StatusDescr = string.IsNullOrWhiteSpace(newEntry.StatusDescr) ? "Unsaved" : newEntry.StatusDescr,
                         LastUpdatedBy = newEntry.LastUpdatedBy,
                         LastUpdatedDate = newEntry.LastUpdatedDate,
