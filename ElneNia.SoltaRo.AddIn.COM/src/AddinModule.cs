@@ -944,7 +944,7 @@ namespace ElneNia.SoltaRo.AddIn.COM
                 return;
             }
 
-            // jeNone with the flag set to false lets the batch operation run without a preset
+            // Unsaved with the flag set to false lets the batch operation run without a preset
             // status.
             GeneralUtilities.InitiateBatchPostOperation(CwController, CachedSoltaRoSession, false, JournalEntryStatus.Unsaved);
         }
