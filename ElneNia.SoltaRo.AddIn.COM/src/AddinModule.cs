@@ -794,17 +794,17 @@ namespace ElneNia.SoltaRo.AddIn.COM
             // Chart sheets and other non-worksheets are ignored.
             if (!(activeSheet is Worksheet worksheetObject)) return;
 
-            var worksheet = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name).GetSheetEntryView(worksheetObject.Name);
-            var selectedEntry = sender as ADXRibbonDropDown;
-            if (selectedEntry != null && selectedIndex > 0 && selectedIndex <= selectedEntry.Items.Count)
+            var sheetView = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name).GetSheetEntryView(worksheetObject.Name);
+            var dropDown = sender as ADXRibbonDropDown;
+            if (dropDown != null && selectedIndex > 0 && selectedIndex <= dropDown.Items.Count)
             {
                 // The selection is remembered per sheet in the cache, so the dropdown can restore
                 // it when the sheet is activated again.
-                if (selectedEntry.Items[selectedIndex] is ADXRibbonItem selectedItem) worksheet.CurrentSelection = selectedItem.Caption;
+                if (dropDown.Items[selectedIndex] is ADXRibbonItem selectedItem) sheetView.CurrentSelection = selectedItem.Caption;
             }
             else
             {
-                worksheet.CurrentSelection = null;
+                sheetView.CurrentSelection = null;
             }
 
             // Enable/Disable the entry scoped buttons...
@@ -890,9 +890,9 @@ namespace ElneNia.SoltaRo.AddIn.COM
 
                     if (entryView != null && entryView.IsDefinitionInCache(entryLabel))
                     {
-                        var entryRange = entryView.GetEntryDefinition(entryLabel);
+                        var entryDefinition = entryView.GetEntryDefinition(entryLabel);
                         // The isInterval result is not used here.
-                        var cellReference = GeneralUtilities.GetAddressRefersToFirstValueRange(activeSheet, entryRange.Id, out bool isInterval);
+                        var cellReference = GeneralUtilities.GetAddressRefersToFirstValueRange(activeSheet, entryDefinition.Id, out bool isInterval);
 
                         if (cellReference == null)
                         {
@@ -1025,8 +1025,8 @@ namespace ElneNia.SoltaRo.AddIn.COM
 
                 // The entry view is read after LoadJournalDefinitions, which fills it when the
                 // sheet is not yet in the cache.
-                var worksheet = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name).GetSheetEntryView(worksheetObject.Name);
-                var availableEntryNames = worksheet.GetEntryDefinitionNames();
+                var sheetView = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name).GetSheetEntryView(worksheetObject.Name);
+                var availableEntryNames = sheetView.GetEntryDefinitionNames();
                 // Names are sorted so the dropdown order does not depend on the order of
                 // definitions on the sheet.
                 availableEntryNames.Sort();
@@ -1066,7 +1066,7 @@ namespace ElneNia.SoltaRo.AddIn.COM
                     adxRibbonDropDownSelectEntry.Items.Add(newEntry);
 
                     //          Reselect what the user had previously selected for this worksheet. Add 1 to counter because of the bogus <All Entries> entry...
-                    if (item == worksheet.CurrentSelection) usePreviousSelection = counter + 1;
+                    if (item == sheetView.CurrentSelection) usePreviousSelection = counter + 1;
                     counter += 1;
                 }
 
@@ -1102,11 +1102,11 @@ namespace ElneNia.SoltaRo.AddIn.COM
 
             // The definition cache is keyed by workbook name. A sheet's view is built only when it
             // is missing, because RefreshJournalDefinitionsInUi clears the cache first.
-            var workbook = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name);
-            if (!workbook.IsSheetInCache(worksheetObject.Name))
+            var cachedWorkbook = CwController.SoltaRoCache.GetWorkbookDefinitionCache(activeWorkbook.Name);
+            if (!cachedWorkbook.IsSheetInCache(worksheetObject.Name))
             {
                 //Short circuit the whole thing and try to re-save it...
-                workbook.PopulateEntryViewFromSheet(ref worksheetObject);
+                cachedWorkbook.PopulateEntryViewFromSheet(ref worksheetObject);
             }
         }
 
