@@ -117,9 +117,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
 
             // The checks skip the line dimension names and the entry number. Lines are compared by
             // position, so a reordering counts as a change.
-            foreach (KeyValuePair<String, String> debitMember in jrnlEntry1.HeaderSelections) {
-                if (!jrnlEntry2.HeaderSelections.ContainsKey(debitMember.Key) ||
-                     (jrnlEntry2.HeaderSelections[debitMember.Key] != debitMember.Value)) return false;
+            foreach (KeyValuePair<String, String> headerMember in jrnlEntry1.HeaderSelections) {
+                if (!jrnlEntry2.HeaderSelections.ContainsKey(headerMember.Key) ||
+                     (jrnlEntry2.HeaderSelections[headerMember.Key] != headerMember.Value)) return false;
             }
 
             // Amounts are compared within the larger of 0.01 and the two entries'

@@ -31,8 +31,8 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal
                     foreach (DimensionDefinition dimensionDef in cubeDefinition.CubeDimensions)
                     {
                         var mapCache = cubeDefinition.GetDimensionMappingCache(dimensionDef.Name);
-                        List<string> unmappedDimensionNames = mapCache.GetUnmappedUserSpecifiedNames();
-                        foreach (string unmappedName in unmappedDimensionNames)
+                        List<string> unmappedUserSpecifiedNames = mapCache.GetUnmappedUserSpecifiedNames();
+                        foreach (string unmappedName in unmappedUserSpecifiedNames)
                         {
                             SoltaRoValidateMemberQueryDto memberQuery = new SoltaRoValidateMemberQueryDto()
                             {

@@ -579,15 +579,15 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
             // gets 102. The ranges stay separate only while there are fewer than 100
             // session/header dimensions.
             int i = 100;
-            foreach (var element in cubeDefinition.SessionAndHeaderDimensions)
+            foreach (var dimensionDefinition in cubeDefinition.SessionAndHeaderDimensions)
             {
                 var singleSelector = new SingleValueJournalSetting
                 {
                     CurrentWorksheet = this.CurrentWorksheet,
-                    SettingDescription = "Specifies the " + element.Name + " element that should be used when saving/posting this entry.",
-                    SettingLabel = element.Name + ":",
+                    SettingDescription = "Specifies the " + dimensionDefinition.Name + " element that should be used when saving/posting this entry.",
+                    SettingLabel = dimensionDefinition.Name + ":",
                     SettingFormula = null,
-                    SettingKey = element.Name,
+                    SettingKey = dimensionDefinition.Name,
                     SettingIndex = i,
                     IsSettingDirty = false
                 };
@@ -599,15 +599,15 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
             // Setup and initialize LineElems
             this.JournalLineMemberSelections = new ObservableCollection<MultiValueJournalSetting>();
             i = 200;
-            foreach (var element in cubeDefinition.LineDimensions)
+            foreach (var dimensionDefinition in cubeDefinition.LineDimensions)
             {
                 var multiSelector = new MultiValueJournalSetting
                 {
                     CurrentWorksheet = this.CurrentWorksheet,
-                    SettingDescription = "Specifies the " + element.Name + " elements that should be used when saving/posting this entry.",
-                    SettingLabel = element.Name + ":",
+                    SettingDescription = "Specifies the " + dimensionDefinition.Name + " elements that should be used when saving/posting this entry.",
+                    SettingLabel = dimensionDefinition.Name + ":",
                     SettingFormula = null,
-                    SettingKey = element.Name,
+                    SettingKey = dimensionDefinition.Name,
                     SettingIndex = i,
                     IsSettingDirty = false
                 };
@@ -707,11 +707,11 @@ namespace ElneNia.SoltaRo.AddIn.UI.Journals
                 // If a dimension appears in both lists, the session value wins. Only the first
                 // match in each list is used. If neither list has the dimension, SettingFormula
                 // stays null.
-                var settingValue = entryDefinition.SessionElems.Where(sessionElem => sessionElem.Dimension == dimensionDefinition.Name).Select(sessionElem => sessionElem.Element).FirstOrDefault();
+                var sessionValue = entryDefinition.SessionElems.Where(sessionElem => sessionElem.Dimension == dimensionDefinition.Name).Select(sessionElem => sessionElem.Element).FirstOrDefault();
                 var headerValue = entryDefinition.HeaderElems.Where(headerElem => headerElem.Dimension == dimensionDefinition.Name).Select(headerElem => headerElem.Element).FirstOrDefault();
-                if (headerValue != null || settingValue != null)
+                if (headerValue != null || sessionValue != null)
                 {
-                    singleSelector.SettingFormula = settingValue ?? headerValue;
+                    singleSelector.SettingFormula = sessionValue ?? headerValue;
                 }
 
                 i++;
