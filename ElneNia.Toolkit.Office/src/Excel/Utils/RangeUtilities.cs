@@ -47,7 +47,6 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
 
             if (rngArgs.Count() > 1)
             {
-                var argCount = rngArgs.Count();
                 var firstRng = rngArgs[0];
                 var secondRng = rngArgs[1];
 
