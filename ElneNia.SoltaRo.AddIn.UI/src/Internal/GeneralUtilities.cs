@@ -463,9 +463,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
 
                 if (hasError) return "*ERROR*";
 
-                var typeRetVal = cellValue.GetType();
+                var cellValueType = cellValue.GetType();
 
-                if (typeRetVal.IsArray) {
+                if (cellValueType.IsArray) {
                     var ary = (object[,])cellValue;
                     return ary[1, 1].ToString();
                 }
@@ -496,9 +496,9 @@ namespace ElneNia.SoltaRo.AddIn.UI.Internal {
                 }
 
                 var cellValue = rangeValue.Value2;
-                var typeRetVal = (cellValue ?? "").GetType();
+                var cellValueType = (cellValue ?? "").GetType();
 
-                if (typeRetVal.IsArray) {
+                if (cellValueType.IsArray) {
                     var ary = (object[,])cellValue;
 
                     Excel.Range rangeRows = rangeValue.Rows;
