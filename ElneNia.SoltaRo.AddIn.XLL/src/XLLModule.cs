@@ -670,13 +670,13 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 		/// </summary>
 		private static Data.Cache.IEntryStatusInterface GetEntryStatusFromCwAddIn(string cube, string entryId)
 		{
-			Microsoft.Office.Core.COMAddIns host = null;
+			Microsoft.Office.Core.COMAddIns comAddIns = null;
 			Microsoft.Office.Core.COMAddIn addIn = null;
 			try
 			{
-				host = CurrentInstance.ExcelApp.COMAddIns;
+				comAddIns = CurrentInstance.ExcelApp.COMAddIns;
 				object progId = "ElneNia.SoltaRo.Addin";
-				addIn = host.Item(ref progId);
+				addIn = comAddIns.Item(ref progId);
 				object addInInstance = addIn.Object;
 				try
 				{
@@ -700,11 +700,11 @@ namespace ElneNia.SoltaRo.AddIn.XLL
 			finally
 			{
 				// Released in finally so the references are freed on success and on failure. addIn
-				// goes before host, the reverse of the order they were taken.
+				// goes before comAddIns, the reverse of the order they were taken.
 				if (addIn != null)
 					if (System.Runtime.InteropServices.Marshal.IsComObject(addIn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(addIn);
-				if (host != null)
-					if (System.Runtime.InteropServices.Marshal.IsComObject(host)) System.Runtime.InteropServices.Marshal.ReleaseComObject(host);
+				if (comAddIns != null)
+					if (System.Runtime.InteropServices.Marshal.IsComObject(comAddIns)) System.Runtime.InteropServices.Marshal.ReleaseComObject(comAddIns);
 			}
 			return null;
 		}
