@@ -169,8 +169,7 @@ public class SheetsDriveService
         {
             throw new Exception($"Google Drive: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
         }
-        var stream = new MemoryStream(await response.Content.ReadAsByteArrayAsync());
-        return stream;
+        return new MemoryStream(await response.Content.ReadAsByteArrayAsync());
     }
 
     public async Task Delete(string fileId)
