@@ -90,7 +90,7 @@ public class SheetsDistributor : IDistributor
     /// </summary>
     public async Task Distribute(StreamFactory streamFactory, ITempFileService tempFolder, RuntimeJobV5 job, List<ISendFile> files, ILogger logger, CancellationToken cancellationToken)
     {
-        var sds = new SheetsDriveService(_sheetSettings.KeyJson, _sheetSettings.ApplicationName, ImpersonateEmail);
+        var service = new SheetsDriveService(_sheetSettings.KeyJson, _sheetSettings.ApplicationName, ImpersonateEmail);
         foreach (var file in files)
         {
             var outputPath = file.OutputFileName;
@@ -126,7 +126,7 @@ public class SheetsDistributor : IDistributor
                 }
                 
 
-                await sds.CreateOrUpdateFile(DriveId, FolderPath, outputPath, driveType, outputStream, mimeType!);
+                await service.CreateOrUpdateFile(DriveId, FolderPath, outputPath, driveType, outputStream, mimeType!);
             }
         }
 
