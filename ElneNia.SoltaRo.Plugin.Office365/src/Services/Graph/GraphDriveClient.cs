@@ -38,10 +38,8 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Services.Graph
 
 				var folderItem = await GetFolder(absolutePath, sharingLink);
 
-				var file = await Client.Drives[folderItem.ParentReference.DriveId]
+				return await Client.Drives[folderItem.ParentReference.DriveId]
 .Items[folderItem.Id].ItemWithPath(fileName).Content.GetAsync();
-
-				return file;
 			}
 			catch (ODataError graphError)
 			{
@@ -102,8 +100,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Services.Graph
 			// For example, "ab" gives "YWI=", which becomes "u!YWI". A null path is encoded as an
 			// empty string.
 			string base64Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(absolutePath ?? ""));
-			string encodedUrl = "u!" + base64Value.TrimEnd('=').Replace('/', '_').Replace('+', '-');
-			return encodedUrl;
+			return "u!" + base64Value.TrimEnd('=').Replace('/', '_').Replace('+', '-');
 		}
 
 		private async Task<bool> FileExists(string absolutePath, string fileName)
@@ -559,8 +556,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Services.Graph
 			try
 			{
 				_logger.LogInformation(" Attempting to get '" + site.Name + "' SharePoint Drive.");
-				var sharePointDrive = await Client.Sites[site.Id].Drive.GetAsync();
-				siteDrive = sharePointDrive;
+				siteDrive = await Client.Sites[site.Id].Drive.GetAsync();
 			}
 			catch (ODataError graphError)
 			{

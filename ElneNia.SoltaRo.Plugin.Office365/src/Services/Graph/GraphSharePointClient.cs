@@ -30,7 +30,7 @@ namespace ElneNia.SoltaRo.Plugin.Office365.Services.Graph
                 // Graph addresses a site by path as "{hostname}:{server-relative path}", e.g.
                 // "contoso.sharepoint.com:/sites/team". A missing site raises ODataError rather
                 // than returning null.
-                var site = await this.Client.Sites[uri.Host + ":" + uri.LocalPath].GetAsync();
+                await this.Client.Sites[uri.Host + ":" + uri.LocalPath].GetAsync();
             }
             catch (Microsoft.Graph.Models.ODataErrors.ODataError e)
             {

@@ -46,9 +46,7 @@ public class GraphTeamsClient : GraphClient
     {
         try
         {
-            var drive = await Client.Me.JoinedTeams.GetAsync();
-
-            return drive;
+            return await Client.Me.JoinedTeams.GetAsync();
         }
         catch (ODataError ex)
         {
@@ -274,9 +272,7 @@ public class GraphTeamsClient : GraphClient
     {
         try
         {
-            var drive = await Client.Teams[teamId].Channels.GetAsync();
-
-            return drive;
+            return await Client.Teams[teamId].Channels.GetAsync();
         }
         catch (ODataError ex)
         {
@@ -507,7 +503,7 @@ public class GraphTeamsClient : GraphClient
             Content = cardJson
         });
 
-        var chatMessage = new ChatMessage
+        return new ChatMessage
         {
             Body = new ItemBody
             {
@@ -519,7 +515,5 @@ public class GraphTeamsClient : GraphClient
             Attachments = attachments,
             HostedContents = hostedContents
         };
-
-        return chatMessage;
     }
 }
