@@ -133,16 +133,16 @@ public class GraphTeamsClient : GraphClient
     {
         try
         {
-            var teams = await GetTeamAsync(teamName);
+            var team = await GetTeamAsync(teamName);
 
-            if (teams == null)
+            if (team == null)
             {
                 throw new Exception("SharePoint Graph -  Unable to get Team: " + teamName);
             }
 
             // The team's group drive must be readable, otherwise the whole team is treated as
             // unavailable.
-            var drive = await Client.Groups[teams.Id].Drive.GetAsync();
+            var drive = await Client.Groups[team.Id].Drive.GetAsync();
 
             if (drive == null)
             {
@@ -153,18 +153,18 @@ public class GraphTeamsClient : GraphClient
             // and stops the remaining ones, after earlier channels already got the message.
             foreach (var channel in channels)
             {
-                var channelObj = await GetChannelAsync(teams.Id, channel);
+                var channelObj = await GetChannelAsync(team.Id, channel);
 
                 if (channelObj == null)
                 {
                     throw new Exception("SharePoint Graph -  Unable to get channel: " + channel);
                 }
 
-                var driveItems = await CreateChannelFiles(files, teams.Id, channelObj.Id);
+                var driveItems = await CreateChannelFiles(files, team.Id, channelObj.Id);
 
                 var chatMessage = BuildChatMessage(text, driveItems, imageStreams);
 
-                await SendChannelMessage(teams.Id, channelObj.Id, chatMessage);
+                await SendChannelMessage(team.Id, channelObj.Id, chatMessage);
             }
         }
         catch (ODataError ex)
