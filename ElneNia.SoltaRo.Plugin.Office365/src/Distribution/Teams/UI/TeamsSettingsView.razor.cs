@@ -168,7 +168,7 @@ public class TeamsSettingsView : BaseDistributorAdministrationPane
     {
         // Drops the enum member whose value is zero, leaving only the non-zero types for
         // selection.
-        TeamsTypes = Enum.GetValues<TeamsTypeEnum>().Where(x => x != 0).Select(x => new TeamsTypeItem()
+        TeamsTypes = Enum.GetValues<TeamsTypeEnum>().Where(x => x != TeamsTypeEnum.None).Select(x => new TeamsTypeItem()
         {
             TeamsTypeEnum = x
         }).ToList();
