@@ -26,9 +26,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.CalcService
 
         public override DatasourceCalculateResult ProcessInput(Workbook workbook, IArchiveLogger reportLogger, CancellationToken cancellationToken)
         {
-            var result = new DatasourceCalculateResult();
-
-            return result;
+            return new DatasourceCalculateResult();
         }
 
         /// <summary>

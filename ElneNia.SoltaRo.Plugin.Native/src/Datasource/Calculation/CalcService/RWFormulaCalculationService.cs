@@ -35,9 +35,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.CalcService
 
         public override DatasourceCalculateResult ProcessInput(Workbook workbook, IArchiveLogger reportLogger, CancellationToken cancellationToken)
         {
-            var result = new DatasourceCalculateResult();
-
-            return result;
+            return new DatasourceCalculateResult();
         }
 
         public override Task<IDatasourceCalculateResult> Calculate(Workbook workbook, IArchiveLogger reportLogger, CancellationToken cancellationToken)
