@@ -40,7 +40,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.CalcService
 
             var result = new DatasourceCalculateResult();
 
-            var hasLinks = workbook.HasExernalLinks();
+            var hasLinks = workbook.HasExternalLinks();
             result.WorkbookModified = hasLinks;
             if (hasLinks)
             {

@@ -10,7 +10,7 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.CalcService
         /// <summary>
         /// True when the workbook links to data in other workbooks.
         /// </summary>
-        public static bool HasExernalLinks(this Workbook workbook)
+        public static bool HasExternalLinks(this Workbook workbook)
         {
             return workbook.Worksheets.ExternalLinks.Count > 0;
         }
