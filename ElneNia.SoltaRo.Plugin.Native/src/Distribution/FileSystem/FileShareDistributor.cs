@@ -65,17 +65,17 @@ public class FileShareDistributor : IDistributor
             throw new Exception("Missing output path for step");
         }
 
-        foreach (var sndFile in files)
+        foreach (var file in files)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var targetFile = Path.Combine(OutputFilePath, sndFile.OutputFileName);
+            var targetFile = Path.Combine(OutputFilePath, file.OutputFileName);
             Directory.CreateDirectory(Path.GetDirectoryName(targetFile)!);
 
             logger.LogDebug("target file: " + targetFile);
 
-            sndFile.SourceStream.Rewind();
+            file.SourceStream.Rewind();
             await using var fs = File.Create(targetFile);
-            await sndFile.SourceStream.CopyToAsync(fs, cancellationToken);
+            await file.SourceStream.CopyToAsync(fs, cancellationToken);
         }
 
         logger.LogDebug("Copy success!");

@@ -83,10 +83,10 @@ public class TestDistributor : IDistributor
             Directory.CreateDirectory(testDirectory);
         }
 
-        foreach (var sndFile in files)
+        foreach (var file in files)
         {
             // Existing files of the same name are overwritten by File.Create.
-            var targetFile = Path.Combine(_recipientDirectory ?? testDirectory, sndFile.OutputFileName);
+            var targetFile = Path.Combine(_recipientDirectory ?? testDirectory, file.OutputFileName);
 
             if (string.IsNullOrEmpty(testDirectory))
             {
@@ -98,13 +98,13 @@ public class TestDistributor : IDistributor
                 Directory.CreateDirectory(testDirectory);
             }
 
-            logger.LogDebug("Source file: " + sndFile.OutputFileName);
+            logger.LogDebug("Source file: " + file.OutputFileName);
             logger.LogDebug("target file: " + targetFile);
 
             using var fs = File.Create(targetFile);
             // The second argument is the rewind flag of the ElneNia.Utils extension: the source is
             // rewound before the copy, and both streams after it.
-            await sndFile.SourceStream.CopyToAsync(fs, true);
+            await file.SourceStream.CopyToAsync(fs, true);
             fs.Close();
         }
         
