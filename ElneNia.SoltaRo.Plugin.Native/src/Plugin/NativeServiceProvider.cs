@@ -80,12 +80,12 @@ public class NativeServiceProvider : IPluginServiceProvider
     {
         switch (distributorSettings)
         {
-            case FileShareDistributorSettings x:
-                return new FileShareDistributor(x);
-            case SlackDistributorSettings ds:
-                return new SlackDistributor(ds);
-            case TestDistributorSettings ts:
-                return new TestDistributor(ts);
+            case FileShareDistributorSettings fileShareSettings:
+                return new FileShareDistributor(fileShareSettings);
+            case SlackDistributorSettings slackSettings:
+                return new SlackDistributor(slackSettings);
+            case TestDistributorSettings testSettings:
+                return new TestDistributor(testSettings);
         }
 
         return null;
