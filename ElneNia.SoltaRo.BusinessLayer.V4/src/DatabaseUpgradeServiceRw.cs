@@ -86,13 +86,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                 _contactRepositoryService.DeleteDatabase();
 
                 // Recipients
-                foreach (SaveRecipientModel r in legacySaveModel.Recipients)
+                foreach (SaveRecipientModel recipient in legacySaveModel.Recipients)
                 {
                     var contact = new SaveContactModel()
                     {
                         Id = Utility.CreateId(),
-                        Name = r.Name,
-                        DistributorMetadata = r.DistributorMetadata,
+                        Name = recipient.Name,
+                        DistributorMetadata = recipient.DistributorMetadata,
                         Metadata = new SerializableMetadataModel()
                         {
                             Properties =
@@ -129,7 +129,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                     }
 
                     // Job Steps
-                    foreach (SaveJobStepModel j in saveJobModel.JobSteps)
+                    foreach (SaveJobStepModel jobStep in saveJobModel.JobSteps)
                     {
                         // A legacy job step turns into a standalone job. Report names that match
                         // no report, or match one without a source file name, are skipped.
@@ -137,8 +137,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                         {
                             Id = Utility.CreateId(),
                             ParentId = parentId,
-                            Name = (parentId != null) ? j.Name : saveJobModel.Name,
-                            Reports = j.Reports.Select(s => legacySaveModel.Reports.FirstOrDefault(r => r.Name == s))
+                            Name = (parentId != null) ? jobStep.Name : saveJobModel.Name,
+                            Reports = jobStep.Reports.Select(s => legacySaveModel.Reports.FirstOrDefault(r => r.Name == s))
                                 .Where(s => s?.SourceFileName != null).Select(saveReportModel =>
                                 {
                                     // The id is created here instead of inside the initializer
@@ -150,7 +150,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                     {
                                         Id = reportId,
                                         Name = saveReportModel.Name,
-                                        Worksheets = saveReportModel?.Worksheets.Select(w =>
+                                        Worksheets = saveReportModel?.Worksheets.Select(worksheet =>
                                         {
                                             string worksheetId = Utility.CreateId();
 
@@ -158,13 +158,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                             // rewritten once for every worksheet of every report.
                                             // The first pass swaps out the legacy tokens, but for
                                             // variables, which wait for the worksheet defining them.
-                                            j.OutputFileName = UpgradeV4ParameterText(j.OutputFileName, reportId, worksheetId, legacyVariables, w.ParameterList);
+                                            jobStep.OutputFileName = UpgradeV4ParameterText(jobStep.OutputFileName, reportId, worksheetId, legacyVariables, worksheet.ParameterList);
                                             // Settings values are reassigned while their keys are
                                             // being enumerated. Whether a plain dictionary allows
                                             // this depends on the runtime; .NET Core 3.0 and later
                                             // allow overwriting the value of an existing key while
                                             // enumerating.
-                                            foreach (var distributorMetadataSavePropertyStorageBag in j.DistributorMetadata)
+                                            foreach (var distributorMetadataSavePropertyStorageBag in jobStep.DistributorMetadata)
                                             {
                                                 foreach(var key in distributorMetadataSavePropertyStorageBag.Settings.Keys)
                                                 {
@@ -172,7 +172,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                     // tokenizer is never given them.
                                                     if (!string.IsNullOrEmpty(distributorMetadataSavePropertyStorageBag.Settings[key]))
                                                     {
-                                                        distributorMetadataSavePropertyStorageBag.Settings[key] = UpgradeV4ParameterText(distributorMetadataSavePropertyStorageBag.Settings[key], reportId, worksheetId, legacyVariables, w.ParameterList);
+                                                        distributorMetadataSavePropertyStorageBag.Settings[key] = UpgradeV4ParameterText(distributorMetadataSavePropertyStorageBag.Settings[key], reportId, worksheetId, legacyVariables, worksheet.ParameterList);
                                                     }
                                                 }
                                                 
@@ -184,8 +184,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                 ReportId = reportId,
                                                 Id = worksheetId,
                                                 CodeName = null,
-                                                Name = w.Name,
-                                                Included = w.Included,
+                                                Name = worksheet.Name,
+                                                Included = worksheet.Included,
                                                 Hidden = false,
                                                 MappedParameters = new Func<List<SaveWorksheetParameterModel>>(() =>
                                                 {
@@ -193,19 +193,19 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                         new List<SaveWorksheetParameterModel>();
 
                                                     // Mapped Parameters
-                                                    foreach (var p in w.ParameterList)
+                                                    foreach (var parameter in worksheet.ParameterList)
                                                     {
                                                         // Variable-typed parameters are not cell mappings.
                                                         // They become variable codes through
                                                         // UpgradeV4ParameterText, so only the remaining ones
                                                         // are mapped to a worksheet location.
-                                                        if (!(p.ValueModel is SaveVariableValueModel))
+                                                        if (!(parameter.ValueModel is SaveVariableValueModel))
                                                         {
                                                             parameterList.Add(new SaveWorksheetParameterModel()
                                                             {
                                                                 Id = Utility.CreateId(),
-                                                                Name = p.Name,
-                                                                Location = p.WorksheetLocation
+                                                                Name = parameter.Name,
+                                                                Location = parameter.WorksheetLocation
                                                             });
                                                         }
                                                     }
@@ -219,42 +219,42 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                                         {"WorksheetNameMetadata", new WorksheetNameMetadata()
                                                         {
                                                             ValueType =
-                                                                string.IsNullOrEmpty(w.OutputNameAddress) ?
+                                                                string.IsNullOrEmpty(worksheet.OutputNameAddress) ?
                                                                     OptionValueTypeEnum.None :
                                                                     (ExcelUtils.IsValidCellReference(
-                                                                         w.OutputNameAddress)
+                                                                         worksheet.OutputNameAddress)
                                                                     ? OptionValueTypeEnum.CellReference
                                                                     : OptionValueTypeEnum.LiteralText),
                                                             Location =
-                                                                (string.IsNullOrEmpty(w.OutputNameAddress) ||
+                                                                (string.IsNullOrEmpty(worksheet.OutputNameAddress) ||
                                                                     !ExcelUtils.IsValidCellReference(
-                                                                        w.OutputNameAddress))
+                                                                        worksheet.OutputNameAddress))
                                                                     ? string.Empty
-                                                                    : w.OutputNameAddress,
+                                                                    : worksheet.OutputNameAddress,
                                                             LiteralValue =
-                                                                (!string.IsNullOrEmpty(w.OutputNameAddress) &&
+                                                                (!string.IsNullOrEmpty(worksheet.OutputNameAddress) &&
                                                                  !ExcelUtils.IsValidCellReference(
-                                                                     w.OutputNameAddress))
-                                                                    ? (w.OutputNameAddress.Contains("||") ? (w.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries).Length >= 2 ? w.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries)[1] : string.Empty) : w.OutputNameAddress)
+                                                                     worksheet.OutputNameAddress))
+                                                                    ? (worksheet.OutputNameAddress.Contains("||") ? (worksheet.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries).Length >= 2 ? worksheet.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries)[1] : string.Empty) : worksheet.OutputNameAddress)
                                                                     : string.Empty
                                                         }},
                                                         {"WorksheetOutputOrderMetadata", new WorksheetOutputOrderMetadata()
                                                         {
                                                             ValueType =
-                                                                string.IsNullOrEmpty(w.OutputOrderAddress) ?
+                                                                string.IsNullOrEmpty(worksheet.OutputOrderAddress) ?
                                                                     OptionValueTypeEnum.None :
                                                                     OptionValueTypeEnum.CellReference,
-                                                            Location = w.OutputOrderAddress
+                                                            Location = worksheet.OutputOrderAddress
                                                         }},
                                                         {"WorksheetParentBookmarkNameMetadata", new WorksheetParentBookmarkNameMetadata()
                                                         {
-                                                            ValueType = w.OutputNameAddress != null && w.OutputNameAddress.Contains("||") ? OptionValueTypeEnum.LiteralText : OptionValueTypeEnum.None,
-                                                            LiteralValue = (w.OutputNameAddress != null && w.OutputNameAddress.Contains("||")) ? w.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() : string.Empty
+                                                            ValueType = worksheet.OutputNameAddress != null && worksheet.OutputNameAddress.Contains("||") ? OptionValueTypeEnum.LiteralText : OptionValueTypeEnum.None,
+                                                            LiteralValue = (worksheet.OutputNameAddress != null && worksheet.OutputNameAddress.Contains("||")) ? worksheet.OutputNameAddress.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() : string.Empty
                                                         }},
                                                         {"WorksheetSuppressionMetadata", new WorksheetSuppressionMetadata()
                                                         {
-                                                            Mode = string.IsNullOrEmpty(w.ZeroSuppressAddress) ? SuppressionOptionsEnum.None : SuppressionOptionsEnum.CellReference,
-                                                            Location = w.ZeroSuppressAddress
+                                                            Mode = string.IsNullOrEmpty(worksheet.ZeroSuppressAddress) ? SuppressionOptionsEnum.None : SuppressionOptionsEnum.CellReference,
+                                                            Location = worksheet.ZeroSuppressAddress
                                                         }},
                                                         {
                                                             "WorksheetTabColorMetadata", new WorksheetTabColorMetadata()
@@ -295,38 +295,38 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                     {"JobExcelMetadata", new JobExcelMetadata()
                                     {
                                         ExcelRemoveFormulas =
-                                            j.ReplaceAllFormulas ? RemoveFormulasEnum.RemoveAll :
-                                            j.ReplaceTM1Formulas ? RemoveFormulasEnum.RemoveTM1 :
-                                            j.ReplaceTM1FormulasKeepDBS ? RemoveFormulasEnum.KeepDBS : RemoveFormulasEnum.None,
+                                            jobStep.ReplaceAllFormulas ? RemoveFormulasEnum.RemoveAll :
+                                            jobStep.ReplaceTM1Formulas ? RemoveFormulasEnum.RemoveTM1 :
+                                            jobStep.ReplaceTM1FormulasKeepDBS ? RemoveFormulasEnum.KeepDBS : RemoveFormulasEnum.None,
                                     }},
 
                                     // File Distribution Metadata
                                     {"JobFileDistributionMetadata", new JobFileDistributionMetadata()
                                     {
-                                        ZipOutput = j.ZipOutput,
-                                        ZipFileOutputExclusion = j.ZipFileOutputExclusion
+                                        ZipOutput = jobStep.ZipOutput,
+                                        ZipFileOutputExclusion = jobStep.ZipFileOutputExclusion
                                     }},
 
                                     // PDF Metadata
                                     {"JobPDFOptionsMetadata", new JobPDFOptionsMetadata()
                                     {
-                                        AddPageNumbers = !j.DoNotPaginate,
-                                        AddCoverPage = j.Coverpage,
+                                        AddPageNumbers = !jobStep.DoNotPaginate,
+                                        AddCoverPage = jobStep.Coverpage,
                                     }},
 
                                     // Sort Options Metadata
                                     {"JobSortOptionsMetadata", new JobSortOptionsMetadata()
                                     {
-                                        ManualCollation = j.WorksheetOrderingEnabled
+                                        ManualCollation = jobStep.WorksheetOrderingEnabled
                                     }},
                                 }
                             },
 
-                            OutputFileName = j.OutputFileName,
-                            PowerPointTemplateFile = !string.IsNullOrEmpty(j.PowerPointTemplateFile) ? networkProvider.ImportFile(j.PowerPointTemplateFile, null) : null,
+                            OutputFileName = jobStep.OutputFileName,
+                            PowerPointTemplateFile = !string.IsNullOrEmpty(jobStep.PowerPointTemplateFile) ? networkProvider.ImportFile(jobStep.PowerPointTemplateFile, null) : null,
 
-                            DestinationTypes = j.DestinationTypes,
-                            OutputFileType = j.OutputFileType,
+                            DestinationTypes = jobStep.DestinationTypes,
+                            OutputFileType = jobStep.OutputFileType,
                             Parameters = new Func<List<SaveJobParameterModel>>(() =>
                             {
                                 // Resolve
@@ -334,25 +334,25 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
                                 // These step-level parameters are applied last and take precedence
                                 // over the report and global values.
-                                List<SaveJobParameterModel> reportParameters = j.Parameters.Select(p =>
+                                List<SaveJobParameterModel> reportParameters = jobStep.Parameters.Select(p =>
                                     new SaveJobParameterModel()
                                     {
                                         Name = p.ParameterName,
                                         ReplicationMode = p.CycleOnJob ? ReplicationModeType.Job : ReplicationModeType.Report,
                                         CollateWorksheets = p.Collate,
-                                        AllowForBursting = j.RecipientsList.Count > 0,
+                                        AllowForBursting = jobStep.RecipientsList.Count > 0,
                                         Value = p.ValueModel
                                     }).ToList();
 
                                 // Report Parameters
-                                List<SaveJobParameterModel> legacyParameters = j.Reports.Select(r => legacySaveModel.Reports.FirstOrDefault(report => report.Name == r)).Where(x => x != null).SelectMany(x => x.Worksheets).SelectMany(w => w.ParameterList)
+                                List<SaveJobParameterModel> legacyParameters = jobStep.Reports.Select(r => legacySaveModel.Reports.FirstOrDefault(report => report.Name == r)).Where(x => x != null).SelectMany(x => x.Worksheets).SelectMany(w => w.ParameterList)
                                     .DistinctBy(x => x.Name).Select(p =>
                                         new SaveJobParameterModel()
                                         {
                                             Name = p.Name,
                                             ReplicationMode = ReplicationModeType.Report,
                                             CollateWorksheets = false,
-                                            AllowForBursting = j.RecipientsList.Count > 0,
+                                            AllowForBursting = jobStep.RecipientsList.Count > 0,
                                             Value = p.ValueModel
                                         }).ToList();
 
@@ -365,7 +365,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                                         Name = x.Name,
                                         ReplicationMode = ReplicationModeType.Report,
                                         CollateWorksheets = false,
-                                        AllowForBursting = j.RecipientsList.Count > 0,
+                                        AllowForBursting = jobStep.RecipientsList.Count > 0,
                                         Value = x.ValueModel
                                     }).ToList();
 
@@ -409,8 +409,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
                                 return oldList;
                             })(),
-                            DistributorMetadata = j.DistributorMetadata,
-                            BurstSets = j.RecipientsList.Select(s => legacySaveModel.Recipients.FirstOrDefault(y => s == y.Name)).Where(s => s != null).Select(s =>
+                            DistributorMetadata = jobStep.DistributorMetadata,
+                            BurstSets = jobStep.RecipientsList.Select(s => legacySaveModel.Recipients.FirstOrDefault(y => s == y.Name)).Where(s => s != null).Select(s =>
                                 new SaveBurstSetModel()
                                 {
                                     ContactId = contactModels.FirstOrDefault(x => x.Name == s.Name)?.Id,
