@@ -301,8 +301,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
             {
                 // Only brace groups with no nested braces match, so JSON with inner objects is not
                 // handled as one token.
-                Regex neardex = new Regex(@"\{[^{}]+\}", RegexOptions.Compiled);
-                MatchCollection matches = neardex.Matches(tokenizedText);
+                Regex jsonTokenRegex = new Regex(@"\{[^{}]+\}", RegexOptions.Compiled);
+                MatchCollection matches = jsonTokenRegex.Matches(tokenizedText);
 
                 for (int i = matches.Count - 1; i >= 0; i--)
                 {
