@@ -813,9 +813,9 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
     /// <summary>
     /// If the given object is null then DbNull.Value is returned otherwise the object itself is returned.
     /// </summary>
-    private object ConvertValueForSqlServerNullableField(object o)
+    private object ConvertValueForSqlServerNullableField(object value)
     {
-        return o ?? DBNull.Value;
+        return value ?? DBNull.Value;
     }
 
     private Dictionary<string, SoltaRoSettingDto> LoadSettingValuesFromXml(XmlReader xmlSettings)
@@ -888,9 +888,9 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
 
                         var values = new List<string> { settingValue };
 
-                        var cwSetting = new SoltaRoSettingDto { SettingId = settingId, SettingDescription = settingDescription, SettingValues = values, Type = type };
+                        var setting = new SoltaRoSettingDto { SettingId = settingId, SettingDescription = settingDescription, SettingValues = values, Type = type };
 
-                        settingValues.Add(settingId, cwSetting);
+                        settingValues.Add(settingId, setting);
                     }
                 }
                 else
