@@ -106,12 +106,12 @@ namespace ElneNia.SoltaRo.Client.Services
         /// <exception cref="ArgumentNullException">Exception detailing the failure.</exception>
         public RelationalServerConfigDto GetRelationalServerInfo()
         {
-            var olapServerConfigTask = new GetSoltaRoRelationalServerInfoTask(_logger, _connection, "AppServerInfo");
-            var olapServerConfigTaskResult = new GetSoltaRoRelationalServerInfoTaskResult(_logger, olapServerConfigTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
+            var relationalServerConfigTask = new GetSoltaRoRelationalServerInfoTask(_logger, _connection, "AppServerInfo");
+            var relationalServerConfigTaskResult = new GetSoltaRoRelationalServerInfoTaskResult(_logger, relationalServerConfigTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
 
             // The same endpoint name as the OLAP info call is used, but a relational-specific task
             // and result type select and parse the response.
-            return olapServerConfigTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult() ? olapServerConfigTaskResult.ResponseParser.ParseResponse(olapServerConfigTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : null;
+            return relationalServerConfigTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult() ? relationalServerConfigTaskResult.ResponseParser.ParseResponse(relationalServerConfigTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : null;
         }
 
         /// <summary>
@@ -121,10 +121,10 @@ namespace ElneNia.SoltaRo.Client.Services
         /// <exception cref="ArgumentNullException">Exception detailing the failure.</exception>
         public List<CubeDefinitionDto> GetAllSoltaRoCubes()
         {
-            var dimensionNamesTask = new GetAllSoltaRoCubesTask(_logger, _connection, "AllSoltaRoCubes");
-            var dimensionNamesTaskResult = new GetAllSoltaRoCubesTaskResult(_logger, dimensionNamesTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
+            var cubesTask = new GetAllSoltaRoCubesTask(_logger, _connection, "AllSoltaRoCubes");
+            var cubesTaskResult = new GetAllSoltaRoCubesTaskResult(_logger, cubesTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
 
-            return dimensionNamesTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult() ? dimensionNamesTaskResult.ResponseParser.ParseResponse(dimensionNamesTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : null;
+            return cubesTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult() ? cubesTaskResult.ResponseParser.ParseResponse(cubesTaskResult).ConfigureAwait(false).GetAwaiter().GetResult() : null;
         }
 
         /// <summary>
@@ -611,9 +611,9 @@ namespace ElneNia.SoltaRo.Client.Services
 
             if (queryRequestTask.ValidateRequest())
             {
-                var entriesQueryTask = new PostJournalEntriesUpdateTask(_logger, _connection, "UpdateEntries", cubeName, queryRequestTask.RequestBody);
+                var entriesUpdateTask = new PostJournalEntriesUpdateTask(_logger, _connection, "UpdateEntries", cubeName, queryRequestTask.RequestBody);
 
-                var entriesUpdateTaskResult = new GetJournalEntriesUpdateResponseTaskResult(_logger, entriesQueryTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
+                var entriesUpdateTaskResult = new GetJournalEntriesUpdateResponseTaskResult(_logger, entriesUpdateTask.Execute().ConfigureAwait(false).GetAwaiter().GetResult());
                 if (entriesUpdateTaskResult.ValidateResult().ConfigureAwait(false).GetAwaiter().GetResult())
                 {
                     // Only 200 OK returns the per-entry update results. Any other validated status
@@ -656,11 +656,11 @@ namespace ElneNia.SoltaRo.Client.Services
         /// <summary>
         /// This method gets the intercompany consolidation nodes configured for the specified cube.
         /// </summary>
-        /// <param name="dimensionName">Name of the cube whose consolidation nodes are read.</param>
+        /// <param name="cubeName">Name of the cube whose consolidation nodes are read.</param>
         /// <returns>List of IntercoConsolidationNodeDto objects, or null if the request failed.</returns>
-        public List<IntercoConsolidationNodeDto> GetIntercoNodes(string dimensionName)
+        public List<IntercoConsolidationNodeDto> GetIntercoNodes(string cubeName)
         {
-            return GetIntercoResult<List<IntercoConsolidationNodeDto>>($"interco/cubes/{dimensionName.EncodeForUrlString()}/nodes");
+            return GetIntercoResult<List<IntercoConsolidationNodeDto>>($"interco/cubes/{cubeName.EncodeForUrlString()}/nodes");
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace ElneNia.SoltaRo.Client.Services
         void Disconnect();
 
         //Interco methods
-        List<IntercoConsolidationNodeDto> GetIntercoNodes(string dimensionName);
+        List<IntercoConsolidationNodeDto> GetIntercoNodes(string cubeName);
         List<string> GetIntercoNodeCandidates(string dimensionName);
         /// <summary>
         /// The result reports whether a node was removed, unlike the other delete calls, which
