@@ -69,9 +69,7 @@ namespace ElneNia.SoltaRo.Client.REST.Tasks
                     {
                         var parser = new RESTErrorResponseParser();
                         // A null ResponseMessage also reaches this parser when sending failed.
-                        var responseError = await parser.ParseResponse(ResponseMessage);
-
-                        ResponseErrorMessage = responseError;
+                        ResponseErrorMessage = await parser.ParseResponse(ResponseMessage);
                     }
                     catch (Exception exception)
                     {
