@@ -93,14 +93,13 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
 
             if (String.IsNullOrEmpty(text)) return text;
 
-            var data = text;
             var tokenizedText = text;
             string parameterMatchPattern = @"%param[_:](.+?)%";
             // Matches are taken from the untouched input while replacements go into tokenizedText,
             // so a parameter key that repeats gets one guid for all its occurrences; the later
             // matches of it find nothing left to replace, yet each one still adds another guid to
             // usedStreams.
-            foreach (Match match in Regex.Matches(data, parameterMatchPattern))
+            foreach (Match match in Regex.Matches(text, parameterMatchPattern))
             {
                 if (match.Length == 0 || match.Groups.Count < 2) continue;
 
