@@ -482,8 +482,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.V4.Database
                         continue;
                     }
 
-                    // Defined but never read. Each branch below either sets the value or is left
-                    // with the name it started with.
+                    // Each branch below either sets the value or is left with the name it started
+                    // with.
                     var parsedValue = parameterName;
                     // Variable types other than Values, ChartName and Image leave the bare
                     // parameter name in the text.
