@@ -200,14 +200,14 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas
         /// sort[i]. If a formula cell has moved, a tracked name that pointed at the old address is
         /// made to refer to the new one.
         /// </summary>
-        private void FixupTrackingNamedRanges(int[] sort, CellArea ca)
+        private void FixupTrackingNamedRanges(int[] sort, CellArea cellArea)
         {
             var nameMap = CreateNamedRangeMap(Location.Worksheet.Workbook);
             for (var i = 0; i < sort.Length; i++)
             {
-                var r1 = ca.StartRow + i;
+                var r1 = cellArea.StartRow + i;
                 var r2 = sort[i];
-                for (var col = ca.StartColumn; col <= ca.EndColumn; col++)
+                for (var col = cellArea.StartColumn; col <= cellArea.EndColumn; col++)
                 {
                     var c1 = TargetRange.Worksheet.Cells[r1, col];
                     var c2 = TargetRange.Worksheet.Cells[r2, col];
@@ -230,14 +230,14 @@ namespace ElneNia.SoltaRo.Plugin.Native.Datasource.Calculation.Formulas
         /// cannot change the dependents that later cells report. A later entry for the same cell
         /// replaces an earlier one.
         /// </summary>
-        private void FixupTrackingSheet(int[] sort, CellArea ca)
+        private void FixupTrackingSheet(int[] sort, CellArea cellArea)
         {
             var fixup = new Dictionary<Cell, string>();
             for (var i = 0; i < sort.Length; i++)
             {
-                var r1 = ca.StartRow + i;
+                var r1 = cellArea.StartRow + i;
                 var r2 = sort[i];
-                for (var col = ca.StartColumn; col <= ca.EndColumn; col++)
+                for (var col = cellArea.StartColumn; col <= cellArea.EndColumn; col++)
                 {
                     var c1 = TargetRange.Worksheet.Cells[r1, col];
                     var c2 = TargetRange.Worksheet.Cells[r2, col];
