@@ -35,12 +35,12 @@ namespace ElneNia.SoltaRo.Client.REST.Parsers
                     _logger.LogDebug("Parsing SoltaRo app server json response.");
 
                     // A JSON null body returns a null object.
-                    var user = JsonConvert.DeserializeObject<AppServerConfigDto>(await result.ResponseMessage.Content.ReadAsStringAsync()
+                    var appServerConfig = JsonConvert.DeserializeObject<AppServerConfigDto>(await result.ResponseMessage.Content.ReadAsStringAsync()
                             .ConfigureAwait(false));
 
                     _logger.LogDebug("Parsing SoltaRo app server json response complete.");
 
-                    return user;
+                    return appServerConfig;
                 }
                 catch (Exception exception)
                 {

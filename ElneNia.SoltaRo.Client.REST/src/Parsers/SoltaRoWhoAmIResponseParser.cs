@@ -10,7 +10,7 @@ namespace ElneNia.SoltaRo.Client.REST.Parsers
 {
     /// <summary>
     /// Response parser to package the response from the server into a
-    /// SoltaRo WhoAmI pong data transfer object.
+    /// user name that SoltaRo WhoAmI returns.
     /// </summary>
     public class SoltaRoWhoAmIResponseParser : IResponseParser<string>
     {
@@ -31,7 +31,7 @@ namespace ElneNia.SoltaRo.Client.REST.Parsers
         }
 
         /// <summary>
-        /// Deserializes the result from the task result and returns the pong contained
+        /// Deserializes the result from the task result and returns the user name contained
         /// in the serialized response.  This method will automatically validate the
         /// response message (throws an exception if the response is not valid).
         /// </summary>
@@ -49,10 +49,10 @@ namespace ElneNia.SoltaRo.Client.REST.Parsers
                     _logger.LogDebug("Parsing SoltaRo WhoAmI response.");
                     // The body is returned as raw text with no JSON parsing, so any quotes or
                     // whitespace the server sends stay in the string.
-                    var pong = await result.ResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    var userName = await result.ResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
                     _logger.LogDebug("Parsing SoltaRo WhoAmI response complete.");
 
-                    return pong;
+                    return userName;
                 }
                 catch (Exception e)
                 {
