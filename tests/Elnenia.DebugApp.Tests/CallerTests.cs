@@ -6,7 +6,7 @@ using P = DocumentFormat.OpenXml.Presentation;
 namespace Elnenia.DebugApp.Tests;
 
 /// <summary>
-/// The stand-ins as the report engine uses them (its callers in 005 are not built yet): a custom
+/// The stand-ins as the report engine uses them: a custom
 /// calculation engine answering its own function, a PowerPoint placeholder replaced in a portion, and
 /// a PDF merge with bookmarks.
 /// </summary>
