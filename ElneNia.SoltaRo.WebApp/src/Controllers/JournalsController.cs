@@ -104,13 +104,11 @@ namespace ElneNia.SoltaRo.WebApp.Controllers
         /// </summary>
         private JournalEntrySortOption GetJournalsQuerySortOption(JournalEntryQueryDto journalsQuery)
         {
-            JournalEntrySortOption retVal = new JournalEntrySortOption
+            return new JournalEntrySortOption
             {
                 SortType = journalsQuery.SortOption.SortType,
                 SortAscending = journalsQuery.SortOption.SortAscending,
             };
-
-            return retVal;
         }
 
         /// <summary>

@@ -233,8 +233,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             var saveModel = Job.ToSaveModel();
             saveModel.Id = null;
             saveModel.Name = null;
-            var serializedSaveModel = JsonConvert.SerializeObject(saveModel, KnownTypesBinder.JsonSettings);
-            return serializedSaveModel;
+            return JsonConvert.SerializeObject(saveModel, KnownTypesBinder.JsonSettings);
         }
 
         public void SetConflictWarning(bool conflict)

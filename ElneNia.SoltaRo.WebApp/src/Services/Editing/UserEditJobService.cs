@@ -198,8 +198,7 @@ public class UserEditJobService : IUserEditJobService
 		// If the job isn't open, nothing is prompted and false is returned.
 		if (jobEditItem == null) return false;
 
-		var result = await CloseJob(jobEditItem);
-		return result;
+		return await CloseJob(jobEditItem);
 	}
 
 	public void SaveActiveEditor(bool saveAll)

@@ -486,9 +486,7 @@ public class AddressBookView : ComponentBase, IDisposable
             AllApprovers = allContacts
                 .Select(x =>
                 {
-                    var newView = new ContactSelectViewModel(x.Id, x.Name);
-
-                    return newView;
+                    return new ContactSelectViewModel(x.Id, x.Name);
                 })
                 .ToList();
 
@@ -497,10 +495,8 @@ public class AddressBookView : ComponentBase, IDisposable
                 ContactsTreeData = allContacts
                     .Select(x =>
                     {
-                        var newView = new TreeRecipientViewModel(
+                        return new TreeRecipientViewModel(
                             new ContactViewModel(x, _contactService, _userSessionActivity));
-
-                        return newView;
                     })
                     .ToList();
             }
@@ -528,10 +524,8 @@ public class AddressBookView : ComponentBase, IDisposable
                 newContactsList.AddRange(contactModels
                     .Select(x =>
                     {
-                        var newView = new TreeRecipientViewModel(
+                        return new TreeRecipientViewModel(
                             new ContactViewModel(x, _contactService, _userSessionActivity));
-
-                        return newView;
                     }));
 
                 ContactsTreeData = newContactsList.OrderBy(x => x.Name).ToList();

@@ -49,9 +49,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.ConfigWizard
 
         private ISQLStoredConnection? AddOrGetSqlDatasource()
         {           
-            var connection = _soltaRoDataService.GetSqlConnection();
-
-            return connection;
+            return _soltaRoDataService.GetSqlConnection();
         }
 
         private async Task SaveAndNavigate()

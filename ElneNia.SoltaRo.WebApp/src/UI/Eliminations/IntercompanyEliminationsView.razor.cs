@@ -1130,8 +1130,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Eliminations
                 var contains = await _localStorage.ContainKeyAsync(SelectionSessionStateKey);
                 if (contains)
                 {
-                    var fundMemberViewModel = await _localStorage.GetItemAsync<LastEliminationsUserSelectionState>(SelectionSessionStateKey);
-                    return fundMemberViewModel;
+                    return await _localStorage.GetItemAsync<LastEliminationsUserSelectionState>(SelectionSessionStateKey);
                 }
             }
             catch

@@ -537,10 +537,7 @@ public partial class JournalsReportsView
 
             if (doesCachedSelectionExist)
             {
-                var cachedCubeSelection =
-                    await _localStorage.GetItemAsync<CachedReportUserSelectionState>(SelectionSessionStateKey);
-
-                return cachedCubeSelection;
+                return await _localStorage.GetItemAsync<CachedReportUserSelectionState>(SelectionSessionStateKey);
             }
         }
         catch
@@ -936,8 +933,7 @@ public partial class JournalsReportsView
         var invalidChars = Path.GetInvalidFileNameChars();
         // Characters invalid in file names become underscores, e.g. "A/B.pdf" becomes "A_B.pdf"
         // where '/' is invalid. Only the fixed report names pass through here.
-        var sanitized = new string(fileName.Select(ch => invalidChars.Contains(ch) ? '_' : ch).ToArray());
-        return sanitized;
+        return new string(fileName.Select(ch => invalidChars.Contains(ch) ? '_' : ch).ToArray());
     }
 
     private async Task LoadJournalEntries(bool forceRefresh = false)
@@ -1087,13 +1083,11 @@ public partial class JournalsReportsView
 
     private EntryStatusFilter GetExcludeStatusFilterForDescriptorsQuery(JournalEntryStatus status)
     {
-        var filter = new EntryStatusFilter
+        return new EntryStatusFilter
         {
             FilterOption = JournalEntryFilterOption.NotEqual,
             FilterParameter1 = status.GetDisplayName()
         };
-
-        return filter;
     }
 
     private string GetMultiExportButtonCaption(string formatIndicator, string itemType)

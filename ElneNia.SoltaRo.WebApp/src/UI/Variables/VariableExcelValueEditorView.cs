@@ -197,7 +197,7 @@ public class VariableExcelValueEditorView : VariableEditorBase, ISideBarHelp
 
     public override IVariableCode GetVariableSpec()
     {
-        var variable = new VariableCodeExcelValue
+        return new VariableCodeExcelValue
         {
             ReportId = SelectedReportId,
             SheetId = SelectedSheetId,
@@ -205,8 +205,6 @@ public class VariableExcelValueEditorView : VariableEditorBase, ISideBarHelp
             HtmlTable = HtmlTable.ToString(),
             UseCellFormatting = UseCellFormatting.ToString()
         };
-
-        return variable;
     }
 
     /// <summary>

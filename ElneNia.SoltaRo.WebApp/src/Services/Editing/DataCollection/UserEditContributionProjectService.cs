@@ -180,8 +180,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing.DataCollection
             var jobEditItem = ThreadSafeCopyJobList().FirstOrDefault(x => x.Id == id);
             // Returns false when no open job has this id, so closing an unopened job is a no-op.
             if (jobEditItem == null) return false;
-            var result = await CloseJob(jobEditItem);
-            return result;
+            return await CloseJob(jobEditItem);
         }
 
         /// <summary>

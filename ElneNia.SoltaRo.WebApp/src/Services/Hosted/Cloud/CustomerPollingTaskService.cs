@@ -138,8 +138,7 @@ public static class CustomerPollingTaskServiceProvider
 		services.AddSingleton<IJobHistoryRepositoryService, JobHistoryRepositoryService>();
 		services.AddSingleton<IScheduledJobService, ScheduledJobService>();
 
-		var serviceProvider = services.BuildServiceProvider();
-		return serviceProvider;
+		return services.BuildServiceProvider();
 	}
 }
 

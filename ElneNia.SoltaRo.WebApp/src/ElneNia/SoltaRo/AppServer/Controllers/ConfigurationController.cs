@@ -146,7 +146,7 @@ public class ConfigurationController : ControllerBase
 
         // IsValidConfiguration is always true here, because only cubes that passed the existence
         // check reach this method.
-        CubeDefinitionDto cubeDefinition = new()
+        return new()
         {
             Name = cube.Name,
             IsValidConfiguration = true,
@@ -156,8 +156,6 @@ public class ConfigurationController : ControllerBase
             CompanyDimension = cubeDimensions.FirstOrDefault(dimension => CaseAndSpaceInsensitiveComparer.Equals(dimension.Name, companyDimensionMetadata.DimensionName)),
             OtherCompanyDimension = cubeDimensions.FirstOrDefault(dimension => CaseAndSpaceInsensitiveComparer.Equals(dimension.Name, otherCompanyDimensionMetadata.DimensionName)),
         };
-
-        return cubeDefinition;
     }
 
     /// <summary>
@@ -166,13 +164,12 @@ public class ConfigurationController : ControllerBase
     /// </summary>
     private static DimensionType GetDimensionType(DimensionJournalEntryType dimensionJEType)
     {
-        DimensionType type = dimensionJEType switch
+        return dimensionJEType switch
         {
             DimensionJournalEntryType.Numeric => DimensionType.Numeric,
             DimensionJournalEntryType.Text => DimensionType.Text,
             _ => DimensionType.Adhoc,
         };
-        return type;
     }
 
 }

@@ -89,12 +89,11 @@ public partial class LoadBalancerConfigurationView : BaseAdministrationPane
     {
         // Change detection compares this string before and after edits, so every field the page
         // can save has to appear here, or changes to it won't mark the page dirty.
-        var contents = JsonConvert.SerializeObject(_bootstrapperSettings, KnownTypesBinder.JsonSettings) +
+        return JsonConvert.SerializeObject(_bootstrapperSettings, KnownTypesBinder.JsonSettings) +
             MaxJobs +
             InstanceName +
             EnableExecution +
             JsonConvert.SerializeObject(_settings, KnownTypesBinder.JsonSettings);
-        return contents;
     }
 
     protected override Task PerformSave()
