@@ -32,7 +32,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
 
             // Runs the conflict scan once a second, starting one second after construction. The
             // callback runs on a thread-pool thread, so it can overlap with session registration.
-            this._conflictDetectionTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.ConflictDetectionCheck), (object)null, System.TimeSpan.FromMilliseconds(1000.0), System.TimeSpan.FromMilliseconds(1000.0));
+            this._conflictDetectionTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.ConflictDetectionCheck), null, System.TimeSpan.FromMilliseconds(1000.0), System.TimeSpan.FromMilliseconds(1000.0));
 
             _logger.LogConstruction(this);
         }
@@ -47,10 +47,10 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             
             // Groups every open edit item across all sessions by job id, so each group holds all
             // copies of one stored job.
-            List<List<JobEditItem>> list1 = ((IEnumerable<IUserEditContributionProjectService>)list)
-              .SelectMany<IUserEditContributionProjectService, JobEditItem>((Func<IUserEditContributionProjectService, IEnumerable<JobEditItem>>) (x => x.JobEditItems))
-              .GroupBy<JobEditItem, string>((Func<JobEditItem, string>) (x => x.Id))
-              .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>((Func<IGrouping<string, JobEditItem>, List<JobEditItem>>) (x => x.ToList<JobEditItem>()))
+            List<List<JobEditItem>> list1 = list
+              .SelectMany<IUserEditContributionProjectService, JobEditItem>(x => x.JobEditItems)
+              .GroupBy<JobEditItem, string>(x => x.Id)
+              .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>(x => x.ToList<JobEditItem>())
               .ToList<List<JobEditItem>>();
 
             foreach (List<JobEditItem> jobEditItemList in list1)
@@ -58,7 +58,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
                 // A conflict needs at least two dirty copies. One dirty copy beside clean ones
                 // raises no warning, and the clean copies in a conflicting group are never
                 // flagged.
-                int num = jobEditItemList.Count<JobEditItem>((Func<JobEditItem, bool>)(x => x.IsDirty));
+                int num = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
                 foreach (JobEditItem jobEditItem in jobEditItemList)
                     jobEditItem.SetConflictWarning(num > 1 && jobEditItem.IsDirty);
             }
@@ -73,19 +73,19 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
                 list = this._userSessions.ToList<IUserEditContributionProjectService>();
             
             foreach (IUserEditContributionProjectService userEditJobService in list)
-                await ((IBaseUserEditJobService)userEditJobService).CloseAll(true);
+                await userEditJobService.CloseAll(true);
         }
 
         public void RegisterUserSession(UserEditContributionProjectService userEditJobService)
         {
             lock (this._lock)
-                this._userSessions.Add((IUserEditContributionProjectService)userEditJobService);
+                this._userSessions.Add(userEditJobService);
         }
 
         public void UnregisterUserSession(UserEditContributionProjectService userEditJobService)
         {
             lock (this._lock)
-                this._userSessions.Remove((IUserEditContributionProjectService)userEditJobService);
+                this._userSessions.Remove(userEditJobService);
         }
 
         public void Dispose()

@@ -32,7 +32,7 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
 
             // Scans once a second on a thread-pool timer, first one second after construction, so
             // calls can run concurrently with session changes.
-            this._conflictDetectionTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.ConflictDetectionCheck), (object)null, System.TimeSpan.FromMilliseconds(1000.0), System.TimeSpan.FromMilliseconds(1000.0));
+            this._conflictDetectionTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.ConflictDetectionCheck), null, System.TimeSpan.FromMilliseconds(1000.0), System.TimeSpan.FromMilliseconds(1000.0));
 
             _logger.LogConstruction(this);
         }
@@ -45,17 +45,17 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             lock (this._lock)
                 list = this._userSessions.ToList<IUserEditJobService>();
             
-            List<List<JobEditItem>> list1 = ((IEnumerable<IUserEditJobService>)list)
-              .SelectMany<IUserEditJobService, JobEditItem>((Func<IUserEditJobService, IEnumerable<JobEditItem>>) (x => x.JobEditItems))
-              .GroupBy<JobEditItem, string>((Func<JobEditItem, string>) (x => x.Id))
-              .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>((Func<IGrouping<string, JobEditItem>, List<JobEditItem>>) (x => x.ToList<JobEditItem>()))
+            List<List<JobEditItem>> list1 = list
+              .SelectMany<IUserEditJobService, JobEditItem>(x => x.JobEditItems)
+              .GroupBy<JobEditItem, string>(x => x.Id)
+              .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>(x => x.ToList<JobEditItem>())
               .ToList<List<JobEditItem>>();
 
             foreach (List<JobEditItem> jobEditItemList in list1)
             {
                 // Only dirty copies are counted. Two sessions merely viewing the same job do not
                 // conflict.
-                int num = jobEditItemList.Count<JobEditItem>((Func<JobEditItem, bool>)(x => x.IsDirty));
+                int num = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
                 foreach (JobEditItem jobEditItem in jobEditItemList)
                     jobEditItem.SetConflictWarning(num > 1 && jobEditItem.IsDirty);
             }
@@ -70,19 +70,19 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
                 list = this._userSessions.ToList<IUserEditJobService>();
             
             foreach (IUserEditJobService userEditJobService in list)
-                await ((IBaseUserEditJobService)userEditJobService).CloseAll(true);
+                await userEditJobService.CloseAll(true);
         }
 
         public void RegisterUserSession(UserEditJobService userEditJobService)
         {
             lock (this._lock)
-                this._userSessions.Add((IUserEditJobService)userEditJobService);
+                this._userSessions.Add(userEditJobService);
         }
 
         public void UnregisterUserSession(UserEditJobService userEditJobService)
         {
             lock (this._lock)
-                this._userSessions.Remove((IUserEditJobService)userEditJobService);
+                this._userSessions.Remove(userEditJobService);
         }
 
         public void Dispose()
