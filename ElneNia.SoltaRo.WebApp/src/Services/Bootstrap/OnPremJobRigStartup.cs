@@ -77,10 +77,10 @@ namespace ElneNia.SoltaRo.WebApp.Services.Bootstrap
             // The repository path is resolved once here from the install directory, and this one
             // value is shared by the settings service, the repo path service and Constants.
             var installDirectory = Program.GetInstallDirectory();
-            var bss = new BootstrapperSettingsService(installDirectory);
-            var repoPath = bss.GetEffectiveRepositoryPath();
+            var bootstrapperSettingsService = new BootstrapperSettingsService(installDirectory);
+            var repoPath = bootstrapperSettingsService.GetEffectiveRepositoryPath();
             Constants.RepoPathForQAUseOnly = repoPath;
-            services.AddSingleton<IBootstrapperSettingsService>(bss);
+            services.AddSingleton<IBootstrapperSettingsService>(bootstrapperSettingsService);
             services.AddSingleton<ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask.ITimerTaskService, ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask.TimerTaskService>();
             services.AddSingleton<IPendingJobQueue, OnPremJobRigPendingJobQueue>();
             services.AddSingleton<IRemoteJobRepositoryService, RemoteJobRepositoryService>();

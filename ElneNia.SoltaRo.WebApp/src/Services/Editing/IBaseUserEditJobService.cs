@@ -59,5 +59,5 @@ public interface IBaseUserEditJobService : IDisposable
     /// The third argument (copy) is passed on as it stands; the tree's drag and drop leaves it out
     /// and so moves.
     /// </summary>
-    Task MoveMultiple(List<string> selectedItemIds, string parentId, bool b = false);
+    Task MoveMultiple(List<string> selectedItemIds, string parentId, bool copy = false);
 }

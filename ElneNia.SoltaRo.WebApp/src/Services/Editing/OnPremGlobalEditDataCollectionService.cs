@@ -47,20 +47,20 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             
             // Groups every open edit item across all sessions by job id, so each group holds all
             // copies of one stored job.
-            List<List<JobEditItem>> list1 = list
+            List<List<JobEditItem>> jobEditItemGroups = list
               .SelectMany<IUserEditContributionProjectService, JobEditItem>(x => x.JobEditItems)
               .GroupBy<JobEditItem, string>(x => x.Id)
               .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>(x => x.ToList<JobEditItem>())
               .ToList<List<JobEditItem>>();
 
-            foreach (List<JobEditItem> jobEditItemList in list1)
+            foreach (List<JobEditItem> jobEditItemList in jobEditItemGroups)
             {
                 // A conflict needs at least two dirty copies. One dirty copy beside clean ones
                 // raises no warning, and the clean copies in a conflicting group are never
                 // flagged.
-                int num = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
+                int dirtyCount = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
                 foreach (JobEditItem jobEditItem in jobEditItemList)
-                    jobEditItem.SetConflictWarning(num > 1 && jobEditItem.IsDirty);
+                    jobEditItem.SetConflictWarning(dirtyCount > 1 && jobEditItem.IsDirty);
             }
         }
 

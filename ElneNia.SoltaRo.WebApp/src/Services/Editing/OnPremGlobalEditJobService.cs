@@ -45,19 +45,19 @@ namespace ElneNia.SoltaRo.WebApp.Services.Editing
             lock (this._lock)
                 list = this._userSessions.ToList<IUserEditJobService>();
             
-            List<List<JobEditItem>> list1 = list
+            List<List<JobEditItem>> jobEditItemGroups = list
               .SelectMany<IUserEditJobService, JobEditItem>(x => x.JobEditItems)
               .GroupBy<JobEditItem, string>(x => x.Id)
               .Select<IGrouping<string, JobEditItem>, List<JobEditItem>>(x => x.ToList<JobEditItem>())
               .ToList<List<JobEditItem>>();
 
-            foreach (List<JobEditItem> jobEditItemList in list1)
+            foreach (List<JobEditItem> jobEditItemList in jobEditItemGroups)
             {
                 // Only dirty copies are counted. Two sessions merely viewing the same job do not
                 // conflict.
-                int num = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
+                int dirtyCount = jobEditItemList.Count<JobEditItem>(x => x.IsDirty);
                 foreach (JobEditItem jobEditItem in jobEditItemList)
-                    jobEditItem.SetConflictWarning(num > 1 && jobEditItem.IsDirty);
+                    jobEditItem.SetConflictWarning(dirtyCount > 1 && jobEditItem.IsDirty);
             }
         }
 

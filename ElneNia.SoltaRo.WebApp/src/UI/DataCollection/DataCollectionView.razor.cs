@@ -896,13 +896,13 @@ public class DataCollectionView : ComponentBase, IDisposable
         try
         {
             string itemTypeStr = type == DatabaseModelTypeEnumRw.Folder ? "Folder" : "Project";
-            var i = await _notificationService.ShowPrompt($"New {itemTypeStr}", $"{itemTypeStr} Name", "");
+            var name = await _notificationService.ShowPrompt($"New {itemTypeStr}", $"{itemTypeStr} Name", "");
             // A cancelled or empty prompt creates nothing.
-            if (string.IsNullOrEmpty(i))
+            if (string.IsNullOrEmpty(name))
             {
                 return;
             }
-            DataCollectionDatabaseServiceRw.Create(type, i, TreeActiveFolder?.Id);
+            DataCollectionDatabaseServiceRw.Create(type, name, TreeActiveFolder?.Id);
         }
         catch (Exception exception)
         {

@@ -172,8 +172,8 @@ public partial class SelectFolderDialog
                 return;
             }
 
-            var s = items.FirstOrDefault() as FlatFileEntry;
-            if (s == null)
+            var entry = items.FirstOrDefault() as FlatFileEntry;
+            if (entry == null)
             {
                 return;
             }

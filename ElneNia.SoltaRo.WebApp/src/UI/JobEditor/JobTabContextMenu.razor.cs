@@ -127,7 +127,7 @@ public partial class JobTabContextMenu : ComponentBase
 
             // The scope name is built from the clicked command, so each menu action is logged
             // under its own name.
-            using var l = this._logger.CreateUserActionScope($"JobTree.ContextMenu.{itm.CommandName}");
+            using var scope = this._logger.CreateUserActionScope($"JobTree.ContextMenu.{itm.CommandName}");
 
             if (itm.CommandName == kReload)
             {

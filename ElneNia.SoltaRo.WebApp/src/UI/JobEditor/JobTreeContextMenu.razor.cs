@@ -356,7 +356,7 @@ public class JobTreeContextMenu : ComponentBase
     {
         try
         {
-            using IDisposable s = _logger.CreateUserActionScope($"JobTree.ContextMenu.{commandName}");
+            using IDisposable scope = _logger.CreateUserActionScope($"JobTree.ContextMenu.{commandName}");
             if (commandName == kNewJob)
             {
                 await _userEditService.Create(DatabaseModelTypeEnumRw.Job, parentId);

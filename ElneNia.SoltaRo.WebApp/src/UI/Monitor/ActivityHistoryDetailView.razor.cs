@@ -48,26 +48,26 @@ public partial class ActivityHistoryDetailView : ComponentBase, IDisposable
     
     private IEnumerable<RuntimeJobHistory> UpdatePreviewItems()
     {
-        var t = JobExecutionDatabase.GetRuntimeJobHistory();
+        var histories = JobExecutionDatabase.GetRuntimeJobHistory();
         if (!ShowWarning)
         {
             // A successful run counts as a warning when it has calc warnings, so the three filters
             // split every run into exactly one category; a run is kept only when its category's
             // flag is set.
-            t.RemoveAll(x => x.JobResult.Success && x.JobResult.HasCalcWarnings);
+            histories.RemoveAll(x => x.JobResult.Success && x.JobResult.HasCalcWarnings);
         }
 
         if (!ShowSuccess)
         {
-            t.RemoveAll(x => x.JobResult.Success && !x.JobResult.HasCalcWarnings);
+            histories.RemoveAll(x => x.JobResult.Success && !x.JobResult.HasCalcWarnings);
         }
 
         if (!ShowErrors)
         {
-            t.RemoveAll(x => !x.JobResult.Success);
+            histories.RemoveAll(x => !x.JobResult.Success);
         }
 
-        return t;
+        return histories;
     }
 
     [Flags]

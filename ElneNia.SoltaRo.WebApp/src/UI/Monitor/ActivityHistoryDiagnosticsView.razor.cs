@@ -273,8 +273,8 @@ public class ActivityHistoryDiagnosticsView : ComponentBase
             var httpArchive = harEntries.First().GetHttpArchive();
             foreach (var entry in harEntries.Skip(1))
             {
-                var temp = entry.GetHttpArchive();
-                httpArchive.Log.Entries.AddRange(temp.Log.Entries);
+                var entryArchive = entry.GetHttpArchive();
+                httpArchive.Log.Entries.AddRange(entryArchive.Log.Entries);
             }
             // Camel-case names and indentation are used for the JSON of the HAR file. The same
             // settings are used for the single-entry download below.

@@ -856,21 +856,21 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 
 				var items = new List<TreeWorksheetViewModel>();
 
-				if (item is TreeReportViewModel ivm1)
+				if (item is TreeReportViewModel reportItem)
 				{
-					items.AddRange(ivm1.Items);
+					items.AddRange(reportItem.Items);
 				}
-				else if (item is TreeWorksheetViewModel ivm2)
+				else if (item is TreeWorksheetViewModel worksheetItem)
 				{
-					items.Add(ivm2);
+					items.Add(worksheetItem);
 				}
 
 				// A report target stands for its first worksheet. Dropping "after" a report
 				// therefore lands after that worksheet, not after the whole report.
-				if (destination is TreeReportViewModel dvm1)
-					destination = dvm1.Items.First();
+				if (destination is TreeReportViewModel destinationReport)
+					destination = destinationReport.Items.First();
 
-				var dvm = destination as TreeWorksheetViewModel;
+				var destinationWorksheet = destination as TreeWorksheetViewModel;
 
 				// The order is rebuilt from the tree's flattened worksheets, so the tree order is
 				// the job's worksheet order.
@@ -886,7 +886,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 				// For example, with [A1, A2, B1], dragging B1 after A1 removes it to give [A1,
 				// A2]. The index of A1 is 0, "After" makes it 1, and the result is [A1, B1, A2],
 				// which reloads as nodes A, B, A.
-				var index = worksheetModels.IndexOf(dvm);
+				var index = worksheetModels.IndexOf(destinationWorksheet);
 
 				if (index == -1)
 					return;

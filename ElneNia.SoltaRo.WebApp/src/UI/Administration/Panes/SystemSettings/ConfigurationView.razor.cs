@@ -316,15 +316,15 @@ public class ConfigurationView : BaseAdministrationPane
         // be typed twice and match, or nothing is stored.
         if (newPassword != string.Empty)
         {
-            var p2 = await _notificationService.ShowPrompt("Certificate Password", "Confirm Certificate Password",
+            var confirmPassword = await _notificationService.ShowPrompt("Certificate Password", "Confirm Certificate Password",
                 string.Empty,
                 true);
-            if (p2 == null)
+            if (confirmPassword == null)
             {
                 return;
             }
 
-            if (newPassword != p2)
+            if (newPassword != confirmPassword)
             {
                 await _notificationService.ShowAlert("Certificate Password", "Passwords did not match");
                 return;

@@ -356,9 +356,9 @@ public class NativeLogonView : ComponentBase
                 return;
             }
             
-            var msg3 = $"'{AuthUser.UserName}' is being logged in using a cached token id.";
-            _logger.LogInformation(msg3);
-            _auditService.LogMessage(msg3);
+            var cachedTokenMsg = $"'{AuthUser.UserName}' is being logged in using a cached token id.";
+            _logger.LogInformation(cachedTokenMsg);
+            _auditService.LogMessage(cachedTokenMsg);
 
             var login = new LoginModel()
             {
