@@ -207,7 +207,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Test
 
             if (test)
             {
-                var email = await _notificationService.ShowPrompt("Test Data", "Enter Test Email Address", "", false) as string;
+                var email = await _notificationService.ShowPrompt("Test Data", "Enter Test Email Address", "", false);
                 // A cancelled prompt or an empty address stops the send before anything is
                 // distributed.
                 if (string.IsNullOrEmpty(email))
