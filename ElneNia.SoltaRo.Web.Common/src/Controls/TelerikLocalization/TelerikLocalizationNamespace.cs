@@ -1,4 +1,4 @@
-// The ElneNia.SoltaRo.Web.Common.UI.Controls.TelerikLocalization namespace that a caller (021's
+// The ElneNia.SoltaRo.Web.Common.UI.Controls.TelerikLocalization namespace that a caller (the web app's
 // ActivityHistoryDiagnosticsView) imports; it uses nothing from it.
 namespace ElneNia.SoltaRo.Web.Common.UI.Controls.TelerikLocalization
 {
