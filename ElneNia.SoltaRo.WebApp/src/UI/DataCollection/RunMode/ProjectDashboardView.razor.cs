@@ -353,26 +353,26 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             if (CollectionRunProject.ProjectStatus == statusType) return; //no change
             if (statusType == ProjectStatusTypeEnum.Started)
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Project Status",
                         "Are you sure that you want to start this project?");
-                if (!contribution) return;
+                if (!confirmed) return;
             }
 
             if (statusType == ProjectStatusTypeEnum.Paused)
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Project Status",
                         "Are you sure that you want to pause this project?");
-                if (!contribution) return;
+                if (!confirmed) return;
             }
 
             if (statusType == ProjectStatusTypeEnum.Stopped)
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Project Status",
                         "Are you sure that you want to stop this project?");
-                if (!contribution) return;
+                if (!confirmed) return;
             }
 
             _dataCollectionService.SetProjectStatus(CampaignId, statusType, _userSession.UserId);
@@ -467,20 +467,20 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             var selected = InputForms.Where(x => x.IsSelected).ToList();
             if (selected.Any())
             {
-                var contribution01 =
+                var confirmed =
                     await _notificationService.ShowConfirm("Reset Form",
                         $"Are you sure that you want to reset the selected {selected.Count} form(s)? All collected data for these forms will be deleted.");
-                if (!contribution01) return;
+                if (!confirmed) return;
             }
             else
             {
                 // With nothing selected, every form is reset after a separate confirmation that
                 // states the total.
                 selected = InputForms.ToList();
-                var contribution01 =
+                var confirmed =
                     await _notificationService.ShowConfirm("Reset All Forms",
                         $"Are you sure that you want to reset all {selected.Count} form(s)? All collected data for these forms will be deleted.");
-                if (!contribution01) return;
+                if (!confirmed) return;
             }
 
             // Forms are reset one at a time. An exception stops the loop, and forms after it keep
@@ -502,10 +502,10 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
         {
             if (approvers)
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Send Approver Invitations",
                         $"Are you sure that you want to send invitations to {InvitationApproverCount} approver(s)?");
-                if (!contribution) return;
+                if (!confirmed) return;
                 // Automation tasks are found by fixed names. If no task has the name, the
                 // confirmed action sends nothing and shows no message.
                 var taskId = CollectionProject.AutomationTasks.FirstOrDefault(x => x.Name == "approver_invitation")
@@ -517,10 +517,10 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             }
             else
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Send Contributor Invitations",
                         $"Are you sure that you want to send invitations to {InvitationContributorCount} contributor(s)?");
-                if (!contribution) return;
+                if (!confirmed) return;
                 var taskId = CollectionProject.AutomationTasks
                     .FirstOrDefault(x => x.Name == "contributor_invitation")
                     ?.Id;
@@ -542,10 +542,10 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
         {
             if (approvers)
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Send Approver Reminders",
                         $"Are you sure that you want to send reminders to {ReminderApproverCount} approver(s)?");
-                if (!contribution) return;
+                if (!confirmed) return;
                 var taskId = CollectionProject.AutomationTasks.FirstOrDefault(x => x.Name == "approver_reminder")
                     ?.Id;
                 if (taskId != null)
@@ -555,10 +555,10 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
             }
             else
             {
-                var contribution =
+                var confirmed =
                     await _notificationService.ShowConfirm("Send Contributor Reminders",
                         $"Are you sure that you want to send reminders to {ReminderContributorCount} contributor(s)?");
-                if (!contribution) return;
+                if (!confirmed) return;
                 var taskId = CollectionProject.AutomationTasks
                     .FirstOrDefault(x => x.Name == "contributor_reminder")
                     ?.Id;
@@ -587,9 +587,9 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
                 .FirstOrDefault(x => x.ExportId == exportActionActionModel.ExportType)?.ExportName ??
                              exportActionActionModel.ExportType;
 
-            var contribution =
+            var confirmed =
                 await _notificationService.ShowConfirm("Run Export", $"Are you sure that you want to run the export '{exportName}'?");
-            if (!contribution) return;
+            if (!confirmed) return;
 
             _triggerRoutingService.Trigger(new ManualTriggerStateInfo(CollectionProject.Id, exportTask.Id, _userSession.UserId));
         }
@@ -617,10 +617,10 @@ public partial class ProjectDashboardView : ComponentBase, IDisposable
     {
         try
         {
-            var contribution =
+            var confirmed =
                 await _notificationService.ShowConfirm("Reset Form",
                     "Are you sure that you want to reset this form? All collected data for the form will be deleted.");
-            if (!contribution) return;
+            if (!confirmed) return;
             _dataCollectionService.ResetForm(CampaignId, context.InputForm.Id, _userSession.UserId);
         }
         catch (Exception e)

@@ -1067,7 +1067,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
                 _auditService.LogMessage($"SoltaRo version {version} set successfully.");
 
                 var msgDialog = _notificationService.GetConfirmDialog("Set Active Version", "Restart required for changes to take effect. Would you like to restart now?");
-                var confirm2 = await msgDialog.GetReturnValueAsync<bool>();
+                var restartConfirmed = await msgDialog.GetReturnValueAsync<bool>();
                 // The short delay before closing lets the dialog finish returning its answer
                 // before it is dismissed. The same pattern appears in every GetConfirmDialog use
                 // here.
@@ -1076,7 +1076,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
 
                 // Declining only skips the restart. The version setting and backup done above are
                 // not undone.
-                if (!confirm2) return;
+                if (!restartConfirmed) return;
                 OnPremWebAppStartup.Restart(_navigationManager, false, _auditService);
                 OnPremJobRigStartup.Restart();
             }
