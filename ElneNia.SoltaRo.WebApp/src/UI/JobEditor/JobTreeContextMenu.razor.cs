@@ -177,24 +177,24 @@ public class JobTreeContextMenu : ComponentBase
     /// </summary>
     public void RebuildRootContextMenu()
     {
-        List<ContextMenuItem> mItms = new List<ContextMenuItem>();
-        mItms.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
+        List<ContextMenuItem> menuItems = new List<ContextMenuItem>();
+        menuItems.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
         if (JobType == JobTypeEnum.Job)
         {
-            mItms.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
-            mItms.Add(new ContextMenuItem(true));
-            mItms.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
-            mItms.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
-            AddSendToMenuItem(mItms);
+            menuItems.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
+            menuItems.Add(new ContextMenuItem(true));
+            menuItems.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
+            menuItems.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
+            AddSendToMenuItem(menuItems);
         }
 
         if (CutItem != null || CopyItem != null)
         {
-            mItms.Add(new ContextMenuItem(true));
-            mItms.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
+            menuItems.Add(new ContextMenuItem(true));
+            menuItems.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
         }
 
-        NoNodeMenuItems = mItms;
+        NoNodeMenuItems = menuItems;
     }
 
     public async Task ShowTreeContextMenu(MouseEventArgs e, NavigationViewModel clickedItem)
@@ -208,23 +208,23 @@ public class JobTreeContextMenu : ComponentBase
             // Job Id).
             var multiSelect = TreeSelection.OfType<NavigationViewModel>().Count() == 1;
             
-            var mItms = new List<ContextMenuItem>();
+            var menuItems = new List<ContextMenuItem>();
             if (ActiveItem == null)
             {
-                mItms.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
+                menuItems.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
                 if (JobType == JobTypeEnum.Job)
                 {
-                    mItms.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
-                    mItms.Add(new ContextMenuItem(true));
-                    mItms.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
-                    mItms.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
-                    AddSendToMenuItem(mItms);
+                    menuItems.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
+                    menuItems.Add(new ContextMenuItem(true));
+                    menuItems.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
+                    menuItems.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
+                    AddSendToMenuItem(menuItems);
                 }
 
                 if (CutItem != null || CopyItem != null)
                 {
-                    mItms.Add(new ContextMenuItem(true));
-                    mItms.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
+                    menuItems.Add(new ContextMenuItem(true));
+                    menuItems.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
                 }
             }
             else
@@ -233,27 +233,27 @@ public class JobTreeContextMenu : ComponentBase
                 {
                     if (multiSelect)
                     {
-                        mItms.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
+                        menuItems.Add(new ContextMenuItem(kNewFolder, "New Folder...", "fa-folder"));
 
                         if (JobType == JobTypeEnum.Job)
                         {
-                            mItms.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
+                            menuItems.Add(new ContextMenuItem(kNewJob, "New Job...", "fa-memo"));
                         }
 
-                        mItms.Add(new ContextMenuItem(true));
+                        menuItems.Add(new ContextMenuItem(true));
                     }
                 }
 
                 if (ActiveItem.Type == DatabaseModelTypeEnumRw.Job)
                 {
-                    mItms.Add(new ContextMenuItem(kOpen, "Edit", "fa-pencil"));
-                    mItms.Add(new ContextMenuItem(true));
+                    menuItems.Add(new ContextMenuItem(kOpen, "Edit", "fa-pencil"));
+                    menuItems.Add(new ContextMenuItem(true));
                 }
 
-                mItms.Add(new ContextMenuItem(kRun, "Run", "fa-play"));
-                mItms.Add(new ContextMenuItem(true));
-                mItms.Add(new ContextMenuItem(kCut, "Cut", "fa-scissors"));
-                mItms.Add(new ContextMenuItem(kCopy, "Copy", "fa-copy"));
+                menuItems.Add(new ContextMenuItem(kRun, "Run", "fa-play"));
+                menuItems.Add(new ContextMenuItem(true));
+                menuItems.Add(new ContextMenuItem(kCut, "Cut", "fa-scissors"));
+                menuItems.Add(new ContextMenuItem(kCopy, "Copy", "fa-copy"));
 
                 if (ActiveItem.Type == DatabaseModelTypeEnumRw.Folder)
                 {
@@ -261,35 +261,35 @@ public class JobTreeContextMenu : ComponentBase
                     {
                         if (multiSelect)
                         {
-                            mItms.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
+                            menuItems.Add(new ContextMenuItem(kPaste, "Paste", "fa-paste"));
                         }
                     }
                 }
 
-                mItms.Add(new ContextMenuItem(true));
+                menuItems.Add(new ContextMenuItem(true));
                 
                 if (multiSelect)
                 {
-                    mItms.Add(new ContextMenuItem(kRename, "Rename...", "fa-input-text"));
+                    menuItems.Add(new ContextMenuItem(kRename, "Rename...", "fa-input-text"));
                 }
 
-                mItms.Add(new ContextMenuItem(kDelete, "Delete", "fa-trash"));
+                menuItems.Add(new ContextMenuItem(kDelete, "Delete", "fa-trash"));
                 
                 if (multiSelect)
                 {
-                    mItms.Add(new ContextMenuItem(true));
-                    mItms.Add(new ContextMenuItem(kJobPath, "Copy Path", "fa-clipboard"));
+                    menuItems.Add(new ContextMenuItem(true));
+                    menuItems.Add(new ContextMenuItem(kJobPath, "Copy Path", "fa-clipboard"));
                     if (_debugSettings.IsQAMode)
                     {
-                        mItms.Add(new ContextMenuItem(kCopyId, "Copy Job Id", "fa-clipboard"));
+                        menuItems.Add(new ContextMenuItem(kCopyId, "Copy Job Id", "fa-clipboard"));
                     }
                 }
 
-                mItms.Add(new ContextMenuItem(true));
-                mItms.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
-                mItms.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
+                menuItems.Add(new ContextMenuItem(true));
+                menuItems.Add(new ContextMenuItem(kExport, "Export", "fa-file-export"));
+                menuItems.Add(new ContextMenuItem(kImport, "Import...", "fa-file-import"));
 
-                AddSendToMenuItem(mItms);
+                AddSendToMenuItem(menuItems);
 
                 if (_debugSettings.IsQAMode)
                 {
@@ -305,11 +305,11 @@ public class JobTreeContextMenu : ComponentBase
                             new ContextMenuItem("QA_RESAVE_SALL", "Update and Save", ""),
                         }
                     };
-                    mItms.Add(testing);
+                    menuItems.Add(testing);
                 }
             }
 
-            JobTreeMenuItems = mItms;
+            JobTreeMenuItems = menuItems;
             
             // The new item list has to reach the Telerik menu through a render before Refresh and
             // ShowAsync, or the menu opens with the previous item list.

@@ -361,12 +361,12 @@ public class SingleTenantUserSession : IUserSession
         if (identityPermissions != null)
         {
             account.IsAdmin = identityPermissions.IsAdmin;
-            foreach (var workspaceSettingse in allWorkspaces)
+            foreach (var workspaceSettings in allWorkspaces)
             {
-                if (workspaceSettingse.HasMember(identityPermissions.Id))
-                    account.WorkspaceUserAccess.Add(workspaceSettingse.Id);
-                if (workspaceSettingse.HasAdmin(identityPermissions.Id))
-                    account.WorkspaceAdminAccess.Add(workspaceSettingse.Id);
+                if (workspaceSettings.HasMember(identityPermissions.Id))
+                    account.WorkspaceUserAccess.Add(workspaceSettings.Id);
+                if (workspaceSettings.HasAdmin(identityPermissions.Id))
+                    account.WorkspaceAdminAccess.Add(workspaceSettings.Id);
             }
         }
 
@@ -444,12 +444,12 @@ public class SingleTenantUserSession : IUserSession
             if (identityPermission.IsAdmin)
                 account.IsAdmin = true;
 
-            foreach (var workspaceSettingse in allWorkspaces)
+            foreach (var workspaceSettings in allWorkspaces)
             {
-                if (workspaceSettingse.HasMember(identityPermission.Id))
-                    account.WorkspaceUserAccess.Add(workspaceSettingse.Id);
-                if (workspaceSettingse.HasAdmin(identityPermission.Id))
-                    account.WorkspaceAdminAccess.Add(workspaceSettingse.Id);
+                if (workspaceSettings.HasMember(identityPermission.Id))
+                    account.WorkspaceUserAccess.Add(workspaceSettings.Id);
+                if (workspaceSettings.HasAdmin(identityPermission.Id))
+                    account.WorkspaceAdminAccess.Add(workspaceSettings.Id);
             }
         }
 

@@ -189,8 +189,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Hosted.OnPrem
                 }
                 else if (cmd == "ping")
                 {
-                    var eggResults = soltaRoAPI.RunPingCommand(data, querystring);
-                    cloudApiService.SendResult(msgid, SerializeJsonCamelCase(eggResults));
+                    var pingResults = soltaRoAPI.RunPingCommand(data, querystring);
+                    cloudApiService.SendResult(msgid, SerializeJsonCamelCase(pingResults));
                 }
                 else if (cmd == "test")
                 {

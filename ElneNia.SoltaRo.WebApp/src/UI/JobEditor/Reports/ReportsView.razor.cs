@@ -786,10 +786,10 @@ namespace ElneNia.SoltaRo.WebApp.UI.JobEditor.Reports
 			try
 			{
 				// Determine if we have anything configured first...
-				var reportProviderConfiguratioCount = _sourceReportRepositoryService.GetSourceReportProviderSettings().Count;
+				var reportProviderConfigurationCount = _sourceReportRepositoryService.GetSourceReportProviderSettings().Count;
 
 				// Throwing here routes the message through the catch below as a user notification.
-				if (reportProviderConfiguratioCount == 0)
+				if (reportProviderConfigurationCount == 0)
 					throw new Exception($"No report providers are configured. First configure a report provider in the Integrations screen.");
 
 				var fileFilters = !IsDataCollection
