@@ -1,12 +1,19 @@
+using System.Security.Claims;
 using Bunit;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Interfaces;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Authentication;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Office365.Distribution.Email;
 using ElneNia.SoltaRo.WebApp.Services.Authentication;
+using ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession;
 using ElneNia.SoltaRo.WebApp.UI.Logon.OnPrem.Native;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ElneNia.SoltaRo.WebApp.Views.Tests;
 
@@ -115,6 +122,33 @@ public class LogonTests
         authentication.UnlockAccount(user.Id);
         cut.Find("#loginview_button_login").Click();
         Assert.Single(ctx.JSInterop.Invocations["localStorage.setItem"]);
+    }
+
+    [Fact]
+    public async Task CloudUser_IsSystemAdministrator_OnlyWithTheConfigurationRole()
+    {
+        // A customer's users as the cloud's user table holds them: one with the App role, one with Full.
+        var users = new List<CustomerUserEntry>
+        {
+            new() { CustomerId = "c1", LastKnownTenantId = "t1", LastKnownUID = "app", RoleType = CustomerUserRoleTypesEnum.App },
+            new() { CustomerId = "c1", LastKnownTenantId = "t1", LastKnownUID = "full", RoleType = CustomerUserRoleTypesEnum.Full }
+        };
+        var data = Fake<IApplicationDataService>.Create(new()
+        {
+            ["GetAllCustomerUsers"] = _ => Task.FromResult(users),
+            ["UpdateCustomerUser"] = _ => Task.CompletedTask,
+            ["GetCustomerAccount"] = _ => Task.FromResult<CustomerAccountEntry?>(new CustomerAccountEntry { CustomerId = "c1" })
+        });
+        async Task<bool> SignIn(string uid)
+        {
+            var session = new MultiTenantUserSession(data, NullLogger<IUserSession>.Instance);
+            await session.Initialize(new ClaimsPrincipal(new ClaimsIdentity(
+                [new Claim("oid", uid), new Claim("http://schemas.microsoft.com/identity/claims/tenantid", "t1")], "test")));
+            Assert.Equal(UserTypeEnum.AccountUser, session.UserType);
+            return session.IsSystemAdministrator;
+        }
+
+        Assert.Equal((false, true), (await SignIn("app"), await SignIn("full")));
     }
 
     private static void Enter(IRenderedComponent<NativeLogonView> cut, string selector, string value) => cut.Find(selector).Change(value);

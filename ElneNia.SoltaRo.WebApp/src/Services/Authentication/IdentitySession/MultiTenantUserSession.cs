@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Model;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
@@ -81,7 +82,8 @@ namespace ElneNia.SoltaRo.WebApp.Services.Authentication.IdentitySession
                 if (UserType == UserTypeEnum.AccountUser)
                 {
                     RegistrationEmail = CustomerUserEntry.RegistrationEmail;
-                    IsSystemAdministrator = true;
+                    // The configuration role (Config, or Full which holds it) administers the tenant.
+                    IsSystemAdministrator = CustomerUserEntry.RoleType.HasFlag(CustomerUserRoleTypesEnum.Config);
                     CustomerAccountEntry = await _applicationDataService.GetCustomerAccount(CustomerId);
                 }
 
