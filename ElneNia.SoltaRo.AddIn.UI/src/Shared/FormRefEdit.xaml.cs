@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Office.Interop.Excel;
@@ -107,28 +106,12 @@ namespace ElneNia.SoltaRo.AddIn.UI.Shared
         }
 
         /// <summary>
-        /// Unregisters the Excel event handlers and releases the COM objects when the window closes.
+        /// Unregisters the Excel event handlers when the window closes. The application, workbook
+        /// and worksheet belong to the caller, which goes on using them, so they are not released.
         /// </summary>
         private void FormRefEdit_OnClosed(object sender, EventArgs e)
         {            
-            // Handlers are detached before the COM objects are released, so no Excel event reaches
-            // a released object.
             UnsinkEvents();
-
-            if (XlApp != null)
-            {
-                if (Marshal.IsComObject(_xlApp)) Marshal.ReleaseComObject(_xlApp);
-            }
-
-            if (ParentWorkbook != null)
-            {
-                if (Marshal.IsComObject(_parentWorkbook)) Marshal.ReleaseComObject(_parentWorkbook);
-            }
-
-            if (ParentWorksheet != null)
-            {
-                if (Marshal.IsComObject(_parentWorksheet)) Marshal.ReleaseComObject(_parentWorksheet);
-            }             
         }
 
         /// <summary>
