@@ -124,6 +124,36 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
+    public async Task TM1ELLIST_lists_the_values_of_the_alias_it_is_given()
+    {
+        // The shipped model with an alias Code on Region, served by a stand-in of its own.
+        var model = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.json")));
+        var region = model["dimensions"]![0]!;
+        ((Newtonsoft.Json.Linq.JArray)region["attributes"]!).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { name = "Code", type = "Alias" }));
+        region["attributeValues"]!["France"]!["Code"] = "FR";
+        region["attributeValues"]!["Germany"]!["Code"] = "DE";
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, model.ToString());
+        await using var aliased = await TM1Server.Tm1StandIn.StartAsync(path);
+        File.Delete(path);
+        Repository.GetConnections<TM1StoredConnection>().Single().Port = aliased.Port;
+        using var source = new MemoryStream();
+        new Workbook().Save(source, SaveFormat.Xlsx);
+        var workbook = AsposeUtils.LoadWorkbook(source);
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A1"].Formula = "=TM1ELLIST(\"Planning:Region\",\"Europe\",\"\",\"Code\",0,\"\",0)";
+        var evaluator = new TestEvaluator(this);
+        var services = await Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+
+        await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
+
+        // The host spills the rows; here they are read off the formula.
+        var rows = (object[][])evaluator.GetAllFormulas().Single().Result;
+        Assert.Equal(["FR", "DE"], rows.Select(x => x[0]));
+    }
+
+    [Fact]
     public async Task A_dimension_parameter_resolves_its_elements()
     {
         var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");

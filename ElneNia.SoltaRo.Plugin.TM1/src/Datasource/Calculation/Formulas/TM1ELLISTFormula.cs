@@ -12,8 +12,8 @@ using ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.CalcService;
 
 namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas;
 /// <summary>
-/// Spill formula that returns the dimension's elements as one vertical column, each name prefixed
-/// with DisplayLevel times IndentRate copies of IndentCharacters.
+/// Spill formula that returns the dimension's elements as one vertical column, each name (or its
+/// value of the Alias given) prefixed with DisplayLevel times IndentRate copies of IndentCharacters.
 /// </summary>
 internal class TM1ELLISTFormula : TM1FormulaRequest, IHaveServer, ISpillFormula
 {
@@ -156,11 +156,11 @@ internal class TM1ELLISTFormula : TM1FormulaRequest, IHaveServer, ISpillFormula
             // TupleCount.
             if (tupleMember == null) continue;
 
-            ElementInfo elInfo = tupleMember.GetElementInfoFromTupleMember(null, null, ExpandAbove);
+            ElementInfo elInfo = tupleMember.GetElementInfoFromTupleMember(null, null, ExpandAbove, Alias);
 
             // align with PA
             var indents = IndentRate > 0 ? string.Concat(Enumerable.Repeat(IndentCharacters, elInfo.DisplayLevel * IndentRate)) : "";
-            atVal.Add(indents + elInfo.Name);
+            atVal.Add(indents + elInfo.DisplayName);
         }
             
         // Each name becomes a single-column row, which makes the spill vertical.
