@@ -123,8 +123,18 @@ public sealed partial class Tm1StandIn
             case "Elements":
                 var element = dim.Element(rest[0].Key) ?? throw new NotFound($"Element '{rest[0].Key}' not found.");
                 if (method == "DELETE" && rest.Count == 1) { DeleteElement(dim, element); return NoContent(); }
+                if (method == "POST" && rest.Count > 1 && rest[1].Name == "tm1.SetComponent")
+                {
+                    var component = JObject.Parse(body);
+                    dim.Edges.Add(new EdgeDef { Parent = element.Name, Child = component["ComponentName"]?.ToString(), Weight = component["Weight"]?.Value<double>() ?? 1 });
+                    return NoContent();
+                }
                 if (rest.Count > 1 && rest[1].Name == "Edges") return Ok(List(dim.Children(element.Name).Select(EdgeJson)));
                 return Ok(ElementJson(dim, element, expandEdges));
+            case "tm1.SetElement" when method == "POST":
+                var added = JObject.Parse(body);
+                dim.Elements.Add(new ElementDef { Name = added["Name"]?.ToString(), Type = added["Type"]?.ToString() ?? "Numeric" });
+                return NoContent();
             case "Edges" when rest[0].Key == null:
                 var edges = dim.Edges.AsEnumerable();
                 var filter = q["$filter"].ToString();

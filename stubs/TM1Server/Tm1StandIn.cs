@@ -1,7 +1,7 @@
 // Stand-in for a TM1 / Planning Analytics server: an ASP.NET Core host on 127.0.0.1 that answers
 // the REST API v1 routes (/api/v1/...) that 022 and 023 call, computed from the model: Basic
 // authentication against the model's users, cubes, dimensions, hierarchies with edges and levels
-// (an element deleted with its edges and cells), subsets (public and session ones), MDX set expressions and cellsets (Tm1StandIn.Mdx.cs;
+// (an element added, linked to a parent with its weight, or deleted with its edges and cells), subsets (public and session ones), MDX set expressions and cellsets (Tm1StandIn.Mdx.cs;
 // consolidations are weighted sums), cell writes kept in memory (in change sets, and answered
 // asynchronously when the client prefers), process and chore runs that write
 // their cell, users with their types, application folders under Contents('Applications') with

@@ -154,6 +154,19 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
+    public void A_child_added_to_a_rollup_adds_its_value_to_the_consolidation()
+    {
+        var server = Repository.GetConnections<TM1StoredConnection>().Single().Connect(ConnectionTypeEnum.TM1, NullLogger.Instance, new NullHarLoggingFactory());
+        var wrapper = new Services.API.NativeRestTM1MetadataWrapper(server);
+
+        wrapper.SetChildElement("Region", "Europe", "Spain");
+        wrapper.SetValueToCube(4d, "Sales", ["Spain", "Units"], false);
+        server.Disconnect();
+
+        Assert.Equal(34d, Units("Europe"));
+    }
+
+    [Fact]
     public async Task A_dimension_parameter_resolves_its_elements()
     {
         var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");

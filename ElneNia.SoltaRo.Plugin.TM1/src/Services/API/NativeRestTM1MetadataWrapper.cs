@@ -1195,9 +1195,9 @@ public class NativeRestTM1MetadataWrapper : ITM1MetadataWrapper
 
         try
         {
-            // Adds the element under the rollup with a weight of 0, so it does not add to the
+            // Adds the element under the rollup with TM1's default weight of 1, so it adds to the
             // parent's consolidated value.
-            dims.AddRollup(dimensionName, rollupName, elementName, 0d);
+            dims.AddRollup(dimensionName, rollupName, elementName, 1d);
             return true;
         }
         catch (Exception)
