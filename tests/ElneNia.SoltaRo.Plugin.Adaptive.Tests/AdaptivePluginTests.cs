@@ -245,4 +245,21 @@ public class AdaptivePluginTests
         Assert.Equal(1100d, Convert.ToDouble(cells["B2"].Value));
         Assert.Equal([false, false, true], new[] { 1, 2, 3 }.Select(x => cells.Rows[x].IsHidden));
     }
+
+    [Fact]
+    public void After_the_hookup_a_year_asked_for_its_last_leaf_at_level_2_gives_its_last_quarter()
+    {
+        var xml = new System.Xml.XmlDocument();
+        xml.LoadXml("<output><time><stratum id='1' code='year'><stratum id='2' code='qtr' isDefault='true'><stratum id='3' code='month'/></stratum></stratum>" +
+            "<period id='10' stratumId='1'><period id='20' stratumId='2'><period id='30' stratumId='3'/></period>" +
+            "<period id='21' stratumId='2'><period id='31' stratumId='3'/></period></period></time></output>");
+        var time = Services.API.Time.Response.AITimeOutput.CreateInstance(xml.DocumentElement);
+        time.HookupParentPeriodProperty();
+        var map = new Services.Metadata.StratumMapService();
+        map.Load(time.Stratum, time.Periods);
+
+        // Levels stay as parsed: year 1, quarter 2, month 3.
+        Assert.Equal(21, time.Periods[0].GetLastLeafItem(map, 2).Id);
+        Assert.Equal(2, map.GetDefaultPeriodInputLevel());
+    }
 }

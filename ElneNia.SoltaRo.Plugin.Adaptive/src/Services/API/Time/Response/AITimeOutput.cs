@@ -64,12 +64,12 @@ public class AITimeOutput
     }
 
     /// <summary>
-    /// Numbers the strata from 0 down the nested chain and links every period to its parent; call
+    /// Numbers the strata from 1 down the nested chain and links every period to its parent; call
     /// it after parsing, since the constructor leaves both unset.
     /// </summary>
     public void HookupParentPeriodProperty()
     {
-        int level = 0;
+        int level = 1;
         for (AIStratum stratum = Stratum; stratum != null; stratum = stratum.Stratum)
         {
             stratum.Level = level;
