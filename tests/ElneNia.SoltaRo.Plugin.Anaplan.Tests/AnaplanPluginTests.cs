@@ -3,7 +3,13 @@ using ElneNia.SoltaRo.Plugin.Anaplan.Datasource.Parameters.LiveModel;
 using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Exceptions;
 using ElneNia.SoltaRo.Plugin.Common.Application.ArchiveDatabase;
 using ElneNia.SoltaRo.Plugin.Common.Application.Datasource.Parameters.LiveModel;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.API;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.API.Model.Enums;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.Data;
+using ElneNia.SoltaRo.Plugin.Anaplan.Services.Data.Model;
 using Microsoft.Extensions.Logging.Abstractions;
+using NSubstitute;
 
 namespace ElneNia.SoltaRo.Plugin.Anaplan.Tests;
 
@@ -101,5 +107,30 @@ public class AnaplanPluginTests(AnaplanHost anaplan) : IClassFixture<AnaplanHost
         Assert.Equal(3.5m, tuple.Value);
         Assert.Throws<Exception>(() => tuple.GetMembersInDimensionOrder([1, 3]));
         Assert.Throws<Exception>(() => AnaplanCellTuple.ParseVectorKey("w|m|42|1;x|10;20|3.5"));
+    }
+
+    [Fact]
+    public void A_module_query_or_write_that_ends_failed_throws_and_one_that_succeeded_after_retries_returns()
+    {
+        IModuleDataProvider Module(QueryCode status)
+        {
+            var api = Substitute.For<IAnaplanAPI>();
+            api.GetModuleDimensions(default, default, default).ReturnsForAnyArgs([]);
+            api.GetModuleLineItems(default, default, default, default, default).ReturnsForAnyArgs(new GetModuleLineItemsResult { LineItems = [] });
+            api.RefreshModule(default, default, default).ReturnsForAnyArgs(new RefreshModuleResult { StatusCode = AsyncTaskStatus.Complete });
+            api.RunModuleQuery(default, default, default, default).ReturnsForAnyArgs(new ModuleQueryResult { QueryId = "q" });
+            api.PostMutation(default, default, default, default).ReturnsForAnyArgs(new PostMutationResult { QueryId = "m" });
+            // The end status comes once; a second poll means the status was not taken as final.
+            api.GetModuleQueryStatus(default, default, default, default).ReturnsForAnyArgs(_ => new ModuleQueryStatus { StatusCode = status }, _ => throw new Exception("polled again"));
+            api.GetPostMutationStatus(default, default, default, default).ReturnsForAnyArgs(_ => new PostMutationStatusResult { StatusCode = status }, _ => throw new Exception("polled again"));
+            api.GetModuleQueryData(default, default, default, default, default, default).ReturnsForAnyArgs(new GetModuleQueryDataResult { Items = [new ModuleQueryDataItem { Index = 0, Value = 5 }] });
+            return new AnaplanDataProvider(api, NullLogger.Instance).GetModuleDataProvider("w", "m", 1);
+        }
+        AnaplanDataResult Load(IModuleDataProvider module) => module.LoadData(new AxisQuery([2], [[21]]), new AxisQuery([3], [[31]]), new AxisQuery([], []), CancellationToken.None);
+
+        Assert.Contains($"ErrorCode '{QueryCode.QueryFailed}'", Assert.Throws<Exception>(() => Load(Module(QueryCode.QueryFailed))).Message);
+        Assert.Contains($"ErrorCode '{QueryCode.QueryCancelled}'", Assert.Throws<Exception>(() => Module(QueryCode.QueryCancelled).PostData(new PostMutationRequest([2, 3]))).Message);
+        Assert.Equal(5, Load(Module(QueryCode.QuerySucceededAfterRetries)).Data[0, 0]);
+        Module(QueryCode.QuerySucceededAfterRetries).PostData(new PostMutationRequest([2, 3]));
     }
 }

@@ -149,7 +149,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
                     cancellationToken.WaitHandle.WaitOne(queryCheckInterval);
                     continue;
                 }
-                else if (status.StatusCode == QueryCode.QuerySucceeded)
+                else if (status.StatusCode is QueryCode.QuerySucceeded or QueryCode.QuerySucceededAfterRetries or QueryCode.QuerySucceededButRequestQueueNotEmpty or QueryCode.QuerySuccededWithIgnoredUserFilters)
                 {
                     break;
                 }
@@ -308,7 +308,7 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
                     cancellationToken.WaitHandle.WaitOne(queryCheckInterval);
                     continue;
                 }
-                else if (status.StatusCode == QueryCode.QuerySucceeded)
+                else if (status.StatusCode is QueryCode.QuerySucceeded or QueryCode.QuerySucceededAfterRetries or QueryCode.QuerySucceededButRequestQueueNotEmpty or QueryCode.QuerySuccededWithIgnoredUserFilters)
                 {
                     break;
                 }
@@ -413,14 +413,14 @@ namespace ElneNia.SoltaRo.Plugin.Anaplan.Services.Data
             switch (code)
             {
                 case QueryCode.QueryAwaitingResources:
-                case QueryCode.QueryCancelled:
-                case QueryCode.QueryFailed:
                 case QueryCode.QueryStale:
                 case QueryCode.QuerySucceededAfterRetries:
                 case QueryCode.QuerySucceededButRequestQueueNotEmpty:
                 case QueryCode.QuerySuccededWithIgnoredUserFilters:
                     break;
 
+                case QueryCode.QueryCancelled:
+                case QueryCode.QueryFailed:
                 case QueryCode.QueryMalformed:
                 case QueryCode.QueryNotSupportedInPaging:
                 case QueryCode.QueryTimeout:
