@@ -102,4 +102,16 @@ public class PigmentCalculationTests(PigmentFixture fx) : IClassFixture<PigmentF
         var items = await parameter.GetCycleJobItems(null, []);
         Assert.Equal(["PIGMENT|a:", "PIGMENT|b:", "PIGMENT|c:"], await Task.WhenAll(items.Select(x => x.GetExportString(null))));
     }
+
+    [Fact]
+    public async Task An_exported_dimension_parameter_imports_back()
+    {
+        var factory = new PigmentFactoryProvider();
+        var exported = await new Datasource.Parameters.LiveModel.PigmentValueModel("b").GetExportString(null);
+        var parts = exported.Split('|', 2);
+
+        var imported = await factory.ImportParameterValue(null, parts[0], parts[1]);
+
+        Assert.Equal(exported, await imported.GetExportString(null));
+    }
 }

@@ -120,15 +120,15 @@ public class PigmentValueModel : BaseParameterValueModel
 	}
 
 	/// <summary>
-	/// Needs exactly five colon-separated parts, and only the first is kept. For example,
-	/// "s:1:2:3:4" gives Sample "s", while "s:1" gives NoneValueModel. A null value throws on
-	/// Split.
+	/// Needs at least two colon-separated parts, and only the first is kept. For example, "s:"
+	/// (as GetExportString writes it) or "s:1:2:3:4" gives Sample "s", while "s" gives
+	/// NoneValueModel. A null value throws on Split.
 	/// </summary>
 	public static IParameterValueModel ParseImport(string value)
 	{
 		var split = value.Split(':').ToList();
 
-		if (split.Count != 5)
+		if (split.Count < 2)
 		{
 			return new NoneValueModel();
 		}
