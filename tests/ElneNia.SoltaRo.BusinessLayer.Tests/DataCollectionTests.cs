@@ -9,6 +9,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Variables;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.FormStatusTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ScheduleTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ManualTrigger;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Storage.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.PropertyStorage;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
@@ -178,6 +179,22 @@ public class DataCollectionTests
         Assert.Equal("Jan", Assert.IsType<WebHookTriggerContextInfo>(context).Parameters["period"]);
         Assert.Null(trigger.CheckTrigger("p1", queue.States[1], new MemoryTriggerStorage(), NullLogger.Instance));
         Assert.Null(trigger.CheckTrigger("p2", queue.States[0], new MemoryTriggerStorage(), NullLogger.Instance));
+    }
+
+    [Fact]
+    public void ManualStart_OfAStoredTask_IsReportedAsAManualTrigger()
+    {
+        var task = new AutomationTaskModel(new SaveAutomationTaskModel
+        {
+            Id = "t1", Name = "refresh", Enabled = true,
+            Triggers = new() { new WebHookTriggerSaveModel { ActionName = "refresh-key" } },
+            Action = new WebHookActionSaveModel { WebhookUrl = "http://127.0.0.1:1/hook" }
+        });
+        var context = task.CheckTriggers("p1", new ManualTriggerStateInfo("p1", "t1", "owner"), new MemoryTriggerStorage(), NullLogger.Instance);
+        // The type id is what the activity record names as the trigger that invoked the task.
+        Assert.IsType<ManualTriggerContextInfo>(context);
+        Assert.Equal("ManualTrigger", context.TriggerTypeId);
+        Assert.Equal("owner", context.InvokeUserAccountId);
     }
 
     [Fact]

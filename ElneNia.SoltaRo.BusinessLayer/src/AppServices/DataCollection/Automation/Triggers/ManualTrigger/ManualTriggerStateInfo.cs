@@ -1,4 +1,3 @@
-using ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.WebHookTrigger;
 using ElneNia.SoltaRo.Plugin.Common.Application.DataCollection.Model;
 
 namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Triggers.ManualTrigger
@@ -13,10 +12,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.DataCollection.Automation.Tr
         }
 
         /// <summary>
-        /// Reports the webhook trigger's type id, so anything matching on TriggerTypeId treats a
-        /// manual start as a webhook trigger.
+        /// A manual start has no save model; the type id is a literal here, as for the adhoc
+        /// trigger.
         /// </summary>
-        public string TriggerTypeId => WebHookTriggerSaveModel.StaticTriggerTypeId;
+        public string TriggerTypeId => "ManualTrigger";
 
         /// <summary>
         /// Started by a user account, so the contact id is always empty.
