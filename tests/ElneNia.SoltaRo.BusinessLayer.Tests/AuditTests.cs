@@ -7,6 +7,8 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Audit.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.Telemetry.Model;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Classes;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Settings;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
@@ -88,5 +90,16 @@ public class AuditTests
 
         Assert.Throws<InvalidOperationException>(() => factory.GetAuditService());
         Assert.Same(audit, factory.GetAuditService());
+    }
+
+    [Fact]
+    public void UserSessionAction_BuiltFromASessionItem_IsLinkedToThatSession()
+    {
+        var session = new AuditUserSessionItem { Id = 7, UserId = 42, SessionId = "s1" };
+        var action = new AuditCustomerUserSessionAction(session, new AuditUserSessionActivityItem { UserSessionId = 7, Identifier = "job1", Message = "ran" });
+
+        Assert.Equal(7, action.CustomerUserSessionId);
+        Assert.Equal("job1", action.Identifier);
+        Assert.Equal("ran", action.Message);
     }
 }

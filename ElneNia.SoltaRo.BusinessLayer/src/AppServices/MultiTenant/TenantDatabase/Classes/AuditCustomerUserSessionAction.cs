@@ -20,8 +20,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.C
         /// </summary>
         public AuditCustomerUserSessionAction(AuditUserSessionItem userSession, AuditUserSessionActivityItem activityItem)
         {
-            // The session id is filled from userSession.UserId.
-            CustomerUserSessionId = userSession.UserId;
+            // The session id is filled from userSession.Id.
+            CustomerUserSessionId = userSession.Id;
             Identifier = activityItem.Identifier;
             Message = activityItem.Message;
         }
