@@ -11,6 +11,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -107,5 +108,29 @@ public class StorageTests
 
         Assert.Equal(project.Id, Assert.Single(imported.NavigationModels).Id);
         Assert.Equal("Budget 2026", Assert.Single(imported.SaveProjectModels).Name);
+    }
+
+    [Fact]
+    public void LegacyUpgrades_KeepTheOldCopy_WhenWritingTheNewOneFails()
+    {
+        var repoPath = TempFolder.Create();
+        var storage = new FileRepositoryStorageService(new RepoPathService(repoPath), new NullRepositoryCacheService());
+        storage.SetItem("Identity/u1.json", new ApplicationUser { Id = "u1", UserName = "ann" });
+        // A folder standing where each new item goes makes its write fail.
+        var blocked = new[]
+        {
+            Path.Combine(repoPath, "Authentication", "ActiveDirectory", "Accounts", "u1.json"),
+        };
+        blocked.ToList().ForEach(x => Directory.CreateDirectory(x));
+        var accounts = new AuthenticationRepositoryService(storage);
+
+        accounts.UpgradeAccounts();
+        Assert.Equal("ann", Assert.Single(storage.GetItems<ApplicationUser>("Identity")).UserName);
+
+        // The next run, with the writes working, moves them and only then removes the old copy.
+        blocked.ToList().ForEach(x => Directory.Delete(x));
+        accounts.UpgradeAccounts();
+        Assert.Equal("ann", storage.GetItem<ApplicationUser>("Authentication/ActiveDirectory/Accounts/u1.json").UserName);
+        Assert.Empty(storage.GetItems<ApplicationUser>("Identity"));
     }
 }

@@ -75,15 +75,15 @@ public class AuthenticationRepositoryService : IAuthenticationRepositoryService,
         try
         {
             var items = _repositoryStorageService.GetItems<ApplicationUser>("Identity");
-            // The old folder is deleted before the items are written back, so a failure inside the
-            // loop below leaves those accounts only in memory, and the catch block just logs it.
-            _repositoryStorageService.DeleteFolder("Identity");
             foreach (var item in items)
             {
                 // SetAccount writes under the folder of the current authentication type, so legacy
                 // accounts move into the type that is active when the upgrade runs.
                 SetAccount(item);
             }
+            // The old folder is deleted only after every item was written back, so a failure inside
+            // the loop above keeps the legacy accounts for the next upgrade run.
+            _repositoryStorageService.DeleteFolder("Identity");
 
             foreach (var item in _repositoryStorageService.GetItems(
                          $"{nameof(Authentication)}/{AuthenticationType.ActiveDirectory}/{nameof(Users)}").Concat(
