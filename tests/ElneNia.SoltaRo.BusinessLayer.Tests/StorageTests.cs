@@ -11,6 +11,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollection;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
@@ -116,21 +117,29 @@ public class StorageTests
         var repoPath = TempFolder.Create();
         var storage = new FileRepositoryStorageService(new RepoPathService(repoPath), new NullRepositoryCacheService());
         storage.SetItem("Identity/u1.json", new ApplicationUser { Id = "u1", UserName = "ann" });
+        storage.SetItem("Segments/ws1/CloudAPI/settings.json", new CloudConnectorSettings { Enabled = true });
         // A folder standing where each new item goes makes its write fail.
         var blocked = new[]
         {
             Path.Combine(repoPath, "Authentication", "ActiveDirectory", "Accounts", "u1.json"),
+            Path.Combine(repoPath, "CloudAPI", "settings.json"),
         };
         blocked.ToList().ForEach(x => Directory.CreateDirectory(x));
         var accounts = new AuthenticationRepositoryService(storage);
+        var cloudApi = new CloudAPIRepositoryService(storage, new NullAuditService());
 
         accounts.UpgradeAccounts();
+        cloudApi.UpgradeStorage();
         Assert.Equal("ann", Assert.Single(storage.GetItems<ApplicationUser>("Identity")).UserName);
+        Assert.True(storage.GetItem<CloudConnectorSettings>("Segments/ws1/CloudAPI/settings.json")?.Enabled);
 
         // The next run, with the writes working, moves them and only then removes the old copy.
         blocked.ToList().ForEach(x => Directory.Delete(x));
         accounts.UpgradeAccounts();
+        cloudApi.UpgradeStorage();
         Assert.Equal("ann", storage.GetItem<ApplicationUser>("Authentication/ActiveDirectory/Accounts/u1.json").UserName);
         Assert.Empty(storage.GetItems<ApplicationUser>("Identity"));
+        Assert.True(cloudApi.GetSettings().Enabled);
+        Assert.Null(storage.GetItem<CloudConnectorSettings>("Segments/ws1/CloudAPI/settings.json"));
     }
 }

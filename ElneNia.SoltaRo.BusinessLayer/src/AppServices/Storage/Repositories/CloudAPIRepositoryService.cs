@@ -48,9 +48,6 @@ public class CloudAPIRepositoryService : ICloudAPIRepositoryService
             var workspaceId = workspaces.First();
 
             var oldSettings = _repositoryStorageService.GetItem<CloudConnectorSettings>($"Segments/{workspaceId}/CloudAPI/settings.json");
-            // The old folder is deleted before the settings are saved again, so a failure inside
-            // SetSettings leaves neither copy; the catch below only logs it.
-            _repositoryStorageService.DeleteFolder($"Segments/{workspaceId}/CloudAPI");
 
             if (oldSettings != null)
             {
@@ -58,6 +55,9 @@ public class CloudAPIRepositoryService : ICloudAPIRepositoryService
                 // any other save.
                 SetSettings(oldSettings);
             }
+            // The old folder is deleted only after the settings were saved again, so a failure
+            // inside SetSettings keeps the old copy for the next upgrade run.
+            _repositoryStorageService.DeleteFolder($"Segments/{workspaceId}/CloudAPI");
         }
         catch (Exception e)
         {
