@@ -118,28 +118,36 @@ public class StorageTests
         var storage = new FileRepositoryStorageService(new RepoPathService(repoPath), new NullRepositoryCacheService());
         storage.SetItem("Identity/u1.json", new ApplicationUser { Id = "u1", UserName = "ann" });
         storage.SetItem("Segments/ws1/CloudAPI/settings.json", new CloudConnectorSettings { Enabled = true });
+        storage.SetItem("Segments/ws1/Database/contacts.json", new List<SaveContactModel> { new() { Id = "c1" } });
         // A folder standing where each new item goes makes its write fail.
         var blocked = new[]
         {
             Path.Combine(repoPath, "Authentication", "ActiveDirectory", "Accounts", "u1.json"),
             Path.Combine(repoPath, "CloudAPI", "settings.json"),
+            Path.Combine(repoPath, "Segments", "ws1", "Database", "Contacts", "c1.json"),
         };
         blocked.ToList().ForEach(x => Directory.CreateDirectory(x));
         var accounts = new AuthenticationRepositoryService(storage);
         var cloudApi = new CloudAPIRepositoryService(storage, new NullAuditService());
+        var contacts = new ContactRepositoryService(new Workspace(), storage, new NullAuditService(), new NullCustomerEventService());
 
         accounts.UpgradeAccounts();
         cloudApi.UpgradeStorage();
+        Assert.ThrowsAny<Exception>(contacts.UpgradeStorage);
         Assert.Equal("ann", Assert.Single(storage.GetItems<ApplicationUser>("Identity")).UserName);
         Assert.True(storage.GetItem<CloudConnectorSettings>("Segments/ws1/CloudAPI/settings.json")?.Enabled);
+        Assert.Equal("c1", Assert.Single(storage.GetItem<List<SaveContactModel>>("Segments/ws1/Database/contacts.json")).Id);
 
         // The next run, with the writes working, moves them and only then removes the old copy.
         blocked.ToList().ForEach(x => Directory.Delete(x));
         accounts.UpgradeAccounts();
         cloudApi.UpgradeStorage();
+        contacts.UpgradeStorage();
         Assert.Equal("ann", storage.GetItem<ApplicationUser>("Authentication/ActiveDirectory/Accounts/u1.json").UserName);
         Assert.Empty(storage.GetItems<ApplicationUser>("Identity"));
         Assert.True(cloudApi.GetSettings().Enabled);
         Assert.Null(storage.GetItem<CloudConnectorSettings>("Segments/ws1/CloudAPI/settings.json"));
+        Assert.Equal("c1", Assert.Single(contacts.GetContacts()).Id);
+        Assert.False(storage.ItemExists("Segments/ws1/Database/contacts.json"));
     }
 }

@@ -41,10 +41,9 @@ public class ContactRepositoryService : IContactRepositoryService, IDisposable
     public void UpgradeStorage()
     {
         // Splits the old single contacts.json list into one item per contact. The old item is
-        // deleted before the new items are written, so a failure partway loses the contacts not
-        // yet written.
+        // deleted only after the new items are written, so a failure partway keeps it for the next
+        // run.
         var oldContacts = _repositoryStorageService.GetItemOrCreate<List<SaveContactModel>>($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/contacts.json");
-        _repositoryStorageService.DeleteItem($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/contacts.json");
         if (oldContacts != null)
         {
             _repositoryStorageService.CreateFolder($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/Contacts");
@@ -55,6 +54,7 @@ public class ContactRepositoryService : IContactRepositoryService, IDisposable
                 _repositoryStorageService.SetItem($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/Contacts/{contact.Id}.json", contact);
             }
         }
+        _repositoryStorageService.DeleteItem($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/contacts.json");
     }
 
     /// <summary>
