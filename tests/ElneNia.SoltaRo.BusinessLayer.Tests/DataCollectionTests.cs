@@ -420,6 +420,26 @@ public class DataCollectionTests
         Assert.Empty(made["Sales North"].GetDataFrameItems().SystemFrame.CellValues);
     }
 
+    [Fact]
+    public void Contact_EditingItsEmailApproverFlagOrApprovers_ShowsAsAChange()
+    {
+        var contacts = new ContactRepositoryService(new OnPremStaticWorkspaceLocator("ws1"),
+            new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService()), new NullAuditService(), new NullCustomerEventService());
+        contacts.SetContact(new SaveContactModel { Id = "c1", Name = "Ann", DataCollectionContact = { Email = "ann@example.com", Approvers = ["bob@example.com"] } });
+        var service = new ContactService(contacts);
+
+        Assert.False(service.GetContact("c1").HasChanges);
+        var contact = service.GetContact("c1");
+        contact.SetEmail("ann@example.org");
+        Assert.True(contact.HasChanges);
+        contact = service.GetContact("c1");
+        contact.SetApprover(true);
+        Assert.True(contact.HasChanges);
+        contact = service.GetContact("c1");
+        contact.SetApprovers(["eve@example.com"]);
+        Assert.True(contact.HasChanges);
+    }
+
     private class QueueRecorder : ITriggerRoutingService
     {
         public List<ITriggerStateInfo> States { get; } = new();

@@ -92,9 +92,8 @@ public class ContactModel
         // this contact was built from.
         _serializableMetadata = model.Metadata.Clone();
         _tags = model.Tags?.ToList() ?? new List<string>();
-        // DataCollectionContact is shared by reference with the save model and with every
-        // ToSaveModel result, including the initial snapshot, so edits to email, approver flags or
-        // approvers also land in the snapshot and may not show up in HasChanges.
+        // DataCollectionContact is shared by reference with the save model; ToSaveModel hands out
+        // a copy, so the initial snapshot keeps the loaded email, approver flags and approvers.
         DataCollectionContact = model.DataCollectionContact;
         // Custom fields are copied into a new dictionary; a null Tags or CustomFields in the save
         // model becomes an empty collection rather than an error.
@@ -291,7 +290,13 @@ public class ContactModel
             CustomFields = _customFields.Where(x => !string.IsNullOrEmpty(x.Value)).ToDictionary(x => x.Key, x => x.Value),
             DistributorMetadata = _distributorMetadata.GetSaveModel(),
             Tags = _tags.ToList(),
-            DataCollectionContact = DataCollectionContact
+            DataCollectionContact = new DataCollectionContactInfo
+            {
+                IsApprover = DataCollectionContact.IsApprover,
+                IsContributor = DataCollectionContact.IsContributor,
+                Approvers = DataCollectionContact.Approvers?.ToList(),
+                Email = DataCollectionContact.Email
+            }
         };
     }
 
