@@ -7,6 +7,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.SourceReportProviders;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Job;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Parameters;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet;
 using ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Metadata.Worksheet.Types;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Export;
@@ -20,6 +21,7 @@ using ElneNia.SoltaRo.BusinessLayer.Plugin;
 using ElneNia.SoltaRo.Plugin.Common.Application;
 using ElneNia.SoltaRo.Plugin.Common.Application.Audit;
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW;
+using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Plugin;
@@ -52,6 +54,13 @@ public class JobEngineTests
 
         Assert.Equal("Sales North 2025", replacer.TokenizeText("Sales %param_Region% %param:Year%"));
         Assert.Equal("Sales ", replacer.TokenizeText("Sales %param_Unknown%"));
+    }
+
+    [Fact]
+    public void ParameterModeLabel_NamesTheOnePagePerItemMode_AndLeavesTheDefaultModeUnlabelled()
+    {
+        Assert.Equal("", new JobParameterModel("Region").GetMode());
+        Assert.Equal("One page per item - Group & collate", new JobParameterModel("Region", collate: true, replicationMode: ReplicationModeType.Page).GetMode());
     }
 
     private class Workspace : IWorkspaceLocator

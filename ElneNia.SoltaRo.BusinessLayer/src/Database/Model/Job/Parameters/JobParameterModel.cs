@@ -58,7 +58,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database.Model.Job.Parameters
       {
         desc = "One report per item";
       }
-      else if (ReplicationMode == ReplicationModeType.AllworkSheetsInUse)
+      else if (ReplicationMode == ReplicationModeType.Page)
       {
         desc = "One page per item";
         if (CollateWorksheets)
