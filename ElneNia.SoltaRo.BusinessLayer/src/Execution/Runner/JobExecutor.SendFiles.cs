@@ -53,6 +53,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner
                     outputFileExtension = ".csv";
                 }
 
+                if (string.IsNullOrEmpty(outputFileExtension) || (sourceFile.FileType == ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model.JobStepOutputFileType.HTML && outputFileExtension != ".html"))
+                {
+                    outputFileExtension = ".html";
+                }
+
                 if (string.IsNullOrEmpty(outputFileExtension) || (sourceFile.FileType == ElneNia.SoltaRo.Plugin.Common.Plugin.Distribution.Model.JobStepOutputFileType.Pdf && outputFileExtension != ".pdf"))
                 {
                     outputFileExtension = ".pdf";
