@@ -280,6 +280,13 @@ public class JobEngineTests
     }
 
     [Fact]
+    public void RuntimeJobResult_ThatFailedWithCalculationWarnings_FiltersAsAFailure()
+    {
+        Assert.Equal("Failure", new SaveRuntimeJobResult { Success = false, HasCalcWarnings = true }.StatusFilter);
+        Assert.Equal("Warnings", new SaveRuntimeJobResult { Success = true, HasCalcWarnings = true }.StatusFilter);
+    }
+
+    [Fact]
     public async Task HeldJob_DeliversNothing_UntilItsReportsAreReleased()
     {
         var engine = new Engine();

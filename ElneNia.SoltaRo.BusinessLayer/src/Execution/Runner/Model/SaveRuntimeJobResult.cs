@@ -34,8 +34,8 @@ public class SaveRuntimeJobResult : ISerializableType
     {
         get
         {
-            // Here warnings outrank failure, the reverse of the job-level StatusFilter.
-            if (!HasCalcWarnings)
+            // Failure outranks warnings, as in the job-level StatusFilter.
+            if (!HasCalcWarnings || !Success)
                 return Success ? "Success" : "Failure";
             return "Warnings";
         }
