@@ -132,6 +132,32 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
                 AppRoles = new Dictionary<string, UserAppRoles>()
             };
 
+            // Each legacy user's roles on this cube are carried over, for the users that already
+            // exist in the current store.
+            foreach (var legacyUser in legacyUsers)
+            {
+                var legacyCubeRoles = legacyUser.Roles.FirstOrDefault(x =>
+                    x.CubeName.Equals(cubeConfig.Name, StringComparison.InvariantCultureIgnoreCase));
+
+                if (legacyCubeRoles is null || existingUsers.FirstOrDefault(x =>
+                        x.UserName.Equals(legacyUser.SoltaRoUserName, StringComparison.InvariantCultureIgnoreCase)) is null)
+                {
+                    continue;
+                }
+
+                userRolesMetadata.AppRoles.Add(legacyUser.SoltaRoUserName, new UserAppRoles
+                {
+                    JECanSave = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.Save),
+                    JECanApprove = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.Approve),
+                    JECanApproveOwn = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.ApproveOwn),
+                    JECanPost = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.Post),
+                    JECanPostOwn = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.PostOwn),
+                    JECanUnpost = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.Unpost),
+                    JECanUnpostOwn = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.UnpostOwn),
+                    JECanDelete = legacyCubeRoles.Roles.HasFlag(SoltaRoRole.Delete)
+                });
+            }
+
             // Each metadata object is attached once per cube. Later changes to
             // companyDimensionMetadata in the dimension loop rely on that same instance being the
             // one stored.
@@ -260,8 +286,8 @@ public class DatabaseUpgradeService : IDatabaseUpgradeService
                 continue;
             }
             
-            // Each legacy model was given an AppRoles dictionary that starts empty when it was
-            // built above.
+            // Each legacy model's AppRoles holds the legacy users' roles on that cube, filled when
+            // it was built above.
             var legacyRoles = legacyCube.Metadata.GetMetadata<UserRolesMetadata>();
             var newRoles = newCube.Metadata.GetMetadata<UserRolesMetadata>();
             
