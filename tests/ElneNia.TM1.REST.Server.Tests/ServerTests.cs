@@ -1,3 +1,5 @@
+using ElneNia.TM1.REST.Server.RESTUtils;
+
 namespace ElneNia.TM1.REST.Server.Tests;
 
 public class ServerTests : IClassFixture<Tm1Fixture>
@@ -117,6 +119,16 @@ public class ServerTests : IClassFixture<Tm1Fixture>
         var document = Assert.Single(await server.GetApplicationDocuments("Applications/Planning/Reports"));
         Assert.Equal("Budget.xlsx", document.Name);
         Assert.Equal("Applications/Planning/Reports", document.ParentPath);
+    }
+
+    [Fact]
+    public void ANameParsedAgain_IsKept()
+    {
+        var server = _tm1.Connect();
+        var connection = (RESTConnection)server.GetType().GetProperty("Connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
+        var task = RESTFactory.RunSingleGetQuery<SimpleObjectNameGetTask>(connection, CancellationToken.None, "CubeExists", "Cubes('Sales')?$select=Name").GetAwaiter().GetResult();
+        task.ParseResponse();
+        Assert.Equal("Sales", task.ParsedResponseValue);
     }
 
     [Fact]

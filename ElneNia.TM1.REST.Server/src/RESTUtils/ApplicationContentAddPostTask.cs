@@ -52,10 +52,10 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public void ParseResponse()
         {
-            ParsedResponseValue = null;
             // Only a 201 Created response is parsed; any other status leaves the value null.
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     ParsedResponseValue = JsonConvert.DeserializeObject<AppEntryDto>(ResponseContent);

@@ -65,12 +65,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public Exception ResponseParseException { get; private set; }
         public void ParseResponse()
         {
-            // Cleared first, so a repeat call after parsing completes returns null rather than the
-            // earlier value.
-            ParsedResponseValue = null;
-
+            // A repeat call after parsing completes keeps the earlier value; ClearResponseParsedCache
+            // is needed to parse again.
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     ParsedResponseValue = JsonConvert.DeserializeObject<AppEntryDto>(ResponseContent);

@@ -46,10 +46,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         public Exception ResponseParseException { get; private set; }
         public void ParseResponse()
         {
-            ParsedResponseValue = null;
-
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     var responseObject = JObject.Parse(ResponseContent);

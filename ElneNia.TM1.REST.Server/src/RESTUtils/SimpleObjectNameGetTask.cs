@@ -14,11 +14,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public void ParseResponse()
         {
-            // Cleared at the start, so a call made after completion returns null rather than the
-            // earlier name.
-            ParsedResponseValue = null;
+            // A call made after completion keeps the earlier name; ClearResponseParsedCache is
+            // needed to parse again.
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(ResponseContent))

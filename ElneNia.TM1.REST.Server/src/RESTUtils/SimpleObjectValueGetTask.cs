@@ -14,10 +14,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public void ParseResponse()
         {
-            // Cleared first, so any path that does not parse leaves null.
-            ParsedResponseValue = null;
+            // Any path that does not parse leaves null; a call made after completion keeps the
+            // earlier value.
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(ResponseContent))

@@ -17,9 +17,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public void ParseResponse()
         {
-            ParsedResponseValue = null;
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 // No JSON handling here; the content is passed through unchanged, including a bare
                 // NULL constant.
                 try { ParsedResponseValue = ResponseContent; }

@@ -63,12 +63,11 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
         /// </summary>
         public void ParseResponse()
         {
-            ParsedResponseValue = null;
-
             // Failed or incomplete replies leave ParsedResponseValue null and still mark parsing
             // as done.
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     JObject data = JObject.Parse(ResponseContent);

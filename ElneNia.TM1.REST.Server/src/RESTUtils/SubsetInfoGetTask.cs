@@ -16,9 +16,9 @@ namespace ElneNia.TM1.REST.Server.RESTUtils
 
         public void ParseResponse()
         {
-            ParsedResponseValue = null;
             if (ValidateTask() && !ResponseParsingIsComplete)
             {
+                ParsedResponseValue = null;
                 try
                 {
                     JObject responseJson = JObject.Parse(ResponseContent);
