@@ -400,6 +400,14 @@ namespace ElneNia.SoltaRo.AddIn.Tests
         }
 
         [Fact]
+        public void GetCleanName_OfAWorkbookName_IsTheName()
+        {
+            var book = new ApplicationClass().Workbooks.Add("Book1.xlsx");
+            book.Worksheets.Add("Journal").Range["A1"].Value = "JE/100";
+            Assert.Equal("Total", NamedRangeUtilities.GetCleanName(book.Names.Add("Total", "=Journal!$A$1")));
+        }
+
+        [Fact]
         public void JournalWorkflow_SavesApprovesDeletesAndPosts()
         {
             var (sheet, addin, _) = LoadExcel();

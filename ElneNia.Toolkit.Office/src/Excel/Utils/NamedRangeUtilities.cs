@@ -230,10 +230,10 @@ namespace ElneNia.Toolkit.Office.Excel.Utils
         public static string GetCleanName(Name nameToCheck)
         {
             // Text after the last '!' is the name without its sheet prefix (a sheet name may hold a
-            // '!', a name may not). Without a '!', the value of the referenced range is returned, not the name.
+            // '!', a name may not). Without a '!', the name is returned as it is.
             return nameToCheck.Name.Contains("!")
                        ? nameToCheck.Name.Substring(nameToCheck.Name.LastIndexOf("!", StringComparison.Ordinal) + 1)
-                       : nameToCheck.RefersToRange.Value.ToString();
+                       : nameToCheck.Name;
         }
 
         /// <summary>
