@@ -41,4 +41,16 @@ public class DataTableTests
         Assert.Equal("7", table.Rows[0]["Id"]);
         Assert.Equal(DBNull.Value, table.Rows[1]["Id"]);
     }
+
+    [Fact]
+    public void SetColumnsOrderSkipsAnUnknownName()
+    {
+        var table = new DataTable();
+        table.Columns.Add("A");
+        table.Columns.Add("B");
+
+        table.SetColumnsOrder(new[] { "X", "B", "A" });
+
+        Assert.Equal(new[] { "B", "A" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+    }
 }

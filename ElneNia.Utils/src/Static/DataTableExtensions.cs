@@ -296,8 +296,8 @@ namespace ElneNia.Utils.Static
         }
 
         /// <summary>
-        /// Each listed name moves to the next position, starting at 0. An unknown name still uses
-        /// up a position, so later names shift by one.
+        /// Each listed name moves to the next position, starting at 0. An unknown name is skipped
+        /// and uses up no position.
         /// </summary>
         public static void SetColumnsOrder(this DataTable table, IEnumerable<string> columnNames)
         {
@@ -305,7 +305,8 @@ namespace ElneNia.Utils.Static
             foreach (var columnName in columnNames)
             {
                 var column = table.Columns[columnName];
-                column?.SetOrdinal(columnIndex);
+                if (column == null) continue;
+                column.SetOrdinal(columnIndex);
                 columnIndex++;
             }
         }
