@@ -1,5 +1,10 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Enums;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.MultiTenant.TenantDatabase.Services;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Support;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.TimerTask;
 using Microsoft.Extensions.Configuration;
@@ -65,5 +70,24 @@ public class PlatformTests
         Assert.True(ticks >= 2, $"{ticks} ticks");
         // Each tick waits out its interval: two take at least 2 s.
         Assert.True(twice >= TimeSpan.FromSeconds(1.9), $"two ticks in {twice}");
+    }
+
+    [Fact]
+    public async Task TenantDatabase_AFailedCustomerUserCreation_LeavesTheServiceFreeForTheNextCall()
+    {
+        // No database listens on the port: the account lookup of the new user fails.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var context = new ApplicationDbContext($"Server=127.0.0.1,{port};Database=Tenants;User Id=sa;Password=x;Encrypt=False;Connect Timeout=3");
+        var service = new ApplicationDataService(context, null);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => service.CreateCustomerUser("c1", "ann@example.com", CustomerUserLicenseTypesEnum.Paid, CustomerUserRoleTypesEnum.Full));
+
+        // The next call gets its own error instead of waiting for ever on the lock.
+        var next = service.GetAllRegions();
+        Assert.Same(next, await Task.WhenAny(next, Task.Delay(TimeSpan.FromSeconds(30))));
+        await Assert.ThrowsAnyAsync<Exception>(() => next);
     }
 }

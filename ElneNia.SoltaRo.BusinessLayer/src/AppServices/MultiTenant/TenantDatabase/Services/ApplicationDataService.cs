@@ -423,12 +423,13 @@ public class ApplicationDataService : IApplicationDataService
    public async Task<CustomerUserEntry> CreateCustomerUser(string customerId, string registrationEmail, CustomerUserLicenseTypesEnum licenseType, CustomerUserRoleTypesEnum roleType)
    {
       await _semaphoreSlim.WaitAsync();
-      // The customerId must exist. The null-forgiving access below throws NullReferenceException
-      // when no account matches, and no user is created.
-      var customerAccount  = _applicationDbContext.CustomerAccounts.FirstOrDefault(x => x.CustomerId == customerId); 
       
       try
       {
+         // The customerId must exist. The null-forgiving access below throws NullReferenceException
+         // when no account matches, and no user is created.
+         var customerAccount  = _applicationDbContext.CustomerAccounts.FirstOrDefault(x => x.CustomerId == customerId);
+
          // Create user
          var customerUserAccount = new CustomerUser()
          {
