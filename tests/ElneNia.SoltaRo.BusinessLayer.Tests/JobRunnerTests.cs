@@ -27,6 +27,8 @@ using MQTTnet;
 using MQTTnet.Server;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Bootstrapper;
 using ElneNia.SoltaRo.Plugin.TM1.Plugin;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Execution.Runner.Interfaces;
+using NSubstitute;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -139,6 +141,21 @@ public class JobRunnerTests
 
         await Until(() => side.Monitor.JobList.Count == 0);
         Assert.Null(await side.Queue.DequeueJobInfo());
+    }
+
+    [Fact]
+    public async Task LocalApi_RunsALegacyJobNamedInTheQueryString_WhenTheBodyIsEmpty()
+    {
+        var queue = Substitute.For<IPendingJobQueue>();
+        var factory = Substitute.For<IJobInfoFactory>();
+        var job = new JobInfoConfiguration("c1", "ws1", "Sales", InvocationMethodEnum.RestApi) { RuntimeJobs = new() };
+        factory.CreateTIProcessJobInfo("", null, "Sales;Sales!Region|North", false).Returns(job);
+        var api = new SoltaRoAPIrw(new Workspace(), queue, null, null, factory, null);
+
+        var result = JObject.FromObject(await api.RunRunCommand("", "jobName=Sales&parameters=Region=North"));
+
+        Assert.Equal(job.ExecutionId, result["ExecutionId"]!.ToString());
+        queue.Received(1).EnqueueJobInfo(job);
     }
 
     /// <summary>

@@ -173,8 +173,11 @@ public class SoltaRoAPIrw : ISoltaRoAPI {
     }
 
     public async Task<object> RunRunCommand(string data, string querystring) {
-        // JObject.Parse throws on a body that is empty or not a JSON object, so the query-string
-        // path of the legacy handler is never reached from here.
+        // An empty body goes to the legacy handler, which reads the job from the query string.
+        // JObject.Parse throws on any other body that is not a JSON object.
+        if (string.IsNullOrEmpty(data)) {
+            return await RunLegacyApiRunCommand(data, querystring);
+        }
         JToken json = JObject.Parse(data);
 
         if (json != null) {
