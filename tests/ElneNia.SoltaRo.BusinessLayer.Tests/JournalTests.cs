@@ -11,6 +11,7 @@ using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.User.Roles;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Interfaces;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.OLAP.TM1;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Core.RDBMS;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories.Interfaces;
@@ -93,6 +94,29 @@ public class JournalTests
         var cells = Assert.Single(new Workbook(new JournalExportService().JournalExportToFile([entry], new JournalExportOptions { Format = JournalExportFormat.Excel })).Worksheets).Cells;
         Assert.Equal(("Jan", "Notes", "Cash", "accrual"), (cells["B9"].StringValue, cells["G11"].StringValue, cells["B12"].StringValue, cells["G12"].StringValue));
         Assert.Equal((40d, 40d, 0d), (Convert.ToDouble(cells["D14"].Value), Convert.ToDouble(cells["E14"].Value), Convert.ToDouble(cells["F14"].Value)));
+    }
+
+    [Fact]
+    public void PreparedEntries_WipeEveryInvalidEntry_AndFetchCubeValues_WhenOneCameWithoutADescriptor()
+    {
+        // The description check marks the entry without a descriptor invalid.
+        var noDescriptor = new JournalEntryDto { Descriptor = null, IsInvalid = true, HeaderSelections = { ["Period"] = "Jan" } };
+        var invalid = new JournalEntryDto { IsInvalid = true, HeaderSelections = { ["Period"] = "Jan" } };
+        invalid.Descriptor.Description = "Accrual";
+        var valid = new JournalEntryDto { HeaderSelections = { ["Period"] = "Jan" }, Lines = [new JournalEntryLineDto { LineSelections = new() { ["Account"] = "Cash" } }] };
+        var server = Substitute.For<IOLAPServerConnection>();
+        server.GetOLAPCubeValues(default, default, default, default).ReturnsForAnyArgs(
+            [new SoltaRoCubeCellValueDto { OriginalReferenceId = "[Period].[Jan]|[Account].[Cash]", ValueType = CubeValueType.Numeric, NumericValue = 500 }]);
+        var prepared = new SoltaRoPrepareEntriesResult(NullLogger.Instance);
+        prepared.FromEntries([noDescriptor, invalid, valid]);
+
+        prepared.WipeSensitiveDataFromInvalidEntries();
+        prepared.PopulateLatestPreAndPostAdjAmountsAndAttributeValues(new CubeModel(new SaveCubeModel { Name = "GL" }), server);
+
+        Assert.Empty(noDescriptor.HeaderSelections);
+        Assert.Empty(invalid.HeaderSelections);
+        Assert.Null(invalid.Descriptor.Description);
+        Assert.Equal(500, valid.Lines[0].PreAdjAmount);
     }
 }
 

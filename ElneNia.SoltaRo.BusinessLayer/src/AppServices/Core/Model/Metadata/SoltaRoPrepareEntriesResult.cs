@@ -240,8 +240,8 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata
                 {
                     entry.HeaderSelections.Clear();
                     entry.Lines.Clear();
-                    entry.Descriptor.Description = null;
-                    entry.Descriptor.Group = null;
+                    entry.Descriptor?.Description = null;
+                    entry.Descriptor?.Group = null;
                 }
             }
         }
@@ -441,7 +441,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core.Model.Metadata
                         abl.LogDebug($"Finished retrieving cube values for '{item.Descriptor?.EntryNumber}' requires cube values.");
 
                     }
-                    else if (item.Descriptor.Status == JournalEntryStatus.Posted)
+                    else if (item.Descriptor?.Status == JournalEntryStatus.Posted)
                     {
                         foreach(var line in item.Lines)
                         {
