@@ -162,6 +162,9 @@ public class JournalServiceTests : IAsyncLifetime
     private SoltaRoDataService _service;
     private TM1StoredImpersonatingConnection _connection;
     private IDatasourceRepositoryService _datasources;
+    private IDatabaseRepositoryService _database;
+    private IAuthenticationRepositoryService _authentication;
+    private IUserSession _userSession;
     private readonly PermissionSet _admin = new() { Id = "admin", Name = "admin", Enabled = true, MappedPAUserId = "admin" };
     private readonly CubeICElimsMetadata _tolerance = new() { Tolerance1 = 20 };
     private readonly DimensionICElimsMetadata _partnerIcElims = new() { MustMatch = true };
@@ -208,15 +211,15 @@ public class JournalServiceTests : IAsyncLifetime
         cube.Metadata.SetMetadata(_tolerance);
         var allRoles = new UserAppRoles { JECanSave = true, JECanApprove = true, JECanPost = true, JECanUnpost = true, JECanDelete = true };
         cube.Metadata.SetMetadata(new UserRolesMetadata { AppRoles = { ["admin"] = allRoles } });
-        var database = Substitute.For<IDatabaseRepositoryService>();
+        var database = _database = Substitute.For<IDatabaseRepositoryService>();
         database.GetCubes().Returns(_ => [cube]);
         database.GetAppSettings().Returns(new SaveAppSettingsModel());
         _sqlServer = new SqlServerService(datasources);
         _journals = new SqlServerMetadataWrapper(database, _sqlServer);
 
-        var authentication = Substitute.For<IAuthenticationRepositoryService>();
+        var authentication = _authentication = Substitute.For<IAuthenticationRepositoryService>();
         authentication.GetPermissionSets().Returns([_admin]);
-        var userSession = Substitute.For<IUserSession>();
+        var userSession = _userSession = Substitute.For<IUserSession>();
         userSession.UserName.Returns("admin");
 
         _service = new SoltaRoDataService(datasources, database, authentication, NullHarLoggingFactory.Instance,
@@ -303,6 +306,27 @@ public class JournalServiceTests : IAsyncLifetime
             ValidateAgainstSoltaRoConfig = true
         });
         Assert.Equal(new[] { (true, "C1"), (false, "Nowhere") }, members.Select(m => (m.IsValid, m.ValidatedMember.Name)));
+    }
+
+    [Fact]
+    public async Task SavedEntry_IsRefused_WhenTheLookupOfTheStoredEntryFails()
+    {
+        // The journals database times out on the lookup of the stored entry: the save does not go
+        // on as for a new entry, past the check that keeps posted entries from being overwritten.
+        var journals = Substitute.For<IRelationalMetadataWrapper>();
+        journals.GetEntryDescriptors(default, default, default, default, default).ReturnsForAnyArgs(_ => throw new TimeoutException("Journals database timed out."));
+        using var service = new SoltaRoDataService(_datasources, _database, _authentication, NullHarLoggingFactory.Instance, _sqlServer, journals,
+            new TM1ServerService(NullHarLoggingFactory.Instance, NullLogger<IOLAPServerService>.Instance), _userSession);
+        var entry = await service.GetNewEntry("GL", _session);
+        entry.Descriptor.Description = "Accrual";
+        entry.Lines =
+        [
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Cash", ["Unit"] = "U1" }, DebitAmount = 40 },
+            new JournalEntryLineDto { LineSelections = new() { ["Company"] = "C1", ["Partner"] = "None", ["Account"] = "Sales", ["Unit"] = "U1" }, CreditAmount = 40 }
+        ];
+
+        await Assert.ThrowsAsync<TimeoutException>(() => service.SaveEntry("GL", entry));
+        journals.DidNotReceiveWithAnyArgs().PutEntry(default, default, default);
     }
 
     [Fact]

@@ -406,7 +406,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.AppServices.Core
             }
             catch
             {
-                return null;
+                // A failed lookup is not a missing entry: the save stops rather than skip the
+                // status check.
+                throw;
             }
         }
 
