@@ -13,6 +13,7 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.DataCollect
 using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -149,5 +150,20 @@ public class StorageTests
         Assert.Null(storage.GetItem<CloudConnectorSettings>("Segments/ws1/CloudAPI/settings.json"));
         Assert.Equal("c1", Assert.Single(contacts.GetContacts()).Id);
         Assert.False(storage.ItemExists("Segments/ws1/Database/contacts.json"));
+    }
+
+    [Fact]
+    public void UnreadableItems_AreNotOverwrittenAsMissing()
+    {
+        // Items cut short, as by a write that did not finish.
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        storage.SetItem("Segments/ws1/ScheduleSettings/settings.json", "{ \"Enabled\": ");
+        storage.SetItem("Segments/ws1/workspace.json", "{ \"Name\": ");
+
+        Assert.ThrowsAny<Exception>(() => new ScheduleRepositoryService(new Workspace(), storage, new NullAuditService()).GetSchedulerSettings());
+        new WorkspaceRepositoryService(storage, new NullRepositoryBackupService(), new NullAuditService()).UpgradeWorkspaces();
+
+        Assert.Equal("{ \"Enabled\": ", storage.GetItemAsString("Segments/ws1/ScheduleSettings/settings.json"));
+        Assert.Equal("{ \"Name\": ", storage.GetItemAsString("Segments/ws1/workspace.json"));
     }
 }

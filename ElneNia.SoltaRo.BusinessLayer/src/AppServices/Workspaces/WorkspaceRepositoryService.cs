@@ -72,7 +72,8 @@ public class WorkspaceRepositoryService : IWorkspaceRepositoryService
         {
             var workspaceFileName = $"Segments/{workspaceId}/workspace.json";
 
-            if (_repositoryStorageService.GetItem<WorkspaceSettings>(workspaceFileName) == null)
+            // Only a missing file is written: an unreadable one is kept rather than overwritten.
+            if (!_repositoryStorageService.ItemExists(workspaceFileName))
             {
                 SetWorkspaceSettings(new WorkspaceSettings
                 {

@@ -159,7 +159,10 @@ public class FileRepositoryStorageService : IRepositoryStorageService
 
     public T GetItemOrCreate<T>(string filename) where T : new()
     {
-        var output = GetItem<T>(filename);
+        // Read without GetItem's catch: an item that exists but cannot be read or deserialized
+        // throws here instead of being taken as missing and overwritten with a new one.
+        var fileData = GetItemAsString(filename);
+        var output = fileData == null ? default : JsonConvert.DeserializeObject<T>(fileData, KnownTypesBinder.JsonSettings);
         if (output == null)
         {
             output = new();
