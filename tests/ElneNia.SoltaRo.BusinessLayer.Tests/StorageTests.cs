@@ -14,6 +14,8 @@ using ElneNia.SoltaRo.Plugin.Common.Application.Database.SaveModelRW.Types;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.API.Cloud;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Authentication.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Workspaces;
+using ElneNia.SoltaRo.BusinessLayer.Database;
+using ElneNia.SoltaRo.BusinessLayer.Database.Model.Folder;
 
 namespace ElneNia.SoltaRo.BusinessLayer.Tests;
 
@@ -110,6 +112,29 @@ public class StorageTests
 
         Assert.Equal(project.Id, Assert.Single(imported.NavigationModels).Id);
         Assert.Equal("Budget 2026", Assert.Single(imported.SaveProjectModels).Name);
+    }
+
+    private static (JobDatabaseServiceRw Service, DatabaseRepositoryServiceRw Repository) JobDatabase()
+    {
+        var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
+        var repository = new DatabaseRepositoryServiceRw(new Workspace(), storage, new NullAuditService(), new NullCustomerEventService());
+        return (new JobDatabaseServiceRw(repository, null), repository);
+    }
+
+    [Fact]
+    public void JobTree_ARootJobAsTheDestination_StandsForTheRoot()
+    {
+        var (jobs, repository) = JobDatabase();
+        var report = jobs.Create(DatabaseModelTypeEnumRw.Job, "Report");
+        var folder = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Sales");
+        var moved = jobs.Create(DatabaseModelTypeEnumRw.Job, "Report", folder);
+
+        Assert.Throws<Exception>(() => jobs.Create(DatabaseModelTypeEnumRw.Job, "Report", report));
+        jobs.Move(moved, report, false);
+
+        var stored = repository.GetJob(JobTypeEnum.Job, moved);
+        Assert.Null(stored.ParentId);
+        Assert.Equal("Report (1)", stored.Name);
     }
 
     [Fact]

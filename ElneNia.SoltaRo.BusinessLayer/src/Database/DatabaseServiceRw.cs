@@ -195,7 +195,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 // When parentId points at a job rather than a folder, the job's own folder is
                 // used. For example, creating next to a job that sits in folder F puts the new
                 // item into F. An id that cannot be found is kept as given.
-                parentId = parent?.Type == DatabaseModelTypeEnumRw.Folder ? parentId : parent?.ParentId ?? parentId;
+                parentId = parent?.Type == DatabaseModelTypeEnumRw.Job ? parent.ParentId : parentId;
 
                 var saveProjectModels = _databaseRepositoryService.GetJobs(_jobType).ToList();
 
@@ -320,7 +320,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 var parent = NavigationModelRw.GetNavigationItemById(parentId, navigationModelRws);
                 // This resolves the destination the same way as Create does: a job id becomes that
                 // job's folder.
-                parentId = parent?.Type == DatabaseModelTypeEnumRw.Folder ? parentId : parent?.ParentId ?? parentId;
+                parentId = parent?.Type == DatabaseModelTypeEnumRw.Job ? parent.ParentId : parentId;
                 // Moving an item into itself is silently ignored.
                 if (selectedItemIds.Contains(parentId)) return;
 
