@@ -137,6 +137,22 @@ public class StorageTests
         Assert.Equal("Report (1)", stored.Name);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void JobTree_SameNamedJobsFromTwoFolders_GetDistinctNamesInTheDestination(bool copy)
+    {
+        var (jobs, repository) = JobDatabase();
+        var sales = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Sales");
+        var costs = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Costs");
+        var archive = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Archive");
+
+        jobs.MoveMultiple([jobs.Create(DatabaseModelTypeEnumRw.Job, "Report", sales), jobs.Create(DatabaseModelTypeEnumRw.Job, "Report", costs)], archive, copy);
+
+        Assert.Equal(new[] { "Report", "Report (1)" },
+            repository.GetJobs(JobTypeEnum.Job).Where(x => x.ParentId == archive).Select(x => x.Name).OrderBy(x => x));
+    }
+
     [Fact]
     public void LegacyUpgrades_KeepTheOldCopy_WhenWritingTheNewOneFails()
     {

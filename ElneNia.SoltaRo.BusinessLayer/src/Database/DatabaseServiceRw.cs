@@ -385,6 +385,9 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                         job.Name = name;
                         _databaseRepositoryService.SetJob(_jobType, job);
                     }
+
+                    // Read again so that the next item's name check sees this one in the destination.
+                    jobModels = _databaseRepositoryService.GetJobs(_jobType).ToList();
                 }
 
                 _databaseRepositoryService.SetNavigation(_jobType, navigationModels, true);
