@@ -154,6 +154,19 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task JobsExport_OfAFolderAndAJobInIt_HoldsTheJobOnceInsideTheFolder()
+    {
+        var (jobs, repository) = JobDatabase();
+        var sales = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Sales");
+        var report = jobs.Create(DatabaseModelTypeEnumRw.Job, "Report", sales);
+
+        var export = await jobs.GetJobsExportZip([sales, report]);
+
+        var imported = await repository.GetImportModelFromZipStream(JobTypeEnum.Job, new MemoryStream(export));
+        Assert.Equal(sales, Assert.Single(imported.SaveProjectModels).ParentId);
+    }
+
+    [Fact]
     public void LegacyUpgrades_KeepTheOldCopy_WhenWritingTheNewOneFails()
     {
         var repoPath = TempFolder.Create();

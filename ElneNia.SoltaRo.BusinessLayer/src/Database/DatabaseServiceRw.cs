@@ -866,11 +866,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                         }
                     }
                 }
-                else
+                else if (!selectedProjectModels.Select(x => x.Id).ToList().Contains(id))
                 {
                     var job = _databaseRepositoryService.GetJob(_jobType, id);
                     // A directly selected job is also exported as a root item, detached from its
-                    // current folder.
+                    // current folder, unless a selected folder listed before it already holds it.
                     job.ParentId = null;
                     selectedProjectModels.Add(job);
                 }
