@@ -16,6 +16,7 @@ using ElneNia.SoltaRo.BusinessLayer.Execution.Notification;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner;
 using ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model;
 using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model;
+using ElneNia.SoltaRo.Plugin.Common.Application.Execution.Model.Types;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.Plugin.Common.Utils.Serialization;
 using Microsoft.Extensions.DependencyInjection;
@@ -156,6 +157,14 @@ public class JobRunnerTests
 
         Assert.Equal(job.ExecutionId, result["ExecutionId"]!.ToString());
         queue.Received(1).EnqueueJobInfo(job);
+    }
+
+    [Fact]
+    public void ApiJobStatus_OfACancelledJobThatCompleted_IsCancelled()
+    {
+        var job = new RunningJobViewModel("ws1", "e1", "Sales") { RunStateEnum = JobStatusStateEnum.Complete, Status = "Cancelled" };
+
+        Assert.Equal("Cancelled", new JobStatusDtoApiV1(job).Status);
     }
 
     /// <summary>

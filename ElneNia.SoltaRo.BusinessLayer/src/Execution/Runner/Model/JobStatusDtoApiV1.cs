@@ -57,11 +57,11 @@ namespace ElneNia.SoltaRo.BusinessLayer.Execution.Runner.Model
         {
             if (remoteState != null)
             {
-                // A complete job always reports "Success", replacing its summary text, even if it
-                // was cancelled.
+                // A complete job reports "Success", replacing its summary text, unless it was
+                // cancelled, which keeps its "Cancelled" status.
                 if (remoteState.RunStateEnum == JobStatusStateEnum.Complete)
                 {
-                    return "Success";
+                    return remoteState.Status == "Cancelled" ? remoteState.Status : "Success";
                 }
                 else
                 {
