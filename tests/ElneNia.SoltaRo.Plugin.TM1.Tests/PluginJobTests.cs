@@ -124,6 +124,26 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
+    public async Task OOGETCLIENTNAMEONSERVER_gives_the_user_of_the_session_and_without_a_server_an_error()
+    {
+        using var source = new MemoryStream();
+        new Workbook().Save(source, SaveFormat.Xlsx);
+        var workbook = AsposeUtils.LoadWorkbook(source);
+        var cells = workbook.Worksheets[0].Cells;
+        cells["A1"].Formula = "=OOGETCLIENTNAMEONSERVER(\"Planning\")";
+        cells["A2"].Formula = "=OOGETCLIENTNAMEONSERVER()";
+        var evaluator = new TestEvaluator(this);
+        var services = await Provider.GetCalculationServices(null, null, evaluator);
+        evaluator.SetCalcService(services);
+
+        await services.Single().Calculate(workbook, new NullArchiveLogger(), CancellationToken.None);
+
+        // With no server named and none to fall back on, the function's own error is raised.
+        Assert.Equal("admin", cells["A1"].StringValue);
+        Assert.Contains(evaluator.GetAllFormulas(), x => x.Exception is Common.Plugin.Datasource.Calculation.Formulas.Exceptions.MissingServerException);
+    }
+
+    [Fact]
     public async Task TM1ELLIST_lists_the_values_of_the_alias_it_is_given()
     {
         // The shipped model with an alias Code on Region, served by a stand-in of its own.

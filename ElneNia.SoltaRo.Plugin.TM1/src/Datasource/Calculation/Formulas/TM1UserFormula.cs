@@ -13,7 +13,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Calculation.Formulas
     /// </summary>
     internal class TM1UserFormula : NotRequiredServerFormula
     {
-        public override string FormulaNames => "TM1USER";
+        public override string FormulaNames => "TM1USER;OOGETCLIENTNAMEONSERVER";
 
         public TM1UserFormula()
         {
