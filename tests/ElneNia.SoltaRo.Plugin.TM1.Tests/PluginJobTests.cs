@@ -187,6 +187,36 @@ public class PluginJobTests : TestHost
     }
 
     [Fact]
+    public async Task Reading_the_job_queue_deletes_its_cellset_also_when_a_ReadyToRun_write_fails()
+    {
+        // The shipped model with a legacy job queue cube whose first row, a consolidation, takes
+        // no ReadyToRun write, served by a stand-in of its own.
+        var model = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.json")));
+        var dimensions = (Newtonsoft.Json.Linq.JArray)model["dimensions"]!;
+        dimensions.Add(Newtonsoft.Json.Linq.JObject.FromObject(new
+        {
+            name = "}SoltaRo__Queued Job Id", elements = new[] { new { name = "All Jobs" }, new { name = "Job1" } },
+            edges = new[] { new { parent = "All Jobs", child = "Job1", weight = 1 } }
+        }));
+        dimensions.Add(Newtonsoft.Json.Linq.JObject.FromObject(new
+        {
+            name = "}SoltaRo__Queued Job Details", elements = new[] { "Servers", "Parameters", "Notification List", "ReadyToRun" }.Select(x => new { name = x })
+        }));
+        ((Newtonsoft.Json.Linq.JArray)model["cubes"]!).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { name = "}SoltaRo__Queued Jobs", dimensions = new[] { "}SoltaRo__Queued Job Id", "}SoltaRo__Queued Job Details" } }));
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, model.ToString());
+        await using var queue = await TM1Server.Tm1StandIn.StartAsync(path);
+        File.Delete(path);
+        Repository.GetConnections<TM1StoredConnection>().Single().Port = queue.Port;
+        var server = Repository.GetConnections<TM1StoredConnection>().Single().Connect(ConnectionTypeEnum.TM1, NullLogger.Instance, new NullHarLoggingFactory());
+
+        Assert.NotNull(new Services.API.NativeRestTM1MetadataWrapper(server).GetQueuedJobs(""));
+
+        Assert.Equal(0u, server.Cellsets.Count);
+        server.Disconnect();
+    }
+
+    [Fact]
     public async Task A_dimension_parameter_resolves_its_elements()
     {
         var dimension = await new TM1FactoryProviderRw().ImportParameterValue(this, "PADIM", "Planning:Region::France;USA");

@@ -914,25 +914,30 @@ public class NativeRestTM1MetadataWrapper : ITM1MetadataWrapper
         try
         {
             Cellset cellSetParams = this.GetJobQueueCellset(workspaceName);
-            queuedJobs = NativeRestTM1Utils.ToViewData(cellSetParams);
-
-            if (queuedJobs != null)
+            try
             {
-                string[] readyToRun = { null, "ReadyToRun" };
+                queuedJobs = NativeRestTM1Utils.ToViewData(cellSetParams);
 
-                // Walks the row axis of the cellset, so each tuple member name is a job id. Every
-                // returned job gets ReadyToRun written as 0 after its data has been copied into
-                // queuedJobs. A job is handed out by one call and then marked as no longer ready
-                // to run.
-                foreach (string jobName in cellSetParams.Axes[1].Tuples.SelectMany(x => x.Members).Select(y => y.Name).ToList())
+                if (queuedJobs != null)
                 {
-                    readyToRun[0] = jobName;
+                    string[] readyToRun = { null, "ReadyToRun" };
 
-                    this.SetValueToCube(0, "}SoltaRo__Queued Jobs", readyToRun, false);
+                    // Walks the row axis of the cellset, so each tuple member name is a job id.
+                    // Every returned job gets ReadyToRun written as 0 after its data has been
+                    // copied into queuedJobs. A job is handed out by one call and then marked as
+                    // no longer ready to run.
+                    foreach (string jobName in cellSetParams.Axes[1].Tuples.SelectMany(x => x.Members).Select(y => y.Name).ToList())
+                    {
+                        readyToRun[0] = jobName;
+
+                        this.SetValueToCube(0, "}SoltaRo__Queued Jobs", readyToRun, false);
+                    }
                 }
-
-                // Runs only when ToViewData returned data. If queuedJobs is null, the cellset is
-                // left on the server and no ReadyToRun flags are changed.
+            }
+            finally
+            {
+                // Runs also when ToViewData returned null or a ReadyToRun write threw, so the
+                // cellset is not left on the server.
                 this.DestroyCellset(cellSetParams.Id);
             }
         }
