@@ -262,4 +262,17 @@ public class AdaptivePluginTests
         Assert.Equal(21, time.Periods[0].GetLastLeafItem(map, 2).Id);
         Assert.Equal(2, map.GetDefaultPeriodInputLevel());
     }
+
+    [Fact]
+    public void A_relative_start_date_offset_in_years_moves_the_date_by_that_many_years()
+    {
+        var options = new Services.Data.Model.RelativeStartDateOptions
+        {
+            DateOverride = Services.Data.Model.DateOverrideType.Relative, RoundDate = Services.Data.Model.RoundDateType.Today,
+            OffsetUnit = Services.Data.Model.OffsetUnitType.Years, OffsetValue = -1, OverrideDateTimeNow = new DateTime(2024, 3, 15)
+        };
+
+        Assert.Equal(new DateTime(2023, 3, 15), options.GetDate(DateTime.MinValue));
+        Assert.Equal("Today previous Year", options.GetSummary());
+    }
 }

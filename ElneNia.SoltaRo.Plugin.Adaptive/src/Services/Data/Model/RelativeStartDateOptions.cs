@@ -49,6 +49,8 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
                 dtNow = dtNow.AddDays(OffsetValue);
             if (OffsetUnit == OffsetUnitType.Months && OffsetValue != 0)
                 dtNow = dtNow.AddMonths(OffsetValue);
+            if (OffsetUnit == OffsetUnitType.Years && OffsetValue != 0)
+                dtNow = dtNow.AddYears(OffsetValue);
 
             // End of month is applied after the offset, so the shift picks the month and this
             // snaps to its last day. For example, 15 Mar with -1 month gives 15 Feb, then 28 or 29
@@ -96,17 +98,16 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
 
                 if (OffsetValue == 0)
                     return $"{beginning}";
-                // Offsets of ±1 use singular wording. Any unit other than Days is worded as
-                // months.
+                // Offsets of ±1 use singular wording.
                 if (OffsetValue == -1)
-                    return $"{beginning} previous {(OffsetUnit == OffsetUnitType.Days ? "Day" : "Month")}";
+                    return $"{beginning} previous {(OffsetUnit == OffsetUnitType.Days ? "Day" : OffsetUnit == OffsetUnitType.Years ? "Year" : "Month")}";
                 if (OffsetValue == 1)
-                    return $"{beginning} next {(OffsetUnit == OffsetUnitType.Days ? "Day" : "Month")}";
+                    return $"{beginning} next {(OffsetUnit == OffsetUnitType.Days ? "Day" : OffsetUnit == OffsetUnitType.Years ? "Year" : "Month")}";
 
                 if (OffsetValue < 0)
-                    return $"{beginning} minus {-OffsetValue} {(OffsetUnit == OffsetUnitType.Days ? "Days" : "Months")}";
+                    return $"{beginning} minus {-OffsetValue} {(OffsetUnit == OffsetUnitType.Days ? "Days" : OffsetUnit == OffsetUnitType.Years ? "Years" : "Months")}";
                 if (OffsetValue > 0)
-                    return $"{beginning} plus {OffsetValue} {(OffsetUnit == OffsetUnitType.Days ? "Days" : "Months")}";
+                    return $"{beginning} plus {OffsetValue} {(OffsetUnit == OffsetUnitType.Days ? "Days" : OffsetUnit == OffsetUnitType.Years ? "Years" : "Months")}";
             }
 
             return string.Empty;
