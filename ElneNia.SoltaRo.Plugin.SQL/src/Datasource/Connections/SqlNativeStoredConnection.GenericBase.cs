@@ -41,6 +41,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
         public int ExecuteNonQuery(string query, List<object> values = null)
         {
             SqlCommand command = ((SqlConnection)this._connection).CreateCommand();
+            command.CommandTimeout = CommandTimeout;
             if (!string.IsNullOrEmpty(query))
             {
                 command.CommandText = query;
@@ -56,6 +57,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
         public DataTable Connect(string query, List<object> values = null)
         {
             SqlCommand command = ((SqlConnection)this._connection).CreateCommand();
+            command.CommandTimeout = CommandTimeout;
             DataTable results = new DataTable();
             if (!string.IsNullOrEmpty(query))
             {
@@ -85,6 +87,7 @@ namespace ElneNia.SoltaRo.Plugin.SQL.Datasource.Connections
         {
             using(SqlCommand command = ((SqlConnection)this._connection).CreateCommand())
             {
+                command.CommandTimeout = CommandTimeout;
                 int i = 0;
                 if (columns.Any())
                 {
