@@ -52,6 +52,30 @@ public class MonitorViewTests
         Assert.DoesNotContain("Daily Flash", cut.Markup);
     }
 
+    /// <summary>
+    /// A history change raised off the renderer's thread refills the grid's rows on the renderer's
+    /// thread, not while it may be rendering them.
+    /// </summary>
+    [Fact]
+    public async Task HistoryChangedOffTheRenderersThread_RefillsTheGridOnTheRenderersThread()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        Action changed = null;
+        var onRenderer = new List<bool>();
+        ctx.Services.AddSingleton(Fake<IJobHistoryRepositoryService>.Create(new()
+        {
+            ["add_OnHistoryChanged"] = a => changed = (Action)a[0],
+            ["GetHistory"] = _ => { onRenderer.Add(ctx.Renderer.Dispatcher.CheckAccess()); return new List<SaveJobInfoEntry>(); }
+        }));
+        foreach (var type in new[] { typeof(IJobHistoryDatabaseRepositoryService), typeof(IUserTransientStorageProvider), typeof(IBaselineService), typeof(IServerLicenseProvider), typeof(IDebugSettingsService), typeof(IUserJobExecutionDatabaseProvider), typeof(IJobInfoFactory), typeof(IPendingJobQueue), typeof(Blazored.LocalStorage.ILocalStorageService) })
+            ctx.Services.AddSingleton(type, typeof(Fake<>).MakeGenericType(type).GetMethod("Create")!.Invoke(null, new object[] { null })!);
+        var cut = ctx.Render<ActivityHistoryView>(p => p.Add(x => x.GridMode, ActivityHistoryView.HistoryGridModeEnum.History));
+
+        await Task.Run(() => changed());
+
+        cut.WaitForAssertion(() => Assert.Equal(new[] { true, true }, onRenderer));
+    }
+
     /// <summary>The Diagnostics tree shows the run and its runtime jobs by their log names.</summary>
     [Fact]
     public async Task DiagnosticsTree_ListsTheRunsLogs_ByName()

@@ -93,7 +93,7 @@ namespace ElneNia.SoltaRo.WebApp.UI.Monitor
         /// </summary>
         private async void OnJobExecutionHistoryProviderOnOnHistoryChanged()
         {
-            UpdateGridHistory();
+            await InvokeAsync(UpdateGridHistory);
 
             await InvokeAsync(StateHasChanged);
         }
