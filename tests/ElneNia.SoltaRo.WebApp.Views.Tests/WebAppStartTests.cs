@@ -84,6 +84,20 @@ public class WebAppStartTests
         Assert.False(missing.Any(), "Not registered: " + string.Join(", ", missing.Distinct()));
     }
 
+    /// <summary>
+    /// A request whose handler throws still fails: the scoped logging middleware logs the error
+    /// and lets it through to the app's error handling, which answers with an error status.
+    /// </summary>
+    [Fact]
+    public async Task ScopedLogging_LetsAHandlersExceptionThrough()
+    {
+        var middleware = new Services.Logging.ScopedLoggingMiddleware(_ => throw new InvalidOperationException("handler failed"),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<Services.Logging.ScopedLoggingMiddleware>.Instance);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => middleware.Invoke(new Microsoft.AspNetCore.Http.DefaultHttpContext(),
+            Fake<BusinessLayer.AppServices.Authentication.User.IUserSession>.Create()));
+    }
+
     private static IEnumerable<Type> Injected(Type component) => component == typeof(object) ? [] :
         component.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
             .Where(p => p.IsDefined(typeof(Microsoft.AspNetCore.Components.InjectAttribute))).Select(p => p.PropertyType).Concat(Injected(component.BaseType!));

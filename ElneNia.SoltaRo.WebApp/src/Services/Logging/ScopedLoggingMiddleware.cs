@@ -50,20 +50,20 @@ namespace ElneNia.SoltaRo.WebApp.Services.Logging
                 }
                 catch (Exception ex) when (LogOnUnexpectedError(ex))
                 {
-                    // the exception has been logged by the filter and is not propagated
+                    // never entered: the filter logs the exception and returns false, so it propagates
                 }                              
             }            
         }
 
         /// <summary>
-        /// Logging from an exception filter runs before the stack unwinds. Returning true makes the
-        /// filter match every exception type.
+        /// Logging from an exception filter runs before the stack unwinds, inside the request's log
+        /// scope. Returning false leaves the exception uncaught, so it reaches the caller.
         /// </summary>
         private bool LogOnUnexpectedError(Exception ex)
         {
             _logger.LogError(ex, "An unexpected exception occurred!");
 
-            return true;
+            return false;
         }        
     }
 
