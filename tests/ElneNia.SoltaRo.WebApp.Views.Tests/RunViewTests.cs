@@ -87,6 +87,38 @@ public class RunViewTests
     }
 
     /// <summary>
+    /// Run Tests with Verbose and Trace Logging ticked queues the chosen job's test run with both.
+    /// </summary>
+    [Fact]
+    public async Task RunTestsDialog_QueuesTheTestRunWithTheTickedLogging()
+    {
+        await using var ctx = ViewTestSupport.CreateContext();
+        var queued = new TaskCompletionSource<JobInfoConfiguration>();
+        ctx.Services.AddSingleton(ViewTestSupport.Licensed());
+        ctx.Services.AddSingleton(Fake<IPendingJobQueue>.Create(new() { ["EnqueueJobInfo"] = a => queued.TrySetResult((JobInfoConfiguration)a[0]) }));
+        var job = new JobModelRw(new SaveJobModelRw { Id = "j1", Name = "Board Pack" }, new List<string>());
+        ctx.Services.AddSingleton(Fake<IJobDatabaseServiceRw>.Create(new()
+        {
+            ["GetJobsByIdNameOrPath"] = _ => new List<IProjectModelRw> { job },
+            ["GetNavigationHierarchy"] = _ => new List<NavigationModelRw> { new(new SaveJobModelRw { Id = "j1", Name = "Board Pack" }) }
+        }));
+        var creator = Fake<IRuntimeJobCreatorV5>.Create(new() { ["CreateRuntimeJobs"] = _ => Task.FromResult(new List<RuntimeJobV5> { new("#1 North", new(), new()) }) });
+        ctx.Services.AddSingleton(Fake<IRuntimeJobCreatorFactory>.Create(new() { ["CreateInstance"] = _ => creator }));
+        ctx.Services.AddSingleton(Fake<IJobInfoFactory>.Create(new() { ["CreateJobInfo"] = a => new JobInfoConfiguration("c1", "ws1", (string)a[0], (InvocationMethodEnum)a[2]) }));
+
+        var dialogs = ctx.Render<MudDialogProvider>();
+        _ = dialogs.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<ElneNia.SoltaRo.WebApp.UI.Dialogs.RunTestsDialog>("Run Tests"));
+        dialogs.WaitForAssertion(() => dialogs.Find("input.k-checkbox").Change(true));
+        dialogs.Find("#verboselogging").Change(true);
+        dialogs.Find("#tracelogging").Change(true);
+        dialogs.FindAll("button").Single(b => b.TextContent == "Run").Click();
+
+        // The dialog queues the run off the renderer's thread after it has closed.
+        var run = await queued.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal((true, true, true), (run.QATestMode, run.VerboseLogging, run.TraceLogging));
+    }
+
+    /// <summary>
     /// The Running Jobs tab lists the monitor's jobs with the status their runner last sent.
     /// </summary>
     [Fact]
