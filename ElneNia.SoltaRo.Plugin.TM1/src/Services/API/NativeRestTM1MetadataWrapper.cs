@@ -663,7 +663,9 @@ public class NativeRestTM1MetadataWrapper : ITM1MetadataWrapper
     {
         try
         {
-            // aliasName is not forwarded. The alias argument is always null.
+            // aliasName is not forwarded: the third argument is the hierarchy (null for the
+            // dimension's own). The returned members carry their attributes, and the caller reads
+            // the alias from them.
             return _metadataServerConnection.GetAxisSetFromMdxQuery(mdxExpression, dimensionName, null, expandAbove);
         }
         catch (RESTResponseException e)
