@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Audit;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Scheduling;
+using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Repositories;
 using ElneNia.SoltaRo.Plugin.Common.Application.Storage;
 using ElneNia.SoltaRo.BusinessLayer.AppServices.Storage.Device;
@@ -213,11 +214,14 @@ public class StorageTests
         var storage = new FileRepositoryStorageService(new RepoPathService(TempFolder.Create()), new NullRepositoryCacheService());
         storage.SetItem("Segments/ws1/ScheduleSettings/settings.json", "{ \"Enabled\": ");
         storage.SetItem("Segments/ws1/workspace.json", "{ \"Name\": ");
+        storage.SetItem("Segments/ws1/Database/globalappsettings.json", "{ \"Cubes\": ");
 
         Assert.ThrowsAny<Exception>(() => new ScheduleRepositoryService(new Workspace(), storage, new NullAuditService()).GetSchedulerSettings());
         new WorkspaceRepositoryService(storage, new NullRepositoryBackupService(), new NullAuditService()).UpgradeWorkspaces();
+        new DatabaseRepositoryService(new OnPremStaticWorkspaceLocator("ws1"), storage, new NullAuditService(), new NullCustomerEventService()).GetAppSettings();
 
         Assert.Equal("{ \"Enabled\": ", storage.GetItemAsString("Segments/ws1/ScheduleSettings/settings.json"));
         Assert.Equal("{ \"Name\": ", storage.GetItemAsString("Segments/ws1/workspace.json"));
+        Assert.Equal("{ \"Cubes\": ", storage.GetItemAsString("Segments/ws1/Database/globalappsettings.json"));
     }
 }

@@ -56,11 +56,13 @@ public class DatabaseRepositoryService : IDatabaseRepositoryService, IDisposable
     public SaveAppSettingsModel GetAppSettings()
     {
         var res = _repositoryStorageService.GetItem<SaveAppSettingsModel>($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/globalappsettings.json");
-        // A missing settings item is created and saved on first read, so later reads find it.
+        // A missing settings item is created and saved on first read, so later reads find it. One
+        // that cannot be read gives the defaults but is kept rather than overwritten.
         if (res == null)
         {
             res = new SaveAppSettingsModel();
-            SetAppSettings(res);
+            if (!_repositoryStorageService.ItemExists($"Segments/{_workspaceLocator.GetWorkspaceId()}/Database/globalappsettings.json"))
+                SetAppSettings(res);
         }
         return res;
     }
