@@ -138,6 +138,20 @@ public class StorageTests
         Assert.Equal("Report (1)", stored.Name);
     }
 
+    [Fact]
+    public void JobTree_FoldersCreatedWhileOthersAreDeleted_AreKept()
+    {
+        var (jobs, repository) = JobDatabase();
+        var doomed = Enumerable.Range(0, 40).Select(i => jobs.Create(DatabaseModelTypeEnumRw.Folder, $"Old {i}")).ToList();
+
+        var created = new System.Collections.Concurrent.ConcurrentBag<string>();
+        Parallel.Invoke(
+            () => doomed.ForEach(jobs.Delete),
+            () => Enumerable.Range(0, 40).ToList().ForEach(i => created.Add(jobs.Create(DatabaseModelTypeEnumRw.Folder, $"New {i}"))));
+
+        Assert.Equal(created.OrderBy(x => x), repository.GetNavigation(JobTypeEnum.Job).Select(x => x.Id).OrderBy(x => x));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

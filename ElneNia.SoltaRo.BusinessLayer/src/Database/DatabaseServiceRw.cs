@@ -508,40 +508,43 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
             {
                 ["id"] = id
             });
-            var navigationModels = _databaseRepositoryService.GetNavigation(_jobType);
-            var saveNavigationModel = navigationModels.FirstOrDefault(x => x.Id == id);
-            if (saveNavigationModel != null)
+            lock (_lock)
             {
-                var jobModels = _databaseRepositoryService.GetJobs(_jobType).ToList();
-                // The folder's subtree is built first, so that every nested job is deleted from
-                // storage and every nested folder is removed from the list before the folder
-                // itself.
-                var navigationModelRws = TreeBuild_Recurse(saveNavigationModel, jobModels, navigationModels);
-                var children = navigationModelRws.Children.Flatten(x => x.Children).ToList();
-
-                foreach (var child in children)
+                var navigationModels = _databaseRepositoryService.GetNavigation(_jobType);
+                var saveNavigationModel = navigationModels.FirstOrDefault(x => x.Id == id);
+                if (saveNavigationModel != null)
                 {
-                    if (child.Type == DatabaseModelTypeEnumRw.Job)
+                    var jobModels = _databaseRepositoryService.GetJobs(_jobType).ToList();
+                    // The folder's subtree is built first, so that every nested job is deleted from
+                    // storage and every nested folder is removed from the list before the folder
+                    // itself.
+                    var navigationModelRws = TreeBuild_Recurse(saveNavigationModel, jobModels, navigationModels);
+                    var children = navigationModelRws.Children.Flatten(x => x.Children).ToList();
+
+                    foreach (var child in children)
                     {
-                        _databaseRepositoryService.DeleteJob(_jobType, child.Id);
+                        if (child.Type == DatabaseModelTypeEnumRw.Job)
+                        {
+                            _databaseRepositoryService.DeleteJob(_jobType, child.Id);
+                        }
+                        else
+                        {
+                            navigationModels.RemoveAll(x => x.Id == child.Id);
+                        }
                     }
-                    else
-                    {
-                        navigationModels.RemoveAll(x => x.Id == child.Id);
-                    }
+
+                    navigationModels.RemoveAll(x => x.Id == id);
+
+                    _logger.LogDebug("Delete Folder '{name}'", saveNavigationModel.Name);
+                }
+                else
+                {
+                    var jobModel = _databaseRepositoryService.GetJob(_jobType, id);
+                    _databaseRepositoryService.DeleteJob(_jobType, jobModel.Id);
                 }
 
-                navigationModels.RemoveAll(x => x.Id == id);
-
-                _logger.LogDebug("Delete Folder '{name}'", saveNavigationModel.Name);
+                _databaseRepositoryService.SetNavigation(_jobType, navigationModels, true);
             }
-            else
-            {
-                var jobModel = _databaseRepositoryService.GetJob(_jobType, id);
-                _databaseRepositoryService.DeleteJob(_jobType, jobModel.Id);
-            }
-
-            _databaseRepositoryService.SetNavigation(_jobType, navigationModels, true);
         }
 
         /// <inheritdoc />
@@ -676,18 +679,21 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
             });
 
             var saveProjectModel = job.ToSaveModel();
-            var jobs = _databaseRepositoryService.GetJobs(job.Type);
-            var navigations = _databaseRepositoryService.GetNavigation(job.Type);
-            CollisionCheck(DatabaseModelTypeEnumRw.Job, newName, saveProjectModel.ParentId, jobs, navigations);
+            lock (_lock)
+            {
+                var jobs = _databaseRepositoryService.GetJobs(job.Type);
+                var navigations = _databaseRepositoryService.GetNavigation(job.Type);
+                CollisionCheck(DatabaseModelTypeEnumRw.Job, newName, saveProjectModel.ParentId, jobs, navigations);
 
-            var saveModel = _databaseRepositoryService.GetJob(_jobType, job.Id);
-            saveProjectModel.ParentId = saveModel.ParentId;
-            // The copy gets a new id and the new name, in the same folder as the stored original.
-            saveProjectModel.Id = Utility.CreateId();
-            saveProjectModel.Name = newName;
+                var saveModel = _databaseRepositoryService.GetJob(_jobType, job.Id);
+                saveProjectModel.ParentId = saveModel.ParentId;
+                // The copy gets a new id and the new name, in the same folder as the stored original.
+                saveProjectModel.Id = Utility.CreateId();
+                saveProjectModel.Name = newName;
 
-            _databaseRepositoryService.SetJob(_jobType, saveProjectModel);
-            _databaseRepositoryService.SetNavigation(_jobType, navigations, true);
+                _databaseRepositoryService.SetJob(_jobType, saveProjectModel);
+                _databaseRepositoryService.SetNavigation(_jobType, navigations, true);
+            }
 
             return saveProjectModel.Id;
         }
@@ -735,7 +741,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 CheckForImportCollision(importModel, parentId);
             }
 
-            ResolveImportModelConflicts(importModel, parentId);
+            lock (_lock)
+            {
+                ResolveImportModelConflicts(importModel, parentId);
+            }
 
             _databaseRepositoryService.OnImportJobs();
         }
