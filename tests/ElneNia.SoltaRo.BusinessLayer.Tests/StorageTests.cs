@@ -139,6 +139,22 @@ public class StorageTests
     }
 
     [Fact]
+    public void JobTree_RenamingToAnotherLetterCaseOfItsOwnName_IsAllowed()
+    {
+        var (jobs, repository) = JobDatabase();
+        var report = jobs.Create(DatabaseModelTypeEnumRw.Job, "Report");
+        var sales = jobs.Create(DatabaseModelTypeEnumRw.Folder, "Sales");
+
+        jobs.Rename(report, "REPORT");
+        jobs.Rename(sales, "SALES");
+
+        Assert.Equal("REPORT", repository.GetJob(JobTypeEnum.Job, report).Name);
+        Assert.Equal("SALES", repository.GetNavigation(JobTypeEnum.Job).Single(x => x.Id == sales).Name);
+        jobs.Create(DatabaseModelTypeEnumRw.Job, "Other");
+        Assert.Throws<Exception>(() => jobs.Rename(report, "other"));
+    }
+
+    [Fact]
     public void JobTree_FoldersCreatedWhileOthersAreDeleted_AreKept()
     {
         var (jobs, repository) = JobDatabase();

@@ -277,9 +277,10 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
 
                 if (jobModel != null)
                 {
-                    // The name check runs against the item's current folder. A clash throws before
+                    // The name check runs against the item's current folder, without the item
+                    // itself, so a change of letter case is allowed. A clash throws before
                     // anything is changed.
-                    CollisionCheck(DatabaseModelTypeEnumRw.Job, name, jobModel.ParentId, jobModels, saveNavigationModels);
+                    CollisionCheck(DatabaseModelTypeEnumRw.Job, name, jobModel.ParentId, jobModels.Where(x => x.Id != id).ToList(), saveNavigationModels);
 
                     jobModel.Name = name;
                     _databaseRepositoryService.SetJob(_jobType, jobModel);
@@ -287,7 +288,7 @@ namespace ElneNia.SoltaRo.BusinessLayer.Database
                 else if (saveNavigationModel != null)
                 {
                     CollisionCheck(DatabaseModelTypeEnumRw.Folder, name, saveNavigationModel.ParentId, jobModels,
-                        saveNavigationModels);
+                        saveNavigationModels.Where(x => x.Id != id).ToList());
 
                     saveNavigationModel.Name = name;
                 }
