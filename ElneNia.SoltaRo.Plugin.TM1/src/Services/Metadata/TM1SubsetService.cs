@@ -121,7 +121,7 @@ public class TM1SubsetService : ITM1SubsetService, IDisposable
         // are enforced at element level - but will return default _all the dimension level attributes defined anyway
         var sourceTm1Attributes = _connection.GetElementAttributeDefinitions(dimensionName);
 
-        // Only String and Alias are mapped; every other type becomes UNKNOWN. The result is not
+        // Only String and Alias are mapped; every other type becomes Numeric. The result is not
         // cached.
         var clientList = new List<AttributeInfo>(sourceTm1Attributes.Count);
         foreach (var attribute in sourceTm1Attributes)

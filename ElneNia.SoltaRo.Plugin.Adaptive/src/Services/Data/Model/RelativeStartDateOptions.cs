@@ -32,7 +32,7 @@ namespace ElneNia.SoltaRo.Plugin.Adaptive.Services.Data.Model
 
         public DateTime GetDate(DateTime defaultDate)
         {
-            // Off ignores every other field and returns the caller's date unchanged.
+            // None ignores every other field and returns the caller's date unchanged.
             if (DateOverride == DateOverrideType.None) return defaultDate;
             if (DateOverride == DateOverrideType.Absolute) return AbsoluteStartDate;
             // A set OverrideDateTimeNow pins "today" for the relative calculation. The time of day

@@ -27,7 +27,7 @@ namespace ElneNia.SoltaRo.Plugin.TM1.Datasource.Connections.UI
 
         protected override Task OnInitializedAsync()
         {
-            // Default is left out so the user must pick a concrete hosting type.
+            // None is left out so the user must pick a concrete hosting type.
             AuthTypes = Enum.GetValues<Tm1AuthenticationType>().Where(x => x != Tm1AuthenticationType.None).Select(x => new Tm1AuthenticationTypeItem { AuthEnum = x }).ToList();
             _datasource = DatasourceRepositoryService.GetConnectionById<TM1StoredConnection>(ConnectionId);
 
